@@ -1,0 +1,3 @@
+using RenvaTor.Runtime.Contracts;
+
+namespace NorraTia.App.Services;

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace NorraTia.App.Views
+{
+    public partial class EngineerCabView : UserControl
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace NorraTia.App.Views;
+
+public partial class PhysicalIndustryView : UserControl
+{
+    public PhysicalIndustryView()
+    {
+        // Loads the markup, whose compiled bindings expect a MainWindowViewModel data context.
+        InitializeComponent(true);
+    }
+}

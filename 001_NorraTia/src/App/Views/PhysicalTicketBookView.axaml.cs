@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace NorraTia.App.Views;
+
+public partial class PhysicalTicketBookView : UserControl
+{
+    /// <summary>
+    /// Sets no DataContext; compiled bindings expect an inherited MainWindowViewModel.
+    /// </summary>
+    public PhysicalTicketBookView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,22 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml;
+using NorraTia.App.ViewModels;
+
+namespace NorraTia.App.Views;
+
+/// <summary>
+/// 角色面板。列表 Enter → PulseDigCommand。
+/// </summary>
+public partial class RolePanelView : UserControl
+{
+    /// <summary>
+    /// The key binding and list visibility rules live in the XAML; this view holds no behaviour.
+    /// </summary>
+    public RolePanelView()
+    {
+        // Must run first so the XAML-declared bindings exist before the DataContext is set.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,860 @@
+using System.Collections.Immutable;
+using System.Net.WebSockets;
+using System.Text.Json;
+using RenvaTor.Compatibility;
+using RenvaTor.Host.Runtime;
+using RenvaTor.Protocol.Runtime;
+using RenvaTor.Runtime.Contracts;
+using RenvaTor.Runtime.Core;
+using RenvaTor.Runtime.Core.Authentication;
+using RenvaTor.Runtime.Core.Episodes;
+using RenvaTor.Runtime.Core.NewGameSetup;
+using RenvaTor.Runtime.Core.Organizations;
+using RenvaTor.Runtime.Core.Pathfinding;
+using RenvaTor.Runtime.Core.Saves;
+
+namespace RenvaTor.Runtime.Host;
+
+internal sealed partial class RuntimeProcessState : IAsyncDisposable
+{
+    /// <summary>
+    /// Looks up a calibration run and checks that the caller may still act on it. The checks run in
+    /// a fixed order: missing run, changed control, changed account, then changed organization or
+    /// mount. The first failure wins. Once the run is found, entry is set even when an error code
+    /// is returned, so callers must test the return value before trusting entry.
+    /// </summary>
+    string? RequireSensorCalibrationEntry(
+        OperatorAccountOwner owner,
+        UserAccountSnapshot currentAccount,
+        Guid mountId,
+        Guid actor,
+        Guid runId,
+        out RuntimeSensorCalibrationEntry entry)
+    {
+        lock (accountGate)
+        {
+            var recording = sensorCalibrations.FirstOrDefault(row => row.Recording.RunId == runId);
+            if (recording is null)
+            {
+                entry = null!;
+                return "sensor_calibration_run_missing";
+            }
+            entry = recording;
+            // Owner is compared by reference, not by value. The run's operator and its recorded
+            // account must both be the acting user. A run started under another owner instance is
+            // therefore treated as out of control even if its ids match.
+            if (!ReferenceEquals(recording.Owner, owner)
+                || recording.Recording.OperatorId != actor
+                || recording.Account.UserId != actor)
+            {
+                return "sensor_calibration_control_changed";
+            }
+            // Record equality on the account snapshot: any change to the signed-in account since
+            // the run started rejects the call.
+            if (recording.Account != currentAccount)
+            {
+                return "auth_account_changed";
+            }
+            // The run stays bound to the organization and mount it was started in. Switching
+            // either one refuses further control of that run.
+            if (recording.Recording.Scope.OrganizationId != currentAccount.AuthorizedOrganizationId
+                || recording.Recording.Scope.MountId != mountId)
+            {
+                return "organization_mount_changed";
+            }
+            return null;
+        }
+    }
+
+    string? FinishRetainedSensorCalibration(
+        RuntimeSensorCalibrationEntry entry,
+        long expectedRevision,
+        SensorCalibrationOutput output)
+    {
+        lock (accountGate)
+        {
+            // The entry is matched on run id, owner identity and account snapshot together. A run
+            // with the same id but held by a different owner or account is not treated as this
+            // entry and reports as missing.
+            var index = sensorCalibrations.FindIndex(row =>
+                row.Recording.RunId == entry.Recording.RunId
+                && ReferenceEquals(row.Owner, entry.Owner)
+                && row.Account == entry.Account);
+            if (index < 0)
+                return "sensor_calibration_run_missing";
+            var current = sensorCalibrations[index];
+            // This is an optimistic concurrency check. On a mismatch the current state is still
+            // projected into output, so the caller can resync before retrying.
+            if (current.Recording.Snapshot.Revision != expectedRevision)
+            {
+                output.Calibration = ProjectSensorCalibration(
+                    current.Recording, current.Retained, current.Saved);
+                return "sensor_calibration_revision_conflict";
+            }
+            // The finish time is cut to whole milliseconds, then clamped so it is never earlier
+            // than the start. A run that started at 12:00:00.500 and reads a clock of 12:00:00.499
+            // finishes at 12:00:00.500.
+            var finishedAt = SensorCalibrationStamp(DateTimeOffset.UtcNow);
+            if (finishedAt < current.Recording.StartedAtUtc)
+                finishedAt = current.Recording.StartedAtUtc;
+            var finished = current.Recording.Finish(finishedAt);
+            // The list slot is replaced with a new record rather than edited in place, so earlier
+            // snapshots of the entry keep their old recording.
+            sensorCalibrations[index] = current with { Recording = finished };
+            output.Calibration = ProjectSensorCalibration(
+                finished, current.Retained, current.Saved);
+            return null;
+        }
+    }
+
+    string? CancelRetainedSensorCalibration(
+        RuntimeSensorCalibrationEntry entry,
+        long expectedRevision,
+        SensorCalibrationOutput output)
+    {
+        lock (accountGate)
+        {
+            // Cancel uses the same identity match as finish: run id, owner reference and account.
+            var index = sensorCalibrations.FindIndex(row =>
+                row.Recording.RunId == entry.Recording.RunId
+                && ReferenceEquals(row.Owner, entry.Owner)
+                && row.Account == entry.Account);
+            if (index < 0)
+                return "sensor_calibration_run_missing";
+            var current = sensorCalibrations[index];
+            // Same revision guard as finish. A stale revision cancels nothing but still returns
+            // the current projection.
+            if (current.Recording.Snapshot.Revision != expectedRevision)
+            {
+                output.Calibration = ProjectSensorCalibration(
+                    current.Recording, current.Retained, current.Saved);
+                return "sensor_calibration_revision_conflict";
+            }
+            var cancelled = current.Recording.Cancel();
+            sensorCalibrations[index] = current with { Recording = cancelled };
+            output.Calibration = ProjectSensorCalibration(
+                cancelled, current.Retained, current.Saved);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Unlike finish and cancel, this matches only run id and owner, not the account. Only the
+    /// first matching row is replaced. A null saved keeps the row's previous saved flag. If no row
+    /// matches, nothing changes and nothing is reported.
+    /// </summary>
+    void ReplaceSensorCalibrationRecording(
+        RuntimeSensorCalibrationEntry entry,
+        NativeSensorCalibrationRecording recording,
+        bool? saved = null)
+    {
+        lock (accountGate)
+        {
+            for (var index = 0; index < sensorCalibrations.Count; index++)
+            {
+                var existing = sensorCalibrations[index];
+                if (existing.Recording.RunId != entry.Recording.RunId
+                    || !ReferenceEquals(existing.Owner, entry.Owner))
+                    continue;
+                sensorCalibrations[index] = existing with
+                {
+                    Recording = recording,
+                    Saved = saved ?? existing.Saved
+                };
+                return;
+            }
+        }
+    }
+
+    NativePhysicalStartupOwner? FindLiveSensorCalibrationOwner(
+        NativeSensorCalibrationRecording recording)
+    {
+        // A fresh activation revision is a live hardware receipt. Startup
+        // identifies the retained train; transport and line cannot be fabricated.
+        return FindPhysicalControl(new PhysicalControlRequest(
+            new PhysicalStartupRequest(
+                recording.Scope.MountId,
+                recording.Scope.LayoutId,
+                recording.Scope.CatalogRevision,
+                recording.Scope.DefinitionRevision,
+                recording.Scope.RuntimeId,
+                recording.SessionId),
+            recording.TrainId,
+            TransportId: null,
+            LineId: null,
+            RequireLocomotiveControl: true,
+            RequireAccessory: false));
+    }
+
+    /// <summary>
+    /// Detector fields are passed through the native address type, so its validation applies before
+    /// the value becomes a SensorAddress.
+    /// </summary>
+    private static SensorAddress NativeSensorDetector(SensorCalibrationDetector detector)
+    {
+        // Reuse the native value object ordering and finite-number limits.
+        return new NativeSensorCalibrationAddress(
+            detector.ConnectionId,
+            detector.NumericAddress,
+            detector.Protocol,
+            detector.NodeId,
+            detector.SymbolicAddress).ToAddress();
+    }
+
+    /// <summary>
+    /// Rounds toward whole Unix milliseconds by discarding sub-millisecond ticks. For example,
+    /// 12:00:00.1234567 becomes 12:00:00.123 with a zero offset.
+    /// </summary>
+    private static DateTimeOffset SensorCalibrationStamp(DateTimeOffset value)
+        => DateTimeOffset.FromUnixTimeMilliseconds(value.ToUnixTimeMilliseconds());
+
+    /// <summary>
+    /// Builds the outward snapshot of a calibration run. Retained and saved are supplied by the
+    /// caller and are not read from the recording.
+    /// </summary>
+    private static SensorCalibrationSnapshot ProjectSensorCalibration(
+        NativeSensorCalibrationRecording recording,
+        bool retained,
+        bool saved)
+    {
+        var source = recording.Snapshot;
+        var evidence = source.Evidence;
+        var binding = recording.OriginalBinding;
+        // A default or empty array projects as empty, which avoids enumerating a default
+        // ImmutableArray. At most the first six accepted passes are exposed.
+        var passes = source.AcceptedPasses.IsDefaultOrEmpty
+            ? ImmutableArray<SensorCalibrationPass>.Empty
+            : source.AcceptedPasses.Take(6).Select(ProjectSensorCalibrationPass).ToArray()
+                .ToImmutableArray();
+        // Speed step and direction are null when no command is armed.
+        var armed = source.ArmedCommand?.Command;
+        return new SensorCalibrationSnapshot(
+            new SensorCalibrationScope(
+                recording.Scope.MountId,
+                recording.Scope.OrganizationId,
+                recording.Scope.LayoutId,
+                recording.Scope.CatalogRevision,
+                recording.Scope.DefinitionRevision,
+                recording.Scope.RuntimeId,
+                recording.SessionId,
+                recording.TrainId,
+                binding.LocomotiveId,
+                recording.OperatorId),
+            recording.RunId,
+            source.Revision,
+            source.Status,
+            SensorCalibrationReason(source.Reason),
+            ProjectSensorCalibrationDetector(recording.FirstDetector),
+            ProjectSensorCalibrationDetector(recording.SecondDetector),
+            recording.DistanceMm,
+            binding.ScaleRatio,
+            binding.MetadataDigest,
+            recording.StartedAtUtc,
+            evidence?.CompletedAtUtc,
+            "host-transport-receipt",
+            source.Pending,
+            source.StartObserved,
+            armed?.SpeedStep,
+            armed?.Forward,
+            passes,
+            evidence is not null,
+            retained,
+            saved);
+    }
+
+    private static SensorCalibrationPass ProjectSensorCalibrationPass(
+        NativeSensorCalibrationPass pass)
+    {
+        // An accepted pass is expected to carry a speed step; the null-forgiving Value throws if
+        // it is absent. A missing direction is reported as false, meaning not forward.
+        var command = pass.Command.Command;
+        return new SensorCalibrationPass(
+            pass.CaptureId,
+            command.SpeedStep!.Value,
+            command.Forward ?? false,
+            pass.Measurement.DistanceMm,
+            pass.Measurement.ElapsedSeconds);
+    }
+
+    private static SensorCalibrationDetector ProjectSensorCalibrationDetector(
+        NativeSensorCalibrationAddress address)
+        => new(
+            address.ConnectionId,
+            address.NumericAddress,
+            address.Protocol,
+            address.NodeId,
+            address.SymbolicAddress);
+
+    /// <summary>
+    /// Reasons already in the sensor_calibration_ namespace pass through unchanged. All others are
+    /// mapped through the physical startup reason table. A null reason stays null.
+    /// </summary>
+    private static string? SensorCalibrationReason(string? reason)
+    {
+        if (reason is null)
+            return null;
+        return reason.StartsWith("sensor_calibration_", StringComparison.Ordinal)
+            ? reason
+            : PhysicalStartupReason(reason);
+    }
+
+    /// <summary>
+    /// Exception messages with the sensor_calibration_ prefix are returned as the failure code. All
+    /// other messages are mapped as speed profile failures.
+    /// </summary>
+    private static string SensorCalibrationFailure(Exception error)
+        => error.Message.StartsWith("sensor_calibration_", StringComparison.Ordinal)
+            ? error.Message
+            : LocomotiveSpeedProfileFailure(error);
+
+    internal async Task<(UserAccountResult Result, TrainCompositionSnapshot? Composition)>
+        CompositionSimulationAsync(
+            OperatorAccountOwner owner,
+            SimulationCompositionCommand command,
+            CancellationToken cancellationToken)
+    {
+        // The account is captured before entering the owner's operation, so the owner can reject
+        // the call if the account changed in between.
+        var captured = owner.Snapshot;
+        UserAccountSnapshot? admittedAccount = null;
+        var result = await owner.RunOrganizationOperationAsync(
+            command.OrganizationId,
+            async admitted =>
+            {
+                OrganizationSimulationSession session;
+                lock (accountGate)
+                {
+                    session = simulation!;
+                    // The operation proceeds only if the admitted account is the one the running
+                    // simulation was started for.
+                    if (admitted != simulationAccount || session is null)
+                        return "simulation_session_changed";
+                }
+                var failure = await session.ConfigureCompositionAsync(
+                        command,
+                        NativeTrainCompositionOwner.FromPersistedBlob)
+                    .ConfigureAwait(false);
+                // The admitted account is remembered only on success, so the check below can
+                // confirm that the composition belongs to the account the result reports.
+                if (failure is null)
+                    admittedAccount = admitted;
+                return failure;
+            },
+            cancellationToken,
+            captured).ConfigureAwait(false);
+        // The composition is read only when the operation succeeded for the same account that came
+        // back in the result. Otherwise null is returned next to the result.
+        return result.Success && admittedAccount == result.Account
+            ? (result, simulation!.Capture().Composition)
+            : (result, null);
+    }
+
+    bool SimulationBlocksFileChange
+    {
+        // Any simulation that reports it blocks file changes makes this true. No simulation means
+        // false.
+        get { lock (accountGate) return simulation?.BlocksFileChange == true; }
+    }
+
+    internal SimulationSessionSnapshot? ObserveSimulation(UserAccountSnapshot observed)
+    {
+        OrganizationSimulationSession? session;
+        lock (accountGate)
+        {
+            // Only a locally operating account that owns the running simulation may observe it.
+            // Other callers get null rather than an error.
+            if (!UserAccountOperating.OperatesLocally(observed) || observed != simulationAccount)
+                return null;
+            session = simulation;
+        }
+        // Rule notifications are filtered to the observing user and attached to the captured
+        // snapshot.
+        return session is null
+            ? null
+            : session.Capture() with
+            {
+                RuleNotifications = session.NotificationSnapshot(observed.UserId)
+            };
+    }
+
+    internal Task<UserAccountResult> StartSimulationAsync(
+        OperatorAccountOwner owner,
+        StartSimulationSessionRequest request,
+        CancellationToken cancellationToken,
+        UserAccountSnapshot? requestAccount)
+        => StartSimulationCoreAsync(
+            owner,
+            request,
+            recoveryChoice: null,
+            cancellationToken,
+            requestAccount);
+
+    private Task<UserAccountResult> StartSimulationCoreAsync(
+        OperatorAccountOwner owner,
+        StartSimulationSessionRequest request,
+        OrganizationSimulationRecoveryChoice? recoveryChoice,
+        CancellationToken cancellationToken,
+        UserAccountSnapshot? requestAccount = null)
+    {
+        // Like every authenticated mutation, the account captured at request
+        // admission is checked again by the owner under its mutation gate.
+        var captured = owner.Snapshot;
+        // This pre-check runs before the owner's gate. The account must operate locally, be
+        // authorized for the requested organization, and equal the account the request was
+        // admitted with.
+        if (!UserAccountOperating.OperatesLocally(captured)
+            || captured.AuthorizedOrganizationId != request.OrganizationId
+            || captured != requestAccount)
+            return Task.FromResult(new UserAccountResult(
+                false,
+                captured,
+                "auth_account_changed"));
+        return owner.RunOrganizationOperationAsync(
+            request.OrganizationId,
+            async admitted =>
+            {
+                OrganizationSimulationSession? previous;
+                // The old session and its communication are detached under the gate before any
+                // await. While the new session starts, no simulation is published, so commands in
+                // that window see simulation_session_changed.
+                lock (accountGate)
+                {
+                    previous = simulation;
+                    // An account-owner transition must leave no detached
+                    // scenario owner or its hardware communication authority.
+                    ReplaceCommunication(owner, admitted, null);
+                    simulation = null;
+                    simulationAccount = null;
+                }
+                // The previous session is disposed outside the lock because disposal is
+                // asynchronous.
+                if (previous is not null)
+                    await previous.DisposeAsync().ConfigureAwait(false);
+                OrganizationSimulationSession? next = null;
+                try
+                {
+                    OrganizationSimulationSession.CompositionResolver? resolver = null;
+                    // Any profile other than ProfileValue gets the experimental default resolver.
+                    // ProfileValue starts get no resolver and receive composition later through
+                    // explicit commands.
+                    if (!string.Equals(
+                            request.Profile,
+                            OrganizationSimulationSession.ProfileValue,
+                            StringComparison.Ordinal))
+                    {
+                        // Only deterministic experimental-game starts may mint
+                        // train composition. Operating sessions must wait for a
+                        // signed-in hardware identity and explicit composition.
+                        resolver = NativeTrainCompositionOwner.CreateExperimentalDefault;
+                    }
+                    next = await OrganizationSimulationSession.StartAsync(
+                            owner.RuntimeRoot,
+                            owner.Store,
+                            OrganizationEpisodeTimingLoader,
+                            admitted,
+                            request,
+                            resolver)
+                        .ConfigureAwait(false);
+                    // When a recovery choice is supplied, it is applied to the freshly started
+                    // session before that session can be adopted.
+                    if (recoveryChoice is not null)
+                    {
+                        await next.ResolveRecoveryAsync(recoveryChoice)
+                            .ConfigureAwait(false);
+                    }
+                    bool adopted;
+                    lock (accountGate)
+                    {
+                        // End/start and physical mutations serialize at the
+                        // account gate. An abandoned start must not replace a
+                        // newer scenario or publish communication for it.
+                        adopted = owner.Snapshot == admitted;
+                        if (adopted)
+                        {
+                            simulation = next;
+                            simulationAccount = admitted;
+                            ReplaceCommunication(owner, admitted, next.CommunicationEntry);
+                        }
+                    }
+                    if (!adopted)
+                    {
+                        // A start that lost the race is disposed here and reported as an account
+                        // change. The newer state is left untouched.
+                        await next.DisposeAsync().ConfigureAwait(false);
+                        next = null;
+                        return "auth_account_changed";
+                    }
+                    return null;
+                }
+                catch (SimulationRecoveryRequiredException)
+                {
+                    // The draft's commit is uncertain. Retire the guardian but
+                    // retain its locks until the server claims the account's
+                    // newest snapshot or the tagged backup.
+                    if (next is not null)
+                        await next.DisposeSharedExceptForAccountSwitchAsync()
+                            .ConfigureAwait(false);
+                    throw;
+                }
+                catch (HardwareStartupFailureException)
+                {
+                    // A real alignment timeout may leave the already commanded
+                    // bus in STOP. Enter the interlocked draft and do not return
+                    // a locally saved scenario as though the bus were ready.
+                    if (next is not null)
+                        await next.EnterHardwareFaultAsync(
+                                OrganizationEpisodeStartFailedReason,
+                                "startup-lifecycle-failed")
+                            .ConfigureAwait(false);
+                    throw;
+                }
+                catch (Exception error)
+                {
+                    // Scenario, persistence, or episode-load failures happen
+                    // before the hardware is started and must leave no draft.
+                    if (next is not null)
+                        await next.DisposeAsync().ConfigureAwait(false);
+                    // After cleanup, some errors require waiting out a protection interlock delay
+                    // before rethrowing. The wait honours cancellation, and a cancelled wait
+                    // surfaces instead of the original error.
+                    var protectionDelay = CreateProtectionInterlockCommunicationDelay(
+                        error,
+                        throwWhenFreshAccountCannotResolve: true);
+                    if (protectionDelay is not null)
+                    {
+                        await Task.Delay(protectionDelay.Value, cancellationToken)
+                            .ConfigureAwait(false);
+                    }
+                    throw;
+                }
+            },
+            cancellationToken,
+            captured,
+            SimulationStartScope(request, recoveryChoice));
+    }
+
+    /// <summary>
+    /// Builds the operation scope label. Any profile other than "OperatingSession" is labelled
+    /// arcade. For example, a fresh start from recovery in an operating session gives "simulation
+    /// start-fresh operating-session layout" followed by the layout id in D format.
+    /// </summary>
+    private static string SimulationStartScope(
+        StartSimulationSessionRequest request,
+        OrganizationSimulationRecoveryChoice? recoveryChoice)
+    {
+        var action = recoveryChoice is null ? "start" : "start-fresh";
+        var profile = request.Profile == "OperatingSession"
+            ? "operating-session"
+            : "arcade";
+        return $"simulation {action} {profile} layout {request.LayoutId:D}";
+    }
+
+    internal async Task<UserAccountResult> CommandSimulationAsync(
+        OperatorAccountOwner owner,
+        SimulationSessionCommand command,
+        CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        // Every simulation command requires a locally operating account with an authorized
+        // organization. That organization is the one the command runs under.
+        if (!UserAccountOperating.OperatesLocally(captured)
+            || captured.AuthorizedOrganizationId is null)
+            return new UserAccountResult(false, captured, "auth_required");
+        OrganizationSimulationSession? ended = null;
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(
+            captured.AuthorizedOrganizationId.Value,
+            async admitted =>
+            {
+                OrganizationSimulationSession? current;
+                lock (accountGate)
+                {
+                    current = simulation;
+                    if (admitted != simulationAccount || current is null)
+                        return "simulation_session_changed";
+                }
+                // refresh-episode is handled here and never forwarded to the session's command
+                // handler.
+                if (command.Action == "refresh-episode")
+                {
+                    var selected = current.Capture().Episode;
+                    OrganizationFileOwner? files;
+                    lock (accountGate) files = organizationFiles;
+                    // The episode is refreshed only for the session the client named, and only
+                    // while organization files are available.
+                    if (selected is null || files is null || command.SessionId != current.Capture().SessionId)
+                        return "episode_runtime_unavailable";
+                    try
+                    {
+                        var runtime = await files.ReadRuntimeLayoutAsync(current.Capture().MountId, selected.LayoutId).ConfigureAwait(false);
+                        runtime = await AdmitEpisodeAsync(owner, admitted, runtime, selected.Context.Episode.EraCode).ConfigureAwait(false);
+                        // The account is rechecked after the file read and admission awaits. If it
+                        // changed, the refresh is refused instead of being applied.
+                        return admitted != owner.Snapshot
+                            ? "auth_account_changed"
+                            : await current.RefreshEpisodeAsync(runtime.Episode).ConfigureAwait(false);
+                    }
+                    catch (InvalidDataException error) { return error.Message; }
+                }
+                var failure = await current.CommandAsync(command).ConfigureAwait(false);
+                // Only a successful end command records the ended session for follow-up work after
+                // the gate.
+                if (failure is null && command.Action == "end") ended = current;
+                return failure;
+            },
+            cancellationToken,
+            captured).ConfigureAwait(false);
+        // Switch throw counts are drained only after a successful end, while the account is
+        // unchanged, and only if the open files still belong to the ended session's mount.
+        if (result.Success && ended is not null && result.Account == captured)
+        {
+            OrganizationFileOwner? files;
+            lock (accountGate) files = organizationFiles;
+            var closed = ended.Capture();
+            if (files?.Snapshot.MountId == closed.MountId)
+                await TryDrainSwitchThrowCountsAsync(
+                    owner, files, closed.MountId, closed.LayoutId, captured, cancellationToken).ConfigureAwait(false);
+        }
+        return result;
+    }
+
+    internal async Task<string?> CloseSimulationForAccountChangeAsync()
+    {
+        // Hardware is closed first. If that step reports a failure, the simulation is left open
+        // and the failure is returned.
+        var communication = await CloseHardwareForAccountChangeAsync().ConfigureAwait(false);
+        if (communication is not null)
+            return communication;
+        OrganizationSimulationSession? previous;
+        lock (accountGate) previous = simulation;
+        // The session is read under the gate but closed outside it, because closing is
+        // asynchronous.
+        return previous is null ? null : await previous.CloseAsync().ConfigureAwait(false);
+    }
+
+    internal Task<UserAccountResult> DispatchSimulationAsync(
+        OperatorAccountOwner owner,
+        SimulationDispatchCommand command,
+        CancellationToken cancellationToken)
+    {
+        var captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured)
+            || captured.AuthorizedOrganizationId is null)
+            return Task.FromResult(new UserAccountResult(
+                false,
+                captured,
+                "auth_required"));
+        return owner.RunOrganizationOperationAsync(
+            captured.AuthorizedOrganizationId.Value,
+            async admitted =>
+            {
+                OrganizationSimulationSession? current;
+                lock (accountGate)
+                {
+                    current = simulation;
+                    if (admitted != simulationAccount || current is null)
+                        return "simulation_session_changed";
+                }
+                return await current.DispatchAsync(command).ConfigureAwait(false);
+            },
+            cancellationToken,
+            captured);
+    }
+
+    private async Task ReleaseSimulationAsync()
+    {
+        OrganizationSimulationSession? current;
+        lock (accountGate) current = simulation;
+        // Disposal happens outside the gate. This does not clear the simulation field.
+        if (current is not null) await current.DisposeAsync().ConfigureAwait(false);
+    }
+
+    internal Task<UserAccountResult> ClockSimulationAsync(
+        OperatorAccountOwner owner,
+        SimulationClockCommand command,
+        CancellationToken cancellationToken)
+    {
+        var captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured)
+            || captured.AuthorizedOrganizationId is null)
+            return Task.FromResult(new UserAccountResult(
+                false,
+                captured,
+                "auth_required"));
+        return owner.RunOrganizationOperationAsync(
+            captured.AuthorizedOrganizationId.Value,
+            async admitted =>
+            {
+                OrganizationSimulationSession? current;
+                lock (accountGate)
+                {
+                    current = simulation;
+                    if (admitted != simulationAccount || current is null)
+                        return "simulation_session_changed";
+                }
+                return await current.ClockAsync(command).ConfigureAwait(false);
+            },
+            cancellationToken,
+            captured);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationDiagramSnapshot? Diagram)>
+        DiagramSimulationAsync(
+            OperatorAccountOwner owner,
+            SimulationDiagramRequest request,
+            CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        // The caller's authorized organization must match the requested one exactly. A null
+        // authorization also fails this check.
+        if (!UserAccountOperating.OperatesLocally(captured)
+            || captured.AuthorizedOrganizationId != request.OrganizationId)
+            return (new UserAccountResult(false, captured, "auth_account_changed"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(
+            request.OrganizationId,
+            async admitted =>
+            {
+                OrganizationSimulationSession? current;
+                lock (accountGate)
+                {
+                    current = simulation;
+                    if (admitted != simulationAccount || current is null)
+                        return "simulation_session_changed";
+                }
+                // This inner read only validates that a diagram is available under the gate. The
+                // returned diagram is read again below.
+                SimulationDiagramSnapshot? snapshot = await current
+                    .ReadDiagramAsync(request)
+                    .ConfigureAwait(false);
+                return snapshot is null ? "runtime_diagram_unavailable" : null;
+            },
+            cancellationToken,
+            captured).ConfigureAwait(false);
+        SimulationDiagramSnapshot? diagram = null;
+        // The diagram is returned only when the account did not change and the current session is
+        // still the one requested. Otherwise it is null even though the result succeeded.
+        if (result.Success && result.Account == captured)
+        {
+            OrganizationSimulationSession? current;
+            lock (accountGate) current = simulation;
+            if (current is not null
+                && current.Capture().SessionId == request.SessionId)
+                diagram = await current.ReadDiagramAsync(request).ConfigureAwait(false);
+        }
+        return (result, diagram);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationFormationSnapshot? Formation)> FormationSimulationAsync(OperatorAccountOwner owner, SimulationSessionCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            // Only the "load" action is accepted, and only for the named session. Any mismatch is
+            // reported as simulation_session_changed rather than as a bad action.
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            SimulationFormationSnapshot? snapshot = await current.LoadFormationAsync();
+            return snapshot is null ? "runtime_formation_unavailable" : null;
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationFormationSnapshot? formation = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) formation = current.CaptureFormation(); }
+        return (result, formation);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationFreightSnapshot? Freight)> FreightSimulationAsync(OperatorAccountOwner owner, SimulationSessionCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            // Invalid freight data becomes a failure code instead of propagating as an exception.
+            try { SimulationFreightSnapshot? snapshot = await current.LoadFreightAsync(); return snapshot is null ? "runtime_freight_unavailable" : null; }
+            catch (InvalidDataException error) { return error.Message; }
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationFreightSnapshot? freight = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) freight = current.CaptureFreight(); }
+        return (result, freight);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationIndustrySnapshot? Industry)> IndustrySimulationAsync(OperatorAccountOwner owner, SimulationIndustryCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            SimulationIndustrySnapshot? snapshot = await current.LoadIndustryAsync();
+            return snapshot is null ? "runtime_industry_unavailable" : null;
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationIndustrySnapshot? industry = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) industry = current.CaptureIndustry(); }
+        return (result, industry);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationInspectionSnapshot? Inspection)> InspectionSimulationAsync(OperatorAccountOwner owner, SimulationInspectionCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            SimulationInspectionSnapshot? snapshot = await current.LoadInspectionAsync();
+            return snapshot is null ? "runtime_inspection_unavailable" : null;
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationInspectionSnapshot? inspection = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) inspection = current.CaptureInspection(); }
+        return (result, inspection);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationMechanicSnapshot? Mechanic)> MechanicSimulationAsync(OperatorAccountOwner owner, SimulationMechanicCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            SimulationMechanicSnapshot? snapshot = await current.LoadMechanicAsync();
+            return snapshot is null ? "runtime_mechanic_unavailable" : null;
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationMechanicSnapshot? mechanic = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) mechanic = current.CaptureMechanic(); }
+        return (result, mechanic);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationTrackWorkSnapshot? TrackWork)> TrackWorkSimulationAsync(OperatorAccountOwner owner, SimulationTrackWorkCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            SimulationTrackWorkSnapshot? snapshot = await current.LoadTrackWorkAsync();
+            return snapshot is null ? "runtime_track_work_unavailable" : null;
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationTrackWorkSnapshot? trackWork = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) trackWork = current.CaptureTrackWork(); }
+        return (result, trackWork);
+    }
+
+    internal async Task<(UserAccountResult Result, SimulationUsageSnapshot? Usage)> UsageSimulationAsync(OperatorAccountOwner owner, SimulationUsageCommand command, CancellationToken cancellationToken)
+    {
+        UserAccountSnapshot captured = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
+        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
+        {
+            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
+            SimulationUsageSnapshot? snapshot = await current.LoadUsageAsync();
+            return snapshot is null ? "runtime_usage_unavailable" : null;
+        }, cancellationToken, captured).ConfigureAwait(false);
+        SimulationUsageSnapshot? usage = null;
+        if (result.Success && result.Account == captured)
+        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) usage = current.CaptureUsage(); }
+        return (result, usage);
+    }
+}

@@ -1,0 +1,231 @@
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Microsoft.AspNetCore.Http.Connections.Client;
+using Microsoft.Extensions.Configuration;
+using RenvaTor.Compatibility;
+using RenvaTor.Runtime.Contracts;
+using RenvaTor.Runtime.Core;
+using RenvaTor.Runtime.Core.Accounts;
+using RenvaTor.Runtime.Core.DriverUsage;
+using RenvaTor.Runtime.Core.Layouts;
+using RenvaTor.Runtime.Core.Organizations;
+using RenvaTor.Runtime.Core.SimulationActions;
+
+namespace RenvaTor.Runtime.Host;
+
+internal sealed partial class RuntimeProcessState : IAsyncDisposable
+{
+    private async Task<PhysicalControlResult> PhysicalControlCoreAsync(
+        PhysicalControlRequest request,
+        string path)
+    {
+        try
+        {
+            var startup = FindPhysicalControl(request);
+            // A request that no longer matches a physical startup is reported as changed.
+            if (startup is null) return new(false, null, "physical_startup_changed");
+            var account = await ObserveInitializedAccountAsync().ConfigureAwait(false);
+            // An observer is passed only for a locally operating account authorised for the
+            // startup's organization. Otherwise it is null.
+            Guid? observer = account is not null && account.OperatesLocally()
+                && account.AuthorizedOrganizationId == startup.Scope.OrganizationId
+                    ? account.UserId
+                    : null;
+            // The read path returns the current snapshot without changing control state.
+            var operation = path == "/api/v1/organization-files/physical-control/read"
+                ? new PhysicalControlResult(true, startup.ControlSnapshot(), null)
+                : TrainLapProtocol.IsPhysicalPath(path)
+                    ? await startup.CountLapsAsync(request, path).ConfigureAwait(false)
+                    : await startup.StopControlAsync(request, path, observer,
+                        null, true).ConfigureAwait(false);
+            // Observer and recipient projections apply only when the result carries a control
+            // snapshot.
+            return operation.Control is { } operationSnapshot
+                ? operation with {
+                    Control = startup.ProjectNotificationRecipient(
+                        startup.ProjectRestrictedObserver(operationSnapshot, observer), observer) }
+                : operation;
+        }
+        catch (Exception error) when (IsFileFailure(error) || error is ArgumentException)
+        {
+            // File and argument failures become a failed result with a reason instead of
+            // propagating.
+            return new PhysicalControlResult(false, null, PhysicalStartupReason(error.Message));
+        }
+    }
+
+    private async Task<DriverUsageForReturn> ObserveDriverUsageForReturnAsync(
+        Guid organizationId,
+        CancellationToken token)
+    {
+        // Pending usage is flushed before queuing the read, so the read comes after it in the
+        // queue.
+        await FlushDriverUsageAsync(false).ConfigureAwait(false);
+        // Continuations run asynchronously so the awaiting caller does not resume inline on the
+        // driver-usage queue's thread.
+        var completion = new TaskCompletionSource<DriverUsageForReturn>(
+            TaskCreationOptions.RunContinuationsAsynchronously);
+        // Shutting down driver usage cancels this wait even if the queued work never starts.
+        using var stop = driverUsageStop.Token.Register(() => completion.TrySetCanceled());
+        EnqueueDriverUsage(async cancellationToken =>
+        {
+            try
+            {
+                using var scope = CancellationTokenSource.CreateLinkedTokenSource(
+                    token, cancellationToken);
+                // The read is capped at two seconds and also ends when the caller or the queue
+                // cancels.
+                scope.CancelAfter(TimeSpan.FromSeconds(2));
+                var database = StartupConfiguration.DatabasePath
+                    ?? throw new InvalidOperationException("physical_control_restart_unavailable");
+                var accountId = DriverAccountOpener.RequireRuntimeAccountReadyAt(database);
+                var result = await RenvaTor.Runtime.Core.Layouts
+                    .LayoutRuntimeRoute.ObserveDriverUsageForReturnAsync(
+                        database, accountId, organizationId, scope.Token).ConfigureAwait(false);
+                RuntimeTrace.Write(
+                    $"feedback driver-return organization {organizationId:D} {result.State}");
+                completion.TrySetResult(result);
+            }
+            catch (Exception error)
+            {
+                completion.TrySetException(error);
+            }
+        });
+        // The queued work may never run once driver usage has been released, so the wait resolves
+        // with None instead of hanging. TrySetResult does nothing if the work already finished.
+        lock (driverUsageGate)
+        {
+            if (driverUsageReleased)
+                completion.TrySetResult(DriverUsageForReturn.None);
+        }
+        return await completion.Task.WaitAsync(token).ConfigureAwait(false);
+    }
+
+    private async Task PrimeDesktopTrainSyncAsync(
+        LayoutRuntimeDefinition definition,
+        Guid organizationId,
+        CancellationToken cancellationToken)
+    {
+        var seed = DesktopTrainSyncCaptureBuilder.Seed(definition);
+        var graph = DesktopTrainSyncGraph.From(definition);
+        var store = await OpenDesktopTrainSyncStoreAsync(
+            cancellationToken).ConfigureAwait(false);
+        await store.PrimeAsync(organizationId, definition.LayoutId,
+            seed.HighestDesktopRevision, seed.Trains, cancellationToken)
+            .ConfigureAwait(false);
+        // The graph is registered after the store is primed and before placements are reconciled
+        // against its holds; the drain is requested only after both.
+        lock (trainSyncGate) trainSyncGraphs[definition.LayoutId] = graph;
+        var reconciled = await store.ResolvePlacementsAsync(
+            organizationId, definition.LayoutId, graph.Holds,
+            cancellationToken).ConfigureAwait(false);
+        // Nonzero means stored placements were dropped because the layout's package no longer
+        // holds them.
+        if (reconciled != 0) RuntimeTrace.Write(
+            $"desktop train sync dropped {reconciled} placement(s) the package for " +
+            $"layout {definition.LayoutId:D} no longer holds");
+        RequestDesktopTrainSyncDrain(organizationId);
+    }
+
+    private async Task<(UserAccountResult Result, SimulationFreightSnapshot? Freight)>
+        RunInstalledSimulationOperationAsync(
+            SimulationOperationsCommand command,
+            OperatorAccountOwner owner,
+            UserAccountSnapshot requestAccount,
+            CancellationToken cancellationToken)
+    {
+        var account = owner.Snapshot;
+        if (!account.OperatesLocally() || account.AuthorizedOrganizationId is not { } organizationId)
+            return (new(false, account, "auth_required"), null);
+        // A request made for one account is refused if the owner's account changed before it ran.
+        if (account != requestAccount)
+            return (new(false, account, "auth_account_changed"), null);
+        SimulationFreightSnapshot? freight = null;
+        var result = await owner.RunOrganizationOperationAsync(organizationId, async droppedAccount =>
+        {
+            lock (simulationOperationGate)
+            {
+                // Only one simulation operation runs at a time across accounts; a second caller
+                // gets "simulation_operation_busy" rather than waiting.
+                if (simulationOperation is not null)
+                    return "simulation_operation_busy";
+                simulationOperation = new(droppedAccount.UserId, command.Kind);
+            }
+            try
+            {
+                // Only DropHeldCar and LoadHeldCar run against the dropped account's runtime
+                // database and yield a freight snapshot; other kinds leave it null.
+                freight = command.Kind == SimulationOperationKind.DropHeldCar
+                        || command.Kind == SimulationOperationKind.LoadHeldCar
+                    ? await new SimulationFreightRoute(startupConfiguration with
+                    {
+                        DatabasePath = LayoutRuntimeOwner.RuntimeDatabasePath(
+                            runtimeRoot, droppedAccount.UserId),
+                        InstalledRuntimeOwnership = RuntimeOwnershipPlane.InstalledDropped
+                    }).SystemOperationAsync(command, cancellationToken).ConfigureAwait(false)
+                    : null;
+            }
+            finally
+            {
+                // The slot is cleared in finally so a throwing operation does not leave the gate
+                // busy.
+                lock (simulationOperationGate) simulationOperation = null;
+            }
+            return null;
+        }, cancellationToken, account).ConfigureAwait(false);
+        return (result, freight);
+    }
+
+    private async Task<InstallMilestoneStore> OpenInstallMilestoneStoreAsync(
+        CancellationToken token)
+    {
+        // An open store is reused. Disposal only throws when no store was ever opened.
+        lock (milestoneGate)
+        {
+            ObjectDisposedException.ThrowIf(
+                milestonesReleased && milestoneStore is null, this);
+            if (milestoneStore is { } open) return open;
+        }
+        string storeDirectory;
+        lock (accountGate)
+        {
+            ObjectDisposedException.ThrowIf(stopping, this);
+            VerifyRoot();
+            var origin = StartupConfiguration.CloudOrigin
+                ?? throw new InvalidOperationException("account_cloud_not_configured");
+            var directory = Path.Combine(root, "install-milestones");
+            WorkingStoreFiles.CreateDirectory(directory);
+            // Each cloud origin gets its own directory, named by the 64 hex characters of the
+            // SHA-256 of its absolute URI.
+            storeDirectory = Path.Combine(directory, Convert.ToHexString(
+                SHA256.HashData(Encoding.UTF8.GetBytes(origin.AbsoluteUri))));
+            WorkingStoreFiles.CreateDirectory(storeDirectory);
+        }
+        // The store is published only after its known milestones load. If loading fails it is
+        // disposed and the error rethrown, so no half-open store stays cached.
+        var store = InstallMilestoneStore.Open(storeDirectory);
+        try
+        {
+            var known = await store.ReadKnownAsync(token).ConfigureAwait(false);
+            lock (milestoneGate)
+            {
+                foreach (var milestone in known) knownMilestones.Add(milestone);
+                milestoneStore = store;
+            }
+            return store;
+        }
+        catch (Exception)
+        {
+            await store.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+    }
+}

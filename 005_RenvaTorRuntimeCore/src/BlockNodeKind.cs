@@ -1,0 +1,15 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum BlockNodeKind
+{
+    /// <summary>
+    /// Zero is Block, so a default node kind is a plain block.
+    /// </summary>
+    Block = 0,
+    Staging = 1,
+    Station = 2,
+    EngineHouse = 3,
+    Industry = 4,
+    Turntable = 5,
+    TransferTable = 6,
+}

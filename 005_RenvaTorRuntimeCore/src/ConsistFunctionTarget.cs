@@ -1,0 +1,13 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum ConsistFunctionTarget
+{
+    /// <summary>
+    /// Zero is LeadOnly; None is 4, not the default.
+    /// </summary>
+    LeadOnly = 0,
+    RearOnly = 1,
+    AllPower = 2,
+    AllUnits = 3,
+    None = 4,
+}

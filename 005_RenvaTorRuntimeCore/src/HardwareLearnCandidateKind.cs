@@ -1,0 +1,13 @@
+namespace RenvaTor.Runtime.Core;
+
+/// <summary>
+/// Zero is Sensor, the default candidate kind.
+/// </summary>
+internal enum HardwareLearnCandidateKind
+{
+    Sensor = 0,
+    Turnout = 1,
+    Locomotive = 2,
+    Signal = 3,
+    Accessory = 4,
+}

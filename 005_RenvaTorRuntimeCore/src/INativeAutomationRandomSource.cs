@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal interface INativeAutomationRandomSource
+{
+    /// <summary>
+    /// Draws a value from the minimum to the maximum bound.
+    /// </summary>
+    long Next(long minimum, long maximum);
+}

@@ -1,0 +1,17 @@
+using System.Collections.Frozen;
+using RenvaTor.Compatibility;
+
+namespace RenvaTor.Runtime.Core;
+
+internal sealed record InterlockingPathHold(
+    Guid HoldId,
+    string TrainId,
+    FrozenSet<Guid> Blocks,
+    FrozenDictionary<TurnoutIdentity, TurnoutPosition> Points)
+{
+    internal bool Dispatched { get; init; }
+    /// <summary>
+    /// Defaults to an empty set, never null.
+    /// </summary>
+    internal FrozenSet<Guid> StoodIn { get; init; } = FrozenSet<Guid>.Empty;
+}

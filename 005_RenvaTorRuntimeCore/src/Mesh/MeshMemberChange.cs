@@ -1,0 +1,17 @@
+namespace RenvaTor.Runtime.Core.Mesh;
+
+/// <summary>
+/// The way one peer's membership changed on a hello; Self marks a frame that carries this node's
+/// own identity.
+/// </summary>
+internal enum MeshMemberChange
+{
+    Joined,
+    Refreshed,
+    Rejoined,
+    Restarted,
+    Stale,
+    Self,
+    Left,
+    Unknown,
+}

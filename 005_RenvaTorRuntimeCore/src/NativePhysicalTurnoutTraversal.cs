@@ -1,0 +1,8 @@
+namespace RenvaTor.Runtime.Core;
+
+using RenvaTor.Compatibility;
+
+/// <summary>
+/// One train's pass through one switch, from incoming edge to outgoing edge.
+/// </summary>
+internal sealed record NativePhysicalTurnoutTraversal(Guid TrainId, TurnoutIdentity Point, Guid IncomingEdgeId, Guid OutgoingEdgeId);

@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Immutable;
+using System.Linq;
+using RenvaTor.Runtime.Contracts;
+using RenvaTor.Runtime.Core.Organizations;
+
+namespace RenvaTor.Runtime.Core;
+
+internal sealed partial class NativePhysicalWorld
+{
+    private sealed partial class azd {
+
+/// <summary>
+/// Only a third train counts, and only if it occupies at least one meet block.
+/// </summary>
+internal bool acdi(System.Collections.Generic.KeyValuePair<System.Guid, NativeWorldTrain> other) { return other.Key != primaryId && other.Key != secondaryId && System.Linq.ImmutableArrayExtensions.Any(other.Value.Placement.OccupiedBlockIds, new System.Func<System.Guid, bool>(meetBlocks.Contains)); }
+
+/// <summary>
+/// Only rows bound to a train other than the two meeting trains count.
+/// </summary>
+internal bool acdj(NativePhysicalManualRouteBlock row) { return meetBlocks.Contains(row.BlockId) && row.Subject.IsBound && row.Subject.TrainId != primaryId && row.Subject.TrainId != secondaryId; }
+
+internal RenvaTor.Runtime.Core.RuntimeRollingStockCoupling acdk(RenvaTor.Runtime.Core.Organizations.NativeCompositionMakeup makeup, RenvaTor.Runtime.Core.Organizations.NativeCompositionEnd end)
+            {
+                RuntimeRollingStock stock;
+                // Stock missing from the inventory reports Unknown coupling instead of failing.
+                return inventory.TryGetValue(makeup.At(end), out stock) ? stock.Coupling : RuntimeRollingStockCoupling.Unknown;
+            } }
+
+    private sealed class aze {
+        public System.Guid primaryId;
+        public System.Guid secondaryId;
+        public NativePhysicalManualGraph graph;
+
+internal bool acdm(System.Collections.Generic.KeyValuePair<System.Guid, NativeWorldTrain> pair)
+            {
+                return pair.Key != primaryId && pair.Key != secondaryId;
+            }
+
+internal bool acdn(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan span)
+            {
+                // A span is kept when its length exceeds 1e-6 mm, or when its edge is unmeasured,
+                // since a zero length there carries no meaning.
+                return Math.Abs(span.ToMm - span.FromMm) > .000001d ||
+                    graph.Edges[span.EdgeId].IsMeasured == false;
+            }
+
+        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan, bool> acdl;
+
+public aze()
+            {
+            }
+    }
+
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+    private struct azg {
+        public double low;
+        public double high;
+    }
+
+    private sealed class azf {
+        public NativePhysicalManualPathSegment segment;
+        public NativePhysicalWorld.aze acdo;
+        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan, bool> acdp;
+
+internal System.Nullable<double> acdq(System.ValueTuple<System.Guid, double> point, ref NativePhysicalWorld.azg a)
+                    {
+                        // The comparisons are negated so a NaN offset also yields null. A point
+                        // counts only on the segment's edge and inside [low, high], both ends
+                        // inclusive; the result is its distance from the segment's FromMm.
+                        return point.Item1 != segment.EdgeId ||
+                            !(point.Item2 >= a.low) || !(point.Item2 <= a.high)
+                            ? default(double?) : Math.Abs(point.Item2 - segment.FromMm);
+                    }
+
+internal bool acdr(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row)
+            {
+                // The overlap predicate is created on first use and cached in acdp for later rows.
+                return row.TrainId != acdo.primaryId &&
+                    row.TrainId != acdo.secondaryId && row.Footprint.Any(acdp ??= acds);
+            }
+
+internal bool acds(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan span)
+                {
+                    // Overlap on the same edge must exceed 1e-6 mm, so spans that only touch do
+                    // not count, and From/To order does not matter. Example: span 0–100 against
+                    // segment 100–200 gives 100 < 99.999999, false; span 0–150 gives 100 <
+                    // 149.999999, true.
+                    return span.EdgeId == segment.EdgeId &&
+                        Math.Max(Math.Min(span.FromMm, span.ToMm),
+                            Math.Min(segment.FromMm, segment.ToMm)) <
+                        Math.Min(Math.Max(span.FromMm, span.ToMm),
+                            Math.Max(segment.FromMm, segment.ToMm)) - .000001d;
+                }
+    }
+
+    private sealed class azh {
+        public NativePhysicalWorld acdt;
+        public System.Guid trainId;
+        public NativeWorldTrain own;
+        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain, bool> acdu;
+
+internal bool acdv(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row)
+            {
+            // Only stock this train left behind that still shares a block with the train's current
+            // placement counts.
+            return row.LeftBy == trainId &&
+                row.BlockIds.Any(own.Placement.OccupiedBlockIds.Contains);
+            }
+    }
+
+    private sealed class azi {
+        public RenvaTor.Runtime.Core.Organizations.NativeCouplingPair pair;
+        public NativeWorldTrain train;
+        public NativeWorldTrain partner;
+        public System.Guid partnerId;
+        public NativePhysicalWorld.azh acdw;
+
+internal System.Collections.Generic.IReadOnlySet<System.Guid> acdx()
+            {
+                return acdw.acdt.PartnerSideOf(pair, train, partner, partnerId);
+            }
+    }
+
+    private sealed class azj {
+        public RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain standing;
+        public RenvaTor.Runtime.Core.Organizations.NativeCouplingPair pair;
+        public NativeWorldTrain partner;
+        public NativePhysicalWorld.azh acdy;
+
+internal System.Collections.Generic.IReadOnlySet<System.Guid> acdz()
+            {
+                // The standing stock's own train id serves as the partner id.
+                return acdy.acdt.PartnerSideOf(pair, acdy.own, partner, standing.TrainId);
+            }
+    }
+}
+
+internal sealed record NativePhysicalCivilEventState(
+    NativeCivilOccupancyFacts Facts,
+    string SourceDigest)
+{
+    /// <summary>
+    /// Defaults to Empty rather than a default array, so enumerating it without an init does not
+    /// throw.
+    /// </summary>
+    public ImmutableArray<NativeCivilOccupancyFacts> AdditionalEvents { get; init; } =
+        ImmutableArray<NativeCivilOccupancyFacts>.Empty;
+}
+
+internal sealed record NativeShuntingStretchReading(
+    string Outcome,
+    ImmutableArray<Guid> EvidenceBlocks)
+{
+    internal const string Proven = "proven";
+    internal const string Disproven = "disproven";
+    internal const string Ambiguous = "ambiguous";
+    internal const string NoEvidence = "no-evidence";
+}
+
+internal sealed record NativeShuntingSplitParts(
+    bool HeadKeeps,
+    bool LeavingPowered,
+    double? HeadLengthMm,
+    double? TailLengthMm);
+
+internal sealed class NativePhysicalWorldCheckpoint
+{
+    public NativePhysicalWorldCheckpoint(NativePhysicalWorld owner, long worldRevision,
+        long manualVersion, ImmutableDictionary<Guid, BlockOccupancyState> blocks,
+        long expectedSavedRevision, OrganizationStateCheckpoint checkpoint,
+        Guid? attestingOperatorId)
+    {
+        Owner = owner; WorldRevision = worldRevision; ManualVersion = manualVersion;
+        Blocks = blocks; ExpectedSavedRevision = expectedSavedRevision;
+        Checkpoint = checkpoint; AttestingOperatorId = attestingOperatorId;
+    }
+    internal EpisodeContextSnapshot? Episode { get; init; }
+    /// <summary>
+    /// Has no real default, so every creation must set it.
+    /// </summary>
+    internal NativeAccumulatorSaveCapture Accumulators { get; init; } = null!;
+    internal NativePhysicalWorld Owner { get; }
+    internal long WorldRevision { get; }
+    internal long ManualVersion { get; }
+    internal ImmutableDictionary<Guid, BlockOccupancyState> Blocks { get; }
+    internal long ExpectedSavedRevision { get; }
+    internal OrganizationStateCheckpoint Checkpoint { get; }
+    internal Guid? AttestingOperatorId { get; }
+    /// <summary>
+    /// -1 is the value when no block-end lock revision was captured.
+    /// </summary>
+    internal long BlockEndLockRevision { get; init; } = -1;
+
+    /// <summary>
+    /// Prints no payload, so logging a checkpoint does not dump world state.
+    /// </summary>
+    public override string ToString() { return "NativePhysicalWorldCheckpoint(payload retained)"; }
+}

@@ -1,0 +1,355 @@
+using Microsoft.Data.Sqlite;
+using RenvaTor.Runtime.Contracts;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Channels;
+using System.Security.Cryptography;
+using RenvaTor.Compatibility;
+
+namespace RenvaTor.Runtime.Core.Organizations;
+
+
+internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
+{
+    private ImmutableArray<NativePhysicalRestrictedAdmission> CaptureRestricted(
+        PhysicalTrainControl train, bool forward, NativePhysicalWorldSnapshot worldState)
+    {
+        LoadRestricted();
+        physicalRestrictedPath ??= new NativePhysicalRestrictedPath(input.Definition);
+        var at = PhysicalOperatingTime(OwnerNow());
+        RetireReachedRestrictedTargets(train);
+        var visits = physicalRestrictedPath.Capture(
+            train.Position,
+            forward,
+            ControlPointPositions(),
+            NativePhysicalOperatingEquipment.MeasuredLengthMm(
+                input.Definition, worldState, train.Definition.TrainId));
+        CaptureRestrictedTerritory(train, worldState, visits, at);
+        // Only a signal that matches this visit uniquely counts; the first visit that has one is
+        // the nearest.
+        var nearest = visits.Select(visit =>
+                (Visit: visit,
+                    Signal: DirectedRestrictedSignal(visit, controlSignalLimits)))
+            .FirstOrDefault(row => row.Signal is not null);
+        // Only signal-triggered approaches are tracked here; block-triggered encounters are left
+        // untouched.
+        var current = restrictedEncounters.Values.FirstOrDefault(row =>
+            row.State.TrainId == train.Definition.TrainId &&
+            row.State.Stage == "approach" &&
+            row.State.TriggerType == "SignalAspectChanged");
+        if (nearest.Signal?.AuthoredSpeed?.Facts is { } facts)
+        {
+            var decision = EvaluateRestricted(facts, at);
+            if (current is not null &&
+                current.State.Stage == "approach" &&
+                current.State.SignalId == nearest.Visit.NodeId &&
+                current.State.IncomingEdgeId == nearest.Visit.IncomingEdgeId &&
+                current.State.OutgoingEdgeId == nearest.Visit.OutgoingEdgeId &&
+                current.State.Forward == forward)
+            {
+                // A different decision revokes what was granted and clears released rules, because
+                // those ids were released against the old requirements.
+                if (!SameRestrictedDecision(current.Decision, decision))
+                {
+                    current.Revoke();
+                    current.State = current.State with {
+                        ReleasedRuleIds = ImmutableArray<Guid>.Empty
+                    };
+                    current.Decision = decision;
+                    UpdateRestrictedFacts(current, facts);
+                }
+                // Facts are compared by reference, so a freshly built but equal facts object still
+                // counts as a change.
+                if (!ReferenceEquals(RestrictedFacts(current.State), facts))
+                {
+                    current.Changed();
+                    UpdateRestrictedFacts(current, facts);
+                }
+                current.Distance = nearest.Visit.DistanceMm;
+            }
+            else
+            {
+                // Moving to another signal, edge pair or direction retires the old approach before
+                // any new one is considered.
+                if (current is not null)
+                {
+                    current.Revoke();
+                    current.State = current.State with { Stage = "retired" };
+                }
+                // A decision with Matched still undetermined (null) also opens an encounter; only
+                // an explicit false skips it.
+                if (decision.Matched != false)
+                {
+                    var run = scheduleRuns.Values.FirstOrDefault(row =>
+                        ReferenceEquals(row.Train, train) &&
+                        !row.Terminal && row.Leg.StopTarget is not null);
+                    // A new encounter starts at revision 1 with no released rules.
+                    var state = new NativePhysicalRestrictedState(
+                        train.Definition.TrainId, SessionId, Guid.NewGuid(), 1, facts.SignalId,
+                        nearest.Visit.IncomingEdgeId, nearest.Visit.OutgoingEdgeId.Value, forward, "approach",
+                        facts.Aspect, facts.AspectName, facts.MaxSpeedMph, facts.IsStop,
+                        facts.IsAbsolute, facts.Held, facts.SystemCode,
+                        decision.Provenance.SelectedCatalogDigest, []) with
+                    {
+                        ProtectedBlockId = visits.SkipWhile(row => row != nearest.Visit)
+                            .FirstOrDefault(row => input.Definition.Blocks
+                                .Any(block => block.BlockId == row.NodeId))?.NodeId,
+                        DesignatedRunId = run?.Id,
+                        DesignatedLegIndex = run?.Index,
+                        DesignatedEdgeId = run?.Leg.EntryEdgeId,
+                        DesignatedOffsetMm = run?.Leg.StopTarget?.StopOffsetMm
+                    };
+                    current = new PhysicalRestrictedEncounter(state, decision)
+                    {
+                        Distance = nearest.Visit.DistanceMm
+                    };
+                    // Capacity is checked before the insert so the table never grows past its
+                    // limit.
+                    RequireRestrictedCapacity();
+                    restrictedEncounters[state.EncounterId] = current;
+                }
+                else
+                    current = null;
+            }
+        }
+        // Retired encounters are dropped from the capture; approach and passed ones are all
+        // returned for this train.
+        return restrictedEncounters.Values.Where(row =>
+                row.State.TrainId == train.Definition.TrainId &&
+                row.State.Stage is "approach" or "passed")
+            .Select(row => CaptureRestrictedEncounter(
+                train, forward, worldState, row, visits, at))
+            .ToImmutableArray();
+    }
+
+    /// <summary>
+    /// A signal-triggered encounter accepts a stop only on approach; other triggers still accept
+    /// one after the train has passed.
+    /// </summary>
+    internal static bool CanAcceptRestrictedStop(string trigger, string stage) =>
+        stage == "approach" ||
+        (stage == "passed" && trigger != "SignalAspectChanged");
+
+    internal static NativePhysicalManualSignal? DirectedRestrictedSignal(
+        NativePhysicalRestrictedVisit visit,
+        ImmutableArray<NativePhysicalManualSignal> signals)
+    {
+        // Taking two is enough to tell a unique match from an ambiguous one, and ambiguity yields
+        // null.
+        var matches = signals.Where(signal =>
+                signal.NodeId == visit.NodeId &&
+                signal.IncomingEdgeId == visit.IncomingEdgeId &&
+                signal.OutgoingEdgeId == visit.OutgoingEdgeId)
+            .Take(2)
+            .ToArray();
+        return matches.Length == 1 ? matches[0] : null;
+    }
+
+    private static NativeRestrictedSpeedDecision ActiveRestrictedDecision(
+        NativeRestrictedSpeedDecision decision, NativePhysicalRestrictedState state)
+    {
+        // A sequence requirement that has produced its human report must not
+        // rematch the sustained object and block the next branch report.
+        return decision with {
+            Requirements = decision.Requirements
+                .Where(row => !state.ReleasedRuleIds.Contains(row.RuleId))
+                .ToImmutableArray()
+        };
+    }
+
+    /// <summary>
+    /// Released rule ids only accumulate, kept distinct and sorted so that an unchanged set is
+    /// detected by sequence comparison and raises no change.
+    /// </summary>
+    private static void ReleaseRestricted(
+        PhysicalRestrictedEncounter current,
+        Func<NativeRestrictedRequirement, bool> release)
+    {
+        var released = current.Decision.Requirements
+            .Where(release)
+            .Select(row => row.RuleId)
+            .Concat(current.State.ReleasedRuleIds)
+            .Distinct()
+            .Order()
+            .ToImmutableArray();
+        if (released.SequenceEqual(current.State.ReleasedRuleIds)) return;
+        current.Changed();
+        current.State = current.State with {
+            ReleasedRuleIds = released
+        };
+        // Once every requirement of a matched decision is released, nothing remains to enforce and
+        // the encounter retires.
+        if (current.Decision.Matched == true &&
+            current.Decision.Requirements.All(row => released.Contains(row.RuleId)))
+        {
+            current.Revoke();
+            current.State = current.State with { Stage = "retired" };
+        }
+    }
+
+    /// <summary>
+    /// Requirements are compared in order, so the same set in a different order counts as a changed
+    /// decision.
+    /// </summary>
+    private static bool SameRestrictedDecision(
+        NativeRestrictedSpeedDecision first, NativeRestrictedSpeedDecision second) =>
+        first.Matched == second.Matched && first.Reason == second.Reason &&
+        first.Provenance.SelectedCatalogDigest ==
+            second.Provenance.SelectedCatalogDigest &&
+        first.Requirements.Select(row => (row.RuleId, row.OverrideId,
+            row.ActionParamsJson)).SequenceEqual(second.Requirements.Select(row => (
+                row.RuleId, row.OverrideId, row.ActionParamsJson)));
+
+    private static void UpdateRestrictedFacts(
+        PhysicalRestrictedEncounter current, NativeSignalRuleFacts facts)
+    {
+        current.State = current.State with {
+            Aspect = facts.Aspect,
+            AspectName = facts.AspectName,
+            SignalMaximumSpeedMph = facts.MaxSpeedMph,
+            SignalIsStop = facts.IsStop,
+            SignalIsAbsolute = facts.IsAbsolute,
+            SignalHeld = facts.Held,
+            SignalSystemCode = facts.SystemCode,
+            CatalogDigest = current.Decision.Provenance.SelectedCatalogDigest
+        };
+    }
+
+    internal PhysicalControlSnapshot ProjectRestrictedObserver(
+        PhysicalControlSnapshot snapshot, Guid? actor)
+    {
+        lock (gate)
+            return snapshot with {
+                Trains = snapshot.Trains.Select(train => train with {
+                    IsRestrictedOperationObserved = RestrictedObserver(train.Train, actor ?? Guid.Empty)
+                }).ToImmutableArray()
+            };
+    }
+
+    /// <summary>
+    /// A null or empty actor never observes, nor does anyone while control is inactive, ending, or
+    /// refused by the authorization check. An NPC-driven train's own actor is not an observer.
+    /// </summary>
+    private bool RestrictedObserver(PhysicalTrainControl train, Guid actor) =>
+        actor != Guid.Empty && controlActive && !controlEnding &&
+        controlAuthorization?.Invoke() is null &&
+        (actor == controlOperator ||
+         (actor == train.Actor && train.ActorOrigin != "Npc") ||
+         physicalConductors?.Capture().Any(row =>
+             row.TrainId == train.Definition.TrainId &&
+             (row.AssignedOperatorId == actor ||
+              (row.GroundWork is { AssignmentRequired: false } work &&
+               work.AssignedOperatorId == actor))) == true);
+
+    /// <summary>
+    /// Approach encounters come before passed ones, then by encounter id, so the order is stable
+    /// between snapshots.
+    /// </summary>
+    private ImmutableArray<PhysicalRestrictedSnapshot>
+        RestrictedSnapshots(PhysicalTrainControl train) =>
+        restrictedEncounters.Values.Where(row =>
+                row.State.TrainId == train.Definition.TrainId &&
+                row.State.Stage is "approach" or "passed")
+            .OrderBy(row => row.State.Stage == "approach" ? 0 : 1)
+            .ThenBy(row => row.State.EncounterId)
+            .Select(value => RestrictedSnapshot(train, value)).ToImmutableArray();
+
+    private PhysicalRestrictedSnapshot RestrictedSnapshot(
+        PhysicalTrainControl train, PhysicalRestrictedEncounter value)
+    {
+        var state = value.State;
+        // Released requirements are left out so that stop-first, visibility and speed reflect only
+        // what still applies.
+        var decision = ActiveRestrictedDecision(value.Decision, state);
+        var stopped = PhysicalTrainStopped(train);
+        return new PhysicalRestrictedSnapshot(
+            state.EncounterId, state.Revision, state.TriggerType == "SignalAspectChanged"
+                ? state.SignalId : null,
+            state.TriggerType == "TrainEnteredBlock"
+                ? state.SignalId : train.Position.BlockId, input.Definition.Nodes
+                .FirstOrDefault(row => row.Id == state.SignalId)?.Name ?? state.SignalId.ToString("D"),
+            state.Stage, decision.Requirements.Any(row => row.Parameters.StopFirst == true),
+            decision.Requirements.Any(row => row.Parameters.VisibleDistanceFraction is not null ||
+                row.Parameters.PrepareToStop || row.Parameters.PassagePermission is not null),
+            decision.Requirements.Select(row => row.Parameters.MaximumSpeedMph).Min(),
+            state.Stage == "approach" ? value.Distance : null, value.Stopping,
+            value.RemainingVisible, value.StopReported ? "human-report" : null,
+            value.StopReporter, value.StopAt,
+            value.VisibilityReporter is null ? null : "human-report",
+            value.VisibilityReporter, value.VisibilityAt, value.TargetTrain,
+            stopped && CanAcceptRestrictedStop(state.TriggerType, state.Stage),
+            stopped, true, decision.Requirements.Select(row => row.Citation)
+                .Where(text => !string.IsNullOrWhiteSpace(text)).Distinct().ToImmutableArray(),
+            restrictedSavePending
+                ? "restricted_state_save_required"
+                : value.Reason ?? value.Decision.Reason) {
+            CanRenewPassedStop = CanRenewPassedStop(train, value)
+        };
+    }
+
+    /// <summary>
+    /// Requirements are sorted by rule and override before hashing, so the fingerprint does not
+    /// depend on the order the decision listed them in; the hex text is lowercased for stable
+    /// comparison.
+    /// </summary>
+    internal static string RestrictedRequirementFingerprint(
+        NativeRestrictedSpeedDecision decision) =>
+        Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new {
+            decision.Provenance.SelectedCatalogDigest,
+            Requirements = decision.Requirements.OrderBy(row => row.RuleId)
+                .ThenBy(row => row.OverrideId).Select(row => new {
+                    row.RuleId, row.RulebookId, row.OverrideId,
+                    row.TriggerType, row.ActionParamsJson
+                })
+        }))).ToLowerInvariant();
+
+    /// <summary>
+    /// A report with no stored fingerprint never matches.
+    /// </summary>
+    internal static bool HistoricalRestrictedStopMatches(
+        PhysicalRestrictedReportEvent report, NativeRestrictedSpeedDecision current) =>
+        report.SourceRequirementSha256 is { } fingerprint &&
+        fingerprint == RestrictedRequirementFingerprint(current);
+
+    /// <summary>
+    /// A passed stop may be renewed only when the saved recovery matches this encounter, direction,
+    /// catalog digest, formation revision and exact position, the train is stopped with no position
+    /// fault, and the rules still match now.
+    /// </summary>
+    private bool CanRenewPassedStop(PhysicalTrainControl train, PhysicalRestrictedEncounter value)
+    {
+        var saved = value.Recovery;
+        if (saved is not { Stage: "passed", PassedAtUtc: { } passedAt } ||
+            saved.EncounterId != value.State.EncounterId ||
+            saved.Forward != train.Forward ||
+            saved.CatalogDigest != value.Decision.Provenance.SelectedCatalogDigest ||
+            value.Decision.Matched != true ||
+            !PhysicalTrainStopped(train) || train.Position.Reason is not null ||
+            saved.FormationRevision != NativePhysicalOperatingEquipment.FormationRevision(
+                input.Definition, world.Capture()) ||
+            saved.PositionBlockId != train.Position.BlockId ||
+            saved.PositionEntryEdgeId != train.Position.BlockEntryEdgeId ||
+            saved.PositionEdgeId != train.Position.EdgeId ||
+            saved.PositionOffsetMm != train.Position.OffsetMm ||
+            saved.PositionForwardAlongEdge != train.Position.ForwardAlongEdge)
+            return false;
+        // Only the newest lifecycle event may pair a human clear with a stop.
+        // A stale pair stays in the audit ledger without restoring authority.
+        var latest = saved.Reports.LastOrDefault(row =>
+            row.EncounterId == saved.EncounterId &&
+            row.Kind is "stopped-here" or "revoke");
+        var at = PhysicalOperatingTime(OwnerNow());
+        var current = RestrictedRules.Evaluate(
+            RestrictedFactsFor(value.State, at),
+            at, RestrictedScope(value.State.SignalId, at));
+        // The newest stop event must predate the pass and its stored requirement fingerprint must
+        // equal the fingerprint of today's evaluation, so a changed rule set cannot revive an
+        // older stop.
+        return latest is { Kind: "stopped-here" } &&
+            latest.AtUtc <= passedAt && current.Matched == true &&
+            HistoricalRestrictedStopMatches(latest, current);
+    }
+}

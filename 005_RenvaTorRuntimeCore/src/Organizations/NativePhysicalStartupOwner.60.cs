@@ -1,0 +1,308 @@
+using RenvaTor.Compatibility;
+using RenvaTor.Runtime.Contracts;
+
+namespace RenvaTor.Runtime.Core.Organizations;
+
+internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
+{
+    internal async Task PhysicalAutomaticRouteSchedulingLocked(PhysicalAutomaticRun run)
+    {
+        using var scope = NativePhysicalPassScope.Live(
+            "a Run to sets its points as a dispatcher's commands do");
+        var path = run.DirectPath;
+        // All checks are repeated under the gate because the run's status, cancellation and the
+        // control hold can change between awaits.
+        lock (gate)
+        {
+            if (run.Status != "waiting-route" ||
+                run.Stop.IsCancellationRequested ||
+                controlHold != null ||
+                run.DirectPath is null ||
+                dispatchRoutes is null)
+            {
+                return;
+            }
+            // Re-read under the gate; a path set before the lock is taken is not trusted for the
+            // hold.
+            path = run.DirectPath;
+            // The direct-path hold is acquired once per run.
+            if (!dispatchRoutes.CapturePathHolds().ContainsKey(run.Id))
+            {
+                var darkTerritory = input.Definition.Blocks
+                    .Where(row => row.IsDarkTerritory)
+                    .Select(row => row.BlockId)
+                    .ToHashSet();
+                var trainBlocks = world.Capture().Trains.GetValueOrDefault(run.Plan.TrainId)
+                    ?.Placement.OccupiedBlockIds.ToHashSet() ?? [];
+                // A coupling refusal comes first; otherwise its occupant
+                // roles go with the path hold.
+                var refusal = world.CouplingRouteRefusal(
+                        run.Plan.TrainId, path.Blocks, out var couplingRoles) ??
+                    dispatchRoutes.AcquirePathHold(
+                        Scope.RuntimeId, run.Id, run.Plan.ConsistId.ToString("D"),
+                        path.Blocks, path.Turnouts, darkTerritory, trainBlocks,
+                        allowHeldOccupancy: true,
+                        couplingRouteOccupantRoles: couplingRoles);
+                // On refusal the run stays waiting with the reason recorded, and no points are
+                // thrown.
+                if (refusal != null)
+                {
+                    run.Reason = WaitReason(run, refusal);
+                    scheduleDirty = true;
+                    return;
+                }
+                scheduleDirty = true;
+            }
+        }
+        // Shared machines are checked outside the gate; any turnout sharing an address with
+        // another target refuses the whole route before a single command is sent.
+        var machines = SharedMachines();
+        if (path.Turnouts.Any(row => machines.AnySame(row.Turnout, row.Position)))
+        {
+            lock (gate)
+            {
+                run.Reason = "turnout_shared_address_conflict";
+                scheduleDirty = true;
+            }
+            return;
+        }
+        var spaced = false;
+        // Ordinal order by turnout text gives the same command sequence on every pass, so a retry
+        // resumes in a stable order.
+        foreach (var (turnout, position) in path.Turnouts.OrderBy(
+            row => row.Turnout.ToString(), StringComparer.Ordinal))
+        {
+            lock (gate)
+            {
+                // Status and cancellation are checked again before each command, since a previous
+                // await may have let the run be stopped.
+                if (run.Status != "waiting-route" ||
+                    run.Stop.IsCancellationRequested)
+                    return;
+                // A point already reported in position, or already thrown for this run, is skipped
+                // and adds no spacing delay.
+                if (PointReported(turnout, position) ||
+                    machines.AnySame(run.ThrownPoints, turnout))
+                    continue;
+            }
+            // Consecutive point commands are spaced; the first goes out at once.
+            if (spaced)
+                await Task.Delay(controlPoints?.SpacingBefore(turnout) ??
+                    RouteTurnoutSpacing.Default,
+                    run.Stop.Token).ConfigureAwait(false);
+            // Set before the command goes out, so a failed command still makes the next one wait.
+            spaced = true;
+            var observed = await SetPhysicalPointAsync(
+                new PhysicalDispatchRequest(
+                    ScheduleStartup(), 1,
+                    turnout.ToString(), null, position.ToString(), null),
+                run.Stop.Token,
+                automationRunId: run.Id).ConfigureAwait(false);
+            lock (gate)
+            {
+                // A null observation means the command was accepted; any other value becomes the
+                // run's wait reason and ends this pass.
+                if (observed is null)
+                {
+                    run.ThrownPoints.Add(turnout);
+                    continue;
+                }
+                run.Reason = DirectPathWaitReason(observed);
+                scheduleDirty = true;
+            }
+            return;
+        }
+        lock (gate)
+        {
+            if (run.Status != "waiting-route" || run.Stop.IsCancellationRequested)
+                return;
+            // Accepted commands are not enough: the route aligns only when every point is reported
+            // in its wanted position.
+            if (path.Turnouts.Any(row => !PointReported(row.Turnout, row.Position)))
+            {
+                if (run.Reason !=
+                    "native_physical_manual_point_unconfirmed")
+                {
+                    // Touch the reason only when it changes.
+                    run.Reason =
+                        "native_physical_manual_point_unconfirmed";
+                    scheduleDirty = true;
+                }
+                return;
+            }
+            // Clearing the reason with PathAligned marks the run as ready to leave the
+            // waiting-route state.
+            run.PathAligned = true;
+            run.Reason = null;
+            scheduleDirty = true;
+        }
+    }
+
+    internal async Task<PhysicalCompositionResult> ComposeAsync(
+        PhysicalCompositionRequest request, Guid actor, CancellationToken cancellation,
+        Func<string?>? authorization = null)
+    {
+        // The mutation lock serializes composition, cab assignment and scheduling, and is always
+        // released in the outer finally.
+        await mutation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            lock (gate)
+            {
+                RequireAvailable();
+                RequireSource();
+                // A request made against an earlier startup scope is refused instead of applied to
+                // the current layout.
+                if (StartupScopeChanged(request.Startup))
+                    return new PhysicalCompositionResult(
+                        false, null, "physical_startup_changed");
+                if (actor == Guid.Empty)
+                    return new PhysicalCompositionResult(
+                        false, null, "auth_required");
+                if (authorization?.Invoke() is { } auth)
+                    return new PhysicalCompositionResult(false, null, auth);
+            }
+            // Marks the point after which a failure can no longer be treated as a plain refusal,
+            // because the world may already have changed.
+            var savedAttempted = false;
+            await worldObservation.WaitAsync(cancellation).ConfigureAwait(false);
+            try
+            {
+                Exception? failure = null;
+                try
+                {
+                    Guid? changedTrainId = null;
+                    TrainCompositionOutcome? outcome = null;
+                    // Confirm or decline the waiting step under the world
+                    // observation and save once; a failed save holds control.
+                    lock (gate)
+                    {
+                        RequireAvailable();
+                        RequireSource();
+                        RequireResetStopped();
+                        // Authorization is checked again because it may have changed while waiting
+                        // for the world observation lock.
+                        if (authorization?.Invoke() is { } auth)
+                            return new PhysicalCompositionResult(
+                                false, null, auth);
+                        // The confirmation id is required here; a request without one throws
+                        // before any change.
+                        var stepId = request.Change.ConfirmationId!.Value;
+                        var step = world.WaitingShuntingStep(stepId);
+                        // A step belonging to another train is treated as unknown, so one train's
+                        // request cannot confirm another's step.
+                        if (step is null || step.TrainId != request.TrainId)
+                            return new PhysicalCompositionResult(
+                                false, null, "automation_step_confirmation_unknown");
+                        if (request.Action == "decline-step")
+                        {
+                            world.DeclineShuntingStep(stepId, OwnerNow());
+                            RuntimeTrace.Write(
+                                $"automation step {stepId:D} declined by the operator");
+                        }
+                        else
+                        {
+                            RuntimeTrace.Write($"automation step {stepId:D} confirmed by the operator");
+                            var error = step.Kind == "uncouple"
+                                ? ConfirmShuntingSplitLocked(
+                                    step, actor, step.StretchedFrom)
+                                : ConfirmShuntingJoinLocked(step, actor, out outcome);
+                            if (error != null)
+                            {
+                                world.NoteShuntingStep(stepId, error);
+                                return new PhysicalCompositionResult(
+                                    false, null, error);
+                            }
+                            // Only a join that produced an outcome names a train whose composition
+                            // control must end after the save.
+                            changedTrainId = outcome is not null ? step.TrainId : null;
+                        }
+                        savedAttempted = true;
+                    }
+                    // The save runs outside the gate but still under the world observation lock,
+                    // so no other observer sees the changed world before it is written.
+                    await SaveObservedWorldAsync().ConfigureAwait(false);
+                    lock (gate)
+                    {
+                        if (changedTrainId is { } changed)
+                        {
+                            // Control ends for the changed train, any absorbed train, and a
+                            // distinct resulting train, and only after the save succeeded.
+                            EndCompositionControlLocked(changed);
+                            if (outcome?.AbsorbedTrainId is { } absorbedTrainId)
+                                EndCompositionControlLocked(absorbedTrainId);
+                            if (outcome?.TrainId is { } outcomeTrainId &&
+                                outcomeTrainId != changed)
+                            {
+                                EndCompositionControlLocked(outcomeTrainId);
+                            }
+                        }
+                        return new PhysicalCompositionResult(true, null, null);
+                    }
+                }
+                catch (Exception exception)
+                {
+                    // Only a refusal proven before the save attempt is a
+                    // command refusal.
+                    failure = exception;
+                    // A step error is returned above without an exception, so only an
+                    // InvalidDataException thrown before the save is reported as a refusal; any
+                    // other early exception propagates.
+                    if (!savedAttempted &&
+                        exception is InvalidDataException invalid)
+                    {
+                        return new PhysicalCompositionResult(
+                            false, null, invalid.Message);
+                    }
+                    if (!savedAttempted) throw;
+                    // The save may have completed; hold control and report
+                    // the failure itself.
+                    await HoldControlAsync("native_physical_state_save_failed")
+                        .ConfigureAwait(false);
+                    // Once the save was attempted, an InvalidDataException message is still
+                    // reported as the failure, but only after control is held.
+                    var unsaved = failure is InvalidDataException unsavedInvalid
+                        ? unsavedInvalid.Message
+                        : "native_physical_state_save_failed";
+                    return new PhysicalCompositionResult(
+                        false, null, unsaved);
+                }
+            }
+            finally { worldObservation.Release(); }
+        }
+        finally { mutation.Release(); }
+    }
+
+    internal async Task<PhysicalCabAssignmentResult> AssignCabAsync(
+        PhysicalCabAssignmentRequest request, Guid actor, CancellationToken cancellation,
+        Func<string?>? authorization = null)
+    {
+        await mutation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            var (value, control, failure) =
+                await SetCabAssignmentObservedLocked(
+                    request, actor, cancellation, authorization,
+                    null).ConfigureAwait(false);
+            return new PhysicalCabAssignmentResult(
+                value, control, failure);
+        }
+        finally { mutation.Release(); }
+    }
+
+    internal async Task<PhysicalScheduleResult> ScheduleAsync(
+        PhysicalScheduleRequest request, Guid actor, CancellationToken cancellation,
+        string? path = null,
+        NativePhysicalAutomationInvocation? automationInvocation = null)
+    {
+        await mutation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            return await ScheduleObservedLocked(
+                    request, actor, cancellation, path,
+                    automationInvocation)
+                .ConfigureAwait(false);
+        }
+        finally { mutation.Release(); }
+    }
+}

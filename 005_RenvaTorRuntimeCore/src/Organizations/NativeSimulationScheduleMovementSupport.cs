@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Immutable;
+using System.Numerics;
+using System.Security.Cryptography;
+using RenvaTor.Contracts;
+using RenvaTor.Contracts.Runtime;
+namespace RenvaTor.Runtime.Core.Organizations
+{
+    internal sealed record NativeSimulationScheduleTraversalProgress(
+    NativeSimulationScheduleTraversalState State,
+    double RemainingDistanceMm,
+    bool Arrived,
+    bool Paused,
+    bool BrakeReached)
+    {
+        /// <summary>
+        /// Uses only the marker or head leg, ignoring any cycle or shuttle occurrence.
+        /// </summary>
+        internal int ObjectiveLegIndex => State.Marker?.ObjectiveLegIndex
+            ?? State.HeadLegIndex;
+        internal long ObjectiveOccurrence => State.ObjectiveOccurrence;
+    }
+
+    internal sealed record NativeSimulationScheduleTraversalState(
+        Guid StartEdgeId,
+        double StartOffsetMm,
+        bool StartAlongEdge,
+        Guid StartBlockId,
+        bool Forward,
+        int HeadLegIndex,
+        int HeadSpanIndex,
+        double HeadOffsetMm)
+    {
+        /// <summary>
+        /// Null movement parts are omitted from written JSON.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore(
+            Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        public NativeSimulationScheduleMarkerState? Marker { get; init; }
+        [System.Text.Json.Serialization.JsonIgnore(
+            Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        public NativeSimulationScheduleCycleMovement? Cycle { get; init; }
+        [System.Text.Json.Serialization.JsonIgnore(
+            Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        public NativeSimulationScheduleShuttleMovement? Shuttle { get; init; }
+        /// <summary>
+        /// A shuttle takes precedence over a cycle; with neither, the head leg index stands in as
+        /// the occurrence.
+        /// </summary>
+        internal long HeadOccurrence
+        {
+            get
+            {
+                if (Shuttle is not null)
+                {
+                    return Shuttle.HeadOccurrence;
+                }
+
+                return Cycle?.HeadOccurrence ?? HeadLegIndex;
+            }
+        }
+        /// <summary>
+        /// Shuttle wins over Cycle, then the marker's objective leg, then the head leg.
+        /// </summary>
+        internal long ObjectiveOccurrence
+        {
+            get
+            {
+                if (Shuttle is not null)
+                {
+                    return Shuttle.ObjectiveOccurrence;
+                }
+
+                return Cycle?.ObjectiveOccurrence ?? Marker?.ObjectiveLegIndex ?? HeadLegIndex;
+            }
+        }
+    }
+
+    internal sealed record NativeSimulationScheduleShuttlePlan(
+        NativeSimulationScheduleTripTemplate Initial,
+        NativeSimulationScheduleTripTemplate Reverse,
+        NativeSimulationScheduleTripTemplate Forward,
+        long PlannedTrips,
+        bool InitialForward,
+        string GeometrySha256,
+        ImmutableArray<SignalRouteDirectionalView> RouteViews)
+    {
+        /// <summary>
+        /// Trip 1 is always Initial; after that even numbers give Reverse and odd ones Forward, so
+        /// 1, 2, 3, 4 map to Initial, Reverse, Forward, Reverse. Zero counts as even, and negative
+        /// odd numbers fall to Forward.
+        /// </summary>
+        internal NativeSimulationScheduleTripTemplate Trip(long number) => number switch
+        {
+            1 => Initial,
+            _ when number % 2 == 0 => Reverse,
+            _ => Forward
+        };
+    }
+}

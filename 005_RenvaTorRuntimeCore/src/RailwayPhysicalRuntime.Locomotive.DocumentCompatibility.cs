@@ -1,0 +1,9 @@
+using System.Collections.Immutable;
+using RenvaTor.Contracts;
+
+namespace RenvaTor.Runtime.Core;
+
+public sealed partial class RailwayPhysicalRuntime
+{
+
+}

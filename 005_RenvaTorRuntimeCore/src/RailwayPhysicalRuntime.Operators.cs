@@ -1,0 +1,10 @@
+using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
+using System.Threading.Channels;
+using RenvaTor.Contracts;
+
+namespace RenvaTor.Runtime.Core;
+
+public sealed partial class RailwayPhysicalRuntime
+{
+}

@@ -1,0 +1,12 @@
+using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Threading.Channels;
+using RenvaTor.Contracts;
+
+namespace RenvaTor.Runtime.Core;
+
+public sealed partial class RailwayPhysicalRuntime
+{
+
+}

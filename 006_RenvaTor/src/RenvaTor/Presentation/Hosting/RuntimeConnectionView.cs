@@ -1,0 +1,9 @@
+using RenvaTor.Runtime.Contracts;
+
+namespace RenvaTor.Presentation.Hosting;
+
+public enum RuntimeConnectionPhase : byte { Starting, Ready, FailedStarting, FailedStopped, FailedVersion, FailedConfiguration, Stopped }
+/// <summary>
+/// Endpoint is nullable, so readers must check it in every phase.
+/// </summary>
+public sealed record RuntimeConnectionView(long Generation, RuntimeConnectionPhase Phase, RuntimeProcessEndpoint? Endpoint, string FailureReason);

@@ -1,0 +1,4 @@
+namespace RenvaTor.Runtime.Contracts;
+
+/// <summary>Turnout points required before a route may finish.</summary>
+public sealed record InterlockingRouteTurnoutSetting(string TurnoutId, string Position);
