@@ -23,12 +23,12 @@ public static class CloudDispatchPlaneValidation
 			return false;
 		}
 
-		// All seven maps must be present; a ControlPlane report must keep every one empty.
+		// All seven maps must be present; an unavailable physical report must keep every one empty.
 		if (report.SignalAspects is null || report.TurnoutPositions is null ||
 			report.TurnoutControlTypes is null || report.TurnoutPendingRequests is null ||
 			report.BlockStates is null || report.SwitchRequests is null ||
 			report.SensorStates is null ||
-			(report.Source == CloudDispatchPlaneSource.ControlPlane &&
+			(report.Source == CloudDispatchPlaneProtocol.SourcePhysicalUnavailable &&
 			report.SignalAspects.Count + report.TurnoutPositions.Count +
 			report.TurnoutControlTypes.Count + report.TurnoutPendingRequests.Count +
 			report.BlockStates.Count + report.SwitchRequests.Count +

@@ -1,7 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Core.CloudCrew;
-using RenvaTor.Core.LocalOnlyCloudEditor;
-using RenvaTor.Core.MonitorPanelGrid;
 
 namespace RenvaTor.Runtime.Contracts;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
-using RenvaTor.Domain;
 
 namespace RenvaTor.Runtime.Contracts;
 

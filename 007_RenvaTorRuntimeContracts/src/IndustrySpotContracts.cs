@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 
-using RenvaTor.Contracts;
 
 namespace RenvaTor.Runtime.Contracts;
 

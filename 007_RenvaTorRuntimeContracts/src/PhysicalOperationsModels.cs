@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Immutable;
-using RenvaTor.Simulation.Contracts;
 
 namespace RenvaTor.Runtime.Contracts;
 

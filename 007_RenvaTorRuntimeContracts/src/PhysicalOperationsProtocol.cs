@@ -47,10 +47,10 @@ public static class PhysicalOperationsProtocol
                      {
                          // The offset is in millimetres and must be finite and within 0 to
                          // 1_000_000, which is a span of up to 1,000 m along one edge.
-                         EdgeId: not System.Guid.Empty,
+                         EdgeId: var edge,
                          OffsetMm: var offset
                      }
-                 } || !double.IsFinite(offset) || offset is < 0 or > 1_000_000) ||
+                 } || edge == System.Guid.Empty || !double.IsFinite(offset) || offset is < 0 or > 1_000_000) ||
             value.Command?.Action is not ("protect-ground-order" or "execute-ground-order") &&
                 value.Ground is not null)
             return false;

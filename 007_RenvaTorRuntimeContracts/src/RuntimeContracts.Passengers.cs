@@ -3,17 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace RenvaTor.Runtime.Contracts;
 
-public sealed record SimulationPassengerCapacity(
-    [property: JsonPropertyName("rollingStockId")]
-    Guid RollingStockId,
-    [property: JsonPropertyName("seats")] int Seats);
-
-public sealed record SimulationPassengerTrackSpan(
-    [property: JsonPropertyName("offsetMilli")]
-    long OffsetMillimeters,
-    [property: JsonPropertyName("lengthMilli")]
-    long LengthMillimeters);
-
 public sealed record SimulationPassengerParkedCut(
     Guid CutId,
     int LegIndex,
@@ -22,23 +11,9 @@ public sealed record SimulationPassengerParkedCut(
     bool SecuredForPickup,
     ImmutableArray<SimulationPassengerTrackSpan> Footprint);
 
-public sealed record SimulationPassengerGroup(
-    [property: JsonPropertyName("groupId")] Guid GroupId,
-    [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("count")] int Count,
-    [property: JsonPropertyName("boardLegIndex")]
-    int BoardLegIndex,
-    [property: JsonPropertyName("alightLegIndex")]
-    int AlightLegIndex);
-
 public sealed record SimulationPassengerPlan(
     ImmutableArray<SimulationPassengerCapacity> Capacity,
     ImmutableArray<SimulationPassengerGroup> Groups);
-
-public sealed record SimulationPassengerAllocation(
-    [property: JsonPropertyName("rollingStockId")]
-    Guid RollingStockId,
-    [property: JsonPropertyName("count")] int Count);
 
 public sealed record SimulationPassengerProgress(
     SimulationPassengerGroup Group,

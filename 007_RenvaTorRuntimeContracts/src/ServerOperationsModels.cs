@@ -1,8 +1,4 @@
 using System.Text.Json;
-using RenvaTor.Contracts;
-using RenvaTor.DocumentModel;
-using RenvaTor.ElementState;
-using RenvaTor.Setup;
 
 namespace RenvaTor.Runtime.Contracts
 {

@@ -76,6 +76,25 @@ public static class SimulationInspectionProtocol
     /// Accepts only non-blank text of at most MaximumTextLength UTF-16 code units, so a surrogate
     /// pair counts as two. Null, empty and whitespace-only input are rejected.
     /// </summary>
+    /// <summary>
+    /// A command names a known action, its session and train; ids that are given are non-empty,
+    /// focus and severity come from their lists and text is valid text. Every action but read
+    /// and create names its inspection, and focus names a focus.
+    /// </summary>
+    public static bool ValidCommand(SimulationInspectionCommand? command) =>
+        command is not null && command.SessionId != Guid.Empty && command.TrainId != Guid.Empty &&
+        command.ExpectedRevision >= 0 &&
+        command.Action is ReadAction or CreateAction or ClaimAction or ReleaseAction or ProtectAction
+            or ReleaseProtectionAction or FocusAction or ObserveAction or RecordResolutionAction
+            or ReinspectAction or CompleteAction &&
+        command.InspectionId != Guid.Empty && command.CarId != Guid.Empty && command.FindingId != Guid.Empty &&
+        command.AssignmentGeneration is null or >= 0 &&
+        (command.Focus is null || Focuses.Contains(command.Focus)) &&
+        (command.Severity is null || Severities.Contains(command.Severity)) &&
+        (command.Text is null || ValidText(command.Text)) &&
+        (command.Action is ReadAction or CreateAction || command.InspectionId is not null) &&
+        (command.Action != FocusAction || command.Focus is not null);
+
     public static bool ValidText(string? text) => !string.IsNullOrWhiteSpace(text)
         && text.Length <= MaximumTextLength
         && text == text.Trim()

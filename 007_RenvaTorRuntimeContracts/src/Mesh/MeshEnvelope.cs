@@ -12,6 +12,7 @@ public sealed record MeshEnvelope(
     Guid? To,
     long Sequence,
     int ContractVersion,
+    DateTimeOffset SentAtUtc,
     JsonElement Body)
 {
     /// <summary>Bounds per-member resource use; larger frames are rejected.</summary>
@@ -44,6 +45,43 @@ public static class MeshWire
         }
 
         return frame;
+    }
+
+    /// <summary>Puts one message into the envelope that carries it to <paramref name="to"/>.</summary>
+    public static MeshEnvelope Wrap<T>(MeshNodeIdentity from, Guid? to, long sequence, DateTimeOffset sentAtUtc, T message)
+        where T : IMeshMessage =>
+        new(T.Kind, Guid.NewGuid(), from, to, sequence, MeshProtocol.ContractVersion, sentAtUtc,
+            JsonSerializer.SerializeToElement(message, Json));
+
+    /// <summary>Reads the body as <typeparamref name="T"/>; another kind, a malformed body or an ill-formed message is a reason.</summary>
+    public static bool TryRead<T>(MeshEnvelope envelope, out T? message, out string? reason)
+        where T : class, IMeshMessage
+    {
+        message = null;
+        if (envelope is null || envelope.Kind != T.Kind)
+        {
+            reason = "mesh_message_kind_unexpected";
+            return false;
+        }
+
+        try
+        {
+            message = envelope.Body.Deserialize<T>(Json);
+        }
+        catch (JsonException)
+        {
+            message = null;
+        }
+
+        if (message is null || !message.IsWellFormed)
+        {
+            message = null;
+            reason = "mesh_message_malformed";
+            return false;
+        }
+
+        reason = null;
+        return true;
     }
 
     /// <summary>Malformed, incomplete, or oversized frames are typed, never thrown.</summary>

@@ -112,19 +112,6 @@ public sealed record MeshCapabilityAdvertisement(long Revision, MeshNodeCapabili
     public bool IsWellFormed => Revision >= 1 && Capability is not null && Capability.IsWellFormed;
 }
 
-/// The wire unit. <see cref="Body"/> is kept as a raw
-/// <see cref="System.Text.Json.JsonElement"/> so a specific typed payload can be
-/// deserialized for <see cref="Kind"/>.
-public sealed record MeshEnvelope(
-    int ContractVersion,
-    string Kind,
-    Guid MessageId,
-    MeshNodeIdentity From,
-    Guid? To,
-    long Sequence,
-    DateTimeOffset SentAtUtc,
-    System.Text.Json.JsonElement Body);
-
 /// The decode outcome: an accepted envelope, or a reason.
 public sealed record MeshDecodeResult(MeshEnvelope? Envelope, string? Reason)
 {

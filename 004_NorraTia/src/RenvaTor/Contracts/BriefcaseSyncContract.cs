@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NorraTia.Domain.Models.RenvaTor.Briefcase;
 
 namespace NorraTia.RenvaTor.Contracts;
 
