@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Host;
 using RenvaTor.Runtime.Contracts;
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
 using Microsoft.AspNetCore.Builder;

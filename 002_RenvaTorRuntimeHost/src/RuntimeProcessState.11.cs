@@ -1,17 +1,10 @@
 using System.Collections.Immutable;
 using System.Net.WebSockets;
 using System.Text.Json;
-using RenvaTor.Compatibility;
-using RenvaTor.Host.Runtime;
-using RenvaTor.Protocol.Runtime;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
 using RenvaTor.Runtime.Core.Authentication;
-using RenvaTor.Runtime.Core.Episodes;
-using RenvaTor.Runtime.Core.NewGameSetup;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Pathfinding;
-using RenvaTor.Runtime.Core.Saves;
 
 namespace RenvaTor.Runtime.Host;
 

@@ -15,21 +15,11 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
 using RenvaTor.Runtime.Core.Authentication;
 using RenvaTor.Runtime.Core.Authentication.Cloud;
-using RenvaTor.Runtime.Core.MountDisk;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Protocol;
-using RenvaTor.Runtime.Core.Protocol.Cloud;
-using RenvaTor.Runtime.Core.Protocol.Dcs;
-using RenvaTor.Runtime.Core.Protocol.Direct;
-using RenvaTor.Runtime.Core.Protocol.Direct.AdvancedUserSystem;
-using RenvaTor.Runtime.Core.Protocol.Direct.DecoderDiscovery;
-using RenvaTor.Runtime.Core.Protocol.Direct.DecoderInspection;
-using RenvaTor.Runtime.Core.Protocol.Direct.DecoderProgramming;
 
 namespace RenvaTor.Runtime.Host;
 

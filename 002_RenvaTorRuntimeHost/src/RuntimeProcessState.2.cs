@@ -1,8 +1,5 @@
 using System.Collections.Immutable;
 using System.Linq;
-using RenvaTor.Compatibility.Hardware;
-using RenvaTor.Compatibility.Receiver;
-using RenvaTor.Compatibility.Receiver.Corrections;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
 using RenvaTor.Runtime.Core.Organizations;

@@ -8,16 +8,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.Extensions.Configuration;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
-using RenvaTor.Runtime.Core.Accounts;
 using RenvaTor.Runtime.Core.DriverUsage;
-using RenvaTor.Runtime.Core.Layouts;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.SimulationActions;
 
 namespace RenvaTor.Runtime.Host;
 

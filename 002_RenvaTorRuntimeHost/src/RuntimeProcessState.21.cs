@@ -1,5 +1,4 @@
 using System.IO.Pipelines;
-using RenvaTor.Compatibility;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Http.Features;
 using System.Collections.Concurrent;
@@ -18,15 +17,11 @@ using System.Security.Principal;
 using System.Threading.Channels;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Data.Sqlite;
-using RenvaTor.Evidence;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Contracts.Mesh;
 using RenvaTor.Runtime.Core;
-using RenvaTor.Runtime.Core.Cab30;
-using RenvaTor.Runtime.Core.Cab30.Arduino;
 using RenvaTor.Runtime.Core.Mesh;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Stores;
 
 namespace RenvaTor.Runtime.Host;
 

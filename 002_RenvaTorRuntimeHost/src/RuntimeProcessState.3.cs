@@ -384,44 +384,6 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         }
     }
 
-    internal async Task<(UserAccountResult Result, DemoRailroadAnswer Answer)> SeedDemoRailroadAsync(
-        OperatorAccountOwner accountOwner,
-        Guid organizationId,
-        bool reset,
-        CancellationToken cancellationToken)
-    {
-        // Refused once stopping or disposal began, or when the caller holds an account owner other
-        // than the current one.
-        ObjectDisposedException.ThrowIf(
-            stopping || disposal is not null || !ReferenceEquals(accountOwner, operatorAccountOwner),
-            this);
-        cancellationToken.ThrowIfCancellationRequested();
-        VerifyRoot();
-        var online = LayoutOnlineManifest.Resolve(root);
-        var result = await accountOwner.EnrichDemoRailroadAsync(
-                organizationId,
-                reset,
-                online,
-                cancellationToken)
-            .ConfigureAwait(false);
-        // The root is checked again after the long awaited enrichment before reading further state
-        // under it.
-        VerifyRoot();
-        var release = await acquisitionProjection.FindAsync(
-                organizationId,
-                EmbeddedRailroadLayouts.DefinitionIdOf(EmbeddedRailroadLayout.Demo),
-                cancellationToken)
-            .ConfigureAwait(false);
-        await PrimeDesktopTrainSyncAsync(
-            organizationId,
-            release?.Definition ?? AtlasRedDemoSeed.DefinitionOf(
-                EmbeddedRailroadLayouts.DefinitionIdOf(EmbeddedRailroadLayout.Demo),
-                online,
-                null),
-            cancellationToken).ConfigureAwait(false);
-        return result;
-    }
-
     private async Task PrimeDesktopTrainSyncAsync(
         Guid organizationId,
         LayoutRuntimeDefinition definition,

@@ -16,7 +16,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Core;
 using RenvaTor.Runtime.Core.HardwareDetection;
 using RenvaTor.Runtime.Core.HardwareLearn;

@@ -25,7 +25,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Hosting;
@@ -37,17 +36,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
-using RenvaTor.Runtime.Core.Conformance;
-using RenvaTor.Runtime.Core.Crypto;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Train;
-using MicrosoftResults = Microsoft.AspNetCore.Http.Results;
-using CoreResults = RenvaTor.Runtime.Core.Results;
-using ContractResults = RenvaTor.Runtime.Contracts.Results;
-using ContractName = RenvaTor.Runtime.Contracts.Results.ResultName;
 
 namespace RenvaTor.Runtime.Host;
 

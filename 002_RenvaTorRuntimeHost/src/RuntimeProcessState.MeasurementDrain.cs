@@ -3,9 +3,7 @@ using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core;
 using RenvaTor.Runtime.Core.Authentication.Cloud;
-using RenvaTor.Runtime.Core.Capture;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Sessions.Cloud;
 
 namespace RenvaTor.Runtime.Host;
 
@@ -37,7 +35,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         internal static AcquisitionProjection Empty { get; } = new(
             null,
             null,
-            OrganizationAcquisitionStage.None,
+            OrganizationAcquisitionStage.Idle,
             0L,
             0L,
             null,
@@ -187,6 +185,40 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             }
         }
 
+        /// <summary>
+        /// Progress of this adapter's organization and layout enters the account projection; a
+        /// report for a projection that moved on to another acquisition is dropped.
+        /// </summary>
+        public void Report(OrganizationAcquisitionStage stage, long transferred, long total) =>
+            state.Publish(projection => projection.OrganizationId == organizationId
+                && projection.LayoutId == layoutId
+                    ? projection with { Stage = stage, TransferredBytes = transferred, TotalBytes = total }
+                    : projection);
+
+        public Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken) =>
+            Task.Delay(delay, Clock, cancellationToken);
+
+        /// <summary>
+        /// Names the layout already on this device with the name the organization offers, when
+        /// the loaded files are this organization's and a usable name is known.
+        /// </summary>
+        public async Task NameAsync(CancellationToken cancellationToken)
+        {
+            OrganizationFileOwner? files;
+            lock (state.accountGate)
+                files = state.organizationFiles?.Snapshot.OrganizationId == organizationId
+                    ? state.organizationFiles
+                    : null;
+            string? name;
+            lock (state.acquisitionGate)
+                name = state.acquisitionProjection.OrganizationId == organizationId
+                    ? state.acquisitionProjection.Layouts.FirstOrDefault(row => row.LayoutId == layoutId)?.Name
+                    : null;
+            if (files is null || string.IsNullOrWhiteSpace(name) || name.Length > 512) return;
+            await files.RenameLayoutAsync(organizationId, layoutId, name.Trim(), cancellationToken)
+                .ConfigureAwait(false);
+        }
+
         public async Task<string?> AdmitAsync(
             string stagedPath,
             CancellationToken cancellationToken)
@@ -255,7 +287,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             this.transport = transport;
         }
 
-        public async Task<(Guid OrganizationId, Guid RailId)?> ScopeAsync(
+        public async Task<(Guid OrganizationId, Guid LayoutId)?> ScopeAsync(
             CancellationToken cancellationToken)
         {
             OperatorAccountOwner? owner = await SignedInAsync(cancellationToken)
@@ -376,16 +408,4 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 : null;
         }
     }
-
-    /// <summary>
-    /// Measurement drain answer: the uploaded, refused and pending counters
-    /// plus the failure reason and message.
-    /// </summary>
-    internal sealed record MeasurementDrain(
-        int Uploaded,
-        int Refused,
-        int Pending,
-        string? Reason,
-        string? Message,
-        bool AccountChanged);
 }

@@ -109,7 +109,7 @@ internal sealed class RuntimeRequestAdmissionOwner : IAsyncDisposable
             {
                 refusal = Refuse("runtime_ordinary_capacity", 503);
             }
-            else if (!immediate && (!Microsoft.AspNetCore.Http.HttpMethods.IsPost(method)
+            else if (route is null && (!Microsoft.AspNetCore.Http.HttpMethods.IsPost(method)
                 || !RenvaTor.Runtime.Contracts.NativePhoneCommandProtocol.IsCommand(path)))
             {
                 refusal = Refuse("runtime_route_closed", 404);

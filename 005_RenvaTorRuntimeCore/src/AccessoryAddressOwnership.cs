@@ -11,10 +11,8 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using NSec.Cryptography;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Automation;
 using RenvaTor.Runtime.Core.MicroNodes;
 using NorraTia.RenvaTor.Contracts;
-using static RenvaTor.Runtime.Core.LayoutTurnoutArtifacts;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,4 +1,3 @@
-using RenvaTor.Runtime.Core.Automation;
 using RenvaTor.Runtime.Core.MicroNodes;
 using NorraTia.RenvaTor.Contracts;
 using System.Security.Cryptography;

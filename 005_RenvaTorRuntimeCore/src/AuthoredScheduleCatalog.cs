@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

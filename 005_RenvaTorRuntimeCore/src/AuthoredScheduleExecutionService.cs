@@ -1,6 +1,3 @@
-using RenvaTor.Contracts;
-using RenvaTor.Compatibility.Online;
-using RenvaTor.Runtime.Connectivity;
 using RenvaTor.Runtime.Contracts;
 using System;
 using System.Collections.Concurrent;

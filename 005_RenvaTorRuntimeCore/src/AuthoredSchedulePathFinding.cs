@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using System.Collections.Frozen;
-using RenvaTor.Compatibility;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

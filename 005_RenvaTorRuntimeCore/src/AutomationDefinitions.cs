@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.MicroNodes;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
-using RenvaTor.Compatibility;
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Collections.Immutable;
 using System.Linq;
 

@@ -169,10 +169,10 @@ internal static class DesktopTrainSyncCaptureBuilder
                         row.EdgeId, row.FromMm, row.ToMm))]);
 
     internal static string Word(
-        Runtime.Contracts.TrainNameOrigin origin) => origin switch
+        TrainNameOrigin origin) => origin switch
     {
-        Runtime.Contracts.TrainNameOrigin.User => "user",
-        Runtime.Contracts.TrainNameOrigin.System => "system",
+        TrainNameOrigin.User => "user",
+        TrainNameOrigin.System => "system",
         _ => throw new InvalidDataException(
             "desktop_train_sync_invalid")
     };

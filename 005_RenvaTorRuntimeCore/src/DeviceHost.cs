@@ -1,5 +1,5 @@
 using System;
-using RenvaTor.Compatibility;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;

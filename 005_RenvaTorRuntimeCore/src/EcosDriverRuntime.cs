@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.HardwareLearn;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

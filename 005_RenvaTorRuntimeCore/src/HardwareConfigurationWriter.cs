@@ -3,8 +3,6 @@ using Microsoft.Data.Sqlite;
 
 namespace RenvaTor.Runtime.Core;
 
-internal enum HardwareConfigurationCheckpoint { None, BeforeCommit, BeforeRollbackCommit }
-
 internal static class HardwareConfigurationWriter
 {
     internal static HardwareConfigurationCommit Replace(

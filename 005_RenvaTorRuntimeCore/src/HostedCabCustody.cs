@@ -4,8 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using NSec.Cryptography;
-using RenvaTor.BinaryRuntimeUpdates;
-using RenvaTor.Compatibility;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.HardwareLearn;
+using NorraTia.Domain.Enums.RenvaTor;
 
 #pragma warning disable CS8625, CS8632
 namespace RenvaTor.Runtime.Core;

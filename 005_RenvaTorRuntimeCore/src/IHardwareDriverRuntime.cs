@@ -1,4 +1,5 @@
 using RenvaTor.Runtime.Core.LocoNetInventory;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
-internal interface INativeAutomationRandomSource
+internal partial interface INativeAutomationRandomSource
 {
     /// <summary>
     /// Draws a value from the minimum to the maximum bound.

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
-using RenvaTor.Compatibility;
-using RenvaTor.Operations.Security;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Collections.Immutable;
-using static RenvaTor.Runtime.Contracts.SignalOutputWorld;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,5 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
-using RenvaTor.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Core;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using NCrontab;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Contracts.Extensions;
 
 namespace RenvaTor.Runtime.Core;
 

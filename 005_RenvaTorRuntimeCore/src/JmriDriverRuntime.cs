@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.HardwareLearn;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

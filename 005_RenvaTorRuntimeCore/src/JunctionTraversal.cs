@@ -1,5 +1,6 @@
 using System.Linq;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 namespace RenvaTor.Runtime.Core;
 internal static class JunctionTraversal
 {

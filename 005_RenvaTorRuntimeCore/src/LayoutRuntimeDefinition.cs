@@ -1,9 +1,7 @@
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using RenvaTor.AutomationImport;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.ChainOfCommand;
 using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Core;

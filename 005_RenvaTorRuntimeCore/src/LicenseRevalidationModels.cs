@@ -1,4 +1,3 @@
-using RenvaTor.Runtime.Contracts.Licensing;
 using System.Text.Json;
 
 namespace RenvaTor.Runtime.Core;

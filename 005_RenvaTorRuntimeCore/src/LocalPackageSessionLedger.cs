@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using RenvaTor.Packages.Contracts;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core;

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
+using NorraTia.Domain.Enums.RenvaTor;
 namespace RenvaTor.Runtime.Core;
 /// <summary>
 /// One accessory switch request for a turnout. It carries its fence (<see cref="LocoNetTurnoutFence"/>), its

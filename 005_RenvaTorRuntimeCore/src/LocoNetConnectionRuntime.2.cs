@@ -1,5 +1,6 @@
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.HardwareLearn;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

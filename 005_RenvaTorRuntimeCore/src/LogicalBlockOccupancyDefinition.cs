@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using RenvaTor.Services.BlockAutomation;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RenvaTor.Runtime.Core.HardwareLearn;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

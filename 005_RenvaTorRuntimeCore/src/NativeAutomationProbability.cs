@@ -3,7 +3,7 @@ namespace RenvaTor.Runtime.Core;
 /// <summary>
 /// Runtime-owned random source. The seed is non-deterministic by default but can be injected for tests and replay.
 /// </summary>
-internal interface INativeAutomationRandomSource
+internal partial interface INativeAutomationRandomSource
 {
     double NextDouble();
 }
@@ -38,6 +38,8 @@ internal sealed class NativeAutomationRandomSource(int? seed = null) : INativeAu
     private readonly Random random = seed is { } value ? new Random(value) : Random.Shared;
 
     public double NextDouble() => random.NextDouble();
+
+    public long Next(long minimum, long maximum) => random.NextInt64(minimum, checked(maximum + 1));
 }
 
 internal sealed class NativeAutomationSeededSplitMix64Random(ulong seed) : INativeAutomationResumableRandomSource
@@ -49,6 +51,12 @@ internal sealed class NativeAutomationSeededSplitMix64Random(ulong seed) : INati
     /// Pre-increment makes the first stateful draw use ordinal 1, the same value DrawAt(1) returns.
     /// </summary>
     public double NextDouble() => DrawAt(++counter);
+
+    /// <summary>
+    /// Scales the next stateful draw onto the inclusive range, so it consumes one ordinal like NextDouble.
+    /// </summary>
+    public long Next(long minimum, long maximum) =>
+        Math.Min(maximum, minimum + (long)(NextDouble() * ((double)maximum - minimum + 1)));
 
     public double DrawAt(long ordinal)
     {
@@ -68,14 +76,4 @@ internal sealed class NativeAutomationSeededSplitMix64Random(ulong seed) : INati
         value = unchecked((value ^ (value >> 27)) * 0x94D049BB133111EBUL);
         return value ^ (value >> 31);
     }
-}
-
-internal sealed class NativeAutomationTreeContinuation(long drawOrdinal)
-{
-    /// <summary>
-    /// Stored one below the first ordinal so the pre-increment hands it out first: 5 yields 5, 6,
-    /// 7. Zero or negative starts at 1.
-    /// </summary>
-    private long drawOrdinal = drawOrdinal > 0 ? drawOrdinal - 1 : 0;
-    public long NextDrawOrdinal() => ++drawOrdinal;
 }

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,5 +1,3 @@
-using RenvaTor.Authorization;
-using RenvaTor.Protocol;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Text.Json;

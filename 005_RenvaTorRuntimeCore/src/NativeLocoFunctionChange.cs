@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Platform;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Platform;
 
 namespace RenvaTor.Runtime.Core;
 

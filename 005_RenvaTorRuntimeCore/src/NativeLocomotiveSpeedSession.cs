@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

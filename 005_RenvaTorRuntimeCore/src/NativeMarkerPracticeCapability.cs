@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility;
 
 namespace
 

@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.IO;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Core;

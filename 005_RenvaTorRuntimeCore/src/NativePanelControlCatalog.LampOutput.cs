@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Cad;
 using RenvaTor.Runtime.Core.MicroNodes;
 
 namespace RenvaTor.Runtime.Core;

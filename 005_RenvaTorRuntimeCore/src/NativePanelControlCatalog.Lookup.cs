@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using RenvaTor.Runtime.Core.Cad;
 using RenvaTor.Runtime.Core.MicroNodes;
 
 namespace RenvaTor.Runtime.Core;

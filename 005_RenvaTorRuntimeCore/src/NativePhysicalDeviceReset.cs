@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Text;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.Domain.RenvaTor.ConfigJson;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.IO.Ports;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

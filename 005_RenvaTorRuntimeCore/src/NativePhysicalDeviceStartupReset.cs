@@ -3,8 +3,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using RenvaTor.Compatibility.V2;
-using RenvaTor.Runtime.Configuration;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core;

@@ -1,7 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 using System;
 
 internal sealed record NativePhysicalTurnoutSpeedAdmission(NativeTurnoutSpeedRules Rules, ImmutableArray<NativePhysicalTurnoutSpeedScope> Scopes, SourceTenureProof Generation, Func<string>? PointRefusal = null, string? CaptureRefusal = null)

@@ -1,7 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 
 /// <summary>
 /// One switch's speed facts and its scope; Evaluate replaces the scope's date.

@@ -1,6 +1,5 @@
 namespace RenvaTor.Runtime.Core;
 
-using RenvaTor.Compatibility;
 
 /// <summary>
 /// One train's pass through one switch, from incoming edge to outgoing edge.

@@ -1,9 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
-using RenvaTor.Automation;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Accounts;
-using RenvaTor.Runtime.Core.Dispatch;
 using RenvaTor.Runtime.Core.Organizations;
 using System.Collections.Immutable;
 using System.Linq;

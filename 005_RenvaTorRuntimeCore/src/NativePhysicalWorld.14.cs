@@ -307,8 +307,3 @@ internal sealed partial class NativePhysicalWorld
         }
     }
 }
-
-internal sealed record NativePhysicalPassengerBodyContext(
-    ImmutableArray<NativeSimulationTrackSpan> FreightFootprint,
-    ImmutableArray<NativeEnginelessTrain> FreightGroups,
-    ImmutableArray<SimulationConductorEquipment> FreightEquipment);

@@ -2,7 +2,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 

@@ -10,12 +10,7 @@ using System.Text.Json.Nodes;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Compatibility;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Persistence;
-using RenvaTor.Runtime.Core.Services;
-using RenvaTor.Runtime.Core.SignalPhysical;
-using RenvaTor.Runtime.Core.Signals;
 
 namespace RenvaTor.Runtime.Core;
 

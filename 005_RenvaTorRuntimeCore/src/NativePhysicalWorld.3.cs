@@ -4,18 +4,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NativeIds = RenvaTor.Runtime.Core.Organizations.NativeIdentities;
-using NativeDisplay = RenvaTor.Runtime.Core.Organizations.NativeDisplayIdentity;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Persistence;
-using NorraTia.Domain.Coupling;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor;
-using NorraTia.Domain.RenvaTor.Blocks;
-using NorraTia.Domain.RenvaTor.SignalSystems;
-using NorraTia.Domain.RenvaTor.Track;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Dcc;
 using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Core;

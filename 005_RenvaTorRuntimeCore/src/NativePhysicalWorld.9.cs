@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core;
 

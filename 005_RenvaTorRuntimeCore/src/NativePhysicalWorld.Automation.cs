@@ -2,7 +2,6 @@ namespace RenvaTor.Runtime.Core;
 
 using System.Collections.Immutable;
 using System.Text.Json.Nodes;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 

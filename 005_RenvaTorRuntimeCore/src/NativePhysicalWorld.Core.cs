@@ -2,7 +2,6 @@ namespace RenvaTor.Runtime.Core;
 
 using System.Collections.Immutable;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 
@@ -48,7 +47,7 @@ internal sealed partial class NativePhysicalWorld
     private long revision;
     private long savedRevision;
     private long lastTick;
-    private NativeOccupancyChanges occupancyChanges = new(0, 0, 0);
+    private NativeOccupancyChanges occupancyChanges = new(0, ImmutableHashSet<Guid>.Empty);
     /// <summary>
     /// Set together with each revision bump so the next save cycle picks up the change.
     /// </summary>

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RenvaTor.Runtime.Configuration;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 

@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility.Persistence;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 using System.Collections.Immutable;

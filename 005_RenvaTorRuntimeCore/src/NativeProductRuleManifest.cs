@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core;
 

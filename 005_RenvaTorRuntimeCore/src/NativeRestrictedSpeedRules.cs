@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Contracts.Journal;
 
 namespace RenvaTor.Runtime.Core;
 

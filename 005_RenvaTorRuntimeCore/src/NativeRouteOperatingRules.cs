@@ -7,14 +7,9 @@ using System.Threading.Channels;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Documents;
-using static RenvaTor.Runtime.Core.ServerFoundationConstants;
 using RenvaTor.Runtime.Core.Authentication;
 using RenvaTor.Runtime.Core.Organizations;
 using RenvaTor.Runtime.Core.Realtime;
-using RenvaTor.Runtime.Core.Simulation;
-using RenvaTor.Runtime.Core.Storage;
-using RenvaTor.Runtime.Persistence;
 
 namespace RenvaTor.Runtime.Core;
 

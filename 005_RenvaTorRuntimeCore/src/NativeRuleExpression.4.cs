@@ -50,13 +50,13 @@ internal sealed partial class NativeRuleExpression
                 // return null.
                 if (name is "NOW" or "MODEL_TIME" or "MODEL_DAY" or "BETWEEN_DATES" or "BETWEEN_TIMES"
                     or "ROLLINGWINDOW" or "ACCUMULATORDELTA" or "ACCUMULATORPERCENTILE"
-                    && yhv.OperatingTimeUtc is null)
+                    && context.OperatingTimeUtc is null)
                     Missing();
                 // Functions backed by a root collection require that root to exist and to be a
                 // list before any evaluation runs.
                 if (FunctionCollection(name) is { } rootKeyName)
                 {
-                    if (!yhv.Roots.Fields.TryGetValue(rootKeyName, out var values)) Missing();
+                    if (!context.Roots.Fields.TryGetValue(rootKeyName, out var values)) Missing();
                     else if (values.Kind != NativeRuleExpressionValueKind.List) TypeError();
                 }
             }
@@ -94,7 +94,7 @@ internal sealed partial class NativeRuleExpression
                     ValidateDependencies(child, deferred, childExpected, closedPredicate);
             // Checked after the arguments so that argument errors are reported first.
             if (node.Kind == "function" && node.Text.ToUpperInvariant() == "SIGNAL_TO_STEP" &&
-                (!yhv.SignalSpeedTableId.HasValue || string.IsNullOrEmpty(yhv.SignalSpeedColumn))) Missing();
+                (!context.SignalSpeedTableId.HasValue || string.IsNullOrEmpty(context.SignalSpeedColumn))) Missing();
         }
 
         private void ValidateHistoryFunctionArguments(Node node, HashSet<string> deferred, bool closedPredicate)
@@ -164,7 +164,7 @@ internal sealed partial class NativeRuleExpression
             // Locals are looked up before roots, so a collection parameter hides a root of the
             // same name.
             if (!locals.TryGetValue(parts[0], out var value) &&
-                !yhv.Roots.Fields.TryGetValue(parts[0], out value))
+                !context.Roots.Fields.TryGetValue(parts[0], out value))
                 return Unavailable(path, record);
             // Tries the longest dotted remainder as one field name before descending a single
             // segment. So a record holding the field "a.b" resolves "x.a.b" directly rather than
@@ -229,9 +229,9 @@ internal sealed partial class NativeRuleExpression
         private NativeRuleExpressionValue EvalLogic(Node node)
         {
             var left = Bool(Eval(node.Children[0]));
-            // Short-circuit is skipped when yhx is set, so the right operand is always evaluated
+            // Short-circuit is skipped when strict is set, so the right operand is always evaluated
             // and type-checked. For example, "false AND x" still reports a type error in x.
-            if (!yhx && (node.Text == "AND" ? !left : left))
+            if (!strict && (node.Text == "AND" ? !left : left))
                 return NativeRuleExpressionValue.Boolean(left);
             var right = Bool(Eval(node.Children[1]));
             // Non-short-circuit & and | are used because both sides have already been evaluated.
@@ -261,9 +261,9 @@ internal sealed partial class NativeRuleExpression
 
         private bool Bool(NativeRuleExpressionValue value)
         {
-            // When yhx is set, only real booleans are accepted. Otherwise there is truthiness: a
+            // When strict is set, only real booleans are accepted. Otherwise there is truthiness: a
             // non-zero number, a non-empty string, and any list, record or DateTime are true.
-            if (yhx && value.Kind != NativeRuleExpressionValueKind.Boolean) TypeError();
+            if (strict && value.Kind != NativeRuleExpressionValueKind.Boolean) TypeError();
             return value.Kind switch
             {
                 NativeRuleExpressionValueKind.Boolean => value.BooleanValue,
@@ -277,7 +277,7 @@ internal sealed partial class NativeRuleExpression
         private decimal Number(NativeRuleExpressionValue value, bool function = false)
         {
             if (value.Kind == NativeRuleExpressionValueKind.Number) return value.NumberValue;
-            if (yhx) TypeError();
+            if (strict) TypeError();
             // Booleans count as 1 or 0 in arithmetic, but function arguments do not get this:
             // ABS(true) reads as 0, not 1.
             if (!function && value.Kind == NativeRuleExpressionValueKind.Boolean)
@@ -310,7 +310,7 @@ internal sealed partial class NativeRuleExpression
                 comparison = left.DateTimeValue.CompareTo(right.DateTimeValue);
             else if (left.Kind == NativeRuleExpressionValueKind.Boolean && right.Kind == NativeRuleExpressionValueKind.Boolean)
             {
-                if (yhx && operation != "==" && operation != "!=") TypeError();
+                if (strict && operation != "==" && operation != "!=") TypeError();
                 comparison = left.BooleanValue.CompareTo(right.BooleanValue);
             }
             else
@@ -335,7 +335,7 @@ internal sealed partial class NativeRuleExpression
             NativeRuleExpressionValueKind.Number => value.NumberValue.ToString(CultureInfo.InvariantCulture),
             NativeRuleExpressionValueKind.Boolean => value.BooleanValue.ToString(),
             NativeRuleExpressionValueKind.DateTime => value.DateTimeValue.ToString("O", CultureInfo.InvariantCulture),
-            _ => yhz(),
+            _ => TypeErrorText(),
         };
 
         private NativeRuleExpressionValue Membership(Node node)
@@ -352,7 +352,7 @@ internal sealed partial class NativeRuleExpression
                 {
                     var right = ScalarText(item);
                     Charge((left?.Length ?? 0) + (right?.Length ?? 0) + 1);
-                    if (yhx && item.Kind != scalar.Kind && item.Kind != NativeRuleExpressionValueKind.Null && scalar.Kind != NativeRuleExpressionValueKind.Null)
+                    if (strict && item.Kind != scalar.Kind && item.Kind != NativeRuleExpressionValueKind.Null && scalar.Kind != NativeRuleExpressionValueKind.Null)
                         TypeError();
                     // Items are matched by their text form with an ordinal comparison. The number
                     // 1 and the string "1" therefore match, and null only matches null.
@@ -370,7 +370,7 @@ internal sealed partial class NativeRuleExpression
                 // here, unlike list membership.
                 return NativeRuleExpressionValue.Boolean(list.StringValue.Contains(scalar.StringValue, StringComparison.OrdinalIgnoreCase));
             }
-            if (yhx) TypeError();
+            if (strict) TypeError();
             return NativeRuleExpressionValue.Boolean(false);
         }
 
@@ -392,10 +392,10 @@ internal sealed partial class NativeRuleExpression
             }
             var parameter = node.Text.Split(':')[1];
 
-            // The member plan path is tried only when yhx is set, the list is non-empty, no
+            // The member plan path is tried only when strict is set, the list is non-empty, no
             // parameter is already bound, and the source is a bare root name. With any nested
             // parameter bound, the general loop below is used.
-            if (yhx && !values.Items.IsEmpty && locals.Count == 0 &&
+            if (strict && !values.Items.IsEmpty && locals.Count == 0 &&
                 node.Children[0].Kind == "property" &&
                 !node.Children[0].Text.Contains('.') &&
                 TryMemberPlan(node, parameter, out var wholeRoot))
@@ -408,10 +408,10 @@ internal sealed partial class NativeRuleExpression
             bool any = false, all = true;
             try
             {
-                // An empty list never runs the predicate. When yhx is set, the predicate is still
+                // An empty list never runs the predicate. When strict is set, the predicate is still
                 // type-checked as a closed predicate with the parameter deferred, so type errors
                 // surface even with no items.
-                if (yhx && values.Items.IsEmpty)
+                if (strict && values.Items.IsEmpty)
                     ValidateDependencies(
                         node.Children[1],
                         new HashSet<string>(StringComparer.OrdinalIgnoreCase) { parameter },
@@ -421,10 +421,10 @@ internal sealed partial class NativeRuleExpression
                 {
                     Charge(1);
                     locals[parameter] = item;
-                    // When yhx is set, each item is revalidated with the parameter now bound in
+                    // When strict is set, each item is revalidated with the parameter now bound in
                     // locals. Its real field kinds are then checked, and the loop does not stop
                     // early, so every item is checked.
-                    if (yhx)
+                    if (strict)
                         ValidateDependencies(
                             node.Children[1],
                             new HashSet<string>(StringComparer.OrdinalIgnoreCase),
@@ -433,10 +433,10 @@ internal sealed partial class NativeRuleExpression
                     var matches = Bool(Eval(node.Children[1]));
                     any |= matches;
                     all &= matches;
-                    // Short-circuit only applies when yhx is off. ALL stops on the first false
+                    // Short-circuit only applies when strict is off. ALL stops on the first false
                     // item. ANY and NONE stop on the first true item, since NONE is the negation
                     // of ANY.
-                    if (!yhx && (operation == "ALL" ? !all : any)) break;
+                    if (!strict && (operation == "ALL" ? !all : any)) break;
                 }
             }
             finally
@@ -457,17 +457,17 @@ internal sealed partial class NativeRuleExpression
             Charge(name.Length + arguments.Length + 1 + arguments.Sum(arg =>
                 arg.Kind == NativeRuleExpressionValueKind.String ? arg.StringValue.Length : 0));
             name = name.ToUpperInvariant();
-            // Identifier arguments must be strings when yhx is set. A numeric id such as 5 is
+            // Identifier arguments must be strings when strict is set. A numeric id such as 5 is
             // rejected rather than matched against "5".
-            if (yhx &&
+            if (strict &&
                 name is "COUNT_IN_BLOCK" or "BLOCK_BY_ID" or "ROUTE_BY_ID" or "SIGNAL_BY_ID" or "SWITCH_BY_ID"
                     or "TURNOUT_BY_ID" or "SIGNAL_ASPECT" or "COUNTER_BY_ID" or "PUSHBUTTON_BY_ID"
                     or "SWITCH_ON" or "SIGNAL_IS" or "PUSHBUTTON_PRESSED" or "VIRTUAL_CONTACT_ON"
                     or "TURNOUT_SET_IS_SET" or "COUNTER" or "COUNTER_ON"
                 && arguments[0].Kind != NativeRuleExpressionValueKind.String)
                 TypeError();
-            if (yhx && name == "SIGNAL_IS" && arguments[1].Kind != NativeRuleExpressionValueKind.String) TypeError();
-            if (yhx && IsBlockFactFunction(name) &&
+            if (strict && name == "SIGNAL_IS" && arguments[1].Kind != NativeRuleExpressionValueKind.String) TypeError();
+            if (strict && IsBlockFactFunction(name) &&
                 arguments.Any(arg => arg.Kind != NativeRuleExpressionValueKind.String))
                 TypeError();
             return name switch
@@ -479,7 +479,7 @@ internal sealed partial class NativeRuleExpression
                 "MAX" => NativeRuleExpressionValue.Number(Math.Max(Number(arguments[0], function: true), Number(arguments[1], function: true))),
                 "CLAMP" => NativeRuleExpressionValue.Number(Math.Clamp(Number(arguments[0], function: true), Number(arguments[1], function: true), Number(arguments[2], function: true))),
                 "MOST_RESTRICTIVE_SPEED" => NativeRuleExpressionValue.Number(arguments.Min(arg => Number(arg, function: true))),
-                "ANY_TRUE" => NativeRuleExpressionValue.Boolean(arguments.Aggregate(false, (acc, arg) => acc | (yhx ? Bool(arg) : arg.Kind == NativeRuleExpressionValueKind.Boolean ? arg.BooleanValue : arg.Kind == NativeRuleExpressionValueKind.String && bool.TryParse(arg.StringValue, out var parsed) && parsed))),
+                "ANY_TRUE" => NativeRuleExpressionValue.Boolean(arguments.Aggregate(false, (acc, arg) => acc | (strict ? Bool(arg) : arg.Kind == NativeRuleExpressionValueKind.Boolean ? arg.BooleanValue : arg.Kind == NativeRuleExpressionValueKind.String && bool.TryParse(arg.StringValue, out var parsed) && parsed))),
                 "NOW" => Clock() is { } now ? NativeRuleExpressionValue.DateTime(now) : NativeRuleExpressionValue.Null,
                 "MODEL_TIME" => Clock() is { } time ? NativeRuleExpressionValue.Number(time.UtcDateTime.Hour * 60 + time.UtcDateTime.Minute) : NativeRuleExpressionValue.Null,
                 "MODEL_DAY" => Clock() is { } day ? NativeRuleExpressionValue.Number((int)(day.UtcDateTime.DayOfWeek == DayOfWeek.Sunday ? (DayOfWeek)7 : day.UtcDateTime.DayOfWeek)) : NativeRuleExpressionValue.Null,

@@ -57,7 +57,7 @@ internal sealed partial class NativeRuleExpression
         private NativeRuleExpressionValue? CollectionInput(string name)
         {
             Charge(1);
-            if (!yhv.Roots.Fields.TryGetValue(name, out var value))
+            if (!context.Roots.Fields.TryGetValue(name, out var value))
             {
                 // The failed read is recorded before Missing is raised, so the trace shows which
                 // input was absent.
@@ -120,9 +120,9 @@ internal sealed partial class NativeRuleExpression
 
         private bool SameText(NativeRuleExpressionValue left, NativeRuleExpressionValue right)
         {
-            // A non-string operand records a type error when yhx is set, but the comparison still
+            // A non-string operand records a type error when strict is set, but the comparison still
             // runs on the scalar text.
-            if (yhx
+            if (strict
                 && (left.Kind != NativeRuleExpressionValueKind.String
                     || right.Kind != NativeRuleExpressionValueKind.String))
                 TypeError();
@@ -175,9 +175,9 @@ internal sealed partial class NativeRuleExpression
             IndexedLookupMatch indexed;
             if (TryIndexedLookup(values, id, false, out indexed))
             {
-                // For general collections, ambiguity is an error only when yhx is set.
+                // For general collections, ambiguity is an error only when strict is set.
                 // SignalLookup always fails on ambiguity.
-                if (indexed.Ambiguous && yhx)
+                if (indexed.Ambiguous && strict)
                     Fail(NativeRuleExpressionStatus.Error, "rule_expression_identity_ambiguous");
                 Record(collection, target, indexed.Row.Kind != NativeRuleExpressionValueKind.Null, indexed.Row, null);
                 return indexed.Row;
@@ -196,14 +196,14 @@ internal sealed partial class NativeRuleExpression
                     | (hasElementId && elementId.Kind != NativeRuleExpressionValueKind.Null && SameText(elementId, id));
                 if (matches)
                 {
-                    // With yhx set, the scan keeps going after the first hit so that a second hit
+                    // With strict set, the scan keeps going after the first hit so that a second hit
                     // can be reported as ambiguous. The first matching row is kept either way.
-                    if (result.Kind != NativeRuleExpressionValueKind.Null && yhx)
+                    if (result.Kind != NativeRuleExpressionValueKind.Null && strict)
                         Fail(NativeRuleExpressionStatus.Error, "rule_expression_identity_ambiguous");
                     else result = row;
-                    // Without yhx, the first match ends the scan, and later duplicates are never
+                    // Without strict, the first match ends the scan, and later duplicates are never
                     // seen.
-                    if (!yhx) break;
+                    if (!strict) break;
                 }
             }
             Record(collection, target, result.Kind != NativeRuleExpressionValueKind.Null, result, null);
@@ -382,7 +382,7 @@ internal sealed partial class NativeRuleExpression
             Charge(1);
             // The builder is passed as a callback, so BuildLookupIndex runs, and charges its cost,
             // only when LookupIndex invokes it.
-            var index = yhw.LookupIndex(values, signalAliases,
+            var index = budget.LookupIndex(values, signalAliases,
                 () => BuildLookupIndex(values, signalAliases));
             // No index means the caller must scan the rows itself. This returns false rather than
             // a miss.
@@ -659,7 +659,7 @@ internal sealed partial class NativeRuleExpression
 
         private DateTimeOffset? Clock()
         {
-            if (yhv.OperatingTimeUtc is not { } time)
+            if (context.OperatingTimeUtc is not { } time)
             {
                 // A missing operating time is recorded and reported as Missing, so every date or
                 // time test becomes unknown.

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core;
 
@@ -25,7 +24,7 @@ internal sealed partial class NativeRuleExpression
         /// TypeError is expected to stop the evaluation, so the null return is never used as a real
         /// value.
         /// </summary>
-        private string Missing()
+        private string TypeErrorText()
         {
             TypeError();
             return null!;
@@ -42,16 +41,16 @@ internal sealed partial class NativeRuleExpression
             // The charge grows with the length of the key, plus one so that an empty key still
             // costs work.
             Charge(key.Length + 1);
-            var column = yhv.SignalSpeedColumn;
+            var column = context.SignalSpeedColumn;
             // With no configured speed table or column, the miss is still recorded together with
             // the table digest before failing.
-            if (!yhv.SignalSpeedTableId.HasValue || string.IsNullOrEmpty(column))
+            if (!context.SignalSpeedTableId.HasValue || string.IsNullOrEmpty(column))
             {
                 Record("signal_to_step", key, false, null, TableDigest());
                 return Missing();
             }
 
-            return LookupCell("signal_to_step", yhv.SignalSpeedTableId.Value, key, column, true);
+            return LookupCell("signal_to_step", context.SignalSpeedTableId.Value, key, column, true);
         }
 
         private NativeRuleExpressionValue LookupCell(
@@ -65,7 +64,7 @@ internal sealed partial class NativeRuleExpression
             // format.
             var qualified = tableId.ToString("D") + "/" + rowKey + "/" + column;
             var digest = TableDigest();
-            if (!yhv.Tables.TryLookup(tableId, rowKey, column, out var value))
+            if (!context.Tables.TryLookup(tableId, rowKey, column, out var value))
             {
                 Record(property, qualified, false, null, digest);
                 return Missing();
@@ -91,8 +90,8 @@ internal sealed partial class NativeRuleExpression
 
         private string? TableDigest()
         {
-            return yhv.Tables.SourcePresent
-                ? yhv.Tables.SourceSha256
+            return context.Tables.SourcePresent
+                ? context.Tables.SourceSha256
                 : null;
         }
 
@@ -120,9 +119,9 @@ internal sealed partial class NativeRuleExpression
                 }
                 if (protects)
                 {
-                    // When yhx is set, every signal is scanned and a second match fails as
+                    // When strict is set, every signal is scanned and a second match fails as
                     // ambiguous. Otherwise the first match wins and the loop stops.
-                    if (result.Kind != NativeRuleExpressionValueKind.Null && yhx)
+                    if (result.Kind != NativeRuleExpressionValueKind.Null && strict)
                     {
                         Fail(NativeRuleExpressionStatus.Error, "rule_expression_identity_ambiguous");
                     }
@@ -131,7 +130,7 @@ internal sealed partial class NativeRuleExpression
                         result = signal;
                     }
 
-                    if (!yhx)
+                    if (!strict)
                     {
                         break;
                     }
@@ -144,7 +143,7 @@ internal sealed partial class NativeRuleExpression
         private bool TryMemberPlan(Node collection, string iterator, out MemberSyntaxNode? syntax)
         {
             Charge(1);
-            syntax = yhw.MemberSyntax(collection, () => new MemberSyntaxPlan(
+            syntax = budget.MemberSyntax(collection, () => new MemberSyntaxPlan(
                 PrepareMember(collection.Children[1], iterator, Charge)), Charge).Root;
             return syntax is not null;
         }
@@ -155,7 +154,7 @@ internal sealed partial class NativeRuleExpression
             if (syntax.Operation == MemberOperation.Property)
             {
                 Charge(syntax.Field.Length + 1);
-                var column = yhw.MemberColumn(source, syntax.Field, () => ProjectMember(source, syntax.Field));
+                var column = budget.MemberColumn(source, syntax.Field, () => ProjectMember(source, syntax.Field));
                 return new BoundMember(
                     syntax.Operation,
                     syntax.Path,
@@ -170,9 +169,9 @@ internal sealed partial class NativeRuleExpression
             {
                 var property = BindMember(syntax.Left!, source);
                 Charge(1);
-                // The string index for a column is cached by yhw, so repeated equality tests on
+                // The string index for a column is cached by budget, so repeated equality tests on
                 // the same property build it only once.
-                var index = yhw.MemberStrings(property.Column!, () => IndexMemberStrings(property.Column!));
+                var index = budget.MemberStrings(property.Column!, () => IndexMemberStrings(property.Column!));
                 Charge(2 * syntax.Literal!.StringValue.Length + 1);
                 // A literal that appears in no row gives an empty bitmap.
                 var rows = index.Rows.GetValueOrDefault(syntax.Literal.StringValue, ImmutableArray<ulong>.Empty);
@@ -370,7 +369,7 @@ internal sealed partial class NativeRuleExpression
                 collection.GetHashCode(StringComparison.Ordinal),
                 sourcePath.GetHashCode(StringComparison.Ordinal),
                 syntax.IdentityHash);
-            var witness = yhw.MemberWitness(
+            var witness = budget.MemberWitness(
                 source,
                 identity,
                 existing => SameMemberText(collection, existing.Collection)

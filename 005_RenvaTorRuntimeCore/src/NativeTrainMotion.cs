@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RenvaTor.Runtime.Compatibility;
 using static System.StringComparer;
 
 namespace RenvaTor.Runtime.Core;

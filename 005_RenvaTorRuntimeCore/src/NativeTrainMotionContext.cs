@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Runtime.Compatibility.Live;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using RenvaTor.Runtime.Core.Organizations;
-using RenvaTor.Runtime.Core.Rules;
 
 namespace RenvaTor.Runtime.Core;
 

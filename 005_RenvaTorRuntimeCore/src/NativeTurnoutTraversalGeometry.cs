@@ -1,4 +1,5 @@
 using System.Text.Json;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

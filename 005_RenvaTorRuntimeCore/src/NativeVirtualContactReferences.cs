@@ -3,7 +3,6 @@ namespace RenvaTor.Runtime.Core;
 using System.Collections.Immutable;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using RenvaTor.Compatibility;
 
 /// <summary>The references every behavior tree of a layout makes to the marker named directly as its contact test.</summary>
 /// <remarks>

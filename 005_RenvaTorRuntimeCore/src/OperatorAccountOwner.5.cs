@@ -1,6 +1,5 @@
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Authentication.Cloud;
-using RenvaTor.Runtime.Core.PackageResolution;
 using System.Collections.Immutable;
 using System.Text.Json;
 

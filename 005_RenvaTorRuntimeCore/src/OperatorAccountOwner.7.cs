@@ -1,4 +1,3 @@
-using RenvaTor.Device;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Authentication.Cloud;
 

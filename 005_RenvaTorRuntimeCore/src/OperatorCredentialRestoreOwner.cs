@@ -157,7 +157,7 @@ internal sealed class OperatorCredentialRestoreOwner : IDisposable, IAsyncDispos
             admitted.Completed = true; admitted.Grant = grant;
             // Signing in clears organisation, layout and mount and marks scope unobserved, so
             // those must be chosen again after restore.
-            return WorkspaceChangeOutcome.Accepted(before with { Authentication = WorkspaceAuthenticationState.Signed,
+            return WorkspaceChangeOutcome.Accepted(before with { Authentication = WorkspaceAuthenticationState.SignedIn,
                 UserId = active.UserId, OrganizationId = null, LayoutId = null, MountId = null, ScopeObserved = false });
         }
         // Only an explicit credential rejection forgets the stored credential; other rejections
@@ -202,10 +202,10 @@ internal sealed class OperatorCredentialRestoreOwner : IDisposable, IAsyncDispos
         catch { snapshot = workspace.Capture(); admitted.Reason = "auth_restore_unavailable"; admitted.Completed = false; }
         lock (gate)
         {
-            var stopped = stopping || snapshot.Phase == WorkspacePhase.Stopped;
+            var stopped = stopping || snapshot.Phase == WorkspacePhase.Stopping;
             // A restore counts only if it finished its own path, no stop began, and the workspace
             // did not end refused.
-            var completed = admitted.Completed && !stopped && snapshot.Phase != WorkspacePhase.Refused;
+            var completed = admitted.Completed && !stopped && snapshot.Phase != WorkspacePhase.Unavailable;
             admitted.Result.TrySetResult(new OperatorCredentialRestoreResult(completed, admitted.RemoteLogoutPending,
                 stopped ? "auth_restore_stopped" : admitted.Reason, snapshot, completed ? admitted.Grant : null,
                 admitted.RecoveryGrant));

@@ -4,9 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CompatibilityPackageIdentity = RenvaTor.Compatibility.PackageIdentity;
-using CompatibilityPackageInventoryRecord = RenvaTor.Compatibility.CompatibilityPackageInventoryRecord;
-using CompatibilityPackageStageScan = RenvaTor.Compatibility.CompatibilityPackageStageScan;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using RenvaTor.Runtime.Core;
-using static RenvaTor.Compatibility.CompatibilityTypes;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
-using RenvaTor.Domain.DccEx.LocoNet;
 using NorraTia.Domain.RenvaTor.ConfigJson;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using RenvaTor.Contracts;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,5 +1,4 @@
 using System.Threading.Channels;
-using RenvaTor.Contracts;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Contracts;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using RenvaTor.Contracts;
 
 namespace RenvaTor.Runtime.Core;
 

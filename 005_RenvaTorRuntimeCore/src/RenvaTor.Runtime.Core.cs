@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 namespace RenvaTor.Runtime.Core{internal static class NativeAutomationTreeExecutor{internal const int MaximumDispatchCount=4096;internal const int MaximumTraceNodes=64;internal const string ActionInterrupted="automation_rule_action_interrupted";internal const string RetiredReason="automation_tree_retired";internal const string DispatchLimitReason="automation_tree_dispatch_limit";internal const string ContextLimitReason="rule_expression_context_invalid";internal const string ContinuationRequiredReason="automation_tree_continuation_required";internal const string ClockMissingReason="automation_tree_clock_missing";internal const string DurationInvalidReason="automation_tree_duration_invalid";internal const string DurationOverflowReason="automation_tree_duration_overflow";internal const string EffectDispatcherMissingReason="automation_tree_effect_dispatcher_missing";internal const string LocoFunctionInvalidReason="automation_loco_function_invalid";internal const string LocoFunctionModeInvalidReason="automation_loco_function_mode_invalid";internal const string LocoFunctionDurationInvalidReason="automation_loco_function_duration_invalid";internal const string LocoFunctionDurationMissingReason="automation_loco_function_duration_missing";
 /// <summary>
 /// Entry point for a rule tree. The root scope must be a non-empty Guid because it becomes the

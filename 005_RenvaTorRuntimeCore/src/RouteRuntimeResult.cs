@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 namespace RenvaTor.Runtime.Core;
 
 /// <summary>

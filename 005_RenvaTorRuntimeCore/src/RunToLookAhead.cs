@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

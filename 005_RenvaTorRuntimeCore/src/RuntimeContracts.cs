@@ -2,8 +2,6 @@ using System.Buffers.Binary;
 using System.Collections.Frozen;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using RenvaTor.Protocol;
-using RenvaTor.Protocol.Extensions;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core;

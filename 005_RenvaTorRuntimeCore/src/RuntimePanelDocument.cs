@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using RenvaTor.Application.Abstraction;
 
 namespace RenvaTor.Runtime.Core;
 

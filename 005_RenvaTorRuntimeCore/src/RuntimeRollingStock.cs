@@ -1,4 +1,3 @@
-using NorraTia.Domain.Entities.RenvaTor;
 using NorraTia.Domain.RenvaTor.Coupling;
 using NorraTia.Domain.Enums.RenvaTor;
 using System;

@@ -132,14 +132,14 @@ internal static class RuntimeRosterReader
         return new RuntimeTrainPlacement(head, blocks, footprint);
     }
 
-    private static RenvaTor.Runtime.Contracts.TrainNameOrigin ReadNameOrigin(JsonElement row)
+    private static TrainNameOrigin ReadNameOrigin(JsonElement row)
     {
         var origin = Field(row, "nameOrigin");
         // A missing origin, or any string other than "System" in any case, counts as Operator.
-        if (origin.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined) return RenvaTor.Runtime.Contracts.TrainNameOrigin.Operator;
+        if (origin.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined) return TrainNameOrigin.Operator;
         if (origin.ValueKind != JsonValueKind.String) throw Invalid("consist_name_origin_invalid");
         return string.Equals(origin.GetString(), "System", StringComparison.OrdinalIgnoreCase)
-            ? RenvaTor.Runtime.Contracts.TrainNameOrigin.System : RenvaTor.Runtime.Contracts.TrainNameOrigin.Operator;
+            ? TrainNameOrigin.System : RenvaTor.Runtime.Contracts.TrainNameOrigin.Operator;
     }
 
     private static ImmutableArray<RuntimeCompositionMember> ReadComposition(JsonElement row)

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
-using RenvaTor.Primitives;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
-using RenvaTor.Packaging;
 
 namespace RenvaTor.Runtime.Core;
 

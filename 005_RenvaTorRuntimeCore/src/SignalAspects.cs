@@ -1,7 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
 using System.Collections.Immutable;
-using NativeCore = RenvaTor.Runtime.Native.Core;
 
 /// <summary>A signal aspect reference-data record. The compound model moves shared indication and exit
 /// truth onto <see cref="SignalIndicationDefinition"/> + exit references; the optional fields keep the
@@ -37,7 +36,7 @@ internal sealed record SignalAspectDefinition(
     /// Indication-backed aspects give a limit per train type; legacy records with no Indication
     /// fall back to the single MaxSpeedMph for every type.
     /// </summary>
-    internal int? MaxSpeedMphFor(NativeCore.NativeTrainType type)
+    internal int? MaxSpeedMphFor(NativeTrainType type)
         => Indication is { } indication ? indication.MaxSpeedMph(type) : MaxSpeedMph;
 
     /// <summary>Fabricate a compound aspect from an indication formation + exit; the simple fields are
@@ -62,7 +61,7 @@ internal sealed record SignalAspectDefinition(
         // NativeTrainType.Unknown, so the legacy column holds a type-neutral value. The
         // with-expression then sets the private-init members, which only this record can assign.
         return new SignalAspectDefinition(
-            code, name, indication.MaxSpeedMph(NativeCore.NativeTrainType.Unknown),
+            code, name, indication.MaxSpeedMph(NativeTrainType.Unknown),
             ruleNumber, restrictiveness) with
         {
             Indication = indication,

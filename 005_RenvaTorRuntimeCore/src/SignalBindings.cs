@@ -1,9 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Text.Json;
-using RenvaTor.Simulation;
-using RenvaTor.Core;
-using RenvaTor.Runtime.Mechanisms;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Linq;
-using RenvaTor.Runtime.Core.Automation;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core;

@@ -3,20 +3,6 @@ using System.Threading;
 
 namespace RenvaTor.Runtime.Core;
 
-internal enum SimulationSchedulerFault
-{
-    None = 0,
-    TimingFailure = 1,
-    LoopFailure = 2
-}
-
-internal enum SimulationExecutionScope
-{
-    Autonomous = 0,
-    OperatorImmediate = 1,
-    DependentCatchUp = 2
-}
-
 internal sealed record SimulationTickContext(
     long FrameSequence,
     long? TickSequence,

@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
-using RenvaTor.Compatibility;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Core;

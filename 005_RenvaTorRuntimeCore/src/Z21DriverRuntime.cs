@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using RenvaTor.Runtime.Core.HardwareLearn;
 using RenvaTor.Runtime.Contracts;
 using System.Runtime.InteropServices;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -36,6 +36,15 @@ public static class CloudDesktopOpsValidation
 			value.All(static character => character is >= '0' and <= '9' or >= 'a' and <= 'f');
 	}
 
+	public static bool Valid(CloudMelrarenStartRequest? request)
+	{
+		// A layout start names the layout (and optionally one block and owned sensor); a rulebook
+		// start names only the rulebook.
+		return request is not null && (request.LayoutId is { } layoutId
+			? layoutId != Guid.Empty && request.BlockCellId != Guid.Empty && request.OwnedSensorIndex is null or >= 0
+			: request.RulebookId != Guid.Empty && request.BlockCellId is null && request.OwnedSensorIndex is null);
+	}
+
 	public static bool Valid(CloudMelrarenTurnRequest? request)
 	{
 		var valid = request is not null &&

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using Makaretu.Dns;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core.HardwareDetection
 {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 #pragma warning disable CA1416

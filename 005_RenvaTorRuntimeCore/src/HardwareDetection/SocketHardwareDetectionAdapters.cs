@@ -48,6 +48,19 @@ public sealed class SerialPortHardwareDetectionSerial : IHardwareDetectionSerial
         public ValueTask DisposeAsync() { try { port.BaseStream.Dispose(); } catch { } try { port.Dispose(); } catch { } return ValueTask.CompletedTask; }
         private static bool Transient(Exception error) => error is IOException or ObjectDisposedException or InvalidOperationException or UnauthorizedAccessException or TimeoutException;
     }
+
+    /// <summary>
+    /// Opens the port 8N1 without handshake; a short read timeout makes a silent port read as zero
+    /// bytes rather than blocking the probe.
+    /// </summary>
+    public Task<IHardwareDetectionSerialPort> OpenAsync(string port, int baud, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var serial = new SerialPort(port, baud, Parity.None, 8, StopBits.One) { Handshake = Handshake.None, ReadTimeout = 100, WriteTimeout = 1000 };
+        try { serial.Open(); }
+        catch { serial.Dispose(); throw; }
+        return Task.FromResult<IHardwareDetectionSerialPort>(new Channel(serial));
+    }
 }
 
 /// <summary>UDP/TCP/multicast detection boundary. Timeout and cancellation return inconclusive results.</summary>

@@ -122,7 +122,7 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
                     : connectionFilter.Length == requestedIds.Count && requestedIds.All(connectionFilter.Contains);
                 var sameKinds = kindFilter.Length == kinds.Count && kinds.All(kindFilter.Contains);
                 return mode == request.Mode && durationSeconds == request.DurationSeconds && sameConnections && sameKinds
-                    ? new HardwareLearnResult(true, true, Capture())
+                    ? new HardwareLearnResult(true, true, Capture(), null)
                     : new HardwareLearnResult(true, false, Capture(), "learn_session_conflict");
             }
         }
@@ -225,7 +225,7 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
             activitySequence = 0;
             trace?.Invoke(
                 $"hardware-learn start session={sessionId:D} mode={mode} duration={durationSeconds}s connections={connectionFilter.Length}");
-            return new HardwareLearnResult(true, true, Capture());
+            return new HardwareLearnResult(true, true, Capture(), null);
         }
     }
 
@@ -251,7 +251,7 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
             }
 
             Finish("operator_stopped");
-            return new HardwareLearnResult(true, true, Capture());
+            return new HardwareLearnResult(true, true, Capture(), null);
         }
     }
 
@@ -268,12 +268,12 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
             ExpireIfNeeded();
             if (active && sessionId == expectedSessionId)
             {
-                return new HardwareLearnResult(true, false, Capture());
+                return new HardwareLearnResult(true, false, Capture(), null);
             }
 
             if (completedSnapshots.TryGetValue(expectedSessionId, out var snapshot))
             {
-                return new HardwareLearnResult(true, false, snapshot);
+                return new HardwareLearnResult(true, false, snapshot, null);
             }
 
             return Refuse(completedSessions.Contains(expectedSessionId)
@@ -430,6 +430,46 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
         }
     }
 
+    /// <summary>
+    /// Ends an open session whose admitted connection has since left the admission facts
+    /// (removed) or no longer qualifies (lost), or that an operating session has overtaken.
+    /// The admission is read before the gate is taken, since it consults the live registry.
+    /// </summary>
+    private void ReconcileTenure()
+    {
+        var current = admission();
+        lock (gate)
+        {
+            if (!active)
+            {
+                return;
+            }
+
+            if (current.OperatingSessionActive)
+            {
+                Finish("operating_session_active");
+                return;
+            }
+
+            var passive = mode == "passive";
+            foreach (var connectionId in admitted.Keys)
+            {
+                var row = current.Connections.IsDefault ? null : current.Connections.FirstOrDefault(row => row.ConnectionId == connectionId);
+                if (row is null)
+                {
+                    Finish("connection_removed");
+                    return;
+                }
+
+                if (!HardwareLearnAdmission.Admissible(row, passive))
+                {
+                    Finish("connection_lost");
+                    return;
+                }
+            }
+        }
+    }
+
     private void ExpireIfNeeded()
     {
         if (!active)
@@ -523,6 +563,13 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
 
     private HardwareLearnSessionSnapshot Capture()
     {
+        var lines = new HardwareLearnActivityLine[activity.Count];
+        var index = 0;
+        foreach (var line in activity)
+        {
+            lines[index++] = line;
+        }
+
         var snapshot = new HardwareLearnSessionSnapshot(
             active,
             sessionId == Guid.Empty ? null : sessionId,
@@ -547,15 +594,8 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
                 : (int)Math.Clamp(clock.GetElapsedTime(startedTimestamp).TotalSeconds, 0, durationSeconds),
             EventCount = eventCount,
             ActivitySequence = activitySequence,
+            Activity = ImmutableCollectionsMarshal.AsImmutableArray(lines),
         };
-        var lines = new HardwareLearnActivityLine[activity.Count];
-        var index = 0;
-        foreach (var line in activity)
-        {
-            lines[index++] = line;
-        }
-
-        snapshot.Activity = ImmutableCollectionsMarshal.AsImmutableArray(lines);
         return snapshot;
     }
 

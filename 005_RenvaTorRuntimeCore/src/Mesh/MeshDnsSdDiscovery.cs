@@ -144,7 +144,7 @@ internal sealed class MeshDnsSdDiscovery : IAsyncDisposable
             if (transport.KnowsEndpoint(peer.Endpoint)) continue; // configured or seen before
             // Only accepted endpoints count toward Added; a rejection is left for the next pass to
             // offer again.
-            if (!transport.AddEndpoint(peer.Endpoint, "discovered").Accepted) continue;
+            if (!transport.AddEndpoint(peer.Endpoint, "discovered", pin: null).Accepted) continue;
             Interlocked.Increment(ref added);
             RuntimeTrace.Write($"mesh discovery: found {peer.NodeId:D} at {peer.Endpoint.Key}");
         }

@@ -255,6 +255,81 @@ internal sealed partial class MeshIdentityCustody : IDisposable
         }
     }
 
+    /// <summary>
+    /// Opens the stored identity with the root key. Anything that does not open cleanly (too
+    /// large, wrong magic, a failed tag, another node's id, unreadable JSON or key material)
+    /// gives null, and the caller moves the file aside.
+    /// </summary>
+    private static MeshIdentityCustody? TryRead(string file, Guid nodeId, byte[] key)
+    {
+        byte[]? plain = null;
+        try
+        {
+            byte[] envelope;
+            using (var input = File.OpenRead(file))
+            {
+                if (input.Length > MaximumFileBytes)
+                {
+                    return null;
+                }
+                envelope = new byte[input.Length];
+                input.ReadExactly(envelope);
+            }
+            int tag = AesGcm.TagByteSizes.MaxSize;
+            if (envelope.Length < Magic.Length + 12 + tag || !envelope.AsSpan(0, Magic.Length).SequenceEqual(Magic))
+            {
+                return null;
+            }
+            int length = envelope.Length - Magic.Length - 12 - tag;
+            plain = new byte[length];
+            using (AesGcm gcm = new(key, tag))
+            {
+                gcm.Decrypt(
+                    envelope.AsSpan(Magic.Length, 12),
+                    envelope.AsSpan(Magic.Length + 12, length),
+                    envelope.AsSpan(Magic.Length + 12 + length, tag),
+                    plain,
+                    AssociatedData(nodeId));
+            }
+            StoredIdentity? stored = JsonSerializer.Deserialize<StoredIdentity>(plain, Json);
+            if (stored is null || stored.NodeId != nodeId)
+            {
+                return null;
+            }
+            byte[] pkcs8 = Convert.FromBase64String(stored.Key);
+            try
+            {
+                MeshNodeCredentials credentials = MeshNodeCredentials.Restore(
+                    nodeId, pkcs8, Convert.FromBase64String(stored.Certificate));
+                MeshTrustStore trust = new(
+                    (stored.Trusted.IsDefault ? [] : stored.Trusted).Select(peer => Convert.FromBase64String(peer.Certificate) is var der
+                        ? new MeshTrustRecord(peer.NodeId, peer.NodeName, der, MeshCertificates.Fingerprint(der),
+                        peer.Source, peer.EnrolledAtUtc, peer.OrganizationId, peer.LayoutId) : null!),
+                    (stored.Revoked.IsDefault ? [] : stored.Revoked).Select(revocation => new MeshRevocation(
+                        revocation.NodeId, revocation.Fingerprint, revocation.RevokedAtUtc)));
+                return new MeshIdentityCustody(credentials, trust, "os_key_store", null, file, key);
+            }
+            finally
+            {
+                CryptographicOperations.ZeroMemory(pkcs8);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or CryptographicException or JsonException or FormatException or ArgumentException
+            or InvalidDataException or NotSupportedException)
+        {
+            RuntimeTrace.Write("mesh identity: stored identity unreadable (" + exception.GetType().Name + ")");
+            return null;
+        }
+        finally
+        {
+            if (plain is not null)
+            {
+                CryptographicOperations.ZeroMemory(plain);
+            }
+        }
+    }
+
     public void Dispose()
     {
         lock (saveGate)

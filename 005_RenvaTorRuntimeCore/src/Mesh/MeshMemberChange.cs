@@ -8,6 +8,8 @@ internal enum MeshMemberChange
 {
     Joined,
     Refreshed,
+    /// <summary>A member that had left or been lost is heard again.</summary>
+    Reappeared,
     Rejoined,
     Restarted,
     Stale,

@@ -236,8 +236,8 @@ internal sealed class MeshMembershipNode
         this.store = store ?? throw new ArgumentNullException(nameof(store));
         this.inputs = inputs ?? throw new ArgumentNullException(nameof(inputs));
         members = new MeshMemberTable(local.NodeId, this.timing);
-        heartbeatCadence = new MeshCadence(this.timing.HeartbeatInterval, now);
-        pruneCadence = new MeshCadence(this.timing.PruneInterval, now, immediateFirst: false);
+        heartbeatCadence = new MeshCadence(this.timing.HeartbeatInterval, now, fireAtStart: true);
+        pruneCadence = new MeshCadence(this.timing.PruneInterval, now, fireAtStart: false);
         startedAt = now;
         lastNow = now;
         // The seed is derived from the node id, so a node's gossip order repeats across runs.
@@ -343,21 +343,21 @@ internal sealed class MeshMembershipNode
 
         switch (envelope.Kind)
         {
-            case MeshGossip.Kind:
+            case var caseKind when caseKind == MeshGossip.Kind:
                 if (MeshWire.TryRead<MeshGossip>(envelope, out var gossip, out var reason))
                     ReceiveGossip(envelope.From, gossip!, now);
                 else
                     Refuse(reason!);
                 break;
 
-            case MeshAuthorityMessage.Kind:
+            case var caseKind when caseKind == MeshAuthorityMessage.Kind:
                 if (MeshWire.TryRead<MeshAuthorityMessage>(envelope, out var authority, out reason))
                     ReceiveAuthority(envelope.From, authority!.Claim, now);
                 else
                     Refuse(reason!);
                 break;
 
-            case MeshGoodbye.Kind:
+            case var caseKind when caseKind == MeshGoodbye.Kind:
                 if (MeshWire.TryRead<MeshGoodbye>(envelope, out var goodbye, out reason))
                 {
                     if (members.ObserveGoodbye(envelope.From) == MeshMemberChange.Left)
@@ -367,7 +367,7 @@ internal sealed class MeshMembershipNode
                     Refuse(reason!);
                 break;
 
-            case MeshNoOp.Kind:
+            case var caseKind when caseKind == MeshNoOp.Kind:
                 // Accepted and discarded.
                 break;
         }
@@ -1437,7 +1437,7 @@ internal sealed class MeshMembershipNode
         string? openReason;
         switch (claim.Kind)
         {
-            case MeshTermProbe.ClaimKind:
+            case var caseKind when caseKind == MeshTermProbe.ClaimKind:
                 if (MeshClaims.TryOpen<MeshTermProbe>(claim, from.NodeId, peers, out var probe, out openReason))
                 {
                     if (probe!.CandidateNodeId != from.NodeId)
@@ -1457,7 +1457,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshTermProbeAck.ClaimKind:
+            case var caseKind when caseKind == MeshTermProbeAck.ClaimKind:
                 if (MeshClaims.TryOpen<MeshTermProbeAck>(claim, from.NodeId, peers, out var probeAck, out openReason))
                 {
                     if (acquisition.RecordProbeAck(from.NodeId, probeAck!) is null)
@@ -1466,7 +1466,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshTermClaim.ClaimKind:
+            case var caseKind when caseKind == MeshTermClaim.ClaimKind:
                 if (MeshClaims.TryOpen<MeshTermClaim>(claim, from.NodeId, peers, out var termClaim, out openReason))
                 {
                     SendAuthority(from.NodeId, RespondToClaim(termClaim!, from.NodeId, now));
@@ -1474,7 +1474,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshTermClaimAck.ClaimKind:
+            case var caseKind when caseKind == MeshTermClaimAck.ClaimKind:
                 if (MeshClaims.TryOpen<MeshTermClaimAck>(claim, from.NodeId, peers, out var termAck, out openReason))
                 {
                     var fenced = acquisition.RecordClaimAck(from.NodeId, termAck!);
@@ -1486,7 +1486,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshOperateInstall.ClaimKind:
+            case var caseKind when caseKind == MeshOperateInstall.ClaimKind:
                 if (MeshClaims.TryOpen<MeshOperateInstall>(claim, from.NodeId, peers, out var install, out openReason))
                 {
                     SendAuthority(from.NodeId, OnInstall(install!, from, now));
@@ -1494,7 +1494,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshOperateInstallAck.ClaimKind:
+            case var caseKind when caseKind == MeshOperateInstallAck.ClaimKind:
                 if (MeshClaims.TryOpen<MeshOperateInstallAck>(claim, from.NodeId, peers, out var installAck, out openReason))
                 {
                     sequencer?.OnInstallAck(this, from.NodeId, installAck!, now);
@@ -1502,7 +1502,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshOperateFinalize.ClaimKind:
+            case var caseKind when caseKind == MeshOperateFinalize.ClaimKind:
                 if (MeshClaims.TryOpen<MeshOperateFinalize>(claim, from.NodeId, peers, out var finalize, out openReason))
                 {
                     if (OnFinalize(finalize!.Certificate, from, now) is { } finalizeAck)
@@ -1511,7 +1511,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshOperateFinalizeAck.ClaimKind:
+            case var caseKind when caseKind == MeshOperateFinalizeAck.ClaimKind:
                 if (MeshClaims.TryOpen<MeshOperateFinalizeAck>(claim, from.NodeId, peers, out var finalizeAck2, out openReason))
                 {
                     sequencer?.OnFinalizeAck(from.NodeId, finalizeAck2!);
@@ -1519,7 +1519,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshOperateDeactivate.ClaimKind:
+            case var caseKind when caseKind == MeshOperateDeactivate.ClaimKind:
                 if (MeshClaims.TryOpen<MeshOperateDeactivate>(claim, from.NodeId, peers, out var deactivate, out openReason))
                 {
                     SendAuthority(from.NodeId, OnDeactivate(deactivate!, from.NodeId, now));
@@ -1527,7 +1527,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshOperateDeactivateAck.ClaimKind:
+            case var caseKind when caseKind == MeshOperateDeactivateAck.ClaimKind:
                 if (MeshClaims.TryOpen<MeshOperateDeactivateAck>(claim, from.NodeId, peers, out var deactivateAck, out openReason))
                 {
                     sequencer?.OnDeactivateAck(from.NodeId, deactivateAck!);
@@ -1535,7 +1535,7 @@ internal sealed class MeshMembershipNode
                 }
                 break;
 
-            case MeshTakeoverRecord.ClaimKind:
+            case var caseKind when caseKind == MeshTakeoverRecord.ClaimKind:
                 if (MeshClaims.TryOpen<MeshTakeoverRecord>(claim, from.NodeId, peers, out var notice, out openReason))
                 {
                     OnTakeoverNotice(notice!, from, now);
@@ -2114,8 +2114,8 @@ internal sealed class MeshMembershipNode
             }
 
             var change = members.ObserveHeartbeat(claims!.Node, claims.Beat, now);
-            // Beats the member table ignores or reports as going down are not stored as heard.
-            if (change is MeshMemberChange.Ignored or MeshMemberChange.WentDown)
+            // Beats the member table ignores (this node's own, or stale) are not stored as heard.
+            if (change is MeshMemberChange.Self or MeshMemberChange.Stale)
                 continue;
             if (change == MeshMemberChange.Joined)
                 lastJoinedAt = now;
@@ -2275,7 +2275,7 @@ internal sealed class MeshMembershipNode
             local.NodeId,
             MeshRegistryReport.MachineName(local.NodeName),
             "alive",
-            ReportedVisible: true,
+            IsPrimary: true,
             IsClockMaster: clockMaster == local.NodeId,
             ValidScore(SafeRead(inputs.CpuScore, (double?)null)),
             SafeRead(inputs.HasHardwareIo, false)));
@@ -2286,10 +2286,10 @@ internal sealed class MeshMembershipNode
                 member.Node.NodeId,
                 MeshRegistryReport.MachineName(member.Node.NodeName),
                 member.Liveness,
-                ReportedVisible: false,
+                IsPrimary: false,
                 IsClockMaster: clockMaster == member.Node.NodeId,
                 CpuScore: latest?.Claims.CpuScore,
-                HasHardwareIo: latest?.Claims.HasHardwareIo ?? false));
+                HasHardware: latest?.Claims.HasHardwareIo ?? false));
         }
 
         return new MeshRegistryReport(

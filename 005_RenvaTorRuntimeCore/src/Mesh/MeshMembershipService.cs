@@ -225,9 +225,9 @@ internal sealed class MeshMembershipService : IMeshAuthorityService
         foreach (var authorityEvent in node.TakeEvents())
         {
             RuntimeTrace.Write($"mesh {authorityEvent.Kind}: {authorityEvent.Detail}");
-            // Demotion and session conflict both engage a layout-wide stop, each with its own hold
+            // Demotion (this node displaced) and session conflict both engage a layout-wide stop, each with its own hold
             // reason; other events are only traced.
-            if (authorityEvent.Kind is MeshAuthorityEventKind.Demoted or MeshAuthorityEventKind.SessionConflict
+            if (authorityEvent.Kind is MeshAuthorityEventKind.Displaced or MeshAuthorityEventKind.SessionConflict
                 && inputs.EngageLayoutStop is { } engage)
             {
                 var hold = authorityEvent.Kind is MeshAuthorityEventKind.SessionConflict
@@ -256,7 +256,7 @@ internal sealed class MeshMembershipService : IMeshAuthorityService
         }
 
         // No shape: no report and no bookkeeping.
-        var current = node.RegistryReport(now, ending: false);
+        var current = node.RegistryReport(now, ended: false);
         if (current is null)
         {
             return;
@@ -382,7 +382,7 @@ internal sealed class MeshMembershipService : IMeshAuthorityService
             var leftAt = context.Clock.GetUtcNow();
             if (inputs.ReportMembership is { } send)
             {
-                var ended = node.RegistryReport(leftAt, ending: true);
+                var ended = node.RegistryReport(leftAt, ended: true);
                 if (ended is not null)
                 {
                     // One 5 s budget covers both waiting for the in-flight report and sending the

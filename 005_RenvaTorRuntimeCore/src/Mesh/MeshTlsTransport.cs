@@ -202,7 +202,7 @@ internal sealed partial class MeshTlsTransport : IMeshTransport, IAsyncDisposabl
     private void IssueLeafLocked(DateTimeOffset now)
     {
         var newLeaf = Custody.Credentials.IssueLeaf(now, Options.CertificateLifetime, Options.CertificateBackdate);
-        var context = SslStreamCertificateContext.Create(newLeaf, null, trust: true);
+        var context = SslStreamCertificateContext.Create(newLeaf, null, offline: true);
         // Only the leaf from two rotations back is disposed; the one just superseded may still be
         // in use by handshakes in progress.
         previousLeaf?.Dispose();
@@ -1002,6 +1002,73 @@ internal sealed partial class MeshTlsTransport : IMeshTransport, IAsyncDisposabl
         }
     }
 
+    /// <summary>
+    /// One dial of a configured endpoint: resolve it, then try each address in turn (TCP connect
+    /// bounded by the handshake timeout, then the TLS handshake) until one links or refuses for
+    /// good. Each address's outcome is kept for Status.
+    /// </summary>
+    private async Task<MeshHandshakeResult> DialOnceAsync(EndpointState state, string? pin, CancellationToken token)
+    {
+        var endpoint = state.Endpoint;
+        var outcomes = ImmutableArray.CreateBuilder<MeshDialOutcome>();
+        IPAddress[] addresses;
+        try
+        {
+            addresses = IPAddress.TryParse(endpoint.Host, out var literal)
+                ? [literal]
+                : await Dns.GetHostAddressesAsync(endpoint.Host, token).ConfigureAwait(false);
+        }
+        catch (SocketException)
+        {
+            lock (gate)
+            {
+                state.Addresses = [new MeshDialOutcome(endpoint.Host, "unresolved")];
+            }
+            return MeshHandshakeResult.Failed("mesh_endpoint_unresolved");
+        }
+
+        var result = MeshHandshakeResult.Failed("mesh_endpoint_unreachable");
+        foreach (var address in addresses)
+        {
+            token.ThrowIfCancellationRequested();
+            var tcp = new TcpClient(address.AddressFamily);
+            using (var connect = CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                connect.CancelAfter(Options.HandshakeTimeout);
+                try
+                {
+                    await tcp.ConnectAsync(address, endpoint.Port, connect.Token).ConfigureAwait(false);
+                }
+                catch (Exception failure) when (failure is SocketException
+                    || (failure is OperationCanceledException && !token.IsCancellationRequested))
+                {
+                    tcp.Dispose();
+                    outcomes.Add(new MeshDialOutcome(address.ToString(), "unreachable"));
+                    continue;
+                }
+            }
+
+            string? expected;
+            lock (gate)
+            {
+                expected = state.ExpectedFingerprint;
+            }
+            var credential = pin is null ? null : new MeshDialCredential(pin, expected);
+            result = await OpenAsync(tcp, dialled: true, credential, address + ":" + endpoint.Port.ToString(System.Globalization.CultureInfo.InvariantCulture), state).ConfigureAwait(false);
+            outcomes.Add(new MeshDialOutcome(address.ToString(), result.Linked ? "linked" : result.Reason ?? "failed"));
+            if (result.Linked || result.Terminal || result.Reason == "mesh_link_duplicate")
+            {
+                break;
+            }
+        }
+
+        lock (gate)
+        {
+            state.Addresses = outcomes.ToImmutable();
+        }
+        return result;
+    }
+
     private TimeSpan Backoff(int failures, MeshStaticEndpoint endpoint)
     {
         // The first failure waits exactly ReconnectInitial (steps 0); failures is at least 1 here
@@ -1169,6 +1236,46 @@ internal sealed partial class MeshTlsTransport : IMeshTransport, IAsyncDisposabl
         }
         catch (SocketException)
         {
+        }
+    }
+
+    /// <summary>
+    /// Stops, then waits for the accept, dial and rotation work to wind down, closes every link
+    /// (opening or registered) and releases the certificates. Safe to call more than once.
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        RequestStop();
+        Task[] pending;
+        MeshTlsLink[] open;
+        lock (gate)
+        {
+            pending = [.. loops, .. accepting];
+            open = [.. links.Values, .. opening];
+            links.Clear();
+            opening.Clear();
+        }
+        try
+        {
+            await Task.WhenAll(pending).ConfigureAwait(false);
+        }
+        catch (Exception failure) when (failure is OperationCanceledException or ObjectDisposedException or IOException or SocketException)
+        {
+            // Work ended by the stop is expected to fault or cancel.
+        }
+        foreach (var link in open)
+        {
+            link.Close("mesh_transport_stopping");
+            await link.DisposeAsync().ConfigureAwait(false);
+        }
+        inbound.Writer.TryComplete();
+        lock (gate)
+        {
+            leafContext = null;
+            leaf?.Dispose();
+            leaf = null;
+            previousLeaf?.Dispose();
+            previousLeaf = null;
         }
     }
 

@@ -46,7 +46,7 @@ internal sealed record MeshPlanCandidate(
 {
     internal NodeWorkloadCandidate AsNodeCandidate() => new(
         NodeId,
-        Capability?.Calibrated ?? false,
+        Capability?.CpuScore is not null,
         Capability?.CpuScore ?? 0,
         Capability?.GpuScore ?? 0,
         Capability?.MemoryMb ?? 0,

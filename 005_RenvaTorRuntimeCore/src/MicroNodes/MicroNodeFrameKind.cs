@@ -14,4 +14,5 @@ internal enum MicroNodeFrameKind : byte
     Command = 4,
     Ack = 5,
     Error = 6,
+    Slot = 7,
 }

@@ -1,3 +1,5 @@
+using NorraTia.Domain.Enums.RenvaTor;
+
 namespace RenvaTor.Runtime.Core.MicroNodes;
 
 internal sealed class MicroNodeMqttNamespace

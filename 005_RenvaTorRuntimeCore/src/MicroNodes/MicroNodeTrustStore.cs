@@ -75,6 +75,40 @@ internal sealed partial class MicroNodeTrustStore{internal const string FileName
   lock(gate){var next=new Dictionary<string,MicroNodeTrustRecord>(records,StringComparer.Ordinal);bool changed=false;foreach(var (key,record) in records)if(record.NodeId==nodeId&&record.OrganizationId==organizationId&&record.LayoutId==layoutId&&!record.Revoked&&(fingerprint is null||string.Equals(record.Fingerprint,fingerprint,StringComparison.OrdinalIgnoreCase))){next[key]=record with{Revoked=true};changed=true;}return changed&&Persist(next)&&(records=next)!=null;}
  }
  internal IReadOnlyList<MicroNodeTrustRecord> Records(){lock(gate)return records.Values.OrderBy(record=>record.NodeId,StringComparer.Ordinal).ThenBy(record=>record.Fingerprint,StringComparer.Ordinal).ToArray();}internal static string? FingerprintOfPem(string certificatePem){if(string.IsNullOrWhiteSpace(certificatePem)||certificatePem.Length>16384)return null;try{using var certificate=X509Certificate2.CreateFromPem(certificatePem.AsSpan());return MicroNodeCertificates.Fingerprint(certificate);}catch(CryptographicException){return null;}catch(ArgumentException){return null;}}
+ /// <summary>
+ /// Reads the file Persist writes. A missing file is an empty store; a file that is too large,
+ /// of another version or with a malformed record is refused rather than silently dropped, so
+ /// no enrolment is lost by the next write.
+ /// </summary>
+ private void Load(){
+  if(path is null||!File.Exists(path))return;
+  byte[] bytes;
+  using(var stream=WorkingStoreFiles.OpenPrivate(path,FileMode.Open)){
+   if(stream.Length>MaximumFileBytes)throw new InvalidDataException("micro_node_trust_file_too_large");
+   bytes=new byte[stream.Length];stream.ReadExactly(bytes);
+  }
+  var loaded=new Dictionary<string,MicroNodeTrustRecord>(StringComparer.Ordinal);
+  try{
+   var root=JsonNode.Parse(bytes) as JsonObject??throw new InvalidDataException("micro_node_trust_file_invalid");
+   if(root["version"]?.GetValue<int>()!=1||root["records"] is not JsonArray array||array.Count>MaximumRecords)throw new InvalidDataException("micro_node_trust_file_invalid");
+   foreach(var node in array){
+    if(node is not JsonObject row)throw new InvalidDataException("micro_node_trust_file_invalid");
+    var record=new MicroNodeTrustRecord(
+     row["node_id"]!.GetValue<string>(),
+     row["certificate_pem"]!.GetValue<string>(),
+     row["fingerprint"]!.GetValue<string>(),
+     DateTimeOffset.Parse(row["enrolled_at"]!.GetValue<string>(),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind),
+     DateTimeOffset.Parse(row["expires_at"]!.GetValue<string>(),CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind),
+     row["activation_transcript_id"]!.GetValue<string>(),
+     Guid.ParseExact(row["organization_id"]!.GetValue<string>(),"D"),
+     Guid.ParseExact(row["layout_id"]!.GetValue<string>(),"D"),
+     row["revoked"]!.GetValue<bool>());
+    loaded[Key(record.NodeId,record.Fingerprint,record.OrganizationId,record.LayoutId)]=record;
+   }
+  }
+  catch(Exception error)when(error is JsonException or FormatException or InvalidOperationException or NullReferenceException){throw new InvalidDataException("micro_node_trust_file_invalid",error);}
+  lock(gate)records=loaded;
+ }
  private bool Persist(Dictionary<string,MicroNodeTrustRecord> next){if(path is null)return true;
   // Records are written in ordinal order of node and fingerprint, so identical contents produce
   // identical bytes.

@@ -346,7 +346,7 @@ internal sealed class NativeActionMarkers
         }
 
         return NativePhysicalPositionEstimator
-            .MarkerResidual(bodyEndMm, spot, traversalSign: 1)
+            .MarkerResidual(bodyEndMm, spot, sourceFactor: 1)
             .RunFirstMm;
     }
 

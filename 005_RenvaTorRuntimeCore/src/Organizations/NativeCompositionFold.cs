@@ -195,7 +195,7 @@ namespace RenvaTor.Runtime.Core.Organizations
             Guid sourceTrainId,
             ImmutableArray<NativeCompositionUnit> staying,
             NativeComposedTrain leaving,
-            ImmutableArray<RenvaTor.Runtime.Contracts.NativeSimulationTrackSpan> stayingBody = default,
+            ImmutableArray<NativeSimulationTrackSpan> stayingBody = default,
             Guid? stayingLead = null)
         {
             ArgumentNullException.ThrowIfNull(leaving);

@@ -89,7 +89,7 @@ internal sealed record NativeCompositionMakeup
     {
         var sequence = Sequence;
         return sequence.IsEmpty ? throw new InvalidDataException(VehicleRequired)
-            : (end == NativeCompositionEnd.Front ? sequence[0] : sequence[^1]).VehicleId;
+            : (end == NativeCompositionEnd.Lead ? sequence[0] : sequence[^1]).VehicleId;
     }
 
     internal static NativeCompositionMakeup FromSequence(IEnumerable<NativeCompositionVehicle> vehicles)

@@ -102,6 +102,37 @@ internal sealed partial record NativeCompositionState(
 
     internal JsonNode Write() => JsonSerializer.SerializeToNode(this, Json)!;
 
+    /// <summary>
+    /// Checks a state against its layout: a known schema no older than its fields need, a positive
+    /// revision, at most MaximumTrains trains with distinct ids, and each locomotive in at most one
+    /// train. Pairs must name two different live trains, and removals only trains that are gone.
+    /// </summary>
+    internal static void Validate(NativeCompositionState state, Guid layoutId)
+    {
+        if (state is null || layoutId == Guid.Empty || state.LayoutId != layoutId || state.Revision <= 0 ||
+            state.SchemaVersion < 1 || state.SchemaVersion > CurrentSchemaVersion ||
+            state.Trains.IsDefault || state.Retired.IsDefault || state.Trains.Length > MaximumTrains ||
+            state.Retired.Length > MaximumTrains) throw Invalid();
+        if (state.Trains.Any(train => train is null) || state.Retired.Any(row => row is null)) throw Invalid();
+        if (state.SchemaVersion < SchemaFor(state.Trains)) throw Invalid();
+        foreach (var train in state.Trains)
+        {
+            if (train.TrainId == Guid.Empty || train.ConsistId == Guid.Empty || string.IsNullOrWhiteSpace(train.Name) ||
+                train.Name.Length > MaximumNameLength || train.VirtualAddress < 0 || !ValidUnits(train.Units) ||
+                !(train.Body.IsDefault || ValidBody(train.Body)) ||
+                train.Lead is { } lead && !train.Units.Any(unit => unit.LocomotiveId == lead)) throw Invalid();
+        }
+        var live = state.Trains.Select(train => train.TrainId).ToHashSet();
+        if (live.Count != state.Trains.Length || state.Retired.Any(row => row.TrainId == Guid.Empty || row.ConsistId == Guid.Empty || live.Contains(row.TrainId)) ||
+            state.Retired.Select(row => row.TrainId).Distinct().Count() != state.Retired.Length) throw Invalid();
+        var locomotives = state.Trains.SelectMany(train => train.Units).Select(unit => unit.LocomotiveId).ToArray();
+        if (locomotives.Distinct().Count() != locomotives.Length) throw Invalid();
+        if (!state.Pairs.IsDefault && state.Pairs.Any(pair => pair is null || pair.PrimaryTrainId == pair.SecondaryTrainId ||
+                !live.Contains(pair.PrimaryTrainId) || !live.Contains(pair.SecondaryTrainId) ||
+                pair.WayBlockIds.IsDefault || pair.WayBlockIds.Length > MaximumPairBlocks)) throw Invalid();
+        if (!state.Removed.IsDefault && state.Removed.Any(row => row is null || row.TrainId == Guid.Empty || live.Contains(row.TrainId))) throw Invalid();
+    }
+
     private static bool ValidUnits(ImmutableArray<NativeCompositionUnit> units)
     => !units.IsDefault && units.Length <= 4096 && units.All(unit => unit is not null && unit.LocomotiveId != Guid.Empty && unit.CarsAhead >= 0) && units.Select(unit => unit.LocomotiveId).Distinct().Count() == units.Length && units.Zip(units.Skip(1)).All(pair => pair.Second.CarsAhead >= pair.First.CarsAhead);
     /// <summary>

@@ -110,7 +110,7 @@ internal static class NativeCoupleVerdict
         // not eligible.
         return new TrainCoupleVerdict(
             Status: result.Status.ToString(),
-            Eligible: result.Status == CoupleEligibilityStatus.Compatible,
+            Compatible: result.Status == CoupleEligibilityStatus.Compatible,
             Warnings: ImmutableCollectionsMarshal.AsImmutableArray(warnings.ToArray()));
     }
 

@@ -2,9 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Simulation;
-using RenvaTor.Runtime.Core.Simulation.Physical;
-using RenvaTor.Runtime.Core.Traincrew;
 namespace RenvaTor.Runtime.Core.Organizations;
 internal sealed partial class NativePhysicalOperatingConductor
 {

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RenvaTor.Compatibility;
 namespace RenvaTor.Runtime.Core.Organizations;
 /// <summary>
 /// Caps the map at 4096 turnouts. Each setting must be 1 to 128 characters with no control

@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Tracks;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

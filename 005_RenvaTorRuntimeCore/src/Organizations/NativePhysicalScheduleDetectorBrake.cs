@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility.RosterTeams;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

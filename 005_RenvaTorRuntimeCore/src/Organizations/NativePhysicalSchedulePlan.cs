@@ -3,17 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 
-/// <summary>
-/// A Found Leg schedule expressed against the physical block substrate.
-/// Non-physical authored paths deliberately return null; they can never be
-/// inferred from grid adjacency.
-/// </summary>
-internal sealed record NativePhysicalSchedulePlan(
-    Guid StartNodeId,
-    Guid EndNodeId,
-    ImmutableArray<NativePhysicalScheduleSpan> Spans,
-    ImmutableArray<Guid> NodeSequence,
-    double TotalMm);
+// NativePhysicalSchedulePlan itself stands in OrganizationPhysicalRuntimeEngine.cs (the copy its callers fit).
 
 internal sealed record NativePhysicalSchedulePlanResult(
     bool Success,

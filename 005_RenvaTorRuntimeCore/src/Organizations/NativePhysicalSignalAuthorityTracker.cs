@@ -1,6 +1,5 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 
-using PdfSharp.Fonts;
 
 using System.Buffers;
 using System.Collections;

@@ -8,8 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using RenvaTor.PhysicalRuntime;
-using RenvaTor.Runtime.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using System.IO;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Connectivity;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -1,13 +1,5 @@
 using System.Buffers;
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
-using RenvaTor.Runtime.Core.Command;
-using RenvaTor.Runtime.Core.ColorSensors.Interop;
-using RenvaTor.Runtime.Core.Dcc;
-using RenvaTor.Runtime.Core.Geometry;
-using RenvaTor.Runtime.Core.Imports;
-using RenvaTor.Runtime.Core.Infrastructure;
-using RenvaTor.Runtime.Core.Session;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

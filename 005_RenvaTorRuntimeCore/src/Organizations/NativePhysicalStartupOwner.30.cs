@@ -2,7 +2,6 @@ using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.IO.Ports;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using System.IO.Ports;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.CabinetControl;
 using System.Diagnostics.CodeAnalysis;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

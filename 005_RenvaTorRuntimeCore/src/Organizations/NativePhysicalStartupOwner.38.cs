@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.RenvaTor.Contracts;
 

@@ -12,7 +12,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using NSec.Cryptography;
 using Makaretu.Dns;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

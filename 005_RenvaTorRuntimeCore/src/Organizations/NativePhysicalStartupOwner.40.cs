@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Security.Cryptography;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

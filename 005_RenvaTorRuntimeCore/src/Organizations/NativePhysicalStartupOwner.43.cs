@@ -1,4 +1,3 @@
-using RenvaTor.Runtime.Protocol;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;

@@ -5,9 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Tasks;
-using RenvaTor.Compatibility;
-using RenvaTor.Runtime.Core.WiThrottle;
-using RenvaTor.Runtime.Contracts.Hardware;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -4,9 +4,7 @@ using System.Collections.Immutable;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using RenvaTor.Compatibility;
-using RenvaTor.Contracts.Messages;
-using RenvaTor.Contracts.Railway;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -153,5 +153,4 @@ internal bool StoodByCeiling;
 internal NativePhysicalTrainObservation ObservedByPass;
     }
     private readonly record struct DetectorEntry(Guid BlockId, Guid? InputEpoch, TimeSpan Latency, bool Fresh);
-    private sealed partial record AcceptedDetectorEntry(Guid? InputEpoch, DateTimeOffset ObservedAtUtc, TimeSpan Latency);
 }

@@ -2,16 +2,7 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net.Sockets;
-using RenvaTor.Domain;
-using RenvaTor.Operations;
-using RenvaTor.Projection;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Consists;
-using RenvaTor.Runtime.Controls;
-using RenvaTor.Runtime.LeCab;
-using RenvaTor.Runtime.WiThrottle;
-using RenvaTor.LocoNet;
-using RenvaTor.TowerSPlus;
 using DccDecoderAddress = RenvaTor.Decoders.DccDecoderAddress;
 using DccPacketKind = RenvaTor.Decoders.DccPacketKind;
 using DccPacketObservation = RenvaTor.Decoders.DccPacketObservation;
@@ -131,7 +122,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     /// A snapshot of one dispatch capture. Sequence and Revision order the captures, and
     /// SavedRevision is the revision that was persisted.
     /// </summary>
-    private sealed record DispatchCapture(
+    private sealed partial record DispatchCapture(
         long Sequence,
         long Revision,
         PhysicalControlSnapshot Control,

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;
@@ -43,9 +42,4 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private sealed record EndOutcome(
         PhysicalSessionEndReport Report,
         IReadOnlyDictionary<PhysicalTrainControl, EndTrainOutcome> Trains);
-
-    private sealed partial record HostedReleaseFailure(
-        Guid? TrainId,
-        int? VirtualAddress,
-        string Reason);
 }

@@ -66,7 +66,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         long FreightRevision,
         long FormationRevision,
         ImmutableArray<Guid> PickupCarIds);
-    private sealed record GroundCoordinatorLease(
+    private sealed partial record GroundCoordinatorLease(
         Guid RuntimeId,
         Guid SessionId,
         Guid PersonaId,

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using Timer = System.Threading.Timer;
 

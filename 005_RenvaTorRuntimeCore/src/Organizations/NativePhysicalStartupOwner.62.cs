@@ -5,8 +5,7 @@ using System.Collections.Immutable;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
-using RenvaTor.Compatibility;
-using RenvaTor.Runtime.Dcc;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 namespace RenvaTor.Runtime.Core.Organizations;
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner

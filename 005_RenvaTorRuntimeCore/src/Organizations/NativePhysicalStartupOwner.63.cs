@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Contracts.Compatibility;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {

@@ -1,11 +1,5 @@
-using RenvaTor.Compatibility;
-using RenvaTor.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.EmergencyStop;
-using RenvaTor.Runtime.Core.Hardware.Powered;
-using RenvaTor.Runtime.Core.Layout;
-using RenvaTor.Runtime.Core.Power;
-using RenvaTor.Runtime.Core.Safety;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -1,9 +1,4 @@
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Compatibility;
-using RenvaTor.Runtime.Core.Hardware;
-using RenvaTor.Runtime.Core.Hardware.Adapters;
-using RenvaTor.Runtime.Core.Hardware.Contracts;
-using RenvaTor.Runtime.Core.Security;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;

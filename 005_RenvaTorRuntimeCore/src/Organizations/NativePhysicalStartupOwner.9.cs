@@ -5,7 +5,6 @@ using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Sessions;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

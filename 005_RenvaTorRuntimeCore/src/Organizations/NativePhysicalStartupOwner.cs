@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Hardware;
-using RenvaTor.Runtime.Core.Routing;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
-using RenvaTor.Compatibility.Models;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

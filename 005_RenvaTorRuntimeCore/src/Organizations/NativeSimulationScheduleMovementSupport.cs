@@ -2,8 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Numerics;
 using System.Security.Cryptography;
-using RenvaTor.Contracts;
-using RenvaTor.Contracts.Runtime;
 namespace RenvaTor.Runtime.Core.Organizations
 {
     internal sealed record NativeSimulationScheduleTraversalProgress(

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility.Geometry;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

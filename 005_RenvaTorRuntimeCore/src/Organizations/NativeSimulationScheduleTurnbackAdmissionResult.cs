@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -110,7 +110,7 @@ internal sealed record NativeSimulationUsageState(
             }
             // Every non-configure event needs a non-empty work order and a mechanic revision of at
             // least 1, and carries no intervals.
-            if (entry.MilesInterval is not null || entry.HoursInterval is not null || entry.WorkOrderId is null or Guid.Empty
+            if (entry.MilesInterval is not null || entry.HoursInterval is not null || entry.WorkOrderId is null || entry.WorkOrderId == Guid.Empty
                 || entry.MechanicRevision is null or < 1) throw Invalid();
             switch (entry.Kind)
             {

@@ -109,8 +109,7 @@ internal sealed class NativeTrackWorkOwner
             record = Event(command, operatorId, generation, tick, command.Text);
             // Work is an immutable array, so giving the copy a new array leaves the current state
             // untouched until commit.
-            value = state with { Revision = state.Revision + 1 };
-            value.Work = value.Work.Add(new(command.WorkId!.Value, command.BlockIds, command.Text, [record]));
+            value = state with { Revision = state.Revision + 1, Work = state.Work.Add(new(command.WorkId!.Value, command.BlockIds, command.Text, [record])) };
         }
         else
         {
@@ -148,11 +147,14 @@ internal sealed class NativeTrackWorkOwner
             if (command.Action == SimulationTrackWorkProtocol.CancelAction
                 && current.Status is not SimulationTrackWorkProtocol.RequestedStatus) return "simulation_track_work_cancel_unprotected_required";
             var index = state.Work.IndexOf(state.Work.Single(row => row.WorkId == current.WorkId));
-            value = state with { Revision = state.Revision + 1 };
-            value.Work = value.Work.SetItem(index, state.Work[index] with
+            value = state with
             {
-                Events = state.Work[index].Events.Add(Event(command, operatorId, generation, tick, command.Text))
-            });
+                Revision = state.Revision + 1,
+                Work = state.Work.SetItem(index, state.Work[index] with
+                {
+                    Events = state.Work[index].Events.Add(Event(command, operatorId, generation, tick, command.Text))
+                })
+            };
         }
         // A validation failure becomes the refusal code and nothing is committed.
         try { NativeSimulationTrackWorkState.Validate(value, layoutId); }

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Runtime.Core.Api;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

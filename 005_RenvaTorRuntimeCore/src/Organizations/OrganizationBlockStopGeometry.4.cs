@@ -1,4 +1,3 @@
-using RenvaTor.Hardware.Protocol;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -185,6 +184,35 @@ internal static partial class OrganizationBlockStopGeometry
             foreach (var placement in parsed.Placements) RequirePlacement(placement, design.DefinitionRevision);
             RequireUniquePlacements(parsed.Placements);
             return parsed.Placements;
+        }
+        catch (Exception failure) when (failure is JsonException or ArgumentException or InvalidOperationException or FormatException or OverflowException) { throw new InvalidDataException("organization_stop_geometry_artifact_invalid", failure); }
+    }
+
+    /// <summary>
+    /// Reads the edge-plan artifact: no artifact gives no bindings. Each binding must carry a valid
+    /// edit, a revision no later than the design's, a UTC time and the hash of its own fields.
+    /// </summary>
+    private static ImmutableArray<StoredBinding> ReadArtifact(OrganizationLayoutDesign design)
+    {
+        if (!design.Artifacts.TryGetValue(ArtifactPath, out var bytes)) return [];
+        try
+        {
+            var document = RuntimeDefinitionJson.Parse(bytes.ToArray(), MaximumBytes);
+            Exact(document, ["schemaVersion", "organizationId", "layoutId", "definitionRevision", "bindings"]);
+            var parsed = JsonSerializer.Deserialize<StoredArtifact>(document, Json) ?? throw Invalid("organization_stop_geometry_artifact_invalid");
+            if (parsed.SchemaVersion != 1 || parsed.OrganizationId != design.OrganizationId || parsed.LayoutId != design.LayoutId ||
+                parsed.DefinitionRevision <= 0 || parsed.DefinitionRevision > design.DefinitionRevision || parsed.Bindings.IsDefault)
+                throw Invalid("organization_stop_geometry_artifact_invalid");
+            RequireUniqueBindings(parsed.Bindings);
+            foreach (var row in parsed.Bindings)
+            {
+                RequireEdit(row.Edit);
+                if (row.DefinitionRevision <= 0 || row.DefinitionRevision > design.DefinitionRevision || row.OperatorId == Guid.Empty ||
+                    row.RecordedAtUtc == DateTimeOffset.MinValue || row.RecordedAtUtc.Offset != TimeSpan.Zero ||
+                    row.BindingSha256 != BindingHash(row.Edit, row.DefinitionRevision, row.OperatorId, row.RecordedAtUtc, row.Sources))
+                    throw Invalid("organization_stop_geometry_artifact_invalid");
+            }
+            return parsed.Bindings;
         }
         catch (Exception failure) when (failure is JsonException or ArgumentException or InvalidOperationException or FormatException or OverflowException) { throw new InvalidDataException("organization_stop_geometry_artifact_invalid", failure); }
     }

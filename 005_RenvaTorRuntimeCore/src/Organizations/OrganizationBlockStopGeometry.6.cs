@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using RenvaTor.Compatibility.Organizations;
 namespace RenvaTor.Runtime.Core.Organizations;
 internal static partial class OrganizationBlockStopGeometry
 {

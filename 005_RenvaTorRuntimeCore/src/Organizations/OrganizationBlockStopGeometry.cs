@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using PlatformGeometry;
 
 internal static partial class OrganizationBlockStopGeometry
 {

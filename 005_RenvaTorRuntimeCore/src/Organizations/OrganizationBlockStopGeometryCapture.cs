@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -7,11 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Security.AccessControl;
 using Microsoft.Data.Sqlite;
-using RenvaTor.Runtime.Core.Plans;
-using RenvaTor.Runtime.Core.Signalling;
-using RenvaTor.Runtime.Core.Topology;
-using RenvaTor.Runtime.Core.Interlocking;
-using RenvaTor.Runtime.Core.Locomotive;
 using System.Linq;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Diagnostics;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

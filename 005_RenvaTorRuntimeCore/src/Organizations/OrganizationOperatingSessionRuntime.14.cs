@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RenvaTor.Runtime.Compatibility;
 using RenvaTor.Runtime.Contracts;
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.SimulationInteriors;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

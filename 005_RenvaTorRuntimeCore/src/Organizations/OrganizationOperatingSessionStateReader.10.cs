@@ -813,37 +813,8 @@ internal static partial class OrganizationOperatingSessionStateReader
             "dispatcher-transfer-expired" or "dispatcher-radio-off-requested" or "dispatcher-radio-off-acknowledged" or
             "dispatcher-radio-off-denied" or "dispatcher-handling-finished" or "station-cargo-unloaded" or "station-cargo-loaded";
 
-    private static bool GroundOrderEqual(SimulationGroundOrderProgress left, SimulationGroundOrderProgress right) =>
-        left.Status == right.Status && left.Direction == right.Direction && left.FreightCarIds.SequenceEqual(right.FreightCarIds) &&
-        left.Source.Equals(right.Source) && left.Destination.Equals(right.Destination) &&
-        left.MaximumMovement == right.MaximumMovement && left.PurposePurviewAgreementId == right.PurposePurviewAgreementId &&
-        left.PurposeParty == right.PurposeParty && left.HandoffGroups.SequenceEqual(right.HandoffGroups) &&
-        left.PrepareStartTime == right.PrepareStartTime && left.PrepareEndTime == right.PrepareEndTime &&
-        left.PlanKey == right.PlanKey && left.EventSequenceId == right.EventSequenceId &&
-        left.CommittedEventSequence == right.CommittedEventSequence && !(left.RequestRailcar is null) == !(right.RequestRailcar is null) &&
-        left.RequestRailcar?.Road == right.RequestRailcar?.Road &&
-        left.RequestRailcar?.Number == right.RequestRailcar?.Number && left.RequestRailcar?.Items.SequenceEqual(right.RequestRailcar?.Items) == true &&
-        left.HandoffAuthority == right.HandoffAuthority && left.CommittedEvent.Equals(right.CommittedEvent) &&
-        left.HandoffGroupSequences.SequenceEqual(right.HandoffGroupSequences) &&
-        left.HandoffAuthoritySequences.SequenceEqual(right.HandoffAuthoritySequences);
-
     private static bool EqualOrders(OrganizationGroundWorkState ground, ImmutableArray<SimulationGroundOrderProgress> orders) =>
         ground.Orders.Length == orders.Length && ground.Orders.Zip(orders).All(pair => GroundOrderEqual(pair.First, pair.Second));
-
-    /// <summary>
-    /// Ticket book events count as passenger events, except the checked-in and expired ones.
-    /// </summary>
-    private static bool PassengerEvent(string kind) =>
-        kind is "start-station-passengers" or "start-service-train" or "passengers-saved" or "service-trip-completed" ||
-        kind.StartsWith("passenger-ticket-book-", StringComparison.Ordinal) &&
-        kind is not ("passenger-ticket-book-checked-in" or "passenger-ticket-book-expired");
-
-    /// <summary>
-    /// Null is accepted. Otherwise the text must be at most 64 characters, have no outer
-    /// whitespace, and contain printable ASCII only.
-    /// </summary>
-    private static bool EquipmentText(string? value) =>
-        value is null || value.Length <= 64 && value == value.Trim() && value.All(character => character is > (char)31 and < (char)127);
 
     private static bool HostlerEvent(string kind) =>
         kind is "hostler-route-adjusted" or "route-occurrence-recorded" or "hostler-route-released" or

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

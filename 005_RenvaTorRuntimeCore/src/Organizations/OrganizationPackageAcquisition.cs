@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Authentication.Cloud;
-using RenvaTor.Runtime.Core.Imports;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

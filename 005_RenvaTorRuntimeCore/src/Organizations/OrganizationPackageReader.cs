@@ -403,9 +403,9 @@ internal static class OrganizationPackageReader
             OrganizationId: expectedOrganizationId,
             LayoutId: layoutId,
             Name: layoutName,
-            NativeDefinitionRevision: nativeRevision,
-            CanonicalPayload: ImmutableArray.Create(layoutBytes.ToArray()),
-            SameOriginArtifacts: artifacts.ToImmutable());
+            DefinitionRevision: nativeRevision,
+            Definition: ImmutableArray.Create(layoutBytes.ToArray()),
+            Artifacts: artifacts.ToImmutable());
         // The design is parsed once here so malformed runtime data fails the import before a
         // capture is returned.
         LayoutRuntimeDefinition parsed = OrganizationRuntimeDefinitionReader.Read(

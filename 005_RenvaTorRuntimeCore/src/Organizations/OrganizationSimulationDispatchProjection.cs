@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Runtime.ExceptionServices;
-using RenvaTor.Runtime.Core.Permissions;
-using RenvaTor.Runtime.Contracts.Organizations;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

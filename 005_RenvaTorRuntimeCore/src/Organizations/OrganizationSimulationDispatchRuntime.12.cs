@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RenvaTor.Runtime;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -5,8 +5,6 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class OrganizationSimulationDispatchRuntime
 {
-    private sealed record InheritedNpcProtection(OrganizationSimulationDispatchState.NpcSignalHold State, ImmutableArray<SignalHoldToken> Tokens);
-
     private sealed record ScheduleRouteOwner(Guid RunId, Guid ScheduleId, Guid TrainId);
 
     private sealed record ScheduleDirectionalPermission(

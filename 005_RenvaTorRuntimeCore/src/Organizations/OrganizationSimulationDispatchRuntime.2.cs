@@ -1,7 +1,5 @@
 using System.IO;
 using System.Collections.Immutable;
-using RenvaTor.Compatibility.Binary;
-using RenvaTor.Compatibility.Route;
 using RenvaTor.Runtime.Contracts;
 namespace RenvaTor.Runtime.Core.Organizations;
 internal sealed partial class OrganizationSimulationDispatchRuntime

@@ -1,5 +1,4 @@
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Network;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;

@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility;
 using System.Collections.Immutable;
 using System.IO;
 using System.Text.Json;

@@ -1,10 +1,8 @@
-using RenvaTor.Runtime.Simulation;
 using RenvaTor.Runtime.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using RenvaTor.Compatibility;
 namespace RenvaTor.Runtime.Core.Organizations;
 internal sealed partial class OrganizationSimulationScheduleRuntime {
     private void DrainDeparture(Run run) {

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

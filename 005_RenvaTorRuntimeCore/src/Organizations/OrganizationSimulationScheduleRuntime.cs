@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using AccountProtocol = RenvaTor.Runtime.Contracts.AccountProtocol;
 using System.Text.Json;

@@ -224,25 +224,6 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         // checked increment throws rather than wrapping the revision.
         engine.ReleaseInspectionAssignments();engine.ReleaseMechanicAssignments();engine.ReleaseTrackWorkAssignments();automation?.WithdrawExecution();operations?.Retire();schedules?.Retire();dispatch?.Retire();clock?.Retire();engine.Stop();status="faulted";reason=fault;revision=checked(revision+1);
     }
-    internal async Task<string?> ClockAsync(SimulationClockCommand command)
-    {
-        try
-        {
-            using(await lifecycle.AcquireAsync())
-            using(RuntimeBoundaryTrace.Measure(diagnostic,diagnosticOwner,RuntimeBoundaryKind.SessionGate,3))
-            lock(gate)
-            {
-                if(disposed||command.SessionId!=sessionId) return "simulation_session_changed";
-                if(!scopeCurrent()) Hold("simulation_scope_changed");
-                if(status!="running"&&status!="paused") return reason??"simulation_session_ended";
-                var result=clock.Command(command);
-                if(!result.Accepted)return result.Reason;
-                revision=checked(revision+1);status=result.Snapshot.IsRunning?"running":"paused";
-                return null;
-            }
-        }
-        catch(OperationCanceledException)when(stopMaintenance.IsCancellationRequested){return "simulation_busy";}
-    }
     internal async Task<string> DispatchAsync(SimulationDispatchCommand command)
     {
         try
@@ -261,63 +242,6 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 if(!result.Accepted) return result.Reason;
                 revision=checked(revision+1);
                 return result.Snapshot.IsRunning?"running":"paused";
-            }
-        }
-        catch(OperationCanceledException)when(stopMaintenance.IsCancellationRequested){return "simulation_busy";}
-    }
-    internal async Task<string> CommandAsync(SimulationSessionCommand command)
-    {
-        try
-        {
-            using(await lifecycle.AcquireAsync())
-            using(RuntimeBoundaryTrace.Measure(diagnostic,diagnosticOwner,RuntimeBoundaryKind.SessionGate,5))
-            lock(gate)
-            {
-                if(disposed||command.SessionId!=sessionId) return "simulation_session_changed";
-                if(!scopeCurrent()) Hold("simulation_scope_changed");
-                if(status!="running"&&status!="paused") return reason??"simulation_session_ended";
-                // Removal is refused both as an explicit mode and when another mode would amount
-                // to a removal.
-                if(command.Mode==DriveCommandMode.Remove) return PlacementRemoveUnsupported;
-                if(PlacementRemoveAttempt(command))return PlacementRemoveUnsupported;
-                if(command.Mode==DriveCommandMode.Inspect)
-                {engine.ReleaseInspectionAssignments();return null;}
-                if(command.Mode==DriveCommandMode.MinorMaintenanceAssign&&command.TrainId is null)
-                {engine.ReleaseMechanicAssignments();return null;}
-                if(command.Mode==DriveCommandMode.TrackWorkAssign&&command.BlockId is null)
-                {engine.ReleaseTrackWorkAssignments();return null;}
-                if(command.Mode is DriveCommandMode.FullyLoaded or DriveCommandMode.UnloadedToTarget)
-                {
-                    // Loading changes are refused for trains owned by the operating session, and
-                    // for claimed trains still warming.
-                    if(operations?.OwnsTrain(command.TrainId??default)==true||schedules?.OperatingState(command.TrainId??default,Now())is{Occupation:"Claimed",Status:"Warming"})return"consist_change_refused_by_operating_record";
-                    var current=schedules?.Schedule(command.TrainId??default);
-                    if(current?.Controller==ScheduleController.Native&&Guid.TryParse(current.Schedule.NonOperationalAssignment,out var assignment))
-                        foreach(var segment in current.Segments)
-                            if(segment.Traffic==TrainTraffic.NonOperational) schedules!.CompleteNonOperational(assignment,segment.RouteId,segment.Target,segment.EdgeId,segment.OffsetMm,segment.Forward,0,segment.StopMode);
-                    // Every targeted segment is then completed with a step taken from the mode
-                    // (mode value minus 2), or Stopped while paused, so the schedule does not keep
-                    // driving the train.
-                    if(command.Mode is DriveCommandMode.FullyLoaded or DriveCommandMode.UnloadedToTarget)
-                        foreach(var segment in current?.Segments??[])
-                            if(segment.Target is not null) schedules!.CompleteNonOperational(Guid.Empty,segment.RouteId,segment.Target,segment.EdgeId,segment.OffsetMm,segment.Forward,status=="running"?(SimulationStepRequest)((int)command.Mode-2):SimulationStepRequest.Stopped,segment.StopMode);
-                }
-                long lease=status=="running"?leaseGeneration:-1;
-                var result=command.Mode is DriveCommandMode.FullyLoaded or DriveCommandMode.UnloadedToTarget or DriveCommandMode.MinorMaintenance
-                    ?engine.SetCommand(new SimulationCommand(command.SessionId,command.SpecificationId,
-                    (SimulationStepRequest)((int)command.Mode-2),command.Speed,lease,
-                    Mode:command.Mode,TrainId:command.TrainId))
-                    :dispatch.Command(new SimulationDispatchCommand(command.SessionId,command.SpecificationId,DispatchCommandAction.Hold,lease,TrainId:command.TrainId,Mode:command.Mode,BlockId:command.BlockId,RouteId:command.RouteId,EdgeId:command.EdgeId,Width:command.Width),lease);
-                if(!result.Accepted) return result.Reason;
-                // A second placement of the same train is reported as changed, although the
-                // command has already been accepted.
-                if(command.Mode==DriveCommandMode.Place&&!operatorPlaced.Add(command.TrainId!.Value))return"placement_transaction_changed";
-                if(command.Mode==DriveCommandMode.CatalogueEnter&&Notifications.TryEnter(command.MonitorId))revision=checked(revision+1);
-                // A second Hold with no train is sent only to read the current running state for
-                // the reply.
-                revision=checked(revision+1);long lease2=status=="running"?leaseGeneration:-1;
-                var running=command.Mode is DriveCommandMode.FullyLoaded or DriveCommandMode.UnloadedToTarget or DriveCommandMode.MinorMaintenance?result.Snapshot.IsRunning:dispatch.Command(new(command.SessionId,command.SpecificationId,DispatchCommandAction.Hold,lease2),lease2).Snapshot.IsRunning;
-                return running?"running":"paused";
             }
         }
         catch(OperationCanceledException)when(stopMaintenance.IsCancellationRequested){return "simulation_busy";}
@@ -423,28 +347,6 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     /// Repeated disposal shares one task, so cleanup runs only once.
     /// </summary>
     public ValueTask DisposeAsync(){lock(gate) return new(disposal??=DisposeCoreAsync());}
-    private async Task DisposeCoreAsync()
-    {
-        try
-        {
-            String persistenceReason=await lifecycle.AcquireForcedAsync(ActiveEnded,"session_disposal_forced");
-            if(persistenceReason is not null) lock(gate)reason=persistenceReason;
-        }
-        catch(ObjectDisposedException)
-        {
-            lock(gate)
-            {
-                // A forced acquire after the timeout is flagged only when the session was not
-                // already ending, ended or faulted.
-                if(reason is null) reason=status is "ended" or "ending" or "faulted"?null:"simulation_forced_after_disposal_timeout";
-            }
-        }
-        finally
-        {
-            lock(gate) { disposed=true; operations?.Retire(); schedules?.Retire();automation?.Retire();clock?.Retire(); }
-        }
-        if(maintenance is not null) try{await maintenance;}catch(OperationCanceledException){}
-    }
 
     internal async Task<(string? Reason,SimulationDiagramSnapshot? Diagram)> DiagramAsync(SimulationDiagramRequest request)
     {

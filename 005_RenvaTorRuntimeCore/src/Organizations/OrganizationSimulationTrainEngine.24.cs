@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Chat;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

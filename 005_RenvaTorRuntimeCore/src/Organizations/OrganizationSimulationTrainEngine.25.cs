@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;
@@ -292,7 +291,6 @@ internal (ImmutableArray<SimulationConductorEquipment> Equipment, double LengthM
         return state with { BlockId = id.ToString("D") };
     }
 
-    private sealed partial record ConductorFreightPermission(Guid JobId, HashSet<Guid> CutIds);
 
     internal sealed record ConductorStopAnchor(
         Guid EdgeId, double OffsetMm, bool AlongEdge, bool Forward, Guid BlockId);

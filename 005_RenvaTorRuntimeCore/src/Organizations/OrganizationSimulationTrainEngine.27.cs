@@ -7,8 +7,6 @@ using System.Collections.Immutable;
 /// </summary>
 internal sealed partial class OrganizationSimulationTrainEngine
 {
-    private readonly record struct Motion(double Speed, double Stopping);
-
     /// <summary>
     /// Internal rather than private, so dispatched bodies can leave this engine.
     /// </summary>

@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 internal sealed partial class OrganizationSimulationTrainEngine

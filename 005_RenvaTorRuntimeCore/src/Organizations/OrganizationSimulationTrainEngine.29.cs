@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Hardware.Rules;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

@@ -1,4 +1,4 @@
-using RenvaTor.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using System;
 using System.Collections.Generic;

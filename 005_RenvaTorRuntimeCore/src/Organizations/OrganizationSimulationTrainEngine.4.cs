@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using RenvaTor.Operations.Surveying;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using System.Runtime.InteropServices;
 

@@ -4,10 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
-using RenvaTor.Compatibility.OperationMetadataToken;
-using RenvaTor.Compatibility.RailroadIdentifierNormalization;
-using RenvaTor.Compatibility.TrainIdentifierNormalization;
-using RenvaTor.Compatibility.TurnoutIdentifierNormalization;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

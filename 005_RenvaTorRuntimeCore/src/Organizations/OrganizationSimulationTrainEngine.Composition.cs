@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor;
 using NorraTia.Domain.RenvaTor.Coupling;
-using NorraTia.Domain.RenvaTor.Runtime;
 
 internal sealed partial class OrganizationSimulationTrainEngine
 {

@@ -91,9 +91,9 @@ internal static class PackageDeliveryPlanner
         {
             return new PackageDeliveryAction(
                 PackageDeliveryStep.Refuse,
-                reasonCode: PackageDeliveryReasonCodes.Cancelled,
-                operatorMessage: "The package download was cancelled.",
-                why: "the caller cancelled");
+                ReasonCode: PackageDeliveryReasonCodes.Cancelled,
+                OperatorMessage: "The package download was cancelled.",
+                Why: "the caller cancelled");
         }
 
         // An integrity failure is decided first, because nothing else can be believed
@@ -114,7 +114,7 @@ internal static class PackageDeliveryPlanner
                     why: "the downloaded bytes failed their digest on every attempt")
                 : new PackageDeliveryAction(
                     PackageDeliveryStep.DiscardAndRestart,
-                    why: "the downloaded bytes did not match the digest the job published");
+                    Why: "the downloaded bytes did not match the digest the job published");
         }
 
         // A broken contact says only that the server did not answer this time. It does
@@ -133,7 +133,7 @@ internal static class PackageDeliveryPlanner
                 return new PackageDeliveryAction(
                     PackageDeliveryStep.PollStatusAfter,
                     UnansweredDelay(facts.ConsecutiveUnansweredContacts),
-                    why:
+                    Why:
                     $"the server did not answer ({facts.ConsecutiveUnansweredContacts} of "
                     + $"{MaxUnansweredContacts}); re-reading job {facts.JobId:D} rather "
                     + "than declaring an outage");
@@ -166,7 +166,7 @@ internal static class PackageDeliveryPlanner
             // here.
             return new PackageDeliveryAction(
                 PackageDeliveryStep.CompleteVerified,
-                why: facts.FileHashed && facts.DigestMatches
+                Why: facts.FileHashed && facts.DigestMatches
                     ? "the transferred package matches the digest the job published"
                     : "the package already on this device matches the digest the job published; "
                         + "nothing needs downloading");
@@ -190,7 +190,7 @@ internal static class PackageDeliveryPlanner
                     why: "the server would not produce a usable job")
                 : new PackageDeliveryAction(
                     PackageDeliveryStep.RequestJob,
-                    why: "no job has been requested for this layout yet");
+                    Why: "no job has been requested for this layout yet");
         }
 
         // Once a job has been identified its status is read rather than a new job issued.
@@ -202,7 +202,7 @@ internal static class PackageDeliveryPlanner
             return new PackageDeliveryAction(
                 PackageDeliveryStep.PollStatusAfter,
                 Delay(facts),
-                why: facts.FileHashed && facts.DigestMatches
+                Why: facts.FileHashed && facts.DigestMatches
                     ? "the transfer finished; re-reading the status resource before "
                         + "calling these bytes current"
                     : "a job is running; read its status resource");
@@ -231,7 +231,7 @@ internal static class PackageDeliveryPlanner
             return new PackageDeliveryAction(
                 PackageDeliveryStep.PollStatusAfter,
                 Delay(facts),
-                why: $"the job is {facts.State}; re-read the status resource");
+                Why: $"the job is {facts.State}; re-read the status resource");
         }
 
         if (facts.State == PackageJobContractValues.StateReady)
@@ -241,10 +241,10 @@ internal static class PackageDeliveryPlanner
             return facts.ArtifactUrl.Length > 0
                 ? new PackageDeliveryAction(
                     PackageDeliveryStep.Download,
-                    why: "the job is ready; fetch its artifact")
+                    Why: "the job is ready; fetch its artifact")
                 : new PackageDeliveryAction(
                     PackageDeliveryStep.DiscardAndRestart,
-                    why: "the job reports ready but carries no artifact url, which the "
+                    Why: "the job reports ready but carries no artifact url, which the "
                         + "contract cannot produce");
         }
 
@@ -256,11 +256,11 @@ internal static class PackageDeliveryPlanner
                 // Running one revision behind is preferred over throwing them away.
                 return new PackageDeliveryAction(
                     PackageDeliveryStep.OperateLocalStale,
-                    reasonCode: PackageDeliveryReasonCodes.SupersededDuringTransfer,
-                    operatorMessage:
+                    ReasonCode: PackageDeliveryReasonCodes.SupersededDuringTransfer,
+                    OperatorMessage:
                     "This layout changed while its package was downloading, so the copy in use "
                     + "is one revision behind. Request it again to pick up the newer one.",
-                    why: "a newer package superseded this job after these bytes were verified");
+                    Why: "a newer package superseded this job after these bytes were verified");
             }
 
             // Restarts for a superseded job share the budget of MaxJobRequests, so a layout that
@@ -275,7 +275,7 @@ internal static class PackageDeliveryPlanner
                     why: "the layout kept changing faster than the package could be fetched")
                 : new PackageDeliveryAction(
                     PackageDeliveryStep.RequestJob,
-                    why: "a newer package superseded this job; requesting the current one");
+                    Why: "a newer package superseded this job; requesting the current one");
         }
 
         if (facts.State == PackageJobContractValues.StateFailed)
@@ -296,7 +296,7 @@ internal static class PackageDeliveryPlanner
         // MaxJobRequests.
         return new PackageDeliveryAction(
             PackageDeliveryStep.DiscardAndRestart,
-            why: $"the job reports the state '{facts.State}', which this build does not classify; "
+            Why: $"the job reports the state '{facts.State}', which this build does not classify; "
                 + "the local state is discarded and the pull restarts rather than guessing");
     }
 
@@ -333,8 +333,8 @@ internal static class PackageDeliveryPlanner
         new(
             facts.HaveVerifiedLocalPackage
                 ? PackageDeliveryStep.OperateLocalStale
-                : PackageDeliveryStep.ReportError,
-            reasonCode: reasonCode,
-            operatorMessage: operatorMessage,
-            why: why);
+                : PackageDeliveryStep.Refuse,
+            ReasonCode: reasonCode,
+            OperatorMessage: operatorMessage,
+            Why: why);
 }

@@ -1,11 +1,11 @@
 using System.Buffers;
 using System.Collections.Immutable;
 using System.Globalization;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Paperwork;
@@ -895,7 +895,7 @@ internal static class CrewPaperworkPdfRenderer
         paragraph.Format.SpaceAfter = Unit.FromPoint(0);
     }
 
-    private static void Para(MigraDoc.DocumentObjectModel.Tables.Cell cell, Context ctx, string text)
+    private static void Para(MigraDocCore.DocumentObjectModel.Tables.Cell cell, Context ctx, string text)
     {
         var paragraph = cell.AddParagraph(ctx.T(text));
         paragraph.Format.Font.Size = Unit.FromPoint(8);

@@ -15,4 +15,9 @@ internal enum OpsMirrorGate
     AuthRequired,
     CloudUnreachable,
     CloudDisabledByPolicy,
+
+    /// <summary>
+    /// The backend is stopping; nothing more goes out or streams.
+    /// </summary>
+    RuntimeStopping,
 }

@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility.Railroads;
 
 namespace RenvaTor.Runtime.Core.Authentication.Cloud;
 

@@ -68,36 +68,15 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
             : result;
     }
 
-    internal async Task<CloudAuthResult<CloudMeasurementBatchReceipt>> RecordMeasurementsAsync(
-        CloudAccessGrant grant, CloudRequestCancellation cancellation,
-        IReadOnlyList<CloudBlockMeasurement> measurements)
+    internal Task<CloudAuthResult<CloudBlockMeasurementReceipt>> RecordBlockMeasurementAsync(
+        CloudAccessGrant grant, CloudBlockMeasurementRequest request, CancellationToken cancellationToken = default)
     {
-        // A longer list is divided into consecutive windows of at most 480 rows, posted in order,
-        // each under the same cancellation and the same bearer.
+        ValidateOrganizationGrant(grant);
+        ArgumentNullException.ThrowIfNull(request);
         string route = "/api/measurements";
-        long attempted = 0;
-        long received = 0;
-        // Sorted ordinal sets drop type names repeated across windows and give the joined strings
-        // a stable order.
-        var measured = new SortedSet<string>(StringComparer.Ordinal);
-        var missing = new SortedSet<string>(StringComparer.Ordinal);
-        // An empty list sends nothing and returns Observed with zero received and empty type
-        // lists.
-        for (int offset = 0; offset < measurements.Count;)
-        {
-            // Windows are taken in order from the front. For example, 1000 rows are sent as
-            // windows of 480, 480 and 40.
-            int count = Math.Min(480, measurements.Count - offset);
-            // The list and offset are copied into locals so the row lambda reads fixed values for
-            // this window.
-            var window = measurements;
-            int start = offset;
-            object rows = Enumerable.Range(0, count)
-                .Select(index => CloudMeasurementRequestRow(window[start + index]))
-                .ToArray();
-            var body = new Dictionary<string, object> { ["measurements"] = rows };
-            var result = await SendAsync<CloudBlockMeasurementReceipt>(
-                cancellation,
+        var body = new Dictionary<string, object> { ["measurements"] = new[] { CloudMeasurementRequestRow(request) } };
+        return Admit(use => SendAsync<CloudBlockMeasurementReceipt>(
+                use,
                 route,
                 body,
                 grant.AccessToken,
@@ -113,105 +92,57 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                         is { } refused
                         ? new CloudAuthResult<CloudBlockMeasurementReceipt>(
                             CloudAuthDisposition.Rejected, refused, refused.Reason)
-                        : CatalogRefusal<CloudBlockMeasurementReceipt>(status, uncertainRefusals: false),
+                        : CatalogRefusal<CloudBlockMeasurementReceipt>(status, uncertain: false),
                     HttpStatusCode.NotFound => ParseMeasurementRefusal(bytes, "block_not_found")
                         is { } unfindable
                         ? new CloudAuthResult<CloudBlockMeasurementReceipt>(
                             CloudAuthDisposition.Rejected, unfindable, unfindable.Reason)
-                        : CatalogRefusal<CloudBlockMeasurementReceipt>(status, uncertainRefusals: true),
+                        : CatalogRefusal<CloudBlockMeasurementReceipt>(status, uncertain: true),
                     // Any other answer after the bytes were sent: the cloud may have recorded
-                    // part of the window.
-                    _ => CatalogRefusal<CloudBlockMeasurementReceipt>(status, uncertainRefusals: true),
+                    // the measurement.
+                    _ => CatalogRefusal<CloudBlockMeasurementReceipt>(status, uncertain: true),
                 },
                 uncertainRefusals: true,
                 method: HttpMethod.Post,
-                maximumResponseBytes: MaximumDriverUsageBatchBytes).ConfigureAwait(false);
-            // The loop stops at the first window that is not Observed. Windows already posted stay
-            // recorded by the cloud, yet no partial totals are returned. A retry of the whole list
-            // would therefore resend those windows.
-            if (result.Disposition != CloudAuthDisposition.Observed)
-                return new CloudAuthResult<CloudMeasurementBatchReceipt>(result.Disposition, null, result.Reason);
-            // The count of rows actually sent accumulates here. It is compared with the cloud's
-            // own count once every window has been posted.
-            attempted += count;
-            // Received can be read without a null check only because the Observed branch above is
-            // the one that carries a parsed receipt.
-            received += result.Value!.Received;
-            measured.UnionWith(result.Value.TypesMeasured);
-            missing.UnionWith(result.Value.TypesMissing);
-            offset += count;
-        }
-        // A receipt naming fewer or more rows than were sent is rejected outright.
-        if (received != attempted)
+                maximumResponseBytes: MaximumDriverUsageBatchBytes), cancellationToken);
+    }
+
+    /// <summary>One measurement as the cloud reads it: the block, its length and its stop markers.</summary>
+    private static Dictionary<string, object?> CloudMeasurementRequestRow(CloudBlockMeasurementRequest request) => new()
+    {
+        ["layoutId"] = request.LayoutId.ToString("D"),
+        ["blockCellId"] = request.BlockCellId.ToString("D"),
+        ["measuredLengthMm"] = request.MeasuredLengthMm,
+        ["measuredAtUtc"] = request.MeasuredAtUtc.UtcDateTime.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
+        ["device"] = request.Device,
+        ["stopMarkers"] = (request.StopMarkers.IsDefault ? [] : request.StopMarkers).Select(marker => new Dictionary<string, object?>
         {
-            return new CloudAuthResult<CloudMeasurementBatchReceipt>(
-                CloudAuthDisposition.Rejected, null, "cloud_auth_payload_invalid");
-        }
-        return new CloudAuthResult<CloudMeasurementBatchReceipt>(
-            CloudAuthDisposition.Observed,
-            new CloudMeasurementBatchReceipt(
-                string.Join(",", measured), string.Join(",", missing), 0, true, null, received, 0, 0, 0));
-    }
+            ["type"] = marker.Type,
+            ["parentIndicatorId"] = marker.ParentIndicatorId?.ToString("D"),
+            ["distanceMm"] = marker.DistanceMm,
+            ["rampMm"] = marker.RampMm,
+            ["anchorKind"] = marker.AnchorKind,
+            ["end"] = marker.End,
+        }).ToArray(),
+    };
 
-    internal async Task<CloudAuthResult<CloudPanelDecisionReceipt>> ActOnPanelItemAsync(
-        CloudAccessGrant grant, CloudRequestCancellation cancellation,
-        CloudPanelDecisionRequest request)
+    internal Task<CloudAuthResult<CloudMelrarenTurn>> SubmitMelrarenTurnAsync(
+        CloudAccessGrant grant, CloudMelrarenTurnRequest request, CancellationToken cancellationToken = default)
     {
-        // No organization or subject id travels: the cloud resolves the item from the
-        // authenticated identity alone.
-        object body = new { itemId = request.ItemId, tag = request.Tag, action = request.Action };
-        return await SendAsync<CloudPanelDecisionReceipt>(
-            cancellation,
-            "/api/rc/roles/" + request.RoleKey + "/decisions/" + request.Decision,
-            body,
-            grant.AccessToken,
-            DecodeDecisionReceipt,
-            (status, bytes) =>
-            {
-                switch (status)
-                {
-                    // Both 200 and 201 count as an observed decision and parse the same way.
-                    case HttpStatusCode.OK:
-                    case HttpStatusCode.Created:
-                        return new CloudAuthResult<CloudPanelDecisionReceipt>(
-                            CloudAuthDisposition.Observed,
-                            ParseDecisionReceipt(bytes, request.ItemId, request.Tag),
-                            null);
-                    // 400 Bad Request means the cloud understood and refused; the refused
-                    // subject is named back with the refusal words.
-                    case HttpStatusCode.BadRequest:
-                        // A rejected decision echoes the item and tag from the request with an
-                        // empty third field. The cloud named no subject of its own, so the receipt
-                        // cannot come from a parsed body.
-                        return new CloudAuthResult<CloudPanelDecisionReceipt>(
-                            CloudAuthDisposition.Rejected,
-                            new CloudPanelDecisionReceipt(
-                                request.ItemId, request.Tag, string.Empty,
-                                false, null, RefusalWords(bytes)),
-                            "cloud_panel_rejected");
-                    // Any other status is treated as possibly applied, since uncertain refusals
-                    // are on.
-                    default:
-                        return CatalogRefusal<CloudPanelDecisionReceipt>(
-                            status, uncertainRefusals: true);
-                }
-            },
-            uncertainRefusals: true,
-            method: null,
-            maximumResponseBytes: MaximumDriverUsageBatchBytes).ConfigureAwait(false);
-    }
-
-    internal async Task<CloudAuthResult<CloudMelrarenTurn>> ConverseWithMelrarenAsync(
-        CloudAccessGrant grant, CloudRequestCancellation cancellation,
-        CloudMelrarenConversationRequest request)
-    {
-        // A first turn sends no conversation identifier; a later turn carries the one the
-        // cloud returned.
-        object body = request.ConversationId is { } conversationId
-            ? new { message = request.Message, conversationId, prior = request.Prior }
-            : new { message = request.Message, prior = request.Prior };
-        return await SendAsync<CloudMelrarenTurn>(
-            cancellation,
+        ValidateOrganizationGrant(grant);
+        ArgumentNullException.ThrowIfNull(request);
+        if (request.SessionId == Guid.Empty)
+            throw new CloudAuthException("cloud_auth_request_invalid");
+        object body = new
+        {
+            sessionId = request.SessionId,
+            promptTemplateId = request.PromptTemplateId,
+            promptVersion = request.PromptVersion,
+            openPromptText = request.OpenPromptText,
+            promptParameters = request.PromptParameters.IsDefault ? [] : request.PromptParameters,
+        };
+        return Admit(use => SendAsync<CloudMelrarenTurn>(
+            use,
             "/api/rc/melraren/turn",
             body,
             grant.AccessToken,
@@ -225,13 +156,72 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                     CloudAuthDisposition.Observed, ParseMelrarenTurn(bytes), null),
                 HttpStatusCode.BadRequest => new CloudAuthResult<CloudMelrarenTurn>(
                     CloudAuthDisposition.Rejected,
-                    new CloudMelrarenTurn(Guid.Empty, string.Empty, null, 0m, RefusalWords(bytes)),
+                    new CloudMelrarenTurn(Guid.Empty, string.Empty, string.Empty, 0m, RefusalWords(bytes)),
                     "cloud_melraren_rejected"),
-                _ => CatalogRefusal<CloudMelrarenTurn>(status, uncertainRefusals: true),
+                _ => CatalogRefusal<CloudMelrarenTurn>(status, uncertain: true),
             },
             uncertainRefusals: true,
             method: null,
-            maximumResponseBytes: MaximumDriverUsageBatchBytes).ConfigureAwait(false);
+            maximumResponseBytes: MaximumDriverUsageBatchBytes), cancellationToken);
+    }
+
+    /// <summary>The rulebook the cloud keeps for one layout; a layout without one is Unavailable.</summary>
+    internal Task<CloudAuthResult<CloudMelrarenRulebook>> GetMelrarenRulebookForLayoutAsync(
+        CloudAccessGrant grant, Guid layoutId, CancellationToken cancellationToken = default)
+    {
+        ValidateOrganizationGrant(grant);
+        if (layoutId == Guid.Empty)
+            throw new CloudAuthException("cloud_auth_request_invalid");
+        return Admit(use => SendAsync<CloudMelrarenRulebook>(
+            use,
+            CatalogQuery("/api/rc/melraren/rulebook-for-layout", ("layoutId", layoutId.ToString("D"))),
+            null,
+            grant.AccessToken,
+            () => new CloudAuthResult<CloudMelrarenRulebook>(
+                CloudAuthDisposition.Unavailable, null, "cloud_auth_unavailable"),
+            (status, bytes) =>
+            {
+                if (status != HttpStatusCode.OK)
+                    return CatalogRefusal<CloudMelrarenRulebook>(status, uncertain: false);
+                using var document = CatalogDocument(bytes, 4);
+                return new CloudAuthResult<CloudMelrarenRulebook>(
+                    CloudAuthDisposition.Observed,
+                    new CloudMelrarenRulebook(CatalogGuid(CatalogObject(document.RootElement), "rulebookId")),
+                    null);
+            },
+            uncertainRefusals: false,
+            method: HttpMethod.Get,
+            maximumResponseBytes: MaximumPreferencesResponseBytes), cancellationToken);
+    }
+
+    private static CloudMelrarenTurn ParseMelrarenTurn(ReadOnlyMemory<byte> bytes)
+    {
+        using var document = CatalogDocument(bytes);
+        var root = CatalogObject(document.RootElement);
+        return new CloudMelrarenTurn(
+            CatalogGuid(root, "turnId"),
+            CatalogText(root, "assistantMessage", 65_536),
+            CatalogOptionalText(root, "emittedJson", 1_048_576) ?? string.Empty,
+            CatalogDecimal(root, "costUsd"),
+            CatalogOptionalText(root, "error", 512),
+            CatalogOptionalText(root, "proposalHash", 128),
+            CatalogOptionalText(root, "review", 65_536),
+            CatalogOptionalText(root, "proposalError", 512));
+    }
+
+    /// <summary>The refusal's own words ("error", else "reason"), or null when the body does not read.</summary>
+    private static string? RefusalWords(ReadOnlyMemory<byte> bytes)
+    {
+        try
+        {
+            using var document = CatalogDocument(bytes, 4);
+            var root = CatalogObject(document.RootElement);
+            return CatalogOptionalText(root, "error", 512) ?? CatalogOptionalText(root, "reason", 512);
+        }
+        catch (CloudAuthException)
+        {
+            return null;
+        }
     }
 
     private async Task<CloudAuthResult<T>> SendAsync<T>(
@@ -241,9 +231,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         string? bearer,
         Func<CloudAuthResult<T>> unknown,
         Func<HttpStatusCode, ReadOnlyMemory<byte>, CloudAuthResult<T>> parse,
-        bool uncertainRefusals,
-        HttpMethod? method,
-        int maximumResponseBytes,
+        bool uncertainRefusals = false,
+        HttpMethod? method = null,
+        int maximumResponseBytes = MaximumDriverUsageBatchBytes,
         string? sessionProof = null,
         string? accept = null,
         Action<HttpResponseHeaders>? observeHeaders = null)
@@ -264,7 +254,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
             {
                 // The body is serialized once into a byte array, so the content length is known
                 // when the request is sent.
-                request.Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(body));
+                request.Content = new ByteArrayContent(body is RawJson raw ? raw.Utf8 : JsonSerializer.SerializeToUtf8Bytes(body));
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             }
             if (bearer is not null)

@@ -428,12 +428,12 @@ internal sealed partial class CloudDeviceAuthTransport
             "/api/rc/crew/me/eligibility",
             null,
             grant.AccessToken,
-            static () => new CloudAuthResult<
+            () => new CloudAuthResult<
                 RenvaTor.Runtime.Contracts.CloudCrewCallerEligibility>(
                     CloudAuthDisposition.Unavailable,
                     null,
                     "cloud_auth_unavailable"),
-            static (status, bytes) => status is HttpStatusCode.OK
+            (status, bytes) => status is HttpStatusCode.OK
                 ? new CloudAuthResult<
                     RenvaTor.Runtime.Contracts.CloudCrewCallerEligibility>(
                         CloudAuthDisposition.Observed,
@@ -610,7 +610,7 @@ internal sealed partial class CloudDeviceAuthTransport
             path,
             null,
             grant.AccessToken,
-            static () => new CloudAuthResult<
+            () => new CloudAuthResult<
                 RenvaTor.Runtime.Contracts.CloudCrewCatalogSnapshot>(
                     CloudAuthDisposition.Unavailable,
                     null,

@@ -28,11 +28,11 @@ use,
 "/api/rc/layouts/demo",
 body,
 grant.AccessToken,
-static () => new CloudAuthResult<CloudDemoRailroad>(
+() => new CloudAuthResult<CloudDemoRailroad>(
 CloudAuthDisposition.Uncertain,
 null,
 "demo_railroad_uncertain"),
-static (status, bytes) => status switch
+(status, bytes) => status switch
 {
 HttpStatusCode.OK => new CloudAuthResult<CloudDemoRailroad>(
 CloudAuthDisposition.Observed,
@@ -75,7 +75,7 @@ CloudAuthDisposition.Uncertain,
 null,
 "demo_railroad_uncertain"),
 },
-responseLimit: MaximumDemoRailroadResponseBytes),
+maximumResponseBytes: MaximumDemoRailroadResponseBytes),
 cancellationToken);
 }
 
@@ -185,11 +185,11 @@ use,
 $"/api/rc/layouts/{layoutId:D}/trains/sync",
 new RawJson(batch),
 grant.AccessToken,
-static () => new CloudAuthResult<CloudDesktopTrainSyncReceipt>(
+() => new CloudAuthResult<CloudDesktopTrainSyncReceipt>(
     CloudAuthDisposition.Uncertain,
     null,
     "cloud_train_sync_uncertain"),
-static (status, bytes) => status switch
+(status, bytes) => status switch
 {
 HttpStatusCode.OK => new CloudAuthResult<CloudDesktopTrainSyncReceipt>(
     CloudAuthDisposition.Observed,
@@ -254,7 +254,7 @@ _ => new CloudAuthResult<CloudDesktopTrainSyncReceipt>(
     "cloud_train_sync_uncertain"),
 },
 sessionProof: grant.Stored.SessionProof,
-responseLimit: 65_536),
+maximumResponseBytes: 65_536),
 cancellationToken);
 }
 internal Task<CloudAuthResult<CloudDispatchPlaneReceipt>> ReportDispatchPlaneAsync(
@@ -277,11 +277,11 @@ return Admit(
         $"/api/rc/sessions/{report.SessionId:D}/dispatch-plane",
         report,
         grant.AccessToken,
-        static () => new CloudAuthResult<CloudDispatchPlaneReceipt>(
+        () => new CloudAuthResult<CloudDispatchPlaneReceipt>(
             CloudAuthDisposition.Unavailable,
             null,
             "cloud_auth_unavailable"),
-        static (status, bytes) => status switch
+        (status, bytes) => status switch
         {
             HttpStatusCode.OK => new CloudAuthResult<CloudDispatchPlaneReceipt>(
                 CloudAuthDisposition.Observed,
@@ -297,9 +297,9 @@ return Admit(
                         refusal),
             _ => CatalogRefusal<CloudDispatchPlaneReceipt>(status),
         },
-        idempotent: false,
+        uncertainRefusals: true,
         method: HttpMethod.Post,
-        responseLimit: MaximumDriverUsageBatchBytes),
+        maximumResponseBytes: MaximumDriverUsageBatchBytes),
     cancellationToken);
 }
 
@@ -366,11 +366,11 @@ use,
 "/api/rc/telemetry/driver-usage",
 new RawJson(batch),
 grant.AccessToken,
-static () => new CloudAuthResult<CloudDriverUsageReceipt>(
+() => new CloudAuthResult<CloudDriverUsageReceipt>(
 CloudAuthDisposition.Uncertain,
 null,
 "cloud_driver_usage_uncertain"),
-static (status, bytes) => status switch
+(status, bytes) => status switch
 {
 HttpStatusCode.OK => new CloudAuthResult<CloudDriverUsageReceipt>(
 CloudAuthDisposition.Observed,
@@ -413,7 +413,7 @@ null,
 "cloud_driver_usage_uncertain"),
 },
 sessionProof: grant.Stored.SessionProof,
-responseLimit: 65_536),
+maximumResponseBytes: 65_536),
 cancellationToken);
 }
 
@@ -475,7 +475,7 @@ use => SendAsync(
     $"/api/rc/layouts/{layoutId:D}/switchboard",
     null,
     grant.AccessToken,
-    static () => new CloudAuthResult<CloudEditorDocument>(
+    () => new CloudAuthResult<CloudEditorDocument>(
         CloudAuthDisposition.Unavailable,
         null,
         "cloud_auth_unavailable"),
@@ -485,9 +485,9 @@ use => SendAsync(
             ParseEditorDocument(bytes, layoutId),
             null)
         : CatalogRefusal<CloudEditorDocument>(status),
-    idempotent: false,
+    uncertainRefusals: true,
     method: HttpMethod.Get,
-    responseLimit: MaximumDriverUsageBatchBytes),
+    maximumResponseBytes: MaximumDriverUsageBatchBytes),
 cancellationToken);
 }
 
@@ -625,7 +625,7 @@ ValidateOrganizationGrant(grant);
 
 // The name must be non-empty and pass the 512-character text check.
 if (request.LayoutId == Guid.Empty
-    || !CloudAuthProtocol.TextValid(request.Name, 512, allowEmpty: false))
+    || !CloudAuthProtocol.TextValid(request.Name, 512))
 {
 throw new CloudAuthException("cloud_auth_request_invalid", null);
 }

@@ -146,7 +146,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                                 ),
                             _ => CatalogRefusal<CloudEditorWriteReceipt>(status, true),
                         },
-                    requiresSessionProof: true,
+                    sessionProof: grant.Stored.SessionProof,
                     method: method,
                     maximumResponseBytes:
                         MaximumDriverUsageBatchBytes
@@ -285,7 +285,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     }
     private static CloudEditorCell ReadEditorCell(JsonElement cell)
         => new(
-            CellId: CatalogGuid(cell, "cellId"),
+            Id: CatalogGuid(cell, "cellId"),
             Col: CatalogInt(cell, "col"), Row: CatalogInt(cell, "row"),
             Band: CatalogInt(cell, "band"), Elevation: CatalogInt(cell, "elevation"),
             ZIndex: CatalogInt(cell, "zIndex"),
@@ -318,7 +318,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                 ? new CloudAuthResult<CloudElementTypeSnapshot>(CloudAuthDisposition.Observed,
                     ParseElementTypes(bytes), null)
                 : CatalogRefusal<CloudElementTypeSnapshot>(status),
-            requiresSessionProof: false, method: HttpMethod.Get,
+             method: HttpMethod.Get,
             maximumResponseBytes: MaximumDriverUsageBatchBytes), cancellationToken);
     }
 
@@ -376,7 +376,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
             (status, bytes) => status == HttpStatusCode.OK
                 ? new CloudAuthResult<EpisodeContextsSnapshot>(CloudAuthDisposition.Observed,
                     new EpisodeContextsSnapshot(ReadEpisodeResponse(bytes)), null)
-                : CatalogRefusal<EpisodeContextsSnapshot>(status), requiresSessionProof: false,
+                : CatalogRefusal<EpisodeContextsSnapshot>(status), 
             method: HttpMethod.Get, maximumResponseBytes: 1024 * 1024), cancellationToken);
     }
 
@@ -468,7 +468,6 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                         null,
                         "cloud_install_milestone_uncertain"),
             },
-            requiresSessionProof: true,
             maximumResponseBytes: MaximumPreferencesResponseBytes,
             sessionProof: grant.Stored.SessionProof), cancellationToken);
     }
@@ -491,7 +490,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
             throw CloudAuthProtocol.Invalid(
                 CloudAuthProtocol.Rule("bool_missing", "recorded"));
         return new CloudInstallMilestoneReceipt(
-            Accepted: true,
+            Success: true,
             recorded.GetBoolean(), null, null
         );
     }
@@ -510,7 +509,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
             return reason is null
                 ? null
                 : new CloudInstallMilestoneReceipt(
-                    Accepted: false,
+                    Success: false,
                     Recorded: false,
                     Reason: reason,
                     Bounded(CatalogOptionalText(root, "error", 4000))

@@ -63,9 +63,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                     _ => new CloudAuthResult<CloudInstallRegistration>(CloudAuthDisposition.Uncertain, null, "cloud_install_registration_uncertain"),
                 };
             },
-            sensitive: true,
+            uncertainRefusals: true,
             maximumResponseBytes: MaximumPreferencesResponseBytes,
-            clockMaterial: grant.Stored.SessionProof));
+            sessionProof: grant.Stored.SessionProof));
     }
 
     private static CloudInstallRegistration ParseInstallRegistration(ReadOnlyMemory<byte> bytes)
@@ -128,7 +128,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                 HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed or HttpStatusCode.NotImplemented => new CloudAuthResult<CloudLayoutDirectory>(CloudAuthDisposition.Unavailable, null, "cloud_layouts_unsupported"),
                 _ => Refusal<CloudLayoutDirectory>(status, false),
             },
-            sensitive: false,
+            uncertainRefusals: false,
             method: HttpMethod.Get,
             maximumResponseBytes: MaximumLayoutResponseBytes));
     }
@@ -202,9 +202,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                     => new CloudAuthResult<CloudMeshPairingRotation>(CloudAuthDisposition.Rejected, refusal, refusal.Reason),
                 HttpStatusCode.NotFound when ParseMeshPairingRefusal(bytes, MeshPairingLayoutNotFound) is { } refusal
                     => new CloudAuthResult<CloudMeshPairingRotation>(CloudAuthDisposition.Rejected, refusal, refusal.Reason),
-                var other => CatalogRefusal<CloudMeshPairingRotation>(other, writeIntent: true),
+                var other => CatalogRefusal<CloudMeshPairingRotation>(other, uncertain: true),
             },
-            sensitive: true,
+            uncertainRefusals: true,
             method: HttpMethod.Post,
             maximumResponseBytes: MaximumDriverUsageBatchBytes));
     }
@@ -314,9 +314,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                 HttpStatusCode.TooManyRequests => new CloudAuthResult<CloudMeshRegistryReceipt>(CloudAuthDisposition.Unavailable, null, "cloud_auth_rate_limited"),
                 _ => new CloudAuthResult<CloudMeshRegistryReceipt>(CloudAuthDisposition.Uncertain, null, "cloud_mesh_registry_uncertain"),
             },
-            sensitive: true,
+            uncertainRefusals: true,
             maximumResponseBytes: MaximumPreferencesResponseBytes,
-            clockMaterial: grant.Stored.SessionProof));
+            sessionProof: grant.Stored.SessionProof));
     }
 
     private static CloudMeshRegistryReceipt ParseMeshRegistryRecorded(ReadOnlyMemory<byte> bytes)
@@ -446,9 +446,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                 HttpStatusCode.NotFound => new CloudAuthResult<CloudMeshWitnessAnswer>(CloudAuthDisposition.Observed, CloudMeshWitnessAnswer.Refusal("not_held"), null),
                 _ => WitnessUnavailable(status, bytes),
             },
-            sensitive: true,
+            uncertainRefusals: true,
             maximumResponseBytes: MaximumPreferencesResponseBytes,
-            clockMaterial: grant.Stored.SessionProof));
+            sessionProof: grant.Stored.SessionProof));
     }
 
     private Task<CloudAuthResult<CloudMeshWitnessAnswer>> SendWitnessAsync(
@@ -466,7 +466,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                     => new CloudAuthResult<CloudMeshWitnessAnswer>(CloudAuthDisposition.Rejected, refusal, refusal.ErrorCode),
                 _ => WitnessUnavailable(status, bytes),
             },
-            sensitive: true,
+            uncertainRefusals: true,
             maximumResponseBytes: MaximumPreferencesResponseBytes,
-            clockMaterial: grant.Stored.SessionProof));
+            sessionProof: grant.Stored.SessionProof));
 }

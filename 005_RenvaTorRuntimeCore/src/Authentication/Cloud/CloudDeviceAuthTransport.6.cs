@@ -267,47 +267,8 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     {
         ValidateOrganizationGrant(prior);
         if (targetOrganizationId == Guid.Empty) throw new CloudAuthException("cloud_auth_request_invalid");
-        return Admit(async use =>
-        {
-            // The organization id is sent as JSON in the request body, while the prior access
-            // token authorizes the switch.
-            using var body = new StringContent(JsonSerializer.Serialize(new { organizationId = targetOrganizationId }), System.Text.Encoding.UTF8, CloudAuthProtocol.JsonMediaType);
-            var request = CreateRequest(HttpMethod.Post, "/api/desktop/session/organization", prior.AccessToken);
-            request.Content = body;
-            try
-            {
-                using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, use.Token).ConfigureAwait(false);
-                ValidateResponse(response);
-                var responseBytes = await ReadBoundedAsync(response.Content, ResponseLimit, use.Token).ConfigureAwait(false);
-                // The body is read with the ResponseLimit bound before the status check, so
-                // refusal bodies are bounded as well.
-                if (!response.IsSuccessStatusCode)
-                    return OrganizationSwitchRefusal(response.StatusCode, responseBytes);
-                // The new grant must match the prior grant's stored origin and identity and the
-                // requested organization.
-                var grant = ParseGrant(responseBytes, prior.Stored.Origin, prior.Identity, targetOrganizationId);
-                // The grant is already parsed here, but if the transport began disposing or the
-                // caller canceled while the response was read, the result is Canceled and the new
-                // grant is dropped rather than returned.
-                if (Interlocked.CompareExchange(ref disposalState, 0, 0) != 0 || use.IsCancellationRequested)
-                    return new(CloudAuthDisposition.Canceled, null, "cloud_auth_canceled");
-                return new(CloudAuthDisposition.Observed, grant, null);
-            }
-            catch (HttpRequestException)
-            {
-                return new(CloudAuthDisposition.Uncertain, null, "cloud_organization_switch_uncertain");
-            }
-            catch (IOException)
-            {
-                return new(CloudAuthDisposition.Uncertain, null, "cloud_organization_switch_uncertain");
-            }
-            finally
-            {
-                // Detaches the body from the request before the `using` on `body` disposes it, so
-                // the request never refers to disposed content.
-                request.Content = null;
-            }
-        }, cancellationToken);
+        // The switch itself, with its grant checks, is SwitchOrganizationAsync.
+        return Admit(use => SwitchOrganizationAsync(prior, use, targetOrganizationId), cancellationToken);
     }
 
     private void ValidateOrganizationGrant(CloudAccessGrant grant)

@@ -1,7 +1,5 @@
 using Microsoft.Data.Sqlite;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Core.Simulation;
-using RenvaTor.Runtime.Core.TrainOperators;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -112,7 +110,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         JsonDocument document;
         try
         {
-            document = CatalogDocument(bytes, declaredRows: 6);
+            document = CatalogDocument(bytes, depth: 6);
         }
         catch (CloudAuthException)
         {
@@ -146,7 +144,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     {
         try
         {
-            using JsonDocument document = CatalogDocument(bytes, declaredRows: 4);
+            using JsonDocument document = CatalogDocument(bytes, depth: 4);
             var root = CatalogObject(document.RootElement);
             return new(
                 null,
@@ -205,7 +203,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     private static CloudLayoutSessionLock ParseLayoutSessionLock(
         ReadOnlyMemory<byte> bytes)
     {
-        using JsonDocument document = CatalogDocument(bytes, declaredRows: 6);
+        using JsonDocument document = CatalogDocument(bytes, depth: 6);
         var root = CatalogObject(document.RootElement);
         var active = CatalogBool(root, "isActive", false);
         var canEnd = CatalogBool(root, "canEnd", false);
@@ -245,7 +243,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     {
         try
         {
-            using JsonDocument document = CatalogDocument(bytes, declaredRows: 4);
+            using JsonDocument document = CatalogDocument(bytes, depth: 4);
             var root = CatalogObject(document.RootElement);
             if (CatalogOptionalText(root, "reason", 512)
                 != "layout_session_active")
@@ -264,7 +262,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         string sentence,
         bool canEnd) =>
         new(
-            Active: true,
+            IsActive: true,
             Sentence: sentence,
             CanEnd: canEnd,
             SessionId: CatalogGuid(session, "sessionId"),
@@ -272,7 +270,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
             GameplaySessionId: CatalogOptionalGuid(session,
                 "gameplaySessionId"),
             SessionName: CatalogOptionalText(session, "sessionName", 512),
-            State: CatalogOptionalText(session, "state", 512),
+            SessionState: CatalogOptionalText(session, "state", 512),
             StartedByName: CatalogOptionalText(session, "startedByName", 512),
             StartedAtUtc: CatalogOptionalText(session, "startedAtUtc", 64));
 
@@ -355,7 +353,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         ReadOnlyMemory<byte> bytes, int sent)
     {
         using JsonDocument document = CatalogDocument(bytes,
-            declaredRows: 4);
+            depth: 4);
         var root = CatalogObject(document.RootElement);
         var recorded = CatalogInt(root, "recorded");
         // recorded is bounded by the number of rows this request sent, so a reply claiming more
@@ -384,14 +382,14 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     {
         try
         {
-            using JsonDocument document = CatalogDocument(bytes, declaredRows: 4);
+            using JsonDocument document = CatalogDocument(bytes, depth: 4);
             var root = CatalogObject(document.RootElement);
             if (CatalogOptionalText(root, "reason", 512) != reason)
                 return null;
             return new(
                 Recorded: false,
-                AcceptedCount: 0,
-                AddedCount: 0,
+                RecordedSwitches: 0,
+                Added: 0,
                 UnknownSwitchCellIds: ImmutableArray<System.Guid>.Empty,
                 Reason: reason,
                 OperatorMessage: CatalogOptionalText(root, "error", 4000));
@@ -432,7 +430,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                 CloudAuthDisposition.Rejected,
                 new(Guid.Empty, RefusalWords(bytes)), "cloud_melraren_rejected"),
                 _ => CatalogRefusal<CloudMelrarenSession>(status, true),
-            }, postWriteFailurePending: true,
+            }, uncertainRefusals: true,
             maximumResponseBytes: MaximumDriverUsageBatchBytes), cancellationToken);
     }
 
@@ -465,13 +463,13 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                 new(CloudAuthDisposition.Rejected, new(null, false,
                 RefusalWords(bytes)), "cloud_melraren_rejected"),
                 _ => CatalogRefusal<CloudMelrarenConfirmation>(status, true),
-            }, postWriteFailurePending: true,
+            }, uncertainRefusals: true,
             maximumResponseBytes: MaximumDriverUsageBatchBytes), cancellationToken);
     }
 
     private static CloudRosterSnapshot ParseConsists(ReadOnlyMemory<byte> bytes)
     {
-        using JsonDocument document = CatalogDocument(bytes, declaredRows: 16);
+        using JsonDocument document = CatalogDocument(bytes, depth: 16);
         var rows = CatalogRows(document.RootElement, ItemWrappers, 4000, false, true);
         var truncation = Truncation(
             rows, 4000, "/api/rc/consists");
@@ -527,7 +525,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     /// Review entries are capped at MaximumPackageStateLength per row and 256 ids per entry.
     /// </summary>
     private static ImmutableArray<CloudReviewEntry> CatalogReview(JsonElement row) =>
-        CatalogChildren(row, "needsReview", MaximumPackageStateLength, entry => new(
+        CatalogChildren(row, "needsReview", MaximumPackageStateLength, entry => new CloudReviewEntry(
             CatalogText(entry, "reason", 512),
             CatalogText(entry, "field", 512),
             CatalogGuids(entry, "ids", 256),

@@ -289,7 +289,7 @@ internal sealed partial class CloudDeviceAuthTransport
         using var document = CatalogDocument(bytes);
         // Up to 20000 rows are accepted from any of the wrapper names; an empty list is refused,
         // while a truncated list is allowed and reported through the truncation value below.
-        var table = CatalogRows(document.RootElement, ItemWrappers, 20000, allowEmpty: false, permitTruncation: true);
+        var table = CatalogRows(document.RootElement, ItemWrappers, 20000, requireSuccessFlag: false, truncate: true);
         var truncation = Truncation(table, 20000, "/api/rc/rollingstock");
         var ids = new HashSet<Guid>();
         var items = CatalogList(table, row =>

@@ -190,7 +190,7 @@ internal sealed partial class CloudDeviceAuthTransport
                                 throw CloudAuthProtocol.Invalid();
                             return new CloudAuthResult<CloudPackageExportOutcome>(
                                 CloudAuthDisposition.Granted,
-                                new CloudPackageExportOutcome(jobId, retryAfter));
+                                new CloudPackageExportOutcome(jobId, retryAfter, null, null));
                         }
 
                         // Every non-202 body is read for error and message. Unauthorized,

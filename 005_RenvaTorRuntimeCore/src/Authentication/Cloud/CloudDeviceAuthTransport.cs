@@ -19,8 +19,6 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     private const int MaximumWrittenCells = 4096;
     private const int MaximumCrewResponseBytes = 1_048_576;
     private const int MaximumCrewRows = 4096;
-    private const int MaximumCrewNameLength = 200;
-    private const int MaximumCrewCallsignLength = 100;
 
     private readonly object gate = new();
     private readonly Uri origin;
@@ -37,7 +35,6 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     private bool cleanupFailed;
 
     private const int MaximumDemoRailroadResponseBytes = 16_384;
-    internal const int MaximumDriverUsageBatchBytes = 8_388_608;
     private const int MaximumInstallReasonLength = 512;
     private const int MaximumLayoutResponseBytes = 4_194_304;
     private const int MaximumLayoutRows = 4096;
@@ -67,9 +64,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         ValidateOrganizationGrant(grant);
         return Admit(use => SendAsync<CloudBackshopSnapshot>(
             use, "/api/backshop/field/today", body: null, grant.AccessToken,
-            unavailable: () => new CloudAuthResult<CloudBackshopSnapshot>(
+            unknown: () => new CloudAuthResult<CloudBackshopSnapshot>(
                 CloudAuthDisposition.Unavailable, null, "cloud_auth_unavailable"),
-            refusal: (status, bytes) => status == HttpStatusCode.OK
+            parse: (status, bytes) => status == HttpStatusCode.OK
                 ? new CloudAuthResult<CloudBackshopSnapshot>(
                     CloudAuthDisposition.Observed, ParseBackshopToday(bytes), null)
                 : CatalogRefusal<CloudBackshopSnapshot>(status, false),
@@ -89,9 +86,9 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         }
         return Admit(use => SendAsync<CloudBackshopSnapshot>(
             use, $"/api/backshop/field/work-items/{workItemId:D}", body: null, grant.AccessToken,
-            unavailable: () => new CloudAuthResult<CloudBackshopSnapshot>(
+            unknown: () => new CloudAuthResult<CloudBackshopSnapshot>(
                 CloudAuthDisposition.Unavailable, null, "cloud_auth_unavailable"),
-            refusal: (status, bytes) => status == HttpStatusCode.OK
+            parse: (status, bytes) => status == HttpStatusCode.OK
                 ? new CloudAuthResult<CloudBackshopSnapshot>(
                     CloudAuthDisposition.Observed, ParseBackshopWorkItem(bytes, workItemId), null)
                 : CatalogRefusal<CloudBackshopSnapshot>(status, false),
@@ -251,7 +248,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
     /// endpoint. They map to Unavailable instead of a refusal, so older servers do not count as
     /// errors.
     /// </summary>
-    private static CloudAuthResult<T> CatalogRefusal<T>(HttpStatusCode status, bool uncertain)
+    private static CloudAuthResult<T> CatalogRefusal<T>(HttpStatusCode status, bool uncertain = false)
         where T : class =>
         status is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed or HttpStatusCode.NotImplemented
             ? new CloudAuthResult<T>(CloudAuthDisposition.Unavailable, null, "cloud_catalog_unsupported")

@@ -1,4 +1,3 @@
-using RenvaTor.Contracts;
 
 namespace RenvaTor.Runtime.Boot;
 

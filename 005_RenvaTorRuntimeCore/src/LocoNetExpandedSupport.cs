@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum LocoNetExpandedSupport
+{
+    Unknown,
+    Expanded,
+    LegacyOnly,
+    ManagedAndDccNativeMainPower,
+    ManagedAndDccProgrammingOnMain,
+}

@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum LocomotiveDriverKind
+{
+    Interoperability,
+    Native,
+    NoLocomotives,
+    Simulator,
+}

@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum ManagedTrackPowerState
+{
+    CleanOff,
+    On,
+    Pending,
+    Refused,
+}

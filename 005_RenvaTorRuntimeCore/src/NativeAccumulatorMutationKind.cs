@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeAccumulatorMutationKind
+{
+    Add,
+    Reset,
+    Set,
+    Subtract,
+}

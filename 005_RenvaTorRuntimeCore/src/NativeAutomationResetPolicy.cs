@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeAutomationResetPolicy
+{
+    Never,
+    PerEpisode,
+    PerSession,
+    ScheduledTimer,
+}

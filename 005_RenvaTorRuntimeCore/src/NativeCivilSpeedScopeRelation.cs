@@ -1,0 +1,11 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeCivilSpeedScopeRelation
+{
+    Anticipated,
+    Approach,
+    Current,
+    Next,
+    Occupied,
+    Travel,
+}

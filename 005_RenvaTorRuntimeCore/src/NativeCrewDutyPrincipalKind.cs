@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeCrewDutyPrincipalKind
+{
+    Dispatcher,
+    Human,
+    Npc,
+    Operator,
+    Player,
+}

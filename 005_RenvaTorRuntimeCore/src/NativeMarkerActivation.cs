@@ -1,0 +1,7 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeMarkerActivation
+{
+    Flips,
+    TurnsOn,
+}

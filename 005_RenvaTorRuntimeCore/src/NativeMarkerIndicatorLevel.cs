@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeMarkerIndicatorLevel
+{
+    Unknown,
+    Missing,
+    Off,
+    On,
+}

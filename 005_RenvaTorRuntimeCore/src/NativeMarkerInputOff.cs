@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeMarkerInputOff
+{
+    Unestablished,
+    Clears,
+    ClearsWithoutIndicator,
+    Holds,
+    RestartsTimer,
+}

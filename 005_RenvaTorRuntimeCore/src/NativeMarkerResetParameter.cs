@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeMarkerResetParameter
+{
+    None,
+    DurationMs,
+    IndicatorId,
+    TimerMs,
+}

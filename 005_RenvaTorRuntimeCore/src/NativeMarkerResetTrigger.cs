@@ -1,0 +1,11 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeMarkerResetTrigger
+{
+    None,
+    IndicatorActivation,
+    IndicatorDeactivationOrPoll,
+    Request,
+    Timer,
+    Unestablished,
+}

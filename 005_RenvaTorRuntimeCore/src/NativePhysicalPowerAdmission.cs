@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativePhysicalPowerAdmission
+{
+    None,
+    AsFound,
+    OperatorConfirmedOff,
+    RequireOff,
+    Strict,
+}

@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum NativeRulePolicyTierOutcome
+{
+    Conflict,
+    Decided,
+    Missing,
+    Unresolved,
+}

@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeSafetyStopKind
+{
+    None,
+    Emergency,
+    Service,
+    ServiceBrake,
+}

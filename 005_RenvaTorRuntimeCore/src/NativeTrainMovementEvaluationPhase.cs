@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeTrainMovementEvaluationPhase
+{
+    LiveRequest,
+    ObservedPhysical,
+    Reevaluation,
+    RetainedCommandProjection,
+}

@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeTrainMovementLengthSource
+{
+    FormedTrain,
+    RenginePhysicalFormationReport,
+    ScaleConvertedPrototype,
+    SummedModelInventory,
+    SummedPackageComposition,
+}

@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum NativeTrainMovementSpeedProvenance
+{
+    DynamicCalibration,
+    LinearFallback,
+    ObservedPhysical,
+    StaticCalibration,
+}

@@ -1,0 +1,16 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum PanelDocumentSource
+{
+    None,
+    Absent,
+    BareDesign,
+    DraftSnapshot,
+    EmptyDesign,
+    ExportSeed,
+    LegacyCellOverlay,
+    Postgres,
+    SqliteLegacy,
+    TrustedCatalog,
+    WorkingDocument,
+}

@@ -1,0 +1,8 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum RosterDecoderResolution
+{
+    AmbiguousLearned,
+    Learned,
+    Package,
+}

@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum RuntimeBoundaryStage
+{
+    Acquired,
+    Begin,
+    End,
+    Refused,
+}

@@ -1,0 +1,6 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum RuntimeConsistRole
+{
+    Lead,
+}

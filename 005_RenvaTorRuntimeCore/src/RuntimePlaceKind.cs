@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum RuntimePlaceKind
+{
+    Industry,
+    OffLayout,
+    Shop,
+    Staging,
+    YardTrack,
+}

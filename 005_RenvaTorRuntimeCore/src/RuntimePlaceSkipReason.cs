@@ -1,0 +1,7 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum RuntimePlaceSkipReason
+{
+    SecondOffLayout,
+    UnknownKind,
+}

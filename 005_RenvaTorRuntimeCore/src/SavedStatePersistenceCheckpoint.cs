@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SavedStatePersistenceCheckpoint
+{
+    AfterCommit,
+    BeforeCommit,
+    LineageInserted,
+    PriorCanonicalRowsDeleted,
+}

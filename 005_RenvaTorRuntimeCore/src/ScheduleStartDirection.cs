@@ -1,0 +1,6 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum ScheduleStartDirection
+{
+    Forward,
+}

@@ -1,0 +1,8 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SessionActivityKind
+{
+    RouteLocked,
+    TrainStarted,
+    TurnoutWriteAccepted,
+}

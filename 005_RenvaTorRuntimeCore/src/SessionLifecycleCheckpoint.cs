@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SessionLifecycleCheckpoint
+{
+    BeforeRollback,
+    BeforeRollbackSave,
+    BeforeRuntimeApply,
+    BeforeRuntimeRollback,
+    BeforeSave,
+}

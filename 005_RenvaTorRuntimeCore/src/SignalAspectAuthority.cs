@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SignalAspectAuthority
+{
+    Calculated,
+    Manual,
+    Route,
+    Rule,
+}

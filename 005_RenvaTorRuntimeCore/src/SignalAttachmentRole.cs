@@ -1,0 +1,8 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SignalAttachmentRole
+{
+    Approach,
+    Entry,
+    Exit,
+}

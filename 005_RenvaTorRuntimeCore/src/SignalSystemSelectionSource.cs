@@ -1,0 +1,12 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SignalSystemSelectionSource
+{
+    Unspecified,
+    AuthoredDivision,
+    AuthoredLayout,
+    AuthoredSignal,
+    AuthoredSubdivision,
+    RegionDefault,
+    SingleCatalog,
+}

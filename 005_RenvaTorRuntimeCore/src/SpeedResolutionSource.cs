@@ -1,0 +1,11 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SpeedResolutionSource
+{
+    DynamicCalibration,
+    LinearFallback,
+    PrototypeRatio,
+    StaticCalibration,
+    Stationary,
+    Unresolved,
+}

@@ -1,0 +1,10 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum SwitchRoute
+{
+    Unknown,
+    Diverging,
+    Left,
+    Normal,
+    Right,
+}

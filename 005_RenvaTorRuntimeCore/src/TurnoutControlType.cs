@@ -1,0 +1,9 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum TurnoutControlType
+{
+    Control,
+    Lever,
+    Manual,
+    Powered,
+}

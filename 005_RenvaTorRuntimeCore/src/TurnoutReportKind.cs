@@ -1,0 +1,11 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum TurnoutReportKind
+{
+    AddressLocked,
+    AnotherDevicesCommand,
+    OutputEcho,
+    Points,
+    PositionFeedback,
+    State,
+}

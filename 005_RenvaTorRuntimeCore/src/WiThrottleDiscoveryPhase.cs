@@ -1,0 +1,12 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum WiThrottleDiscoveryPhase
+{
+    Disabled,
+    Unavailable,
+    Requested,
+    Probing,
+    Announcing,
+    Advertised,
+    Retired,
+}

@@ -1,0 +1,23 @@
+namespace RenvaTor.Runtime.Core;
+
+public enum XpressNetReplyKind
+{
+    FeedbackBroadcast,
+    FeedbackEncoder,
+    InterfaceError,
+    InterfaceOk,
+    InterfaceVersion,
+    LocomotiveInfo,
+    LocomotiveTaken,
+    ProgrammingMode,
+    ProgrammingResult,
+    StationBusy,
+    StationRefusal,
+    StationStatus,
+    StationVersion,
+    Stopped,
+    TimeslotRestored,
+    TrackPower,
+    TurnoutInfo,
+    Unexpected,
+}
