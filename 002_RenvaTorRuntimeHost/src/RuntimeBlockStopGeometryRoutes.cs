@@ -30,183 +30,72 @@ internal static class RuntimeBlockStopGeometryRoutes
     }
 
     /// <summary>
-    /// Order matters: mounted session, drain state, account status, body shape, revision, then
-    /// sidecar capacity, so cheap refusals come before any sidecar work.
+    /// Authentication comes first, then the body's shape, then the account's own read or save;
+    /// authentication and request currency are checked again after every await.
     /// </summary>
     private static async Task<IResult> RunAsync(
         HttpContext context,
         RuntimeProcessState state,
         bool save)
     {
-        var session = RuntimeActiveOwnerSession.EnforceMounted(
-            context,
-            state,
-            $"organization_stop_geometry_{(save ? "save" : "read")}");
-        if (session.ErrorResult is not null)
-            return session.ErrorResult;
-        if (session.Session is null)
-            return Refuse(503, "active_account_unavailable");
-
-        // When draining, the session is released early, but BeginRequest still runs so its refusal
-        // reason can be reported, falling back to http_shutdown_draining.
-        var draining = state.IsHttpDraining;
-        if (draining)
-            session.Session.Dispose();
-        using var use = state.BeginRequest();
-        if (draining)
-            return Refuse(503, use.RefusalReason ?? "http_shutdown_draining");
-
-        using var call = new OperatorAccountCallLease(session.Session);
-        UserAccountSnapshot account;
+        context.Response.Headers.CacheControl = "no-store";
+        var auth = RuntimeEngineStateRoutes.Authenticate(context, state);
+        if (auth is not null) return auth;
+        if (!context.Request.HasJsonContentType()) return Refuse(415, "account_json_required");
+        // The declared length is checked up front, and the body limit is also set to 2 MiB so
+        // chunked bodies without a length are capped while reading.
+        if (context.Request.ContentLength is > 2097152) return Refuse(413, "block_stop_geometry_request_shape_invalid");
+        var limit = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>();
+        if (limit is not null && !limit.IsReadOnly) limit.MaxRequestBodySize = 2097152;
         try
         {
-            account = await call.AccountTask.ConfigureAwait(false);
-        }
-        catch (InvalidOperationException caught)
-        {
-            return Refuse(503, caught.Message);
-        }
-        // Only a mounted organization may proceed; any other status is a 409 carrying the
-        // account's own reason when present.
-        if (account.Status != UserAccountStatus.Mounted)
-            return Refuse(409, account.StateReason ?? "organization_not_mounted");
-
-        JsonDocument document;
-        try
-        {
-            document = await RuntimeJsonRequest.ReadStrictAsync(
-                    context,
-                    use,
-                    RuntimeProcessState.HttpBodyLimitBytes)
-                .ConfigureAwait(false);
-        }
-        catch (RuntimeJsonBodyRefusedException caught)
-        {
-            return RuntimeJsonRequest.RefusalResult(caught, Refuse);
-        }
-        catch (InvalidDataException caught)
-        {
-            return Refuse(400, caught.Message);
-        }
-        using (document)
-        {
+            var use = state.Requests.RequireUse(context);
+            var requestAccount = await state.ObserveInitializedAccountAsync().ConfigureAwait(false);
+            using var document = await JsonDocument.ParseAsync(
+                context.Request.Body,
+                new JsonDocumentOptions { MaxDepth = 12 },
+                use.Token).ConfigureAwait(false);
             // The raw shape is checked before deserializing, so missing, duplicate or unexpected
             // keys are refused with one shape reason.
             if (document.RootElement.ValueKind != JsonValueKind.Object
                 || !ValidObject(document.RootElement, save))
                 return Refuse(400, "block_stop_geometry_request_shape_invalid");
-
-            ReadBlockStopGeometryRequest? readRequest = null;
-            SaveBlockStopGeometryRequest? saveRequest = null;
+            var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
+            state.Requests.RequireCurrent(use);
+            auth = RuntimeEngineStateRoutes.Authenticate(context, state);
+            if (auth is not null) return auth;
+            BlockStopGeometryResult result;
             if (save)
             {
-                saveRequest = RuntimeJsonRequest.Deserialize<SaveBlockStopGeometryRequest>(document, Json);
+                var saveRequest = document.RootElement.Deserialize<SaveBlockStopGeometryRequest>(Json);
                 if (saveRequest is null)
                     return Refuse(400, "save_block_stop_geometry_request_invalid");
+                result = await state.SaveBlockStopGeometryAsync(owner, saveRequest, requestAccount, use.Token)
+                    .ConfigureAwait(false);
             }
             else
             {
-                readRequest = RuntimeJsonRequest.Deserialize<ReadBlockStopGeometryRequest>(document, Json);
+                var readRequest = document.RootElement.Deserialize<ReadBlockStopGeometryRequest>(Json);
                 if (readRequest is null)
                     return Refuse(400, "read_block_stop_geometry_request_invalid");
+                result = await state.ReadBlockStopGeometryAsync(owner, readRequest, requestAccount, use.Token)
+                    .ConfigureAwait(false);
             }
-
-            // Only saves compare the expected definition revision here; a stale revision is a
-            // conflict, not a bad request.
-            if (save
-                && saveRequest!.ExpectedDefinitionRevision
-                    != account.OrganizationDefinitionRevision)
-                return Refuse(409, "block_stop_geometry_revision_conflict");
-
-            var owner = RuntimeOperatorOwnerRequest.OwnerFrom(state, account);
-            using var operation = state.Files.Lease.StartBlockStopGeometryOperation();
-            // Waits at most 2 seconds for a sidecar slot; a null gate means capacity ran out or
-            // the request was cancelled.
-            using var gate = await RuntimeSidecarRequestGate.EnterAsync(
-                    state.Files,
-                    TimeSpan.FromSeconds(2),
-                    use.Cancellation)
-                .ConfigureAwait(false);
-            if (gate is null)
-                return Refuse(503, use.Cancellation.IsCancellationRequested
-                    ? "http_shutdown_draining"
-                    : "sidecar_request_capacity_unavailable");
-
-            // The token is bound to the account's state version and lives for the signer's maximum
-            // allowed lifetime.
-            var token = RuntimeRuntimeIdentity.Mint(
-                state.Identity,
-                RuntimeAudience.Sidecar,
-                account.StateVersion,
-                TimeSpan.FromSeconds(SidecarJwtSigner.MaximumTtlSeconds));
-            using var principal = RuntimePrincipal.CreateLiveAccountPrincipal(
-                owner.Value,
-                account);
-            var timeout = TimeSpan.FromSeconds(RuntimeProcessState.RequestDeadlineSeconds);
-            Task<BlockStopGeometryResult> work = save
-                ? operation.SaveAsync(
-                    owner.Value,
-                    state.Sidecar,
-                    token,
-                    principal,
-                    state.Identity.PlatformId,
-                    state.Identity.InstallationId,
-                    saveRequest!,
-                    timeout,
-                    use.Cancellation)
-                : operation.ReadAsync(
-                    owner.Value,
-                    state.Sidecar,
-                    token,
-                    principal,
-                    state.Identity.PlatformId,
-                    state.Identity.InstallationId,
-                    readRequest!,
-                    timeout,
-                    use.Cancellation);
-            try
-            {
-                var result = await work.ConfigureAwait(false);
-                await call.CompleteNotMutatedAsync().ConfigureAwait(false);
-                if (!result.Success)
-                    return Refuse(409, result.Reason ?? "organization_stop_geometry_refused");
-                var geometry = result.Geometry;
-                // Sidecar output is checked before returning: every marker needs a non-empty id,
-                // type stop or brake, and non-negative distance and ramp, ids must be unique, and
-                // the layout with that revision must be listed. A failure is a 503 because the
-                // fault is not the caller's.
-                if (geometry is null
-                    || !geometry.Markers.All(row => row is not null
-                        && row.MarkerId != Guid.Empty
-                        && (row.Type is "stop" or "brake")
-                        && row.DistanceMm >= 0d
-                        && row.RampMm >= 0d)
-                    || geometry.Markers.Select(row => row.MarkerId).Distinct().Count()
-                        != geometry.Markers.Count()
-                    || !result.Files.Layouts.Any(row => row.LayoutId == geometry.LayoutId
-                        && row.DefinitionRevision == geometry.DefinitionRevision))
-                    return Refuse(503, "organization_stop_geometry_response_invalid");
-                RequireResponseCapacity(result);
-                return Results.Json(result, Json);
-            }
-            catch (InvalidDataException caught)
-            {
-                // Work has already finished whenever this handler runs, so the await never waits;
-                // any fault it carries gives way to the refusal.
-                try { await work.ConfigureAwait(false); }
-                catch { /* The refusal below is the visible outcome. */ }
-                return Refuse(503, caught.Message);
-            }
-            catch (Exception caught) when (caught is FileTransactionConflictException
-                or OrganizationStopGeometryConflictException
-                or OrganizationReferenceConflictException
-                or OrganizationLocalMutationTimedOutException)
-            {
-                try { await work.ConfigureAwait(false); }
-                catch { /* Conflict wins. */ }
-                return Refuse(409, caught.Message);
-            }
+            state.Requests.RequireCurrent(use);
+            auth = RuntimeEngineStateRoutes.Authenticate(context, state);
+            if (auth is not null) return auth;
+            RequireResponseCapacity(result);
+            return Results.Json(result, Json);
         }
+        catch (JsonException)
+        {
+            return Refuse(400, save ? "save_block_stop_geometry_request_invalid" : "read_block_stop_geometry_request_invalid");
+        }
+        catch (BadHttpRequestException fault) { return Refuse(fault.StatusCode, "block_stop_geometry_request_shape_invalid"); }
+        catch (InvalidOperationException fault) when (fault.Message == "account_cloud_not_configured") { return Refuse(503, "account_cloud_not_configured"); }
+        catch (InvalidDataException caught) { return Refuse(503, caught.Message); }
+        catch (ObjectDisposedException) { return Refuse(503, "account_stopping"); }
+        catch (Exception fault) when (fault is IOException or UnauthorizedAccessException) { return Refuse(503, "account_storage_unavailable"); }
     }
 
     /// <summary>

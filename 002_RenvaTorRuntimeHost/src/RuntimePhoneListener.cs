@@ -113,7 +113,7 @@ internal sealed class RuntimePhoneListener : IAsyncDisposable
         {
             // The endpoint is retired before the server stops, so readers stop seeing a port that
             // is closing.
-            await state.RetirePhoneEndpointAsync().ConfigureAwait(false);
+            state.ClearPhoneEndpoint();
         }
         catch (Exception error)
         {

@@ -67,7 +67,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
 				return new(false, null, null, 0, 0, "driver_usage_nothing_to_export");
 			var generated = DriverUsageRecorder.Truncate(driverUsageClock.GetUtcNow());
 			var batch = DriverUsageBatch.Build(store, records, false);
-			var package = DriverUsageAirgapPackage.Build(_driverUsageAirgapRecipient,
+			var package = DriverUsageAirgapPackage.Build(driverUsageAirgapRecipient,
 				store.InstallId, store.PublicKey, request.OrganizationId, batch, generated);
 			// 33_554_432 bytes is 32 MiB (32 * 1024 * 1024); an oversized package is refused
 			// before any record is marked, so a failed export leaves nothing flagged as exported.

@@ -10,7 +10,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     /// Reports health and checks that the stored node identity matches this node. Storage failures
     /// of the three caught kinds come out as RuntimeStorageUnavailableException.
     /// </summary>
-    public async Task<RuntimeHealth> HealthAsync(
+    public async Task<RuntimeHealth> SnapshotAsync(
         CancellationToken cancellationToken)
     {
         try
@@ -84,9 +84,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             current.AuthorizedOrganizationId is not { } organizationId)
         {
             return (new UserAccountResult(
-                Valid: false,
+                Success: false,
                 Account: current,
-                Code: "auth_required"), TrackWork: null);
+                ErrorMessage: "auth_required"), TrackWork: null);
         }
 
         SimulationTrackWorkSnapshot? trackWork = null;
@@ -148,9 +148,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             current.AuthorizedOrganizationId is not { } organizationId)
         {
             return (new UserAccountResult(
-                Valid: false,
+                Success: false,
                 Account: current,
-                Code: "auth_required"), Usage: null);
+                ErrorMessage: "auth_required"), Usage: null);
         }
 
         SimulationUsageSnapshot? usage = null;

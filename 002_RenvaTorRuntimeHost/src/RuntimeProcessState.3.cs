@@ -218,41 +218,6 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         }
     }
 
-    internal async Task<RuntimeHealth> SnapshotAsync(CancellationToken cancellationToken = default)
-    {
-        var health = new RuntimeHealth((DateTimeOffset)Projection.StartedAt, (int)ProcessId, RuntimeIdentity);
-        if (diagnostic.Enabled)
-            diagnostic.Write("runtime.health", health);
-        string? localPath;
-        lock (accountGate)
-            localPath = localPairingPath;
-        // Outside local operating mode the pairing publication has no bearing on health.
-        if (!StartupConfiguration.LocalOperatingMode)
-            return health;
-        if (localPath is null)
-            return health with
-            {
-                IdentityAvailability = RuntimeHealthAvailability.Unavailable,
-                IdentityBlockingReason = "local_publication_not_ready"
-            };
-        if (!File.Exists(localPath))
-            return health with
-            {
-                IdentityAvailability = RuntimeHealthAvailability.Unavailable,
-                IdentityBlockingReason = "local_publication_unavailable"
-            };
-        // A non-null pairing authority is reported as unavailable here, the same as a missing
-        // file.
-        var authority = await ReadPairingAuthorityAsync(cancellationToken).ConfigureAwait(false);
-        if (authority is not null)
-            return health with
-            {
-                IdentityAvailability = RuntimeHealthAvailability.Unavailable,
-                IdentityBlockingReason = "local_publication_unavailable"
-            };
-        return health;
-    }
-
     /// <summary>
     /// Safe to call more than once: the stop requests repeat, but owner shutdown and the
     /// stoppedOwners result happen only on the first call, tracked by stopIssued.

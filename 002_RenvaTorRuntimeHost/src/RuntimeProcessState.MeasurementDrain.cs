@@ -403,7 +403,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             UserAccountSnapshot? snapshot = owner.Snapshot;
             // A completed account that is not in the Signed_in status is treated the same as no
             // account.
-            return snapshot?.Status == UserAccountStatus.Signed_in
+            return snapshot?.Status == UserAccountStatus.SignedIn
                 ? owner
                 : null;
         }

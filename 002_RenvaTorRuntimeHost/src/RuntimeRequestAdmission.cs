@@ -178,7 +178,7 @@ internal sealed class RuntimeRequestAdmissionOwner : IAsyncDisposable
                 && route is not null
                 && IsImmediate(method, path))
             {
-                context.Response.StatusCode = refusal.Status;
+                context.Response.StatusCode = refusal.StatusCode;
                 await context.Response.CompleteEdgeAsync("runtime_stopping").ConfigureAwait(false);
                 return;
             }
@@ -487,7 +487,7 @@ internal sealed class RuntimeRequestAdmissionOwner : IAsyncDisposable
         RenvaTor.Runtime.Core.SidecarToken? verified = null;
         // Verification runs outside the gate. Currency is rechecked before the 401, so a stopped
         // or aborted request reports that state instead of invalid_bearer.
-        var accepted = token is not null && this.signer.Verify(token, ref verified);
+        var accepted = token is not null && this.signer.Verify(token, out verified);
         lock (this.gate)
         {
             RequireWorkCurrent(work);

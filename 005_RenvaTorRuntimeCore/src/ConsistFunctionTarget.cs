@@ -10,4 +10,8 @@ internal enum ConsistFunctionTarget
     AllPower = 2,
     AllUnits = 3,
     None = 4,
+    /// <summary>
+    /// Every unit, each driving the function in its own direction of travel.
+    /// </summary>
+    ForwardFunction = 5,
 }

@@ -50,7 +50,6 @@ internal sealed partial class InterlockingRouteRuntime
     private bool physicalRouteAdmissionRequired;
     internal const int MaximumPathHolds = 256;
     internal const int MaximumFirstAsks = 4096;
-    private readonly object gate;
 
     /// <summary>
     /// All writes to the pending approach slot go through this setter so it also drops any pending

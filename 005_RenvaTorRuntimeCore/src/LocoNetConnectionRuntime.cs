@@ -220,7 +220,7 @@ internal sealed class LocoNetConnectionRuntime:IHardwareDriverRuntime
         }
     }
 
-    public Task<LocoNetPulseDispatch>SetExtendedAccessoryAsync(int address,NmraExtendedAccessory packet,IReadOnlyList<(TurnoutFeedbackAddress Reading,TurnoutPosition Position)>readings,LocoNetTurnoutFence fence,CancellationToken cancellationToken=default,PoweredTurnoutCommand?device=null)
+    public Task<LocoNetPulseDispatch>SetExtendedAccessoryAsync(int address,NmraExtendedAccessory packet,IReadOnlyList<(TurnoutFeedbackAddress Address,TurnoutPosition Position)>readings,LocoNetTurnoutFence fence,CancellationToken cancellationToken=default,PoweredTurnoutCommand?device=null)
     {
         if(address is<1or>2048||readings.Count==0)return Task.FromResult(LocoNetPulseDispatch.Refuse("invalid_turnout_target"));
         lock(gate)

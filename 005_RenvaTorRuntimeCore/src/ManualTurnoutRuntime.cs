@@ -7,8 +7,6 @@ namespace RenvaTor.Runtime.Core;
 
 using RenvaTor.Runtime.Core.Organizations;
 
-internal sealed record ManualTurnoutResult(bool Success, string? Reason, ManualSwitchActor Actor, TurnoutIdentity TurnoutId, TurnoutPosition Position, Guid? RequestId = null, ManualSwitchRequestState? RequestState = null, Guid? CompletionRequestId = null);
-
 internal sealed class ManualTurnoutRuntime
 {
     private static readonly TimeSpan Retention = TimeSpan.FromHours(1);

@@ -102,9 +102,9 @@ internal sealed class NativeAccumulatorCatalog
         // organizationId and layoutId may be absent, but when present they must equal the owner
         // passed in. Each scope needs its own ids. Ids belonging to other scopes are not rejected,
         // so a Network row with a carrierId passes.
-        if (!NativeAccumulatorKey.IsToken(key, NativeAccumulatorKey.MaximumAccumulatorKeyBytes) ||
+        if (!NativeAccumulatorKey.IsToken(key, NativeAccumulatorKey.MaximumKeyLength) ||
             scope is not ("Entity" or "Layout" or "Carrier" or "Network") ||
-            entityType is not null && !NativeAccumulatorKey.IsToken(entityType, NativeAccumulatorKey.MaximumEntityTypeBytes) ||
+            entityType is not null && !NativeAccumulatorKey.IsToken(entityType, NativeAccumulatorKey.MaximumEntityTypeLength) ||
             tenant is { } ownerTenant && ownerTenant != organizationId ||
             layout is { } ownerLayout && ownerLayout != layoutId ||
             scope == "Entity" && (entityType is null || entity is null) ||

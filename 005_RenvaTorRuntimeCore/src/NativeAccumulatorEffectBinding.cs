@@ -178,7 +178,7 @@ internal sealed class NativeAccumulatorEffectBinding
             {
             }
 
-            return new("committed");
+            return new("committed", null);
         }
 
         // Any status not listed here, including Committed with a null snapshot, is reported as

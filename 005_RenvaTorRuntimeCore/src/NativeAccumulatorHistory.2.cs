@@ -125,6 +125,41 @@ internal sealed partial class NativeAccumulatorHistory
     }
 
     /// <summary>
+    /// Reads the text only as far as the root object's "format" property, so damaged text that
+    /// still names this format is told apart from foreign data.
+    /// </summary>
+    private static bool RootDeclaresNativeFormat(string historyJson)
+    {
+        var reader = new Utf8JsonReader(Encoding.UTF8.GetBytes(historyJson),
+            new JsonReaderOptions { CommentHandling = JsonCommentHandling.Disallow });
+        try
+        {
+            if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject)
+                return false;
+            while (reader.Read())
+            {
+                if (reader.TokenType == JsonTokenType.EndObject)
+                    return false;
+                if (reader.TokenType != JsonTokenType.PropertyName)
+                    return false;
+                var isFormat = reader.ValueTextEquals("format");
+                if (!reader.Read())
+                    return false;
+                if (isFormat)
+                    return reader.TokenType == JsonTokenType.String
+                        && reader.ValueTextEquals(FormatMarker);
+                if (!reader.TrySkip())
+                    return false;
+            }
+        }
+        catch (JsonException)
+        {
+            // The damage lies before any format property, so nothing was declared.
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Missing means the text is not this format at all. Invalid means it claims to be this format
     /// but is damaged or over size. Callers such as Commit and Require treat both as failure.
     /// </summary>

@@ -51,7 +51,7 @@ internal sealed record NativeAutomationCounterOccurrence
   /// </summary>
   internal string Identity => StreamId + ":" + Sequence.ToString(CultureInfo.InvariantCulture);
 
-  internal NativeRuleExpressionValue ExpressionValue => NativeRuleExpressionValue.Record(
+  internal NativeRuleExpressionValue ExpressionValue => NativeRuleExpressionValue.Record(new[] {
     new KeyValuePair<string, NativeRuleExpressionValue>("kind",
       NativeRuleExpressionValue.String("CounterChange")),
     new KeyValuePair<string, NativeRuleExpressionValue>("id",
@@ -68,5 +68,5 @@ internal sealed record NativeAutomationCounterOccurrence
       NativeRuleExpressionValue.Number(Sequence)),
     new KeyValuePair<string, NativeRuleExpressionValue>("changedAt",
       NativeRuleExpressionValue.String(
-        ChangedAtUtc.ToString("O", CultureInfo.InvariantCulture))));
+        ChangedAtUtc.ToString("O", CultureInfo.InvariantCulture)))});
 }

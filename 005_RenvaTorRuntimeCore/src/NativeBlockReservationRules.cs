@@ -113,7 +113,7 @@ internal static class NativeBlockReservationRules
             {
                 return new BlockReservationVerdict(
                     gate.Name,
-                    Admits: false,
+                    Admitted: false,
                     GateUnevaluable,
                     gate.TcMessage,
                     gate.Bypassable);

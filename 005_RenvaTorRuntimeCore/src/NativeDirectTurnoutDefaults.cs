@@ -6,13 +6,11 @@ internal static class NativeDirectTurnoutDefaults
 {
     /// <summary>Exact owner and grammar of the one book the pure direct route compiles.</summary>
     internal static NativeOperatingRuleHook Hook { get; } = new(
-        AllowedActorPrefix: "turnout.",
-        SlotName: "BeforeDirectTurnout",
-        AllowedActions: ["authorize"],
-        RejectIdPrefix: "direct_turnout_rule_",
-        CompileParameters: CompileParameters,
-        RejectFiniteReoccupation: false,
-        ExactRankingAbsent: true);
+        actionPrefix: "turnout.",
+        triggerType: "BeforeDirectTurnout",
+        supportedActions: ["authorize"],
+        refusalPrefix: "direct_turnout_rule_",
+        parameterCompiler: CompileParameters);
 
     internal const string SourceId = "direct-turnout-workflow";
 

@@ -30,12 +30,12 @@ internal sealed record NativeLayoutRule(
 {
     /// <summary>
     /// Origin depends only on whether BaseSystemRuleId is set. The orphan flag comes from the
-    /// caller and is not checked here. ConditionExpressionJson is always null in the result.
+    /// caller and is not checked here.
     /// </summary>
     internal NativeRule Project(Guid? bookId = null, bool orphan = false) =>
         new(
             Id: Id,
-            BookId: bookId,
+            SystemRulebookId: bookId,
             RuleNumber: RuleNumber,
             Name: Name,
             Description: Description,
@@ -47,7 +47,6 @@ internal sealed record NativeLayoutRule(
             IsActive: IsActive,
             ConditionExpressionText: ConditionExpressionText,
             ActionParamsJson: ActionParamsJson,
-            ConditionExpressionJson: null,
             PrimarySourceSectionId: PrimarySourceSectionId,
             SourceCitation: SourceCitation)
         {

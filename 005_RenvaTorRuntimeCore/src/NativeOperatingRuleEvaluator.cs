@@ -606,8 +606,7 @@ internal sealed class NativeOperatingRuleEvaluator
             if (!NativeRuleScopeResolver.Effective(
                 target.Scope.OperatingDate,
                 row.EffectiveFrom,
-                row.EffectiveTo,
-                nullableEffective: true
+                row.EffectiveTo
             ))
                 continue;
             var match = NativeRuleScopeResolver.Match(row, target.Scope);

@@ -33,7 +33,7 @@ internal static class NativeRouteOperatingRuleDefaults
         new("00000000-0000-0000-0000-00000000d005");
     internal static NativeOperatingRuleHook Hook { get; } = new(
         "route.", "BeforeRouteRequest",
-        new NativeOperatingRuleAction<string>("authorize"),
+        ["authorize"],
         "route_rule_");
 
     internal static NativeRulebookCatalog Compile(Guid organizationId, Guid layoutId)
@@ -50,11 +50,12 @@ internal static class NativeRouteOperatingRuleDefaults
             template.Edition, template.Citation, template.Era, template.Jurisdiction,
             template.AspectParadigm, template.EffectiveFrom, null, template.Status);
         var rules = template.Rules.Select(row => new NativeRule(
-            row.Id, template.BookId, row.RuleNumber, row.Name, TriggerType: row.TriggerType,
-            ActionType: row.ActionType, Priority: row.Priority, IsActive: row.IsActive,
-            Condition: row.Condition)).ToArray();
+            row.Id, template.BookId, row.RuleNumber, row.Name, Description: null,
+            TriggerType: row.TriggerType, ActionType: row.ActionType, EffectiveFrom: null,
+            EffectiveTo: null, Priority: row.Priority, IsActive: row.IsActive,
+            ConditionExpressionText: row.Condition)).ToArray();
         var binding = new NativeRuleBinding(
-            template.BindingId, layoutId, template.BookId, Precedence: 0);
+            template.BindingId, layoutId, template.BookId, Order: 0, null, null, null);
         var session = new NativeRuleSession(
             template.SessionId, organizationId, "OrgSystem",
             "Native route defaults", template.GeneratedAt);

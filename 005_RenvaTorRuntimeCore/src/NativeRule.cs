@@ -20,8 +20,8 @@ internal sealed record NativeRule(
     [property: JsonRequired] Int32 Priority,
     [property: JsonRequired] Boolean IsActive,
     [property: JsonRequired] String ConditionExpressionText,
-    String ActionParamsJson,
-    String AppliesToJson,
+    String ActionParamsJson = null,
+    String AppliesToJson = null,
     Guid? PrimarySourceSectionId = null,
     NativeRuleSourceCitation? SourceCitation = null)
 {

@@ -296,7 +296,7 @@ internal sealed partial class NativeRuleExpression
         {
             // Any non-boolean result, and any type error thrown during checking, map to the same
             // refusal code.
-            return SchedulePolicyType(root) == "boolean"
+            return SchedulePolicyValidateCondition(root) == "boolean"
                 ? null
                 : SchedulePolicyConditionUnsupported;
         }
@@ -310,7 +310,7 @@ internal sealed partial class NativeRuleExpression
     {
         // Single throws if the stage name is missing or appears more than once in the vocabulary.
         var selected = NativeSignalPolicyVocabulary.Definition.Stages.Single(
-            candidate => candidate.Name == stage);
+            candidate => candidate.Stage == stage);
         // Fact paths are matched ignoring case. A duplicate path that differs only in case makes
         // ToDictionary throw.
         var bindings = selected.Facts.ToDictionary(
@@ -320,7 +320,7 @@ internal sealed partial class NativeRuleExpression
         var signatures = NativeSignalPolicyVocabulary.Definition.Functions.ToDictionary(
             row => row.Name,
             StringComparer.OrdinalIgnoreCase);
-        Require(Type(root, bindings, signatures), expected);
+        Require(new TypeInference { stage = stage, facts = bindings, functions = signatures }.TypeOf(root), expected);
     }
 
     private static bool Scalar(SignalType type) =>
@@ -339,6 +339,11 @@ internal sealed partial class NativeRuleExpression
 
     private static InvalidDataException InvalidFunction() =>
         new("signal_policy_function_unavailable");
+
+    /// <summary>
+    /// A function is implemented when the parser knows its arity.
+    /// </summary>
+    private static bool ImplementedFunction(string name) => FunctionArity(name) is not null;
 
     /// <summary>
     /// The result is the required argument count. -1 means any count, 0 means no arguments, and
@@ -448,7 +453,7 @@ internal sealed partial class NativeRuleExpression
     {
         try
         {
-            return TrainReversalType(root) == "boolean"
+            return TrainReversalValidateCondition(root) == "boolean"
                 ? null
                 : TrainReversalConditionUnsupported;
         }

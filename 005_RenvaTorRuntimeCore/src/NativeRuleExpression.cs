@@ -212,7 +212,7 @@ internal sealed partial class NativeRuleExpression
     {
         // An expression that cannot be typed throws InvalidDataException; that is reported as the
         // same refusal as a non-Boolean result.
-        try { return ControlLeaseKind(root) == "boolean" ? null : ControlLeaseConditionUnsupported; }
+        try { return ControlLeaseType(root) == "boolean" ? null : ControlLeaseConditionUnsupported; }
         catch (InvalidDataException) { return ControlLeaseConditionUnsupported; }
     }
 
@@ -304,7 +304,7 @@ internal sealed partial class NativeRuleExpression
     {
         // As with the control-lease check, a typing failure and a non-Boolean result give one
         // refusal code.
-        try { return CouplingProofKind(root) == "boolean" ? null : CouplingProofConditionUnsupported; }
+        try { return CouplingProofValidateCondition(root) == "boolean" ? null : CouplingProofConditionUnsupported; }
         catch (InvalidDataException) { return CouplingProofConditionUnsupported; }
     }
 
@@ -348,6 +348,17 @@ internal sealed partial class NativeRuleExpression
         {
             return new(null, "rule_expression_literal_invalid", 0);
         }
+    }
+
+    /// <summary>
+    /// Appends one token; a source lexing to more than MaximumTokens tokens is refused at the token
+    /// that passes the limit.
+    /// </summary>
+    private static void Add(string kind, string text, int offset, ref ImmutableArray<Token>.Builder result)
+    {
+        if (result.Count >= MaximumTokens)
+            throw new ParseFailure("rule_expression_limit", offset);
+        result.Add(new Token(kind, text, offset));
     }
 
     /// <summary>
@@ -495,7 +506,7 @@ internal sealed partial class NativeRuleExpression
         new Evaluation(
             context,
             budget ?? new NativeRuleEvaluationBudget(1_000_000),
-            decisionMode: false,
+            strict: false,
             null).Run(root);
 
     /// <summary>
@@ -508,7 +519,7 @@ internal sealed partial class NativeRuleExpression
         new Evaluation(
             context,
             budget ?? new NativeRuleEvaluationBudget(1_000_000),
-            decisionMode: true,
+            strict: true,
             NativeRuleExpressionValueKind.Boolean).Run(root);
 
     internal NativeRuleExpressionResult EvaluateScalar(
@@ -518,7 +529,7 @@ internal sealed partial class NativeRuleExpression
         new Evaluation(
             context,
             budget ?? new NativeRuleEvaluationBudget(1_000_000),
-            decisionMode: true,
+            strict: true,
             expectedKind).Run(root);
 
     /// <summary>True when a Boolean expression is built only of literals and comparisons
@@ -650,11 +661,11 @@ internal sealed partial class NativeRuleExpression
                 // Any property outside the trigger's fact set fails the whole expression, not just
                 // the node.
                 if (node.Kind == "property" &&
-                    !facts.Contains(node.Text))
+                    !facts.ContainsKey(node.Text))
                 {
                     throw new InvalidDataException();
                 }
-                return Compute(node);
+                return new SupportCheck { facts = facts, refusal = refusal }.Guard(node);
             }
             catch (InvalidOperationException exception)
             {

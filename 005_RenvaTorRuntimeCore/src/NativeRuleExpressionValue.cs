@@ -111,6 +111,11 @@ internal sealed class NativeRuleExpressionValue
         new(values ?? throw Invalid());
     internal static NativeRuleExpressionValue Record(IEnumerable<KeyValuePair<string, NativeRuleExpressionValue>> values) =>
         new(values ?? throw Invalid());
+    internal static NativeRuleExpressionValue Record(
+        (string Name, NativeRuleExpressionValue Value) first,
+        params (string Name, NativeRuleExpressionValue Value)[] rest) =>
+        Record(new[] { first }.Concat(rest ?? throw Invalid())
+            .Select(field => new KeyValuePair<string, NativeRuleExpressionValue>(field.Name, field.Value)));
     internal static NativeRuleExpressionValue Null { get; } = new(NativeRuleExpressionValueKind.Null);
     internal static InvalidDataException Invalid() => new("rule_expression_context_invalid");
 }

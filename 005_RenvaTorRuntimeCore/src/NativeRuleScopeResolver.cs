@@ -127,7 +127,7 @@ internal static class NativeRuleScopeResolver
         DateOnly date,
         DateOnly? from,
         DateOnly? to,
-        bool inclusiveEnd) =>
+        bool inclusiveEnd = false) =>
         (from is null || from <= date) && (to is null || (inclusiveEnd ? to >= date : to > date));
 
     /// <summary>

@@ -20,6 +20,31 @@ internal sealed class NativeRulebookCatalog {
     ? baseBooks.GetValueOrDefault(baseId) ?? NativeProductRuleManifest.BookForRule(baseId)
     : row.SystemRulebookId;
   internal ImmutableArray<NativeLayoutRule> LayoutRules { get; }
+  /// <summary>
+  /// The declared rules of the selected books in force on a date: a layout rule that overrides a
+  /// base rule, and is active and effective then, stands in place of that base rule. Every row
+  /// visited costs one unit of work; running out returns false and no rules.
+  /// </summary>
+  internal bool TryResolveEffectiveRules(
+    DateOnly date, IEnumerable<Guid> books, NativeRuleEvaluationBudget budget, out ImmutableArray<NativeRule> effective) {
+    effective = ImmutableArray<NativeRule>.Empty;
+    var selected = books.ToHashSet();
+    var superseded = new HashSet<Guid>();
+    foreach (var row in DeclaredRules) {
+      if (!budget.Charge()) return false;
+      if (row.BaseSystemRuleId is { } baseId && row.IsActive && SourceBook(row) is { } book && selected.Contains(book)
+        && NativeRuleScopeResolver.Effective(date, row.EffectiveFrom, row.EffectiveTo)) superseded.Add(baseId);
+    }
+    var builder = ImmutableArray.CreateBuilder<NativeRule>();
+    foreach (var row in DeclaredRules) {
+      if (!budget.Charge()) return false;
+      if (SourceBook(row) is not { } book || !selected.Contains(book)) continue;
+      if (row.BaseSystemRuleId is null && superseded.Contains(row.Id)) continue;
+      builder.Add(row);
+    }
+    effective = builder.ToImmutable();
+    return true;
+  }
   internal ImmutableArray<NativeRule> DeclaredRules { get; }
   internal ImmutableArray<NativeRuleBinding> Bindings { get; }
   internal ImmutableArray<NativeRuleOverride> Overrides { get; }

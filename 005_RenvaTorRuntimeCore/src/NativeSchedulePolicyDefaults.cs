@@ -195,7 +195,7 @@ internal static class NativeSchedulePolicyParameterCompiler
             // Every known field is removed as it is consumed, so whatever remains afterward is an
             // unexpected field and is rejected below.
             var reason = fields.Remove("reason", out var reasonValue) ? Text(reasonValue, 512) : null;
-            var parameters = action switch
+            NativeSchedulePolicyParameters parameters = action switch
             {
                 "schedule.lookAhead" => LookAhead(fields, reason),
                 "schedule.startReservation" => new NativeScheduleStartReservationParameters(

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 
@@ -1097,7 +1098,7 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
     // its own turnout feedback.
     public Task<LocoNetPulseDispatch> SetExtendedAccessoryAsync(
         int address, NmraExtendedAccessory packet,
-        IReadOnlyList<(TurnoutFeedbackAddress Feedback, TurnoutPosition Expected)> readings,
+        IReadOnlyList<(TurnoutFeedbackAddress Address, TurnoutPosition Position)> readings,
         LocoNetTurnoutFence fence,
         CancellationToken cancellationToken = default,
         PoweredTurnoutCommand? device = null)
@@ -1106,7 +1107,7 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
         // when no device names one.
         if (readings.Count == 0 || address is < 1 or > 2044)
             return Task.FromResult(LocoNetPulseDispatch.Refuse("invalid_turnout_target"));
-        var position = device?.Position ?? readings[0].Expected;
+        var position = device?.Position ?? readings[0].Position;
         byte[]? frame;
         lock (gate)
         using (outputSnapshot.Begin(SnapshotLocked()))

@@ -24,6 +24,14 @@ public static class NativePhoneCommandProtocol
     /// </summary>
     public static bool IsPureStop(string path) =>
         path == EmergencyStopAllPath || path == EmergencyStopPath;
+
+    /// <summary>
+    /// A phone command path: a throttle or function command under its prefix, or a pure stop.
+    /// </summary>
+    public static bool IsCommand(string path) =>
+        IsPureStop(path)
+        || path.StartsWith(ThrottlePathPrefix, StringComparison.Ordinal)
+        || path.StartsWith(FunctionPathPrefix, StringComparison.Ordinal);
 }
 
 /// <summary>

@@ -125,11 +125,4 @@ internal static class NativeSimulationTrackGeometry
     }
 }
 
-/// <summary>
-/// Unknown JSON properties and missing fields fail deserialization.
-/// </summary>
-[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
-internal sealed record NativeSimulationTrackSpan(
-    [property: JsonRequired] Guid EdgeId,
-    [property: JsonRequired] double FromMm,
-    [property: JsonRequired] double ToMm);
+// NativeSimulationTrackSpan stands in NativeSimulationTrackSpan.cs, so it builds without this geometry.

@@ -77,6 +77,20 @@ internal static partial class OrganizationBlockStopGeometry
         return (ordered, changed, null);
     }
 
+    /// <summary>
+    /// Turns stored markers back into uploads: a block-entry reference anchors them at its entry
+    /// end, an indicator reference under its sensor.
+    /// </summary>
+    private static IEnumerable<OrganizationBlockStopMarkerUpload> Project(string referenceKind, Guid? referenceId,
+        int? entryEnd, ImmutableArray<OrganizationBlockStopGeometryMarker> markers)
+    {
+        if (markers.IsDefault) return [];
+        return referenceKind == "block-entry"
+            ? markers.Select(row => new OrganizationBlockStopMarkerUpload(row.Type, null, row.DistanceMm, row.RampMm,
+                OrganizationBlockStopMarkerUpload.BlockEndAnchor, entryEnd))
+            : markers.Select(row => new OrganizationBlockStopMarkerUpload(row.Type, referenceId, row.DistanceMm, row.RampMm));
+    }
+
     internal static (ImmutableArray<OrganizationBlockMeasurementUpload> Uploads, ImmutableArray<(Guid BlockId, string Reason)> Blocked)
         PlanMigration(OrganizationLayoutDesign design, IReadOnlyList<OrganizationBlockMeasurementUpload> pending, DateTimeOffset now)
     {

@@ -90,7 +90,7 @@ internal sealed partial class OrganizationFileOwner
             return Task.FromResult(new OrganizationHardwareLearnCapture(
                 expectedMount, catalogRevision, design.DefinitionRevision,
                 new HardwareLearnStoreResult(
-                    SessionSchemaSupported: true, session is not null, session, null)));
+                    true, session is not null, session, null)));
         }, cancellationToken);
 
     internal Task<ImmutableArray<HardwareLearnUnplacedObject>>

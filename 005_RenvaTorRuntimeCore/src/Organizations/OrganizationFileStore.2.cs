@@ -517,7 +517,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
         return new OrganizationDesignCatalog(OrganizationId, revision, layouts.ToImmutable());
     }
 
-    internal HardwareLearnStoreSession? ReadHardwareLearnSession(Guid layoutId, Guid? exactSessionId)
+    internal HardwareLearnStoreSession? ReadHardwareLearnSession(Guid layoutId, Guid? exactSessionId = null)
     {
         return Read(DesignFileName,
             (db, transaction) => ReadLearnSession(db, transaction, layoutId, exactSessionId));

@@ -409,12 +409,12 @@ ORDER BY i.definition_revision DESC LIMIT 1
         WorkingStoreFiles.RequireDirectory(Path.GetDirectoryName(path));
         // A new target path only needs a valid directory; an existing one must also pass the file
         // check.
-        if (File.Exists(path)) WorkingStoreFiles.RequireFile(path, allowProtectedAlias: false);
+        if (File.Exists(path)) WorkingStoreFiles.RequireFile(path);
     }
 
     private static void RecheckSource(FileStream source, string path)
     {
-        WorkingStoreFiles.RequireFile(path, allowProtectedAlias: false);
+        WorkingStoreFiles.RequireFile(path);
         WorkingStoreFiles.RequireOpenFile(source);
         // On non-Windows, compares the identity of the path with the open handle so a swapped path
         // is caught.

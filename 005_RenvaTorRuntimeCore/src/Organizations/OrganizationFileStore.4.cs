@@ -94,7 +94,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable {
         string? markers = upload.StopMarkers.IsDefault ? null
             : JsonSerializer.Serialize(upload.StopMarkers, MarkerJson);
         if (markers != null)
-            Text(markers, SourceBufferBytes, "organization_measurement_upload_invalid", required: true);
+            Text(markers, SourceBufferBytes, "organization_measurement_upload_invalid");
         return markers;
     }
 

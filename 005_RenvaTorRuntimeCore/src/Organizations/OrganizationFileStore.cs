@@ -286,7 +286,7 @@ FROM locomotive_speed_profiles
 
             // An expected store version of zero means the writer has never seen a persisted row,
             // so it inserts; any other value is an optimistic update against that version.
-            if (row.ExpectedStoreVersion == 0)
+            if (row.PreviousStoreVersion == 0)
             {
                 InsertAccumulator(transaction, row);
             }
@@ -366,7 +366,7 @@ WHERE scope='Network' AND key=$key
         };
 
         using var command = SessionStatisticsSql.Command(state, transaction, sql,
-            AccumulatorParameters(row, ("$expected", row.ExpectedStoreVersion)));
+            AccumulatorParameters(row, ("$expected", row.PreviousStoreVersion)));
         // A count of zero means the expected version or the row's identity no longer holds; any
         // count other than one is treated as a conflict, which throws and aborts the caller's
         // transaction.

@@ -12,13 +12,7 @@ using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 
-/// <summary>
-/// Equality checks Blocks with the set's own Equals, so matching block contents need not make two
-/// protections equal.
-/// </summary>
-internal sealed record OrganizationDispatcherMovementProtection(
-    DispatcherAssignmentLease Assignment,
-    IReadOnlySet<Guid> Blocks);
+// OrganizationDispatcherMovementProtection stands in OrganizationDispatcherMovementProtection.cs, so the job states build without dispatcher leases.
 
 /// <summary>
 /// Every property carries JsonRequired, so reading throws JsonException when any is absent;

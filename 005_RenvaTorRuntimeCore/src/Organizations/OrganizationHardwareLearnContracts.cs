@@ -81,25 +81,25 @@ internal sealed record OrganizationHardwareLearnOutcome : IEquatable<Organizatio
     internal static OrganizationHardwareLearnOutcome Refuse(string reason)
         => new(
             new HardwareLearnStoreResult(
-                Applied: false,
-                Unchanged: false,
-                ResultingSession: null,
-                RefusalReason: reason),
+                false,
+                false,
+                null,
+                reason),
             null,
             ImmutableArray<HardwareLearnMaterialization>.Empty,
             false);
 
     /// <summary>
     /// This counts as applied with nothing to do. The session is reported only through
-    /// Result.ResultingSession, while the outer Session stays null.
+    /// Result.Session, while the outer Session stays null.
     /// </summary>
     internal static OrganizationHardwareLearnOutcome Unchanged(HardwareLearnStoreSession session)
         => new(
             new HardwareLearnStoreResult(
-                Applied: true,
-                Unchanged: true,
-                ResultingSession: session,
-                RefusalReason: null),
+                true,
+                true,
+                session,
+                null),
             null,
             ImmutableArray<HardwareLearnMaterialization>.Empty,
             false);

@@ -72,7 +72,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                             Assert();
                             // Collecting only adds evidence; every other ticket field must stay
                             // unchanged.
-                            if (ticket.CollectionEvidence is not null || !SimulationTicketBookProtocol.Text(changed.CollectionEvidence, nullable: false) || changed != ticket with { CollectionEvidence = changed.CollectionEvidence })
+                            if (ticket.CollectionEvidence is not null || !SimulationTicketBookProtocol.Text(changed.CollectionEvidence) || changed != ticket with { CollectionEvidence = changed.CollectionEvidence })
                                 throw Invalid();
                         }
                         else
@@ -102,7 +102,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                         // Reconciling needs one collected ticket per group. A reported total that
                         // differs from the fare sum is allowed only with a non-empty note.
                         if (tickets.Count != book.GroupIds.Length || tickets.Any(ticket => ticket.CollectionEvidence is null) || !SimulationTicketBookProtocol.ValidReconciliation(entry.Reconciliation) ||
-                            entry.Reconciliation!.ReportedTotal != tickets.Sum(ticket => ticket.TotalFare) && !SimulationTicketBookProtocol.Text(entry.Reconciliation.Note, nullable: false)) throw Invalid();
+                            entry.Reconciliation!.ReportedTotal != tickets.Sum(ticket => ticket.TotalFare) && !SimulationTicketBookProtocol.Text(entry.Reconciliation.Note)) throw Invalid();
                         // Reconciling ends the claim; afterwards only "validated" events are
                         // accepted.
                         reconciliation = entry.Reconciliation; stage = "reconciled"; assigned = false; break;

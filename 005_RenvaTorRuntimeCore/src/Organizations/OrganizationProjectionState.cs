@@ -43,14 +43,7 @@ internal sealed record OrganizationHostlerJobState(
     [property: JsonRequired] long AssignmentGeneration,
     [property: JsonRequired] ImmutableArray<SimulationHostlerEvent> Events);
 
-/// <summary>
-/// No member is marked JsonRequired, so a missing field deserializes to its default, such as 0 or
-/// null.
-/// </summary>
-internal sealed record OrganizationImportedState(
-    long DefinitionRevision,
-    string TransportSha256,
-    PackageSavedStateSnapshot Snapshot);
+// OrganizationImportedState stands in OrganizationImportedState.cs, so the other states build without the package snapshot.
 
 internal sealed record OrganizationImportSaved(
     long CatalogRevision,

@@ -6,8 +6,9 @@ namespace RenvaTor.Runtime.Core.Paperwork;
 /// <summary>
 /// Resolves every family the paperwork names to Noto Sans, so layout and the glyph check use one
 /// face. The face is taken from a NotoSans-Regular.ttf / NotoSans-Bold.ttf embedded in this
-/// assembly when there is one, else from the system font folders; with neither, rendering fails
-/// with paperwork_font_missing. A missing bold face is simulated from the regular one.
+/// assembly when there is one, else from the system font folders (Noto Sans, or failing that a
+/// like sans face: DejaVu Sans, Liberation Sans, Arial); with none, rendering fails with
+/// paperwork_font_missing. A missing bold face is simulated from the regular one.
 /// </summary>
 internal sealed class CrewPaperworkFontResolver : IFontResolver
 {
@@ -23,15 +24,21 @@ internal sealed class CrewPaperworkFontResolver : IFontResolver
     private static readonly string[] Folders =
     [
         "/usr/share/fonts/truetype/noto",
+        "/usr/share/fonts/truetype/dejavu",
+        "/usr/share/fonts/truetype/liberation",
         "/usr/share/fonts/noto",
         "/usr/share/fonts/opentype/noto",
         "/usr/share/fonts/google-noto",
         "/usr/local/share/fonts",
         "/Library/Fonts",
         "/System/Library/Fonts/Supplemental",
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts"),
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts"),
+        Under(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts"),
+        Under(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts"),
     ];
+
+    /// <summary>A folder under a special folder, or empty when this system has no such folder.</summary>
+    private static string Under(string root, params string[] parts) =>
+        string.IsNullOrEmpty(root) ? "" : Path.Combine([root, .. parts]);
 
     private CrewPaperworkFontResolver()
     {
@@ -86,7 +93,26 @@ internal sealed class CrewPaperworkFontResolver : IFontResolver
         return copy.ToArray();
     }
 
+    /// <summary>The installed files tried for each face, Noto first.</summary>
+    private static readonly Dictionary<string, string[]> InstalledNames = new(StringComparer.Ordinal)
+    {
+        [RegularFace] = ["NotoSans-Regular.ttf", "DejaVuSans.ttf", "LiberationSans-Regular.ttf", "arial.ttf", "Arial.ttf"],
+        [BoldFace] = ["NotoSans-Bold.ttf", "DejaVuSans-Bold.ttf", "LiberationSans-Bold.ttf", "arialbd.ttf", "Arial Bold.ttf"],
+    };
+
     private static byte[]? Installed(string faceName)
+    {
+        foreach (var name in InstalledNames.GetValueOrDefault(faceName) ?? [faceName + ".ttf"])
+        {
+            if (Installed(faceName, name) is { } bytes)
+            {
+                return bytes;
+            }
+        }
+        return null;
+    }
+
+    private static byte[]? Installed(string faceName, string fileName)
     {
         foreach (var folder in Folders)
         {
@@ -94,7 +120,7 @@ internal sealed class CrewPaperworkFontResolver : IFontResolver
             {
                 continue;
             }
-            var path = Path.Combine(folder, faceName + ".ttf");
+            var path = Path.Combine(folder, fileName);
             try
             {
                 if (File.Exists(path))

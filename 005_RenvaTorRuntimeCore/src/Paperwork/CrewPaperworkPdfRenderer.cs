@@ -64,7 +64,8 @@ internal static class CrewPaperworkPdfRenderer
         // ctx.Row as rows are actually added.
         var packet = Build(ctx);
         CheckCancel(cancellationToken);
-        var renderer = new PdfDocumentRenderer { Document = packet };
+        // Unicode text encoding, so every glyph the coverage check admitted is written as itself.
+        var renderer = new PdfDocumentRenderer(unicode: true) { Document = packet };
         // Layout runs fully in memory here. The page limit can only be checked after this, since
         // page count is known only once layout is done.
         renderer.RenderDocument();

@@ -177,7 +177,8 @@ throw new CloudAuthException("cloud_auth_request_invalid", null);
 }
 
 // The parsed batch is discarded. The call runs here, before any request is built.
-_ = DesktopTrainSyncProtocol.ReadBatch(batch);
+try { _ = DesktopTrainSyncProtocol.ReadBatch(batch); }
+catch (InvalidDataException) { throw new CloudAuthException("cloud_auth_request_invalid", null); }
 
 return Admit(
 async use => await SendAsync(

@@ -1,0 +1,8 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum SignalHoldTokenDisposition
+{
+    Held,
+    Released,
+    Transferred,
+}

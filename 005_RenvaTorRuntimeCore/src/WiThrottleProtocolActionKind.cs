@@ -1,0 +1,24 @@
+namespace RenvaTor.Runtime.Core;
+
+internal enum WiThrottleProtocolActionKind
+{
+    None,
+    Velocity,
+    Direction,
+    Function,
+    ForceFunction,
+    FunctionMomentary,
+    FunctionGroup,
+    Momentary,
+    EmergencyStop,
+    Idle,
+    Release,
+    Dispatch,
+    Quit,
+    ConsistLead,
+    SpeedStepMode,
+    QuerySpeed,
+    QueryDirection,
+    QueryMomentary,
+    QuerySpeedStepMode,
+}
