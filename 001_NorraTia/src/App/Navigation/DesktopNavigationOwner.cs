@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorraTia.App.Services.Runtime;
-using NorraTia.App.Services.Updates;
 using NorraTia.App.ViewModels;
 
 namespace NorraTia.App.Navigation;

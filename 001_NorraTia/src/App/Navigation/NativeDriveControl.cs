@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Core;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;

@@ -19,7 +19,7 @@ public sealed class NativeEngineSessionClient(IUserAccountClient account) : IEng
         // The account counts as signed out unless the client is connected and the snapshot status
         // is SignedIn.
         if (!observation.IsConnected
-            || session.Status != RenvaTor.Runtime.Contracts.UserAccountStatus.SignedIn)
+            || session.Status != global::RenvaTor.Runtime.Contracts.UserAccountStatus.SignedIn)
         {
             return Task.FromResult(EngineSessionProjection.SignedOut);
         }
@@ -28,14 +28,14 @@ public sealed class NativeEngineSessionClient(IUserAccountClient account) : IEng
         // account snapshot does not carry them. Only the authorized organization id is passed
         // through.
         return Task.FromResult(new EngineSessionProjection(
-            SignedIn: true,
+            IsSignedIn: true,
             UserId: session.UserId,
-            Email: session.Email,
+            Account: session.Email,
             DisplayName: null,
             OrganizationId: session.AuthorizedOrganizationId,
             OrganizationName: null,
             Organizations: [],
-            QueueMode: "online"));
+            Connectivity: "online"));
     }
 
     public Task LogoutAsync(CancellationToken cancellationToken = default)

@@ -48,7 +48,7 @@ public sealed class NativeLayoutCatalog
     {
         // Requires an account state that can operate locally before any file or cloud call is
         // made.
-        if (!RenvaTor.Runtime.Contracts.UserAccountOperating.OperatesLocally(_account.Current.Snapshot))
+        if (!global::RenvaTor.Runtime.Contracts.UserAccountOperating.OperatesLocally(_account.Current.Snapshot))
             throw new UnauthorizedAccessException("Sign in to see your organization's layouts.");
 
         var files = await FilesAsync(cancellationToken).ConfigureAwait(true);
@@ -59,7 +59,7 @@ public sealed class NativeLayoutCatalog
             ?? throw new UnauthorizedAccessException("Choose an organization on the Account screen first.");
 
         // A package operator lists the open files only.
-        if (RenvaTor.Runtime.Contracts.UserAccountOperating.IsPackageOperator(_account.Current.Snapshot))
+        if (global::RenvaTor.Runtime.Contracts.UserAccountOperating.IsPackageOperator(_account.Current.Snapshot))
         {
             return files.Layouts
                 .OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -112,7 +112,7 @@ public sealed class NativeLayoutCatalog
             var organizationId = files.OrganizationId ?? _account.Current.Snapshot.AuthorizedOrganizationId;
             // Package operators never contact the cloud. A missing organization also leaves
             // current false, so the Layout opens from the local copy if present.
-            var current = !RenvaTor.Runtime.Contracts.UserAccountOperating.IsPackageOperator(_account.Current.Snapshot)
+            var current = !global::RenvaTor.Runtime.Contracts.UserAccountOperating.IsPackageOperator(_account.Current.Snapshot)
                 && organizationId is { } organization
                 && (await BringCurrentAsync(organization, layoutId, name, cancellationToken).ConfigureAwait(true)).Current;
 
@@ -122,7 +122,7 @@ public sealed class NativeLayoutCatalog
             // There is no mount after the delivery, so selecting the organization is tried, which
             // can mount its files. Package operators and an empty organization id skip this.
             if (files.MountId is null
-                && !RenvaTor.Runtime.Contracts.UserAccountOperating.IsPackageOperator(_account.Current.Snapshot)
+                && !global::RenvaTor.Runtime.Contracts.UserAccountOperating.IsPackageOperator(_account.Current.Snapshot)
                 && organizationId is { } selected
                 && selected != Guid.Empty)
             {

@@ -8,7 +8,7 @@ public sealed class NativeLayoutRosterCatalog : IRosterCatalog
 {
     private const string Operation = "catalog.roster.layout";
 
-    private readonly RenvaTor.Presentation.Accounts.INativePackageRosterClient _backend;
+    private readonly global::RenvaTor.Presentation.Accounts.INativePackageRosterClient _backend;
     private readonly object _gate = new();
     /// <summary>
     /// Holds the snapshot from the last rolling-stock read so the consist call that follows can
@@ -18,9 +18,9 @@ public sealed class NativeLayoutRosterCatalog : IRosterCatalog
     private RosterTruncation? _truncation;
     private RosterLayoutScope? _scope;
 
-    public NativeLayoutRosterCatalog(RenvaTor.Presentation.Accounts.IUserAccountClient account)
+    public NativeLayoutRosterCatalog(global::RenvaTor.Presentation.Accounts.IUserAccountClient account)
     {
-        _backend = account as RenvaTor.Presentation.Accounts.INativePackageRosterClient
+        _backend = account as global::RenvaTor.Presentation.Accounts.INativePackageRosterClient
             ?? throw new InvalidOperationException("This backend does not read a layout roster.");
     }
 
@@ -71,7 +71,7 @@ public sealed class NativeLayoutRosterCatalog : IRosterCatalog
                 row.HasSpeedProfile,
                 row.HasPhoto,
                 row.ActiveConsistId,
-                ReviewEntries: null)),
+                NeedsReview: null)),
         ];
     }
 
@@ -102,7 +102,7 @@ public sealed class NativeLayoutRosterCatalog : IRosterCatalog
                         member.Position,
                         member.FacingForward)),
                 ],
-                ReviewEntries: null)),
+                NeedsReview: null)),
         ];
     }
 
@@ -124,7 +124,7 @@ public sealed class NativeLayoutRosterCatalog : IRosterCatalog
         // Signed out falls through to the same empty read the vehicles screen uses for no open layout;
         // every other reason is a real failure with something in it to show.
         return NativeCatalogFailure.SignedOut(result.ErrorMessage)
-            ? PackageRosterSnapshot.NoLayoutOpen()
+            ? PackageRosterSnapshot.NoLayoutOpen(null)
             : throw new NativeCatalogUnavailableException(Operation, result.ErrorMessage);
     }
 }

@@ -9,17 +9,17 @@ namespace NorraTia.App.Navigation;
 /// </summary>
 public sealed class NativePackageRosterCatalog : IRosterCatalog
 {
-    private readonly RenvaTor.Presentation.Accounts.INativeHardwareLearnClient _backend;
-    private readonly RenvaTor.Presentation.Accounts.IUserAccountClient _account;
+    private readonly global::RenvaTor.Presentation.Accounts.INativeHardwareLearnClient _backend;
+    private readonly global::RenvaTor.Presentation.Accounts.IUserAccountClient _account;
     private readonly ICurrentLayoutContext _layout;
 
     public NativePackageRosterCatalog(
-        RenvaTor.Presentation.Accounts.IUserAccountClient account,
+        global::RenvaTor.Presentation.Accounts.IUserAccountClient account,
         ICurrentLayoutContext layout)
     {
         _account = account ?? throw new ArgumentNullException(nameof(account));
         _layout = layout ?? throw new ArgumentNullException(nameof(layout));
-        _backend = account as RenvaTor.Presentation.Accounts.INativeHardwareLearnClient
+        _backend = account as global::RenvaTor.Presentation.Accounts.INativeHardwareLearnClient
             ?? throw new InvalidOperationException("This backend does not read a roster.");
     }
 

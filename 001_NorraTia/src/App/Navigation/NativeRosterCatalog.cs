@@ -10,15 +10,15 @@ public sealed class NativeRosterCatalog : IRosterCatalog
     private const string RollingStockOperation = "catalog.roster.rollingStock";
     private const string ConsistsOperation = "catalog.roster.consists";
 
-    private readonly RenvaTor.Presentation.Accounts.INativeRosterCatalogClient _backend;
+    private readonly global::RenvaTor.Presentation.Accounts.INativeRosterCatalogClient _backend;
 
     /// <summary>
     /// The account client must also implement the roster interface; a backend without it fails here
     /// at construction rather than on the first load.
     /// </summary>
-    public NativeRosterCatalog(RenvaTor.Presentation.Accounts.IUserAccountClient account)
+    public NativeRosterCatalog(global::RenvaTor.Presentation.Accounts.IUserAccountClient account)
     {
-        _backend = account as RenvaTor.Presentation.Accounts.INativeRosterCatalogClient
+        _backend = account as global::RenvaTor.Presentation.Accounts.INativeRosterCatalogClient
             ?? throw new InvalidOperationException("This backend does not carry a roster.");
     }
 

@@ -15,7 +15,7 @@ internal static class NativeSessionEndText
     {
         if (result.Success && result.End is { } end)
             return SessionEndResult.Ok(end.Reason, end.HostLeaseRevoked, end.ParticipantsNotified,
-                gameplaySessionId: end.SessionId ?? Guid.Empty, opsSessionId: end.OpsSessionId ?? Guid.Empty);
+                sessionId: end.SessionId ?? Guid.Empty, opsSessionId: end.OpsSessionId ?? Guid.Empty);
         var detail = result.Detail;
         // Each null source falls through to the next one, and the refusal detail is passed on
         // unchanged so callers can branch on it.

@@ -47,7 +47,7 @@ public sealed class NativeLayoutSessionLock : ILayoutSessionLock
             return new(layoutId, true,
                 held.Sentence ?? "A session is running on this layout on this computer. End the session to edit the track diagram.",
                 CanEnd: held.CanEnd || local is not null,
-                OurSession: local is not null,
+                IsThisComputer: local is not null,
                 SessionId: held.SessionId ?? local?.OpsSessionId,
                 SessionName: held.SessionName);
 
@@ -56,7 +56,7 @@ public sealed class NativeLayoutSessionLock : ILayoutSessionLock
         if (local is not null)
             return new(layoutId, true,
                 "A session is running on this layout on this computer. End the session to edit the track diagram.",
-                CanEnd: true, OurSession: true, SessionId: local.OpsSessionId);
+                CanEnd: true, IsThisComputer: true, SessionId: local.OpsSessionId, SessionName: null);
 
         return LayoutSessionLockState.Unlocked(layoutId);
     }

@@ -1,4 +1,3 @@
-using NorraTia.Contracts;
 using NorraTia.Shared.Backshop;
 
 namespace NorraTia.App.Services;

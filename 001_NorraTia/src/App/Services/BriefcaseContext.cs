@@ -1,6 +1,4 @@
 using System.Text.Json;
-using NorraTia.App.Services.Api;
-using NorraTia.Domain.Entities.RenvaTor;
 using NorraTia.Domain.Enums;
 
 namespace NorraTia.App.Services;

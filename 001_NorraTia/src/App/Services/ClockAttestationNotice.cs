@@ -1,4 +1,3 @@
-using NorraTia.App.Models;
 
 namespace NorraTia.App.Services;
 

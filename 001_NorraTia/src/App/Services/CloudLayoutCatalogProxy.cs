@@ -90,14 +90,6 @@ public sealed class HeldSessionContext(Guid opsSessionId, Guid layoutId, long le
     }
 }
 
-public enum LayoutRefreshOutcome
-{
-    Updated,
-    Unavailable,
-    Unreachable,
-    Failed,
-}
-
 /// <summary>
 /// Outcome of a Parent-owned catalog refresh.
 /// </summary>

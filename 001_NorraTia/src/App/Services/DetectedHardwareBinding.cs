@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NorraTia.Domain.RenvaTor.Hardware;
 
 namespace NorraTia.App.Services;
 

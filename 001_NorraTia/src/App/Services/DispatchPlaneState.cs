@@ -1,5 +1,3 @@
-using RailOps.Core.Dispatch;
-using RailOps.Application.Dispatch;
 
 namespace NorraTia.App.Services;
 
@@ -70,7 +68,7 @@ public sealed class DispatchPlaneFeedGate
     }
 
     private static bool HasMeaningfulSequence(DispatchPlaneSnapshot snapshot)
-        => snapshot.Source == default(DispatchPlaneSnapshotSource)
+        => snapshot.Source == default(DispatchPlaneSourceKind)
         || snapshot.StateSequence != 0;
 }
 

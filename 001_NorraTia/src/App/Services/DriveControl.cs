@@ -145,7 +145,7 @@ public static class RunToRefusalText
         var name = blockId is { } id ? blockName(id)?.Trim() : null;
         var subject = string.IsNullOrEmpty(name)
             ? "A block on the way"
-            : RenvaTor.Runtime.Contracts.BlockNamePhrase.Of(name);
+            : global::RenvaTor.Runtime.Contracts.BlockNamePhrase.Of(name);
         // This must come before the length wording. Otherwise this code would reach it with no
         // next step and end in "then .".
         if (reason == StopMarkersUnplaced)

@@ -1,6 +1,4 @@
 using NorraTia.App.ViewModels;
-using NorraTia.Runtime.Toolbox;
-using NorraTia.Runtime.Verification;
 
 namespace NorraTia.App.Services;
 

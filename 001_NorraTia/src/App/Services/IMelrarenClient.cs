@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using NorraTia.App.Clients;
-using NorraTia.App.Contracts;
 
 namespace NorraTia.App.Services;
 

@@ -2,7 +2,7 @@ namespace NorraTia.App.Services;
 
 public sealed record NodeBenchmark(double CpuScore, double GpuScore, int MemoryMb, double NetworkLatencyMs, bool HasHardware);
 
-public sealed record NodeCapabilityDetail(string Label, string Value, string? Note)
+public sealed record NodeCapabilityDetail(string Label, string Value, string? Note = null)
 {
     // Las notas explicativas sólo se renderizan cuando existen, para no añadir ruido en pantalla.
     public bool HasNote => !string.IsNullOrEmpty(Note);

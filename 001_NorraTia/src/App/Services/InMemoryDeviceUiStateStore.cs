@@ -1,4 +1,3 @@
-using NorraTia.Domain.Interfaces;
 
 namespace NorraTia.App.Services;
 

@@ -13,11 +13,11 @@ public sealed record InterfacePreferences(
     bool HideVirtualSignals = false)
 {
     /// <summary>
-    /// Each read builds a new instance: dark style, green phosphor, uppercase on, CRT effects and
+    /// Each read builds a new instance: modern style, green phosphor, uppercase on, CRT effects and
     /// virtual-signal hiding off.
     /// </summary>
     public static InterfacePreferences Default => new(
-        InterfaceStyle.Dark,
+        InterfaceStyle.Modern,
         TerminalPhosphorColor.Green,
         CrtEffects: false,
         UppercaseMode: true,

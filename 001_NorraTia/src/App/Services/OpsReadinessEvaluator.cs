@@ -1,4 +1,3 @@
-using NorraTia.Domain.Entities.RenvaTor;
 using NorraTia.Domain.Enums.RenvaTor;
 
 namespace NorraTia.App.Services;

@@ -1,16 +1,6 @@
 using Microsoft.Extensions.Logging;
-using RenvaTor.Compatibility;
-using NorraTia.App.Data;
 
 namespace NorraTia.App.Services;
-
-public enum PanelTileTone
-{
-    Neutral,
-    Positive,
-    Negative,
-    Live
-}
 
 public sealed record PanelTile(string Label, string Value, PanelTileTone Tone, string Trend, bool IsApprox);
 

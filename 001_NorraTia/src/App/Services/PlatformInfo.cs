@@ -1,5 +1,4 @@
 using System;
-using RenvaTor.Presentation.Core.Services;
 
 namespace NorraTia.App.Services;
 

@@ -1,4 +1,3 @@
-using RenvaTor.Presentation.Core;
 
 namespace NorraTia.App.Services;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using NorraTia.RenvaTor.Contracts;
-using NorraTia.RenvaTor.Presentation;
 
 namespace NorraTia.App.Services;
 

@@ -1,4 +1,3 @@
-using NorraTia.Contracts;
 
 namespace NorraTia.App.Services;
 

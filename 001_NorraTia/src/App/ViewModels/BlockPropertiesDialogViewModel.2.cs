@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorraTia.App.TrackEditor.Model;
-using NorraTia.Domain.RenvaTor.Compatibility;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

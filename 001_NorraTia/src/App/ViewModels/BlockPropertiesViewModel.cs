@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility.SwitchboardSnapshot;
 using NorraTia.App.TrackEditor.Model;
 using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor.ConfigJson;

@@ -20,7 +20,7 @@ namespace NorraTia.App.ViewModels;
 /// active assignments and writes authority-admitted changes. This view model
 /// only reads and asks.
 /// </summary>
-public sealed class CrewManagementViewModel : ViewModelBase, IDisposable
+public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
 {
     /// <summary>
     /// This is the bounded cleanup budget used when revoking an unshown code.

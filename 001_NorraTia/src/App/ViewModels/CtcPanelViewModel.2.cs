@@ -97,8 +97,6 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
 
     private IReadOnlyDictionary<Guid, string> _machineSignals = new Dictionary<Guid, string>();
 
-    /// <summary>Test/UIA observability: the newest tag-action path.</summary>
-    public Task? LastBlockMenuTask { get; private set; }
 
     /// <summary>The App shell subscribes to show the block's action menu.</summary>
     public event EventHandler<BlockActionMenu>? BlockMenuReady;
@@ -117,6 +115,9 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
 
     // The not-running wording offers Start driving only where a drive starter is wired.
     private string NotRunningChipText => HasDriveStarter ? "Not running. Choose Start driving." : "Not running.";
+
+    /// <summary>True while an origin block or an entry signal is armed for a route.</summary>
+    public bool HasPendingOrigin => PendingOriginBlockNodeId.HasValue || PendingEntrySignalNodeId.HasValue;
 
     /// <summary>The routing hint for the current arming state.</summary>
     public string RouteHint => PendingOriginBlockNodeId.HasValue

@@ -7,7 +7,6 @@ using NorraTia.App.Services;
 using NorraTia.App.TrackEditor.Model;
 using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor;
-using NorraTia.Runtime.Contracts;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

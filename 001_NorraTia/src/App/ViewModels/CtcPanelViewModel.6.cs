@@ -128,17 +128,6 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         return trouble;
     }
 
-    private async Task<string?> MachineAllRedBoardAsync(
-        ICtcMachineCatalog machines, IReadOnlyList<Guid> boardSignals)
-    {
-        // Each call builds the route set and the signal list fresh, so routes added after the
-        // board opened are cancelled too, while the signal list stays the one gathered from the
-        // panel's cells when the commands were built.
-        var trouble = await CancelAndHoldAsync(machines, await LoadRouteIdsAsync(machines, CancellationToken.None), boardSignals);
-        AddLog(trouble is null ? "All Red: every route cancelled, every signal held at stop" : $"All Red: {trouble}");
-        RequestRefresh();
-        return trouble;
-    }
 
     private async Task<string?> CancelAndHoldAsync(
         ICtcMachineCatalog machines, IReadOnlyCollection<Guid> routeIds, IReadOnlyList<Guid> signals)
@@ -198,68 +187,18 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         _ => $"the railroad refused ({reason}).",
     };
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(RouteHint))]
-    [NotifyPropertyChangedFor(nameof(HasPendingOrigin))]
-    private Guid? _pendingOriginBlockNodeId;
 
-    [ObservableProperty]
-    private bool _hasClearances;
 
-    [ObservableProperty]
-    private bool _hasYardRoutes;
 
-    [ObservableProperty]
-    private TrackEditorScene _scene;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PanelReviewSummary))]
-    [NotifyPropertyChangedFor(nameof(PanelNeedsReview))]
-    [NotifyPropertyChangedFor(nameof(PanelBlocksOperation))]
-    private EditorPanelModel? _selectedPanel;
 
-    [ObservableProperty]
-    private string _status;
 
-    [ObservableProperty]
-    private bool _sidePanelVisible;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SourceLabel))]
-    private CtcLiveStateKind _source;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(RequiresOperatingSession))]
-    [NotifyPropertyChangedFor(nameof(PhysicalFeedUnavailable))]
-    [NotifyPropertyChangedFor(nameof(SourceLabel))]
-    private bool _physicalUnavailable;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(RequiresOperatingSession))]
-    [NotifyPropertyChangedFor(nameof(PhysicalFeedUnavailable))]
-    [NotifyPropertyChangedFor(nameof(SourceLabel))]
-    private string _unavailableReason;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(RouteHint))]
-    private Guid? _pendingEntrySignalNodeId;
 
-    /// <summary>
-    /// The refresh command's CanExecute is re-evaluated whenever a route is being set.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(RefreshCommand))]
-    private bool _isSettingRoute;
 
-    [ObservableProperty]
-    private string _routeResult;
 
-    [ObservableProperty]
-    private bool _routeSucceeded;
 
-    [ObservableProperty]
-    private bool _hasSwitchRequests;
-
-    [ObservableProperty]
-    private IReadOnlyList<CtcTrainTag> _trainTags;
 }

@@ -8,15 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using NorraTia.App.Services;
 using NorraTia.App.Navigation;
-using NorraTia.ContractSchemas;
-using NorraTia.ContractSchemas.Abstractions;
 using NorraTia.Domain.Enums.RenvaTor;
-using NorraTia.Engines;
-using NorraTia.Persistence.Abstractions;
-using NorraTia.Persistence.Models;
-using NorraTia.PlatformAbstractions;
-using NorraTia.Runtime.Contracts.Results;
-using NorraTia.Services.Models;
 
 namespace NorraTia.App.ViewModels;
 

@@ -544,7 +544,7 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
         ApplyMicroNodes(snapshot);
     }
 
-    private void ApplyMicroNodes(RenvaTor.Runtime.Contracts.MicroNodes.MicroNodeHostSnapshot snapshot)
+    private void ApplyMicroNodes(global::RenvaTor.Runtime.Contracts.MicroNodes.MicroNodeHostSnapshot snapshot)
     {
         // A snapshot for another layout counts as having no nodes, so the section hides rather
         // than showing foreign nodes.

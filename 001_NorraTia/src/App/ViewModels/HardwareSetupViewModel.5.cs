@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorraTia.App.Localization;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 
@@ -11,14 +10,8 @@ namespace NorraTia.App.ViewModels;
 
 public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable, IAsyncNavigationGuard
 {
-    [ObservableProperty]
-    private bool _canTrackPower;
 
-    [ObservableProperty]
-    private bool _canLocoControl;
 
-    [ObservableProperty]
-    private bool _canTurnoutControl;
 
     [ObservableProperty]
     private bool _canDetection;
@@ -35,36 +28,16 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
     [ObservableProperty]
     private bool _isPrimary;
 
-    [ObservableProperty]
-    private bool _isEnabled;
 
-    [ObservableProperty]
-    private bool _autoConnect;
 
     [ObservableProperty]
     private int? _slotNumber;
 
-    /// <summary>
-    /// Every computed property that reads IsBusy must be listed here, or its bound control keeps a
-    /// stale value. Connection commands are refreshed separately in OnIsBusyChanged.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSaveLearnReviews), nameof(CanRetryLearnEvidence), nameof(CanAbortLearnReview), nameof(CanMutateHardware), nameof(CanOpenConnectionControls))]
-    private bool _isBusy;
 
-    /// <summary>
-    /// Setting this to null re-raises IsDetecting and IsOverlayOpen, so the bound overlay updates.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsDetecting), nameof(IsOverlayOpen))]
-    private HardwareDetectionWizardViewModel? _wizard;
 
     [ObservableProperty]
     private string _learnCaptureState = LearnCaptureStateBusy;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasLearnRosterFailure))]
-    private string? _learnRosterFailure;
 
     /// <summary>
     /// 300 seconds gives a five-minute learn session by default.
@@ -88,31 +61,11 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
     [ObservableProperty]
     private bool _learnLocomotives = true;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStartLearning), nameof(CanAdjustLearnConfidenceThreshold), nameof(CanSaveLearnReviews), nameof(CanRetryLearnEvidence), nameof(CanAbortLearnReview))]
-    private bool _isLearning;
 
-    /// <summary>
-    /// The start phase also blocks starting again, but unlike IsLearning it does not lock the
-    /// confidence threshold.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStartLearning), nameof(CanSaveLearnReviews), nameof(CanRetryLearnEvidence), nameof(CanAbortLearnReview))]
-    private bool _isStartingLearn;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSaveLearnReviews), nameof(CanRetryLearnEvidence), nameof(CanAbortLearnReview))]
-    private Guid? _learnSessionId;
 
-    [ObservableProperty]
-    private string _learnStatus = GenericText.Ready;
 
-    [ObservableProperty]
-    private string _learnCapabilityNotice = LearnCapabilityNoticeFalse;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCheckingSystem), nameof(IsOverlayOpen))]
-    private HardwareChecklistViewModel? _checklist;
 
     /// <summary>
     /// A null selection leaves the capability flags as they were. Only a newly chosen driver

@@ -56,12 +56,6 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ConnectionPlaceholder)),
      NotifyPropertyChangedFor(nameof(ConnectionHint))]
     private HardwareDriver _selectedDriver;
-    [ObservableProperty] private bool _canDetection;
-    [ObservableProperty] private bool _canSignalControl;
-    [ObservableProperty] private bool _canRailCom;
-    [ObservableProperty] private bool _canProgramming;
-    [ObservableProperty] private bool _isPrimary;
-    [ObservableProperty] private int? _slotNumber;
     [ObservableProperty,
      NotifyPropertyChangedFor(nameof(CanSaveLearnReviews)),
      NotifyPropertyChangedFor(nameof(CanRetryLearnEvidence)),
@@ -75,7 +69,6 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
     private HardwareDetectionWizardViewModel? _wizard;
     private DetectedHardwareDevice? _pendingDetectedDevice;
     private int _learnReviewBuildCount;
-    [ObservableProperty] private bool _learnActiveProbe;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanStartLearning)),
      NotifyPropertyChangedFor(nameof(CanAdjustLearnConfidenceThreshold)),
      NotifyPropertyChangedFor(nameof(CanSaveLearnReviews)),
@@ -138,7 +131,6 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
 
     public ObservableCollection<string> LearnActivityLines { get; } = new();
 
-    [ObservableProperty] private string _learnCaptureState = "";
 
     public ObservableCollection<HardwareLearnCandidateReview> LearnCandidateReviews { get; } = new();
 
@@ -149,15 +141,6 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
 
     public ObservableCollection<HardwareLearnConnectionChoice> LearnConnectionChoices { get; } = new();
 
-    /// <summary>
-    /// Default learning duration is 300 seconds, which is five minutes.
-    /// </summary>
-    [ObservableProperty] private int _learnDurationSeconds = 300;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(LearnConfidenceThresholdPercent))]
-    private double _learnConfidenceThreshold = 0.5;
-    [ObservableProperty] private bool _learnSensors = true;
-    [ObservableProperty] private bool _learnTurnouts = true;
-    [ObservableProperty] private bool _learnLocomotives = true;
     [ObservableProperty]
     private string _learnStatus = "Listen passively for sensor, turnout, throttle, function, and transponder activity.";
     [ObservableProperty]
@@ -403,10 +386,50 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
     public bool HasPendingLearnEvidenceWrite => _learnEvidenceWritePending;
 
     /// <summary>
+    /// Accepting candidates needs an open durable review on its own layout, with no evidence write
+    /// pending and nothing else running.
+    /// </summary>
+    public bool CanSaveLearnReviews =>
+        _durableLearnReviewOpen && LearnSessionId.HasValue && IsBoundToCurrentLayout
+        && !IsBusy && !IsLearning && !IsStartingLearn && !_learnEvidenceWritePending;
+
+    /// <summary>
+    /// Evidence whose write did not finish can be retried from any layout while nothing else runs.
+    /// </summary>
+    public bool CanRetryLearnEvidence =>
+        _learnEvidenceWritePending && LearnSessionId.HasValue && !IsBusy && !IsLearning && !IsStartingLearn;
+
+    /// <summary>
+    /// A retained review, or one whose evidence is still pending, can be aborted from any layout.
+    /// </summary>
+    public bool CanAbortLearnReview =>
+        (_durableLearnReviewOpen || _learnEvidenceWritePending) && LearnSessionId.HasValue
+        && !IsBusy && !IsLearning && !IsStartingLearn;
+
+    /// <summary>
+    /// The threshold is locked while capturing and while a review built with it stays open.
+    /// </summary>
+    public bool CanAdjustLearnConfidenceThreshold => !IsLearning && !_durableLearnReviewOpen;
+
+    /// <summary>
     /// Discarding this screen after navigation would lose evidence whose write has not finished, so
     /// discarding waits until the pending write flag clears.
     /// </summary>
     public bool CanDiscardAfterNavigation => !HasPendingLearnEvidenceWrite;
+
+    /// <summary>
+    /// Leaving is refused while a learn capture runs or is starting; a pending evidence write does
+    /// not hold navigation back, it only keeps the screen from being discarded.
+    /// </summary>
+    public Task<bool> PrepareForNavigationAsync()
+    {
+        if (!_isDisposed && (IsLearning || IsStartingLearn))
+        {
+            LearnStatus = "Hardware learning is still running. Finish or abort it before leaving Hardware Setup.";
+            return Task.FromResult(false);
+        }
+        return Task.FromResult(true);
+    }
 
     /// <summary>
     /// The current layout is read live rather than cached, so nothing announces when it changes.

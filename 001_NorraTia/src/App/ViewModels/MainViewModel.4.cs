@@ -14,14 +14,8 @@ namespace NorraTia.App.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    [ObservableProperty]
-    private string _status;
 
-    [ObservableProperty]
-    private bool _sidePanelVisible;
 
-    [ObservableProperty]
-    private bool _layoutsPanelVisible;
 
     [ObservableProperty]
     private LayoutListItem? _selectedLayout;
@@ -29,11 +23,6 @@ public sealed partial class MainViewModel
     [ObservableProperty]
     private TrackEditorScene _editor;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ModeLabel))]
-    [NotifyPropertyChangedFor(nameof(IsPanelEditor))]
-    [NotifyPropertyChangedFor(nameof(ModeToggleLabel))]
-    private EditorMode _mode;
 
     /// <summary>
     /// Every cell across the active scene and the other panels' scenes, each cell id once.

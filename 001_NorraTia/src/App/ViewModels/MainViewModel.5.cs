@@ -24,8 +24,6 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     private string? _lastLiveTurnoutVerdict;
 
-    [ObservableProperty]
-    private string _liveUnavailableReason;
 
     [ObservableProperty]
     private LiveFeedReadiness _liveReadiness;

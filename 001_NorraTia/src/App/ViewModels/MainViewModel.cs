@@ -32,9 +32,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     // reset the device's saved chrome to the constructor defaults.
     private bool _chromeRestored;
 
-    [ObservableProperty] private LayoutListItem _selectedLayout;
 
-    [ObservableProperty] private TrackEditorScene _editor;
 
     // Drives which of the two editors (railroad layout / CTC panel) the workspace shows and
     // what the mode badge reads.
@@ -44,15 +42,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     [NotifyPropertyChangedFor(nameof(ModeToggleLabel))]
     private EditorMode _mode;
 
-    // The panel being edited. Null until the model arrives.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PanelReviewSummary))]
-    [NotifyPropertyChangedFor(nameof(PanelNeedsReview))]
-    [NotifyPropertyChangedFor(nameof(PanelBlocksOperation))]
-    [NotifyPropertyChangedFor(nameof(HasMultiplePanels))]
-    private EditorPanelModel _activePanel;
 
-    [ObservableProperty] private bool _isDirty;
 
     // The open layout's panel models.
     public ObservableCollection<EditorPanelModel> Panels { get; } = [];
@@ -67,7 +57,6 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     // The live poll: one read in flight at a time, with at most one pending.
     private bool _liveRefreshInFlight;
     private bool _liveRefreshPending;
-    private bool _liveTurnoutThrowInFlight;
     private int _liveGeneration;
 
     private int _authoringInFlight;
@@ -79,14 +68,12 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     /// </summary>
     public const string LiveReadSupersededReason = "live_state_read_superseded";
 
-    [ObservableProperty] private string _lastLiveTurnoutVerdict;
 
     // The live feed's verdict on itself, reported beside the diagram: the turnouts keep
     // their shapes either way, so only this line says whether a connected state is real, and
     // on a failure only this line says what it is. The reason is the catalog's own statement.
     [ObservableProperty] private string _liveUnavailableReason = string.Empty;
 
-    [ObservableProperty] private LiveFeedReadiness _liveReadiness;
     private LiveModeRefusal _lastAuthoringRefusal;
 
     /// <summary>Why a live-state read missed its deadline. Unavailable like any other failure,
@@ -117,11 +104,6 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     // The panel the paint report was computed on.
     private Guid _paintReportPanelId;
 
-    // The picked tool.
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsPaintMode))]
-    [NotifyPropertyChangedFor(nameof(ArmedBrushDescription))]
-    private PaintBrush _armedBrush;
 
     private string _lastWriteRefusal;
 

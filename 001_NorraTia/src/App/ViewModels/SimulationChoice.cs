@@ -1,7 +1,7 @@
 namespace NorraTia.App.ViewModels;
 
 using System;
-using RenvaTor.Runtime.Contracts;
+using global::RenvaTor.Runtime.Contracts;
 
 /// <summary>
 /// Record equality compares all four fields, so choices with equal values count as equal.

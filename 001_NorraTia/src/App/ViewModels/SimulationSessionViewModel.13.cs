@@ -3,7 +3,7 @@ namespace NorraTia.App.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using RenvaTor.Runtime.Contracts;
+using global::RenvaTor.Runtime.Contracts;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Immutable;

@@ -8,7 +8,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using RenvaTor.Presentation.Core;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;

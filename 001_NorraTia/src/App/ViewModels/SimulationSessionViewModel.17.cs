@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 

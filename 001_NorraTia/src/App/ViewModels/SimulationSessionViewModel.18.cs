@@ -4,8 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
-using RenvaTor.Presentation.Core;
 using RenvaTor.Runtime.Contracts;
 using System;
 using System.Buffers;

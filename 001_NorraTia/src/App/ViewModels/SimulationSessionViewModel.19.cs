@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Presentation.Core;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Collections.Concurrent;

@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Views;
 
 namespace NorraTia.App.ViewModels;
 

@@ -15,11 +15,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging.Abstractions;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Design;
-using NorraTia.App.Infrastructure;
-using NorraTia.App.Parity;
-using NorraTia.App.Views;
-using NorraTia.App.Web;
 
 namespace NorraTia.App.ViewModels;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.CrewProfiles;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;

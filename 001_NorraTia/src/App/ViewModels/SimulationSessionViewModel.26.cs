@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Workspace;
 using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;

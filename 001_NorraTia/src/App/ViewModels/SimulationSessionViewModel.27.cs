@@ -6,14 +6,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging.Abstractions;
 using QRCoder;
-using RenvaTor.Avalonia.Wifi;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Devices;
-using RenvaTor.Presentation.Simulation;
-using RenvaTor.Presentation.Telemetry;
-using RenvaTor.Presentation.Verification;
 using RenvaTor.Runtime.Contracts;
-using static NorraTia.App.Services.SimulationPresentation;
 
 namespace NorraTia.App.ViewModels;
 

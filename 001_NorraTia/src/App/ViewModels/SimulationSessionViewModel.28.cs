@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.RealTime;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;

@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using System;
 using System.Collections.Immutable;

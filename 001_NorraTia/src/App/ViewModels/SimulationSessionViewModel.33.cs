@@ -11,8 +11,6 @@ using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using SwitchboardCell = NorraTia.Domain.ValueObjects.RenvaTor.SwitchboardCell;
-using SwitchboardPanelDefinition = NorraTia.Domain.ValueObjects.RenvaTor.SwitchboardPanelDefinition;
 
 namespace NorraTia.App.ViewModels;
 

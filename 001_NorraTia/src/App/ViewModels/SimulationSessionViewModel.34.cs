@@ -3,9 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Chrome;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;
@@ -65,8 +63,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         if (CanOpenPhysicalSession) openPhysicalSession?.Invoke();
     }
 
-    [RelayCommand(CanExecute = nameof(CanStartChosenSession))]
-    private Task RefreshAsync() => StartAsync();
 
     [RelayCommand(CanExecute = nameof(CanDrive))]
     private Task ApplyThrottle() => ApplyThrottleAsync();
@@ -139,13 +135,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         return local.Concat(entry.Report?.Groups.Select(StationReportLine) ?? []);
     }
 
-    /// <summary>
-    /// A group no longer in the current passenger work is shown as "Retained group" so older
-    /// reports still render.
-    /// </summary>
-    private string StationReportLine(SimulationStationPassengerGroup row) =>
-        (PassengerWork?.Groups.FirstOrDefault(group => group.Group.GroupId == row.GroupId)?.Group.Name ?? "Retained group") +
-        ": " + row.PresentCount + " present" + (row.Accommodations.Length == 0 ? "" : "; " + row.Accommodations);
 
     private bool CanBoardStop(SimulationConductorStop stop) => PassengerWork is { } work && work.Groups.Any(row => row.Group.BoardLegIndex == stop.LegIndex);
 

@@ -2,10 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Layout;
-using RenvaTor.Presentation.Results;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Models;
 using NorraTia.App.Services;
 using System.Globalization;
 

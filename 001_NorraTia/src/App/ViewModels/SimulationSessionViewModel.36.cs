@@ -1,7 +1,6 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 

@@ -9,10 +9,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Accounts.Generated.Shell;
-using RenvaTor.Presentation.Localization;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Controls;
 
 namespace NorraTia.App.ViewModels
 {
@@ -168,8 +165,6 @@ namespace NorraTia.App.ViewModels
             return title + " · " + actor + " · " + era + detail + allocations;
         }
 
-        private string PassengerAllocationText(SimulationPassengerAllocation row)
-            => PassengerEquipmentName(row.RollingStockId) + " " + row.Count.ToString() + " passengers";
 
     }
 }

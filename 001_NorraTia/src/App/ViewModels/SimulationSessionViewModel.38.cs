@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.Presentation.ViewModels;
 using System.Globalization;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RenvaTor.Presentation.Core;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;

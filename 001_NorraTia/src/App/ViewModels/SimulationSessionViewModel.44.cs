@@ -9,11 +9,8 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Views;
-using NorraTia.Services;
 
 namespace NorraTia.App.ViewModels;
 

@@ -8,8 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Compatibility;
-using RenvaTor.Presentation.Core;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;
@@ -18,27 +16,11 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 {
     private Task command = Task.CompletedTask;
     private bool disposed, busy, observed;
-    private SimulationSessionSnapshot? session;
-    private bool? operatingSession;
-    private SimulationEngineerJobObservation? selectedEngineerJob;
-    private SimulationEngineerJobChoice? selectedEngineerJobChoice;
     private string[] trainSheetLines = [];
-    private SimulationScheduleObservation? engineerItinerary;
-    private SimulationTrainViewModel? engineerTrain;
     private string engineerBriefing = "";
     private string engineerNote = "";
-    private readonly Dictionary<Guid, string> engineerNoteDrafts = [];
     private string operationsMessage = "Choose an inseparable engine-and-train arrangement, an itinerary, then prepare one Engineer job. The server assigns itinerary progress from live track occupancy.";
 
-    public NativeSimulationContext Context { get; }
-    public ObservableCollection<SimulationTrainViewModel> Trains { get; } = new();
-    public bool IsBusy => busy;
-    public bool CanStart => !disposed && !busy && ScopeCurrent && session is null;
-    private bool Active => session is not null && (session.Status != "ended" || command.IsCompleted) &&
-        !disposed && ScopeCurrent;
-    private bool ScopeCurrent =>
-        Context.Scope.Host.RailroadId == Context.RailroadId && Context.Authentication.Snapshot.Revision == Context.AccountRevision;
-    public ObservableCollection<SimulationTrainViewModel> ScheduleTrains { get; } = new();
 
     // Translates the server's stable reason code into plain sentences rather than
     // surfacing the identifier; a found schedule leg's own sentence comes first.

@@ -362,18 +362,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         SaveCrewPaperworkCommand = new(() => SaveCrewPaperworkAsync(), () => CanSaveCrewPaperwork);
     }
 
-    public Task SaveCrewPaperworkAsync()
-    {
-        Dispatcher.UIThread.VerifyAccess();
-        // A save that is already running is handed back to the caller instead of starting a second
-        // dialog. A save that is refused while idle completes at once.
-        if (!CanSaveCrewPaperwork || !paperworkWork.IsCompleted)
-        {
-            return paperworkWork.IsCompleted ? Task.CompletedTask : paperworkWork;
-        }
-
-        return paperworkWork = SaveCrewPaperworkCoreAsync();
-    }
 
     private async Task SaveCrewPaperworkCoreAsync()
     {

@@ -2,7 +2,7 @@ namespace NorraTia.App.ViewModels;
 
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
-using RenvaTor.Runtime.Contracts;
+using global::RenvaTor.Runtime.Contracts;
 
 public sealed partial class SimulationSessionViewModel
 {

@@ -6,8 +6,8 @@ namespace NorraTia.App.ViewModels
     using System.Threading.Tasks;
     using Avalonia.Threading;
     using CommunityToolkit.Mvvm.Input;
-    using RenvaTor.Presentation.Accounts;
-    using RenvaTor.Runtime.Contracts;
+    using global::RenvaTor.Presentation.Accounts;
+    using global::RenvaTor.Runtime.Contracts;
     using NorraTia.App.Controls.Diagram;
 
     public sealed partial class SimulationSessionViewModel

@@ -38,7 +38,6 @@ public sealed partial class SimulationSessionViewModel
     private bool notificationRunning;
     private Task? polling;
     private Task? read;
-    private Task? command;
     private Task? queuedStop;
     /// <summary>
     /// This keeps the disposal task so that repeated DisposeAsync calls can share one run.
@@ -49,10 +48,7 @@ public sealed partial class SimulationSessionViewModel
     /// increments.
     /// </summary>
     private long commandEpoch;
-    private bool disposed;
     private bool departing;
-    private bool busy;
-    private bool observed;
     private bool stopWaiting;
     private SimulationSessionSnapshot? session;
     private SimulationTrainViewModel? selectedTrain;
@@ -185,17 +181,13 @@ public sealed partial class SimulationSessionViewModel
     private SimulationEngineerJobChoice? selectedEngineerJobChoice;
     private Guid? trainSheetJobId;
     private ImmutableArray<SimulationEngineerJobEvent> trainSheetEvents;
-    private string[]? trainSheetLines;
     private SimulationScheduleObservation? engineerItinerary;
     private SimulationTrainViewModel? engineerTrain;
-    private string? engineerBriefing;
-    private string? engineerNote;
     /// <summary>
     /// Drafts are keyed by job id. An entry survives while other jobs are selected and is lost only
     /// when it is removed or replaced.
     /// </summary>
     private readonly Dictionary<Guid, string> engineerNoteDrafts = new();
-    private string? operationsMessage;
     private readonly Func<string, CancellationToken, Task<string>>? savePdfPicker;
     private Task? paperworkWork;
     private bool paperworkBusy;

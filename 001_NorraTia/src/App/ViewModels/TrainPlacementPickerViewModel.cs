@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using NorraTia.RenvaTor.Abstractions.Presentation;
 using RenvaTor.Presentation.Placement;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Services;

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using QRCoder;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Observability;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 

@@ -9,8 +9,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Authoring;
-using RenvaTor.Presentation.Licensing;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Services;
 

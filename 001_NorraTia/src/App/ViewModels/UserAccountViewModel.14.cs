@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Models;
 using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;

@@ -16,9 +16,9 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
     /// thread, the exclusive operation is cleared only while it still belongs to this
     /// completion, and the completion always receives a result.
     /// </summary>
-    private async Task RunPhysicalMechanicAsync(string action, System.Threading.Tasks.TaskCompletionSource<RenvaTor.Runtime.Contracts.PhysicalMechanicResult> completion)
+    private async Task RunPhysicalMechanicAsync(string action, System.Threading.Tasks.TaskCompletionSource<global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult> completion)
     {
-        System.Threading.Tasks.Task<RenvaTor.Runtime.Contracts.PhysicalMechanicResult>? request = null;
+        System.Threading.Tasks.Task<global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult>? request = null;
         string? intent = null;
         string? previous = null;
         Guid? host = null;
@@ -26,7 +26,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         var path = action == "read"
             ? "/api/v1/organization-files/physical-mechanic/read"
             : "/api/v1/organization-files/physical-mechanic/command";
-        RenvaTor.Runtime.Contracts.PhysicalMechanicResult result;
+        global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult result;
         try
         {
             await NorraTia.App.Services.UiDispatch.PostTracked(() =>
@@ -38,15 +38,15 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
             }).ConfigureAwait(false);
             // A null request means the action could not start; report it as unavailable instead of
             // awaiting.
-            if (request is null) result = new RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_action_unavailable");
+            if (request is null) result = new global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_action_unavailable");
             else result = await request.ConfigureAwait(false);
         }
-        catch (System.OperationCanceledException) { result = new RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_request_interrupted"); }
-        catch (System.Exception) { result = new RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_outcome_uncertain"); }
+        catch (System.OperationCanceledException) { result = new global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_request_interrupted"); }
+        catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_outcome_uncertain"); }
         // Drain only when a request was actually started; a drain failure replaces even a
         // successful result, because the outcome can no longer be relied on.
         if (request is not null && client is RenvaTor.Presentation.Accounts.IPhysicalMechanicClient drain)
-        { try { await drain.DrainPhysicalMechanicAsync().ConfigureAwait(false); } catch (System.Exception) { result = new RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_cleanup_failed"); } }
+        { try { await drain.DrainPhysicalMechanicAsync().ConfigureAwait(false); } catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_cleanup_failed"); } }
         try
         {
             // Apply runs even after a failure so the screen shows the error code; a dispatch
@@ -78,18 +78,18 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
     /// thread, the exclusive operation is cleared only while it still belongs to this
     /// completion, and the completion always receives a result.
     /// </summary>
-    private async Task RunPhysicalTrackWorkAsync(string action, System.Threading.Tasks.TaskCompletionSource<RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult> completion)
+    private async Task RunPhysicalTrackWorkAsync(string action, System.Threading.Tasks.TaskCompletionSource<global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult> completion)
     {
         string path = action == "read"
             ? "/api/v1/organization-files/physical-track-work/read"
             : "/api/v1/organization-files/physical-track-work/command";
         bool reading = action == "read";
-        System.Threading.Tasks.Task<RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult>? request = null;
+        System.Threading.Tasks.Task<global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult>? request = null;
         Guid? host = null;
         Guid? actor = null;
         Guid? organization = null;
-        RenvaTor.Runtime.Contracts.UserAccountStatus? initiatedStatus = null;
-        RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult result;
+        global::RenvaTor.Runtime.Contracts.UserAccountStatus? initiatedStatus = null;
+        global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult result;
         try
         {
             await NorraTia.App.Services.UiDispatch.PostTracked(() =>
@@ -97,14 +97,14 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
                 BeginPhysicalTrackWork(action);
                 request = BeginPhysicalTrackWorkRequest(path, out host, out actor, out organization, out initiatedStatus);
             }).ConfigureAwait(false);
-            if (request is null) result = new RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_action_unavailable");
+            if (request is null) result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_action_unavailable");
             else result = await request.ConfigureAwait(false);
         }
-        catch (System.OperationCanceledException) { result = new RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_request_interrupted"); }
-        catch (System.Exception) { result = new RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_outcome_uncertain"); }
+        catch (System.OperationCanceledException) { result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_request_interrupted"); }
+        catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_outcome_uncertain"); }
         // A cleanup failure overrides the result, for the same reason as the mechanic drain.
         if (request is not null && client is RenvaTor.Presentation.Accounts.IPhysicalTrackWorkClient drain)
-        { try { await drain.DrainPhysicalTrackWorkAsync().ConfigureAwait(false); } catch (System.Exception) { result = new RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_cleanup_failed"); } }
+        { try { await drain.DrainPhysicalTrackWorkAsync().ConfigureAwait(false); } catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_cleanup_failed"); } }
         try
         {
             try { await NorraTia.App.Services.UiDispatch.PostTracked(() => ApplyTrackWork(result, reading, host, actor, organization, initiatedStatus)).ConfigureAwait(false); }
@@ -135,7 +135,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
     /// </summary>
     private async System.Threading.Tasks.Task PublishPhysicalEndsAsync(Guid blockId, long generation)
     {
-        ValueTuple<RenvaTor.Runtime.Contracts.BlockEndProjection?, string?> end;
+        ValueTuple<global::RenvaTor.Runtime.Contracts.BlockEndProjection?, string?> end;
         // Cancellation means the model is stopping or the read was superseded, so nothing is
         // published.
         try { end = await ReadBlockEndsAsync(TrainPlacementDiagramScope, blockId, stop.Token); }
@@ -164,8 +164,8 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
     /// </summary>
     private async System.Threading.Tasks.Task ReportRestrictedAsync(string kind)
     {
-        RenvaTor.Runtime.Contracts.PhysicalStartupRequest? scope = ControlScope();
-        RenvaTor.Runtime.Contracts.PhysicalRestrictedSnapshot? restricted = physicalRestrictedEncounter;
+        global::RenvaTor.Runtime.Contracts.PhysicalStartupRequest? scope = ControlScope();
+        global::RenvaTor.Runtime.Contracts.PhysicalRestrictedSnapshot? restricted = physicalRestrictedEncounter;
         // Without a control scope or an open encounter there is nothing to report against.
         if (scope is null || restricted is null) return;
 
@@ -178,9 +178,9 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
             visible = parsedVisible;
         }
 
-        var report = new RenvaTor.Runtime.Contracts.PhysicalControlRequest(scope, controlTrain.TrainId)
+        var report = new global::RenvaTor.Runtime.Contracts.PhysicalControlRequest(scope, controlTrain.TrainId)
         {
-            RestrictedReport = new RenvaTor.Runtime.Contracts.PhysicalRestrictedReport(
+            RestrictedReport = new global::RenvaTor.Runtime.Contracts.PhysicalRestrictedReport(
                 restricted.EncounterId, restricted.Revision, kind, visible,
                 kind == "visible-clearance" ? restricted.TargetTrainId : null),
         };

@@ -2,10 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using NorraTia.Contracts.Session;
-using NorraTia.App.Localization;
-using NorraTia.App.Operations;
-using NorraTia.App.Hardware;
 
 namespace NorraTia.App.ViewModels;
 

@@ -531,35 +531,6 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             () => CanExportForUpload);
     }
 
-    /// <summary>
-    /// Starts one export at a time under the gate; a second call while one is
-    /// pending, or after stopping, is refused as busy.
-    /// </summary>
-    public Task<ExportForUploadResult> ExportForUploadAsync()
-    {
-        lock (gate)
-        {
-            // A pending export or a stopping page refuses the request as busy instead of queueing
-            // a second export.
-            if (stopping || returnPackageOperation is not null)
-            {
-                return Task.FromResult(ExportRefused(
-                    "account_busy"));
-            }
-
-            // Continuations run asynchronously so callers awaiting the task never run inline while
-            // the gate lock is held.
-            TaskCompletionSource<ExportForUploadResult> completion = new(
-                TaskCreationOptions.RunContinuationsAsynchronously);
-            // Recorded under the gate before the export starts, so a concurrent call sees it and
-            // is refused.
-            returnPackageOperation = completion.Task;
-            // The export is not awaited here; its outcome reaches the caller through the
-            // completion task.
-            _ = ExecuteExportForUploadAsync(completion);
-            return completion.Task;
-        }
-    }
 
     /// <summary>Operator words for an export result; null where the page shows none.</summary>
     internal static string? ExportForUploadWords(ExportForUploadResult result) => result switch

@@ -9,8 +9,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Bridges;
-using RenvaTor.Presentation.Install;
 using RenvaTor.Runtime.Contracts;
 using Timer = System.Threading.Timer;
 

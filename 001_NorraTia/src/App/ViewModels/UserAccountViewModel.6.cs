@@ -13,12 +13,6 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Stations.Identity;
-using RenvaTor.Presentation.Diagram;
-using RenvaTor.Presentation.Diagram.Editing;
-using RenvaTor.Presentation.Ess.Session;
-using RenvaTor.Presentation.Journeys.Application;
-using RenvaTor.App.Shell.Services;
 
 namespace NorraTia.App.ViewModels
 {

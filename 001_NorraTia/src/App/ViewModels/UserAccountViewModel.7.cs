@@ -1,10 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Compatibility;
-using RenvaTor.Compatibility.Contracts;
 using RenvaTor.Runtime.Contracts;
-using NorraTia.App.Models;
 using NorraTia.App.Services;
 using System;
 using System.Collections.Concurrent;

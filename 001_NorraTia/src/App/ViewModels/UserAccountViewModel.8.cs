@@ -14,9 +14,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging.Abstractions;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Core;
 using QRCoder;
 using RenvaTor.Runtime.Contracts;
 

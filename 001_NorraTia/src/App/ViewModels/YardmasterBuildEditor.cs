@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using System.Globalization;
 

@@ -37,6 +37,9 @@ public sealed partial class UsCtcMachineConsole
         public bool Busy { get; set; }
         public string? Message { get; set; }
 
+        /// <summary>Anything touched and not yet committed: a staged lever or knob.</summary>
+        public bool Staged => Levers.Count > 0 || Knob is not null;
+
         public void Clear()
         {
             Levers.Clear();

@@ -15,6 +15,9 @@ public enum PairingErrorReason
     PairingCodeRequired,
     PairingClosed,
     SessionTenureChanged,
+    RequestError,
+    ProtocolError,
+    Transport,
 }
 
 public enum PairedCapabilityDeclarationState

@@ -1,4 +1,4 @@
-using NorraTia.Domain.Enumerations;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace NorraTia.Application.RenvaTor.CellRendering;
 

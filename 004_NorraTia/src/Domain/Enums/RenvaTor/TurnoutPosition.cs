@@ -9,5 +9,10 @@ public enum TurnoutPosition
     Reverse,
     Moving,
     Left,
-    Right
+    Right,
+
+    /// <summary>A three-way turnout's legs: both points centred (the normal leg), the first points closed, the second points closed.</summary>
+    CenterPoints,
+    Points1Closed,
+    Points2Closed
 }

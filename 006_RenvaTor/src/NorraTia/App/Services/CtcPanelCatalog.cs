@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RenvaTor.Presentation.Placement;
-using NorraTia.Domain.Entities.CustomRailroad;
 using NorraTia.Domain.Enums.RenvaTor;
 
 namespace NorraTia.App.Services;

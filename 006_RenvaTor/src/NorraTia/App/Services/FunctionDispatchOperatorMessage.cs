@@ -5,7 +5,7 @@ namespace NorraTia.App.Services;
 /// <summary>
 /// Operator-visible command result wording derived from the dispatch aggregate,
 /// e.g. "CRITICAL — F0 reached 0 of 2 targets; 2 refused or failed." for
-/// <see cref="FunctionDispatchOutcome.FailedNoConfirmation"/>. When the caller has
+/// <see cref="FunctionDispatchOutcome.Refused"/>. When the caller has
 /// no aggregate to render from, the fallback reason is used instead.
 /// </summary>
 public static class FunctionDispatchOperatorMessage
@@ -30,17 +30,17 @@ public static class FunctionDispatchOperatorMessage
             ? string.Empty
             : " Targets: " + aggregate.RoutingTarget + ".";
 
-        // Superseded gets its own wording only when LatestRequest is false. A superseded latest
-        // request, and any other outcome, falls to the generic line.
+        // A completed request gets the superseded wording only when LatestRequest is false. A latest
+        // completed request, and any other outcome, falls to the generic line.
         return aggregate.Outcome switch
         {
             FunctionDispatchOutcome.Partial =>
                 $"CRITICAL — F{functionNumber} reached {aggregate.TerminalConfirmedCount} of {aggregate.AttemptedCount} targets; {aggregate.RefusedOrFailedCount} refused or failed." + target + " Do not assume consist-wide state.",
-            FunctionDispatchOutcome.FailedNoConfirmation =>
+            FunctionDispatchOutcome.Refused =>
                 $"CRITICAL — F{functionNumber} reached 0 of {aggregate.AttemptedCount} targets; {aggregate.RefusedOrFailedCount} refused or failed." + target + " Do not assume consist-wide state.",
             FunctionDispatchOutcome.Pending =>
                 $"CRITICAL — F{functionNumber} remains unconfirmed: {aggregate.TerminalConfirmedCount} of {aggregate.AttemptedCount} terminal, {aggregate.PendingCount} pending." + target + " Do not assume consist-wide state.",
-            FunctionDispatchOutcome.Superseded when !aggregate.LatestRequest =>
+            FunctionDispatchOutcome.Complete when !aggregate.LatestRequest =>
                 $"CRITICAL — F{functionNumber}'s completion was superseded by a later request." + target + " Do not use it as current consist-wide state.",
             _ =>
                 $"CRITICAL — F{functionNumber} was not authoritatively confirmed at hardware." + target,

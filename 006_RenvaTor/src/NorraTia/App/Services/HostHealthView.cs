@@ -1,4 +1,3 @@
-using NorraTia.App.Models;
 
 namespace NorraTia.App.Services;
 
@@ -25,10 +24,10 @@ public sealed record HostHealthView(
     bool TrackPowerKnown = true)
 {
     /// <summary>
-    /// True when the link is ready and the configured command station is online.
+    /// True when the link and the configured command station are both online.
     /// </summary>
     public bool IsHardwareReady =>
-        LinkState == HardwareLinkState.Ready && CommandStationOnline;
+        LinkState == HardwareLinkState.Online && CommandStationOnline;
 
     /// <summary>
     /// True when the host reports its data mode as degraded.

@@ -25,7 +25,7 @@ public sealed record LocalClockAttestationResult(
             Accepted: false,
             Reason: reason,
             Available: false,
-            State: nameof(LocalClockAttestationState.Unavailable),
+            State: "Unavailable",
             OperatorAttestedThisBoot: false,
             CanStartOpsSession: false,
             CanWriteTelemetry: false,

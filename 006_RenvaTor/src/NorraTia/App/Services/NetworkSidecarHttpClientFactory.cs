@@ -150,6 +150,32 @@ public sealed partial class NetworkSidecarHttpClientFactory
         candidate.Port == expected.Port;
 
     /// <summary>
+    /// A certificate fingerprint as bare lowercase hex: an optional "sha256:" prefix, colons,
+    /// dashes and whitespace are dropped. A SHA-256 value then has 64 characters.
+    /// </summary>
+    public static string NormalizeFingerprint(string? fingerprint)
+    {
+        var span = (fingerprint ?? string.Empty).AsSpan().Trim();
+        if (span.StartsWith("sha256:".AsSpan(), StringComparison.OrdinalIgnoreCase))
+        {
+            span = span["sha256:".Length..];
+        }
+
+        var builder = new System.Text.StringBuilder(span.Length);
+        foreach (var character in span)
+        {
+            if (character is ':' or '-' || char.IsWhiteSpace(character))
+            {
+                continue;
+            }
+
+            builder.Append(char.ToLowerInvariant(character));
+        }
+
+        return builder.ToString();
+    }
+
+    /// <summary>
     /// A <see cref="SocketsHttpHandler"/> whose TLS validation callback replaces chain/name checks with an exact
     /// SHA-256 match of the presented leaf certificate. Caller owns handler disposal (the
     /// <see cref="NetworkSidecarHttpClientFactory"/> passes <c>disposeHandler: true</c>).

@@ -375,6 +375,10 @@ public static partial class TrainTagGeometry
         return Directions[((int)Math.Round(angle.Value / 45.0) + 4) % 8];
     }
 
+    /// <summary>True for one of the eight <see cref="Directions"/>, compared exactly.</summary>
+    public static bool IsDirection(string? direction)
+        => direction is not null && Directions.Contains(direction, StringComparer.Ordinal);
+
     /// <summary>
     /// The motion arrow the tag carries (§5.4): forward is a solid triangle,
     /// reverse a hollow one, and stopped, unknown motion or no direction carry

@@ -1,15 +1,5 @@
 namespace RenvaTor.Presentation.Accounts;
 
-/// <summary>
-/// None is the first member and so the default value of the enum.
-/// </summary>
-public enum DemoRailroadChoice
-{
-    None,
-    Try,
-    OpenOrReset
-}
-
 public interface IDemoRailroadClient
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using RenvaTor.Presentation.Adapters;
 using RenvaTor.Presentation.FirstRun;
 
 namespace RenvaTor.Presentation.Accounts;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Presentation.Accounts;
 

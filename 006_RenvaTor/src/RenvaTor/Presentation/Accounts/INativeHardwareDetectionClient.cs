@@ -38,7 +38,7 @@ public interface INativeHardwareDetectionClient
     
 
     /// <summary>
-    /// Implementers that do not override this get Success false, Terminal false, no inventory and
+    /// Implementers that do not override this get Success false, Running false, no inventory and
     /// the error "hardware_detector_unavailable".
     /// </summary>
     Task<LocoNetInventoryResult> StartLocoNetInventoryAsync(
@@ -46,7 +46,7 @@ public interface INativeHardwareDetectionClient
         CancellationToken cancellationToken = default)
         => Task.FromResult(new LocoNetInventoryResult(
             Success: false,
-            Terminal: false,
+            Running: false,
             Inventory: null,
             ErrorMessage: "hardware_detector_unavailable"));
 
@@ -60,7 +60,7 @@ public interface INativeHardwareDetectionClient
         CancellationToken cancellationToken = default)
         => Task.FromResult(new LocoNetInventoryResult(
             Success: false,
-            Terminal: false,
+            Running: false,
             Inventory: null,
             ErrorMessage: "hardware_detector_unavailable"));
 }

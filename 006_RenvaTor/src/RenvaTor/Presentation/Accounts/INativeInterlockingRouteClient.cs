@@ -1,4 +1,3 @@
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Presentation.Accounts;

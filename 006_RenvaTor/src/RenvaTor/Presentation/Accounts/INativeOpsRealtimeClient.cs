@@ -1,6 +1,5 @@
 using System.Net.WebSockets;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 
 namespace RenvaTor.Presentation.Accounts;
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Presentation.Accounts;

@@ -15,7 +15,7 @@ public static class PhysicalBaggageValidation
             return false;
         // The copy keeps only the base fields and the baggage fields, so under record equality any
         // other field set on the command makes it non-canonical.
-        SimulationOperationsCommand canonical = new(
+        SimulationOperationsCommand canonical = new SimulationOperationsCommand(
             command.SessionId, command.ExpectedRevision, command.Action, command.JobId,
             ConductorJobId: command.ConductorJobId) with
         {

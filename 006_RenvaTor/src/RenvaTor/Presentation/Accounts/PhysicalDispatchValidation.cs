@@ -41,6 +41,34 @@ public static partial class PhysicalDispatchValidation
         SnapshotFault(value) is null;
 
     /// <summary>
+    /// The first fault of a dispatch snapshot, named by the part that failed (for example
+    /// "revision" or "routes.phase"), or null when the snapshot is well formed.
+    /// </summary>
+    private static string? SnapshotFault(PhysicalDispatchSnapshot? value)
+    {
+        if (value is null)
+            return "snapshot";
+        if (!PhysicalControlValidation.ValidSnapshot(value.Control))
+            return "control";
+        if (value.Revision < 0 || value.SavedStateRevision < 0 || value.SavedStateRevision > value.Revision)
+            return "revision";
+        if (!Reason(value.Reason))
+            return "reason";
+        if (value.Routes.IsDefault || value.Turnouts.IsDefault || value.Signals.IsDefault
+            || value.ManualRequests.IsDefault || value.ManualReports.IsDefault)
+            return "lists";
+        return RowFault("routes", value.Routes, row => RouteFault(row, value))
+            ?? RowFault("turnouts", value.Turnouts, TurnoutFault)
+            ?? RowFault("signals", value.Signals, SignalFault)
+            ?? (!ValidBlocks(value.Blocks) ? "blocks"
+                : !ValidDarkHolds(value.DarkHolds) ? "dark_holds"
+                : !ValidClearances(value.Clearances) ? "clearances"
+                : !ValidYardRoutes(value.YardRoutes) ? "yard_routes"
+                : !ValidBlockEndLocks(value.BlockEndLocks) ? "block_end_locks"
+                : null);
+    }
+
+    /// <summary>
     /// Reports only the first faulty row, prefixed with the list name, for example "routes.phase".
     /// </summary>
     private static string? RowFault<T>(string list, ImmutableArray<T> rows, Func<T, string?> fault)
@@ -159,7 +187,7 @@ public static partial class PhysicalDispatchValidation
             return valueFault;
         // The embedded control section is checked as if it were the answer to a plain control read
         // for the same startup, so its scope must match the request.
-        var expected = new PhysicalControlResult(true, value.Control);
+        var expected = new PhysicalControlResult(true, value.Control, null);
         if (!PhysicalControlValidation.Matches(expected, new PhysicalControlRequest(
                 request.Startup, null, null, null, true, false),
             "/api/v1/organization-files/physical-control/read"))
@@ -297,11 +325,11 @@ public static partial class PhysicalDispatchValidation
 
     public static bool ValidYardRoutes(ImmutableArray<YardRouteObservation> rows) =>
         !rows.IsDefault && rows.Length <= 200 &&
-        rows.All(row => row is not null && row.YardRouteId != Guid.Empty &&
+        rows.All(row => row is not null && row.Id != Guid.Empty &&
             row.OriginId != Guid.Empty && row.DestinationId != Guid.Empty &&
             row.OriginId != row.DestinationId && row.Name is { Length: >= 1 and <= 100 } &&
             !row.Name.Any(char.IsControl)) &&
-        rows.Select(row => row.YardRouteId).Distinct().Count() == rows.Length;
+        rows.Select(row => row.Id).Distinct().Count() == rows.Length;
 
     public static bool ValidBlockEndLocks(ImmutableArray<BlockEndLockObservation> rows) =>
         !rows.IsDefault && rows.Length <= 4096 &&

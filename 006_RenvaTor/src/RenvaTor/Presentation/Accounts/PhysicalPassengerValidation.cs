@@ -363,7 +363,7 @@ public static class PhysicalPassengerValidation
                 && SimulationPassengerCoachValidation.SameSecurity(
                     beforeStatePassenger, passenger, null,
                     beforeStatePassenger.CoachLocations
-                        .Where(row => row.Parked)
+                        .Where(row => row.CutId is not null)
                         .Select(row => row.Equipment.RollingStockId));
         }
 

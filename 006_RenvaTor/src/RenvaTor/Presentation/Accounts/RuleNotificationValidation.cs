@@ -107,7 +107,7 @@ public static class RuleNotificationValidation
             row.SourceDigest.All(Uri.IsHexDigit))) &&
         Text(row.RuleNumber, 256) &&
         Text(row.Name, 256) &&
-        RuleNotificationProtocol.Text(row.SourceCitation, 4096, required: true) &&
+        RuleNotificationProtocol.Text(row.SourceCitation, 4096, empty: false) &&
         ((row.TriggerType == "TrainSpeedChanged" && row.ActionType == "Warn") ||
             (row.TriggerType == "SpeedThresholdCrossed" && row.ActionType == "WarnOverspeed")) &&
         row.TrainId != Guid.Empty && Text(row.TrainName, 256) &&
@@ -146,7 +146,7 @@ public static class RuleNotificationValidation
         catch (JsonException) { return false; }
     }
     static bool Text(string? value, int maximum) =>
-        RuleNotificationProtocol.Text(value, maximum, required: false);
+        RuleNotificationProtocol.Text(value, maximum, empty: true);
     /// <summary>
     /// Rejects the default value and any non-zero offset, so 12:00+01:00 fails even though it names
     /// a real instant.

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Presentation.Accounts;
@@ -22,9 +21,10 @@ public static class SimulationConductorFreightValidation
             "save-conductor-orders" => command.FreightPlan is { } plan && ValidOrders(plan.Orders) &&
                 command.FreightExecution is null,
             "execute-conductor-order" => command.FreightPlan is null &&
-                command.FreightExecution is { OrderId: not Guid.Empty,
+                command.FreightExecution is {
                     ExpectedFreightRevision: > 0 and < long.MaxValue,
                     ExpectedFormationRevision: > 0 and < long.MaxValue, Confirmed: true } execution &&
+                execution.OrderId != Guid.Empty &&
                 (execution.CutLengthMm is not { } length ||
                     (length is > 0 and < 1e6 && double.IsFinite(length))),
             "begin-conductor-switching" or "return-conductor-stop" or "finish-conductor-switching" =>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using RenvaTor.Runtime.Contracts;
 
@@ -71,6 +72,52 @@ public static partial class SimulationConductorValidation
         return entry.SessionId == command.SessionId && entry.OperatorId == operatorId &&
             entry.Kind == expectedKind && entry.Text == command.Text &&
             entry.AssignmentGeneration == job.AssignmentGeneration;
+    }
+
+    /// <summary>
+    /// The conductor rows of an operations snapshot: a bounded list of rows with unique ids, each
+    /// tied to an engineer job of the same train, with a consistent assignment, bounded distinct
+    /// equipment and actions, and events numbered 1, 2, 3 in order whose ticks from this session do
+    /// not pass its completed tick. Ground work on a row must also be valid for this session.
+    /// </summary>
+    public static bool IsValid(SimulationOperationsSnapshot operations, SimulationSessionSnapshot state)
+    {
+        if (operations is null || state is null || operations.Jobs.IsDefault || operations.ConductorJobs.IsDefault ||
+            operations.ConductorJobs.Length > SimulationOperationsProtocol.MaximumConductorJobs)
+        {
+            return false;
+        }
+
+        var ids = new HashSet<Guid>();
+        foreach (var job in operations.ConductorJobs)
+        {
+            if (job is null || job.ConductorJobId == Guid.Empty || job.ConductorJobId == job.EngineerJobId ||
+                !ids.Add(job.ConductorJobId) ||
+                operations.Jobs.FirstOrDefault(row => row?.JobId == job.EngineerJobId) is not { } parent ||
+                parent.TrainId != job.TrainId || string.IsNullOrEmpty(job.Stage) ||
+                job.AssignedOperatorId == Guid.Empty ||
+                job.AssignmentGeneration < 0 || job.AssignmentGeneration == long.MaxValue ||
+                job.AssignedOperatorId is not null && job.AssignmentGeneration == 0 ||
+                job.Equipment.IsDefault || job.Equipment.Length > SimulationOperationsProtocol.MaximumConductorEquipment ||
+                job.Equipment.Any(row => row is null || row.RollingStockId == Guid.Empty) ||
+                job.Equipment.Select(row => row.RollingStockId).Distinct().Count() != job.Equipment.Length ||
+                job.AllowedActions.IsDefault || job.AllowedActions.Any(string.IsNullOrEmpty) ||
+                job.AllowedActions.Distinct().Count() != job.AllowedActions.Length ||
+                job.HoldText is not null && !CatalogText(job.HoldText) ||
+                job.Events.IsDefault || job.Events.Length > SimulationOperationsProtocol.MaximumConductorEvents ||
+                job.Events.Select((entry, index) => (entry, index)).Any(pair =>
+                    pair.entry is null || pair.entry.Sequence != pair.index + 1 ||
+                    pair.entry.SessionId == Guid.Empty || pair.entry.OperatorId == Guid.Empty ||
+                    pair.entry.Tick < 0 || pair.entry.SessionId == state.SessionId && pair.entry.Tick > state.CompletedTick ||
+                    pair.entry.AssignmentGeneration < 0 || pair.entry.AssignmentGeneration > job.AssignmentGeneration ||
+                    string.IsNullOrEmpty(pair.entry.Kind) || pair.entry.Text is not null && !CatalogText(pair.entry.Text)) ||
+                !SimulationGroundValidation.IsValid(job, state))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     private static bool CatalogText(string value) => value is { Length: <= 1024 } && !value.Any(char.IsControl);

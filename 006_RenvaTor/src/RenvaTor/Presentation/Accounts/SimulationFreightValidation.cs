@@ -149,16 +149,16 @@ public static class SimulationFreightValidation
         !ids.IsDefaultOrEmpty && ids.Length <= 512 && ids.All(id => id != System.Guid.Empty) && ids.Distinct().Count() == ids.Length;
 
     public static bool IsEndPrefix(
-        IEnumerable<System.Guid> canonical, IEnumerable<System.Guid> picked, bool full = false)
+        IEnumerable<System.Guid> canonical, IEnumerable<System.Guid> picked, bool full = false, bool fromStart = false)
     {
         var source = canonical.ToArray();
         // An empty pick list is rejected; with full set, the picks must cover the whole canonical
-        // list, read from either end.
+        // list, read from either end (only from the start with fromStart set).
         var picks = picked.ToArray();
         return picks.Length > 0 && picks.Length <= source.Length &&
                (!full || picks.Length == source.Length) && (
             source.Take(picks.Length).SequenceEqual(picks) ||
-            source.Reverse().Take(picks.Length).SequenceEqual(picks));
+            !fromStart && source.Reverse().Take(picks.Length).SequenceEqual(picks));
     }
 
     public static bool MatchesPickupReceipt(

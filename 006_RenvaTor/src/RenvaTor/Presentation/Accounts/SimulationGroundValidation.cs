@@ -44,6 +44,46 @@ public static partial class SimulationGroundValidation
                 previous));
     }
 
+    /// <summary>
+    /// The ground work a command left behind: the command's ground job with exactly one event
+    /// appended to the earlier history when that is known, naming the command's action, operator
+    /// and session. A claim moves the generation the command saw on by one and leaves the claimant
+    /// assigned; a release keeps the generation and leaves nobody assigned; an accept names the
+    /// command's order; every other order action keeps the generation and carries the command's
+    /// order, evidence and execution.
+    /// </summary>
+    internal static bool MatchesTransition(
+        SimulationConductorJobObservation child,
+        SimulationOperationsCommand command,
+        Guid? operatorId,
+        SimulationConductorJobObservation previous = null)
+    {
+        if (child?.GroundWork is not { } work || work.GroundJobId != command.GroundJobId ||
+            operatorId is not { } actor || actor == Guid.Empty || work.Events.IsDefaultOrEmpty)
+            return false;
+        if (previous?.GroundWork is { } before &&
+            (before.GroundJobId != work.GroundJobId || before.Events.IsDefault ||
+             work.Events.Length != before.Events.Length + 1 ||
+             !Same(work.Events.Take(before.Events.Length).ToArray(), before.Events.ToArray())))
+            return false;
+        var entry = work.Events[^1];
+        if (entry is null || entry.Kind != command.Action || entry.OperatorId != actor ||
+            entry.SessionId != command.SessionId)
+            return false;
+        return command.Action switch
+        {
+            SimulationGroundProtocol.Enable => work.Role == command.GroundRole && entry.Sequence == 1,
+            SimulationGroundProtocol.Claim => entry.AssignmentGeneration == command.GroundAssignmentGeneration + 1 &&
+                work.AssignedOperatorId == actor,
+            SimulationGroundProtocol.Release => entry.AssignmentGeneration == command.GroundAssignmentGeneration &&
+                work.AssignedOperatorId is null,
+            SimulationGroundProtocol.Accept => entry.OrderId == command.GroundOrderId,
+            _ => entry.AssignmentGeneration == command.GroundAssignmentGeneration &&
+                entry.OrderId == command.GroundOrderId && entry.Evidence == command.GroundEvidence &&
+                entry.Execution == command.GroundExecution,
+        };
+    }
+
     private static bool Same<T>(T left, T right) =>
         SimulationMixedConductorValidation.Same(left, right);
 

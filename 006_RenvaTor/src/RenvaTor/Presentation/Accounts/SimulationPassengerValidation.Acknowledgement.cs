@@ -53,7 +53,7 @@ public static partial class SimulationPassengerValidation
         if (previous?.Passenger is { } before && command.Action != "save-conductor-passengers" &&
             !SimulationPassengerCoachValidation.SameSecurity(before, work,
                 command.Action switch { "allocate-conductor-passengers" => before.Groups.Where(row => row.Group.GroupId == command.PassengerGroupId).SelectMany(row => row.Allocations).Select(row => row.RollingStockId).Concat(command.PassengerAllocations!.Value.Select(row => row.RollingStockId)), "board-conductor-passengers" or "alight-conductor-passengers" => SimulationPassengerCoachValidation.GroupCoachIds(before, command.PassengerGroupId), _ => null },
-                command.Action switch { "secure-conductor-parked-coaches" => before.ParkedCuts.Where(cut => cut.CutId == command.PassengerCutId).SelectMany(cut => cut.CarIds), "secure-conductor-platform-for-switching" => before.CoachLocations.Where(row => row.StopLegIndex == command.PlatformPositionLegIndex).Select(row => row.Equipment.RollingStockId), "clear-conductor-platform" => before.Capacity.Select(row => row.RollingStockId), _ => null }))
+                command.Action switch { "secure-conductor-parked-coaches" => before.ParkedCuts.Where(cut => cut.CutId == command.PassengerCutId).SelectMany(cut => cut.CarIds), "secure-conductor-platform-for-switching" => before.CoachLocations.Where(row => row.ServiceLegIndex == before.CurrentStopLegIndex).Select(row => row.Equipment.RollingStockId), "clear-conductor-platform" => before.Capacity.Select(row => row.RollingStockId), _ => null }))
             return false;
         if (command.Action == "allocate-conductor-passengers")
         {

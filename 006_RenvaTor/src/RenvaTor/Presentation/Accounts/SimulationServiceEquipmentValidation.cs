@@ -56,7 +56,7 @@ public static class SimulationServiceEquipmentValidation
             || !SimulationMixedConductorValidation.SameEvents(
                 previous.Events, current.Events.Take(previous.Events.Length))
             || !SimulationStationCargoValidation.SameWork(previous, current)
-            || !SimulationMixedConductorValidation.PassengerPreserved(previous, current))
+            || !SimulationMixedConductorValidation.PassengerPreserved(previous, current, consumeSecure: false))
             return false;
         // For a follow-up acknowledgement the named cut must have been unsecured before. It may be
         // the only cut whose SecuredForPickup flips, and exactly its cars must leave the unsecured
@@ -73,9 +73,9 @@ public static class SimulationServiceEquipmentValidation
                 .SetEquals(current.ServiceEquipment.UnsecuredUnitIds)
             && (previous.Passenger is not { } oldPassenger || current.Passenger is { } nextPassenger
                 && SimulationPassengerCoachValidation.SameParked(oldPassenger, nextPassenger,
-                    cutId: cut.CutId)
+                    secure: cut.CutId)
                 && SimulationPassengerCoachValidation.SameSecurity(
-                    oldPassenger, nextPassenger, carIds: cut.CarIds)
+                    oldPassenger, nextPassenger, secure: cut.CarIds)
                 && SimulationPassengerCoachValidation.SameCoachIdentity(
                     oldPassenger, nextPassenger));
     }
@@ -174,7 +174,7 @@ public static class SimulationServiceEquipmentValidation
             // body in the consist. It is then exempt from the footprint check and matched by id
             // rather than by full equipment equality.
             var physicalBody = physicalWork
-                && row.TrainId is not null and not Guid.Empty
+                && row.TrainId is { } bodyTrain && bodyTrain != Guid.Empty
                 && row.CutId is null
                 && row.ServiceLegIndex is null
                 && row.Footprint.IsDefaultOrEmpty;

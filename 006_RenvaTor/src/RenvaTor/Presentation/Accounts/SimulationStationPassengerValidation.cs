@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Linq;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
 namespace RenvaTor.Presentation.Accounts;
@@ -13,6 +15,33 @@ public static class SimulationStationPassengerValidation
     /// arrays compare by content rather than by reference.
     /// </summary>
     static bool Same<T>(T left, T right) => JsonElement.DeepEquals(JsonSerializer.SerializeToElement(left, AccountProtocol.Json), JsonSerializer.SerializeToElement(right, AccountProtocol.Json));
+    /// <summary>
+    /// The station passenger work of a conductor row: a bounded list of rows with unique ids that
+    /// differ from the job ids, each on a leg of the engineer job (or -1) with a known role, a
+    /// consistent assignment, a valid report when one is held, known actions, and a history that
+    /// starts with its creation and runs 1, 2, 3 under generations no later than the row's own.
+    /// </summary>
+    public static bool IsValid(SimulationConductorJobObservation child, SimulationEngineerJobObservation parent)
+    {
+        if (child.Passenger is not { } work) return true;
+        if (work.Stations.IsDefault || work.Stations.Length > SimulationStationPassengerProtocol.MaximumJobs) return false;
+        var ids = new HashSet<Guid>();
+        return work.Stations.All(row => row is not null && row.StationJobId != Guid.Empty && ids.Add(row.StationJobId)
+            && row.StationJobId != child.ConductorJobId && row.StationJobId != parent.JobId
+            && row.LegIndex is >= -1 and < 64 && row.LegIndex < parent.LegCount && row.Role is "StationAgent" or "TicketAgent"
+            && !string.IsNullOrEmpty(row.Stage) && row.AssignedOperatorId != Guid.Empty
+            && row.AssignmentGeneration is >= 0 and < long.MaxValue && (row.AssignedOperatorId is null || row.AssignmentGeneration > 0)
+            && (row.Report is null || SimulationStationPassengerProtocol.ValidReport(row.Report))
+            && (row.AcceptedReportSequence is null || row.ReportSequence is { } reported && row.AcceptedReportSequence <= reported)
+            && !row.AllowedActions.IsDefault && row.AllowedActions.All(SimulationStationPassengerProtocol.IsAction)
+            && !row.Events.IsDefaultOrEmpty && row.Events.Length <= SimulationStationPassengerProtocol.MaximumEvents
+            && row.Events[0] is { Kind: "created" }
+            && row.Events.Select((entry, index) => (entry, index)).All(pair => pair.entry is not null
+                && pair.entry.Sequence == pair.index + 1 && pair.entry.SessionId != Guid.Empty && pair.entry.OperatorId != Guid.Empty
+                && pair.entry.Tick >= 0 && pair.entry.AssignmentGeneration is >= 0 && pair.entry.AssignmentGeneration <= row.AssignmentGeneration
+                && pair.entry.Kind is "created" or "claimed" or "reported" or "released" or "accepted"));
+    }
+
     public static bool MatchesAcknowledgement(SimulationSessionSnapshot state, SimulationOperationsCommand command, Guid? operatorId, SimulationConductorJobObservation? previous = null)
     {
         // The saved revision as well as the live revision must pass the command's expected

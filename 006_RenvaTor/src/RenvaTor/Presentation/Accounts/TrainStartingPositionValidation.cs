@@ -27,6 +27,17 @@ public static partial class TrainStartingPositionValidation
                                       && (blockNodeId is null || row.BlockNodeId == blockNodeId.Value));
     }
     /// <summary>
+    /// One row: named block and train, a known status, a reason that is empty or a token, an end of
+    /// 0 or 1 when given, and recorded distances within bounds.
+    /// </summary>
+    private static bool Row(TrainStartingPositionRow row)
+        => Name(row.BlockName) && Name(row.TrainName)
+            && TrainStartingPositionProtocol.IsStatus(row.Status)
+            && (string.IsNullOrEmpty(row.Reason) || TrainStartingPositionProtocol.IsToken(row.Reason))
+            && row.FacingEnd is null or 0 or 1
+            && (row.FacingEdgeId is null || row.FacingEdgeId != Guid.Empty)
+            && Distance(row.HeadFromFacedEndMm) && Distance(row.OverhangMm);
+    /// <summary>
     /// A null name fails, but an empty name passes.
     /// </summary>
     private static bool Name(string? value)

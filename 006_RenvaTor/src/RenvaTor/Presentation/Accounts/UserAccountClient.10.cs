@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 

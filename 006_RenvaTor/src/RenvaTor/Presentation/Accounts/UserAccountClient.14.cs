@@ -1,24 +1,9 @@
 using System.Collections.Immutable;
-using RenvaTor.Presentation.Chrome;
-using RenvaTor.Presentation.Fleet;
 using RenvaTor.Presentation.Hosting;
-using RenvaTor.Presentation.Operations;
-using RenvaTor.Presentation.Security;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Presentation.Organization;
 using System.Text.Json;
 using System.Linq;
 using System.Threading.Channels;
-using RenvaTor.Presentation.Crew;
-using RenvaTor.Presentation.Interlocking;
-using RenvaTor.Presentation.PackageRoster;
-using RenvaTor.Presentation.Resources;
-using RenvaTor.Presentation.Signals;
-using RenvaTor.Presentation.Track;
-using RenvaTor.Presentation.Threading;
-using RenvaTor.Presentation.Traffic;
-using RenvaTor.Presentation.Workbench;
-using RenvaTor.Presentation.Workspace;
 
 namespace RenvaTor.Presentation.Accounts;
 internal sealed partial class UserAccountClient :

@@ -1,5 +1,3 @@
-using RenvaTor.Compatibility;
-using RenvaTor.Presentation.Application;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using System.Collections.Immutable;

@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using ZXing;

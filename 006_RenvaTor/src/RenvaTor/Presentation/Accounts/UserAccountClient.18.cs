@@ -1,5 +1,4 @@
 using RenvaTor.Presentation.Hosting;
-using RenvaTor.Presentation.Planning;
 using RenvaTor.Runtime.Contracts;
 using System.Net.Sockets;
 using System.Net.Http.Json;

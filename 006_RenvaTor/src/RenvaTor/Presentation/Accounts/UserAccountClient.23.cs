@@ -1,12 +1,7 @@
 using System.Collections.Immutable;
 using System.Text.Json;
-using RenvaTor.Presentation.Callouts;
-using RenvaTor.Presentation.Data;
 using RenvaTor.Presentation.Hosting;
-using RenvaTor.Presentation.Installers;
-using RenvaTor.Presentation.Rules;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Runtime.Sensors;
 
 namespace RenvaTor.Presentation.Accounts;
 

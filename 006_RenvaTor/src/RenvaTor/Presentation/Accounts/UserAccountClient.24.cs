@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime;
 using RenvaTor.Runtime.Contracts;

@@ -6,9 +6,7 @@ using ZXing;
 using ZXing.Common;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Components;
 using RenvaTor.Presentation.Hosting;
-using RenvaTor.Presentation.Simulation;
 
 namespace RenvaTor.Presentation.Accounts;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Contracts.MicroNodes;
 using RenvaTor.Presentation.Hosting;
-using RenvaTor.Presentation.NativeShell;
 
 namespace RenvaTor.Presentation.Accounts;
 

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Presentation.Layout;
 using RenvaTor.Presentation.Hosting;
 using ContractsStopClassification = RenvaTor.Compatibility.StopClassification;
 using ContractsBlockStopGeometrySnapshot = RenvaTor.Runtime.Contracts.BlockStopGeometrySnapshot;

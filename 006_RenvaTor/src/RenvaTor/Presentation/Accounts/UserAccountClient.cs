@@ -1,16 +1,9 @@
 namespace RenvaTor.Presentation.Accounts;
 
-using RenvaTor.Presentation.Catalog;
 using RenvaTor.Presentation.FirstRun;
 using RenvaTor.Runtime.Contracts;
 using System.Collections.Immutable;
 using RenvaTor.Presentation.Hosting;
-using Layout;
-using RenvaTor.Presentation.Measurements;
-using RenvaTor.Presentation.Operations;
-using Dispatch;
-using Simulation;
-using Workflow;
 
 internal sealed partial class UserAccountClient : INativeRosterCatalogClient, INativeCrewCatalogClient,
     INativeOperatingSessionClient, INativeOpsReadinessClient, INativeElementTypeCatalogClient,

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using RenvaTor.Compatibility;
 using RenvaTor.Runtime.Contracts;
 using System.Security.Cryptography;
 

@@ -119,7 +119,7 @@ internal static class SimulationMixedConductorValidation
     {
         if (child.Passenger is not { } passenger) return true;
         var orders = child.Freight?.Orders ?? ImmutableArray<SimulationConductorFreightProgress>.Empty;
-        var protectedIds = passenger.ServiceIds().ToHashSet();
+        var protectedIds = SimulationPassengerCoachValidation.ServiceIds(passenger).ToHashSet();
         var seatIds = passenger.Capacity.Select(row => row.RollingStockId).ToHashSet();
         bool cars(SimulationConductorFreightProgress progress) => progress.Order.CarIds.Any(id =>
             physicalWork ? seatIds.Contains(id) : protectedIds.Contains(id));
@@ -133,7 +133,7 @@ internal static class SimulationMixedConductorValidation
         // While a freight leg is active, the platform may not be clearable, the current stop must
         // be a service stop, and passenger actions need a coach at the active leg.
         if (active is not null &&
-            (passenger.CurrentStopLegIndex is int current && !passenger.AtServiceStop(current) ||
+            (passenger.CurrentStopLegIndex is int current && !SimulationPassengerCoachValidation.AtServiceStop(passenger, current) ||
                 child.AllowedActions.Contains("clear-conductor-platform") ||
                 !passenger.CoachLocations.Any(row => row.ServiceLegIndex == active) &&
                 (child.AllowedActions.Any(

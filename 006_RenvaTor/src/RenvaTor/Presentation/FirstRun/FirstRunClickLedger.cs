@@ -151,5 +151,34 @@ public sealed partial class FirstRunClickLedger
         }
     }
 
+    /// <summary>
+    /// Writes every click recorded so far as one whole file, through a temporary file so a
+    /// reader never sees half of it. A failed write is told through SaveFailure and the next
+    /// click tries again.
+    /// </summary>
+    private void Write()
+    {
+        FirstRunClick[] snapshot;
+        lock (this.gate)
+        {
+            this.writePending = false;
+            snapshot = this.clicks.ToArray();
+        }
+
+        try
+        {
+            var temporary = this.path! + ".tmp";
+            File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(new Stored(SchemaVersion, snapshot), Json));
+            File.Move(temporary, this.path!, overwrite: true);
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
+        {
+            lock (this.gate)
+            {
+                this.SaveFailure = $"The click count could not be saved ({failure.GetType().Name}).";
+            }
+        }
+    }
+
     private sealed record Stored(int SchemaVersion, FirstRunClick[]? Clicks);
 }

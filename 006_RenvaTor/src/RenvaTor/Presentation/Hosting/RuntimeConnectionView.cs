@@ -2,7 +2,6 @@ using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Presentation.Hosting;
 
-public enum RuntimeConnectionPhase : byte { Starting, Ready, FailedStarting, FailedStopped, FailedVersion, FailedConfiguration, Stopped }
 /// <summary>
 /// Endpoint is nullable, so readers must check it in every phase.
 /// </summary>

@@ -1,4 +1,3 @@
-using NorraTia.Shared.Compatibility;
 
 namespace NorraTia.App.Services.EngineState;
 

@@ -3,6 +3,7 @@ namespace NorraTia.App.Services.EngineState;
 public enum EngineStateBannerKind
 {
     None,
+    Ready,
     Mounted,
     Progress,
     ActionNeeded,

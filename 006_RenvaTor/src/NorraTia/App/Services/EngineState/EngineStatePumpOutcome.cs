@@ -1,15 +1,15 @@
 namespace NorraTia.App.Services.EngineState;
 
 /// <summary>
-/// The outcome of one snapshot or poll step. EpochChanged, Gapped and ResnapshotRequired each mean
+/// The outcome of one snapshot or poll step. EpochChanged, Gapped and Held each mean
 /// the cursor cannot simply continue.
 /// </summary>
 public enum EngineStatePumpOutcome
 {
-    Snapshotted,
-    Polled,
+    Applied,
+    CaughtUp,
     EpochChanged,
     Gapped,
     ContactFailed,
-    ResnapshotRequired,
+    Held,
 }

@@ -222,11 +222,11 @@ public sealed class MdnsEndpointDeduplicator
             SidecarEndpoint previous = logical.PublishedEndpoint;
             logical.PublishFrom(successor.Alias, successor.Endpoint);
             endpointToPublish = logical.PublishedEndpoint;
-            // Record equality compares every field, so the result is Switched only when some
-            // published value actually differs.
+            // Record equality compares every field, so the result is a change only when some
+            // published value actually differs; then the endpoint counts as Updated.
             return endpointToPublish == previous
                 ? MdnsEndpointRemovalChange.None
-                : MdnsEndpointRemovalChange.Switched;
+                : MdnsEndpointRemovalChange.Updated;
         }
     }
 

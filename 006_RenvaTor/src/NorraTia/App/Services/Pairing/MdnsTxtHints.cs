@@ -35,12 +35,12 @@ public static class MdnsTxtHints
             InstanceName: instanceName ?? string.Empty,
             Host: host ?? string.Empty,
             Port: port,
-            Pairable: pairable,
+            PairingRequired: pairable,
             Protocol: protocol,
-            CertSha256Hex: certHex,
-            Version: version ?? 0,
-            MinVersion: minVersion,
-            MaxVersion: maxVersion);
+            CertSha256: certHex,
+            ProtocolVersion: version ?? 0,
+            MinimumProtocolVersion: minVersion,
+            MaximumProtocolVersion: maxVersion);
     }
 
     private static int? ParseMajor(string? value)

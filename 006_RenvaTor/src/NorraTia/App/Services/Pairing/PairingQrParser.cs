@@ -81,7 +81,7 @@ namespace NorraTia.App.Services.Pairing
                 string.IsNullOrWhiteSpace(shape.Role) ? null : shape.Role,
                 string.IsNullOrWhiteSpace(shape.Consist) ? null : shape.Consist,
                 shape.RedemptionId,
-                VersionIncompatible: false);
+                IsVersionIncompatible: false);
 
             return true;
         }

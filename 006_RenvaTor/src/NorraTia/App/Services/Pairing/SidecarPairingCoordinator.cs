@@ -165,7 +165,7 @@ public sealed class SidecarPairingCoordinator
         }
         var baseAddress = target.ToString();
 
-        var (engineCapabilities, persistedGroup) = PairedCredential.Persist(result.EngineCapabilities);
+        var (engineCapabilities, capabilitiesUnreadable) = PairedCredential.Persist(result.EngineCapabilities);
 
         var credential = new PairedCredential(
             Token: result.Token,
@@ -173,7 +173,7 @@ public sealed class SidecarPairingCoordinator
             ExpiresAt: result.ExpiresAt,
             CertSha256: cert,
             ProtocolVersion: result.ProtocolVersion,
-            EngineCapabilities: engineCapabilities,
+            Capabilities: engineCapabilities,
             ServerBuild: result.ServerBuild,
             MinimumProtocolVersion: result.MinimumProtocolVersion,
             MaximumProtocolVersion: result.MaximumProtocolVersion,
@@ -182,7 +182,7 @@ public sealed class SidecarPairingCoordinator
             LeaseGeneration: result.LeaseGeneration,
             TrainId: result.TrainId,
             Role: result.Role,
-            PersistedConsistGroup: persistedGroup);
+            CapabilitiesUnreadable: capabilitiesUnreadable);
 
         // Held from the save until the event is raised. An unpair or an expired-credential clear
         // cannot run between the store write and publishing the new address and pin.

@@ -1,0 +1,7 @@
+namespace NorraTia.App.Services;
+
+/// <summary>What a learn session does; the engine takes the member name in lower case.</summary>
+public enum HardwareLearnMode
+{
+    Identify,
+}
