@@ -33,7 +33,7 @@ public static class DispatchPlaneReportComposer
             {
                 SessionId = sessionId, LayoutId = layoutId, StateSequence = stateSequence,
                 CreatedAtUtc = createdAtUtc, FreshnessDeadlineUtc = deadline,
-                Source = CloudDispatchPlaneProtocol.SourceUnavailable,
+                Source = CloudDispatchPlaneProtocol.SourcePhysicalUnavailable,
                 Clock = ReportedClock(state.Clock),
             };
         }
@@ -77,9 +77,9 @@ public static class DispatchPlaneReportComposer
             StateSequence = stateSequence,
             CreatedAtUtc = createdAtUtc,
             FreshnessDeadlineUtc = deadline,
-            Source = state.Source == CtcLiveStateKind.Live
-                ? CloudDispatchPlaneProtocol.SourceLive
-                : CloudDispatchPlaneProtocol.SourceOffline,
+            Source = state.Source == CtcLiveStateKind.PhysicalLive
+                ? CloudDispatchPlaneProtocol.SourcePhysicalLive
+                : CloudDispatchPlaneProtocol.SourceLocalSim,
             SignalAspects = Words(state.SignalAspects),
             TurnoutPositions = Words(state.TurnoutPositions),
             TurnoutControlTypes = Words(state.TurnoutControlTypes),
@@ -95,8 +95,8 @@ public static class DispatchPlaneReportComposer
                     && request.RequestId != Guid.Empty
                     && Word(request.NodeGuid) && Word(request.TargetPosition)
                     && Word(request.State) && Word(request.RequestedByRole)
-                    && (request.RouteId ?? "").Length <= CloudDispatchPlaneProtocol.WordLength)
-                .Take(CloudDispatchPlaneProtocol.BoundedCollection)
+                    && (request.RouteId ?? "").Length <= CloudDispatchPlaneProtocol.MaximumWordLength)
+                .Take(CloudDispatchPlaneProtocol.MaximumSwitchRequests)
                 .Select(request => new CloudDispatchSwitchRequest(
                     request.RequestId, request.NodeGuid, request.TargetPosition,
                     request.State, request.RequestedByRole,

@@ -50,7 +50,7 @@ public sealed class NativeCrewCatalog : ICrewCatalog
             ? crew.Members.Select(row => new CrewMember(
                 row.Id, row.Name, row.Callsign, Status(row.Status), row.IsAvailableForAssignment,
                 row.QualifiedRoles, row.ActiveAssignmentId, CrewAssignmentPrincipalKind.Human, row.Id, null,
-                null, row.UserId, SelfStaffed: false)).ToList()
+                null, row.UserId, IsSignedInUser: false)).ToList()
             : Array.Empty<CrewMember>();
     }
 
@@ -97,7 +97,7 @@ public sealed class NativeCrewCatalog : ICrewCatalog
 
         // A staffed principal needs its account in the visible menu. A null map (signed out, a member,
         // or a catalog failure) simply keeps account-neutral memberships in.
-        var accounts = crew.Principals.Any(principal => principal.StaffedInSession)
+        var accounts = crew.Principals.Any(principal => principal.ActiveAssignmentId is not null)
             ? await ReadAccountsAsync(cancellationToken).ConfigureAwait(false)
             : null;
 
@@ -106,7 +106,7 @@ public sealed class NativeCrewCatalog : ICrewCatalog
         return crew.Principals.Select(row => new CrewMember(
             row.PrincipalId, row.Name, row.Callsign, PrincipalStatus(row.Status), row.IsAvailable,
             row.QualifiedRoles, row.ActiveAssignmentId, PrincipalKind(row.PrincipalKind), row.CrewMemberId, row.NpcPersonaId,
-            row.ReadinessMessage, Account(accounts, row.CrewMemberId), SelfStaffed: false)).ToList();
+            row.ReadinessMessage, Account(accounts, row.CrewMemberId), IsSignedInUser: false)).ToList();
     }
 
     /// <summary>

@@ -116,7 +116,7 @@ public sealed class NativeHardwareConnectionCatalog : IHardwareConnectionCatalog
                 read.ExpectedCatalogRevision,
                 read.ExpectedDefinitionRevision,
                 Connection: null,
-                RemoveConnectionId: connectionId);
+                ClearConnectionId: connectionId);
             return await SaveAsync(read, remove_connection, cancellationToken).ConfigureAwait(true);
         }
         catch (OperationCanceledException)

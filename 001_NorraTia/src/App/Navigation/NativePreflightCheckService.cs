@@ -37,9 +37,9 @@ public sealed class NativePreflightCheckService(
         cancellationToken.ThrowIfCancellationRequested();
         PreflightResult result = reachability.Current.Kind switch
         {
-            EngineReachabilityKind.Reachable => PreflightResult.Passed("Reachable"),
-            EngineReachabilityKind.Starting => PreflightResult.Warning("Starting"),
-            EngineReachabilityKind.NotConfigured => PreflightResult.Warning("Not running"),
+            EngineReachabilityKind.Live => PreflightResult.Passed("Reachable"),
+            EngineReachabilityKind.Connecting => PreflightResult.Warning("Starting"),
+            EngineReachabilityKind.NotRunning => PreflightResult.Warning("Not running"),
             EngineReachabilityKind.Unreachable => PreflightResult.Warning("Unreachable"),
             _ => PreflightResult.Warning("Status unknown"),
         };

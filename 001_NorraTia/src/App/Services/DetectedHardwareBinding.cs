@@ -1,4 +1,5 @@
 using System.Text.Json;
+using NorraTia.Domain.RenvaTor.Hardware;
 
 namespace NorraTia.App.Services;
 

@@ -28,7 +28,7 @@ public static class LiveSourceChip
     public static string Label(CtcLiveStateKind source, bool notRunning, string notRunningText) =>
         source switch
         {
-            CtcLiveStateKind.PhysicalActual => PhysicalLive,
+            CtcLiveStateKind.PhysicalLive => PhysicalLive,
             CtcLiveStateKind.PhysicalUnavailable => notRunning ? notRunningText : FeedUnavailable,
             _ => Simulated
         };

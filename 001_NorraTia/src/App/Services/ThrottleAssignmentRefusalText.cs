@@ -26,9 +26,9 @@ public static class ThrottleAssignmentRefusalText
     /// <summary>What an operator reads when a cab was not bound to a train: a refusal in the engine's receipt, or an outcome the host could not confirm.</summary>
     public static string Assign(string cabDisplayName, string trainName, int virtualAddress, string? reason, ThrottleOutcomeOrigin origin)
     {
-        // Every origin except RefusedInReceipt is worded as unconfirmed, so the operator is only
-        // told "refused" when the receipt says so.
-        if (origin != ThrottleOutcomeOrigin.RefusedInReceipt)
+        // Every origin except Engine (a refusal in the engine's receipt) is worded as unconfirmed,
+        // so the operator is only told "refused" when the receipt says so.
+        if (origin != ThrottleOutcomeOrigin.Engine)
         {
             return $"{AssignUnconfirmedHeadline}: it is not known whether {cabDisplayName} was bound to {trainName} at address {virtualAddress}. {HostCouldNotAsk(reason)} {BoardIsTheTruth}";
         }

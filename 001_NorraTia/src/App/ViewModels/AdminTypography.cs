@@ -27,15 +27,15 @@ namespace NorraTia.App.ViewModels
     public sealed record EraOption(Domain.Enums.RailroadEra Era, string Label)
     {
         /// <summary>
-        /// Early and Late get steam wording, other eras use the enum name, and the year range is
+        /// EarlySteam and LateSteam get spaced steam wording, other eras use the enum name, and the year range is
         /// appended in parentheses with an en dash separator.
         /// </summary>
         public static EraOption For(Domain.Enums.RailroadEra era) => new(
             era,
             (era switch
             {
-                Domain.Enums.RailroadEra.Early => "Early Steam",
-                Domain.Enums.RailroadEra.Late => "Late Steam",
+                Domain.Enums.RailroadEra.EarlySteam => "Early Steam",
+                Domain.Enums.RailroadEra.LateSteam => "Late Steam",
                 _ => era.ToString(),
             }) + " (" + era.GetYearRangeLabel("–") + ")");
     }

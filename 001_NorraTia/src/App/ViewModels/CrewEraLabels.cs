@@ -1,5 +1,6 @@
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Enums.RenvaTor;
+using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;
 
@@ -24,13 +25,13 @@ public enum CrewPanelEra
 public static class CrewEraLabels
 {
     /// <summary>
-    /// Only Pioneer and Classic read as Steam; any other RailroadEra value, including one added
+    /// Only EarlySteam and LateSteam read as Steam; any other RailroadEra value, including one added
     /// later or an undefined cast, gets Modern vocabulary.
     /// </summary>
     public static CrewPanelEra FromRailroadEra(RailroadEra era) =>
         era switch
         {
-            RailroadEra.Pioneer or RailroadEra.Classic => CrewPanelEra.Steam,
+            RailroadEra.EarlySteam or RailroadEra.LateSteam => CrewPanelEra.Steam,
             RailroadEra.Transition => CrewPanelEra.Transition,
             _ => CrewPanelEra.Modern,
         };

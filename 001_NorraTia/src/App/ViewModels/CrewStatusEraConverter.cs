@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Avalonia.Data.Converters;
 using NorraTia.Domain.Enums.RenvaTor;
+using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;
 

@@ -358,11 +358,11 @@ public sealed class HardwareConnectionEditorViewModel : ObservableObject
         decisions = HardwareConnectionCapabilities.Decisions.FromSavedRow(HardwareConnectionCapabilities.Read(original));
         (HardwareConnectionCapabilities.Capability Flag, string Label)[] capabilityRows =
         [
-            (HardwareConnectionCapabilities.Capability.Power, "Track power"),
-            (HardwareConnectionCapabilities.Capability.Locomotive, "Locomotive control"),
-            (HardwareConnectionCapabilities.Capability.Turnout, "Turnouts"),
-            (HardwareConnectionCapabilities.Capability.Feedback, "Detection"),
-            (HardwareConnectionCapabilities.Capability.Signal, "Signals"),
+            (HardwareConnectionCapabilities.Capability.TrackPower, "Track power"),
+            (HardwareConnectionCapabilities.Capability.LocoControl, "Locomotive control"),
+            (HardwareConnectionCapabilities.Capability.TurnoutControl, "Turnouts"),
+            (HardwareConnectionCapabilities.Capability.Detection, "Detection"),
+            (HardwareConnectionCapabilities.Capability.SignalControl, "Signals"),
             (HardwareConnectionCapabilities.Capability.RailCom, "RailCom"),
             (HardwareConnectionCapabilities.Capability.Programming, "Programming")
         ];

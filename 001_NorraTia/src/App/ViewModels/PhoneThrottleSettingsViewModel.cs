@@ -78,6 +78,35 @@ public sealed partial class PhoneThrottleSettingsViewModel : ObservableObject
         FailureText = string.Empty;
     }
 
+    /// <summary>
+    /// Stores the chosen setting. The automatic address stores no host. The served address changes
+    /// only on the next start, which the pending text says; a failed write keeps the stored value
+    /// and shows why.
+    /// </summary>
+    private void Save()
+    {
+        if (_settings is null)
+        {
+            return;
+        }
+
+        try
+        {
+            _settings.Write(new PhoneThrottleSetting(
+                Enabled,
+                SelectedAddress == AutomaticAddress ? null! : SelectedAddress,
+                Port));
+        }
+        catch (Exception ex)
+        {
+            FailureText = "The phone throttle setting could not be saved: " + ex.Message;
+            return;
+        }
+
+        Reload();
+        PendingText = "Saved. Restart RenvaTor to serve phones with this setting.";
+    }
+
     private void Reload()
     {
         if (_settings is null)

@@ -557,8 +557,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, IActivatableViewM
         // The first periodic read comes about five ticks after Activate, which already does its
         // own immediate read.
         _ticksSinceStatusRead = 0;
-        timer.Start();
-        _clockTick = timer;
+        _clockTick = new UiTimer(timer, OnClockTimerTick, "SettingsViewModel clock tick");
+        _clockTick.Start();
     }
 
     private void OnClockTimerTick(object? sender, EventArgs e) => OnClockTick();

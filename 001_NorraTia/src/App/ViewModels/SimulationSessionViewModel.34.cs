@@ -57,19 +57,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         return refused;
     }
 
-    [RelayCommand(CanExecute = nameof(CanOpenPhysicalSession))]
-    private void OpenPhysicalSession()
-    {
-        if (CanOpenPhysicalSession) openPhysicalSession?.Invoke();
-    }
-
-
-    [RelayCommand(CanExecute = nameof(CanDrive))]
-    private Task ApplyThrottle() => ApplyThrottleAsync();
-
-    [RelayCommand(CanExecute = nameof(CanPlace))]
-    private Task PlaceTrain() => PlaceTrainAsync();
-
     [RelayCommand(CanExecute = nameof(CanStop))]
     private Task Stop() => StopAsync(null);
 
@@ -77,18 +64,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     private Task StopSelectedAsync() => StopAsync(SelectedTrain?.TrainId);
 
     private bool CanStopSelected() => CanStop && SelectedTrain is not null;
-
-    [RelayCommand(CanExecute = nameof(CanPause))]
-    private Task PauseAsync() => SendAsync("pause");
-
-    [RelayCommand(CanExecute = nameof(CanResume))]
-    private Task ResumeAsync() => SendAsync("resume");
-
-    [RelayCommand(CanExecute = nameof(CanSave))]
-    private Task SaveAsync() => SendAsync("save");
-
-    [RelayCommand(CanExecute = nameof(CanEnd))]
-    private Task EndAsync() => SendAsync("end");
 
     private bool CanOpenSession() => ScopeCurrent && !disposed && !departing;
 

@@ -39,9 +39,9 @@ public sealed class MainMenuActionAdmission
 }
 
 
-public enum RootWorkflowIntentKind { RecoverSession }
+public enum RootWorkflowIntentKind { RecoverSession, RetryOpenFile, RetryBriefcaseSync, DismissBriefcaseSync, OpenSidecarPairing, ChooseConflict }
 
-public sealed record RootWorkflowIntent(RootWorkflowIntentKind Kind);
+public sealed record RootWorkflowIntent(RootWorkflowIntentKind Kind, Guid? PanelId = null, string? Choice = null);
 
 public sealed record RootWorkflowOfflineView(string Badge);
 

@@ -71,6 +71,52 @@ public static class BlockConfigurationProjection
         return false;
     }
 
+    /// <summary>
+    /// The committed length and operating speeds of a Block config blob; all null for a missing or
+    /// unreadable blob. Every surface reads the same values.
+    /// </summary>
+    public static BlockConfigurationReading Read(string? configJson, BlockNeedsReviewSurface surface)
+    {
+        if (Parse(configJson) is not { } root)
+            return new BlockConfigurationReading(null, null, null);
+        return new BlockConfigurationReading(
+            LengthMmOf(root),
+            Number(root, "maxSpeedMph"),
+            Number(root, "restrictedSpeedMph"));
+    }
+
+    /// <summary>The governed parts of a Block config blob (its measured length), or null for a missing or unreadable blob.</summary>
+    public static BlockGovernedConfig? ReadGovernedConfig(string? configJson)
+    {
+        if (Parse(configJson) is not { } root)
+            return null;
+        var key = ResolveKey(root, BlockMeasuredLength.ConfigKey);
+        if (key is null || root[key] is not JsonObject measured)
+            return new BlockGovernedConfig(null);
+        try
+        {
+            return new BlockGovernedConfig(measured.Deserialize<BlockMeasuredLength>(new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        }
+        catch (JsonException)
+        {
+            return new BlockGovernedConfig(null);
+        }
+    }
+
+    private static JsonObject? Parse(string? configJson)
+    {
+        if (string.IsNullOrWhiteSpace(configJson))
+            return null;
+        try
+        {
+            return JsonNode.Parse(configJson) as JsonObject;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
     private static double? Number(JsonObject node, string key)
     {
         var resolved = ResolveKey(node, key);
@@ -103,3 +149,9 @@ public static class BlockConfigurationProjection
         _ => 25.4,
     };
 }
+
+/// <summary>A Block config blob's committed length (mm) and operating speeds (mph).</summary>
+public sealed record BlockConfigurationReading(double? LengthMm, double? MaxSpeedMph, double? RestrictedSpeedMph);
+
+/// <summary>The governed parts of a Block config blob.</summary>
+public sealed record BlockGovernedConfig(BlockMeasuredLength? MeasuredLength);

@@ -27,7 +27,7 @@ public interface ILocomotiveSpeedProfilesClient
     Task DrainLocomotiveSpeedProfilesAsync();
 
     (
-        UserAccountObservation Claims,
+        UserAccountObservation Account,
         OrganizationFilesSnapshot Files)
         CurrentSpeedProfileContext { get; }
 }

@@ -193,4 +193,9 @@ public static partial class PhysicalIndustryValidation
     /// </summary>
     private static bool ValidLength(double length) =>
         double.IsFinite(length) && length > 0 && length <= 1_000_000;
+
+    /// <summary>The industry section of a physical read, for the operating session it names.</summary>
+    private static bool ValidIndustry(SimulationIndustrySnapshot industry, Guid sessionId) =>
+        SimulationIndustryValidation.IsValid(industry, sessionId, null);
 }
+

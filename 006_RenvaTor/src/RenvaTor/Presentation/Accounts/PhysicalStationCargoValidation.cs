@@ -48,7 +48,7 @@ public static partial class PhysicalStationCargoValidation {
         if (child.StationCargo is not null
             && !SimulationStationCargoValidation.IsValid(child, parent, state?.OperatingSessionId, state?.CompletedTick))
             return false;
-        if (!SimulationServiceEquipmentValidation.IsValid(child, parent, completed: true)) return false;
+        if (!SimulationServiceEquipmentValidation.IsValid(child, parent, physicalWork: true)) return false;
         // The session-bound checks need both a state and a cargo row.
         if (state is null || child.StationCargo is not { } row) return true;
         // Station claims never become executable after an ended or recovered service is surfaced.

@@ -123,6 +123,41 @@ public static partial class SensorCalibrationValidation
     }
 
     /// <summary>
+    /// A result's own shape: a success carries no error and a failure a known reason; the account
+    /// and files are present; a calibration, when present, names a run with a non-negative revision,
+    /// a status, a known reason or none, two distinct valid detectors, a finite positive distance, a
+    /// scale ratio within bounds, a UTC start no later than its completion, and accepted passes
+    /// that are valid at its distance with no decoder step taken twice in one direction.
+    /// </summary>
+    private static bool ValidSnapshot(SensorCalibrationResult result)
+    {
+        if (result is null || result.Account is null || result.Files is null ||
+            (result.Success ? result.ErrorMessage is not null : result.ErrorMessage is null || !KnownReason(result.ErrorMessage)))
+        {
+            return false;
+        }
+        if (result.Calibration is not { } calibration)
+        {
+            return true;
+        }
+        return calibration.Scope is not null && calibration.RunId != Guid.Empty && calibration.Revision >= 0 &&
+            !string.IsNullOrEmpty(calibration.Status) &&
+            (string.IsNullOrEmpty(calibration.Reason) || KnownReason(calibration.Reason)) &&
+            calibration.FirstDetector is not null && calibration.SecondDetector is not null &&
+            ValidDetector(calibration.FirstDetector) && ValidDetector(calibration.SecondDetector) &&
+            !SameDetector(calibration.FirstDetector, calibration.SecondDetector) &&
+            double.IsFinite(calibration.DistanceMm) && calibration.DistanceMm > 0 &&
+            calibration.ScaleRatio is >= MinimumScaleRatio and <= MaximumScaleRatio &&
+            calibration.StartedAtUtc.Offset == TimeSpan.Zero &&
+            (calibration.CompletedAtUtc is not { } completed ||
+                completed.Offset == TimeSpan.Zero && completed >= calibration.StartedAtUtc) &&
+            !calibration.AcceptedPasses.IsDefault &&
+            calibration.AcceptedPasses.All(pass => ValidPass(pass, calibration.DistanceMm)) &&
+            calibration.AcceptedPasses.Select(pass => (pass.DecoderSpeedStep, pass.DecoderForward)).Distinct().Count() ==
+                calibration.AcceptedPasses.Length;
+    }
+
+    /// <summary>
     /// Exact, case-sensitive match against the reason codes the client recognises; anything else is
     /// unknown.
     /// </summary>

@@ -12,6 +12,48 @@ public static partial class SimulationBaggageValidation
     public static bool IsValid(SimulationConductorJobObservation child, SimulationEngineerJobObservation parent, SimulationSessionSnapshot? session = null) =>
         IsValid(child, parent, session?.SessionId, session?.CompletedTick, false);
 
+    /// <summary>
+    /// The baggage work of a conductor row: its own job id, a valid capacity plan, unique checks
+    /// that stand on the passenger work's tickets and ride only capacity cars, handling on capacity
+    /// cars and legs of the engineer job, a consistent assignment, known actions, valid locations,
+    /// and events numbered 1, 2, 3 whose ticks from the given session do not pass its completed
+    /// tick. Create, claim and release events carry no check data; an issue event carries a valid
+    /// check on a ticket book its operator held.
+    /// </summary>
+    public static bool IsValid(SimulationConductorJobObservation child, SimulationEngineerJobObservation parent,
+        Guid? sessionId, long? completedTick, bool physicalWork)
+    {
+        if (child.Passenger?.Baggage is not { } work) return true;
+        var passenger = child.Passenger;
+        if (work.Capacity.IsDefault || work.Items.IsDefault || work.Handling.IsDefault || work.Locations.IsDefault ||
+            work.AllowedActions.IsDefault || work.Events.IsDefault)
+            return false;
+        var units = work.Capacity.Where(row => row is not null).Select(row => row.RollingStockId).ToHashSet();
+        return work.BaggageJobId != Guid.Empty && work.BaggageJobId != child.ConductorJobId && work.BaggageJobId != parent.JobId &&
+            SimulationBaggageProtocol.ValidPlan(new SimulationBaggagePlan(work.Capacity)) &&
+            work.Items.Length <= SimulationBaggageProtocol.MaximumChecks &&
+            work.Items.All(item => item is not null && item.Check is not null && ValidCheck(item.Check, passenger) &&
+                !string.IsNullOrEmpty(item.Stage) && (item.RollingStockId is not { } car || units.Contains(car))) &&
+            work.Items.Select(item => item.Check.CheckId).Distinct().Count() == work.Items.Length &&
+            work.Handling.All(row => row is not null && units.Contains(row.RollingStockId) &&
+                row.LegIndex >= -1 && row.LegIndex < parent.LegCount) &&
+            work.AssignedOperatorId != Guid.Empty && work.AssignmentGeneration is >= 0 and < long.MaxValue &&
+            (work.AssignedOperatorId is null || work.AssignmentGeneration > 0) &&
+            work.AllowedActions.All(SimulationBaggageProtocol.IsAction) &&
+            ValidLocations(child, parent, work, physicalWork) &&
+            work.Events.Length <= SimulationBaggageProtocol.MaximumEvents &&
+            work.Events.Select((entry, index) => (entry, index)).All(pair => pair.entry is { } entry &&
+                entry.Sequence == pair.index + 1 && entry.SessionId != Guid.Empty && entry.OperatorId != Guid.Empty &&
+                entry.Tick >= 0 && (sessionId is not { } session || entry.SessionId != session ||
+                    completedTick is not { } tick || entry.Tick <= tick) &&
+                entry.AssignmentGeneration >= 0 && entry.AssignmentGeneration <= work.AssignmentGeneration &&
+                SimulationBaggageProtocol.IsAction(entry.Kind) &&
+                (entry.Kind is not (SimulationBaggageProtocol.Create or SimulationBaggageProtocol.Claim or SimulationBaggageProtocol.Release) ||
+                    EmptyEvent(entry)) &&
+                (entry.Kind != SimulationBaggageProtocol.Issue ||
+                    entry.Check is not null && ValidCheck(entry.Check, passenger) && ValidTicketTenure(entry, passenger)));
+    }
+
     static bool EmptyEvent(SimulationBaggageEvent entry) =>
         entry.CheckId is null && entry.RollingStockId is null && entry.LegIndex is null && entry.Evidence is null &&
         entry.PresentedCheckNumber is null;

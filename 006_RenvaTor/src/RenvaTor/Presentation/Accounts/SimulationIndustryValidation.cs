@@ -19,6 +19,32 @@ public static partial class SimulationIndustryValidation
             || command.Action == "advance" && Mutation(command) && command.Service is null
             && command.WorkId is null);
 
+    public static bool IsValid(SimulationIndustrySnapshot state, SimulationSessionSnapshot session) =>
+        session is not null && IsValid(state, session.SessionId, session.CompletedTick);
+
+    /// <summary>
+    /// An industry snapshot of one session: revisions saved no later than made, no default lists,
+    /// work rows with a valid service, unique work ids, a dwell inside the service's cycle bounds
+    /// with no more cycles left than dwelt, a status, a finish that is all or nothing, and ticks
+    /// from this session no later than its completed tick when that is known; cycles run 1, 2, 3.
+    /// </summary>
+    public static bool IsValid(SimulationIndustrySnapshot state, Guid sessionId, long? completedTick) =>
+        state is not null && sessionId != Guid.Empty && state.SessionId == sessionId &&
+        state.Revision >= 0 && state.SavedRevision >= 0 && state.SavedRevision <= state.Revision &&
+        !state.Sites.IsDefault && !state.Work.IsDefault && !state.Cars.IsDefault && !state.Cycles.IsDefault &&
+        state.Sites.All(row => row is not null) && state.Cars.All(row => row is not null) &&
+        state.Work.All(row => row is not null && row.Service is not null && ValidService(row.Service) &&
+            row.StartedSessionId != Guid.Empty && row.StartedBy != Guid.Empty && row.StartedTick >= 0 &&
+            (row.StartedSessionId != sessionId || completedTick is not { } tick || row.StartedTick <= tick) &&
+            row.DwellCycles >= row.Service.MinimumCycles && row.DwellCycles <= row.Service.MaximumCycles &&
+            row.RemainingCycles >= 0 && row.RemainingCycles <= row.DwellCycles && !string.IsNullOrEmpty(row.Status) &&
+            (row.FinishedSessionId is null) == (row.FinishedBy is null) &&
+            (row.FinishedSessionId is null) == (row.FinishedTick is null)) &&
+        state.Work.Select(row => row.Service.WorkId).Distinct().Count() == state.Work.Length &&
+        state.Cycles.Select((cycle, index) => (cycle, index)).All(pair => pair.cycle is not null &&
+            pair.cycle.Sequence == pair.index + 1 && pair.cycle.SessionId != Guid.Empty &&
+            pair.cycle.OperatorId != Guid.Empty && pair.cycle.TickSequence >= 0);
+
     private static bool Mutation(SimulationIndustryCommand command) =>
         command.Confirmed && command.ExpectedRevision is > 0 and < int.MaxValue;
 

@@ -34,6 +34,46 @@ public static partial class SimulationMechanicValidation
             session.CompletedTick);
     }
 
+    /// <summary>
+    /// A mechanic snapshot of one session and train: revisions saved no later than made, no default
+    /// lists, unique locomotives, work orders on those locomotives with unique ids, a consistent
+    /// assignment, known actions and events stamped no later than the snapshot's revision (and, for
+    /// this session, its completed tick when known); conditions and protections name its
+    /// locomotives. A train the session no longer holds may carry no creatable work.
+    /// </summary>
+    public static bool IsValid(
+        SimulationMechanicSnapshot value,
+        Guid sessionId,
+        bool trainPresent,
+        long? completedTick = null)
+    {
+        if (value is null || value.SessionId != sessionId || sessionId == Guid.Empty || value.TrainId == Guid.Empty ||
+            value.Revision < 0 || value.SavedRevision < 0 || value.SavedRevision > value.Revision ||
+            value.Equipment.IsDefault || value.Work.IsDefault || value.Conditions.IsDefault || value.Protections.IsDefault ||
+            !Speed(value.MaximumSpeedMph) || !trainPresent && value.CanCreate)
+            return false;
+        var locomotives = value.Equipment.Where(car => car is not null).Select(car => car.RollingStockId).ToHashSet();
+        if (value.Equipment.Any(car => car is null || car.RollingStockId == Guid.Empty) ||
+            locomotives.Count != value.Equipment.Length)
+            return false;
+        return value.Work.All(work => work is not null && work.WorkOrderId != Guid.Empty &&
+                locomotives.Contains(work.LocomotiveId) && !string.IsNullOrEmpty(work.Status) &&
+                work.AssignedOperatorId != Guid.Empty && work.AssignmentGeneration >= 0 &&
+                (work.AssignedOperatorId is null || work.AssignmentGeneration > 0) &&
+                !work.AllowedActions.IsDefault && work.AllowedActions.All(action => Actions.Contains(action)) &&
+                !work.Events.IsDefault && work.Events.All(entry => entry is not null &&
+                    entry.WorkOrderId == work.WorkOrderId && entry.Revision > 0 && entry.Revision <= value.Revision &&
+                    entry.SessionId != Guid.Empty && entry.OperatorId != Guid.Empty && entry.Tick >= 0 &&
+                    (entry.SessionId != sessionId || completedTick is not { } tick || entry.Tick <= tick) &&
+                    entry.AssignmentGeneration >= 0 && entry.AssignmentGeneration <= work.AssignmentGeneration &&
+                    Actions.Contains(entry.Kind) && Text(entry.Text) && Speed(entry.MaximumSpeedMph))) &&
+            value.Work.Select(work => work.WorkOrderId).Distinct().Count() == value.Work.Length &&
+            value.Conditions.All(row => row is not null && locomotives.Contains(row.LocomotiveId) &&
+                !string.IsNullOrEmpty(row.Status) && Speed(row.MaximumSpeedMph)) &&
+            value.Protections.All(row => row is not null && locomotives.Contains(row.LocomotiveId) &&
+                row.OwnerOperatorId != Guid.Empty && value.Work.Any(work => work.WorkOrderId == row.WorkOrderId));
+    }
+
     public static bool MatchesAcknowledgement(
         SimulationSessionResult result,
         SimulationMechanicCommand command,

@@ -51,6 +51,45 @@ public static partial class SimulationYardmasterValidation
         && rows.Select(row => row.RollingStockId).Distinct().Count() == rows.Length;
 
     /// <summary>
+    /// The yardmaster rows of an operations snapshot: a bounded list of rows with unique ids that
+    /// name an engineer job of the same train, a valid plan whose build sits on that job's stops,
+    /// valid target and actual equipment, a consistent assignment, known actions, and events
+    /// numbered 1, 2, 3 of known kinds whose ticks from this session do not pass its completed tick.
+    /// </summary>
+    public static bool IsValid(SimulationOperationsSnapshot operations, SimulationSessionSnapshot state)
+    {
+        if (operations is null || state is null || operations.Jobs.IsDefault || operations.YardmasterJobs.IsDefault ||
+            operations.YardmasterJobs.Length > SimulationYardmasterProtocol.MaximumJobs)
+            return false;
+        var ids = new HashSet<Guid>();
+        foreach (var job in operations.YardmasterJobs)
+        {
+            if (job is null || job.YardmasterJobId == Guid.Empty || job.YardmasterJobId == job.EngineerJobId ||
+                !ids.Add(job.YardmasterJobId) ||
+                operations.Jobs.FirstOrDefault(row => row?.JobId == job.EngineerJobId) is not { } parent ||
+                parent.TrainId != job.TrainId || string.IsNullOrEmpty(job.Stage) ||
+                !SimulationYardmasterProtocol.ValidPlan(job.Plan) || !BuildMatchesStops(job.Plan.Build, parent) ||
+                !ValidEquipment(job.TargetEquipment) || !ValidEquipment(job.ActualEquipment) ||
+                !double.IsFinite(job.ActualLengthMm) || job.ActualLengthMm < 0 || job.FormationRevision < 0 ||
+                job.AssignedOperatorId == Guid.Empty ||
+                job.AssignmentGeneration < 0 || job.AssignmentGeneration == long.MaxValue ||
+                job.AssignedOperatorId is not null && job.AssignmentGeneration == 0 ||
+                job.ReadyInspectionId == Guid.Empty || job.LatestInspectionId == Guid.Empty ||
+                job.AllowedActions.IsDefault || !job.AllowedActions.All(SimulationYardmasterProtocol.IsAction) ||
+                job.Events.IsDefault || job.Events.Length > SimulationYardmasterProtocol.MaximumEvents ||
+                job.Events.Select((entry, index) => (entry, index)).Any(pair =>
+                    pair.entry is null || pair.entry.Sequence != pair.index + 1 ||
+                    pair.entry.SessionId == Guid.Empty || pair.entry.OperatorId == Guid.Empty || pair.entry.Tick < 0 ||
+                    pair.entry.SessionId == state.SessionId && pair.entry.Tick > state.CompletedTick ||
+                    pair.entry.AssignmentGeneration < 0 || pair.entry.AssignmentGeneration > job.AssignmentGeneration ||
+                    !SimulationYardmasterProtocol.IsAction(pair.entry.Kind)))
+                return false;
+        }
+
+        return true;
+    }
+
+    /// <summary>
     /// Plans are compared with SamePlan rather than record equality, so they are excluded from the
     /// record comparison.
     /// </summary>

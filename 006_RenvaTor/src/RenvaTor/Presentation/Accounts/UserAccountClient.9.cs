@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Presentation.Hosting;
-using ContractsStopClassification = RenvaTor.Compatibility.StopClassification;
 using ContractsBlockStopGeometrySnapshot = RenvaTor.Runtime.Contracts.BlockStopGeometrySnapshot;
 namespace RenvaTor.Presentation.Accounts;
 

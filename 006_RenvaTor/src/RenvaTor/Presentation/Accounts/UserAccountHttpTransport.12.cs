@@ -20,11 +20,11 @@ internal sealed partial class UserAccountHttpTransport
 
     internal static bool PhysicalScheduleObject(JsonElement row, string[] fields) => CompleteKnownObject(row, fields, "PhysicalScheduleShape");
 
-    static bool ValidSerializedRows(string property, string[] fields, string[]? optional, ref adj scope)
+    static bool ValidSerializedRows(string property, string[] fields, string[]? optional, JsonElement scope)
     {
         // A missing property, a non-array value or more than 4096 rows rejects the whole reply,
         // not just the extra rows.
-        if (!scope.value.TryGetProperty(property, out JsonElement value) || value.ValueKind != JsonValueKind.Array ||
+        if (!scope.TryGetProperty(property, out JsonElement value) || value.ValueKind != JsonValueKind.Array ||
             value.GetArrayLength() > 4096) return false;
         foreach (JsonElement row in value.EnumerateArray())
         {
