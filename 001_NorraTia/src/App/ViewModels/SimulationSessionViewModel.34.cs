@@ -3,9 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenvaTor.Compatibility;
 using RenvaTor.Presentation.Accounts;
-using RenvaTor.Presentation.Chrome;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;
@@ -59,21 +57,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         return refused;
     }
 
-    [RelayCommand(CanExecute = nameof(CanOpenPhysicalSession))]
-    private void OpenPhysicalSession()
-    {
-        if (CanOpenPhysicalSession) openPhysicalSession?.Invoke();
-    }
-
-    [RelayCommand(CanExecute = nameof(CanStartChosenSession))]
-    private Task RefreshAsync() => StartAsync();
-
-    [RelayCommand(CanExecute = nameof(CanDrive))]
-    private Task ApplyThrottle() => ApplyThrottleAsync();
-
-    [RelayCommand(CanExecute = nameof(CanPlace))]
-    private Task PlaceTrain() => PlaceTrainAsync();
-
     [RelayCommand(CanExecute = nameof(CanStop))]
     private Task Stop() => StopAsync(null);
 
@@ -81,18 +64,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     private Task StopSelectedAsync() => StopAsync(SelectedTrain?.TrainId);
 
     private bool CanStopSelected() => CanStop && SelectedTrain is not null;
-
-    [RelayCommand(CanExecute = nameof(CanPause))]
-    private Task PauseAsync() => SendAsync("pause");
-
-    [RelayCommand(CanExecute = nameof(CanResume))]
-    private Task ResumeAsync() => SendAsync("resume");
-
-    [RelayCommand(CanExecute = nameof(CanSave))]
-    private Task SaveAsync() => SendAsync("save");
-
-    [RelayCommand(CanExecute = nameof(CanEnd))]
-    private Task EndAsync() => SendAsync("end");
 
     private bool CanOpenSession() => ScopeCurrent && !disposed && !departing;
 
@@ -139,13 +110,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         return local.Concat(entry.Report?.Groups.Select(StationReportLine) ?? []);
     }
 
-    /// <summary>
-    /// A group no longer in the current passenger work is shown as "Retained group" so older
-    /// reports still render.
-    /// </summary>
-    private string StationReportLine(SimulationStationPassengerGroup row) =>
-        (PassengerWork?.Groups.FirstOrDefault(group => group.Group.GroupId == row.GroupId)?.Group.Name ?? "Retained group") +
-        ": " + row.PresentCount + " present" + (row.Accommodations.Length == 0 ? "" : "; " + row.Accommodations);
 
     private bool CanBoardStop(SimulationConductorStop stop) => PassengerWork is { } work && work.Groups.Any(row => row.Group.BoardLegIndex == stop.LegIndex);
 

@@ -2,9 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts;
-using RenvaTor.Presentation.Layout;
 using RenvaTor.Presentation.Hosting;
-using ContractsStopClassification = RenvaTor.Compatibility.StopClassification;
 using ContractsBlockStopGeometrySnapshot = RenvaTor.Runtime.Contracts.BlockStopGeometrySnapshot;
 namespace RenvaTor.Presentation.Accounts;
 
