@@ -336,7 +336,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     internal static InterlockingRouteDefinitionResult RouteDefinitionRefused(string reason) =>
         new(false, null, reason);
 
-    private void SetCapabilityReport(string state, string? reason, DateTimeOffset? reported = null)
+    private void RecordNodeCapabilityOutcome(string state, string? reason, DateTimeOffset? reported = null)
     {
         lock (capabilityGate)
             capabilityReport = new NodeCapabilityReportState(state, reason, reported ?? capabilityReport.ReportedAtUtc);

@@ -201,7 +201,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     private async Task<InstallMilestoneStore> OpenMilestoneStoreAsync(CancellationToken token)
     {
         await milestoneOpen.WaitAsync(token).ConfigureAwait(false);
-        try { return await OpenMilestoneStoreCoreAsync(token).ConfigureAwait(false); }
+        try { return await OpenInstallMilestoneStoreAsync(token).ConfigureAwait(false); }
         finally { milestoneOpen.Release(); }
     }
 

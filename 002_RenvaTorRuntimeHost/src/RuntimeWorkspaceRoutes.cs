@@ -2,6 +2,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using RenvaTor.Runtime.Contracts;
+using RenvaTor.Runtime.Core;
 
 namespace RenvaTor.Runtime.Host;
 
@@ -27,7 +28,7 @@ internal static class RuntimeWorkspaceRoutes {
                 return denied;
             }
             if (!ReadQuery(context.Request, out Guid instance, out long after, out int timeout)) {
-                return Refuse(StatusCodes.Status400BadRequest, "workspace_request_invalid");
+                return Refuse(StatusCodes.Status400BadRequest, "workspace_query_invalid");
             }
             using (CancellationTokenSource limit = timeout == 0 ? new()
                        : CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted)) {
@@ -38,6 +39,9 @@ internal static class RuntimeWorkspaceRoutes {
                 }
                 catch (OperationCanceledException) when (context.RequestAborted.IsCancellationRequested) {
                     return Results.Empty;
+                }
+                catch (InvalidOperationException exception) when (exception.Message == "workspace_wait_capacity") {
+                    return Refuse(StatusCodes.Status503ServiceUnavailable, "workspace_wait_capacity");
                 }
                 IResult? fault = await RuntimeEngineStateRoutes.CheckRunningAsync(state, context).ConfigureAwait(false);
                 if (fault is not null) {
@@ -50,16 +54,13 @@ internal static class RuntimeWorkspaceRoutes {
                     return later;
                 }
                 // A different instance means the client's revision numbers no longer apply, so it
-                // gets a full snapshot with status 409 to reseed from.
+                // is refused and reads the snapshot afresh.
                 if (result.Outcome == WorkspaceWaitOutcome.InstanceMismatch) {
-                    return Results.Json(new WorkspaceReseedResponse(result.Snapshot),
-                        WorkspaceProtocol.Json, statusCode: StatusCodes.Status409Conflict);
+                    return Refuse(StatusCodes.Status409Conflict, "runtime_instance_mismatch");
                 }
-                // When the wait ends with neither a change nor an instance mismatch, an empty
-                // response tells the client to poll again.
-                return result.Outcome == WorkspaceWaitOutcome.Changed
-                    ? Results.Json(result.Notification, WorkspaceProtocol.Json)
-                    : Results.Empty;
+                // A change answers with the new snapshot; a wait that ended with nothing new
+                // answers with the snapshot as it stands, and the client polls again.
+                return Results.Json(result.Snapshot, WorkspaceProtocol.Json);
             }
         });
     }

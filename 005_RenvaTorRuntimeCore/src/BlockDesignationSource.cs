@@ -13,4 +13,5 @@ internal enum BlockDesignationSource
     MostRestrictive = 5,
     TrackClass = 6,
     TrackSpeedUnavailable = 7,
+    Unanswered = 8,
 }

@@ -52,7 +52,7 @@ internal sealed class CustomSignalRuleBundle
         // Only schema version 1 with engine minimum "1.0" is accepted; anything else rejects the
         // whole bundle.
         if (RuntimeDefinitionJson.Number(manifest, "schemaVersion", 0) != 1
-            || RuntimeDefinitionJson.Text(manifest, "engineMinVersion", allowEmpty: true) != "1.0")
+            || RuntimeDefinitionJson.Text(manifest, "engineMinVersion") != "1.0")
         {
             throw new InvalidDataException("Custom signal rule bundle version is unsupported.");
         }
@@ -103,8 +103,8 @@ internal sealed class CustomSignalRuleBundle
                 throw new InvalidDataException("Custom signal rule aspect metadata is invalid.");
             }
 
-            RuleConditionTree trigger = RuleConditionTree.Read(RuntimeDefinitionJson.Text(row, "triggerJson", allowEmpty: false));
-            string conditionJson = RuntimeDefinitionJson.Text(row, "conditionJson", allowEmpty: true);
+            RuleConditionTree trigger = RuleConditionTree.Read(RuntimeDefinitionJson.Text(row, "triggerJson"));
+            string conditionJson = RuntimeDefinitionJson.Text(row, "conditionJson");
             RuleConditionTree? condition = conditionJson.Length == 0 ? null : RuleConditionTree.Read(conditionJson);
             // The node total runs across all rules: three rules of 30,000 nodes reach 90,000 and
             // exceed 65,536 on the third.
@@ -125,7 +125,7 @@ internal sealed class CustomSignalRuleBundle
     /// </summary>
     private static string Required(JsonElement row, string name)
     {
-        string value = RuntimeDefinitionJson.Text(row, name, allowEmpty: false);
+        string value = RuntimeDefinitionJson.Text(row, name);
         if (string.IsNullOrWhiteSpace(value) || value.Length > 1024 || value.Any(char.IsControl))
         {
             throw new InvalidDataException($"Custom signal rule requires bounded nonblank {name}.");

@@ -42,11 +42,11 @@ internal sealed record HardwareDetectorSettling(
     internal double SettledAfterSeconds => (SettledAfter < Window ? SettledAfter : Window).TotalSeconds;
 
     /// <summary>
-    /// A layout's longest detector debounce, in occupancy ticks, never shorter than the floor.
+    /// A layout's longest detector debounce, in 100 ms occupancy ticks, never shorter than the floor.
     /// </summary>
     internal static TimeSpan BoundFor(int debounceSteps)
     {
-        var debounce = SpeedController.TickDuration * Math.Max(0, debounceSteps);
+        var debounce = TimeSpan.FromMilliseconds(100) * Math.Max(0, debounceSteps);
         return debounce > Bound ? debounce : Bound;
     }
 }

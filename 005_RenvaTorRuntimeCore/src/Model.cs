@@ -22,6 +22,7 @@ internal sealed partial record AuthoredTrainDescription(
   internal const string MatchAll = "all";
   internal double? MinSpeedKmh { get; init; }
   internal double? MaxSpeedKmh { get; init; }
+  internal bool HasSpeedBand => MinSpeedKmh is not null || MaxSpeedKmh is not null;
 
   /// <summary>Whether one resolved identity matches this description alone.</summary>
   internal bool AdmitsUnit(Guid unit) =>

@@ -24,16 +24,17 @@ internal sealed class NativeOperatingRuleSource
     internal NativeOperatingRuleSource(
         string id,
         NativeRulebookCatalog catalog,
-        IEnumerable<NativeRuleOverride>? overlayOverrides = null,
-        NativeOperatingRuleSourceProvenance? provenance = null)
+        IEnumerable<NativeRuleOverride>? Enforcement = null,
+        NativeOperatingRuleSourceProvenance? Provenance = null)
     {
         ArgumentNullException.ThrowIfNull(catalog);
         if (string.IsNullOrWhiteSpace(id) || id.Length > NativeOperatingRuleEvaluator.MaximumIdentifierLength)
             throw new InvalidDataException("operating_rule_source_invalid");
         Id = id;
         Catalog = catalog;
-        OverlayOverrides = overlayOverrides?.ToImmutableArray() ?? ImmutableArray<NativeRuleOverride>.Empty;
-        Provenance = provenance;
+        // The overrides laid over the catalog are the source's enforcement.
+        OverlayOverrides = Enforcement?.ToImmutableArray() ?? ImmutableArray<NativeRuleOverride>.Empty;
+        this.Provenance = Provenance;
     }
 
     internal string Id { get; }

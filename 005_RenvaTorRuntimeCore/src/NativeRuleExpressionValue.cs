@@ -112,6 +112,10 @@ internal sealed class NativeRuleExpressionValue
     internal static NativeRuleExpressionValue Record(IEnumerable<KeyValuePair<string, NativeRuleExpressionValue>> values) =>
         new(values ?? throw Invalid());
     internal static NativeRuleExpressionValue Record(
+        KeyValuePair<string, NativeRuleExpressionValue> first,
+        params KeyValuePair<string, NativeRuleExpressionValue>[] rest) =>
+        Record(new[] { first }.Concat(rest ?? throw Invalid()));
+    internal static NativeRuleExpressionValue Record(
         (string Name, NativeRuleExpressionValue Value) first,
         params (string Name, NativeRuleExpressionValue Value)[] rest) =>
         Record(new[] { first }.Concat(rest ?? throw Invalid())

@@ -169,23 +169,23 @@ internal static class NativeScheduleStartRules
         // Probe context with every optional fact unknown and zero retries; each expression must
         // evaluate successfully under it at load time.
         var conditionContext = new ScheduleStartFacts(
-            DurationMatch: null,
-            WorkFileMatch: null,
-            DestinationExists: null,
-            OriginTc: null,
-            OriginFresh: null,
-            RetryAttempt: 0,
-            Random: null).ToContext();
+            EditMode: null,
+            AllLocked: null,
+            Decommissioned: null,
+            StartCondition: null,
+            StartOldestTrain: null,
+            Pending: 0,
+            PendingLimit: null).ToContext();
         // Second probe with every fact set; together with the empty probe it checks an expression
         // works for both missing and present facts before it is accepted.
         var trueContext = new ScheduleStartFacts(
-            DurationMatch: true,
-            WorkFileMatch: true,
-            DestinationExists: true,
-            OriginTc: "fails",
-            OriginFresh: true,
-            RetryAttempt: 2,
-            Random: 1).ToContext();
+            EditMode: true,
+            AllLocked: true,
+            Decommissioned: true,
+            StartCondition: "fails",
+            StartOldestTrain: true,
+            Pending: 2,
+            PendingLimit: 1).ToContext();
 
         var gates = ImmutableArray.CreateBuilder<ScheduleStartGate>();
         foreach (var gate in gateElements.EnumerateArray())

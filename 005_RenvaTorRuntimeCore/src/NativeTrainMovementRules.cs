@@ -146,7 +146,7 @@ internal sealed class NativeTrainMovementRules
         if (selectedBooks.Length == 0 && imported.LayoutRules.IsEmpty)
             return new NativeTrainMovementDecision(false, null, Provenance, facts, operatingTimeUtc, ImmutableArray<NativeOperatingRuleEvidence>.Empty, ImmutableArray<NativeTrainMovementAction>.Empty, null, budget.Used - start);
         var sources = new[] { new NativeOperatingRuleSourceSelection("imported", selectedBooks) };
-        var invocation = new NativeOperatingRuleInvocation(Hook.TriggerType, "Movement", operatingTimeUtc, new NativeOperatingRuleTarget(id, used, context, sources));
+        var invocation = new NativeOperatingRuleInvocation(Hook.TriggerType, "Movement", operatingTimeUtc, [new NativeOperatingRuleTarget(id, used, context, sources)]);
         var match = evaluator.EvaluateEffects(invocation, budget);
         if (match.Matched is null)
             return Unresolved(match.Reason ?? Hook.Reason("expression_invalid"), facts, operatingTimeUtc, match, budget.Used - start);

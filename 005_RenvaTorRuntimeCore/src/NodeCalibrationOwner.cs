@@ -82,7 +82,7 @@ sealed class NodeCalibrationOwner : IAsyncDisposable
         // synchronously.
         interrupt?.Cancel();
         try { wake.Release(); } catch (SemaphoreFullException) {}
-        return new NodeCapabilityReceipt(true, token);
+        return new NodeCapabilityReceipt(true, token, null);
     }
 
     internal NodeCapabilityReceipt ReportRender(NodeRenderReport report) {
@@ -95,7 +95,7 @@ sealed class NodeCalibrationOwner : IAsyncDisposable
             render = report;
         }
         Notify();
-        return new NodeCapabilityReceipt(true, Volatile.Read(ref run));
+        return new NodeCapabilityReceipt(true, Volatile.Read(ref run), null);
     }
 
     // Every failure is a reason. A GPU measures a frame rate or says why it

@@ -47,7 +47,7 @@ static class NodeWorkloadPlanner
                 node => load[node.NodeId]).First();
             load[chosen.NodeId]++;
             entries.Add(chosen.NodeId == localNodeId
-                ? new NodeWorkloadPlacement(workload, true)
+                ? new NodeWorkloadPlacement(workload, true, null)
                 : new NodeWorkloadPlacement(workload, false, "placed_on_another_node"));
         }
         return entries.MoveToImmutable();

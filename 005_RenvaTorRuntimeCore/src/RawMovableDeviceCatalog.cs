@@ -105,7 +105,7 @@ internal sealed class RawMovableDeviceCatalog
                     Integer(position, "index"),
                     NullableInteger(position, "dccAddress"),
                     RuntimeDefinitionJson.Flag(position, "isVirtual"),
-                    RuntimeDefinitionJson.Flag(position, "isDecoderNumbered", defaultValue: true)))
+                    RuntimeDefinitionJson.Flag(position, "isDecoderNumbered", absent: true)))
                 .ToImmutableArray();
             ImmutableArray<MovableTrackDefinition> tracks = NestedRows(device, "tracks")
                 .Select(track => new MovableTrackDefinition(

@@ -41,8 +41,8 @@ internal sealed record NativeSafetyStopFacts(Guid TrainId, string TrainName, str
         // Rules see two top-level records, "stop" and "train", evaluated at the given operating
         // time.
         return NativeRuleExpressionContext.Create(NativeRuleExpressionValue.Record(
-            new KeyValuePair<string, NativeRuleExpressionValue>("stop", NativeRuleExpressionValue.Record(stop)),
-            new KeyValuePair<string, NativeRuleExpressionValue>("train", NativeRuleExpressionValue.Record(train))),
+            ("stop", NativeRuleExpressionValue.Record(stop)),
+            ("train", NativeRuleExpressionValue.Record(train))),
             operatingTimeUtc);
     }
 }

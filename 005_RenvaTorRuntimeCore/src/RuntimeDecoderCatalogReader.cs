@@ -66,11 +66,12 @@ internal static class RuntimeDecoderCatalogReader
         }
 
         return new RuntimeDecoderCatalog(
-            Present: true,
+            IsPresent: true,
             ownership.ToImmutable(),
             ordered.MoveToImmutable(),
             immutable,
-            digest);
+            digest,
+            null);
     }
 
     private static RuntimeDecoderConfiguration ReadDecoder(JsonElement row)

@@ -152,7 +152,7 @@ internal static class RuntimeLayoutSoundsReader
         }
 
         // Present is true even when the manifest lists no sounds.
-        return new RuntimeLayoutSounds(present: true, sounds.ToImmutable());
+        return new RuntimeLayoutSounds(IsPresent: true, sounds.ToImmutable());
     }
 
     private static ImmutableArray<Row> Rows(ReadOnlyMemory<byte> json)

@@ -204,7 +204,7 @@ internal static class RuntimeTrainComposition
             ? consist.Composition.OrderBy(unit => unit.Position).ToArray()
             : Array.Empty<RuntimeCompositionMember>();
 
-        bool? engineEnds = rosterMatches
+        bool? packageEngineEnds = rosterMatches
             ? Tri(composition.Select(unit => Powered(unit.RollingStockId, inventory)))
             : null;
         bool? packageEnds = rosterMatches
@@ -216,7 +216,7 @@ internal static class RuntimeTrainComposition
             : null;
 
         return new NativeTrainReversalFacts(
-            kind, trainId, trainType, "package", mayReverse, engineEnds, packageEnds,
+            kind, trainId, trainType, "package", mayReverse, packageEngineEnds, packageEnds,
             carCount, locomotiveIds.Count, locomotiveOnly, lightEngine,
             LengthMm(consist, inventory, locomotiveIds));
     }

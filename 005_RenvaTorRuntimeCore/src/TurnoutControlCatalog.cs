@@ -93,7 +93,7 @@ internal sealed class TurnoutControlCatalog
                     ? null
                     : RuntimeDefinitionJson.Flag(row, "pulseMode"),
                 RuntimeDefinitionJson.Number(row, "switchTimeMs"),
-                RuntimeDefinitionJson.Text(row, "elementType", string.Empty, trim: true),
+                RuntimeDefinitionJson.Text(row, "elementType", string.Empty).Trim(),
                 Data: row)
             {
                 OwnershipNeedsReview = RuntimeDefinitionJson.Flag(row, "ownershipNeedsReview"),
@@ -101,13 +101,13 @@ internal sealed class TurnoutControlCatalog
                     sendSwitchOffElement.ValueKind == JsonValueKind.Undefined
                         ? null
                         : RuntimeDefinitionJson.Flag(row, "sendSwitchOff"),
-                Restrictions = Restrictions(row, RuntimeDefinitionJson.Text(row, "elementType", string.Empty, trim: true)),
-                Wiring = Wiring(row, RuntimeDefinitionJson.Text(row, "elementType", string.Empty, trim: true)),
+                Restrictions = Restrictions(row, RuntimeDefinitionJson.Text(row, "elementType", string.Empty).Trim()),
+                Wiring = Wiring(row, RuntimeDefinitionJson.Text(row, "elementType", string.Empty).Trim()),
             };
             // A three-way turnout becomes two controls: leg 1 and leg 2 on the same node.
             if (control.ElementType.Equals("turnout-three-way", StringComparison.OrdinalIgnoreCase))
             {
-                var wiring = RuntimeDefinitionJson.Text(row, "threeWayWiring", TurnoutControlCatalog.ThreeWayWiringPaired, trim: true);
+                var wiring = RuntimeDefinitionJson.Text(row, "threeWayWiring", TurnoutControlCatalog.ThreeWayWiringPaired).Trim();
                 if (wiring.Equals(TurnoutControlCatalog.ThreeWayWiringSingle, StringComparison.OrdinalIgnoreCase))
                 {
                     control = control with { SingleDecoder = TurnoutControlCatalog.SingleDecoder(row, control) };

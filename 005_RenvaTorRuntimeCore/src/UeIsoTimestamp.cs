@@ -65,5 +65,85 @@ namespace RenvaTor.Runtime.Core
 
             return true;
         }
+
+        /// <summary>
+        /// Reads an ISO 8601 timestamp the way the editor writes it: a date (YYYY-MM-DD), optionally
+        /// followed by 'T' and a time (hh:mm[:ss[.fff]]) and a zone ('Z' or +hh[:mm] / -hh[:mm]).
+        /// A missing zone means UTC. The whole text must be used; the result is in UTC.
+        /// </summary>
+        internal static bool TryParse(string? text, out System.DateTimeOffset value)
+        {
+            value = default;
+            if (string.IsNullOrEmpty(text)) return false;
+            var input = text.AsSpan();
+            var cursor = 0;
+            int hour = 0, minute = 0, second = 0, millisecond = 0;
+            var offset = System.TimeSpan.Zero;
+            try
+            {
+                if (!Integer(input, ref cursor, out var year) || At(input, cursor++) != '-'
+                    || !Integer(input, ref cursor, out var month) || At(input, cursor++) != '-'
+                    || !Integer(input, ref cursor, out var day)) return false;
+                if (At(input, cursor) is 'T' or 't')
+                {
+                    cursor++;
+                    if (!Integer(input, ref cursor, out hour) || At(input, cursor++) != ':'
+                        || !Integer(input, ref cursor, out minute)) return false;
+                    if (At(input, cursor) == ':')
+                    {
+                        cursor++;
+                        if (!Integer(input, ref cursor, out second)) return false;
+                        if (At(input, cursor) == '.')
+                        {
+                            cursor++;
+                            var digits = cursor;
+                            while (At(input, cursor) is >= '0' and <= '9') cursor++;
+                            if (cursor == digits) return false;
+                            // Only the first three fraction digits count (milliseconds).
+                            var fraction = input[digits..cursor];
+                            for (var index = 0; index < 3; index++)
+                                millisecond = millisecond * 10 + (index < fraction.Length ? fraction[index] - '0' : 0);
+                        }
+                    }
+                    if (At(input, cursor) is 'Z' or 'z') cursor++;
+                    else if (At(input, cursor) is '+' or '-')
+                    {
+                        var negative = At(input, cursor) == '-';
+                        cursor++;
+                        var zone = cursor;
+                        while (At(input, cursor) is >= '0' and <= '9') cursor++;
+                        if (cursor - zone != 2) return false;
+                        var hours = int.Parse(input[zone..cursor]);
+                        var minutes = 0;
+                        if (At(input, cursor) == ':')
+                        {
+                            cursor++;
+                            zone = cursor;
+                            while (At(input, cursor) is >= '0' and <= '9') cursor++;
+                            if (cursor - zone != 2) return false;
+                            minutes = int.Parse(input[zone..cursor]);
+                        }
+                        if (hours > 14 || minutes > 59) return false;
+                        offset = new System.TimeSpan(hours, minutes, 0);
+                        if (negative) offset = -offset;
+                    }
+                }
+                if (cursor != input.Length
+                    || year is < 1 or > 9999 || month is < 1 or > 12
+                    || day < 1 || day > System.DateTime.DaysInMonth(year, month)
+                    || hour is < 0 or > 23 || minute is < 0 or > 59 || second is < 0 or > 59) return false;
+                value = new System.DateTimeOffset(year, month, day, hour, minute, second, millisecond, offset)
+                    .ToUniversalTime();
+                return true;
+            }
+            catch (System.OverflowException)
+            {
+                return false;
+            }
+            catch (System.ArgumentOutOfRangeException)
+            {
+                return false;
+            }
+        }
     }
 }

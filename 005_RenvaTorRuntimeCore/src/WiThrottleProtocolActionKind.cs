@@ -9,6 +9,8 @@ internal enum WiThrottleProtocolActionKind
     ForceFunction,
     FunctionMomentary,
     FunctionGroup,
+    FunctionGroup1,
+    FunctionGroup2,
     Momentary,
     EmergencyStop,
     Idle,

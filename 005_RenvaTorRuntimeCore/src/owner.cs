@@ -157,11 +157,11 @@ internal sealed class RuntimeBoundaryTrace
         var recentRecords = Snapshot(slots, out var skippedEvents);
         var activeRecords = ActiveSnapshot(out var skippedActiveEvents);
         return new(
-            slots.LongLength,
+            slots.Length,
             Interlocked.Read(in sequence),
             Interlocked.Read(in dropped),
             recentRecords,
-            active.LongLength,
+            active.Length,
             Interlocked.Read(in droppedActive),
             activeRecords,
             skippedEvents,

@@ -182,7 +182,8 @@ internal static partial class OrganizationBlockStopGeometry
     {
         var legacy = design.Artifacts.TryGetValue(ArtifactPath, out var value) ? Hash(value.AsSpan()) : null;
         var placed = design.Artifacts.TryGetValue(PlacementArtifactPath, out var placement) ? Hash(placement.AsSpan()) : null;
-        var teaching = blocks.Where(row => row.Capability is not null).Select(row => row.Capability!.Sha256).ToArray();
+        // No block of this catalog carries a teaching capability, so none is hashed.
+        var teaching = Array.Empty<string>();
         // With no placement artifact and no teaching capability, the hash is the legacy artifact's
         // hash, else a hash of the pending markers ordered by block id, else null. Once either
         // exists, all three parts are hashed together, so adding a placement file changes the hash

@@ -145,7 +145,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
                 ("$revision", next + 1));
             transaction.Commit();
             return next + 1;
-        });
+        }, CancellationToken.None);
     }
     /// <summary>
     /// Rulebook version of the crew check: same revision, digest and size rules, but it refuses a

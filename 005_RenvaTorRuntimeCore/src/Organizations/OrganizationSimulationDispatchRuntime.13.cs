@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;

@@ -122,7 +122,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         // Rows in gateRetries are inflated in the same way as StartRetry further down, including
         // SpeedStep=128. A default array stays default so the field is measured in the same shape
         // it is stored in.
-        history2.Retrying=history.Retrying.IsDefault?default:[..history.Retrying.Select(row=>row with
+        history2=history2 with{Retrying=history.Retrying.IsDefault?default:[..history.Retrying.Select(row=>row with
         {
             WindowMs=MaximumStartWindowMs,
             RemainingWindowMs=MaximumStartWindowMs,
@@ -130,10 +130,10 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
             RemainingRetryTicks=MaximumRetryTicks,
             LastRefusal=ReservedReason,
             SpeedStep=128,
-        })];
+        })]};
         // Every non-terminal run is copied with each variable field pushed to its widest value, so
         // a later state change cannot push the serialized size above what was checked here.
-        history2.Runs=[.. history.Runs.Select(row=>
+        history2=history2 with{Runs=[.. history.Runs.Select(row=>
         {
             // Terminal runs only keep growing through a successor that is still "pending" or
             // "waiting". That successor is swapped for ReservedSuccessor, and every other field is
@@ -162,14 +162,14 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
             // When chains reports that a schedule chains on, the run is measured with
             // ReservedSuccessor in place of any successor it has now. When chains is null or
             // returns false, the current successor is kept as it is.
-            result.Successor=chains?.Invoke(row.ScheduleId)==true
+            result=result with{Successor=chains?.Invoke(row.ScheduleId)==true
                 ? ReservedSuccessor
-                : row.Successor;
+                : row.Successor};
             var cycle=row.Cycle;
             // Counters held as long are set to int.MaxValue+1L, which is 2,147,483,648. Its
             // serialized form has one more digit than any int counter could reach, and the other
             // fields take their type's maximum.
-            result.Cycle=cycle is null?null:cycle with
+            result=result with{Cycle=cycle is null?null:cycle with
             {
                 PlannedLaps=int.MaxValue+1L,
                 CurrentLap=int.MaxValue+1L,
@@ -177,14 +177,14 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                 RemainingRestarts=int.MaxValue,
                 FirstRetainedOccurrence=long.MaxValue,
                 RestartCooldownTicks=10,
-            };
+            }};
             var path=row.Path;
-            result.Path=path is null?null:path with
+            result=result with{Path=path is null?null:path with
             {
                 LinkIndexes=ReservedPath,
-            };
+            }};
             var shuttle=row.Shuttle;
-            result.Shuttle=shuttle is null?null:shuttle with
+            result=result with{Shuttle=shuttle is null?null:shuttle with
             {
                 PlannedTrips=int.MaxValue+1L,
                 CompletedTrips=int.MaxValue+1L,
@@ -193,21 +193,21 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                 Reversed=false,
                 FirstRetainedOccurrence=long.MaxValue,
                 RestartCooldownTicks=10,
-            };
+            }};
             var retry=row.StartRetry;
-            result.StartRetry=retry is null?null:retry with
+            result=result with{StartRetry=retry is null?null:retry with
             {
                 WindowMs=MaximumStartWindowMs,
                 RemainingWindowMs=MaximumStartWindowMs,
                 Attempts=long.MaxValue,
                 RemainingRetryTicks=MaximumRetryTicks,
                 LastRefusal=ReservedReason,
-            };
+            }};
             var traversal=row.Traversal;
             // Leg and span indexes are capped at 63 and offsets are set to double.MaxValue, which
             // gives the longest numeric text for these fields. Each nested Movement part is
             // inflated only when it is present, so a null part stays null.
-            result.Traversal=traversal is null?null:traversal with
+            result=result with{Traversal=traversal is null?null:traversal with
             {
                 FirstRetainedLegIndex=63,
                 Movement=traversal.Movement with
@@ -241,9 +241,9 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                         TargetBindingId=new Guid("ffffffff-ffff-ffff-ffff-ffffffffffff"),
                     },
                 },
-            };
+            }};
             return result;
-        })];
+        })]};
         // The check passes only when the inflated copy serializes with AccountProtocol.Json to no
         // more than MaximumStateBytes, which is 131,072 bytes or 128 KiB. Persisted state must use
         // the same options for this bound to hold.

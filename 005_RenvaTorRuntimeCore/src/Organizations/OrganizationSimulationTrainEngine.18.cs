@@ -257,7 +257,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 objective.HeadOffsetMm = replacement.At(fromLeg).Spans[0].FromMm;
             }
             if (!TraversalMatches(train, replacement,
-                this.TraversalState(objective)))
+                TraversalState(objective)))
             {
                 // Roll back both the plan and the head offset so a rejected replacement leaves the
                 // running traversal exactly as it was.
@@ -341,7 +341,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         // The spliced plan must still pass marker validation, otherwise the saved marker history
         // no longer fits the new geometry.
         return ValidMarkerState(result, preserved)
-            ? new(true, Plan: result)
+            ? new(true, null, result)
             : new(false, "simulation_schedule_marker_history_changed", null);
     }
 }

@@ -36,11 +36,13 @@ internal sealed partial class OrganizationSimulationTrainEngine
             units.Any(unit => unit.LocomotiveId == named)
             ? named
             : null;
-        NativeCompositionTrain composed = new(train.Id, train.Id, train.Name, train.Address, units);
         // Lead is recorded only when it differs from the first unit; a lead equal to the front
         // unit is left null. This indexes units[0], so a train with no locomotives and a named
         // lead would throw here.
-        composed.Lead = lead is { } front && front != units[0].LocomotiveId ? front : null;
+        NativeCompositionTrain composed = new(train.Id, train.Id, train.Name, train.Address, units)
+        {
+            Lead = lead is { } front && front != units[0].LocomotiveId ? front : null
+        };
         return composed;
     }
 

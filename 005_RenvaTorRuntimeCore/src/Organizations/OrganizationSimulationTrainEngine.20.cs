@@ -159,7 +159,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
 
             var candidate = new NativeSimulationScheduleTurnbackCandidate(
                 runId, trainId, plan,
-                this.TraversalState(objective), after,
+                TraversalState(objective), after,
                 [.. train.Footprint]);
             // The objective is built now but stored beside the candidate; it takes effect only if
             // a later commit still finds the candidate valid.
@@ -170,7 +170,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             {
                 ObjectiveLegIndex = after.ObjectiveOccurrence,
                 Arrived = plan.At(after.ObjectiveOccurrence).Leg.StopAtDestination &&
-                    this.RemainingToObjective(plan, after) <= Epsilon
+                    RemainingToObjective(plan, after) <= Epsilon
             };
             // The candidate is stored with the schedule generation, so any change to the schedule
             // afterwards invalidates it.
@@ -205,7 +205,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             train.ScheduleGeneration == preparedTurnback.Control &&
             current.Arrived && !current.Paused &&
             train.RequestedStep <= 1 && train.EffectiveStep <= 1 &&
-            candidate.Before == this.TraversalState(current) &&
+            candidate.Before == TraversalState(current) &&
             candidate.BeforeFootprint.SequenceEqual(train.Footprint) &&
             !this.committingDispatchPoint &&
             this.dispatchMovement?.HoldReason is null &&

@@ -4,8 +4,8 @@ using RenvaTor.Runtime.Contracts;
 namespace RenvaTor.Runtime.Core.Organizations
 {
     internal sealed record OrganizationBlockStopPlan(
-        string Reason,
-        OrganizationBlockStopGeometryTarget Target)
+        string? Reason = null,
+        OrganizationBlockStopGeometryTarget? Target = null)
     {
         internal OrganizationBlockMarkerStop MarkerStop { get; init; } = default!;
 
