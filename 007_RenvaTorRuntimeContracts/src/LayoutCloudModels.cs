@@ -54,7 +54,12 @@ public sealed record HardwareConnectionsSnapshot(
 	string LayoutName,
 	ImmutableArray<HardwareConnectionSettings> Connections,
 	bool EditingAvailable,
-	string? EditingReason = null);
+	string? EditingReason = null)
+{
+	/// <summary>No catalog read yet: no mount, organization or layout, and no connections.</summary>
+	public static HardwareConnectionsSnapshot Empty { get; } = new(Guid.Empty, Guid.Empty, Guid.Empty, 0, 0,
+		string.Empty, ImmutableArray<HardwareConnectionSettings>.Empty, false);
+}
 
 /// <summary>
 /// Catalog may be null, so a result can carry Account and Files without any connections.

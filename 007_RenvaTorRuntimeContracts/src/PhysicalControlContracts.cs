@@ -50,6 +50,36 @@ public static class PhysicalControlProtocol
         path == ReportRestrictedPath;
 
     /// <summary>
+    /// A control request rides on a startup scope with a session and suits its path: read and
+    /// stop-all act on no train; every other path names a train; drive needs a speed step
+    /// (0..MaximumSpeedStep), function a function number (0..MaximumFunction), report-restricted
+    /// the report. Ids that are given are never empty and an offset is finite and not negative.
+    /// </summary>
+    public static bool ValidRequest(PhysicalControlRequest? request, string path)
+    {
+        if (request?.Startup is not { ExpectedSessionId: not null } startup ||
+            !PhysicalStartupProtocol.ValidRequest(startup, "/api/v1/organization-files/physical-startup/read") ||
+            request.TrainId == Guid.Empty || request.EngineerJobId == Guid.Empty ||
+            request.HostlerJobId == Guid.Empty || request.EdgeId == Guid.Empty ||
+            request.BlockId == Guid.Empty || request.BlockEntryEdgeId == Guid.Empty ||
+            request.OffsetMm is { } offset && (!double.IsFinite(offset) || offset < 0) ||
+            request.SpeedStep is < 0 or > MaximumSpeedStep || request.Function is < 0 or > MaximumFunction ||
+            request.EngineerAssignmentGeneration < 0 || request.HostlerAssignmentGeneration < 0)
+            return false;
+        if (path == ReadPath || path == StopAllPath) return true;
+        if (!IsPositive(path) && !IsSafety(path) && !TrainLapProtocol.IsPhysicalPath(path) ||
+            request.TrainId is null)
+            return false;
+        return path switch
+        {
+            DrivePath => request.SpeedStep is not null,
+            FunctionPath => request.Function is not null,
+            ReportRestrictedPath => request.RestrictedReport is not null,
+            _ => true,
+        };
+    }
+
+    /// <summary>
     /// Returns the text after the last '/', e.g. DrivePath gives "drive". A path with no '/' is
     /// returned whole.
     /// </summary>

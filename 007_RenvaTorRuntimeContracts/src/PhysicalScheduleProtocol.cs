@@ -63,6 +63,33 @@ public static class PhysicalScheduleProtocol
     /// comes back whole.
     /// </summary>
     public static string Action(string path) => path[(path.LastIndexOf('/') + 1)..];
+
+    /// <summary>
+    /// A schedule request rides on a startup scope with a session and names what its path acts on:
+    /// read nothing more; start a schedule and a train; resume and cancel a run; run-to a train and
+    /// a destination block. Speed steps are 0..126, a revision is never negative, an explicit
+    /// position carries its edge, a non-negative finite offset and a facing.
+    /// </summary>
+    public static bool ValidRequest(PhysicalScheduleRequest? request, string path)
+    {
+        if (request?.Startup is not { ExpectedSessionId: not null } startup ||
+            !PhysicalStartupProtocol.ValidRequest(startup, "/api/v1/organization-files/physical-startup/read") ||
+            request.ExpectedRevision < 0 || request.SpeedStep is < 0 or > 126 ||
+            request.ScheduleId == Guid.Empty || request.TrainId == Guid.Empty || request.RunId == Guid.Empty ||
+            request.DestinationBlockId == Guid.Empty ||
+            request.EdgeId is { } edge && (edge == Guid.Empty || request.OffsetMm is not { } offset ||
+                !double.IsFinite(offset) || offset < 0 || request.FacingIncreasing is null))
+            return false;
+        return path switch
+        {
+            ReadPath => true,
+            StartPath => request.ScheduleId is not null && request.TrainId is not null,
+            ResumePath or CancelPath => request.RunId is not null,
+            "/api/v1/organization-files/physical-schedules/run-to" =>
+                request.TrainId is not null && request.DestinationBlockId is not null,
+            _ => false,
+        };
+    }
 }
 
 public sealed record PhysicalScheduleReceipt(

@@ -69,7 +69,7 @@ public sealed class CrtOverlay : Control, IDisposable, IAsyncDisposable
 
     /// <summary>Whether the CRT overlay wears this preference snapshot.</summary>
     public static bool ShouldShow(InterfacePreferences preferences) =>
-        preferences.InterfaceStyle == Domain.Enums.InterfaceStyle.HighContrast &&
+        preferences.InterfaceStyle == Domain.Enums.InterfaceStyle.Terminal &&
         preferences.CrtEffects;
 
     /// <summary>Whether the overlay runs animation for this enabled state and tuning.</summary>

@@ -57,11 +57,11 @@ public sealed class NativePackageRosterCatalog : IRosterCatalog
             row.Scale,
             row.DecoderFamily,
             row.DecoderModel,
-            row.OdometerMiles,
+            (decimal)row.OdometerMiles,
             row.HasSpeedProfile,
             row.HasPhoto,
             row.ActiveConsistId,
-            ReviewEntries: null)).ToArray();
+            NeedsReview: null)).ToArray();
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using TrainFacingOrientation = RenvaTor.Runtime.Core.TrainFacingOrientation;
 using System;
 using System.Linq;
 using System.Threading;

@@ -4,6 +4,12 @@ namespace NorraTia.App.Services;
 
 public interface ICrewCatalog
 {
+    /// <summary>
+    /// Whether this catalog accepts new crew members authoritatively; an offline package's
+    /// catalog answers false so the crew screen refuses creates.
+    /// </summary>
+    bool CanCreateMembers => true;
+
     Task<IReadOnlyList<CrewMember>> ListMembersAsync(CancellationToken cancellationToken = default);
 
     Task<CrewCallerEligibility?> ReadCallerEligibilityAsync(CancellationToken cancellationToken = default);

@@ -93,7 +93,7 @@ public sealed class NativeTrackPowerControl : ITrackPowerControl
         ArgumentNullException.ThrowIfNull(result);
         // A dispatched result has an empty description; a refusal with trains still moving
         // describes the stops report instead of the reason.
-        return result.Outcome != TrackPowerCommandOutcome.Dispatched
+        return result.Outcome != TrackPowerDispatchOutcome.Dispatched
             ? result.PowerOnStops is { TrainsNotStopped: > 0 } report
                 ? ViewModels.UserAccountViewModel.TrackPowerOnStopsRefusal(report)
                 : Describe(result.Reason)

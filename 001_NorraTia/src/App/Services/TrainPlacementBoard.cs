@@ -1,3 +1,4 @@
+using TrainFacingOrientation = RenvaTor.Runtime.Core.TrainFacingOrientation;
 using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.Services;

@@ -1,3 +1,4 @@
+using TrainFacingOrientation = RenvaTor.Runtime.Core.TrainFacingOrientation;
 namespace NorraTia.App.Services;
 
 /// <summary>

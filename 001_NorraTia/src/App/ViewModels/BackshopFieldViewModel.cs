@@ -338,7 +338,8 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
             // Same retry rule as the work log: the id and the trimmed values are fixed until
             // success or Edit as new.
             _pendingCounter = new BackshopFieldCounterRequest(Guid.NewGuid(),
-                CounterComponentKey.Trim(), CounterType.Trim(), delta, CounterReason.Trim());
+                CounterComponentKey.Trim(), CounterType.Trim(), delta, CounterReason.Trim(),
+                RollingStockId: null, WorkLocationId: null);
             HasPendingCounter = true;
         }
         BackshopFieldCounterRequest request = _pendingCounter;

@@ -737,7 +737,7 @@ public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
         IsBusy = true;
         try
         {
-            var result = await _catalog.ReleaseAsync(assignment.Id);
+            var result = await _catalog.ReleaseAsync(assignment.Id, "Released from Crew Management.");
             if (!result.Success)
             {
                 Status = result.Error ?? "Couldn't release the assignment.";
@@ -1284,8 +1284,10 @@ public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
     {
         // Any running timer is disposed first, so at most one countdown ever runs.
         StopPairingTimer();
-        _pairingTimer = UiDispatch.CreateTimer(nameof(CrewManagementViewModel) + " pairing countdown", TimeSpan.FromSeconds(1), DispatcherPriority.Normal,
-            (_, _) => TickPairingCountdown());
+        EventHandler tick = (_, _) => TickPairingCountdown();
+        var timer = UiDispatch.CreateTimer(nameof(CrewManagementViewModel) + " pairing countdown", TimeSpan.FromSeconds(1), DispatcherPriority.Normal,
+            tick);
+        _pairingTimer = timer is null ? null : new UiTimer(timer, tick, nameof(CrewManagementViewModel) + " pairing countdown");
         _pairingTimer?.Start();
     }
 

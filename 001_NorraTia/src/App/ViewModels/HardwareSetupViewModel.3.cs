@@ -293,9 +293,9 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
         // stored row, so an existing connection keeps what it had.
         var placeholder = new HardwareDriver(
             Code: code,
-            DisplayName: $"{code} (current driver)",
-            AddressLabel: "Connection address",
-            Note: "This connection's driver isn't in the desktop picker — leave " +
+            Label: $"{code} (current driver)",
+            Placeholder: "Connection address",
+            Hint: "This connection's driver isn't in the desktop picker — leave " +
                   "it as-is, or choose a listed driver to change it.",
             CanTrackPower: false,
             CanLocoControl: false,

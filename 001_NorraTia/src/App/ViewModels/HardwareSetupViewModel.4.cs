@@ -62,7 +62,7 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
             // rather than cleared.
             if (read.Rows.Count > 0)
             {
-                ApplyLiveStates(read, notify: true);
+                ApplyLiveStates(read, replace: true);
             }
             if (!read.Success
                 && read.Message is { } text

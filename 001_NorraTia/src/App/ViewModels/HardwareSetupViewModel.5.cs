@@ -36,7 +36,7 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
 
 
     [ObservableProperty]
-    private string _learnCaptureState = LearnCaptureStateBusy;
+    private string _learnCaptureState = "";
 
 
     /// <summary>

@@ -385,6 +385,24 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
 
     public bool HasPendingLearnEvidenceWrite => _learnEvidenceWritePending;
 
+    /// <summary>True while a durable learn review is open, saved or not yet aborted.</summary>
+    public bool HasOpenLearnReview => _durableLearnReviewOpen;
+
+    /// <summary>
+    /// Marks learn evidence as waiting to be written (or written). Every property that reads the
+    /// flag is raised only when it actually changes.
+    /// </summary>
+    private void SetLearnEvidenceWritePending(bool value)
+    {
+        if (_learnEvidenceWritePending == value) return;
+        _learnEvidenceWritePending = value;
+        OnPropertyChanged(nameof(HasPendingLearnEvidenceWrite));
+        OnPropertyChanged(nameof(CanDiscardAfterNavigation));
+        OnPropertyChanged(nameof(CanSaveLearnReviews));
+        OnPropertyChanged(nameof(CanRetryLearnEvidence));
+        OnPropertyChanged(nameof(CanAbortLearnReview));
+    }
+
     /// <summary>
     /// Accepting candidates needs an open durable review on its own layout, with no evidence write
     /// pending and nothing else running.

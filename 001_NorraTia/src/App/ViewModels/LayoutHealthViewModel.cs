@@ -69,7 +69,7 @@ public sealed partial class LayoutHealthViewModel : PollingViewModelBase
         ILocoNetConnectionInventory? inventory = null,
         Action<Action>? dispatch = null,
         ILogger? logger = null)
-        : base(dispatch)
+        : base()
     {
         this.control = control ?? throw new ArgumentNullException(nameof(control));
         this.inventory = inventory ?? new UnavailableLocoNetConnectionInventory();
@@ -79,7 +79,7 @@ public sealed partial class LayoutHealthViewModel : PollingViewModelBase
         Slots = [];
         Roster = [];
         Inventory = new LocoNetInventoryPanelViewModel(inventory ?? new UnavailableLocoNetConnectionInventory(), dispatch);
-        Diagnosis = new TrainMovementDiagnosisViewModel(control, dispatch, logger: logger);
+        Diagnosis = new TrainMovementDiagnosisViewModel(control, logger);
     }
 
     /// <summary>

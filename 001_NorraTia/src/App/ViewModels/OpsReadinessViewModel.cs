@@ -91,14 +91,14 @@ public sealed class OpsGuidanceTier
     /// <summary>The band heading — revenue stated first.</summary>
     public string Heading => Tier switch
     {
-        GuidanceTier.Essential => "Needed for freight work",
+        GuidanceTier.FreightEssential => "Needed for freight work",
         GuidanceTier.RoleSurface => "Needed for the role panels",
         _ => "Informational",
     };
 
     public string Blurb => Tier switch
     {
-        GuidanceTier.Essential => "Without these the freight chain produces nothing.",
+        GuidanceTier.FreightEssential => "Without these the freight chain produces nothing.",
         GuidanceTier.RoleSurface => "The session runs; a named role's surface has nothing to show.",
         _ => "Worth knowing. No measured consequence for a running session.",
     };
@@ -251,9 +251,9 @@ public sealed partial class OpsReadinessViewModel : ViewModelBase
         // Tiers are rebuilt only after a report is in hand, so a failed refresh keeps the last
         // good rows visible.
         Tiers.Clear();
-        // This fixed order puts the bands on screen as Essential, RoleSurface, Informational
+        // This fixed order puts the bands on screen as FreightEssential, RoleSurface, Informational
         // whatever order the report lists items in; within a band the report's own order is kept.
-        foreach (var tier in new[] { GuidanceTier.Essential, GuidanceTier.RoleSurface, GuidanceTier.Informational })
+        foreach (var tier in new[] { GuidanceTier.FreightEssential, GuidanceTier.RoleSurface, GuidanceTier.Informational })
         {
             var rows = report.Items
                 .Where(i => i.Tier == tier)

@@ -86,7 +86,7 @@ public sealed partial class SessionListViewModel : ViewModelBase
     public bool IsEndPending => PendingEnd is not null;
 
     public string EndPrompt => PendingEnd is { } session
-        ? SessionEndConfirmation.Prompt(session.Name, session.StatusLabel, session.ParticipantCount)
+        ? SessionEndConfirmation.Prompt(session.Name, session.StatusLabel, session.ParticipantCount, holder: "")
         : string.Empty;
 
     /// <summary>Loads the this-station session headers into <see cref="Sessions"/>.</summary>
@@ -180,8 +180,7 @@ public sealed partial class SessionListViewModel : ViewModelBase
             // This panel calls the catalog amid the dashboard reshuffle, so never
             // let a throw escape an async command (it would be an unobserved task
             // exception).
-            result = await _catalog.ResumeSessionAsync(
-                session.Id, new SessionStepSink(step => Status = step));
+            result = await _catalog.ResumeSessionAsync(session.Id);
         }
         catch (Exception ex)
         {
@@ -199,7 +198,7 @@ public sealed partial class SessionListViewModel : ViewModelBase
         // Pass the layout's NAME so the resumed dashboard can load it into this
         // workstation's selectable layout library.
         SessionResumed?.Invoke(this, new SessionResumedEventArgs(
-            session.Id, result.OpsSessionId, result.LayoutId, session.LayoutName,
+            session.Id, result.OpsSessionId ?? Guid.Empty, result.LayoutId, session.LayoutName,
             session.StartOptions, result.AwaitsOpsResume, session.Richness));
     }
 
@@ -211,7 +210,7 @@ public sealed partial class SessionListViewModel : ViewModelBase
     private void BeginEnd(SessionListItem? session)
     {
         if (session is null) return;
-        if (!session.OffersEnd)
+        if (session.OffersEnd != true)
         {
             // Defensive: the row should never offer End the engine did not advertise.
             PendingEnd = null;

@@ -182,6 +182,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         operatingSession.Value ? "OperatingSession" : "Arcade";
     public bool ShowSessionProfileChoice => session is null or { Status: "ended" };
     public bool CanChooseSessionProfile => CanStart;
+
+    /// <summary>Start needs a startable page and a chosen session profile (arcade or operating session).</summary>
+    public bool CanStartChosenSession => CanStart && RequestedSessionProfile is not null;
     public string SessionProfileOffLabel => operatingSession is not null ? "Arcade pickup" : "Not chosen";
     public string SessionProfileOnLabel => operatingSession is not null ? "Operating session" : "Not chosen";
     public string StartButtonText => operatingSession is true ? "Start operating session" :

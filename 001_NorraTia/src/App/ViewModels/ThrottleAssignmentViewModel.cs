@@ -242,7 +242,7 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase, 
     /// </summary>
     private bool CanAssign() =>
         _throttles is not null && SelectedConsist is not null &&
-        SelectedCabCandidate is { CabDeviceId: not Guid.Empty, VirtualAddress: >= 0 } &&
+        SelectedCabCandidate is { VirtualAddress: >= 0 } && SelectedCabCandidate.CabDeviceId != Guid.Empty &&
         RequiredVirtualAddress >= 0 &&
         SelectedCabCandidate.VirtualAddress == RequiredVirtualAddress;
 
@@ -267,6 +267,18 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase, 
         ClearTakeoverConfirmation();
         ActionResultText = "Nothing was assigned. The decoder stays with its current controller.";
     }
+
+    /// <summary>
+    /// A stored takeover stays current only while the same train and cab are selected and the board
+    /// still reports a decoder of that train held by another controller.
+    /// </summary>
+    private bool TakeoverConfirmationIsCurrent() =>
+        _pendingTakeoverRequest is { } request
+        && SelectedConsist?.ConsistId == request.ConsistId
+        && SelectedCabCandidate is { } cab
+        && cab.CabDeviceId == request.CabDeviceId
+        && cab.VirtualAddress == request.VirtualAddress
+        && Board?.ContestedDecoders?.Any(row => row.ConsistId == request.ConsistId) == true;
 
     private void ClearTakeoverConfirmation()
     {
@@ -313,8 +325,8 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase, 
         _assignmentSentence = null;
         ActionResultText = null;
         ReleaseThrottleResultView result = await _throttles.ReleaseAsync(address);
-        // Any outcome other than Accepted is shown as a refusal.
-        ActionResultText = result.Outcome == ThrottleReleaseOutcome.Accepted
+        // Any outcome other than Released is shown as a refusal.
+        ActionResultText = result.Outcome == ThrottleReleaseOutcome.Released
             ? $"Released address {address}."
             : ThrottleAssignmentRefusalText.Release(address, result.Outcome, result.Reason);
         await RefreshNow();
@@ -339,7 +351,7 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase, 
             {
                 ClearRows();
                 StatusText = EngineReachabilityProjection.UnreadableSentence(
-                    _engineLiveness?.Liveness ?? EngineProcessLiveness.DidNotExit,
+                    _engineLiveness?.Liveness ?? EngineProcessLiveness.Running,
                     "throttle assignment unavailable.");
                 return;
             }

@@ -21,7 +21,7 @@ public sealed partial class TrainMovementDiagnosisViewModel : PollingViewModelBa
     private long revision = -1;
     private Guid trainId;
 
-    public TrainMovementDiagnosisViewModel(ITrainMovementControl control, ILogger? logger) : base(2)
+    public TrainMovementDiagnosisViewModel(ITrainMovementControl control, ILogger? logger = null) : base(TimeSpan.FromSeconds(2))
     {
         this.control = control;
         this.logger = logger;

@@ -49,7 +49,7 @@ public sealed class DesktopApplication : Application
         this.resolveLaunch = resolveLaunch ?? throw new ArgumentNullException(nameof(resolveLaunch));
         this.refusal = refusal;
         this.keepAside = keepAside;
-        if (refusal != null && refusal.Kind == WorkingStorageRefusalKind.Incompatible && keepAside == null)
+        if (refusal != null && refusal.Kind == WorkingStorageRefusalKind.Identity && keepAside == null)
         {
             throw new ArgumentNullException(
                 nameof(keepAside),
@@ -105,8 +105,8 @@ public sealed class DesktopApplication : Application
         {
             var refusalWindow = StorageRefusal = new StartupStorageRefusalWindow(
                 refusal,
-                keepAsideAsync: KeepAsideAndStartAsync,
-                onQuit: () =>
+                keepAside: KeepAsideAndStartAsync,
+                quit: () =>
                 {
                     RuntimeDiagnostics.Trace("working storage refusal: the operator quit, leaving the folder as it was");
                     // No session exists on this path, so the lifetime is shut down directly.

@@ -147,7 +147,7 @@ internal static class Program
                     candidate!,
                     prefix,
                     launching,
-                    Configuration: configuration);
+                    startupConfiguration: configuration);
             }
 
             async Task<string> KeepAsideAsync()
@@ -226,7 +226,7 @@ public sealed class StartupStorageRefusalWindow : Window
 
         // Only a legacy folder offers Keep aside; any other refusal can only be quit and fixed by
         // hand.
-        var isLegacy = refusal.Kind == Runtime.Core.WorkingStorageRefusalKind.LegacyStorage;
+        var isLegacy = refusal.Kind == Runtime.Core.WorkingStorageRefusalKind.Identity;
         TitleText = new TextBlock { Classes = { "title" }, Text = isLegacy
             ? "A folder from the previous RenvaTor is in the way"
             : "RenvaTor cannot use its data folder" };

@@ -1,5 +1,6 @@
 using NorraTia.Application.RenvaTor.CellRendering;
 using NorraTia.Domain.Enums.RenvaTor;
+using NorraTia.Domain.Topology;
 
 namespace NorraTia.App.TrackEditor.Model;
 

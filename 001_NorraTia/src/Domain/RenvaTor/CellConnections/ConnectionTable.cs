@@ -31,4 +31,8 @@ public static class ConnectionTable
         CellDirection.NW => CellDirection.SE,
         _ => throw new ArgumentOutOfRangeException(nameof(direction), direction, null),
     };
+
+    /// <summary>The direction turned clockwise by <paramref name="orientation"/> octants (45° each).</summary>
+    public static CellDirection Rotate(CellDirection direction, int orientation) =>
+        (CellDirection)((((int)direction + orientation) % 8 + 8) % 8);
 }

@@ -13,6 +13,22 @@ public static partial class HardwareRuntimeValidation
         reason is not null && UserAccountHttpTransport.IsBoundedReasonToken(reason);
 
     /// <summary>
+    /// A request names a mount and layout, revisions that can exist, and no empty ids; on a
+    /// connection or inventory action it also names the connection. A path, when given, must be
+    /// one of the hardware-runtime routes.
+    /// </summary>
+    public static bool ValidRequest(HardwareRuntimeRequest? request, string? path = null) =>
+        request is not null && request.MountId != Guid.Empty && request.LayoutId != Guid.Empty &&
+        request.ExpectedCatalogRevision >= 0 && request.ExpectedDefinitionRevision >= 1 &&
+        request.ConnectionId != Guid.Empty && request.ExpectedRuntimeId != Guid.Empty &&
+        (path is null ||
+         (path is HardwareRuntimeProtocol.ReadPath or HardwareRuntimeProtocol.ConnectPath
+              or HardwareRuntimeProtocol.DisconnectPath ||
+          HardwareRuntimeProtocol.IsConnectionAction(path) || HardwareRuntimeProtocol.IsInventoryAction(path)) &&
+         (!HardwareRuntimeProtocol.IsConnectionAction(path) && !HardwareRuntimeProtocol.IsInventoryAction(path) ||
+          request.ConnectionId is not null));
+
+    /// <summary>
     /// Connection ids must be unique within a snapshot. Each connection is checked against the
     /// snapshot's OwnsConnections flag.
     /// </summary>

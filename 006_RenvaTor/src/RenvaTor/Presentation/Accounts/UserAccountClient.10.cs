@@ -182,7 +182,7 @@ internal sealed partial class UserAccountClient :
                     // train's current block must be a measured block. Claiming a train someone
                     // else controls is refused.
                     var blockFound = intent.BlockId is { } blockId
-                        ? previous.TrackSections.Any(value => value.SectionId == blockId)
+                        ? previous.TrackSections.Any(value => value.EdgeId == blockId)
                         : train.CurrentBlockId is { } currentBlock
                             && previous.MeasuredBlocks.Any(value => value.BlockId == currentBlock);
                     if (!blockFound || (train.ControllerUserId is { } occupant && occupant != actor))
@@ -194,7 +194,7 @@ internal sealed partial class UserAccountClient :
                     // otherwise the train's single restricted state stands in.
                     var restricted = train.RestrictedEncounters.IsDefaultOrEmpty
                         ? train.Restricted
-                        : train.RestrictedEncounters.FirstOrDefault(value => value.EncounterId == intent.EncounterId);
+                        : train.RestrictedEncounters.FirstOrDefault(value => value.EncounterId == intent.RestrictedReport?.EncounterId);
                     if (!previous.Active || restricted == null || intent.RestrictedReport == null
                         || intent.RestrictedReport.EncounterId != restricted.EncounterId
                         || intent.RestrictedReport.ExpectedRevision != restricted.Revision

@@ -188,7 +188,7 @@ internal sealed partial class UserAccountClient :
         return result;
     }
 
-    private static PhysicalFormationResult PhysicalFormationFailure(string reason)
+    internal static PhysicalFormationResult PhysicalFormationFailure(string reason)
         => new(false, null, reason);
 
     public Task<PhysicalFreightResult> ReadPhysicalFreightAsync(
@@ -372,7 +372,7 @@ internal sealed partial class UserAccountClient :
         return result;
     }
 
-    private static PhysicalFreightResult PhysicalFreightFailure(string reason)
+    internal static PhysicalFreightResult PhysicalFreightFailure(string reason)
         => new(false, null, reason);
 
     public PhysicalHostedTurnoutSnapshot? CurrentPhysicalHostedTurnouts

@@ -167,7 +167,7 @@ internal sealed partial class UserAccountClient :
             // counts as "the same".
             if (observe
                 && physicalHostedTurnoutObservation is { } active
-                && ReferenceEquals(active.Owner, owner)
+                && ReferenceEquals(active.Session, owner)
                 && active.Request == request)
             {
                 return active.Task.WaitAsync(token);

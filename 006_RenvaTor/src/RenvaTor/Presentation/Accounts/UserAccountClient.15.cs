@@ -172,8 +172,7 @@ internal sealed partial class UserAccountClient :
                         var hostler = previous.Operations.HostlerJobs.IsDefaultOrEmpty
                             ? null
                             : previous.Operations.HostlerJobs.FirstOrDefault(
-                                candidate => candidate.JobId ==
-                                             hostlerCommand.JobId);
+                                CommandHostlerJob(hostlerCommand));
                         if (hostler is null ||
                             hostler.AssignmentGeneration !=
                             hostlerCommand.HostlerAssignmentGeneration ||
@@ -212,8 +211,7 @@ internal sealed partial class UserAccountClient :
                         var yardmaster = previous.Operations.YardmasterJobs.IsDefaultOrEmpty
                             ? null
                             : previous.Operations.YardmasterJobs.FirstOrDefault(
-                                candidate => candidate.JobId ==
-                                             yardmasterCommand.JobId);
+                                CommandYardmasterJob(yardmasterCommand));
                         // The yardmaster record must still reflect the engineer's current
                         // generation and operator. Otherwise the handoff was built on a stale
                         // engineer assignment.
@@ -291,7 +289,7 @@ internal sealed partial class UserAccountClient :
                 ReferenceEquals(watched.Session, owner) &&
                 watched.Request == request)
             {
-                return watched.Complete.WaitAsync(token);
+                return watched.Task.WaitAsync(token);
             }
             var completion = new TaskCompletionSource<PhysicalOperationsResult>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
@@ -412,7 +410,7 @@ internal sealed partial class UserAccountClient :
             {
                 // The observation is cleared only if it is still this one. A newer watch may have
                 // replaced it.
-                if (physicalOperationsObservation?.Complete ==
+                if (physicalOperationsObservation?.Task ==
                     completion.Task)
                     physicalOperationsObservation = null;
             }

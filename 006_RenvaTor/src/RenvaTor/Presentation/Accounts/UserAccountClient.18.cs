@@ -196,7 +196,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     /// in this process replaced the table while that request was outstanding, the older receipt is stale:
     /// committed rows, however, are immutably idempotent and are therefore merged without policy widening.
     /// </summary>
-    private bool SensorCalibrationReceiptAcceptedLocked(Session owner, FileRequest pending, string path, SensorCalibrationSnapshot value, long tenure, bool apply)
+    private bool SensorCalibrationReceiptAcceptedLocked(Session owner, FileRequest pending, string path, SensorCalibrationSnapshot value, long tenure, bool apply = false)
     {
         // The tenure check rejects any receipt dispatched before the cache was last cleared,
         // because every clear increments the tenure. The remaining checks require the same live

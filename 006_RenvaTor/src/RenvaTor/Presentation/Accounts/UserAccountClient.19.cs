@@ -213,7 +213,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         conflict = !publish.Success && publish.ErrorMessage == "sensor_calibration_revision_conflict";
         if (publish.Calibration is not null && (publish.Success || conflict) &&
             (!SensorCalibrationValidation.Matches(publish, path, intent) ||
-             !SensorCalibrationReceiptAcceptedLocked(owner, pending, path, publish.Calibration, tenure, consume: true)))
+             !SensorCalibrationReceiptAcceptedLocked(owner, pending, path, publish.Calibration, tenure, apply: true)))
             publish = new SensorCalibrationResult(false, publish.Account, publish.Files, null, null, "account_payload_invalid");
         if (!publish.Success && !conflict)
             publish = publish with { Calibration = null, Profiles = null };

@@ -612,17 +612,17 @@ internal sealed partial class UserAccountClient :
     /// </summary>
     public Task<LocoNetInventoryResult> StartLocoNetInventoryAsync(
         string port, CancellationToken cancellationToken = default)
-        => AdmitLocoNetInventory(port, observe: true, cancellationToken);
+        => AdmitLocoNetInventory(port, start: true, cancellationToken);
 
     public Task<LocoNetInventoryResult> ObserveLocoNetInventoryAsync(
         string port, CancellationToken cancellationToken = default)
-        => AdmitLocoNetInventory(port, observe: false, cancellationToken);
+        => AdmitLocoNetInventory(port, start: false, cancellationToken);
 
     public Task<LocoNetInventoryResult> StartConnectionInventoryAsync(
         HardwareRuntimeRequest request, CancellationToken cancellationToken = default)
-        => AdmitConnectionInventory(request, observe: true, cancellationToken);
+        => AdmitConnectionInventory(request, start: true, cancellationToken);
 
     public Task<LocoNetInventoryResult> ObserveConnectionInventoryAsync(
         HardwareRuntimeRequest request, CancellationToken cancellationToken = default)
-        => AdmitConnectionInventory(request, observe: false, cancellationToken);
+        => AdmitConnectionInventory(request, start: false, cancellationToken);
 }

@@ -30,7 +30,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         OwnedWorkspaceCancellation deadline = new(owner.Stop.Token, timeout);
         DemoRailroadResult completedResult;
         Task<DemoRailroadResult>? request = null;
-        try { request = Task.Run(() => UserAccountHttpTransport.CreateDemoRailroadAsync(
+        try { request = Task.Run(() => owner.Transport.CreateDemoRailroadAsync(
                     FormData(("action", reset ? "reset" : "create"), ("organizationId", $"{organizationId}")),
                     deadline.Token));
               // WaitAsync bounds the wait even if the transport ignores the deadline token. The

@@ -535,7 +535,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
       && observed.DefinitionRevision == request.ExpectedDefinitionRevision;
   }
 
-  private static HardwareLayoutFeedbackResult HardwareLayoutFeedbackFailure(string reason)
+  internal static HardwareLayoutFeedbackResult HardwareLayoutFeedbackFailure(string reason)
   {
     return new HardwareLayoutFeedbackResult(false, null, reason);
   }

@@ -281,8 +281,8 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     if (ReferenceEquals(hardwareRuntimeObservationOwner, session) && hardwareRuntimeObservedScope is { } observed
                         && SameHardwareRuntimeScope(observed, request) && hardwareRuntimeObserved is { })
                     {
-                        TraceHardwareObservation(path, request, new HardwareRuntimeResult(true, hardwareRuntimeObserved));
-                        return Task.FromResult(new HardwareRuntimeResult(true, hardwareRuntimeObserved));
+                        TraceHardwareObservation(path, request, new HardwareRuntimeResult(true, hardwareRuntimeObserved, null));
+                        return Task.FromResult(new HardwareRuntimeResult(true, hardwareRuntimeObserved, null));
                     }
                     // While a runtime worker is still running, the observation is chained after it
                     // instead of starting in parallel. The chained run does not set Pending, so it
@@ -301,9 +301,9 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                                     activeOwner,
                                     path,
                                     request,
-                                    pending.Context,
+                                    pending.PriorSelection,
                                     pending.OrganizationId,
-                                    pending.Operation,
+                                    pending.AccountOperation,
                                     false,
                                     observationCompletion)
                                 .ConfigureAwait(false),
@@ -321,9 +321,9 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     session,
                     path,
                     request,
-                    pending.Context,
+                    pending.PriorSelection,
                     pending.OrganizationId,
-                    pending.Operation,
+                    pending.AccountOperation,
                     publishBusy,
                     completion));
                 return completion.Task.WaitAsync(cancellationToken);

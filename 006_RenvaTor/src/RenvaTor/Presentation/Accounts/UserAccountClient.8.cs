@@ -118,7 +118,7 @@ internal sealed partial class UserAccountClient :
                     false,
                     result.Account,
                     result.ErrorMessage),
-                voluntary: false);
+                busy: false);
         }
         else if (result.Account.Revision > owner.Revision &&
             result.Account.Status != UserAccountStatus.PendingRemoval &&
@@ -131,7 +131,7 @@ internal sealed partial class UserAccountClient :
                     false,
                     result.Account,
                     result.ErrorMessage),
-                voluntary: false);
+                busy: false);
         }
         // The error message is kept, but a stale account and its organizations never reach the
         // caller.
@@ -335,8 +335,8 @@ internal sealed partial class UserAccountClient :
                 selection,
                 account,
                 operation,
-                caller,
-                completion));
+                completion,
+                caller));
             // An earlier worker may still be finishing its cleanup after its result was delivered.
             // Chaining it here lets a drain wait for every outstanding worker.
             paperworkWorker = previous is { IsCompleted: false }
@@ -747,7 +747,7 @@ internal sealed partial class UserAccountClient :
             "/api/v1/organization-files/physical-cabs/read",
             request,
             cancellationToken,
-            observeOnly: true);
+            observe: true);
 
     public Task DrainPhysicalCabAssignmentsAsync()
     {

@@ -100,7 +100,7 @@ internal sealed partial class UserAccountClient :
                     startup.CatalogRevision,
                     startup.DefinitionRevision,
                     startup.RuntimeId), intent) ||
-                !startup.Trains.Any(train => train.TrainId == request.TrainId))
+                !startup.Trains.Any(ConductorFreightTrain(owner, request)))
                 return Task.FromResult(PhysicalConductorFreightFailure("physical_startup_changed"));
             var previous = physicalOperationsObservationOwner == owner
                 ? physicalOperationsObserved
@@ -115,8 +115,8 @@ internal sealed partial class UserAccountClient :
                 previous.Status != "active" ||
                 previous.Profile != "OperatingSession" ||
                 previous.Operations is not { } operations ||
-                operations.Jobs.FirstOrDefault(job => job.TrainId == request.TrainId) is not { } engineer ||
-                operations.ConductorJobs.FirstOrDefault(job => job.TrainId == request.TrainId) is not { } conductor ||
+                operations.Jobs.FirstOrDefault(ConductorFreightEngineerJob(request)) is not { } engineer ||
+                operations.ConductorJobs.FirstOrDefault(ConductorFreightConductorJob(request)) is not { } conductor ||
                 engineer.TrainId != conductor.TrainId ||
                 engineer.AssignmentGeneration != request.EngineerAssignmentGeneration ||
                 conductor.AssignmentGeneration != request.ConductorAssignmentGeneration ||
@@ -179,7 +179,7 @@ internal sealed partial class UserAccountClient :
             physicalConductorFreightWorker = owner.Pending = Task.Run(() =>
                 RunPhysicalConductorFreightAsync(
                     owner, request, previous, previousFreight, selection, actor,
-                    current.Snapshot.OrganizationId!.Value, operation, completion));
+                    current.Snapshot.AuthorizedOrganizationId!.Value, operation, completion));
             // Cancelling the token abandons only the caller's wait; the worker still runs to
             // completion and clears Pending.
             return completion.Task.WaitAsync(token);

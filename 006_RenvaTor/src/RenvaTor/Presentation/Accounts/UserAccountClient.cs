@@ -33,7 +33,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     private bool notificationPending;
     private bool notifying;
     private Task? notificationWorker, driverUsageWorker;
-    private FirstRunClickLedger firstRunLedger = FirstRunClickLedger.Fresh(FirstRunClickLedger.Role.Conductor);
+    private FirstRunClickLedger? firstRunLedger;
     // A catalogue read is one owned worker; every outcome is told back as
     // presenter data, and transport errors never cross stored-HTTP code.
     private Task? hardwareConnectionsWorker;

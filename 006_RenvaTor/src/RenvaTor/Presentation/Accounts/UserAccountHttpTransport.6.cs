@@ -168,7 +168,7 @@ internal sealed partial class UserAccountHttpTransport
             TrainTagProtocol.IsValid(row.Tag) && TrainLapProtocol.ValidObservation(row.Lap)) &&
         value.PlacementEdges.All(row => row.EdgeId != Guid.Empty && ValidSimulationName(row.Name) && double.IsFinite(row.LengthMm) &&
             row.LengthMm > 0) && (value.Occupancy is null || SimulationDiagramValidation.ValidOccupancy(value.Occupancy, value)) &&
-        TrainStartingPositionValidation.Valid(value.StartingPositions, context: "simulation") &&
+        TrainStartingPositionValidation.Valid(value.StartingPositions, source: "simulation") &&
         SimulationFirstTrainValidation.Valid(value.FirstTrain, value.Trains) &&
         ValidExcludedTrains(value.ExcludedTrains, value.Trains) && StepConfirmationValidation.Valid(value.StepConfirmations) &&
         (value.Automation is null || ValidAutomationSnapshot(value.Automation)) &&

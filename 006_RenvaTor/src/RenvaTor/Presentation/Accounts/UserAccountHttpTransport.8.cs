@@ -44,7 +44,7 @@ sealed partial class UserAccountHttpTransport
                      row.StartRetry.RemainingWindowMs is >= 0 &&
                      row.StartRetry.RemainingWindowMs <= row.StartRetry.WindowMs &&
                      row.StartRetry.Attempts >= 1 &&
-                     row.StartRetry.RemainingRetryTicks is > 0 and <=
+                     row.StartRetry.RemainingRetryTicks > 0 && row.StartRetry.RemainingRetryTicks <=
                         (row.StartRetry.WindowMs + 99) / 100 &&
                      !string.IsNullOrEmpty(row.StartRetry.LastRefusal) &&
                      row.StartRetry.LastRefusal.Length <= 120))) &&

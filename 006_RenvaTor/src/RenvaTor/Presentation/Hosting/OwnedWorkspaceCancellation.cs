@@ -17,6 +17,8 @@ internal sealed class OwnedWorkspaceCancellation : IAsyncDisposable
 
     internal CancellationToken Token { get; }
 
+    internal bool IsCancellationRequested => Token.IsCancellationRequested;
+
     internal OwnedWorkspaceCancellation(CancellationToken parentToken = default, TimeSpan? timeout = null)
     {
         // Null means no deadline. Zero, negative or over 30 seconds throws, and exactly 30 seconds
