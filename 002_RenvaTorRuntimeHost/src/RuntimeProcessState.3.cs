@@ -349,62 +349,6 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         }
     }
 
-    private async Task PrimeDesktopTrainSyncAsync(
-        Guid organizationId,
-        LayoutRuntimeDefinition definition,
-        CancellationToken cancellationToken)
-    {
-        var store = await OpenDesktopTrainSyncStoreAsync(cancellationToken).ConfigureAwait(false);
-        var previous = await store.ReadLatestCaptureAsync(
-                organizationId,
-                definition.LayoutId,
-                cancellationToken)
-            .ConfigureAwait(false);
-        LayoutStatusSnapshot? status;
-        lock (acquisitionGate)
-        {
-            status = acquisitionProjection.Status(organizationId, definition);
-        }
-        // When acquisition has no ready status for the layout, the simulated status stands in so a
-        // capture can still be built.
-        if (status?.Ready != true)
-            status = Simulation.Status(
-                organizationId,
-                definition,
-                LayoutSimulationRuleSet.Codec.ReadOrDefaultForManifests(root),
-                intentTiming: intentTiming);
-        // Falls back to a composition-only capture when the status gives none but capability
-        // measurement has run; with neither there is nothing to record.
-        var capture = DesktopTrainSyncCapture.From(status, measurementClock.GetUtcNow())
-            ?? (capabilityReport.MeasuredAt is { } measured
-                ? DesktopTrainSyncCapture.FromComposition(
-                    definition,
-                    definition.DigitalAddressPlan.AddressForEquipment as IReadOnlyDictionary<Guid, int>
-                        ?? new Dictionary<Guid, int>(),
-                    measured)
-                : null);
-        if (capture is null) return;
-
-        var prior = previous?.Trains.ToDictionary(train => train.TrainId, train => train.MeasuredAt)
-            ?? new Dictionary<Guid, DateTimeOffset>();
-        // Trains seen in the previous capture but not present now are recorded as removed, with no
-        // replacement id.
-        prior.Keys
-            .Except(capture.Trains.Where(train => train.Present).Select(train => train.TrainId))
-            .Select(trainId => (trainId, (Guid?)null)).ToList()
-            .ForEach(capture.Removed.Add);
-        // Only trains that are new or whose measurement time changed are sent; an unchanged
-        // capture with no removals records nothing.
-        var changed = capture.Trains.Where(train => !prior.TryGetValue(train.TrainId, out var seen)
-                || seen != NativeMeasuredAt(train.MeasuredAt))
-            .ToArray();
-        if (changed.Length == 0 && capture.Removed.Count == 0) return;
-        await RecordDesktopTrainSyncAsync(organizationId, definition.LayoutId, capture with
-        {
-            Trains = changed
-        }, cancellationToken).ConfigureAwait(false);
-    }
-
     private async Task RecordDesktopTrainSyncAsync(
         Guid organizationId,
         Guid layoutId,

@@ -307,12 +307,12 @@ internal static class MarklinPackets
         var payload = new byte[DataBytes];
         frame.Slice(5, DataBytes).CopyTo(payload);
         return new MarklinFrame(
-            Command: frame[0] >> 1 & 0x0f,
-            Hash: (frame[0] & 0x01) << 7 | frame[1] >> 1,
+            Priority: frame[0] >> 1 & 0x0f,
+            Command: (frame[0] & 0x01) << 7 | frame[1] >> 1,
             Response: (frame[1] & 0x01) == 1,
-            Uid: (uint)(frame[2] << 8 | frame[3]),
+            Hash: frame[2] << 8 | frame[3],
             Length: length,
-            Payload: payload);
+            Data: payload);
     }
 
     /// <summary>A frame&#8217;s UID followed by the given bytes.</summary>

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.MicroNodes;
+using NorraTia.Domain.Enums.RenvaTor;
 
 namespace RenvaTor.Runtime.Core;
 

@@ -190,7 +190,7 @@ internal sealed class PackageWorkingStore : IDisposable
                 databasePath, payload, schema, install, clock);
             // The generation is read before the database is first opened. A package that already
             // carries one keeps it. Otherwise the open below creates one.
-            System.Guid? importedGeneration =
+            long? importedGeneration =
                 WorkingStoreDatabase.ReadImportedGeneration(databasePath);
             // Opened and closed at once so the generation exists on disk before the import record
             // is written.
@@ -201,8 +201,8 @@ internal sealed class PackageWorkingStore : IDisposable
             WorkingImportPersistence.Write(
                 System.IO.Path.Combine(staging, "source.rspkg"), packageBytes);
             // The record binds the SHA-256 of the exact package bytes and the imported generation.
-            // GetValueOrDefault yields Guid.Empty when the generation was newly created rather
-            // than imported.
+            // GetValueOrDefault yields 0 when the generation was newly created rather than
+            // imported.
             WorkingImportRecord record = WorkingImportRecord.Create(
                 inspection.Package,
                 System.Convert.ToHexStringLower(SHA256.HashData(packageBytes)),

@@ -50,6 +50,54 @@ internal static partial class TrainStartingPositionReader
         return new(rows.ToImmutable(), skipped.ToImmutable(), true);
     }
 
+    /// <summary>
+    /// One row, or null and the reason it was skipped. The id is required; every other field may
+    /// be absent, but a present field of the wrong type, an unparsable import time or a rejected
+    /// head placement skips the row. Whether the block, train and facing fit the layout is left to
+    /// the resolver.
+    /// </summary>
+    private static (TrainStartingPosition? Row, string? Reason) Row(JsonElement element)
+    {
+        if (element.ValueKind is not JsonValueKind.Object) return (null, "starting_position_row_invalid");
+        if (!RequiredGuid(element, "id", out var id) || id == Guid.Empty) return (null, "starting_position_id_invalid");
+        if (!ImportedAt(element, out var importedAt)) return (null, "starting_position_imported_at_invalid");
+        if (!OptionalText(element, "source", out var source)
+            || !OptionalText(element, "sourceFileName", out var sourceFileName)
+            || !OptionalGuid(element, "blockNodeId", out var blockNodeId)
+            || !OptionalGuid(element, "blockMarkerCellId", out var blockMarkerCellId)
+            || !OptionalLong(element, "blockSourceUid", out var blockSourceUid)
+            || !OptionalText(element, "blockName", out var blockName)
+            || !OptionalGuid(element, "trainId", out var trainId)
+            || !OptionalGuid(element, "rollingStockId", out var rollingStockId)
+            || !OptionalText(element, "trainName", out var trainName)
+            || !OptionalLong(element, "sourceTrainUid", out var sourceTrainUid)
+            || !OptionalLong(element, "facingEnd", out var facingEnd)
+            || facingEnd is < int.MinValue or > int.MaxValue
+            || !OptionalText(element, "facingScreenDirection", out var facingScreenDirection)
+            || !OptionalText(element, "sourceOrientation", out var sourceOrientation)
+            || !OptionalText(element, "needsReview", out var needsReview))
+            return (null, "starting_position_field_invalid");
+        if (Rule(element) is not { } headPlacement) return (null, "starting_position_head_placement_invalid");
+        return (new TrainStartingPosition(
+            id,
+            Clip(source ?? string.Empty, 64),
+            sourceFileName is null ? null : Clip(sourceFileName, 260),
+            importedAt,
+            blockNodeId,
+            blockMarkerCellId,
+            blockSourceUid ?? 0L,
+            blockName is null ? null : Clip(blockName, 200),
+            trainId,
+            rollingStockId,
+            trainName is null ? null : Clip(trainName, 200),
+            sourceTrainUid ?? 0L,
+            (int?)facingEnd,
+            facingScreenDirection is null ? null : Clip(facingScreenDirection, 32),
+            sourceOrientation is null ? null : Clip(sourceOrientation, 32),
+            needsReview is null ? null : Clip(needsReview, 200),
+            headPlacement), null);
+    }
+
     // A missing head placement, or a missing setback within it, means the owner's value.
     // Out of range, non-finite and wrong-typed values reject the rule.
 
