@@ -147,7 +147,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // antecedent.
                 driverUsageWork = driverUsageWork.ContinueWith(
                     _ => work(token), CancellationToken.None,
-                    TaskContinuationOptions.DenyAttach,
+                    TaskContinuationOptions.DenyChildAttach,
                     TaskScheduler.Default).Unwrap();
                 return;
             }
@@ -156,7 +156,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 StartDriverUsageTimer();
                 driverUsageWork = driverUsageWork.ContinueWith(
                     _ => work(token), CancellationToken.None,
-                    TaskContinuationOptions.DenyAttach,
+                    TaskContinuationOptions.DenyChildAttach,
                     TaskScheduler.Default).Unwrap();
             }
         }

@@ -90,7 +90,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         if (!OperatingSystem.IsWindows())
             directoryIdentity = UnixFileIdentity.Read(root);
         // The writer lock file is held for the life of this state; it is released only after the
-        // signer and admission store on release, and on any constructor failure.
+        // signer on release, and on any constructor failure.
         ownership = WorkingStoreFiles.OpenPrivate(
             Path.Combine(root, "runtime.writer.lock"), FileMode.OpenOrCreate);
         try
@@ -100,7 +100,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             var admissionRoot = Path.Combine(root, "admission");
             WorkingStoreFiles.CreateDirectory(admissionRoot);
             admission = new AtomicAdmissionStore(admissionRoot);
-            // Inner failures dispose the signer and admission store here, and the outer catch then
+            // Inner failures dispose the signer here, and the outer catch then
             // releases the writer lock, so a failed open leaves nothing held.
             try
             {
@@ -112,9 +112,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                     Version,
                     authenticationClock);
                 Projection = new EngineStateProjectionOwner(
-                    maximumSubscribers: 1024,
-                    followerQueueCapacity: 128,
-                    hostGeneration: InstanceId);
+                    capacity: 1024,
+                    maximumWaiters: 128,
+                    epoch: InstanceId);
                 Workspace = new WorkspaceScopeOwner(
                     maximumLeases: 128,
                     maximumOwnershipClaims: 256,
@@ -125,9 +125,8 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             }
             catch
             {
-                // Signer may still be null if the failure came before it was assigned; admission
-                // is released even when the signer dispose throws.
-                try { Signer?.Dispose(); } finally { admission.Dispose(); }
+                // Signer may still be null if the failure came before it was assigned.
+                Signer?.Dispose();
                 throw;
             }
         }
@@ -335,15 +334,14 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         }
         finally
         {
-            // While native hardware is still retained, the signer, admission store and writer lock
+            // While native hardware is still retained, the signer and writer lock
             // stay open so a later DisposeAsync retry can finish the release.
             if (!NativeHardwareRetained)
             {
                 try { Signer.Dispose(); }
                 finally
                 {
-                    try { admission.Dispose(); }
-                    finally { ownership.Dispose(); }
+                    ownership.Dispose();
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
+using RenvaTor.Runtime.Core;
 using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Host;
@@ -56,4 +57,16 @@ internal sealed partial class RuntimeProcessState
                 ? owner
                 : null;
     }
+
+    /// <summary>
+    /// A reason as the install-milestone store keeps it: cut to the store's
+    /// <see cref="InstallMilestoneStore.MaximumReasonLength"/> characters.
+    /// </summary>
+    private static string Bound(string reason) =>
+        reason.Length <= InstallMilestoneStore.MaximumReasonLength
+            ? reason
+            : reason[..InstallMilestoneStore.MaximumReasonLength];
+
+    /// <summary>An interlocking route definition read that found nothing to project.</summary>
+    private static InterlockingRouteDefinitionResult Unavailable(string reason) => new(false, null, reason);
 }

@@ -278,13 +278,13 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable {
                         request.ExpectedDefinitionRevision,
                         [ToNativeStopGeometry(edit)],
                         operatorId, DateTimeOffset.UtcNow, default,
-                        progress: candidate => {
+                        validateCapture: candidate => {
                         // Called with each candidate capture during the save. It builds the full
                         // response the save would return, including the layout row with its new
                         // definition revision, so the response capacity check runs against that
                         // candidate.
                         var candidateGeometry = ProjectBlockStopGeometry(
-                            candidate, request, markerUploadPending: true);
+                            candidate, request, editable: true);
                         var candidateFiles = beforeFiles with {
                             CatalogRevision = candidate.CatalogRevision,
                             IsChanging = false,
@@ -302,7 +302,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable {
                             candidateResult);
                     }).ConfigureAwait(false);
                 geometry = ProjectBlockStopGeometry(capture, request,
-                    markerUploadPending: !NativeFileSetupBlocked);
+                    editable: !NativeFileSetupBlocked);
                 if (edit is not null) {
                     saved = files;
                     try {
