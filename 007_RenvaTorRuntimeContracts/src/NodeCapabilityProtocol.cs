@@ -54,6 +54,9 @@ public static class NodeCapabilityProtocol
     /// Accepts 1 to 64 lowercase ASCII letters, digits and underscores. Null, empty, uppercase,
     /// hyphens and spaces fail: "probe_faulted" passes, "Probe-Faulted" does not.
     /// </summary>
+    /// <summary>A probe's outcome: measured, failed, unavailable or pending.</summary>
+    public static bool Outcome(string? value) => value is Measured or Failed or Unavailable or Pending;
+
     public static bool IsReason(string? value)
     {
         return value is { Length: >= 1 and <= 64 } && value.All(character =>

@@ -55,7 +55,7 @@ public sealed class NativeHardwareConnectionRuntime(IUserAccountClient account) 
         // Observation is never tied to a connection or expected runtime, so those fields are
         // cleared on whatever scope was returned.
         var result = await runtime.ObserveHardwareRuntimeAsync(
-                request.Value with { ConnectionId = null, ExpectedRuntimeId = null }, cancellationToken)
+                request with { ConnectionId = null, ExpectedRuntimeId = null }, cancellationToken)
             .ConfigureAwait(true);
         // Only this error marks the cache stale; other failures keep the cached scope as it is.
         if (!result.Success && result.ErrorMessage == "hardware_runtime_changed")
@@ -85,7 +85,7 @@ public sealed class NativeHardwareConnectionRuntime(IUserAccountClient account) 
         // Connect observes first with the connect scope, then acts on that
         // exact observed runtime, then drains the transition.
         var observed = await runtime.ObserveHardwareRuntimeAsync(
-                request.Value with { ConnectionId = null, ExpectedRuntimeId = null }, cancellationToken)
+                request with { ConnectionId = null, ExpectedRuntimeId = null }, cancellationToken)
             .ConfigureAwait(true);
         if (!observed.Success)
         {
@@ -96,7 +96,7 @@ public sealed class NativeHardwareConnectionRuntime(IUserAccountClient account) 
         try
         {
             // A null runtime id is passed through when the observation carried no snapshot.
-            result = await runtime.ConnectHardwareAsync(request.Value with
+            result = await runtime.ConnectHardwareAsync(request with
             {
                 ConnectionId = connectionId,
                 ExpectedRuntimeId = observed.Runtime?.RuntimeId
@@ -133,7 +133,7 @@ public sealed class NativeHardwareConnectionRuntime(IUserAccountClient account) 
         // scope just observed, so a supersede in between refuses the stop
         // instead of ending a generation that was never observed.
         var observed = await runtime.ObserveHardwareRuntimeAsync(
-                request.Value with { ConnectionId = null, ExpectedRuntimeId = null }, cancellationToken)
+                request with { ConnectionId = null, ExpectedRuntimeId = null }, cancellationToken)
             .ConfigureAwait(true);
         // Without a runtime snapshot there is nothing to stop, so the observation result is
         // returned as is.
@@ -145,7 +145,7 @@ public sealed class NativeHardwareConnectionRuntime(IUserAccountClient account) 
         HardwareRuntimeResult result;
         try
         {
-            result = await runtime.DisconnectHardwareAsync(request.Value with
+            result = await runtime.DisconnectHardwareAsync(request with
             {
                 ConnectionId = connectionId,
                 ExpectedRuntimeId = owned.RuntimeId

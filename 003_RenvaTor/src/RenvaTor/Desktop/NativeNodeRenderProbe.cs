@@ -196,7 +196,7 @@ namespace RenvaTor.Desktop
                 }
                 try
                 {
-                    var feature = drawingContext.TryGetFeature<ISkiaSharpApiLeaseFeature>();
+                    var feature = drawingContext.TryGetFeature(typeof(ISkiaSharpApiLeaseFeature)) as ISkiaSharpApiLeaseFeature;
                     if (feature == null)
                     {
                         Finish(new NodeRenderReport(default, 0, null, "renderer_unavailable"));

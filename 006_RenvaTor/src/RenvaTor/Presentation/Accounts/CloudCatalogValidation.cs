@@ -31,6 +31,20 @@ public static class CloudCatalogValidation
         request.DeviceId != Guid.Empty &&
         request.Role >= 0;
 
+    /// <summary>
+    /// A train and a role that is not negative; a crew member or a persona (ids that are given are
+    /// never empty), a DCC address in 1..10239 when given, and a territory code of at most 64.
+    /// </summary>
+    public static bool Valid(CloudCrewAssignRequest? request) =>
+        request is not null &&
+        request.TrainId != Guid.Empty &&
+        request.Role >= 0 &&
+        request.CrewMemberId != Guid.Empty && request.NpcPersonaId != Guid.Empty &&
+        (request.CrewMemberId is not null || request.NpcPersonaId is not null) &&
+        request.DccAddress is null or (>= 1 and <= 10239) &&
+        request.OpsSessionId != Guid.Empty && request.ConnectedThrottleId != Guid.Empty &&
+        Text(request.TerritoryCode, 64);
+
     public static bool Valid(CloudCrewReleaseRequest? request) =>
         request is not null &&
         request.AssignmentId != Guid.Empty &&

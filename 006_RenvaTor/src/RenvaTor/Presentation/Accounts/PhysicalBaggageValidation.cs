@@ -49,4 +49,30 @@ public static class PhysicalBaggageValidation
                    entry.SessionId != state.OperatingSessionId ||
                    entry.Tick <= state.CompletedTick));
     }
+
+    /// <summary>
+    /// A confirmed baggage step: a valid command of the same operating session, live and saved
+    /// revisions past the expected one, and the command's conductor row under its engineer job and
+    /// train carrying baggage work that passes IsValid; against a previous snapshot the row's other
+    /// identity is unchanged.
+    /// </summary>
+    public static bool MatchesAcknowledgement(PhysicalOperationsSnapshot state, SimulationOperationsCommand? command,
+        Guid? actor, PhysicalOperationsSnapshot? previous = null)
+    {
+        if (command is null || !IsPhysicalBaggageAction(command.Action) || !PhysicalOperationsProtocol.ValidCommand(command)
+            || actor == Guid.Empty || state.OperatingSessionId != command.SessionId
+            || state.Operations is not { } operations
+            || operations.Revision <= command.ExpectedRevision || operations.SavedRevision <= command.ExpectedRevision
+            || operations.ConductorJobs.FirstOrDefault(row => row.ConductorJobId == command.ConductorJobId
+                && row.EngineerJobId == command.JobId) is not { } child
+            || child.Passenger?.Baggage is null
+            || operations.Jobs.FirstOrDefault(row => row.JobId == command.JobId) is not { } parent
+            || parent.TrainId != child.TrainId
+            || !IsValid(child, parent, state))
+            return false;
+        if (previous?.Operations?.ConductorJobs.FirstOrDefault(row => row.ConductorJobId == child.ConductorJobId)
+            is not { } old)
+            return previous?.Operations is null;
+        return old.EngineerJobId == child.EngineerJobId && old.TrainId == child.TrainId;
+    }
 }

@@ -44,6 +44,26 @@ public static class PhysicalFreightValidation
         (value.CouplingCutId is not { } selected ||
             freight.Cuts.Any(row => row.CutId == selected));
 
+    /// <summary>
+    /// A freight reply that answers the request on its path: a success carries a valid snapshot of
+    /// the request's scope, train session and no error; a failure a valid reason and no snapshot
+    /// unless it reports the current freight. Within one control session the control revision
+    /// never goes back from the previous answer.
+    /// </summary>
+    public static bool Matches(PhysicalFreightResult? result, PhysicalFreightRequest request, string path,
+        PhysicalFreightSnapshot? previous = null)
+    {
+        if (!PhysicalFreightProtocol.ValidRequest(request, path) || result is null ||
+            (result.Success ? result.ErrorMessage is not null || result.Freight is null
+                : !PhysicalStartupValidation.ValidReason(result.ErrorMessage)))
+            return false;
+        if (result.Freight is not { } value) return true;
+        return ValidSnapshot(value) && SameScope(value.Scope, request.Startup) &&
+            value.Freight.TrainId == request.TrainId &&
+            (previous is null || !SameScope(previous.Scope, value.Scope) ||
+             value.ControlRevision >= previous.ControlRevision);
+    }
+
     public static bool ValidFreight(
         SimulationFreightSnapshot? freight,
         Guid sessionId)

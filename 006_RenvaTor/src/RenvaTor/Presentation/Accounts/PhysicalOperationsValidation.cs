@@ -170,4 +170,25 @@ public static partial class PhysicalOperationsValidation
             && before.Jobs.All(old => after.Jobs.Any(row => row.JobId == old.JobId && row.TrainId == old.TrainId && row.ScheduleId == old.ScheduleId && row.Briefing == old.Briefing && row.LegCount == old.LegCount && SimulationYardmasterValidation.SameStops(old, row) && row.Events.Length >= old.Events.Length && row.Events.Take(old.Events.Length).SequenceEqual(old.Events)))
             && before.ConductorJobs.All(old => after.ConductorJobs.Any(row => row.ConductorJobId == old.ConductorJobId && row.EngineerJobId == old.EngineerJobId && row.TrainId == old.TrainId && row.Events.Length >= old.Events.Length && SimulationMixedConductorValidation.SameEvents(row.Events.Take(old.Events.Length), old.Events) && ((command?.ConductorJobId == row.ConductorJobId && SimulationGroundProtocol.IsAction(command.Action)) || SimulationGroundValidation.SameRetained(old, row))))
             && PhysicalYardmasterValidation.Retains(before, after, command) && PhysicalHostlerValidation.Retains(before, after);
+
+    /// <summary>
+    /// A physical operations snapshot: its control state, known profile and status tokens,
+    /// revisions where the saved one never passes the live one, a valid reason, and (while a
+    /// session is on) engineer jobs with distinct ids whose staffing follows the assignment rules,
+    /// and ground staffing that checks out.
+    /// </summary>
+    public static bool ValidSnapshot(PhysicalOperationsSnapshot? value) =>
+        value is not null && value.Control is not null &&
+        value.Profile is { Length: > 0 and <= 64 } && value.Status is { Length: > 0 and <= 64 } &&
+        value.OperatingSessionId != Guid.Empty &&
+        value.Revision >= 0 && value.SavedRevision >= 0 && value.SavedRevision <= value.Revision &&
+        value.CompletedTick >= 0 && Reason(value.Reason) &&
+        (value.Operations is null
+            ? value.OperatingSessionId is null || value.Profile != "OperatingSession"
+            : !value.Operations.Jobs.IsDefault && value.Operations.Jobs.Length <= UserAccountHttpTransport.AutomationMaximumDecisions &&
+              value.Operations.Jobs.All(job => job is not null && job.JobId != Guid.Empty && job.TrainId != Guid.Empty &&
+                  Assignment(job.AssignedOperatorId, job.AssignmentGeneration, job.AssignmentRequired,
+                      Terminal(job.Stage), value.Status)) &&
+              value.Operations.Jobs.Select(job => job.JobId).Distinct().Count() == value.Operations.Jobs.Length) &&
+        PhysicalGroundCoordinationValidation.Valid(value);
 }

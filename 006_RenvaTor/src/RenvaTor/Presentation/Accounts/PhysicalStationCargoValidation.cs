@@ -125,4 +125,29 @@ public static partial class PhysicalStationCargoValidation {
                 && SimulationPassengerCoachValidation.SameSecurity(oldParked, newParked, null, target.CarIds)
                 && SimulationPassengerCoachValidation.SameCoachIdentity(oldParked, newParked));
     }
+
+    /// <summary>
+    /// A confirmed station-cargo step: the command's conductor row under its engineer job and train
+    /// still carries the cargo job the command named, passes IsValid, and ends with an event of
+    /// this session by the acting operator (a null actor takes the event's own); against a previous
+    /// snapshot exactly one cargo event was appended and the earlier ones are unchanged.
+    /// </summary>
+    static bool MatchesCargo(PhysicalOperationsSnapshot state, SimulationOperationsCommand command,
+        Guid? actor, PhysicalOperationsSnapshot? previous) {
+        if (state.Operations!.ConductorJobs.FirstOrDefault(row => row.ConductorJobId == command.ConductorJobId
+                && row.EngineerJobId == command.JobId) is not { StationCargo: { Events.IsDefaultOrEmpty: false } work } job
+            || state.Operations.Jobs.FirstOrDefault(parent => parent.JobId == command.JobId) is not { } parent
+            || parent.TrainId != job.TrainId
+            || command.CargoJobId is { } cargoJobId && work.CargoJobId != cargoJobId
+            || !IsValid(job, parent, state)) return false;
+        var last = work.Events[^1];
+        if (last.SessionId != command.SessionId || actor is { } operatorId && last.OperatorId != operatorId
+            || last.SessionId == state.OperatingSessionId && last.Tick > state.CompletedTick) return false;
+        if (previous?.Operations is not { } previousOperations) return true;
+        var old = previousOperations.ConductorJobs.FirstOrDefault(row => row.ConductorJobId == job.ConductorJobId);
+        return old is not null && old.EngineerJobId == job.EngineerJobId && old.TrainId == job.TrainId
+            && (old.StationCargo?.Events ?? ImmutableArray<SimulationStationCargoEvent>.Empty) is var before
+            && !before.IsDefault && before.Length + 1 == work.Events.Length
+            && before.SequenceEqual(work.Events.Take(before.Length));
+    }
 }

@@ -273,4 +273,30 @@ public static class PhysicalTicketBookValidation
                 entry.SessionId != state.OperatingSessionId ||
                 entry.Tick <= state.CompletedTick));
     }
+
+    /// <summary>
+    /// A confirmed ticket-book step: a valid command of the same operating session, live and saved
+    /// revisions past the expected one, and the command's conductor row under its engineer job and
+    /// train carrying ticket-book work that passes IsValid; against a previous snapshot the row's other
+    /// identity is unchanged.
+    /// </summary>
+    public static bool MatchesAcknowledgement(PhysicalOperationsSnapshot state, SimulationOperationsCommand? command,
+        Guid? actor, PhysicalOperationsSnapshot? previous = null)
+    {
+        if (command is null || !IsPhysicalTicketAction(command.Action) || !PhysicalOperationsProtocol.ValidCommand(command)
+            || actor == Guid.Empty || state.OperatingSessionId != command.SessionId
+            || state.Operations is not { } operations
+            || operations.Revision <= command.ExpectedRevision || operations.SavedRevision <= command.ExpectedRevision
+            || operations.ConductorJobs.FirstOrDefault(row => row.ConductorJobId == command.ConductorJobId
+                && row.EngineerJobId == command.JobId) is not { } child
+            || child.Passenger is null
+            || operations.Jobs.FirstOrDefault(row => row.JobId == command.JobId) is not { } parent
+            || parent.TrainId != child.TrainId
+            || !IsValid(child, parent, state))
+            return false;
+        if (previous?.Operations?.ConductorJobs.FirstOrDefault(row => row.ConductorJobId == child.ConductorJobId)
+            is not { } old)
+            return previous?.Operations is null;
+        return old.EngineerJobId == child.EngineerJobId && old.TrainId == child.TrainId;
+    }
 }

@@ -179,4 +179,23 @@ public static class SimulationFreightValidation
               cut.OffsetMm == remainder.OffsetMm && cut.AlongEdge == remainder.AlongEdge
             : cut is null;
     }
+
+    /// <summary>
+    /// A freight reply that answers the command: a valid command, the same session and train,
+    /// freight that passes IsValid; a read must leave the revision where the previous answer had
+    /// it, any other action must advance it past the previous one and be saved.
+    /// </summary>
+    public static bool MatchesAcknowledgement(SimulationSessionResult result, SimulationSessionCommand command,
+        Guid? operatorId, SimulationFreightSnapshot? previous = null)
+    {
+        if (!ValidCommand(command) || operatorId == Guid.Empty || result.Session is not { } session ||
+            session.SessionId != command.SessionId || result.Freight is not { } freight ||
+            freight.SessionId != command.SessionId || freight.TrainId != command.TrainId ||
+            !IsValid(freight, session))
+            return false;
+        if (previous is null) return true;
+        return command.Action == "read-freight"
+            ? freight.Revision >= previous.Revision
+            : freight.Revision > previous.Revision && freight.SavedRevision >= freight.Revision;
+    }
 }

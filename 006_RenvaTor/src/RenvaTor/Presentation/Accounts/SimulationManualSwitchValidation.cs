@@ -85,7 +85,7 @@ public static class SimulationManualSwitchValidation
             if (report.Sequence != index + 1 || report.SessionId == Guid.Empty || report.OperatorId == Guid.Empty ||
                 report.At.Offset != TimeSpan.Zero || !Role(report.Role, report.JobId, report.AssignmentGeneration) || !Evidence(report.Evidence) ||
                 report.RequestId == Guid.Empty ||
-                !UserAccountHttpTransport.ValidDispatchIdentity(report.TurnoutId, allowPointTwo: true) ||
+                !UserAccountHttpTransport.ValidDispatchIdentity(report.TurnoutId, turnout: true) ||
                 report.Position is not ("Normal" or "Reverse") ||
                 !Reason(report.Reason) || !report.Accepted && report.Reason == null || report.Accepted && report.Reason != null ||
                 report.Accepted && !dispatch.Turnouts.Any(row => row.ControlType == "Manual" && SamePoint(row.TurnoutId, report.TurnoutId)) ||

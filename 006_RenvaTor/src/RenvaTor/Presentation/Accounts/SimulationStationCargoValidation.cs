@@ -227,4 +227,29 @@ public static class SimulationStationCargoValidation
             : after.StationCargo with { AllowedActions = ImmutableArray<string>.Empty, Reason = null };
         return Same(left, right);
     }
+
+    /// <summary>
+    /// An acknowledged station cargo command: the same operating session, live and saved revisions past
+    /// the one the command expected, valid conductor work, and the command's conductor row (under
+    /// its engineer job) still held by the operator, with station cargo work that passes IsValid.
+    /// </summary>
+    public static bool MatchesAcknowledgement(SimulationSessionSnapshot state,
+        SimulationOperationsCommand command, Guid? operatorId)
+    {
+        if (operatorId is null || operatorId == Guid.Empty
+            || state.SessionId != command.SessionId
+            || state.Profile != "OperatingSession"
+            || state.Operations is not { } operations
+            || operations.Revision <= command.ExpectedRevision
+            || operations.SavedRevision <= command.ExpectedRevision
+            || !SimulationConductorValidation.IsValid(operations, state)
+            || operations.ConductorJobs.FirstOrDefault(row =>
+                row.ConductorJobId == command.ConductorJobId && row.EngineerJobId == command.JobId)
+                is not { } child
+            || operations.Jobs.FirstOrDefault(row => row.JobId == command.JobId) is not { } parent
+            || child.AssignedOperatorId != operatorId
+            || child.StationCargo is null)
+            return false;
+        return IsValid(child, parent, state);
+    }
 }

@@ -52,4 +52,29 @@ public static partial class SimulationTicketBookValidation
                 entry.AssignmentGeneration >= 0 && entry.AssignmentGeneration <= book.AssignmentGeneration &&
                 !string.IsNullOrEmpty(entry.Kind)));
     }
+
+    /// <summary>
+    /// An acknowledged ticket book command: the same operating session, live and saved revisions past
+    /// the one the command expected, valid conductor work, and the command's conductor row (under
+    /// its engineer job) still held by the operator, with ticket book work that passes IsValid.
+    /// </summary>
+    public static bool MatchesAcknowledgement(SimulationSessionSnapshot state,
+        SimulationOperationsCommand command, Guid? operatorId)
+    {
+        if (operatorId is null || operatorId == Guid.Empty
+            || state.SessionId != command.SessionId
+            || state.Profile != "OperatingSession"
+            || state.Operations is not { } operations
+            || operations.Revision <= command.ExpectedRevision
+            || operations.SavedRevision <= command.ExpectedRevision
+            || !SimulationConductorValidation.IsValid(operations, state)
+            || operations.ConductorJobs.FirstOrDefault(row =>
+                row.ConductorJobId == command.ConductorJobId && row.EngineerJobId == command.JobId)
+                is not { } child
+            || operations.Jobs.FirstOrDefault(row => row.JobId == command.JobId) is not { } parent
+            || child.AssignedOperatorId != operatorId
+            || child.Passenger is null)
+            return false;
+        return IsValid(child, parent, state);
+    }
 }

@@ -251,8 +251,8 @@ internal sealed partial class UserAccountClient :
                         staffingCommand.Action))
                 {
                     var staffing = previous.Operations?.Dispatcher;
-                    // Assigning a dispatcher needs an assignment that is still required and an
-                    // eligible human candidate matching the subject. Every other dispatcher action
+                    // Assigning a dispatcher needs an assignment that is still required and a
+                    // candidate persona matching the command's persona. Every other dispatcher action
                     // must name the current assignment id in the job field.
                     if (previous.Status != "active" ||
                         previous.Profile != "OperatingSession" ||
@@ -260,10 +260,8 @@ internal sealed partial class UserAccountClient :
                         staffingCommand.Action == "assign-dispatcher" &&
                         (staffing.Assignment is { AssignmentRequired: false } ||
                          !staffing.Candidates.Any(candidate =>
-                             candidate.OperatorId ==
-                             staffingCommand.SubjectOperatorId &&
-                             candidate.ActorTypeCode == "human" &&
-                             candidate.Eligible)) ||
+                             candidate.PersonaId ==
+                             staffingCommand.NpcPersonaId)) ||
                         staffingCommand.Action != "assign-dispatcher" &&
                         staffing.Assignment?.AssignmentId != staffingCommand.JobId)
                         return Task.FromResult(OperationsFailure(

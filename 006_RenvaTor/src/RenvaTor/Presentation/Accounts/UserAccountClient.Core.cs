@@ -71,6 +71,7 @@ internal sealed partial class UserAccountClient
             var owner = new Session(instanceId, new UserAccountHttpTransport(http, tokens),
                 new UserAccountHttpTransport(streamHttp, tokens));
             session = owner;
+            opsRealtime = new UserAccountOpsRealtimeTransport(http, streamHttp, tokens);
             capturedRuntimeInstanceId = instanceId;
             current = new UserAccountObservation(instanceId, cloudOrigin,
                 new UserAccountSnapshot(UserAccountStatus.SignedOut), true, false);
@@ -108,6 +109,7 @@ internal sealed partial class UserAccountClient
             IsBusy = false,
         };
         nativeSelection = null;
+        opsRealtime = null;
         QueueNotificationLocked();
         owner.Drained = DrainSessionAsync(owner);
     }

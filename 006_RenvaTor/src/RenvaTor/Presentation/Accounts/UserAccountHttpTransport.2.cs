@@ -404,7 +404,7 @@ internal sealed partial class UserAccountHttpTransport
     internal static bool InterlockingRouteDefinitionsShape(JsonElement root)
     {
         const int MaximumRoutes = InterlockingRouteDefinitionProtocol.MaximumRoutes;
-        const int MaximumRows = InterlockingRouteDefinitionProtocol.MaximumArrayEntries;
+        const int MaximumRows = InterlockingRouteDefinitionProtocol.MaximumRowsPerRoute;
         if (!CompleteKnownObject(root, ["success", "definitions", "reason"],
                                  nameof(InterlockingRouteDefinitionsShape)))
             return false;

@@ -184,8 +184,7 @@ internal sealed partial class UserAccountHttpTransport
                 NodeCapabilityProtocol.IsReason(row.Reason) && row.Value is >= 0 and <= 1_000_000 &&
                 row.Unit is null or { Length: >= 1 and <= 32 }) &&
             read.Workloads.Select(row => row.Workload).SequenceEqual(NodeCapabilityProtocol.Workloads) &&
-            read.Workloads.All(row => NodeCapabilityProtocol.Placement(row.Placed) &&
-                (row.Reason is null || NodeCapabilityProtocol.IsReason(row.Reason))) &&
+            read.Workloads.All(row => (row.Reason is null || NodeCapabilityProtocol.IsReason(row.Reason))) &&
             (read.AssignmentReason is null || NodeCapabilityProtocol.IsReason(read.AssignmentReason)) &&
             read.Report.State is "waiting" or "recorded" or "refused" &&
             (read.Report.Reason is null || NodeCapabilityProtocol.IsReason(read.Report.Reason));
@@ -271,7 +270,7 @@ internal sealed partial class UserAccountHttpTransport
                 !OperationsStringArray(
                     row,
                     "allowedActions",
-                    AccountProtocol.RuntimeSerializer.MaximumAllowedActionsPerJob,
+                    MaximumAllowedActionsPerJob,
                     doNotTrim: true) ||
                 !row.TryGetProperty("events", out var events) ||
                 events.ValueKind != JsonValueKind.Array || events.GetArrayLength() > 512 ||
@@ -347,7 +346,7 @@ internal sealed partial class UserAccountHttpTransport
         // free of any whitespace. For example, "stop" is accepted while "stop " and "hold train"
         // are refused.
         return !doNotTrim || row.GetProperty(name).EnumerateArray().All(
-            value => value.GetString() is { Length: > 0 and <= AccountProtocol.MaximumActionLength } action &&
+            value => value.GetString() is { Length: > 0 and <= MaximumActionLength } action &&
                      action.Trim() == action && !action.Any(char.IsWhiteSpace));
     }
 

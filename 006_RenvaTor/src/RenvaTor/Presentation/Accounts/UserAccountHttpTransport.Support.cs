@@ -17,6 +17,9 @@ internal sealed partial class UserAccountHttpTransport
     internal const int AutomationMaximumDecisions = 256;
     internal const int AutomationMaximumTreeExcerpt = 512;
     internal const int PhysicalOperationsMaximumJsonDepth = 16;
+    // Bounds on the allowed-action list of one job row and on one action name.
+    internal const int MaximumAllowedActionsPerJob = 32;
+    internal const int MaximumActionLength = 64;
 
     /// <summary>
     /// 1 to 120 characters of lowercase ASCII letters, digits or underscores: "auth_required"
@@ -123,4 +126,18 @@ internal sealed partial class UserAccountHttpTransport
 
     internal static HardwareLearnRosterResult HardwareLearnRosterFailure(string reason) =>
         new(false, ImmutableArray<HardwareLearnRosterItem>.Empty, reason);
+
+    /// <summary>
+    /// Dispatcher (or ground-coordinator) staffing: at most 64 candidate personas with distinct,
+    /// non-empty ids and names of 1 to 240 characters, an assignment (when held) naming a persona
+    /// and a generation that is not negative, and a bounded reason token.
+    /// </summary>
+    internal static bool ValidDispatcherStaffing(SimulationDispatcherStaffing? staffing) =>
+        staffing is not null && !staffing.Candidates.IsDefault && staffing.Candidates.Length <= 64 &&
+        staffing.Candidates.All(candidate => candidate is not null && candidate.PersonaId != Guid.Empty &&
+            candidate.Name is { Length: > 0 and <= 240 } && candidate.TemplateId != Guid.Empty) &&
+        staffing.Candidates.Select(candidate => candidate.PersonaId).Distinct().Count() == staffing.Candidates.Length &&
+        (staffing.Assignment is null ||
+         staffing.Assignment.PersonaId != Guid.Empty && staffing.Assignment.Generation >= 0) &&
+        (staffing.Reason is null || IsBoundedReasonToken(staffing.Reason));
 }

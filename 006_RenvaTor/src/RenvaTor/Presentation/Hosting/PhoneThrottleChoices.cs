@@ -24,6 +24,58 @@ public static class PhoneThrottleChoices
 
     private const long MaximumFileBytes = 64L * 1024;
 
+    /// <summary>
+    /// The remembered choice, or <see cref="PhoneThrottleChoice.Default"/> when nothing is remembered.
+    /// Reading never throws on the file: one that is missing, unreadable, larger than 64 KiB or not in the
+    /// form <see cref="Write"/> gives reads as the default, so a choice mangled by hand does not stop the
+    /// desktop starting.
+    /// </summary>
+    public static PhoneThrottleChoice Read(string applicationRoot)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(applicationRoot);
+
+        var path = Path.Combine(applicationRoot, FileName);
+        try
+        {
+            var file = new FileInfo(path);
+            if (!file.Exists || file.Length > MaximumFileBytes)
+            {
+                return PhoneThrottleChoice.Default;
+            }
+
+            using var document = JsonDocument.Parse(File.ReadAllText(path));
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object
+                || !root.TryGetProperty("enabled", out var enabled)
+                || enabled.ValueKind is not (JsonValueKind.True or JsonValueKind.False)
+                || !root.TryGetProperty("port", out var port)
+                || port.ValueKind != JsonValueKind.Number
+                || !port.TryGetInt32(out var number)
+                || number is < 1 or > 65535)
+            {
+                return PhoneThrottleChoice.Default;
+            }
+
+            // A missing or null host is no remembered host; any other kind than a string is a mangled file.
+            string? host = null;
+            if (root.TryGetProperty("host", out var named) && named.ValueKind != JsonValueKind.Null)
+            {
+                if (named.ValueKind != JsonValueKind.String)
+                {
+                    return PhoneThrottleChoice.Default;
+                }
+
+                host = named.GetString();
+            }
+
+            return new PhoneThrottleChoice(enabled.GetBoolean(), string.IsNullOrWhiteSpace(host) ? null : host, number);
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return PhoneThrottleChoice.Default;
+        }
+    }
+
     public static void Write(string applicationRoot, PhoneThrottleChoice choice)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(applicationRoot);

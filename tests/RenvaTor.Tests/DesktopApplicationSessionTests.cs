@@ -1,0 +1,108 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using RenvaTor.Desktop;
+using RenvaTor.Presentation.Hosting;
+using RenvaTor.Runtime.Host;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(RenvaTor.Tests.DesktopHeadlessApplication))]
+
+namespace RenvaTor.Tests;
+
+/// <summary>
+/// The Avalonia application of the headless tests: DesktopApplication built as Program.Main builds it, on
+/// Avalonia's headless platform with headless drawing instead of the platform detection. The classic desktop
+/// lifetime that StartWithClassicDesktopLifetime would give it is set before the framework initialisation
+/// completes, so the application starts its session exactly as the program does: on a temporary home whose
+/// backend root the real backend owns (the built RenvaTorDesktop run again with --runtime-host first).
+/// </summary>
+public static class DesktopHeadlessApplication
+{
+    /// <summary>The temporary home of the session; the backend root lies inside it, as in an installed start.</summary>
+    public static string Home { get; } =
+        Path.Combine(Path.GetTempPath(), "renvator-headless-" + Guid.NewGuid().ToString("N"));
+
+    public static string DataRoot => Path.Combine(Home, "backend");
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure(() => new DesktopApplication(BackendLaunch()))
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true })
+            .WithInterFont()
+            .AfterSetup(builder => builder.Instance!.ApplicationLifetime =
+                new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown });
+
+    /// <summary>
+    /// The launch of the real backend: the RenvaTorDesktop assembly the tests project copies beside itself,
+    /// run by the dotnet host with the runtime-host role first, as the head relaunches its own executable.
+    /// </summary>
+    private static RuntimeProcessLaunch BackendLaunch()
+    {
+        RuntimeHostEntry.CreateOwnerOnlyDirectory(DataRoot);
+        var program = Path.Combine(AppContext.BaseDirectory, "RenvaTorDesktop.dll");
+        return new RuntimeProcessLaunch(
+            DotnetHost(),
+            [program, "--runtime-host"],
+            DataRoot,
+            startupTimeout: TimeSpan.FromMinutes(2));
+    }
+
+    /// <summary>The dotnet host that runs the tests (dotnet test names it in DOTNET_HOST_PATH).</summary>
+    private static string DotnetHost()
+    {
+        var named = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+        if (!string.IsNullOrEmpty(named) && File.Exists(named))
+            return named;
+        var current = Environment.ProcessPath;
+        if (current is not null && Path.GetFileNameWithoutExtension(current) == "dotnet")
+            return current;
+        var found = (Environment.GetEnvironmentVariable("PATH") ?? "")
+            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+            .Select(folder => Path.Combine(folder, OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet"))
+            .FirstOrDefault(File.Exists);
+        return found ?? throw new InvalidOperationException("The dotnet host is not to be found.");
+    }
+}
+
+// The head's application session on the headless platform, with the real backend behind it.
+public sealed class DesktopApplicationSessionTests
+{
+    [AvaloniaFact]
+    public async Task TheSessionConnectsToItsBackendAndTheRootWindowShowsTheFirstScreen()
+    {
+        var application = Assert.IsType<DesktopApplication>(Application.Current);
+        var session = application.Session;
+        Assert.NotNull(session);
+        try
+        {
+            // The application started the session; a second start shares the first one.
+            await session.StartAsync();
+            Assert.True(session.StartupFailure is null,
+                $"the session did not start: {session.StartupFailure} {session.LastFailure}");
+            Assert.Equal(RuntimeConnectionPhase.Connected, session.Connection.Current.Phase);
+
+            var window = session.Window;
+            Assert.True(window.IsVisible);
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+
+            // The first screen is the main menu the root's navigation starts on, shown in the root window.
+            var root = window.OwnedRoot;
+            Assert.NotNull(root);
+            var first = root.Navigation.Current;
+            Assert.Same(root.Menu, first.DataContext);
+            Assert.Contains(first, window.GetVisualDescendants());
+            Assert.True(first.IsEffectivelyVisible);
+        }
+        finally
+        {
+            // The backend process is stopped with the connection; the headless session outlives the test.
+            await session.Connection.DisposeAsync();
+            try { Directory.Delete(DesktopHeadlessApplication.Home, recursive: true); } catch (IOException) { }
+        }
+    }
+}
