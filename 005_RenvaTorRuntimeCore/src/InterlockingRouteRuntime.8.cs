@@ -10,7 +10,7 @@ namespace RenvaTor.Runtime.Core
     /// A restriction counts only while its route's claim is non-idle and carries the same tenure
     /// id; a restriction left from an earlier tenure of the same route is not claimed.
     /// </summary>
-    bool IsRestrictionClaimed(RouteOperatingRuleRestrictionRecord row) { return claims.TryGetValue(row.RouteId, out var claim) && claim.Phase != RouteClaimPhase.Idle && claim.TenureId == row.TenureId; }
+    bool IsRestrictionClaimed(RouteOperatingRuleRestrictionRecord row) { return claims.TryGetValue(row.RouteId, out var claim) && claim.Phase != SignalRoutePhase.Idle && claim.TenureId == row.TenureId; }
     /// <summary>
     /// Throws if the claimed route has no entry in definitions, since the indexer is used rather
     /// than TryGetValue.

@@ -258,7 +258,7 @@ internal sealed partial class InterlockingRouteRuntime
                 nextVersion > current.maximumVersion ||
                 nextClaims.Count != current.definitions.Count ||
                 current.definitions.Keys.Any(id => !nextClaims.TryGetValue(id, out var claim) ||
-                    claim.Phase != RoutePhase.Idle ||
+                    claim.Phase != SignalRoutePhase.Idle ||
                     claim.TrainId.Length != 0 ||
                     claim.AllowedOccupiedBlock is not null ||
                     claim.DeferredRelease is not null) ||
