@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -16,10 +17,11 @@ namespace RenvaTor.Tests;
 
 /// <summary>
 /// The Avalonia application of the headless tests: DesktopApplication built as Program.Main builds it, on
-/// Avalonia's headless platform with headless drawing instead of the platform detection. The classic desktop
-/// lifetime that StartWithClassicDesktopLifetime would give it is set before the framework initialisation
-/// completes, so the application starts its session exactly as the program does: on a temporary home whose
-/// backend root the real backend owns (the built RenvaTorDesktop run again with --runtime-host first).
+/// Avalonia's headless platform with headless drawing instead of the platform detection. The headless session
+/// sets the application up itself and offers no way to hand it a lifetime, so the classic desktop lifetime
+/// that StartWithClassicDesktopLifetime gives the program is put into the builder where SetupWithLifetime puts
+/// it. The application then starts its session exactly as the program does: on a temporary home whose backend
+/// root the real backend owns (the built RenvaTorDesktop executable run again with --runtime-host first).
 /// </summary>
 public static class DesktopHeadlessApplication
 {
@@ -29,42 +31,27 @@ public static class DesktopHeadlessApplication
 
     public static string DataRoot => Path.Combine(Home, "backend");
 
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure(() => new DesktopApplication(BackendLaunch()))
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var builder = AppBuilder.Configure(() => new DesktopApplication(BackendLaunch()))
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true })
-            .WithInterFont()
-            .AfterSetup(builder => builder.Instance!.ApplicationLifetime =
-                new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown });
+            .WithInterFont();
+        // Avalonia 11.3's AppBuilder keeps the lifetime of SetupWithLifetime in this field until Setup.
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown });
+        return builder;
+    }
 
     /// <summary>
-    /// The launch of the real backend: the RenvaTorDesktop assembly the tests project copies beside itself,
-    /// run by the dotnet host with the runtime-host role first, as the head relaunches its own executable.
+    /// The launch of the real backend: the RenvaTorDesktop executable the tests project copies beside itself,
+    /// with the runtime-host role first, as the head relaunches its own executable.
     /// </summary>
     private static RuntimeProcessLaunch BackendLaunch()
     {
         RuntimeHostEntry.CreateOwnerOnlyDirectory(DataRoot);
-        var program = Path.Combine(AppContext.BaseDirectory, "RenvaTorDesktop.dll");
-        return new RuntimeProcessLaunch(
-            DotnetHost(),
-            [program, "--runtime-host"],
-            DataRoot,
-            startupTimeout: TimeSpan.FromMinutes(2));
-    }
-
-    /// <summary>The dotnet host that runs the tests (dotnet test names it in DOTNET_HOST_PATH).</summary>
-    private static string DotnetHost()
-    {
-        var named = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
-        if (!string.IsNullOrEmpty(named) && File.Exists(named))
-            return named;
-        var current = Environment.ProcessPath;
-        if (current is not null && Path.GetFileNameWithoutExtension(current) == "dotnet")
-            return current;
-        var found = (Environment.GetEnvironmentVariable("PATH") ?? "")
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(folder => Path.Combine(folder, OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet"))
-            .FirstOrDefault(File.Exists);
-        return found ?? throw new InvalidOperationException("The dotnet host is not to be found.");
+        var program = Path.Combine(
+            AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
+        return new RuntimeProcessLaunch(program, ["--runtime-host"], DataRoot, startupTimeout: TimeSpan.FromMinutes(2));
     }
 }
 

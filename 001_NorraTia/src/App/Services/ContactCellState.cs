@@ -21,9 +21,9 @@ public static class ContactCellState
 {
     public static bool IsContact(in EditorCell cell)
     {
-        // Both plain and mirrored sensor roles count as contacts.
+        // Both feedback and computed contacts count as contacts.
         var role = DetectionBandRoles.RoleOf(cell.Band, cell.Code, cell.IsBlockSegment);
-        return role is DetectionCellRole.Sensor or DetectionCellRole.MirroredSensor;
+        return role is DetectionCellRole.FeedbackContact or DetectionCellRole.ComputedContact;
     }
 
     public static Guid ElementId(in EditorCell cell)

@@ -78,13 +78,13 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                         && c.Row >= planRow && c.Row < planRow + planHeight)
                     .Select(c => c with { IsBlockSegment = true })
                     .ToList());
-                if (p.ReplacedCellId is { } replacedBlockId) replacedIds.Add(replacedBlockId);
+                if (p.ReplacesCellId is { } replacedBlockId) replacedIds.Add(replacedBlockId);
             }
             else
             {
                 newCells.Add(cell);
                 creates.Add(CreateRequestFor(cell));
-                if (p.ReplacedCellId is { } replacedId) replacedIds.Add(replacedId);
+                if (p.ReplacesCellId is { } replacedId) replacedIds.Add(replacedId);
             }
         }
 

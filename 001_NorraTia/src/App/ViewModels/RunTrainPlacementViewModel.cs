@@ -349,7 +349,7 @@ public sealed class RunTrainPlacementViewModel : ViewModelBase, IDisposable
             // Cells with no train are reset to an empty state so a train that moved away no longer
             // shows here.
             scene.SetCell(cell, assignments.TryGetValue(blockId, out var name)
-                ? new(Occupancy: BlockOccupancy.Occupied, Vehicle: name) : new());
+                ? new(Occupancy: BlockOccupancy.Occupied, OccupantLabel: name) : new());
         }
     }
 

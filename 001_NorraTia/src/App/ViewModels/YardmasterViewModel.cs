@@ -749,10 +749,10 @@ public sealed partial class YardmasterViewModel
                 null,
                 occupancy,
                 train,
-                BlockEndAStatus: exits.Item1,
-                BlockEndBStatus: exits.Item2,
-                SignalEndAMarks: locks.Item1,
-                SignalEndBMarks: locks.Item2));
+                BlockEnd: exits.Item1,
+                ExitEnd: exits.Item2,
+                StartLock: locks.Item1,
+                EndLock: locks.Item2));
         }
 
         // Raw observation count, not LiveSourceChip.Label: the count must not be part of the

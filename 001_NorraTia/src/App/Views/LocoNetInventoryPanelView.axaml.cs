@@ -13,7 +13,7 @@ public partial class LocoNetInventoryPanelView : UserControl
     public LocoNetInventoryPanelView()
     {
         // Loads the compiled AXAML tree; named controls and compiled bindings to
-        // LocoNetInventoryViewModel exist only after this call.
+        // LocoNetInventoryPanelViewModel exist only after this call.
         InitializeComponent();
     }
 }

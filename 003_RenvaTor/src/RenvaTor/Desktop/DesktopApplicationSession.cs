@@ -323,7 +323,7 @@ public sealed class DesktopApplicationSession
             var layoutRoster = new NativeLayoutRosterCatalog(Connection.Account);
             var backshop = new NativeBackshopFieldReadClient(Connection.Account);
             var sessionProfile = new NativeSessionProfileChoice();
-            sessionContext = new NativeSessionContextCoordinator(Connection.Simulation, sessionProfile: sessionProfile);
+            sessionContext = new NativeSessionContextCoordinator(Connection.Simulation, profileChoice: sessionProfile);
             // Only a backend that serves the native dispatch plane gets a publisher.
             if (Connection.Account is INativeDispatchPlaneClient plane)
             {
@@ -345,7 +345,7 @@ public sealed class DesktopApplicationSession
                 Connection.Account,
                 driveScreenStarter,
                 new NativeHardwareConnectionRuntime(Connection.Account),
-                ownership: nativeScope);
+                style: nativeScope);
             // The lambdas capture this local, which never changes, rather than the field.
             var runner = driveRunner;
             var driveControl = new NativeDriveControl(Connection.Simulation, Connection.Account);
@@ -376,10 +376,10 @@ public sealed class DesktopApplicationSession
                                 liveCatalog,
                                 new NativeLayoutEditorCatalog(Connection.Account),
                                 nativeScope!,
-                                placement: new NativeTrainPlacementControl(
+                                trainPlacement: new NativeTrainPlacementControl(
                                     Connection.Account, nativeScope!, movementNavigator),
-                                startDispatch: driveScreenStarter,
-                                displayPreferences: display),
+                                driveStarter: driveScreenStarter,
+                                display: display),
                             nativeScope!,
                             destination => root?.OpenFromDriveAsync(destination) ?? Task.CompletedTask,
                             liveCatalog));
@@ -393,7 +393,7 @@ public sealed class DesktopApplicationSession
                         () => root?.OpenPhysicalSession(),
                         new NativeTrainPlacementControl(Connection.Account, nativeScope!, movementNavigator),
                         tryIt: tryIt,
-                        displayPreferences: display))),
+                        display: display))),
                 new(
                     new MainMenuActionRequest(MainMenuAction.OpenResumeSession),
                     "native-resume-session",
@@ -418,20 +418,20 @@ public sealed class DesktopApplicationSession
                         hardwareLearnStore,
                         rosterCatalog,
                         openDiscoveredHardware: () => root?.OpenDiscoveredHardware(),
-                        openHardwareSetup: () => root?.OpenHardwareConnections(),
-                        runtime: new NativeHardwareConnectionRuntime(Connection.Account),
-                        microNodeStatuses: new NativeMicroNodeStatusService(Connection.Account)))),
+                        openConnectionControls: () => root?.OpenHardwareConnections(),
+                        connectionRuntime: new NativeHardwareConnectionRuntime(Connection.Account),
+                        microNodes: new NativeMicroNodeStatusService(Connection.Account)))),
                 new(
                     new MainMenuActionRequest(MainMenuAction.OpenLayoutLibrary),
                     "native-layout-library",
                     _ => Task.FromResult<IDesktopSurfaceLease>(new LayoutLibrarySurface(
                         layoutCatalog,
                         nativeScope!,
-                        onLayoutOpened: () => root?.Navigation.NavigateAsync(
+                        openLayoutEditor: () => root?.Navigation.NavigateAsync(
                             new MainMenuActionRequest(MainMenuAction.OpenLayoutEditor)),
                         openHardwareSetup: () => root?.Navigation.NavigateAsync(
                             new MainMenuActionRequest(MainMenuAction.OpenHardwareSetup)),
-                        openManageAccount: () =>
+                        openLayoutSetup: () =>
                             root?.OpenAccount(AccountPage.ManageLayouts)))),
                 new(
                     new MainMenuActionRequest(MainMenuAction.OpenLayoutEditor),
@@ -446,15 +446,15 @@ public sealed class DesktopApplicationSession
                             nativeScope!,
                             sessionContext),
                         nativeScope!,
-                        EditorMode.Classic,
+                        EditorMode.LayoutEditor,
                         new NativeLayoutSessionLock(
                             Connection.Account,
                             new NativeOpsSessionCatalog(Connection.Account),
                             sessionContext),
-                        editNoticeProvider: () => root?.EditNotice,
-                        runFirstAsync: () =>
+                        editNotice: () => root?.EditNotice,
+                        run: () =>
                             root?.RunFromEditAsync() ?? Task.CompletedTask,
-                        displayPreferences: display))),
+                        display: display))),
                 new(
                     new MainMenuActionRequest(MainMenuAction.OpenPanelEditor),
                     "native-panel-editor",
@@ -468,12 +468,12 @@ public sealed class DesktopApplicationSession
                             nativeScope!,
                             sessionContext),
                         nativeScope!,
-                        EditorMode.Panel,
+                        EditorMode.PanelEditor,
                         new NativeLayoutSessionLock(
                             Connection.Account,
                             new NativeOpsSessionCatalog(Connection.Account),
                             sessionContext),
-                        displayPreferences: display))),
+                        display: display))),
                 new(
                     new MainMenuActionRequest(MainMenuAction.OpenCtcDispatcher),
                     "native-ctc-dispatcher",
@@ -488,8 +488,8 @@ public sealed class DesktopApplicationSession
                             Connection.Account,
                             trackPower,
                             false),
-                        openDriveStep: OpenDriveNextStep,
-                        displayPreferences: display))),
+                        openDriveNextStep: OpenDriveNextStep,
+                        display: display))),
                 new(
                     new MainMenuActionRequest(MainMenuAction.OpenNodeCapability),
                     "native-node-capability",
@@ -559,15 +559,15 @@ public sealed class DesktopApplicationSession
                         nativeScope!,
                         sessionContext,
                         opsReadiness,
-                        realtimePlaneFactory: NativeOpsRealtimePlane.IsConfigured(Connection.Account)
+                        realtimeFactory: NativeOpsRealtimePlane.IsConfigured(Connection.Account)
                             ? () => NativeOpsRealtimePlane.CreateJoinPlane(Connection.Account)
                             : null,
                         editorCatalog: new NativeLayoutEditorCatalog(Connection.Account),
-                        panelCatalog: new NativeCtcPanelCatalog(Connection.Simulation, Connection.Account),
+                        localState: new NativeCtcPanelCatalog(Connection.Simulation, Connection.Account),
                         sessionProfile: sessionProfile,
-                        placement: new NativeTrainPlacementControl(
+                        trainPlacement: new NativeTrainPlacementControl(
                             Connection.Account, nativeScope!, movementNavigator),
-                        displayPreferences: display))),
+                        display: display))),
             };
             // Every role the backend serves gets its own panel route.
             registrations.AddRange(RolePanels(roleCatalogs, nativeScope));
@@ -590,15 +590,15 @@ public sealed class DesktopApplicationSession
                 engines,
                 new PlatformInfo(),
                 themeProvider: theme,
-                crtProvider: crt,
-                openAbout: ShowAbout,
+                crtSettingsProvider: crt,
+                showAbout: ShowAbout,
                 account: Connection.Account,
-                signOutAsync: SignOutAccountAsync,
-                createAccount: CreateAccountSurface,
-                createHardwareChecklist: () => new HardwareChecklistViewModel(preflight),
+                signOutAccount: SignOutAccountAsync,
+                accountSurface: CreateAccountSurface,
+                systemCheck: () => new HardwareChecklistViewModel(preflight),
                 tryIt: tryIt,
                 driveRunner: driveRunner,
-                layout: nativeScope);
+                style: nativeScope);
             // This is assigned only once root exists. NavigateForTrainMovement still returns false
             // while root is null.
             movementNavigator.Navigate = NavigateForTrainMovement;

@@ -3,7 +3,6 @@ using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor;
 using NorraTia.RenvaTor.Abstractions.Presentation;
 using NorraTia.RenvaTor.Rendering;
-using NorraTia.TrackEditor.Model;
 
 namespace NorraTia.App.TrackEditor.Model;
 
@@ -89,11 +88,11 @@ public static class BlockRenderProjection
             OccupiedColorHex = isBlock ? ReadDisplayColor(c, "OccupiedColor") : null,
             ReservedColorHex = isBlock ? ReadDisplayColor(c, "ReservedColor") : null,
             UnoccupiedColorHex = isBlock ? ReadDisplayColor(c, "UnoccupiedColor") : null,
-            IsVirtualSignal = cell.Band == SwitchboardBand.CrossingSignal
+            IsVirtualSignal = cell.Band == SwitchboardBand.Signal
                 && VirtualSignalCellConfig.IsVirtual(c),
             SignalFacingAngleDeg =
                 cell.SignalFacingAngleDeg
-                ?? (cell.Band == SwitchboardBand.CrossingSignal
+                ?? (cell.Band == SwitchboardBand.Signal
                     && VirtualSignalCellConfig.IsVirtual(c)
                     ? VirtualSignalCellConfig.CompassFacingAngleDeg(c)
                     : null)
