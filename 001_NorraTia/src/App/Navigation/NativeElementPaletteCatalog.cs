@@ -33,7 +33,7 @@ public sealed class NativeElementPaletteCatalog : IElementPaletteCatalog
             ? snapshot.ElementTypes.Select(row => new ElementTypeView(
                 row.Id, row.Code, (SwitchboardBand)row.Band,
                 string.IsNullOrWhiteSpace(row.DisplayName) ? row.Code : row.DisplayName,
-                row.IsTrackElement, row.DefaultZIndex, row.ConfigSchema)).ToList()
+                row.IsTrackElement, (short)row.DefaultZIndex, row.ConfigSchema)).ToList()
             : Array.Empty<ElementTypeView>();
     }
 }
