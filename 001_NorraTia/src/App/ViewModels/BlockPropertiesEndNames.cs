@@ -83,7 +83,7 @@ public sealed record BlockPropertiesEndNames(BlockPropertiesEndName End1, BlockP
             cell.SpanHeight,
             cell.GraphNodeId,
             cell.GraphEdgeId,
-            IsBlock: cell.Code.StartsWith("block", StringComparison.OrdinalIgnoreCase))
+            IsBlockMarker: cell.Code.StartsWith("block", StringComparison.OrdinalIgnoreCase))
         {
             IsEndBumper = string.Equals(cell.Code, "stub", StringComparison.OrdinalIgnoreCase),
             ConfigJson = cell.ConfigJson,

@@ -50,7 +50,7 @@ public sealed partial class BlockPropertiesViewModel
                 Add(section, "Parent contact", path + ".parentIndicatorId", BlockPropertiesFieldKind.Choice,
                     "Existing contact reference. An unresolved imported identifier remains unchanged unless a contact is chosen.",
                     [new BlockPropertiesOption(Guid.Empty.ToString(), "No parent contact recorded"),
-                    ..CellChoices(cells.Where(cell => cell.Band == SwitchboardBand.SensorContactConnections &&
+                    ..CellChoices(cells.Where(cell => cell.Band == SwitchboardBand.Detection &&
                         !string.Equals(cell.Code, "block-marker", StringComparison.OrdinalIgnoreCase)).ToArray())]);
                 Add(section, "Alignment", path + ".alignment", BlockPropertiesFieldKind.Text, "", null, null, null, null, true);
                 Add(section, "Scheduled stops only", path + ".scheduledStopOnly", BlockPropertiesFieldKind.Boolean, "",
@@ -97,7 +97,7 @@ public sealed partial class BlockPropertiesViewModel
                 var path = $"blockSignals.{i.ToString(CultureInfo.InvariantCulture)}";
                 var signalSection = Section($"Referenced signal {i + 1}", "Existing directional signal assignment.");
                 Add(signalSection, "Signal", path + ".signalElementId", BlockPropertiesFieldKind.Choice, "",
-                    CellChoices([.. cells.Where(cell => cell.Band == SwitchboardBand.BlockPlacedSignals)]));
+                    CellChoices([.. cells.Where(cell => cell.Band == SwitchboardBand.Signal)]));
                 Add(signalSection, "Signal type", path + ".signalType", BlockPropertiesFieldKind.Text, "",
                     null, null, null, null, true);
                 Add(signalSection, "Imported direction code", path + ".direction", BlockPropertiesFieldKind.Text, "",
@@ -118,7 +118,7 @@ public sealed partial class BlockPropertiesViewModel
             Add(signalSection, "DCC address", path + ".dccAddress", BlockPropertiesFieldKind.Integer, "", null, 0);
             Add(signalSection, "Second DCC address", path + ".dccAddress2", BlockPropertiesFieldKind.Integer, "", null, 0);
             Add(signalSection, "Signal", path + ".signalElementId", BlockPropertiesFieldKind.Choice, "",
-                CellChoices([.. cells.Where(cell => cell.Band == SwitchboardBand.BlockPlacedSignals)]));
+                CellChoices([.. cells.Where(cell => cell.Band == SwitchboardBand.Signal)]));
             Add(signalSection, "Import identity", path + ".signalUid", BlockPropertiesFieldKind.Text, "",
                 null, null, null, null, true);
             Add(signalSection, "Imported rotation", path + ".rotationRaw", BlockPropertiesFieldKind.Text, "",

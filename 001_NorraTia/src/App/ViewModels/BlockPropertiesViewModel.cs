@@ -308,6 +308,23 @@ public sealed partial class BlockPropertiesViewModel : ObservableObject
         return field;
     }
 
+    /// <summary>
+    /// Adds one editable field showing the value stored at <paramref name="path"/> and binds it
+    /// to that path, in the block's configuration or, with <paramref name="linkedId"/>, in that
+    /// linked contact's.
+    /// </summary>
+    private BlockPropertiesField Add(BlockPropertiesSection section, string label, string path,
+        BlockPropertiesFieldKind kind, string help = "", IEnumerable<BlockPropertiesOption>? options = null,
+        double? minimum = null, double? maximum = null, Guid? linkedId = null, bool readOnly = false)
+    {
+        var source = linkedId is { } id ? linked[id].Json : original;
+        var field = new BlockPropertiesField(label, help, kind, BlockPropertiesJson.At(source, path),
+            readOnly, options, minimum, maximum);
+        section.Fields.Add(field);
+        bindings.Add(new Binding(field, path, linkedId));
+        return field;
+    }
+
     private static BlockPropertiesOption[] Choices(params string[] values)
         => values.Select(value => new BlockPropertiesOption(value, value)).ToArray();
 
