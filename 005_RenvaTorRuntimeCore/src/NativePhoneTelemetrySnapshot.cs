@@ -1,40 +1,7 @@
 using System.Collections.Immutable;
+using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core;
-
-/// <summary>
-/// The command station a phone sees: its name, whether it is live, its wire state, track power
-/// when all live stations agree on it, how many virtual addresses are bound out of the pool, and
-/// when this was read.
-/// </summary>
-internal sealed record NativePhoneHardwareTelemetry(
-    string? StationName,
-    bool StationLive,
-    string StationState,
-    bool TrackPowerOn,
-    bool TrackPowerKnown,
-    int BoundAddresses,
-    int AddressPoolSize,
-    DateTimeOffset ObservedAtUtc);
-
-/// <summary>
-/// One locomotive slot a command station reports: its address and the throttle holding it, speed
-/// and direction when motion is known, its known function states, and where the report came from.
-/// </summary>
-internal sealed record NativePhoneThrottleTelemetry(
-    string Address,
-    string ThrottleId,
-    int Speed,
-    int SpeedSteps,
-    bool Forward,
-    string? TrainName,
-    bool? EmergencyStopped,
-    IReadOnlyDictionary<int, bool> Functions,
-    bool MotionKnown,
-    Guid SourceConnectionId,
-    Guid ConnectionEpoch,
-    Guid InputEpoch,
-    long ObservationSequence);
 
 /// <summary>
 /// What the phone telemetry routes serve: the station summary and the throttles, in source,
