@@ -50,8 +50,16 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         // The wall time is read here, before queueing, so the recorded moment is when the hardware
         // was seen, not when the queued work runs.
         var now = DriverUsageRecorder.Truncate(driverUsageClock.GetUtcNow());
-        EnqueueDriverUsage(_ => driverUsageRecorder?.Observe(
-            [.. observed], now, driverUsageClock.GetTimestamp()) ?? Task.CompletedTask);
+        var organizationId = runtime.OrganizationId;
+        var layoutId = runtime.LayoutId;
+        EnqueueDriverUsage(async token =>
+        {
+            var store = await OpenDriverUsageStoreAsync(token).ConfigureAwait(false);
+            if (store is null) return;
+            foreach (var entry in observed)
+                await store.ObserveHardwareAsync(organizationId, layoutId, entry.Connection, entry.Driver,
+                    entry.Model, entry.Interface, now, token).ConfigureAwait(false);
+        });
     }
 
     /// <summary>
@@ -166,13 +174,15 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     {
         if (driverUsageTimer is not null) return;
         var token = driverUsageStop.Token;
+        // The timer loop must not capture the caller's execution context (its async locals would
+        // live as long as the loop), so flow is suppressed around its start.
         if (ExecutionContext.IsFlowSuppressed())
         {
-            driverUsageTimer = DriverUsageTimerAsync(CancellationToken.None, token);
+            StartDriverUsageTimer(token);
             return;
         }
         using (ExecutionContext.SuppressFlow())
-            driverUsageTimer = DriverUsageTimerAsync(CancellationToken.None, token);
+            StartDriverUsageTimer(token);
     }
 
     private async Task<Guid?> ObserveSignedInOrganizationAsync()
@@ -187,6 +197,27 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 ? organization
                 : null;
     }
+
+    /// <summary>
+    /// Whether a drain can find anything to send: an open store, or a store folder left by an
+    /// earlier run. With neither, the drain opens nothing and creates no folder.
+    /// </summary>
+    private bool DriverUsageStoreMayHoldRecords()
+    {
+        lock (driverUsageGate)
+            if (driverUsageStore is not null) return true;
+        lock (accountGate)
+            return !stopping && Directory.Exists(Path.Combine(root, "driver-usage"));
+    }
+
+    /// <summary>
+    /// The status view's recording word: off when this runtime does not report usage, failed
+    /// when a recording reason is on record, recording otherwise.
+    /// </summary>
+    private string public_line(string? recordingReason) =>
+        !reportDriverUsage ? "recording_off"
+        : recordingReason is null ? "recording"
+        : "recording_failed";
 
     private void NoteDriverUsageFailure(string reason, Exception error)
     {
@@ -221,14 +252,14 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         // is refused, or sending is stopped.
         while (!token.IsCancellationRequested)
         {
-            var records = await store.ReadSendableAsync(organizationId, maximumRecords: 1500,
-                sentConfiguration: false, counterCheckPending: false, token).ConfigureAwait(false);
+            var records = await store.ReadSendableAsync(organizationId, 1500,
+                export: false, includeExported: false, token).ConfigureAwait(false);
             if (records.IsEmpty) return;
-            var batch = DriverUsageBatch.Build(store, records, counterChecks: false);
+            var batch = DriverUsageBatch.Build(store, records, false);
             var answer = await owner.UploadDriverUsageAsync(organizationId, batch, token).ConfigureAwait(false);
             // Registration is tried at most once per drain, and the same batch is retried once
             // only if registration succeeded.
-            if (answer.Outcome == DriverUsageUploadOutcome.OrganizationNotRegistered && !registered)
+            if (answer.Outcome == DriverUsageUploadOutcome.NotRegistered && !registered)
             {
                 registered = true;
                 var registration = await EnsureInstallRegisteredAsync(

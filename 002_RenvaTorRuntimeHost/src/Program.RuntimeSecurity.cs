@@ -34,6 +34,9 @@ internal static class RuntimeTrackMeasurementsRoutes
 		MaxDepth = 8
 	};
 
+	// One save carries at most 128 edits of two fields each, far below this cap.
+	private const long MaximumBodyBytes = 65_536;
+
 	internal static void Map(WebApplication app, RuntimeProcessState state)
 	{
 		app.MapPost("/api/v1/organization-files/track-measurements/read",
@@ -50,12 +53,12 @@ internal static class RuntimeTrackMeasurementsRoutes
 		// A declared length over the limit is refused at once; a missing Content-Length compares
 		// as false here, so chunked bodies rely on the body size feature set below.
 		var declared = context.Request.ContentLength;
-		if (declared > AccountProtocol.MaximumBodyBytes) return Refuse(413, "track_measurements_request_invalid");
+		if (declared > MaximumBodyBytes) return Refuse(413, "track_measurements_request_invalid");
 		var limits = context.Features.Get<IHttpMaxRequestBodySizeFeature>();
 		// The per-request limit can only be lowered while the feature is writable, which stops
 		// being true once the body has started to be read, so this must run before ParseAsync.
 		if (limits is { IsReadOnly: false })
-			limits.MaxRequestBodySize = AccountProtocol.MaximumBodyBytes;
+			limits.MaxRequestBodySize = MaximumBodyBytes;
 		try
 		{
 			// Any failure to register the request surfaces as RuntimeRequestIdentityException and
@@ -75,7 +78,7 @@ internal static class RuntimeTrackMeasurementsRoutes
 				// ValidObject checks the raw element for the exact required set, allowing only
 				// "offset" and "filter" as optional extras.
 				if (request is null || !ValidObject(document.RootElement, save) ||
-					!OrganizationFileProtocol.ValidRead(request))
+					request.MountId == Guid.Empty || request.LayoutId == Guid.Empty || request.Offset < 0)
 					return Refuse(400, "track_measurements_request_invalid");
 				state.Requests.RequireCurrent(use);
 				// Authentication is checked again after the body has been read and validated,
@@ -83,40 +86,26 @@ internal static class RuntimeTrackMeasurementsRoutes
 				// whose authentication lapsed mid-read is refused rather than served.
 				var still = RuntimeEngineStateRoutes.Authenticate(context, state);
 				if (still is not null) return still;
+				if (account is null) return Refuse(401, "auth_required");
+				var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
 				TrackMeasurementsResult result;
 				if (!save)
 				{
-					result = state.ObserveTrackMeasurements(request) with { Account = account };
+					result = await state.ReadTrackMeasurementsAsync(owner, request, account, use.Token)
+						.ConfigureAwait(false);
 				}
 				else
 				{
 					var edit = document.RootElement.Deserialize<SaveTrackMeasurementsRequest>(Json);
-					// Each edit needs a non-empty block id and a length above zero and at most
-					// 1,000,000 mm, and no block may appear twice; for example two rows for the
-					// same block give 1 distinct id against 2 rows and are refused.
 					if (edit is null || edit.Edits.Any(static row => row is null || row.BlockId == Guid.Empty ||
 							row.LengthMm <= 0.0 || row.LengthMm > 1_000_000.0) ||
 						edit.Edits.Select(static row => row!.BlockId).Distinct().Count() != edit.Edits.Length)
 						return Refuse(400, "track_measurements_request_invalid");
-					var pre = state.ObserveTrackMeasurements(request);
-					// When measurements already exist, their layout and definition revision must
-					// still appear among the mount's organization file references, so edits are
-					// never saved against a layout revision that is no longer referenced.
-					if (pre.Measurements is not null)
-					{
-						var measured = pre.Measurements;
-						var references = state.ObserveOrganizationFiles(request.MountId, null, null, null, null).References;
-						if (!references.Any(row => row.LayoutId == measured.LayoutId &&
-								row.DefinitionRevision == measured.DefinitionRevision))
-							return Refuse(400, "track_measurements_request_invalid");
-					}
-					var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
-					result = await state.SaveTrackMeasurementsAsync(owner, request, edit, account, use.Token)
+					// The owner checks the expected catalog and definition revisions against the
+					// mounted files before any edit is queued.
+					result = await state.SaveTrackMeasurementsAsync(owner, edit, account, use.Token)
 						.ConfigureAwait(false);
 				}
-				// The request must still be the current use and still authenticated after the save
-				// or read finishes; otherwise the computed result is dropped and the refusal is
-				// returned instead, even though a save may already have been written.
 				state.Requests.RequireCurrent(use);
 				var done = RuntimeEngineStateRoutes.Authenticate(context, state);
 				if (done is not null) return done;
@@ -130,7 +119,7 @@ internal static class RuntimeTrackMeasurementsRoutes
 			catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
 			{ return Refuse(503, "account_storage_unavailable"); }
 		}
-		catch (RuntimeRequestIdentityException exception) { return exception.Result; }
+		catch (RuntimeRequestAdmissionException exception) { return Refuse(exception.StatusCode, exception.Reason); }
 		catch (ObjectDisposedException) { return Refuse(503, "account_stopping"); }
 	}
 

@@ -188,23 +188,19 @@ internal static class RuntimeCloudCatalogRoutes
             maximumRequestBytes: MaximumJsonBodyBytes));
         app.MapPost("/api/v1/catalog/crew/assign", async (HttpContext context) => await WriteAsync(
             context, state, "/api/v1/catalog/crew/assign", CrewWriteResult,
-            static (CloudCrewAssignRequest request) => request.MemberId != Guid.Empty &&
-                request.OpsSessionId != Guid.Empty && request.TrackClass is { Length: > 0 } track &&
-                track.Length <= CloudCrewCatalogProtocol.MaximumTrackClassBytes &&
-                track.Equals(track.Trim(), StringComparison.Ordinal) &&
-                track.All(character => char.IsAsciiLetterOrDigit(character) || character is '.' or '-' or ':') &&
-                request.DayOfOperation is not { Length: 0 } &&
-                (request.DayOfOperation is { Length: <= CloudCrewCatalogProtocol.MaximumDayOfOperationBytes } rawDay &&
-                 !string.IsNullOrWhiteSpace(rawDay) && rawDay.Equals(rawDay.Trim(), StringComparison.Ordinal) &&
-                 rawDay.All(character => char.IsAsciiLetterOrDigit(character) ||
-                     character is '.' or '-' or ':')) &&
-                (request.LegacyEngineId is null ||
-                 (request.LegacyEngineId.Length > 0 && request.LegacyEngineId.Equals(request.LegacyEngineId.Trim(),
-                     StringComparison.Ordinal) &&
-                  request.LegacyEngineId.Length <= CloudCrewCatalogProtocol.MaximumLegacyEngineIdBytes)) &&
-                request.Role is { Length: > 0 } role && role.Length <= CloudCrewCatalogProtocol.MaximumRoleBytes &&
-                !string.IsNullOrWhiteSpace(role) && role.Equals(role.Trim(), StringComparison.Ordinal) &&
-                ((request.Position is null && request.EngineId is null) || (request.Position == 0 && request.EngineId == 0)),
+            // A train and a role, and a crew member or an NPC persona to fill it (non-empty ids);
+            // a DCC address, when given, lies in the long-address range; the territory code, when
+            // given, is short trimmed ASCII.
+            static (CloudCrewAssignRequest request) => request.TrainId != Guid.Empty && request.Role >= 0 &&
+                (request.CrewMemberId is not null || request.NpcPersonaId is not null) &&
+                request.CrewMemberId != Guid.Empty && request.NpcPersonaId != Guid.Empty &&
+                request.DccAddress is null or (>= 1 and <= 10239) &&
+                request.OpsSessionId != Guid.Empty && request.ConnectedThrottleId != Guid.Empty &&
+                (request.TerritoryCode is null ||
+                 (request.TerritoryCode is { Length: > 0 and <= 64 } territory &&
+                  territory.Equals(territory.Trim(), StringComparison.Ordinal) &&
+                  territory.All(character => char.IsAsciiLetterOrDigit(character) ||
+                      character is '.' or '-' or ':' or '_'))),
             static (owner, expected, request, token) => owner.AssignCrewAsync(
                 expected, request, token),
             maximumRequestBytes: MaximumJsonBodyBytes));

@@ -67,30 +67,22 @@ internal static class RuntimeCrewPaperworkRoutes
                 return Refuse(400, "paperwork_invalid");
             }
             var account = await state.ObserveInitializedAccountAsync().ConfigureAwait(false);
-            // Every field of the live account must match this request, including the fingerprint
-            // of this request's token, before an owner is resolved; any mismatch gives the same
-            // 403.
-            if (account.DisposalIntent is not null
-                || account.Platform != RuntimeProtocol.WindowsPlatform
-                || account.Status is not (AccountStatus.SignedIn or AccountStatus.Limited)
-                || account.Scope != AccountScope.HostedAccount
-                || account.TokenFingerprintSha256 != AccountFingerprint.ComputeSha256(use.Token)
-                || !ManifestFacts.TryLocalAccount(
-                    UntrustedValueValidation.WithoutInvariantBreak(() => account.ToAccountSummary()),
-                    out var principal))
+            // The live account must operate locally for the request's organization before an
+            // owner is resolved; any mismatch gives the same 403.
+            if (account is null || !UserAccountOperating.OperatesLocally(account)
+                || account.AuthorizedOrganizationId != request.OrganizationId)
             {
                 return Refuse(403, "owner_live_tuple_missing");
             }
-            // The export runs inside the owner's workspace authorization, and the request use is
-            // rechecked afterwards so a result is not returned for a use that is no longer
-            // current.
-            return await state.WorkspaceState.AuthorizeAsync(principal.Owner, async () =>
-            {
-                var result = await state.ExportCrewPaperworkAsync(request, principal.Owner, use.Token)
-                    .ConfigureAwait(false);
-                state.Requests.RequireCurrent(use);
-                return Results.Json(result, AccountProtocol.Json);
-            }).ConfigureAwait(false);
+            // The request use is rechecked after the export so a result is not returned for a
+            // use that is no longer current.
+            state.Requests.RequireCurrent(use);
+            var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
+            var result = await state.ExportCrewPaperworkAsync(owner, request, account, use.Token)
+                .ConfigureAwait(false);
+            state.Requests.RequireCurrent(use);
+            return RuntimeEngineStateRoutes.Authenticate(context, state)
+                ?? Results.Json(result, AccountProtocol.Json);
         }
         catch (ObjectDisposedException)
         {
@@ -100,13 +92,9 @@ internal static class RuntimeCrewPaperworkRoutes
         {
             return Refuse(400, "account_json_bounds_invalid");
         }
-        catch (InvalidOperationException exception)
+        catch (InvalidOperationException exception) when (exception.Message == "account_cloud_not_configured")
         {
-            // Only the exact reason instance from EngineInputPolicy maps to 413; an
-            // InvalidOperationException whose message merely has equal text still maps to 503.
-            return Refuse(ReferenceEquals(exception.Message, EngineInputPolicy.ReferenceLimitReason)
-                ? (int)HttpStatusCode.RequestEntityTooLarge
-                : 503, "paperwork_invalid");
+            return Refuse(503, "account_cloud_not_configured");
         }
         catch (JsonException)
         {
@@ -117,7 +105,7 @@ internal static class RuntimeCrewPaperworkRoutes
             return Refuse(exception.StatusCode, "paperwork_invalid");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
-            or InvalidDataException or VersionConflictException)
+            or InvalidDataException)
         {
             return Refuse(503, "export_failed");
         }

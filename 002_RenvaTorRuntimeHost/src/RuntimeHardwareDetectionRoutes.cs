@@ -142,16 +142,16 @@ internal static class RuntimeHardwareDetectionRoutes
                 statusCode: StatusCodes.Status503ServiceUnavailable);
 
     /// <summary>
-    /// Refusals always report Committed false, so a caller never reads a refusal as a started
+    /// Refusals always report Running false, so a caller never reads a refusal as a started
     /// inventory.
     /// </summary>
     private static IResult RefuseInventory(int status, string reason)
         => Results.Json(
             new LocoNetInventoryResult(
                 Success: false,
-                Committed: false,
+                Running: false,
                 Inventory: null,
-                Reason: reason),
+                ErrorMessage: reason),
             AccountProtocol.Json,
             statusCode: status);
 

@@ -49,9 +49,9 @@ internal static class RuntimeHardwareLayoutFeedbackRoutes
                 context.Request.Body,
                 Json.MaxDepth > 0 ? new JsonDocumentOptions { MaxDepth = Json.MaxDepth } : default,
                 authorized.Token).ConfigureAwait(false);
-            // Only the root kind is checked; the members of the object are not read by this
-            // handler.
-            if (document.RootElement.ValueKind is not JsonValueKind.Object)
+            // The root must be an object naming the runtime scope the read is for.
+            if (document.RootElement.ValueKind is not JsonValueKind.Object
+                || document.RootElement.Deserialize<ReadHardwareLayoutFeedbackRequest>(Json) is not { } request)
                 return Refuse(
                     StatusCodes.Status400BadRequest,
                     "hardware_layout_feedback_request_invalid");
@@ -62,7 +62,7 @@ internal static class RuntimeHardwareLayoutFeedbackRoutes
             // The read is awaited, so the freshness and authentication checks after it cover
             // whatever changed while it ran.
             HardwareLayoutFeedbackResult result =
-                await state.ReadHardwareLayoutFeedbackAsync().ConfigureAwait(false);
+                await state.ReadHardwareLayoutFeedbackAsync(request, authorized.Token).ConfigureAwait(false);
             state.Requests.RequireCurrent(authorized);
             if (RuntimeEngineStateRoutes.Authenticate(context, state)
                 is { } final)
@@ -99,7 +99,7 @@ internal static class RuntimeHardwareLayoutFeedbackRoutes
 
     private static IResult Refuse(int status, string reason)
         => Results.Json(
-            new HardwareLayoutFeedbackResult(false, null, Reason: reason),
+            new HardwareLayoutFeedbackResult(false, null, ErrorMessage: reason),
             AccountProtocol.Json,
             statusCode: status);
 }

@@ -65,6 +65,7 @@ internal static class RuntimeHostApplication
             }
         });
         RuntimeAuthenticationRoutes.Map(app, state);
+        RuntimeAccountRoutes.Map(app, state);
         RuntimeEngineStateRoutes.Map(app, state);
         RuntimeWorkspaceRoutes.Map(app, state);
         RuntimeHardwareConnectionsRoutes.Map(app, state);
@@ -80,8 +81,6 @@ internal static class RuntimeHostApplication
         RuntimeInstallMilestoneRoutes.Map(app, state);
         RuntimeInterlockingRouteRoutes.Map(app, state);
         RuntimeLocomotiveSpeedProfilesRoutes.Map(app, state);
-        RuntimeLocomotiveSpeedProfilesRoutes.MapBrakingCapture(app, state);
-        RuntimeLocomotiveSpeedProfilesRoutes.MapSensorCalibration(app, state);
         RuntimeMeshRoutes.Map(app, state);
         RuntimeMeshAuthorityRoutes.Map(app, state);
         RuntimeMeshTransportRoutes.Map(app, state);

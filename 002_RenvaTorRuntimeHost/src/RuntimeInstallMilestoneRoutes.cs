@@ -71,10 +71,10 @@ internal static partial class RuntimeInstallMilestoneRoutes
             return Results.Json(
                 new FirstRunClicksWanted(
                     Success: false,
-                    AuthorizedOrganizationId: null,
+                    OrganizationId: null,
                     [],
                     [],
-                    Reason: problem.Message),
+                    ErrorMessage: problem.Message),
                 AccountProtocol.Json,
                 statusCode: 503);
         }
@@ -83,10 +83,10 @@ internal static partial class RuntimeInstallMilestoneRoutes
             return Results.Json(
                 new FirstRunClicksWanted(
                     Success: false,
-                    AuthorizedOrganizationId: null,
+                    OrganizationId: null,
                     [],
                     [],
-                    Reason: "account_stopping"),
+                    ErrorMessage: "account_stopping"),
                 AccountProtocol.Json,
                 statusCode: 503);
         }
@@ -98,12 +98,95 @@ internal static partial class RuntimeInstallMilestoneRoutes
             return Results.Json(
                 new FirstRunClicksWanted(
                     Success: false,
-                    AuthorizedOrganizationId: null,
+                    OrganizationId: null,
                     [],
                     [],
-                    Reason: "install_milestones_unavailable"),
+                    ErrorMessage: "install_milestones_unavailable"),
                 AccountProtocol.Json,
                 statusCode: 503);
+        }
+    }
+
+    /// <summary>
+    /// The head reports how many clicks the owner needed to reach a first-run milestone; the
+    /// backend settles it on the authorized organization's ledger. Settled is false when there is
+    /// nothing to settle on; every failure keeps the receipt shape.
+    /// </summary>
+    private static async Task<IResult> ClicksAsync(
+        HttpContext context,
+        RuntimeProcessState state)
+    {
+        context.Response.Headers.CacheControl = "no-store";
+        IResult? method = RuntimeEngineStateRoutes.Authenticate(context, state);
+        if (method is not null)
+        {
+            return method;
+        }
+        if (!context.Request.HasJsonContentType())
+        {
+            return Receipt(415, "install_milestone_clicks_invalid");
+        }
+        if (context.Request.ContentLength > 4096)
+        {
+            return Receipt(413, "install_milestone_clicks_invalid");
+        }
+
+        try
+        {
+            RuntimeRequestUse use = state.Requests.RequireUse(context);
+            using var document = await System.Text.Json.JsonDocument.ParseAsync(
+                context.Request.Body, new System.Text.Json.JsonDocumentOptions { MaxDepth = 2 }, use.Token)
+                .ConfigureAwait(false);
+            if (!SidecarJwtSigner.IsUniqueObject(document.RootElement))
+            {
+                return Receipt(400, "install_milestone_clicks_invalid");
+            }
+            var report = System.Text.Json.JsonSerializer.Deserialize<FirstRunClicksReport>(
+                document.RootElement, AccountProtocol.Json);
+            if (report is null || string.IsNullOrWhiteSpace(report.Milestone)
+                || !InstallMilestoneProtocol.CountsClicks(report.Milestone))
+            {
+                return Receipt(400, "install_milestone_clicks_invalid");
+            }
+            OperatorAccountOwner owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
+            UserAccountSnapshot account = owner.Snapshot;
+            if (account.Status != UserAccountStatus.Authorized
+                || account.AuthorizedOrganizationId is not Guid organization)
+            {
+                return Results.Json(new FirstRunClicksReceipt(false, false, "auth_required"), AccountProtocol.Json);
+            }
+            bool settled = await state.SettleInstallMilestoneClicksAsync(
+                organization, report.Milestone, report.Clicks, use.Token).ConfigureAwait(false);
+            state.Requests.RequireCurrent(use);
+            IResult? afterSettle = RuntimeEngineStateRoutes.Authenticate(context, state);
+            if (afterSettle is not null)
+            {
+                return afterSettle;
+            }
+            return Results.Json(new FirstRunClicksReceipt(true, settled, null), AccountProtocol.Json);
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return Receipt(400, "install_milestone_clicks_invalid");
+        }
+        catch (BadHttpRequestException problem)
+        {
+            return Receipt(problem.StatusCode, "install_milestone_clicks_invalid");
+        }
+        catch (InvalidOperationException problem)
+            when (problem.Message == "account_cloud_not_configured")
+        {
+            return Receipt(503, problem.Message);
+        }
+        catch (ObjectDisposedException)
+        {
+            return Receipt(503, "account_stopping");
+        }
+        catch (Exception problem) when (problem is IOException
+            or UnauthorizedAccessException
+            or Microsoft.Data.Sqlite.SqliteException)
+        {
+            return Receipt(503, "install_milestones_unavailable");
         }
     }
 
@@ -148,7 +231,7 @@ internal static partial class RuntimeInstallMilestoneRoutes
                         false,
                         null,
                         [],
-                        Reason: "auth_required"),
+                        ErrorMessage: "auth_required"),
                     AccountProtocol.Json);
             }
 
@@ -174,7 +257,7 @@ internal static partial class RuntimeInstallMilestoneRoutes
                         false,
                         null,
                         [],
-                        Reason: "auth_account_changed"),
+                        ErrorMessage: "auth_account_changed"),
                     AccountProtocol.Json);
             }
 

@@ -348,4 +348,125 @@ internal static partial class RuntimeLocomotiveSpeedProfilesRoutes
         Cancel,
         Save
     }
+
+    /// <summary>
+    /// The one shape every speed-profile, braking and sensor route shares: authentication, a JSON
+    /// body of bounded size whose objects never repeat a name, the typed request and its check,
+    /// then the account's own step; currency and authentication are checked again after it.
+    /// </summary>
+    private static async Task<IResult> RunBodyAsync<TRequest, TResult>(
+        HttpContext context,
+        RuntimeProcessState state,
+        long maximumBytes,
+        string invalid,
+        Func<TRequest, bool> valid,
+        Func<OperatorAccountOwner, TRequest, UserAccountSnapshot, CancellationToken, Task<TResult>> step,
+        Func<TResult, IResult> answer,
+        Func<int, string, IResult> refuse)
+        where TRequest : class
+    {
+        context.Response.Headers.CacheControl = "no-store";
+        var auth = RuntimeEngineStateRoutes.Authenticate(context, state);
+        if (auth is not null) return auth;
+        if (!context.Request.HasJsonContentType()) return refuse(415, "account_json_required");
+        if (context.Request.ContentLength > maximumBytes) return refuse(413, invalid);
+        var limit = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>();
+        if (limit is not null && !limit.IsReadOnly) limit.MaxRequestBodySize = maximumBytes;
+        try
+        {
+            var use = state.Requests.RequireUse(context);
+            var requestAccount = await state.ObserveInitializedAccountAsync().ConfigureAwait(false);
+            using var document = await JsonDocument.ParseAsync(
+                context.Request.Body, new JsonDocumentOptions { MaxDepth = 8 }, use.Token).ConfigureAwait(false);
+            if (document.RootElement.ValueKind != JsonValueKind.Object || !UniqueTree(document.RootElement))
+                return refuse(400, invalid);
+            var request = document.RootElement.Deserialize<TRequest>(Json);
+            if (request is null || !valid(request)) return refuse(400, invalid);
+            if (requestAccount is null) return refuse(401, "auth_required");
+            var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
+            state.Requests.RequireCurrent(use);
+            auth = RuntimeEngineStateRoutes.Authenticate(context, state);
+            if (auth is not null) return auth;
+            var result = await step(owner, request, requestAccount, use.Token).ConfigureAwait(false);
+            state.Requests.RequireCurrent(use);
+            auth = RuntimeEngineStateRoutes.Authenticate(context, state);
+            return auth ?? answer(result);
+        }
+        catch (JsonException) { return refuse(400, invalid); }
+        catch (BadHttpRequestException fault) { return refuse(fault.StatusCode, invalid); }
+        catch (InvalidOperationException fault) when (fault.Message == "account_cloud_not_configured") { return refuse(503, "account_cloud_not_configured"); }
+        catch (ObjectDisposedException) { return refuse(503, "account_stopping"); }
+        catch (Exception fault) when (fault is IOException or UnauthorizedAccessException) { return refuse(503, "account_storage_unavailable"); }
+    }
+
+    private static Task<IResult> RunAsync(HttpContext context, RuntimeProcessState state, Operation operation) =>
+        operation switch
+        {
+            Operation.Read => RunBodyAsync<ReadLocomotiveSpeedProfilesRequest, LocomotiveSpeedProfilesResult>(
+                context, state, 16_384, "locomotive_speed_profiles_request_invalid", ValidRead,
+                state.ReadLocomotiveSpeedProfilesAsync, static result => Results.Json(result, Json), Refuse),
+            Operation.Save => RunBodyAsync<SaveLocomotiveSpeedProfileRequest, LocomotiveSpeedProfilesResult>(
+                context, state, 65_536, "locomotive_speed_profiles_request_invalid",
+                static request => request.MountId != Guid.Empty && request.LocomotiveId != Guid.Empty
+                    && request.ExpectedCatalogRevision >= 0 && request.ExpectedLibraryRevision >= 0
+                    && !string.IsNullOrWhiteSpace(request.Name) && request.Name.Length <= 120
+                    && ValidDirections(request.Forward, request.Reverse),
+                state.SaveLocomotiveSpeedProfileAsync, static result => Results.Json(result, Json), Refuse),
+            _ => RunBodyAsync<SelectLocomotiveSpeedProfileRequest, LocomotiveSpeedProfilesResult>(
+                context, state, 16_384, "locomotive_speed_profiles_request_invalid", ValidSelect,
+                state.SelectLocomotiveSpeedProfileAsync, static result => Results.Json(result, Json), Refuse),
+        };
+
+    private static Task<IResult> BrakingCaptureAsync(
+        HttpContext context, RuntimeProcessState state, BrakingOperation operation) => operation switch
+        {
+            BrakingOperation.Begin => RunBodyAsync<BeginBrakingCaptureRequest, BrakingCaptureResult>(
+                context, state, 16_384, "braking_capture_request_invalid",
+                static request => request.Startup is { MountId: var mount } && mount != Guid.Empty
+                    && request.RunId != Guid.Empty && request.TrainId != Guid.Empty
+                    && !string.IsNullOrWhiteSpace(request.ReferenceLabel) && request.ReferenceLabel.Length <= 120
+                    && request.Load is { } load && ValidLoad(load),
+                state.BeginBrakingCaptureAsync, BrakingEnvelope, BrakingRefuse),
+            BrakingOperation.Mark => RunBodyAsync<MarkBrakingCaptureRequest, BrakingCaptureResult>(
+                context, state, 4_096, "braking_capture_request_invalid", ValidBrakingMark,
+                state.MarkBrakingCaptureAsync, BrakingEnvelope, BrakingRefuse),
+            BrakingOperation.Read => RunBodyAsync<ReadBrakingCaptureRequest, BrakingCaptureResult>(
+                context, state, 4_096, "braking_capture_request_invalid", ValidBrakingRead,
+                state.ReadBrakingCaptureAsync, BrakingEnvelope, BrakingRefuse),
+            BrakingOperation.Rest => RunBodyAsync<RestBrakingCaptureRequest, BrakingCaptureResult>(
+                context, state, 4_096, "braking_capture_request_invalid", ValidBrakingRest,
+                state.RestBrakingCaptureAsync, BrakingEnvelope, BrakingRefuse),
+            BrakingOperation.Cancel => RunBodyAsync<CancelBrakingCaptureRequest, BrakingCaptureResult>(
+                context, state, 4_096, "braking_capture_request_invalid", ValidBrakingCancel,
+                state.CancelBrakingCaptureAsync, BrakingEnvelope, BrakingRefuse),
+            _ => RunBodyAsync<SaveBrakingCaptureRequest, BrakingCaptureResult>(
+                context, state, 4_096, "braking_capture_request_invalid", ValidBrakingSave,
+                state.SaveBrakingCaptureAsync, BrakingEnvelope, BrakingRefuse),
+        };
+
+    private static Task<IResult> SensorCalibrationAsync(
+        HttpContext context, RuntimeProcessState state, SensorOperation operation) => operation switch
+        {
+            SensorOperation.Begin => RunBodyAsync<BeginSensorCalibrationRequest, SensorCalibrationResult>(
+                context, state, 16_384, "sensor_calibration_request_invalid", ValidBegin,
+                state.BeginSensorCalibrationAsync, SensorEnvelope, SensorRefuse),
+            SensorOperation.Arm => RunBodyAsync<ArmSensorCalibrationRequest, SensorCalibrationResult>(
+                context, state, 4_096, "sensor_calibration_request_invalid", ValidArm,
+                state.ArmSensorCalibrationAsync, SensorEnvelope, SensorRefuse),
+            SensorOperation.Read => RunBodyAsync<ReadSensorCalibrationRequest, SensorCalibrationResult>(
+                context, state, 4_096, "sensor_calibration_request_invalid", ValidRead,
+                state.ReadSensorCalibrationAsync, SensorEnvelope, SensorRefuse),
+            SensorOperation.Finish => RunBodyAsync<FinishSensorCalibrationRequest, SensorCalibrationResult>(
+                context, state, 4_096, "sensor_calibration_request_invalid", ValidFinish,
+                state.FinishSensorCalibrationAsync, SensorEnvelope, SensorRefuse),
+            SensorOperation.Cancel => RunBodyAsync<CancelSensorCalibrationRequest, SensorCalibrationResult>(
+                context, state, 4_096, "sensor_calibration_request_invalid", ValidCancel,
+                state.CancelSensorCalibrationAsync, SensorEnvelope, SensorRefuse),
+            _ => RunBodyAsync<SaveSensorCalibrationRequest, SensorCalibrationResult>(
+                context, state, 4_096, "sensor_calibration_request_invalid",
+                static request => request.MountId != Guid.Empty && request.RunId != Guid.Empty
+                    && !string.IsNullOrWhiteSpace(request.Name) && request.Name.Length <= 120
+                    && request.ExpectedCatalogRevision >= 0 && request.ExpectedLibraryRevision >= 0,
+                state.SaveSensorCalibrationAsync, SensorEnvelope, SensorRefuse),
+        };
 }

@@ -20,7 +20,7 @@ internal static class RuntimeMicroNodeRoutes
     internal const int MaximumRevokeBytes = 4 * 1024;
     internal static void Map(WebApplication app, RuntimeProcessState state)
     {
-        app.MapGet("/api/v1/micro-nodes/status", context => Read(context, state));
+        app.MapGet("/api/v1/micro-nodes/status", (HttpContext context) => Read(context, state));
         app.MapPost("/api/v1/micro-nodes/revoke", context => RevokeAsync(context, state));
     }
     /// <summary>

@@ -37,8 +37,66 @@ internal static partial class RuntimeOrganizationAcquisitionRoutes {
 	private static IResult RefuseDemo(int status, string reason) => Results.Json(
 		new DemoRailroadResult(false, new UserAccountSnapshot(
 			UserAccountStatus.ReauthenticationRequired, null, null, null, reason, false),
-			OrganizationAcquisitionSnapshot.Empty, Error: reason),
+			OrganizationAcquisitionSnapshot.Empty, ErrorMessage: reason),
 		AccountProtocol.Json, statusCode: status);
+
+	/// <summary>
+	/// Creates or resets the demo railroad for the signed-in organization: the body is exactly
+	/// {action: "create" | "reset", organizationId}; the answer carries the seeding outcome with the
+	/// acquisition as it stands afterwards.
+	/// </summary>
+	private static async Task<IResult> DemoRailroadAsync(HttpContext context, RuntimeProcessState state) {
+		context.Response.Headers.CacheControl = "no-store";
+		var refused = RuntimeEngineStateRoutes.Authenticate(context, state);
+		if (refused is not null) {
+			return refused;
+		}
+		if (!context.Request.HasJsonContentType()) {
+			return RefuseDemo(415, "account_json_required");
+		}
+		try {
+			var use = state.Requests.RequireUse(context);
+			using var document = await JsonDocument.ParseAsync(context.Request.Body,
+				new JsonDocumentOptions { MaxDepth = 2 }, use.Token).ConfigureAwait(false);
+			var body = document.RootElement;
+			if (!SidecarJwtSigner.IsUniqueObject(body)
+				|| body.EnumerateObject().Count() != 2
+				|| !body.TryGetProperty("action", out var action)
+				|| action.ValueKind != JsonValueKind.String
+				|| action.GetString() is not ("create" or "reset")
+				|| !ReadId(body, "organizationId", out var organizationId)) {
+				return RefuseDemo(400, "organization_files_request_invalid");
+			}
+			var reset = action.GetString() == "reset";
+			var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
+			state.Requests.RequireCurrent(use);
+			refused = RuntimeEngineStateRoutes.Authenticate(context, state);
+			if (refused is not null) {
+				return refused;
+			}
+			var (result, answer) = await state.SeedDemoRailroadAsync(owner, organizationId, reset, use.Token)
+				.ConfigureAwait(false);
+			state.Requests.RequireCurrent(use);
+			refused = RuntimeEngineStateRoutes.Authenticate(context, state);
+			if (refused is not null) {
+				return refused;
+			}
+			return Results.Json(new DemoRailroadResult(
+				result.Success, result.Account, state.ObserveOrganizationAcquisition(result.Account),
+				answer.Outcome, answer.LayoutId, result.Success ? null : result.ErrorMessage ?? answer.Reason,
+				answer.OperatorMessage), AccountProtocol.Json);
+		} catch (JsonException) {
+			return RefuseDemo(400, "organization_files_request_invalid");
+		} catch (BadHttpRequestException failure) {
+			return RefuseDemo(failure.StatusCode, "organization_files_request_invalid");
+		} catch (InvalidOperationException ex) when (ex.Message == "account_cloud_not_configured") {
+			return RefuseDemo(503, "account_cloud_not_configured");
+		} catch (ObjectDisposedException) {
+			return RefuseDemo(503, "account_stopping");
+		} catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+			return RefuseDemo(503, "account_storage_unavailable");
+		}
+	}
 
 	private static async Task<IResult> PostAsync(
 		HttpContext context, RuntimeProcessState state, string path) {

@@ -307,7 +307,7 @@ internal static class RuntimePhoneRoutes
             }
             assignments.AddRange(board.Board.Assignments);
             consists.AddRange(board.Board.Consists);
-            sessionId = board.Board.SessionId;
+            sessionId = board.Board.OwnerSessionId;
             // The lease generation is returned under the replay-window slot. With one admission,
             // the session and generation come from that board alone.
             replayWindow = board.Board.LeaseGeneration;

@@ -148,7 +148,7 @@ internal static class RuntimePhoneWebRoutes
             asset.GzipPath is not null);
         // 406 when the Accept-Encoding header rules out every variant that exists, including
         // identity.
-        if (encoding == NativePhoneWebBundle.ContentEncoding.Refused)
+        if (encoding == NativePhoneWebBundle.ContentEncoding.NotAcceptable)
         {
             context.Response.StatusCode = StatusCodes.Status406NotAcceptable;
             return;

@@ -40,7 +40,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         var account = owner.Snapshot;
         if (!UserAccountOperating.OperatesLocally(account)
             || account.AuthorizedOrganizationId != request.OrganizationId
-            || account.UserId is null or Guid.Empty
+            || account.UserId is not { } paperworkUser || paperworkUser == Guid.Empty
             || account != expected)
         {
             return Fail("paperwork_account_changed");
@@ -180,7 +180,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             // The simulation must belong to the admitted account. This comparison uses the account
             // snapshot stored with the session.
             if (session is null || admitted != sessionAccount) { failure = "paperwork_session_changed"; return null; }
-            var capture = session.CapturePaperwork(request); failure = capture.Reason; return capture.Document;
+            var capture = session.CapturePaperwork(request); failure = capture.Failure; return capture.Document;
         }
         var startup = FindPhysicalControl(new PhysicalControlRequest(request.Startup, null, null, null, true, false));
         if (startup is null) { failure = "paperwork_scope_changed"; return null; }
@@ -368,4 +368,56 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         OperatorAccountOwner owner, string code, UserAccountSnapshot expected, CancellationToken cancellation) =>
         ChangePhoneInvitationAsync(owner, expected, cancellation,
             (actor, authorization, pairing) => pairing.Invalidate(actor, code, authorization));
+
+    internal Task<NativePhonePairingInvalidateResult> RevokePhoneDeviceAsync(
+        OperatorAccountOwner owner, Guid deviceId, UserAccountSnapshot expected, CancellationToken cancellation) =>
+        ChangePhoneInvitationAsync(owner, expected, cancellation,
+            (actor, authorization, pairing) => pairing.RevokeDevice(actor, deviceId, authorization));
+
+    /// <summary>
+    /// An issuer's change to the phone invitations (invalidate a code, revoke a device): a locally
+    /// operating account still equal to the one the route captured, run as an organization
+    /// operation against the running pairing, which rechecks the account through the callback.
+    /// </summary>
+    private async Task<NativePhonePairingInvalidateResult> ChangePhoneInvitationAsync(
+        OperatorAccountOwner owner, UserAccountSnapshot expected, CancellationToken cancellation,
+        Func<Guid, Func<string>, NativePhonePairingOwner, NativePhonePairingInvalidateResult> change)
+    {
+        var account = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(account)
+            || account.AuthorizedOrganizationId is not { } organization
+            || account.UserId is not { } actor || actor == Guid.Empty)
+            return new(false, "auth_required");
+        if (account != expected)
+            return new(false, "auth_account_changed");
+        NativePhonePairingInvalidateResult? result = null;
+        var operation = await owner.RunOrganizationOperationAsync(organization, currentAccount =>
+        {
+            NativePhonePairingOwner? pairing;
+            lock (accountGate) pairing = stopping ? null : phonePairing;
+            if (pairing is null) return Task.FromResult<string?>("physical_startup_changed");
+            result = change(actor, () => owner.Snapshot == currentAccount ? null! : "auth_account_changed", pairing);
+            return Task.FromResult(result.Accepted ? null : result.Reason ?? "pairing_unavailable");
+        }, cancellation, account).ConfigureAwait(false);
+        if (result is not null && (operation.Success || operation.ErrorMessage == result.Reason)) return result;
+        return new(false, operation.ErrorMessage ?? "pairing_unavailable");
+    }
+
+    /// <summary>
+    /// The phone's telemetry read: the hardware runtime's view of the throttles, over the address
+    /// pool of the running physical startup (the default pool when none runs).
+    /// </summary>
+    internal NativePhoneTelemetrySnapshot SnapshotPhoneTelemetry()
+    {
+        NativeHardwareConnectionOwner? hardware;
+        NativePhysicalStartupOwner? startup;
+        lock (accountGate)
+        {
+            ObjectDisposedException.ThrowIf(stopping, this);
+            hardware = hardwareRuntime;
+            startup = physicalStartup;
+        }
+        if (hardware is null) throw new InvalidDataException("hardware_runtime_unavailable");
+        return hardware.SnapshotPhoneTelemetry(startup?.SnapshotPhoneAddressPool() ?? ConsistAddressRegistry.DefaultPool);
+    }
 }

@@ -172,11 +172,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 recording.Scope.DefinitionRevision,
                 recording.Scope.RuntimeId,
                 recording.SessionId),
-            recording.TrainId,
-            TransportId: null,
-            LineId: null,
-            RequireLocomotiveControl: true,
-            RequireAccessory: false));
+            recording.TrainId));
     }
 
     /// <summary>
@@ -300,47 +296,195 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             ? error.Message
             : LocomotiveSpeedProfileFailure(error);
 
-    internal async Task<(UserAccountResult Result, TrainCompositionSnapshot? Composition)>
-        CompositionSimulationAsync(
-            OperatorAccountOwner owner,
-            SimulationCompositionCommand command,
-            CancellationToken cancellationToken)
+    /// <summary>
+    /// The frame every sensor-calibration step runs in: a locally operating account equal to the
+    /// one the route captured, an organization operation on the mounted files of the request's
+    /// mount (idle when <paramref name="requireIdleFiles"/>), and the hardware runtime present when
+    /// <paramref name="holdHardware"/>. The step fills the output, also on a refusal.
+    /// </summary>
+    private async Task<SensorCalibrationResult> SensorCalibrationAsync(
+        OperatorAccountOwner owner,
+        Guid mountId,
+        UserAccountSnapshot requestAccount,
+        CancellationToken token,
+        bool holdHardware,
+        bool requireIdleFiles,
+        Func<UserAccountSnapshot, Guid, OrganizationFileOwner, SensorCalibrationOutput, Task<string?>> step)
     {
-        // The account is captured before entering the owner's operation, so the owner can reject
-        // the call if the account changed in between.
-        var captured = owner.Snapshot;
-        UserAccountSnapshot? admittedAccount = null;
-        var result = await owner.RunOrganizationOperationAsync(
-            command.OrganizationId,
-            async admitted =>
+        var account = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(account) || account.AuthorizedOrganizationId is not { } organization
+            || account.UserId is not { } actor || actor == Guid.Empty)
+            return SensorCalibrationRefused(account, "auth_required");
+        if (account != requestAccount) return SensorCalibrationRefused(account, "auth_account_changed");
+        var output = new SensorCalibrationOutput();
+        var operation = await owner.RunOrganizationOperationAsync(organization, async current =>
+        {
+            OrganizationFileOwner? files;
+            NativeHardwareConnectionOwner? hardware;
+            lock (accountGate)
             {
-                OrganizationSimulationSession session;
-                lock (accountGate)
-                {
-                    session = simulation!;
-                    // The operation proceeds only if the admitted account is the one the running
-                    // simulation was started for.
-                    if (admitted != simulationAccount || session is null)
-                        return "simulation_session_changed";
-                }
-                var failure = await session.ConfigureCompositionAsync(
-                        command,
-                        NativeTrainCompositionOwner.FromPersistedBlob)
-                    .ConfigureAwait(false);
-                // The admitted account is remembered only on success, so the check below can
-                // confirm that the composition belongs to the account the result reports.
-                if (failure is null)
-                    admittedAccount = admitted;
-                return failure;
-            },
-            cancellationToken,
-            captured).ConfigureAwait(false);
-        // The composition is read only when the operation succeeded for the same account that came
-        // back in the result. Otherwise null is returned next to the result.
-        return result.Success && admittedAccount == result.Account
-            ? (result, simulation!.Capture().Composition)
-            : (result, null);
+                files = stopping ? null : organizationFiles;
+                hardware = hardwareRuntime;
+            }
+            if (files is null) return "organization_files_unavailable";
+            var snapshot = files.Snapshot;
+            if (snapshot.MountId != mountId || snapshot.OrganizationId != organization)
+                return "organization_mount_changed";
+            if (requireIdleFiles && (snapshot.IsChanging || snapshot.IsStopping)) return "organization_session_active";
+            if (holdHardware && hardware is null) return "physical_startup_changed";
+            try
+            {
+                return await step(current, actor, files, output).ConfigureAwait(false);
+            }
+            catch (Exception error) when (IsFileFailure(error) || error is ArgumentException or InvalidOperationException)
+            {
+                return SensorCalibrationFailure(error);
+            }
+        }, token, account).ConfigureAwait(false);
+        return new SensorCalibrationResult(operation.Success, operation.Account,
+            ObserveOrganizationFiles(operation.Account), output.Calibration!, null!, operation.ErrorMessage);
     }
+
+    private static SensorCalibrationResult SensorCalibrationRefused(UserAccountSnapshot account, string reason) =>
+        new(false, account, OrganizationFilesSnapshot.Empty, null!, null!, reason);
+
+    /// <summary>
+    /// Starts a guided run on the physical startup the request names and retains its recording
+    /// for this owner and account, so later steps find it even after the startup is gone.
+    /// </summary>
+    internal Task<SensorCalibrationResult> BeginSensorCalibrationAsync(
+        OperatorAccountOwner owner, BeginSensorCalibrationRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => SensorCalibrationAsync(owner, request.Startup.MountId, requestAccount, token,
+            true, true, async (currentAccount, actor, _, output) =>
+        {
+            var work = new SensorCalibrationWork { state = this, request = request, owner = owner };
+            lock (accountGate)
+                if (sensorCalibrations.Any(work.MatchesActiveRun)) return "sensor_calibration_run_exists";
+            var startup = FindPhysicalControl(new PhysicalControlRequest(request.Startup, request.TrainId));
+            if (startup is null) return "physical_startup_changed";
+            if (startup.Scope.OrganizationId != currentAccount.AuthorizedOrganizationId) return "organization_mount_changed";
+            await startup.BeginSensorCalibrationAsync(request.RunId, actor, request.TrainId,
+                NativeSensorDetector(request.FirstDetector), NativeSensorDetector(request.SecondDetector),
+                request.DistanceMm, token).ConfigureAwait(false);
+            if (startup.CaptureSensorCalibrationRecording() is not { } recording || recording.RunId != request.RunId)
+                return "sensor_calibration_run_missing";
+            lock (accountGate)
+            {
+                sensorCalibrations.RemoveAll(work.MatchesRun);
+                sensorCalibrations.Add(new RuntimeSensorCalibrationEntry(owner, currentAccount, recording, false, false));
+            }
+            output.Calibration = ProjectSensorCalibration(recording, false, false);
+            return null;
+        });
+
+    internal Task<SensorCalibrationResult> ArmSensorCalibrationAsync(
+        OperatorAccountOwner owner, ArmSensorCalibrationRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => SensorCalibrationAsync(owner, request.MountId, requestAccount, token,
+            true, false, (currentAccount, actor, _, output) => Task.FromResult(
+                LiveSensorCalibrationStep(owner, currentAccount, request.MountId, actor, request.RunId, output,
+                    live => live.ArmSensorCalibration(request.RunId, actor, request.StartAtFirst, request.ExpectedRevision))));
+
+    internal Task<SensorCalibrationResult> ReadSensorCalibrationAsync(
+        OperatorAccountOwner owner, ReadSensorCalibrationRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => SensorCalibrationAsync(owner, request.MountId, requestAccount, token,
+            false, false, (currentAccount, actor, _, output) =>
+        {
+            if (RequireSensorCalibrationEntry(owner, currentAccount, request.MountId, actor, request.RunId,
+                    out var entry) is { } failure) return Task.FromResult<string?>(failure);
+            // A retained or finished run is rendered from its record; the receiver need not be
+            // online to show it.
+            if (entry.Retained || FindLiveSensorCalibrationOwner(entry.Recording) is null)
+            {
+                output.Calibration = ProjectSensorCalibration(entry.Recording, entry.Retained, entry.Saved);
+                return Task.FromResult<string?>(null);
+            }
+            return Task.FromResult(LiveSensorCalibrationStep(owner, currentAccount, request.MountId, actor,
+                request.RunId, output, live => live.ReadSensorCalibration(request.RunId, actor)));
+        });
+
+    internal Task<SensorCalibrationResult> FinishSensorCalibrationAsync(
+        OperatorAccountOwner owner, FinishSensorCalibrationRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => SensorCalibrationAsync(owner, request.MountId, requestAccount, token,
+            false, false, (currentAccount, actor, _, output) =>
+        {
+            if (RequireSensorCalibrationEntry(owner, currentAccount, request.MountId, actor, request.RunId,
+                    out var entry) is { } failure) return Task.FromResult<string?>(failure);
+            if (entry.Retained)
+                return Task.FromResult(FinishRetainedSensorCalibration(entry, request.ExpectedRevision, output));
+            return Task.FromResult(LiveSensorCalibrationStep(owner, currentAccount, request.MountId, actor,
+                request.RunId, output, live =>
+                {
+                    live.FinishSensorCalibration(request.RunId, actor, request.ExpectedRevision);
+                    return null;
+                }, retain: true));
+        });
+
+    internal Task<SensorCalibrationResult> CancelSensorCalibrationAsync(
+        OperatorAccountOwner owner, CancelSensorCalibrationRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => SensorCalibrationAsync(owner, request.MountId, requestAccount, token,
+            false, false, (currentAccount, actor, _, output) =>
+        {
+            if (RequireSensorCalibrationEntry(owner, currentAccount, request.MountId, actor, request.RunId,
+                    out var entry) is { } failure) return Task.FromResult<string?>(failure);
+            if (entry.Retained)
+                return Task.FromResult(CancelRetainedSensorCalibration(entry, request.ExpectedRevision, output));
+            return Task.FromResult(LiveSensorCalibrationStep(owner, currentAccount, request.MountId, actor,
+                request.RunId, output, live => live.CancelSensorCalibration(request.RunId, actor, request.ExpectedRevision)));
+        });
+
+    /// <summary>
+    /// Writes a finished run's evidence into the locomotive's speed library under the request's
+    /// name; the run stays retained and is marked saved.
+    /// </summary>
+    internal Task<SensorCalibrationResult> SaveSensorCalibrationAsync(
+        OperatorAccountOwner owner, SaveSensorCalibrationRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => SensorCalibrationAsync(owner, request.MountId, requestAccount, token,
+            false, true, async (currentAccount, actor, files, output) =>
+        {
+            if (RequireSensorCalibrationEntry(owner, currentAccount, request.MountId, actor, request.RunId,
+                    out var entry) is { } failure) return failure;
+            if (entry.Recording.Snapshot.Evidence is not { } evidence) return "sensor_calibration_not_finished";
+            if (entry.Saved)
+            {
+                output.Calibration = ProjectSensorCalibration(entry.Recording, entry.Retained, true);
+                return null;
+            }
+            await files.SaveLocomotiveSensorCalibrationAsync(request.MountId, evidence, request.Name,
+                request.ExpectedCatalogRevision, request.ExpectedLibraryRevision, actor, token).ConfigureAwait(false);
+            ReplaceSensorCalibrationRecording(entry, entry.Recording, true);
+            output.Calibration = ProjectSensorCalibration(entry.Recording, entry.Retained, true);
+            return null;
+        });
+
+    /// <summary>
+    /// One step on the live run: the entry must still be this owner's and account's, its startup
+    /// must still run; the step's recording replaces the retained one and is projected. With
+    /// <paramref name="retain"/> the entry becomes retained (the run left the live receiver).
+    /// </summary>
+    private string? LiveSensorCalibrationStep(
+        OperatorAccountOwner owner, UserAccountSnapshot currentAccount, Guid mountId, Guid actor, Guid runId,
+        SensorCalibrationOutput output, Func<NativePhysicalStartupOwner, object?> step, bool retain = false)
+    {
+        if (RequireSensorCalibrationEntry(owner, currentAccount, mountId, actor, runId, out var entry) is { } failure)
+            return failure;
+        if (FindLiveSensorCalibrationOwner(entry.Recording) is not { } live) return "sensor_calibration_released";
+        step(live);
+        if (live.CaptureSensorCalibrationRecording() is not { } recording || recording.RunId != runId)
+            return "sensor_calibration_run_missing";
+        ReplaceSensorCalibrationRecording(entry, recording);
+        if (retain)
+        {
+            lock (accountGate)
+            {
+                var index = sensorCalibrations.FindIndex(row =>
+                    row.Recording.RunId == runId && ReferenceEquals(row.Owner, owner));
+                if (index >= 0) sensorCalibrations[index] = sensorCalibrations[index] with { Retained = true };
+            }
+        }
+        output.Calibration = ProjectSensorCalibration(recording, retain || entry.Retained, entry.Saved);
+        return null;
+    }
+
 
     bool SimulationBlocksFileChange
     {
@@ -690,164 +834,11 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             captured);
     }
 
-    internal async Task<(UserAccountResult Result, SimulationDiagramSnapshot? Diagram)>
-        DiagramSimulationAsync(
-            OperatorAccountOwner owner,
-            SimulationDiagramRequest request,
-            CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        // The caller's authorized organization must match the requested one exactly. A null
-        // authorization also fails this check.
-        if (!UserAccountOperating.OperatesLocally(captured)
-            || captured.AuthorizedOrganizationId != request.OrganizationId)
-            return (new UserAccountResult(false, captured, "auth_account_changed"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(
-            request.OrganizationId,
-            async admitted =>
-            {
-                OrganizationSimulationSession? current;
-                lock (accountGate)
-                {
-                    current = simulation;
-                    if (admitted != simulationAccount || current is null)
-                        return "simulation_session_changed";
-                }
-                // This inner read only validates that a diagram is available under the gate. The
-                // returned diagram is read again below.
-                SimulationDiagramSnapshot? snapshot = await current
-                    .ReadDiagramAsync(request)
-                    .ConfigureAwait(false);
-                return snapshot is null ? "runtime_diagram_unavailable" : null;
-            },
-            cancellationToken,
-            captured).ConfigureAwait(false);
-        SimulationDiagramSnapshot? diagram = null;
-        // The diagram is returned only when the account did not change and the current session is
-        // still the one requested. Otherwise it is null even though the result succeeded.
-        if (result.Success && result.Account == captured)
-        {
-            OrganizationSimulationSession? current;
-            lock (accountGate) current = simulation;
-            if (current is not null
-                && current.Capture().SessionId == request.SessionId)
-                diagram = await current.ReadDiagramAsync(request).ConfigureAwait(false);
-        }
-        return (result, diagram);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationFormationSnapshot? Formation)> FormationSimulationAsync(OperatorAccountOwner owner, SimulationSessionCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            // Only the "load" action is accepted, and only for the named session. Any mismatch is
-            // reported as simulation_session_changed rather than as a bad action.
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            SimulationFormationSnapshot? snapshot = await current.LoadFormationAsync();
-            return snapshot is null ? "runtime_formation_unavailable" : null;
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationFormationSnapshot? formation = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) formation = current.CaptureFormation(); }
-        return (result, formation);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationFreightSnapshot? Freight)> FreightSimulationAsync(OperatorAccountOwner owner, SimulationSessionCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            // Invalid freight data becomes a failure code instead of propagating as an exception.
-            try { SimulationFreightSnapshot? snapshot = await current.LoadFreightAsync(); return snapshot is null ? "runtime_freight_unavailable" : null; }
-            catch (InvalidDataException error) { return error.Message; }
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationFreightSnapshot? freight = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) freight = current.CaptureFreight(); }
-        return (result, freight);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationIndustrySnapshot? Industry)> IndustrySimulationAsync(OperatorAccountOwner owner, SimulationIndustryCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            SimulationIndustrySnapshot? snapshot = await current.LoadIndustryAsync();
-            return snapshot is null ? "runtime_industry_unavailable" : null;
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationIndustrySnapshot? industry = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) industry = current.CaptureIndustry(); }
-        return (result, industry);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationInspectionSnapshot? Inspection)> InspectionSimulationAsync(OperatorAccountOwner owner, SimulationInspectionCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            SimulationInspectionSnapshot? snapshot = await current.LoadInspectionAsync();
-            return snapshot is null ? "runtime_inspection_unavailable" : null;
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationInspectionSnapshot? inspection = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) inspection = current.CaptureInspection(); }
-        return (result, inspection);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationMechanicSnapshot? Mechanic)> MechanicSimulationAsync(OperatorAccountOwner owner, SimulationMechanicCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            SimulationMechanicSnapshot? snapshot = await current.LoadMechanicAsync();
-            return snapshot is null ? "runtime_mechanic_unavailable" : null;
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationMechanicSnapshot? mechanic = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) mechanic = current.CaptureMechanic(); }
-        return (result, mechanic);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationTrackWorkSnapshot? TrackWork)> TrackWorkSimulationAsync(OperatorAccountOwner owner, SimulationTrackWorkCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            SimulationTrackWorkSnapshot? snapshot = await current.LoadTrackWorkAsync();
-            return snapshot is null ? "runtime_track_work_unavailable" : null;
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationTrackWorkSnapshot? trackWork = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) trackWork = current.CaptureTrackWork(); }
-        return (result, trackWork);
-    }
 
-    internal async Task<(UserAccountResult Result, SimulationUsageSnapshot? Usage)> UsageSimulationAsync(OperatorAccountOwner owner, SimulationUsageCommand command, CancellationToken cancellationToken)
-    {
-        UserAccountSnapshot captured = owner.Snapshot;
-        if (!UserAccountOperating.OperatesLocally(captured) || captured.AuthorizedOrganizationId is null) return (new UserAccountResult(false, captured, "auth_required"), null);
-        UserAccountResult result = await owner.RunOrganizationOperationAsync(captured.AuthorizedOrganizationId.Value, async admitted =>
-        {
-            OrganizationSimulationSession? current; lock (accountGate) { current = simulation; if (admitted != simulationAccount || current is null || current.Capture().SessionId != command.SessionId || command.Action != "load") return "simulation_session_changed"; }
-            SimulationUsageSnapshot? snapshot = await current.LoadUsageAsync();
-            return snapshot is null ? "runtime_usage_unavailable" : null;
-        }, cancellationToken, captured).ConfigureAwait(false);
-        SimulationUsageSnapshot? usage = null;
-        if (result.Success && result.Account == captured)
-        { OrganizationSimulationSession? current; lock (accountGate) current = simulation; if (current?.Capture().SessionId == command.SessionId) usage = current.CaptureUsage(); }
-        return (result, usage);
-    }
 }

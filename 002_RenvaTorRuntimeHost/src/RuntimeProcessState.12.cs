@@ -767,4 +767,35 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 reading.Success ? measurements : null,
                 reading.ErrorMessage);
     }
+
+    /// <summary>The mounted layout as it stands and the recovery it needs before a simulation may start.</summary>
+    private sealed record SimulationRecoveryObservation(
+        OrganizationRuntimeLayoutCapture Capture, OrganizationSimulationRecoveryChoice Choice);
+
+    /// <summary>
+    /// Reads the request's layout on the mounted files and asks whether its saved state needs a
+    /// recovery choice; null when the mount, organization or definition revision moved on, or
+    /// when the saved state is still compatible and nothing needs choosing.
+    /// </summary>
+    private async Task<SimulationRecoveryObservation?> ObserveSimulationRecoverySnapshots(
+        Guid organizationId, Guid mountId, Guid layoutId, long definitionRevision, CancellationToken token)
+    {
+        OrganizationFileOwner? files;
+        lock (accountGate) files = stopping ? null : organizationFiles;
+        if (files is null || files.Snapshot.MountId != mountId || files.Snapshot.OrganizationId != organizationId)
+            return null;
+        var capture = await files.ReadRuntimeLayoutAsync(mountId, layoutId, token).ConfigureAwait(false);
+        if (capture.DefinitionRevision != definitionRevision) return null;
+        return OrganizationSimulationRecovery.Inspect(capture) is { } choice
+            ? new SimulationRecoveryObservation(capture, choice)
+            : null;
+    }
+
+    private static SimulationRecoverySnapshot ToSimulationRecoverySnapshot(
+        OrganizationRuntimeLayoutCapture capture, OrganizationSimulationRecoveryChoice choice) =>
+        new(capture.OrganizationId, capture.MountId, capture.Definition.LayoutId, capture.DefinitionRevision,
+            ClipPhysicalName(capture.Definition.Name) ?? "Layout",
+            new SimulationRecoveryChoice(
+                choice.Source == OrganizationSimulationRecoverySource.Native ? "native" : "imported",
+                choice.DefinitionRevision, choice.StateRevision, choice.SavedStateId, choice.TransportSha256));
 }

@@ -89,6 +89,69 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     }
     private static TrainMovementResult MovementRefused(string reason) => new(false, null, null, TrainMovementProtocol.Reason(reason) ?? "train_movement_unavailable");
 
+    /// <summary>
+    /// One train's movement diagnosis: from the physical startup of the requested layout when one
+    /// runs, otherwise from the simulation session. Reading never commands anything.
+    /// </summary>
+    internal TrainMovementResult DiagnoseTrainMovement(TrainMovementRequest request, Guid? viewer)
+    {
+        try
+        {
+            var trainId = request.TrainId ?? Guid.Empty;
+            var physical = FindPlacementOwner(request.LayoutId);
+            string? failure;
+            TrainMovementInputs? inputs;
+            if (physical is not null)
+            {
+                (failure, inputs) = physical.MovementInputs(trainId, viewer, MovementConnections());
+            }
+            else
+            {
+                OrganizationSimulationSession? session;
+                lock (accountGate) session = simulation;
+                if (session is null) return MovementRefused("train_movement_runtime_unavailable");
+                (failure, inputs) = session.MovementInputs(request.LayoutId, trainId, viewer);
+            }
+            if (failure is not null || inputs is null) return MovementRefused(failure ?? "train_movement_unavailable");
+            return new TrainMovementResult(true, TrainMovementDiagnostician.Diagnose(inputs), null, null);
+        }
+        catch (Exception error) when (IsFileFailure(error) || error is ArgumentException or ObjectDisposedException)
+        {
+            return MovementRefused(error.Message);
+        }
+    }
+
+    /// <summary>
+    /// The layout's movement health: every train's diagnosis, with the hardware's slot notices and
+    /// the roster of whichever runtime (physical first, then simulation) runs the layout.
+    /// </summary>
+    internal TrainMovementResult ObserveLayoutMovementHealth(TrainMovementRequest request, Guid? viewer)
+    {
+        try
+        {
+            var physical = FindPlacementOwner(request.LayoutId);
+            if (physical is not null)
+            {
+                var inputs = physical.MovementHealthInputs(viewer, MovementConnections());
+                return new TrainMovementResult(true, null, TrainMovementDiagnostician.Health(
+                    "physical", request.LayoutId, DateTimeOffset.UtcNow, inputs, MovementSlots(),
+                    physical.MovementRoster), null);
+            }
+            OrganizationSimulationSession? session;
+            lock (accountGate) session = simulation;
+            if (session is null) return MovementRefused("train_movement_runtime_unavailable");
+            var (failure, simulated) = session.MovementHealthInputs(request.LayoutId, viewer);
+            if (failure is not null) return MovementRefused(failure);
+            return new TrainMovementResult(true, null, TrainMovementDiagnostician.Health(
+                "simulation", request.LayoutId, DateTimeOffset.UtcNow, simulated, MovementSlots(),
+                session.MovementRoster), null);
+        }
+        catch (Exception error) when (IsFileFailure(error) || error is ArgumentException or ObjectDisposedException)
+        {
+            return MovementRefused(error.Message);
+        }
+    }
+
     internal TrainPlacementResult ObserveTrainPlacement(TrainPlacementRequest request)
     {
         try
@@ -222,7 +285,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // PlaceTrainAsync, even when the turn placement's list lacks it.
                 if (!occupied.Contains(block)) occupied = occupied.Add(block);
                 await owner.PlaceTrainAsync(trainId, block, occupied,
-                    request.FacingTowardBlockEnd ? TrainFacingOrientation.TowardNextBlockStart
+                    request.FacingTowardBlockEnd ? TrainFacingOrientation.TowardBlockStart
                         : TrainFacingOrientation.TowardBlockEnd,
                     path == "/api/v1/operate/train-placement/turn" ? placement!.ForwardCommanded : true, actor,
                     cancellation).ConfigureAwait(false);
@@ -244,30 +307,29 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         var names = definition.Nodes.ToDictionary(row => row.Id, row => row.Name);
         // Trains are sorted by name without case, with the id as tie-break, and capped at 500
         // rows, so the list order stays stable from one call to the next.
-        var trains = snapshot.World.Consists.Values.OrderBy(row => row.Binding.Definition.TrainName,
+        var trains = snapshot.World.Consists.Values.OrderBy(row => row.Binding.Definition.Name,
                 StringComparer.OrdinalIgnoreCase).ThenBy(row => row.Binding.Definition.TrainId).Take(500)
             .Select(row =>
             {
                 var train = row.Binding.Definition;
                 var placement = snapshot.World.Trains.GetValueOrDefault(train.TrainId)?.Placement;
+                var occupied = placement?.OccupiedBlockIds ?? ImmutableArray<Guid>.Empty;
                 return new TrainPlacementTrainRow(
-                    train.TrainId, ClipPhysicalName(train.TrainName) ?? "Train",
-                    placement is { Mode: PhysicalLocationMode.BlockLocation }
-                        ? ClipPhysicalName(names.GetValueOrDefault(placement.CurrentBlockId)) : null,
-                    placement?.OccupiedBlockIds.Where(id => id != placement.CurrentBlockId)
-                        .Select(id => ClipPhysicalName(names.GetValueOrDefault(id))).Where(name => name is not null)
-                        .ToImmutableArray() ?? [],
-                    placement?.OccupiedBlockIds.Contains(blockNodeId) == true);
+                    train.TrainId, ClipPhysicalName(train.Name) ?? "Train",
+                    placement?.CurrentBlockId,
+                    placement is null ? "" : ClipPhysicalName(names.GetValueOrDefault(placement.CurrentBlockId)) ?? "Block",
+                    [.. occupied.Select(id => new TrainPlacementBlockRow(
+                        id, ClipPhysicalName(names.GetValueOrDefault(id)) ?? "Block"))],
+                    placement is null || placement.Facing == TrainFacingOrientation.TowardBlockEnd,
+                    !owner.PlacementFacts(train.TrainId).Moving);
             }).ToImmutableArray();
         // Group by train id so a train bound to several consists gives a single name; the first
         // binding's name is used.
         var adopted = snapshot.World.Consists.Values.Select(row => row.Binding.Definition).GroupBy(train => train.TrainId)
-            .ToDictionary(group => group.Key, group => ClipPhysicalName(group.First().TrainName) ?? "Train");
+            .ToDictionary(group => group.Key, group => ClipPhysicalName(group.First().Name) ?? "Train");
         return new TrainPlacementResult(true, new TrainPlacementBoardSnapshot(
-            snapshot.LayoutId, "physical", blockNodeId,
-            snapshot.World.Consists.Values.Any(binding =>
-                binding.Binding.Definition.Controller is TrainControllerMode.Local or TrainControllerMode.Protected &&
-                snapshot.World.Trains.GetValueOrDefault(binding.Binding.Definition.TrainId)?.Placement?.CurrentBlockId == blockNodeId),
+            snapshot.Scope.LayoutId, "physical", blockNodeId,
+            ClipPhysicalName(names.GetValueOrDefault(blockNodeId)) ?? "Block",
             trains) { BlockEnds = BlockEndDirections.Project(definition, blockNodeId),
             StartingPositions = TrainStartingPositionResolver.ForBlock(definition, blockNodeId, "physical", candidate => adopted.GetValueOrDefault(candidate) ?? "Train"),
             BlockDetectorReadsClear = snapshot.World.Blocks.TryGetValue(blockNodeId, out var occupancy) && occupancy.Known ? occupancy.DetectorReadsClear : null }, null);

@@ -11,42 +11,15 @@ namespace RenvaTor.Runtime.Host;
 
 internal sealed partial class RuntimeProcessState : IAsyncDisposable
 {
-	private async Task ReturnDriverUsageAccountAsync(AccountTransitionLease? lease, CancellationToken worker)
-	{
-		var completion = lease?.Completion;
-		try
-		{
-			var store = await OpenDriverUsageStoreAsync(worker).ConfigureAwait(false);
-			if (store is not null)
-			{
-				var sequences = new List<long>();
-				// Marks every sequence from 1 up to the lease's sequence; with no lease the loop
-				// adds nothing and only the floor value is marked.
-				for (var sequence = 1L; sequence <= (lease?.Sequence ?? 0); sequence++)
-					sequences.Add(sequence);
-				sequences.Add(_driverUsageAccountSequenceFloor);
-				await store.MarkExportedAsync(sequences,
-					DriverUsageRecorder.Truncate(driverUsageClock.GetUtcNow()), worker).ConfigureAwait(false);
-			}
-		}
-		catch (Exception exception) when (exception is not OperationCanceledException)
-		{
-			NoteDriverUsageFailure("driver_usage_return_mark_failed", exception);
-		}
-		finally
-		{
-			// Runs in finally so anyone awaiting the lease completion is released even when the
-			// store is missing, marking fails or the work is cancelled.
-			completion?.TrySetResult();
-		}
-	}
+	/// <summary>The longest an offline export may take: reading, sealing and marking the records.</summary>
+	private static readonly TimeSpan DriverUsageExportTimeout = TimeSpan.FromSeconds(60);
 
 	internal async Task<DriverUsageExportResult> ExportDriverUsageAsync(
 		DriverUsageExportRequest request, CancellationToken cancellationToken, AccountTransitionLease? lease = null)
 	{
 		// The timeout is linked with the caller's token, so the export stops at
-		// DriverUsageRuntimePolicy.AbortTimeout even when the caller never cancels.
-		using var timeout = new CancellationTokenSource(DriverUsageRuntimePolicy.AbortTimeout);
+		// DriverUsageExportTimeout even when the caller never cancels.
+		using var timeout = new CancellationTokenSource(DriverUsageExportTimeout);
 		using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
 		var worker = linked.Token;
 		try

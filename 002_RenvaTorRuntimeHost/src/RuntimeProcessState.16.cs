@@ -9,12 +9,12 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
   /// first slot of the one-element array.
   /// </summary>
   private async Task<string?> ReadLocomotiveSpeedProfilesAsync(
-    OrganizationLocomotiveSpeedInventoryRequest request,
+    ReadLocomotiveSpeedProfilesRequest request,
     SaveLocomotiveSpeedProfileRequest? save,
     SelectLocomotiveSpeedProfileRequest? select,
     Guid organization,
     Guid operatorId,
-    LocomotiveSpeedProfilesResponse?[] profiles)
+    LocomotiveSpeedProfilesSnapshot?[] profiles)
   {
     try
     {
@@ -129,7 +129,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
       if (session is null || admitted != simulationAccount)
         return "simulation_session_changed";
     }
-    var (error, result) = await session.OperationsAsync(command)
+    var (error, result) = await session.CommandFreightAsync(command, CancellationToken.None)
       .ConfigureAwait(false);
     freight[0] = result;
     return error;
@@ -160,14 +160,14 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
       var assigned = path switch
       {
         "/api/v1/organization-files/physical-cabs/takeover" =>
-          await startup.TakeoverDecoderAsync(
-            request, actor, AccountChanged, cancellation).ConfigureAwait(false),
+          await startup.TakeoverForAppAsync(
+            request, actor, cancellation, AccountChanged).ConfigureAwait(false),
         "/api/v1/organization-files/physical-cabs/associate" =>
-          await startup.AssociateCabAsync(
-            request, actor, AccountChanged, cancellation).ConfigureAwait(false),
+          await startup.AssignCabAsync(
+            request, actor, cancellation, AccountChanged).ConfigureAwait(false),
         _ =>
-          await startup.ReleaseCabAsync(
-            request, actor, AccountChanged, cancellation).ConfigureAwait(false)
+          await startup.AssignCabAsync(
+            request, actor, cancellation, AccountChanged).ConfigureAwait(false)
       };
       result[0] = assigned;
       return assigned.ErrorMessage;

@@ -205,7 +205,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                     }
                 }
 
-                var (reason, value) = await session.IndustryAsync(command).ConfigureAwait(false);
+                var (reason, value) = await session.IndustryAsync(command, cancellationToken).ConfigureAwait(false);
                 industry = value;
                 return reason;
             },
@@ -368,184 +368,86 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     /// host, then writes train block placements inside an organization operation. Returns a reason
     /// string, or "OK" when the writer accepts the receipt.
     /// </summary>
-    async ValueTask<string> WriteNativePhysicalStartupAsync(
-        OrganizationRuntimeLayoutCapture captured,
-        NativePhysicalStartupOwner owner)
+    /// <summary>
+    /// A simulation command that answers only a reason: run as an organization operation against
+    /// the session opened for the admitted account.
+    /// </summary>
+    private Task<UserAccountResult> RunSimulationCommandAsync(
+        OperatorAccountOwner owner,
+        Func<OrganizationSimulationSession, Task<string?>> command,
+        CancellationToken cancellationToken)
     {
-        var accountOwner = accounts;
-        if (accountOwner is null)
+        var account = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(account)
+            || account.AuthorizedOrganizationId is not { } organizationId)
         {
-            return "account_owner_missing";
+            return Task.FromResult(new UserAccountResult(false, account, "auth_required"));
         }
 
-        Dictionary<Guid, string> names;
-        try
-        {
-            names = owner.BlockNames(captured.Runtime);
-        }
-        catch (Exception ex) when (ex is IOException or ArgumentException or JsonException)
-        {
-            return "layout_asset_invalid";
-        }
-
-        var snapshot = NativePhysicalStartupAuthority.Apply(
-            captured.Runtime.Layout,
-            captured.Runtime.Composition.Snapshot,
-            owner.Target);
-        // The returned map is keyed by train id and holds the train operation id assigned by the
-        // host. Both the failure paths that return null and the default return surface below as
-        // "session_changed".
-        var adopted = await accountOwner.RunLocalOperationAsync(async nextSessionId =>
-        {
-            var account = accountOwner.Snapshot;
-            var admitted = account.Roster?.Organizations.ToImmutableDictionary(
-                row => row.OrganizationId,
-                row => row);
-            // Adoption needs a signed-in principal, and the snapshot's organization must be on the
-            // account roster. If either check fails, or Adopt refuses, nothing is registered and
-            // owner.Clear is not called.
-            if (account.Principal is not { } principal
-                || admitted is null
-                || !admitted.TryGetValue(snapshot.Evidence.OrganizationId, out var organization)
-                || !owner.Adopt(
-                    snapshot.Evidence.OrganizationId,
-                    principal.CertificateSha256,
-                    nextSessionId,
-                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    organization.DisplayName,
-                    account.LoadedAtUnixMilliseconds))
+        return owner.RunOrganizationOperationAsync(
+            organizationId,
+            async admitted =>
             {
-                return default(Dictionary<Guid, string>);
-            }
-
-            var trains = new Dictionary<Guid, string>();
-            // Ordering by ConsistId makes registration order repeatable across runs for the same
-            // layout.
-            foreach (var consist in snapshot.World.Consists.OrderBy(row => row.Consist.ConsistId))
-            {
-                var trainFiles = snapshot.World.Trains.TryGetValue(
-                    consist.Binding.Definition.TrainId,
-                    out var train)
-                    ? train.SourceLocations
-                    : [];
-                // A consist and its train may carry at most 10 source locations between them. For
-                // example, a train with 4 leaves room for 6 on the consist, so 7 fails. Any
-                // failure clears the whole adoption rather than keeping a partial set.
-                if (consist.SourceLocations.Count > 10 - trainFiles.Count)
+                OrganizationSimulationSession? session;
+                lock (accountGate)
                 {
-                    owner.Clear(organization.OrganizationId);
-                    return null;
+                    session = simulation;
+                    if (admitted != simulationAccount || session is null)
+                    {
+                        return "simulation_session_changed";
+                    }
                 }
 
-                var binding = ProductSoftwareConsistAdapter.EvidentBinding(
-                    captured.Runtime.Organization.Organization);
-                var definition = consist.Binding.Definition;
-                // The consist name is clipped to 120 characters. A null result after clipping
-                // falls back to "Unnamed consist".
-                var request = new SodoPutSoftwareConsistRequest(
-                    organization.OrganizationId,
-                    new Uuid(consist.Consist.ConsistId.ToString()),
-                    new Name(ClipPhysicalName(consist.Consist.ConsistName, 120) ?? "Unnamed consist"),
-                    new CatalogGeneration(binding.Assets),
-                    new Uuid(definition.EngineTrainId.ToString()),
-                    new NonEmptySet<Uuid>(definition.CarTrainIds.Select(id => new Uuid(id.ToString()))),
-                    new NonEmptySet<Uuid>([new Uuid(definition.TrainId.ToString())]));
-                // CancellationToken.None is passed, so a save already under way is not abandoned
-                // partway. A failed save clears the organization's adoption, just as the
-                // source-location limit does.
-                var saved = await accountOwner.DesktopHost
-                    .StartNativeCompositionOperationAsync(request, CancellationToken.None)
-                    .ConfigureAwait(false);
-                if (saved is not SodoProtocolResult<SodoPutSoftwareConsistResponse>.Success saveResult)
-                {
-                    owner.Clear(organization.OrganizationId);
-                    return null;
-                }
-
-                // A later consist bound to the same train overwrites the earlier operation id for
-                // that train.
-                trains[definition.TrainId] = saveResult.Value.Item.TrainOperationId.Value;
-            }
-
-            return trains;
-        }, snapshot.Evidence.OrganizationId).ConfigureAwait(false);
-        if (adopted is null)
-        {
-            return "session_changed";
-        }
-
-        // Blank or unknown block names become "Block". Several blocks can then share a label,
-        // which is why sorting below breaks ties on the id.
-        Func<Guid, string> block = id => names.TryGetValue(id, out var name) && !string.IsNullOrWhiteSpace(name)
-            ? ClipPhysicalName(name)
-            : "Block";
-        var trainRows = snapshot.World.Consists
-            .Select(row =>
-            {
-                var definition = row.Binding.Definition;
-                var placement = snapshot.World.Trains.TryGetValue(definition.TrainId, out var train)
-                    ? train.Placement
-                    : null;
-                // The cap of MaximumMeasurementUploadsPerPass is applied in placement order,
-                // before sorting. Sorting then only reorders the kept blocks, case-insensitively
-                // by name and then by id.
-                var occupied = (placement?.OccupiedBlockIds ?? ImmutableArray<Guid>.Empty)
-                    .Take(MaximumMeasurementUploadsPerPass)
-                    .OrderBy(block, StringComparer.OrdinalIgnoreCase)
-                    .ThenBy(id => id)
-                    .Select(id => new TrainPlacementBlockRow(id, block(id)))
-                    .ToImmutableArray();
-                // The forward flag is true only for a placement facing Forward, so a train with no
-                // placement reports false. The last argument is true when the train is not moving.
-                return new TrainPlacementTrainRow(
-                    definition.TrainId,
-                    ClipPhysicalName(definition.TrainName) ?? "Train",
-                    placement?.CurrentBlockId,
-                    placement is null ? null : block(placement.CurrentBlockId),
-                    occupied,
-                    placement?.Facing == RestoredTrainFacing.Forward,
-                    !owner.PlacementFacts(definition.TrainId).Moving);
-            })
-            .ToImmutableArray();
-        var written = await accountOwner.RunOrganizationOperationAsync(
-            snapshot.Evidence.OrganizationId,
-            async operationId =>
-            {
-                // An injected initializeAsync replaces InitializeAsync when set. The layout is
-                // only written once the operation has been opened.
-                var opened = initializeAsync is null
-                    ? await InitializeAsync(operationId).ConfigureAwait(false)
-                    : await initializeAsync(operationId).ConfigureAwait(false);
-                if (!opened)
-                {
-                    return "organization_layout_operation_open";
-                }
-
-                var authority = accountOwner.Snapshot;
-                var writer = new TrainPlacementLayoutWriter();
-                // The writer receives the principal's certificate hash and owner.SessionId from
-                // the adopted session. Trains missing from the adopted map resolve to their
-                // default operation id.
-                var receipt = await writer.WriteAsync(
-                    captured.Runtime,
-                    new TrainPlacementWrite(
-                        snapshot.Evidence.OrganizationId,
-                        authority.Principal!.CertificateSha256,
-                        owner.SessionId,
-                        CheckpointHost.GenerationUnder(captured.Organization, captured.Runtime, operationId),
-                        trainId => adopted.GetValueOrDefault(trainId),
-                        trainRows,
-                        writer.PreviousReceipt(captured.Runtime),
-                        DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
-                    runtime => ValueTask.FromResult(GenerationCommit()),
-                    query => accountOwner.QueryLocalAsync(() => ValueTask.FromResult(query(accountOwner.Snapshot))),
-                    _ => ValueTask.FromResult<string?>(null),
-                    authority,
-                    isOpenOperationAdopted).ConfigureAwait(false);
-                // A rejected receipt returns the writer's own reason, so callers see why the write
-                // failed.
-                return receipt.Accepted ? "OK" : receipt.Reason!;
-            }).ConfigureAwait(false);
-        return written;
+                return await command(session).ConfigureAwait(false);
+            },
+            cancellationToken,
+            account,
+            null);
     }
+
+    internal Task<UserAccountResult> RuleSimulationAsync(
+        OperatorAccountOwner owner,
+        SimulationRuleCommand command,
+        CancellationToken cancellationToken) =>
+        RunSimulationCommandAsync(owner, session => session.RuleAsync(command), cancellationToken);
+
+    internal Task<UserAccountResult> ScheduleSimulationAsync(
+        OperatorAccountOwner owner,
+        SimulationScheduleCommand command,
+        CancellationToken cancellationToken) =>
+        RunSimulationCommandAsync(
+            owner, session => session.CommandScheduleAsync(command, cancellationToken), cancellationToken);
+
+    /// <summary>
+    /// An operations command goes to the simulation session opened for the admitted account; the
+    /// freight board it leaves comes back with the result.
+    /// </summary>
+    internal async Task<(UserAccountResult Result, SimulationFreightSnapshot? Freight)> OperationsAsync(
+        OperatorAccountOwner owner,
+        SimulationOperationsCommand command,
+        UserAccountSnapshot requestAccount,
+        CancellationToken cancellationToken)
+    {
+        var account = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(account)
+            || account.AuthorizedOrganizationId is not { } organizationId)
+        {
+            return (new UserAccountResult(false, account, "auth_required"), null);
+        }
+
+        if (account != requestAccount)
+        {
+            return (new UserAccountResult(false, account, "auth_account_changed"), null);
+        }
+
+        var freight = new SimulationFreightSnapshot?[1];
+        var result = await owner.RunOrganizationOperationAsync(
+            organizationId,
+            admitted => SimulationOperationAsync(admitted, command, freight),
+            cancellationToken,
+            account,
+            null).ConfigureAwait(false);
+        return (result, freight[0]);
+    }
+
 }

@@ -26,6 +26,11 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             request.Filter != "Unmeasured" || !counts.TryGetValue(row.BlockId, out var count) || count != 1)
             .OrderBy(row => row.BlockId).ToArray();
 
+        // A block's summary carries its own binding count from the counts above.
+        BlockStopGeometryBlockSummary ProjectBlockStopSummary(OrganizationBlockStopGeometryBlock row) => new(
+            row.BlockId, row.Name ?? "", row.SourceSha256 ?? "", row.HasSourceMarkers, row.SourceMarkerCount,
+            row.SourceConflict, row.SourceReason ?? "", counts.GetValueOrDefault(row.BlockId));
+
         BlockStopGeometryDetail? detail = null;
         if (request.BlockId is { } selectedId)
         {
@@ -43,7 +48,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             var directions = projection is null ? [] : HomeDirections(projection, ordering);
             detail = new BlockStopGeometryDetail(
                 ProjectBlockStopSummary(selected),
-                native.EdgesWithEnds(selected).Select(row => new BlockStopGeometryEdge(
+                selected.Edges.Select(row => new BlockStopGeometryEdge(
                     row.EdgeId, row.SourceNodeId, row.SourceName, row.TargetNodeId,
                     row.TargetName, row.LengthMm, row.AlongEdge, row.IsBidirectional, row.Reason)
                     {
@@ -144,108 +149,142 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 ? error.Message
             : FileFailure(error);
 
+    /// <summary>
+    /// The frame every braking-capture step runs in, as for sensor calibration: a locally
+    /// operating account equal to the captured one, an organization operation on the files of the
+    /// request's mount (idle when <paramref name="requireIdleFiles"/>), the hardware runtime present
+    /// when <paramref name="holdHardware"/>; the step fills the output, also on a refusal.
+    /// </summary>
+    private async Task<BrakingCaptureResult> BrakingCaptureAsync(
+        OperatorAccountOwner owner,
+        Guid mountId,
+        UserAccountSnapshot requestAccount,
+        CancellationToken token,
+        bool holdHardware,
+        bool requireIdleFiles,
+        Func<UserAccountSnapshot, Guid, OrganizationFileOwner, BrakingCaptureOutput, Task<string?>> step)
+    {
+        var account = owner.Snapshot;
+        if (!UserAccountOperating.OperatesLocally(account) || account.AuthorizedOrganizationId is not { } organization
+            || account.UserId is not { } actor || actor == Guid.Empty)
+            return new(false, account, OrganizationFilesSnapshot.Empty, null!, null!, "auth_required");
+        if (account != requestAccount)
+            return new(false, account, OrganizationFilesSnapshot.Empty, null!, null!, "auth_account_changed");
+        var output = new BrakingCaptureOutput();
+        var operation = await owner.RunOrganizationOperationAsync(organization, async current =>
+        {
+            OrganizationFileOwner? files;
+            NativeHardwareConnectionOwner? hardware;
+            lock (accountGate)
+            {
+                files = stopping ? null : organizationFiles;
+                hardware = hardwareRuntime;
+            }
+            if (files is null) return "organization_files_unavailable";
+            var snapshot = files.Snapshot;
+            if (snapshot.MountId != mountId || snapshot.OrganizationId != organization)
+                return "organization_mount_changed";
+            if (requireIdleFiles && (snapshot.IsChanging || snapshot.IsStopping)) return "organization_session_active";
+            if (holdHardware && hardware is null) return "physical_startup_changed";
+            try
+            {
+                return await step(current, actor, files, output).ConfigureAwait(false);
+            }
+            catch (Exception error) when (IsFileFailure(error) || error is ArgumentException or InvalidOperationException)
+            {
+                return error.Message.StartsWith("braking_capture_", StringComparison.Ordinal)
+                    ? error.Message
+                    : LocomotiveSpeedProfileFailure(error);
+            }
+        }, token, account).ConfigureAwait(false);
+        return new BrakingCaptureResult(operation.Success, operation.Account,
+            ObserveOrganizationFiles(operation.Account), output.Capture!, output.Profiles!, operation.ErrorMessage);
+    }
+
     internal Task<BrakingCaptureResult> BeginBrakingCaptureAsync(
         OperatorAccountOwner owner,
         BeginBrakingCaptureRequest request,
         UserAccountSnapshot requestAccount,
         CancellationToken token) => BrakingCaptureAsync(owner, request.Startup.MountId,
-            requestAccount, token, true, false, async (currentAccount, actor, fileOwner, output) =>
+            requestAccount, token, true, true, async (currentAccount, actor, _, output) =>
             {
-                // The checks run from the broadest conflict to the narrowest. Another physical
-                // capture, or a braking capture on a different mount, blocks the start before the
-                // lifecycle lock is looked at.
-                if (CurrentPhysicalCapture(RuntimeReceiverOwner.PhysicalMountParticipantId) is not null)
-                    return "physical_receiver_active";
-                if (await ActiveBrakingCaptureMount() is { } active && active != request.Startup.MountId)
-                    return "physical_receiver_active";
-                if (_brakingCaptureProcessCancellation is not null)
-                    return "braking_capture_lifecycle_busy";
-                var startup = request.Startup;
-                // A start is refused when the mount has a non-retained entry. It is also refused
-                // unless this mount is the connected, unpaused physical session owned by the file
-                // owner, in the idle or braking state.
-                if (RetainedBrakingCaptureFor(startup.MountId) is { Retained: false } || startup.MountId !=
-                        _physicalMount || _physicalSession?.EngineerId != fileOwner.OperatorId
-                        || _physicalCaptureKind is not (RuntimePhysicalCaptureKind.Idle
-                            or RuntimePhysicalCaptureKind.Braking) || _physicalSession is
-                        not { State: RuntimeSessionState.Connected, Paused: false })
-                    return "physical_receiver_active";
-                // The mode is checked only when a snapshot is available. A null snapshot does not
-                // fail the start.
-                if (await PhysicalReceiverSnapshotAsync() is var (serial, snapshot)
-                        && (_physicalSession?.Serial != serial || !snapshot.ModeControlSupported
-                            || snapshot.Mode != ReceiverMode.Braking))
-                    return "receiver_mode_mismatch";
-                var assistance = startup.Assistance;
-                var speed = startup.Speed;
-                var creation = await owner.CreateBrakingCaptureAsync(fileOwner, output.TrackId!.Value,
-                    output.OrganizationProfileId!.Value, request.LayoutDistanceUnitId,
-                    assistance.DecelerationMms2, assistance.SlowdownLengthMm,
-                    assistance.AttachedAssistanceUnitCount, assistance.Reason, speed.Mph,
-                    speed.WarningSpeedMph, speed.OverSpeedMph, speed.Reason, request.Notes,
-                    currentAccount.Id, _receiverName, _receiverHash, token);
-                // The created capture must match the startup exactly: same host instance, same
-                // sequence counter with low water at 0, same run id and same receiver unique id.
-                // Trust must also be established.
-                if (creation.Status != NativeReceiverStatusOutcome.Succeeded || creation.Captures is not { } captures
-                        || creation.LoadedAutomaticTrustState is not ReceiverStateTrustState.Established
-                        || CurrentPhysicalRun(_physicalMount) is not { } current
-                        || current.HostInstanceId != _identity?.HostInstanceId
-                        || current.SequenceWindowCounter != startup.SequenceCounter
-                        || current.SequenceLowWater != 0
-                        || captures.RunId != startup.RunId
-                        || captures.ReceiverUniqueId != current.ObservedUniqueId)
-                {
-                    // The created capture is disposed on every mismatch, so a rejected start
-                    // leaves nothing open.
-                    await creation.DisposeAsync();
-                    return "braking_capture_scope_mismatch";
-                }
-                // Ownership is bound before registration so the retained entry refers to an owned
-                // capture.
-                captures.BindOwner(_brakingCaptures);
-                RegisterRetainedBrakingCapture(_physicalMount, current, captures,
-                    creation.Recording!, currentAccount.LoginName, request.Notes);
-                creation.Recording!.BrakingCaptureProvenance.LayoutDistanceUnitName = request.LayoutDistanceUnitName;
-                output.Capture = ProjectBrakingCapture(creation.Recording, true, false);
-                // Registration has already happened by this point, so a publish failure returns
-                // its code while the capture stays registered.
-                if (PublishBrakingCaptureRecording(
-                        RetainedBrakingCaptureFor(startup.MountId)!, creation.Recording) is { } publishFailure)
-                    return publishFailure;
-                // A null result from the session publish means success. Anything else is reported
-                // as a notification failure, even though the capture exists.
-                return await PublishPhysicalSessionAsync(
-                        _physicalSession, RuntimeSessionState.Connected) is null
-                    ? null
-                    : "braking_capture_completion_notification_failed";
+                // One run per run id: a second begin for a run still held here is refused before
+                // the physical startup is touched.
+                lock (accountGate)
+                    if (brakingCaptures.Any(row => row.Recording.RunId == request.RunId))
+                        return "braking_capture_run_exists";
+                var startup = FindPhysicalControl(new PhysicalControlRequest(request.Startup, request.TrainId));
+                if (startup is null) return "physical_startup_changed";
+                if (startup.Scope.OrganizationId != currentAccount.AuthorizedOrganizationId)
+                    return "organization_mount_changed";
+                await startup.BeginBrakingCaptureAsync(request.RunId, actor, request.TrainId,
+                    request.ReferenceLabel.Trim(),
+                    new NativeBrakingLoadEvidence(request.Load.TotalMassGrams, request.Load.Origin),
+                    token).ConfigureAwait(false);
+                if (startup.CaptureBrakingCapture() is not { } recording || recording.RunId != request.RunId)
+                    return "braking_capture_run_missing";
+                lock (accountGate)
+                    brakingCaptures.Add(new RuntimeBrakingCaptureEntry(owner, currentAccount, recording, false, false));
+                output.Capture = ProjectBrakingCapture(recording, false, false);
+                return null;
             });
 
+    /// <summary>
+    /// The operator marks the reference point: the live run asks for the service stop, and the
+    /// run's recording after the stop replaces the held one.
+    /// </summary>
     internal Task<BrakingCaptureResult> MarkBrakingCaptureAsync(
         OperatorAccountOwner owner,
         MarkBrakingCaptureRequest request,
         UserAccountSnapshot requestAccount,
         CancellationToken token) => BrakingCaptureAsync(owner, request.MountId, requestAccount,
-        token, false, false, async (currentAccount, actor, _, output) =>
+        token, true, false, async (currentAccount, actor, _, output) =>
         {
+            if (RequireBrakingCaptureEntry(owner, currentAccount, request.MountId, actor, request.RunId,
+                    out var entry) is { } failure) return failure;
             // Marking needs a live run; retained entries cannot be marked.
-            if (RequireBrakingCaptureRun(request.MountId) is not { } live)
-                return "physical_receiver_offline";
-            // Every branch returns a code. When the beeper yields a capture, that capture is
-            // projected first so the caller still sees its state. Which code comes back depends
-            // only on DisplayAlarmAccepted.
-            if (await _beeper.MarkBrakingCaptureAsync(live, actor, false, this, token)
-                    is { Capture: { } captureOutcome } outcome)
+            if (entry.Retained || FindLiveBrakingCaptureOwner(entry.Recording) is not { } live)
+                return "braking_capture_released";
+            await live.RequestBrakingServiceStopAsync(request.RunId, actor, request.ExpectedRevision, token)
+                .ConfigureAwait(false);
+            if (live.CaptureBrakingCapture() is not { } recording || recording.RunId != request.RunId)
+                return "braking_capture_run_missing";
+            if (PublishBrakingCaptureRecording(entry, recording) is { } publishFailure) return publishFailure;
+            output.Capture = ProjectBrakingCapture(recording, false, entry.Saved);
+            return null;
+        });
+
+    /// <summary>
+    /// Writes a completed run's observation into the locomotive's speed library; the run stays
+    /// held and is marked saved, and the library as it stands after the write is returned.
+    /// </summary>
+    internal Task<BrakingCaptureResult> SaveBrakingCaptureAsync(
+        OperatorAccountOwner owner, SaveBrakingCaptureRequest request, UserAccountSnapshot requestAccount,
+        CancellationToken token) => BrakingCaptureAsync(owner, request.MountId, requestAccount, token, false, true,
+            async (currentAccount, actor, files, output) =>
+        {
+            if (RequireBrakingCaptureEntry(owner, currentAccount, request.MountId, actor, request.RunId,
+                    out var entry) is { } failure) return failure;
+            var recording = entry.Recording;
+            if (recording.Snapshot.Revision != request.ExpectedRevision)
             {
-                output.Capture = ProjectBrakingCapture(captureOutcome, false, false);
-                await AddProjectionAsync(RuntimeProjectionDescriptors.ConfigurationChanged()).ConfigureAwait(false);
-                return outcome.DisplayAlarmAccepted is false
-                    ? "braking_capture_alarm_finalization_failed"
-                    : "braking_capture_mark_finalization_failed";
+                output.Capture = ProjectBrakingCapture(recording, entry.Retained, entry.Saved);
+                return "braking_capture_revision_conflict";
             }
-            // With no outcome, the live run is projected as it stands.
-            output.Capture = ProjectBrakingCapture(live, false, false);
-            return "braking_capture_completion_notification_failed";
+            if (recording.Snapshot.Observation is not { } observation) return "braking_capture_not_completed";
+            if (!entry.Saved)
+            {
+                await files.SaveLocomotiveBrakingObservationAsync(request.MountId, observation,
+                    request.ExpectedCatalogRevision, request.ExpectedLibraryRevision, actor, token).ConfigureAwait(false);
+                lock (accountGate)
+                {
+                    var index = brakingCaptures.FindIndex(row =>
+                        row.Recording.RunId == recording.RunId && ReferenceEquals(row.Owner, entry.Owner));
+                    if (index >= 0) brakingCaptures[index] = brakingCaptures[index] with { Saved = true };
+                }
+            }
+            output.Capture = ProjectBrakingCapture(recording, entry.Retained, true);
+            return null;
         });
 
     internal Task<BrakingCaptureResult> ReadBrakingCaptureAsync(
@@ -307,4 +346,186 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             return Task.FromResult(MutateLiveBrakingCapture(entry, request.ExpectedRevision, output, live =>
                 live.CancelBrakingCapture(request.RunId, actor, request.ExpectedRevision)));
         });
+
+    /// <summary>
+    /// Finds the held run for this owner, operator and account on the given mount, in the order
+    /// missing run, changed control, changed account, changed organization or mount.
+    /// </summary>
+    private string? RequireBrakingCaptureEntry(
+        OperatorAccountOwner owner, UserAccountSnapshot currentAccount, Guid mountId, Guid actor, Guid runId,
+        out RuntimeBrakingCaptureEntry entry)
+    {
+        lock (accountGate)
+        {
+            var found = brakingCaptures.FirstOrDefault(row => row.Recording.RunId == runId);
+            if (found is null)
+            {
+                entry = null!;
+                return "braking_capture_run_missing";
+            }
+            entry = found;
+            if (!ReferenceEquals(found.Owner, owner) || found.Recording.OperatorId != actor
+                || found.Account.UserId != actor)
+                return "braking_capture_control_changed";
+            if (found.Account != currentAccount) return "auth_account_changed";
+            if (found.Recording.Scope.OrganizationId != currentAccount.AuthorizedOrganizationId
+                || found.Recording.Scope.MountId != mountId)
+                return "organization_mount_changed";
+            return null;
+        }
+    }
+
+    /// <summary>The running startup that still holds the recording's run, or null.</summary>
+    private NativePhysicalStartupOwner? FindLiveBrakingCaptureOwner(NativeBrakingCaptureRecording recording) =>
+        FindPhysicalControl(new PhysicalControlRequest(
+            new PhysicalStartupRequest(
+                recording.Scope.MountId,
+                recording.Scope.LayoutId,
+                recording.Scope.CatalogRevision,
+                recording.Scope.DefinitionRevision,
+                recording.Scope.RuntimeId,
+                recording.SessionId),
+            recording.TrainId)) is { } live
+            && live.CaptureBrakingCapture()?.RunId == recording.RunId
+            ? live
+            : null;
+
+    /// <summary>
+    /// Replaces the held recording of the entry's run with the newer one; a recording with an
+    /// older revision than the held one is refused.
+    /// </summary>
+    private string? PublishBrakingCaptureRecording(RuntimeBrakingCaptureEntry entry, NativeBrakingCaptureRecording recording)
+    {
+        lock (accountGate)
+        {
+            var index = brakingCaptures.FindIndex(row =>
+                row.Recording.RunId == entry.Recording.RunId && ReferenceEquals(row.Owner, entry.Owner));
+            if (index < 0) return "braking_capture_run_missing";
+            if (recording.Snapshot.Revision < brakingCaptures[index].Recording.Snapshot.Revision)
+                return "braking_capture_revision_conflict";
+            brakingCaptures[index] = brakingCaptures[index] with { Recording = recording };
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// A held run no longer on a live startup cannot take a rest measurement: the live receiver
+    /// is what measures it.
+    /// </summary>
+    private string? RestRetainedBrakingCapture(RuntimeBrakingCaptureEntry entry, long expectedRevision,
+        BrakingCaptureOutput output)
+    {
+        output.Capture = ProjectBrakingCapture(entry.Recording, true, entry.Saved);
+        return entry.Recording.Snapshot.Revision != expectedRevision
+            ? "braking_capture_revision_conflict"
+            : "braking_capture_released";
+    }
+
+    private string? CancelRetainedBrakingCapture(RuntimeBrakingCaptureEntry entry, long expectedRevision,
+        BrakingCaptureOutput output)
+    {
+        lock (accountGate)
+        {
+            var index = brakingCaptures.FindIndex(row =>
+                row.Recording.RunId == entry.Recording.RunId && ReferenceEquals(row.Owner, entry.Owner)
+                && row.Account == entry.Account);
+            if (index < 0) return "braking_capture_run_missing";
+            var current = brakingCaptures[index];
+            if (current.Recording.Snapshot.Revision != expectedRevision)
+            {
+                output.Capture = ProjectBrakingCapture(current.Recording, current.Retained, current.Saved);
+                return "braking_capture_revision_conflict";
+            }
+            var cancelled = current.Recording.Cancel();
+            brakingCaptures[index] = current with { Recording = cancelled };
+            output.Capture = ProjectBrakingCapture(cancelled, current.Retained, current.Saved);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// One change on the live run: the held revision must be the expected one, the live startup
+    /// must still hold the run; its recording after the change replaces the held one.
+    /// </summary>
+    private string? MutateLiveBrakingCapture(RuntimeBrakingCaptureEntry entry, long expectedRevision,
+        BrakingCaptureOutput output, Func<NativePhysicalStartupOwner, NativeBrakingCaptureSnapshot> change)
+    {
+        if (entry.Recording.Snapshot.Revision != expectedRevision)
+        {
+            output.Capture = ProjectBrakingCapture(entry.Recording, entry.Retained, entry.Saved);
+            return "braking_capture_revision_conflict";
+        }
+        if (FindLiveBrakingCaptureOwner(entry.Recording) is not { } live) return "braking_capture_released";
+        change(live);
+        if (live.CaptureBrakingCapture() is not { } recording || recording.RunId != entry.Recording.RunId)
+            return "braking_capture_run_missing";
+        if (PublishBrakingCaptureRecording(entry, recording) is { } failure) return failure;
+        output.Capture = ProjectBrakingCapture(recording, entry.Retained, entry.Saved);
+        return null;
+    }
+
+    private static BrakingCaptureScope ProjectBrakingScope(NativeSessionScope scope, Guid sessionId, Guid trainId,
+        Guid locomotiveId, Guid operatorId) =>
+        new(scope.MountId, scope.OrganizationId, scope.LayoutId, scope.CatalogRevision, scope.DefinitionRevision,
+            scope.RuntimeId, sessionId, trainId, locomotiveId, operatorId);
+
+    /// <summary>The outward snapshot of a run; retained and saved come from the holder.</summary>
+    private static BrakingCaptureSnapshot ProjectBrakingCapture(
+        NativeBrakingCaptureRecording recording, bool retained, bool saved)
+    {
+        var source = recording.Snapshot;
+        var observation = source.Observation;
+        return new BrakingCaptureSnapshot(
+            ProjectBrakingScope(recording.Scope, recording.SessionId, recording.TrainId,
+                recording.OriginalBinding.LocomotiveId, recording.OperatorId),
+            recording.RunId,
+            source.Revision,
+            source.Status,
+            source.Reason,
+            recording.SourceVariantId,
+            recording.StartedAtUtc,
+            observation?.CompletedAtUtc,
+            recording.TrainForward,
+            new BrakingLoadEvidence(recording.Load.TotalMassGrams, recording.Load.Origin),
+            recording.ReferenceLabel,
+            observation is not null,
+            retained,
+            saved,
+            observation?.ObservationId,
+            observation is null ? null : ProjectBrakingObservation(observation))
+        {
+            RuntimeObservedStand = source.RuntimeObservedStand,
+        };
+    }
+
+    private static LocomotiveBrakingObservationSummary ProjectBrakingObservation(
+        NativeLocomotiveBrakingObservation observation) =>
+        new(observation.ObservationId,
+            observation.SourceVariantId,
+            ProjectBrakingScope(observation.Scope, observation.SessionId, observation.TrainId,
+                observation.OriginalBinding.LocomotiveId, observation.OperatorId),
+            observation.TrainForward,
+            observation.StartedAtUtc,
+            observation.CompletedAtUtc,
+            [.. observation.RunningReceipts.Select(ProjectBrakingCommand)],
+            [.. observation.ServiceStopReceipts.Select(ProjectBrakingCommand)],
+            new BrakingDirectedReference(observation.Reference.Grade, observation.Reference.ZoneKey,
+                observation.Reference.EdgeIds, observation.Reference.NodeIds, observation.Reference.SourceLayoutId,
+                observation.Reference.Label, observation.Reference.Origin, observation.Reference.TriggeredAtUtc),
+            new BrakingRestEvidence(observation.Rest.DistanceFromReferenceMm, observation.Rest.ObservedAtUtc,
+                observation.Rest.Origin),
+            new BrakingLoadEvidence(observation.Load.TotalMassGrams, observation.Load.Origin));
+
+    private static BrakingCommandOutcome ProjectBrakingCommand(NativeBrakingUnitReceipt receipt) =>
+        new(receipt.AcknowledgementId, receipt.ControlGeneration, receipt.Command.LocomotiveId,
+            receipt.Command.ConnectionId, receipt.Command.Address, receipt.Command.SpeedStep ?? 0,
+            receipt.Command.Forward ?? true, receipt.AcknowledgedAtUtc, receipt.StateConfirmed,
+            receipt.AlreadySatisfied);
+
+    /// <summary>The library's braking observations as the profile board lists them; none without a library.</summary>
+    private static ImmutableArray<LocomotiveBrakingObservationSummary> ProjectBrakingObservations(
+        NativeLocomotiveSpeedLibrary? library) =>
+        library is null || library.BrakingObservations.IsDefaultOrEmpty
+            ? ImmutableArray<LocomotiveBrakingObservationSummary>.Empty
+            : [.. library.BrakingObservations.Select(ProjectBrakingObservation)];
 }

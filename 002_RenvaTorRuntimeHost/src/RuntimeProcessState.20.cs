@@ -57,52 +57,6 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         }
     }
 
-    private async Task<DriverUsageForReturn> ObserveDriverUsageForReturnAsync(
-        Guid organizationId,
-        CancellationToken token)
-    {
-        // Pending usage is flushed before queuing the read, so the read comes after it in the
-        // queue.
-        await FlushDriverUsageAsync(false).ConfigureAwait(false);
-        // Continuations run asynchronously so the awaiting caller does not resume inline on the
-        // driver-usage queue's thread.
-        var completion = new TaskCompletionSource<DriverUsageForReturn>(
-            TaskCreationOptions.RunContinuationsAsynchronously);
-        // Shutting down driver usage cancels this wait even if the queued work never starts.
-        using var stop = driverUsageStop.Token.Register(() => completion.TrySetCanceled());
-        EnqueueDriverUsage(async cancellationToken =>
-        {
-            try
-            {
-                using var scope = CancellationTokenSource.CreateLinkedTokenSource(
-                    token, cancellationToken);
-                // The read is capped at two seconds and also ends when the caller or the queue
-                // cancels.
-                scope.CancelAfter(TimeSpan.FromSeconds(2));
-                var database = StartupConfiguration.DatabasePath
-                    ?? throw new InvalidOperationException("physical_control_restart_unavailable");
-                var accountId = DriverAccountOpener.RequireRuntimeAccountReadyAt(database);
-                var result = await RenvaTor.Runtime.Core.Layouts
-                    .LayoutRuntimeRoute.ObserveDriverUsageForReturnAsync(
-                        database, accountId, organizationId, scope.Token).ConfigureAwait(false);
-                RuntimeTrace.Write(
-                    $"feedback driver-return organization {organizationId:D} {result.State}");
-                completion.TrySetResult(result);
-            }
-            catch (Exception error)
-            {
-                completion.TrySetException(error);
-            }
-        });
-        // The queued work may never run once driver usage has been released, so the wait resolves
-        // with None instead of hanging. TrySetResult does nothing if the work already finished.
-        lock (driverUsageGate)
-        {
-            if (driverUsageReleased)
-                completion.TrySetResult(DriverUsageForReturn.None);
-        }
-        return await completion.Task.WaitAsync(token).ConfigureAwait(false);
-    }
 
     private async Task PrimeDesktopTrainSyncAsync(
         LayoutRuntimeDefinition definition,
@@ -130,54 +84,6 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         RequestDesktopTrainSyncDrain(organizationId);
     }
 
-    private async Task<(UserAccountResult Result, SimulationFreightSnapshot? Freight)>
-        RunInstalledSimulationOperationAsync(
-            SimulationOperationsCommand command,
-            OperatorAccountOwner owner,
-            UserAccountSnapshot requestAccount,
-            CancellationToken cancellationToken)
-    {
-        var account = owner.Snapshot;
-        if (!account.OperatesLocally() || account.AuthorizedOrganizationId is not { } organizationId)
-            return (new(false, account, "auth_required"), null);
-        // A request made for one account is refused if the owner's account changed before it ran.
-        if (account != requestAccount)
-            return (new(false, account, "auth_account_changed"), null);
-        SimulationFreightSnapshot? freight = null;
-        var result = await owner.RunOrganizationOperationAsync(organizationId, async droppedAccount =>
-        {
-            lock (simulationOperationGate)
-            {
-                // Only one simulation operation runs at a time across accounts; a second caller
-                // gets "simulation_operation_busy" rather than waiting.
-                if (simulationOperation is not null)
-                    return "simulation_operation_busy";
-                simulationOperation = new(droppedAccount.UserId, command.Kind);
-            }
-            try
-            {
-                // Only DropHeldCar and LoadHeldCar run against the dropped account's runtime
-                // database and yield a freight snapshot; other kinds leave it null.
-                freight = command.Kind == SimulationOperationKind.DropHeldCar
-                        || command.Kind == SimulationOperationKind.LoadHeldCar
-                    ? await new SimulationFreightRoute(startupConfiguration with
-                    {
-                        DatabasePath = LayoutRuntimeOwner.RuntimeDatabasePath(
-                            runtimeRoot, droppedAccount.UserId),
-                        InstalledRuntimeOwnership = RuntimeOwnershipPlane.InstalledDropped
-                    }).SystemOperationAsync(command, cancellationToken).ConfigureAwait(false)
-                    : null;
-            }
-            finally
-            {
-                // The slot is cleared in finally so a throwing operation does not leave the gate
-                // busy.
-                lock (simulationOperationGate) simulationOperation = null;
-            }
-            return null;
-        }, cancellationToken, account).ConfigureAwait(false);
-        return (result, freight);
-    }
 
     private async Task<InstallMilestoneStore> OpenInstallMilestoneStoreAsync(
         CancellationToken token)

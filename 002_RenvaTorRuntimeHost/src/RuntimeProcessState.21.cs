@@ -35,7 +35,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     {
         try { await ReleaseAccountAsync().ConfigureAwait(false); }
         catch (Exception exception) { RuntimeTrace.Write($"account release failed: {exception.GetType().Name}"); }
-        try { await ReleaseAccountAcquisitionAsync().ConfigureAwait(false); }
+        try { await ReleaseOrganizationAcquisitionAsync().ConfigureAwait(false); }
         catch (Exception exception) { RuntimeTrace.Write($"acquisition release failed: {exception.GetType().Name}"); }
         try { await ReleaseInstallMilestonesAsync().ConfigureAwait(false); }
         catch (Exception exception) { RuntimeTrace.Write($"install milestone release failed: {exception.GetType().Name}"); }
@@ -80,6 +80,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         installIdentity?.Dispose();
     }
 
+    internal Task<MeshTransportReceipt> RevokeMeshPeerAsync(Guid nodeId, CancellationToken cancellationToken) =>
+        RevokeMeshNodeAsync(nodeId, cancellationToken);
+
     // Audited revocation retires admission before a top-level returns.
     private async Task<MeshTransportReceipt> RevokeMeshNodeAsync(Guid nodeId, CancellationToken cancellationToken)
     {
@@ -99,7 +102,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         return receipt with { PairingSecretRotation = rotation };
     }
 
-    private async Task<(UserAccountResult Result, DemoRailroadAnswer Answer)> SeedDemoRailroadAsync(
+    internal async Task<(UserAccountResult Result, DemoRailroadAnswer Answer)> SeedDemoRailroadAsync(
         OperatorAccountOwner accountOwner, Guid organizationId, bool reset, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -129,11 +132,4 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     }
 
     // Publication uses the same desktop-owned identity accepted by the controller.
-    private async Task<RuntimeHealth> DesktopTrainSyncHealthAsync(CancellationToken cancellationToken)
-    {
-        // The sync identity pairs each organization with this node's id, so health matches the
-        // identity the controller accepted.
-        var identity = await NodeIdentityAsync(cancellationToken).ConfigureAwait(false);
-        return DesktopTrainSyncRuntimeHealth.With(RuntimeStateLabel.Ready, org => new DesktopTrainSyncIdentity(org, identity.NodeId));
-    }
 }

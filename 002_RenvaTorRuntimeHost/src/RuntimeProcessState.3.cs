@@ -393,8 +393,6 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     {
         while (true)
         {
-            IDesktopTrainSyncSender sender;
-            HttpClient? client;
             DesktopTrainSyncStore store;
             lock (trainSyncGate)
             {
@@ -402,29 +400,38 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // queue another pass.
                 trainSyncDrainsQueued.Remove(organizationId);
                 if (trainSyncSendsStopped || trainSyncReleased) return;
-                client = trainSync;
-                trainSyncClient = null;
                 trainSyncGraphs.Remove(organizationId);
-                sender = trainSyncSender;
                 store = trainSyncStore ?? throw new ObjectDisposedException(nameof(RuntimeProcessState));
             }
             try
             {
-                if (sender is null)
+                // Captures are sent with the signed-in operator's grant; with no account yet,
+                // or one that failed to open, they wait in the store for a later pass.
+                Task<OperatorAccountOwner>? opening;
+                lock (accountGate) opening = account;
+                if (opening is null || !opening.IsCompletedSuccessfully) return;
+                var owner = await opening.ConfigureAwait(false);
+                foreach (var batch in await store.ReadWaitingAsync(organizationId, token).ConfigureAwait(false))
                 {
-                    // With neither a sender nor a client there is nothing to send, and the loop
-                    // ends without rescheduling.
-                    if (client is null) return;
-                    var baseUri = StartupConfiguration.CloudOrigin ?? throw new InvalidOperationException("account_cloud_not_configured");
-                    var enrollment = await new OrganizationEnrollmentStore(Path.Combine(root, "organization-enrollment"))
-                        .LoadAsync(token).ConfigureAwait(false);
-                    // Captures are only sent for the organization this install is enrolled in.
-                    if (enrollment?.OrganizationId != organizationId)
-                        throw new InvalidOperationException("desktop_train_sync_organization_unavailable");
-                    sender = new DesktopTrainSyncSender(
-                        new PackageOutputClient(client, baseUri, new OrganizationInstallerToken(organizationId)));
+                    var answer = await owner.SyncDesktopTrainsAsync(
+                        organizationId, batch.LayoutId, batch.Payload, token).ConfigureAwait(false);
+                    var reason = ClipTrainSyncReason(answer.Reason ?? answer.Outcome.ToString());
+                    if (answer.Outcome == DesktopTrainSyncUploadOutcome.Accepted && answer.Receipt is { } receipt)
+                    {
+                        await store.CompleteAsync(batch.OperationId, receipt, token).ConfigureAwait(false);
+                        continue;
+                    }
+                    if (answer.Outcome is DesktopTrainSyncUploadOutcome.Dropped or DesktopTrainSyncUploadOutcome.NotPermitted)
+                    {
+                        // The cloud will never take this batch; it leaves the queue with its reason.
+                        await store.DropAsync(batch.OperationId, reason, token).ConfigureAwait(false);
+                        continue;
+                    }
+                    // Waiting, a refresh or an account change keeps the batch, notes why, and
+                    // ends this pass so the order of the remaining batches is kept.
+                    await store.NoteAsync(batch.OperationId, reason, token).ConfigureAwait(false);
+                    break;
                 }
-                await store.DrainAsync(organizationId, sender, token).ConfigureAwait(false);
             }
             catch (Exception exception) when (!token.IsCancellationRequested)
             {

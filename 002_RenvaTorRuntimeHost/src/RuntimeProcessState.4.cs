@@ -150,7 +150,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                         ? "organization_hardware_configuration_invalid"
                         : FileFailure(exception);
             }
-        }, token, captured, memberRequired: null).ConfigureAwait(false);
+        }, token, captured).ConfigureAwait(false);
         // The account is compared again after the operation: if it changed while the operation
         // ran, the result is discarded and reported as an account change, even when the read or
         // save succeeded.
@@ -208,6 +208,69 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 locoNetInventoryTiming);
         }
     }
+
+    /// <summary>
+    /// The detector's admission: passive USB only while an operating session runs on the
+    /// physical startup, or while the hardware runtime holds a connection; full otherwise.
+    /// </summary>
+    private HardwareDetectionVerdict QueryHardwareDetectionAdmission()
+    {
+        if (OperatingSessionActive()) return HardwareDetectionVerdict.OperatingSessionActive;
+        NativeHardwareConnectionOwner? hardware;
+        lock (accountGate) hardware = hardwareRuntime;
+        try
+        {
+            return hardware is not null && hardware.Snapshot().Connections.Any(row => !row.TransportReleased)
+                ? HardwareDetectionVerdict.HardwareConnectionOpen
+                : HardwareDetectionVerdict.Full;
+        }
+        catch (ObjectDisposedException)
+        {
+            return HardwareDetectionVerdict.Full;
+        }
+    }
+
+    /// <summary>
+    /// The learner's admission: whether an operating session runs, and the learn facts of the
+    /// hardware runtime's saved connections; unavailable without a hardware runtime.
+    /// </summary>
+    private RenvaTor.Runtime.Core.HardwareLearn.HardwareLearnAdmission QueryHardwareLearnAdmission()
+    {
+        NativeHardwareConnectionOwner? hardware;
+        lock (accountGate) hardware = stopping ? null : hardwareRuntime;
+        if (hardware is null) return RenvaTor.Runtime.Core.HardwareLearn.HardwareLearnAdmission.Unavailable;
+        try
+        {
+            return new(OperatingSessionActive(), hardware.LearnConnections());
+        }
+        catch (ObjectDisposedException)
+        {
+            return RenvaTor.Runtime.Core.HardwareLearn.HardwareLearnAdmission.Unavailable;
+        }
+    }
+
+    /// <summary>Whether the running physical startup has an operating session in progress.</summary>
+    private bool OperatingSessionActive()
+    {
+        NativePhysicalStartupOwner? startup;
+        lock (accountGate) startup = stopping ? null : physicalStartup;
+        if (startup is null) return false;
+        try
+        {
+            return startup.OperationsSnapshot().Status == "active";
+        }
+        catch (Exception error) when (error is ObjectDisposedException or InvalidOperationException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// A connection row as the package door compares it: every field but the secrets, which a
+    /// read never returns in the clear.
+    /// </summary>
+    private static HardwareConnectionSettings Comparable(HardwareConnectionSettings row) =>
+        RedactConnectionSettings(row);
 
     internal void UseHardwareDetectionForTest(
         ISerialDeviceEnumerator enumerator,
@@ -280,7 +343,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 ExpectedRuntimeId: request.ExpectedRuntimeId);
             // Runtime identity binds the read, not describe alone: a read under
             // session A's id must never serve drained frames from session B.
-            if (runtime is null || !MatchesHardwareRuntime(runtime, scope, fabricateObservation: false))
+            if (runtime is null || !MatchesHardwareRuntime(runtime, scope, allowDiscovery: false))
                 return new HardwareLayoutFeedbackResult(false, null, "hardware_runtime_changed");
             // Offset and filter are passed through unchanged; the runtime owner interprets them.
             return runtime.ReadLayoutFeedback(request.Offset, request.Filter);

@@ -47,95 +47,14 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         if (account != requestAccount)
             return new LocomotiveSpeedProfilesResult(
                 false, account, OrganizationFilesSnapshot.Empty, null, "auth_account_changed");
-        LocomotiveSpeedProfilesSnapshot? profiles = null;
+        // The read, save or select runs on the mounted files inside the organization operation;
+        // the projected profiles come back through the one-element slot.
+        var profiles = new LocomotiveSpeedProfilesSnapshot?[1];
         UserAccountResult outcome = await owner.RunOrganizationOperationAsync(
             organization,
-            async current =>
-            {
-                // The account is checked again inside the operation, because it can change between
-                // the outer check and the moment the operation runs.
-                if (current != account || current.EffectivePackageId is not { } packageId)
-                    return OperatorAccountOwner.AuthMembershipChanged;
-                NativeOrganizationLocomotiveSpeedOwner library = new(current.Root, organization);
-                try
-                {
-                    NativeOrganizationPackageSnapshot package = await library.ReadPackageAsync(
-                        packageId, token).ConfigureAwait(false);
-                    if (request.MountId != package.MountId)
-                        return "native_speed_profile_source_missing";
-                    NativePhysicalStartupOwner physical = CaptureReceivingPhysicalOwner()
-                        ?? throw new LayoutRuntimeException("session_inactive", "No organization session is active.");
-                    OrganizationLocomotiveSpeedInventory inventory;
-                    BrakingObservationCatalog observations;
-                    try
-                    {
-                        (inventory, observations) = await ReadSpeedAndObservationsAsync(
-                            OrganizationLocomotiveSpeedOwner.PackageBindings(package.Source),
-                            library, physical, token).ConfigureAwait(false);
-                    }
-                    finally
-                    {
-                        // The physical owner is disposed even when the read throws, and before the
-                        // profiles are projected.
-                        await physical.DisposeAsync().ConfigureAwait(false);
-                    }
-                    profiles = request.LocomotiveId is null
-                        ? ProjectLocomotiveSpeedProfiles(
-                            inventory, observations, null, request.Offset, request.Filter, false)
-                        : await library.ReadSelectedAsync(
-                            packageId, request.LocomotiveId.Value, OrganizationLocomotiveSpeedLimits.Page,
-                            token) is { } selected &&
-                          selected.Inventory.CatalogRevision != request.ExpectedCatalogRevision
-                            ? ProjectLocomotiveSpeedProfiles(
-                                selected.Inventory, selected.Observations, selected.SelectedLocomotiveId,
-                                request.Offset, request.Filter, true)
-                            : ProjectLocomotiveSpeedProfiles(
-                                inventory, observations, request.LocomotiveId,
-                                request.Offset, request.Filter, true);
-                    // Freshness is checked before the selection itself, so a stale catalog is
-                    // reported ahead of any refusal about the chosen variant.
-                    if (select is not null)
-                    {
-                        if (CheckedLocomotiveSpeedProfileSelectionFreshness(
-                            request.ExpectedCatalogRevision,
-                            inventory.CatalogRevision,
-                            profiles.LibraryRevision) is { } freshness)
-                            return freshness;
-                        if (SelectLocomotiveSpeedProfileRefusal(
-                            inventory, select) is { } refusal)
-                            return refusal;
-                    }
-                    if (save is not null)
-                    {
-                        // Saves use the same ordering: freshness first, then whether the new
-                        // variant fits the locomotive's current binding.
-                        if (CheckedLocomotiveSpeedProfileFreshness(
-                            request.ExpectedCatalogRevision,
-                            inventory.CatalogRevision,
-                            profiles.LibraryRevision) is { } freshness)
-                            return freshness;
-                        OrganizationLocomotiveSpeedSource source = inventory.Sources.First(row =>
-                            row.LocomotiveId == save.LocomotiveId);
-                        if (ProfileApplicabilityReason(source, new NativeLocomotiveSpeedVariant(
-                            Guid.NewGuid(), save.LocomotiveId, operatorId,
-                            save.ExpectedLibraryRevision, DateTimeOffset.UtcNow,
-                            Timings(save.Forward), Timings(save.Reverse),
-                            source.Binding ?? default!)) is { } refusal)
-                            return refusal;
-                    }
-                    return null;
-                }
-                catch (ArgumentException)
-                {
-                    // Malformed arguments are reported as a membership change rather than escaping
-                    // the operation.
-                    return OperatorAccountOwner.AuthMembershipChanged;
-                }
-                catch (InvalidDataException)
-                {
-                    return OperatorAccountOwner.AuthMembershipChanged;
-                }
-            },
+            current => current != account
+                ? Task.FromResult<string?>("auth_account_changed")
+                : ReadLocomotiveSpeedProfilesAsync(request, save, select, organization, operatorId, profiles),
             token,
             account,
             null).ConfigureAwait(false);
@@ -150,7 +69,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         // account and files but no profile data.
         return new LocomotiveSpeedProfilesResult(
             outcome.Success, result, ObserveOrganizationFiles(result),
-            outcome.Success ? profiles : null, outcome.ErrorMessage);
+            outcome.Success ? profiles[0] : null, outcome.ErrorMessage);
     }
 
     private static string? SelectLocomotiveSpeedProfileRefusal(
@@ -445,10 +364,10 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     private MeshAuthorityComposition ComposeMeshAuthority() => new(
         new FileMeshAuthorityStore(root),
         new MeshAuthorityInputs(
-            IsSource: () => HoldsMeshSourceTenure(),
-            ReadHardware: () => ReadNodeCapability().HasHardware,
-            ReadCpuScore: () => ReadNodeCapability().CpuScore,
-            ReadLayout: () =>
+            HasSourceTenure: () => HoldsMeshSourceTenure(),
+            HasHardwareIo: () => ReadNodeCapability().HasHardware,
+            CpuScore: () => ReadNodeCapability().CpuScore,
+            LayoutId: () =>
             {
                 SessionAuthoritySnapshot? session = authority.Snapshot;
                 // A layout is reported only for an active session with a non-empty layout id.
@@ -456,13 +375,13 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                     ? session.LayoutId
                     : null;
             },
-            ReadStoreGeneration: () => null,
-            ReadLinkedPeers: () => meshTransport?.LinkedPeers() ?? [],
-            ReadRequiredMembers: () => [],
-            EngageDeadlock: EngageMeshLayoutStopAsync,
+            StoreGeneration: () => null,
+            Seeds: () => meshTransport?.LinkedPeers() ?? [],
+            EnrolledHardware: () => [],
+            EngageLayoutStop: EngageMeshLayoutStopAsync,
             ReportMembership: ReportMeshMembershipAsync,
-            DialSettled: MeshDialRoundSettled,
-            RelinquishSession: RelinquishDisplacedSessionAsync),
+            DialRoundSettled: MeshDialRoundSettled,
+            OnDisplaced: RelinquishDisplacedSessionAsync),
         MeshAuthorityOptions.Default);
 
     /// <summary>

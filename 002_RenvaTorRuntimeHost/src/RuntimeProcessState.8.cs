@@ -61,7 +61,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         }
         var now = clock.GetUtcNow();
         meshCustody = composition?.ProcessOnlyKeys == true
-            ? MeshIdentityCustody.ProcessOnly(NodeId, now)
+            ? MeshIdentityCustody.ProcessOnly(NodeId, now, "mesh_identity_process_only")
             : await MeshIdentityCustody.OpenAsync(
                 root, NodeId, composition?.KeyStore ?? new NativeCredentialRootKeyStore(),
                 clock, cancellationToken).ConfigureAwait(false);
@@ -229,6 +229,20 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 ? await meshWitness.TakeOverAsync(cancellationToken).ConfigureAwait(false) ?? "taken"
                 : "mesh_witness_offline");
 
+    /// <summary>
+    /// Wakes the witness for an immediate lease attempt; the answer is the witness's role after
+    /// the wake, or null when no witness runs (the mesh is off or the host is stopping).
+    /// </summary>
+    internal Task<string?> RestartMeshWitnessAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        MeshWitnessClient? witness;
+        lock (accountGate) witness = stopping ? null : meshWitness;
+        if (witness is null) return Task.FromResult<string?>(null);
+        witness.Wake();
+        return Task.FromResult<string?>(witness.Status().Role);
+    }
+
     private void OpenMicroNodes(Func<MicroNodeHostOptions, MicroNodeHostOptions>? configure)
     {
         microNodeIdentity = MicroNodeServerIdentityStore.Open(root);
@@ -249,8 +263,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             Placement = () => MicroNodeBrokerPlacementPolicy.FromPlan(
                 (mesh as IMeshWorkloadPlanSource)?.CurrentPlan, NodeId),
             Advertiser = new MicroNodeDnsSdAdvertiser(TimeProvider.System),
+            // Port 0: the listener takes any free port and the endpoint reports the one it got.
             OpenEnrollment = host => RuntimeMicroNodeEnrollmentListener.StartAsync(
-                host, host.ServerCertificate),
+                host, host.ServerCertificate, 0),
         };
         // The configure hook receives the fully built defaults and may return changed options.
         microNodes = new MicroNodeHost(configure is null ? defaults : configure(defaults));
@@ -269,6 +284,25 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     {
         if (microNodes is not null) await microNodes.DisposeAsync().ConfigureAwait(false);
         microNodeIdentity?.Dispose();
+    }
+
+    /// <summary>
+    /// The command stations the hardware runtime holds live right now: connected, transport not
+    /// released. None without a hardware runtime.
+    /// </summary>
+    private int LiveCommandStations()
+    {
+        NativeHardwareConnectionOwner? hardware;
+        lock (accountGate) hardware = stopping ? null : hardwareRuntime;
+        if (hardware is null) return 0;
+        try
+        {
+            return hardware.Snapshot().Connections.Count(row => !row.TransportReleased && row.Phase == "Connected");
+        }
+        catch (ObjectDisposedException)
+        {
+            return 0;
+        }
     }
 
     private void OpenNodeCalibration(NodeCalibrationOptions? options)

@@ -502,6 +502,24 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         Complete(organizationId, layoutId, stage, code, message, retry, updated);
     }
 
+    /// <summary>
+    /// After a layout arrives, it becomes the selected layout of the organization's mounted files;
+    /// an acquisition for an organization that is no longer mounted selects nothing. A refused
+    /// selection is traced, and the acquisition still completes.
+    /// </summary>
+    private async Task SelectAcquiredLayoutAsync(
+        OperatorAccountOwner accountOwner, Guid organizationId, Guid layoutId, CancellationToken stop)
+    {
+        OrganizationFileOwner? files;
+        lock (accountGate) files = stopping ? null : organizationFiles;
+        if (files is null || files.Snapshot.OrganizationId != organizationId
+            || files.Snapshot.MountId is not { } mountId) return;
+        var selected = await SelectOrganizationLayoutAsync(accountOwner, mountId, layoutId, stop)
+            .ConfigureAwait(false);
+        if (!selected.Success)
+            RuntimeTrace.Write($"acquired layout {layoutId:D} not selected: {selected.ErrorMessage ?? "-"}");
+    }
+
     // Maps an executor outcome onto the projection. Every ready ending
     // reaches Ready; one that carries a warning keeps its reason and allows
     // a retry. Anything else settles as Failed with a retry, like a
@@ -509,9 +527,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     internal static (OrganizationAcquisitionStage Stage, string? Code, string? Message, bool Retry, bool Updated)
         Settle(PackageAcquisitionOutcome outcome) => outcome.Ending switch
         {
-            PackageAcquisitionEnding.Ready or PackageAcquisitionEnding.AlreadyCurrent =>
+            PackageAcquisitionEnding.Mounted or PackageAcquisitionEnding.AlreadyCurrent =>
                 (OrganizationAcquisitionStage.Ready, null, null, false, outcome.Admitted),
-            PackageAcquisitionEnding.ReadyWithWarning => (
+            PackageAcquisitionEnding.LocalStale => (
                 OrganizationAcquisitionStage.Ready,
                 outcome.ReasonCode,
                 outcome.OperatorMessage,

@@ -69,4 +69,25 @@ internal sealed partial class RuntimeProcessState
 
     /// <summary>An interlocking route definition read that found nothing to project.</summary>
     private static InterlockingRouteDefinitionResult Unavailable(string reason) => new(false, null, reason);
+
+    /// <summary>A triage that did not reach the notifications: no snapshot and no receipt.</summary>
+    private static RuleNotificationTriageResult RuleNotificationTriageRefused(string reason) =>
+        new(false, null!, null!, reason);
+
+    /// <summary>
+    /// A schedule board belongs to the request when its control names the same mount, layout,
+    /// catalog and definition revisions and runtime, and the same session when one is expected.
+    /// </summary>
+    private static bool PhysicalScheduleScope(PhysicalScheduleSnapshot schedules, PhysicalScheduleRequest request)
+    {
+        var control = schedules.Control;
+        var startup = request.Startup;
+        return control is not null && startup is not null
+            && control.MountId == startup.MountId
+            && control.LayoutId == startup.LayoutId
+            && control.CatalogRevision == startup.ExpectedCatalogRevision
+            && control.DefinitionRevision == startup.ExpectedDefinitionRevision
+            && control.RuntimeId == startup.ExpectedRuntimeId
+            && (startup.ExpectedSessionId is null || control.SessionId == startup.ExpectedSessionId);
+    }
 }

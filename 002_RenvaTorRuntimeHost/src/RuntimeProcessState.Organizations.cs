@@ -262,14 +262,25 @@ internal sealed partial class RuntimeProcessState
                 }
                 try
                 {
-                    await GetOrganizationFiles()!.ImportFileAsync(
-                        sourcePath,
-                        organizationId,
-                        expectedCatalogRevision,
-                        operationAccount.IdentityScope!,
-                        expectedLayoutId,
-                        layoutName,
-                        default).ConfigureAwait(false);
+                    // The package is verified against the trusted issuer and sealed to this
+                    // install's identity; without either, nothing is imported.
+                    var localInstall = GetOrganizationInstallIdentity();
+                    if (localInstall is null || organizationImportIssuerFactory is null)
+                    {
+                        return "organization_import_unavailable";
+                    }
+                    using var trustedIssuer = organizationImportIssuerFactory();
+                    var files = GetOrganizationFiles()!;
+                    if (expectedLayoutId is { } layoutId)
+                    {
+                        await files.ImportAsync(sourcePath, trustedIssuer, localInstall, organizationId,
+                            layoutId, layoutName!, expectedCatalogRevision, default).ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        await files.ImportFileAsync(sourcePath, trustedIssuer, localInstall, organizationId,
+                            expectedCatalogRevision, default).ConfigureAwait(false);
+                    }
                     return null;
                 }
                 catch (Exception error) when (IsFileFailure(error))
@@ -417,11 +428,7 @@ internal sealed partial class RuntimeProcessState
     /// </summary>
     private async Task ReleaseAccountAndOrganizationFilesAsync()
     {
-        var account = Task.FromResult(string.Empty);
-        if (userAccountOwner is not null)
-        {
-            account = userAccountOwner.ReleaseAsync().WaitAsync(RuntimeInstance.StopTimeout);
-        }
+        var account = ReleaseAccountAsync();
 
         await ReleaseOrganizationAcquisitionAsync().ConfigureAwait(false);
         await account.ConfigureAwait(false);

@@ -65,9 +65,9 @@ internal static partial class RuntimeSimulationRoutes
             TrainCompositionSnapshot? composition = null;
             return await RunAsync(context, state, async (owner, token) =>
             {
-                var result = await state.CompositionSimulationAsync(
-                    owner,
+                var result = await state.SimulationCompositionAsync(
                     command,
+                    owner,
                     token).ConfigureAwait(false);
                 composition = result.Composition;
                 return result.Result;
@@ -337,6 +337,47 @@ internal static partial class RuntimeSimulationRoutes
     /// formation each routes to its own validator before the generic rules run. For example, a body
     /// that carries a Symbol is judged only by ValidSymbol, whatever its action.
     /// </summary>
+    /// <summary>
+    /// A dispatch command names its session, a revision from 1 to long.MaxValue - 1, an action and
+    /// a resource; a manual switch report is judged by the manual switch protocol, and a reason, when
+    /// given, is short plain text.
+    /// </summary>
+    internal static bool Valid(SimulationDispatchCommand command) =>
+        command.SessionId != Guid.Empty
+        && command.ExpectedRevision is >= 1 and < long.MaxValue
+        && !string.IsNullOrWhiteSpace(command.Action) && command.Action.Length <= 64
+        && PhysicalDispatchProtocol.ValidIdentity(command.ResourceId, command.Action is "turnout" or "attest-turnout")
+        && command.TrainId != Guid.Empty
+        && (command.ManualReport is null || SimulationManualSwitchProtocol.Valid(command))
+        && (command.Reason is null || PhysicalOperationsProtocol.ValidText(command.Reason));
+
+    internal static bool Valid(SimulationIndustryCommand command) =>
+        PhysicalIndustryProtocol.ValidCommand(command);
+
+    internal static bool Valid(SimulationOperationsCommand command) =>
+        PhysicalOperationsProtocol.ValidCommand(command);
+
+    /// <summary>
+    /// A formation read may carry only its page and search; a save carries the whole change: a
+    /// revision from 1 to int.MaxValue - 1, at most 512 distinct non-empty cars and a finite
+    /// length up to 1,000,000 mm. Pages run 0..100000 and a search is at most 80 plain characters.
+    /// </summary>
+    private static bool ValidFormation(SimulationSessionCommand command)
+    {
+        var formation = command.Formation;
+        if (formation is not null && (formation.Page is < 0 or > 100_000 || formation.Search is null
+            || formation.Search.Length > 80 || formation.Search.Any(char.IsControl)))
+            return false;
+        if (command.Action == "read-formation")
+            return formation is null || (formation.CarIds.IsDefaultOrEmpty && formation.LengthMm is null);
+        return command.Action == "save-formation"
+            && formation is { ExpectedRevision: > 0 and < int.MaxValue, LengthMm: double length }
+            && double.IsFinite(length) && length is > 0 and <= 1_000_000
+            && !formation.CarIds.IsDefault && formation.CarIds.Length <= 512
+            && formation.CarIds.All(id => id != Guid.Empty)
+            && formation.CarIds.Distinct().Count() == formation.CarIds.Length;
+    }
+
     internal static bool Valid(SimulationSessionCommand command)
     {
         // A restricted report is exclusive. The action must be restricted-report and all placement
@@ -589,9 +630,9 @@ internal static partial class RuntimeSimulationRoutes
                     state,
                     async (owner, token) =>
                     {
-                        var result = await state.DiagramSimulationAsync(
-                            owner,
+                        var result = await state.SimulationDiagramAsync(
                             request,
+                            owner,
                             token).ConfigureAwait(false);
                         diagram = result.Diagram;
                         return result.Result;
@@ -620,9 +661,9 @@ internal static partial class RuntimeSimulationRoutes
             state,
             async (owner, token) =>
             {
-                var result = await state.FormationSimulationAsync(
-                    owner,
+                var result = await state.SimulationFormationAsync(
                     command,
+                    owner,
                     token).ConfigureAwait(false);
                 formation = result.Formation;
                 return result.Result;
@@ -697,9 +738,9 @@ internal static partial class RuntimeSimulationRoutes
             state,
             async (owner, token) =>
             {
-                var result = await state.FreightSimulationAsync(
-                    owner,
+                var result = await state.SimulationFreightAsync(
                     command,
+                    owner,
                     token).ConfigureAwait(false);
                 freight = result.Freight;
                 return result.Result;
@@ -765,9 +806,9 @@ internal static partial class RuntimeSimulationRoutes
                     state,
                     async (owner, token) =>
                     {
-                        var result = await state.IndustrySimulationAsync(
-                            owner,
+                        var result = await state.SimulationIndustryAsync(
                             command,
+                            owner,
                             token).ConfigureAwait(false);
                         industry = result.Industry;
                         return result.Result;
@@ -828,9 +869,9 @@ internal static partial class RuntimeSimulationRoutes
                     state,
                     async (owner, token) =>
                     {
-                        var result = await state.InspectionSimulationAsync(
-                            owner,
+                        var result = await state.SimulationInspectionAsync(
                             command,
+                            owner,
                             token).ConfigureAwait(false);
                         inspection = result.Inspection;
                         return result.Result;
@@ -891,9 +932,9 @@ internal static partial class RuntimeSimulationRoutes
                     state,
                     async (owner, token) =>
                     {
-                        var result = await state.MechanicSimulationAsync(
-                            owner,
+                        var result = await state.SimulationMechanicAsync(
                             command,
+                            owner,
                             token).ConfigureAwait(false);
                         mechanic = result.Mechanic;
                         return result.Result;
@@ -1429,7 +1470,7 @@ internal static partial class RuntimeSimulationRoutes
             return await RunAsync(context, state,
                 async (owner, token) =>
                 {
-                    var result = await state.TrackWorkSimulationAsync(owner, command, token).ConfigureAwait(false);
+                    var result = await state.SimulationTrackWorkAsync(command, owner, token).ConfigureAwait(false);
                     trackWork = result.TrackWork;
                     return result.Result;
                 },
@@ -1475,9 +1516,9 @@ internal static partial class RuntimeSimulationRoutes
                     state,
                     async (owner, token) =>
                     {
-                        var result = await state.UsageSimulationAsync(
-                            owner,
+                        var result = await state.SimulationUsageAsync(
                             command,
+                            owner,
                             token).ConfigureAwait(false);
                         usage = result.Usage;
                         return result.Result;

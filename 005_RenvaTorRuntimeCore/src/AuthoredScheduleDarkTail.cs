@@ -65,6 +65,14 @@ internal static class AuthoredScheduleDarkTail
         };
     }
 
+    /// <summary>
+    /// A one-leg "none" schedule whose only leg runs into a dark dead end cannot be trimmed (that
+    /// would leave no leg), so it can only be run by hand.
+    /// </summary>
+    internal static bool OnlyByHand(LayoutRuntimeDefinition definition, AuthoredScheduleDefinition schedule) =>
+        schedule.Type == "none" && schedule.Legs.Length == 1 &&
+        DeadEndBlock(definition, schedule, schedule.Legs[0]) is not null;
+
     internal static IReadOnlySet<Guid>? Stretch(LayoutRuntimeDefinition definition, Guid darkBlockId) =>
         Finder(definition).DarkStretch(darkBlockId);
 }

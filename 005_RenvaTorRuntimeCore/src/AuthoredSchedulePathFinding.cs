@@ -34,7 +34,7 @@ internal sealed class AuthoredScheduleFoundPath(LayoutRuntimeDefinition definiti
         // Endpoints are left out so the path may start and end in them while every other block
         // stays off-limits.
         FrozenSet<Guid> intermediate = blocks.Where(block => block != from && block != to).ToFrozenSet();
-        RunToPathResult result = finder.Find(from, headEdgeId, alongEdge, to, intermediate, staticBlocks: null, atRest: atRest);
+        RunToPathResult result = finder.Find(from, headEdgeId, alongEdge, to, intermediate, headClear: atRest);
         // Set even when a path is found.
         refusalBlock = result.UnmeasuredBlockId;
         RunToPath? path = result.Path;
@@ -49,7 +49,7 @@ internal sealed class AuthoredScheduleFoundPath(LayoutRuntimeDefinition definiti
         else if (result.Refusal == RunToPathRefusal.BlockLengthRequired) message = "schedule_block_length_required";
         else if (result.Refusal == RunToPathRefusal.BlockLengthUnusable) message = "schedule_block_length_unusable";
         else if (result.Refusal == RunToPathRefusal.ReverseRequired) message = "schedule_leg_reverse_required";
-        else message = finder.Find(from, headEdgeId, alongEdge, to, null, staticBlocks: null, atRest: atRest).Path is not null
+        else message = finder.Find(from, headEdgeId, alongEdge, to, null, headClear: atRest).Path is not null
             ? "schedule_leg_path_through_block"
             : "schedule_leg_no_path";
         refusal = message;

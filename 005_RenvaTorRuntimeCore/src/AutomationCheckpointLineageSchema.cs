@@ -132,6 +132,53 @@ internal static class AutomationCheckpointLineageSchema
         return Encoding.UTF8.GetString(bytes.WrittenSpan);
     }
 
+    /// <summary>
+    /// Reads back one stored row: the row's key columns must name the given record's checkpoint and
+    /// the metadata must be the exact text Encode writes for it. Any mismatch throws.
+    /// </summary>
+    internal static AutomationCheckpointLineage Decode(string checkpointId, string layoutId, long checkpointSchema,
+        string recordSha256, long metadataVersion, string metadataJson, SavedLayoutStateRecord record)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        if (metadataVersion != CurrentMetadataVersion) throw Invalid("automation_lineage_metadata_invalid");
+        if (metadataJson is null || Encoding.UTF8.GetByteCount(metadataJson) > MaximumMetadataBytes) throw Invalid("automation_lineage_size_invalid");
+        SavedLayoutStateRecord normalized = SavedLayoutStateRecordIdentity.Normalize(record);
+        SavedCheckpointReference reference = SavedLayoutStateRecordIdentity.Reference(normalized);
+        Guid layout = CanonicalGuid(layoutId, "automation_lineage_metadata_invalid");
+        if (CanonicalGuid(checkpointId, "automation_lineage_metadata_invalid") != reference.Id ||
+            checkpointSchema != reference.SchemaVersion ||
+            !StringComparer.Ordinal.Equals(recordSha256, reference.RecordSha256) || layout != normalized.LayoutId)
+            throw Invalid("automation_lineage_orphaned");
+        AutomationCheckpointLineage metadata;
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(metadataJson);
+            JsonElement root = document.RootElement;
+            ExactObject(root, "automation_lineage_invalid", "opsSessionId", "generation", "initializationRequestId",
+                "initializationPolicy", "baselineUtc", "baselineRatio", "latestReset", "source", "automationCapturedAtUtc",
+                "coveredCounters", "coveredFlagmen");
+            AutomationLineage lineage = new(
+                ReadGuid(root, "opsSessionId", "automation_lineage_invalid"),
+                Integer(root, "generation", "automation_lineage_invalid"),
+                ReadGuid(root, "initializationRequestId", "automation_lineage_invalid"),
+                ReadPolicy(Text(root, "initializationPolicy", "automation_lineage_invalid")),
+                ReadTimestamp(root, "baselineUtc", "automation_lineage_invalid"),
+                Float(root, "baselineRatio", "automation_lineage_invalid"),
+                ReadReset(root.GetProperty("latestReset")),
+                ReadReference(root.GetProperty("source")));
+            metadata = new AutomationCheckpointLineage((int)metadataVersion, layout, reference, lineage,
+                ReadTimestamp(root, "automationCapturedAtUtc", "automation_lineage_invalid"),
+                ReadCovered(root, "coveredCounters"), ReadCovered(root, "coveredFlagmen"));
+        }
+        catch (JsonException error)
+        {
+            throw Invalid("automation_lineage_invalid", error);
+        }
+        // The stored text must be the one form Encode gives; this also runs every Validate check.
+        if (!StringComparer.Ordinal.Equals(Encode(metadata, record), metadataJson)) throw Invalid("automation_lineage_invalid");
+        return metadata;
+    }
+
     private static void Validate(AutomationCheckpointLineage metadata, SavedLayoutStateRecord record)
     {
         ArgumentNullException.ThrowIfNull(metadata);

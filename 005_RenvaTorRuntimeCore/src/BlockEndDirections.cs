@@ -63,8 +63,8 @@ internal static class BlockEndDirections
                 }
                 drawings.Add(new BlockEndDrawing(
                     PanelId: panel.PanelId,
-                    ChainCellIds: [.. group.Select(cell => cell.CellId).Take(256)],
-                    Rows: Drawn(panel, group, graph, blockId)));
+                    CellIds: [.. group.Select(cell => cell.CellId).Take(256)],
+                    Ends: Drawn(panel, group, graph, blockId)));
             }
         }
         return new BlockEndProjection(blockId, null, rows, drawings.ToImmutable());
@@ -102,7 +102,7 @@ internal static class BlockEndDirections
         return row.Refusal is null
             ? ((TrainFacingOrientation?)(row.FacingTowardBlockEnd
                 ? TrainFacingOrientation.TowardBlockEnd
-                : TrainFacingOrientation.TowardNextBlock), null)
+                : TrainFacingOrientation.TowardBlockStart), null)
             : (null, "placement_facing_edge_ambiguous");
     }
 

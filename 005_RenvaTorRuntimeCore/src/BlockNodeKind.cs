@@ -12,4 +12,8 @@ internal enum BlockNodeKind
     Industry = 4,
     Turntable = 5,
     TransferTable = 6,
+    // Kinds the occupancy rules name; the runtime definition reader maps no graph node to them yet.
+    Bridge = 7,
+    Switchbox = 8,
+    Siding = 9,
 }

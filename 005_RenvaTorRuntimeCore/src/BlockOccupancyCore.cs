@@ -240,9 +240,9 @@ internal sealed record BlockOccupancyState(
     bool Occupied,
     bool Known,
     DateTimeOffset LastStateChange,
-    bool RawSensorState,
-    int StableTicks,
-    Guid? InputEpoch)
+    bool RawSensorState = false,
+    int StableTicks = 0,
+    Guid? InputEpoch = null)
 {
     /// <summary>The end of the block's occupied hold, UTC: while now is earlier, a
     /// detector that stopped firing leaves the block occupied rather than

@@ -219,8 +219,7 @@ internal sealed record NativeSensorCalibrationPass
             startedTimestamp,
             startAtFirst,
             startSequence,
-            endSequence,
-            requireTransport: true
+            endSequence
         );
         // If several transitions share a sequence, the last one seen wins.
         NativeSensorCalibrationTransition? startTransition = null;

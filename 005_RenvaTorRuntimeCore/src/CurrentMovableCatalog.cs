@@ -251,7 +251,7 @@ internal sealed class CurrentMovableCatalog
                     cell.ElementTypeCode.StartsWith("turnout", StringComparison.OrdinalIgnoreCase))
                 .ToImmutableArray()
         }).ToImmutableArray();
-        var view = layout with { }; view.PanelDocument = layout.PanelDocument with { Panels = panels };
+        var view = layout with { PanelDocument = layout.PanelDocument with { Panels = panels } };
         var values = new HashSet<TurnoutAccessoryClaim>();
         foreach (var definition in RuntimeTurnoutDefinitions.Build(view).Values)
         {

@@ -43,10 +43,10 @@ internal sealed class DnsSdAnnouncement : IAsyncDisposable
             port,
             System.Net.IPAddress.Any,
             System.Net.Sockets.AddressFamily.InterNetwork,
-            queryMessages: false,
-            announceMessages: true,
+            dualMode: false,
+            enabled: true,
             clock,
-            visibleHardware: [],
+            advertiseOn: [],
             profile), name);
 
     public async ValueTask DisposeAsync()

@@ -254,21 +254,12 @@ internal sealed class EcosDriverRuntime : IHardwareDriverRuntime
                     // turns that into a read fault.
                     receipt = input is null
                         ? throw new InvalidOperationException("ECoS read has no admitted sensor input.")
-                        : new SensorTransportReceipt(
-                            input.Input,
-                            "Tcp",
-                            host,
-                            "readOnly",
-                            "read",
-                            ConnectionId,
-                            1,
-                            readSequence,
-                            0x43535345u,
-                            "datagram_read_acknowledged");
+                        : feedback.CreateTransportReceipt(input, readSequence)
+                            ?? throw new InvalidOperationException("ECoS sensor input tenure was withdrawn.");
                     heardAnything = true;
                     // All frames from one receive are handled under the same gate and share one
                     // receipt and read sequence.
-                    foreach (var frame in reader.Add(buffer.AsSpan(0, count)))
+                    foreach (var frame in reader.Append(buffer.AsSpan(0, count)))
                     {
                         Receive(frame, receipt);
                     }
@@ -991,7 +982,7 @@ internal sealed class EcosDriverRuntime : IHardwareDriverRuntime
         // only, speed only, or both.
         byte attributes = motion is null ? (byte)0xe1 : speed is null ? (byte)0xa1 : forward is null ? (byte)0xa0 : (byte)0xe0;
 
-        var slot = new LocoNetSlotSnapshot(0, address, false, 0, 0, 0, 0, motion, functions, knownFunctions);
+        var slot = new LocoNetSlotSnapshot(0, address, false, 0, 0, 0, 0, motion, functions, knownFunctions, null, false, []);
         if (input is null)
         {
             Fault("sensor_input_tenure_lost");
@@ -1047,7 +1038,7 @@ internal sealed class EcosDriverRuntime : IHardwareDriverRuntime
         }
 
         // An empty slot fact whose flags say control lost: evidence, never throttle coverage.
-        var slot = new LocoNetSlotSnapshot(0, address, false, 0, 0, 0, 0, null, locomotiveFunctions.GetValueOrDefault(address), locomotiveFunctionsKnown.GetValueOrDefault(address));
+        var slot = new LocoNetSlotSnapshot(0, address, false, 0, 0, 0, 0, null, locomotiveFunctions.GetValueOrDefault(address), locomotiveFunctionsKnown.GetValueOrDefault(address), null, false, []);
         cab.Add(new LocoNetSlotObservation(slot, ConnectionEpoch, input.Epoch, ++cabSequence, now, 0xe2, null, locomotiveFunctions.GetValueOrDefault(address), null, LocoNetCabAttribution.Unattributed));
         while (cab.Count > CabHistory)
         {

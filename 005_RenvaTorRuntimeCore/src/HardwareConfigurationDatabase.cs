@@ -19,7 +19,7 @@ internal static class HardwareConfigurationDatabase
     internal static readonly string[] Fields = ["id", "layout_id", "driver_type", "display_name", "connection_string", "driver_config", "can_track_power", "can_loco_control", "can_turnout_control", "can_detection", "can_signal_control", "can_railcom", "can_programming", "is_primary", "is_enabled", "auto_connect", "sort_order", "source", "mode", "port", "baud_rate", "slot_number"];
     internal const string MarkerTable = "rcd_hardware_v1_manifests";
 
-    internal static HardwareConfigurationSnapshot Read(SqliteConnection db, Guid layout, ReadOnlyMemory<byte>? seed, SqliteTransaction? tx = null)
+    internal static HardwareConfigurationSnapshot Read(SqliteConnection db, Guid layout, ReadOnlyMemory<byte>? seed = null, SqliteTransaction? tx = null)
     {
         try {
             // Once the layout has a marker, the seed is ignored and only stored rows count.

@@ -64,8 +64,8 @@ internal static class HardwareConfigurationJson
         };
         var slot = RuntimeDefinitionJson.Field(row, "slotNumber");
         // A slot that is not an integer from 1 to 20 is dropped to null rather than rejected.
-        result.SlotNumber = slot.ValueKind == JsonValueKind.Number && slot.TryGetInt32(out var value) && value is >= 1 and <= 20 ? value : null;
-        result.Source = source.Length == 0 ? "ue5" : source;
+        result = result with { SlotNumber = slot.ValueKind == JsonValueKind.Number && slot.TryGetInt32(out var value) && value is >= 1 and <= 20 ? value : null,
+            Source = source.Length == 0 ? "ue5" : source };
         return result;
     }
 

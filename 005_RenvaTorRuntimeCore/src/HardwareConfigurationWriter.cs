@@ -12,7 +12,7 @@ internal static class HardwareConfigurationWriter
         long expectedGeneration,
         DateTimeOffset at,
         Action<HardwareConfigurationCheckpoint>? checkpoint = null)
-        => database.ExecuteExclusive(() =>
+        => database.ExecuteExclusive<HardwareConfigurationCommit>(() =>
         {
             // The timestamp must be UTC before anything is read or written.
             UsageJson.RequireUtc(at);

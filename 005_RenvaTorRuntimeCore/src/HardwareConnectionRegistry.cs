@@ -483,6 +483,293 @@ internal sealed partial class HardwareConnectionRegistry : IAsyncDisposable
         finally { mutation.Release(); }
     }
 
+    /// <summary>
+    /// Opens one registered connection: a hosted listener runs its own socket, any other protocol
+    /// opens its transport and builds its driver from the fixed driver table. The driver is
+    /// published before it is ready (snapshots show it Connecting) and the start succeeds once its
+    /// Ready task reports a live phase. A start that fails leaves nothing held: the transport of a
+    /// driver that was never published is disposed here, and a published driver is stopped again.
+    /// </summary>
+    private async Task<bool> Start(HardwareLiveConnection entry, CancellationToken cancellation)
+    {
+        var plan = entry.Plan;
+        lock (gate)
+        {
+            if (disposed)
+            {
+                entry.Reason = "hardware_registry_closed";
+                return false;
+            }
+
+            // A connection that is already running is left as it is.
+            if (entry.Driver is not null && entry.Running is { IsCompleted: false }) return true;
+            if (entry.Listener is not null && entry.ListenerRunning is { IsCompleted: false }) return true;
+        }
+
+        // A finished driver or listener still holds its proof and maybe its transport, so it is
+        // released before a new one is opened.
+        if ((entry.Driver is not null || entry.Listener is not null || entry.PendingTransport is not null)
+            && !await Stop(entry).ConfigureAwait(false))
+            return false;
+        if (HardwareDriverRuntimes.IsHostedListener(plan.Endpoint.Protocol))
+            return await StartListener(entry, cancellation).ConfigureAwait(false);
+        var registration = HardwareDriverRuntimes.Find(plan.Endpoint.Protocol);
+        if (registration is null || registration.Admission != HardwareDriverRuntimes.Admission.ConnectionRuntime
+            || registration.Create is null)
+        {
+            SetState(entry, "Faulted", "hardware_driver_not_implemented");
+            return false;
+        }
+
+        RuntimeTrace.Write("opening " + Describe(plan));
+        SetState(entry, LocoNetConnectionPhase.Opening.ToString(), null);
+        IHardwareTransport transport;
+        try
+        {
+            transport = await open(plan.Endpoint, cancellation).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            SetState(entry, LocoNetConnectionPhase.Stopped.ToString(), "hardware_connection_cancelled");
+            throw;
+        }
+        catch (Exception error)
+        {
+            var reason = error is HardwareTransportOpenException refused ? refused.Reason : "hardware_transport_open_failed";
+            RuntimeTrace.Write($"{Describe(plan)} open failed: {reason} ({error.GetType().Name})");
+            SetState(entry, "Faulted", reason);
+            return false;
+        }
+
+        lock (gate) entry.PendingTransport = transport;
+        IHardwareDriverRuntime driver;
+        try
+        {
+            driver = registration.Build(new HardwareDriverRuntimeContext(plan.Id, transport, feedback, OutputAuthority,
+                plan.Endpoint, clock, Observations));
+        }
+        catch (Exception error) when (error is InvalidDataException or InvalidOperationException or ArgumentException)
+        {
+            RuntimeTrace.Write($"{Describe(plan)} driver refused: {error.GetType().Name}");
+            await Stop(entry).ConfigureAwait(false);
+            SetState(entry, "Faulted", error is InvalidDataException ? error.Message : "hardware_driver_start_failed");
+            return false;
+        }
+
+        Task<LocoNetConnectionSnapshot> running;
+        lock (gate)
+        {
+            // A registry closed, or an entry replaced, while the transport opened never gets the
+            // driver; its transport goes back below.
+            if (disposed || !entries.TryGetValue(plan.Id, out var current) || !ReferenceEquals(current, entry))
+            {
+                driver.Close("hardware_registry_closed");
+                running = null!;
+            }
+            else
+            {
+                entry.PublishDriver(driver);
+                entry.State = LocoNetConnectionPhase.Connecting.ToString();
+                entry.Reason = null;
+                running = driver.RunAsync(CancellationToken.None);
+                entry.Running = running;
+            }
+        }
+
+        if (running is null)
+        {
+            if (!driver.Snapshot().TransportReleased) transport.Dispose();
+            lock (gate) entry.PendingTransport = null;
+            entry.Reason = "hardware_registry_closed";
+            return false;
+        }
+
+        _ = Observe(running);
+        LocoNetConnectionSnapshot ready;
+        try
+        {
+            ready = await driver.Ready.WaitAsync(cancellation).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            await Stop(entry).ConfigureAwait(false);
+            throw;
+        }
+
+        if (ready.Phase is LocoNetConnectionPhase.Connected or LocoNetConnectionPhase.Running)
+        {
+            lock (gate)
+            {
+                entry.State = ready.Phase.ToString();
+                entry.Reason = null;
+            }
+
+            RuntimeTrace.Write($"{Describe(plan)} {ready.Phase}");
+            return true;
+        }
+
+        // Ready completed on a terminal phase: the driver is released and its reason kept.
+        RuntimeTrace.Write($"{Describe(plan)} did not come up: {RuntimeTrace.Bounded(ready.Reason ?? "")}");
+        await Stop(entry).ConfigureAwait(false);
+        lock (gate)
+        {
+            entry.State = ready.Phase.ToString();
+            entry.Reason = ready.Reason ?? "hardware_connection_failed";
+        }
+
+        return false;
+    }
+
+    private async Task<bool> StartListener(HardwareLiveConnection entry, CancellationToken cancellation)
+    {
+        cancellation.ThrowIfCancellationRequested();
+        var plan = entry.Plan;
+        WiThrottleListenerRuntime listener;
+        try
+        {
+            listener = new WiThrottleListenerRuntime(plan.Id,
+                WiThrottleListenerOptions.FromEndpoint(plan.Endpoint) with { Clock = clock });
+        }
+        catch (InvalidDataException error)
+        {
+            SetState(entry, "Faulted", error.Message);
+            return false;
+        }
+
+        IWiThrottleHostedOwner? owner;
+        lock (gate)
+        {
+            if (disposed || !entries.TryGetValue(plan.Id, out var current) || !ReferenceEquals(current, entry))
+            {
+                entry.Reason = "hardware_registry_closed";
+                return false;
+            }
+
+            entry.PublishListener(listener);
+            entry.State = WiThrottleListenerPhase.Disconnected.ToString();
+            entry.Reason = null;
+            owner = hostedOwner;
+        }
+
+        // The published owner, if any, is attached before clients can arrive.
+        if (owner is not null) listener.AttachOwner(owner);
+        // The listener lives until it is stopped, not until the caller's token ends.
+        var running = listener.RunAsync(CancellationToken.None);
+        lock (gate) entry.ListenerRunning = running;
+        _ = ObserveListener(running);
+        var snapshot = listener.Snapshot();
+        if (snapshot.Phase == WiThrottleListenerPhase.Listening)
+        {
+            SetState(entry, snapshot.Phase.ToString(), null);
+            return true;
+        }
+
+        await Stop(entry).ConfigureAwait(false);
+        SetState(entry, snapshot.Phase.ToString(), snapshot.Reason ?? "withrottle_listener_failed");
+        return false;
+    }
+
+    /// <summary>
+    /// Releases one connection and reports whether the release is confirmed: a listener is closed
+    /// and its socket released, a driver is closed and its transport released (retried once when
+    /// the first dispose failed), and a transport opened for a driver that never ran is disposed.
+    /// An unconfirmed release keeps the driver referenced, so a later stop can retry it.
+    /// </summary>
+    private async Task<bool> Stop(HardwareLiveConnection entry)
+    {
+        IHardwareDriverRuntime? driver;
+        Task<LocoNetConnectionSnapshot>? running;
+        WiThrottleListenerRuntime? listener;
+        Task<WiThrottleListenerSnapshot>? listening;
+        IHardwareTransport? pending;
+        lock (gate)
+        {
+            driver = entry.Driver;
+            running = entry.Running;
+            listener = entry.Listener;
+            listening = entry.ListenerRunning;
+            pending = entry.PendingTransport;
+            // Captures of this connection fail from here on.
+            entry.RetireConnectionProof();
+        }
+
+        if (listener is not null)
+        {
+            try { await listener.CloseAsync().ConfigureAwait(false); }
+            catch (Exception error) when (error is IOException or ObjectDisposedException or InvalidOperationException)
+            {
+            }
+
+            if (listening is not null) await ObserveListener(listening).ConfigureAwait(false);
+            var last = listener.Snapshot();
+            lock (gate)
+            {
+                entry.LastListener = last;
+                if (last.ListenerReleased)
+                {
+                    entry.Listener = null;
+                    entry.ListenerRunning = null;
+                }
+
+                entry.State = last.ListenerReleased ? WiThrottleListenerPhase.Disconnected.ToString() : "Faulted";
+                entry.Reason = last.ListenerReleased ? null : last.Reason ?? "hardware_connection_release_unconfirmed";
+            }
+
+            return last.ListenerReleased;
+        }
+
+        if (driver is not null)
+        {
+            driver.Close("connection_closed");
+            LocoNetConnectionSnapshot last;
+            try { last = running is null ? driver.Snapshot() : await running.ConfigureAwait(false); }
+            catch (Exception) { last = driver.Snapshot(); }
+            var released = last.TransportReleased || driver.Snapshot().TransportReleased
+                || driver.RetryTerminalTransportRelease();
+            lock (gate)
+            {
+                entry.LastRuntime = driver.Snapshot();
+                if (released)
+                {
+                    entry.Driver = null;
+                    entry.Running = null;
+                    entry.PendingTransport = null;
+                }
+
+                entry.State = released ? LocoNetConnectionPhase.Stopped.ToString() : LocoNetConnectionPhase.Faulted.ToString();
+                entry.Reason = !released ? "hardware_connection_release_unconfirmed"
+                    : entry.LastRuntime.FailedPulseOffs > 0 ? "hardware_pulse_off_failed" : null;
+            }
+
+            RuntimeTrace.Write($"{Describe(entry.Plan)} stopped released={released}");
+            return released;
+        }
+
+        if (pending is not null)
+        {
+            try { pending.Dispose(); }
+            catch (Exception)
+            {
+                SetState(entry, "Faulted", "hardware_connection_release_unconfirmed");
+                return false;
+            }
+
+            lock (gate) entry.PendingTransport = null;
+        }
+
+        SetState(entry, LocoNetConnectionPhase.Stopped.ToString(), entry.Reason);
+        return true;
+    }
+
+    private void SetState(HardwareLiveConnection entry, string state, string? reason)
+    {
+        lock (gate)
+        {
+            entry.State = state;
+            entry.Reason = reason;
+        }
+    }
+
     private static string Describe(HardwarePlannedConnection plan)
         => $"hardware connection {plan.Id:D} protocol={RuntimeTrace.Bounded(
                 plan.Endpoint.Protocol)} " + (plan.Endpoint.Kind == "Serial"

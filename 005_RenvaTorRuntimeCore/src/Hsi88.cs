@@ -348,7 +348,7 @@ internal sealed class Hsi88FeedbackRuntime : IHardwareDriverRuntime
             int count;
             try
             {
-                count = await transport.ReadAsync(bytes, lifetime.Token).ConfigureAwait(false);
+                count = await transport.ReceiveAsync(bytes, lifetime.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
             {
@@ -369,7 +369,12 @@ internal sealed class Hsi88FeedbackRuntime : IHardwareDriverRuntime
                 {
                     // Every frame gets the next read sequence number, so receipts from one
                     // connection are strictly ordered.
-                    Accept(frame, new SensorTransportReceipt(ConnectionId, ConnectionEpoch, "hsi88_usb_read", ++readSequence));
+                    if (input == null || feedback!.CreateTransportReceipt(input, ++readSequence) is not { } receipt)
+                    {
+                        Fault("sensor_input_tenure_lost");
+                        return;
+                    }
+                    Accept(frame, receipt);
                 }
             }
         }

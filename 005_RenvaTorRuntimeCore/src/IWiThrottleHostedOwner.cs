@@ -1,4 +1,6 @@
 using System.Collections.Immutable;
+using NorraTia.Domain.Enums.RenvaTor;
+using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core;
 
@@ -57,6 +59,14 @@ internal interface IWiThrottleHostedOwner
     Task<HostedCabStopResult> PowerOffLayoutFromHostedCabAsync(
         HostedCabSourceHandle source,
         HostedCabClientHandle client);
+
+    /// <summary>Commands a turnout a hosted cab named, through the owner's turnout authority.</summary>
+    Task<PhysicalDispatchResult> CommandHostedTurnoutAsync(
+        HostedCabSourceHandle source,
+        HostedCabClientHandle client,
+        string resourceId,
+        TurnoutPosition position,
+        CancellationToken cancellation = default);
 
     HostedCabProjectionResult CaptureHostedCabProjection(int virtualAddress);
 

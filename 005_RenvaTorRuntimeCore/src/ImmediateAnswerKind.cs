@@ -4,4 +4,5 @@ public enum ImmediateAnswerKind
 {
     Accepted,
     Denied,
+    Busy,
 }

@@ -8,6 +8,11 @@ namespace RenvaTor.Runtime.Core;
 
 internal sealed record LayoutRuntimeDefinition(Guid LayoutId, string Name, string OperationalStateStartupPolicy, string DeviceResetStartupPolicy, string DefaultSignalingSystemCode, IReadOnlyList<RuntimeGraphNode> Nodes, IReadOnlyList<RuntimeGraphEdge> Edges, IReadOnlyList<RuntimeHardwareBinding> HardwareBindings, IReadOnlyList<RuntimeMicroNode> MicroNodes, IReadOnlyList<BlockOccupancyDefinition> Blocks, IReadOnlyList<string> Diagnostics, JsonElement Data)
 {
+    /// <summary>
+    /// The largest layout definition document read, the bound LayoutRuntimeDefinitionReader parses
+    /// the graph under (16 MiB).
+    /// </summary>
+    internal const int MaximumBytes = RuntimeDefinitionJson.MaximumBytes;
     internal ImmutableArray<EpisodeAuthorityContext> EpisodeContexts { get; init; } = ImmutableArray<EpisodeAuthorityContext>.Empty;
     internal string PrimaryEra { get; init; }
     internal LayoutRailroadDirection RailroadDirection { get; init; } = LayoutRailroadDirection.NotSet;
@@ -60,7 +65,7 @@ internal sealed record LayoutRuntimeDefinition(Guid LayoutId, string Name, strin
     internal OrganizationHardwareStateCompatibility HardwareStateCompatibility { get; init; }
     internal OperatingTerritoryCatalog OperatingTerritories { get; init; }
 
-    internal MountedSignalTopology DeriveSignalTopology(SignalDerivationLimits? limits = null, CancellationToken cancellationToken = default) => SignalTopologyBindings.Build(this, limits, cancellationToken, autonomousRemoteDiagnosticsOnly: false);
+    internal MountedSignalTopology DeriveSignalTopology(SignalDerivationLimits? limits = null, CancellationToken cancellationToken = default) => SignalTopologyBindings.Build(this, limits, cancellationToken);
 
     /// <summary>
     /// Only Sensor and Block targets count. Duplicate detector addresses for one target are kept

@@ -92,7 +92,7 @@ internal static class LocoNetCabInput
             observation.Sequence,
             cabSlot ? observation.CabId : null,
             observation.Slot.Address,
-            cabSlot ? CabInputAttribution.ExactDeviceSlot : CabInputAttribution.Conflicted,
+            cabSlot ? CabInputAttribution.Attributed : CabInputAttribution.Unattributed,
             speed,
             forward,
             bits == 0 ? 0u : observation.Slot.FunctionStates & bits,

@@ -26,7 +26,7 @@ internal sealed record CabInputEvent(
     internal SourceTenureProof ConnectionProof { get; init; }
     internal SourceTenureProof InputProof { get; init; }
     internal SourceTenureProof ClientProof { get; init; }
-    internal CabInputFunctionAction FunctionAction { get; init; }
+    internal CabInputFunctionAction? FunctionAction { get; init; }
     internal bool ForeignMotion { get; init; }
 }
 

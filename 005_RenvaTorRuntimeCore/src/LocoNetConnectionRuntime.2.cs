@@ -33,7 +33,7 @@ internal SimulatorDriverRuntime(Guid connectionId,IHardwareTransport transport,S
 			lock(gate)
 			{
 				if(started==1)throw new InvalidOperationException("LocoNet connection has already been started.");if(phase!=LocoNetConnectionPhase.Created)throw new InvalidOperationException("LocoNet connection cannot be restarted.");
-				input=feedback.BeginInput();startedAt=Now();phase=LocoNetConnectionPhase.Connected;Trace($"connected blocks={blocks} turnouts={turnouts} route=local protocol=simulator-v1");
+				input=feedback.OpenInput(ConnectionId);startedAt=Now();phase=LocoNetConnectionPhase.Connected;Trace($"connected blocks={blocks} turnouts={turnouts} route=local protocol=simulator-v1");
 				started=1;
 				Announce(startedAt,"ready");ready.TrySetResult(Snapshot());
 			}
@@ -50,13 +50,13 @@ internal SimulatorDriverRuntime(Guid connectionId,IHardwareTransport transport,S
 		byte[] buffer=new byte[SimulatorFrames.RequiredBytes];var accumulated=new List<byte>(buffer.Length*4);
 		while(true)
 		{
-			int count=await transport.ReadAsync(new Memory<byte>(buffer),lifetime.Token).ConfigureAwait(false);if(count==0)continue;accumulated.AddRange(buffer.Take(count));
+			int count=await transport.ReceiveAsync(new Memory<byte>(buffer),lifetime.Token).ConfigureAwait(false);if(count==0)continue;accumulated.AddRange(buffer.Take(count));
 			while(accumulated.Count>=buffer.Length)
 			{
 				SensorTransportReceipt receipt;SensorInputTenure current;
 				// The sequence number and timestamp are taken under the gate, in the same step as
 				// the tenure check, so a receipt never carries an epoch that was already retired.
-				lock(gate){if(lifetime.IsCancellationRequested||Terminal)return;if(input==null||!feedback.IsCurrent(input.Input,input.Epoch)){Fault("sensor_input_tenure_lost");return;}current=input;receipt=new(current.Epoch,++readSequence,Now());
+				lock(gate){if(lifetime.IsCancellationRequested||Terminal)return;if(input==null||!feedback.IsCurrent(input.Input,input.Epoch)){Fault("sensor_input_tenure_lost");return;}current=input;if(feedback.CreateTransportReceipt(current,++readSequence)is not{}created){Fault("sensor_input_tenure_lost");return;}receipt=created;
 				Receive(accumulated.Take(buffer.Length).ToArray(),receipt);}
 				// The frame is removed after Receive returns. If Receive throws, the exception
 				// ends the read loop and RunAsync finishes as Faulted.

@@ -232,6 +232,96 @@ internal sealed class LocoNetConnectionRuntime:IHardwareDriverRuntime
             return command.Completion.Task;
         }
     }
+    // Runs the connection once: the sensor input tenure and slot receiver are opened, the mode set
+    // goes out (it puts a PR3 or PR4 in LocoNet mode; other interfaces pass it on and devices
+    // ignore it), and the read, write and maintenance workers run until the connection ends. A
+    // feedback-only connection is connected at once; a command station stays Connecting until the
+    // verification and capability exchange that maintenance starts has answered.
+    public async Task<LocoNetConnectionSnapshot>RunAsync(CancellationToken cancellationToken=default)
+    {
+        if(Interlocked.Exchange(ref started,1)!=0)throw new InvalidOperationException("LocoNet connection has already been started.");
+        using var registration=cancellationToken.Register(()=>Close("connection_cancelled"));
+        try
+        {
+            lock(gate)
+            {
+                // A connection closed before it ran has nothing left to start.
+                if(Terminal)return Snapshot();
+                phase=LocoNetConnectionPhase.Opening;
+                input=feedback.OpenInput(ConnectionId);
+                locomotives=new LocoNetSlotReceiver(ConnectionEpoch,input.Epoch,LocalThrottleId);
+                var mode=WritePacket(ModeSet);
+                if(!mode.Accepted){Trace("mode set write refused reason="+mode.Reason);Fault("transport_write_failed");return Snapshot();}
+                startedAt=Now();
+                if(role==LocoNetConnectionRole.FeedbackOnly)
+                {
+                    phase=LocoNetConnectionPhase.Connected;
+                    Trace("connected role=feedback-only");
+                    ready.TrySetResult(Snapshot());
+                }
+                else
+                {
+                    phase=LocoNetConnectionPhase.Connecting;
+                    Trace("connecting role=command-station");
+                }
+            }
+            await Task.WhenAll(ReadLoop(),WriteLoop(),MaintenanceLoop()).ConfigureAwait(false);
+        }
+        catch(OperationCanceledException)when(cancellationToken.IsCancellationRequested){lock(gate)Finish(LocoNetConnectionPhase.Closed,"connection_cancelled");}
+        catch(Exception){lock(gate)Fault("connection_runtime_failed");}
+        return Snapshot();
+    }
+
+    // One receive at a time. Its start is recorded before it is issued, so ReadThrough can tell
+    // whether a read began after an echo; every frame of one read shares that read's receipt and
+    // start time, and the start counts as processed only after all its frames were handled.
+    private async Task ReadLoop()
+    {
+        var decoder=new LocoNetFrameDecoder();
+        var buffer=new byte[512];
+        long readSequence=0;
+        try
+        {
+            while(!lifetime.IsCancellationRequested)
+            {
+                Task<int>receive;
+                lock(gate)
+                {
+                    if(Terminal)return;
+                    receiveStartedAt=Now();
+                    receive=transport.ReceiveAsync(buffer,lifetime.Token).AsTask();
+                    pendingReceive=receive;
+                }
+                var count=await receive.ConfigureAwait(false);
+                if(ReceivedSeam is{}seam)await seam(count).ConfigureAwait(false);
+                lock(gate)
+                {
+                    pendingReceive=null;
+                    if(Terminal)return;
+                    // Zero bytes means the transport closed its side.
+                    if(count==0){Fault("transport_closed");return;}
+                    if(input is null||feedback.CreateTransportReceipt(input,checked(++readSequence))is not{}receipt){Fault("sensor_input_tenure_lost");return;}
+                    processingReadStartedAt=receiveStartedAt;
+                    foreach(var frame in decoder.Push(buffer.AsSpan(0,count)))
+                    {
+                        Receive(frame,receipt);
+                        if(Terminal)return;
+                    }
+                    processedReadStartedAt=receiveStartedAt;
+                }
+            }
+        }
+        catch(OperationCanceledException)when(lifetime.IsCancellationRequested){}
+        catch(Exception e)
+        {
+            lock(gate)
+            {
+                if(!Terminal)Trace($"transport read failed: {e.GetType().Name}");
+                Fault("transport_read_failed");
+            }
+        }
+    }
+
     private async Task WriteLoop()
     {
         try

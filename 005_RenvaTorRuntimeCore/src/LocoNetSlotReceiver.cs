@@ -272,6 +272,48 @@ internal sealed partial class LocoNetSlotReceiver(
             LocoNetCabAttribution.Unattributed, throttle);
     }
 
+    /// <summary>
+    /// OPC_IMM_PACKET carries a raw DCC packet that a throttle sends for functions the slot bytes
+    /// do not hold. Only function groups are read, and only for an in-use slot already known for
+    /// the packet's address; the packet names no throttle, so the update is unattributed.
+    /// </summary>
+    private void ReceiveImmediate(byte[] frame, long observedAt)
+    {
+        if (frame[2] != 0x7F) return;
+        var length = (frame[3] >> 4) & 0b111;
+        if (length is < 2 or > 5) return;
+        // DHI holds bit 7 of each packet byte: bit 0 for IM1, bit 1 for IM2 and so on.
+        Span<int> packet = stackalloc int[5];
+        for (var index = 0; index < length; index++)
+            packet[index] = frame[5 + index] | ((frame[4] >> index) & 1) << 7;
+        int address, at;
+        if (packet[0] is >= 1 and <= 127) { address = packet[0]; at = 1; }
+        else if ((packet[0] & 0xC0) == 0xC0 && packet[0] != 0xFF) { address = ((packet[0] & 0x3F) << 8) | packet[1]; at = 2; }
+        else return;
+        if (at >= length || !IsLocoAddress(address)) return;
+        var instruction = packet[at];
+        uint states, mask;
+        if ((instruction & 0xE0) == 0x80)
+        {
+            // 100DDDDD: bit 4 is F0, bits 0-3 are F1-F4.
+            states = (uint)(instruction & 0x10) >> 4 | (uint)(instruction & 0x0F) << 1; mask = 0b1_1111U;
+        }
+        else if ((instruction & 0xF0) == 0xB0) { states = (uint)(instruction & 0x0F) << 5; mask = 0b1111U << 5; }
+        else if ((instruction & 0xF0) == 0xA0) { states = (uint)(instruction & 0x0F) << 9; mask = 0b1111U << 9; }
+        else if (instruction is 0xDE or 0xDF && at + 1 < length)
+        {
+            var shift = instruction == 0xDE ? 13 : 21;
+            states = (uint)packet[at + 1] << shift; mask = 0xFFU << shift;
+        }
+        else return;
+        var current = slots.Values.Select(value => value.Slot)
+            .Where(slot => slot.Address == address && slot.InUse && !slot.UpConsisted)
+            .OrderBy(slot => slot.SlotNumber).FirstOrDefault();
+        if (current is null) return;
+        Publish(WithFunctions(current, states, mask), frame[0], observedAt, null, mask, null,
+            LocoNetCabAttribution.Unattributed);
+    }
+
     private (string? Cab, LocoNetCabAttribution Attribution) CorrelatedCab(LocoNetSlotSnapshot slot)
     {
         // No cab is named without a positive local throttle id, or when the slot belongs to the

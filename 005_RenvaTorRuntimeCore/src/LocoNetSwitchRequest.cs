@@ -33,6 +33,9 @@ internal sealed class LocoNetSwitchRequest(
     /// <summary>An immediate (NMRA) packet rather than a basic switch request.</summary>
     internal bool Immediate { get; init; }
 
+    /// <summary>One frame of the stationary interrogate sweep rather than a command.</summary>
+    internal bool Interrogate { get; init; }
+
     /// <summary>The pulse OFF this request carries, when it is the OFF half of a switch pulse.</summary>
     internal TaskCompletionSource<HardwareWriteResult>? Off { get; init; }
 

@@ -29,11 +29,11 @@ internal sealed record LogicalBlockOccupancyDefinition(RuleConditionTree? Condit
         var addresses = InputAddresses.ToBuilder();
         foreach (var flagmanId in FlagmanIds)
         {
-            var (selected, issue) = FlagmanTrigger.Select(rules, flagmanId);
+            var (selected, issue) = FlagmanTrigger.Select(rules, flagmanId, Array.Empty<Guid>());
             if (selected == null) return this with { InputsNotEnumerable = InputsNotEnumerableReasons.Trigger(issue) };
             // Every flagman needs a selected trigger and Relaxed memory. The first one that fails
             // stops the scan and keeps the earlier InputAddresses.
-            if (!flagmen.TryGetValue(flagmanId, out var flagman) || flagman.Mode != FlagmanMemory.Relaxed)
+            if (!flagmen.TryGetValue(flagmanId, out var flagman) || flagman.Mode != AutomationDefinitions.Memory.Automatic)
                 return this with { InputsNotEnumerable = InputsNotEnumerableReasons.Memory(flagman?.Mode) };
             foreach (var expression in new[] { selected.Trigger, selected.Condition }.OfType<NativeAutomationRuleCondition>())
             {
@@ -54,7 +54,7 @@ internal sealed record LogicalBlockOccupancyDefinition(RuleConditionTree? Condit
         using var document = JsonDocument.Parse(configJson);
         var root = BlockGovernedConfiguration.Root(document.RootElement) ?? throw new InvalidDataException("block_occupancy_configuration_invalid");
         var sensors = RuntimeDefinitionJson.Rows(RuntimeDefinitionJson.Field(root, "ownedSensors")).ToArray();
-        var flagmen = sensors.Where(row => RuntimeDefinitionJson.Text(row, "kind", required: true).ToLowerInvariant() is "flagman" or "delayedaction").ToArray();
+        var flagmen = sensors.Where(row => (RuntimeDefinitionJson.Text(row, "kind", absent: null!) ?? throw new InvalidDataException("Runtime field kind is required.")).ToLowerInvariant() is "flagman" or "delayedaction").ToArray();
         var indicatorField = RuntimeDefinitionJson.Field(root, "indicators");
         // A missing or null field means no indicators. A non-string, unparsable or empty id
         // throws. Duplicates are dropped.
@@ -67,7 +67,7 @@ internal sealed record LogicalBlockOccupancyDefinition(RuleConditionTree? Condit
                 .Distinct()
                 .ToArray();
         var indicatorIds = indicators.ToImmutableArray();
-        var conditionJson = RuntimeDefinitionJson.Text(root, "occupancyConditionJson", required: true);
+        var conditionJson = (RuntimeDefinitionJson.Text(root, "occupancyConditionJson", absent: null!) ?? throw new InvalidDataException("Runtime field occupancyConditionJson is required."));
         var hasFlagmanUse = RuntimeDefinitionJson.Rows(RuntimeDefinitionJson.Field(root, "sensors"))
             .Any(row => RuntimeDefinitionJson.Field(row, "useFlagman").ValueKind == JsonValueKind.True);
         var hasDetector = detectors[blockId].Any();
@@ -80,7 +80,7 @@ internal sealed record LogicalBlockOccupancyDefinition(RuleConditionTree? Condit
         foreach (var row in flagmen)
         {
             // Stops at the first bad flagman id, so FlagmanIds holds only the ids read before it.
-            if (!Guid.TryParse(RuntimeDefinitionJson.Text(row, "flagmanId", required: true), out var id) || id == Guid.Empty)
+            if (!Guid.TryParse((RuntimeDefinitionJson.Text(row, "flagmanId", absent: null!) ?? throw new InvalidDataException("Runtime field flagmanId is required.")), out var id) || id == Guid.Empty)
                 return new(null, builder.ToImmutable(), "block_flagman_binding_required")
                 {
                     IndicatorContacts = indicatorIds

@@ -157,7 +157,7 @@ internal static class ManagedHardwarePowerAssessment
 
     private static ManagedHardwarePowerConnection Describe(Guid id, string code, bool matches, bool relevant, HardwareRegisteredConnection? current)
     {
-        if (!relevant) return new(id, matches, IsSimulated(code) ? HardwareConnectionPowerState.Simulated : HardwareConnectionPowerState.Disabled, null);
+        if (!relevant) return new(id, matches, IsSimulated(code) ? HardwareConnectionPowerState.Simulated : HardwareConnectionPowerState.Excluded, null);
         if (current is null) return new(id, matches, HardwareConnectionPowerState.Missing, null);
         var runtime = current.Runtime;
         // A runtime that belongs to another connection, or has no epoch, counts as not connected
@@ -220,7 +220,7 @@ internal sealed record ManagedHardwarePowerConnection(
     HardwareConnectionPowerState State,
     TrackPowerObservation? Observation)
 {
-    internal bool PowerRelevant => State is not HardwareConnectionPowerState.Disabled
+    internal bool PowerRelevant => State is not HardwareConnectionPowerState.Excluded
         and not HardwareConnectionPowerState.Simulated;
     // Rows outside the capture's scope are ignored by the snapshot's aggregates.
     internal bool InScope { get; init; } = true;

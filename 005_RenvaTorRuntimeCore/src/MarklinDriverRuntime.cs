@@ -741,11 +741,13 @@ internal sealed class MarklinDriverRuntime : IHardwareDriverRuntime
               null,
               false,
               []);
+          // The observation's opcode byte says which fields it carried, as the ECoS driver marks
+          // them: 0xE1 functions only, 0xA1 direction only (no speed), 0xE0 speed and direction.
           var kind = observation is null
-              ? LocoNetSlotObservationKind.FunctionState
+              ? (byte)0xE1
               : speed is null
-                  ? LocoNetSlotObservationKind.DirectionState
-                  : LocoNetSlotObservationKind.LocomotiveState;
+                  ? (byte)0xA1
+                  : (byte)0xE0;
           cab.Add(new LocoNetSlotObservation(
               slot, ConnectionEpoch, input.Epoch, checked(++cabSequence), now, kind,
               observation, functions, null, LocoNetCabAttribution.Unattributed));

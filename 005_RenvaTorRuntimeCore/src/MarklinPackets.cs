@@ -576,12 +576,12 @@ internal static class MarklinPackets
             [(byte)(device >> 8), (byte)device, (byte)(contact >> 8), (byte)contact]);
 
     /// <summary>The station&#8217;s poll answer: the device and a word of bits.</summary>
-    internal static (int Device, int Bits)? ReadPoll(MarklinFrame frame) =>
+    internal static (int Module, int Bits)? ReadPoll(MarklinFrame frame) =>
         frame.Command != S88Poll || !frame.Response || frame.Length < 7
             ? null : ((int)frame.At(4), frame.Word(5));
 
     /// <summary>An unsolicited contact report.</summary>
-    internal static (int Device, int Contact, bool Occupied, bool Manual, int TimeMilliseconds)? ReadEvent(
+    internal static (int Device, int Address, bool Occupied, bool Manual, int TimeMilliseconds)? ReadEvent(
         MarklinFrame frame) =>
         frame.Command != S88Event || frame.Length < 6
             ? null
@@ -600,7 +600,7 @@ internal static class MarklinPackets
         Build(Ping, false, hash, []);
 
     /// <summary>What a device says about itself in answer to a ping.</summary>
-    internal static (uint Uid, int VersionMajor, int VersionMinor, int Hardware)? ReadPing(MarklinFrame frame) =>
+    internal static (uint Uid, int Major, int Minor, int Device)? ReadPing(MarklinFrame frame) =>
         frame.Command != Ping || !frame.Response || frame.Length < 8
             ? null
             : (frame.Uid, frame.At(4), frame.At(5), frame.Word(6));

@@ -17,7 +17,7 @@ internal sealed record MountedSessionAdmission(
     PackageInspection Package,
     long WorkingGeneration,
     long SealedGeneration,
-    string? Reason)
+    string? Reason = null)
 {
     /// <summary>
     /// Any non-null Reason fails verification, even when both Session and Package are present.

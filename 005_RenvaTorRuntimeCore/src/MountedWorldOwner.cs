@@ -3,10 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using NSec.Cryptography;
 namespace RenvaTor.Runtime.Core;
-internal sealed record MountedSignalTopology(
-    SignalTopologyDerivation Derivation,
-    IReadOnlyList<SignalTopologyBinding> Signals);
-
 /// <summary>
 /// Holds at most one mounted working store with its retained source. store, source, mountId and
 /// mountedRole only change together under gate.
@@ -33,7 +29,7 @@ internal sealed class MountedWorldOwner : IDisposable {
             // mounted_world_changed.
             if (source is not null && source.Names(path)) return store!.Database.ExecuteExclusive(() => stages.ExecuteExclusive(() => {
                 RequireAdmission(store); source.Verify(false);
-                store.ReadRuntimeDefinition(store.Inspection.Package.Identity.LayoutId, stages, issuer, install, clock, authoritativeRead: false);
+                store.ReadRuntimeDefinition(store.Inspection.Package.Identity.LayoutId, stages, issuer, install, clock);
                 if (mountedRole != role) authority.ExecuteExclusive(() => {
                     RequireNoSession();
                     authority.Revoke();

@@ -219,7 +219,7 @@ internal sealed class NativePhonePairingOwner : IDisposable
         {
             if (disposed)
             {
-                return RedeemFail(PairingErrorReason.PairingUnavailable, "pairing_closed");
+                return RedeemFail(PairingErrorReason.PairingClosed, "pairing_closed");
             }
 
             // Pruning first folds any past-expiry live code into Expired, so the status checks
@@ -227,7 +227,7 @@ internal sealed class NativePhonePairingOwner : IDisposable
             PruneLocked();
             if (string.IsNullOrEmpty(request.PairingCode))
             {
-                return RedeemFail(PairingErrorReason.PairingRequired, "PairingCodeRequired");
+                return RedeemFail(PairingErrorReason.PairingCodeRequired, "PairingCodeRequired");
             }
 
             if (!PairingContract.IsPeerCompatible(
@@ -235,7 +235,7 @@ internal sealed class NativePhonePairingOwner : IDisposable
                     request.MinimumProtocolVersion,
                     request.MaximumProtocolVersion))
             {
-                return RedeemFail(PairingErrorReason.ProtocolMismatch, "VersionMismatch");
+                return RedeemFail(PairingErrorReason.VersionMismatch, "VersionMismatch");
             }
 
             if (request.OriginatorDisplay.Length > MaximumDisplayLength)
@@ -266,27 +266,27 @@ internal sealed class NativePhonePairingOwner : IDisposable
                 // Only unknown and invalidated codes count towards the lockout. A used or expired
                 // code was once a real code, so retrying it is not treated as guessing.
                 ScoreFailureLocked(redeemerKey);
-                return RedeemFail(PairingErrorReason.InvalidPairingCode, "InvalidCode");
+                return RedeemFail(PairingErrorReason.InvalidCode, "InvalidCode");
             }
 
             // Used is checked before expiry so that a retry after a successful redeem still reads
             // "already used" for the whole tombstone period.
             if (found.Status == CodeStatus.Used)
             {
-                return RedeemFail(PairingErrorReason.PairingAlreadyUsed, "CodeAlreadyUsed");
+                return RedeemFail(PairingErrorReason.CodeAlreadyUsed, "CodeAlreadyUsed");
             }
 
             if (found.Status == CodeStatus.Invalidated)
             {
                 // A revoked code reads to the caller exactly like one that never existed.
                 ScoreFailureLocked(redeemerKey);
-                return RedeemFail(PairingErrorReason.InvalidPairingCode, "InvalidCode");
+                return RedeemFail(PairingErrorReason.InvalidCode, "InvalidCode");
             }
 
             if (found.Status == CodeStatus.Expired || now >= found.ExpiresAt)
             {
                 found.Status = CodeStatus.Expired;
-                return RedeemFail(PairingErrorReason.PairingExpired, "CodeExpired");
+                return RedeemFail(PairingErrorReason.CodeExpired, "CodeExpired");
             }
 
             candidate = found;
@@ -305,7 +305,7 @@ internal sealed class NativePhonePairingOwner : IDisposable
         {
             if (disposed)
             {
-                return RedeemFail(PairingErrorReason.PairingUnavailable, "pairing_closed");
+                return RedeemFail(PairingErrorReason.PairingClosed, "pairing_closed");
             }
 
             // While the lock was released, the row may have been pruned, invalidated, redeemed by
@@ -315,30 +315,30 @@ internal sealed class NativePhonePairingOwner : IDisposable
             if (found is null || !ReferenceEquals(found, candidate))
             {
                 ScoreFailureLocked(redeemerKey);
-                return RedeemFail(PairingErrorReason.InvalidPairingCode, "InvalidCode");
+                return RedeemFail(PairingErrorReason.InvalidCode, "InvalidCode");
             }
 
             if (found.Status == CodeStatus.Used)
             {
-                return RedeemFail(PairingErrorReason.PairingAlreadyUsed, "CodeAlreadyUsed");
+                return RedeemFail(PairingErrorReason.CodeAlreadyUsed, "CodeAlreadyUsed");
             }
 
             if (found.Status == CodeStatus.Invalidated)
             {
                 ScoreFailureLocked(redeemerKey);
-                return RedeemFail(PairingErrorReason.InvalidPairingCode, "InvalidCode");
+                return RedeemFail(PairingErrorReason.InvalidCode, "InvalidCode");
             }
 
             if (found.Status == CodeStatus.Expired || clock.GetUtcNow() >= found.ExpiresAt)
             {
                 found.Status = CodeStatus.Expired;
-                return RedeemFail(PairingErrorReason.PairingExpired, "CodeExpired");
+                return RedeemFail(PairingErrorReason.CodeExpired, "CodeExpired");
             }
 
             if (!current.Accepted)
             {
                 return RedeemFail(
-                    PairingErrorReason.AuthenticationFailed,
+                    PairingErrorReason.SessionTenureChanged,
                     current.Reason ?? "SessionTenureChanged");
             }
 
@@ -378,7 +378,7 @@ internal sealed class NativePhonePairingOwner : IDisposable
             }
             catch (ObjectDisposedException)
             {
-                return RedeemFail(PairingErrorReason.PairingUnavailable, "pairing_signer_unavailable");
+                return RedeemFail(PairingErrorReason.PairingClosed, "pairing_signer_unavailable");
             }
 
             found.Status = CodeStatus.Used;
@@ -1259,23 +1259,23 @@ internal sealed class NativePhonePairingOwner : IDisposable
             && identity.RoleEpoch == RoleEpoch
             && identity.RoleExpires > now;
         return new PairResponse(
-            Bearer: token,
-            TokenExpires: DateTimeOffset.FromUnixTimeSeconds(claims.Expires),
-            Sub: identity.Subject,
+            Token: token,
+            ExpiresAt: DateTimeOffset.FromUnixTimeSeconds(claims.Expires),
+            OriginatorId: identity.Subject,
             Origin: identity.Origin,
-            Lane: 5,
+            MaximumProtocolVersion: 5,
             Role: identity.Role,
             RoleAttestable: roleAttestable,
-            RoleCheckoutExpires: identity.RoleExpires <= 0
+            RoleExpiresAt: identity.RoleExpires <= 0
                 ? ""
                 : DateTimeOffset.FromUnixTimeSeconds(identity.RoleExpires).ToString("O"),
             ProtocolVersion: 4,
             MinimumProtocolVersion: 5,
-            Build: build,
-            OwnerSubject: Guid.Parse(identity.Subject),
-            OwnerSessionId: Guid.TryParse(identity.SessionId, out Guid session) ? session : null,
-            OwnerLeaseGeneration: identity.LeaseGeneration,
-            OwnerTrainId: Guid.TryParse(identity.TrainId, out Guid train) ? train : null);
+            ServerBuild: build,
+            DeviceId: Guid.Parse(identity.Subject),
+            OpsSessionId: Guid.TryParse(identity.SessionId, out Guid session) ? session : null,
+            LeaseGeneration: identity.LeaseGeneration,
+            TrainId: Guid.TryParse(identity.TrainId, out Guid train) ? train : null);
     }
 
     private static bool PhoneRoleAttestable(string role) =>

@@ -100,7 +100,7 @@ internal sealed partial class NativePhysicalWorld
     // The trace names the train, the layout and the car.
     private static void TraceFunctionDecoderCars(RuntimeRosterDefinition roster, Guid layoutId)
     {
-        ImmutableDictionary<Guid, string> decoders = CarFunctionDecoders.In(roster);
+        var decoders = CarFunctionDecoders.In(roster);
         if (decoders.IsEmpty || roster.Consists.IsDefault)
         {
             return;

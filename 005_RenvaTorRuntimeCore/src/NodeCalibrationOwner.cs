@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Text.Json;
 using RenvaTor.Runtime.Contracts;
 
@@ -110,6 +111,64 @@ sealed class NodeCalibrationOwner : IAsyncDisposable
                 && report.Frames is > 0 && report.Reason is null
             : report.Reason is "gpu_context_unavailable" or "renderer_unavailable"
                 or "display_not_rendering" or "probe_faulted"));
+
+    /// <summary>
+    /// The node's capability as the head shows it: the last benchmark (or the one running), the
+    /// frame rate the head's renderer reported, the mesh latency and the live command stations,
+    /// each as a probe in protocol order, and the workload plan of this node on its own. The cloud
+    /// report state comes from the caller.
+    /// </summary>
+    internal NodeCapabilitySnapshot Snapshot(NodeCapabilityReportState report) {
+        NodeCalibrationMeasurement? measured;
+        NodeRenderReport? gpu;
+        bool busy, stopped, claimed;
+        long number;
+        DateTimeOffset? since;
+        lock (gate) {
+            measured = last;
+            gpu = render;
+            claimed = running;
+            busy = running || runRequested;
+            stopped = stopping;
+            number = run;
+            since = runningSince;
+        }
+        var latency = NetworkLatency?.Invoke() ?? NodeNetworkLatency.NotConfigured;
+        var stations = liveCommandStations();
+        var probes = ImmutableArray.CreateBuilder<NodeCapabilityProbeResult>(NodeCapabilityProtocol.Probes.Length);
+        foreach (var name in NodeCapabilityProtocol.Probes) {
+            probes.Add(name switch {
+                NodeCapabilityProtocol.RenderProbe => gpu is null
+                    ? new(name, NodeCapabilityProtocol.Pending, null, RenderUnit, NodeCapabilityProtocol.RenderAwaitingDisplay)
+                    : gpu.FramesPerSecond is { } fps
+                        ? new(name, NodeCapabilityProtocol.Measured, fps, RenderUnit, null)
+                        : new(name, NodeCapabilityProtocol.Unavailable, null, RenderUnit, gpu.Reason),
+                NodeCapabilityProtocol.NetworkProbe => latency.MedianMs is { } ms
+                    ? new(name, NodeCapabilityProtocol.Measured, ms, "ms", null)
+                    : new(name, NodeCapabilityProtocol.Unavailable, null, "ms",
+                        latency.Reason ?? NodeCapabilityProtocol.NoMeshPeers),
+                NodeCapabilityProtocol.HardwareProbe => stations > 0
+                    ? new(name, NodeCapabilityProtocol.Measured, stations, "stations", null)
+                    : new(name, NodeCapabilityProtocol.Unavailable, null, "stations", NodeCapabilityProtocol.NoCommandStation),
+                _ => measured?.Probes.FirstOrDefault(row => row.Name == name)
+                    ?? new(name, NodeCapabilityProtocol.Pending, null, null, NodeCapabilityProtocol.NotRun),
+            });
+        }
+        var cpu = measured?.CpuScore;
+        var workloads = NodeWorkloadPlanner.PlanFor(NodeId, [new NodeWorkloadCandidate(
+            NodeId, cpu is not null, cpu ?? 0, gpu?.FramesPerSecond ?? 0, measured?.MemoryMb ?? 0,
+            latency.MedianMs, stations > 0)]);
+        return new NodeCapabilitySnapshot(
+            !stopped, stopped ? NodeCapabilityProtocol.BenchmarkStopped : null,
+            NodeId, NodeName, NodeCapabilityProtocol.AutoTier,
+            busy ? NodeCapabilityProtocol.Running : measured is null ? NodeCapabilityProtocol.NotRun : NodeCapabilityProtocol.Complete,
+            claimed ? number : measured?.Run ?? number,
+            claimed ? since : measured?.StartedAtUtc,
+            claimed ? null : measured?.CompletedAtUtc,
+            cpu, gpu?.FramesPerSecond, measured?.MemoryMb, latency.MedianMs, stations > 0,
+            probes.MoveToImmutable(), workloads,
+            false, NodeCapabilityProtocol.AssignmentNotApplied, report);
+    }
 
     internal bool Measured { get { lock (gate) return last is not null; } }
 

@@ -112,6 +112,39 @@ internal static partial class CredentialEnvelopeCodec
         finally { CryptographicOperations.ZeroMemory(bytes); }
     }
 
+    /// <summary>
+    /// An envelope is version 1, names a scope, and holds a stored snapshot whose fields agree with
+    /// its disposition: a credential exactly while one is held, each pending state with its
+    /// operation id, never the Unavailable disposition, and a replay record that is complete or
+    /// absent.
+    /// </summary>
+    internal static void Validate(CredentialEnvelope envelope)
+    {
+        if (envelope is null || envelope.Version != 1 || !Text(envelope.Scope, 512)) throw Invalid();
+        var snapshot = envelope.Snapshot ?? throw Invalid();
+        if (snapshot.Receipt is not { } receipt || receipt.StoreId == Guid.Empty || receipt.Generation < 1) throw Invalid();
+        if (!Enum.IsDefined(snapshot.Disposition) || snapshot.Disposition == CredentialStoreDisposition.Unavailable) throw Invalid();
+        var holds = snapshot.Disposition is CredentialStoreDisposition.Active or CredentialStoreDisposition.RefreshPending
+            or CredentialStoreDisposition.LogoutPending or CredentialStoreDisposition.OrganizationSwitchPending;
+        if (holds ? snapshot.Credential is null || !ValidCredential(snapshot.Credential) : snapshot.Credential is not null) throw Invalid();
+        if (snapshot.RefreshOperationId == Guid.Empty || snapshot.LogoutOperationId == Guid.Empty
+            || snapshot.OrganizationSwitchOperationId == Guid.Empty || snapshot.TargetOrganizationId == Guid.Empty) throw Invalid();
+        // A refresh begun while a logout is pending keeps the LogoutPending disposition; any other
+        // pending refresh is RefreshPending.
+        if (snapshot.Disposition == CredentialStoreDisposition.RefreshPending && snapshot.RefreshOperationId is null) throw Invalid();
+        if (snapshot.RefreshOperationId is not null && snapshot.Disposition is not (CredentialStoreDisposition.RefreshPending
+            or CredentialStoreDisposition.LogoutPending)) throw Invalid();
+        if ((snapshot.Disposition == CredentialStoreDisposition.LogoutPending) != (snapshot.LogoutOperationId is not null)) throw Invalid();
+        if ((snapshot.OrganizationSwitchOperationId is null) != (snapshot.TargetOrganizationId is null)) throw Invalid();
+        if (snapshot.Disposition == CredentialStoreDisposition.OrganizationSwitchPending && snapshot.OrganizationSwitchOperationId is null) throw Invalid();
+        if (!holds && (snapshot.RefreshOperationId is not null || snapshot.OrganizationSwitchOperationId is not null)) throw Invalid();
+        if (snapshot.FailureReason is not null && !Text(snapshot.FailureReason, 256)) throw Invalid();
+        var replay = envelope.LastOperationId is not null;
+        if (replay != (envelope.LastExpected is not null) || replay != (envelope.LastFingerprint is not null)) throw Invalid();
+        if (replay && (envelope.LastOperationId == Guid.Empty || envelope.LastExpected!.StoreId != receipt.StoreId
+            || envelope.LastFingerprint!.Length != 64 || !envelope.LastFingerprint.All(char.IsAsciiHexDigitUpper))) throw Invalid();
+    }
+
     private static void RejectDuplicates(JsonElement element)
     {
         if (element.ValueKind == JsonValueKind.Array) throw Invalid();

@@ -1,4 +1,4 @@
-using System.Collections.Concurrent; using System.Collections.Generic;
+using NorraTia.Domain.Enums.RenvaTor; using System.Collections.Concurrent; using System.Collections.Generic;
 using System.Collections.Immutable; using System.Collections.ObjectModel;
 using System; using System.IO; using RenvaTor.Runtime.Contracts;
 using System.Linq; namespace RenvaTor.Runtime.Core.Organizations;
@@ -29,7 +29,7 @@ private string TakeFoundLeg(Run run,RunToPath way)
 var held=dispatch.RunToPathPoints(run.State.RunId);
 // A point the run already holds in the other position cannot be moved under the train, so the leg
 // is refused before dispatch is asked.
-if(way.Turnouts.Any(row=>held.TryGetValue(row.Turnout,out var had)&&had!=row.Position))return"schedule_found_leg_points_behind_train";
+if(way.Turnouts.Any(row=>held.TryGetValue(row.Identity,out var had)&&had!=row.Position))return"schedule_found_leg_points_behind_train";
 return dispatch.HoldRunToPath(run.State.RunId,run.State.TrainId,way,new RunToLookAhead.Window(way.Blocks,way.Turnouts),null);
 }
 /// <summary>Releases every block the train has since stood clear of and every point it
@@ -57,7 +57,7 @@ freed.UnionWith(way.Blocks.Skip(blockFrom));
 var edges=way.Edges.Skip(edgeFrom).ToHashSet();
 var touched=definition.Edges.Where(edge=>edges.Contains(edge.Id))
 .SelectMany(edge=>new[]{edge.SourceNodeId,edge.TargetNodeId}).ToHashSet();
-needed.UnionWith(way.Turnouts.Where(row=>touched.Contains(row.Turnout.NodeId)));
+needed.UnionWith(way.Turnouts.Where(row=>touched.Contains(row.Identity.NodeId)));
 }
 // The train occupies the fragment it overlaps and stands short of the rest; a node
 // a partially-overlapped edge does not reach keeps its point with the train.

@@ -195,7 +195,7 @@ internal sealed class PackageWorkingStore : IDisposable
             // Opened and closed at once so the generation exists on disk before the import record
             // is written.
             using (var unused = new WorkingStoreDatabase(
-                store, createGeneration: !importedGeneration.HasValue)) { }
+                store, initializeGeneration: !importedGeneration.HasValue)) { }
             checkpoint?.Invoke(WorkingImportCheckpoint.AfterGeneration);
 
             WorkingImportPersistence.Write(
@@ -234,7 +234,7 @@ internal sealed class PackageWorkingStore : IDisposable
             // The returned connection is opened on the published location, never on the staging
             // path.
             var mounted = new WorkingStoreDatabase(
-                System.IO.Path.Combine(current, "store"), createGeneration: false);
+                System.IO.Path.Combine(current, "store"), initializeGeneration: false);
             return new PackageWorkingStore(root, current, mounted, inspection);
         }
         catch
@@ -294,7 +294,7 @@ internal sealed class PackageWorkingStore : IDisposable
                 || record.PackageNonce != payload.Identity.PackageNonce)
                 throw new InvalidDataException("Import record differs from signed package identity.");
             mounted = new WorkingStoreDatabase(
-                System.IO.Path.Combine(current, "store"), createGeneration: false);
+                System.IO.Path.Combine(current, "store"), initializeGeneration: false);
             PackageAdmissionInspection inspection;
             // Validation runs against a private snapshot of the mounted database, not the live
             // file.

@@ -732,7 +732,7 @@ internal sealed class PoweredTurnoutRuntime
         var inputs = feedback.CaptureTurnouts(addresses);
         var held = feedback.CaptureIncompleteOutputs(addresses);
         var now = feedback.UtcNow;
-        var positions = bindings.ToFrozenDictionary(p => p.Key, p =>
+        var positions = bindings.ToFrozenDictionary(p => p.Key, PoweredTurnoutPosition (p) =>
         {
             var binding = p.Value;
             TurnoutFeedbackReading? reading = binding.Address is { } rawOutput ? inputs[rawOutput] : null;

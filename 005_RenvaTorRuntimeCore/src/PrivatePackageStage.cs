@@ -60,7 +60,7 @@ internal sealed class PrivatePackageStage : IDisposable
                 UnixFileMode.UserExecute | UnixFileMode.UserWrite | UnixFileMode.UserRead);
             // Device and inode are recorded so later checks can tell if the folder was replaced.
             this.identity = UnixFileIdentity.Read(this.directory);
-            this.identity.Value.RequirePrivate(requireDirectory: true);
+            this.identity.Value.RequirePrivate(directory: true);
         }
     }
 
@@ -110,7 +110,7 @@ internal sealed class PrivatePackageStage : IDisposable
         if (this.identity is { } recorded)
         {
             UnixFileIdentity current = UnixFileIdentity.Read(this.directory);
-            current.RequirePrivate(requireDirectory: true);
+            current.RequirePrivate(directory: true);
             if (current.Device != recorded.Device || current.Inode != recorded.Inode)
             {
                 throw new IOException("Package inspection directory identity changed.");

@@ -438,7 +438,7 @@ internal sealed class RunToPathFinder
             return unmeasured.Contains(blockId) && (simulated || StopMarkerGoverns(blockId, entryEdgeId))
                 && NativeBlockFit.Fits(turning.TrainLengthMm.Value, null, maximumTrainLengths.TryGetValue(blockId, out var maximumTrainLength) ? maximumTrainLength : null);
         }
-        return NativeBlockFit.Fits(turning.TrainLengthMm.Value, blockLength);
+        return NativeBlockFit.Fits(turning.TrainLengthMm.Value, blockLength, maximumTrainLengths.TryGetValue(blockId, out var cap) ? cap : null);
     }
 
     private bool StopMarkerGoverns(Guid blockId, Guid entryEdgeId)

@@ -52,6 +52,10 @@ internal static class RuntimeDefinitionJson
         if (value.ValueKind != JsonValueKind.String) throw new InvalidDataException("Runtime field " + name + " must be text.");
         return value.GetString();
     }
+    /// <summary>
+    /// An optional text field: absent or null reads as empty text, as in the form above.
+    /// </summary>
+    internal static string Text(JsonElement obj, string name, bool optional) => Text(obj, name);
     internal static string Token(JsonElement obj, string name)
     {
         var value = Field(obj, name);

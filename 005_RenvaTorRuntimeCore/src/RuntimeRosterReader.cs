@@ -139,7 +139,7 @@ internal static class RuntimeRosterReader
         if (origin.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined) return TrainNameOrigin.Operator;
         if (origin.ValueKind != JsonValueKind.String) throw Invalid("consist_name_origin_invalid");
         return string.Equals(origin.GetString(), "System", StringComparison.OrdinalIgnoreCase)
-            ? TrainNameOrigin.System : RenvaTor.Runtime.Contracts.TrainNameOrigin.Operator;
+            ? TrainNameOrigin.System : TrainNameOrigin.Operator;
     }
 
     private static ImmutableArray<RuntimeCompositionMember> ReadComposition(JsonElement row)

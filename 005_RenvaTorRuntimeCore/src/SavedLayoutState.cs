@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
@@ -140,7 +141,7 @@ internal static class SavedPlacementRestoreValidator
                     layout,
                     current,
                     saved.Facing,
-                    saved.FacingConvention),
+                    saved.FacingConvention ?? SavedFacingConvention.GraphOrientation),
                 saved.ForwardCommanded,
                 saved.ConnectionId));
         }

@@ -168,7 +168,7 @@ NativeBrakingCapture
 				"braking_capture_source_invalid"
 			);
 		runningReceipt.Validate(
-			requireForward: true
+			running: true
 		);
 		// The running command must match the unit in every addressing field, with its direction
 		// derived from the train direction and the unit's facing.
@@ -586,7 +586,7 @@ NativeBrakingCapture
 					acknowledgementId,
 					controlGeneration,
 					acknowledgedAtUtc,
-					requireForward:
+					running:
 						false
 				);
 		var running =

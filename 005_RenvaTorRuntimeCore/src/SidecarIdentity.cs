@@ -94,6 +94,92 @@ internal sealed partial class SidecarJwtSigner : IDisposable
         return Verify(value, true, out claims, out wasExpired);
     }
 
+    // Checks a token that Sign made: the exact header, the HMAC under this key, issuer, audience,
+    // not-before and (unless allowExpired, for a stop request) expiry. Any malformed part is false.
+    private bool Verify(string value, bool allowExpired, out SidecarToken claims, out bool wasExpired)
+    {
+        claims = null!;
+        wasExpired = false;
+        if (string.IsNullOrEmpty(value))
+        {
+            return false;
+        }
+
+        var parts = value.Split('.');
+        if (parts.Length != 3)
+        {
+            return false;
+        }
+
+        try
+        {
+            if (!Decode(parts[0]).AsSpan().SequenceEqual("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"u8))
+            {
+                return false;
+            }
+
+            var signature = Decode(parts[2]);
+            byte[] expected;
+            lock (gate)
+            {
+                if (disposed)
+                {
+                    return false;
+                }
+
+                expected = HMACSHA256.HashData(key, Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}"));
+            }
+
+            if (!CryptographicOperations.FixedTimeEquals(expected, signature))
+            {
+                return false;
+            }
+
+            using var document = JsonDocument.Parse(Decode(parts[1]));
+            var root = document.RootElement;
+            if (!IsUniqueObject(root) || Text(root, "iss") != Issuer || Text(root, "aud") != Audience)
+            {
+                return false;
+            }
+
+            var identity = new SidecarIdentity(
+                Text(root, "sub"),
+                Text(root, "origin"),
+                Text(root, "display"),
+                Text(root, "role", optional: true),
+                Number(root, "roleExp", optional: true),
+                checked((int)Number(root, "roleEpoch", optional: true)),
+                Text(root, "sid", optional: true),
+                Number(root, "gen", optional: true),
+                Text(root, "trainId", optional: true));
+            var token = new SidecarToken(
+                identity,
+                Number(root, "iat"),
+                Number(root, "nbf"),
+                Number(root, "exp"),
+                Text(root, "jti"));
+            var now = clock.GetUtcNow().ToUnixTimeSeconds();
+            if (token.TokenId.Length == 0 || token.Expires <= token.IssuedAt || now < token.NotBefore)
+            {
+                return false;
+            }
+
+            wasExpired = now >= token.Expires;
+            if (wasExpired && !allowExpired)
+            {
+                return false;
+            }
+
+            claims = token;
+            return true;
+        }
+        catch (Exception exception) when (exception is FormatException or JsonException or InvalidOperationException or OverflowException or KeyNotFoundException)
+        {
+            wasExpired = false;
+            return false;
+        }
+    }
+
     /// <summary>
     /// False for non-objects and for objects that repeat a property name, compared ordinally.
     /// </summary>

@@ -81,9 +81,9 @@ internal sealed record SignalAspectInput(
     SignalAspectAuthority Source,
     string AspectCode,
     string AspectName,
-    Guid? RuleId,
-    string? RuleName,
-    Guid? OperatorId);
+    Guid? RuleId = null,
+    string? RuleName = null,
+    Guid? OperatorId = null);
 
 /// <summary>An immutable signal_aspect_input_snapshot effective as of its revision: the manual-override
 /// rows M1.1/M1.2/M1.3 left explicitly deferred. Owned by

@@ -83,7 +83,7 @@ internal sealed record SignalAttachmentDefinition(
         }
         // An empty role matches no name and is refused, so every attachment must state Exit, Entry
         // or Approach.
-        var roleText = RuntimeDefinitionJson.Text(attachment, "role", "", allowEmpty: true);
+        var roleText = RuntimeDefinitionJson.Text(attachment, "role", "");
         SignalAttachmentRole role;
         if (roleText.Equals(nameof(SignalAttachmentRole.Exit), StringComparison.OrdinalIgnoreCase))
         {
@@ -102,7 +102,7 @@ internal sealed record SignalAttachmentDefinition(
             throw new InvalidDataException("Signal mast attachment role is unknown.");
         }
 
-        var sourceText = RuntimeDefinitionJson.Text(attachment, "source", "", allowEmpty: true);
+        var sourceText = RuntimeDefinitionJson.Text(attachment, "source", "");
         string source;
         if (sourceText.Equals(Derived, StringComparison.OrdinalIgnoreCase))
         {
@@ -119,7 +119,7 @@ internal sealed record SignalAttachmentDefinition(
 
         var blockMarkerCellId = OptionalId(attachment, "blockMarkerCellId");
         var blockNodeId = OptionalNode(attachment, "blockNodeId", nodeIds);
-        var blockEndText = RuntimeDefinitionJson.Text(attachment, "blockEnd", "", allowEmpty: true);
+        var blockEndText = RuntimeDefinitionJson.Text(attachment, "blockEnd", "");
         string? blockEnd;
         // Unlike role and source, an empty block end is accepted and means no end is named.
         if (blockEndText == "")

@@ -21,7 +21,7 @@ internal static class SignalSystemSelector
         Dictionary<Guid, MethodSelection> methods = [];
         foreach (RuntimePanelCell signal in layout.PanelDocument.TopologyPanels
             .SelectMany(p => p.Cells)
-            .Where(c => c.Band == PanelBand.SignalAspects))
+            .Where(c => c.Band == (int)NorraTia.Domain.Enums.RenvaTor.SwitchboardBand.Signal))
         {
             if (string.IsNullOrWhiteSpace(signal.ConfigJson)) continue;
             // Cells sharing a graph node fold into one entry; a cell without a graph node is keyed

@@ -118,15 +118,3 @@ internal sealed partial class SignalEvaluationEngine
         }
     }
 }
-internal sealed record SignalEvaluationState(
-    SignalIndication Indication,
-    SignalRelation SelectedRelation,
-    IReadOnlyList<string> HoldReasons)
-{
-    internal IReadOnlyList<SignalRuleDecision> RuleDecisions { get; init; } = [];
-    internal IReadOnlyList<SignalHoldClaim> OwnedHolds { get; init; } = [];
-    internal IReadOnlyList<NativeSignalCalculationEvidence> PolicyEvidence { get; init; } = [];
-    internal SignalAspectAuthority Authority { get; init; }
-    internal SignalAspectInput AspectInput { get; init; }
-    internal bool RouteControlled { get; init; }
-}

@@ -60,7 +60,7 @@ internal static class SignalRuleIdentities
                 // bound signals.
                 signals = SignalTopologyBindings.Build(
                     layout,
-                    progress: null,
+                    null,
                     CancellationToken.None).Signals;
             }
             catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException)

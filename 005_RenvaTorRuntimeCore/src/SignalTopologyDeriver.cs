@@ -142,7 +142,7 @@ internal static class SignalTopologyDeriver {
         }
         // Relations and issues are sorted with ordinal keys so equal inputs always give identical
         // output.
-        return new(Array.AsReadOnly(relations.OrderBy(r => r.SourceMastId, StringComparer.Ordinal).ThenBy(r => r.DestMastId, StringComparer.Ordinal).ThenBy(r => string.Join(',', r.ViaGraphNodeIds), StringComparer.Ordinal).ThenBy(r => string.Join(',', r.ViaGraphEdgeIds), StringComparer.Ordinal).ToArray()), Array.AsReadOnly(issues.OrderBy(i => i.Reason, StringComparer.Ordinal).ThenBy(i => i.TargetId, StringComparer.Ordinal).ThenBy(i => i.MastId, StringComparer.Ordinal).ToArray()));
+        return new(Array.AsReadOnly(relations.OrderBy(r => r.SourceMastId, StringComparer.Ordinal).ThenBy(r => r.DestMastId, StringComparer.Ordinal).ThenBy(r => string.Join(',', r.ViaGraphNodeIds), StringComparer.Ordinal).ThenBy(r => string.Join(',', r.ViaGraphEdgeIds), StringComparer.Ordinal).ToArray()), Array.AsReadOnly(issues.OrderBy(i => i.Reason, StringComparer.Ordinal).ThenBy(i => i.NodeId, StringComparer.Ordinal).ThenBy(i => i.MastId, StringComparer.Ordinal).ToArray()));
     }
     private static Dictionary<string, T> Index<T>(IEnumerable<T> values, Func<T, string> key) { Dictionary<string, T> result = new(StringComparer.Ordinal); foreach (var value in values) { var id = key(value); SignalTopologyIdentity.Require(id); if (!result.TryAdd(id, value)) throw new InvalidDataException("Signal topology contains duplicate identities."); } return result; }
     private static void RequireTag(string id, string state) { SignalTopologyIdentity.Require(id); if (string.IsNullOrWhiteSpace(state)) throw new InvalidDataException("Signal device requirement is incomplete."); }

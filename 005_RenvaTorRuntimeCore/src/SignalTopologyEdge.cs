@@ -12,6 +12,9 @@ internal sealed record SignalTopologyEdge(
     string TargetPort,
     IReadOnlyList<RuntimeTurnoutConstraint>? TurnoutStates)
 {
+    /// <summary>The blocks this edge runs through besides its end nodes; none unless given.</summary>
+    internal IReadOnlyList<string> CoveredBlockIds { get; init; } = [];
+
     /// <summary>The node at the far end from <paramref name="node"/>.</summary>
     internal string OtherEnd(string node) =>
         string.Equals(node, SourceNodeId, StringComparison.Ordinal) ? TargetNodeId

@@ -134,7 +134,7 @@ internal sealed class SignalingCatalog
     /// <summary>
     /// Unlike required text, an empty string is kept here as empty text.
     /// </summary>
-    private static string? NullableText(JsonElement row, string name) { var value = RuntimeDefinitionJson.Field(row, name); return value.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined ? null : RuntimeDefinitionJson.Text(row, name, allowEmpty: true); }
+    private static string? NullableText(JsonElement row, string name) { var value = RuntimeDefinitionJson.Field(row, name); return value.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined ? null : RuntimeDefinitionJson.Text(row, name); }
 }
 /// <summary>One signaling system's named indications and the aspects its lamp configurations carry.</summary>
 internal sealed class SignalingSystemDefinition

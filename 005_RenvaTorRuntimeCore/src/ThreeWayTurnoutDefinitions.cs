@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

@@ -23,6 +23,13 @@ internal sealed record TrainMovementProbe(string Reason)
 	internal Guid? SignalId { get; init; }
 	internal Guid? OtherTrainId { get; init; }
 	internal Guid? CallOnSignalId { get; init; }
+	/// <summary>
+	/// For a stop found ahead: the stopping distance the train needed, the clear distance up to
+	/// the stop, and whether the stopping distance was known.
+	/// </summary>
+	internal double StoppingAllowanceMm { get; init; }
+	internal double Distance { get; init; }
+	internal bool StoppingKnown { get; init; }
 }
 
 internal sealed record TrainMovementRuleFact(string Number, string Name);

@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 using System;
 
 namespace RenvaTor.Runtime.Core

@@ -197,6 +197,64 @@ internal sealed class WiThrottleDiscoveryRuntime
         work.Writer.TryWrite(Work.Stop());
     }
 
+    /// <summary>
+    /// Runs the responder once: the tick loop opens the sockets and drives probing and
+    /// announcement, the work loop handles packets and ticks until stop or cancellation, and the
+    /// owned shutdown then sends the goodbye and joins the I/O before termination completes. A
+    /// runtime stopped before it started does nothing, and a disabled one only waits for stop.
+    /// </summary>
+    internal async Task RunAsync(CancellationToken cancellation)
+    {
+        bool run;
+        lock (gate)
+        {
+            if (started != 0)
+            {
+                throw new InvalidOperationException("withrottle_discovery_already_started");
+            }
+
+            run = !abandoned && !stopRequested;
+            if (run)
+            {
+                started = 1;
+            }
+        }
+
+        if (!run)
+        {
+            TryCompleteIfNeverStarted();
+            await termination.Task.ConfigureAwait(false);
+            return;
+        }
+
+        try
+        {
+            using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation, lifetime.Token);
+            if (enabled)
+            {
+                StartIo(linked.Token);
+                await OwnWorkAsync(linked.Token).ConfigureAwait(false);
+            }
+            else
+            {
+                await RunUntilStopAsync(linked.Token).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            try
+            {
+                await CompleteOwnedShutdownAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                termination.TrySetResult();
+            }
+        }
+
+        cancellation.ThrowIfCancellationRequested();
+    }
+
     /// <summary>Request termination and await completion.</summary>
     internal Task StopAsync()
     {

@@ -1,3 +1,5 @@
+using System.Collections.Immutable;
+
 namespace RenvaTor.Runtime.Core;
 
 /// <summary>
@@ -8,4 +10,8 @@ internal sealed record WiThrottleTurnoutEntry(
     string SystemName,
     string UserName,
     WiThrottleTurnoutWireState State = WiThrottleTurnoutWireState.Unknown,
-    WiThrottleTurnoutWireState Commanded = WiThrottleTurnoutWireState.Unknown);
+    WiThrottleTurnoutWireState Commanded = WiThrottleTurnoutWireState.Unknown)
+{
+    /// <summary>The accessory addresses that drive the turnout; a client may name it by any of them.</summary>
+    internal ImmutableArray<int> AccessoryAddresses { get; init; }
+}

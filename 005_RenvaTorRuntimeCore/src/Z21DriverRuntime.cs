@@ -116,13 +116,9 @@ internal sealed class Z21DriverRuntime : IHardwareDriverRuntime
             // arrive with no one listening.
             reader = ReadLoop();             // the reader listens before anything is sent
             maintenance = MaintenanceLoop();
+            // The transport arrives connected (its socket is opened before the driver is built),
+            // so the connect timeout counts from here.
             startedAt = Now();
-            try { transport.Start(); }
-            catch (Exception e)
-            {
-                Fault(e is FormatException or InvalidOperationException or NotSupportedException || AuthorityFailure.Is(e) ? "transport_config_invalid" : "transport_start_failed");
-                return Snapshot();
-            }
             phase = LocoNetConnectionPhase.Connecting;
         }
         // Registered only after startup, so a cancellation arriving during the locked startup is
@@ -135,18 +131,28 @@ internal sealed class Z21DriverRuntime : IHardwareDriverRuntime
     /// <summary>Reads datagrams from the sensor input and hands each one to the receiver under the gate.</summary>
     private async Task ReadLoop()
     {
+        var datagram = new byte[UdpHardwareTransport.MaximumDatagram];
         while (!lifetime.IsCancellationRequested)
         {
             byte[] record;
             SensorTransportReceipt receipt;
             if (input is not { } tenure) return;
-            try { (record, receipt) = await feedback.ReceiveAsync(tenure, lifetime.Token); }
+            int count;
+            try { count = await transport.ReceiveAsync(datagram, lifetime.Token); }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
-            catch (Exception ex) when (AuthorityFailure.Is(ex) || ex is InvalidOperationException or ObjectDisposedException || !lifetime.IsCancellationRequested)
+            catch (Exception ex) when (ex is System.Net.Sockets.SocketException or InvalidOperationException or ObjectDisposedException || !lifetime.IsCancellationRequested)
+            {
+                lock (gate) { Fault("transport_read_failed"); }
+                return;
+            }
+            // Each datagram gets the next read sequence under the current input tenure.
+            if (feedback.CreateTransportReceipt(tenure, ++readSequence) is not { } created)
             {
                 lock (gate) { Fault("sensor_input_tenure_lost"); }
                 return;
             }
+            record = datagram[..count];
+            receipt = created;
             lock (gate)
             {
                 heardAt = Now();
@@ -378,7 +384,7 @@ internal sealed class Z21DriverRuntime : IHardwareDriverRuntime
         // Command and the stop epochs use.
         if (reply.Speed > 1) commandedMotion.Add(reply.Address); else commandedMotion.Remove(reply.Address);
         ObserveAnswer(now);
-        learn?.Observe(ConnectionId, HardwareLearnCandidateKind.Locomotive, reply.Address.ToString(), 0.65, HardwareLearnEvidence.Throttle(reply.Speed, reply.Forward));
+        learn?.Observe(ConnectionId, HardwareLearnCandidateKind.Locomotive, reply.Address.ToString(), 0.65, HardwareLearnEvidence.Throttle(reply.Speed, reply.Forward, null));
     }
 
     private void ObserveCentralState(byte state, long now)

@@ -259,7 +259,7 @@ public sealed class NativeHardwareDetector
                     + (report is null ? $"stopped {reason}" : "done")
                     + (report is null ? string.Empty :
                         $": devices={report.Devices.Length} locomotives={report.Locomotives.Length}"
-                        + $" inputs={report.Sensors.InputCount}"));
+                        + $" inputs={report.Sensors.Count}"));
                 outcome = report is null
                     ? InventoryRefused(reason ?? "loconet_inventory_interrupted")
                     : new LocoNetInventoryResult(

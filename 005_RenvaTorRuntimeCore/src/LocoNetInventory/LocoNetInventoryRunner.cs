@@ -70,13 +70,13 @@ internal sealed class LocoNetInventoryRunner(
 
         // A station that did not answer the slot 0 read leaves no slot table to read
         var table = !system.Answered
-            ? LocoNetSlotTableRead.NothingHeard
+            ? LocoNetSlotTableRead.NoCommandStation
             : !readSlotTable()
             ? LocoNetSlotTableRead.NotWhileRunning
-            : LocoNetSlotTableRead.Complete;
+            : LocoNetSlotTableRead.Read;
         // Only a station that answered slot 0, and that the callback allows, has its slots read
         // one by one; otherwise the reason is kept for the report.
-        if (table == LocoNetSlotTableRead.Complete)
+        if (table == LocoNetSlotTableRead.Read)
         {
             var read = await ReadSlots(cancellation);
             // A null result means a slot read could not be sent, so the whole run stops and gives
@@ -131,7 +131,7 @@ internal sealed class LocoNetInventoryRunner(
             if (!(await ReadSlot(query, frame => Answers(frame, slot, expanded.Answered), cancellation)).Delivered)
                 return null;
         }
-        return LocoNetSlotTableRead.Complete;
+        return LocoNetSlotTableRead.Read;
     }
 
     /// <summary>

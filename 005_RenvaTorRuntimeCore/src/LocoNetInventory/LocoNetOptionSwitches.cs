@@ -20,6 +20,9 @@ internal sealed record LocoNetOptionSwitches(ImmutableArray<bool> Thrown)
     /// <summary>Whether OpSw <paramref name="number"/> (1 to 64) is thrown.</summary>
     internal bool IsThrown(int number) => number >= 1 && number <= Thrown.Length && Thrown[number - 1];
 
+    /// <summary>The numbers (ascending) of the switches that are closed, as the inventory wire lists them.</summary>
+    internal ImmutableArray<int> Closed => [.. Enumerable.Range(1, Thrown.Length).Where(number => !IsThrown(number))];
+
     /// <summary>
     /// Reads a 14-byte slot data reply for the configuration slot; any other frame gives null.
     /// The caller has already checked length and checksum.

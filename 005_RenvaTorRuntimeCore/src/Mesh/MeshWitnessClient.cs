@@ -61,6 +61,21 @@ internal sealed class MeshWitnessClient : IAsyncDisposable
     /// <summary>Test or field observation: how many turns the loop has run.</summary>
     internal long Turns => Interlocked.Read(ref turns);
 
+    /// <summary>
+    /// Whether the witness reaches the cloud at all: it has a lease scope, so its status is a
+    /// holder or a joiner rather than offline.
+    /// </summary>
+    internal bool IsOnline
+    {
+        get
+        {
+            lock (this.gate)
+            {
+                return this.scope is not null;
+            }
+        }
+    }
+
     /// <summary>Whether this node currently holds an unexpired lease.</summary>
     internal bool HoldsLease
     {

@@ -111,7 +111,7 @@ internal sealed class MicroNodeWorld
             var protocol = MicroNodeIdentity.ParseProtocol(row.Input.Protocol ?? "");
             var nodeId = row.Input.NodeId ?? "";
             if (row.Id == Guid.Empty || row.LayoutId == Guid.Empty || row.Input.ConnectionId == Guid.Empty ||
-                !MicroNodeIdentity.IsValidSegment(nodeId) || protocol == MicroNodeProtocol.None)
+                !MicroNodeIdentity.IsValidSegment(nodeId) || protocol == MicroNodeProtocol.Unknown)
             {
                 // The first bad row refuses the whole set, and the world then has no declarations
                 // and no bindings.
@@ -229,7 +229,7 @@ internal sealed class MicroNodeWorld
                 continue;
             }
             var kind = MicroNodeIdentity.ParseAddressKind(binding.AddressKind);
-            if (kind == MicroNodeAddressKind.None)
+            if (kind == MicroNodeAddressKind.Unknown)
             {
                 continue;
             }

@@ -12,7 +12,7 @@ internal static class MicroNodeBrokerPlacementPolicy
     {
         if (plan is null) return MicroNodeBrokerPlacement.Local(localNode);
         MeshWorkloadAssignmentEntry? entry = plan.Find("micro_node_broker");
-        if (entry is null || !entry.IsPlaced) return new MicroNodeBrokerPlacement(MicroNodeBrokerPlacementKind.NotPlaced, null, "micro_node_broker_not_placed");
+        if (entry is null || !entry.IsPlaced) return new MicroNodeBrokerPlacement(MicroNodeBrokerPlacementKind.Unplaced, null, "micro_node_broker_not_placed");
         return entry.AssignedNodeId == localNode
             ? MicroNodeBrokerPlacement.Local(localNode)
             : new MicroNodeBrokerPlacement(MicroNodeBrokerPlacementKind.Elsewhere, entry.AssignedNodeId, "micro_node_broker_placed_elsewhere");

@@ -1158,8 +1158,8 @@ internal sealed partial class MicroNodeHost : IAsyncDisposable
             // Frames the registry rejects or that carry a mismatched identity are dropped.
             // Duplicates still refresh status but may not reach feedback.
             MicroNodeFrameAdmission admission = registry.RecordFrame(frame);
-            if (admission is MicroNodeFrameAdmission.Rejected
-                or MicroNodeFrameAdmission.IdentityMismatch) return;
+            if (admission is MicroNodeFrameAdmission.Stale
+                or MicroNodeFrameAdmission.Invalid) return;
             if (!translator.Translate(frame, out translated, out string? rejection))
             {
                 translated = null;

@@ -403,7 +403,7 @@ internal sealed class MicroNodeOutputRuntime :
                         MicroNodeAddressKind.Custom,
                         on ? (byte)1 : (byte)0));
             });
-        return Task.FromResult(new LocoNetPulseDispatch(result));
+        return Task.FromResult(new LocoNetPulseDispatch(result, null));
     }
 
     private LocoNetPulseDispatch ExecuteTurnout(
@@ -449,7 +449,7 @@ internal sealed class MicroNodeOutputRuntime :
                             input,
                             WriteTurnout);
                 });
-            return new LocoNetPulseDispatch(result);
+            return new LocoNetPulseDispatch(result, null);
         }
         finally
         {
@@ -646,8 +646,7 @@ internal sealed class MicroNodeOutputRuntime :
         LocoNetLocomotiveFence fence,
         CancellationToken cancellation = default) =>
         Task.FromResult(LocoNetLocomotiveDispatch.Refuse(
-            MicroNodeOutputOnly,
-            notSent: false));
+            MicroNodeOutputOnly));
     public Task<LocoNetLocomotiveDispatch> SetFunctionAsync(
         int address,
         int function,
@@ -655,8 +654,7 @@ internal sealed class MicroNodeOutputRuntime :
         LocoNetLocomotiveFence fence,
         CancellationToken cancellation = default) =>
         Task.FromResult(LocoNetLocomotiveDispatch.Refuse(
-            MicroNodeOutputOnly,
-            notSent: false));
+            MicroNodeOutputOnly));
     public bool HasAcquiredMotion(int address) => false;
     public bool MayHoldCommandedMotion(int address) => false;
     public HardwareWriteResult EmergencyStop(

@@ -353,7 +353,7 @@ internal sealed class NativePhysicalDispatcherRules
             ["IsPlaced"] = NativeRuleExpressionValue.Boolean(carrier is not null),
             ["KnownOccupiedBlockIds"] = NativeRuleExpressionValue.List(
                 world.PhysicalOccupants
-                    .Where(row => row.Value.Holds(consist.ConsistId) &&
+                    .Where(row => row.Value.Contains(consist.ConsistId) &&
                         world.Blocks.TryGetValue(row.Key, out BlockOccupancyState? occupancy) &&
                         occupancy.Known &&
                         occupancy.Occupied)
@@ -384,7 +384,7 @@ internal sealed class NativePhysicalDispatcherRules
             {
                 values["PositionEstimate"] = Record(
                     ("EdgeId", Id(position.EdgeId)),
-                    ("OffsetMm", NativeRuleExpressionValue.Number(position.OffsetMm)),
+                    ("OffsetMm", NativeRuleExpressionValue.Number(RuntimeDefinitionJson.ExactDecimal(position.OffsetMm))),
                     ("FacingAlongEdge", NativeRuleExpressionValue.Boolean(position.FacingIncreasing)),
                     ("Source", NativeRuleExpressionValue.String(position.Source)),
                     ("UpdatedAtUtc", NativeRuleExpressionValue.DateTime(position.UpdatedAtUtc)));

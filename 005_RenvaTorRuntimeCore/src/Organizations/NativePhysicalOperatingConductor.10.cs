@@ -26,7 +26,7 @@ internal sealed partial class NativePhysicalOperatingConductor
   var context=lookup(conductor.EngineerJobId);
   // The cargo job id must not match the conductor job, the engineer job, any other job, or any
   // baggage id. The record may hold at most 192 events and the service at most 16 stops.
-  if(cargo.CargoJobId==Guid.Empty||OccupiedWorkIdExceptCargo(cargo.CargoJobId,conductor)||(conductor.Passenger?.Baggage?.BaggageJobId)==cargo.CargoJobId||Stations(conductor.Passenger).Any(station=>station.Records.Any(entry=>entry.BaggageJobId==cargo.CargoJobId))||TicketBooks(conductor.Passenger).Any(book=>book.Entries.Any(entry=>entry.BaggageJobId==cargo.CargoJobId))||cargo.Items.IsDefaultOrEmpty||cargo.Items.Any(item=>item is null||item.Consignment is null)||!SimulationStationCargoProtocol.ValidPlan(new SimulationStationCargoPlan(cargo.Capacity,cargo.Items.Select(item=>item.Consignment).ToImmutableArray()))||cargo.Capacity.Any(capacity=>capacity.OwnerGroupId!=service.GroupId||capacity.ServiceId!=service.Service||capacity.ConductorJobId!=conductor.ConductorJobId)||cargo.AssignmentGeneration is < 0 or long.MaxValue||cargo.Handling.IsDefault||cargo.Handling.Length>cargo.Capacity.Length||cargo.Handling.Any(window=>window is null)||cargo.Events.IsDefaultOrEmpty||cargo.Events.Length>192||!OrganizationOperatingSessionStateReader.ServicePieceCommitmentsFit(conductor)||ServiceStops(conductor).Length>16)throw InvalidState();
+  if(cargo.CargoJobId==Guid.Empty||OccupiedWorkIdExceptCargo(cargo.CargoJobId,conductor)||(conductor.Passenger?.Baggage?.BaggageJobId)==cargo.CargoJobId||Stations(conductor.Passenger).Any(station=>station.StationJobId==cargo.CargoJobId)||TicketBooks(conductor.Passenger).Any(book=>book.TicketBookId==cargo.CargoJobId)||cargo.Items.IsDefaultOrEmpty||cargo.Items.Any(item=>item is null||item.Consignment is null)||!SimulationStationCargoProtocol.ValidPlan(new SimulationStationCargoPlan(cargo.Capacity,cargo.Items.Select(item=>item.Consignment).ToImmutableArray()))||cargo.Capacity.Any(capacity=>!conductor.Equipment.Any(car=>!car.IsLocomotive&&car.RollingStockId==capacity.RollingStockId)&&!service.ParkedCuts.Any(cut=>cut.CarIds.Contains(capacity.RollingStockId)))||cargo.AssignmentGeneration is < 0 or long.MaxValue||cargo.Handling.IsDefault||cargo.Handling.Length>cargo.Capacity.Length||cargo.Handling.Any(window=>window is null)||cargo.Events.IsDefaultOrEmpty||cargo.Events.Length>192||!OrganizationOperatingSessionStateReader.ServicePieceCommitmentsFit(conductor)||ServiceStops(conductor).Length>16)throw InvalidState();
   var itinerary=context?.Plan;
   if(itinerary is null||cargo.Items.Any(item=>item.Stage=="handed-off"))throw InvalidState();
   var replay=cargo.Items.Select(item=>new SimulationStationCargoProgress(item.Consignment,"planned",null)).ToList();
@@ -34,6 +34,10 @@ internal sealed partial class NativePhysicalOperatingConductor
   var owner=(Guid?)null;var claimSession=(Guid?)null;var generation=0L;var assigned=false;var stops=ServiceStops(conductor);
   foreach(var(entry,index)in cargo.Events.Select((entry,index)=>(entry,index)))
   {
+   // Owner-gated events must come from the current claim's operator, session and generation.
+   void RequireStationCargoClaim(ref long current){if(!assigned||owner!=entry.OperatorId||claimSession!=entry.SessionId||current!=entry.AssignmentGeneration)throw InvalidState();}
+   // Cargo is handled only at a stop the passenger service makes.
+   void BoardStationCargo(int leg){if(!stops.Contains(leg))throw InvalidState();}
    // Sequence numbers must run 1, 2, 3… with no gaps, and only the first event may be the create
    // event. Create, claim and release events must carry no consignment, vehicle, stop or hand-off
    // fields.
@@ -90,5 +94,10 @@ internal sealed partial class NativePhysicalOperatingConductor
   if(owner!=cargo.LastAssignedOperatorId||generation!=cargo.AssignmentGeneration||!replay.SequenceEqual(cargo.Items)||!handling.Values.OrderBy(window=>window.RollingStockId).SequenceEqual(cargo.Handling))throw InvalidState();
   if(cargo.Items.Any(item=>item.Stage!="planned")||cargo.Handling.Any(window=>window.Open))throw InvalidState();
  }
- private bool OccupiedWorkIdExceptCargo(Guid cargoJobId,OrganizationConductorJobState conductor)=>cargoJobId==conductor.ConductorJobId||cargoJobId==conductor.EngineerJobId||(lookup(cargoJobId)!=null&&cargoJobId!=conductor.EngineerJobId)||jobs.Where(entry=>entry.Key!=conductor.ConductorJobId).Any(entry=>OccupiesOperatingWork(entry.Value.Record.State,cargoJobId));
+ private bool OccupiedWorkIdExceptCargo(Guid cargoJobId,OrganizationConductorJobState conductor)=>cargoJobId==conductor.ConductorJobId||cargoJobId==conductor.EngineerJobId||(lookup(cargoJobId)!=null&&cargoJobId!=conductor.EngineerJobId)||jobs.Where(entry=>entry.Key!=conductor.ConductorJobId).Any(entry=>OccupiesOperatingWork(entry.Value.State,cargoJobId));
+ /// <summary>
+ /// Every work id a conductor job holds: its own and its engineer's, its ground work, station
+ /// cargo and baggage, and each of its station and ticket book jobs.
+ /// </summary>
+ private static bool OccupiesOperatingWork(OrganizationConductorJobState state,Guid id)=>state.ConductorJobId==id||state.EngineerJobId==id||state.GroundWork?.GroundJobId==id||state.StationCargo?.CargoJobId==id||state.Passenger?.Baggage?.BaggageJobId==id||Stations(state.Passenger).Any(station=>station.StationJobId==id)||TicketBooks(state.Passenger).Any(book=>book.TicketBookId==id);
 }

@@ -91,7 +91,7 @@ internal sealed partial class NativePhysicalOperatingConductor
                         break;
                     case "accepted":
                         if (stage != "ready" || acceptedReport is null || entry.AssignmentGeneration != generation
-                            || entry.AcceptedReportSequence != reportedSequence || row.Events.Count(item => item.PhysicalStationSequence == entry.Sequence) != 1)
+                            || entry.AcceptedReportSequence != reportedSequence || row.Events.Count(item => item.Kind == "station-passengers-accepted" && item.Text == station.StationJobId.ToString("D")) != 1)
                             throw InvalidState();
                         acceptedSequence = reportedSequence;
                         stage = "accepted";
@@ -104,7 +104,7 @@ internal sealed partial class NativePhysicalOperatingConductor
             var accepted = stage == "accepted";
             if (stage != station.Stage || active != station.LastAssignedOperatorId || generation != station.AssignmentGeneration
                 || reportedSequence != station.ReportSequence || acceptedSequence != station.AcceptedReportSequence
-                || !SameStationReport(acceptedReport, station.Report) || row.Events.Count(item => item.PhysicalStationSequence == station.LegIndex) != (accepted ? 1 : 0))
+                || !SameStationReport(acceptedReport, station.Report) || row.Events.Count(item => item.Kind == "station-passengers-accepted" && item.Text == station.StationJobId.ToString("D")) != (accepted ? 1 : 0))
                 throw InvalidState();
             if (accepted)
                 continue;

@@ -213,11 +213,11 @@ internal sealed partial class NativePhysicalOperatingConductor
         /// </summary>
         internal bool IsDetachedUnit(RenvaTor.Runtime.Contracts.SimulationBaggageCapacity unit) => !conductor.Equipment.Any(car => !car.IsLocomotive && car.RollingStockId == unit.RollingStockId) && !NativePhysicalOperatingConductor.ServiceState(conductor).ParkedCuts.Any(cut => cut.CarIds.Contains(unit.RollingStockId));
 
-        internal void EnsureClaim(ref RenvaTor.Runtime.Core.Organizations.NativePhysicalOperatingConductor.czy claim)
+        internal void EnsureClaim(RenvaTor.Runtime.Contracts.SimulationBaggageEvent entry)
         {
             // The claim is accepted only if the job is assigned and the operator, assignment
             // generation and session all match the claim entry. Any single mismatch throws.
-            if (!assigned || owner != claim.entry.OperatorId || generation != claim.entry.AssignmentGeneration || claimSession != claim.entry.SessionId) throw NativePhysicalOperatingConductor.InvalidState();
+            if (!assigned || owner != entry.OperatorId || generation != entry.AssignmentGeneration || claimSession != entry.SessionId) throw NativePhysicalOperatingConductor.InvalidState();
         }
     }
 
@@ -325,7 +325,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         /// must name a unit in this passenger capacity. The allocation filter delegate is created
         /// on first use and then reused.
         /// </summary>
-        internal bool IsInvalidProgress(RenvaTor.Runtime.Contracts.SimulationPassengerProgress progress) => progress.Status is not ("waiting" or "onboard" or "alighted" or "not-traveling") || (progress.AcceptedCount is int count && count is < 0 or > 10000) || (progress.Status == "not-traveling") != (progress.AcceptedCount == 0) || (!progress.Allocations.IsDefaultOrEmpty && (!SimulationPassengerProtocol.ValidAllocations(progress.Allocations) || progress.Allocations.Sum(cyo.anda.anoq) != NativePhysicalOperatingConductor.PassengerCount(progress) || progress.Allocations.Any(outsideCapacityFilter ??= IsOutsideCapacity)));
+        internal bool IsInvalidProgress(RenvaTor.Runtime.Contracts.SimulationPassengerProgress progress) => progress.Status is not ("waiting" or "onboard" or "alighted" or "not-traveling") || (progress.AcceptedCount is int count && count is < 0 or > 10000) || (progress.Status == "not-traveling") != (progress.AcceptedCount == 0) || (!progress.Allocations.IsDefaultOrEmpty && (!SimulationPassengerProtocol.ValidAllocations(progress.Allocations) || progress.Allocations.Sum(row => row.Count) != NativePhysicalOperatingConductor.PassengerCount(progress) || progress.Allocations.Any(outsideCapacityFilter ??= IsOutsideCapacity)));
 
         internal bool IsOutsideCapacity(RenvaTor.Runtime.Contracts.SimulationPassengerAllocation row) => !passenger.Capacity.Any(unit => unit.RollingStockId == row.RollingStockId);
 

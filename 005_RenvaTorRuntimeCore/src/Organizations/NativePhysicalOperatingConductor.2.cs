@@ -221,6 +221,20 @@ internal sealed partial class NativePhysicalOperatingConductor
         || lookup(id) is not null
         || jobs.Values.Any(work => HoldsWorkId(work, id));
 
+    private static bool HoldsWorkId(Work work, Guid id) => OccupiesOperatingWork(work.State, id);
+
+    private static bool IsOtherConductor(
+        KeyValuePair<Guid, Work> row, OrganizationConductorJobState conductor, Guid id) =>
+        row.Key != conductor.ConductorJobId;
+
+    /// <summary>
+    /// Whether another conductor's job holds the id; the conductor being checked is left out, so
+    /// its own baggage job does not count against it.
+    /// </summary>
+    private static bool HoldsWorkIdExcept(
+        KeyValuePair<Guid, Work> row, OrganizationConductorJobState conductor, Guid id) =>
+        row.Key != conductor.ConductorJobId && HoldsWorkId(row.Value, id);
+
     private OrganizationBaggageState BaggageEvent(
         OrganizationBaggageState state,
         SimulationOperationsCommand command,

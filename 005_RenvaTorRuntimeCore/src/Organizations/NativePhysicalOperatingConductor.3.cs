@@ -55,7 +55,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         if (!FreightFits(next))
             return Refused("simulation_operations_capacity");
         work.State = next;
-        return new(true);
+        return new(true, null);
     }
 
     /// <summary>
@@ -489,5 +489,32 @@ internal sealed partial class NativePhysicalOperatingConductor
             "cancel-ground-order"
                 ? null
                 : GroundProcedureRefusal(work, command, actor);
+    }
+
+    /// <summary>
+    /// Asks the ground procedure rules, when the owner has installed them, whether this ground
+    /// step may go ahead now; null means it may. The facts are those of the conductor job and its
+    /// engineer's context, with the actor as a human principal.
+    /// </summary>
+    private string? GroundProcedureRefusal(Work work, SimulationOperationsCommand command, Guid actor)
+    {
+        var context = lookup(work.State.EngineerJobId);
+        if (context is null)
+            return "simulation_conductor_source_changed";
+        var facts = new NativeGroundWorkFacts(
+            command.GroundJobId!.Value,
+            work.State.TrainId,
+            command.GroundRole ?? work.State.GroundWork?.Role ?? "",
+            command.Action,
+            command.GroundOrderId,
+            context.Stopped,
+            context.EngineerAssigned,
+            work.AssignedOperatorId is not null,
+            work.State.Stage == "held",
+            work.State.BriefingReviewed,
+            context.CurrentBlockId == Guid.Empty ? null : context.CurrentBlockId,
+            actor,
+            "Human");
+        return GroundProcedure?.Invoke(facts);
     }
 }

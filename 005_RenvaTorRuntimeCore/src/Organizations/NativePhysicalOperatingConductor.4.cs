@@ -28,112 +28,21 @@ internal sealed partial class NativePhysicalOperatingConductor
         var attachedBody =
             PassengerSpans(context.TrainFootprint);
         var projected = ParkedCuts(state);
-        return
-            [.. passenger.Capacity.Select(row => {
-                // Legacy rows are matched by train and stock id inside cuts when a train id is
-                // recorded, otherwise by sequence index alone; the identity check that follows
-                // rejects a sequence match that is some other car.
-                var occupied = !row.Legacy
-                    ? row.RollingStockId == reserved
-                        ? null
-                        : context.Equipment.FirstOrDefault(car =>
-                            car.RollingStockId ==
-                            row.RollingStockId)
-                    : row.TrainId.HasValue
-                        ? context.CutEquipment.FirstOrDefault(car =>
-                            car.TrainId ==
-                            row.TrainId &&
-                            car.RollingStockId ==
-                            row.RollingStockId)
-                        : context.Equipment.FirstOrDefault(car =>
-                            car.SequenceIndex ==
-                            row.SequenceIndex);
-                // Any field that differs from the recorded capacity row drops the coach from the
-                // result instead of reporting a partial match.
-                if (occupied is null ||
-                    occupied.RollingStockId !=
-                    row.RollingStockId ||
-                    occupied.SequenceIndex !=
-                    row.SequenceIndex ||
-                    occupied.RollingStockNumber !=
-                    row.RollingStockNumber ||
-                    occupied.SerialNumber !=
-                    row.SerialNumber ||
-                    occupied.EquipmentKind !=
-                    row.EquipmentKind ||
-                    occupied.AuthorizationKey !=
-                    row.AuthorizationKey) return null;
-                // A coach whose train id names a projected parked cut cannot be placed from the
-                // attached train alone, so it starts out ambiguous.
-                var ambiguous = occupied.TrainId.HasValue &&
-                    projected.Any(cut => cut.CutId ==
-                        occupied.TrainId.Value);
-                // The onboard count is kept only for rows with a sequence index and a positive
-                // total; zero becomes null, not 0.
-                var onboard = row.SequenceIndex.HasValue &&
-                    OnboardCount(passenger,
-                        row.RollingStockId) is > 0 and var n
-                    ? n : (int?)null;
-                var parkedCut = occupied.TrainId.HasValue
-                    ? projected.FirstOrDefault(cut => cut.CutId ==
-                        occupied.TrainId.Value)
-                    : null;
-                var actualCut = parkedCut is null ? null :
-                    context.FreightCuts.FirstOrDefault(candidate =>
-                        candidate.TrainId == parkedCut.CutId);
-                // A coach outside any parked cut takes the attached stop; a parked coach takes a
-                // stop only when its live cut is found and its geometry checks out.
-                var serviceLegIndex = parkedCut is null
-                    ? attachedStop
-                    : actualCut is null ? null
-                    : ParkedServiceLeg(state, context,
-                        parkedCut, actualCut);
-                // A coach with no resolvable stop is reported as ambiguous instead of being
-                // dropped.
-                if (serviceLegIndex is null) ambiguous = true;
-                // Reserved or legacy rows return here without the stop check below, so they are
-                // reported even when their stop does not match the attached stop.
-                if (occupied.RollingStockId ==
-                        reserved || row.Legacy)
-                    return new SimulationPassengerCoachLocation(
-                        occupied, reserved is not null,
-                        unknown || ambiguous,
-                        !unknown && !ambiguous,
-                        !ambiguous &&
-                            occupied.RollingStockId == reserved &&
-                            onboard is > 0,
-                        serviceLegIndex is null ? null :
-                            ambiguous
-                                ? null : serviceLegIndex,
-                        onboard);
-                var held = row.RollingStockId;
-                var currentHold =
-                    AttachedHold(state, context, [held]);
-                bool attached = attachedStop is not null &&
-                    !unsecured.Contains(held);
-                bool parked = occupied.TrainId is not null &&
-                    LiveCuts(context)
-                        .Any(cut => cut.TrainId ==
-                            occupied.TrainId);
-                // A coach that is not ambiguous must stand at the same stop as the attached train,
-                // otherwise it is left out; null on both sides counts as equal.
-                if (!ambiguous &&
-                        attachedStop != serviceLegIndex)
-                    return null;
-                // Marked after the stop check, so a coach in a live cut is still reported, but
-                // flagged ambiguous.
-                if (parked)
-                    ambiguous = true;
-                return new SimulationPassengerCoachLocation(
-                    occupied, attached, unknown || ambiguous,
-                    !unknown && !ambiguous && attached,
-                    !ambiguous && attached && onboard > 0,
-                    serviceLegIndex,
-                    onboard,
-                    null,
-                    currentHold,
-                    null);
-            }).Where(location => location is not null).Cast<SimulationPassengerCoachLocation>()];
+        // Each capacity row is resolved to the coach in the attached train or in a parked cut;
+        // rows whose coach is found in neither place are left out.
+        var scope = new CoachLocationScope
+        {
+            state = state,
+            context = context,
+            projected = projected,
+            attachedStop = attachedStop,
+            attachedBody = attachedBody,
+            unknown = unknown,
+            passenger = passenger,
+            reserved = reserved,
+            unsecured = unsecured,
+        };
+        return [.. passenger.Capacity.Select(scope.LocateCoach).Where(location => location is not null)];
     }
 
     private int? PassengerGroupStop(

@@ -14,7 +14,7 @@ internal sealed partial class NativePhysicalOperatingConductor
     private void ValidatePassenger(OrganizationConductorJobState row)
     {
         var saveEvents = row.Events.Where(
-            static currentEvent => PassengerSaveKind(currentEvent.Kind)).ToArray();
+            static currentEvent => PassengerKind(currentEvent.Kind)).ToArray();
         var passenger = row.Passenger;
         if (passenger is null)
         {
@@ -28,9 +28,9 @@ internal sealed partial class NativePhysicalOperatingConductor
             !passenger.Groups.Any(static group => group.Status is null) &&
             SimulationPassengerProtocol.ValidPlan(
                 new SimulationPassengerPlan(
-                    passenger.Capacity, passenger.Groups.Select(PassengerGroup).ToImmutableArray())) &&
-            !passenger.Capacity.Any(static capacity => capacity.Coaches <= 0) &&
-            !passenger.Groups.Any(static group => group.PlannedCount <= 0) &&
+                    passenger.Capacity, passenger.Groups.Select(static group => group.Group).ToImmutableArray())) &&
+            !passenger.Capacity.Any(static capacity => capacity.Seats <= 0) &&
+            !passenger.Groups.Any(static group => group.Group.Count <= 0) &&
             (!passenger.Groups.Any() ||
              OrganizationOperatingSessionStateReader.PassengerAllocationCapacity(
                  passenger.Capacity, passenger.Groups)) &&
@@ -54,16 +54,8 @@ internal sealed partial class NativePhysicalOperatingConductor
             stops.Take(passenger.ClearedStops.Length))) throw InvalidState();
         var lastSaved = row.Events.LastOrDefault(
             static currentEvent => PassengerKind(currentEvent.Kind)) ?? throw InvalidState();
-        // Lease, catalog and crew data may appear only on save and lease-expiry events; the last
-        // passenger event must carry neither text nor allocations.
-        if (lastSaved.Text is not null || lastSaved.Allocations.HasValue ||
-            row.Events.Any(currentEvent =>
-                currentEvent.Kind != "passengers-saved" &&
-                currentEvent.Kind != "passengers-saved-with-lease" &&
-                currentEvent.Kind != "crew-lease-expired" &&
-                (currentEvent.Lease is not null ||
-                 currentEvent.Catalog is not null ||
-                 currentEvent.Crew is not null)))
+        // The last passenger event must carry neither text nor allocations.
+        if (lastSaved.Text is not null || lastSaved.Allocations.HasValue)
             throw InvalidState();
         Guid? claimant = null;
         long claimedGeneration = 0;
@@ -87,16 +79,16 @@ internal sealed partial class NativePhysicalOperatingConductor
             if (currentEvent.Kind == "released") claimed = false;
         }
         var statuses = passenger.Groups.ToDictionary(
-            static group => group.Group.Id, static group => group.Status);
+            static group => group.Group.GroupId, static group => group.Status);
         var allocatedCounts = passenger.Groups.ToDictionary(
-            static group => group.Group.Id, static group => group.Group.PlannedCount);
+            static group => group.Group.GroupId, static group => group.Group.Count);
         var acceptedCounts = passenger.Groups.ToDictionary(
-            static group => group.Group.Id, static group => group.AcceptedCount);
+            static group => group.Group.GroupId, static group => group.AcceptedCount);
         var acceptedStations = new HashSet<Guid>();
         var allocations = passenger.Groups.ToDictionary(
-            static group => group.Group.Id, static group => group.Allocations);
+            static group => group.Group.GroupId, static group => group.Allocations);
         var clearedStops = new List<int>();
-        var capacityTotal = passenger.Capacity.Sum(static capacity => capacity.Coaches);
+        var capacityTotal = passenger.Capacity.Sum(static capacity => capacity.Seats);
         var onboard = 0;
         int? securedLeg = null;
         int? unloadingLeg = null;
@@ -113,7 +105,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         // clearedStops.Count, so stops advance only when platform-cleared is recorded. With stops
         // [0, 2, 5] and one platform-cleared seen, later events are checked against stop 2.
         foreach (var entry in row.Events.Where(static currentEvent =>
-                     PassengerSaveKind(currentEvent.Kind)))
+                     PassengerKind(currentEvent.Kind) || FreightKind(currentEvent.Kind)))
         {
             if (entry.Kind == "passengers-saved") continue;
             if (entry.Kind == "orders-saved")
@@ -159,7 +151,7 @@ internal sealed partial class NativePhysicalOperatingConductor
                         if (order.Order.CarIds.Any(id => unsecuredCars.Contains(id)) ||
                             (order.Order.CarIds.Any(parkedIds.Contains) &&
                              passenger.Groups.Any(group =>
-                                 statuses[group.Group.Id] is "onboard" or "alighted")))
+                                 statuses[group.Group.GroupId] is "onboard" or "alighted")))
                             throw InvalidState();
                         // Add throws on a duplicate CutId, so the same cut cannot be set out twice
                         // without a pickup in between.
@@ -218,7 +210,7 @@ internal sealed partial class NativePhysicalOperatingConductor
             {
                 var allocatedGroup = Guid.TryParseExact(entry.Text, "D",
                     out var parsedAllocatedGroup) &&
-                    passenger.Groups.Any(group => group.Group.Id == parsedAllocatedGroup)
+                    passenger.Groups.Any(group => group.Group.GroupId == parsedAllocatedGroup)
                     ? parsedAllocatedGroup : throw InvalidState();
                 // Reallocation is allowed for waiting groups, and for onboard groups only if they
                 // had no allocation yet.
@@ -229,14 +221,14 @@ internal sealed partial class NativePhysicalOperatingConductor
                 if (entry.Allocations is not { } allocated ||
                     !SimulationPassengerProtocol.ValidAllocations(allocated) ||
                     allocated.Sum(static allocation =>
-                        allocation.CoachCount) != allocatedCounts[allocatedGroup] ||
-                    allocated.Any(allocation => !serviceIds.Contains(allocation.CarId)))
+                        allocation.Count) != allocatedCounts[allocatedGroup] ||
+                    allocated.Any(allocation => !serviceIds.Contains(allocation.RollingStockId)))
                     throw InvalidState();
                 // Both the old and the new cars become unsecured, and any marked cut that shares
                 // one of them loses its Secured flag below.
                 unsecuredCars.UnionWith(allocations[allocatedGroup].Concat(
                     allocated).Select(
-                        static allocation => allocation.CarId));
+                        static allocation => allocation.RollingStockId));
                 allocations[allocatedGroup] = allocated;
                 securedLeg = null;
                 foreach (var markedGroup in markedCars.Keys.ToArray())
@@ -287,7 +279,7 @@ internal sealed partial class NativePhysicalOperatingConductor
                 if (!Guid.TryParseExact(entry.Text, "D", out var stationId))
                     throw InvalidState();
                 var station = Stations(passenger).SingleOrDefault(
-                    result => result.StationId == stationId) ??
+                    result => result.StationJobId == stationId) ??
                     throw InvalidState();
                 // Each accepted station must be at the current stop, be accepted at most once, and
                 // have a passenger event from the same assignment generation as this entry.
@@ -311,7 +303,7 @@ internal sealed partial class NativePhysicalOperatingConductor
                     var released = groupAllocations.IsDefaultOrEmpty
                         ? serviceIds
                         : groupAllocations.Select(
-                            static allocation => allocation.CarId).ToHashSet();
+                            static allocation => allocation.RollingStockId).ToHashSet();
                     if (markedCars.Count != 0 ||
                         allocations.Values.Any(static secured => !secured.IsDefaultOrEmpty))
                         unsecuredCars.UnionWith(released);
@@ -354,9 +346,9 @@ internal sealed partial class NativePhysicalOperatingConductor
                         entry.Text != cleared.ToString(CultureInfo.InvariantCulture) ||
                         cleared != stop || pendingStation ||
                         passenger.Groups.Any(group =>
-                            (statuses[group.Group.Id] == "waiting" &&
+                            (statuses[group.Group.GroupId] == "waiting" &&
                              group.Group.BoardLegIndex == stop) ||
-                            (statuses[group.Group.Id] == "onboard" &&
+                            (statuses[group.Group.GroupId] == "onboard" &&
                              group.Group.AlightLegIndex == stop)) ||
                         (row.Freight?.Orders.Any(order =>
                             order.Order.LegIndex == stop &&
@@ -370,10 +362,10 @@ internal sealed partial class NativePhysicalOperatingConductor
                     continue;
                 }
                 if (!Guid.TryParseExact(entry.Text, "D", out var groupId) ||
-                    passenger.Groups.All(group => group.Group.Id != groupId))
+                    passenger.Groups.All(group => group.Group.GroupId != groupId))
                     throw InvalidState();
                 var group = passenger.Groups.Single(
-                    result => result.Group.Id == groupId).Group;
+                    result => result.Group.GroupId == groupId).Group;
                 if (entry.Kind == "passengers-boarded")
                 {
                     // The alighting check reads the saved Status, not the replayed one, so saved
@@ -408,7 +400,7 @@ internal sealed partial class NativePhysicalOperatingConductor
                     unsecuredCars.UnionWith(allocations[groupId].IsDefaultOrEmpty
                         ? serviceIds
                         : allocations[groupId].Select(
-                            static allocation => allocation.CarId));
+                            static allocation => allocation.RollingStockId));
                 foreach (var markedGroup in markedCars.Keys.ToArray())
                 {
                     if (markedCars[markedGroup].Ids.Any(unsecuredCars.Contains))
@@ -425,7 +417,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         // ones, and a terminal stage further requires everyone off, all stops cleared, no open
         // switching or marked cuts, and every station accepted.
         if (passenger.ClearedStops.SequenceEqual(clearedStops) &&
-            !passenger.Groups.Any(group => statuses[group.Group.Id] != group.Status) &&
+            !passenger.Groups.Any(group => statuses[group.Group.GroupId] != group.Status) &&
             securedLeg == passenger.SecuredForSwitchingLegIndex &&
             (!Terminal(row.Stage) || (onboard == 0 &&
              !statuses.Values.Any(static status => status is "waiting" or "onboard") &&
@@ -435,5 +427,19 @@ internal sealed partial class NativePhysicalOperatingConductor
         {
         }
         else throw InvalidState();
+    }
+
+    /// <summary>
+    /// The baggage job id must not be held by the conductor, its engineer or any other job; the
+    /// events are then replayed against the saved baggage record.
+    /// </summary>
+    private void ValidateBaggage(OrganizationConductorJobState row, OrganizationConductorPassengerState passenger)
+    {
+        if (passenger.Baggage is not { } baggage) return;
+        if (baggage.BaggageJobId == Guid.Empty || OccupiedWorkIdExcept(baggage.BaggageJobId, row) ||
+            Stations(passenger).Any(station => station.StationJobId == baggage.BaggageJobId) ||
+            TicketBooks(passenger).Any(book => book.TicketBookId == baggage.BaggageJobId))
+            throw InvalidState();
+        OrganizationOperatingSessionStateReader.ValidateBaggageEvents(row with { Passenger = passenger });
     }
 }

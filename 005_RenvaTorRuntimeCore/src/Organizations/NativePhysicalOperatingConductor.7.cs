@@ -103,6 +103,64 @@ internal sealed partial class NativePhysicalOperatingConductor
             .Select(id => ServiceLocation(id, state, context, service, attachedStop, reserved, attachedBody))
             .Where(location => location is not null).ToImmutableArray()!;
     }
+    /// <summary>
+    /// Where one service unit stands: in the attached train at the attached stop, or in a parked
+    /// cut, whose stop counts only while the saved cut still matches the live one. Null when the
+    /// unit is in neither place.
+    /// </summary>
+    private static SimulationServiceEquipmentLocation? ServiceLocation(
+        Guid id,
+        OrganizationConductorJobState state,
+        NativePhysicalConductorContext context,
+        OrganizationConductorServiceEquipmentState service,
+        int? attachedStop,
+        Guid? reserved,
+        ImmutableArray<SimulationPassengerTrackSpan> attachedBody)
+    {
+        var physical = state.Equipment.FirstOrDefault(car => car.RollingStockId == id);
+        var actualCut = context.FreightCuts.FirstOrDefault(cut => cut.CarIds.Contains(id));
+        var equipment = physical ?? context.FreightCutEquipment.FirstOrDefault(car => car.RollingStockId == id);
+        if (equipment is null) return null;
+        var secured = !service.UnsecuredUnitIds.Contains(id);
+        var baggageOpen = state.Passenger?.Baggage?.Handling.Any(window => window.RollingStockId == id && window.Open) == true;
+        var cargoOpen = state.StationCargo?.Handling.Any(window => window.RollingStockId == id && window.Open) == true;
+        var loaded = OrganizationOperatingSessionStateReader.ServiceLoadedPieces(state, id);
+        var maximum = OrganizationOperatingSessionStateReader.ServicePieceCapacity(state, id);
+        if (physical is not null)
+            return new(equipment, state.TrainId, null, attachedStop, attachedBody, reserved,
+                secured, baggageOpen, cargoOpen, loaded, maximum);
+        var row = actualCut is null ? null : service.ParkedCuts.FirstOrDefault(cut => cut.CutId == actualCut.TrainId);
+        var stop = row is not null && actualCut is not null ? ParkedServiceLeg(state, context, row, actualCut) : null;
+        var body = row?.Footprint ?? PassengerSpans(actualCut?.Footprint ?? ImmutableArray<NativeSimulationTrackSpan>.Empty);
+        return new(equipment, null, actualCut?.TrainId ?? row?.CutId, stop, body, reserved,
+            secured, baggageOpen, cargoOpen, loaded, maximum);
+    }
+
+    /// <summary>
+    /// Where one baggage unit stands, as ServiceLocation finds it; a stop the passenger service
+    /// does not make is dropped, so no baggage action is offered there.
+    /// </summary>
+    private static SimulationBaggageLocation? BaggageLocation(
+        SimulationBaggageCapacity capacity,
+        OrganizationConductorJobState state,
+        NativePhysicalConductorContext context,
+        OrganizationBaggageState baggage,
+        int? attachedStop,
+        Guid? reserved,
+        ImmutableArray<SimulationPassengerTrackSpan> attachedBody)
+    {
+        var location = ServiceLocation(capacity.RollingStockId, state, context,
+            ServiceState(state), attachedStop, reserved, attachedBody);
+        if (location is null) return null;
+        var stop = location.ServiceLegIndex is int leg && PassengerStops(state).Contains(leg) ? location.ServiceLegIndex : null;
+        return new SimulationBaggageLocation(
+            location.Equipment, location.TrainId, location.CutId, stop, location.Footprint,
+            baggage.Items.Where(item => item.Stage == "loaded" && item.RollingStockId == capacity.RollingStockId)
+                .Sum(item => item.Check.Pieces),
+            reserved,
+            baggage.Handling.Any(window => window.RollingStockId == capacity.RollingStockId && window.Open));
+    }
+
     private SimulationServiceEquipmentWork? CaptureServiceEquipment(OrganizationConductorJobState state) =>
         !ServiceIds(state).IsEmpty ? new(ServiceState(state)!.ParkedCuts, ServiceState(state)!.UnsecuredUnitIds,
             ServiceLocations(state, lookup(state.EngineerJobId))) : null;

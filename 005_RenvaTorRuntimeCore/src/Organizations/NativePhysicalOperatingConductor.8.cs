@@ -372,4 +372,57 @@ internal sealed partial class NativePhysicalOperatingConductor
 
     private static InvalidDataException InvalidState() =>
         new("native_physical_conductor_state_invalid");
+
+    /// <summary>
+    /// Checks a job's saved freight orders: at most 32 orders with distinct ids and 1024 cars in
+    /// all, each a valid order for the plan's legs, sorted by leg and completed in a prefix with
+    /// rising move sequences; an active leg needs an anchor and one of its orders, and a
+    /// completed job needs every order completed.
+    /// </summary>
+    private void ValidateFreight(OrganizationConductorJobState row)
+    {
+        var freight = row.Freight;
+        if (freight is null) return;
+        var legCount = lookup(row.EngineerJobId)?.Plan?.Legs.Length ?? 0;
+        if (freight.Orders.IsDefault || freight.Orders.Length > 32 ||
+            freight.Orders.Any(progress => progress?.Order is null) ||
+            freight.Orders.Select(progress => progress.Order.OrderId).Distinct().Count() != freight.Orders.Length ||
+            freight.Orders.Sum(progress => progress.Order.CarIds.IsDefault ? 0 : progress.Order.CarIds.Length) > 1024 ||
+            freight.ActiveLegIndex.HasValue != (freight.Anchor is not null) ||
+            (freight.Returning && !freight.ActiveLegIndex.HasValue) ||
+            (freight.ActiveLegIndex is { } active &&
+                (Terminal(row.Stage) || !freight.Orders.Any(progress => progress.Order.LegIndex == active))) ||
+            (freight.Anchor is { } anchor &&
+                (anchor.EdgeId == Guid.Empty || anchor.BlockId == Guid.Empty ||
+                 !double.IsFinite(anchor.OffsetMm) || anchor.OffsetMm < 0)) ||
+            (row.Stage == "completed" && freight.Orders.Any(progress => !progress.CompletedMoveSequence.HasValue)))
+            throw InvalidState();
+        var previousLeg = -1;
+        var previousCompleted = 0L;
+        var sawIncomplete = false;
+        foreach (var progress in freight.Orders)
+        {
+            if (!OrganizationOperatingSessionStateReader.ValidConductorOrder(progress.Order, legCount) ||
+                progress.Order.LegIndex < previousLeg ||
+                (progress.CompletedMoveSequence is { } sequence && (sawIncomplete || sequence <= previousCompleted)))
+                throw InvalidState();
+            previousLeg = progress.Order.LegIndex;
+            if (progress.CompletedMoveSequence is { } completed) previousCompleted = completed;
+            else sawIncomplete = true;
+        }
+    }
+
+    /// <summary>
+    /// A group may take a new coach allocation while the job is live: a waiting group whose
+    /// boarding stop is not yet cleared, or an onboard group that has no allocation yet.
+    /// </summary>
+    private static bool CanAllocatePassenger(
+        OrganizationConductorJobState state,
+        NativePhysicalConductorContext? context,
+        SimulationPassengerProgress group) =>
+        context is not null && !Terminal(state.Stage) && state.HoldText is null &&
+        state.Passenger is { } passenger && PassengerCount(group) > 0 &&
+        (group.Status == "waiting"
+            ? !passenger.ClearedStops.Contains(group.Group.BoardLegIndex)
+            : group.Status == "onboard" && group.Allocations.IsDefaultOrEmpty);
 }

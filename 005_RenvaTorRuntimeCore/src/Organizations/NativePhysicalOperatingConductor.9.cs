@@ -319,6 +319,16 @@ internal sealed partial class NativePhysicalOperatingConductor
         if (locations.Any(HasUnloadableCargo))
             actions.Add("unload-station-cargo");
         return actions.ToImmutable();
+
+        // Loading is offered only at an open car whose leg is a tagged consignment's origin leg,
+        // and unloading only for a consignment loaded on that car and bound for its leg.
+        bool HasLoadableCargo(SimulationServiceEquipmentLocation location) =>
+            location.CargoHandlingOpen && cargo.Items.Any(item => item.Stage == "tagged"
+                && item.Consignment.OriginLegIndex == location.ServiceLegIndex);
+        bool HasUnloadableCargo(SimulationServiceEquipmentLocation location) =>
+            location.CargoHandlingOpen && cargo.Items.Any(item => item.Stage == "loaded"
+                && item.RollingStockId == location.Equipment.RollingStockId
+                && item.Consignment.DestinationLegIndex == location.ServiceLegIndex);
     }
 
     /// <summary>

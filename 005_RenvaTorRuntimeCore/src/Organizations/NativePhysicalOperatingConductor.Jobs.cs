@@ -49,12 +49,14 @@ internal sealed partial class NativePhysicalOperatingConductor
                         progress = progress with { Stage = "protected", Equipment = equipment };
                         // The record is copied first, so the Protection set below changes only the
                         // new value and never the stored ground work.
-                        var protectedWork = ground with { };
-                        protectedWork.Protection = new(
-                            progress.OrderId,
-                            jobs[command.ConductorJobId!.Value].State.TrainId,
-                            actor, ground.Events.Length + 1,
-                            [.. equipment.Select(car => car.RollingStockId)]);
+                        var protectedWork = ground with
+                        {
+                            Protection = new(
+                                progress.OrderId,
+                                jobs[command.ConductorJobId!.Value].State.TrainId,
+                                actor, ground.Events.Length + 1,
+                                [.. equipment.Select(car => car.RollingStockId)])
+                        };
                         ground = protectedWork;
                         break;
                     case "prepare-ground-order":

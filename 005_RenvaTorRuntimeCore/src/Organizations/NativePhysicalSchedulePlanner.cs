@@ -129,7 +129,7 @@ internal sealed class NativePhysicalSchedulePlanner
                 !occupancy.TryGetValue(to.BlockId, out var toOccupancy) ||
                 toOccupancy.Detection == BlockDetection.Undetected ||
                 toOccupancy.Detection == BlockDetection.Dark &&
-                fromOccupancy.Detection != BlockDetection.Detected)
+                fromOccupancy.Detection != BlockDetection.Sensed)
                 return "native_physical_schedule_detector_required";
             // A named route must be configured; a leg without one is planned
             // from the graph.
@@ -355,9 +355,9 @@ internal sealed class NativePhysicalSchedulePlanner
             return Refuse("native_physical_schedule_detector_required");
         // The destination must be detected; a dark destination is accepted
         // only from a detected origin.
-        if (Detection(direct.Blocks[^1]) != BlockDetection.Detected &&
+        if (Detection(direct.Blocks[^1]) != BlockDetection.Sensed &&
             (Detection(direct.Blocks[^1]) != BlockDetection.Dark ||
-                Detection(direct.Blocks[0]) != BlockDetection.Detected))
+                Detection(direct.Blocks[0]) != BlockDetection.Sensed))
             return Refuse("native_physical_schedule_detector_required");
         path = direct;
         return new NativePhysicalSchedulePlanner(definition).Prepare(
@@ -425,10 +425,13 @@ internal sealed class NativePhysicalSchedulePlanner
             // mask a later usable member of a declared set.
             if (RunReason(definition, path) is { } reason)
                 first ??= Refuse(reason);
-            else if (PrepareComposed(definition, path, train, position, startBlockId,
-                         headAtRest, headAtNode) is { Success: true } composed)
-                return composed;
-            else first ??= composed;
+            else
+            {
+                var composed = PrepareComposed(definition, path, train, position, startBlockId,
+                    headAtRest, headAtNode);
+                if (composed.Success) return composed;
+                first ??= composed;
+            }
         }
         return first ?? Refuse("native_physical_schedule_leg_invalid");
     }

@@ -130,7 +130,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     /// </summary>
     private static bool ControlStopped(NativeManualControlResult result, PhysicalTrainControl train) =>
         train.Definition.PowerUnits.Where(unit => !unit.WithoutConnection).All(unit =>
-            result.SafetyStops.Any(row =>
+            result.Stops.Any(row =>
                 row.Result.Accepted && !row.Result.EffectUncertain &&
                 row.Command.ConnectionId == (unit.ConnectionId == Guid.Empty
                     ? train.Definition.OutputConnectionId : unit.ConnectionId) &&
@@ -323,7 +323,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         ApplyControlStops(stop, train);
                         // Any safety stop in the result means the hardware used the emergency
                         // envelope, overriding the service label set when the hold was entered.
-                        if (!stop.SafetyStops.IsDefaultOrEmpty)
+                        if (!stop.Stops.IsDefaultOrEmpty)
                             train.SafetyStopKind = NativeSafetyStopKind.Emergency;
                         if (stop.EffectUncertain) train.Status = "uncertain";
                         else if (stop.Accepted)

@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
+using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 
@@ -24,7 +25,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 
     private readonly Dictionary<Guid, Guid> anotherDeviceStopsSeen = [];
 
-    private readonly Dictionary<Guid, (Guid Target, Guid Route)> lookAheadHolds = [];
+    private readonly Dictionary<Guid, (Guid HoldId, Guid BlockId)> lookAheadHolds = [];
 
     private readonly Queue<(NativePhysicalAutomationActions.Request Request, NativePhysicalAutomationInvocation
         Invocation)> automationWork = [];
@@ -233,7 +234,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 
     private readonly HashSet<NativePhysicalTurnoutTraversal> turnoutTraversals = [];
 
-    private readonly Dictionary<Guid, (string State, SourceTenureProof Generation)> turnoutSpeedGenerations = [];
+    private readonly Dictionary<Guid, (string Digest, SourceTenureProof Proof)> turnoutSpeedGenerations = [];
 
     private readonly List<(NativePhysicalAutomationActions.Request Request, NativePhysicalAutomationInvocation
         Invocation)> deferredUncouples = [];

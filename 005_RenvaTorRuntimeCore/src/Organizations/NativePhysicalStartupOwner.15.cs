@@ -133,7 +133,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         await worldObservation.WaitAsync(cancellation).ConfigureAwait(false);
         try
         {
-            await SaveObservedWorldAsync(attestingOperatorId, attestationPower: attestationPower)
+            await SaveObservedWorldAsync(attestingOperatorId: attestingOperatorId, attestationPower: attestationPower)
                 .ConfigureAwait(false);
         }
         finally

@@ -368,7 +368,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         // order and then id order so the order is repeatable.
                         stopping = [.. world.Capture().Consists.Values.Select(row => row.Binding.Definition)
                             .Where(row => !controls.ContainsKey(row.TrainId))
-                            .OrderBy(row => row.TrainName, StringComparer.Ordinal)
+                            .OrderBy(row => row.Name, StringComparer.Ordinal)
                             .ThenBy(row => row.TrainId)];
                     }
                 }

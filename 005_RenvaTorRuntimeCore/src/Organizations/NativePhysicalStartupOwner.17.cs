@@ -3,6 +3,8 @@ using System.Text.Json;
 using System.Diagnostics.CodeAnalysis;
 using RenvaTor.Runtime.Contracts;
 
+using NorraTia.Domain.Enums.RenvaTor;
+
 namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner

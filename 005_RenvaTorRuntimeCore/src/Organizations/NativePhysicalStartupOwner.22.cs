@@ -19,7 +19,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         Dictionary<Guid, bool> live = [];
         foreach (PhysicalTrainControl train in selected)
         {
-            string name = Name(train.Definition.TrainName);
+            string name = Name(train.Definition.Name);
             // A non-null result means no unit targets could be planned, so there is nothing to
             // stop and the train counts as confirmed and not held.
             if (NativeManualSpeedPlanner.Targets(train.Definition, out ImmutableArray<NativeManualUnitCommand> targets) != null)
@@ -55,7 +55,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         outcomeReason = "native_physical_stop_unconfirmed";
                     }
                 }
-                else if (result.SafetyStops.Any(row => row.Result is { Accepted: true, EffectUncertain: false } &&
+                else if (result.Stops.Any(row => row.Result is { Accepted: true, EffectUncertain: false } &&
                     row.Command.ConnectionId == target.ConnectionId &&
                     (row.Command.Address == 0 || row.Command.Address == target.Address)))
                 {
@@ -72,7 +72,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     // The refusal comes from the first safety stop for this target, whatever its
                     // result, then from the overall result, then from the generic unconfirmed
                     // reason.
-                    string? refusal = result.SafetyStops.FirstOrDefault(row =>
+                    string? refusal = result.Stops.FirstOrDefault(row =>
                             row.Command.ConnectionId == target.ConnectionId &&
                             (row.Command.Address == 0 || row.Command.Address == target.Address))?
                         .Result.Reason ?? result.Reason;
@@ -225,7 +225,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 continue;
             }
 
-            string name = Name(train.Definition.TrainName);
+            string name = Name(train.Definition.Name);
             bool planned = NativeManualSpeedPlanner.Targets(train.Definition, out ImmutableArray<NativeManualUnitCommand> targets) == null;
             // Only the first planned target is named on the item; a train with no plan is reported
             // without an address or connection.
@@ -315,7 +315,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         lock (gate)
         {
             string? name = world.Capture().Consists.Values.Select(row => row.Binding.Definition)
-                .FirstOrDefault(row => row.TrainId == trainId)?.TrainName;
+                .FirstOrDefault(row => row.TrainId == trainId)?.Name;
             return name is null ? null : Name(name);
         }
     }

@@ -31,11 +31,11 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // Refuses when a turnout this leg needs is already held in the other position by an
         // earlier leg of the same run, because throwing it would move points the train may still
         // be standing on.
-        if(held is not null&&path.Turnouts.Any(row=>held.Points.TryGetValue(row.Point,out var points)&&points!=row.Position))return "schedule_found_leg_points_behind_train";
+        if(held is not null&&path.Turnouts.Any(row=>held.Points.TryGetValue(row.Identity,out var points)&&points!=row.Position))return "schedule_found_leg_points_behind_train";
         var machines=SharedMachines();
         // Two rows whose points share one machine but want different positions can never both be
         // set, so the leg is refused before anything is reserved.
-        if(path.Turnouts.Any(row=>path.Turnouts.Any(other=>machines.Same(row.Point,other.Point)&&other.Position!=row.Position)))return "turnout_shared_address_conflict";
+        if(path.Turnouts.Any(row=>path.Turnouts.Any(other=>machines.Same(row.Identity,other.Identity)&&other.Position!=row.Position)))return "turnout_shared_address_conflict";
         var dark=input.Definition.Blocks.Where(row=>row.IsDarkTerritory).Select(row=>row.BlockId).ToHashSet();
         var own=world.Capture().Trains.GetValueOrDefault(run.Plan.TrainId)?.Placement.OccupiedBlockIds.ToHashSet()??new HashSet<Guid>();
         var consist=run.Plan.ConsistId.ToString("D");
@@ -65,7 +65,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var machines=SharedMachines();var sent=false;
         // Points are set in ordinal order of their text form, so every attempt throws them in the
         // same sequence.
-        foreach(var(point,position)in path.Turnouts.OrderBy(row=>row.Point.ToString(),StringComparer.Ordinal))
+        foreach(var(point,position)in path.Turnouts.OrderBy(row=>row.Identity.ToString(),StringComparer.Ordinal))
         {
             // Points already reported in place, or sharing a machine with one already thrown for
             // this leg, are not commanded again.
@@ -79,7 +79,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         }
         // A leg counts as aligned only once every point reports its wanted position; the thrown
         // set is then dropped because it is no longer needed.
-        lock(gate){if(run.Stop.IsCancellationRequested)return "native_physical_schedule_route_waiting";if(path.Turnouts.Any(row=>!PointReported(row.Point,row.Position)))return "native_physical_manual_point_unconfirmed";run.AlignedFoundLegs.Add(index);run.FoundLegThrown.Remove(index);scheduleDirty=true;return null;}
+        lock(gate){if(run.Stop.IsCancellationRequested)return "native_physical_schedule_route_waiting";if(path.Turnouts.Any(row=>!PointReported(row.Identity,row.Position)))return "native_physical_manual_point_unconfirmed";run.AlignedFoundLegs.Add(index);run.FoundLegThrown.Remove(index);scheduleDirty=true;return null;}
     }
     async Task TakeFoundLegAsync(PhysicalAutomaticRun run)
     {
@@ -104,7 +104,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // even if not yet confirmed.
         if(!run.HeldFoundLegs.Contains(index)||!run.FoundLegThrown.TryGetValue(index,out var thrown))return false;
         var machines=SharedMachines();
-        return run.FoundLegs[index].Turnouts.All(row=>PointReported(row.Point,row.Position)||machines.AnySame(thrown,row.Point));
+        return run.FoundLegs[index].Turnouts.All(row=>PointReported(row.Identity,row.Position)||machines.AnySame(thrown,row.Identity));
     }
     static bool FoundLegReady(PhysicalAutomaticRun run,int index)=>run.HeldFoundLegs.Contains(index)&&run.AlignedFoundLegs.Contains(index);
     void ShrinkFoundLegHold(PhysicalAutomaticRun run,NativePhysicalWorldSnapshot state)
@@ -119,7 +119,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // Blocks the train still occupies plus every held block from its current block onward are
         // kept; if the current block is not among the held legs, all held blocks are kept.
         var keep=placement.OccupiedBlockIds.Union(trailingEdge<0?blocks:blocks.Skip(trailingEdge)).ToHashSet();
-        var points=run.HeldFoundLegs.SelectMany(leg=>run.FoundLegs[leg].Turnouts.Select(row=>row.Point)).ToHashSet();
+        var points=run.HeldFoundLegs.SelectMany(leg=>run.FoundLegs[leg].Turnouts.Select(row=>row.Identity)).ToHashSet();
         // The hold is only shrunk when it has blocks or points outside what is kept, so an
         // unchanged hold does not mark the schedule dirty.
         if(held.Blocks.All(keep.Contains)&&held.Points.Keys.All(points.Contains))return;

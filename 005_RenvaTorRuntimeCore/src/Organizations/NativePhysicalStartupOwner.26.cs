@@ -126,7 +126,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     result.Reason ?? "hosted_cab_stop_unresolved",
                     result.EffectUncertain,
                     result.Units,
-                    result.SafetyStops);
+                    result.Stops);
             }
             // An accepted stop that touched no units and raised no safety stops counts as a
             // refusal, so a caller never sees success for a stop that did nothing.
@@ -149,7 +149,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         refusal,
                         result.EffectUncertain,
                         result.Units,
-                        result.SafetyStops);
+                        result.Stops);
                 }
                 else if (context.Train is not null &&
                     controls.TryGetValue(context.Train.Definition.TrainId, out var currentTrain) &&
@@ -217,7 +217,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // A default ImmutableArray is treated as empty here rather than being read for its Length,
         // which would throw.
         return (result.Units.IsDefaultOrEmpty || result.Units.Length == 0) &&
-            (result.SafetyStops.IsDefaultOrEmpty || result.SafetyStops.Length == 0);
+            (result.Stops.IsDefaultOrEmpty || result.Stops.Length == 0);
     }
 
     /// <summary>

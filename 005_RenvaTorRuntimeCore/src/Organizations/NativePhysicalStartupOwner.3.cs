@@ -381,14 +381,14 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     // With no observation, the first safety stop reason is preferred; otherwise a
                     // pending app-owned creep that was demanded gives the more specific creep
                     // reason.
-                    InvalidateUnfinishedBraking(train, result.SafetyStops.IsDefaultOrEmpty
+                    InvalidateUnfinishedBraking(train, result.Stops.IsDefaultOrEmpty
                         ? creepPending
                             ? "braking_capture_ordered_creep_unavailable"
                             : "braking_capture_command_unavailable"
-                        : result.SafetyStops[0].Reason, includeAwaitingRest: true);
-                    throw Invalid(result.SafetyStops.IsDefaultOrEmpty
+                        : result.Stops[0].Reason, includeAwaitingRest: true);
+                    throw Invalid(result.Stops.IsDefaultOrEmpty
                         ? "braking_capture_command_unavailable"
-                        : result.SafetyStops[0].Reason);
+                        : result.Stops[0].Reason);
                 }
                 // The service token is passed with the observation, tying it to this dispatch.
                 capture.RecordRuntimeObservation(observed, serviceToken);
@@ -677,7 +677,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             !result.Accepted ||
             result.EffectUncertain ||
             result.Units.IsDefaultOrEmpty ||
-            !result.SafetyStops.IsDefaultOrEmpty ||
+            !result.Stops.IsDefaultOrEmpty ||
             result.Units.Length != 1)
         {
             InvalidateUnfinishedBraking(

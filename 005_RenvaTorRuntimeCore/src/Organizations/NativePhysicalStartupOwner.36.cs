@@ -322,8 +322,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     internal static string OperationsMotionRefusal(int appliedStep, NativePhysicalPositionEstimate position) =>
         NativeObservedMotion.Read(appliedStep, position) switch
         {
-            NativeMotionState.Moving => "native_physical_operations_stop_required",
-            NativeMotionState.Unknown => PositionUnknown,
+            NativeObservedMotion.Reading.Moving => "native_physical_operations_stop_required",
+            NativeObservedMotion.Reading.Unknown => PositionUnknown,
             _ => null
         };
     internal static bool PhysicalMotionAtRest(int appliedStep, NativePhysicalPositionEstimate position) =>

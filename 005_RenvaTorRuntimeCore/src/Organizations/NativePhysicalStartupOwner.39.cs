@@ -243,7 +243,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             var assignment = new NativePhoneThrottleAssignment(
                 VirtualAddress: definition.VirtualAddress,
                 ConsistId: definition.ConsistId.ToString("D"),
-                ConsistName: definition.TrainName,
+                ConsistName: definition.Name,
                 CabDisplay: cabDisplay,
                 DeviceId: grant.DeviceId,
                 TrainId: grant.TrainId,
@@ -258,7 +258,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             return NativePhoneThrottleBoardResult.Current(new NativePhoneThrottleBoard(
                 [assignment], definition.VirtualAddress, Array.Empty<int>(),
                 [new NativePhoneThrottleConsist(
-                    definition.ConsistId.ToString("D"), definition.TrainName, definition.VirtualAddress)],
+                    definition.ConsistId.ToString("D"), definition.Name, definition.VirtualAddress)],
                 Array.Empty<NativePhoneThrottleCabCandidate>(), OwnerSessionId: grant.OwnerSessionId,
                 LeaseGeneration: grant.LeaseGeneration));
         }

@@ -799,7 +799,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     {
         var name = CaptureWorld(pass).Consists.Values
             .FirstOrDefault(row => row.Binding.Definition.TrainId == trainId)?
-            .Binding.Definition.TrainName;
+            .Binding.Definition.Name;
         if (!string.IsNullOrWhiteSpace(name))
         {
             // Names are capped at 240 characters, so a 300-character name keeps its first 240.

@@ -240,7 +240,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                 if (leg.RouteId is not null
                     && claims is not null
                     && claims.TryGetValue(leg.RouteId.Value, out RouteClaimState claim)
-                    && claim.Phase is not RouteClaimPhase.None)
+                    && claim.Phase is not SignalRoutePhase.None)
                     return claim.TrainId == consist;
                 return true;
             });

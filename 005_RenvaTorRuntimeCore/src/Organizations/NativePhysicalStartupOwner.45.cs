@@ -71,7 +71,7 @@ internal sealed partial class NativePhysicalStartupOwner:IWiThrottleHostedOwner
  }
  RenvaTor.Runtime.Contracts.PhysicalStartupRequest ScheduleStartup()=>new(Scope.MountId,Scope.LayoutId,Scope.CatalogRevision,Scope.DefinitionRevision,Scope.RuntimeId,SessionId);
  internal static string? ScheduleMotionRefusal(int appliedStep,NativePhysicalPositionEstimate position)=>NativeObservedMotion.Read(appliedStep,position) switch
- {NativeMotionState.Moving=>StopBeforeClaim,NativeMotionState.Unknown=>PositionUnknown,_=>null};
+ {NativeObservedMotion.Reading.Moving=>StopBeforeClaim,NativeObservedMotion.Reading.Unknown=>PositionUnknown,_=>null};
  internal PhysicalScheduleSnapshot ScheduleSnapshot()
  {lock(gate){
    if(!scheduleHistoryLoaded)

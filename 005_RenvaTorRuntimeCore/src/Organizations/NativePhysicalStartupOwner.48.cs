@@ -304,7 +304,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 leader, row, true))))];
     }
 
-    private (bool Success, string Reason) ThrottleMacroFunctionLocked(SoftwareConsistDefinition definition, string role, bool on)
+    private (bool Accepted, string? Refusal) ThrottleMacroFunctionLocked(SoftwareConsistDefinition definition, string role, bool on)
     {
         var vehicle = definition.PowerUnits.OrderBy(unit => unit.Position).FirstOrDefault()?.LocoId;
         if (vehicle is not Guid leader

@@ -32,19 +32,17 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         }
 
         return new NativeRuleScope(
-            OrganizationId:            input.OrganizationId,
-            LayoutId:                  input.Definition.LayoutId,
-            OperatingDate:             DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime),
-            DivisionId:                division,
-            SubdivisionId:             subdivision,
-            LineId:                    null,
-            CellId:                    TurnoutDefinitions.TryGetValue(
+            input.OrganizationId,
+            input.Definition.LayoutId,
+            DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime),
+            division,
+            subdivision,
+            cellId: TurnoutDefinitions.TryGetValue(
                 point,
                 out var definition) ? definition.CellId : null,
-            AssetId:                   point.NodeId,
-            TenureId:                  null,
-            HasSignalScope:            hasSignalScope,
-            OperatingTerritoryResolved: operatingTerritoryResolved);
+            elementInstanceId: point.NodeId,
+            divisionKnown: hasSignalScope,
+            subdivisionKnown: operatingTerritoryResolved);
     }
 
     private PhysicalTurnoutRuleObservation ObserveTurnoutRules(

@@ -150,7 +150,7 @@ internal sealed partial class NativePhysicalStartupOwner
 
         internal SoftwareConsistDefinition ajen(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal string ajeo(SoftwareConsistDefinition row) => row.TrainName;
+        internal string ajeo(SoftwareConsistDefinition row) => row.Name;
 
         internal Guid ajep(SoftwareConsistDefinition row) => row.TrainId;
 
@@ -325,7 +325,7 @@ internal sealed partial class NativePhysicalStartupOwner
         internal Guid ajnu(IGrouping<Guid, SoftwareConsistDefinition> group) => group.Key;
 
         internal string ajnv(IGrouping<Guid, SoftwareConsistDefinition> group) =>
-            group.First().TrainName;
+            group.First().Name;
 
         internal SoftwareConsistDefinition ajnw(NativeWorldConsist row) => row.Binding.Definition;
 
@@ -334,7 +334,7 @@ internal sealed partial class NativePhysicalStartupOwner
         internal SoftwareConsistDefinition ajny(IGrouping<Guid, SoftwareConsistDefinition> group)
             => group.First();
 
-        internal string ajnz(SoftwareConsistDefinition row) => row.TrainName;
+        internal string ajnz(SoftwareConsistDefinition row) => row.Name;
 
         internal Guid ajoa(SoftwareConsistDefinition row) => row.TrainId;
 
@@ -461,7 +461,7 @@ internal sealed partial class NativePhysicalStartupOwner
 
         internal SoftwareConsistDefinition ajqh(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal string ajqi(SoftwareConsistDefinition row) => row.TrainName;
+        internal string ajqi(SoftwareConsistDefinition row) => row.Name;
 
         internal Guid ajqj(SoftwareConsistDefinition row) => row.TrainId;
 

@@ -4,7 +4,7 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
-    internal async Task PhysicalAutomaticRouteSchedulingLocked(PhysicalAutomaticRun run)
+    internal async Task AlignDirectPathAsync(PhysicalAutomaticRun run)
     {
         using var scope = NativePhysicalPassScope.Live(
             "a Run to sets its points as a dispatcher's commands do");
@@ -56,7 +56,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // Shared machines are checked outside the gate; any turnout sharing an address with
         // another target refuses the whole route before a single command is sent.
         var machines = SharedMachines();
-        if (path.Turnouts.Any(row => machines.AnySame(row.Turnout, row.Position)))
+        if (path.Turnouts.Any(row => machines.AnySame(row.Identity, row.Position)))
         {
             lock (gate)
             {
@@ -69,7 +69,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // Ordinal order by turnout text gives the same command sequence on every pass, so a retry
         // resumes in a stable order.
         foreach (var (turnout, position) in path.Turnouts.OrderBy(
-            row => row.Turnout.ToString(), StringComparer.Ordinal))
+            row => row.Identity.ToString(), StringComparer.Ordinal))
         {
             lock (gate)
             {
@@ -117,7 +117,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 return;
             // Accepted commands are not enough: the route aligns only when every point is reported
             // in its wanted position.
-            if (path.Turnouts.Any(row => !PointReported(row.Turnout, row.Position)))
+            if (path.Turnouts.Any(row => !PointReported(row.Identity, row.Position)))
             {
                 if (run.Reason !=
                     "native_physical_manual_point_unconfirmed")
@@ -137,7 +137,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         }
     }
 
-    internal async Task<PhysicalCompositionResult> ComposeAsync(
+    internal async Task<PhysicalCompositionResult> AnswerShuntingStepAsync(
         PhysicalCompositionRequest request, Guid actor, CancellationToken cancellation,
         Func<string?>? authorization = null)
     {

@@ -5,7 +5,7 @@ using RenvaTor.Runtime.Contracts;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
-    private async Task ReputPhysicalStartupReservationsAsync(PhysicalAutomaticRun run)
+    private async Task ReservePhysicalStartAsync(PhysicalAutomaticRun run)
     {
         using var _ = NativePhysicalPassScope.Live("a start reservation holds its way as a dispatcher's request does");
         string unavailable;
@@ -153,12 +153,12 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         }
     }
 
-    private async Task SaveAfterPlatformMoveAsync(
-        OrganizationFinalSession? finalSession,
-        Guid? attestingOperatorId,
-        ImmutableArray<NativePhysicalCabIntention>? proposedCabIntentions,
-        OrganizationCloudSaveRequest? cloudSave,
-        bool notificationOnly,
+    private async Task SaveObservedWorldAsync(
+        OrganizationFinalSession? finalSession = null,
+        Guid? attestingOperatorId = null,
+        ImmutableArray<NativePhysicalCabIntention>? proposedCabIntentions = null,
+        OrganizationCloudSaveRequest? cloudSave = null,
+        bool notificationOnly = false,
         NativePhysicalPowerAdmission? attestationPower = null)
     {
         var power = attestationPower ?? powerAdmission;

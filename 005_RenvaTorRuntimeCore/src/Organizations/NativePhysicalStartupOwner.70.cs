@@ -39,7 +39,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // names, whatever the dictionary order.
             foreach (var definition in snapshot.Consists.Values
                 .Select(row => row.Binding.Definition)
-                .OrderBy(row => row.TrainName, StringComparer.Ordinal)
+                .OrderBy(row => row.Name, StringComparer.Ordinal)
                 .ThenBy(row => row.TrainId))
             {
                 // Consists whose targets cannot be planned, or that have no target row inside the
@@ -140,9 +140,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     // train; a blank name falls back to the id in "D" form.
                     if (names.Count < 8)
                     {
-                        names.Add(string.IsNullOrWhiteSpace(target.Definition.TrainName)
+                        names.Add(string.IsNullOrWhiteSpace(target.Definition.Name)
                             ? target.Definition.TrainId.ToString("D")
-                            : target.Definition.TrainName);
+                            : target.Definition.Name);
                     }
                 }
             }

@@ -16,7 +16,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     /// recorded under gate again. A result is stale when the generation captured here no longer
     /// matches train.Generation at completion.
     /// </summary>
-    private async Task<PhysicalControlResult> CommandControlOnceAsync(
+    internal async Task<PhysicalControlResult> CommandControlAsync(
         PhysicalControlRequest request, string path, Guid actor, CancellationToken cancellation,
         Guid? scheduleRun, Func<string?>? commandProtection, bool cabOrigin,
         CabCompletedDispatch? completedDispatch, bool explicitDirection,
@@ -576,7 +576,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // as an emergency stop.
                 if (safetyStop && result.Accepted && !result.EffectUncertain &&
                     stopKind == NativeSafetyStopKind.Service &&
-                    !result.SafetyStops.IsDefaultOrEmpty)
+                    !result.Stops.IsDefaultOrEmpty)
                 {
                     stopKind = NativeSafetyStopKind.Emergency;
                     train.SafetyStopKind = stopKind;

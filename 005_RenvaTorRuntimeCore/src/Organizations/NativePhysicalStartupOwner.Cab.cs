@@ -114,7 +114,7 @@ internal sealed partial class NativePhysicalStartupOwner
     {
         if (train is not null)
         {
-            return Name(train.Definition.TrainName);
+            return Name(train.Definition.Name);
         }
 
         // The name is looked up in a fixed order: the live control, then a consist bound to the
@@ -122,7 +122,7 @@ internal sealed partial class NativePhysicalStartupOwner
         var lease = worldState.Consists.Values.FirstOrDefault(row => row.Binding.Definition.TrainId == trainId);
         if (lease is not null)
         {
-            return Name(lease.Binding.Definition.TrainName);
+            return Name(lease.Binding.Definition.Name);
         }
 
         return worldState.KnownTrains.TryGetValue(trainId, out var known)

@@ -7,6 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using RenvaTor.Runtime.Contracts;
 
+using NorraTia.Domain.Enums.RenvaTor;
+
 namespace RenvaTor.Runtime.Core.Organizations;
 
 /// <summary>Native dispatcher routes, physical holds, direct manual
@@ -138,7 +140,7 @@ internal sealed partial class NativePhysicalStartupOwner
                 existing = dispatchRoutes.Snapshot().Claims[id];
                 // Rules and admission are evaluated only for a fresh claim. A claim already past
                 // Pending continues its owned route outside the lock.
-                if (existing.Phase == RouteClaimPhase.Pending)
+                if (existing.Phase == SignalRoutePhase.ReleasePending)
                 {
                     var ruleReason = PhysicalRouteRuleRefusal(id, subject, ruleOrigin, state, true, out var ruleDecision);
                     if (ruleReason is not null) return ruleReason;
@@ -156,7 +158,7 @@ internal sealed partial class NativePhysicalStartupOwner
                     }
                 }
             }
-            if (existing.Phase != RouteClaimPhase.Pending)
+            if (existing.Phase != SignalRoutePhase.ReleasePending)
                 return await ContinueOwnedPhysicalRouteAsync(id, subject, controlledConsist, subject.TrainId, ruleOrigin,
                     dispatcher, existing, cancellation, scheduleRun, automationInvocation).ConfigureAwait(false);
             var result = await dispatchRoutes.RequestAsync(Scope.RuntimeId, id, controlledConsist, originBlock,

@@ -152,7 +152,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             owner.PublishRegisteredPhysicalRoutes();
             owner.hostedAttachment = hardware.AttachHostedOwner(lease, owner);
             owner.CreatedForTests();
-            owner.observation = owner.ObserveAsync();
+            owner.observation = owner.ObservationAsync();
             owner.cabCollector = owner.CollectCabInputAsync();
             return owner;
         }

@@ -1,3 +1,4 @@
+using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -7,6 +8,307 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
+    // The owner's collaborators, passed to the constructor (NativePhysicalStartupOwner.14.cs).
+    private readonly OrganizationRuntimeLayoutCapture input;
+    private readonly NativeHardwareConnectionOwner hardware;
+    private readonly OrganizationFileOwner files;
+    private readonly SessionAuthority authority;
+    private readonly NativeHardwareOperatingLease lease;
+    private readonly NativePhysicalWorld world;
+    private readonly NativePhysicalPowerAdmission powerAdmission;
+    private readonly NativePhysicalPowerConfirmation? powerConfirmation;
+    private long generation;
+    private readonly Func<DesktopTrainSyncCapture, CancellationToken, Task>? saveDesktopTrains;
+    private readonly DateTimeOffset startedAt;
+    private int manualPasses;
+    private readonly long activationExpectedGeneration;
+
+    // Rule sets built once in the constructor, and those built on first use.
+    private readonly NativePhysicalBlockGeometry controlBlocks;
+    private readonly NativeTurnoutMovementRules turnoutMovementRules;
+    private readonly NativeRouteOperatingRules routeOperatingRules;
+    private readonly NativeSchedulePolicyRules schedulePolicyRules;
+    private readonly NativeMarkerPracticeRules markerPracticeRules;
+    private readonly NativeTrainReversalRules trainReversalRules;
+    private readonly NativeActionMarkers actionMarkers;
+    private readonly NativeTrainMovementRules trainMovementRules;
+    private readonly NativeTrainSpeedLimitRules trainSpeedLimitRules;
+    private readonly NativeSafetyRules safetyRules;
+    private readonly SwitchThrowCounter switchThrows;
+    private readonly Dictionary<Guid, IReadOnlyList<HashSet<Guid>>> resetLegs;
+    private NativeCouplingProofRules? couplingProofRules;
+    private NativeGroundWorkRules? physicalGroundRules;
+    private NativeCivilSpeedRules? physicalCivilRules;
+    private NativeTurnoutSpeedRules? physicalTurnoutSpeedRules;
+    private NativeYardmasterBuildRules? physicalYardRules;
+    private NativeSpeedWarningRules? speedWarningRules;
+    private NativeDirectTurnoutRules? directTurnoutRules;
+    private NativeCrewDutyRules? physicalDutyRules;
+    private NativePhysicalDispatcherRules? physicalDispatcherRules;
+    private NativeRuleNotificationState? ruleNotifications;
+    private NativePhysicalTurnoutSpeedPath? turnoutSpeedPath;
+    private NativePhysicalRestrictedPath? physicalRestrictedPath;
+    private NativePhysicalFreightGeometry? turnoutFoulingGeometry;
+    private DispatcherClearanceResolver? clearanceResolver;
+    private NativeSignalOutputPublisher? connectDanger;
+
+    // Caches of the definition, built on first read.
+    private IReadOnlyDictionary<TurnoutIdentity, RuntimeTurnoutDefinition>? turnoutDefinitions;
+    private Dictionary<Guid, string>? dispatchNodeNames;
+    private Dictionary<Guid, SignalInterlockingDefinition>? dispatchRouteRows;
+    private SignalTopologyBinding[]? dispatchSignalTopology;
+    private IReadOnlyDictionary<Guid, SignalRoutePlan>? dispatchPlans;
+    private Dictionary<Guid, FrozenDictionary<Guid, double>>? darkBorders;
+    private FrozenSet<Guid>? darkTerritory;
+    private HashSet<Guid>? detectedBlocks;
+    private ImmutableArray<Guid>? signalConnections;
+    private SharedMachineCache? sharedMachines;
+    private CarFunctionDecoders? functionDecoderCars;
+
+    // The startup phase, its reset and the release.
+    private string? reason;
+    private bool released;
+    private bool automaticPending;
+    private Task? resetTask;
+    private CancellationTokenSource? resetStop;
+    private NativePhysicalDeviceResetProgress? resetProgress;
+    private PhysicalSessionEndReport? releaseReport;
+    private PhysicalSessionEndReport? endReport;
+    private TrainStartingPositionReport? importedPlacements;
+    private Task? releaseTask;
+
+    // Manual control and what it composes.
+    private bool controlActive;
+    private bool controlEnding;
+    private string? controlHold;
+    private Guid controlOperator;
+    private long controlGeneration;
+    private int controlSafetyOperations;
+    private Func<string?>? controlAuthorization;
+    private PhysicalControlReceipt? controlReceipt;
+    private DateTimeOffset? controlStartedAt;
+    private SignalEvaluationEngine? controlSignals;
+    private PoweredTurnoutRuntime? controlPoints;
+    private NativePhysicalPositionEstimator? controlEstimator;
+    private NativePhysicalManualSafety? controlSafety;
+    private NativePhysicalManualProtection? controlProtection;
+    private SimulationExecutionScope? controlScope;
+    private NativeDynamicCalibrationLearner? controlCalibration;
+    private NativePhysicalSignalSpeedProjection? controlSignalSpeedProjection;
+    private NativePhysicalSignalAuthorityTracker? controlSignalAuthorityTracker;
+    private SourceTenureProof? controlProfileProof;
+    private long controlProfileGeneration;
+    private Task? controlOutputWorker;
+    private bool calibrationDirty;
+    private bool physicalObservationFailed;
+    private long recordedAspectRevision;
+    private SignalEvaluationEngine? aspectChoiceEngine;
+
+    // Dispatch: the route runtime, its outputs and the command in flight.
+    private InterlockingRouteRuntime? dispatchRoutes;
+    private NativeSignalOutputPublisher? dispatchOutputs;
+    private Task? dispatchPending;
+    private CancellationTokenSource? dispatchStop;
+    private PhysicalDispatchReceipt? dispatchReceipt;
+    private string? dispatchReason;
+    private string? dispatchFingerprint;
+    private long dispatchAppliedSequence;
+    private long dispatchCaptureSequence;
+    private Guid? dispatchTurnoutCommandId;
+    private PhysicalTurnoutRuleObservation? dispatchTurnoutRules;
+    private TurnoutIdentity? dispatchDirectPoint;
+    private string? hostedTurnoutFingerprint;
+    private OrganizationDispatcherAssignmentState? physicalDispatcherAssignment;
+    private DispatcherAssignmentLease? physicalDispatcherLease;
+    private DispatcherAssignmentIssuer? physicalDispatcherIssuer;
+    private CancellationTokenSource? physicalDispatcherStop;
+    private Task? physicalDispatcherPending;
+    private string? physicalDispatcherSourceReason;
+
+    // The operating session and its save.
+    private Guid? operatingSessionId;
+    private string? operatingProfile;
+    private bool operatingDirty;
+    private bool operatingLoaded;
+    private long savedOperatingRevision;
+    private long operatingCompletedTick;
+    private NativePhysicalOperatingConductor? physicalConductors;
+    private PhysicalDutyCommand? pendingPhysicalDuty;
+    private bool freightWorkHold;
+    private bool scheduleDirty;
+    private bool scheduleHistoryLoaded;
+    private PhysicalScheduleReceipt? scheduleReceipt;
+    private bool lapsDirty;
+    private TrainLapCounter? laps;
+    private bool civilEventsLoaded;
+    private bool civilEventsUnrecorded;
+    private long civilRecordedTick;
+    private bool restrictedLoaded;
+    private bool restrictedSavePending;
+    private bool turnoutTraversalsLoaded;
+    private bool physicalSessionOpened;
+    private PhysicalSessionSaveSnapshot? liveSessionSave;
+    private Guid? livePhysicalSessionId;
+    private Guid? liveOperatingSessionId;
+    private string? liveOperatingProfile;
+    private DateTimeOffset? liveOperatingStartedAt;
+    private Guid? liveCreationRequestId;
+    private Guid? liveGameplaySessionId;
+    private DateTimeOffset? finalCreatedAt;
+    private DateTimeOffset? finalCompletedAt;
+    private Guid? finalCloudSaveId;
+    private Guid? finalCreationRequestId;
+    private Guid? finalGameplaySessionId;
+    private Guid? finalOpsSessionId;
+
+    // Calibration and braking runs.
+    private NativeBrakingCapture? brakingCapture;
+    private PhysicalTrainControl? brakingCaptureControl;
+    private NativeLocomotiveBrakingObservation? brakingCaptureRetained;
+    private bool brakingCaptureOutOfBand;
+    private bool brakingCaptureObservedStand;
+    private NativeGuidedSensorCalibration? sensorCalibration;
+    private PhysicalTrainControl? sensorCalibrationControl;
+    private NativeSensorCalibrationEvidence? sensorCalibrationRetained;
+
+    // The phone and cab sources.
+    private HostedCabSourceHandle? phoneSource;
+    private SourceTenureProof? phoneConnectionProof;
+    private SourceTenureProof? phoneInputProof;
+    private Guid phoneConnectionId;
+    private Guid phoneConnectionEpoch;
+    private Guid phoneInputEpoch;
+    private PhysicalCabAssignmentReceipt? cabReceipt;
+    private int cabInputFailures;
+    private long hostedCustodyGeneration;
+    private long safetyNoticeSequence;
+    private long warningObservation;
+    private string? anotherDeviceStopConnection;
+    private NativeHostedOwnerAttachmentToken? hostedAttachment;
+
+    // Automation.
+    private Task? automationWorker;
+    private bool automationClosing;
+    private Exception? automationFault;
+    private NativePhysicalAutomationInvocation? activeAutomationInvocation;
+
+    // Observation passes, counters and test seams.
+    private string? observationEnded;
+    private long observationPasses;
+    private long observationPassesBegun;
+    private int requestedPasses;
+    private long slowObservationPassTicks;
+    private long cabInputPasses;
+    private long throughCompositions;
+    private long markerRepeats;
+    private long directTurnoutOwnerBusyWaits;
+    private long turnoutWireBusyWaits;
+    private long aheadWireBusyWaits;
+    private int scheduleState = 1;
+    private Guid? withheldScheduleCreditForTests;
+    private Action<string>? firstRun;
+    private static WeakReference<NativePhysicalStartupOwner>? lastCreated;
+    private NativePhysicalAnotherDeviceStopSeam? anotherDeviceStopSeam;
+    private NativeBrakingCommandSeam? brakingCommandSeam;
+    private NativePhysicalControlObservationSeam? controlObservationSeam;
+    private TaskCompletionSource? dispatchHoldForTests;
+    private Func<bool>? directTurnoutOwnerBusySeam;
+    private Func<Func<Task<LocoNetPulseDispatch>>, Task<LocoNetPulseDispatch>>? directTurnoutDriverSeam;
+    private Func<Guid, bool, Func<Task<string?>>, Task<string?>>? scheduleRouteSeam;
+
+    // Reason codes (the causes catalogued in TrainMovementCauseCatalog) and holds.
+    private const string PhysicalMemberConditionFalse = "native_physical_schedule_member_condition_false";
+    private const string PhysicalMemberConditionUnknown = "native_physical_schedule_member_condition_unknown";
+    private const string PhysicalBranchesBlocked = "native_physical_schedule_branches_blocked";
+    private const string PhysicalDestinationUnavailable = "native_physical_schedule_destination_unavailable";
+    private const string PhysicalCompletePathUnavailable = "native_physical_schedule_complete_path_unavailable";
+    private const string PhysicalNoTrainAvailable = "native_physical_schedule_no_train_available";
+    private const string PhysicalStartTrainUnavailable = "native_physical_schedule_start_train_unavailable";
+    private const string PhysicalStartQueued = "native_physical_schedule_start_queued";
+    private const string PhysicalTrainDescriptionMismatch = "native_physical_schedule_train_description_mismatch";
+    private const string PhysicalNotInStartBlock = "native_physical_schedule_start_block_mismatch";
+    private const string PhysicalSuccessorSpent = "native_physical_schedule_successor_spent";
+    private const string PhysicalSuccessorConditionFalse = "native_physical_schedule_successor_condition_false";
+    private const string PhysicalSuccessorConditionUnknown = "native_physical_schedule_successor_condition_unknown";
+    private const string PhysicalSuccessorStartBlockMismatch = "native_physical_schedule_successor_start_block_mismatch";
+    private const string PhysicalSuccessorUnknown = "native_physical_schedule_successor_unknown";
+    private const string PhysicalSuccessorCancelled = "native_physical_schedule_successor_cancelled";
+    private const string PhysicalSuccessorTrainDescriptionMismatch = "native_physical_schedule_successor_train_description_mismatch";
+    private const string PhysicalSuccessorStale = "native_physical_schedule_successor_stale";
+    private const string DestinationUncredited = "native_physical_schedule_destination_uncredited";
+    private const string DarkRearUnproven = "native_physical_schedule_dark_rear_unproven";
+    private const string DarkRearStalled = "native_physical_schedule_dark_rear_stalled";
+    private const string StallCause = "native_physical_train_stalled";
+    private const string StoodUnseenCause = "native_physical_train_stalled_unseen";
+    private const string TurnoutOccupied = "native_physical_turnout_occupied";
+    private const string TurnoutUnconfirmedUnderTrain = "native_physical_turnout_unconfirmed_under_train";
+    private const string DetectorsSettling = "native_physical_manual_block_settling";
+    private const string PointReportMissing = "native_physical_manual_point_report_missing";
+    private const string StoppedByAnotherDevicePowerOff = "native_physical_stopped_by_another_device_power_off";
+    private const string StoppedByAnotherDeviceIdle = "native_physical_stopped_by_another_device_idle";
+    private const string PhoneStopped = "native_physical_phone_stopped";
+    private const string OperatorStopped = "native_physical_manual_stopped";
+    private const string PowerOffHold = "native_physical_power_off_required";
+    private const string CouplingAllowance = "native_composition_coupling_allowance";
+    private const string ControlOutputConnectionUnresolved = "control_output_connection_unresolved";
+    private const string ControlOutputQueueFull = "control_output_queue_full";
+    private const string ControlOutputWaiting = "control_output_waiting_for_control";
+    private const string ControlOutputTurnoutUnwired = "control_output_turnout_position_unwired";
+    private const string DirectTurnoutOwnerBusy = NativeDirectTurnoutPolicyGuard.OwnerBusy;
+    private const string LocoNetReplyLaneBusy = "loconet_reply_lane_busy";
+    private const string WireBusy = "nce_wire_busy";
+    private const string AccountOutcomeUncertain = "account_outcome_uncertain";
+    private const string PositionUnknown = "native_physical_manual_motion_unknown";
+    private const string StopBeforeClaim = "native_physical_stop_confirmation_required";
+    private const string CouplingProofOrigin = "CouplingProof";
+    private const string ReleaseRuleInterrupted = "automation_rule_interrupted";
+    private const string ReleaseOwedOffSent = "automation_owed_off_sent";
+    private const string ReleaseMomentaryOffFailed = "automation_momentary_off_failed";
+    private const string MacroFunctionUnknown = "function_macro_body_unknown";
+    private const string ConnectDangerHold = "native_physical_connect_danger";
+    private const string CabInputFailedHold = "native_physical_cab_input_failed";
+    private const string PowerOnStopReason = "native_physical_power_on_stop";
+    // The reset triggers and the kinds of phone turnout request.
+    private const string PhoneManualTurnout = "manual";
+    private const string PhonePoweredTurnout = "powered";
+    // Bounds.
+    private const int MaximumMarkerMisses = 64;
+    private const int CabInputFailuresBeforeHold = 3;
+    private const int MaximumBusyRetries = 3;
+    private const int MaximumHostedDialsPerAddress = 4;
+    private const int PhysicalQueueCadence = 10;
+    private const double MinimumStallLegMm = 100d;
+
+    private PhysicalControlResult Refused(string error, bool board) =>
+        new(false, board ? ControlSnapshot() : null, error);
+
+    // The control revision a freight, conductor or industry request must have seen.
+    private long FreightAdmissionRevision(Guid trainId) => controlRevision;
+
+    private long IndustryAdmissionRevision() => controlRevision;
+
+    private string DeviceName(Guid connectionId) =>
+        hardware.Snapshot().Connections.FirstOrDefault(row => row.ConnectionId == connectionId)?.DisplayName
+            ?? "the command station";
+
+    // A connection counts as live while it is connected and its transport is held.
+    private bool NamedCommandedConnectionLive(Guid connectionId) =>
+        hardware.Snapshot().Connections.Any(row => row.ConnectionId == connectionId
+            && row.Phase == "connected" && !row.TransportReleased);
+
+    // The session save the control snapshot reports: the live one while a session is open.
+    private PhysicalSessionSaveSnapshot? ControlSessionSave() => liveSessionSave;
+
+    // Whether a run not yet ended already carries the schedule.
+    private bool SuccessorActive(Guid scheduleId) =>
+        scheduleRuns.Values.Any(run => !run.Terminal && run.Schedule?.Id == scheduleId);
+
+    private void ReportFirstRun(string milestone) => Volatile.Read(ref firstRun)?.Invoke(milestone);
+
+    // The scope a turnout's rules read, for the node or signal a restricted rule is about.
+    private NativeRuleScope RestrictedScope(Guid nodeId, DateTimeOffset operatingTimeUtc) =>
+        TurnoutRuleScope(new TurnoutIdentity(nodeId), operatingTimeUtc);
+
     // A marker fires for the one train its block is reserved for, once that
     // train's entry direction and distance to the marker are known.
     void ObserveActionMarkersLocked(BlockOccupancyTick tick)
@@ -143,7 +445,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // the reach then decides whether that counts as lost.
             var step = reach.Advance(located, control?.Forward ?? reach.Forward,
                 control?.Position.AnchorId ?? Guid.Empty, control?.Position.DistanceSinceAnchorMm ?? 0d);
-            if (step == NativeActionMarkers.ReachStep.Pending) continue;
+            if (step == NativeActionMarkers.ReachStep.Waiting) continue;
             // Any outcome other than Pending ends the reach, so it is removed before firing or
             // reporting.
             markerReaches.Remove(reach.Marker.MarkerId);

@@ -106,7 +106,8 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 obligation.ObligationId,
                 obligation.AttemptId,
                 obligation.Status,
-                Stop: obligation.Stop));
+                null,
+                obligation.Stop));
         }
         // A finished, unreleased attempt is reported again rather than rerun unless the caller
         // asks for a retry.
@@ -132,7 +133,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             var prepared = TryPrepareHostedRegistrationStopLocked(
                 obligation.RegistrationId,
                 obligation.Definition,
-                refuseOperatorContested: false,
+                explicitHumanStop: false,
                 tenure: new HostedStopTenure(obligation),
                 out var preparationRefusal);
             if (prepared is null)
@@ -269,7 +270,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         List<Task<HostedCabReleaseResult>> work)
     {
         if (work.Count == 0)
-            return new HostedCabReleaseResult(true, null, null, "released");
+            return new HostedCabReleaseResult(true, null, null, "released", null, null);
         HostedCabReleaseResult? failed = null;
         HostedCabReleaseResult? last = null;
         foreach (var task in work)
@@ -638,7 +639,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             // Without a matching control, motion is zero speed and forward, and functions are zero
             // with none confirmed.
             var motion = control is null
-                ? new HostedCabAppliedMotion(0, true)
+                ? new HostedCabAppliedMotion(0, true, false, false, false)
                 : new HostedCabAppliedMotion(
                     control.Applied,
                     control.Forward,
@@ -667,7 +668,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 functions,
                 LeadDecoderFunctions(definition));
             // Only a notice flagged for the throttle is passed on.
-            projection.SafetyNotice = control?.SafetyNotice is { Throttle: true } notice ? notice : null;
+            projection = projection with { SafetyNotice = control?.SafetyNotice is { Throttle: true } notice ? notice : null };
             return new HostedCabProjectionResult(true, projection, null);
         }
     }
@@ -743,7 +744,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             context = TryPrepareHostedRegistrationStopLocked(
                 binding.RegistrationId,
                 binding.Definition,
-                refuseOperatorContested: true,
+                explicitHumanStop: true,
                 tenure: new HostedStopTenure(source, client),
                 out var preparationRefusal);
             if (context is null)

@@ -286,20 +286,14 @@ internal sealed partial class NativePhysicalOperatingConductor
         int stop)
     {
         // A stop is eligible only if it is not cleared, the job and engineer are not terminal, and
-        // some disembark group is still unaccepted.
+        // some group boards there, every one of them still waiting and not yet accepted.
         if (Terminal(work.State.Stage) || passenger.ClearedStops.Contains(stop) ||
             context is null || context.EngineerTerminal)
             return false;
-        var open = passenger.Groups.Where(group =>
-                group.AcceptedCount is null &&
-                (group.Relationship is "disembark" or "disembark-or-transfer" ||
-                 group.Group.Granularity == "aggregate" &&
-                    !group.Allocations.IsDefaultOrEmpty &&
-                    group.Allocations[0].Action == "disembark"))
-            .ToArray();
-        // Every open group must board before this stop. If any open group boards at or before it,
-        // the stop is rejected, and it is also rejected when no group is open.
-        if (open.Length == 0 || open.Any(group => group.Group.BoardLegIndex <= stop)) return false;
+        var boarding = passenger.Groups.Where(group => group.Group.BoardLegIndex == stop).ToArray();
+        if (boarding.Length == 0 ||
+            boarding.Any(group => group.Status != "waiting" || group.AcceptedCount is not null))
+            return false;
         // Leg -1 is eligible only at the origin. Other legs are eligible at the origin, or while
         // the train has not yet passed them.
         return stop == -1

@@ -120,17 +120,28 @@ internal static partial class OrganizationBlockStopGeometry
 			Conditioned = conditioned.ValueKind == JsonValueKind.True
 		};
 	}
+	/// <summary>
+	/// Lenient readers for one source row: a missing or mistyped value reads as empty text or
+	/// null, so the row is refused with a reason instead of an exception.
+	/// </summary>
+	private static string Text(JsonElement row, string name) =>
+		RuntimeDefinitionJson.Field(row, name) is { ValueKind: JsonValueKind.String } value ? value.GetString() ?? "" : "";
+
+	private static int? Int(JsonElement row, string name) =>
+		RuntimeDefinitionJson.Field(row, name) is { ValueKind: JsonValueKind.Number } value && value.TryGetInt32(out int number) ? number : null;
+
+	private static double? Number(JsonElement row, string name) =>
+		RuntimeDefinitionJson.Field(row, name) is { ValueKind: JsonValueKind.Number } value && value.TryGetDouble(out double number) && double.IsFinite(number) ? number : null;
 	private static ImmutableArray<OrganizationBlockStopGeometrySourceMarker> DistinctIds(
 		ImmutableArray<OrganizationBlockStopGeometrySourceMarker> markers)
 	{
-		// Markers whose resets share one AnchorId must agree on SplitIndex; if two or more
-		// distinct split indexes point at the same anchor, every marker with a reset on that
-		// anchor is rejected, not just the later ones.
-		var shared = markers.Where(row => row.Reset?.SplitIndex is not null)
-			.GroupBy(row => row.Reset!.AnchorId).Where(group => group.Select(row => row.Reset!.SplitIndex).Distinct().Count() > 1)
+		// Marker ids must be unique within one block's rows: every marker whose id another marker
+		// also carries is rejected, not just the later ones.
+		var shared = markers.Where(row => row.Id is not null)
+			.GroupBy(row => row.Id!.Value).Where(group => group.Count() > 1)
 			.Select(group => group.Key).ToHashSet();
 		if (shared.Count == 0) return markers;
-		return [.. markers.Select(row => row.Reset is null || !shared.Contains(row.Reset.AnchorId) ? row : row with { Reason = "organization_stop_geometry_source_unsupported" })];
+		return [.. markers.Select(row => row.Id is not { } id || !shared.Contains(id) ? row : row with { Reason = MarkerIdDuplicate })];
 	}
 
 	private static (string? Reason, int? End, Guid? Parent) Anchor(

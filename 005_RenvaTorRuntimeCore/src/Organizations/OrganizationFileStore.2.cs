@@ -76,7 +76,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
         observation.Validate(OrganizationId, locomotiveId);
         return WriteLibraryAsync(
             524544L,
-            mutate: current =>
+            apply: current =>
             {
                 var next = current.AppendObservation(observation);
                 // A serialize-and-deserialize round trip proves that the appended profile still
@@ -163,7 +163,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
         try
         {
             using var connection = OpenConnection(Path.Combine(directory, file), readOnly: true);
-            RequireIdentity(connection, file == DesignFileName ? "design" : "state", repair: false);
+            RequireIdentity(connection, file == DesignFileName ? "design" : "state", allowUpgrade: false);
             using var transaction = connection.BeginTransaction(deferred: true);
             return work(connection, transaction);
         }
@@ -265,71 +265,6 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
                 writes.Dispose();
             }
         }
-    }
-
-    internal Task SnapshotAsync(string targetDirectory, CancellationToken cancellationToken = default)
-    {
-        return WriteAsync(0, () =>
-        {
-            if (!Path.IsPathFullyQualified(targetDirectory))
-                throw new ArgumentException("snapshot_path_must_be_absolute", nameof(targetDirectory));
-            var fullTarget = Path.GetFullPath(targetDirectory);
-            var relative = Path.GetRelativePath(directory, fullTarget);
-            // The rule is that a snapshot must land outside the store directory. A relative path
-            // of ".", or any relative path that does not climb out with "..", names the store or a
-            // folder inside it. A rooted relative path means a different volume, which is allowed.
-            if (relative == "." || !Path.IsPathRooted(relative) && relative != ".." &&
-                !relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                throw new InvalidOperationException("snapshot_inside_store");
-            if (Directory.Exists(fullTarget) || File.Exists(fullTarget)) throw new IOException("snapshot_output_exists");
-            var parent = new DirectoryInfo(Path.GetDirectoryName(fullTarget) ?? Path.GetPathRoot(fullTarget)!);
-            // Only the immediate parent of the target is checked for a link or reparse point.
-            if (parent.LinkTarget is not null || (parent.Attributes & FileAttributes.ReparsePoint) != 0)
-                throw new IOException("snapshot_symbolic_or_reparse_unsupported");
-            Directory.CreateDirectory(fullTarget);
-            var targetCreated = true;
-            try
-            {
-                using var directoryHandle = WorkingStoreFiles.OpenPrivateDirectory(fullTarget);
-                // A passive checkpoint moves committed WAL pages from the state database into its
-                // main file before the raw file copy. It does not wait for readers, so it may not
-                // copy every page.
-                Execute(state, null, "PRAGMA wal_checkpoint(PASSIVE)");
-                foreach (var file in new[] { DesignFileName, StateFileName })
-                {
-                    using var input = WorkingStoreFiles.OpenPrivate(Path.Combine(directory, file), FileMode.Open, FileAccess.Read);
-                    using var output = WorkingStoreFiles.OpenPrivate(Path.Combine(fullTarget, file), FileMode.CreateNew);
-                    input.CopyTo(output);
-                    // Each copy is flushed to disk, and the directory entry is flushed too, before
-                    // the next file is copied.
-                    output.Flush(true);
-                    directoryHandle.FlushToDisk();
-                }
-                // The copies are opened read-only and checked against the expected schema. Any
-                // failure leaves targetCreated set, so the partial snapshot is deleted.
-                foreach (var file in new[] { DesignFileName, StateFileName })
-                VerifyExpectedSchema(Path.Combine(fullTarget, file),
-                    file == DesignFileName ? "design" : "state", readOnly: true);
-                targetCreated = false;
-                _ = TryRollback("snapshot_complete");
-                return true;
-            }
-            finally
-            {
-                if (targetCreated)
-                {
-                    var cleanupErrors = new List<Exception>();
-                    try { if (Directory.Exists(fullTarget)) Directory.Delete(fullTarget, true); }
-                    catch (Exception exception) { cleanupErrors.Add(exception); }
-                    // Cleanup errors from deleting the folder and from rolling back are collected
-                    // together, so one does not hide the other.
-                    try { _ = TryRollback("snapshot_cleanup"); }
-                    catch (Exception exception) { cleanupErrors.Add(exception); }
-                    if (cleanupErrors.Count != 0)
-                        throw new AggregateException(cleanupErrors);
-                }
-            }
-        }, cancellationToken);
     }
 
     private static void Execute(SqliteConnection db, SqliteTransaction? transaction, string sql, params (string Key, object? Value)[] parameters)

@@ -202,7 +202,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable {
                     /*lang=sql*/ "SELECT revision FROM catalog WHERE singleton=1")
                 != catalogRevision) throw new InvalidDataException("organization_catalog_revision_conflict");
             var scope = new OrganizationNpcCrewScope(OrganizationId, mountId, layout.LayoutId,
-                catalogRevision, layout.DefinitionRevision);
+                catalogRevision, layout.DefinitionRevision, null, null, null);
             bool sourceSubmitted = layout.Artifacts.Keys.Any(key => key.Equals("import/crew-state.json", StringComparison.OrdinalIgnoreCase));
             // No import row at all means either an unauthenticated crew artifact, when the layout
             // carries import/crew-state.json, or no crew source yet.
@@ -221,7 +221,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable {
                 "organization_import_provenance_size_invalid");
             bool observed = value.TryGetProperty("NpcCrew", out var section);
             RequireProjectionImportFields(value);
-            if (NpcCrewJson.Integer(NpcCrewJson.Field(value, "SchemaVersion"), min: 1, max: 1) != 1
+            if (NpcCrewJson.Integer(NpcCrewJson.Field(value, "SchemaVersion"), minimum: 1, maximum: 1) != 1
                 || NpcCrewJson.Id(value, "OrganizationId") != OrganizationId
                 || NpcCrewJson.Id(NpcCrewJson.Field(value, "Identity"), "LayoutId") != layout.LayoutId
                 || NpcCrewJson.Text(value, "TransportSha256", 64, required: true) != transport)

@@ -260,12 +260,12 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
         // A participant must be a "Human" at "Waiting" authority, with a UTC join time and a
         // display name of 1 to 200 characters that has no leading or trailing spaces.
         if (session.Participant is { } participant &&
-            (participant.Id == Guid.Empty || participant.JoinedAtUtc.UtcTicks <= 0 ||
+            (!Guid.TryParse(participant.Id, out var participantId) || participantId == Guid.Empty || participant.JoinedAtUtc.UtcTicks <= 0 ||
                 participant.JoinedAtUtc.Offset != TimeSpan.Zero ||
                 participant.DisplayName is null ||
                 participant.DisplayName.Length is <= 0 or > 200 ||
                 participant.DisplayName != participant.DisplayName.Trim() ||
-                participant.ParticipantType != "Human" ||
+                participant.Type != "Human" ||
                 participant.AuthorityLevel != "Waiting"))
             throw new InvalidDataException("organization_final_participant_invalid");
         // Byte limits are checked after the shape checks; the 800-byte limit on display name
@@ -274,7 +274,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
         {
             Text(session.Participant.DisplayName, 800,
                 "organization_final_participant_invalid");
-            Text(session.Participant.ParticipantType, 200,
+            Text(session.Participant.Type, 200,
                 "organization_final_participant_invalid");
             Text(session.Participant.AuthorityLevel, 200,
                 "organization_final_participant_invalid");
@@ -380,7 +380,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
             if (final.Session.Participant is { } participant)
             {
                 ChargeOptionalText(participant.DisplayName, 800);
-                ChargeOptionalText(participant.ParticipantType, 200);
+                ChargeOptionalText(participant.Type, 200);
                 ChargeOptionalText(participant.AuthorityLevel, 200);
             }
             if (final.Statistics?.FinalPayload is { } payload)
@@ -523,14 +523,14 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
     { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow };
     private static readonly string[] CrewImportFields =
     [
-        nameof(CrewImportEvidence.SchemaVersion), nameof(CrewImportEvidence.OrganizationId),
-        nameof(CrewImportEvidence.Identity), nameof(CrewImportEvidence.ContainerFormatVersion),
-        nameof(CrewImportEvidence.ActualManifestSchemaVersion), nameof(CrewImportEvidence.TransportSha256),
-        nameof(CrewImportEvidence.EncryptedPayloadSha256), nameof(CrewImportEvidence.IssuerPublicKeySha256),
-        nameof(CrewImportEvidence.InspectedLocalInstallId), nameof(CrewImportEvidence.InspectedAtUtc),
-        nameof(CrewImportEvidence.License), nameof(CrewImportEvidence.LicenseDisposition),
-        nameof(CrewImportEvidence.HasCrewEvidence), nameof(CrewImportEvidence.HasFormalCrewEvidence),
-        nameof(CrewImportEvidence.SourceArtifactSha256), nameof(CrewImportEvidence.NpcCrew)
+        "SchemaVersion", "OrganizationId",
+        "Identity", "ContainerFormatVersion",
+        "ActualManifestSchemaVersion", "TransportSha256",
+        "EncryptedPayloadSha256", "IssuerPublicKeySha256",
+        "InspectedLocalInstallId", "InspectedAtUtc",
+        "License", "LicenseDisposition",
+        "HasCrewEvidence", "HasFormalCrewEvidence",
+        "SourceArtifactSha256", "NpcCrew"
     ];
 
     private static readonly JsonSerializerOptions RulebookProvenanceJson = new()

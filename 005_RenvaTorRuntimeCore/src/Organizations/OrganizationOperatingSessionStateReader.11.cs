@@ -15,22 +15,6 @@ internal static partial class OrganizationOperatingSessionStateReader
         public SimulationStationCargoEvent entry;
     }
 
-    private struct dxj
-    {
-        public bool assigned;
-
-        public Guid? owner;
-
-        public long generation;
-
-        public Guid? claimSession;
-    }
-
-    private struct dxk
-    {
-        public SimulationTicketBookEvent entry;
-    }
-
     private sealed partial class dvi
     {
         /// <summary>

@@ -27,7 +27,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                 throw Invalid();
             return;
         }
-        var job=state.Jobs.Single(item=>item.JobId==row.JobId);
+        var job=state.Jobs.Single(item=>item.JobId==row.EngineerJobId);
         // Passenger state is accepted only from schema 8 on. Schemas 8 to 10 also require no
         // freight and no switching lock, because those fields only became meaningful later.
         var completedPassengerSchema=
@@ -39,12 +39,12 @@ internal static partial class OrganizationOperatingSessionStateReader
         // a passenger record with no save is rejected.
         if (!(completedPassengerSchema&&
             !passenger.Groups.IsDefault &&
-            !passenger.Groups.Any(item => item.RouteRecord is not null) &&
+            !passenger.Groups.Any(item => item.Status is null) &&
             SimulationPassengerProtocol.ValidPlan(new SimulationPassengerPlan(
                 passenger.Capacity,
                 passenger.Groups.Select(item => item.Group).ToImmutableArray())) &&
-            !passenger.Capacity.Any(item => item.CarCount < 0) &&
-            !passenger.Groups.Any(item => item.PartyCount <= 0) &&
+            !passenger.Capacity.Any(item => item.Seats < 0) &&
+            !passenger.Groups.Any(item => item.Group.Count <= 0) &&
             !passenger.ClearedStops.IsDefault && terminalPassenger.Length != 0))
         {
             throw Invalid();
@@ -59,8 +59,8 @@ internal static partial class OrganizationOperatingSessionStateReader
         {
             if(!passenger.ParkedCuts.IsEmpty||!passenger.UnsecuredCoachIds.IsEmpty ||
                 passenger.Groups.Any(item=>
-                    item.Status=="not-traveling"&&item.AcceptedStationId is null&&
-                    item.PresentCount==0))
+                    item.Status=="not-traveling"&&item.AcceptedCount is null&&
+                    PassengerCount(item)==0))
                 throw Invalid();
         }
         ValidateParkedPassengerShape(row);
@@ -108,14 +108,14 @@ internal static partial class OrganizationOperatingSessionStateReader
             item=>item.Status);
         var members = passenger.Groups.ToDictionary(
             item=>item.Group.GroupId,
-            item=>item.PresentCount);
+            item=>PassengerCount(item));
         var acceptedCounts = passenger.Groups.ToDictionary(
             item=>item.Group.GroupId,
-            item=>item.AcceptedPresentCount);
+            item=>item.AcceptedCount);
         var acceptedStations = new HashSet<Guid>();
         var cleared = new List<int>();
         var onboard = 0;
-        var capacity = passenger.Capacity.Sum(item => item.SeatedPassengerCapacity);
+        var capacity = passenger.Capacity.Sum(item => item.Seats);
         var allocations = passenger.Groups.ToDictionary(
             item => item.Group.GroupId,
             item => item.Allocations);
@@ -123,7 +123,7 @@ internal static partial class OrganizationOperatingSessionStateReader
         // out, and whether they have been secured in the yard.
         var parked = new Dictionary<Guid,(ImmutableArray<Guid> Ids,int Stop,long MoveSequence,bool InYard)>();
         var unsecuredIds = new HashSet<Guid>();
-        var capacityIds = passenger.Capacity.Select(item => item.PassengerCarCutId).ToHashSet();
+        var capacityIds = passenger.Capacity.Select(item => item.RollingStockId).ToHashSet();
         var passengerEquipment = PassengerServiceEquipment(passenger).ToHashSet();
         var securedPlatform = default(int?);
         var secureLeadStop = default(int?);
@@ -256,14 +256,14 @@ internal static partial class OrganizationOperatingSessionStateReader
                     !Guid.TryParseExact(entry.Text,"D",out groupId)||
                     !allocations.ContainsKey(groupId)||
                     entry.Allocations is null||
-                    replacement.Sum(item=>item.AllocatedPassengerCount)!=members[groupId]||
-                    replacement.Any(item=>item.AllocatedPassengerCount<0||
-                        !capacityIds.Contains(item.PassengerCarCutId));
+                    replacement.Sum(item=>item.Count)!=members[groupId]||
+                    replacement.Any(item=>item.Count<0||
+                        !capacityIds.Contains(item.RollingStockId));
                 if(use||statuses[groupId]is not("waiting"or"onboard")||
                     statuses[groupId]=="onboard"&&!allocations[groupId].IsEmpty)
                     throw Invalid();
-                unsecuredIds.UnionWith(allocations[groupId].Select(item=>item.PassengerCarCutId)
-                    .Concat(replacement.Select(item=>item.PassengerCarCutId)));
+                unsecuredIds.UnionWith(allocations[groupId].Select(item=>item.RollingStockId)
+                    .Concat(replacement.Select(item=>item.RollingStockId)));
                 allocations[groupId]=replacement;
                 secureLeadStop=null;
                 // Any parked cut containing an unsecured car loses its yard-secured flag. This
@@ -306,7 +306,7 @@ internal static partial class OrganizationOperatingSessionStateReader
             {
                 if(!Guid.TryParseExact(entry.Text,"D",out var stationId))
                     throw Invalid();
-                var station=passenger.Stations.SingleOrDefault(item=>item.StationId==stationId)??
+                var station=passenger.Stations.SingleOrDefault(item=>item.StationJobId==stationId)??
                     throw Invalid();
                 // Each station is accepted once, at its own stop, with a single accepted report.
                 // Every reported group must still be waiting and not yet accepted.
@@ -324,7 +324,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                     var advanced=allocations[group.GroupId];
                     var usable=advanced.IsEmpty
                         ? capacityIds
-                        : advanced.Select(item=>item.PassengerCarCutId).ToHashSet();
+                        : advanced.Select(item=>item.RollingStockId).ToHashSet();
                     if(parked.Count!=0||allocations.Values.Any(value=>value.Any()))
                         unsecuredIds.UnionWith(usable);
                     // A changed head count voids the group's allocation, because allocations must
@@ -348,7 +348,7 @@ internal static partial class OrganizationOperatingSessionStateReader
             else
             {
                 var freightCompleted = passenger.Stations.Any(item =>
-                    item.Kind == "freight" && item.Stage == "acknowledged");
+                    item.Role == "freight" && item.Stage == "acknowledged");
                 if (entry.Kind == "platform-cleared")
                 {
                     // A stop clears only when its orders are done, freight is not acknowledged,
@@ -403,7 +403,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                 secureLeadStop = null;
                 if(parked.Count!=0||allocations.Values.Any(value=>value.Any()))
                     unsecuredIds.UnionWith(allocations[id].Any()
-                        ?allocations[id].Select(item=>item.PassengerCarCutId)
+                        ?allocations[id].Select(item=>item.RollingStockId)
                         :capacityIds.AsEnumerable());
                 foreach (var cut in parked.Keys.ToArray())
                 {
@@ -415,10 +415,10 @@ internal static partial class OrganizationOperatingSessionStateReader
         // The replayed results must match the stored state exactly. No group may still be onboard
         // once the history has been replayed.
         if (!passenger.UnsecuredCoachIds.ToHashSet().SetEquals(unsecuredIds)||
-            passenger.Groups.Any(item=>item.AcceptedPresentCount is {}count&&item.PresentCount!=count)||
+            passenger.Groups.Any(item=>item.AcceptedCount is {}count&&PassengerCount(item)!=count)||
             passenger.ParkedCuts.Length!=parked.Count||
-            passenger.ParkedCuts.Any(item=>parked[item.PassengerCarCutId]!=
-                (item.CarIds,item.LegIndex,item.MoveSequence,item.InYard))||
+            passenger.ParkedCuts.Any(item=>parked[item.CutId]!=
+                (item.CarIds,item.LegIndex,item.SetoutMoveSequence,item.SecuredForPickup))||
             !PassengerAllocationCapacity(passenger.Capacity,passenger.Groups))
         {
             throw Invalid();
@@ -452,4 +452,10 @@ internal static partial class OrganizationOperatingSessionStateReader
         ValidateTicketBooks(state,row);
         ValidateBaggage(state,row);
     }
+
+    /// <summary>
+    /// A group counts its accepted head count once a station has accepted it, else its planned count.
+    /// </summary>
+    private static int PassengerCount(SimulationPassengerProgress progress) =>
+        progress.AcceptedCount ?? progress.Group.Count;
 }

@@ -13,7 +13,7 @@ internal static partial class OrganizationOperatingSessionStateReader
     {
         var passenger = conductor.Passenger;
         var stations = passenger.Stations;
-        var engine = state.Jobs.Single(job => job.JobId == passenger.EngineJobId);
+        var engine = state.Jobs.Single(job => job.JobId == conductor.EngineerJobId);
         // A station with an empty StationJobId is held to stricter rules here: a real stop (not
         // -1), a known stage, at least one claim, 2 to 32 events starting with a generation-0
         // "created", and at least one "reported" event carrying a report. Such stations are then
@@ -28,10 +28,10 @@ internal static partial class OrganizationOperatingSessionStateReader
                         || station.AssignmentGeneration == 0
                         || station.Events.IsDefaultOrEmpty
                         || station.Events.Length is < 2 or > 32
-                        || station.Events[0].Kind != SimulationStationPassengerEvent.CreatedKind
+                        || station.Events[0].Kind != "created"
                         || station.Events[0].AssignmentGeneration != 0
                         || station.Events.Skip(1).All(entry
-                            => entry.Kind != SimulationStationPassengerEvent.ReportedKind
+                            => entry.Kind != "reported"
                                 || entry.Report is null))))
                 || (state.SchemaVersion < 9 && !stations.IsEmpty)
                 || stations.Select(station => station.StationJobId).Distinct().Count() != stations.Length
@@ -46,14 +46,14 @@ internal static partial class OrganizationOperatingSessionStateReader
             // state.
             if (station.StationJobId == Guid.Empty
                 || state.Jobs.Any(job => job.JobId == station.StationJobId)
-                || state.ConductorJobs.Any(job => job.JobId == station.StationJobId)
+                || state.ConductorJobs.Any(job => job.ConductorJobId == station.StationJobId)
                 || !SimulationStationPassengerProtocol.ValidPlan(new(
                     station.LegIndex,
                     station.Role))
                 || station.LegIndex >= engine.LegCount
                 || !passenger.Groups.Any(progress
-                    => station.Role == SimulationStationPassengerPlan.AllRole
-                        || progress.Group.BoardLegIndex == station.LegIndex)
+                    => progress.Group.BoardLegIndex == station.LegIndex
+                        || progress.Group.AlightLegIndex == station.LegIndex)
                 || station.Stage is not ("preparing" or "ready" or "accepted")
                 || station.AssignmentGeneration is < 0 or long.MaxValue
                 || station.Events.IsDefaultOrEmpty
@@ -166,7 +166,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                 || (stage != "accepted"
                     && (passenger.ClearedStops.Contains(station.LegIndex)
                         || passenger.Groups.Where(progress => progress.Group.BoardLegIndex == station.LegIndex)
-                            .Any(progress => progress.Boarded)
+                            .Any(progress => progress.Status is "onboard" or "alighted")
                         || (station.LegIndex == -1
                             ? !ConductorOrigin(engine)
                             : engine.Movement.ObjectiveOccurrence > station.LegIndex))))

@@ -207,4 +207,20 @@ internal static partial class OrganizationOperatingSessionStateReader
             || @event.entry.SessionId != assignment.claimSession)
             throw Invalid();
     }
+
+    private struct dxj
+    {
+        public bool assigned;
+
+        public Guid? owner;
+
+        public long generation;
+
+        public Guid? claimSession;
+    }
+
+    private struct dxk
+    {
+        public SimulationTicketBookEvent entry;
+    }
 }

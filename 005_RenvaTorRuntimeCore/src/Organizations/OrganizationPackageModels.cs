@@ -10,31 +10,6 @@ using Microsoft.Data.Sqlite;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 
-internal sealed record OrganizationRulebookScope(
-    Guid OrganizationId,
-    Guid MountId,
-    Guid LayoutId,
-    long CatalogRevision,
-    long DefinitionRevision,
-    long? ImportedDefinitionRevision,
-    string TransportSha256,
-    string SourceSha256);
-
-internal sealed record OrganizationPendingCloudSave(
-    Guid Id,
-    Guid OrganizationId,
-    Guid LayoutId,
-    long StateRevision,
-    string? ExpectedRemoteRevision,
-    string PayloadJson)
-{
-    /// <summary>
-    /// The payload is left out so logging this record does not expose it.
-    /// </summary>
-    public override string ToString() =>
-        $"OrganizationPendingCloudSave {{ Id = {Id}, LayoutId = {LayoutId}, StateRevision = {StateRevision}, Payload = [redacted] }}";
-}
-
 internal static class OrganizationReturnPackage
 {
     internal const string StateEntry = "state.db";
@@ -157,20 +132,4 @@ SELECT $id,$type,$payload,$created,COALESCE(MAX(sequence),0)+1 FROM pending_chan
     /// milliseconds and a Z suffix.
     /// </summary>
     private static string Stamp(DateTimeOffset value) => value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
-}
-
-internal sealed record OrganizationReturnUsageBatch(byte[] Payload, DateTimeOffset RecordedThrough)
-{
-    public byte[] Payload { get; init; } = Payload;
-    internal Guid RowId
-    {
-        get
-        {
-            var hash = SHA256.HashData(Payload);
-            // The row id is the first 16 of the 32 SHA-256 bytes of the payload, so identical
-            // payloads always map to the same id. This lets INSERT OR IGNORE turn a resent batch
-            // into a no-op.
-            return new Guid(hash.AsSpan(0, 16));
-        }
-    }
 }

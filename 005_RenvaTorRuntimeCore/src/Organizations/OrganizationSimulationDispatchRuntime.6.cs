@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using System.Collections.Immutable;
 using System.Text.Json;

@@ -119,7 +119,9 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 matchesLocomotive,
                 targets,
                 action,
-                SimulatedFunctionRoutes);
+                SimulatedFunctionRoutes,
+                // Simulated power units carry no distributed-power flag.
+                ImmutableArray<int>.Empty);
             if (resolved.Refusal is { } failure)
             {
                 return new NativeLocoFunctionChange(false, failure);
@@ -378,11 +380,12 @@ internal sealed partial class OrganizationSimulationTrainEngine
             // ordered by their first equipment index. Duplicate rolling stock ids take the first
             // index.
             var places = selected.Equipment
-                .Where(unit => unit.IsLocomotive)
-                .GroupBy(unit => unit.RollingStockId)
+                .Select((unit, index) => (unit, index))
+                .Where(row => row.unit.IsLocomotive)
+                .GroupBy(row => row.unit.RollingStockId)
                 .ToDictionary(
                     group => group.Key,
-                    group => group.First().Index);
+                    group => group.First().index);
             return (
                 selected,
                 [
@@ -415,11 +418,11 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 Guid,
                 ImmutableSortedDictionary<int, bool>>.Empty
             : train.Functions
-                .GroupBy(pair => pair.Key.Locomotive)
+                .GroupBy(pair => pair.Key.LocomotiveId)
                 .ToImmutableDictionary(
                     group => group.Key,
                     group => group.ToImmutableSortedDictionary(
-                        pair => pair.Key.Number,
+                        pair => pair.Key.Address,
                         pair => pair.Value));
 
     internal ManualTurnoutResult ReportDispatchTurnout(
@@ -432,6 +435,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
         ManualSwitchRequest historicalDirection,
         Action committed)
     {
+        // Refusals of a dispatch report carry the report's actor, turnout and position.
+        ManualTurnoutResult Refused(string reason) => new(false, reason, actor, id, position);
         lock (gate)
         {
             // Refuses a nested dispatch report while an attestation is in progress; the flag is

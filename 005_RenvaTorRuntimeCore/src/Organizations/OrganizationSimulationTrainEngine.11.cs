@@ -19,13 +19,13 @@ namespace RenvaTor.Runtime.Core.Organizations
             var limit = double.PositiveInfinity;
             foreach (var condition in mechanicOwner.Conditions.Where(
                 candidate => candidate.MaximumSpeedMph.HasValue
-                    && candidate.TrainFilter.Matches(train.Tags)))
+                    && (candidate.LocomotiveId == train.LocomotiveId
+                        || train.Equipment.Any(car => car.RollingStockId == candidate.LocomotiveId))))
             {
-                // First throws if no roster unit matches the condition's catalogue id and number,
-                // so every speed condition must name a unit that is in the inventory.
+                // First throws if no roster unit is the condition's locomotive, so every speed
+                // condition must name a unit that is in the inventory.
                 var worst = definition.Roster.Inventory.First(
-                    unit => unit.CatalogueId == condition.CatalogueId
-                        && unit.Number == condition.Number);
+                    unit => unit.Id == condition.LocomotiveId);
                 // A zero or negative ratio would make the division meaningless, so the train is
                 // pinned to a zero limit instead.
                 if (worst.ScaleRatio <= 0)
@@ -328,8 +328,8 @@ namespace RenvaTor.Runtime.Core.Organizations
                     [span],
                     train.CurrentBlockId,
                     out reason,
-                    treatOtherTrainsAsSignaled: true,
-                    freightCoupling: approachCut))
+                    allowFreightSharing: true,
+                    freightTarget: approachCut))
                 {
                     break;
                 }
@@ -621,7 +621,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                     turnoutScopes,
                     operatingUtc,
                     speedRuleBudget,
-                    ratify: true,
+                    evaluate: true,
                     out var turnoutCommitReason);
                 if (turnoutCommitReason is not null)
                 {
@@ -705,7 +705,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                     turnoutScopes,
                     operatingUtc,
                     speedRuleBudget,
-                    ratify: false,
+                    evaluate: false,
                     out var blockedTurnout);
                 if (blockedTurnout is not null)
                 {
@@ -844,8 +844,8 @@ namespace RenvaTor.Runtime.Core.Organizations
                     footprint,
                     movingBlock,
                     out var blocked,
-                    treatOtherTrainsAsSignaled: true,
-                    freightCoupling: approachCut))
+                    allowFreightSharing: true,
+                    freightTarget: approachCut))
                 {
                     Hold(train, blocked);
                     return;

@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Text.Json;
 
 namespace RenvaTor.Runtime.Core.Organizations;
@@ -222,10 +223,10 @@ internal sealed partial class OrganizationSimulationTrainEngine
     internal NativeSimulationMovementFacts MovementFacts(Guid trainId) {
         lock (gate) {
             if (!trains.TryGetValue(trainId, out var train) || train.CurrentBlockId == Guid.Empty) {
-                return new(null, false);
+                return new(null, false, null);
             }
             if (train.Footprint.Count == 0) {
-                return new(train.CurrentBlockId, false);
+                return new(train.CurrentBlockId, false, null);
             }
             return new(train.CurrentBlockId, true, ProbeLocked(train));
         }
@@ -343,8 +344,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
         return new(null){CallOnSignalId = callOn};
         // Every stop carries the distance clear so far. A stop within 1e-6 mm of the head is
         // immediate.
-        TrainMovementProbe Stop(string reason,Guid? block,Guid? signalNode=null)=>new(reason,block,signalNode)
-            {StoppingAllowanceMm=needed,Distance=distance,Immediate=distance<=1e-6,StoppingKnown=true,CallOnSignalId=callOn};
+        TrainMovementProbe Stop(string reason,Guid? block,Guid? signalNode=null)=>new(reason)
+            {BlockId=block,SignalId=signalNode,StoppingAllowanceMm=needed,Distance=distance,Immediate=distance<=1e-6,StoppingKnown=true,CallOnSignalId=callOn};
     }
     string? EvaluateMovementRejection(Train train,int candidateStep,bool forward,DateTimeOffset at) {
         return EvaluateMovementRejectionWithBudget(train, candidateStep, forward, at, new(1_000_000));
@@ -408,7 +409,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         // when exactly one maps to the block.
         var cells = cellNodes.Where(row => row.Value == block).Select(row => row.Key).Take(2).ToArray();
         return new(movementOrganizationId, definition.LayoutId, DateOnly.FromDateTime(at.UtcDateTime),
-            division, subdivision, block: block, cellNodeId: cells.Length == 1 ? cells[0] : null,
-            refused: refused, stateValid: refused);
+            division, subdivision, panelCellId: cells.Length == 1 ? cells[0] : null, graphNodeId: block,
+            geographicScopeComplete: refused, geographicScopeResolved: refused);
     }
 }

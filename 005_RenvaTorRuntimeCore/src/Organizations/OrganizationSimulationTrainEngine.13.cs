@@ -60,7 +60,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 train,
                 speedCap,
                 train.Forward,
-                probeSignals: true).Speed > maximumScaleMetersPerSecond + Epsilon)
+                remember: true).Speed > maximumScaleMetersPerSecond + Epsilon)
         {
             speedCap--;
         }
@@ -211,8 +211,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
     private string? PassengerEquipmentRefusal(
         IEnumerable<Guid> ids,
         Guid trainId,
-        Guid? conductorJobId,
-        bool pickup)
+        Guid? conductorJobId = null,
+        bool pickup = false)
     {
         foreach (Guid id in ids)
         {
@@ -379,7 +379,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             NativeSimulationTrainResult? lastRefusal = null;
             TrainFacingOrientation facing = facingTowardBlockEnd
                 ? TrainFacingOrientation.TowardBlockEnd
-                : TrainFacingOrientation.BehindBlockEnd;
+                : TrainFacingOrientation.TowardBlockStart;
             bool ordered = BlockEndOrders.For(definition, blockNodeId).IsOrdered;
             // An ordered block end gets 2 for facing toward the end and 1 for behind. An unordered
             // one passes null.

@@ -126,11 +126,11 @@ internal sealed partial class OrganizationSimulationTrainEngine
             return plan;
         if (train.CurrentBlockId != Guid.Empty)
             ObserveRestrictedBlock(train, plan, train.CurrentBlockId, null, 0d, at,
-                budget, immediate: true);
+                budget, entered: true);
         if (train.RequestedStep > 1)
         {
             IReadOnlyList<NativeSimulationTrainMovementFacts> requestedFacts =
-                CaptureTrainMovementFacts(train, train.RequestedStep, train.RequestedForward);
+                CaptureTrainMovementFacts(train, train.RequestedStep, train.RequestedForward).ToList();
             foreach (NativeSimulationTrainMovementFacts candidate in requestedFacts)
             {
                 NativeRestrictedSpeedDecision decision = restrictedSpeedRules.Evaluate(
@@ -161,7 +161,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
     private RestrictedEncounter? ObserveRestrictedDecision(Train train, RestrictedTick plan,
         NativeRestrictedSpeedDecision? decision, string trigger, Guid target,
         Guid? outgoing, NativeSimulationGoverningSignalSpeed? signal, double distance,
-        bool passed)
+        bool passed = false)
     {
         if (decision is null)
             return null;
@@ -261,10 +261,10 @@ internal sealed partial class OrganizationSimulationTrainEngine
                                           left.MaxSpeedMph == right.MaxSpeedMph);
 
     private NativeRestrictedMovementEvaluation CheckRestricted(Train train,
-        RestrictedEncounter item, int step, double available, bool passageEnvelope,
-        bool nextSignalKnown, bool? nextSignalPermitsPassage = null)
+        RestrictedEncounter item, int step, double available, bool passageEnvelope = true,
+        bool nextSignalKnown = false, bool? nextSignalPermitsPassage = null)
     {
-        Motion motion = ResolveMotion(train, step, train.Forward, requirePermission: true);
+        Motion motion = ResolveMotion(train, step, train.Forward, remember: true);
         // Required envelope is stopping distance plus one fixed-step period of travel at the
         // current speed. For example, 400 mm stopping at 100 mm/s with a 0.5 s period gives 450
         // mm. A non-finite stopping value, or a moving step with zero speed, leaves it null.
@@ -284,11 +284,11 @@ internal sealed partial class OrganizationSimulationTrainEngine
             item.Requirements, new NativeRestrictedMovementEvidence(item.StopCompleted,
                 item.VisibleDistanceMm, requiredEnvelope, available, envelopeReason,
                 nextSignalKnown,
-                passageEnvelopeSatisfied: passageEnvelope,
-                designatedTargetVacant: item.Saved.DesignatedTargetId is { } designated &&
+                PassageEnvelopeAvailable: passageEnvelope,
+                DesignatedTargetKnown: item.Saved.DesignatedTargetId is { } designated &&
                                         FreightApproachCut(train) == designated &&
                                         RestrictedOccupiedEnvelope(train),
-                nextSignalPermitsPassage: nextSignalPermitsPassage));
+                ExpectedNextSignalPermitsPassage: nextSignalPermitsPassage));
         // Renewal overrides whatever the rule check decided and withdraws any passage permission.
         if (item.ObservationRenewalRequired)
         {
@@ -400,7 +400,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         while (candidate > 1)
         {
             IReadOnlyList<NativeSimulationTrainMovementFacts> facts =
-                CaptureTrainMovementFacts(train, candidate, train.Forward);
+                CaptureTrainMovementFacts(train, candidate, train.Forward).ToList();
             foreach (NativeSimulationTrainMovementFacts candidateFacts in facts)
             {
                 NativeRestrictedSpeedDecision decision = restrictedSpeedRules.Evaluate(

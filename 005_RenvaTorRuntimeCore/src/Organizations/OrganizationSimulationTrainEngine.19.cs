@@ -13,23 +13,23 @@ internal sealed partial class OrganizationSimulationTrainEngine
     internal NativeSimulationSchedulePathResult PreflightScheduleShuttle(Guid trainId, IReadOnlyList<NativeSimulationScheduleLeg> legs, int additionalRestarts, NativeSimulationScheduleTraversalState? restored = null, long firstRetainedOccurrence = 0L)
     {
         lock (gate) try {
-            if (!trains.TryGetValue(trainId, out var train)) return new(false, "simulation_train_unknown");
-            if (train.Footprint.Count == 0) return new(false, "simulation_placement_required");
-            if (train.RequestedStep > 1 || train.EffectiveStep > 1) return new(false, "train_must_be_stopped");
-            if (train.Schedule != null) return new(false, "simulation_schedule_train_owned");
-            if (legs.Count is < 1 or > 64 || additionalRestarts < 1) return new(false, "simulation_schedule_path_limit");
+            if (!trains.TryGetValue(trainId, out var train)) return new(false, "simulation_train_unknown", null);
+            if (train.Footprint.Count == 0) return new(false, "simulation_placement_required", null);
+            if (train.RequestedStep > 1 || train.EffectiveStep > 1) return new(false, "train_must_be_stopped", null);
+            if (train.Schedule != null) return new(false, "simulation_schedule_train_owned", null);
+            if (legs.Count is < 1 or > 64 || additionalRestarts < 1) return new(false, "simulation_schedule_path_limit", null);
             bool initialForward = restored?.Shuttle?.InitialForward ?? train.Forward;
             if (restored != null && restored.Shuttle == null) throw Invalid("simulation_schedule_shuttle_history_required");
             if (committingDispatchPoint) throw Invalid("simulation_dispatch_changing");
             var dispatchHold = dispatchMovement?.HoldReason;
             if (dispatchHold != null) throw Invalid(dispatchHold);
-            var views = ShuttleRouteViews(legs.Select(row => row.RouteId), reverse: true);
+            var views = ShuttleRouteViews(legs.Select(row => row.RouteId), reversible: true);
             var normal = ImmutableArray.CreateBuilder<NativeSimulationScheduleLegPath>();
             for (var leg_index = 0; leg_index < legs.Count; leg_index++)
             {
                 var leg = legs[leg_index];
                 if (leg_index > 0 && legs[leg_index - 1].DestinationBlockId != leg.OriginBlockId) throw Invalid("simulation_schedule_leg_invalid");
-                var view = views.Single(row => row.Key == new SignalRouteViewKey(leg.RouteId.Value, ValueIsReverse: false));
+                var view = views.Single(row => row.Key == new SignalRouteViewKey(leg.RouteId.Value, Reversed: false));
                 // Lists the entry node of every corridor span plus the exit node of the last one,
                 // taking span direction into account, so block ids can be found as positions along
                 // the corridor.
@@ -58,7 +58,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             // the edge when ToMm is greater than FromMm.
             var traversal = restored ?? new(train.Footprint[^1].EdgeId, train.Footprint[^1].ToMm, train.Footprint[^1].ToMm > train.Footprint[^1].FromMm, train.CurrentBlockId, initialForward, 0, 0, train.Footprint[^1].ToMm);
             if (traversal.StartBlockId != legs[0].OriginBlockId) throw Invalid("simulation_schedule_path_changed");
-            var route = views.Single(view => view.Key == new SignalRouteViewKey(legs[0].RouteId!.Value, ValueIsReverse: false)).Corridor;
+            var route = views.Single(view => view.Key == new SignalRouteViewKey(legs[0].RouteId!.Value, Reversed: false)).Corridor;
             var body = BodyAt(route, traversal.StartEdgeId, traversal.StartOffsetMm, traversal.StartAlongEdge, train.LengthMm, "simulation_schedule_reverse_protection_unresolved");
             // Only a fresh plan has to match the placed footprint exactly; a restored plan keeps
             // the train where it last was.
@@ -98,7 +98,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             // Only a plan that passed every check is recorded as issued.
             traversalPlans.Add(plan, new object());
             return new(true, null, plan);
-        } catch (InvalidDataException exception) { return new(false, exception.Message); }
+        } catch (InvalidDataException exception) { return new(false, exception.Message, null); }
     }
 
     private NativeSimulationScheduleLegPath ShuttleLeg(Train train, NativeSimulationScheduleLeg leg, ImmutableArray<NativeSimulationTrackSpan> spans, bool forward)

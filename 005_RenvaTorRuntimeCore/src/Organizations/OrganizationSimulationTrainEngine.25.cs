@@ -291,7 +291,4 @@ internal (ImmutableArray<SimulationConductorEquipment> Equipment, double LengthM
         return state with { BlockId = id.ToString("D") };
     }
 
-
-    internal sealed record ConductorStopAnchor(
-        Guid EdgeId, double OffsetMm, bool AlongEdge, bool Forward, Guid BlockId);
 }

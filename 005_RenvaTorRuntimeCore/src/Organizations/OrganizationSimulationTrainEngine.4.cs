@@ -83,6 +83,22 @@ internal sealed partial class OrganizationSimulationTrainEngine
         }
     }
 
+    /// <summary>
+    /// One accepted tick, under the gate: the first tick binds the execution scope, every train
+    /// advances once in train id order, and the tick's sequence becomes the engine's.
+    /// </summary>
+    private void AdvanceTick(SimulationTickContext context, DateTimeOffset operatingUtc)
+    {
+        scope ??= context.ExecutionScope;
+        foreach (var train in trains.Values.OrderBy(row => row.Id).ToArray())
+        {
+            // A train removed by an earlier train's move in this tick is skipped.
+            if (trains.ContainsKey(train.Id))
+                Advance(train, operatingUtc);
+        }
+        tickSequence = context.TickSequence!.Value;
+    }
+
     internal NativeSimulationTrainSnapshot Capture(bool includeOccupancy = false)
     {
         lock (gate)
@@ -242,7 +258,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             foreach (var train in trains.Values.OrderBy(row => row.Id))
             {
                 var pair = compositionState.Trains.FirstOrDefault(row => row.TrainId == train.Id);
-                RenvaTor.Runtime.Contracts.TrainNameOrigin origin = NameOriginOf(train);
+                TrainNameOrigin origin = NameOriginOf(train);
                 Dictionary<Guid, bool> commitUnits =
                     composition.Trains.TryGetValue(train.Id, out var committed)
                         ? committed.Units.ToDictionary(row => row.LocomotiveId, row => row.FacingForward)
@@ -281,7 +297,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             // concatenated after retirements, so an absorbing removal wins.
             var disposals = ImmutableArray.ToImmutableArray(compositionState.Retired
                 .Select(row => (row.TrainId, default(Guid?)))
-                .Concat(compositionState.Removed.Select(row => (row.TrainId, (Guid?)row.AbsorbedInto)))
+                .Concat(compositionState.Removed.Select(row => (row.TrainId, (Guid?)row.SurvivorTrainId)))
                 .GroupBy(row => row.TrainId)
                 .Select(group => group.Last())
                 .OrderBy(row => row.TrainId));

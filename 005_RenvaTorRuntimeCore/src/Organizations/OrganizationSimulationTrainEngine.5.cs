@@ -288,8 +288,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
         Train train,
         Train engineless,
         bool allowSharing,
-        Guid? target,
-        Guid? conductorJobId)
+        Guid? target = null,
+        Guid? conductorJobId = null)
     {
         // Standing beside an engineless train is allowed for a conductor cut, for the train that
         // left it while their occupied blocks overlap, or for an unscheduled train that targets it
@@ -366,12 +366,12 @@ internal sealed partial class OrganizationSimulationTrainEngine
             // A null search counts as empty, and an empty search lists the whole inventory.
             search = (search ?? "").Trim();
             RuntimeRollingStock[] all = definition.Roster.Inventory.Where(stock => search.Length == 0
-                    || stock.Reporting.Mark.Contains(search, StringComparison.OrdinalIgnoreCase)
-                    || stock.Model.Contains(search, StringComparison.OrdinalIgnoreCase)
-                    || stock.TypeName.Contains(search, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(stock => stock.Model, StringComparer.OrdinalIgnoreCase)
-                .ThenBy(stock => stock.TypeName, StringComparer.OrdinalIgnoreCase)
-                .ThenBy(stock => stock.Reporting.Mark, StringComparer.OrdinalIgnoreCase)
+                    || (stock.RoadName + " " + stock.RoadNumber).Contains(search, StringComparison.OrdinalIgnoreCase)
+                    || stock.Name.Contains(search, StringComparison.OrdinalIgnoreCase)
+                    || stock.RollingStockType.Contains(search, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(stock => stock.Name, StringComparer.OrdinalIgnoreCase)
+                .ThenBy(stock => stock.RollingStockType, StringComparer.OrdinalIgnoreCase)
+                .ThenBy(stock => stock.RoadName + " " + stock.RoadNumber, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(stock => stock.Id).ToArray();
             // When stock appears in more than one train, the owner is the train with the lowest
             // id, because trains are ordered by id before grouping.
@@ -388,9 +388,11 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 .Select(stock =>
                 {
                     assigned.TryGetValue(stock.Id, out Guid owner);
-                    return new SimulationFormationStock(stock.Id, stock.Reporting.Mark,
-                        stock.Model, stock.TypeName, owner == default ? null : owner,
-                        owner == default ? null : owner == trainId);
+                    return new SimulationFormationStock(
+                        new SimulationConductorEquipment(stock.Id, stock.Name, stock.RoadName,
+                            stock.RoadNumber, stock.RollingStockType, stock.IsLocomotive, null),
+                        owner == default ? null : owner,
+                        double.IsFinite(stock.LengthMm) && stock.LengthMm > 0 ? stock.LengthMm : null);
                 }).ToImmutableArray();
             // A refusal from the caller takes precedence over the train's own formation refusal.
             string refusal = outerRefusal ?? FormationRefusal(train);

@@ -214,14 +214,30 @@ internal sealed partial class OrganizationSimulationTrainEngine
             var inventory = definition.Roster.Inventory.ToDictionary(item => item.Id);
             // Standing engineless cuts are listed by id with members in declared order; members
             // without a position sort last.
+            // Each cut reports where its head end stands, the blocks it occupies, and whether this
+            // train could pick it up now: it must stand at the train's rear and the pickup move
+            // must be clear.
             var cuts = StandingEngineless(trainId).OrderBy(item => item.Id).Select(other =>
-                new SimulationFreightCut(other.Id, other.LengthMm, other.Equipment.OrderBy(item => item.DeclaredPosition ?? int.MaxValue)
-                    .Select(item => Equipment(inventory[item.RollingStockId], item.DeclaredPosition)).ToImmutableArray())).ToImmutableArray();
+            {
+                var standing = Standing(other);
+                var contact = other.Footprint[^1];
+                var pickupRefusal = !FreightContact(train, standing, out _, out var couplingCars, out _, out _)
+                    ? "simulation_freight_rear_not_adjacent"
+                    : PickupEligibility(train, standing);
+                return new SimulationFreightCut(other.Id,
+                    other.Equipment.OrderBy(item => item.DeclaredPosition ?? int.MaxValue)
+                        .Select(item => Equipment(inventory[item.RollingStockId], item.DeclaredPosition)).ToImmutableArray(),
+                    other.LengthMm, contact.EdgeId, contact.ToMm, contact.ToMm > contact.FromMm,
+                    [.. Occupied(other).Order()], pickupRefusal is null, pickupRefusal)
+                {
+                    CouplingCarIds = couplingCars,
+                };
+            }).ToImmutableArray();
             return new SimulationFreightSnapshot(sessionId, trainId, freightState.Revision, savedRevision,
                 formationState.Revision, train.LengthMm, train.Equipment, cuts, freightState.Moves, refusal is null, refusal);
         }
     }
     internal string? ChangeFreight(Guid sessionId, Guid operatorId, string action, Guid trainId,
-        SimulationFreightRequest request) => ChangeFreightCore(sessionId, operatorId, action, trainId, request);
+        SimulationFreightRequest request) => ChangeFreightCore(sessionId, operatorId, action, trainId, request, null, null, null);
 
 }

@@ -379,7 +379,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 return "simulation_freight_geometry_invalid";
             previous = row;
         }
-        if (!Occupied(cut.Footprint).Contains(cut.CurrentBlockId))
+        if (!Occupied(cut.Footprint, Guid.Empty).Contains(cut.CurrentBlockId))
             return "simulation_freight_geometry_invalid";
         // The world is capped at 4096 trains and 4096 footprint edges in total.
         if (trains.Count >= 4096 || totalFootprintEdges + cut.Footprint.Length > 4096)

@@ -83,6 +83,38 @@ internal sealed partial class OrganizationSimulationTrainEngine
             Math.Min(Math.Max(a.FromMm, a.ToMm), Math.Max(b.FromMm, b.ToMm)) -
             Math.Max(Math.Min(a.FromMm, a.ToMm), Math.Min(b.FromMm, b.ToMm)) > Epsilon));
 
+    /// <summary>
+    /// Finds the nearest span of a standing engineless cut on this edge within the distance to end,
+    /// in the direction of travel, as PartnerBoundary does for a coupling partner; boundary stays
+    /// at end and the cut is null when nothing qualifies.
+    /// </summary>
+    private bool FreightBoundary(Guid trainId, Guid edgeId, double offset, double end, bool along,
+        out double boundary, out Guid? cutId)
+    {
+        boundary = end;
+        cutId = null;
+        var bound = Math.Abs(end - offset) + Epsilon;
+        var found = false;
+        foreach (Train cut in trains.Values.Where(other => other.Id != trainId && Engineless(other))
+                     .OrderBy(other => other.Id))
+        {
+            foreach (NativeSimulationTrackSpan span in cut.Footprint.Where(span => span.EdgeId == edgeId))
+            {
+                double near = along ? Math.Min(span.FromMm, span.ToMm) : Math.Max(span.FromMm, span.ToMm);
+                var progress = (near - offset) * (along ? 1 : -1);
+                // Spans behind the offset or beyond the current bound are ignored; each hit
+                // tightens the bound so the nearest wins.
+                if (progress < -Epsilon || progress > bound)
+                    continue;
+                bound = Math.Max(0, progress);
+                boundary = near;
+                cutId = cut.Id;
+                found = true;
+            }
+        }
+        return found;
+    }
+
     private Guid? FreightApproachCut(Train train)
     {
         // Only unscheduled, placed trains that are not running forward look for a cut to approach.
@@ -293,7 +325,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         // A protection exempts a move only when job, owner and order all match the caller. Every
         // omitted argument is null and matches only a null field.
         return groundProtections.Any(row => row.Protection.EquipmentIds.Any(ids.Contains) &&
-                !(row.JobId == jobId &&
+                !(row.Id == jobId &&
                   row.Protection.OwnerOperatorId == actor &&
                   row.Protection.OrderId == orderId))
             ? "simulation_ground_protection_active" : null;

@@ -226,7 +226,13 @@ internal sealed partial class OrganizationSimulationTrainEngine
         lock (gate)
         {
             var sites = nodes.Values.Where(node => node.Kind == RuntimeGraphNodeKind.Industry).OrderBy(node => node.Id)
-                .Select(node => new SimulationIndustrySite(node.Id, node.X, node.Y, IndustryLabel(node.Name, 80))).ToImmutableArray();
+                .Select(node => new SimulationIndustrySite(node.Id, IndustryLabel(node.Name, 80),
+                    // Only measured edges are offered for placement, as in the spot catalog.
+                    [.. adjacency.GetValueOrDefault(node.Id, []).Where(edge => edge.IsMeasured).Select(Edge)])
+                {
+                    Spots = [.. (definition.IndustrySpots?.Spots ?? []).Where(spot => spot.IndustryNodeId == node.Id)
+                        .OrderBy(spot => spot.SpotId)]
+                }).ToImmutableArray();
             return new SimulationIndustrySnapshot(sessionId,
                 industryState.Revision, savedRevision, sites, [.. industryState.Work.Select(entry => entry.Work)],
                 industryState.Cars, industryState.Cycles);
@@ -304,7 +310,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         var profiles = (definition.IndustrySpots?.Spots.Where(spot => spot.IndustryNodeId == service.IndustryNodeId).ToArray()) ?? [];
         // Leaving the spot unset is allowed only when the industry has no profiles.
         if (service.SpotId is null) return profiles.Length == 0 ? null : "simulation_industry_spot_selection_required";
-        var profile = profiles.SingleOrDefault(spot => spot.Id == service.SpotId);
+        var profile = profiles.SingleOrDefault(spot => spot.SpotId == service.SpotId);
         if (profile is null) return "simulation_industry_spot_unknown";
         // The request must copy the profile exactly; any change in span, operation, commodity or
         // cycle bounds is refused.
@@ -318,9 +324,9 @@ internal sealed partial class OrganizationSimulationTrainEngine
         var inventory = definition.Roster.Inventory.ToDictionary(car => car.Id);
         // A car passes when its type, its model designation, or "type/model" matches an accepted
         // entry, ignoring case. A car absent from the roster always fails.
-        if (!profile.AcceptedCarTypes.IsEmpty && selected.Any(id => !inventory.TryGetValue(id, out var car) || !(profile.AcceptedCarTypes.Any(type => type.Equals(car.EquipmentType, StringComparison.OrdinalIgnoreCase))
-            || ((car.ModelDesignation is not null && profile.AcceptedCarTypes.Any(type => type.Equals(car.ModelDesignation, StringComparison.OrdinalIgnoreCase)))
-                || profile.AcceptedCarTypes.Any(type => type.Equals(car.EquipmentType + "/" + car.ModelDesignation, StringComparison.OrdinalIgnoreCase))))))
+        if (!profile.AcceptedCarTypes.IsEmpty && selected.Any(id => !inventory.TryGetValue(id, out var car) || !(profile.AcceptedCarTypes.Any(type => type.Equals(car.RollingStockType, StringComparison.OrdinalIgnoreCase))
+            || ((car.ModelNumber is not null && profile.AcceptedCarTypes.Any(type => type.Equals(car.ModelNumber, StringComparison.OrdinalIgnoreCase)))
+                || profile.AcceptedCarTypes.Any(type => type.Equals(car.RollingStockType + "/" + car.ModelNumber, StringComparison.OrdinalIgnoreCase))))))
             return "simulation_industry_spot_car_type_refused";
         return selected.Length > profile.CapacityCars ? "simulation_industry_spot_capacity_exceeded" : null;
     }

@@ -457,7 +457,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 body,
                 trip.Anchor.BlockId,
                 out var occupancyReason,
-                jobId: jobId))
+                conductorJobId: jobId))
             {
                 return occupancyReason;
             }
@@ -520,7 +520,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 selected.Body,
                 train.CurrentBlockId,
                 out occupancyReason,
-                jobId: jobId))
+                conductorJobId: jobId))
             {
                 return occupancyReason;
             }

@@ -17,15 +17,17 @@ internal static partial class OrganizationOperatingSessionStateReader
         // conductor job, may share it, and no other conductor may hold any of these consignments.
         if (state.SchemaVersion < 14 || cargo.CargoJobId == Guid.Empty ||
             state.Jobs.Any(job => job.JobId == cargo.CargoJobId) ||
-            state.ConductorJobs.Any(job => job.CargoJobId == cargo.CargoJobId) ||
-            state.YardmasterJobs.Any(job => job.CargoJobId == cargo.CargoJobId) ||
-            state.HostlerJobs.Any(job => job.CargoJobId == cargo.CargoJobId) ||
-            state.ConductorJobs.Any(job => job.Id != conductor.Id && (job.CargoJobId == cargo.CargoJobId ||
+            state.ConductorJobs.Any(job => job.ConductorJobId == cargo.CargoJobId) ||
+            state.YardmasterJobs.Any(job => job.YardmasterJobId == cargo.CargoJobId) ||
+            state.HostlerJobs.Any(job => job.HostlerJobId == cargo.CargoJobId) ||
+            state.ConductorJobs.Any(job => job.ConductorJobId != conductor.ConductorJobId && (job.StationCargo?.CargoJobId == cargo.CargoJobId ||
                 (job.StationCargo?.Items.Select(item => item.Consignment.ConsignmentId)
                     .Intersect(cargo.Items.Select(item => item.Consignment.ConsignmentId)).Any() ?? false))) ||
             cargo.Items.IsDefaultOrEmpty || cargo.Items.Any(item => item is null || item.Consignment is null) ||
             !SimulationStationCargoProtocol.ValidPlan(new(cargo.Capacity, cargo.Items.Select(item => item.Consignment).ToImmutableArray())) ||
-            cargo.Capacity.Any(capacity => service.LogicalPort == capacity.LogicalPort) ||
+            cargo.Capacity.Any(capacity => !conductor.Equipment.Any(car => !car.IsLocomotive &&
+                car.RollingStockId == capacity.RollingStockId) &&
+                !service.ParkedCuts.Any(cut => cut.CarIds.Contains(capacity.RollingStockId))) ||
             cargo.AssignmentGeneration is < 0 or long.MaxValue ||
             cargo.Handling.IsDefault || cargo.Handling.Length > cargo.Capacity.Length ||
             cargo.Handling.Any(window => window is null) ||
@@ -33,13 +35,8 @@ internal static partial class OrganizationOperatingSessionStateReader
             !ServicePieceCommitmentsFit(conductor) || ServiceStops(conductor).Length > 16)
             throw Invalid();
 
-        // Single cannot throw here because the check above already rejected any job sharing this
-        // id.
-        var job = state.Jobs.Single(candidate => candidate.JobId == cargo.CargoJobId);
-        if (cargo.Items.Any(item => item.ReceivingYardmasterNonce <= 0))
-            throw Invalid();
         var progress = cargo.Items.Select(item => new SimulationStationCargoProgress(
-            item.Consignment, "planned")).ToList();
+            item.Consignment, "planned", null)).ToList();
         var lanes = new Dictionary<Guid, SimulationBaggageHandling>();
         Guid? owner = null, claimSession = null;
         long generation = 0;
@@ -89,7 +86,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                         entry.PresentedReference is not null || entry.Recipient is not null ||
                         !SimulationStationCargoProtocol.Text(entry.Evidence))
                         throw Invalid();
-                    AddEquipmentCommitment(conductor, unit, leg);
+                    RequireServiceStop(leg);
                     var open = entry.Kind == "begin-station-cargo-handling";
                     var lane = lanes.GetValueOrDefault(unit);
                     // Begin needs the unit to have no open window; secure needs an open window for
@@ -159,7 +156,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                     {
                         // Loading and unloading need an open handling window for that unit on the
                         // same leg as the item.
-                        AddEquipmentCommitment(conductor, entry.RollingStockId!.Value, leg);
+                        RequireServiceStop(leg);
                         if (!lanes.TryGetValue(entry.RollingStockId!.Value, out var lane) ||
                             !lane.Open || lane.LegIndex != leg) throw Invalid();
                     }
@@ -186,17 +183,22 @@ internal static partial class OrganizationOperatingSessionStateReader
         // The replayed result must match the stored summary exactly: last owner, generation, every
         // item's stage and unit, and the handling windows ordered by unit id.
         if (owner != cargo.LastAssignedOperatorId || generation != cargo.AssignmentGeneration ||
-            !progress.SequenceEqual(cargo.Items) || !lanes.Values.OrderBy(window => window.RollingStockId).SequenceEqual(cargo.Handling) ||
-            cargo.Items.Any(item =>
-                (item.Stage == "received" &&
-                    !ReceptionBasisValid(state, job.Manifest, item, cargo.Capacity, cargo.LastReceiverId)) ||
-                (item.Stage == "loaded" &&
-                    (!BaggageDestinationValid(state, item) ||
-                     (item.RollingStockId is Guid loaded && BaggagePlatformBasisInvalid(state, item, loaded))))) ||
-            (cargo.Handling.Any(window => window.RollingStockId is Guid loaded &&
-                cargo.Items.Any(item => item.Stage == "loaded" &&
-                    item.RollingStockId == loaded && !BaggageDestinationValid(state, item, window.LegIndex)))))
+            !progress.SequenceEqual(cargo.Items) || !lanes.Values.OrderBy(window => window.RollingStockId).SequenceEqual(cargo.Handling))
             throw Invalid();
+
+        // Cargo is handled only at a stop the service makes.
+        void RequireServiceStop(int leg)
+        {
+            if (!ServiceStops(conductor).Contains(leg)) throw Invalid();
+        }
+
+        // Owner-gated events must come from the current claim's operator, session and generation.
+        void RequireCurrent(SimulationStationCargoEvent entry)
+        {
+            if (!assigned || owner != entry.OperatorId || claimSession != entry.SessionId ||
+                generation != entry.AssignmentGeneration)
+                throw Invalid();
+        }
     }
 
     private static void StationShape(JsonElement passenger)

@@ -116,8 +116,8 @@ public sealed class LayoutLibrarySurface : IDesktopSurfaceLease
         model = new LayoutLibraryViewModel(
             catalog,
             new NativeLibraryLayoutContext(layout),
-            quiesceStatus: null,
-            committer: catalog,
+            quiesce: null,
+            scopeCommitter: catalog,
             refresher: catalog);
 
         // The library stops at instructing; it never reaches into the editor or starts it.

@@ -52,7 +52,7 @@ public sealed class NativeCtcDriveStarter :
                 CtcDriveNextStep.None)
             {
                 Session = new CtcDriveSession(CtcDriveKind.Simulation, running.SessionId, running.Profile,
-                    ownedByAnother: true)
+                    Found: true)
             };
         }
 
@@ -74,7 +74,8 @@ public sealed class NativeCtcDriveStarter :
             return CtcDriveStart.Refused(read.ErrorMessage ?? "organization_layout_selection_changed",
                 driveWording
                     ? "The open layout changed while starting. Choose Run to start it again."
-                    : "The open layout changed while starting. Open the CTC Dispatcher again from the menu.");
+                    : "The open layout changed while starting. Open the CTC Dispatcher again from the menu.",
+                CtcDriveNextStep.None);
         }
 
         // A simulation-only layout skips saved connections and the hardware runtime entirely.
@@ -163,7 +164,7 @@ public sealed class NativeCtcDriveStarter :
                 driveWording
                     ? "This computer cannot drive the real railroad. Open Hardware Setup to see what the layout needs."
                     : "This computer cannot run physical dispatch. Open the Run page to see what the layout needs.",
-                driveWording ? CtcDriveNextStep.OpenHardwareSetup : CtcDriveNextStep.OpenOperate);
+                driveWording ? CtcDriveNextStep.OpenHardwareSetup : CtcDriveNextStep.OpenRunPage);
         }
 
         string driver = CtcDriveCopy.DriverWord(station.DriverType);
@@ -303,7 +304,7 @@ public sealed class NativeCtcDriveStarter :
                     CtcDriveNextStep.None)
                 {
                     Session = new CtcDriveSession(
-                        CtcDriveKind.Physical, sessionId, PhysicalProfile(sessionId), ownedByAnother: false)
+                        CtcDriveKind.Physical, sessionId, PhysicalProfile(sessionId), Found: false)
                 };
             }
 
@@ -326,7 +327,7 @@ public sealed class NativeCtcDriveStarter :
                 CtcDriveNextStep.None)
         {
             Session = new CtcDriveSession(
-                CtcDriveKind.Physical, sessionId, PhysicalProfile(sessionId), ownedByAnother: true)
+                CtcDriveKind.Physical, sessionId, PhysicalProfile(sessionId), Found: true)
         };
     }
 
@@ -423,14 +424,14 @@ public sealed class NativeCtcDriveStarter :
         // paused simulation of this layout has a clock.
         if (running is { Status: "running" or "paused", Clock: { } clock } && running.LayoutId == layoutId)
         {
-            return new CtcModelClock(layoutId, running.SessionId, physical: false, clock);
+            return new CtcModelClock(layoutId, running.SessionId, Physical: false, clock);
         }
 
         if (account is IPhysicalDispatchClient { CurrentPhysicalDispatch.Control: { Active: true } active,
                 CurrentPhysicalDispatch.Clock: { } physicalClock }
             && active.LayoutId == layoutId)
         {
-            return new CtcModelClock(layoutId, active.SessionId, physical: true, physicalClock);
+            return new CtcModelClock(layoutId, active.SessionId, Physical: true, physicalClock);
         }
 
         return null;
@@ -520,7 +521,7 @@ public sealed class NativeCtcDriveStarter :
                || string.Equals(code, "hardware_connection_not_live", StringComparison.Ordinal)
                || string.Equals(code, "hardware_runtime_unavailable", StringComparison.Ordinal)
                 ? CtcDriveNextStep.OpenHardwareSetup
-                : CtcDriveNextStep.OpenOperate);
+                : CtcDriveNextStep.OpenRunPage);
         return CtcDriveStart.Refused(
             code,
             CtcDriveCopy.PhysicalRefused(code, driver), next);
@@ -551,7 +552,7 @@ public sealed class NativeCtcDriveStarter :
                 },
                 cancellationToken)
             .ConfigureAwait(true);
-        await simulation.DrainSimulationAsync(engineRunning: false).ConfigureAwait(true);
+        await simulation.DrainSimulationAsync(false).ConfigureAwait(true);
         // Success alone is not enough; the session must also be running or paused.
         bool running = started.Success && started.Session is { Status: "running" or "paused" };
         if (!running)
@@ -585,7 +586,7 @@ public sealed class NativeCtcDriveStarter :
         SimulationSessionResult placed = await simulation.SendSimulationCommandAsync(
                 new SimulationSessionCommand(started.Session.SessionId, "place-first-train"), cancellationToken)
             .ConfigureAwait(true);
-        await simulation.DrainSimulationAsync(engineRunning: false).ConfigureAwait(true);
+        await simulation.DrainSimulationAsync(false).ConfigureAwait(true);
         SimulationFirstTrainReport placement = placed.Session?.FirstTrain;
         // Excluded trains come from the placement result when it returned a session, otherwise
         // from the start result.
@@ -596,7 +597,7 @@ public sealed class NativeCtcDriveStarter :
         {
             Session = new CtcDriveSession(
                 CtcDriveKind.Simulation, started.Session.SessionId, started.Session.Profile,
-                ownedByAnother: false)
+                Found: false)
         };
     }
 }

@@ -189,7 +189,7 @@ public sealed class NativeCtcPanelCatalog : ICtcPanelCatalog, IBlockEndLockCatal
     }
 
     private static CtcRouteResult Requested(Guid routeId) =>
-        new(true, null, routeId);
+        new(true, null, routeId, Array.Empty<Guid>(), Array.Empty<Guid>());
 
     /// <summary>One route identity for both machines.</summary>
     private readonly record struct RouteRow(Guid RouteId, Guid? Entrance, Guid? Exit, Guid? TrainId);
@@ -854,7 +854,7 @@ public sealed class NativeCtcPanelCatalog : ICtcPanelCatalog, IBlockEndLockCatal
                     try
                     {
                         var observed = await physical.ObservePhysicalDispatchAsync(
-                            new PhysicalDispatchRequest(scope, Revision: 0), cancellationToken).ConfigureAwait(false);
+                            new PhysicalDispatchRequest(scope, ExpectedRevision: 0), cancellationToken).ConfigureAwait(false);
                         if (!observed.Success || observed.Dispatch is null)
                         {
                             // A failed observe returns a refusal straight away instead of falling
@@ -994,7 +994,7 @@ public sealed class NativeCtcPanelCatalog : ICtcPanelCatalog, IBlockEndLockCatal
                 train);
             // Unknown is flagged only when no train is reported either; a reported train outweighs
             // an unknown detector.
-            blocks[block.BlockId].OccupancyUnknown = !block.OccupancyKnown && block.TrainIds.IsEmpty;
+            blocks[block.BlockId] = blocks[block.BlockId] with { OccupancyUnknown = !block.OccupancyKnown && block.TrainIds.IsEmpty };
         }
         var switches = SwitchRequests(
             dispatch?.ManualSwitches?.Requests ?? ImmutableArray<SimulationManualSwitchRequest>.Empty,
@@ -1398,7 +1398,7 @@ public sealed class NativeCtcPanelCatalog : ICtcPanelCatalog, IBlockEndLockCatal
             .ReadInterlockingRouteDefinitionsAsync(request, cancellationToken)
             .ConfigureAwait(false);
         return result is { Success: true, Definitions: { } definitions }
-            ? new CtcMachineRoutes(definitions)
+            ? new CtcMachineRoutes(definitions, string.Empty)
             : CtcMachineRoutes.Unavailable(Reason(result.Reason) ?? "interlocking_route_definitions_unavailable");
     }
 

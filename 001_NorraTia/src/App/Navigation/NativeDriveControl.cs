@@ -363,7 +363,7 @@ public sealed class NativeDriveControl : IDriveControl
                 cancellationToken).ConfigureAwait(false);
             // The drain runs only after a reply has come back. If the send throws, nothing is
             // drained here, unlike the live path below.
-            await sessionClient.DrainSimulationAsync(drainPhysicalAfterCommit: false).ConfigureAwait(false);
+            await sessionClient.DrainSimulationAsync(false).ConfigureAwait(false);
             return result.Success
                 ? DriveCommandResult.Sent
                 : DriveCommandResult.Refused(result.ErrorMessage, SimulationSentence(result.ErrorMessage));
@@ -423,7 +423,7 @@ public sealed class NativeDriveControl : IDriveControl
                     SignalNodeId: signalNodeId.ToString("D"),
                     Aspect: aspect),
                 cancellationToken).ConfigureAwait(false);
-            await sessionClient.DrainSimulationAsync(drainPhysicalAfterCommit: false).ConfigureAwait(false);
+            await sessionClient.DrainSimulationAsync(false).ConfigureAwait(false);
             return result.Success
                 ? DriveCommandResult.Sent
                 : DriveCommandResult.Refused(
@@ -481,7 +481,7 @@ public sealed class NativeDriveControl : IDriveControl
                     DestinationBlockId = destinationBlockId
                 },
                 cancellationToken).ConfigureAwait(false);
-            await sessionClient.DrainSimulationAsync(drainPhysicalAfterCommit: false).ConfigureAwait(false);
+            await sessionClient.DrainSimulationAsync(false).ConfigureAwait(false);
 
             if (!result.Success)
             {
@@ -566,7 +566,7 @@ public sealed class NativeDriveControl : IDriveControl
             SimulationSessionResult result = await sessionClient!.SendSimulationCommandAsync(new SimulationSessionCommand(
                     simulation.SessionId, action, trainId),
                 cancellationToken).ConfigureAwait(false);
-            await sessionClient.DrainSimulationAsync(drainPhysicalAfterCommit: false).ConfigureAwait(false);
+            await sessionClient.DrainSimulationAsync(false).ConfigureAwait(false);
             return result.Success
                 ? DriveCommandResult.Sent
                 : DriveCommandResult.Refused(result.ErrorMessage, LapSentence(result.ErrorMessage));
@@ -654,7 +654,7 @@ public sealed class NativeDriveControl : IDriveControl
         SimulationSessionResult result = await sessionClient!.SendSimulationCommandAsync(command, cancellationToken).ConfigureAwait(false);
         // Every simulation command drains after its reply, whatever the result, before success is
         // judged.
-        await sessionClient.DrainSimulationAsync(drainPhysicalAfterCommit: false).ConfigureAwait(false);
+        await sessionClient.DrainSimulationAsync(false).ConfigureAwait(false);
         return result.Success
             ? DriveCommandResult.Sent
             : DriveCommandResult.Refused(result.ErrorMessage, SimulationSentence(result.ErrorMessage));

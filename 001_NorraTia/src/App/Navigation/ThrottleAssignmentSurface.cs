@@ -5,6 +5,7 @@ using NorraTia.App.Services;
 using NorraTia.App.Services.EngineState;
 using NorraTia.App.ViewModels;
 using NorraTia.App.Views;
+using ThrottleAssignmentView = NorraTia.App.Views.ThrottleAssignmentView;
 
 namespace NorraTia.App.Navigation;
 

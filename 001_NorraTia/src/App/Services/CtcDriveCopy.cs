@@ -3,9 +3,6 @@ using NorraTia.App.ViewModels;
 
 namespace NorraTia.App.Services;
 
-/// <summary>Whether this session is a simulation or will drive real trains.</summary>
-public sealed record CtcDriveSession(CtcDriveKind Kind, Guid SessionId, string Profile, bool Found);
-
 /// <summary>
 /// The prose a dispatcher reads when the button becomes Start driving, derived from the
 /// session decision and the status report alone. Pure data in, exact words out.

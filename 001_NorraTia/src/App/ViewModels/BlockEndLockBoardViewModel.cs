@@ -131,9 +131,9 @@ public sealed partial class BlockEndLockBoardViewModel : ObservableObject
             // Lock, never both at once.
             items.Add(standing is null
                 ? new BlockMenuItem(BlockAction.LockEnd, BoardBlockEndLocks.MenuHeader(slot, false),
-                       disabled is null ? (() => { OpenLock(slot); return Task.CompletedTask; }) : null, disabled, Position: slot.Position)
+                       disabled is null ? (() => { OpenLock(slot); return Task.CompletedTask; }) : null, disabled, slot: slot.Position)
                 : new BlockMenuItem(BlockAction.ReleaseEnd, BoardBlockEndLocks.MenuHeader(slot, true),
-                       disabled is null ? (() => { OpenRelease(slot, standing); return Task.CompletedTask; }) : null, disabled, Position: slot.Position));
+                       disabled is null ? (() => { OpenRelease(slot, standing); return Task.CompletedTask; }) : null, disabled, slot: slot.Position));
         }
         return items;
     }

@@ -228,7 +228,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
             : Array.Empty<YardRouteObservation>();
 
         var wanted = rows
-            .Select(row => (row.YardRouteId, row.Name, row.OriginId, row.DestinationId))
+            .Select(row => (row.Id, row.Name, row.OriginId, row.DestinationId))
             .ToList();
         var shown = YardRoutes
             .Select(row => (row.YardRouteId, row.Name, row.OriginId, row.DestinationId))
@@ -248,7 +248,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         {
             var label = ResolveNodeLabel(row.OriginId, "Block") + " to " + ResolveNodeLabel(row.DestinationId, "Block");
             YardRoutes.Add(new YardRouteRowViewModel(
-                row.YardRouteId, row.Name, row.OriginId, row.DestinationId, label, () => SetYardRouteAsync(row)));
+                row.Id, row.Name, row.OriginId, row.DestinationId, label, () => SetYardRouteAsync(row)));
         }
 
         HasYardRoutes = YardRoutes.Count > 0;

@@ -239,8 +239,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
             {
                 string hold = row.IsHeld ? " holding a route" : string.Empty;
                 AddLog(
-                    $"Switch request: {request.RequestedByRole} requests {row.TurnoutLabel} → {request.TargetPosition}{hold}.",
-                    operatorAttention: false);
+                    $"Switch request: {request.RequestedByRole} requests {row.TurnoutLabel} → {request.TargetPosition}{hold}.");
             }
         }
 
@@ -318,7 +317,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
                 "CtcPanelViewModel: the attestation for {Turnout} failed.",
                 row.TurnoutLabel);
             string refusal = CtcBoardRefusalText.AttestFailed(ex);
-            AddLog(refusal, operatorAttention: false);
+            AddLog(refusal);
             Status = refusal;
             return;
         }
@@ -326,7 +325,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         if (result.Accepted)
         {
             string accepted = $"Attest accepted: turnout {row.TurnoutLabel} → {position}.";
-            AddLog(accepted, operatorAttention: false);
+            AddLog(accepted);
             Status = accepted;
         }
         else
@@ -337,7 +336,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
                 "CtcPanelViewModel: the engine did not accept the attestation for {Turnout}: {EngineReason}.",
                 row.TurnoutLabel,
                 result.Reason);
-            AddLog(refusal, operatorAttention: false);
+            AddLog(refusal);
             Status = refusal;
         }
 
@@ -366,7 +365,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
 
         // A flagman click falls through to the block-clearance check when the flagman handler does
         // not take it.
-        if (band == SwitchboardBand.Flagman && HandleFlagmanInteraction(cellId))
+        if (HandleFlagmanInteraction(cellId))
         {
             return;
         }
@@ -436,7 +435,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
             Status = CanClear
                 ? "Entry signal armed. Click the exit signal, or a block, to clear the way (or click the same signal to cancel)."
                 : "Entry signal armed. Click an exit signal to set the route (or click the same signal to cancel).";
-            AddLog($"Route entry armed: signal {ResolveNodeLabel(signalId, "Signal")}.", operatorAttention: false);
+            AddLog($"Route entry armed: signal {ResolveNodeLabel(signalId, "Signal")}.");
             return;
         }
 
@@ -444,7 +443,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         {
             ClearPendingRoute();
             Status = "Route cancelled.";
-            AddLog("Route entry cleared.", operatorAttention: false);
+            AddLog("Route entry cleared.");
             return;
         }
 

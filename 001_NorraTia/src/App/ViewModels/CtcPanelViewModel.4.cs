@@ -515,7 +515,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
     {
         // The attestation name is split to get its turnout part. A part that does not parse as a
         // guid gives the generic "Turnout".
-        if (Guid.TryParse(SwitchAttestNode.Split(nodeGuid).TurnoutId, out var turnoutId))
+        if (Guid.TryParse(SwitchAttestNode.Split(nodeGuid).Guid, out var turnoutId))
         {
             return ResolveNodeLabel(turnoutId, "Turnout");
         }

@@ -28,7 +28,7 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         ICtcMachineCatalog machines, EditorPanelModel panel, InterlockingRouteDefinitions definitions)
     {
         // ToDictionary throws if two route definitions share an id.
-        var names = definitions.Routes.ToDictionary(route => route.Id, route => route.Name);
+        var names = definitions.Routes.ToDictionary(route => route.RouteId, route => route.Name);
 
         var boardSignals = panel.Cells
             .Where(cell => cell.EndpointRole == EndpointRole.Signal && cell.GraphNodeId is not null)

@@ -106,7 +106,7 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
     public bool RunRefused => runner.Refused;
 
     public bool CanConnect => runner.CanConnect && !IsBusy && !disposed;
-    public bool CanRun => runner.State == DriveRunState.Stopped && !disposed;
+    public bool CanRun => runner.State == DriveRunState.NotRunning && !disposed;
 
     // <summary>
     // Connect is worded for what it connects to.
@@ -1102,7 +1102,7 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
     {
         if (Board.SignalAt(cellId) is not { } signal) return;
         // A click on a cell with no signal does nothing.
-        LastSignalTask = ClickSignalAsync(signal.Node, signal.Name);
+        LastSignalTask = ClickSignalAsync(signal.NodeId, signal.Name);
     }
 
     private async Task ClickSignalAsync(Guid node, string drawnName)
@@ -1284,12 +1284,12 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
     /// <summary>The train menu's Run to entry; it asks the same way the button does.</summary>
     private BlockMenuItem RunToMenuEntry(TrainPlacementTrain train, string suffix)
     {
-        if (!IsRunning) return new BlockMenuItem(BlockAction.RunTo, "Run to..." + suffix, null, "Your layout is not running.", new(train.TrainId), null);
+        if (!IsRunning) return new BlockMenuItem(BlockAction.RunTo, "Run to..." + suffix, null, "Your layout is not running.", train.TrainId, null);
         return new BlockMenuItem(BlockAction.RunTo, "Run to..." + suffix, () =>
         {
             BeginRunTo(train.TrainId, train.Name);
             return Task.CompletedTask;
-        }, train.IsStopped ? null : train.Name + " is moving. Stop it first.", new(train.TrainId), null);
+        }, train.IsStopped ? null : train.Name + " is moving. Stop it first.", train.TrainId, null);
     }
 
     private void BeginRunTo(Guid trainId, string name)
@@ -1324,8 +1324,8 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
         runToTrain = null;
         RunToPrompt = "";
         // Drawn provisionally until the report says where it stops, which may be the block asked for or the last one before a dark one.
-        Board.MarkBlock(block.BlockId);
-        LastRunToTask = RunToCoreAsync(asked.Train, asked.Name, block.BlockId, block.Name);
+        Board.MarkBlock(block.NodeId);
+        LastRunToTask = RunToCoreAsync(asked.Train, asked.Name, block.NodeId, block.Name);
         return true;
     }
 

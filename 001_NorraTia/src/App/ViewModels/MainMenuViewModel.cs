@@ -46,6 +46,62 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IDisposable
 
     public MainMenuActionCatalog Actions => _actions;
 
+    /// <summary>Raised when the offered actions or their enabled state change; menus built from
+    /// <see cref="Destinations"/> are rebuilt then.</summary>
+    public event EventHandler? GatingChanged;
+
+    /// <summary>The offered actions as menu destinations, in action order.</summary>
+    public IReadOnlyList<MainMenuItem> Destinations
+    {
+        get
+        {
+            MainMenuActionCatalog actions;
+            bool restoring;
+            lock (_gate)
+            {
+                if (_disposed) return [];
+                actions = _actions;
+                restoring = IsRestoringAccountFiles;
+            }
+            return actions.Requests
+                .OrderBy(request => request.Action)
+                .ThenBy(request => request.RolePanelKey, StringComparer.Ordinal)
+                .Select(request => new MainMenuItem(
+                    request.Action,
+                    request.RolePanelKey ?? Label(request.Action),
+                    IsVisible: true,
+                    IsEnabled: !restoring,
+                    RolePanelKey: request.RolePanelKey))
+                .ToArray();
+        }
+    }
+
+    /// <summary>Asks for an offered action as the menu's command does; an action no longer offered is ignored.</summary>
+    public Task RequestActionAsync(MainMenuActionRequest request, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+        {
+            Request(request);
+            return Task.CompletedTask;
+        }
+        return Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => Request(request)).GetTask();
+    }
+
+    private static string Label(MainMenuAction action)
+    {
+        var name = action.ToString();
+        if (name.StartsWith("Open", StringComparison.Ordinal) && name.Length > 4) name = name[4..];
+        var label = new System.Text.StringBuilder(name.Length + 4);
+        foreach (var c in name)
+        {
+            if (char.IsUpper(c) && label.Length > 0) label.Append(' ');
+            label.Append(label.Length == 0 ? c : char.ToLowerInvariant(c));
+        }
+        return label.ToString();
+    }
+
     public WorkspaceObservation? WorkspaceObservation { get; private set; }
 
     public UserAccountObservation? AccountObservation { get; private set; }
@@ -68,6 +124,7 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IDisposable
         }
         OnPropertyChanged(nameof(Actions));
         RequestActionCommand.NotifyCanExecuteChanged();
+        GatingChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void SetWorkspaceObservation(WorkspaceObservation? observation)
@@ -88,6 +145,7 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IDisposable
         IsRestoringAccountFiles = restoring;
         OnPropertyChanged(nameof(IsRestoringAccountFiles));
         RequestActionCommand.NotifyCanExecuteChanged();
+        GatingChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Reads the current layout's operating readiness again, when a catalog was given.</summary>
@@ -151,6 +209,7 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IDisposable
     {
         lock (_gate) _disposed = true;
         ActionRequested = null;
+        GatingChanged = null;
     }
 
     /// <summary>Completes once a refresh that was running at disposal has finished.</summary>

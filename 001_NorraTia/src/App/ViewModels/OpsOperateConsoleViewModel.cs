@@ -153,35 +153,35 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
     public Task Ready { get; }
     public Task? LastRefreshTask { get; private set; }
 
-    private bool HasOperationalConnection => ConnectionState is OpsConnectionState.Connected or OpsConnectionState.MultiplayerConnected;
+    private bool HasOperationalConnection => ConnectionState is OpsConnectionState.LocalConnected or OpsConnectionState.Connected;
     /// <summary>
     /// In server-access mode, access is fresh only when all of these hold: the connection is
     /// multiplayer-connected, the operator is admitted, a session id is set, and the admission
     /// generation is positive. Local mode is always fresh. &amp;&amp; binds tighter than ||, so the
     /// whole conjunction belongs to the server branch.
     /// </summary>
-    private bool HasFreshServerAccess => !_requiresServerAccess || ConnectionState == OpsConnectionState.MultiplayerConnected
+    private bool HasFreshServerAccess => !_requiresServerAccess || ConnectionState == OpsConnectionState.Connected
         && _serverAccess.IsAdmitted && _serverAccess.SessionId != Guid.Empty && _serverAccess.AdmissionGeneration > 0;
     public bool CanOperate => CanSetThrottle || CanSetFunction || CanThrowTurnout || CanAlignTurntable;
     public bool CanSetThrottle => HasOperationalConnection && HasFreshServerAccess && (!_requiresServerAccess
-        ? Authority >= AuthorityLevel.Restricted : _serverAccess.CanSetThrottle);
+        ? Authority >= AuthorityLevel.Operator : _serverAccess.CanSetThrottle);
     public bool CanSetFunction => HasOperationalConnection && HasFreshServerAccess && (!_requiresServerAccess
-        ? Authority >= AuthorityLevel.Restricted : _serverAccess.CanSetFunction);
+        ? Authority >= AuthorityLevel.Operator : _serverAccess.CanSetFunction);
     /// <summary>
     /// Turnout and align controls also need a readable operating panel. Throttle and functions do
     /// not depend on the panel.
     /// </summary>
     public bool CanThrowTurnout => !_presentationUnavailable && HasOperationalConnection && HasFreshServerAccess
         && (!_requiresServerAccess
-        ? Authority >= AuthorityLevel.Restricted : _serverAccess.CanThrowTurnout);
+        ? Authority >= AuthorityLevel.Operator : _serverAccess.CanThrowTurnout);
     public bool CanAlignTurntable => !_presentationUnavailable && !_movableDevicesUnavailable && HasOperationalConnection && HasFreshServerAccess && (!_requiresServerAccess
-        ? Authority >= AuthorityLevel.Restricted : _serverAccess.CanAlignTurntable);
+        ? Authority >= AuthorityLevel.Operator : _serverAccess.CanAlignTurntable);
     /// <summary>
     /// Emergency stop deliberately skips the admission and generation checks. A waiting crew member
     /// still has it, as long as a session id is known and the projection allows it.
     /// </summary>
     public bool CanEmergencyStop => _requiresServerAccess
-        ? ConnectionState is OpsConnectionState.MultiplayerConnected or OpsConnectionState.MultiplayerWaiting
+        ? ConnectionState is OpsConnectionState.Connected or OpsConnectionState.WaitingForAdmission
           && _serverAccess.SessionId != Guid.Empty && _serverAccess.CanEmergencyStop
         : HasOperationalConnection;
 
@@ -202,15 +202,15 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
     public string ConnectionLabel => ConnectionState switch
     {
         OpsConnectionState.Connecting => "Connecting…",
-        OpsConnectionState.Connected => "Live · This computer",
-        OpsConnectionState.MultiplayerConnected => "Live · Multiplayer",
-        OpsConnectionState.MultiplayerWaiting => "Waiting · Crew Call",
+        OpsConnectionState.LocalConnected => "Live · This computer",
+        OpsConnectionState.Connected => "Live · Multiplayer",
+        OpsConnectionState.WaitingForAdmission => "Waiting · Crew Call",
         OpsConnectionState.Reconnecting => "Reconnecting…",
         OpsConnectionState.AuthorityLost => "HOST AUTHORITY LOST",
         _ => "Not connected",
     };
 
-    public OpsOperateConsoleViewModel() : this(new NullRealtime(), AuthorityLevel.NoControl, null, null)
+    public OpsOperateConsoleViewModel() : this(new NullRealtime(), AuthorityLevel.Observer, null, null)
     {
     }
 
@@ -332,10 +332,10 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         {
             Status = ConnectionState switch
             {
-                OpsConnectionState.MultiplayerConnected when CanOperate => "Live: controls reflect the current server access projection.",
-                OpsConnectionState.MultiplayerConnected when CanEmergencyStop => "Live: observing (emergency stop available).",
-                OpsConnectionState.MultiplayerWaiting when CanEmergencyStop => "Waiting for Crew Call admission: ordinary controls are disabled; emergency stop remains available.",
-                OpsConnectionState.MultiplayerWaiting => "Waiting for Crew Call admission: controls are disabled.",
+                OpsConnectionState.Connected when CanOperate => "Live: controls reflect the current server access projection.",
+                OpsConnectionState.Connected when CanEmergencyStop => "Live: observing (emergency stop available).",
+                OpsConnectionState.WaitingForAdmission when CanEmergencyStop => "Waiting for Crew Call admission: ordinary controls are disabled; emergency stop remains available.",
+                OpsConnectionState.WaitingForAdmission => "Waiting for Crew Call admission: controls are disabled.",
                 OpsConnectionState.Connecting => "Connecting to RenvaTor…",
                 OpsConnectionState.Reconnecting => "Reconnecting: controls are disabled.",
                 _ => "Not connected to an operating session: controls are disabled.",
@@ -734,7 +734,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
     // thrown through the session realtime.
     public void HandleCellInteraction(Guid cellId, SwitchboardBand band)
     {
-        if (!CanThrowTurnout || band != SwitchboardBand.Device)
+        if (!CanThrowTurnout || band != SwitchboardBand.Turnout)
             return;
         if (PhysicalUnavailable)
         {
@@ -899,7 +899,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
             if (!CanEmergencyStop)
                 return Task.CompletedTask;
             return GuardActuationAsync(
-                () => _realtime.EmergencyStopAsync(),
+                () => _realtime.EmergencyStopAsync(null),
                 reason => Status = $"{EstopNotConfirmedHeadline} (all-stop, reason: {reason})");
     }
 
@@ -1071,7 +1071,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
             return;
         _showingHostState = true;
         OnStateReceived(this, _realtime.LayoutState);
-        if (ConnectionState == OpsConnectionState.MultiplayerConnected && HasFreshServerAccess)
+        if (ConnectionState == OpsConnectionState.Connected && HasFreshServerAccess)
             Status = ShowingHostStateStatus;
     }
     /// <summary>Take host state wholesale.</summary>
@@ -1080,7 +1080,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         // Host pushes are ignored while the physical feed is down. In server-access mode they are
         // also ignored unless connected, so a waiting or dropped connection cannot paint the
         // board.
-        if (PhysicalUnavailable || _requiresServerAccess && ConnectionState != OpsConnectionState.MultiplayerConnected)
+        if (PhysicalUnavailable || _requiresServerAccess && ConnectionState != OpsConnectionState.Connected)
             return;
         ApplyState(state);
     }
@@ -1108,7 +1108,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         // OnConnectionChanged and the realtime client's AccessChanged event are two
         // independently invoked callbacks. Suppress a terminal disconnect's
         // cached-empty fallback access even if that connection event won the race.
-        if (ConnectionState is not OpsConnectionState.MultiplayerConnected and not OpsConnectionState.MultiplayerWaiting
+        if (ConnectionState is not OpsConnectionState.Connected and not OpsConnectionState.WaitingForAdmission
             || access.SessionId == Guid.Empty)
         {
             ClearServerOperationalState();
@@ -1170,7 +1170,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         ConnectionState = state;
         // A fresh multiplayer connection starts from a clean slate. Access and layout state from
         // any earlier connection must not carry over.
-        if (_requiresServerAccess && state is OpsConnectionState.MultiplayerConnected or OpsConnectionState.MultiplayerWaiting)
+        if (_requiresServerAccess && state is OpsConnectionState.Connected or OpsConnectionState.WaitingForAdmission)
         {
             // Capture the access that admitted this join before clearing the
             // operational state.
@@ -1178,7 +1178,7 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
             ClearServerOperationalState();
             // Only a connected state applies access here. A waiting state stays cleared until
             // AccessChanged delivers a projection.
-            if (state == OpsConnectionState.MultiplayerConnected)
+            if (state == OpsConnectionState.Connected)
                 TryApplyServerAccess(pendingAccess);
             // The request result is not awaited. The reply comes back through OnAccessChanged.
             _ = _realtime.RequestAccessAsync();
@@ -1194,9 +1194,9 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         // Status is set last, so it overrides whatever status TryApplyServerAccess wrote above.
         Status = state switch
         {
-            OpsConnectionState.Connected => "Connected to RenvaTor on this computer.",
-            OpsConnectionState.MultiplayerConnected => "Connected to the multiplayer operating session.",
-            OpsConnectionState.MultiplayerWaiting => "Waiting for Crew Call admission: ordinary controls are disabled.",
+            OpsConnectionState.LocalConnected => "Connected to RenvaTor on this computer.",
+            OpsConnectionState.Connected => "Connected to the multiplayer operating session.",
+            OpsConnectionState.WaitingForAdmission => "Waiting for Crew Call admission: ordinary controls are disabled.",
             OpsConnectionState.Connecting => "Connecting to RenvaTor…",
             OpsConnectionState.Reconnecting => "Cloud connection lost: restoring required host authority…",
             OpsConnectionState.AuthorityLost => "Host authority lost: controls are disabled. Reconnect and reacquire the layout-host lease.",

@@ -236,7 +236,7 @@ public sealed class OwnedRootViewModel : IAsyncDisposable, INotifyPropertyChange
     /// asked first, and the route continues only where it did too; the operator
     /// who declines is left exactly where the run stopped.</summary>
     private bool DriveRunning
-        => _driveRunner?.State is DriveRunState.Running or DriveRunState.Idle;
+        => _driveRunner?.State is DriveRunState.Running or DriveRunState.Starting;
     public MainMenuViewModel Menu { get; }
     public DesktopNavigationOwner Navigation { get; }
     public event PropertyChangedEventHandler? PropertyChanged;

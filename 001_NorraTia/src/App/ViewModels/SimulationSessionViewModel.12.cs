@@ -75,22 +75,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         // so it is refreshed whenever station state is.
         NotifyPassengerTickets();
     }
-    /// <summary>
-    /// The order of the checks matters because a reason can contain several keywords. "capacity"
-    /// wins over "assignment", which wins over "stop" or "arrival", then "report", then the generic
-    /// station prefix. Anything else falls through to the general passenger explanations.
-    /// </summary>
-    private static string ExplainStationPassenger(string reason) => reason switch
-    {
-        null => "",
-        "simulation_payload_invalid" => "The saved station passenger receipt could not be verified. Refresh trip work before choosing again.",
-        _ => reason.Contains("capacity", StringComparison.Ordinal) ? "The reported attendance does not fit the declared seating. Review the saved report and actual capacity before acceptance."
-            : reason.Contains("assignment", StringComparison.Ordinal) ? "Take the current station assignment to report attendance. Only the assigned Conductor can accept the saved report."
-            : reason is var observed && (observed.Contains("stop", StringComparison.Ordinal) || observed.Contains("arrival", StringComparison.Ordinal)) ? "The Conductor must accept at this actual stopped boarding stop with the Engineer assignment and arrival acknowledged."
-            : reason.Contains("report", StringComparison.Ordinal) ? "Enter attendance and accommodation notes for every boarding group, send the report, then let the Conductor accept the latest saved report."
-            : reason.StartsWith("simulation_station_", StringComparison.Ordinal) ? "Refresh station passenger work and review its current assignment, boarding groups and saved report."
-            : ExplainPassenger(reason)
-    };
 
     public ObservableCollection<SimulationInspectionChoice> PassengerTicketGroups { get; } = [];
 

@@ -152,21 +152,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             _ => "Ticket book action saved",
         };
 
-        /// <summary>
-        /// Arms are tried in order and match on substrings, so a reason containing both "onboard"
-        /// and "collection" gets the onboard advice; reordering the arms changes the text shown.
-        /// </summary>
-        private static string ExplainPassengerTickets(string? reason) => reason switch
-        {
-            null => "",
-            "simulation_payload_invalid" => "The saved ticket response could not be verified. Refresh trip work before choosing again.",
-            _ when reason is { } value && value.Contains("onboard", StringComparison.Ordinal) => "The assigned Conductor can validate only a collected ticket for its actual onboard group.",
-            _ when reason is { } value && value.Contains("collection", StringComparison.Ordinal) => "Enter your explicit scenario collection report for the ticket's full stated amount.",
-            _ when reason is { } value && (value.Contains("reconcil", StringComparison.Ordinal) || value.Contains("difference", StringComparison.Ordinal)) => "Issue and report collection for every eligible group, then enter the independent collection total and explain any difference from sales.",
-            _ when reason is { } value && value.Contains("assignment", StringComparison.Ordinal) => "Take the current Ticket Agent book assignment. Onboard validation belongs to the assigned Conductor.",
-            _ when reason is { } value && value.StartsWith("simulation_ticket_", StringComparison.Ordinal) => "Review the accepted station report, saved tariff, passenger journey and current ticket actions before choosing again.",
-            _ => ExplainPassenger(reason),
-        };
 
         public ObservableCollection<SimulationInspectionChoice> PassengerUnits { get; } = [];
         public ObservableCollection<SimulationInspectionChoice> PassengerCapacityRows { get; } = [];

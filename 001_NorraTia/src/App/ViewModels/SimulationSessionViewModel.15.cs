@@ -112,56 +112,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyBaggage();
     }
 
-    /// <summary>
-    /// Order matters: exact reason codes are matched first, then substring rules ("capacity",
-    /// "dwell", "freight") in listed order, so a code containing both "capacity" and "dwell" gets
-    /// the capacity text. Exact cases listed after a substring rule are only reached when that
-    /// substring is absent. Any other "simulation_passenger_" code gets the generic refresh text;
-    /// everything else falls through to ExplainConductor.
-    /// </summary>
-    private static string ExplainPassenger(string reason) => reason switch
-    {
-        "simulation_payload_invalid" =>
-            "The saved passenger service receipt could not be verified. Refresh trip work before choosing again.",
-        "simulation_passenger_platform_clear_required" =>
-            "Complete passenger work and the authored dwell, then confirm doors closed and platform clear before departure.",
-        "simulation_passenger_alight_first_required" =>
-            "Alight the required groups first and check declared seating before boarding another group.",
-        "simulation_passenger_group_stop_required" =>
-            "Choose a group boarding or alighting at the current acknowledged stop.",
-        "simulation_passenger_plan_invalid" =>
-            "Check declared seats, group counts and stop order. Every group must have enough seating throughout its trip.",
-        "simulation_passenger_capacity_equipment_required" =>
-            "Keep every declared passenger coach accounted for. Assign parties to actual coaches before parking, and plan the actual pickup and full rejoin before finishing.",
-        "simulation_passenger_allocation_unavailable" =>
-            "Allocate a waiting party at an eligible coach service location, or locate an unallocated onboard party once while all coaches are attached and stopped.",
-        "simulation_passenger_allocation_count_required" =>
-            "Allocate the party's full current passenger count to actual declared coaches.",
-        "simulation_passenger_allocation_capacity_exceeded" =>
-            "These coach allocations exceed declared seating on part of the journey. Review the parties sharing each coach.",
-        "simulation_passenger_service_location_required" =>
-            "Every coach allocated to this party must be at its actual passenger service stop.",
-        "simulation_passenger_parked_location_required" =>
-            "Select the actual reserved parked cut at its recorded service stop before confirming it secure for coupling.",
-        { } value when value.Contains(
-                "capacity", StringComparison.Ordinal) =>
-            "Check actual declared seats and alight the required groups before boarding more passengers.",
-        { } value when value.Contains(
-                "dwell", StringComparison.Ordinal) =>
-            "Wait for the authored stop dwell before confirming the platform clear.",
-        "simulation_passenger_switching_clearance_required" =>
-            "At the actual stopped service location, secure passengers and the platform before beginning freight switching.",
-        "simulation_passenger_stop_history_locked" =>
-            "Keep established service stops in the plan. Already-cleared stop work cannot be rewritten.",
-        { } value when value.Contains(
-                "freight", StringComparison.Ordinal) =>
-            "Finish local freight work and return to the actual stop before final passenger platform clearance.",
-        { } value when value.StartsWith(
-                "simulation_passenger_", StringComparison.Ordinal) =>
-            "Refresh this passenger trip and check both crew assignments, current stop and saved manifest before choosing again.",
-
-        _ => ExplainConductor(reason)
-    };
     public ObservableCollection<SimulationInspectionChoice> BaggageCapacityUnits { get; } = new();
     public ObservableCollection<SimulationInspectionChoice> BaggageCapacityRows { get; } = new();
     public ObservableCollection<SimulationInspectionChoice> BaggageTickets { get; } = new();

@@ -131,26 +131,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         _ => "Service equipment action recorded"
     };
 
-    /// <summary>
-    /// Keys are tested in order with ordinal substring checks, so a reason containing both
-    /// "capacity" and "reference" gets the capacity text. A null reason gives an empty string.
-    /// </summary>
-    private static string ExplainStationCargo(string reason) => reason switch
-    {
-        null => "",
-        "simulation_payload_invalid" => "The saved mail and express receipt could not be verified. Refresh trip work before choosing again.",
-        _ when reason.Contains("capacity", StringComparison.Ordinal) || reason.Contains("allowance", StringComparison.Ordinal) =>
-            "Check the actual car's shared handling-unit allowance. Baggage and cargo declarations for this car must match; all loaded baggage, mail and express use that same count allowance.",
-        _ when reason.Contains("reference", StringComparison.Ordinal) || reason.Contains("recipient", StringComparison.Ordinal) =>
-            "Enter the presented reference and destination recipient exactly as supplied in the saved carrying instructions.",
-        _ when reason.Contains("pieces", StringComparison.Ordinal) || reason.Contains("evidence", StringComparison.Ordinal) =>
-            "Confirm the complete consignment's actual handled-unit count and record what you observed.",
-        _ when reason.Contains("assignment", StringComparison.Ordinal) => "Take the current mail and express Handler assignment for custody work. Conductor pickup clearance uses the trip's Conductor assignment.",
-        _ when reason.Contains("handling", StringComparison.Ordinal) => "Open handling at the actual car's service location before loading or unloading. Close all baggage and cargo handling before Conductor pickup clearance.",
-        _ when reason.Contains("location", StringComparison.Ordinal) || reason.Contains("stop", StringComparison.Ordinal) =>
-            "Review the actual carrying car's attached or parked service location and the consignment's origin or destination.",
-        _ => "Review the saved carrying instructions, current custody, actual service-car location and available actions, then refresh before choosing again."
-    };
 
     /// <summary>
     /// Only these role values can enable ground work; CanEnableGroundWork checks membership.

@@ -20,49 +20,6 @@ namespace NorraTia.App.ViewModels;
 
 public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
 {
-    /// <summary>
-    /// Specific conductor codes are matched first. Prefix arms then route ground, cargo or service,
-    /// station, and passenger codes to their own explainers. "simulation_station_cargo_" must stay
-    /// above the broader "simulation_station_" arm, or cargo codes would get passenger text.
-    /// Unknown conductor codes get generic text; everything else falls through to the operations
-    /// explainer.
-    /// </summary>
-    private static string ExplainConductor(string reason) => reason switch
-    {
-        "simulation_conductor_review_required" => "Acknowledge the briefing and declared consist for your current assignment before declaring ready.",
-        "simulation_conductor_readiness_required" or "simulation_conductor_assignment_required" =>
-            "Take Conductor work and declare ready before the Engineer departs.",
-        "simulation_conductor_resolution_required" or "simulation_conductor_hold_active" =>
-            "Resolve the crew hold and record what changed before declaring ready.",
-        "simulation_conductor_origin_work_required" =>
-            "Begin and finish the saved origin freight work before departing on the first itinerary leg.",
-        "simulation_conductor_origin_required" => "Origin work must begin at the original placement before the trip has departed. Refresh the train and its work.",
-        "simulation_conductor_arrival_required" =>
-            "The Engineer must acknowledge the actual itinerary stop before beginning or finishing its work. Trip tie-up also requires the final arrival.",
-        "simulation_conductor_closeout_required" =>
-            "Close Conductor work with its trip or cancellation report before closing the Engineer job.",
-        "simulation_conductor_source_changed" =>
-            "The declared train equipment changed. Refresh and review the current source before continuing.",
-        "simulation_conductor_stopped_job_required" => "Stop the assigned trip train before changing its freight work.",
-        "simulation_conductor_order_cars_changed" or "simulation_conductor_orders_invalid" =>
-            "Refresh the actual cars and cuts, then check instruction order, eligible stops and tail-car identities before saving.",
-        "simulation_conductor_switching_required" or "simulation_conductor_order_required" => "Refresh this stop's work and execute its next pending instruction.",
-        "simulation_conductor_order_receipt_changed" or "simulation_conductor_freight_receipt_changed" =>
-            "The move did not match the saved instruction. Check its car order and exact coupler-face track location before confirming again.",
-        "simulation_conductor_return_required" or "simulation_conductor_return_path_required" => "Choose the Return action, then drive the trip train back to its work starting position before finishing.",
-        "simulation_conductor_return_body_does_not_fit" => "The changed train no longer fits the return path. Review its measured length and work with Dispatch before continuing.",
-        "simulation_conductor_stop_changed" => "The stop-work position changed. Refresh the train and its stop work before continuing.",
-        "simulation_conductor_job_unknown" or "simulation_conductor_job_exists" => "Refresh this Engineer job's Conductor work before choosing again.",
-        "simulation_payload_invalid" => "The saved Conductor acknowledgement could not be verified. Refresh trip work before choosing again.",
-        var other when other.StartsWith("simulation_ground_", StringComparison.Ordinal) => ExplainGround(other),
-        var other when other.StartsWith("simulation_station_cargo_", StringComparison.Ordinal)
-            || other.StartsWith("simulation_service_", StringComparison.Ordinal) => ExplainStationCargo(other),
-        var other when other.StartsWith("simulation_station_", StringComparison.Ordinal) => ExplainStationPassenger(other),
-        var other when other.StartsWith("simulation_passenger_", StringComparison.Ordinal) => ExplainPassenger(other),
-        var other when other.StartsWith("simulation_conductor_", StringComparison.Ordinal) =>
-            "Review the current Conductor assignment, train and trip work before choosing again.",
-        _ => ExplainOperations(reason)
-    };
     public ObservableCollection<SimulationFormationChoice> FormationCars { get; } = [];
     public ObservableCollection<SimulationFormationChoice> FormationStock { get; } = [];
     public SimulationFormationChoice? SelectedFormationStock { get => selectedFormationStock; set { if (SetProperty(ref selectedFormationStock, value)) NotifyFormation(); } }

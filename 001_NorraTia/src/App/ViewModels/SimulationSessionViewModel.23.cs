@@ -84,29 +84,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// </summary>
     private (string Name, object? Value)[] InspectionInputs() => [(nameof(InspectionWork), InspectionWork), (nameof(InspectionCar), InspectionCar), (nameof(InspectionFinding), InspectionFinding), (nameof(InspectionFocus), InspectionFocus), (nameof(InspectionOutcome), InspectionOutcome), (nameof(InspectionSeverity), InspectionSeverity), (nameof(InspectionReport), InspectionReport), (nameof(InspectionConfirmed), InspectionConfirmed)];
 
-    /// <summary>
-    /// Arm order decides the result. Broad substring arms run before exact codes, so a code
-    /// containing "assignment" or "source" reaches those arms and never its own exact text.
-    /// </summary>
-    private static string ExplainInspection(string reason) => reason switch
-    {
-        null => "",
-        "simulation_payload_invalid" => "The saved inspection response could not be verified. Refresh inspection work before choosing again.",
-        _ when reason.Contains("blue_flag", StringComparison.Ordinal) || reason.Contains("protection", StringComparison.Ordinal) => "Blue-flag protection prevents movement. Only its owner can remove that protection explicitly.",
-        _ when reason.Contains("defect", StringComparison.Ordinal) || reason.Contains("bad_order", StringComparison.Ordinal) => "An unresolved mechanical finding prevents departure. Record observed correction and a separate clear reinspection.",
-        _ when reason.Contains("assignment", StringComparison.Ordinal) => "Take the inspection assignment with its current generation before recording work.",
-        _ when reason.Contains("source", StringComparison.Ordinal) || reason.Contains("equipment_changed", StringComparison.Ordinal) => "The actual train makeup changed. Refresh its inspection and review the captured equipment.",
-        _ when reason.Contains("stopped", StringComparison.Ordinal) => "Stop the actual train before starting or changing inspection work.",
-        "simulation_inspection_report_required" => "Record each captured car observation and submit the inspection report before departure.",
-        "simulation_inspection_work_active" => "This train already has inspection work. Select its saved inspection to continue.",
-        "simulation_inspection_resolution_required" => "Record the correction or return-to-service observation before a separate reinspection.",
-        "simulation_inspection_focus_required" => "Begin the selected car and focus check before submitting its observation.",
-        "simulation_inspection_observations_required" => "Record an explicit observation for each captured car before completing this report.",
-        "simulation_inspection_cars_required" => "This train needs actual cars for a Car Inspector report. Locomotive service is separate work.",
-        "simulation_inspection_assignment_changed" or "simulation_inspection_revision_changed" => "Inspection work or assignment changed. Refresh before choosing the next action.",
-        _ when reason.Contains("capacity", StringComparison.Ordinal) => "The saved inspection ledger cannot accept more work. Existing reports and restrictions remain retained.",
-        _ => "The inspection action is unavailable. Refresh its assignment, protection and recorded findings, then review the required next step."
-    };
 
     public ObservableCollection<SimulationIndustrySite> IndustrySites { get; } = [];
     public ObservableCollection<IndustrySpotDefinition> IndustrySpots { get; } = [];

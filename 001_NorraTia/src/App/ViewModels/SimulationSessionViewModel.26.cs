@@ -99,54 +99,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             _ => "Operator"
         };
 
-    private static string ExplainTrackWork(string reason, string? status = null)
-    {
-        // Arm order matters: the first matching pattern wins. "revision" is tested before
-        // "assignment"/"generation", and "protect" excludes "unprotected" so an
-        // unprotected-request reason falls through to later arms instead of being reported as a
-        // protection refusal.
-        var message = reason switch
-        {
-            null => "",
-            "simulation_payload_invalid" =>
-                "The saved Maintenance-of-way acknowledgement could not be verified. Refresh before choosing again.",
-            "auth_account_changed" or "simulation_layout_selection_required" =>
-                "The account or selected layout changed. Reopen the layout to continue.",
-            "simulation_session_changed" =>
-                "The session changed. Refresh Maintenance-of-way before choosing again.",
-            "organization_upload_pending" or "simulation_cloud_save_pending" or "simulation_cloud_upload_pending" =>
-                "Saved locally. Cloud upload is pending.",
-            "account_disconnected" or "simulation_outcome_uncertain" =>
-                "The Maintenance-of-way outcome is unknown. Refresh before choosing again.",
-            _ when reason.Contains("revision", StringComparison.Ordinal) =>
-                "Track work changed. Refresh its current limits and generation before continuing.",
-            _ when reason.Contains("assignment", StringComparison.Ordinal)
-                || reason.Contains("generation", StringComparison.Ordinal) =>
-                "Claim the current foreman assignment before further work. Saved actors do not restore an assignment.",
-            _ when reason.Contains("protect", StringComparison.Ordinal)
-                && !reason.Contains("unprotected", StringComparison.Ordinal) =>
-                "The action was refused. " + TrackWorkRefusalStatus(status),
-            _ when reason.Contains("capacity", StringComparison.Ordinal) =>
-                "The track-work ledger cannot accept a new request. Existing work and protection remain.",
-            _ when reason.Contains("cancel", StringComparison.Ordinal) =>
-                "Cancellation is allowed only while the request is unprotected.",
-            _ when reason.StartsWith("simulation_track_work_", StringComparison.Ordinal) =>
-                "Review the selected limits, assignment, protection and backend-allowed action, then refresh.",
-            _ => Explain(reason)
-        };
 
-        return message;
-    }
-
-    private static string TrackWorkRefusalStatus(string? status)
-        => status switch
-        {
-            "protected" => "These limits remain protected.",
-            "working" => "Work is in progress and protection remains in force.",
-            "clear-reported" => "Protection is retained awaiting dispatcher release.",
-            "requested" => "The unprotected request is unchanged.",
-            _ => "Review the current protected status."
-        };
 
     public ObservableCollection<SimulationFreightCutChoice> FreightCuts { get; } = [];
     public SimulationFreightCutChoice? SelectedFreightCut

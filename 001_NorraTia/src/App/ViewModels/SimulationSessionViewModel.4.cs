@@ -222,18 +222,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         InspectRecoveryCommand.NotifyCanExecuteChanged();
         StartFreshCommand.NotifyCanExecuteChanged();
     }
-    private static string ExplainRecovery(string? reason) => reason switch
-    {
-        "simulation_state_definition_changed" => "The saved simulation belongs to an earlier version of this layout. Review it before starting fresh.",
-        "simulation_recovery_predecessor_changed" => "The previous saved state changed. Review the current state before choosing again.",
-        "simulation_recovery_not_required" => "An older saved state no longer needs this choice. Refresh the session, then use the normal Start action.",
-        "simulation_recovery_predecessor_invalid" => "The previous saved state could not be verified. Starting fresh is unavailable until the file is repaired or replaced.",
-        "organization_session_active" => "A session is already active. Refresh to review it before continuing.",
-        "simulation_definition_changed" or "organization_mount_changed" or "auth_account_changed" =>
-            "The selected layout or account changed. Reopen the current layout.",
-        "simulation_request_invalid" or "simulation_recovery_choice_invalid" => "That saved-state choice is no longer valid. Review the current state again.",
-        _ => "The previous saved state could not be confirmed. Check the connection and review it again."
-    };
     public ObservableCollection<SimulationRouteObservation> Routes { get; } = [];
     public ObservableCollection<SimulationTurnoutObservation> Turnouts { get; } = [];
     public ObservableCollection<SimulationSignalObservation> Signals { get; } = [];

@@ -9,7 +9,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>Disposal and UI-thread command admission for a cancellable simulation session.</summary>
 public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
 {
-    private async Task BeginBaggageActionAsync(string action)
+    private async Task BaggageAsync(string action)
     {
         // Reads and writes view-model fields before and after the await, so it must start on the
         // UI thread to resume there.
@@ -56,7 +56,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         baggageMessage = "Waiting for the baggage action to be acknowledged and saved.";
         // The response is captured through the closure because BeginCommand swallows exceptions;
         // null afterwards means the send failed or threw, not that the server rejected the action.
-        await BeginCommand(async () => response = await client.SendSimulationAsync(intent), intent.SessionId);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(intent), intent.SessionId);
         // The await can span a session switch, scope change, disposal or a different conductor job
         // selection; any of these means the reply belongs to context the user has left, so nothing
         // is applied or reported.
@@ -152,7 +152,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         };
         var response = (SimulationSessionResult?)null;
         conductorFreightMessage = "Waiting for the freight action to be acknowledged and saved.";
-        await BeginCommand(async () => response = await client.SendSimulationAsync(intent), intent.SessionId);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(intent), intent.SessionId);
         if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId || SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         if (response?.Success == true && response.Session == session && observed)
         {

@@ -15,7 +15,7 @@ namespace NorraTia.App.ViewModels;
 /// </summary>
 public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
 {
-    private async Task ExecuteFormationAsync(string action)
+    private async Task FormationAsync(string action)
     {
         Dispatcher.UIThread.VerifyAccess();
         bool valid = action switch
@@ -53,7 +53,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         formationMessage = save
             ? "Waiting for the car order and measured length to be saved."
             : "Loading the requested car stock page.";
-        await BeginCommand(async () => response = await session.ExecuteAsync(intent, CancellationToken.None),
+        await BeginCommand(async () => response = await client.SendSimulationCommandAsync(intent, CancellationToken.None),
             intent.SessionId).ConfigureAwait(true);
         // The await may finish after the trainee switched train, reloaded formation, or replaced
         // the session; any of those makes this response stale, so it is dropped without touching
@@ -146,7 +146,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         freightMessage = read
             ? "Loading the train's current switching work."
             : "Waiting for the switching move to be acknowledged and saved.";
-        await BeginCommand(async () => response = await session.ExecuteAsync(intent, CancellationToken.None),
+        await BeginCommand(async () => response = await client.SendSimulationCommandAsync(intent, CancellationToken.None),
             intent.SessionId).ConfigureAwait(true);
         if (disposed || !ScopeCurrent || epoch != freightEpoch
             || SelectedTrain?.TrainId != trainId

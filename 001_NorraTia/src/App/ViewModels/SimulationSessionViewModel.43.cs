@@ -41,7 +41,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         // Shown while awaiting; it is only replaced after the reply arrives and the checks below
         // pass.
         passengerMessage = "Waiting for the passenger service action to be acknowledged and saved.";
-        await BeginCommand(async () => response = await client.PerformOperationAsync(intent), intent.SessionId);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(intent), intent.SessionId);
         if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId ||
             SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         // Success alone is not enough: the reply must carry the same session instance now held and
@@ -74,7 +74,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyPassenger();
     }
 
-    private async Task PassengerCoachesActionAsync(string action)
+    private async Task PassengerCoachesAsync(string action)
     {
         Dispatcher.UIThread.VerifyAccess();
         // Allocation is gated by its own check; any other action except securing parked coaches
@@ -91,7 +91,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         };
         SimulationSessionResult? response = null;
         passengerCoachesMessage = "Waiting for the coach action to be acknowledged and saved.";
-        await BeginCommand(async () => response = await client.PerformOperationAsync(command), command.SessionId);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(command), command.SessionId);
         if (disposed || !ScopeCurrent || session?.SessionId != command.SessionId ||
             SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         if (response is null || !response.Success || response.Session != session || !observed)
@@ -113,7 +113,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyPassengerCoaches();
     }
 
-    private async Task PassengerTicketActionAsync(string action)
+    private async Task PassengerTicketsAsync(string action)
     {
         Dispatcher.UIThread.VerifyAccess();
         var current = action switch
@@ -146,7 +146,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         };
         SimulationSessionResult? response = null;
         passengerTicketMessage = "Waiting for the ticket action to be acknowledged and saved.";
-        await BeginCommand(async () => response = await client.PerformOperationAsync(intent), intent.SessionId);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(intent), intent.SessionId);
         if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId ||
             SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         if (response is null || !response.Success || response.Session != session || !observed)

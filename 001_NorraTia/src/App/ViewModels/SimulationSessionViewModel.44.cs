@@ -111,7 +111,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyPaperwork();
     }
 
-    private async Task SaveStationPassengerWorkAsync(string action)
+    private async Task StationPassengerAsync(string action)
     {
         Dispatcher.UIThread.VerifyAccess();
         // Unknown actions and actions whose guard is currently false return without sending
@@ -168,7 +168,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyStationPassenger();
     }
 
-    private async Task SaveConductorCargoAsync(string action)
+    private async Task StationCargoAsync(string action)
     {
         Dispatcher.UIThread.VerifyAccess();
         // Same guard pattern as station passenger work: one capability flag per action, and

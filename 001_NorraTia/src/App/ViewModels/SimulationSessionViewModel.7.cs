@@ -318,27 +318,4 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             } + queued;
         }
 
-        /// <summary>
-        /// Returns null for a null or unrecognised reason, so callers can fall back to other
-        /// wording. Reasons the shared block-length text knows take precedence over the local
-        /// turnout and found-leg sentences.
-        /// </summary>
-        public static string? FoundLegSentence(string reason)
-        {
-            return reason switch
-            {
-                "schedule_leg_path_through_block" => "One leg of this schedule reaches its next block only through another block. RenvaTor finds the way between two schedule blocks over track and turnouts, never through a third block, so add the block in between to the schedule as a stop.",
-                "schedule_leg_no_path" => "RenvaTor found no track joining two blocks that follow each other in this schedule, in the direction it runs. Check the schedule's blocks and the track between them.",
-                "schedule_leg_reverse_required" => "One leg of this schedule reaches its next block only by reversing, which a schedule never does. Change the schedule so each block lies ahead of the one before.",
-                null => null,
-                _ => RunToRefusalText.BlockLengthRefusal(reason, null, _ => null) switch
-                {
-                    { } shared => shared,
-                    null when reason == "turnout_trailing_point_only" => "The only way between two blocks of this schedule runs through a switch from its points' side, and that switch allows trailing-point moves only. Change the schedule, or the switch's restrictions in the Layout Editor.",
-                    null when reason == "schedule_found_leg_points_behind_train" => "The train waits to clear a turnout it has just run over, because its next leg needs that turnout set the other way. It goes on by itself once it is clear.",
-                    null when reason == "schedule_found_leg_repeat_unsupported" => "This shuttle or cycle has legs RenvaTor finds the way for, which the simulation does not repeat yet. Run it as a one-way schedule, or give its legs interlocking routes on the website.",
-                    _ => null
-                }
-            };
-        }
     }

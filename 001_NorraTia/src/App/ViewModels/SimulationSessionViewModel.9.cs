@@ -258,52 +258,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyPaperwork();
     }
 
-    /// <summary>
-    /// The exact reason codes are matched first. Prefix fallbacks catch any other operations,
-    /// schedule and duty-rule codes, so each new exact case must go above its prefix arm or it will
-    /// never be reached.
-    /// </summary>
-    private static string ExplainOperations(string reason) => reason switch
-    {
-        "account_disconnected" or "simulation_outcome_uncertain" or "simulation_unavailable"
-            => "The job action's outcome is unknown. Refresh the train sheet before choosing again.",
-        "simulation_payload_invalid" => "The job response could not be verified. Refresh before choosing another action.",
-        "simulation_operations_changed" => "Work changed before this action arrived. Review the current train sheet, then choose again.",
-        "simulation_operations_profile_required" => "Start an operating session to use Engineer jobs.",
-        "simulation_operations_profile_changed" or "simulation_operations_profile_invalid"
-            => "The session type changed or could not be verified. Refresh and choose the intended session type.",
-        "simulation_operations_assignment_required" => "Take this job before driving its train. Saved assignments do not resume automatically.",
-        "simulation_operations_assignment_changed" => "The Engineer assignment changed. Review who holds the job before applying throttle again.",
-        "simulation_operations_not_arrived" => "The train has not reached its verified stop. Review its actual position and route before acknowledging arrival.",
-        "simulation_operations_action_unavailable" => "This action is not currently available. Review the assignment, train position, wait and route status.",
-        "simulation_operations_capacity" => "This session cannot retain more work history. Save and finish the current work before preparing another session.",
-        "simulation_operations_train_owned" => "This train already has active work. Review its current job or schedule before preparing another assignment.",
-        "simulation_operations_source_changed" or "simulation_operations_state_invalid"
-            => "The saved work could not be matched to this itinerary and layout. Its history is retained; review the matching source before continuing.",
-        "simulation_operations_direction_changed" => "The requested direction differs from this job's itinerary. Stop and review the assignment before changing direction.",
-        "simulation_operations_departure_required" => "Acknowledge the stop and choose Continue itinerary before applying the next departure throttle.",
-        "simulation_operations_delay_unsupported" or "simulation_operations_itinerary_unsupported"
-            => "This job cannot use the selected itinerary's operating instructions. Choose a supported one-shot itinerary.",
-        "simulation_operations_itinerary_path_graph_unsupported"
-            => "This schedule branches, so a crew cannot follow it as an itinerary. Start it as a schedule run instead; the run chooses its way at each branch as it goes.",
-        "simulation_operations_job_exists" => "This job is already recorded. Refresh the train sheet before preparing another job.",
-        "simulation_operations_job_unknown" => "This job is no longer in the current work observation. Refresh the train sheet.",
-        "simulation_operations_retired" or "simulation_operations_scope_invalid"
-            or "simulation_operations_stale"
-            => "This job's operating context ended or changed. Reopen the selected layout and review its saved work.",
-        not null when reason.StartsWith("simulation_operations_", StringComparison.Ordinal)
-            => "The work request could not be accepted. Review the current job and its inputs, then refresh.",
-        not null when reason.StartsWith("simulation_schedule_", StringComparison.Ordinal)
-            => ExplainSchedule(reason),
-        "crew_duty_expired" => "Observed duty ended. Review the current assignment and remaining work before claiming again.",
-        "crew_duty_rule_denied" => "Duty rules do not currently allow this assignment. Review the observed duty status in the train sheet.",
-        "crew_duty_rule_context_invalid" => "Duty timing or facts could not be evaluated. Review duty details, then try again.",
-        "crew_duty_rule_capture_required" => "Duty rules are unavailable for this layout. Review the train sheet source details.",
-        not null when reason.StartsWith("crew_duty_rule_", StringComparison.Ordinal)
-            => "Duty rules could not authorize this action. Review the observed duty status and source details.",
-        null => "",
-        _ => Explain(reason)
-    };
 
     private static string EngineerDutyDetailText(SimulationEngineerDutyObservation duty)
     {

@@ -214,20 +214,4 @@ public sealed partial class SimulationSessionViewModel
         "cancel-ground-order" => "Preparation cancelled with workers-clear report",
         _ => "Ground action recorded",
     };
-    /// <summary>
-    /// Reason codes are matched by substring in this order, so a code containing both "protection"
-    /// and "assignment" gets the protection text; reordering the cases changes which message
-    /// appears.
-    /// </summary>
-    private static string ExplainGround(string? reason) => reason switch
-    {
-        null => "",
-        "simulation_payload_invalid" => "The saved ground-work receipt could not be verified. Refresh trip work before choosing again.",
-        var text when text.Contains("protection", StringComparison.Ordinal) => "Review the worker-protection owner. Assignment release does not clear protection. Only its original owner can submit the workers-clear or cancellation report.",
-        var text when text.Contains("assignment", StringComparison.Ordinal) => "Take the current Switchman or Brakeman assignment. Final report acceptance uses the live Conductor assignment separately.",
-        var text when text.Contains("evidence", StringComparison.Ordinal) || text.Contains("report", StringComparison.Ordinal) => "Enter the setup or workers-clear conditions you actually observed. No brake, handbrake or clearance result is assumed.",
-        var text when text.Contains("accept", StringComparison.Ordinal) => "The current Conductor must accept the saved actual exchange and workers-clear report before the next move or return.",
-        var text when text.Contains("source", StringComparison.Ordinal) || text.Contains("revision", StringComparison.Ordinal) => "Actual cars, freight instructions or position changed. Refresh the cars, then review the exact bound instruction before choosing again.",
-        _ => "Review the bound instruction, actual stationary position, ground assignment, worker protection and available actions. Existing Engineer and Dispatcher authority still applies.",
-    };
 }

@@ -148,27 +148,6 @@ public sealed partial class SimulationSessionViewModel
         // calls that returned early.
         NotifyUsage();
     }
-    /// <summary>
-    /// Exact codes are matched first, then substring rules in order, so a code containing both
-    /// "protection" and "test" gets the protection text; other codes with the mechanic prefix fall
-    /// to a generic refresh message.
-    /// </summary>
-    private static string ExplainMechanic(string? reason) => reason switch
-    {
-        null => "",
-        "simulation_payload_invalid" => "The saved mechanical response could not be verified. Refresh work before choosing again.",
-        "simulation_mechanic_protection_required" => "Apply your worker protection before diagnosing, recording repair or testing the actual unit.",
-        "simulation_mechanic_diagnosis_required" => "Record your diagnosis before repair or testing.",
-        "simulation_mechanic_release_to_service_required" => "A passed test does not release the power. Record an explicit serviceability decision after removing your own protection.",
-        _ when reason?.Contains("protection", StringComparison.Ordinal) == true || reason?.Contains("blue_flag", StringComparison.Ordinal) == true => "Mechanical worker protection holds this power. Only the original owner can remove their protection.",
-        _ when reason?.Contains("assignment", StringComparison.Ordinal) == true => "Take the current mechanic assignment before recording work. Prior protection does not transfer.",
-        _ when reason?.Contains("stopped", StringComparison.Ordinal) == true => "Stop the actual train before changing mechanical work.",
-        _ when reason?.Contains("test", StringComparison.Ordinal) == true => "Record the observed test result after repair. A passed test still requires an explicit release to service.",
-        _ when reason?.Contains("repair", StringComparison.Ordinal) == true => "Record what repair or maintenance you observed after diagnosis, then test the actual unit.",
-        _ when reason?.Contains("held", StringComparison.Ordinal) == true || reason?.Contains("work_active", StringComparison.Ordinal) == true => "Unresolved mechanical work holds this power. Review its diagnosis, observed repair, test and explicit release requirements.",
-        _ when reason?.StartsWith("simulation_mechanic_", StringComparison.Ordinal) == true => "Refresh actual power and review its mechanical work, worker protection and current serviceability decision.",
-        _ => Explain(reason)
-    };
     public decimal? UsageMilesInterval { get => usageMilesInterval; set { if (SetProperty(ref usageMilesInterval, value)) UsageEdited(); } }
     public decimal? UsageHoursInterval { get => usageHoursInterval; set { if (SetProperty(ref usageHoursInterval, value)) UsageEdited(); } }
     /// <summary>

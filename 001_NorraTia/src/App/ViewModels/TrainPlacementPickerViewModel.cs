@@ -5,6 +5,8 @@ using Microsoft.Extensions.Logging;
 using RenvaTor.Presentation.Placement;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Services;
+using NorraTia.RenvaTor.Abstractions.Presentation;
+using TrainFacingOrientation = RenvaTor.Runtime.Core.TrainFacingOrientation;
 
 namespace NorraTia.App.ViewModels;
 
@@ -249,9 +251,9 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
         var items = new List<BlockMenuItem>
         {
             IsSuspended
-                ? new(BlockAction.AssignTrain, "Assign train...", Reason: SuspendedText)
+                ? new(BlockAction.AssignTrain, "Assign train...", null, disabledReason: SuspendedText)
                 : board.Trains.Count == 0
-                    ? new(BlockAction.AssignTrain, "Assign train...", Reason: "No trains are available to place in " + blockLabel + ".")
+                    ? new(BlockAction.AssignTrain, "Assign train...", null, disabledReason: "No trains are available to place in " + blockLabel + ".")
                     : new(BlockAction.AssignTrain, "Assign train...", () => { OpenFromMenu(request); return Task.CompletedTask; }),
         };
         // An honest remove/turn for each train physically in this block, named when several are;
@@ -263,8 +265,8 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
         if (occupants.Length == 0)
         {
             var words = "No train is placed in " + blockLabel + ".";
-            items.Add(new(BlockAction.RemoveTrain, "Remove train", Reason: words));
-            items.Add(new(BlockAction.TurnTrain, "Turn train", Reason: words));
+            items.Add(new(BlockAction.RemoveTrain, "Remove train", null, disabledReason: words));
+            items.Add(new(BlockAction.TurnTrain, "Turn train", null, disabledReason: words));
         }
         else
         {
@@ -279,8 +281,8 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
                 var reason = IsSuspended
                     ? SuspendedText
                     : train.IsStopped ? null : train.Name + " is not reported stopped. Stop it first.";
-                items.Add(new(BlockAction.RemoveTrain, "Remove train" + suffix, () => RemoveTrainAsync(train, blockNodeId), reason, TrainIdentity: train.TrainId));
-                items.Add(new(BlockAction.TurnTrain, "Turn train" + suffix, () => TurnTrainAsync(train, blockNodeId), reason, TrainIdentity: train.TrainId));
+                items.Add(new(BlockAction.RemoveTrain, "Remove train" + suffix, () => RemoveTrainAsync(train, blockNodeId), reason, trainId: train.TrainId));
+                items.Add(new(BlockAction.TurnTrain, "Turn train" + suffix, () => TurnTrainAsync(train, blockNodeId), reason, trainId: train.TrainId));
             }
 
             // Diagnosis is read-only, so — unlike the mutations above — it is not gated on the
@@ -293,7 +295,7 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
                     // The loop variable is copied before the lambda captures it, so each menu
                     // entry diagnoses its own train.
                     var target = train;
-                    items.Add(new(BlockAction.WhyNotMoving, "Why isn't it moving?" + suffix, () => diagnosis.OpenAsync(target.TrainId, target.Name), TrainIdentity: train.TrainId));
+                    items.Add(new(BlockAction.WhyNotMoving, "Why isn't it moving?" + suffix, () => diagnosis.OpenAsync(target.TrainId, target.Name), trainId: train.TrainId));
                 }
             }
 
@@ -340,9 +342,9 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
     {
         var items = new List<BlockMenuItem>
         {
-            new(BlockAction.AssignTrain, "Assign train...", Reason: reason),
-            new(BlockAction.RemoveTrain, "Remove train", Reason: reason),
-            new(BlockAction.TurnTrain, "Turn train", Reason: reason),
+            new(BlockAction.AssignTrain, "Assign train...", null, disabledReason: reason),
+            new(BlockAction.RemoveTrain, "Remove train", null, disabledReason: reason),
+            new(BlockAction.TurnTrain, "Turn train", null, disabledReason: reason),
         };
         items.AddRange(extra);
         return new(blockNodeId, cellId, blockLabel, items);
@@ -621,7 +623,7 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
                 BlockNodeId,
                 facing.FacingTowardBlockEnd
                     ? TrainFacingOrientation.TowardBlockEnd
-                    : TrainFacingOrientation.AwayFromBlockEnd,
+                    : TrainFacingOrientation.TowardBlockStart,
                 ReleasePreviousBlocks,
                 facing.EdgeId)));
         return LastTask;
@@ -641,7 +643,7 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
         // A turn flips the train's facing. A train facing toward the block end is asked to face
         // away, and any other orientation is asked to face toward it.
         var target = train.FacingOrientation is TrainFacingOrientation.TowardBlockEnd
-            ? TrainFacingOrientation.AwayFromBlockEnd
+            ? TrainFacingOrientation.TowardBlockStart
             : TrainFacingOrientation.TowardBlockEnd;
         LastTask = MutateAsync("turn", train.Name, () => placement.TurnAsync(new TrainFacingChange(train.TrainId, blockNodeId, target)));
         return LastTask;

@@ -13,8 +13,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using RenvaTor.Presentation.AppShell;
-using RenvaTor.Presentation.Configuration;
 using RenvaTor.Presentation.FirstRun;
 using NorraTia.App.ViewModels;
 
@@ -23,7 +21,6 @@ namespace NorraTia.App.Views;
 public partial class SettingsView : UserControl
 {
     private SettingsViewModel? _vm;
-    private SettingsStore? _store;
 
     /// <summary>
     /// A new view model is created on every attach, so state from an earlier visit is not reused.

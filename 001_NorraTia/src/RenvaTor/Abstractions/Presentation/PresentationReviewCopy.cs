@@ -17,4 +17,16 @@ public static class PresentationReviewCopy
             ? "Needs review before operating: " + reasons + "."
             : "Needs review: " + reasons + ".";
     }
+
+    /// <summary>
+    /// The review wording of a train-placement refusal whose reason is a needs-review state; any
+    /// other reason comes back unchanged, so the caller can tell the two apart.
+    /// </summary>
+    public static string? DescribePlacementRefusal(string? reason) => reason switch
+    {
+        "needs_review" => "Needs review before operating: this train's starting position.",
+        "stop_plan_needs_review" => "Needs review before operating: this block's stop plan.",
+        "stop_plan_end_unresolved" => "Needs review before operating: the end this block's stop plan stands at.",
+        _ => reason
+    };
 }

@@ -14,4 +14,8 @@ public enum CtcLiveStateKind
     PhysicalLive,
     /// <summary>Live was requested but did not become available. No event arrived.</summary>
     PhysicalUnavailable,
+    /// <summary>Read from the running simulation session of the layout.</summary>
+    Session,
+    /// <summary>Read from the running physical dispatch of the layout.</summary>
+    Physical,
 }
