@@ -122,7 +122,7 @@ using System.Collections.Concurrent; using System.Collections.Immutable; using S
         PhysicalTrain = PhysicalTrains.First(row => row.TrainId == trainId); PhysicalBlock = PhysicalBlocks.First(row => row.Id == blockId); PhysicalFacingForward = facingForward;
         return BeginPhysicalStartupAsync("/api/v1/organization-files/physical-startup/place-train", null, (expectedScope, trainId, blockId, facingForward, facingEdgeId), false);
     }
-    internal async Task<(BlockEndProjection? Value, string? Error)> ReadBlockEndsAsync(object? expectedScope, Guid blockId, System.Threading.CancellationToken cancellationToken)
+    internal async Task<(BlockEndProjection? Projection, string? Error)> ReadBlockEndsAsync(object? expectedScope, Guid blockId, System.Threading.CancellationToken cancellationToken)
     {
         // Stale scope, no layout, a client without placement support or an empty block id each
         // give the same unavailable error without a request.

@@ -225,6 +225,106 @@ internal sealed class MarklinDriverRuntime : IHardwareDriverRuntime
           _ => "DCC"
       };
 
+      /// <summary>
+      /// Runs the connection once: the sensor input tenure is opened, the identification ping goes
+      /// out (the station's answer is the handshake, see ReceivePing), and the reader and the
+      /// maintenance timer run until the connection ends.
+      /// </summary>
+      public async Task<LocoNetConnectionSnapshot> RunAsync(CancellationToken cancellationToken = default)
+      {
+          if (Interlocked.Exchange(ref started, 1) != 0)
+              throw new InvalidOperationException("Marklin connection runtime is single-run.");
+          Task reading, maintenance;
+          lock (gate)
+          {
+              if (Terminal) return Snapshot();
+              try
+              {
+                  input = feedback.OpenInput(ConnectionId);
+              }
+              catch
+              {
+                  Fault("sensor_input_tenure_invalid");
+                  return Snapshot();
+              }
+              if (cancellationToken.IsCancellationRequested)
+              {
+                  Close("connection_cancelled");
+                  return Snapshot();
+              }
+              startedAt = heardAt = pingedAt = Now();
+              phase = LocoNetConnectionPhase.Connecting;
+              // Maintenance sends no ping while connecting, so the first one goes out here.
+              awaitingPing = true;
+              if (!Send(MarklinPackets.PingAll(hash)).Accepted)
+              {
+                  Fault("transport_write_failed");
+                  return Snapshot();
+              }
+              Trace($"connecting to {RuntimeTrace.Bounded(host)} port {port}");
+              reading = ReadLoop();
+              maintenance = MaintenanceLoop();
+          }
+          using var registration = cancellationToken.Register(() => Close("connection_cancelled"), useSynchronizationContext: false);
+          try
+          {
+              await Task.WhenAll(reading, maintenance).ConfigureAwait(false);
+          }
+          catch (Exception)
+          {
+              lock (gate) Fault("connection_runtime_failed");
+          }
+          return Snapshot();
+      }
+
+      // One receive at a time; every frame of one receive shares its receipt. A stream that lost
+      // its framing cannot be resynchronised mid-connection, so it ends the connection.
+      private async Task ReadLoop()
+      {
+          var buffer = new byte[1300];
+          while (!lifetime.IsCancellationRequested)
+          {
+              int count;
+              try
+              {
+                  count = await transport.ReceiveAsync(buffer, lifetime.Token).ConfigureAwait(false);
+              }
+              catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
+              {
+                  return;
+              }
+              catch (Exception)
+              {
+                  lock (gate) Fault("transport_read_failed");
+                  return;
+              }
+              lock (gate)
+              {
+                  if (Terminal) return;
+                  if (count == 0)
+                  {
+                      Fault("transport_closed");
+                      return;
+                  }
+                  if (input is null || feedback.CreateTransportReceipt(input, checked(++readSequence)) is not { } receipt)
+                  {
+                      Fault("sensor_input_tenure_lost");
+                      return;
+                  }
+                  foreach (var frame in reader.Append(buffer.AsSpan(0, count)))
+                  {
+                      Receive(frame, receipt);
+                      if (Terminal) return;
+                  }
+                  if (reader.OutOfStep)
+                  {
+                      Fault("marklin_frame_stream_lost");
+                      return;
+                  }
+              }
+          }
+      }
+
       // one timer for all waits, because each wakeup is one more tick of
       // timer jitter none of the thresholds budgeted for.
       private async Task MaintenanceLoop()

@@ -68,7 +68,7 @@ internal sealed partial class NativePhysicalWorld
             var verdict = PhysicalVerdict(primaryId, secondaryId, primaryMakeup, secondaryMakeup, way.Value.PrimaryEnd,
                 way.Value.SecondaryEnd, wayBlocks, routeBlocks, out var consequences);
             var armVerdict = NativeCoupleVerdict.Read(verdict, consequences);
-            if (verdict.Status is not CoupleEligibilityStatus.Ready)
+            if (verdict.Status is not CoupleEligibilityStatus.Compatible)
                 return (null, armVerdict, NativeCoupleVerdict.StatusReason(verdict.Status));
             // The join is a dry run here, so an impossible vehicle order is caught at arm time;
             // the result is discarded.
@@ -153,7 +153,7 @@ internal sealed partial class NativePhysicalWorld
             var secondaryMakeup = PhysicalMakeup(secondaryId, result, snapshot);
             var verdict = PhysicalVerdict(primaryId, secondaryId, primaryMakeup, secondaryMakeup,
                 pair.PrimaryEnd, pair.SecondaryEnd, pair.WayBlockIds, routeBlocks, out _);
-            if (verdict.Status is not CoupleEligibilityStatus.Ready)
+            if (verdict.Status is not CoupleEligibilityStatus.Compatible)
                 throw Invalid(NativeCoupleVerdict.StatusReason(verdict.Status));
 
             var definitions = input.Definition.Roster.Inventory.ToDictionary(item => item.Id);

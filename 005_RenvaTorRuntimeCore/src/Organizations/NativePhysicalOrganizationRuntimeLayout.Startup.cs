@@ -605,7 +605,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             controlEnding = true;
         }
         PausePhysicalSchedules(null, scheduleReason ?? hold,
-            closing: kind == LayoutHoldKind.End);
+            kind == LayoutHoldKind.End);
         foreach(var train in trains) {
             StopTrainLocked(
                 train, family, stopping: kind != LayoutHoldKind.Authority,
@@ -619,7 +619,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         string family,
         bool stopping = true) {
         RevokeFreightCoupling(train.Definition.TrainId);
-        PausePhysicalSchedules(train.Definition.TrainId, reason);
+        PausePhysicalSchedules(train.Definition.TrainId, reason, false);
         StopTrainLocked(train, family, stopping, retireCabAssociation: false);
     }
 

@@ -499,7 +499,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     default)
                 .ConfigureAwait(false)
             : await hardware.StopManualTrainAsync(
-                    lease, train.Definition, idle: false)
+                    lease, train.Definition)
                 .ConfigureAwait(false);
         lock (gate)
         {

@@ -300,6 +300,14 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
    private NativeCouplingProofRules CouplingProofRules =>
       couplingProofRules ??= new NativeCouplingProofRules(input);
 
+   /// <summary>A refusal because the evidence a command was admitted on changed before it
+   /// committed (restricted-speed proof, civil-speed event observation, automation tick). Such a
+   /// command is sent again after the next observation pass instead of stopping the work.</summary>
+   private static bool StaleProofRefusal(string? reason) =>
+      reason is "restricted_evidence_changed"
+         or "civil_speed_event_observation_changed"
+         or "physical_automation_tick_stale";
+
    /// <summary>Starts a proof worker for every requested shunting step not
    /// already being proven. An uncouple step whose train is under control
    /// waits until that train is stopped with at most speed step 1 applied.
@@ -342,7 +350,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
          // The proof waits for the current observation pass to end first; a stop during that wait
          // counts as a stopped proof.
          await passEnd.WaitAsync(observationStop.Token).ConfigureAwait(false);
-         (reason, trainId) = await ProveAsync(stepId).ConfigureAwait(false);
+         (reason, trainId) = await TryProveStepAsync(stepId, observationStop.Token).ConfigureAwait(false);
       }
       catch (OperationCanceledException)
       {
@@ -476,8 +484,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                trainId,
                speedStep,
                null,
-               down,
-               Stop: false),
+               down),
             "/api/v1/organization-files/physical-control/drive",
             actor,
             observationStop.Token,

@@ -297,6 +297,43 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         AttachFirstRunObservation();
     }
 
+    /// <summary>
+    /// The blocks on each leg of the turnout at the node: one set per track edge that leaves the
+    /// node, holding the first blocks reached along that leg. The walk crosses nodes that are no
+    /// block (other turnouts, joints) and never comes back through the turnout itself.
+    /// </summary>
+    private IReadOnlyList<HashSet<Guid>> TurnoutLegBlocks(Guid nodeId)
+    {
+        var blocks = input.Definition.Blocks.Select(row => row.BlockId).ToHashSet();
+        var edges = input.Definition.Edges;
+        var legs = new List<HashSet<Guid>>();
+        foreach (var leg in edges.Where(edge => edge.SourceNodeId == nodeId || edge.TargetNodeId == nodeId))
+        {
+            var reached = new HashSet<Guid>();
+            var seen = new HashSet<Guid> { nodeId };
+            var pending = new Queue<Guid>();
+            pending.Enqueue(leg.SourceNodeId == nodeId ? leg.TargetNodeId : leg.SourceNodeId);
+            while (pending.Count > 0)
+            {
+                var node = pending.Dequeue();
+                if (!seen.Add(node)) continue;
+                // A block ends the leg in that direction.
+                if (blocks.Contains(node))
+                {
+                    reached.Add(node);
+                    continue;
+                }
+                foreach (var next in edges)
+                {
+                    if (next.SourceNodeId == node) pending.Enqueue(next.TargetNodeId);
+                    else if (next.TargetNodeId == node) pending.Enqueue(next.SourceNodeId);
+                }
+            }
+            legs.Add(reached);
+        }
+        return legs;
+    }
+
     internal NativePhysicalStartupSnapshot Snapshot()
     {
         lock (gate)

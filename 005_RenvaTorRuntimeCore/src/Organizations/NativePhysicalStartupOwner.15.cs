@@ -7,6 +7,14 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
+    /// <summary>
+    /// Sends one reset step to its turnout decoder under this owner's hardware lease; the hardware
+    /// owner refuses a step whose lease, connection or definition no longer stands.
+    /// </summary>
+    private Task<LocoNetPulseDispatch> DispatchResetTurnoutAsync(
+        NativePhysicalDeviceResetTurnout step, CancellationToken cancellation) =>
+        hardware.DispatchDeviceResetTurnoutAsync(lease, step, cancellation);
+
     private async Task RunResetAsync(
         NativePhysicalDeviceResetPlan plan,
         Guid resetId,
@@ -185,6 +193,25 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             throw Invalid("device_reset_in_progress");
     }
     /// <summary>
+    /// The reason a device reset may not run now, or null: the same checks a reset request makes
+    /// (availability, an unchanged source, no manual control), read again between turnouts so a
+    /// running reset stops when any of them fails. A reset already running is no refusal here.
+    /// </summary>
+    private string? ResetRefusal()
+    {
+        try
+        {
+            RequireAvailable();
+            RequireSource();
+            RequireControlStopped();
+            return null;
+        }
+        catch (InvalidDataException error)
+        {
+            return error.Message;
+        }
+    }
+    /// <summary>
     /// True only while control is ending and no live session save exists.
     /// </summary>
     private bool UncommittedPhysicalFinal()
@@ -265,7 +292,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         return
             state.Blocks.TryGetValue(block, out var occupancy) &&
             (occupancy.DetectorReadsOccupied || DarkTerritory.Contains(block)) &&
-            state.PhysicalOccupants.GetValueOrDefault(block).Holds(consistId);
+            BlockTrains.Holds(state.PhysicalOccupants.GetValueOrDefault(block), consistId);
     }
 
     private void ProveDarkTerritory(NativePhysicalWorldSnapshot state)
@@ -328,6 +355,18 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 PlaceDrivenIn(train, placed, mine);
             }
         }
+    }
+    /// <summary>
+    /// Whether the train's estimated front has entered the block: it stands in it, or its resolved
+    /// estimate has crossed into it. An unresolved estimate never counts as entered.
+    /// </summary>
+    private bool EstimateEntered(PhysicalTrainControl train, Guid blockId,
+        IReadOnlyDictionary<TurnoutIdentity, ManualTurnoutPosition> points)
+    {
+        var position = train.Position;
+        if (position.Reason is not null) return false;
+        return position.BlockId == blockId
+            || controlEstimator?.DistancePastEntry(position, blockId, points) is not null;
     }
     private void PlaceDrivenIn(PhysicalTrainControl train,
         RestoredTrainPlacement placed,

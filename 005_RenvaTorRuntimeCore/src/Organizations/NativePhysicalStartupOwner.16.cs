@@ -372,7 +372,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                             .ThenBy(row => row.TrainId)];
                     }
                 }
-                begun = new PhysicalDispatchResult(true, DispatchSnapshot());
+                begun = new PhysicalDispatchResult(true, DispatchSnapshot(), null);
             }
             finally
             {
@@ -491,6 +491,98 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         dispatchOutputs!.Resume();
         dispatchReason = null;
         dispatchRevision++;
+    }
+
+    /// <summary>
+    /// Runs one dispatch command; the caller holds the mutation. A read answers the snapshot. Any
+    /// other command needs an active, not ending control; an operator's command must be valid for
+    /// its path, name the current dispatch revision and come from the control operator while the
+    /// control authorization holds, while a command carried by a hosted turnout grant was checked
+    /// against that grant by its caller. The path picks the handler; the simple changes run under
+    /// the world-observation gate, the ones that await hardware take it themselves. Every command
+    /// but a read leaves a dispatch receipt, accepted or refused.
+    /// </summary>
+    private async Task<PhysicalDispatchResult> ExecuteDispatchCommandAsync(PhysicalDispatchRequest request,
+        string path, Guid actor, CancellationToken cancellation, HostedTurnoutGrant? hostedGrant = null)
+    {
+        try
+        {
+            RequireAvailable();
+            RequireSource();
+            if (path == PhysicalDispatchProtocol.ReadPath)
+                return new PhysicalDispatchResult(true, DispatchSnapshot(), null);
+            RequireResetStopped();
+            lock (gate)
+            {
+                if (!controlActive || controlEnding)
+                    return DispatchRefused("native_physical_control_inactive");
+                if (hostedGrant is null)
+                {
+                    if (!PhysicalDispatchProtocol.ValidRequest(request, path))
+                        return DispatchRefused("physical_dispatch_command_invalid");
+                    if (request.ExpectedRevision != DispatchSnapshot().Revision)
+                        return DispatchRefused("physical_dispatch_revision_changed");
+                    if (actor != controlOperator)
+                        return DispatchRefused("native_physical_control_claim_required");
+                    if (controlAuthorization?.Invoke() is { } authorizationRefusal)
+                        return DispatchRefused(authorizationRefusal);
+                }
+            }
+            string? failure;
+            try
+            {
+                failure = path switch
+                {
+                    PhysicalDispatchProtocol.RoutePath =>
+                        await RequestPhysicalRouteAsync(request, actor, cancellation).ConfigureAwait(false),
+                    PhysicalDispatchProtocol.ReleaseRoutePath =>
+                        await ReleasePhysicalRouteAsync(request, cancellation).ConfigureAwait(false),
+                    PhysicalDispatchProtocol.TurnoutPath =>
+                        await SetPhysicalPointAsync(request, cancellation, hostedGrant).ConfigureAwait(false),
+                    PhysicalDispatchProtocol.AttestTurnoutPath =>
+                        await ReportPhysicalPointAsync(request, actor, cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/clearance" =>
+                        await SetDispatcherClearanceAsync(request, actor, cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/release-clearance" =>
+                        await ReleaseDispatcherClearanceAsync(request).ConfigureAwait(false),
+                    PhysicalDispatchProtocol.HoldSignalPath => await UnderObservationAsync(
+                        () => ChangePhysicalHold(request, actor, true), cancellation).ConfigureAwait(false),
+                    PhysicalDispatchProtocol.ReleaseSignalPath => await UnderObservationAsync(
+                        () => ChangePhysicalHold(request, actor, false), cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/signal-aspect" => await UnderObservationAsync(
+                        () => SetPhysicalSignalAspect(request, actor), cancellation).ConfigureAwait(false),
+                    PhysicalDispatchProtocol.ControlPath => await UnderObservationAsync(
+                        () => SetPhysicalControl(request), cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/flagman-reset" => await UnderObservationAsync(
+                        () => ResetPhysicalFlagman(request), cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/block-end-lock" => await UnderObservationAsync(
+                        () => ChangePhysicalBlockEndLock(request, actor, true), cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/block-end-unlock" => await UnderObservationAsync(
+                        () => ChangePhysicalBlockEndLock(request, actor, false), cancellation).ConfigureAwait(false),
+                    "/api/v1/organization-files/physical-dispatch/dark-block-clear" => await UnderObservationAsync(
+                        () => ClearPhysicalDarkBlock(request), cancellation).ConfigureAwait(false),
+                    // The resource is the train; the symbol rides beside it.
+                    PhysicalDispatchProtocol.TrainSymbolPath => await UnderObservationAsync(
+                        () => world.SetTrainSymbol(Guid.ParseExact(request.ResourceId!, "D"), request.Symbol ?? ""),
+                        cancellation).ConfigureAwait(false),
+                    _ => "physical_dispatch_command_invalid",
+                };
+            }
+            catch (FormatException)
+            {
+                failure = "physical_dispatch_command_invalid";
+            }
+            lock (gate)
+            {
+                DispatchReceipt(request, PhysicalDispatchProtocol.Action(path), actor, failure, hostedGrant);
+                revision++;
+            }
+            return failure is null ? new PhysicalDispatchResult(true, DispatchSnapshot(), null) : DispatchRefused(failure);
+        }
+        catch (InvalidDataException refusal)
+        {
+            return DispatchRefused(refusal.Message);
+        }
     }
 
     private async Task<NativeSignalOutputSnapshot?> HoldDispatchAsync(string hold, bool end = false)

@@ -123,13 +123,13 @@ namespace RenvaTor.Runtime.Core.Organizations
                         heads.FirstOrDefault(head => head.Reason != null)?.Reason
                             ?? (heads.Length == 0 ? "native_physical_signal_output_not_bound" : null),
                         evaluation?.HoldReasons.FirstOrDefault());
-                    signal.OutputAppearance = heads.Length == 0
+                    signal = signal with { OutputAppearance = heads.Length == 0
                         ? null
-                        : string.Join(", ", heads.Select(head => $"{head.Ordinal}:{head.OutputAppearance}"));
+                        : string.Join(", ", heads.Select(head => $"{head.Ordinal}:{head.OutputAppearance}")) };
                     // An explicit rule or manual authority wins. Otherwise the signal counts as
                     // route controlled when its evaluation says so or when a non-idle route enters
                     // at it.
-                    signal.AspectControl = evaluation?.Authority switch
+                    signal = signal with { AspectControl = evaluation?.Authority switch
                     {
                         SignalAspectAuthority.Rule => "rule",
                         SignalAspectAuthority.Manual => PhoneManualTurnout,
@@ -137,17 +137,17 @@ namespace RenvaTor.Runtime.Core.Organizations
                             || routes.Any(route => route.EntranceSignalId == row.SignalNodeId && route.Phase != "Idle")
                             ? "route"
                             : null
-                    };
-                    signal.AspectController = evaluation?.Authority == SignalAspectAuthority.Rule
+                    } };
+                    signal = signal with { AspectController = evaluation?.Authority == SignalAspectAuthority.Rule
                         && evaluation.AspectInput?.RuleName is { Length: > 0 } ruleName
                         ? ruleName
-                        : null;
-                    signal.AspectChoices = PhysicalAspectChoices(row.SignalNodeId);
-                    signal.SignalLogic = SignalAttachmentObservations.Logic(row);
-                    signal.Attachment = SignalAttachmentObservations.Attachment(row);
-                    signal.Virtual = row.IsVirtual;
-                    signal.MastId = row.MastId;
-                    signal.CellIds = SignalIdentities.For(input.Definition).CellsOf(row.SignalNodeId);
+                        : null };
+                    signal = signal with { AspectChoices = PhysicalAspectChoices(row.SignalNodeId) };
+                    signal = signal with { SignalLogic = SignalAttachmentObservations.Logic(row) };
+                    signal = signal with { Attachment = SignalAttachmentObservations.Attachment(row) };
+                    signal = signal with { Virtual = row.IsVirtual };
+                    signal = signal with { MastId = row.MastId };
+                    signal = signal with { CellIds = SignalIdentities.For(input.Definition).CellsOf(row.SignalNodeId) };
                     return signal;
                 })
                 .ToImmutableArray();
@@ -288,6 +288,56 @@ namespace RenvaTor.Runtime.Core.Organizations
                 };
             }
             return snapshot;
+        }
+
+        /// <summary>
+        /// The dispatch board's turnout rows, one per defined turnout in identity order: its name,
+        /// the position a powered machine last read (from feedback when it has a feedback address,
+        /// else from its command) or a manual report gave, whether that position is confirmed,
+        /// its control type and ownership, and whether the dispatcher may set it now. It may only
+        /// while control is ready and no point refusal stands; the refusal is the row's reason.
+        /// </summary>
+        private ImmutableArray<PhysicalDispatchTurnout> CaptureDispatchTurnoutsLocked(bool ready)
+        {
+            IReadOnlyDictionary<TurnoutIdentity, ManualTurnoutPosition> manual = world.ManualTurnouts.Snapshot().Positions;
+            IReadOnlyDictionary<TurnoutIdentity, PoweredTurnoutPosition>? powered = controlPoints?.Snapshot()?.Positions;
+            Dictionary<Guid, string> names = DispatchNodeNames;
+            return TurnoutDefinitions.Values
+                .OrderBy(row => row.Id.ToString(), StringComparer.Ordinal)
+                .Select(row =>
+                {
+                    string position = "Unknown";
+                    bool confirmed = false;
+                    string source = "none";
+                    string? positionReason = null;
+                    if (powered is not null && powered.TryGetValue(row.Id, out PoweredTurnoutPosition? machine))
+                    {
+                        position = machine.Position.ToString();
+                        confirmed = machine.Confirmed;
+                        source = machine.Address is null ? "command" : "feedback";
+                        positionReason = machine.Reason;
+                    }
+                    else if (manual.TryGetValue(row.Id, out ManualTurnoutPosition? reported))
+                    {
+                        position = reported.Position.ToString();
+                        confirmed = reported.Confirmed;
+                        source = reported.ReportedBy is null ? "saved" : "report";
+                    }
+                    string? refusal = !ready
+                        ? "native_physical_control_inactive"
+                        : PhysicalPointRefusal(row.Id) ?? positionReason;
+                    return new PhysicalDispatchTurnout(
+                        row.Id.ToString(),
+                        Name(names.GetValueOrDefault(row.Id.NodeId)),
+                        position,
+                        row.ControlType.ToString(),
+                        row.Ownership.ToString(),
+                        confirmed,
+                        source,
+                        refusal is null,
+                        refusal ?? "");
+                })
+                .ToImmutableArray();
         }
 
         internal NativePhoneTurnoutCatalogResult ProjectPhoneTurnoutCatalog(NativePhoneTrainGrant? grant)

@@ -25,6 +25,61 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         => new(run.Id, run.Plan.ScheduleId, run.Plan.TrainId,
             run.Status switch { "completed" => NativeScheduleOperationTracker.Phase.Completed, "cancelled" => NativeScheduleOperationTracker.Phase.Ended, _ => NativeScheduleOperationTracker.Phase.Active },
             run.Status switch { "waiting-route" or "dwell" or "departure-delay" or "completed" => true, "moving" or "arriving" or "completing" => false, _ => null }, run.BrakeReached);
+    /// <summary>
+    /// Publishes what the automation rules read from this owner, as the simulation's rules read
+    /// its dispatch board: turnout positions, signal aspects and indications and route phases
+    /// from the dispatch snapshot (with the automation's own claim on a route), the turnout sets,
+    /// which schedules run and which train each running schedule drives, the blocks the route
+    /// claims and path holds of each train keep reserved, each placed train's travel, and the runs
+    /// the schedule-operation tracker follows.
+    /// </summary>
+    private void PublishPhysicalAutomationOwnerFacts()
+    {
+        lock (gate)
+        {
+            var facts = new OrganizationSimulationAutomationFacts();
+            var state = world.Capture();
+            var dispatch = DispatchSnapshot();
+            foreach (var turnout in dispatch.Turnouts)
+                facts.Turnouts[turnout.TurnoutId] = (turnout.Confirmed, turnout.Position == "Reverse");
+            foreach (var signal in dispatch.Signals)
+            {
+                facts.Signals[signal.SignalNodeId] = signal.AspectCode;
+                facts.SignalAspectNames[signal.SignalNodeId] = signal.AspectName;
+                facts.SignalIndications[signal.SignalNodeId] = (signal.Aspect, signal.IsHeld);
+            }
+            foreach (var route in dispatch.Routes)
+            {
+                var claim = automationRoutes.GetValueOrDefault(route.RouteId);
+                facts.Routes[route.RouteId] = new(
+                    OrganizationSimulationAutomationFacts.RouteLocked(route.Phase), route.Phase, route.TrainId,
+                    claim?.Issuer.RuleId, claim?.Key ?? "", claim?.ReleasePending ?? false, claim?.Suspended ?? false);
+            }
+            foreach (var item in turnoutSetStates) facts.TurnoutSets[item.Key] = item.Value;
+            foreach (var row in input.Definition.AuthoredSchedules.Schedules)
+                facts.Schedules[row.Id] = scheduleRuns.Values.Any(run =>
+                    run.Plan.ScheduleId == row.Id && OrganizationSimulationAutomationFacts.ScheduleActive(run.Status));
+            foreach (var run in scheduleRuns.Values.Where(run => !run.Terminal))
+                facts.TrainSchedules[run.Plan.TrainId] = run.Plan.ScheduleId;
+            if (dispatchRoutes is not null)
+            {
+                // Claims and holds name the consist; the rules read the train.
+                var trains = state.Consists.Values.Select(row => row.Binding.Definition)
+                    .GroupBy(row => row.ConsistId.ToString("D"))
+                    .ToDictionary(group => group.Key, group => group.First().TrainId);
+                foreach (var claim in dispatchRoutes.Snapshot().Claims.Where(row =>
+                             RouteClaimPolicy.ClaimsResources(row.Value.Phase) && DispatchPlans.ContainsKey(row.Key)))
+                    if (trains.TryGetValue(claim.Value.TrainId, out var train))
+                        Reserve(facts, DispatchPlans[claim.Key].Blocks, train);
+                foreach (var hold in dispatchRoutes.CapturePathHolds().Values)
+                    if (trains.TryGetValue(hold.TrainId, out var train))
+                        Reserve(facts, hold.Blocks, train);
+            }
+            AddPhysicalTrainTravel(facts, state);
+            facts.ScheduleRuns.AddRange(scheduleRuns.Values.Select(PhysicalScheduleOperationView));
+            world.PublishAutomationOwnerFacts(facts);
+        }
+    }
     private static void Reserve(OrganizationSimulationAutomationFacts facts, IEnumerable<Guid> blocks, Guid train)
     {
         foreach (var block in blocks)
@@ -140,6 +195,64 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // recorded while still holding the gate.
                 world.CompleteAutomationAction(request, outcome); world.RecordDispatchState(CaptureDispatchState());
             }
+        }
+    }
+    /// <summary>
+    /// The single automation worker. It takes the queued actions one at a time, marks each issued,
+    /// runs it through the executor for its action type under the invocation it was queued with,
+    /// and records the outcome. It clears itself under the gate once the queue is empty, so a later
+    /// enqueue starts a fresh worker.
+    /// </summary>
+    private async Task RunPhysicalAutomationActionsAsync()
+    {
+        while (true)
+        {
+            NativePhysicalAutomationActions.Request request;
+            NativePhysicalAutomationInvocation invocation;
+            lock (gate)
+            {
+                if (automationWork.Count == 0)
+                {
+                    automationWorker = null;
+                    activeAutomationInvocation = null;
+                    return;
+                }
+                (request, invocation) = automationWork.Dequeue();
+                activeAutomationInvocation = invocation;
+            }
+            NativeAutomationRuleActionOutcome outcome;
+            try
+            {
+                lock (gate)
+                    world.MarkAutomationActionIssued(request);
+                outcome = request.Action.ActionType switch
+                {
+                    "StartSchedule" or "TerminateSchedule" =>
+                        await ExecutePhysicalAutomationScheduleAsync(request, invocation).ConfigureAwait(false),
+                    "ActivateRoute" or "DeactivateRoute" =>
+                        await ExecutePhysicalAutomationRouteAsync(request, invocation).ConfigureAwait(false),
+                    "UncoupleTrain" =>
+                        await ExecutePhysicalAutomationUncoupleAsync(request, invocation).ConfigureAwait(false),
+                    "SetTurnoutSet" or "ClearTurnoutSet" =>
+                        await PhysicalTurnoutSetActionAsync(request, invocation).ConfigureAwait(false),
+                    "SetTurnoutPosition" =>
+                        await PhysicalTurnoutActionAsync(request, invocation).ConfigureAwait(false),
+                    "SetLocoFunction" =>
+                        await ExecutePhysicalAutomationFunctionAsync(request, invocation).ConfigureAwait(false),
+                    "SetLocoFunctionOnAll" =>
+                        await ExecutePhysicalAutomationFunctionOnAllAsync(request, invocation).ConfigureAwait(false),
+                    _ => new("refused", "automation_tree_action_binding_invalid", null),
+                };
+            }
+            catch (OperationCanceledException) { outcome = new("refused", "automation_rule_action_interrupted", null); }
+            catch (InvalidDataException exception) { outcome = new("refused", exception.Message, null); }
+            catch (InvalidOperationException exception) { outcome = new("refused", exception.Message, null); }
+            lock (gate)
+            {
+                if (ReferenceEquals(activeAutomationInvocation, invocation))
+                    activeAutomationInvocation = null;
+            }
+            await RecordPhysicalAutomationOutcomeAsync(request, outcome).ConfigureAwait(false);
         }
     }
     private void RetirePhysicalAutomationInvocations()

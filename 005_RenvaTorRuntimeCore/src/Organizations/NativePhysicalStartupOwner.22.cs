@@ -24,7 +24,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // stop and the train counts as confirmed and not held.
             if (NativeManualSpeedPlanner.Targets(train.Definition, out ImmutableArray<NativeManualUnitCommand> targets) != null)
             {
-                trains[train] = new EndTrainOutcome(true, false);
+                trains[train] = new EndTrainOutcome(true, false, null);
                 continue;
             }
 
@@ -221,7 +221,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // failed.
             if (ownerStanding.Contains(train))
             {
-                trains[train] = new EndTrainOutcome(true, false);
+                trains[train] = new EndTrainOutcome(true, false, null);
                 continue;
             }
 

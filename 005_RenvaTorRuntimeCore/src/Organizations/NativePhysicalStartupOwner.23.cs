@@ -259,7 +259,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 freightCoupling[request.TrainId]=new(
                     operatorControl,actor,cut.TrainId,controlGeneration,candidate.AnchorId,
                     simulation.FreightState.Revision,formationRevision,ImmutableArray<Guid>.Empty);
-                return FreightFrame(true,FreightSnapshot(request));
+                return FreightFrame(true,FreightSnapshot(request), null);
             }
         }
         finally{worldObservation.Release();}

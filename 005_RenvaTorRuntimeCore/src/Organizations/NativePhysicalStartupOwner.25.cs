@@ -292,7 +292,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // source table in step.
             this.hostedSources[handle.Identity] = new HostedSourceRow(handle);
             this.hostedSourceByIdentity[key] = handle.Identity;
-            return new HostedCabSourceOpenResult(true, handle);
+            return new HostedCabSourceOpenResult(true, handle, null);
         }
     }
 }

@@ -565,7 +565,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                             : "physical_hosted_turnout_revision_changed");
                 }
                 var result = CaptureHostedTurnoutSnapshotLocked();
-                return new PhysicalHostedTurnoutResult(true, result);
+                return new PhysicalHostedTurnoutResult(true, result, null);
             }
             catch (InvalidDataException error)
             {

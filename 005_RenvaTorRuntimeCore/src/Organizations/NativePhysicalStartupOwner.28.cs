@@ -128,7 +128,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // no other control path keeps acting on the train under the old assignment.
             PausePhysicalSchedules(next.TrainId,
                 "native_physical_operations_work_held",
-                immediate: false);
+                false);
             RevokeFreightCoupling(next.TrainId);
             RevokeCabOnJobChangeLocked();
         }
@@ -179,7 +179,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         ApplyHostlerOverlay(hostler);
         ApplyLiveHostlerProtection();
         PausePhysicalSchedules(trainId,
-            "native_physical_operations_work_held", immediate: false);
+            "native_physical_operations_work_held", false);
         RevokeFreightCoupling(trainId);
         RevokeCabOnJobChangeLocked();
         return null;

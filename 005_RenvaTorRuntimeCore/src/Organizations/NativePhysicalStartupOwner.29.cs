@@ -79,7 +79,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             var positions = ImmutableArray.CreateRange(group.Select(row => row.Position));
             var outcome = await hardware.SetAutomationFunctionAsync(
                 lease, definition, group.Key, on, observationStop.Token,
-                invocation.Refusal, momentary: false, ownOff: owe, positions).ConfigureAwait(false);
+                invocation.Refusal, release: false, owe: owe, positions).ConfigureAwait(false);
             lock (gate)
             {
                 NoteFunctionResult(definition, lead, group.Key, on, outcome);
@@ -158,7 +158,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             {
                 result = await hardware.SetAutomationFunctionAsync(
                     lease, consist, vehicle.Number, on, observationStop.Token,
-                    invocation.Refusal, momentary: false, ownOff: false,
+                    invocation.Refusal, release: false, owe: false,
                     positions: [position]).ConfigureAwait(false);
                 lock (gate) NoteFunctionResult(consist, lead, vehicle.Number, on, result);
             }
@@ -256,6 +256,67 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // Every retried off that was sent is recorded as a release with an empty rule id
                 // and path, and its mirror is set to off.
                 automationFunctions[(command.LocomotiveId, command.Function!.Value)] = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Sends the OFF of each momentary function a rule left on, as a release: the hardware keeps
+    /// an OFF it cannot send owed for a later retry. Each release is recorded with its cause and
+    /// the first refusal, if any. Targets resolve as the function action resolves them, against
+    /// the given occupancy pass when there is one.
+    /// </summary>
+    private async Task ReleaseMomentariesAsync(ImmutableArray<NativeMomentaryFunction> rows, string cause,
+        BlockOccupancyTick? pass)
+    {
+        if (rows.IsDefaultOrEmpty) return;
+        foreach (var row in rows)
+        {
+            SoftwareConsistDefinition definition;
+            Guid lead;
+            NativeLocoFunctionTarget[] targets;
+            lock (gate)
+            {
+                var (found, physicalLead) = PhysicalFunctionTarget(row.Off.TargetId, pass);
+                if (found is null)
+                {
+                    RecordMomentaryRelease(row, cause, "automation_loco_function_target_unknown");
+                    continue;
+                }
+                definition = found;
+                lead = physicalLead;
+                var functions = FunctionTargets(definition, row.Off);
+                if (functions.Refusal is { } refusal)
+                {
+                    RecordMomentaryRelease(row, cause, refusal);
+                    continue;
+                }
+                targets = [.. functions.Targets.Where(target => target.Macro is null)];
+            }
+            string? refused = null;
+            foreach (var group in targets.GroupBy(target => target.Number))
+            {
+                NativeManualControlResult outcome;
+                try
+                {
+                    outcome = await hardware.SetAutomationFunctionAsync(
+                        lease, definition, group.Key, false, CancellationToken.None, null,
+                        release: true, owe: false, [.. group.Select(target => target.Position)]).ConfigureAwait(false);
+                }
+                catch (InvalidOperationException error)
+                {
+                    outcome = NativeManualControlResult.Refuse(error.Message);
+                }
+                lock (gate)
+                {
+                    NoteFunctionResult(definition, lead, group.Key, false, outcome);
+                }
+                if (!outcome.Accepted && refused is null)
+                    refused = outcome.Reason ?? "native_physical_function_refused";
+            }
+            lock (gate)
+            {
+                RecordMomentaryRelease(row, cause, refused);
             }
         }
     }

@@ -402,6 +402,15 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     }
 
     /// <summary>
+    /// A fault of the wire to the command station (a failed or incomplete write or read, a closed
+    /// or unopened transport), as against a refusal of the command itself.
+    /// </summary>
+    private static bool TransportFault(InvalidOperationException exception) =>
+        exception.Message is { } message
+        && (message.StartsWith("transport_", StringComparison.Ordinal)
+            || message.Contains("_transport_", StringComparison.Ordinal));
+
+    /// <summary>
     /// Records the measured rest distance for a run awaiting rest; the safety rules decide whether
     /// it is accepted, and a refusal invalidates the run.
     /// </summary>

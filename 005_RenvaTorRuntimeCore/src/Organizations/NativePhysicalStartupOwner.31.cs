@@ -581,7 +581,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                 input.Definition,
                 state,
                 train.Definition.TrainId);
-            if (capturedLength.Mm != train.RetainedLengthMm
+            if (capturedLength.LengthMm != train.RetainedLengthMm
                 || capturedLength.Source != train.RetainedLengthSource)
                 return "formation-changed";
             if (train.RetainedMotionGeneration != train.MotionContextGeneration)

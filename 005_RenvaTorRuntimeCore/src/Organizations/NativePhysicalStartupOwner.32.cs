@@ -211,6 +211,24 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         return false;
     }
 
+    /// <summary>
+    /// The first refusal the speed limits give a step: the train speed-limit rule (by step, then
+    /// by projected speed), then civil speed, then turnout speed. The projection is the lead
+    /// locomotive's profile speed at that step in the train's direction; without a calibrated
+    /// profile it is unknown, which a speed cap refuses as needing a projection.
+    /// </summary>
+    private string? SpeedLimitRefusal(int step, PhysicalTrainControl train,
+        NativeTrainSpeedLimitDecision? bound, NativeCivilSpeedDecision? civil, NativeTurnoutSpeedDecision? turnout)
+    {
+        Guid lead = CurrentLeadLocoId(train.Definition) ?? train.Position.LocomotiveId;
+        decimal? projected = controlSpeeds?.ProfileScaleMph(lead, step, train.Forward) is { } mph
+            ? (decimal)mph
+            : null;
+        return bound?.CandidateRefusal(step, projected)
+            ?? civil?.CandidateRefusal(step, projected)
+            ?? turnout?.CandidateRefusal(step, projected);
+    }
+
     private Task StartSpeedLimitReduction(RetainedSpeedLimitReduction work)
     {
         using (NativePhysicalPassScope.Live("a speed limit reduction is a command on its own flow"))

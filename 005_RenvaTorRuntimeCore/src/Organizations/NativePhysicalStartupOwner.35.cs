@@ -120,7 +120,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 	/// Returns null when the caller may act for this train. Outside an active OperatingSession, a
 	/// request that names an engineer job is refused, because that assignment no longer exists.
 	/// </summary>
-	string AdmitPhysicalJobIdentity(PhysicalControlRequest request, PhysicalTrainControl train, Guid actor, Guid? scheduler)
+	string AdmitPhysicalJobIdentity(PhysicalControlRequest request, PhysicalTrainControl train, Guid actor, Guid? scheduler = null)
 	{
 		var hostlerReason = AdmitPhysicalHostlerIdentity(request, train, actor, scheduler);
 

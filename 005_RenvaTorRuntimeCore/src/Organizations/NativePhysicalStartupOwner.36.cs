@@ -106,7 +106,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // Saved after the lock is released, but still under the mutation semaphore.
             await SaveOperationsAsync(cancellation).ConfigureAwait(false);
             ReportFirstRun("first_session");
-            return new PhysicalOperationsResult(true, OperationsSnapshot(actor));
+            return new PhysicalOperationsResult(true, OperationsSnapshot(actor), null);
         }
         catch (InvalidDataException error) { return OperationsRefused(error.Message, actor); }
         finally { mutation.Release(); }
@@ -124,7 +124,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             LoadPhysicalOperations();
             // Already saved and inactive counts as success, so a repeated end is idempotent.
             if (liveSessionSave != null && operatingStatus != "active")
-                return new PhysicalOperationsResult(true, OperationsSnapshot(actor));
+                return new PhysicalOperationsResult(true, OperationsSnapshot(actor), null);
             if (operatingStatus != "active" &&
                 (!controlEnding || liveSessionSave != null || !physicalSessionOpened))
                 return OperationsRefused("native_physical_operations_inactive", actor);
@@ -137,7 +137,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var close = await StopControlAsync(new PhysicalControlRequest(request.Startup,
             ForceEnd: true, Return: false), "/api/v1/organization-files/physical-control/end", actor)
             .ConfigureAwait(false);
-        return close.Success ? new PhysicalOperationsResult(true, OperationsSnapshot(actor)) : OperationsRefused(close.ErrorMessage, actor);
+        return close.Success ? new PhysicalOperationsResult(true, OperationsSnapshot(actor), null) : OperationsRefused(close.ErrorMessage, actor);
     }
 
     /// <summary>
@@ -317,6 +317,42 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     /// Completed and cancelled are the only terminal stages.
     /// </summary>
     private static bool JobTerminal(string stage) => stage is "completed" or "cancelled";
+
+    /// <summary>
+    /// What a conductor job reads about the engineer job it rides with: the train, whether it
+    /// stands under control, whether the engineer job has ended or is assigned, whether the
+    /// layout source it was planned on is still current, whether the final arrival was
+    /// acknowledged, and the train's equipment as the world holds it now. Null for a job this
+    /// owner does not hold.
+    /// </summary>
+    private NativePhysicalConductorContext? PhysicalConductorContext(Guid engineerJobId)
+    {
+        if (!physicalJobs.TryGetValue(engineerJobId, out var job)) return null;
+        var state = job.State;
+        var trainId = state.Plan.TrainId;
+        var world = this.world.Capture();
+        var equipment = NativePhysicalOperatingEquipment.Capture(input.Definition, world, trainId);
+        var placement = world.Trains.GetValueOrDefault(trainId)?.Placement;
+        return new NativePhysicalConductorContext(
+            engineerJobId,
+            trainId,
+            controls.TryGetValue(trainId, out var control) && PhysicalTrainStopped(control),
+            JobTerminal(state.Stage),
+            files.CaptureRuntimeSourceTenure(input) is not null,
+            state.ArrivalAcknowledged && state.LegIndex >= state.Plan.Legs.Length - 1,
+            equipment.Reason is null && !equipment.Equipment.IsDefault ? equipment.Equipment : [],
+            job.Actor is not null)
+        {
+            EngineerStage = state.Stage,
+            LegIndex = state.LegIndex,
+            ArrivalAcknowledged = state.ArrivalAcknowledged,
+            AtOrigin = placement is not null && placement.CurrentBlockId == state.Plan.StartBlockId,
+            CurrentBlockId = placement?.CurrentBlockId ?? Guid.Empty,
+            Plan = state.Plan,
+            BlockName = BlockName,
+            RemainingDelayMs = state.RemainingDelayMs,
+        };
+    }
     private static bool PhysicalTrainStopped(PhysicalTrainControl train) => train.Pending == null && !train.Stopping &&
         !train.MotionUncertain && PhysicalMotionAtRest(train.Applied, train.Position);
     internal static string OperationsMotionRefusal(int appliedStep, NativePhysicalPositionEstimate position) =>

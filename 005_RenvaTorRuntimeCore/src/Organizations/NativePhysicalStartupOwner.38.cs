@@ -868,7 +868,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             PausePhysicalSchedules(
                 train.Definition.TrainId,
                 "phone_control_lapsed",
-                briefPause: false);
+                false);
         }
         var result = await ExecuteSafetyStopAsync(train).ConfigureAwait(false);
         // Only an accepted, certain stop completes the lapse; otherwise the caller retries, with

@@ -125,6 +125,110 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     }
 
     /// <summary>
+    /// A human report on one restricted-speed encounter of a claimed train: the train stopped
+    /// here, a clearance was seen ahead (with the train seen, if any), a passed stop is renewed,
+    /// or earlier reports are revoked. The report must name the encounter's current revision and
+    /// come from someone who observes the train; an accepted report changes the encounter (a new
+    /// revision and proof), is kept in its report ledger with the fingerprint of the requirements
+    /// it answered, and marks the restricted state for saving.
+    /// </summary>
+    internal async Task<PhysicalControlResult> ReportRestrictedAsync(
+        PhysicalControlRequest request, Guid actor, Func<string?> authorization,
+        CancellationToken cancellation)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(authorization);
+        if (request.TrainId is not { } trainId ||
+            !PhysicalControlProtocol.ValidRestrictedReport(request.RestrictedReport))
+            return ControlRefused("native_physical_restricted_report_invalid");
+        var report = request.RestrictedReport!;
+        await mutation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            try
+            {
+                RequireAvailable();
+                RequireSource();
+            }
+            catch (InvalidDataException error)
+            {
+                return ControlRefused(error.Message);
+            }
+            if (authorization() is { } refused)
+                return ControlRefused(refused);
+            lock (gate)
+            {
+                if (!controlActive || controlEnding)
+                    return ControlRefused("native_physical_control_inactive");
+                if (!controls.TryGetValue(trainId, out var train))
+                    return ControlRefused("native_physical_control_claim_required");
+                if (!RestrictedObserver(train, actor))
+                    return ControlRefused("native_physical_restricted_observer_required");
+                if (!restrictedEncounters.TryGetValue(report.EncounterId, out var encounter) ||
+                    encounter.State.TrainId != trainId ||
+                    encounter.State.Stage is not ("approach" or "passed"))
+                    return ControlRefused("native_physical_restricted_encounter_unknown");
+                // A report answers the revision its reporter saw; any change since refuses it.
+                if (encounter.State.Revision != report.ExpectedRevision)
+                    return ControlRefused("native_physical_restricted_revision_changed");
+                var now = OwnerNow();
+                switch (report.Kind)
+                {
+                    case "stopped-here":
+                        if (!PhysicalTrainStopped(train) ||
+                            !CanAcceptRestrictedStop(encounter.State.TriggerType, encounter.State.Stage))
+                            return ControlRefused("native_physical_restricted_stop_not_accepted");
+                        encounter.Changed();
+                        encounter.StopReported = true;
+                        encounter.StopReporter = actor;
+                        encounter.StopAt = now;
+                        break;
+                    case "renew-passed-stop":
+                        if (!CanRenewPassedStop(train, encounter))
+                            return ControlRefused("native_physical_restricted_stop_not_renewable");
+                        encounter.Changed();
+                        encounter.StopReported = true;
+                        encounter.StopReporter = actor;
+                        encounter.StopAt = now;
+                        break;
+                    case "visible-clearance":
+                        encounter.Changed();
+                        encounter.RemainingVisible = report.VisibleDistanceMm;
+                        encounter.VisibilityReporter = actor;
+                        encounter.VisibilityAt = now;
+                        encounter.TargetTrain = report.TargetTrainId;
+                        break;
+                    default:
+                        // "revoke": every reported stop, visibility and target fact is dropped.
+                        encounter.Revoke();
+                        break;
+                }
+                var reports = encounter.State.Reports.IsDefault ? [] : encounter.State.Reports;
+                var sequence = reports.IsEmpty ? 1 : reports.Max(row => row.Sequence) + 1;
+                encounter.State = encounter.State with
+                {
+                    Reports = reports.Add(new PhysicalRestrictedReportEvent(
+                        sequence, report.EncounterId, SessionId, actor, PhysicalOperatingTime(now),
+                        report.Kind, report.VisibleDistanceMm, report.TargetTrainId)
+                    {
+                        SourceRequirementSha256 = RestrictedRequirementFingerprint(encounter.Decision)
+                    })
+                };
+                restrictedSavePending = true;
+                Receipt(request, "report-restricted", actor, null, "accepted", null);
+                controlReceipt = controlReceipt! with { RestrictedReport = report };
+                controlRevision++;
+                revision++;
+                return new PhysicalControlResult(true, ControlSnapshot(), null);
+            }
+        }
+        finally
+        {
+            _ = mutation.Release();
+        }
+    }
+
+    /// <summary>
     /// A signal-triggered encounter accepts a stop only on approach; other triggers still accept
     /// one after the train has passed.
     /// </summary>

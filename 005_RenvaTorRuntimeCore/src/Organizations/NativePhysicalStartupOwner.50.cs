@@ -73,8 +73,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         ApplyLiveInspectionProtection();
         var protection = controlProtection.ForTrain(
             control.Definition, CurrentCarIds(control.Definition.TrainId));
-        if (protection.reason is not null) return protection.reason;
-        if (protection.held) return "native_physical_manual_worker_protection";
+        if (protection.Reason is not null) return protection.Reason;
+        if (protection.Denied) return "native_physical_manual_worker_protection";
         return PhysicalHostlerHold(work.State.TrainId);
     }
 

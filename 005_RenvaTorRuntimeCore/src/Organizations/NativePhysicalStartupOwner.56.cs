@@ -307,6 +307,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         internal NativePhysicalEngineerState State = state;
         internal Guid? Actor;
         internal PhysicalAutomaticRun? Run;
+        internal Guid TrainId => State.Plan.TrainId;
     }
     private sealed class GateHold : IDisposable
     {

@@ -93,7 +93,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                     work.Request,
                     "/api/v1/organization-files/physical-control/stop-train",
                     work.Assignment.Actor,
-                    providerStopAuthority: null,
+                    scheduleStopReason: null,
                     work.ExplicitOperatorStop,
                     // The cab this stop was read against, by its own
                     // immutable handle.

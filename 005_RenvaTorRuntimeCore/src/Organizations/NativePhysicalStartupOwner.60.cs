@@ -289,9 +289,105 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         finally { mutation.Release(); }
     }
 
-    internal async Task<PhysicalScheduleResult> ScheduleAsync(
-        PhysicalScheduleRequest request, Guid actor, CancellationToken cancellation,
-        string? path = null,
+    /// <summary>
+    /// Reads the schedules, or resumes or cancels one run; the caller holds the mutation. A change
+    /// names the current schedule revision and a live run of its own (or comes from the control
+    /// operator, or from the automation invocation that still stands). Cancelling a run whose
+    /// successor is still pending cancels the succession; cancelling a live run ends it, stops its
+    /// train and releases its route. Resuming a paused run returns it to the status it was paused
+    /// from; resuming a run that waits for a route it holds asks for that route again.
+    /// </summary>
+    private async Task<PhysicalScheduleResult> ScheduleObservedLocked(PhysicalScheduleRequest request, Guid actor,
+        CancellationToken cancellation, string? path, NativePhysicalAutomationInvocation? automationInvocation)
+    {
+        path ??= PhysicalScheduleProtocol.ReadPath;
+        if (path is not (PhysicalScheduleProtocol.ReadPath or PhysicalScheduleProtocol.ResumePath
+                or PhysicalScheduleProtocol.CancelPath) ||
+            !PhysicalScheduleProtocol.ValidRequest(request, path))
+            return ScheduleRefused("physical_schedule_request_invalid");
+        try
+        {
+            RequireAvailable();
+            RequireSource();
+        }
+        catch (InvalidDataException error)
+        {
+            return ScheduleRefused(error.Message);
+        }
+        if (path == PhysicalScheduleProtocol.ReadPath)
+            return new PhysicalScheduleResult(true, ScheduleSnapshot(), null);
+        if (path == PhysicalScheduleProtocol.CancelPath && CancelPhysicalChain(request, actor) is { } chain)
+            return chain.Length == 0 ? new PhysicalScheduleResult(true, ScheduleSnapshot(), null) : ScheduleRefused(chain);
+        PhysicalAutomaticRun? run;
+        bool reacquire = false;
+        await worldObservation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            lock (gate)
+            {
+                if (automationInvocation is not null &&
+                    PhysicalAutomationInvocationRefusal(automationInvocation) is { } stale)
+                    return ScheduleRefused(stale);
+                if (!controlActive || controlEnding)
+                    return ScheduleRefused("native_physical_control_inactive");
+                if (request.ExpectedRevision != ScheduleSnapshot().Revision)
+                    return ScheduleRefused("physical_schedule_revision_changed");
+                if (!scheduleRuns.TryGetValue(request.RunId!.Value, out run) || run.Terminal)
+                    return ScheduleRefused("native_physical_schedule_run_unknown");
+                if (run.Actor != actor && actor != controlOperator)
+                    return ScheduleRefused("native_physical_schedule_run_not_owned");
+                if (path == PhysicalScheduleProtocol.CancelPath)
+                {
+                    if (run.Status != "paused")
+                        run.ResumeStatus = run.Status;
+                    run.Status = "cancelled";
+                    run.Reason = OperatorStopped;
+                    run.Stop.Cancel();
+                    run.LastTickAt = null;
+                    run.DriveProofRetry = false;
+                    SetScheduleReceipt(run, "cancel", actor);
+                }
+                else if (run.Status == "paused")
+                {
+                    // The run may only go on with the very control it was paused with.
+                    if (!controls.TryGetValue(run.Plan.TrainId, out var control) || !ReferenceEquals(control, run.Train))
+                        return ScheduleRefused("native_physical_schedule_control_required");
+                    run.Stop.Dispose();
+                    run.Stop = new CancellationTokenSource();
+                    run.Status = run.ResumeStatus;
+                    run.Reason = null;
+                    SetScheduleReceipt(run, "resume", actor);
+                }
+                else if (run.Status == "waiting-route" && run.OwnedRoute is not null)
+                {
+                    reacquire = true;
+                    SetScheduleReceipt(run, "resume", actor);
+                }
+                else
+                {
+                    return ScheduleRefused("native_physical_schedule_not_resumable");
+                }
+            }
+        }
+        finally
+        {
+            worldObservation.Release();
+        }
+        if (path == PhysicalScheduleProtocol.CancelPath)
+        {
+            await StopScheduleTrainAsync(run).ConfigureAwait(false);
+            await ReleaseScheduleRouteAsync(run, runEnds: true).ConfigureAwait(false);
+        }
+        else if (reacquire)
+        {
+            lock (gate)
+                QueueScheduleWork(run, () => AcquireScheduleRouteAsync(run));
+        }
+        return new PhysicalScheduleResult(true, ScheduleSnapshot(), null);
+    }
+
+    internal async Task<PhysicalScheduleResult> ChangeScheduleAsync(
+        PhysicalScheduleRequest request, string? path, Guid actor, CancellationToken cancellation,
         NativePhysicalAutomationInvocation? automationInvocation = null)
     {
         await mutation.WaitAsync(cancellation).ConfigureAwait(false);

@@ -59,7 +59,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         if(decision.Rejected!=false)return new("refused",decision.Reason);
                         // Only one manual switch request per point may be open; the operator's
                         // report completes it, so the action returns pending with the request id.
-                        if(world.ManualTurnouts.Snapshot().Requests.Any(row=>row.Point==point))return new("refused","manual_switch_request_conflict");
+                        if(world.ManualTurnouts.Snapshot().Requests.Any(row=>row.TurnoutId==point))return new("refused","manual_switch_request_conflict");
                         ManualSwitchRequest manual=world.ManualTurnouts.Direct(Scope.RuntimeId,point,position,invocation.Actor,null,5d,1d);
                         // The originating request is kept under the manual request id so the
                         // operator's later report can be matched back to this action.
@@ -117,7 +117,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 bool changed=turnoutSetStates.GetValueOrDefault(set.Id)||held;
                 turnoutSetStates[set.Id]=false;
                 invocation.Proof.Retire();
-                return new(changed?"committed":"no-change");
+                return new(changed?"committed":"no-change", null);
             }
         }
         await mutation.WaitAsync(observationStop.Token).ConfigureAwait(false);
@@ -134,7 +134,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     string? refusal=PhysicalAutomationInvocationRefusal(invocation);
                     if(refusal!=null)return new("refused",refusal);
                     // A set already marked set is not resent.
-                    if(turnoutSetStates.GetValueOrDefault(set.Id))return new("no-change");
+                    if(turnoutSetStates.GetValueOrDefault(set.Id))return new("no-change", null);
                     if(dispatchRoutes==null)return new("refused","native_physical_dispatch_unavailable");
                     foreach(RuntimeTurnoutSetPoint point in set.Turnouts)
                     {

@@ -48,7 +48,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 {
                     return this.FreightFrame(
                         true,
-                        this.FreightSnapshot(request));
+                        this.FreightSnapshot(request), null);
                 }
 
                 if (actor == Guid.Empty)
@@ -211,7 +211,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     this.freightWorkHold = false;
                     return this.FreightFrame(
                         true,
-                        this.FreightSnapshot(request));
+                        this.FreightSnapshot(request), null);
                 }
             }
             catch (Exception exception)
@@ -318,7 +318,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 {
                     return this.IndustryFrame(
                         true,
-                        this.IndustrySnapshot(request));
+                        this.IndustrySnapshot(request), null);
                 }
                 if (actor == Guid.Empty)
                 {
@@ -482,7 +482,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     this.freightWorkHold = false;
                     return this.IndustryFrame(
                         true,
-                        this.IndustrySnapshot(request));
+                        this.IndustrySnapshot(request), null);
                 }
             }
             catch (Exception exception)

@@ -240,6 +240,42 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         return await UndoClearanceSegmentsAsync(released).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Releases the path-hold segments of dispatcher clearances a train has passed: on this tick
+    /// one of the segment's blocks went from occupied to clear, and every block of the segment
+    /// except the clearance's destination is now known clear. Route segments are left to their
+    /// route, which the train has taken. A clearance left without segments is dropped.
+    /// </summary>
+    private async Task ReleasePassedClearancesAsync(BlockOccupancyTick tick)
+    {
+        List<ClearanceSegment> passed = [];
+        lock (gate)
+        {
+            if (clearances.Count == 0 || dispatchRoutes is null) return;
+            PruneClearances();
+            var vacated = tick.Changes.Where(change => change.Before.Occupied && change.After.Known && !change.After.Occupied)
+                .Select(change => change.After.BlockId).ToHashSet();
+            if (vacated.Count == 0) return;
+            var blocks = world.Capture().Blocks;
+            foreach (var clearance in clearances.Values.ToArray())
+            {
+                var done = clearance.Segments.Where(segment => segment.HoldId is not null &&
+                        segment.Blocks.Any(vacated.Contains) &&
+                        segment.Blocks.Where(block => block != clearance.Destination)
+                            .All(block => BlockOccupancyJudgment.KnownClear(blocks, block)))
+                    .ToArray();
+                if (done.Length == 0) continue;
+                foreach (var segment in done) clearance.Segments.Remove(segment);
+                passed.AddRange(done);
+                if (clearance.Segments.Count == 0) clearances.Remove(clearance.Id);
+                dispatchRevision++;
+            }
+        }
+        if (passed.Count == 0) return;
+        if (await UndoClearanceSegmentsAsync(passed).ConfigureAwait(false) is { } failure)
+            lock (gate) dispatchReason = failure;
+    }
+
     private async Task<string?> UndoClearanceSegmentsAsync(IReadOnlyList<ClearanceSegment> segments)
     {
         string? result = null;

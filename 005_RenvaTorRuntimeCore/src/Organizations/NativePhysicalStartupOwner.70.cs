@@ -166,7 +166,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     }
 
 
-    public async Task<NativePhoneCommandResult> StopPhoneSessionAsync(CancellationToken cancellation)
+    public Task<NativePhoneCommandResult> StopPhoneAllAsync() => StopPhoneAllAsync(CancellationToken.None);
+
+    public async Task<NativePhoneCommandResult> StopPhoneAllAsync(CancellationToken cancellation)
     {
         PhysicalTrainControl[] controlSnapshot;
         DispatchHoldWork hold;

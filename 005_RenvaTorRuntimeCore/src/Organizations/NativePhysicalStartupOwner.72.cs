@@ -20,7 +20,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     /// semaphores are taken in the order mutation then worldObservation and released in reverse in
     /// the outer finally.
     /// </summary>
-    internal async Task<string?> UnlinkConsistMemberAsync(TrainMovementUnlinkRequest request, Guid actor, Func<string?> authorization, CancellationToken cancellation)
+    internal async Task<string?> UnlinkConsistAsync(TrainMovementUnlinkRequest request, Guid actor, Func<string?> authorization, CancellationToken cancellation)
     {
         await mutation.WaitAsync(cancellation).ConfigureAwait(continueOnCapturedContext: false);
         var observing = false;

@@ -762,7 +762,7 @@ internal sealed partial class NativePhysicalStartupOwner :
                 .OrderBy(item => item.DeclaredPosition ??
                     int.MaxValue)
                 .Select(item =>
-                    FunctionDecoderCarLabel(
+                    CarLabel(
                         known[item.RollingStockId]))
                 .Take(64));
         return cars.Length > 0 ? cars : null;

@@ -695,4 +695,70 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         bool explicitHumanStop = false) => StopCapturedTrainAsync(
             request, path,
             requestingActor, scheduleStopReason, explicitHumanStop, null);
+
+    /// <summary>
+    /// Stops one claimed train. An expected control object must still be the one registered for
+    /// the train (a train released and claimed again is another object); the requester is only
+    /// recorded on the receipt. Under the gate the train's
+    /// schedules pause with the given reason, its freight coupling is revoked and the local stop
+    /// is recorded; the hardware stop is awaited outside the gate, and its outcome settles every
+    /// train it stopped. Success means the stop was accepted with a certain effect.
+    /// </summary>
+    private async Task<PhysicalControlResult> StopCapturedTrainAsync(
+        PhysicalControlRequest request, string path, Guid? requestingActor,
+        string? scheduleStopReason, bool explicitHumanStop, PhysicalTrainControl? expectedTrain)
+    {
+        PhysicalTrainControl? train;
+        long version;
+        lock (gate)
+        {
+            RequireAvailable();
+            RequireSource();
+            if (!controlActive)
+                return ControlRefused("native_physical_control_inactive");
+            // A stop is never refused for who asks: any holder of control may stop a train.
+            if (request.TrainId is not { } trainId || !controls.TryGetValue(trainId, out train) ||
+                expectedTrain is not null && !ReferenceEquals(expectedTrain, train))
+                return ControlRefused("native_physical_control_claim_required");
+            RevokeFreightCoupling(trainId);
+            PausePhysicalSchedules(trainId, scheduleStopReason ?? OperatorStopped, false);
+            StopTrainLocked(train, "stop", true, false);
+            version = train.Generation;
+            controlSafetyOperations++;
+            controlRevision++;
+            revision++;
+        }
+        NativeManualControlResult result;
+        try
+        {
+            result = await hardware.StopManualTrainAsync(lease, train.Definition, explicitHumanStop)
+                .ConfigureAwait(false);
+        }
+        catch (InvalidDataException error)
+        {
+            result = NativeManualControlResult.Refuse(error.Message);
+        }
+        catch (InvalidOperationException error)
+        {
+            result = NativeManualControlResult.Refuse(error.Message);
+        }
+        lock (gate)
+        {
+            controlSafetyOperations--;
+            ApplyControlStops(result, train);
+            // A newer command owns the train once its generation moved on; its stop flag is left
+            // to that command.
+            bool confirmed = result.Accepted && !result.EffectUncertain;
+            if (confirmed && version == train.Generation)
+                train.Stopping = false;
+            Receipt(request, "stop", requestingActor ?? train.Actor, confirmed ? train.Applied : null,
+                confirmed ? "accepted" : result.EffectUncertain ? "uncertain" : "refused",
+                confirmed ? null : result.Reason ?? "native_physical_stop_unconfirmed");
+            controlRevision++;
+            revision++;
+            return confirmed
+                ? new PhysicalControlResult(true, ControlSnapshot(), null)
+                : ControlRefused(result.Reason ?? "native_physical_stop_unconfirmed");
+        }
+    }
 }

@@ -527,7 +527,7 @@ internal sealed partial class NativePhysicalStartupOwner
         }
 
         DropCabPositiveLocked(trainId);
-        PausePhysicalSchedules(trainId, "physical_cab_real_address_contested", claimed: false);
+        PausePhysicalSchedules(trainId, "physical_cab_real_address_contested", false);
         cabRevision++;
     }
 

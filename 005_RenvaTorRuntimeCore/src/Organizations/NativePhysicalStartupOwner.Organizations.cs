@@ -37,7 +37,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             sourceRow.ClientsByHu[hu] = client.Identity;
             // Turnout client scope is refreshed under the same lock so it includes the new client.
             NoteHostedTurnoutClientScopeLocked();
-            return new HostedCabClientOpenResult(true, client);
+            return new HostedCabClientOpenResult(true, client, null);
         }
     }
 

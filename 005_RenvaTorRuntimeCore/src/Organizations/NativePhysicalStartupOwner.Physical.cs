@@ -69,7 +69,7 @@ internal sealed partial class NativePhysicalStartupOwner
                 {
                     // Deactivating a route automation never claimed changes nothing.
                     if (action.ActionType == "DeactivateRoute")
-                        return new("no-change");
+                        return new("no-change", null);
                     if (automationRoutes.Count >= 128) return new("refused", "physical_automation_action_capacity");
                     if (dispatchRoutes == null || !dispatchRoutes.Snapshot().Claims.TryGetValue(action.TargetId, out var claim)
                         || claim.Phase != SignalRoutePhase.Requested)

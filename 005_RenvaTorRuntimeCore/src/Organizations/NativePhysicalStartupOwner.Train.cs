@@ -11,6 +11,58 @@ namespace RenvaTor.Runtime.Core.Organizations;
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
     /// <summary>
+    /// Releases the startup. Idempotent: every call returns the same release task. Trains still
+    /// under manual control are stopped through a layout hold, hosted cabs are retired, and the
+    /// release report keeps what could not be confirmed; then the owner tears down in the reverse
+    /// order of its start (cab input, cab executors, observation, reset) and gives back the
+    /// hardware lease and the world.
+    /// </summary>
+    public ValueTask DisposeAsync()
+    {
+        lock (gate)
+        {
+            releaseTask ??= Task.Run(ReleaseCoreAsync);
+            return new ValueTask(releaseTask);
+        }
+    }
+
+    private async Task ReleaseCoreAsync()
+    {
+        await mutation.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            lock (gate)
+                automaticPending = false;
+            await HoldControlAsync("native_physical_startup_released").ConfigureAwait(false);
+            var hosted = await RetireHostedAdmissionAsync().ConfigureAwait(false);
+            lock (gate)
+            {
+                hostedReleaseFailures = hosted;
+                // Trains the end report already names are not reported again for their cabs.
+                var endedTrains = endReport is null
+                    ? ImmutableHashSet<Guid>.Empty
+                    : endReport.NotReleased.Where(row => row.TrainId is not null)
+                        .Select(row => row.TrainId!.Value).ToImmutableHashSet();
+                releaseReport = ComposeReleaseReport(endReport, endedTrains, hosted);
+                released = true;
+                revision++;
+            }
+            cabStop.Cancel();
+            await cabCollector.ConfigureAwait(false);
+            await StopCabExecutorsAsync().ConfigureAwait(false);
+            observationStop.Cancel();
+            await observation.ConfigureAwait(false);
+            await StopResetCoreAsync().ConfigureAwait(false);
+            await hardware.EndOperatingAsync(lease).ConfigureAwait(false);
+            world.Retire();
+        }
+        finally
+        {
+            _ = mutation.Release();
+        }
+    }
+
+    /// <summary>
     /// Handles lap-counter commands for one train; any path or request that fails validation gets
     /// "physical_control_request_invalid" with no state change.
     /// </summary>
@@ -33,7 +85,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     TrainLapCounter laps = LapsLocked();
                     // A train must belong to some consist in the current snapshot before any lap
                     // action is taken.
-                    error = snapshot.Consists.Values.Any(consist => consist.TrainId == trainId)
+                    error = snapshot.Consists.Values.Any(consist => consist.Binding.Definition.TrainId == trainId)
                         ? null : "lap_train_unknown";
                     if (error is null)
                     {
@@ -67,12 +119,12 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // successful without saving the world here.
                 lock (gate)
                     if (UncommittedPhysicalFinal())
-                        return new PhysicalControlResult(true, ControlSnapshot());
+                        return new PhysicalControlResult(true, ControlSnapshot(), null);
                 await SaveObservedWorldAsync().ConfigureAwait(false);
                 // The dirty flag is cleared only after the save returns; if the save throws, the
                 // laps stay marked dirty.
                 lock (gate) lapsDirty = false;
-                return new PhysicalControlResult(true, ControlSnapshot());
+                return new PhysicalControlResult(true, ControlSnapshot(), null);
             }
             finally
             {

@@ -85,7 +85,7 @@ sealed partial class NativePhysicalStartupOwner
         // An accepted freight plan or an admitted conductor order still
         // owns this consist: uncoupling it then would draw new targets
         // out from under its run.
-        if (physicalJobs.Values.Any(row => row.State.TrainId == trainId)
+        if (physicalJobs.Values.Any(row => row.TrainId == trainId)
             || (physicalConductors?.CaptureState().Any(row =>
                     row.TrainId == trainId) ?? false))
         {
@@ -133,6 +133,14 @@ sealed partial class NativePhysicalStartupOwner
                 : ""));
         // Null means the rule action completed; every non-null outcome is a refusal or deferral.
         return null;
+    }
+
+    // A decoded uncouple refusal leaves the rule at no-change, as the simulation's uncouple does;
+    // the trace carries the plain explanation while the caller keeps the raw code.
+    static NativeAutomationRuleActionOutcome Uncouple(string reason)
+    {
+        RuntimeTrace.Write($"{reason}: {NativeUncouple.Explain(reason)}");
+        return new NativeAutomationRuleActionOutcome("no-change", reason, null);
     }
 
     // Split a claimed consist at a physical cut. `laidFrom`, when
@@ -663,7 +671,7 @@ sealed partial class NativePhysicalStartupOwner
             PausePhysicalSchedules(
                 state.TrainId,
                 "native_physical_operations_work_held",
-                awaitStop: false);
+                false);
         }
         return null;
     }
@@ -740,7 +748,7 @@ sealed partial class NativePhysicalStartupOwner
         PausePhysicalSchedules(
             state.TrainId,
             "native_physical_operations_work_held",
-            awaitStop: false);
+            false);
         return null;
     }
 

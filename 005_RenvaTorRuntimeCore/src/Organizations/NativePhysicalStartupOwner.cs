@@ -42,6 +42,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private NativeTurnoutSpeedRules? physicalTurnoutSpeedRules;
     private NativeYardmasterBuildRules? physicalYardRules;
     private NativeSpeedWarningRules? speedWarningRules;
+    private NativeRestrictedSpeedRules? restrictedRules;
     private NativeDirectTurnoutRules? directTurnoutRules;
     private NativeCrewDutyRules? physicalDutyRules;
     private NativePhysicalDispatcherRules? physicalDispatcherRules;
@@ -302,6 +303,65 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     // Whether a run not yet ended already carries the schedule.
     private bool SuccessorActive(Guid scheduleId) =>
         scheduleRuns.Values.Any(run => !run.Terminal && run.Schedule?.Id == scheduleId);
+
+    // Restricted-speed encounters: the rules, the facts a saved encounter was decided on, and the
+    // encounters the world kept from before this owner.
+    private NativeRestrictedSpeedRules RestrictedRules => restrictedRules ??= new NativeRestrictedSpeedRules(input);
+
+    private static NativeSignalRuleFacts RestrictedFacts(NativePhysicalRestrictedState state) =>
+        new(state.SignalId, state.Aspect, state.AspectName, state.SignalMaximumSpeedMph, state.SignalIsStop,
+            state.SignalIsAbsolute, state.SignalHeld, state.SignalSystemCode);
+
+    private NativeRestrictedSpeedDecision EvaluateRestricted(NativeSignalRuleFacts facts, DateTimeOffset at) =>
+        RestrictedRules.Evaluate(NativeRestrictedRuleFacts.FromSignal(facts, at), at, RestrictedScope(facts.SignalId, at));
+
+    private void LoadRestricted()
+    {
+        if (restrictedLoaded) return;
+        var at = PhysicalOperatingTime(OwnerNow());
+        foreach (var state in world.ReadRestrictedMovement())
+        {
+            RequireRestrictedCapacity();
+            restrictedEncounters[state.EncounterId] = new PhysicalRestrictedEncounter(state,
+                RestrictedRules.Evaluate(RestrictedFactsFor(state, at), at, RestrictedScope(state.SignalId, at)));
+        }
+        restrictedLoaded = true;
+    }
+
+    // At most 64 encounters are tracked, as in the simulation; one more is refused, none dropped.
+    private void RequireRestrictedCapacity()
+    {
+        if (restrictedEncounters.Count >= 64) throw Invalid("restricted_speed_encounter_capacity");
+    }
+
+    // Undoes a start reservation that did not complete: the routes reserved ahead that the run
+    // still claims, the hold on its route-less destination blocks and its found legs, so the run
+    // keeps no partial way. Route outputs are drained outside the gate.
+    private async Task ReleaseAheadReservationsAsync(PhysicalAutomaticRun run)
+    {
+        var releases = new List<RouteRuntimeResult>();
+        lock (gate)
+        {
+            if (dispatchRoutes is null) return;
+            var train = run.Plan.ConsistId.ToString("D");
+            var claims = dispatchRoutes.Snapshot().Claims;
+            foreach (var id in run.AheadRoutes.ToArray())
+            {
+                run.AheadRoutes.Remove(id);
+                // The route of the current leg stays with the run.
+                if (id == run.OwnedRoute) continue;
+                if (!claims.TryGetValue(id, out var claim) || !RouteClaimPolicy.ClaimsResources(claim.Phase)
+                    || claim.TrainId != train) continue;
+                releases.Add(dispatchRoutes.ReleaseForSchedule(Scope.RuntimeId, id, train, run.Id, []));
+            }
+            var blockHold = ScheduleReservationHold.BlockHoldId(run.Id);
+            if (dispatchRoutes.CapturePathHolds().ContainsKey(blockHold)) dispatchRoutes.ReleasePathHold(blockHold);
+            ReleaseFoundLegs(run);
+            run.StartReserved = false;
+            scheduleDirty = true;
+        }
+        foreach (var route in releases) await DrainPhysicalRouteAsync(route).ConfigureAwait(false);
+    }
 
     private void ReportFirstRun(string milestone) => Volatile.Read(ref firstRun)?.Invoke(milestone);
 

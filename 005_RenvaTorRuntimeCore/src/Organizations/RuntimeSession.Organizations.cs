@@ -11,14 +11,29 @@ namespace RenvaTor.Runtime.Core.Organizations;
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
     /// <summary>
+    /// Why a train under control may not be claimed again for its motion: an unconfirmed stop, or
+    /// an estimate that reads moving or unknown. Null when it stands.
+    /// </summary>
+    private static string? ClaimMotionRefusal(int appliedStep, bool motionUncertain,
+        NativePhysicalPositionEstimate position) =>
+        motionUncertain ? StopBeforeClaim : ScheduleMotionRefusal(appliedStep, position);
+
+    /// <summary>
+    /// The vehicle the cab follows when no power unit has a connection: the lead power unit
+    /// (position zero, else the first listed); a consist with no power unit has none.
+    /// </summary>
+    private static Guid LeadVehicle(SoftwareConsistDefinition definition) =>
+        CurrentLeadLocoId(definition) ?? Guid.Empty;
+
+    /// <summary>
     /// Claims manual control of one train; every refusal returns a result rather than throwing,
     /// except an InvalidDataException, whose message becomes the refusal reason.
     /// </summary>
-    public async Task<PhysicalControlResult> ClaimTrainControlAsync(
+    public async Task<PhysicalControlResult> ClaimControlAsync(
         PhysicalControlRequest request,
         Guid actor,
-        CancellationToken cancellation,
-        Func<string?> authorization)
+        Func<string?> authorization,
+        CancellationToken cancellation)
     {
         // The mutation semaphore is taken before worldObservation, and both are released in
         // reverse order in the finally block.

@@ -14,7 +14,7 @@ public sealed class CrewManagementSurface : IDesktopSurfaceLease
 {
     public Guid LeaseId { get; } = Guid.NewGuid();
 
-    public DesktopSurfaceView Current => new("Crew Management");
+    public DesktopSurfaceView Current => new("Crew Management", false);
 
     public event EventHandler? Changed { add { } remove { } }
 

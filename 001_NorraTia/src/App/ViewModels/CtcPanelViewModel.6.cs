@@ -31,22 +31,29 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         var names = definitions.Routes.ToDictionary(route => route.RouteId, route => route.Name);
 
         var boardSignals = panel.Cells
-            .Where(cell => cell.EndpointRole == EndpointRole.Signal && cell.GraphNodeId is not null)
+            .Where(cell => cell.Band == SwitchboardBand.Signal && cell.GraphNodeId is not null)
             .Select(cell => cell.GraphNodeId!.Value)
             .Distinct()
             .ToList();
                 
         return new UsCtcMachineCommands(
-            routeName: id => names.TryGetValue(id, out var name) ? name : "a route",
-            signalClear: MachineSignalClear,
-            throwLever: MachineThrowLeverAsync,
-            requestRoute: route => MachineRequestRouteAsync(machines, route, "the clicked entrance"),
-            stopColumn: column => MachineStopColumnAsync(machines, column, "Stop"),
-            runColumn: column => MachineRequestRouteAsync(machines, column.Routes.Values.First()[0], column.Name),
-            allRed: () => MachineAllRedBoardAsync(machines, boardSignals),
-            confirmAsync: Confirm,
-            haltAll: CeaseMovement);
+            ConfirmedPosition: identity => UsCtcMachine.ConfirmedOf(
+                identity, node => _machineTurnouts.TryGetValue(node, out var position) ? position : null)!,
+            SignalClear: MachineSignalClear,
+            ThrowLever: MachineThrowLeverAsync,
+            RequestRoute: route => MachineRequestRouteAsync(
+                machines, route, names.TryGetValue(route.RouteId, out var name) ? name : "a route"),
+            StopColumn: column => MachineStopColumnAsync(machines, column, "Stop"),
+            AllRedColumn: column => MachineStopColumnAsync(machines, column, "All Red"),
+            AllRedBoard: () => MachineAllRedBoardAsync(machines, boardSignals),
+            Rename: (_, _) => Task.FromResult(StatedMachineText),
+            SetCodeButton: _ => Task.FromResult(StatedMachineText));
     }
+
+    /// <summary>The panel shows the machine the layout states; its names and Code button are
+    /// changed where they are stated, not from the dispatcher's board.</summary>
+    private const string StatedMachineText =
+        "The machine's column names and Code button are stated in the layout. Change them in the layout editor.";
 
     /// <summary>
     /// Null means the board has no aspect for that signal, or the aspect text is not a known

@@ -36,6 +36,49 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
     private bool startRequested;
     private bool runMessageDismissed;
 
+    public DriveViewModel(
+        IDriveRunner runner,
+        IDriveControl drive,
+        CtcPanelViewModel board,
+        Guid layoutId,
+        string layoutName,
+        Func<DriveDestination, Task>? navigate = null,
+        ILogger? logger = null)
+    {
+        this.runner = runner ?? throw new ArgumentNullException(nameof(runner));
+        this.drive = drive ?? throw new ArgumentNullException(nameof(drive));
+        Board = board ?? throw new ArgumentNullException(nameof(board));
+        this.layoutId = layoutId;
+        LayoutName = layoutName ?? "";
+        this.navigate = navigate;
+        this.logger = logger;
+        // Until the first read the page has no drive board: nothing is driven and functions are not offered.
+        lastBoard = DriveBoard.None();
+
+        Engines = new ObservableCollection<DriveEngineRow>();
+        Functions = new ObservableCollection<DriveFunctionKey>();
+        MacroFunctions = new ObservableCollection<DriveMacroKey>();
+        TakeControlEnds = new ObservableCollection<DriveBlockEndChoice>();
+        ConfirmText = "";
+        ThrottleMessage = "";
+        TakeControlDistance = "";
+        SignalTitle = "";
+        SignalText = "";
+        SignalActionLabel = "";
+        RunToPrompt = "";
+        // The throttle starts forward; setting it here sends nothing.
+        syncingThrottle = true;
+        ThrottleForward = true;
+        syncingThrottle = false;
+        InitializeEngines();
+
+        runner.Changed += OnRunnerChanged;
+        Board.PropertyChanged += OnBoardChanged;
+        Board.AvailablePanels.CollectionChanged += OnPanelsChanged;
+        // The board's train menu offers Run to through this page.
+        Board.TrainPlacement.TrainMenuEntry = RunToMenuEntry;
+    }
+
     // <summary>
     // The board being shown. The trains and switches live on the running session, so a fresh board still shows them exactly as they are.
     // </summary>

@@ -22,17 +22,17 @@ public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable,
     private static HardwareLearnSnapshot BuildDurableLearnDisplay(
         PersistedHardwareLearnSession session) =>
         new(
-            CandidatesAvailable: true, EvidenceComplete: true,
+            Available: true, Active: false,
             LearnSessionId: session.LearnSessionId,
             Mode: session.Mode.ToString().ToLowerInvariant(),
             DurationSeconds: session.DurationSeconds,
             StartedAt: new DateTimeOffset(session.StartedAtUtc),
             ExpiresAt: new DateTimeOffset(session.ExpiresAtUtc),
-            StopReason: null, WriteFailure: null,
+            EndReason: null, Error: null,
             ConnectionFilter: session.ConnectionIds,
             KindFilter: [.. session.KindFilters.Select(kind => kind.ToString())],
             SupportedKinds: ["Sensor", "Turnout", "Locomotive"],
-            PlannedKinds: ["Signal", "Accessory"],
+            UnsupportedKinds: ["Signal", "Accessory"],
             Candidates: [.. session.Candidates.Select(candidate =>
                 new HardwareLearnCandidate(
                     candidate.ConnectionId,

@@ -28,5 +28,12 @@ public sealed partial class LayoutLibraryItem : ObservableObject
     private bool _isActive;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ActivateToolTip))]
     private string _switchDisabledReason = string.Empty;
+
+    /// <summary>
+    /// The card's tooltip: why choosing this layout is disabled, or none while it is allowed.
+    /// </summary>
+    public string? ActivateToolTip =>
+        string.IsNullOrEmpty(SwitchDisabledReason) ? null : SwitchDisabledReason;
 }

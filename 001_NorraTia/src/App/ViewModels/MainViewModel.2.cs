@@ -66,7 +66,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        if (LiveReadiness == LiveFeedReadiness.Connecting)
+        if (LiveReadiness == LiveFeedReadiness.Loading)
         {
             Status = "Live: still loading the railroad's first state report, so the turnout was not sent. Turnout control is enabled once the engine reports its state.";
             return;

@@ -1,5 +1,6 @@
 using NorraTia.App.Services;
 using NorraTia.App.TrackEditor.Model;
+using NorraTia.App.TrackEditor.Editing;
 using NorraTia.Application.RenvaTor;
 using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor;

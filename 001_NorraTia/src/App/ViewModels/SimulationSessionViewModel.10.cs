@@ -441,69 +441,8 @@ public sealed partial class SimulationSessionViewModel :
             requesting ? Guid.NewGuid() : previous.RequestId,
             null);
         dispatcherDeskMessage = "Waiting for the human message to be acknowledged and saved.";
-        return BeginCommand(async () => {
-            SimulationSessionResult result;
-            try { result = await client.SendSimulationOperationsAsync(intent); }
-            catch {
-                if (!disposed && ScopeCurrent && session?.SessionId == intent.SessionId)
-                    dispatcherDeskMessage = "The message outcome is unknown. Refresh before sending again.";
-                throw;
-            }
-            // A desk result must echo the intent's session and include a request list (a default
-            // array counts as missing). Without these, nothing can be checked, so the result is
-            // replaced with a failure.
-            if (result.Session is not { } returned || returned.SessionId != intent.SessionId ||
-                returned.Operations?.DispatcherRequests.IsDefault != false)
-                result = new(false, result.Account, null, "simulation_payload_invalid");
-            else if (result.Account == Context.Account && returned.Operations.Revision > intent.ExpectedRevision &&
-                returned.Operations.SavedRevision > intent.ExpectedRevision) {
-                var request = returned.Operations.DispatcherRequests.FirstOrDefault(row =>
-                    row.RequestId == intent.DispatcherRequestId);
-                // On success, the saved request must match the one this action targeted. Its
-                // train, job, operator and session must match, and both generations must be
-                // positive. Its last message must carry this action's text and kind ("request",
-                // "reply", or any other kind for a close), written by this operator in this
-                // session. On failure, the stored request must still be open, with the same
-                // revision and message count as before, so a reported failure cannot hide a
-                // partial write.
-                var satisfied = result.Success ? request is not null &&
-                    request.TrainId == trainId && request.JobId == intent.JobId &&
-                    request.OperatorId == Context.Account.UserId &&
-                    request.SessionId == returned.SessionId && request.TrainGeneration > 0 &&
-                    request.JobGeneration > 0 && !request.Messages.IsDefaultOrEmpty &&
-                    request.Messages[^1] is { } sent && sent.Text == intent.DispatcherRequestText &&
-                    (requesting ? sent.Kind == "request" :
-                        action == "reply-dispatcher" ? sent.Kind == "reply" :
-                        sent.Kind is not "request" and not "reply") &&
-                    sent.OperatorId == Context.Account.UserId && sent.SessionId == returned.SessionId : previous is not null &&
-                    returned.Operations.DispatcherRequests.FirstOrDefault(row =>
-                        row.RequestId == intent.DispatcherRequestId) is { } failedCurrent &&
-                    failedCurrent.RequestId == previous.RequestId && failedCurrent.Revision == previous.Revision &&
-                    failedCurrent.Status == "open" &&
-                    failedCurrent.Messages.Length == (requesting ? 0 : previous.Messages.Length);
-                if (!satisfied) result = new(false, result.Account, null, "simulation_payload_invalid");
-            }
-            if (!disposed && ScopeCurrent && session?.SessionId == intent.SessionId) {
-                dispatcherDeskMessage = result.Success
-                    ? requesting ? "Request saved locally. No movement clearance was created."
-                        : action == "reply-dispatcher"
-                            ? "Human reply saved locally. It did not create movement permission."
-                            : "Request closed locally. Its transcript remains available."
-                    : AskDispatcherDeskFailure(result.ErrorMessage);
-                if (result.Success) {
-                    // Only the draft that was sent is cleared. Drafts for other jobs or
-                    // conversations stay.
-                    if (requesting) dispatcherRequestDrafts.Remove(intent.JobId);
-                    else dispatcherReplyDrafts.Remove(previous.RequestId);
-                    // After a success, the acted-on request id is kept so the reapply below
-                    // reselects it ahead of the earlier selection. For a new request this makes
-                    // the freshly saved conversation the selected one.
-                    acknowledgedDispatcherRequestId = intent.DispatcherRequestId;
-                    ApplyDispatcherDesk(session.Operations, false);
-                }
-            }
-            return result;
-        }, intent.SessionId, false);
+        // The send checks the acknowledgement against the stored request and words the outcome.
+        return BeginCommand(() => SendDispatcherDeskAsync(intent, action, requesting, trainId), intent.SessionId, false);
     }
 
     private void ApplyDispatcherDesk(

@@ -212,9 +212,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 		SelectedStationPassengerWork?.Events
 			.SelectMany(value => new[]
 			{
-				value.DeliveryId + (value.SenderName is null ? " · " : " · " + value.SenderName + " · ") + value.Action
-					+ " · result " + value.Sequence + " · " + value.Prior + " → " + value.Applied,
-				value.Message
+				value.Kind + " · " + (value.OperatorId == Context.Account.UserId ? "You" : "Another operator")
+					+ " · result " + value.Sequence + (value.AcceptedReportSequence is { } accepted ? " · accepted report " + accepted : ""),
+				string.Join("; ", value.Report.Groups.Select(StationReportLine))
 			})
 			.ToArray()
 			?? Array.Empty<string>();

@@ -39,7 +39,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             }
             // Only "Boarding" stops are listed, ordered by leg index. With no conductor job the
             // list is emptied.
-            Replace(StationPassengerStops, SelectedConductorJob is null ? Array.Empty<SimulationConductorStop>() : SelectedConductorJob.Stops.Where(stop => stop.Stop == "Boarding").OrderBy(stop => stop.LegIndex).ToArray());
+            Replace(StationPassengerStops, SelectedConductorJob is null ? Array.Empty<SimulationConductorStop>() : SelectedConductorJob.Stops.Where(stop => PassengerWork?.Groups.Any(row => row.Group.BoardLegIndex == stop.LegIndex) == true).OrderBy(stop => stop.LegIndex).ToArray());
             // The stop is kept by leg index when it still exists. Otherwise the fallback is the
             // train's current stop, then the first boarding stop, and null when the list is empty.
             stationPassengerStop = StationPassengerStops.FirstOrDefault(stop => stop.LegIndex == stationPassengerStop?.LegIndex)

@@ -112,7 +112,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 // rebuilds the choice objects; if that id is no longer eligible, the first group
                 // is chosen, or null when the list is empty.
                 var selected = passengerTicketGroup?.Id;
-                Replace(PassengerTicketGroups, PassengerTicketEligibleGroups.Select(row => new SimulationInspectionChoice(row.Group.GroupId, row.Group.Name + " · " + row.Count + " passengers · " + row.Group.FareCurrency + " " + row.Group.TotalFare.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture))).ToArray());
+                Replace(PassengerTicketGroups, PassengerTicketEligibleGroups.Select(row => new SimulationInspectionChoice(row.Group.GroupId, row.Group.Name + " · " + EffectivePassengerCount(row) + " passengers")).ToArray());
                 passengerTicketGroup = PassengerTicketGroups.FirstOrDefault(row => row.Id == selected) ?? PassengerTicketGroups.FirstOrDefault();
                 // This list must name every derived ticket property the view binds to; a property
                 // left out keeps showing the value from the previous scope.

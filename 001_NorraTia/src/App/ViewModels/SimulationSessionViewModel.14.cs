@@ -49,6 +49,17 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         !passengers.ClearedStops.Contains(stop) && !PassengerSwitchingActive && !PassengerLocalFreightPending &&
         !PassengerAlightingPending && !PassengerBoardingPending &&
         SelectedEngineerJob?.RemainingDelayMs == 0;
+    /// <summary>Switching is active while the conductor's freight work holds an active leg.</summary>
+    private bool PassengerSwitchingActive => ConductorWork?.ActiveLegIndex is not null;
+    /// <summary>
+    /// Securing for switching is offered at a stop with local freight still pending, before
+    /// switching begins, with no exchange pending and not already secured at this stop.
+    /// </summary>
+    public bool CanSecurePassengerPlatformForSwitching =>
+        CanConductorAction("secure-conductor-platform-for-switching") &&
+        PassengerWork is { CurrentStopLegIndex: { } stop } passengers &&
+        passengers.SecuredForSwitchingLegIndex != stop && !PassengerSwitchingActive && PassengerLocalFreightPending &&
+        !PassengerAlightingPending && !PassengerBoardingPending;
     public string PassengerMessage => passengerMessage;
     public string PassengerSummary => PassengerWork is { } passengers
         ? (HasParkedPassengerCoaches

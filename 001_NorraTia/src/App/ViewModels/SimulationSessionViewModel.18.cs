@@ -68,7 +68,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 ref cargoItem, true);
             ReplaceChoices(CargoUnits,
                 SelectedConductorJob?.ServiceEquipment?.Locations
-                    .Where(row => row.Equipment.EquipmentKind is "passenger-car" or "storage-container")
+                    .Where(row => !row.Equipment.IsLocomotive)
                     .Select(row => new SimulationInspectionChoice(row.Equipment.RollingStockId, EquipmentTitle(row.Equipment))) ?? [], ref cargoUnit, false);
             ReplaceChoices(ServiceCuts,
                 SelectedConductorJob?.ServiceEquipment?.ParkedCuts.Select(cut => new SimulationInspectionChoice(

@@ -203,10 +203,10 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             ? group.Allocations.IsEmpty
                 ? "Coach allocation is not recorded for this party."
                 : string.Join("; ", group.Allocations.Select(allocation =>
-                    EquipmentTitle(FreightEquipment(allocation.RollingStockId)) +
-                    (ParkedPassengerCut(allocation.RollingStockId) is { } cut
-                        ? " on " + PassengerCutTitle(cut)
-                        : (Body(allocation.RollingStockId) is { } body ? " on " + body.DisplayLabel : "")) +
+                    PassengerEquipmentName(allocation.RollingStockId) +
+                    (PassengerWork?.ParkedCuts.FirstOrDefault(cut => cut.CarIds.Contains(allocation.RollingStockId)) is { } cut
+                        ? " on the cut parked at " + PassengerStopName(cut.LegIndex)
+                        : "") +
                     (PassengerWork?.CoachLocations.FirstOrDefault(row =>
                         row.Equipment.RollingStockId == allocation.RollingStockId) is { Footprint.Length: > 0 } location
                         ? " · containing body: " + PassengerFootprintTitle(location.Footprint)

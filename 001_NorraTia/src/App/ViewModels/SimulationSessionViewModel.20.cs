@@ -143,7 +143,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             " · " + (row.IsLocomotive ? "Locomotive" : row.RollingStockType.Length > 0 ? row.RollingStockType : "Equipment")).ToArray()
         : [];
     public string[] ConductorEventLines => SelectedConductorJob is { Events.IsDefault: false } job
-        ? job.Events.Select(row => "Position " + row.Position.ToString(CultureInfo.InvariantCulture) + " · " + row.EventType + " · " + row.Reason + " After " + row.PreviousEquipment.ToString(CultureInfo.InvariantCulture) + " to " + row.CurrentEquipment.ToString(CultureInfo.InvariantCulture) + " items.").ToArray()
+        ? job.Events.Select(row => "Result " + row.Sequence.ToString(CultureInfo.InvariantCulture) + " · " + row.Kind + " · " + (row.OperatorId == Context.Account.UserId ? "You" : "Another operator") + (string.IsNullOrEmpty(row.Text) ? "" : " · " + row.Text)).ToArray()
         : [];
     /// <summary>
     /// Ownership requires a completed assignment (AssignmentRequired false, generation above zero)

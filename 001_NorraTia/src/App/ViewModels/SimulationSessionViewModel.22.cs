@@ -245,7 +245,7 @@ public sealed partial class SimulationSessionViewModel
                 (reply.Session is null || reply.Session.SessionId == intent.SessionId))
                 return response = reply;
             return response = new SimulationSessionResult(false, reply.Account, null, "simulation_payload_invalid");
-        }, intent.SessionId, read: false);
+        }, intent.SessionId, false);
         // The await can outlive the screen: if the view was disposed, the scope changed, or the
         // user switched session or train meanwhile, the reply is dropped so it cannot overwrite
         // newer state.

@@ -19,7 +19,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         && (!HasIndustrySpots || (industrySpot is not null && IndustrySpots.Contains(industrySpot)))
         && !IndustrySelectedCarIds.IsEmpty && !IndustrySelectedCarIds.Any(IndustryCarHeld) && IndustryInitialConfirmed
         && IndustryFrom is decimal from && from >= 0 && IndustryTo is decimal to && to > from
-        && to <= IndustryEdge.LengthMm && to <= 1_000_000 && SimulationIndustryValidation.Commodity(IndustryCommodity.Trim())
+        && to <= (decimal)IndustryEdge.LengthMm && to <= 1_000_000 && SimulationIndustryValidation.Commodity(IndustryCommodity.Trim())
         && IndustryOperation is "load" or "unload" && ValidCycles(IndustryMinimumCycles)
         && ValidCycles(IndustryMaximumCycles) && IndustryMaximumCycles >= IndustryMinimumCycles;
 
@@ -59,6 +59,44 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         AdvanceIndustryCommand = new(() => IndustryAsync("advance"), () => CanAdvanceIndustry);
         CompleteIndustryCommand = new(() => IndustryAsync("complete"), () => CanCompleteIndustry);
         CancelIndustryCommand = new(() => IndustryAsync("cancel"), () => CanCancelIndustry);
+    }
+
+    public async Task IndustryAsync(string action)
+    {
+        // Reads and writes bound view state, so it runs on the UI thread only.
+        Avalonia.Threading.Dispatcher.UIThread.VerifyAccess();
+        // The guard is checked again because the command may run after the state moved on; an
+        // unknown action does nothing.
+        if (!(action switch { "read" => CanReadIndustry, "start" => CanStartIndustry, "advance" => CanAdvanceIndustry,
+                "complete" => CanCompleteIndustry, "cancel" => CanCancelIndustry, _ => false })) return;
+        var reading = action == "read";
+        var scope = new IndustryCommandScope { owner = this, prior = industry! };
+        // A read sends revision 0 and nothing else; start sends the drafted service with a fresh
+        // work id; complete and cancel name the selected work; advance names none.
+        scope.intent = new SimulationIndustryCommand(session!.SessionId, reading ? 0 : industry!.Revision, action,
+            action == "start"
+                ? new SimulationIndustryServiceRequest(Guid.NewGuid(), IndustrySite!.NodeId, SelectedFreightCut!.Cut.CutId,
+                    IndustrySelectedCarIds, IndustryEdge!.EdgeId, (double)IndustryFrom!.Value, (double)IndustryTo!.Value,
+                    IndustryOperation, IndustryCommodity.Trim(), (int)IndustryMinimumCycles!.Value, (int)IndustryMaximumCycles!.Value)
+                { SpotId = industrySpot?.SpotId }
+                : null,
+            action is "complete" or "cancel" ? SelectedIndustryWork!.Service.WorkId : null,
+            !reading);
+        industryMessage = reading ? "Loading industry sites and current car conditions." : "Waiting for the industry service to be acknowledged and saved.";
+        NotifyIndustry();
+        await BeginCommand(scope.SendAsync, scope.intent.SessionId, false);
+        // A late reply for another session, or after the view left, is dropped.
+        if (disposed || !ScopeCurrent || session?.SessionId != scope.intent.SessionId) return;
+        if (scope.response?.Success == true && scope.response.Industry is { } accepted && scope.response.Session == session && observed)
+        {
+            industry = accepted;
+            if (action == "start") industryInitialConfirmed = false;
+            if (action == "advance") industryCycleConfirmed = false;
+            if (action == "complete") industryCompleteConfirmed = false;
+            industryMessage = reading ? "Industry service refreshed." : "Industry service saved.";
+        }
+        else industryMessage = scope.response is null ? "The industry outcome is unknown. Refresh industry service before choosing again." : ExplainIndustry(scope.response.ErrorMessage);
+        NotifyIndustry();
     }
 
     /// <summary>Read-only saved work. Applied-car consequences remain with conductor-owned equipment, not this scope.</summary>
@@ -123,7 +161,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 // This can leave the edge null when the spot's edge is not among the site's edges,
                 // and CanStartIndustry then stays false.
                 industryEdge = IndustryEdges.FirstOrDefault(edge => edge.EdgeId == profile.EdgeId);
-                industryFrom = profile.FromMm; industryTo = profile.ToMm; industryOperation = profile.Operation;
+                industryFrom = (decimal)profile.FromMm; industryTo = (decimal)profile.ToMm; industryOperation = profile.Operation;
                 industryCommodity = profile.Commodity; industryMinimum = profile.MinimumCycles; industryMaximum = profile.MaximumCycles;
             }
             var carId = industryCar?.Id;

@@ -262,7 +262,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             {
                 return "Ground worker protection is active. Continue the current ground instruction and workers-clear report before repositioning.";
             }
-            if (GroundWork is { Orders: { } groundOrders } && groundOrders.Any(item => item.CompletedReportSequence is null))
+            if (GroundWork is { Orders: { } groundOrders } && groundOrders.Any(item => item.Stage == "clear"))
             {
                 return "The physical exchange and workers-clear report are saved. Conductor acceptance is required before the next instruction or return.";
             }

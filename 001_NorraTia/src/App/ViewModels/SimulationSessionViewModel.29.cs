@@ -217,6 +217,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             work.LocomotiveId == MechanicUnit.Id && work.Status != "released") && MechanicReportReady &&
         SimulationMechanicProtocol.WorkKinds.Contains(MechanicKind) &&
         SimulationMechanicProtocol.SystemAreas.Contains(MechanicSystemValue);
+    /// <summary>The selected work's allowed actions decide; a default array allows nothing.</summary>
+    private bool MechanicAction(string action) =>
+        MechanicActive && CurrentMechanicWork is { AllowedActions.IsDefault: false } work && work.AllowedActions.Contains(action);
     public bool CanClaimMechanic => MechanicAction("claim");
     public bool CanReleaseMechanic => MechanicAction("release");
     public bool CanProtectMechanic => MechanicAction("protect");

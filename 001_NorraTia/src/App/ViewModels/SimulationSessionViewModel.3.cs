@@ -90,7 +90,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// <summary>Who is placed, who was never placed, and who to ask — the form's prose, once the rows are
     /// read.</summary>
     public string StartingPositionSummary =>
-        RenvaTor.Presentation.Placement.StartingPositionText.Summary(session?.StartingPositions);
+        global::RenvaTor.Presentation.Placement.StartingPositionText.Summary(session?.StartingPositions);
 
     /// <summary>True once state has been read and a decided order exists to apply.</summary>
     public bool CanPlaceStartingPositions =>
@@ -135,7 +135,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 .OrderBy(row => row.Status is "needs_review" or "refused" ? 0 : 1)
                 .Select(row =>
                 {
-                    var text = RenvaTor.Presentation.Placement.StartingPositionText.Row(row, ExplainStartingRefusal);
+                    var text = global::RenvaTor.Presentation.Placement.StartingPositionText.Row(row, ExplainStartingRefusal);
                     var failed = row.Status is "needs_review" or "refused";
                     return new SimulationStartingPositionLine(text, failed);
                 })

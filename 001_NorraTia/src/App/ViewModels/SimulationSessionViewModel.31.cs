@@ -17,6 +17,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     public bool CanCreateHostler => CanPlanHostler && session!.Status == "running" && SelectedTrain?.Observation is { EdgeId: not null, RequestedStep: <= 1, EffectiveStep: <= 1, SpeedMmPerSecond: 0 } && formation?.Members.IsDefaultOrEmpty == false && formation.TrainId == SelectedTrain.TrainId && formation.Members.All(car => car.IsLocomotive) && CurrentEngineerAssignment(SelectedTrain.TrainId) is null && !ScheduleOwnsSelectedTrain && SimulationHostlerProtocol.ValidPlan(HostlerDraft) && HostlerServiceTo <= (decimal)HostlerServiceEdge.LengthMm && HostlerReadyTo <= (decimal)HostlerReadyEdge.LengthMm && ValidEngineerText(HostlerBriefing);
     /// <summary>At least one current schedule run owns the selected train.</summary>
     private bool ScheduleOwnsSelectedTrain => session?.Schedules?.Runs.Any(run => run.TrainId == SelectedTrain?.TrainId && run.Status is not ("completed" or "cancelled" or "taken-over" or "failed" or "expired")) == true;
+    /// <summary>The displayed Hostler job's allowed actions decide; a default array allows nothing.</summary>
+    private bool HostlerAction(string action) =>
+        CanControlOperations && HostlerJob is { AllowedActions.IsDefault: false } job && job.AllowedActions.Contains(action);
     /// <summary>Claim the displayed Hostler job.</summary>
     public bool CanClaimHostler => HostlerAction("claim-hostler");
     /// <summary>Surface the engineer's stop/observe authority for displayed work.</summary>

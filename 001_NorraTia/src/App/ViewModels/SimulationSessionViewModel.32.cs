@@ -320,6 +320,12 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     public bool CanClaimYardmaster => YardmasterAction("claim-yardmaster");
     public bool CanReleaseYardmaster =>
         YardmasterAction("release-yardmaster");
+    public bool CanReadyYardmaster => YardmasterAction("ready-yardmaster");
+    public bool CanAcceptYardmaster => YardmasterAction("accept-yardmaster-handoff");
+
+    /// <summary>The backend's allowed actions of the train's Yardmaster job decide; a default array allows nothing.</summary>
+    private bool YardmasterAction(string action) =>
+        YardmasterActive && YardmasterJob is { AllowedActions.IsDefault: false } job && job.AllowedActions.Contains(action);
 
     public AsyncRelayCommand SaveYardmasterTargetCommand { get; private set; }
 

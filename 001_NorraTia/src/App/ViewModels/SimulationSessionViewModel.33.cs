@@ -26,16 +26,16 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             }
             var occupancy = scene.Occupancy(diagramCell);
             var context = scene.Context(diagramCell);
-            var state = occupancy.IsOccupied ? "Occupied" : occupancy.IsClear ? "Clear" : "Occupancy unknown";
+            var state = occupancy.Occupied ? "Occupied" : occupancy.OccupancyKnown ? "Clear" : "Occupancy unknown";
             // Ids without a matching train row are skipped rather than shown as blanks.
             var trains = occupancy.TrainIds.Select(id => Trains.FirstOrDefault(train => train.TrainId == id)?.Name).Where(name => name is not null).ToArray();
             // With no named trains the sentence is just the state, for example "Clear.".
             var detail = $"{state}{(trains.Length == 0 ? "" : ": " + string.Join(", ", trains))}.";
-            if (diagramCell.Band == (byte)SwitchboardBand.SignalFeaturesAndRoutes)
+            if (diagramCell.Band == (byte)SwitchboardBand.Signal)
             {
                 detail += $" Signal: {context.SignalAspect?.ToString() ?? "unknown"}.";
             }
-            if (diagramCell.Band == (byte)SwitchboardBand.PointsTurnouts)
+            if (diagramCell.Band == (byte)SwitchboardBand.Turnout)
             {
                 detail += $" Points: {context.TurnoutState?.ToString() ?? "unknown"}.";
             }
@@ -46,11 +46,11 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 detail += " No runtime control or occupancy binding is available for this authored object.";
             }
             if (diagramCell.Band is not
-                ((byte)SwitchboardBand.Resources
-                    or (byte)SwitchboardBand.PointsTurnouts
-                    or (byte)SwitchboardBand.SignalFeaturesAndRoutes
-                    or (byte)SwitchboardBand.CommunicationAndOperatorRules
-                    or (byte)SwitchboardBand.DispatchDiagnostics))
+                ((byte)SwitchboardBand.TrackGeometry
+                    or (byte)SwitchboardBand.Turnout
+                    or (byte)SwitchboardBand.Signal
+                    or (byte)SwitchboardBand.Control
+                    or (byte)SwitchboardBand.Display))
             {
                 detail += " This element uses a generic symbol; detailed glyph coverage is pending.";
             }
@@ -88,7 +88,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             }
             response = read;
             return read;
-        }, request.SessionId, protect: false);
+        }, request.SessionId, false);
         // The await above can outlive the session, scope or view model; a response for a session
         // that is no longer current is dropped rather than bound.
         if (disposed || !ScopeCurrent || session?.SessionId != request.SessionId)
@@ -296,22 +296,21 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         LastBlockMenuTask = OpenBlockMenuAsync(blockNodeId, label, panelId, cell, properties);
     }
 
-    private async Task OpenBlockMenuAsync(Guid blockNodeId, string label, Guid panelId, SimulationDiagramCell cell, BlockMenuItem properties)
+    private Task OpenBlockMenuAsync(Guid blockNodeId, string label, Guid panelId, SimulationDiagramCell cell, BlockMenuItem properties)
     {
-        var menu = await BlockActions.MenuAsync(blockNodeId, label, panelId, properties, CancellationToken.None);
-        // Bounded-client validation only: a menu is offered for the session it
-        // was observed in, and the block remains the typed command identity.
-        if (disposed || !ScopeCurrent || menu.Identity != new SessionValidationToken(session!.SessionId))
+        // A menu is offered only for the session it was observed in.
+        if (disposed || !ScopeCurrent || session is null)
         {
-            return;
+            return Task.CompletedTask;
         }
         var scene = DiagramScene;
         // Block-end lock items are only appended while a scene is bound; without one the menu
-        // carries only the items from the block actions service.
-        var items = scene is null
-            ? menu.Items
-            : [.. menu.Items, .. BlockEndLockItems(cell, blockNodeId, label)];
-        BlockMenuReady?.Invoke(this, new BlockActionMenu(menu.Identity, items));
+        // carries only the properties item.
+        IReadOnlyList<BlockMenuItem> items = scene is null
+            ? [properties]
+            : [properties, .. BlockEndLockItems(cell, blockNodeId, label)];
+        BlockMenuReady?.Invoke(this, new BlockActionMenu(blockNodeId, cell.CellId, label, items));
+        return Task.CompletedTask;
     }
 
     /// <summary>Drop a train card's id onto the authored cell: picker opens with
@@ -493,10 +492,11 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         var refused = "block_end_lock_outcome_unknown";
         await BeginCommand(async () =>
         {
-            var ack = await client.SendSimulationDispatchCommandAsync(intent, CancellationToken.None);
-            refused = BlockEndLockProtocol.Outcome(ack);
+            var ack = await client.SendSimulationDispatchAsync(intent, CancellationToken.None);
+            // An accepted command refuses nothing; a refusal keeps its reason code.
+            refused = ack.Success ? null : string.IsNullOrWhiteSpace(ack.ErrorMessage) ? "block_end_lock_outcome_unknown" : ack.ErrorMessage;
             return ack;
-        }, intent.SessionId, protect: false);
+        }, intent.SessionId, false);
         return refused;
     }
 

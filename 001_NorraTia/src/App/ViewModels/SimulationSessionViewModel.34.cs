@@ -53,7 +53,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             // so the panel never treats a failure as success just because no text came back.
             refused = result.Success ? null : string.IsNullOrWhiteSpace(result.ErrorMessage) ? "simulation_outcome_uncertain" : result.ErrorMessage;
             return result;
-        }, intent.SessionId, dispatchWhenCurrent: false);
+        }, intent.SessionId, false);
         return refused;
     }
 

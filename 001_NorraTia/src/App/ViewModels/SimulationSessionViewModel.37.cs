@@ -15,6 +15,9 @@ namespace NorraTia.App.ViewModels
 {
     public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
     {
+        /// <summary>The last checked reply of a stop-work or passenger-work command.</summary>
+        private SimulationSessionResult? response;
+
         /// <summary>
         /// Sends a stop-work command and keeps the reply only if it belongs to this account, this
         /// session and this exact command; any other reply becomes a failure with

@@ -11,6 +11,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 {
     private sealed partial class ConductorJobScope
     {
+        public Guid trainId;
         /// <summary>
         /// A job needs conductor action only for this train and only while it is neither completed
         /// nor cancelled; the checks below run in priority order and the first match decides.
@@ -141,12 +142,12 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             global::RenvaTor.Runtime.Contracts.SimulationSessionCommand command = new global::RenvaTor.Runtime.Contracts.SimulationSessionCommand(
                 owner.session.SessionId, "restricted-report", train.TrainId, null, null, null, null, null)
             {
-                RestrictedReport = report
+                RestrictedReport = report,
+                // Job id and generation are taken from the same source, so the pair always refers to
+                // one assignment.
+                EngineerJobId = hostler == null ? assignment?.JobId : hostler.HostlerJobId,
+                EngineerAssignmentGeneration = hostler == null ? assignment?.AssignmentGeneration : hostler.AssignmentGeneration
             };
-            // Job id and generation are taken from the same source, so the pair always refers to
-            // one assignment.
-            command.EngineerJobId = hostler == null ? assignment?.JobId : hostler.HostlerJobId;
-            command.EngineerAssignmentGeneration = hostler == null ? assignment?.AssignmentGeneration : hostler.AssignmentGeneration;
             return owner.client.SendSimulationCommandAsync(command, default);
         }
     }

@@ -11,6 +11,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 {
     private sealed partial class avy
     {
+        public Guid trainId;
         /// <summary>
         /// A Hostler job stays open until its stage is "handed-off".
         /// </summary>
@@ -297,48 +298,5 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         /// including an unknown one, counts as open.
         /// </summary>
         internal bool IsOpenEngineerJob(global::RenvaTor.Runtime.Contracts.SimulationEngineerJobObservation job) => job.TrainId == trainId && job.Stage is not "completed" and not "cancelled";
-    }
-    private sealed partial class aya
-    {
-        public SimulationSessionViewModel owner;
-        public global::RenvaTor.Runtime.Contracts.SimulationOperationsCommand intent;
-        public bool creating;
-        public string action;
-        public Func<global::RenvaTor.Runtime.Contracts.SimulationEngineerJobObservation, bool> openJobFilter;
-        internal async Task<global::RenvaTor.Runtime.Contracts.SimulationSessionResult> SendAsync()
-        {
-            try
-            {
-                var result = await owner.client.SendSimulationOperationsAsync(intent);
-                Guid? current = owner.session?.SessionId;
-                if (!owner.disposed && owner.ScopeCurrent && current == intent.SessionId)
-                {
-                    owner.engineerMessage = result.Success
-                        ? $"{EngineerActionTitle(action)} saved locally. Other movement authority and mechanical holds still apply."
-                        : ExplainEngineer(result.ErrorMessage);
-                    // The create form closes only once the owner's current session already lists
-                    // an open Engineer job for this train. Otherwise the form stays open. The
-                    // filter is reassigned on every call.
-                    if (result.Success && creating && (owner.session?.EngineerJobs?.Jobs.Any(openJobFilter
-                            = job => job.TrainId == intent.TrainId && job.Stage != "completed"
-                                && job.Stage != "cancelled") == true))
-                        owner.engineerCreating = false;
-                    // The written record and the handoff are now committed,
-                    // and moving proof or cleared screening off an awaiting
-                    // one is itself how that is answered. Leave an unwritten
-                    // note, or one awaiting another decision, untouched.
-                    if (result.Success && action is "record-engineer-service" or "record-engineer-handoff"
-                            && owner.EngineerEvidence.Trim() == intent.Text)
-                        owner.engineerEvidence = "";
-                }
-                return result;
-            }
-            catch
-            {
-                if (!owner.disposed && owner.ScopeCurrent && owner.session?.SessionId == intent.SessionId)
-                    owner.engineerMessage = "The Engineer outcome is unknown. Refresh saved work before choosing again.";
-                throw;
-            }
-        }
     }
 }

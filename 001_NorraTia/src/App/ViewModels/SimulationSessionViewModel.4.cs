@@ -23,10 +23,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         // command delegate; the Guid.Empty and 0 here are replaced there only for those members.
         var intent = new SimulationRestrictedReport(Guid.Empty, 0, train.EdgeId!.Value, train.OffsetMm,
             revoke ? null : (double)SimulatedVisibleDistance!.Value, revoke, true, train.Forward);
-        var assignment = CurrentEngineerAssignment(train.TrainId);
-        var hostler = ActiveHostler(train.TrainId);
-        return BeginCommand(() => client.SendSimulatedVisibilityAsync(intent with
-        { Session = session, Train = train, Assignment = assignment, Hostler = hostler }));
+        var scope = new RestrictedReportScope
+        { owner = this, train = train, report = intent, assignment = CurrentEngineerAssignment(train.TrainId), hostler = ActiveHostler(train.TrainId) };
+        return BeginCommand(scope.SendAsync);
     }
     private void NotifyRestricted()
     {
@@ -107,6 +106,10 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     public bool ShowSimulationRecovery => !disposed && ScopeCurrent && recoveryRequired
         && client is ISimulationRecoveryClient && session is null or { Status: "ended" };
     public bool CanInspectRecovery => ShowSimulationRecovery && !departing && !IsBusy;
+    public bool CanStartFresh => HasReviewedRecovery && !departing && !IsBusy && RequestedSessionProfile is not null;
+    /// <summary>An inspected state belongs to the current layout and account, or none was found.</summary>
+    private bool ScopeMatches(SimulationRecoverySnapshot? found) =>
+        ScopeCurrent && (found is null || SimulationRecoveryValidation.Matches(found, Context));
     public bool HasReviewedRecovery => ShowSimulationRecovery
         && SimulationRecoveryValidation.Matches(recovery, Context);
     public string RecoveryMessage => recoveryMessage;
@@ -140,10 +143,10 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     private async Task InspectRecoveryCoreAsync(ISimulationRecoveryClient inspector, long epoch,
         Guid? previousSession)
     {
-        SimulationSessionResult result;
+        SimulationRecoveryResult result;
         // A failed inspection keeps recovery null, so HasReviewedRecovery stays false and starting
         // fresh cannot proceed on an unchecked state.
-        try { result = await inspector.InspectSimulationRecoveryAsync(CancellationToken.None); }
+        try { result = await inspector.InspectSimulationRecoveryAsync(new StartSimulationSessionRequest(Context.OrganizationId, Context.MountId, Context.LayoutId, Context.DefinitionRevision), CancellationToken.None); }
         catch { if (!disposed && commandEpoch == epoch) recoveryMessage = "The previous saved state could not be checked. Try again."; return; }
         finally { if (!disposed && commandEpoch == epoch) { busy = false; NotifyState(); } }
         // The finally block has already cleared busy, so this re-checks the epoch: a newer command
@@ -165,7 +168,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         }
         // The scope can change while the inspection is awaited; a result for another layout or
         // account must not be offered as the reviewed choice.
-        if (!ScopeMatches(result.Session))
+        if (!ScopeMatches(result.Recovery))
         {
             recovery = null;
             recoveryMessage = "The selected layout or account changed while checking the previous state. Reopen the current layout.";

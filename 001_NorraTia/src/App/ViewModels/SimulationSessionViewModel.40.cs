@@ -110,32 +110,6 @@ public sealed partial class SimulationSessionViewModel :
         return result;
     }
 
-    private void RefreshEngineerJobChoices()
-    {
-        IReadOnlyList<SimulationEngineerJobChoice> rows = EngineerItinerary
-            ?.Jobs.Select(job => new SimulationEngineerJobChoice(
-                job.JobId,
-                job.ScheduleName + " · " +
-                (Trains.FirstOrDefault(train => train.TrainId == job.TrainId)?.Name
-                 ?? "Unavailable train")))
-            .ToArray() ?? [];
-        EngineerJobChoices = rows;
-        // A cloned itinerary has new row objects. Preserve selection by ID.
-        Guid? selected = selectedEngineerJob?.JobId;
-        // When the selected ID still exists, the current row is swapped for the new instance
-        // without going through the SelectedEngineerJob setter; otherwise selection falls back to
-        // the matching choice, or null if the job is gone.
-        if (selectedEngineerJob is not null &&
-            EngineerItinerary?.Jobs.FirstOrDefault(row =>
-                row.JobId == selectedEngineerJob.JobId) is { } current)
-            currentEngineerJobRow = current;
-        else
-            SelectedEngineerJob = rows.FirstOrDefault(row =>
-                row.JobId == selected);
-        OnPropertyChanged(nameof(EngineerJobDetail));
-        UpdateCommands();
-    }
-
     private async Task<SimulationSessionResult> SendConductorAsync(
         SimulationOperationsCommand intent,
         SimulationConductorJobObservation? previous)
@@ -173,7 +147,7 @@ public sealed partial class SimulationSessionViewModel :
         // to match.
         SimulationDispatcherRequest? previous = requesting
             ? null
-            : SelectedDispatcherRequest;
+            : SelectedDispatcherRequest?.Request;
         SimulationSessionResult result;
         try
         {

@@ -88,7 +88,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyBaggage();
     }
 
-    private async Task BeginCommand(Func<Task<SimulationSessionResult>> send, Guid? expectedSessionId, bool fenceAbsentSession = false)
+    private async Task BeginCommand(Func<Task<SimulationSessionResult>> send, Guid? expectedSessionId = null, bool fenceAbsentSession = false)
     {
         try
         {
@@ -129,7 +129,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// <summary>
     /// Same admission and reply fencing as the baggage path, applied to conductor freight actions.
     /// </summary>
-    private async Task BeginConductorFreightActionAsync(string action)
+    public async Task ConductorFreightAsync(string action)
     {
         var allowed = action switch
         {
@@ -173,7 +173,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 freightCutLength = null;
                 freightUncoupledConfirmed = false;
                 freightCoupledConfirmed = false;
-                Replace(FreightCuts, updated.Cuts.Select(cut => new SimulationFreightCutChoice(cut)).ToArray());
+                Replace(FreightCuts, updated.Cuts.Select(cut => new SimulationFreightCutChoice(cut, string.Concat(cut.Cars.Length.ToString(System.Globalization.CultureInfo.InvariantCulture), " cars · ", CutLocation(cut), cut.CanPickup ? " · Pickup available" : " · Pickup unavailable"))).ToArray());
                 selectedFreightCut = FreightCuts.FirstOrDefault();
                 NotifyFormation();
                 NotifyFreight();

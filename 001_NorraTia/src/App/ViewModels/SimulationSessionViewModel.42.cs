@@ -98,7 +98,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             // Keeps the stock selection on the same car across pages when it is still listed, else
             // falls back to the first row, or null on an empty page.
             var previousStock = selectedFormationStock?.Equipment.RollingStockId;
-            Replace(FormationStock, result.Stock.Select(row => new SimulationFormationChoice(row)).ToArray());
+            Replace(FormationStock, result.Stock.Select(row => new SimulationFormationChoice(row.Equipment, StockTitle(row), row.AssignedTrainId, row.DetachedCutId)).ToArray());
             selectedFormationStock = FormationStock.FirstOrDefault(row => row.Equipment.RollingStockId == previousStock)
                 ?? FormationStock.FirstOrDefault();
         }
@@ -111,7 +111,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyFormation();
     }
 
-    private async Task ExecuteFreightAsync(string action)
+    public async Task FreightAsync(string action)
     {
         Dispatcher.UIThread.VerifyAccess();
         bool valid = action switch
@@ -181,7 +181,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             reconcilingFreightCuts = true;
             try
             {
-                Replace(FreightCuts, result.Cuts.Select(row => new SimulationFreightCutChoice(row)).ToArray());
+                Replace(FreightCuts, result.Cuts.Select(cut => new SimulationFreightCutChoice(cut, string.Concat(cut.Cars.Length.ToString(System.Globalization.CultureInfo.InvariantCulture), " cars · ", CutLocation(cut), cut.CanPickup ? " · Pickup available" : " · Pickup unavailable"))).ToArray());
                 selectedFreightCut = FreightCuts.FirstOrDefault(row => row.Cut.CutId == selectedId)
                     ?? FreightCuts.FirstOrDefault();
             }

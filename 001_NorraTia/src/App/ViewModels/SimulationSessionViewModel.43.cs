@@ -10,7 +10,7 @@ namespace NorraTia.App.ViewModels;
 
 public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
 {
-    private async Task PassengerWorkActionAsync(string action)
+    public async Task PassengerAsync(string action)
     {
         // Must run on the UI thread because it reads and writes bound view state.
         Dispatcher.UIThread.VerifyAccess();

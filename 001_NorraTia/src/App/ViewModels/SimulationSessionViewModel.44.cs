@@ -142,7 +142,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         };
         SimulationSessionResult? response = null;
         stationPassengerMessage = "Waiting for the station passenger action to be acknowledged and saved.";
-        await BeginCommand(async () => response = await ApplyOperationsAsync(intent), intent.SessionId, false);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(intent), intent.SessionId, false);
         // If the view moved to another session or conductor job while waiting, the outcome is
         // dropped without touching messages.
         if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId || SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
@@ -212,7 +212,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         };
         SimulationSessionResult? response = null;
         cargoMessage = "Waiting for the action to be acknowledged and saved.";
-        await BeginCommand(async () => response = await ApplyOperationsAsync(intent), intent.SessionId, false);
+        await BeginCommand(async () => response = await client.SendSimulationOperationsAsync(intent), intent.SessionId, false);
         if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId || SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         if (response?.Success == true && response.Session == session)
         {

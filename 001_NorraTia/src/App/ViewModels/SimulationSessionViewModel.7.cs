@@ -200,7 +200,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             scheduleMessage = "Waiting for the schedule action to complete.";
             // replaceObservation is false, so the current observation stays in place while the
             // request completes.
-            return BeginCommand(() => host.RunScheduleAsync(intent), intent.SessionId, replaceObservation: false);
+            return BeginCommand(() => client.SendSimulationScheduleAsync(intent), intent.SessionId, false);
         }
 
         private void ApplySchedules(SimulationScheduleSnapshot? next, bool newSession)

@@ -64,6 +64,15 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         => session?.Operations?.Jobs.FirstOrDefault(job => job.TrainId == trainId && job.Stage is not ("completed" or "cancelled"));
 
     /// <summary>
+    /// An active Hostler job gives the throttle to its assignee; otherwise a train under a current
+    /// Engineer assignment answers only to the assigned operator, and a train with neither is free.
+    /// </summary>
+    private bool CanDriveEngineerTrain(Guid trainId) =>
+        ActiveHostler(trainId) is { } hostler
+            ? hostler.AssignedOperatorId == Context.Account.UserId
+            : CurrentEngineerAssignment(trainId) is not { } job || job.AssignedOperatorId == Context.Account.UserId;
+
+    /// <summary>
     /// The job must still be in EngineerJobs, because a selection kept from an older snapshot must
     /// not act. A default AllowedActions array is treated as allowing nothing, since Contains would
     /// throw on it.
@@ -100,7 +109,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 : action == "note" ? EngineerNote.Trim() : null);
         operationsMessage = "Waiting for the job action to be acknowledged.";
         return BeginCommand(
-            () => client.SubmitSimulationOperationsCommandAsync(intent, CancellationToken.None),
+            () => client.SendSimulationOperationsAsync(intent, CancellationToken.None),
             intent.SessionId);
     }
 
@@ -259,6 +268,23 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     }
 
 
+    /// <summary>One line of duty state for the selected job: its status, time on duty when known,
+    /// whether positive commands are held back, and the explained reason.</summary>
+    private static string EngineerDutySummaryText(SimulationEngineerJobObservation job, SimulationEngineerDutyObservation duty)
+    {
+        var text = job.ScheduleName + ": duty " + duty.Status;
+        text += duty.ElapsedUnavailable ? ", time on duty unavailable"
+            : duty.OnDutyMinutes is { } minutes ? ", " + minutes.ToString("0.#", CultureInfo.InvariantCulture) + " minutes on duty" : "";
+        if (duty.PositiveCommandsAllowed == false) text += ". Positive movement commands are held";
+        return text + (string.IsNullOrEmpty(duty.Reason) ? "." : ". " + ExplainOperations(duty.Reason));
+    }
+
+    /// <summary>A train-sheet line: tick, leg, event kind, who acted, and any text.</summary>
+    private string ExplainEngineerJobEvent(SimulationEngineerJobEvent entry) =>
+        "Tick " + entry.Tick.ToString(CultureInfo.InvariantCulture) + " · leg " + (entry.LegIndex + 1).ToString(CultureInfo.InvariantCulture) + " · " + entry.Kind +
+        " · " + (entry.OperatorId is null ? "System" : entry.OperatorId == Context.Account.UserId ? "You" : "Another operator") +
+        (string.IsNullOrWhiteSpace(entry.Text) ? "" : " · " + entry.Text);
+
     private static string EngineerDutyDetailText(SimulationEngineerDutyObservation duty)
     {
         var parts = new List<string>();
@@ -316,100 +342,6 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         SaveCrewPaperworkCommand = new(() => SaveCrewPaperworkAsync(), () => CanSaveCrewPaperwork);
     }
 
-
-    private async Task SaveCrewPaperworkCoreAsync()
-    {
-        var sessionId = session!.SessionId;
-        var jobId = SelectedEngineerJob!.JobId;
-        var scopeGeneration = scopeSource.Version;
-        // Each save takes a new ordinal. The checks after every await and the finally block only
-        // act while this ordinal is still the latest, so an older run cannot clear the busy flag
-        // or overwrite the message of a newer one.
-        var ordinal = ++paperworkOrdinal;
-        paperworkBusy = true;
-        crewPaperworkMessage = CrewPaperworkPresentation.Working;
-        NotifyPaperwork();
-        try
-        {
-            // A native save dialog cannot be scope-cancelled; its result is
-            // discarded when the operating scope has already changed.
-            var file = await savePdfPicker!.SaveAsync(
-                CrewPaperworkPresentation.SaveTitle,
-                CrewPaperworkPresentation.DefaultFileName,
-                CrewPaperworkPresentation.SaveExtension,
-                CrewPaperworkPresentation.FileType,
-                ThrowIfCancellationRequested);
-            // The dialog can stay open for a long time. Any newer save, scope change, session
-            // change or job change during that time makes this run obsolete, so it returns without
-            // touching the message, which now belongs to the newer state.
-            if (ordinal != paperworkOrdinal || scopeGeneration != scopeSource.Version
-                || sessionId != session?.SessionId || jobId != SelectedEngineerJob?.JobId)
-            {
-                return;
-            }
-
-            if (file is null)
-            {
-                crewPaperworkMessage = CrewPaperworkPresentation.Cancelled;
-                return;
-            }
-
-            // The generated paperwork is disposed when this block ends, so the PDF bytes must be
-            // written inside it and not kept for later.
-            using var outcome = await ((ICrewPaperworkClient)client!).GenerateCrewPaperworkAsync(
-                sessionId,
-                jobId,
-                ThrowIfCancellationRequested);
-            var outcomeSessionId = sessionId;
-            var outcomeJobId = jobId;
-            var outcomeRevision = session.Operations!.Revision;
-            // This is compared again after generation because the selected job may have changed
-            // while the request was in flight. Paperwork for a job that is no longer selected is
-            // reported and never written.
-            if (ordinal != paperworkOrdinal || scopeGeneration != scopeSource.Version
-                || sessionId != outcomeSessionId || jobId != outcomeJobId
-                || SelectedEngineerJob?.JobId != outcomeJobId)
-            {
-                crewPaperworkMessage = "Saved paperwork no longer matches this session and job. Discard it or prepare new paperwork in the current scope.";
-                return;
-            }
-            // Only the "paperworkSaved" classification writes the file. A stale or corrupt result
-            // leaves the chosen file untouched and only changes the message.
-            switch (CrewPaperworkPresentation.Classify(outcome.SourceRevision, outcome.Operations.Revision, outcome.PdfBytes))
-            {
-                case "paperworkStaleRejected":
-                    crewPaperworkMessage = CrewPaperworkPresentation.Stale;
-                    break;
-                case "paperworkCorrupt":
-                    crewPaperworkMessage = CrewPaperworkPresentation.Corrupt;
-                    break;
-                case "paperworkSaved":
-                    await file.WriteAsync(outcome.PdfBytes, ThrowIfCancellationRequested);
-                    crewPaperworkMessage = CrewPaperworkPresentation.Saved;
-                    break;
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            // Cancellation caused by a scope change stays silent, since the old scope's message no
-            // longer applies. Inside the same scope it offers a retry.
-            if (scopeGeneration == scopeSource.Version) crewPaperworkMessage = CrewPaperworkPresentation.Retry;
-        }
-        catch (Exception exception) when (exception is AccountSessionController.ApiException or HttpRequestException or ObjectDisposedException or IOException)
-        {
-            if (scopeGeneration == scopeSource.Version) crewPaperworkMessage = CrewPaperworkPresentation.Retry;
-        }
-        finally
-        {
-            // The busy flag is cleared only by the run that still owns the current ordinal and
-            // scope. A superseded run leaves it alone because the newer run is still working.
-            if (ordinal == paperworkOrdinal && scopeGeneration == scopeSource.Version)
-            {
-                paperworkBusy = false;
-                NotifyPaperwork();
-            }
-        }
-    }
 
     private void NotifyPaperwork()
     {

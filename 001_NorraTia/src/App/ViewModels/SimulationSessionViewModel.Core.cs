@@ -86,8 +86,8 @@ public sealed partial class SimulationSessionViewModel :
             session!.SessionId,
             "throttle",
             train.TrainId,
-            RequestedForward: train.RequestedForward,
-            RequestedSpeedStep: speed)
+            Forward: train.RequestedForward,
+            SpeedStep: speed)
         {
             EngineerJobId = hostler?.HostlerJobId ?? engineerJob?.JobId,
             EngineerAssignmentGeneration = hostler?.AssignmentGeneration ??
@@ -112,7 +112,7 @@ public sealed partial class SimulationSessionViewModel :
             SelectedEdge!.EdgeId,
             (double)PlacementOffset!.Value,
             PlacementForward,
-            TrainLengthFeet: lengthEdited && TrainLength is > 0
+            LengthMm: lengthEdited && TrainLength is > 0
                 ? (double)TrainLength.Value
                 : null);
         return BeginCommand(() =>
@@ -134,7 +134,7 @@ public sealed partial class SimulationSessionViewModel :
     }
 
     /// <summary>Sends stop intent.</summary>
-    public Task StopAsync(Guid? trainId)
+    public Task StopAsync(Guid? trainId = null)
     {
         if (!CanStop)
         {
@@ -362,12 +362,12 @@ public sealed partial class SimulationSessionViewModel :
         await Task.WhenAll(
             command, queuedStop, read, paperworkWork, tryItWork);
         await client.DrainSimulationAsync(true);
-        if (client is RenvaTor.Presentation.Accounts.ISimulationRecoveryClient
+        if (client is global::RenvaTor.Presentation.Accounts.ISimulationRecoveryClient
             recovery)
         {
             await recovery.DrainSimulationRecoveryAsync();
         }
-        if (client is RenvaTor.Presentation.Accounts.ICrewPaperworkClient paperwork)
+        if (client is global::RenvaTor.Presentation.Accounts.ICrewPaperworkClient paperwork)
         {
             await paperwork.DrainCrewPaperworkAsync();
         }

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using CommunityToolkit.Mvvm.Input;
+using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;
 
@@ -78,7 +79,7 @@ public sealed partial class SimulationSessionViewModel
     };
     public string GroundReason => ExplainGround(GroundWork?.Reason);
     public string GroundMessage => groundMessage;
-    public string[] GroundHistory => GroundWork?.Events.Select(e => $"{e.OccurredAt.LocalDateTime:G} - {GroundActionTitle(e.Action)}: {e.Reason}").ToArray() ?? [];
+    public string[] GroundHistory => GroundWork?.Events.Select(GroundEntryText).ToArray() ?? [];
     public AsyncRelayCommand EnableGroundWorkCommand { get; private set; } = null!;
     public AsyncRelayCommand ClaimGroundWorkCommand { get; private set; } = null!;
     public AsyncRelayCommand ReleaseGroundWorkCommand { get; private set; } = null!;
@@ -111,44 +112,54 @@ public sealed partial class SimulationSessionViewModel
     /// </summary>
     public async Task GroundCrewAsync(string action)
     {
-        try
+        Avalonia.Threading.Dispatcher.UIThread.VerifyAccess();
+        // The matching Can* guard is read again, since the command may run after the state moved
+        // on; an unknown action does nothing.
+        if (!(action switch
+            {
+                "enable-ground-work" => CanEnableGroundWork, "claim-ground-work" => CanClaimGroundWork,
+                "release-ground-work" => CanReleaseGroundWork, "protect-ground-order" => CanProtectGroundOrder,
+                "prepare-ground-order" => CanPrepareGroundOrder, "execute-ground-order" => CanExecuteGroundOrder,
+                "clear-ground-order" => CanClearGroundOrder, "accept-ground-order" => CanAcceptGroundOrder,
+                "cancel-ground-order" => CanCancelGroundOrder, _ => false
+            })) return;
+        var previous = SelectedConductorJob!;
+        var work = GroundWork;
+        var evidence = action is "prepare-ground-order" or "clear-ground-order" or "cancel-ground-order";
+        // The ground job and its assignment generation let the server turn away an action built
+        // on a stale assignment; the order, evidence and execution go only with the actions that use them.
+        var intent = new SimulationOperationsCommand(session!.SessionId, session.Operations!.Revision, action,
+            previous.EngineerJobId, ConductorJobId: previous.ConductorJobId)
         {
-            // Any unrecognised action string falls through to cancellation, so the action names
-            // here must match those used by the commands exactly.
-            var result = action switch
-            {
-                "enable-ground-work" => await Context.Capability.EnableGroundWork(TrainId),
-                "claim-ground-work" => await Context.Capability.ClaimGroundWork(TrainId, ConductorWork!.ConductorJobId),
-                "release-ground-work" => await Context.Capability.ReleaseGroundWork(TrainId, ConductorWork!.ConductorJobId),
-                "protect-ground-order" => await Context.Capability.ProtectGroundOrder(TrainId, ConductorWork!.ConductorJobId, SelectedConductorJob!.WorkRevision, GroundOrder!.Id),
-                "prepare-ground-order" => await Context.Capability.PrepareGroundOrder(TrainId, ConductorWork!.ConductorJobId, SelectedConductorJob!.WorkRevision, GroundOrder!.Id, GroundEvidence, CurrentDocuments()),
-                "execute-ground-order" => await Context.Capability.ExecuteGroundOrder(TrainId, ConductorWork!.ConductorJobId, SelectedConductorJob!.WorkRevision, GroundOrder!.Id, GroundPhysicalCouplingConfirmed, GroundCutLength, CurrentDocuments()),
-                "clear-ground-order" => await Context.Capability.ClearGroundOrder(TrainId, ConductorWork!.ConductorJobId, SelectedConductorJob!.WorkRevision, GroundOrder!.Id, GroundEvidence, CurrentDocuments()),
-                "accept-ground-order" => await Context.Capability.AcceptGroundOrder(TrainId, ConductorWork!.ConductorJobId, SelectedConductorJob!.WorkRevision, GroundOrder!.Id, CurrentDocuments()),
-                _ => await Context.Capability.CancelGroundOrder(TrainId, ConductorWork!.ConductorJobId, SelectedConductorJob!.WorkRevision, GroundOrder!.Id, GroundEvidence, CurrentDocuments()),
-            };
-            // On rejection the draft input and attached documents are kept so the user can correct
-            // and resubmit without retyping.
-            if (!result.Accepted)
-            {
-                groundMessage = ExplainGround(result.Reason);
-                return;
-            }
+            GroundJobId = work?.GroundJobId,
+            GroundAssignmentGeneration = work?.AssignmentGeneration,
+            GroundRole = action == "enable-ground-work" ? GroundRole : null,
+            GroundOrderId = action is "enable-ground-work" or "claim-ground-work" or "release-ground-work" ? null : GroundOrder?.Id,
+            GroundEvidence = evidence ? GroundEvidence.Trim() : null,
+            GroundExecution = action == "execute-ground-order"
+                ? new SimulationConductorFreightExecution(GroundOrder!.Id, freight!.Revision, freight.FormationRevision,
+                    GroundOrderNeedsLength ? (double)GroundCutLength!.Value : null, GroundConfirmed)
+                : null
+        };
+        SimulationSessionResult? response = null;
+        groundMessage = "Waiting for the ground action to be acknowledged and saved.";
+        await BeginCommand(async () => response = await SendStopWorkAsync(intent, previous), intent.SessionId);
+        if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId
+            || SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
+        // On rejection the draft input is kept so the user can correct and resubmit without retyping.
+        if (response?.Success == true && response.Session == session && observed)
+        {
             // Evidence and confirmation are cleared only after actions that consumed them; enable,
             // claim, release and protect leave the typed draft in place.
             if (action is "prepare-ground-order" or "execute-ground-order" or "clear-ground-order" or "cancel-ground-order" or "accept-ground-order")
             {
-                GroundEvidence = "";
-                GroundConfirmed = false;
+                groundEvidence = "";
+                groundConfirmed = false;
             }
-            // Documents are cleared before the refresh so a rebuilt view cannot show attachments
-            // that were already sent.
-            CurrentDocuments().Clear();
-            await Refresh(false);
             groundMessage = GroundActionTitle(action);
-            NotifyGroundCrew();
         }
-        catch (Exception error) { HandleMutationError(error, out groundMessage); NotifyGroundCrew(); }
+        else groundMessage = response is null ? "The ground outcome is unknown. Refresh trip work before choosing again." : ExplainGround(response.ErrorMessage);
+        NotifyGroundCrew();
     }
     private void NotifyGroundCrew()
     {
@@ -174,7 +185,7 @@ public sealed partial class SimulationSessionViewModel
             Guid? selectedId = groundOrder?.Id;
             // The list entries are built with index -1 while the title above passes the order's
             // real position, so list titles and the heading are formatted from different indexes.
-            Replace(GroundOrders, GroundWork?.Orders.Select(row => new SimulationInspectionChoice(row.Order.OrderId, OrderTitle(row.Order, -1))).ToArray() ?? []);
+            Replace(GroundOrders, GroundWork?.Orders.Select(GroundProgressChoice).ToArray() ?? []);
             // Selection falls back in order: the order already chosen, then the server's active
             // order, then the next Conductor order, then the first row; this keeps the user's pick
             // across refreshes when it still exists.

@@ -188,6 +188,8 @@ public sealed partial class SimulationSessionViewModel
     /// usage unit.
     /// </summary>
     public bool CanLinkUsageMaintenance => MechanicActive && CurrentUsage is { LinkedWorkOrderId: null } unit && mechanic is not null && UsageConfirmed && CurrentMechanicWork is { WorkKind: "maintenance", Status: not "released" } work && work.LocomotiveId == unit.LocomotiveId;
+    /// <summary>Showing needs a confirmed link to maintenance and a mechanical read to be possible.</summary>
+    public bool CanShowUsageMaintenance => CanReadMechanic && CurrentUsage is { LinkedWorkOrderId: not null };
     public string UsageMessage => usageMessage;
     public string UsageTotals => CurrentUsage is { } unit ? "Cumulative virtual-run usage: " + Number(unit.ScaleMiles) + " scale miles · " + Number(unit.RunSeconds / 3600d) + " moving hours." : "Select an actual locomotive and load its usage.";
     /// <summary>

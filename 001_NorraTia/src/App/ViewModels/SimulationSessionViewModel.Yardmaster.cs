@@ -64,7 +64,7 @@ namespace NorraTia.App.ViewModels
                 // Reloading discards local edits and restores the saved target, length and build
                 // assignments.
                 if (YardmasterJob is not { } job) return;
-                SetYardmasterDraft(job.TargetEquipment, job.Plan.LengthMm);
+                SetYardmasterDraft(job.TargetEquipment, (decimal)job.Plan.LengthMm);
                 YardmasterBuild.LoadSaved(job.Plan.Build, YardmasterCars, ObservedStops(YardmasterEngineer));
                 NotifyYardmaster();
             }, () => HasYardmasterJob && !IsBusy);
@@ -281,7 +281,7 @@ namespace NorraTia.App.ViewModels
                     YardmasterBuild.Retire();
                     if (YardmasterJob is { } job)
                     {
-                        SetYardmasterDraft(job.TargetEquipment, job.Plan.LengthMm);
+                        SetYardmasterDraft(job.TargetEquipment, (decimal)job.Plan.LengthMm);
                         YardmasterBuild.LoadSaved(job.Plan.Build, YardmasterCars, ObservedStops(YardmasterEngineer));
                     }
                     else YardmasterBuild.RefreshStops(ObservedStops(YardmasterEngineer));

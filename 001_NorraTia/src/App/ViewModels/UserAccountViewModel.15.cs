@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;
 
@@ -45,7 +46,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_outcome_uncertain"); }
         // Drain only when a request was actually started; a drain failure replaces even a
         // successful result, because the outcome can no longer be relied on.
-        if (request is not null && client is RenvaTor.Presentation.Accounts.IPhysicalMechanicClient drain)
+        if (request is not null && client is global::RenvaTor.Presentation.Accounts.IPhysicalMechanicClient drain)
         { try { await drain.DrainPhysicalMechanicAsync().ConfigureAwait(false); } catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult(false, null, "account_cleanup_failed"); } }
         try
         {
@@ -103,7 +104,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         catch (System.OperationCanceledException) { result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_request_interrupted"); }
         catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_outcome_uncertain"); }
         // A cleanup failure overrides the result, for the same reason as the mechanic drain.
-        if (request is not null && client is RenvaTor.Presentation.Accounts.IPhysicalTrackWorkClient drain)
+        if (request is not null && client is global::RenvaTor.Presentation.Accounts.IPhysicalTrackWorkClient drain)
         { try { await drain.DrainPhysicalTrackWorkAsync().ConfigureAwait(false); } catch (System.Exception) { result = new global::RenvaTor.Runtime.Contracts.PhysicalTrackWorkResult(false, null, "account_cleanup_failed"); } }
         try
         {
@@ -144,7 +145,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         // A newer read bumps the generation; stale or stopping answers are dropped so they cannot
         // overwrite current facing choices.
         if (generation != physicalEndsGeneration || IsStopping) return;
-        RenvaTor.Presentation.Placement.BlockEndChoices presented = RenvaTor.Presentation.Placement.BlockEndLabels.Choices(end.Item1);
+        global::RenvaTor.Presentation.Placement.BlockEndChoices presented = global::RenvaTor.Presentation.Placement.BlockEndLabels.Choices(end.Item1);
         // Without an ends answer, choices are cleared and a refusal is shown, so no direction is
         // guessed.
         physicalFacingChoices = end.Item1 is null ? null : presented;
@@ -152,7 +153,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         // The stored facing applies only while the train is still in the block that was read;
         // otherwise it stays unset.
         physicalFacingEnd = physicalTrain?.CurrentBlockId == blockId
-            ? RenvaTor.Presentation.Placement.BlockEndLabels.ForStoredFacing(presented, physicalTrain.FacingForward)
+            ? global::RenvaTor.Presentation.Placement.BlockEndLabels.ForStoredFacing(presented, physicalTrain.FacingForward)
             : null;
         if (physicalFacingEnd is not null) physicalFacingForward = physicalFacingEnd.FacingTowardBlockEnd;
         NotifyPhysicalRosterState();
@@ -186,6 +187,6 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         };
         await BeginPhysicalControlAsync(
             "/api/v1/organization-files/physical-control/report-restricted",
-            requiresProof: false, report, observation.Snapshot.UserId);
+            functionOn: false, report, observation.Snapshot.UserId);
     }
 }

@@ -502,8 +502,8 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
                     // replaced, while an empty catalog with no reason is filled from the
                     // observation.
                     if (acquisition.IsRunning ||
-                        (acquisition.Layouts.Count == 0 &&
-                            acquisition.Reason is null))
+                        (acquisition.Layouts.Length == 0 &&
+                            acquisition.ReasonCode is null))
                     {
                         // Keep the current running view
                         // (bytes update), but never replace

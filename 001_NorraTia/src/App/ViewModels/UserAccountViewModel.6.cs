@@ -11,8 +11,8 @@ using Avalonia.Media;
 using Avalonia.Controls.Primitives;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RenvaTor.Runtime.Contracts;
-using RenvaTor.Presentation.Accounts;
+using global::RenvaTor.Runtime.Contracts;
+using global::RenvaTor.Presentation.Accounts;
 
 namespace NorraTia.App.ViewModels
 {
@@ -47,7 +47,7 @@ namespace NorraTia.App.ViewModels
             }
             else if (host != observation.RuntimeInstanceId
                 || host != ReadCurrent().RuntimeInstanceId
-                || !RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, path)
+                || !global::RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, path)
                 || result.Runtime is { } returned && organization is { } expected && returned.OrganizationId != expected)
             {
                 // The reply is rejected if the observed runtime instance changed, the current read
@@ -214,7 +214,7 @@ namespace NorraTia.App.ViewModels
                 // returned organization.
                 if (result.Success
                     && result.Runtime is { } snapshot
-                    && RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, "/api/v1/organization-files/hardware-runtime/read")
+                    && global::RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, "/api/v1/organization-files/hardware-runtime/read")
                     && (hardwareRuntimeOrganization is null || snapshot.OrganizationId == hardwareRuntimeOrganization))
                 {
                     HardwareFeedbackRuntimeChanging(snapshot, "/api/v1/organization-files/hardware-runtime/read");
@@ -371,7 +371,7 @@ namespace NorraTia.App.ViewModels
             // previous value.
             if (host != observation.RuntimeInstanceId
                 || host != ReadCurrent().RuntimeInstanceId
-                || !RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, path)
+                || !global::RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, path)
                 || result.Startup?.OrganizationId != organization)
             {
                 physicalStartupBusy = false;
@@ -633,8 +633,8 @@ namespace NorraTia.App.ViewModels
                         && physicalControl is
                         {
                             State: "Active",
-                            AdoptionDecision: RenvaTor.Runtime.Contracts.LocomotiveAdoptionDecision.NotRequired
-                                or RenvaTor.Runtime.Contracts.LocomotiveAdoptionDecision.Confirmed
+                            AdoptionDecision: global::RenvaTor.Runtime.Contracts.LocomotiveAdoptionDecision.NotRequired
+                                or global::RenvaTor.Runtime.Contracts.LocomotiveAdoptionDecision.Confirmed
                         })
                         message = "Connected and stopped. Startup is ready.";
                     break;

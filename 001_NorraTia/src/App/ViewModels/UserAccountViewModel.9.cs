@@ -14,7 +14,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         Guid? layout = null;
         var layoutName = "";
         UserAccountObservation? requested = null;
-        await qtAccount.InvokeOnUiAsync(() =>
+        await UiDispatch.PostTracked(() =>
         {
             if (IsStopping || !CanExportForUpload) return;
             mount = files.MountId;
@@ -35,7 +35,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         try
         {
             Task<string> selection = null!;
-            await qtAccount.InvokeOnUiAsync(() =>
+            await UiDispatch.PostTracked(() =>
             {
                 // The picker is started on the UI thread, but its task is awaited off it so the UI
                 // stays responsive while the dialog is open.
@@ -43,7 +43,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             }).ConfigureAwait(false);
             var path = await selection.ConfigureAwait(false);
             Task<ExportForUploadResult>? request = null;
-            await qtAccount.InvokeOnUiAsync(() =>
+            await UiDispatch.PostTracked(() =>
             {
                 // The view may have closed while the dialog was open; in that case the export is
                 // refused instead of touching disposed state.
@@ -78,7 +78,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         catch (OperationCanceledException) { result = ExportRefused("runtime_request_cancelled"); }
         catch { result = ExportRefused("export_for_upload_failed"); }
         finally { cancelled.Dispose(); }
-        await qtAccount.InvokeOnUiAsync(() =>
+        await UiDispatch.PostTracked(() =>
         {
             // The busy flag is always cleared, even on stop, but the message is only updated while
             // the view is live.
@@ -100,7 +100,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         Guid? host = null;
         Guid? actor = null;
         Task<PhysicalControlResult>? request = null;
-        await RunOnMainThreadAsync(() =>
+        await UiDispatch.PostTracked(() =>
         {
             if (IsStopping) return;
             ApplyCurrent();
@@ -199,7 +199,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         });
         if (request is null) return;
         var result = await request;
-        await RunOnMainThreadAsync(() =>
+        await UiDispatch.PostTracked(() =>
         {
             // After stop, the result is replaced and nothing is applied, so a late reply cannot
             // change a closed view.

@@ -1,5 +1,7 @@
 using System.Collections.Immutable;
+using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
+using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;
 
@@ -8,7 +10,7 @@ namespace NorraTia.App.ViewModels;
 /// reason code into the sentence an operator reads. A null or empty code gives no sentence; a code
 /// not listed gets the generic text of its area, never the raw code.
 /// </summary>
-public sealed partial class UserAccountViewModel
+public sealed partial class UserAccountViewModel : ViewModelBase
 {
     /// <summary>Whether a hardware connection row is an open slot: one that names no driver.</summary>
     public static bool IsOpenHardwareSlot(HardwareConnectionSettings settings)
@@ -250,4 +252,88 @@ public sealed partial class UserAccountViewModel
                 "The download request could not be confirmed. Refresh to see what this device has.",
             _ => UndescribedAcquisitionReason
         };
+
+    // The state of the account surface: the backend account it mirrors, the files and acquisition
+    // it last read, and the lifetime token its requests run under. Requests take `gate` for the
+    // few fields a background continuation also touches.
+    private readonly object gate = new();
+    private readonly CancellationTokenSource stop = new();
+    private readonly IUserAccountClient client;
+    private readonly string deviceName;
+    private readonly Func<CancellationToken, Task<string?>>? openFilePicker;
+    private readonly Func<string, CancellationToken, Task<string?>>? savePdfPicker;
+    private readonly Func<string, CancellationToken, Task<string?>>? saveUploadPicker;
+    private readonly Action? tryOnLayout;
+    private readonly Func<bool>? landsOnDrive;
+    private readonly IExternalLinkLauncher? webLinks;
+    private readonly bool presenceByHover;
+    private UserAccountObservation observation = UserAccountObservation.Empty;
+    private OrganizationFilesSnapshot files = OrganizationFilesSnapshot.Empty;
+    private OrganizationAcquisitionSnapshot acquisition = OrganizationAcquisitionSnapshot.Empty;
+    private ImmutableArray<UserOrganizationSummary> organizations = ImmutableArray<UserOrganizationSummary>.Empty;
+    private AccountPage? pageChoice;
+    private int BusyCount;
+    private bool requestBusy;
+    private bool stopping;
+    private bool landingPending = true;
+    private bool filesLoaded;
+    private string? filesError;
+    private string? organizationsError;
+    private bool organizationsBusy;
+    private bool filesRequestBusy;
+    private bool packageOpening;
+    private long filesIdentityVersion;
+    private bool acquisitionLoaded;
+    private string? acquisitionError;
+    private bool acquisitionBusy;
+    private Guid acquisitionRequestedLayout;
+    private Task<OrganizationAcquisitionResult>? acquisitionOperation;
+    private Task acquisitionPollingTask = Task.CompletedTask;
+    private bool firstRunLanding;
+    private bool firstRunOffered;
+    private Guid? firstRunProbed;
+    private bool firstRunNotifying;
+    private bool confirmingDemoReset;
+    private bool demoRailroadBusy;
+    private PhysicalStartupSnapshot? physicalStartup;
+    private Guid? physicalStartupHost;
+    private bool physicalStartupObserved;
+    private bool physicalStartupUncertain;
+    private bool physicalStartupBusy;
+    private string? physicalStartupMessage;
+    private PhysicalControlSnapshot? physicalControl;
+    private Guid? physicalControlHost;
+    private bool controlObserved;
+    private PhysicalDispatchSnapshot? physicalDispatch;
+    private Guid? physicalDispatchHost;
+    private bool dispatchObserved;
+    private PhysicalScheduleSnapshot? physicalSchedule;
+    private Guid? physicalScheduleHost;
+    private bool physicalScheduleObserved;
+    private PhysicalOperationsSnapshot? physicalOperations;
+    private Guid? physicalOperationsHost;
+    private bool physicalOperationsObserved;
+    private bool physicalOperationsBusy;
+    private int guidedStep;
+    private string? guidedKind;
+    private string? guidedInput;
+    private string guidedMessage = "";
+    private bool guidedRefreshing;
+    private bool guidedNotifying;
+    private bool guidedNoticePending;
+    private bool guidedInitialReadPending = true;
+    private (Guid? Runtime, Guid? Mount, Guid? Layout, Guid? User) guidedScope;
+    private ImmutableArray<HardwareRuntimeConnectionChoice> guidedPowerConnections = ImmutableArray<HardwareRuntimeConnectionChoice>.Empty;
+    private HardwareConnectionsSnapshot? hardwareConnections;
+    private bool hardwareConnectionsBusy;
+    private HardwareRuntimeSnapshot? hardwareRuntime;
+    private bool hardwareRuntimeBusy;
+    private bool controlBusy;
+    private bool controlSafetyBusy;
+    private bool cabBusy;
+    private UserOrganizationSummary? selectedOrganization;
+    private CloudLayoutSummary? selectedCloudLayout;
+
+    /// <summary>Whether the view is closing: once set, no request starts and no answer is applied.</summary>
+    private bool IsStopping => stopping || stop.IsCancellationRequested;
 }

@@ -30,10 +30,10 @@ public sealed partial class UserAccountViewModel
         // Selection counts as unchanged when turnout id, power source and required lockout
         // workstation all match, so a refreshed instance of the same turnout does not raise
         // PropertyChanged or reset the bound selection; two nulls also compare equal.
-        set => SetProperty(ref field, value, static (current, candidate) =>
+        set => SetProperty(ref field, value, EqualityComparer<PhysicalDispatchTurnout?>.Create(static (current, candidate) =>
             current?.TurnoutId == candidate?.TurnoutId
             && current?.PowerSource == candidate?.PowerSource
-            && current?.RequiredLockoutWorkstationId == candidate?.RequiredLockoutWorkstationId);
+            && current?.RequiredLockoutWorkstationId == candidate?.RequiredLockoutWorkstationId));
     }
 
     public string PhysicalPointStatus { get => field; private set => SetProperty(ref field, value); } = "No owner-assigned point endpoints";
@@ -59,10 +59,10 @@ public sealed partial class UserAccountViewModel
         // Signals are matched by name rather than an id, together with power source and required
         // lockout workstation; a refreshed list with the same signal keeps the current selection
         // without a change notification.
-        set => SetProperty(ref field, value, static (current, candidate) =>
+        set => SetProperty(ref field, value, EqualityComparer<PhysicalDispatchSignal?>.Create(static (current, candidate) =>
             current?.Name == candidate?.Name
             && current?.PowerSource == candidate?.PowerSource
-            && current?.RequiredLockoutWorkstationId == candidate?.RequiredLockoutWorkstationId);
+            && current?.RequiredLockoutWorkstationId == candidate?.RequiredLockoutWorkstationId));
     }
 
     public string PhysicalSignalStatus { get => field; private set => SetProperty(ref field, value); } = "No owner-assigned signals";

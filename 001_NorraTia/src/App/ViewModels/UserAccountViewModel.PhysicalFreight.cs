@@ -1,5 +1,6 @@
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Presentation.Accounts;
+using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;
 
@@ -135,7 +136,7 @@ public sealed partial class UserAccountViewModel
             var result = new PhysicalConductorFreightResult(false, null, null, "account_offline");
             try { result = await request.WaitAsync(TimeSpan.FromSeconds(10)); }
             catch { }
-            await Post(() =>
+            await UiDispatch.PostTracked(() =>
             {
                 // Once the view is stopping, nothing from the reply is applied.
                 if (IsStopping) { result = new PhysicalConductorFreightResult(false, null, null, "account_view_closed"); return; }
@@ -216,7 +217,7 @@ public sealed partial class UserAccountViewModel
         Guid? host = null;
         Guid? actor = null;
         Task<PhysicalOperationsResult>? request = null;
-        await Post(() =>
+        await UiDispatch.PostTracked(() =>
         {
             if (IsStopping) return;
             ApplyCurrent();
@@ -265,7 +266,7 @@ public sealed partial class UserAccountViewModel
         PhysicalOperationsResult result = new(false, null, "account_offline");
         try { result = await request.WaitAsync(TimeSpan.FromSeconds(10)); }
         catch { }
-        await Post(() =>
+        await UiDispatch.PostTracked(() =>
         {
             if (IsStopping) { result = new(false, null, "account_view_closed"); return; }
             ApplyCurrent();

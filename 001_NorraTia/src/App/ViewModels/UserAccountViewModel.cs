@@ -608,7 +608,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             : DemoRailroadOffer.For(acquisition.Layouts, acquisitionLoaded);
 
     public bool ShowDemoRailroadOffer
-        => DemoRailroadChoice == DemoRailroadChoice.Offer
+        => DemoRailroadChoice == DemoRailroadChoice.Try
             || (demoRailroadBusy && acquisition.Layouts.IsEmpty);
 
     public bool ShowDemoRailroadChoices

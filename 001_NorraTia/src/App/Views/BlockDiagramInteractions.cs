@@ -11,12 +11,9 @@ using Avalonia.Threading;
 
 using NorraTia.App.TrackEditor;
 using NorraTia.App.ViewModels;
-using NorraTia.Compatibility.Legacy.RenvaTor.Entities;
 using NorraTia.Domain.RenvaTor;
 using NorraTia.Domain.Enums.RenvaTor;
-using NorraTia.Domain.Contracts.RenvaTor;
-using NorraTia.Domain.Models;
-using RenvaTor.Runtime.Contracts;
+using global::RenvaTor.Runtime.Contracts;
 
 public static class BlockDiagramInteractions
 {

@@ -5,6 +5,7 @@ using NorraTia.App.Services;
 using NorraTia.App.TrackEditor.Model;
 using NorraTia.Domain.Enums.RenvaTor;
 using NorraTia.Domain.RenvaTor.ConfigJson;
+using NorraTia.Domain.Topology;
 using System.Collections.Immutable;
 
 namespace NorraTia.App.Controls.Diagram;
@@ -86,7 +87,7 @@ public sealed class SimulationDiagramScene
                 SpanHeight = cell.SpanHeight,
                 BlockName = cell.Name,
                 CellRotationDeg = IsBlock(editorCell) ? 0 : cell.Orientation * 45,
-                SignalSingleHeadOnly = cell.Band == SimulationBand.Signal && stackRoles.Contains((cell.Col, cell.Row))
+                SignalSingleHeadOnly = cell.Band == (int)SwitchboardBand.Signal && stackRoles.Contains((cell.Col, cell.Row))
             }) with
             {
                 IsDarkTerritory = editorCell.IsDarkBlock,
@@ -107,10 +108,10 @@ public sealed class SimulationDiagramScene
                     SignalFacingAngleDeg = editorCell.SignalFacingAngleDeg
                 };
             }
-            if (editorCell.Band == SwitchboardBand.Text && editorCell.Code == "text-label")
+            if (editorCell.Band == SwitchboardBand.Display && editorCell.Code == "text-label")
                 context = context with { TextLabelPlate = panel.TextLabelPlates };
             if (panel.FlagmenEditModeOnly
-                && editorCell.Band == SwitchboardBand.OperationalPersonnel
+                && editorCell.Band == SwitchboardBand.Safety
                 && editorCell.Code == "flagman")
                 context = context with { FlagmenEditModeOnly = true };
             if (IsBlock(editorCell))
@@ -285,7 +286,7 @@ public sealed class SimulationDiagramScene
                 occupancy.OccupancyKnown ? BlockOccupancy.Clear : BlockOccupancy.Unknown,
             OccupyingTrainName = occupancy.TrainIds.Length == 1 && trains.TryGetValue(occupancy.TrainIds[0], out var name) ? name : null,
             End1Indication = block.End1, End2Indication = block.End2,
-            End1Locks = endLocks.End1, End2Locks = endLocks.End2
+            End1Locks = endLocks.Item1, End2Locks = endLocks.Item2
         };
         return contextShown;
     }

@@ -38,6 +38,9 @@ public sealed class TrackEditorScene
     /// <summary>Positions of the route currently lined on the panel.</summary>
     public HashSet<(int Row, int Col)> RouteHighlight { get; } = new();
 
+    /// <summary>The graph node ids the live feed reports as blocks; empty until a live snapshot arrives.</summary>
+    public HashSet<Guid> BlockNodeIds { get; set; } = new();
+
     /// <summary>Notices shown on single cells, by position.</summary>
     public Dictionary<(int Row, int Col), CellNotice> CellNotices { get; } = new();
 

@@ -151,40 +151,37 @@ namespace NorraTia.App.TrackEditor.Rendering
         {
             switch (cell.Band)
             {
-                case SwitchboardBand.Track:
+                case SwitchboardBand.TrackGeometry:
                     _irPainter.Draw(dc, TrackGeometryIr(cell.Code, ctx), null, SkinFor(in cell));
                     break;
                 case SwitchboardBand.Turnout:
                     DrawTurnout(dc, cell.Code, ctx, SkinFor(in cell));
                     break;
-                case SwitchboardBand.Signals:
+                case SwitchboardBand.Signal:
                     DrawSignal(dc, in cell, ctx);
                     break;
-                case SwitchboardBand.BlockDetection:
+                case SwitchboardBand.Detection:
                     DrawDetection(dc, in cell, ctx);
                     break;
-                case SwitchboardBand.Indicators:
-                    // Only indicator codes with the "indicator-" prefix get a lamp. The comparison
-                    // is ordinal, so a differently cased prefix draws the generic glyph.
+                case SwitchboardBand.Control:
+                    DrawControl(dc, cell.Code, ctx);
+                    break;
+                case SwitchboardBand.Display:
+                    // Indicator lamps stand in the annunciation (Display) lane. Only codes with the
+                    // "indicator-" prefix get a lamp; the comparison is ordinal.
                     if (cell.Code.StartsWith("indicator-", StringComparison.Ordinal))
                     {
                         DrawIndicatorLamp(dc, in cell, ctx);
                     }
                     else
                     {
-                        DrawGenericGlyph(dc, cell.Band, ctx);
+                        DrawDisplay(dc, in cell, ctx);
                     }
                     break;
-                case SwitchboardBand.Controls:
-                    DrawControl(dc, cell.Code, ctx);
-                    break;
-                case SwitchboardBand.Displays:
-                    DrawDisplay(dc, in cell, ctx);
-                    break;
-                case SwitchboardBand.Crossings:
-                case SwitchboardBand.Structures:
+                case SwitchboardBand.Crossing:
+                case SwitchboardBand.TrackStructure:
                 case SwitchboardBand.Safety:
-                case SwitchboardBand.Connectors:
+                case SwitchboardBand.Connector:
                     // Painted from the shared IR.
                     _irPainter.Draw(dc, GlyphGeometry(in cell, ctx), null, null);
                     break;
@@ -201,7 +198,7 @@ namespace NorraTia.App.TrackEditor.Rendering
         /// </summary>
         public CellGeometry? GlyphGeometry(in EditorCell cell, CellRenderContext ctx)
         {
-            if (cell.Band == SwitchboardBand.Signals)
+            if (cell.Band == SwitchboardBand.Signal)
             {
                 // Virtual signals are produced fresh on every call and are never cached here.
                 // Non-virtual signals return null because they are drawn by DrawSignalGlyph.
@@ -210,7 +207,7 @@ namespace NorraTia.App.TrackEditor.Rendering
                     : null;
             }
             // Memoize per equal effective input.
-            if (cell.Band == SwitchboardBand.Connectors
+            if (cell.Band == SwitchboardBand.Connector
                 && string.IsNullOrEmpty(ctx.DisplayValue)
                 && !string.IsNullOrWhiteSpace(cell.Name))
             {
@@ -224,10 +221,10 @@ namespace NorraTia.App.TrackEditor.Rendering
             if (_glyphCache.TryGetValue(key, out var hit)) return hit;
             CellGeometry? g = cell.Band switch
             {
-                SwitchboardBand.Crossings => CellGeometryProducer.Crossing(cell.Code, ctx),
-                SwitchboardBand.Structures => CellGeometryProducer.Structure(cell.Code, ctx),
+                SwitchboardBand.Crossing => CellGeometryProducer.Crossing(cell.Code, ctx),
+                SwitchboardBand.TrackStructure => CellGeometryProducer.Structure(cell.Code, ctx),
                 SwitchboardBand.Safety => CellGeometryProducer.Safety(cell.Code, ctx),
-                SwitchboardBand.Connectors => CellGeometryProducer.Connector(cell.Code, ctx),
+                SwitchboardBand.Connector => CellGeometryProducer.Connector(cell.Code, ctx),
                 _ => null,
             };
             // A null result is not cached, so unowned bands fall through to null on every call.
@@ -307,8 +304,8 @@ namespace NorraTia.App.TrackEditor.Rendering
         private void DrawWye(DrawingContext dc, double s, double mid, CellRenderContext ctx)
         {
             var entryX = s * 0.22;
-            bool upper = ctx.TurnoutState == TurnoutPosition.Upper;
-            bool lower = ctx.TurnoutState == TurnoutPosition.Lower;
+            bool upper = ctx.TurnoutState == TurnoutPosition.Left;
+            bool lower = ctx.TurnoutState == TurnoutPosition.Right;
             bool op = ctx.IsOperateMode;
             // Operate mode: only the selected diverging path lights up (upper green,
             // lower amber), the other path is off and the entry is the idle gauge
@@ -334,6 +331,44 @@ namespace NorraTia.App.TrackEditor.Rendering
         {
             // The three arms are painted from the shared IR.
             _irPainter.Draw(dc, CellGeometryProducer.ThreeWay(ctx), null, skin);
+        }
+
+        /// <summary>
+        /// Detection band: the track through the cell with a contact lamp at its centre, lit while
+        /// the block is occupied, dark while clear and marked unknown in operate mode with no
+        /// report. Virtual contacts take the virtual variants; a block marker adds a bar across.
+        /// </summary>
+        private void DrawDetection(DrawingContext dc, in EditorCell cell, CellRenderContext ctx)
+        {
+            float s = ctx.CellSize, mid = s / 2f;
+            bool isVirtual = cell.Code == "virtual-contact";
+            bool on = ctx.IsOperateMode && ctx.BlockOccupancy == BlockOccupancy.Occupied;
+            var variant = isVirtual
+                ? (on ? RoleVariant.ContactVirtualOn : RoleVariant.ContactVirtualOff)
+                : !ctx.IsOperateMode ? RoleVariant.ContactOff
+                : ctx.BlockOccupancy switch
+                {
+                    BlockOccupancy.Occupied => RoleVariant.ContactOn,
+                    BlockOccupancy.Clear => RoleVariant.ContactOff,
+                    _ => RoleVariant.ContactUnknown,
+                };
+            var primitives = new List<GeometryPrimitive>
+            {
+                new LinePrimitive(GeometryRole.Rail, TrackStatePriority.Resolve(
+                    ctx.TrackAndTime, ctx.IsOutOfService, ctx.BlockOccupancy == BlockOccupancy.Occupied,
+                    ctx.BlockReserved, ctx.DtcTrail, ctx.IsDarkTerritory, ctx.BlockOccupancy == BlockOccupancy.Unknown),
+                    0, mid, s, mid),
+            };
+            if (cell.Code == "block-marker")
+            {
+                primitives.Add(new LinePrimitive(GeometryRole.BlockMarkerBar, RoleVariant.Default, mid, s * 0.2f, mid, s * 0.8f));
+            }
+            if (on)
+            {
+                primitives.Add(new CirclePrimitive(GeometryRole.ContactLampGlow, variant, mid, mid, s * 0.2f));
+            }
+            primitives.Add(new CirclePrimitive(GeometryRole.ContactLamp, variant, mid, mid, s * 0.12f));
+            _irPainter.Draw(dc, new CellGeometry(primitives), null, null);
         }
 
         private void DrawSignal(DrawingContext dc, in EditorCell cell, CellRenderContext ctx)
@@ -1360,8 +1395,8 @@ namespace NorraTia.App.TrackEditor.Rendering
             double s = ctx.CellSize, mid = s / 2;
             var edgeHex = band switch
             {
-                SwitchboardBand.Controls => Green,
-                SwitchboardBand.Displays => Amber,
+                SwitchboardBand.Control => Green,
+                SwitchboardBand.Display => Amber,
                 _ => GaugeIdle,
             };
             var housing = new Rect(s * 0.2, s * 0.2, s * 0.6, s * 0.6);

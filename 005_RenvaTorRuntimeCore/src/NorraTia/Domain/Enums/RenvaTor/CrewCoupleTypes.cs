@@ -14,6 +14,10 @@ public enum CoupleEligibilityStatus
     AlreadySeparated,
     TrainNotFound,
     SessionUnavailable,
+    /// <summary>The two trains stand side by side on parallel track, so no way joins their ends.</summary>
+    Parallel,
+    /// <summary>No single line joins the two trains' ends.</summary>
+    NotOnLine,
 }
 
 /// <summary>
