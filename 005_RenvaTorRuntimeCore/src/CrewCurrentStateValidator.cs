@@ -53,6 +53,33 @@ public static partial class CrewCurrentStateValidator
             result.Item2);
     }
 
+    /// <summary>
+    /// The current crew state is the signed base replayed through the signed mutation chain; the
+    /// second item names the ops session a terminal complete_session mutation closed, if any.
+    /// Every failure surfaces as InvalidDataException.
+    /// </summary>
+    private static (JsonElement State, Guid? CompletedSessionId) ValidateCore(
+        string databasePath,
+        RspkgPayload payload,
+        TimeProvider? timeProvider,
+        CrewInstallBinding? binding)
+    {
+        ArgumentNullException.ThrowIfNull(databasePath);
+        ArgumentNullException.ThrowIfNull(payload);
+        CrewSignedChainEvidence history = binding is null
+            ? CrewSignedChainValidator.Validate(databasePath, payload, timeProvider)
+            : CrewSignedChainValidator.ValidateWithBinding(databasePath, payload, timeProvider ?? TimeProvider.System, binding);
+        try
+        {
+            JsonElement state = CrewStateReplay.Reconstruct(history);
+            return (state, history.TerminalOpsSessionId);
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException or FormatException)
+        {
+            throw new InvalidDataException("Crew state could not be replayed from its signed history.", exception);
+        }
+    }
+
     internal static CrewHistoryInspection InspectHistoryForImport(
         string databasePath,
         RspkgPayload payload,

@@ -18,6 +18,122 @@ public static partial class CrewSignedChainValidator
     const int MaximumSnapshotBytes=4_194_304;
     public static CrewSignedChainEvidence Validate(string databasePath,RspkgPayload payload,TimeProvider? timeProvider=null)=>ValidateCore(databasePath,payload,timeProvider,null);
     internal static CrewSignedChainEvidence ValidateWithBinding(string databasePath,RspkgPayload payload,TimeProvider timeProvider,CrewInstallBinding binding)=>ValidateCore(databasePath,payload,timeProvider,binding);
+    /// <summary>
+    /// Reads the signed crew history of a package's state database: the immutable base row, every
+    /// crew mutation (pending change type 10) in sequence order, each one chained to the one before
+    /// it from the signed genesis digest and signed by the bound installation's Ed25519 key.
+    /// Without a binding the key comes from the signed claims, so locally anchored claims need one.
+    /// </summary>
+    static CrewSignedChainEvidence ValidateCore(string databasePath,RspkgPayload payload,TimeProvider? timeProvider,CrewInstallBinding? binding)
+    {
+        ArgumentNullException.ThrowIfNull(databasePath);ArgumentNullException.ThrowIfNull(payload);
+        var claims=payload.CrewAuthority??throw Invalid("Signed crew claims are required for crew history.");
+        var identity=payload.Identity??throw Invalid("package_offline_identity_missing");
+        if(binding is not null&&!ReferenceEquals(binding.Claims,claims))throw Invalid("Crew install binding belongs to another package.");
+        byte[] publicKey=binding?.PublicKey.ToArray()
+            ??(claims.BoundInstallPublicKey is { } boundKey?Convert.FromBase64String(boundKey):throw Invalid("Locally anchored crew history requires the local installation."));
+        if(publicKey.Length!=32)throw Invalid("Crew signing key is invalid.");
+        var now=(timeProvider??TimeProvider.System).GetUtcNow();
+        try
+        {
+            using var connection=PackageSnapshotDatabase.Open(databasePath);
+            RequireTable(connection,"schema_meta");RequireTable(connection,"offline_crew_authority_base");
+            ValidateExporterMetadata(connection,claims);
+            var (baseRevision,baseSnapshot)=ReadBase(connection,claims,payload.OrganizationId,identity.LayoutId);
+            var mutations=new List<ParsedCrewMutation>();var mutationIds=new HashSet<Guid>();
+            string previousDigest=claims.CrewMutationGenesisDigest;long revision=baseRevision;long lastSequence=long.MinValue;
+            DateTimeOffset? lastMutatedAt=null;Guid? terminal=null;
+            // Without a pending_changes table the chain is empty; one that is there must be a table.
+            if(ObjectType(connection,"pending_changes") is { } pendingType)
+            using(var command=connection.CreateCommand())
+            {
+                if(pendingType!="table")throw Invalid("Pending changes must be a real table.");
+                // Rows of other change types carry no chain columns; every crew row carries them all.
+                command.CommandText="SELECT 1 FROM pending_changes WHERE change_type<>$crew AND (crew_authority_revision IS NOT NULL OR chain_previous_digest IS NOT NULL OR chain_digest IS NOT NULL OR install_signature IS NOT NULL) LIMIT 1";
+                command.Parameters.AddWithValue("$crew",CrewMutationChangeType);
+                if(command.ExecuteScalar() is not null)throw Invalid("A non-crew pending change carries crew chain metadata.");
+                command.CommandText="SELECT id,sequence,created_at,crew_authority_revision,chain_previous_digest,chain_digest,install_signature,payload_json,length(CAST(payload_json AS BLOB)) FROM pending_changes WHERE change_type=$crew ORDER BY sequence,id LIMIT $limit";
+                command.Parameters.AddWithValue("$limit",MaximumMutations+1);
+                using var reader=command.ExecuteReader();
+                while(reader.Read())
+                {
+                    if(mutations.Count==MaximumMutations)throw Invalid("Crew mutation history exceeds its limit.");
+                    var rowId=Text(reader,0,64);var sequence=Integer(reader,1);var createdAt=PendingUtc(Text(reader,2,64));
+                    var rowRevision=Integer(reader,3);var chainPrevious=Text(reader,4,64);var chainDigest=Text(reader,5,64);var signature=Text(reader,6,88);
+                    if(reader.IsDBNull(8)||reader.GetInt64(8) is <=0 or >524_288L)throw Invalid("Crew mutation payload size is invalid.");
+                    var json=Text(reader,7,524_288);
+                    // Sequences are strictly increasing and revisions follow the base one by one.
+                    if(sequence<=0||sequence<=lastSequence)throw Invalid("Crew mutation order is malformed or duplicated.");
+                    if(terminal is not null)throw Invalid("Crew mutation follows the completed session.");
+                    if(rowRevision!=checked(revision+1))throw Invalid("Crew authority revision does not follow the chain.");
+                    if(chainPrevious!=previousDigest)throw Invalid("Crew mutation chain is broken.");
+                    var mutation=CrewMutationPayloadParser.Parse(identity.PackageNonce,rowRevision,chainPrevious,claims.CrewAuthorityBaseDigest,json);
+                    var input=mutation.SigningInput;
+                    if(!MatchesGuid(rowId,input.MutationId)||!mutationIds.Add(input.MutationId))throw Invalid("Crew mutation identity differs from its pending row or repeats.");
+                    if(input.OrganizationId!=payload.OrganizationId||input.LayoutId!=identity.LayoutId)throw Invalid("Crew mutation belongs to another organization or layout.");
+                    // The signature covers the canonical bytes through the chain digest.
+                    if(!CrewMutationSignatureVerifier.Verify(publicKey,input,chainDigest,signature))throw Invalid("Crew mutation signature or chain digest is invalid.");
+                    // Neither the signed time nor the row time may lie ahead of the clock, and no row
+                    // is written before its mutation is made.
+                    if(mutation.MutatedAtUtc>now+TimestampTolerance||createdAt>now+TimestampTolerance||createdAt<mutation.MutatedAtUtc-TimestampTolerance)throw Invalid("Crew mutation time is out of range.");
+                    if(lastMutatedAt is { } last&&mutation.MutatedAtUtc<last-TimestampTolerance)throw Invalid("Crew mutation times run backwards.");
+                    if(input.Operation==NorraTia.Application.Services.RenvaTor.Rspkg.OfflineCrewAuthorityMutation.CompleteSession)
+                    {
+                        // The completed session must be the signed plant session of this package.
+                        var session=mutation.Session;
+                        if(!SnapshotGuid(session,"plant_session_id",claims.PlantSessionId)||!session.TryGetProperty("richness",out var richness)||!string.Equals(richness.GetString(),claims.SessionRichness,StringComparison.OrdinalIgnoreCase))throw Invalid("Completed session differs from the signed session claims.");
+                        terminal=input.OpsSessionId;
+                    }
+                    mutations.Add(mutation);previousDigest=chainDigest;revision=rowRevision;lastSequence=sequence;lastMutatedAt=mutation.MutatedAtUtc;
+                }
+            }
+            return new CrewSignedChainEvidence(baseRevision,baseSnapshot,mutations,previousDigest,terminal);
+        }
+        catch(SqliteException exception){throw new InvalidDataException("Package crew history could not be read.",exception);}
+    }
+    const long CrewMutationChangeType=10;
+    static void RequireTable(SqliteConnection connection,string name)
+    {
+        if(ObjectType(connection,name) is not "table")throw Invalid("Crew evidence requires the "+name+" table.");
+    }
+    /// <summary>
+    /// NOCASE matching can find one name in two casings; that is refused as ambiguous.
+    /// </summary>
+    static string? ObjectType(SqliteConnection connection,string name)
+    {
+        using var command=connection.CreateCommand();command.CommandText="SELECT type FROM sqlite_master WHERE name=$name COLLATE NOCASE LIMIT 2";
+        command.Parameters.AddWithValue("$name",name);
+        using var reader=command.ExecuteReader();
+        if(!reader.Read())return null;
+        var type=reader.IsDBNull(0)?"":reader.GetString(0);
+        if(reader.Read())throw Invalid("Crew evidence objects are ambiguous.");
+        return type;
+    }
+    /// <summary>
+    /// The base is one row: its revision and the exact snapshot text whose domain digest the
+    /// package signs. The snapshot must name this organization, layout and plant session.
+    /// </summary>
+    static (long Revision,JsonElement Snapshot) ReadBase(SqliteConnection connection,SignedCrewAuthorityClaims claims,Guid organization,Guid layout)
+    {
+        using var command=connection.CreateCommand();command.CommandText="SELECT revision,length(CAST(snapshot_json AS BLOB)),snapshot_json FROM offline_crew_authority_base LIMIT 2";
+        using var reader=command.ExecuteReader();
+        if(!reader.Read())throw Invalid("Crew authority base is missing.");
+        var revision=Integer(reader,0);
+        if(reader.IsDBNull(1)||reader.GetInt64(1) is <=0 or >MaximumSnapshotBytes)throw Invalid("Crew authority base snapshot size is invalid.");
+        var text=Text(reader,2,MaximumSnapshotBytes);
+        if(reader.Read())throw Invalid("Crew authority base is duplicated.");
+        if(revision<0||revision>9_007_199_254_740_991L)throw Invalid("Crew authority base revision is invalid.");
+        var expected=Convert.FromHexString(claims.CrewAuthorityBaseDigest);
+        var actual=Convert.FromHexString(NorraTia.Application.Services.RenvaTor.Rspkg.RspkgCrewAuthorityIntegrity.ComputeBaseDigest(text));
+        if(!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(expected,actual))throw Invalid("Crew authority base differs from its signed digest.");
+        JsonElement root;
+        try{using var document=JsonDocument.Parse(text,new JsonDocumentOptions{MaxDepth=32});root=document.RootElement.Clone();}
+        catch(JsonException exception){throw new InvalidDataException("Crew authority base is not JSON.",exception);}
+        if(root.ValueKind!=JsonValueKind.Object||!SnapshotInteger(root,"schema_version",2)||!SnapshotInteger(root,"revision",revision)||!SnapshotGuid(root,"organization_id",organization)||!SnapshotGuid(root,"layout_id",layout)||!SnapshotGuid(root,"plant_session_id",claims.PlantSessionId)
+            ||!root.TryGetProperty("session_richness",out var richness)||richness.ValueKind!=JsonValueKind.String||!string.Equals(richness.GetString(),claims.SessionRichness,StringComparison.OrdinalIgnoreCase))
+            throw Invalid("Crew authority base names another scope or revision.");
+        return (revision,root);
+    }
     static void ValidateExporterMetadata(SqliteConnection connection,SignedCrewAuthorityClaims claims)
     {
         // LIMIT 4 with three keys lets a repeated key come back as a fourth row, which TryAdd then

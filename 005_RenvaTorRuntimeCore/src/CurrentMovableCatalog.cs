@@ -7,7 +7,7 @@ namespace RenvaTor.Runtime.Core;
 /// Immutable snapshot of one layout's movable devices and unattributed authoring issues, built only
 /// through the private constructor.
 /// </summary>
-internal sealed class CurrentMovableCatalog
+internal sealed partial class CurrentMovableCatalog
 {
     internal Guid LayoutId { get; }
 
@@ -109,7 +109,7 @@ internal sealed class CurrentMovableCatalog
     }
 
     private static bool IsMovable(RuntimeGraphNodeKind kind) =>
-        kind is RuntimeGraphNodeKind.Crossover or RuntimeGraphNodeKind.Turntable;
+        kind is RuntimeGraphNodeKind.TransferTable or RuntimeGraphNodeKind.Turntable;
 
     /// <summary>
     /// Blank config counts as no property. Malformed JSON counts as present and invalid, so a

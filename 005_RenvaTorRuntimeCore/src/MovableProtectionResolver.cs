@@ -478,7 +478,7 @@ internal static class MovableProtectionResolver
             foreach (var node in reachedDevices)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                issues.Add(new("movable_protection_reached_path_unresolved", node, mast: mast.MastId));
+                issues.Add(new("movable_protection_reached_path_unresolved", node, MastId: mast.MastId));
                 devices[node].Add("movable_protection_reached_path_unresolved", mast: mast.MastId);
             }
         }
@@ -596,7 +596,7 @@ internal static class MovableProtectionResolver
                     hops.Add(new(path.Destination!.Value, path.Blocks, path));
                 }
                 return new(hops, null);
-            }, cancellationToken: cancellationToken);
+            }, maximumWork: null, cancellationToken: cancellationToken);
             // Unresolved coverage throws out of the whole resolve. Unlike device parsing, it is
             // not caught.
             if (!covered.Resolved) throw new InvalidDataException(covered.UnresolvedReason);

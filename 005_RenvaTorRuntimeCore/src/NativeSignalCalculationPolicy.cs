@@ -13,7 +13,7 @@ namespace RenvaTor.Runtime.Core;
 /// diverging speed class. Every evaluation shares one work budget and records its outcomes as
 /// evidence.
 /// </summary>
-internal sealed class NativeSignalCalculationPolicy
+internal sealed partial class NativeSignalCalculationPolicy
 {
     internal const string DefaultSourceKind = "default";
     internal const string DeclaredSourceKind = "declared";
