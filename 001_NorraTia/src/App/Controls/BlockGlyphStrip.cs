@@ -58,7 +58,7 @@ public sealed class BlockGlyphStrip : Control
         float height = cell * 0.58f;
         float inset = cell * 0.4f;
         var box = new BlockBox(inset, (float)(size.Height / 2) - height / 2,
-            Math.Max(cell, (float)size.Width - inset * 2), height, Stroked: false);
+            Math.Max(cell, (float)size.Width - inset * 2), height, Vertical: false);
         return (box, cell);
     }
 
@@ -66,10 +66,10 @@ public sealed class BlockGlyphStrip : Control
     {
         // A null glyph falls back to Facts.None, so no exit ends are capped.
         var facts = glyph ?? NorraTia.RenvaTor.Rendering.BlockGlyphConfig.Facts.None;
-        BlockEndCapState? Cap(BlockExitEnds end) =>
-            (facts.Exits & end) == 0 ? null : BlockEndCapState.Uncontrolled;
+        BlockEndIndication? Cap(BlockExitEnds end) =>
+            facts.Exits != BlockExitEnds.Both && facts.Exits != end ? null : BlockEndIndication.Uncontrolled;
         var (box, cell) = Layout(size);
-        (BlockEndCapState? left, BlockEndCapState? right) = facts.Frame.InScreenOrder(
+        (BlockEndIndication? left, BlockEndIndication? right) = facts.Frame.InScreenOrder(
             Cap(BlockExitEnds.End1), Cap(BlockExitEnds.End2));
         return CellGeometryProducer.BlockOverlay(box, cell, left, right, onLightFill, facts.Markers);
     }
@@ -141,7 +141,7 @@ public sealed class BlockGlyphStrip : Control
             overlay = Overlay(Glyph, size, onLightFill);
             overlayKey = (size, Glyph);
         }
-        painter.Draw(context, overlay, badgeHit: null);
+        painter.Draw(context, overlay);
     }
 
     private FormattedText Label(string text, double size, string inkHex)

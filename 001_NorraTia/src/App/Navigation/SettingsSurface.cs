@@ -33,7 +33,7 @@ public sealed class SettingsSurface(
 
     public Guid LeaseId { get; } = Guid.NewGuid();
 
-    public DesktopSurfaceView Current => new("Settings", RequiresEngine: false);
+    public DesktopSurfaceView Current => new("Settings", false);
 
 #pragma warning disable CS0067 // fixed identity
     public event EventHandler? Changed { add { } remove { } }

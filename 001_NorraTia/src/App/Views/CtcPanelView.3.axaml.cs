@@ -14,13 +14,6 @@ namespace NorraTia.App.Views;
 /// </summary>
 public partial class CtcPanelView : UserControl
 {
-    public CtcPanelView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Row for a list item: title and detail on the left, a status chip and an action button on the right.
     /// </summary>

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using RenvaTor.Presentation.Avalonia.Models;
 
 namespace NorraTia.App.Views;
 

@@ -484,6 +484,63 @@ public static partial class CellGeometryProducer
         return new CellGeometry(list);
     }
 
+    /// <summary>
+    /// A block glyph's overlay over its drawn box: a cap at each exit end (left and right in
+    /// screen order, null where the block has no exit), coloured by that end's indication, and a
+    /// bar at each marker's place along the box. Its hover words name the exits and the markers.
+    /// </summary>
+    public static CellGeometry BlockOverlay(BlockBox box, float cell, BlockEndIndication? left, BlockEndIndication? right,
+        bool onLight, IReadOnlyList<BlockMarkerRenderInfo> markers)
+    {
+        var s = cell;
+        var ink = onLight ? RoleVariant.BlockInkOnLight : RoleVariant.BlockInkOnDark;
+        var midY = box.Y + box.Height / 2f;
+        var list = new List<GeometryPrimitive>();
+        void End(float x, BlockEndIndication indication)
+        {
+            var variant = indication switch
+            {
+                BlockEndIndication.Stop => RoleVariant.BlockEndStop,
+                BlockEndIndication.Approach => RoleVariant.BlockEndApproach,
+                BlockEndIndication.Clear => RoleVariant.BlockEndClear,
+                BlockEndIndication.Uncontrolled => RoleVariant.BlockEndUncontrolled,
+                _ => RoleVariant.BlockEndUnknown,
+            };
+            list.Add(new LinePrimitive(GeometryRole.BlockEndCap, variant, x, midY - s * 0.3f, x, midY + s * 0.3f));
+        }
+        if (left is { } l)
+        {
+            End(box.X + s * 0.1f, l);
+        }
+        if (right is { } r)
+        {
+            End(box.X + box.Width - s * 0.1f, r);
+        }
+        var words = new List<string>();
+        foreach (var marker in markers)
+        {
+            var x = box.X + box.Width * Math.Clamp(marker.Position, 0f, 1f);
+            var role = BlockGlyphConfig.KindOf(marker.MarkerType) switch
+            {
+                BlockMarkerGlyphKind.Stop => GeometryRole.BlockMarkerStop,
+                BlockMarkerGlyphKind.Action => GeometryRole.BlockMarkerAction,
+                _ => GeometryRole.BlockMarkerBar,
+            };
+            var variant = marker.Travel == BlockMarkerTravel.Unconfirmed ? RoleVariant.BlockMarkerUnconfirmed : ink;
+            list.Add(new LinePrimitive(role, variant, x, box.Y, x, box.Y + box.Height));
+            words.Add(marker.Value is null ? marker.MarkerType : $"{marker.MarkerType} {marker.Value}");
+        }
+        var exits = (left, right) switch
+        {
+            (not null, not null) => "exits at both ends",
+            (not null, null) => "exits at the left end",
+            (null, not null) => "exits at the right end",
+            _ => "no exits",
+        };
+        var hover = words.Count == 0 ? exits : $"{exits} · markers: {string.Join(", ", words)}";
+        return new CellGeometry(list) { HoverText = hover };
+    }
+
     // ----- Lamps -----
 
     /// <summary>

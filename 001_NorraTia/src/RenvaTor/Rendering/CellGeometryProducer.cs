@@ -31,6 +31,21 @@ public static partial class CellGeometryProducer
     }
 
     /// <summary>
+    /// The square (left, top, side) around the lamp disc that <see cref="VirtualSignalHit"/>
+    /// tests, in layout units from the cell's top-left corner; null when the signal cannot be hit.
+    /// </summary>
+    public static (float, float, float)? VirtualSignalHitBox(CellRenderContext context)
+    {
+        if (!context.IsVirtualSignal || context.HideVirtualSignals || context.CellSize <= 0)
+        {
+            return null;
+        }
+        var radius = context.CellSize * VirtualSignalRadiusShare;
+        return (context.SpanWidth * context.CellSize / 2f - radius,
+            context.SpanHeight * context.CellSize / 2f - radius, radius * 2f);
+    }
+
+    /// <summary>
     /// The hover words of a virtual signal: its name, that it is virtual, its current aspect and,
     /// when known, the compass bearing it faces.
     /// </summary>

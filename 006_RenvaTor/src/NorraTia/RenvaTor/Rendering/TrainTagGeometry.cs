@@ -560,4 +560,65 @@ public static partial class TrainTagGeometry
             TrainTagBlockState.Occupied => string.IsNullOrWhiteSpace(blockStateColor) ? OccupiedBorder : blockStateColor!,
             _ => Accent,
         };
+    /// <summary>
+    /// The tag's slots along its long axis, offsets from the centre (+ toward the
+    /// text's reading end): the arrow's slot at the arrow end, the reverse letter
+    /// inward of it on a reversing tag, each end's locomotive mark inward of what
+    /// already stands at that end, and the text in the room left between, a
+    /// quarter thickness clear of either side (so with nothing but the arrow the
+    /// room is <see cref="TextRoom"/>). The unit is the thickness.
+    /// </summary>
+    public static TrainTagSlots Slots(
+        double length,
+        double thickness,
+        TrainTagArrowStyle arrowStyle,
+        int arrowEnd,
+        TrainTagMarkEnds marks)
+    {
+        var unit = Math.Max(0.0, thickness);
+        var half = Math.Max(0.0, length) / 2.0;
+        var arrowSign = arrowEnd < 0 ? -1.0 : 1.0;
+        var hasArrow = arrowStyle != TrainTagArrowStyle.None;
+
+        // How far in from each end the slots placed so far reach.
+        var plusUsed = 0.0;
+        var minusUsed = 0.0;
+        double Take(double sign, double width)
+        {
+            var used = sign > 0 ? plusUsed : minusUsed;
+            var centre = sign * (half - used - (width / 2.0));
+            if (sign > 0) plusUsed += width; else minusUsed += width;
+            return centre;
+        }
+
+        var arrowSlot = ArrowSlot(unit, hasArrow);
+        double? arrowOffset = null;
+        if (hasArrow)
+        {
+            arrowOffset = Take(arrowSign, arrowSlot);
+        }
+        else
+        {
+            Take(arrowSign, arrowSlot);
+        }
+
+        double? reverseOffset = arrowStyle == TrainTagArrowStyle.Hollow
+            ? Take(arrowSign, unit * ReverseLetterSlotUnits)
+            : null;
+
+        double? MarkAt(double sign)
+        {
+            Take(sign, unit * MarkEndPadUnits);
+            return Take(sign, unit * MarkSlotUnits);
+        }
+
+        double? plusMark = marks.Plus ? MarkAt(1.0) : null;
+        double? minusMark = marks.Minus ? MarkAt(-1.0) : null;
+
+        var textPlus = half - plusUsed - (unit * 0.25);
+        var textMinus = -half + minusUsed + (unit * 0.25);
+        var room = Math.Max(0.0, textPlus - textMinus);
+        var textOffset = room > 0.0 ? (textPlus + textMinus) / 2.0 : 0.0;
+        return new TrainTagSlots(unit, arrowOffset, reverseOffset, plusMark, minusMark, textOffset, room);
+    }
 }
