@@ -3,7 +3,7 @@ namespace RenvaTor.Runtime.Core;
 /// <summary>
 /// Zero is Sensor, the default candidate kind.
 /// </summary>
-internal enum HardwareLearnCandidateKind
+public enum HardwareLearnCandidateKind
 {
     Sensor = 0,
     Turnout = 1,

@@ -4,6 +4,8 @@ using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Services;
 using NorraTia.Domain.Enums.RenvaTor;
 
+using HardwareLearnCandidateKind = RenvaTor.Runtime.Core.HardwareLearnCandidateKind;
+
 namespace NorraTia.App.Navigation;
 
 /// <summary>

@@ -2,6 +2,8 @@ using NorraTia.Domain.Enums.RenvaTor;
 using System;
 using System.Collections.Generic;
 
+using HardwareLearnCandidateKind = RenvaTor.Runtime.Core.HardwareLearnCandidateKind;
+
 namespace NorraTia.App.Services
 {
     public sealed record DetectedHardwareDevice(

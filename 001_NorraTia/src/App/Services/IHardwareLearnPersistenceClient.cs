@@ -1,5 +1,7 @@
 using NorraTia.Domain.Enums.RenvaTor;
 
+using HardwareLearnCandidateKind = RenvaTor.Runtime.Core.HardwareLearnCandidateKind;
+
 namespace NorraTia.App.Services;
 
 /// <summary>Module 30 hardware Learn persistence boundary (Studio; sibling of Module 29 face-learning persistence). It never wraps the Ops Edge muster contract.</summary>

@@ -1,5 +1,7 @@
 using NorraTia.Domain.Enums.RenvaTor;
 
+using HardwareLearnCandidateKind = RenvaTor.Runtime.Core.HardwareLearnCandidateKind;
+
 namespace NorraTia.App.Services;
 
 /// <summary>

@@ -10,6 +10,8 @@ using NorraTia.App.Services;
 using NorraTia.App.Navigation;
 using NorraTia.Domain.Enums.RenvaTor;
 
+using HardwareLearnCandidateKind = RenvaTor.Runtime.Core.HardwareLearnCandidateKind;
+
 namespace NorraTia.App.ViewModels;
 
 public sealed partial class HardwareSetupViewModel : ViewModelBase, IDisposable, IAsyncNavigationGuard
