@@ -551,66 +551,55 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             async admitted =>
             {
                 OrganizationSimulationSession? previous;
-                // The old session and its communication are detached under the gate before any
-                // await. While the new session starts, no simulation is published, so commands in
-                // that window see simulation_session_changed.
+                OrganizationFileOwner? files;
+                // The old session is detached under the gate before any await. While the new
+                // session starts, no simulation is published, so commands in that window see
+                // simulation_session_changed.
                 lock (accountGate)
                 {
                     previous = simulation;
-                    // An account-owner transition must leave no detached
-                    // scenario owner or its hardware communication authority.
-                    ReplaceCommunication(owner, admitted, null);
                     simulation = null;
                     simulationAccount = null;
+                    files = stopping ? null : organizationFiles;
                 }
                 // The previous session is disposed outside the lock because disposal is
                 // asynchronous.
                 if (previous is not null)
                     await previous.DisposeAsync().ConfigureAwait(false);
+                if (files is null || files.Snapshot.MountId != request.MountId
+                    || files.Snapshot.OrganizationId != request.OrganizationId)
+                    return "organization_mount_changed";
                 OrganizationSimulationSession? next = null;
                 try
                 {
-                    OrganizationSimulationSession.CompositionResolver? resolver = null;
-                    // Any profile other than ProfileValue gets the experimental default resolver.
-                    // ProfileValue starts get no resolver and receive composition later through
-                    // explicit commands.
-                    if (!string.Equals(
-                            request.Profile,
-                            OrganizationSimulationSession.ProfileValue,
-                            StringComparison.Ordinal))
-                    {
-                        // Only deterministic experimental-game starts may mint
-                        // train composition. Operating sessions must wait for a
-                        // signed-in hardware identity and explicit composition.
-                        resolver = NativeTrainCompositionOwner.CreateExperimentalDefault;
-                    }
-                    next = await OrganizationSimulationSession.StartAsync(
-                            owner.RuntimeRoot,
-                            owner.Store,
-                            OrganizationEpisodeTimingLoader,
-                            admitted,
-                            request,
-                            resolver)
+                    var capture = await files.ReadRuntimeLayoutAsync(request.MountId, request.LayoutId, cancellationToken)
                         .ConfigureAwait(false);
-                    // When a recovery choice is supplied, it is applied to the freshly started
-                    // session before that session can be adopted.
-                    if (recoveryChoice is not null)
-                    {
-                        await next.ResolveRecoveryAsync(recoveryChoice)
-                            .ConfigureAwait(false);
-                    }
+                    if (capture.DefinitionRevision != request.DefinitionRevision)
+                        return "simulation_scope_changed";
+                    capture = await AdmitEpisodeAsync(owner, admitted, capture, request.EpisodeEraCode, cancellationToken)
+                        .ConfigureAwait(false);
+                    next = OrganizationSimulationSession.Start(
+                        capture,
+                        files,
+                        authority,
+                        admitted.UserId ?? Guid.Empty,
+                        request.Profile,
+                        recoveryChoice,
+                        () => !stopping && files.Snapshot.MountId == request.MountId
+                            && files.Snapshot.OrganizationId == request.OrganizationId,
+                        (trains, token) => RecordDesktopTrainSyncAsync(
+                            request.OrganizationId, request.LayoutId, trains, token));
                     bool adopted;
                     lock (accountGate)
                     {
                         // End/start and physical mutations serialize at the
                         // account gate. An abandoned start must not replace a
-                        // newer scenario or publish communication for it.
-                        adopted = owner.Snapshot == admitted;
+                        // newer scenario.
+                        adopted = !stopping && owner.Snapshot == admitted && simulation is null;
                         if (adopted)
                         {
                             simulation = next;
                             simulationAccount = admitted;
-                            ReplaceCommunication(owner, admitted, next.CommunicationEntry);
                         }
                     }
                     if (!adopted)
@@ -623,46 +612,17 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                     }
                     return null;
                 }
-                catch (SimulationRecoveryRequiredException)
+                catch (Exception error) when (IsFileFailure(error)
+                    || error is InvalidOperationException or ArgumentException)
                 {
-                    // The draft's commit is uncertain. Retire the guardian but
-                    // retain its locks until the server claims the account's
-                    // newest snapshot or the tagged backup.
-                    if (next is not null)
-                        await next.DisposeSharedExceptForAccountSwitchAsync()
-                            .ConfigureAwait(false);
-                    throw;
-                }
-                catch (HardwareStartupFailureException)
-                {
-                    // A real alignment timeout may leave the already commanded
-                    // bus in STOP. Enter the interlocked draft and do not return
-                    // a locally saved scenario as though the bus were ready.
-                    if (next is not null)
-                        await next.EnterHardwareFaultAsync(
-                                OrganizationEpisodeStartFailedReason,
-                                "startup-lifecycle-failed")
-                            .ConfigureAwait(false);
-                    throw;
-                }
-                catch (Exception error)
-                {
-                    // Scenario, persistence, or episode-load failures happen
-                    // before the hardware is started and must leave no draft.
+                    // Scenario, persistence, or episode-load failures leave no session behind.
                     if (next is not null)
                         await next.DisposeAsync().ConfigureAwait(false);
-                    // After cleanup, some errors require waiting out a protection interlock delay
-                    // before rethrowing. The wait honours cancellation, and a cancelled wait
-                    // surfaces instead of the original error.
-                    var protectionDelay = CreateProtectionInterlockCommunicationDelay(
-                        error,
-                        throwWhenFreshAccountCannotResolve: true);
-                    if (protectionDelay is not null)
-                    {
-                        await Task.Delay(protectionDelay.Value, cancellationToken)
-                            .ConfigureAwait(false);
-                    }
-                    throw;
+                    // Reason words pass through; a thrown sentence never crosses the wire.
+                    return error.Message is { Length: > 0 and <= 128 } word
+                        && word.All(static character => character is '_' or (>= 'a' and <= 'z') or (>= '0' and <= '9'))
+                            ? word
+                            : "simulation_start_failed";
                 }
             },
             cancellationToken,

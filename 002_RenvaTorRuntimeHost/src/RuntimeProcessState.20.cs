@@ -38,7 +38,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             var operation = path == "/api/v1/organization-files/physical-control/read"
                 ? new PhysicalControlResult(true, startup.ControlSnapshot(), null)
                 : TrainLapProtocol.IsPhysicalPath(path)
-                    ? await startup.CountLapsAsync(request, path).ConfigureAwait(false)
+                    ? await startup.ProcessControlAsync(path, request, default).ConfigureAwait(false)
                     : await startup.StopControlAsync(request, path, observer,
                         null, true).ConfigureAwait(false);
             // Observer and recipient projections apply only when the result carries a control

@@ -553,64 +553,48 @@ internal sealed partial class RuntimeProcessState
         }
 
         return accountOwner.OpenPackageAsync(
-            async accountSnapshot =>
-            {
-                try
-                {
-                    // Reopening of the recently opened package is suspended before the source is
-                    // verified.
-                    await GetOrganizationFiles()!.SuspendRecentlyOpenedAsync(default)
-                        .ConfigureAwait(false);
-                    var identity = await GetOrganizationFiles()!.VerifySourceAsync(
-                        sourcePath,
-                        accountSnapshot.IdentityScope!,
-                        default).ConfigureAwait(false);
-                    if (accountSnapshot.Status != UserAccountStatus.Ready)
-                    {
-                        return new PackageOperatorAdmission(false, null, "auth_required");
-                    }
-
-                    if (accountSnapshot.AuthorizedOrganizationId != identity.OrganizationId)
-                    {
-                        return new PackageOperatorAdmission(false, null, "auth_account_changed");
-                    }
-
-                    // The record is written before the import and written again after it succeeds.
-                    // Any failure in between forgets it.
-                    RememberPackageDoor(new RuntimeProcessState.PackageDoorRecord(
-                        identity.OrganizationId,
-                        identity.ExportingUserId,
-                        identity.TransportSha256));
-
-                    await GetOrganizationFiles()!.ImportFileAsync(
-                        sourcePath,
-                        identity.OrganizationId,
-                        long.MaxValue - 1,
-                        accountSnapshot.IdentityScope!,
-                        cancellationToken: default).ConfigureAwait(false);
-                    RememberPackageDoor(new RuntimeProcessState.PackageDoorRecord(
-                        identity.OrganizationId,
-                        identity.ExportingUserId,
-                        identity.TransportSha256));
-                    return new PackageOperatorAdmission(true, null, null);
-                }
-                catch (Exception error) when (IsFileFailure(error)
-                    || error is CryptographicException or ArgumentException or ObjectDisposedException)
-                {
-                    // Unverified transports get their own wire word. Every other failure is mapped
-                    // by PackageDoorFailure.
-                    var failure = UnverifiedTransport(error)
-                        ? UnverifiedTransportWire
-                        : PackageDoorFailure(error);
-                    await ForgetPackageDoorAfterSignInAsync().ConfigureAwait(false);
-                    TraceImportRefusal(error, failure);
-                    // Quarantine failures are only traced, so the refusal result is returned
-                    // regardless.
-                    QuarantineRefusedPackage(sourcePath, failure);
-                    return new PackageOperatorAdmission(false, null, failure);
-                }
-            },
+            accountSnapshot => OpenPackageDoorAsync(sourcePath, accountSnapshot.AuthorizedOrganizationId),
             cancellationToken);
+    }
+
+    /// <summary>
+    /// Verifies and imports the package through the organization files' package door and names
+    /// its operator. The door record is written before the import and again after it succeeds;
+    /// any failure forgets it and quarantines the refused package.
+    /// </summary>
+    private async Task<PackageOperatorAdmission> OpenPackageDoorAsync(string sourcePath, Guid? requiredOrganizationId)
+    {
+        try
+        {
+            var localInstall = GetOrganizationInstallIdentity();
+            if (localInstall is null || organizationImportIssuerFactory is null)
+            {
+                return new PackageOperatorAdmission(null, "organization_import_unavailable");
+            }
+            using var trustedIssuer = organizationImportIssuerFactory();
+            var opened = await GetOrganizationFiles()!.OpenPackageAsync(
+                sourcePath, trustedIssuer, localInstall, requiredOrganizationId, default).ConfigureAwait(false);
+            if (opened.ExportingUserId is not { } exportingUserId)
+            {
+                return new PackageOperatorAdmission(null, "package_offline_identity_missing");
+            }
+            RememberPackageDoor(new RuntimeProcessState.PackageDoorRecord(
+                opened.OrganizationId,
+                exportingUserId,
+                opened.TransportSha256));
+            return new PackageOperatorAdmission(new PackageOperatorIdentity(opened.OrganizationId, exportingUserId), null);
+        }
+        catch (Exception error) when (IsFileFailure(error)
+            || error is CryptographicException or ArgumentException or ObjectDisposedException)
+        {
+            var failure = PackageDoorFailure(error);
+            await ForgetPackageDoorAfterSignInAsync().ConfigureAwait(false);
+            TraceImportRefusal(error, failure);
+            // Quarantine failures are only traced, so the refusal result is returned
+            // regardless.
+            QuarantineRefusedPackage(sourcePath, failure);
+            return new PackageOperatorAdmission(null, failure);
+        }
     }
 
     internal Task<UserAccountResult> ClosePackageAsync(
@@ -646,30 +630,28 @@ internal sealed partial class RuntimeProcessState
         {
             if (stopping)
             {
-                return new PackageOperatorAdmission(false, null, "organization_files_stopping");
+                return new PackageOperatorAdmission(null, "organization_files_stopping");
             }
 
-            if (GetActiveNativeWork() != NativeWorkKind.None)
+            if (NativeFileSetupBlocked)
             {
-                return new PackageOperatorAdmission(false, null, "organization_session_busy");
+                return new PackageOperatorAdmission(null, "organization_session_busy");
             }
 
             if (StartupConfiguration.CloudOrigin is null)
             {
-                return new PackageOperatorAdmission(false, null, "organization_files_unavailable");
+                return new PackageOperatorAdmission(null, "organization_files_unavailable");
             }
 
             VerifyRoot();
             directory = PackageDoorDirectory();
         }
 
-        await GetOrganizationFiles()!.SuspendRecentlyOpenedAsync(default).ConfigureAwait(false);
-
         var recordPath = Path.Combine(directory, "open-package.json");
         // With no record there is nothing to resume, and this is not an error.
         if (!File.Exists(recordPath))
         {
-            return new PackageOperatorAdmission(false, null, null);
+            return new PackageOperatorAdmission(null, null);
         }
 
         PackageDoorRecord record;
@@ -691,7 +673,7 @@ internal sealed partial class RuntimeProcessState
                     || object_.GetProperty("transportSha256").GetString() is not { Length: 64 } digest
                     || digest.Any(static character => character is not ((>= '0' and <= '9') or (>= 'a' and <= 'f'))))
                 {
-                    return new PackageOperatorAdmission(false, null, "organization_files_unavailable");
+                    return new PackageOperatorAdmission(null, "organization_files_unavailable");
                 }
 
                 record = new RuntimeProcessState.PackageDoorRecord(organizationId, exportingUserId, digest);
@@ -701,46 +683,32 @@ internal sealed partial class RuntimeProcessState
         {
             // Unparseable is the same as missing: the record was only a pointer.
             ForgetPackageDoor();
-            return new PackageOperatorAdmission(false, null, null);
+            return new PackageOperatorAdmission(null, null);
         }
 
-        string? custody;
+        // The recorded transport is exported from the organization's store into the door directory,
+        // so the reopened bytes are exactly the ones imported last.
+        var custody = Path.Combine(directory, record.TransportSha256 + ".rspkg");
         try
         {
-            // The current release is tried first. Only when it has no transport is the previous
-            // security epoch resumed.
-            custody = await GetOrganizationFiles()!.OpenAsync(record.OrganizationId, default).ConfigureAwait(false) is
-                    { OpenedTransport: { HasTransport: true } state }
-                ? state.SourceTransportPath
-                : await GetOrganizationFiles()!.ResumeRanPreviousSecurityEpochAsync(
-                        record.OrganizationId,
-                        default).ConfigureAwait(false)
-                    switch
-                    {
-                        { OpenedTransport: { HasTransport: true } previousReleaseState }
-                            => previousReleaseState.SourceTransportPath,
-                        _ => null,
-                    };
+            var files = GetOrganizationFiles()!;
+            var current = await files.OpenAsync(record.OrganizationId, default).ConfigureAwait(false);
+            if (current.MountId is not { } mount)
+            {
+                // Gone: degrade to the ordinary door rather than failing.
+                ForgetPackageDoor();
+                return new PackageOperatorAdmission(null, null);
+            }
+            await files.ExportImportedSourceAsync(mount, record.TransportSha256, custody, default).ConfigureAwait(false);
         }
         catch (Exception error) when (DoorUnavailable(error))
         {
-            return new PackageOperatorAdmission(false, null, PackageDoorFailure(error));
+            return new PackageOperatorAdmission(null, PackageDoorFailure(error));
         }
 
-        // The custody file name must equal the recorded digest plus the credentials extension, for
-        // example "<64 hex>" followed by FileCredentials.Extension.
-        if (custody is null
-            || Path.GetFileName(custody) != record.TransportSha256 + FileCredentials.Extension)
-        {
-            // Gone or not the same bytes: degrade to the ordinary door rather than failing.
-            ForgetPackageDoor();
-            return new PackageOperatorAdmission(false, null, null);
-        }
-
-        // Reopening goes through OpenPackageAsync, so it verifies, imports and rewrites the record
-        // exactly as a first open does.
-        var reopened = await OpenPackageAsync(OperatorAccounts, custody, default).ConfigureAwait(false);
-        return new PackageOperatorAdmission(reopened.Success, null, reopened.ErrorMessage);
+        // Reopening goes through the same door as a first open, so it verifies, imports and
+        // rewrites the record exactly as a first open does.
+        return await OpenPackageDoorAsync(custody, record.OrganizationId).ConfigureAwait(false);
     }
 
     private static string PackageDoorFailure(Exception error)

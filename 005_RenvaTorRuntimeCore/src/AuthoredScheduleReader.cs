@@ -791,6 +791,65 @@ internal static partial class AuthoredScheduleReader
         return null;
     }
 
+    private static ImmutableArray<AuthoredScheduleOperationList> ReadOperationLists(JsonElement value)
+    {
+        if (value.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null)
+            return ImmutableArray<AuthoredScheduleOperationList>.Empty;
+        var rows = Rows(value, MaximumOperationLists);
+        var lists = ImmutableArray.CreateBuilder<AuthoredScheduleOperationList>(rows.Length);
+        var ids = new HashSet<string>(StringComparer.Ordinal);
+        int totalActions = 0, totalNodes = 0;
+        foreach (var row in rows)
+        {
+            bool fieldsUnsupported = Shape(row, "id", "name", "actions", "behaviorTree");
+            string id = Text(row, "id", required: true)!;
+            if (!ids.Add(id)) throw Invalid("schedule_operation_list_identity_duplicated");
+            var actionRows = Rows(Required(row, "actions"), MaximumActionsPerList);
+            totalActions += actionRows.Length;
+            if (totalActions > MaximumTotalActions) throw Invalid("schedule_operation_actions_limit");
+            bool actionsUnsupported = false;
+            var actions = actionRows.Select(action =>
+            {
+                actionsUnsupported |= Shape(action, "domain", "targetId", "action");
+                return new AuthoredScheduleOperation(
+                    Text(action, "domain", required: true)!,
+                    Text(action, "targetId") ?? "",
+                    Optional(action, "action") is { ValueKind: not JsonValueKind.Undefined } body
+                        ? body.GetRawText() : "",
+                    action);
+            }).ToImmutableArray();
+            // A behaviour tree is optional; one that does not read is kept as a reason, so the
+            // schedules naming this list are refused rather than the whole bundle.
+            NativeAutomationTreeNode? tree = null;
+            string? treeSha256 = null, treeReason = null;
+            if (Optional(row, "behaviorTree") is { ValueKind: not (JsonValueKind.Undefined or JsonValueKind.Null) } treeValue)
+            {
+                string json = treeValue.ValueKind == JsonValueKind.String
+                    ? treeValue.GetString()! : treeValue.GetRawText();
+                try
+                {
+                    tree = NativeAutomationTreeNode.Read(json, ref totalNodes);
+                    treeSha256 = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(json)));
+                }
+                catch (InvalidDataException exception)
+                {
+                    treeReason = exception.Message;
+                }
+            }
+            string? unsupported = fieldsUnsupported || actionsUnsupported
+                ? "schedule_operation_list_fields_unsupported"
+                : treeReason;
+            lists.Add(new AuthoredScheduleOperationList(
+                id, Text(row, "name") ?? id, actions, row, unsupported!)
+            {
+                Tree = tree!,
+                TreeSha256 = treeSha256!,
+                TreeReason = treeReason!,
+            });
+        }
+        return lists.MoveToImmutable();
+    }
+
     private static string? OperationListRefusal(
         string? id, IReadOnlyDictionary<string, AuthoredScheduleOperationList> lists)
     {

@@ -4,4 +4,7 @@ namespace RenvaTor.Runtime.Core;
 /// A consist registered in the address registry: the registration's fresh id and the definition
 /// with its assigned virtual address.
 /// </summary>
-internal sealed record ConsistAddressBinding(Guid RegistrationId, SoftwareConsistDefinition Definition);
+internal sealed record ConsistAddressBinding(Guid RegistrationId, SoftwareConsistDefinition Definition)
+{
+    internal Guid TrainId => Definition.TrainId;
+}

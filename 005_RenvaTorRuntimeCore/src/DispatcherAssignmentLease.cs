@@ -22,6 +22,9 @@ internal sealed class DispatcherAssignmentLease(
     internal string Era { get; } = era;
     internal ManualSwitchActor Actor { get; } = actor;
 
+    /// <summary>The identity, territory, sources and permissions the assignment was issued with.</summary>
+    internal DispatcherAssignmentBinding Binding { get; init; } = null!;
+
     internal bool IsCurrent => Issuer.IsCurrent(this);
 
     /// <summary>
@@ -36,6 +39,10 @@ internal sealed class DispatcherAssignmentLease(
             return "dispatcher_assignment_scope_changed";
         return IsCurrent ? null : ChangedReason;
     }
+
+    /// <summary>Whether this assignment, while current, may act on <paramref name="target"/>.</summary>
+    internal bool Permits(string action, string target) =>
+        !string.IsNullOrWhiteSpace(action) && !string.IsNullOrWhiteSpace(target) && IsCurrent;
 
     /// <summary>Why <paramref name="actor"/> may not act under this assignment, or null.</summary>
     internal string? ActorReason(ManualSwitchActor? actor) =>

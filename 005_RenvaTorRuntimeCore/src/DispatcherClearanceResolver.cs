@@ -67,8 +67,8 @@ internal sealed class DispatcherClearanceResolver
         byEntrance = routes.GroupBy(route => route.Entrance).ToFrozenDictionary(group => group.Key, group => group.ToImmutableArray());
         signals = routes.SelectMany(route => new[] { route.Entrance, route.Exit }).ToFrozenSet();
         undetected  = (closedBlocks?.ToFrozenSet()) is { } closed ? closed
-                      : definition.Blocks.Where(row => row.Detection != BlockDetectionKind.None).Select(row => row.BlockId).ToFrozenSet();
-        finder = new RunToPathFinder(definition, includeTvsTreadleBranches: false);
+                      : definition.Blocks.Where(row => row.Detection == BlockDetection.Undetected).Select(row => row.BlockId).ToFrozenSet();
+        finder = new RunToPathFinder(definition, false);
     }
 
     internal bool IsEndpoint(Guid id) => blocks.Contains(id) || signals.Contains(Key(id));

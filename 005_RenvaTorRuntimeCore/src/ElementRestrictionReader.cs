@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -57,6 +58,101 @@ internal static class ElementRestrictionReader
     /// <summary>One reason the file cannot be read, coded so the cause is spelled once.</summary>
     private static InvalidDataException Refused(string reason) =>
         new("element_restrictions_invalid:" + reason);
+
+    /// <summary>
+    /// Reads a layout's restriction file. No file is no restrictions. The file is a list of rows
+    /// (bare or under "restrictions"); each names its id, a name, the element it holds ("Block",
+    /// "Marker" or "Control", a block by default) and that element's id, the condition slot, the
+    /// state code and, for controls, the state name, and its rule condition. A row that names
+    /// nothing this layout holds, repeats an id or lacks a field is left out and named in
+    /// <see cref="ElementRestrictionCatalog.Skipped"/>; a condition this build cannot evaluate is
+    /// kept as null. A file that is not such a list is refused whole.
+    /// </summary>
+    internal static ElementRestrictionCatalog Read(ReadOnlyMemory<byte>? bytes, LayoutRuntimeDefinition layout)
+    {
+        ArgumentNullException.ThrowIfNull(layout);
+        if (bytes is not { } source) return ElementRestrictionCatalog.Absent;
+        var root = RuntimeDefinitionJson.Parse(source);
+        var rows = root.ValueKind == JsonValueKind.Array
+            ? root
+            : root.ValueKind == JsonValueKind.Object && Field(root, "restrictions") is { ValueKind: JsonValueKind.Array } wrapped
+                ? wrapped
+                : throw Refused("shape");
+        if (rows.GetArrayLength() > MaximumRestrictions) throw Refused("limit");
+        var blockIds = layout.Blocks.Select(block => block.BlockId).ToHashSet();
+        var cellIds = layout.PanelDocument.Panels.SelectMany(panel => panel.Cells).Select(cell => cell.CellId).ToHashSet();
+        var blocks = new Dictionary<Guid, List<ElementRestriction>>();
+        var markers = new Dictionary<Guid, List<ElementRestriction>>();
+        var controls = new Dictionary<Guid, List<ElementRestriction>>();
+        var skipped = new List<string>();
+        var ids = new HashSet<Guid>();
+        var index = 0;
+        foreach (var row in rows.EnumerateArray())
+        {
+            index++;
+            if (row.ValueKind != JsonValueKind.Object) { skipped.Add($"#{index} (not an object)"); continue; }
+            var id = Identity(row, "id");
+            var label = id is { } known ? $"{known:D}" : $"#{index}";
+            var name = Field(row, "name") is { ValueKind: JsonValueKind.String } nameField ? nameField.GetString() : null;
+            var kind = Field(row, "elementType") is { ValueKind: JsonValueKind.String } kindField
+                ? kindField.GetString() : "Block";
+            var element = Identity(row, "elementId") ?? Identity(row, "blockId");
+            var slot = Integer(row, "slot");
+            var stateCode = Integer(row, "stateCode");
+            string? reason =
+                id is null ? "no id"
+                : !ids.Add(id.Value) ? "repeated id"
+                : string.IsNullOrWhiteSpace(name) || name.Length > MaximumNameLength ? "no usable name"
+                : element is null ? "no element"
+                : slot is not { } readSlot || readSlot < 0 ? "no slot"
+                : stateCode is null ? "no state code"
+                : kind switch
+                {
+                    "Block" => blockIds.Contains(element.Value) ? null : "block not in this layout",
+                    MarkerElement or ControlElement => cellIds.Contains(element.Value) ? null : "element not on the panel",
+                    _ => "unknown element kind",
+                };
+            if (reason is not null)
+            {
+                skipped.Add($"{label} '{Clip(name ?? "")}' ({reason})");
+                continue;
+            }
+            var restriction = new ElementRestriction(
+                id!.Value, name!, element!.Value, slot!.Value, stateCode!.Value, ReadCondition(row))
+            {
+                State = Field(row, "state") is { ValueKind: JsonValueKind.String } state ? state.GetString() : null,
+            };
+            var target = kind == MarkerElement ? markers : kind == ControlElement ? controls : blocks;
+            if (!target.TryGetValue(restriction.BlockId, out var list)) target.Add(restriction.BlockId, list = []);
+            list.Add(restriction);
+        }
+        static ImmutableDictionary<Guid, ImmutableArray<ElementRestriction>> Freeze(
+            Dictionary<Guid, List<ElementRestriction>> rows) =>
+            rows.ToImmutableDictionary(pair => pair.Key,
+                pair => pair.Value.OrderBy(row => row.Slot).ThenBy(row => row.Id).ToImmutableArray());
+        return new ElementRestrictionCatalog(true, Freeze(blocks), [.. skipped])
+        {
+            Markers = Freeze(markers),
+            Controls = Freeze(controls),
+        };
+    }
+
+    /// <summary>The row's rule condition, or null when it is absent or this build cannot evaluate it.</summary>
+    private static RuleConditionTree? ReadCondition(JsonElement row)
+    {
+        if (Field(row, "conditionJson") is not { ValueKind: JsonValueKind.String } field
+            || field.GetString() is not { Length: > 0 } text)
+            return null;
+        try
+        {
+            var tree = RuleConditionTree.Read(text);
+            return tree.Evaluable ? tree : null;
+        }
+        catch (Exception error) when (error is InvalidDataException or JsonException or FormatException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// The install-log lines for a layout's restrictions: every restriction left out, every

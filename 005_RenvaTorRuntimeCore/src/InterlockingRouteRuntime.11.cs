@@ -31,6 +31,13 @@ internal sealed partial class InterlockingRouteRuntime
         }
     }
 
+    /// <summary>The runtime and the transition list one claim change records into.</summary>
+    private sealed class ClaimTransitions
+    {
+        public InterlockingRouteRuntime runtime;
+        public List<RouteTransition> changes;
+    }
+
     /// <summary>Captures every part of one claim/authority observation in memory.</summary>
     private sealed class SnapshotCapture
     {
@@ -313,7 +320,7 @@ internal sealed partial class InterlockingRouteRuntime
     }
 
     /// <summary>Captures one route start request and its admission state.</summary>
-    private sealed class RouteStart
+    private sealed partial class RouteStart
     {
         public InterlockingRouteRuntime runtime;
         public SignalRoutePlan route;

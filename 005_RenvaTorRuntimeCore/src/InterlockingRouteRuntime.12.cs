@@ -40,8 +40,7 @@ internal sealed partial class InterlockingRouteRuntime
                 return RouteRuntimeResult.Refuse("route_manual_unconfirmed");
             DirectionAdmission? direction = BeginDirectionAdmission(alignment.RouteId, current.TrainId,
                 current.AllowedOccupiedBlock, out string? admissionFailure, alignment,
-                dispatcher: alignment.Dispatcher,
-                allowCompletingHeld: false);
+                dispatcher: alignment.Dispatcher);
             if (direction is null)
                 return RouteRuntimeResult.Refuse(admissionFailure!);
             try
@@ -68,13 +67,13 @@ internal sealed partial class InterlockingRouteRuntime
                 DispatcherAssignmentLease? assignment = alignment.Dispatcher;
                 RouteRuntimeResult Publish()
                 {
-                    // With no pending moves the route goes straight to Held; otherwise it waits in
-                    // Requesting until the switches are confirmed.
+                    // With no pending moves the route locks at once; otherwise it waits held pending
+                    // manual until the switches are confirmed.
                     Change(alignment.RouteId, RouteClaimState.Live(
-                        pending.Length == 0 ? SignalRoutePhase.Held
-                            : SignalRoutePhase.Requesting, current.TrainId,
+                        pending.Length == 0 ? SignalRoutePhase.Locked
+                            : SignalRoutePhase.HeldPendingManual, current.TrainId,
                         current.AllowedOccupiedBlock), changes);
-                    return new RouteRuntimeResult(true, null, [], requests, [])
+                    return new RouteRuntimeResult(true, null, changes.AsReadOnly(), requests, [])
                     {
                         DispatcherClaim = dispatcherClaims.GetValueOrDefault(alignment.RouteId)
                     };

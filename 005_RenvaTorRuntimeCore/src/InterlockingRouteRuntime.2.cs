@@ -691,7 +691,7 @@ internal sealed partial class InterlockingRouteRuntime
             var plan = definitions[receipt.RouteId];
             // While any block or switch on the route is still held, the release is recorded as
             // pending and not completed, so a later reconcile can finish it.
-            if (Blocked(plan, view) || SwitchHeld(
+            if (Blocked(plan, view, "", null) || SwitchHeld(
                     definitions[receipt.RouteId],
                     view) != null)
             {

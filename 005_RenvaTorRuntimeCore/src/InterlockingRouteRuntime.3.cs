@@ -15,6 +15,7 @@ internal sealed partial class InterlockingRouteRuntime
     private readonly Dictionary<HardwareWriteUse, TurnoutIdentity> directPointReservations = [];
     private readonly HardwareWriteLifetime writes = new();
     private bool active = true;
+    private bool Active() => active;
     /// <summary>
     /// The runtime starts under a movement hold. It stays until SetMovementHold is called with a
     /// different value, including null to clear it.
@@ -550,6 +551,27 @@ internal sealed partial class InterlockingRouteRuntime
                             Array.Empty<ManualSwitchRequest>(),
                             Array.Empty<RouteReleaseDispatch>()) { Completed = true };
                     }));
+            }
+            /// <summary>The advancement itself, on the claim the caller read: it must be free of
+            /// conflicts and have its manual points confirmed, else it holds with the reason given for a
+            /// blank or a named train.</summary>
+            RouteRuntimeResult Inspection(Guid id, RouteClaimState claim, string? blankHold, string? namedHold)
+            {
+                var route = definitions[id];
+                if (Conflict(route, claim.TrainId) is { } conflict)
+                    return RouteRuntimeResult.Refuse(conflict);
+                var positions = manual.Snapshot().Positions;
+                if (!route.Turnouts.All(pair => turnouts.TryGetValue(pair.Key, out var turnout) &&
+                        (turnout.ControlType != TurnoutControlType.Manual ||
+                         Confirmed(positions, pair.Key, pair.Value))))
+                    return RouteRuntimeResult.Refuse(blankHold ?? namedHold ?? "route_hold");
+                var changes = new List<RouteTransition>();
+                Change(id, RouteClaimState.Live(to, claim.TrainId, claim.AllowedOccupiedBlock, claim.TenureId), changes);
+                return new RouteRuntimeResult(true, null, changes.AsReadOnly(),
+                    Array.Empty<ManualSwitchRequest>(), Array.Empty<RouteReleaseDispatch>())
+                {
+                    DispatcherClaim = receipt,
+                };
             }
         }
     }

@@ -121,12 +121,14 @@ internal sealed partial class InterlockingRouteRuntime
             {
                 var changes = new List<RouteTransition>();
                 var releases = new List<RouteReleaseDispatch>();
+                var restriction = state.TenureId is { } tenure
+                    && operatingRuleRestrictions.TryGetValue(tenure, out var held) ? held : null;
                 // Release sets the claim to the shared Idle state from RouteClaimState.Idle(). The
                 // token's ReleasedState is compared by reference, so any later change to the claim
                 // makes the token stale.
                 Release(routeId, changes, releases, state.Phase);
-                return new(WithWriteDrain(new(true, null, changes.AsReadOnly(), Array.Empty<ManualSwitchRequest>(), releases.AsReadOnly()), CaptureWriteDrain(routeId)),
-                    new(this, state));
+                return new RouteHandbackResult(WithWriteDrain(new(true, null, changes.AsReadOnly(), Array.Empty<ManualSwitchRequest>(), releases.AsReadOnly()), CaptureWriteDrain(routeId)),
+                    new(this, routeId, state, claims[routeId], restriction));
             });
         }
     }
@@ -190,7 +192,7 @@ internal sealed partial class InterlockingRouteRuntime
 
     /// <summary>
     /// Sweep finishes pending releases once the route is clear. It confirms held manual routes once
-    /// every turnout is a confirmed manual swap diamond in the desired alignment. Routes under
+    /// every turnout is a manual turnout confirmed in the desired position. Routes under
     /// automation claims are skipped entirely.
     /// </summary>
     private RouteRuntimeResult SweepCore()
@@ -237,26 +239,23 @@ internal sealed partial class InterlockingRouteRuntime
                             && restriction.RouteId == id)
                             continue;
                         if (route.Turnouts.All(p =>
-                        {
-                            var (id, desired) = p;
-                            return positions[id] is { State: ManualTurnoutState.Confirmed } current
-                                && turnouts[id].ControlType == TurnoutControlType.Manual
-                                && turnouts[id].Topology == TurnoutTopology.SwapDiamond
-                                && turnouts[id].Swap is { } swap
-                                && current.Position == swap.AlignmentForRoute(desired);
-                        }))
+                            turnouts.TryGetValue(p.Key, out var definition)
+                            && definition.ControlType == TurnoutControlType.Manual
+                            && Confirmed(positions, p.Key, p.Value)))
                         {
                             // A dispatcher-claimed route is confirmed only through its
                             // assignment's Publish. When the fallback path is taken, the state
                             // does not change.
+                            var confirmed = RouteClaimState.Live(
+                                SignalRoutePhase.Locked, state.TrainId, state.AllowedOccupiedBlock, state.TenureId);
                             if (dispatcherClaims.TryGetValue(id, out var storedClaim))
                                 storedClaim.Assignment.Publish(() =>
                                 {
-                                    Change(id, state.MarkConfirmed(), changes);
+                                    Change(id, confirmed, changes);
                                     return true;
                                 }, () => false);
                             else
-                                Change(id, state.MarkConfirmed(), changes);
+                                Change(id, confirmed, changes);
                         }
                     }
                 }
@@ -281,11 +280,12 @@ internal sealed partial class InterlockingRouteRuntime
             return dispatcherIssuer is null
                 ? Bind()
                 : dispatcherIssuer.Observe(Bind);
-            InterlockingRouteSnapshot Bind() => new(this, version, LayoutId, RuntimeEpoch, claims.ToImmutableSortedDictionary(),
-                alignments.Values.Where(a => claims.TryGetValue(a.RouteId, out var claim) && claim.Phase != SignalRoutePhase.Idle)
-                    .ToImmutableDictionary(a => a.RouteId, a => (a.HeldPoints, a.StagedPoints)),
-                approachScope!.Lease, approachState.Snapshot, panel?.Snapshot() ?? SignalSwitchPanel.Unavailable.Snapshot(),
-                manualSnapshot, poweredSnapshot, dispatcherIssuer, dispatcherIssuer?.Revision);
+            InterlockingRouteSnapshot Bind() => new SnapshotCapture
+            {
+                runtime = this,
+                manualSnapshot = manualSnapshot,
+                poweredSnapshot = poweredSnapshot,
+            }.Build();
         }
     }
 

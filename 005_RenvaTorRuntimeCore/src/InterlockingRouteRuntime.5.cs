@@ -531,7 +531,6 @@ internal sealed partial class InterlockingRouteRuntime
         }
 
         var nodeKinds = captured.Nodes.ToDictionary(node => node.Id, node => node.Kind);
-        RouteProtectionBindings? bindings = null;
         var result = new Dictionary<Guid, SignalRoutePlan>();
         foreach (var original in parsed.Values)
         {
@@ -554,22 +553,12 @@ internal sealed partial class InterlockingRouteRuntime
             {
                 route = original with { RefusalReason = MovableProtectionUnavailable };
             }
-            else
+            else if (route.Turnouts.Keys.Any(id => movableNodes.Contains(id.NodeId))
+                || route.Blocks.Any(movableNodes.Contains))
             {
-                // The movable restriction check runs only when the route's bindings reference
-                // movable devices.
-                bindings = RouteProtectionBindings.From(route, new[] { "*" });
-                if (bindings.MovableDeviceIds.Count != 0
-                    && PrepareRouteMovableRestrictions(
-                        route,
-                        Array.Empty<AuthoredImplication>(),
-                        new RouteOperatingRuleGraph(
-                            captured, nodeKinds, components, bindings),
-                        cancellationToken)
-                        .Refusal is { } movableRefusal)
-                {
-                    route = original with { RefusalReason = movableRefusal };
-                }
+                // The movable restriction applies when the route itself runs over a movable
+                // device it does not declare: that device's alignment cannot protect it.
+                route = original with { RefusalReason = MovableProtectionUnavailable };
             }
             result.Add(original.Id, route);
         }

@@ -174,6 +174,41 @@ internal sealed partial class InterlockingRouteRuntime
         }
     }
 
+    /// <summary>
+    /// Keeps only the listed blocks and points of a hold; a hold left with neither is released.
+    /// False when the runtime is stale or the hold is unknown.
+    /// </summary>
+    internal bool ShrinkPathHold(Guid epoch, Guid holdId, IReadOnlyCollection<Guid> keepBlocks,
+        IReadOnlyCollection<TurnoutIdentity> keepPoints)
+    {
+        ArgumentNullException.ThrowIfNull(keepBlocks);
+        ArgumentNullException.ThrowIfNull(keepPoints);
+        lock (gate)
+        {
+            if (!Current(epoch) || !pathHolds.TryGetValue(holdId, out var existing)) return false;
+            var blocks = existing.Blocks.Where(keepBlocks.Contains).ToFrozenSet();
+            var points = existing.Points.Where(row => keepPoints.Contains(row.Key))
+                .ToFrozenDictionary(row => row.Key, row => row.Value);
+            if (blocks.Count == existing.Blocks.Count && points.Count == existing.Points.Count) return true;
+            var reservedVersion = active ? NextLiveVersion() : version;
+            if (blocks.Count == 0 && points.Count == 0)
+            {
+                pathHolds.Remove(holdId);
+                if (firstAsks.Remove(holdId)) TrimFirstAskOrder();
+            }
+            else
+            {
+                pathHolds[holdId] = existing with { Blocks = blocks, Points = points };
+            }
+            if (active)
+            {
+                version = reservedVersion;
+                InvalidateApproachPreparation();
+            }
+            return true;
+        }
+    }
+
     internal IReadOnlyDictionary<Guid, InterlockingPathHold> CapturePathHolds()
     { lock (gate) return pathHolds.ToFrozenDictionary(); }
     internal string? PathHoldTrain(TurnoutIdentity point)

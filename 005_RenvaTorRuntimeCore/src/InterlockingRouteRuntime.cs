@@ -13,7 +13,7 @@ internal sealed partial class InterlockingRouteRuntime
     /// Replaced as a whole on each commit; pending entries compare it by reference to detect
     /// staleness.
     /// </summary>
-    private ApproachState approachState = ApproachState.Initial;
+    private ApproachState approachState = null!;
     private PendingApproaches? pendingApproachesValue;
 
     private NativeAutomationRouteCall? activeAutomationCall;

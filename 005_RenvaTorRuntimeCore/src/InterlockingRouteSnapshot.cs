@@ -50,6 +50,11 @@ internal sealed record InterlockingRouteSnapshot(
     internal DispatcherAssignmentIssuer DispatcherIssuer { get; init; } = default!;
     internal long DispatcherRevision { get; init; }
 
+    /// <summary>Set once the snapshot has been published inside the dispatcher issuer's observation.</summary>
+    internal bool EventVisible { get; private set; }
+
+    internal void MarkEventVisible() => EventVisible = true;
+
     /// <summary>
     /// Re-evaluated on every enumeration, yielding one observation per claim in the order of
     /// Claims.

@@ -202,8 +202,8 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
             reason,
             written,
             reports,
-            Interlocks: 0,
-            ageMilliseconds: 0,
+            0,
+            0,
             transportReleased,
             turnoutReports,
             live ? trackPower : null)
@@ -293,9 +293,12 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
                     }
 
                     readSequence = checked(readSequence + 1);
-                    SensorFeedbackStore.CopyTransportReceipt(transport.Evidence, out var receivedReceipt, out _);
+                    if (input is null || feedback.CreateTransportReceipt(input, readSequence) is not { } receivedReceipt)
+                    {
+                        Fault("sensor_input_tenure_lost");
+                        return;
+                    }
                     Receive(buffer.AsSpan(0, source), receivedReceipt);
-                    learn?.ReadLoopRespondedUnlocked(ConnectionId, readSequence);
                 }
             }
         }
@@ -303,7 +306,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
         {
             lock (gate)
             {
-                Fault(LocoNetConnectionRuntime.AdmitTransportCloseReason(exception, transportReleased) ?? "jmri_read_failed");
+                Fault((transport as IHardwareTransportEnding)?.EndedReason ?? "jmri_read_failed");
             }
         }
         finally
@@ -405,7 +408,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
                 lastPingAt = now;
                 pings = checked(pings + 1);
 
-                if (!Write(JmriMessages.Ping()).Accepted)
+                if (!Write(JmriMessages.Ping(NextWriteId())).Accepted)
                 {
                     Fault("transport_write_failed");
 
@@ -1232,15 +1235,15 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
                     ? (byte)0xA0
                     : (byte)0xE0;
         var cab = new LocoNetSlotSnapshot(
-            SlotNumber: 0, Address: address, AddressLong: false,
-            Status: 0, Speed: 0, DirectionFunctions: 0,
-            AdvancedRaw: 0, Motion: motion, FunctionValues: functions,
-            FunctionsKnownMask: known, ConsistIndicator: null, HardwareUhli: false,
-            RawBytes: ImmutableArray<byte>.Empty);
+            0, address, false,
+            0, 0, 0,
+            0, motion, functions,
+            known, null, false,
+            ImmutableArray<byte>.Empty);
 
         this.cab.Add(new LocoNetSlotObservation(
             cab, ConnectionEpoch, input.Epoch, checked(++cabSequence), now, opcode, motion,
-            functions, FunctionTransition: null, LocoNetCabAttribution.Unattributed));
+            functions, null, LocoNetCabAttribution.Unattributed));
         // The history holds at most CabHistory rows. firstRetainedCab moves with the oldest kept
         // row, so ReadCab can report a gap to a cursor that fell behind.
         while (this.cab.Count > CabHistory)
@@ -1340,7 +1343,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
 
         // An address the message builder cannot form leaves nothing pending. The held write waits
         // until the answer window in Maintain expires it.
-        if (JmriMessages.ThrottleAcquire(address, prefix.Length > 0 ? prefix : null) is not { } message)
+        if (JmriMessages.ThrottleAcquire(address, prefix.Length > 0 ? prefix : null, NextWriteId()) is not { } message)
         {
             acquiring.Remove(address);
             acquiringSince.Remove(address);
@@ -1545,7 +1548,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
                 // address that is in both during a grant.
                 foreach (var address in locomotives.Keys.Concat(acquiring).Distinct().ToArray())
                 {
-                    if (JmriMessages.ThrottleRelease(address) is { } release)
+                    if (JmriMessages.ThrottleRelease(address, NextWriteId()) is { } release)
                     {
                         Write(release);
                     }
@@ -1782,8 +1785,8 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
             }
 
             if ((function
-                    ? JmriMessages.ThrottleFunction(address, value, flag)
-                    : JmriMessages.ThrottleDrive(address, value, flag)) is null)
+                    ? JmriMessages.ThrottleFunction(address, value, flag, NextWriteId())
+                    : JmriMessages.ThrottleDrive(address, value, flag, NextWriteId())) is null)
             {
                 return Task.FromResult(LocoNetLocomotiveDispatch.Refuse("invalid_locomotive_value"));
             }
@@ -1828,8 +1831,8 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
             HardwareWriteResult Send()
             {
                 var message = function
-                    ? JmriMessages.ThrottleFunction(address, value, flag)
-                    : JmriMessages.ThrottleDrive(address, value, flag);
+                    ? JmriMessages.ThrottleFunction(address, value, flag, NextWriteId())
+                    : JmriMessages.ThrottleDrive(address, value, flag, NextWriteId());
 
                 if (message is null)
                 {
@@ -1984,8 +1987,8 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
             // Without a granted throttle a stop acquires and stops in one message. It does not
             // wait for a grant the way a speed write does.
             var message = locomotives.ContainsKey(address)
-                ? JmriMessages.ThrottleStop(address)
-                : JmriMessages.ThrottleAcquireAndStop(address, prefix.Length > 0 ? prefix : null);
+                ? JmriMessages.ThrottleStop(address, NextWriteId())
+                : JmriMessages.ThrottleAcquireAndStop(address, prefix.Length > 0 ? prefix : null, NextWriteId());
 
             if (message is null)
             {
@@ -2027,7 +2030,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
             // Off below remains the exact command for such a throttle.
             foreach (var address in locomotives.Keys.ToArray())
             {
-                if (JmriMessages.ThrottleStop(address) is not { } message)
+                if (JmriMessages.ThrottleStop(address, NextWriteId()) is not { } message)
                 {
                     continue;
                 }
@@ -2218,7 +2221,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
                 Fault(result.Reason!);
             }
 
-            return new LocoNetPulseDispatch(result);
+            return new LocoNetPulseDispatch(result, null);
 
             HardwareWriteResult AdmitTurnout()
             {

@@ -13,6 +13,8 @@ internal sealed record LayoutRuntimeDefinition(Guid LayoutId, string Name, strin
     /// the graph under (16 MiB).
     /// </summary>
     internal const int MaximumBytes = RuntimeDefinitionJson.MaximumBytes;
+    /// <summary>The proportional share of a saved block length that a measured length may differ by.</summary>
+    internal const double LengthToleranceMillimetres = 0.01;
     internal ImmutableArray<EpisodeAuthorityContext> EpisodeContexts { get; init; } = ImmutableArray<EpisodeAuthorityContext>.Empty;
     internal string PrimaryEra { get; init; }
     internal LayoutRailroadDirection RailroadDirection { get; init; } = LayoutRailroadDirection.NotSet;

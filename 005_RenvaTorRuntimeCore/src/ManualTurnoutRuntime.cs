@@ -221,8 +221,9 @@ internal sealed class ManualTurnoutRuntime
                     observations.Add(new(
                         definition.CellId!.Value, definition.ConfigurationSha256,
                         first?.Confirmed == true ? first.Position.ToString() : null,
-                        PositionSource: SignalPositionSource.Turnout,
-                        RightRequestedPosition: second?.Confirmed == true ? second.Position.ToString() : null));
+                        null,
+                        SignalPositionSource.Turnout,
+                        SecondaryPosition: second?.Confirmed == true ? second.Position.ToString() : null));
                 }
 
             // Positions and requests are copied, so the snapshot stays stable after later changes.

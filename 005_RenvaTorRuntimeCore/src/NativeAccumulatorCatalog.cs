@@ -54,6 +54,46 @@ internal sealed class NativeAccumulatorCatalog
         [],
         FrozenDictionary<NativeAccumulatorKey, NativeAccumulatorRow>.Empty);
 
+    /// <summary>
+    /// Reads the source: a JSON array of at most MaximumRows rows within MaximumSourceBytes, each
+    /// row bound to the owner. Two rows may not share an id or an accumulator address. The digest
+    /// is the lower-case SHA-256 of the exact bytes.
+    /// </summary>
+    internal static NativeAccumulatorCatalog Read(ReadOnlySpan<byte> source, Guid organizationId, Guid layoutId)
+    {
+        if (organizationId == Guid.Empty || layoutId == Guid.Empty)
+            throw Invalid("accumulator_owner_invalid");
+        if (source.IsEmpty || source.Length > MaximumSourceBytes)
+            throw Invalid("accumulator_source_invalid");
+        JsonDocument document;
+        try
+        {
+            document = JsonDocument.Parse(source.ToArray(), new JsonDocumentOptions { MaxDepth = MaximumParseDepth });
+        }
+        catch (JsonException ex)
+        {
+            throw Invalid("accumulator_source_invalid", ex);
+        }
+        using (document)
+        {
+            JsonElement root = document.RootElement;
+            if (root.ValueKind is not JsonValueKind.Array || root.GetArrayLength() > MaximumRows)
+                throw Invalid("accumulator_source_invalid");
+            var rows = ImmutableArray.CreateBuilder<NativeAccumulatorRow>(root.GetArrayLength());
+            HashSet<Guid> ids = [];
+            Dictionary<NativeAccumulatorKey, NativeAccumulatorRow> byKey = [];
+            foreach (JsonElement element in root.EnumerateArray())
+            {
+                NativeAccumulatorRow row = ReadRow(element, organizationId, layoutId);
+                if (!ids.Add(row.Id) || !byKey.TryAdd(row.Address, row))
+                    throw Invalid("accumulator_row_duplicated");
+                rows.Add(row);
+            }
+            string digest = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(source));
+            return new NativeAccumulatorCatalog(true, digest, rows.MoveToImmutable(), byKey.ToFrozenDictionary());
+        }
+    }
+
     internal bool TryGet(NativeAccumulatorKey key, [NotNullWhen(true)] out NativeAccumulatorRow? row)
     {
         ArgumentNullException.ThrowIfNull(key);

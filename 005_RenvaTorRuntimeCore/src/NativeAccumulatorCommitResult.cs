@@ -16,6 +16,8 @@ internal sealed record NativeAccumulatorCommitResult(
     NativeAccumulatorCommitStatus Status,
     NativeAccumulatorSnapshot? Snapshot)
 {
+    internal bool Succeeded => Status == NativeAccumulatorCommitStatus.Committed;
+
     internal static NativeAccumulatorCommitResult Committed(NativeAccumulatorSnapshot snapshot) =>
         new(NativeAccumulatorCommitStatus.Committed, snapshot);
 

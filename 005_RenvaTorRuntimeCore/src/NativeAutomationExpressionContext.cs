@@ -76,7 +76,7 @@ internal static class NativeAutomationExpressionContext
                     facts.BlockFacts.GetValueOrDefault(id)))),
             ["turnouts"] = NativeRuleExpressionValue.List(facts.Turnouts
                 .OrderBy(static pair => pair.Key, StringComparer.Ordinal)
-                .Select(pair => Turnout(pair.Key, pair.Value.Confirmed, pair.Value.Reverse))),
+                .Select(pair => Turnout(pair.Key, pair.Value.Known, pair.Value.Reverse))),
             ["signals"] = NativeRuleExpressionValue.List(facts.Signals
                 .OrderBy(static pair => pair.Key)
                 .Select(pair => Signal(

@@ -36,4 +36,7 @@ internal sealed class NativeAutomationRouteClaim
     internal string ClaimKey { get; }
 
     internal Guid CorrelationId { get; }
+
+    /// <summary>The automation rule that holds the claim.</summary>
+    internal Guid RuleId { get; init; }
 }

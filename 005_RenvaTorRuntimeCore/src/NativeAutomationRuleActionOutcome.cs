@@ -6,7 +6,7 @@ namespace RenvaTor.Runtime.Core;
 /// <summary>
 /// Status is never checked against the constants below.
 /// </summary>
-internal sealed record NativeAutomationRuleActionOutcome(string Status, string Reason, Guid? CorrelationId = null)
+internal sealed record NativeAutomationRuleActionOutcome(string Status, string? Reason = null, Guid? CorrelationId = null)
 {
     internal const string Refused = "refused";
     internal const string NoChange = "no-change";

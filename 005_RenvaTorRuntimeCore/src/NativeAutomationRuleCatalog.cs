@@ -893,6 +893,100 @@ internal sealed class NativeAutomationRuleCatalog
         };
     }
 
+    /// <summary>
+    /// Reads layout/automation-rules.json: a manifest (schemaVersion, ruleCount, and from schema 4
+    /// optionally moduleCount and engineMinVersion), the rule rows and, from schema 4, the module
+    /// rows, legacy rows and signal policy. Schema 1 rows are legacy tree-JSON rules, schema 2 rows
+    /// expression rules, and schema 3 and later behaviour-tree rules. Any refused row refuses the
+    /// whole artifact.
+    /// </summary>
+    internal static NativeAutomationRuleCatalog Read(ReadOnlySpan<byte> source)
+    {
+        if (source.IsEmpty || source.Length > MaximumSourceBytes)
+            throw Invalid("automation_rule_source_invalid");
+        var digest = Convert.ToHexStringLower(SHA256.HashData(source));
+        var root = RuntimeDefinitionJson.Parse(source.ToArray(), MaximumSourceBytes);
+        if (root.ValueKind is not JsonValueKind.Object)
+            throw Invalid("automation_rule_source_invalid");
+        var manifest = RuntimeDefinitionJson.Field(root, "manifest");
+        if (manifest.ValueKind is not JsonValueKind.Object)
+            throw Invalid("automation_rule_manifest_invalid");
+        var schemaVersion = RuntimeDefinitionJson.Number(manifest, "schemaVersion", 0);
+        if (!RunsRuleSchema(schemaVersion))
+            throw Invalid("automation_rule_schema_unsupported");
+        // Schemas 1 to 16 name their own engine; a declared minimum must be exactly that one.
+        Version[] engines = [Schema1EngineVersion, Schema2EngineVersion, Schema3EngineVersion, Schema4EngineVersion,
+            Schema5EngineVersion, Schema6EngineVersion, Schema7EngineVersion, Schema8EngineVersion,
+            Schema9EngineVersion, Schema10EngineVersion, Schema11EngineVersion, Schema12EngineVersion,
+            Schema13EngineVersion, Schema14EngineVersion, Schema15EngineVersion, Schema16EngineVersion];
+        var engineText = RuntimeDefinitionJson.Field(manifest, "engineMinVersion");
+        if (engineText.ValueKind is not JsonValueKind.Undefined
+            && (engineText.ValueKind is not JsonValueKind.String
+                || !Version.TryParse(engineText.GetString(), out var engine)
+                || schemaVersion <= engines.Length && engine != engines[schemaVersion - 1]))
+            throw Invalid("automation_rule_engine_unsupported");
+        RequireCountField(manifest, "ruleCount");
+        var rows = RuntimeDefinitionJson.Field(root, "rules");
+        if (rows.ValueKind is not JsonValueKind.Array || rows.GetArrayLength() > MaximumRules
+            || RuntimeDefinitionJson.Number(manifest, "ruleCount", -1) != rows.GetArrayLength())
+            throw Invalid("automation_rule_rules_invalid");
+        var totalNodes = 0;
+        var identities = new HashSet<Guid>();
+        var slugs = new HashSet<string>(StringComparer.Ordinal);
+        var compiled = ImmutableArray.CreateBuilder<NativeAutomationRuleDefinition>();
+        var modules = NativeAutomationModuleCatalog.Empty;
+        if (schemaVersion == 1)
+        {
+            foreach (var row in RuntimeDefinitionJson.Rows(rows))
+                compiled.Add(ReadRule(row, identities, ref totalNodes, schemaVersion));
+        }
+        else if (schemaVersion == 2)
+        {
+            foreach (var row in RuntimeDefinitionJson.Rows(rows))
+                compiled.Add(ReadExpressionRule(row, identities, ref totalNodes));
+        }
+        else
+        {
+            var treeSchema = schemaVersion == 17 ? 16 : schemaVersion;
+            if (schemaVersion == 3)
+                RejectSchema3ArtifactFields(root, manifest);
+            else if (RuntimeDefinitionJson.Field(root, "modules").ValueKind is not JsonValueKind.Undefined)
+            {
+                modules = NativeAutomationModuleCatalog.Read(RuntimeDefinitionJson.Field(root, "modules"), ref totalNodes, treeSchema);
+                if (RuntimeDefinitionJson.Field(manifest, "moduleCount").ValueKind is not JsonValueKind.Undefined
+                    && RuntimeDefinitionJson.Number(manifest, "moduleCount", -1) != modules.Modules.Length)
+                    throw Invalid("automation_rule_manifest_count_invalid");
+            }
+            foreach (var row in RuntimeDefinitionJson.Rows(rows))
+                compiled.Add(ReadTreeRule(row, identities, ref totalNodes, treeSchema, slugs));
+            var legacy = RuntimeDefinitionJson.Field(root, "legacyRules");
+            if (legacy.ValueKind is not JsonValueKind.Undefined)
+            {
+                if (legacy.ValueKind is not JsonValueKind.Array
+                    || (long)legacy.GetArrayLength() + compiled.Count > MaximumRules)
+                    throw Invalid("automation_rule_limit_exceeded");
+                foreach (var row in RuntimeDefinitionJson.Rows(legacy))
+                    compiled.Add(ReadRule(row, identities, ref totalNodes, schemaVersion));
+            }
+        }
+        NativeAutomationTreeNode.ValidateGraph(
+            modules,
+            compiled.Select(static rule => rule.BehaviorTree).OfType<NativeAutomationTreeNode>());
+        RequireCrossRuleUpstreams(compiled, slugs);
+        var policy = BindSignalPolicy(root, schemaVersion, digest);
+        // Rules run in priority order, ties broken by the ordinal "D" form of the id, the same
+        // order the generated-rule merges keep.
+        ImmutableArray<NativeAutomationRuleDefinition> ordered = [..compiled
+            .OrderBy(static rule => rule.Priority)
+            .ThenBy(static rule => rule.Id.ToString("D"), StringComparer.Ordinal)];
+        // Rows the publisher left out of the artifact are counted in the manifest, never read here.
+        var skipped = RuntimeDefinitionJson.Number(manifest, "skippedRuleCount",
+            RuntimeDefinitionJson.Number(manifest, "skippedCount", 0));
+        if (skipped < 0)
+            throw Invalid("automation_rule_manifest_count_invalid");
+        return new(true, digest, ordered, skipped, schemaVersion, modules, policy);
+    }
+
     internal static void ValidateAuthoredTrees(ReadOnlySpan<byte> source)
         => ValidateAuthoredTrees(source, 17);
 

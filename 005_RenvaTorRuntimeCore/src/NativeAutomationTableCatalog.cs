@@ -29,6 +29,38 @@ internal sealed class NativeAutomationTableCatalog
     internal Guid LayoutId { get; }
     private readonly FrozenDictionary<Guid, FrozenDictionary<string, FrozenDictionary<string, NativeRuleExpressionValue>>> tables;
     private NativeAutomationTableCatalog(bool present, string digest, Guid layoutId, FrozenDictionary<Guid, FrozenDictionary<string, FrozenDictionary<string, NativeRuleExpressionValue>>> tables) { SourcePresent = present; SourceSha256 = digest; LayoutId = layoutId; this.tables = tables; }
+    /// <summary>
+    /// Reads layout/automation-tables.json: an object whose "tables" array holds the reference
+    /// tables. A declared layout id must be this layout, and a declared engine minimum
+    /// (manifest.engineMinVersion or engineMinVersion) must be one this engine runs. Any refused
+    /// table refuses the whole artifact.
+    /// </summary>
+    internal static NativeAutomationTableCatalog Read(ReadOnlySpan<byte> source, Guid layoutId)
+    {
+        if (layoutId == Guid.Empty || source.IsEmpty || source.Length > MaximumSourceBytes) throw Invalid("automation_table_source_invalid");
+        var digest = Convert.ToHexStringLower(SHA256.HashData(source));
+        var root = RuntimeDefinitionJson.Parse(source.ToArray(), MaximumSourceBytes);
+        if (root.ValueKind is not JsonValueKind.Object) throw Invalid("automation_table_source_invalid");
+        var manifest = RuntimeDefinitionJson.Field(root, "manifest");
+        if (manifest.ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Object)) throw Invalid("automation_table_source_invalid");
+        foreach (var holder in manifest.ValueKind is JsonValueKind.Object ? new[] { root, manifest } : new[] { root })
+        {
+            var declaredLayout = RuntimeDefinitionJson.Field(holder, "layoutId");
+            if (declaredLayout.ValueKind is not JsonValueKind.Undefined && RuntimeDefinitionJson.Id(holder, "layoutId") != layoutId) throw Invalid("automation_table_layout_mismatch");
+            var engine = RuntimeDefinitionJson.Field(holder, "engineMinVersion");
+            if (engine.ValueKind is not JsonValueKind.Undefined && (engine.ValueKind is not JsonValueKind.String || !Version.TryParse(engine.GetString(), out var version) || version > SupportedEngineVersion)) throw Invalid("automation_table_engine_unsupported");
+        }
+        var rows = RuntimeDefinitionJson.Field(root, "tables");
+        if (rows.ValueKind is not JsonValueKind.Array) throw Invalid("automation_table_source_invalid");
+        if (rows.GetArrayLength() > MaximumTables) throw Invalid("automation_table_limit_exceeded");
+        if (manifest.ValueKind is JsonValueKind.Object && RuntimeDefinitionJson.Field(manifest, "tableCount").ValueKind is not JsonValueKind.Undefined
+            && RuntimeDefinitionJson.Number(manifest, "tableCount", -1) != rows.GetArrayLength()) throw Invalid("automation_table_source_invalid");
+        var identities = new HashSet<Guid>();
+        var cells = 0;
+        var tables = new Dictionary<Guid, FrozenDictionary<string, FrozenDictionary<string, NativeRuleExpressionValue>>>();
+        foreach (var row in RuntimeDefinitionJson.Rows(rows)) { var (id, table) = ReadTable(row, identities, ref cells); tables.Add(id, table); }
+        return new(true, digest, layoutId, tables.ToFrozenDictionary());
+    }
     internal bool TryLookup(Guid tableId, string rowKey, string columnName, out NativeRuleExpressionValue value)
     {
         // Guid.Empty and null keys always miss, and a miss sets value to

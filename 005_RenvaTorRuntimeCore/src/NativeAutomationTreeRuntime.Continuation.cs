@@ -172,6 +172,14 @@ internal sealed class NativeAutomationTreeContinuation
     /// <summary>
     /// Scans every in-flight step, so the cost grows with the number of running entries.
     /// </summary>
+    /// <summary>The momentary functions still switched on, by step path, for release when the run is dropped.</summary>
+    internal IEnumerable<(string Path, NativeAutomationRuleAction Action)> Momentaries =>
+        momentary.Select(row => (row.Key, row.Value.Action)).ToArray();
+
+    /// <summary>The dispatched steps still answering "running", for release when the run is dropped.</summary>
+    internal IEnumerable<(NativeAutomationRuleAction Action, Guid Correlation)> RunningSteps =>
+        running.Values.ToArray();
+
     internal bool HoldsRunning(Guid correlation) => running.Values.Any(step => step.Correlation == correlation);
 
     /// <summary>

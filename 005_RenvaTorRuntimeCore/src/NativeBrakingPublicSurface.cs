@@ -52,7 +52,7 @@ internal sealed record NativeBrakingUnitReceipt
         // one of the batch's units.
         if (!aggregate.Accepted || aggregate.EffectUncertain
             || aggregate.Units.IsDefaultOrEmpty
-            || !aggregate.SafetyStops.IsDefaultOrEmpty
+            || !aggregate.Stops.IsDefaultOrEmpty
             || aggregate.Units.Any(row => !row.Result.Accepted || row.Result.EffectUncertain)
             || !aggregate.Units.Contains(unit))
         {
@@ -193,7 +193,7 @@ internal sealed record NativeBrakingPhysicalReference
         // A default array is rejected before the path match sees it. More than 128 nodes always
         // fails.
         if (NodeIds.IsDefault || NodeIds.Length > 128 || !NativeCalibrationGradePath.MatchesRetained(
-                Grade, ZoneKey, EdgeIds, NodeIds))
+                Grade, ZoneKey, EdgeIds, NodeIds, 128))
         {
             throw new InvalidDataException("native_braking_reference_invalid");
         }

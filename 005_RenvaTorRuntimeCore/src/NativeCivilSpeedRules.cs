@@ -102,7 +102,7 @@ internal sealed class NativeCivilSpeedRules
         if (at == DateTimeOffset.MinValue || at.Offset != TimeSpan.Zero)
             return Decision(null, "civil_speed_rule_time_invalid", null);
         var operatingDate = DateOnly.FromDateTime(at.UtcDateTime);
-        scope ??= new(organizationId, layoutId, operatingDate, ElementInstanceId: target);
+        scope ??= new(organizationId, layoutId, operatingDate, elementInstanceId: target);
         // A caller-supplied scope must match this layout, organization, UTC operating date and
         // target; any difference refuses rather than evaluating rules under a mismatched scope.
         if (scope.OrganizationId != organizationId || scope.LayoutId != layoutId ||

@@ -86,10 +86,10 @@ internal static class NativeCounterState
             NativeAutomationRuleDependencyKind.CounterChange,
             occurrence.TargetId,
             occurrence.State,
-            OperationEvent: null,
-            ScheduledFired: null,
-            CrossRuleTrigger: null,
-            AccumulatorThreshold: null,
-            ControlObserved: null,
-            CounterChange: occurrence)).ToArray());
+            operation: null,
+            scheduled: null,
+            crossRule: null,
+            accumulatorThreshold: null,
+            control: null,
+            counter: occurrence)).ToArray());
 }

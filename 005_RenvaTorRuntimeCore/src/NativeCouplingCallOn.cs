@@ -17,7 +17,7 @@ internal static class NativeCouplingCallOn
         !automatic || state is null || !state.Indication.Result.IsStop ||
         state.Indication.IsHeld || state.Indication.IsDark ||
         state.RouteControlled ||
-        state.Authority != SignalCommandAuthority.Automatic ||
+        state.Authority != SignalAspectAuthority.Calculated ||
         state.HoldReasons.Count == 0
             ? ImmutableArray<Guid>.Empty
             : ExactReasons(state.HoldReasons);

@@ -177,7 +177,7 @@ internal sealed class NativeCrewDutyRules
     {
         // A missing scope is built from this capture's organization and layout, dated to the
         // operating time's UTC day. Only a scope passed in can therefore fail the check below.
-        used = scope ?? new NativeRuleScope(organizationId, layoutId, DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime), ElementInstanceId: id);
+        used = scope ?? new NativeRuleScope(organizationId, layoutId, DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime), elementInstanceId: id);
         // A scope from another organization or layout is refused. Rules compiled for this capture
         // must not be applied to it.
         if (used.OrganizationId != organizationId || used.LayoutId != layoutId) { reason = NativeCrewDutyDefaults.Hook.Reason("scope_changed"); return false; }

@@ -25,8 +25,8 @@ internal sealed class NativeDirectTurnoutRules
     {
         // A refused classification leaves the evaluator null, so Refusal short-circuits to the
         // stored reason.
-        var mandatory = NativeOperatingRuleCaptureValidation.Classify(capture, NativeDirectTurnoutDefaults.OverridePrefix);
-        if (mandatory.Kind == NativeProductRuleSources.RefusedKind)
+        var mandatory = NativeOperatingRuleCaptureValidation.Classify(capture, NativeDirectTurnoutDefaults.Hook.RefusalPrefix);
+        if (mandatory.Kind == "refused")
         {
             refusal = mandatory.Reason;
             return;

@@ -207,8 +207,8 @@ internal sealed class NativeDispatcherRuleRequestBuilder
                 new NativeRuleScope(
                     catalog.OrganizationId, definition.LayoutId, date,
                     selection.DivisionId, selection.SubdivisionId,
-                    GraphNodeId: nodeId,
-                    PanelCellId: cellIds.GetValueOrDefault(nodeId)),
+                    cellId: cellIds.GetValueOrDefault(nodeId),
+                    elementInstanceId: nodeId),
                 selection.MethodOfOperationCode, rulebooks, observation,
                 !catalog.LayoutRules.IsEmpty));
         }

@@ -208,6 +208,6 @@ internal sealed record NativeDynamicCalibrationUnit(
     bool IsLocomotive,
     int Position,
     bool? FacingForward,
-    bool? IsDpu,
-    int? DecoderAddress,
-    Guid? ConnectionId);
+    bool? IsDpu = null,
+    int? DecoderAddress = null,
+    Guid? ConnectionId = null);

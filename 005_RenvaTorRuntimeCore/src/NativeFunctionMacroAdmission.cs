@@ -104,7 +104,7 @@ internal static class NativeFunctionMacroAdmission
                 NativeAutomationRuleDependencyKind.Schedule,
                 occurrence.TargetId,
                 occurrence.State,
-                FunctionMacro: occurrence));
+                functionMacro: occurrence));
             // A failed enqueue is reported as the run limit, replacing the null set on admission.
             reason = started ? null : RunLimit;
         }

@@ -170,9 +170,9 @@ sealed class NativeGroundWorkRules
                 null,
                 null,
                 facts.JobId,
-                SubjectClasses: ["GroundWork"],
-                HasOperatingTerritory: observedTerritory,
-                ObservedOperatingTerritory: observedTerritory),
+                elementClasses: ["GroundWork"],
+                divisionKnown: observedTerritory,
+                subdivisionKnown: observedTerritory),
             context,
             sources);
         var decision = evaluator.Evaluate(new(

@@ -1159,8 +1159,8 @@ internal sealed partial class NativeHardwareConnectionOwner : IAsyncDisposable
             // not already known to be on.
             if (attachment is not null && !PowerKnownOn(connectionId))
             {
-                stops = await attachment.Owner.StopTrainsBeforePowerOnAsync(
-                    attachment.Lease, connectionId, cancellation).ConfigureAwait(false);
+                stops = await attachment.Owner.StopDisconnectedFacingModelsForPowerOnAsync(
+                    connectionId, attachment.Lease, cancellation).ConfigureAwait(false);
                 // Even one train left unstopped refuses the power-on. The stop report is returned
                 // for the caller.
                 if (stops is not null && stops.TrainsNotStopped > 0)
@@ -1918,6 +1918,16 @@ internal sealed partial class NativeHardwareConnectionOwner : IAsyncDisposable
             requireAuthorization: true);
     }
 
+    /// <summary>
+    /// A device reset needs the current owner, binding and open manual output; the driver itself
+    /// refuses a reset pulse while track power is not on.
+    /// </summary>
+    private string? CaptureDeviceResetRefusal(NativeHardwareOperatingLease lease)
+    {
+        return ManualRefusal(lease, requireOpen: true, requireTrackPower: false,
+            requireAuthorization: false);
+    }
+
     internal Task<NativeManualControlResult> StopBeforePowerOnAsync(
         NativeHardwareOperatingLease lease,
         SoftwareConsistDefinition definition,
@@ -2233,8 +2243,8 @@ internal sealed partial class NativeHardwareConnectionOwner : IAsyncDisposable
         // as not connected rather than as power off.
         if (requireTrackPower && powerScope is not null && power.Scoped.Any(row =>
             powerScope.Contains(row.ConnectionId)
-            && row.State is HardwareConnectionPowerState.Disconnected
-                or HardwareConnectionPowerState.Unavailable
+            && row.State is HardwareConnectionPowerState.NotConnected
+                or HardwareConnectionPowerState.Missing
             && !registered.Any(entry => entry.ConnectionId == row.ConnectionId
                 && entry.RanThisTenure)))
             return "hardware_connection_not_connected";
@@ -2243,8 +2253,8 @@ internal sealed partial class NativeHardwareConnectionOwner : IAsyncDisposable
         if (requireTrackPower && power.Scoped.Any(row =>
             row.PowerRelevant && !row.PowerIsOn
             && (powerScope is null || powerScope.Contains(row.ConnectionId)
-                || row.State is HardwareConnectionPowerState.Disconnected
-                    or HardwareConnectionPowerState.Unavailable)))
+                || row.State is HardwareConnectionPowerState.NotConnected
+                    or HardwareConnectionPowerState.Missing)))
         {
             onlyPowerWithheld = power.OnlyPowerWithheld;
             return "native_manual_track_power_not_on";

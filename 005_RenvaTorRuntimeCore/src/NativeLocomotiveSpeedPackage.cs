@@ -109,4 +109,38 @@ internal static class NativeLocomotiveSpeedPackageFile
     {
         "schemaVersion", "libraries"
     };
+
+    /// <summary>
+    /// Reads the package artifact: exactly the schema version and the libraries, one library per
+    /// locomotive, each checked against the expected organization the way a packaged library is.
+    /// </summary>
+    internal static ImmutableArray<NativeLocomotiveSpeedLibrary> Read(ReadOnlyMemory<byte> bytes, Guid expectedOrganizationId)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 64 });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object
+                || root.EnumerateObject().Select(row => row.Name).Order(StringComparer.Ordinal)
+                    .SequenceEqual(Fields.Order(StringComparer.Ordinal)) is false
+                || !root.GetProperty("schemaVersion").TryGetInt32(out var version) || version != SchemaVersion
+                || root.GetProperty("libraries") is not { ValueKind: JsonValueKind.Array } libraries)
+                throw Invalid();
+            var result = ImmutableArray.CreateBuilder<NativeLocomotiveSpeedLibrary>();
+            var seen = new HashSet<Guid>();
+            foreach (var row in libraries.EnumerateArray())
+            {
+                if (row.ValueKind != JsonValueKind.Object
+                    || !row.TryGetProperty("locomotiveId", out var id) || !id.TryGetGuid(out var locomotiveId)
+                    || !seen.Add(locomotiveId))
+                    throw Invalid();
+                result.Add(NativeLocomotiveSpeedJson.DeserializePackaged(row.GetRawText(), expectedOrganizationId, locomotiveId));
+            }
+            return result.ToImmutable();
+        }
+        catch (JsonException)
+        {
+            throw Invalid();
+        }
+    }
 }

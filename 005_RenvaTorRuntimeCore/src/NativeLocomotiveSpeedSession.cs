@@ -118,7 +118,7 @@ internal sealed record NativeSensorCalibrationEvidence(
         // with a decoder address and connection.
         if (!unit.IsLocomotive || unit.RollingStockId != OriginalBinding.LocomotiveId ||
             OriginalFormation.PoweredLocomotiveIds[0] != unit.RollingStockId ||
-            unit.DecoderAddress is null or < 0 || unit.ConnectionId is null or Guid.Empty)
+            unit.DecoderAddress is null or < 0 || unit.ConnectionId is null || unit.ConnectionId == Guid.Empty)
         {
             throw new InvalidDataException("sensor_calibration_formation_invalid");
         }

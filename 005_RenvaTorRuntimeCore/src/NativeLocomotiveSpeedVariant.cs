@@ -148,7 +148,7 @@ internal sealed record NativeLocomotiveSpeedVariant(
         var source = measurements.IsDefault ? [] : measurements;
         return derived.Length == source.Length && derived.Zip(source).All(pair =>
             pair.First.Step == pair.Second.Step
-            && pair.First.DistanceMm.Equals(pair.Second.DistanceMm)
+            && pair.First.MillimetresPerSecond.Equals(pair.Second.DistanceMm)
             && pair.Second.ElapsedSeconds.Equals(1d));
     }
 }

@@ -20,6 +20,20 @@ internal sealed record NativeManualSpeedPlan(
     string? Reason,
     SpeedController? Speeds)
 {
+    private const double MillimetresPerSecondPerMilePerHour = 447.04;
+
+    /// <summary>A plan can be sent when it carries no reason and at least one unit.</summary>
+    internal bool CanDispatch => Reason is null && !Units.IsDefaultOrEmpty;
+
+    internal Guid TrainId => Definition?.TrainId ?? Guid.Empty;
+
+    internal ImmutableArray<NativeManualUnitCommand> Commands =>
+        Units.IsDefault ? default : Units.Select(static unit => unit.Command).ToImmutableArray();
+
+    /// <summary>The scale speed of a real speed under this plan's scale ratio.</summary>
+    internal double ScaleMilesPerHour(SpeedResolution speed) =>
+        speed.MillimetresPerSecond * ScaleRatio / MillimetresPerSecondPerMilePerHour;
+
     internal static NativeManualSpeedPlan Refuse(
         string reason,
         SoftwareConsistDefinition? definition,
@@ -37,4 +51,7 @@ internal sealed record NativeManualSpeedPlan(
             ImmutableArray<NativeManualSpeedUnit>.Empty, reason, speeds);
 }
 
-internal sealed record NativeManualSpeedUnit(NativeManualUnitCommand Command, SpeedResolution Resolution);
+internal sealed record NativeManualSpeedUnit(NativeManualUnitCommand Command, SpeedResolution Resolution)
+{
+    internal SpeedResolution Speed => Resolution;
+}

@@ -160,7 +160,7 @@ sealed class NativeMarkerPracticeRules
             organizationId,
             layoutId,
             day,
-            BlockId: facts.BlockId);
+            elementInstanceId: facts.BlockId);
         NativeRuleExpressionContext context = facts.ToContext(at);
         // Returns null for any failed or non-numeric evaluation so each caller refuses the action
         // rather than acting on a default.
@@ -168,7 +168,7 @@ sealed class NativeMarkerPracticeRules
         {
             NativeRuleExpressionResult result = NativeMarkerPracticeParameterCompiler.Compile(expression)
                 .EvaluateScalar(context, NativeRuleExpressionValueKind.Number, budget);
-            return result.Status is NativeRuleExpressionEvaluationStatus.Success &&
+            return result.Status is NativeRuleExpressionStatus.Success &&
                    result.Value.Kind is NativeRuleExpressionValueKind.Number ? (double)result.Value.NumberValue : null;
         }
         var target = new NativeOperatingRuleTarget(facts.BlockId, scope, context, sources.Select(day));
@@ -269,7 +269,7 @@ sealed class NativeMarkerPracticeRules
             organizationId,
             layoutId,
             day,
-            BlockId: facts.BlockId);
+            elementInstanceId: facts.BlockId);
         NativeRuleExpressionContext context = facts.ToContext(at);
         var target = new NativeOperatingRuleTarget(facts.BlockId, scope, context, sources.Select(day));
         MarkerPracticeDecision decision = Decision(SearchHook, searchEvaluator,
@@ -284,7 +284,7 @@ sealed class NativeMarkerPracticeRules
             // The search span must be a number above zero and at most one trillion millimetres;
             // anything else, including a failed evaluation, refuses the search and yields no
             // distance.
-            if (result.Status is NativeRuleExpressionEvaluationStatus.Success &&
+            if (result.Status is NativeRuleExpressionStatus.Success &&
                 result.Value.Kind is NativeRuleExpressionValueKind.Number &&
                 result.Value.NumberValue is > 0 and <= 1_000_000_000_000)
                 distance = (double)result.Value.NumberValue;
@@ -315,7 +315,7 @@ sealed class NativeMarkerPracticeRules
         if (targetRefusal == hook.Reason("work_limit") || targetRefusal == hook.Reason("evidence_limit") ||
             targetRefusal == hook.Reason("scope_changed") || targetRefusal == hook.Reason("context_invalid"))
             return new MarkerPracticeDecision(action, null, null,
-                targetRefusal == hook.Reason("work_limit") ? WorkLimit : targetRefusal!);
+                targetRefusal == hook.Reason("work_limit") ? WorkLimit : targetRefusal!, null!);
         var candidates = new List<MarkerPracticeCandidate>();
         foreach (NativeOperatingRuleOutcome row in outcomes.Rules)
         {

@@ -77,7 +77,7 @@ internal static class NativePanelControlState
     internal static AutomationStateRuntime.ControlChange? InputClick(AutomationDefinitions.Control definition) =>
         definition.Kind switch
         {
-            AutomationDefinitions.ControlKind.Switch or AutomationDefinitions.ControlKind.Lever
+            AutomationDefinitions.ControlKind.OnOffSwitch or AutomationDefinitions.ControlKind.ToggleSwitch
                 => AutomationStateRuntime.ControlChange.Toggle,
             AutomationDefinitions.ControlKind.PushButton => AutomationStateRuntime.ControlChange.Press,
             _ => null

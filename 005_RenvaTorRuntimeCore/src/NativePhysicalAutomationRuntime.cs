@@ -787,7 +787,9 @@ internal sealed class NativePhysicalAutomationRuntime
             ? restored?.RuleLatches.Where(row => provenance.OwnedLatchIds.Contains(row.RuleId)
                 && (!Guid.TryParse(row.RuleId, out var id) || !importedSignalRules.Contains(id)))
             : null;
-        var memory = provenanceMatches ? provenance.Memory : null;
+        var memory = provenanceMatches && !provenance.Memory.IsDefaultOrEmpty
+            ? (IEnumerable<NativeAutomationRuleMemoryState>)provenance.Memory
+            : null;
         program = new NativeAutomationRuleProgram(
             rules,
             epoch,
@@ -1205,7 +1207,7 @@ internal sealed class NativePhysicalAutomationRuntime
                     continue;
                 }
 
-                if (flagman.Mode == AutomationDefinitions.Memory.None
+                if (flagman.Mode == AutomationDefinitions.Memory.Automatic
                     && levels[flagman.Id] is false)
                 {
                     knownFlagmen[flagman.Id] = committed.IsOn;
@@ -1232,8 +1234,8 @@ internal sealed class NativePhysicalAutomationRuntime
         {
             AutomationDefinitions.Memory.ByTrain => Guid.TryParse(flagman.TargetId, out var blockId)
                 && facts.Blocks.TryGetValue(blockId, out var block) && block.Item1,
-            AutomationDefinitions.Memory.FlagmenPair
-                or AutomationDefinitions.Memory.OppositePairCommandedBy
+            AutomationDefinitions.Memory.ByIndicator
+                or AutomationDefinitions.Memory.WithIndicator
                 => Guid.TryParse(flagman.TargetId, out var otherId)
                    && facts.Flagmen.ContainsKey(otherId),
             _ => true,
@@ -1526,7 +1528,7 @@ internal sealed class NativePhysicalAutomationRuntime
             WorkLimitedRules = [.. LastWorkLimited.Select(row => new PhysicalRuleWorkLimit(
                 row.RuleId,
                 row.RuleName,
-                row.TargetId,
+                row.TargetId ?? Guid.Empty,
                 row.Work,
                 row.WorldNodes))],
         };

@@ -42,7 +42,7 @@ internal static class NativePhysicalDeviceReset
             // The main-site point of a single-decoder turnout is skipped here. The decoder as a
             // whole is driven through the other point's row, with the address plus AddressOffset.
             if (row.Control?.SingleDecoder is not null &&
-                row.Id.Points == TurnoutPointKey.MainSite)
+                row.Id.Points == 2)
                 continue;
             RuntimePanelCell? cell = row.CellId is { } id ? cells.GetValueOrDefault(id): null;
             string name = string.IsNullOrWhiteSpace(cell?.Name)
@@ -92,7 +92,7 @@ internal static class NativePhysicalDeviceReset
                 {
                     singleDecoderTurnouts.Add(new NativePhysicalDeviceResetTurnout(
                         row.Id, name, connection, address,
-                        TurnoutPosition.Left, pulse, dwell)
+                        TurnoutPosition.Left, pulse, dwell, false)
                     {
                         ExtendedAspect = extended.Aspects.Left,
                         ExtendedAddress = address + extended.AddressOffset,
@@ -117,7 +117,7 @@ internal static class NativePhysicalDeviceReset
             if (wiringRefusal is not null) { Refuse(wiringRefusal); continue; }
             TurnoutPosition nonNormal = wiring.Wire(Opposite(normal.Value))!.Value;
             turnouts.Add(new NativePhysicalDeviceResetTurnout(row.Id, name, connection,
-                address, nonNormal, pulse, dwell)
+                address, nonNormal, pulse, dwell, false)
             {
                 SendSwitchOff = row.Control?.SendSwitchOff
             });

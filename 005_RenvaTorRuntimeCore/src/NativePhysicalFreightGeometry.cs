@@ -1,3 +1,4 @@
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using RenvaTor.Runtime.Contracts;

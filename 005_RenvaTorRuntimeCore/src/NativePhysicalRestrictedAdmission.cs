@@ -86,7 +86,7 @@ internal sealed class NativePhysicalRestrictedPath
             if (NativePhysicalPositionEstimator.BlockWalkStart(
                 _blocks, position, forward, trainLengthMm, out _) is not { } start)
                 return ImmutableArray<NativePhysicalRestrictedVisit>.Empty;
-            var walk = _blocks.Walk(blockId, entryEdge, start.DistanceMm, start.Upstream, 1_000_000, points);
+            var walk = _blocks.Walk(blockId, entryEdge, start.Offset, start.Travel, 1_000_000, points);
             var result = ImmutableArray.CreateBuilder<NativePhysicalRestrictedVisit>();
             for (var index = 0; index < walk.Steps.Length; index++)
             {

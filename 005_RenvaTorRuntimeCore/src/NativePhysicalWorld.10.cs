@@ -131,7 +131,7 @@ internal sealed partial class NativePhysicalWorld
                     cutId, trainId, plan.LeavingVehicles, plan.LeavingLengthMm,
                     plan.LeavingCurrent, plan.LeavingBlocks, plan.LeavingBody, false));
                 proposedDefinitions = plan.Registered(consists);
-                replace = ReplaceOperationalData;
+                replace = encoded => CommitSplit(plan, encoded, now);
             }
             else if (action == "pickup-cars")
             {
@@ -141,7 +141,7 @@ internal sealed partial class NativePhysicalWorld
                     enginelessTrains.FirstOrDefault(row => row.CarIds.Contains(cutId)) is not { Footprint.IsDefaultOrEmpty: false } cut)
                     throw Invalid("simulation_freight_cut_unknown");
                 // Cars already in the train cannot be picked up again.
-                if (cut.CarIds.Any(placed.CarIds.Contains))
+                if (cut.CarIds.Any(unitOrder.Contains))
                     throw Invalid("simulation_freight_makeup_required");
                 if (GroundEquipmentRefusal(cut.CarIds, groundJobId, operatorId, groundOrderId) is { } cutGroundReason)
                     throw Invalid(cutGroundReason);
@@ -166,7 +166,7 @@ internal sealed partial class NativePhysicalWorld
                 // cars = 513, which is refused.
                 if (power.Length + returnedCars.Length > 512)
                     throw Invalid("simulation_formation_member_limit");
-                if (returnedCars.Any(proposed => placed.CarIds.Contains(proposed) || enginelessTrains.Any(row =>
+                if (returnedCars.Any(proposed => (unitOrder.Contains(proposed) && pickup.PickedCarIds.Contains(proposed)) || enginelessTrains.Any(row =>
                     row.TrainId != trainId && row.CarIds.Contains(proposed))))
                     throw Invalid("simulation_formation_source_changed");
                 // Scale is taken from the lead locomotive, or from the first car when there is no
@@ -178,7 +178,7 @@ internal sealed partial class NativePhysicalWorld
                     returnedCars.Any(id => Math.Abs(inventory[id].ScaleRatio - ratio) > 1e-9))
                     throw Invalid("simulation_formation_scale_mismatch");
                 var (currentState, currentTrains, _) = CurrentComposition();
-                NativeCompositionResidual? residual = pickup.Residual;
+                NativeEnginelessTrain? residual = pickup.Residual;
                 // With no residual the whole cut joins the train. With a residual, the cars left
                 // behind stay as a standing cut under cutId.
                 proposedState = residual is null
@@ -247,7 +247,43 @@ internal sealed partial class NativePhysicalWorld
                 definitions = [.. definitions, survivor];
                 proposedDefinitions = [.. definitions];
                 returningCut = cutId;
-                replace = ReplaceOperationalData;
+                var cutPlaced = trains.GetValueOrDefault(cutId);
+                replace = encoded =>
+                {
+                    if (residual is not null)
+                    {
+                        // Part of the cut stays: both trains are written with the same timestamp
+                        // in one SetTrains call, the cut keeping the residual blocks.
+                        var stays = trains.SetItem(trainId, placed with
+                        {
+                            Placement = placed.Placement with { OccupiedBlockIds = trainBlocks },
+                            LastUpdatedUtc = now
+                        });
+                        SetTrains(cutPlaced is null ? stays : stays.SetItem(cutId, cutPlaced with
+                        {
+                            Placement = cutPlaced.Placement with { CurrentBlockId = residualCurrent, OccupiedBlockIds = residualBlocks },
+                            LastUpdatedUtc = now
+                        }));
+                    }
+                    else
+                    {
+                        // The whole cut is absorbed: its registration goes before the survivor
+                        // registers, and no trace of the cut id remains.
+                        registry.Unregister(cutDefinition.ConsistId);
+                        var registration = registry.Register(survivor);
+                        if (!registration.Success)
+                            throw Invalid(registration.Reason ?? "native_physical_composition_address_changed");
+                        consists = consists.Remove(cutDefinition.ConsistId).SetItem(survivor.ConsistId,
+                            new NativeWorldConsist(registration.Binding, false, ImmutableArray<string>.Empty));
+                        knownTrains = knownTrains.Remove(cutId);
+                        SetTrains(trains.Remove(cutId).SetItem(trainId, new NativeWorldTrain(
+                            placed.Placement with { OccupiedBlockIds = trainBlocks }, survivor.ConsistId,
+                            registration.Binding.RegistrationId, now)));
+                        facingEvidence = facingEvidence.Remove(cutId);
+                    }
+                    RetireTrainWorldProof(cutId);
+                    operationalData = encoded;
+                };
             }
             else throw Invalid("simulation_freight_action_invalid");
 
@@ -279,22 +315,8 @@ internal sealed partial class NativePhysicalWorld
             if (beforeCommit is not null)
             {
                 var operatingUnits = power.OrderBy(static unit => unit.Position)
-                    .Select((unit, offset) => new SimulationConductorEquipment(
-                        inventory[unit.LocoId].ManufacturerCatalogNumber,
-                        inventory[unit.LocoId].Description,
-                        unit.LocoId,
-                        true,
-                        unit.Position,
-                        unit.Orientation == TrainUnitOrientation.Normal ? "normal" : "reversed",
-                        offset == 0))
-                    .Concat(returnedCars.Select((id, offset) => new SimulationConductorEquipment(
-                        inventory[id].ManufacturerCatalogNumber,
-                        inventory[id].Description,
-                        id,
-                        false,
-                        power.Length + offset,
-                        "normal",
-                        offset == 0 && power.Length == 0)))
+                    .Select(unit => FormationEquipment(inventory[unit.LocoId], unit.Position))
+                    .Concat(returnedCars.Select((id, offset) => FormationEquipment(inventory[id], power.Length + offset)))
                     .ToImmutableArray();
                 if (beforeCommit(proposedFreight.Moves[^1], operatingUnits, enginelessTrains) is { } settlementReason)
                     throw Invalid(settlementReason);

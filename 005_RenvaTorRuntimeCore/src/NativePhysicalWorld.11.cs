@@ -158,13 +158,18 @@ internal sealed partial class NativePhysicalWorld
             return new(sessionId, industryState.Revision, savedIndustryRevision,
                 input.Definition.Nodes.Where(node => node.Kind == RuntimeGraphNodeKind.Industry)
                     .OrderBy(node => node.Id)
-                    .Select(node =>
+                    .Select(node => new SimulationIndustrySite(node.Id, node.Name,
+                        // Only measured edges at the site are offered for placement, named by the
+                        // nodes they join; a site without one is still listed, with no edges.
+                        [.. input.Definition.Edges
+                            .Where(edge => edge.IsMeasured && (edge.SourceNodeId == node.Id || edge.TargetNodeId == node.Id))
+                            .OrderBy(edge => edge.Id)
+                            .Select(edge => new SimulationPlacementEdge(edge.Id,
+                                NodeName(edge.SourceNodeId) + " to " + NodeName(edge.TargetNodeId),
+                                edge.LengthMm, edge.IsBidirectional))])
                     {
-                        var edge = input.Definition.Edges.FirstOrDefault(row =>
-                            row.SourceNodeId == node.Id || row.TargetNodeId == node.Id);
-                        // Sites without a connecting edge are still listed, with an empty edge id
-                        // and a placeholder location name.
-                        return new SimulationIndustrySite(node.Id, node.Name, edge?.Id ?? Guid.Empty, edge?.Name ?? "unassigned location");
+                        Spots = [.. (input.Definition.IndustrySpots?.Spots ?? [])
+                            .Where(spot => spot.IndustryNodeId == node.Id).OrderBy(spot => spot.SpotId)]
                     }).ToImmutableArray(),
                 industryState.Work.Select(entry => entry.Work).ToImmutableArray(),
                 industryState.Cars, industryState.Cycles);
@@ -220,7 +225,7 @@ internal sealed partial class NativePhysicalWorld
     {
         // Checks run in order and the first refusal wins, so equipment refusals are reported
         // before location, profile or pickup refusals.
-        var refusal = PassengerEquipmentRefusal(service.CarIds)
+        var refusal = PassengerEquipmentRefusal(service.CarIds, Guid.Empty, null, false)
             ?? GroundEquipmentRefusal(service.CarIds)
             ?? InspectionProtectionRefusal(service.CarIds)
             ?? IndustryLocationRefusal(service)
@@ -258,12 +263,12 @@ internal sealed partial class NativePhysicalWorld
     private string? IndustryProfileRefusal(SimulationIndustryServiceRequest service)
     {
         var profiles = input.Definition.IndustrySpots?.Spots
-                           .Where(profile => profile.HostNodeId == service.IndustryNodeId).ToArray()
+                           .Where(profile => profile.IndustryNodeId == service.IndustryNodeId).ToArray()
                        ?? [];
         // With no SpotId the request is accepted only when the site defines no spot profiles.
         if (service.SpotId is null)
             return profiles.Length == 0 ? null : "simulation_industry_spot_selection_required";
-        var profile = profiles.SingleOrDefault(row => row.Id == service.SpotId);
+        var profile = profiles.SingleOrDefault(row => row.SpotId == service.SpotId);
         if (profile is null) return "simulation_industry_spot_unknown";
         if (profile.EdgeId != service.EdgeId || profile.FromMm != service.FromMm ||
             profile.ToMm != service.ToMm || profile.Operation != service.Operation ||
@@ -301,7 +306,7 @@ internal sealed partial class NativePhysicalWorld
         }
         if (!profile.AcceptedCarTypes.IsEmpty && proposed.Any(id =>
                 !roster[id].IsLocomotive && !profile.AcceptedCarTypes
-                    .Any(profile.SimulationRuleSet.IsAccepted)))
+                    .Contains(roster[id].RollingStockType, StringComparer.Ordinal)))
             return "simulation_industry_spot_car_type_refused";
         // Capacity is compared against the whole combined set, e.g. 3 requested-cut cars plus 2
         // cars already on the spot is 5, which a capacity of 4 refuses.

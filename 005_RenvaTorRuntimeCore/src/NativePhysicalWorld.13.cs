@@ -229,29 +229,17 @@ internal sealed partial class NativePhysicalWorld
                 state.Conductors.Length > 128 ||
                 (state.SchemaVersion < 10 && state.HostlerJobs is { IsDefaultOrEmpty: false }) ||
                 (state.SchemaVersion < 11 && state.YardmasterJobs is { IsDefaultOrEmpty: false }) ||
-                (state.SchemaVersion == 1 && state.Conductors.Any(row =>
-                    row.OperatingMode == OrganizationConductorOperatingMode.Passenger ||
-                    row.ScheduleId is not null ||
-                    row.PassengerPlatformIndex is not null ||
-                    row.DepartureConfirmedTick is not null ||
-                    row.MotionConfirmedTick is not null)) ||
-                (state.SchemaVersion < 3 && state.Conductors.Any(row => row.FreightBlockId is not null)) ||
-                (state.SchemaVersion < 4 && state.Conductors.Any(row => row.FreightTrailTrackId is not null)) ||
-                (state.SchemaVersion < 5 && state.Conductors.Any(row => row.FreightCoupleConfirmed is not null)) ||
-                (state.SchemaVersion < 6 && state.Conductors.Any(row => row.FreightTrailTrackFaceId is not null)) ||
-                (state.SchemaVersion < 7 && state.Conductors.Any(row =>
-                    row.ConductorMovementControl != OrganizationConductorMovementControl.None)) ||
-                (state.SchemaVersion < 8 && state.Conductors.Any(row => row.PassengerOperatingTrackId is not null)) ||
-                (state.SchemaVersion < 9 && state.Conductors.Any(row => row.PassengerBypassConfirmed is not null)) ||
-                state.CompletedTick is < 0 or long.MaxValue ||
-                state.Jobs.Any(row => row.PilotSourceCouplingId is not null ||
-                    row.PilotPinArmed is not null || row.PilotReversalConfirmedTick is not null))
+                // Passenger work came with schema 2 and freight work with schema 3; the later
+                // per-field additions live inside those two records on the current job type.
+                (state.SchemaVersion == 1 && state.Conductors.Any(row => row.Passenger is not null)) ||
+                (state.SchemaVersion < 3 && state.Conductors.Any(row => row.Freight is not null)) ||
+                state.CompletedTick is < 0 or long.MaxValue)
                 throw Invalid("native_physical_operations_history_invalid");
             ValidatePhysicalHostlerJobs(state);
             ValidatePhysicalYardmasterJobs(state);
             ValidatePhysicalCrewDuty(state);
-            // Reading uses readOnly: true. Only the fit check uses false.
-            ValidatePhysicalGround(state, readOnly: true);
+            // Reading uses requireReceipts: true. Only the fit check uses false.
+            ValidatePhysicalGround(state, requireReceipts: true);
             ValidatePhysicalGroundCoordinators(state);
             return state;
         }
@@ -268,7 +256,7 @@ internal sealed partial class NativePhysicalWorld
             ValidatePhysicalHostlerJobs(state);
             ValidatePhysicalYardmasterJobs(state);
             ValidatePhysicalCrewDuty(state);
-            ValidatePhysicalGround(state, readOnly: true);
+            ValidatePhysicalGround(state, requireReceipts: true);
             ValidatePhysicalGroundCoordinators(state);
             var candidate = EncodePhysicalOperationsJson(
                 state,
@@ -298,7 +286,7 @@ internal sealed partial class NativePhysicalWorld
                 ValidatePhysicalHostlerJobs(state);
                 ValidatePhysicalYardmasterJobs(state);
                 ValidatePhysicalCrewDuty(state);
-                ValidatePhysicalGround(state, readOnly: false);
+                ValidatePhysicalGround(state, requireReceipts: false);
                 ValidatePhysicalGroundCoordinators(state);
                 var candidate = EncodePhysicalOperationsJson(
                     state,

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Core.Organizations;
 
@@ -266,12 +267,12 @@ internal sealed partial class NativePhysicalWorld
             var observation = Stationary();
             foreach (var block in occupiedBlockIds)
             {
-                if (!observation.Occupancies.ContainsKey(block))
+                if (!observation.Blocks.ContainsKey(block))
                     throw Invalid("native_physical_placement_block_missing");
                 // A block is refused if another placed train claims it or its observed occupant is
                 // a different consist.
                 if (trains.Any(pair => pair.Key != trainId && pair.Value.Placement.OccupiedBlockIds.Contains(block))
-                    || BlockTrains.Other(observation.BlockTrainIds.GetValueOrDefault(block),
+                    || BlockTrains.Other(observation.Detectors.GetValueOrDefault(block),
                         binding.Definition.ConsistId.ToString("D")))
                     throw Invalid("native_physical_placement_block_owned");
             }

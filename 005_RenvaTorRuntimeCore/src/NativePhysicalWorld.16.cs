@@ -343,7 +343,7 @@ internal sealed partial class NativePhysicalWorld
             ImmutableDictionary<Guid, ImmutableArray<string>> conflicts,
             ImmutableDictionary<Guid, BridgeOccupancyObservation> bridgeRows) = Stationary();
         pending = new NativePhysicalWorldCheckpoint(
-            this, revision, ManualTurnouts.Snapshot().PositionVersion, blocks, savedRevision, record);
+            this, revision, ManualTurnouts.Snapshot().PositionVersion, blocks, savedRevision, record, attestingOperatorId);
         return pending;
     }
 

@@ -69,7 +69,7 @@ internal sealed partial class NativePhysicalWorld
                 // The makeup is read from the composition and capture taken now, under the gate,
                 // so the boundary, vehicle list and revisions stored on the step all describe the
                 // same moment.
-                try { makeup = PhysicalMakeup(action.TargetId, CurrentComposition().Sets, Capture()); }
+                try { makeup = PhysicalMakeup(action.TargetId, CurrentComposition().Result, Capture()); }
                 catch (InvalidDataException) { return StepRefused("automation_step_train_unknown"); }
                 string? problem = null;
                 // A missing boundary refuses without calling SeparateAt; then problem stays null
@@ -270,7 +270,7 @@ internal sealed partial class NativePhysicalWorld
             } // end of if
             try
             {
-                var makeup = PhysicalMakeup(step.TrainId, CurrentComposition().Sets, Capture());
+                var makeup = PhysicalMakeup(step.TrainId, CurrentComposition().Result, Capture());
                 return makeup.Sequence.Select(item => item.VehicleId).SequenceEqual(step.Vehicles);
             }
             catch (InvalidDataException) { return false; }
@@ -285,7 +285,7 @@ internal sealed partial class NativePhysicalWorld
             // The arm holds only while the target's pair is armed and still names the same
             // partner; a pair re-formed with another train does not count.
             return step.Kind == "couple" && step.Armed
-                && CurrentComposition().Topology.PairOf(step.TrainId) is { Armed: true } pair
+                && CurrentComposition().Durable.PairOf(step.TrainId) is { Armed: true } pair
                 && pair.Names(step.PartnerId!.Value);
         }
     } // end of ShuntingArmHolds
@@ -327,7 +327,7 @@ internal sealed partial class NativePhysicalWorld
         // The caller must already hold the gate; this reads operationalData and the composition
         // without taking it.
         var (formation, freight, _) = ReadFormationData(operationalData);
-        return (CurrentComposition().Topology.Revision, formation.Revision, freight.Revision);
+        return (CurrentComposition().Durable.Revision, formation.Revision, freight.Revision);
     } // end of ShuntingRevisions
 
     // Disarm a join whose arm still holds.
@@ -600,6 +600,7 @@ internal sealed partial class NativePhysicalWorld
             TrackWorkTrackProtection.Capture(
                 this.trackWork.ProtectedBlockIds.Union(this.savedProtectedBlockIds), 0));
         Volatile.Write(ref this.publishedTrackWorkProtection, next);
+        this.PublishTrackWorkEditBlocks();
     } // end of ApplyTrackWorkProtection
 
     private ImmutableArray<SimulationTrackWorkBlock> TrackWorkBlocks()

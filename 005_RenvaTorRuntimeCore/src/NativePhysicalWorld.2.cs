@@ -49,7 +49,7 @@ internal sealed partial class NativePhysicalWorld
 
         if (engineless)
         {
-            var refusal = PassengerEquipmentRefusal(leavingMakeup.Cars, trainId, conductorJobId, carryConductor: false);
+            var refusal = PassengerEquipmentRefusal(leavingMakeup.Cars, trainId, conductorJobId, pickup: false);
             if (refusal is not null)
             {
                 throw Invalid(refusal);
@@ -59,7 +59,7 @@ internal sealed partial class NativePhysicalWorld
         var unitsById = this.input.Definition.Roster.Inventory.ToDictionary(item => item.Id);
         // With no tail length given, the length is summed from the separated-off units; this is
         // the detached length, despite the name.
-        var retainedLength = tailLengthMm ?? this.UnitLength(leaving.Sequence.Select(item => item.VehicleId), unitsById);
+        var retainedLength = tailLengthMm ?? UnitLength(leaving.Sequence.Select(item => item.VehicleId), unitsById);
         if (retainedLength is not { } retainedMm || !double.IsFinite(retainedMm) || retainedMm <= 0.000001)
         {
             throw Invalid("simulation_train_length_required");
@@ -69,8 +69,8 @@ internal sealed partial class NativePhysicalWorld
         // retired and ledger entries, so no history is merged.
         if (this.knownTrains.ContainsKey(newId)
             || this.consists.ContainsKey(newId)
-            || freight.Moves.Any(move => move.SubjectTrainId == newId)
-            || trains.Any(row => row.WorldTrainId == newId)
+            || freight.Moves.Any(move => move.CutId == newId)
+            || trains.Any(row => row.TrainId == newId)
             || composition.Trains.Any(row => row.TrainId == newId)
             || composition.Retired.Any(row => row.TrainId == newId))
         {
@@ -174,7 +174,7 @@ internal sealed partial class NativePhysicalWorld
             : System.Collections.Immutable.ImmutableArray<Organizations.NativeSimulationTrackSpan>.Empty;
         // This first split uses the cab value as a placeholder address; it only drives candidate
         // definitions for the address trial, and is rebuilt later with the real address.
-        var candidateSplit = Organizations.NativeCompositionFold.Split(trains, composition, trainId, keptMakeup.Locomotives, this.SplitLeavingTrain(newId, name, leavingMakeup, engineless, markAsSet, newConsist, leavingBody, newCab), foldBody, keptMakeup.LeadControllingLocomotive);
+        var candidateSplit = Organizations.NativeCompositionFold.Split(trains, composition, trainId, keptMakeup.Locomotives, this.SplitLeavingTrain(newId, name, leavingMakeup, engineless, markAsSet, newConsist, leavingBody, newCab, newName, trainId), foldBody, keptMakeup.LeadControllingLocomotive);
         var definitions = this.AdoptedDefinitions();
         var candidateDefinitions = this.ComposedDefinitions(Organizations.NativeCompositionFold.Apply(trains, candidateSplit), definitions)
             .ToDictionary(row => row.TrainId);
@@ -195,7 +195,7 @@ internal sealed partial class NativePhysicalWorld
 
         // The kept train re-registers under its existing virtual address, so the split does not
         // change how the retained part is addressed.
-        var kept = candidateRegistry.Register(candidateDefinitions[trainId] with { VirtualAddress = this.consists.Values.Single(item => item.Binding.RegistrationId == this.trains[trainId].ConsistRegistrationId).Binding.Definition.VirtualAddress });
+        var kept = candidateRegistry.Register(candidateDefinitions[trainId] with { VirtualAddress = this.consists.Values.Single(item => item.Binding.RegistrationId == this.trains[trainId].RegistrationId).Binding.Definition.VirtualAddress });
         // Address 0 lets the candidate registry pick a free address for the new train; that chosen
         // address is then built into the final split.
         var keptOutcome = candidateRegistry.Register(candidateDefinitions[newId] with { VirtualAddress = 0 });
@@ -208,7 +208,7 @@ internal sealed partial class NativePhysicalWorld
         // Blocks left holding both parts after the split are recorded so the two trains stay
         // linked as an uncoupled pair.
         var sharedBlocks = tailBlocks.Intersect(retainedBlocks).Order().ToArray();
-        var providedSplit = Organizations.NativeCompositionFold.Split(trains, composition, trainId, keptMakeup.Locomotives, this.SplitLeavingTrain(newId, name, leavingMakeup, engineless, markAsSet, newConsist, leavingBody, leavingAddress), foldBody, keptMakeup.LeadControllingLocomotive);
+        var providedSplit = Organizations.NativeCompositionFold.Split(trains, composition, trainId, keptMakeup.Locomotives, this.SplitLeavingTrain(newId, name, leavingMakeup, engineless, markAsSet, newConsist, leavingBody, leavingAddress, newName, trainId), foldBody, keptMakeup.LeadControllingLocomotive);
         // An engineless leaving part is set-out cars and gets no coupling pair; only two driven
         // trains sharing blocks are paired.
         if (sharedBlocks.Length != 0 && !engineless)
@@ -223,7 +223,7 @@ internal sealed partial class NativePhysicalWorld
                 lead,
                 rear,
                 System.Collections.Immutable.ImmutableArray<Guid>.Empty,
-                sharedBlocks.Select(block => new Organizations.NativeSharedBlock(block)).ToImmutableArray(),
+                sharedBlocks.Select(block => new Organizations.NativeSharedBlock(block, trainId)).ToImmutableArray(),
                 null)
             {
                 Bodies = laid is null

@@ -9,6 +9,11 @@ namespace RenvaTor.Runtime.Core;
 internal sealed partial class NativePhysicalWorld
 {
     private sealed partial class azd {
+        // The meet closure's captured state (its other half stood in piece .20, which is out by rule).
+        public System.Guid primaryId;
+        public System.Guid secondaryId;
+        public System.Collections.Generic.HashSet<System.Guid> meetBlocks;
+        public System.Collections.Generic.Dictionary<System.Guid, RuntimeRollingStock> inventory;
 
 /// <summary>
 /// Only a third train counts, and only if it occupies at least one meet block.

@@ -24,12 +24,15 @@ internal sealed partial class NativePhysicalWorld
             WritePairs(
                 starting,
                 composition,
-                composition.Pairs.Select(candidate =>
-                    candidate.PrimaryTrainId == trainId
-                        ? candidate with { TrustedBody = body }
-                    : candidate.SecondaryTrainId == trainId
-                        ? candidate with { TrustedBody = body }
-                        : candidate));
+                // Only the train's own pair is rewritten: any body it already held there is
+                // dropped and the new body appended, so each train has at most one body per pair.
+                composition.Pairs.Select(candidate => candidate != pair
+                    ? candidate
+                    : candidate with
+                    {
+                        Bodies = [.. (candidate.Bodies.IsDefault ? [] : candidate.Bodies).Where(entry => entry.TrainId != trainId),
+                            new NativeCouplingBody(trainId, body)]
+                    }));
         }
     }
 
@@ -445,7 +448,7 @@ internal sealed partial class NativePhysicalWorld
             try
             {
                 if (step.PartnerId is not { } partnerId ||
-                    CurrentComposition().Composition.PairOf(step.TrainId) is not
+                    CurrentComposition().Durable.PairOf(step.TrainId) is not
                         { } joined)
                 { return null; }
                 var graph = new NativePhysicalManualGraph(input.Definition);

@@ -15,10 +15,12 @@ internal sealed partial class NativePhysicalWorld
         var snapshot = Capture();
         var graph = new NativePhysicalManualGraph(input.Definition);
         var geometry = Geometry();
-        NativePhysicalWallSpan Corridor(PhysicalFreightPosition position, double lengthMm)
-            => geometry.CorridorAsync(position, lengthMm, false, NativeTrackWorkObstructions.Overlay(points, graph), 0, CancellationToken.None, ProjectionGate.RequireCurrentPhysicalOwner()).GetAwaiter().GetResult();
+        // The body is rebuilt from the head position along the given length, and the head moves
+        // along the manual graph, both following the current turnout points.
+        NativePhysicalFreightBody Corridor(PhysicalFreightPosition position, double lengthMm)
+            => geometry.Reconstruct(position.EdgeId, position.OffsetMm, position.ForwardAlongEdge, lengthMm, points);
         PhysicalFreightPosition Shifted(PhysicalFreightPosition position, double distanceMm)
-            => geometry.AdvanceAsync(position, distanceMm, NativeTrackWorkObstructions.Overlay(points, graph), CancellationToken.None, ProjectionGate.RequireCurrentPhysicalOwner()).GetAwaiter().GetResult();
+            => MovedHead(graph, position, distanceMm, points);
         if (NativePhysicalOperatingEquipment.MeasuredLengthMm(
                 input.Definition, snapshot, step.TrainId) is not { } length)
             throw Invalid("simulation_train_length_required");

@@ -77,7 +77,7 @@ internal sealed partial class NativePhysicalWorld
             {
                 var d = row.Binding.Definition;
                 return new SavedConsistState(d.ConsistId.ToString("D"), d.TrainId,
-                    d.VirtualAddress, d.TrainName, d.ThrottleBusConnectionId,
+                    d.VirtualAddress, d.Name, d.ThrottleBusConnectionId,
                     d.OutputConnectionId, d.TotalWeightTons, d.TotalLengthFeet,
                     d.PowerUnits.Select(unit => new SavedConsistUnit(unit.LocoId,
                         unit.RealDccAddress, unit.ConnectionId, unit.FacingForward,

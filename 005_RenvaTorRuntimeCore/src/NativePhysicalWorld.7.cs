@@ -29,7 +29,7 @@ internal sealed partial class NativePhysicalWorld
         data["nativePhysicalControl"] = JsonSerializer.SerializeToNode(
             snapshot with
             {
-                SessionSave = new PhysicalSessionSaveSnapshot(sessionId, stateRevision, "pending-upload"),
+                SessionSave = new PhysicalSessionSaveSnapshot(sessionId, stateRevision, "pending-upload", null, null),
             },
             AccountProtocol.Json);
     }
@@ -200,7 +200,7 @@ internal sealed partial class NativePhysicalWorld
                 ImmutableArray<NativeSimulationTrackSpan> span = state.Engineless.FirstOrDefault(row => row.TrainId == pair.Key)?.Footprint ?? ImmutableArray<NativeSimulationTrackSpan>.Empty;
                 trains.Add(new DesktopTrainSyncState(
                     pair.Key,
-                    software.TrainName,
+                    software.Name,
                     DesktopTrainSyncCaptureBuilder.Word(origin),
                     made?.LeftBy,
                     made?.IsSet ?? false,
@@ -212,7 +212,7 @@ internal sealed partial class NativePhysicalWorld
             // retired row with no target.
             ImmutableArray<(Guid TrainId, Guid? AbsorbedInto)> removed = ImmutableArray.ToImmutableArray<(Guid TrainId, Guid? AbsorbedInto)>(
                 composition.Retired.Select(row => (row.TrainId, (Guid?)null))
-                    .Concat(composition.Removed.Select(row => (row.TrainId, (Guid?)row.AbsorbedInto)))
+                    .Concat(composition.Removed.Select(row => (row.TrainId, (Guid?)row.SurvivorTrainId)))
                     .GroupBy(row => row.TrainId)
                     .Select(group => group.Last())
                     .OrderBy(row => row.TrainId));

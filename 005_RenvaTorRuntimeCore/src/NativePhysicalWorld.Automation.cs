@@ -1,5 +1,6 @@
 namespace RenvaTor.Runtime.Core;
 
+using NorraTia.Domain.Enums.RenvaTor;
 using System.Collections.Immutable;
 using System.Text.Json.Nodes;
 using RenvaTor.Runtime.Contracts;
@@ -9,9 +10,9 @@ internal sealed partial class NativePhysicalWorld
 {
     private NativePhysicalAutomationRuntime? automation;
     private OrganizationSimulationAutomationFacts? automationOwnerFacts;
-    private RuleConditionContext automationConditions = RuleConditionContext.Empty;
+    private RuleConditionContext automationConditions = new();
     private (long Tick, NativeBlockExitVerdicts.Inputs Verdict)? blockExitInputs;
-    private NativeBlockExitVerdicts.Publication blockExits = NativeBlockExitVerdicts.Publication.Empty;
+    private NativeBlockExitVerdicts.Publication blockExits = NativeBlockExitVerdicts.Publication.None;
     private readonly BlockEndLockRegistry blockEndLocks = new();
 
     internal RuleConditionContext CaptureAutomationConditions()
@@ -62,7 +63,7 @@ internal sealed partial class NativePhysicalWorld
                          JsonNode.Parse(operationalData) as JsonObject ??
                          throw Invalid("native_physical_history_invalid"), initialOperationsTime,
                          input.Accumulators, input.Episode);
-        automation.UseBlockEndLocks(WriteBlockEndLock);
+        automation.UseBlockEndLocks(ChangeRuleBlockEndLock);
         automation.UseShuntingSteps(ShuntingStep, ForgetShuntingStep);
     }
 
@@ -172,10 +173,10 @@ internal sealed partial class NativePhysicalWorld
         // The map takes each consist id to itself, so an occupant claim resolves to the consist id
         // as given.
         AddOccupantFacts(facts, claims, trains.Values.GroupBy(static row =>
-            row.Placement.ConsistId).ToDictionary(static row => row.Key,
+            row.ConsistId).ToDictionary(static row => row.Key,
             static row => row.Key));
         var positions = trains.Values.OrderBy(static row => row.Placement.TrainId)
-            .Select(PositionOf).ToArray();
+            .Select(AutomationTrainPosition).ToArray();
         NativeAutomationBlockFacts.Build(facts, input.Definition, positions,
             trackWork.ProtectedBlockIds.Union(savedProtectedBlockIds));
     }

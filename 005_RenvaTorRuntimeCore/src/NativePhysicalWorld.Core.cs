@@ -66,22 +66,22 @@ internal sealed partial class NativePhysicalWorld
     /// Holds the derived engineless trains together with the train and consist maps they came from,
     /// so a cached result can be matched to its inputs.
     /// </summary>
-    private (string Form, ImmutableDictionary<Guid, NativeWorldTrain> Trains,
+    private (string Data, ImmutableDictionary<Guid, NativeWorldTrain> Trains,
         ImmutableDictionary<Guid, NativeWorldConsist> Consists,
-        ImmutableArray<NativeEnginelessTrain> Enginelesses)? enginelessCache;
+        ImmutableArray<NativeEnginelessTrain> Result)? enginelessCache;
     private long savedFormationRevision;
     private long savedFreightRevision;
-    private NativeSimulationFreightState freightState = NativeSimulationFreightState.Empty;
+    private NativeSimulationFreightState freightState;
     private FreightTrackProtection freightProtection = FreightTrackProtection.Empty;
-    private NativePhysicalFreightGeometry freightGeometry = NativePhysicalFreightGeometry.Identity;
+    private NativePhysicalFreightGeometry? freightGeometry;
     private ImmutableArray<RestoredTrainPlacement> convertedPlacements = [];
-    private ImmutableArray<(Guid TrainId, SimulationGroundProtection Ground)> groundProtections;
+    private ImmutableArray<(Guid JobId, SimulationGroundProtection Ground)> groundProtections;
     private ImmutableHashSet<Guid> groundAcceptanceTrains = [];
     private const string IndustryField = "nativeIndustry";
-    private NativeSimulationIndustryState industryState = NativeSimulationIndustryState.Empty;
+    private NativeSimulationIndustryState industryState;
     private long savedIndustryRevision;
     private const string InspectionField = "nativeInspection";
-    private NativeInspectionWorkOwner inspection = NativeInspectionWorkOwner.Empty;
+    private NativeInspectionWorkOwner inspection;
     private long savedInspectionRevision;
     private ImmutableDictionary<Guid, PhysicalFacingEvidence> facingEvidence
         = ImmutableDictionary<Guid, PhysicalFacingEvidence>.Empty;
@@ -89,7 +89,7 @@ internal sealed partial class NativePhysicalWorld
         = ImmutableDictionary<Guid, PhysicalAppliedImport>.Empty;
     private const string MechanicField = "nativeMechanic";
     private const string UsageField = "nativeUsage";
-    private NativeMechanicWorkOwner mechanicOwner = NativeMechanicWorkOwner.Empty;
+    private NativeMechanicWorkOwner mechanicOwner;
     private long savedMechanicRevision;
     private readonly Dictionary<Guid, SourceTenureProof> trainWorldProofs = [];
 
@@ -110,7 +110,7 @@ internal sealed partial class NativePhysicalWorld
     private ImmutableArray<SavedSignalAspectState>? signalAspects;
 
     private const string TrackWorkField = "nativeTrackWork";
-    private NativeTrackWorkOwner trackWork = NativeTrackWorkOwner.Empty;
+    private NativeTrackWorkOwner trackWork;
     private long savedTrackWorkRevision;
     /// <summary>
     /// Combined with the track work owner's protected blocks when block facts are built.

@@ -348,7 +348,7 @@ internal sealed partial class NativePhysicalWorld
                         throw Invalid("simulation_formation_source_changed");
                     var passengerReservation = PassengerCutReservation(cut.CarIds);
                     var passengerRefusal =
-                        PassengerEquipmentRefusal(cut.CarIds, trainId, conductorJobId, staged: true) ??
+                        PassengerEquipmentRefusal(cut.CarIds, trainId, conductorJobId, pickup: true) ??
                         InspectionProtectionRefusal(cut.CarIds) ??
                         IndustryPickupRefusal(probedPickup.Take(1)) ??
                         UnknownBlockRefusal(before, footprint.TouchedBlockIds) ??

@@ -70,17 +70,12 @@ internal sealed partial class NativePhysicalWorld
             var inventory = input.Definition.Roster.Inventory.ToDictionary(item => item.Id);
             // Lengths follow the makeup order, one entry per vehicle; null means the roster item
             // is absent or has no explicit length.
-            return [.. makeup.Sequence.Select(vehicle => vehicle switch {
-                { Locomotive: not null } =>
-                    inventory.TryGetValue(vehicle.Locomotive.LocomotiveId, out var locomotive) &&
-                    NativePhysicalChain.ExplicitLength(locomotive.Metadata) is { } value
-                        ? value
-                        : default(double?),
-                { Freight: { } freight } =>
-                    inventory.TryGetValue(freight, out var car) &&
-                    NativePhysicalChain.ExplicitLength(car.Metadata) is { } value ? value : default(double?),
-                _ => default
-            })];
+            // A length is usable only when it is finite and positive.
+            return [.. makeup.Sequence.Select(vehicle =>
+                inventory.TryGetValue(vehicle.VehicleId, out var item) &&
+                double.IsFinite(item.LengthMm) && item.LengthMm > 0
+                    ? item.LengthMm
+                    : default(double?))];
         }
     }
 
@@ -182,7 +177,7 @@ internal sealed partial class NativePhysicalWorld
             }
 
             var split = PlanSplit(trainId, through, leadingId, request.TailLengthMm,
-                request.NewTrainName, request.MarkAsSet, body);
+                request.NewTrainName, request.MarkAsSet, body, null);
             var nextFreight = freight;
             if (split.Engineless && !split.LeavingBody.IsEmpty) {
                 // Engineless splits with a non-empty leaving body add one ledger move, so the
@@ -195,7 +190,7 @@ internal sealed partial class NativePhysicalWorld
             }
             // The encoded change is validated against the registered consists before the commit,
             // so a failing validation leaves composition, formation and freight untouched.
-            var nextFormation = EncodeChange(split.Composition, split.Formation, nextFreight);
+            var nextFormation = EncodeChange(split.Composition, split.Formation, nextFreight, null);
             ValidatePhysicalFormationData(nextFormation, split.Registered(consists));
             CommitSplit(split, nextFormation, now);
             // The freight state is replaced only when a ledger move was added, because nextFreight

@@ -112,7 +112,7 @@ internal sealed partial class NativePhysicalWorld
         }
         foreach (SoftwareConsistDefinition created in consists.Where(row => composition.Created.Contains(row.TrainId)))
         {
-            knownTrains.Add(created.TrainId, new KnownRestoreTrain(created.TrainId, created.TrainName, KnownAddress(created)));
+            knownTrains.Add(created.TrainId, new KnownRestoreTrain(created.TrainId, created.Name, KnownAddress(created)));
         }
         // The retired set is read from the durable composition state, not from this composition
         // result.
@@ -143,6 +143,19 @@ internal sealed partial class NativePhysicalWorld
             .GroupBy(row => row.Unit.LocoId)
             .ToDictionary(group => group.Key, group => group.ToArray());
         Dictionary<Guid, SoftwareConsistDefinition> previous = starting.ToDictionary(row => row.TrainId);
+        // A train counts as touched if the composition lists it as changed or created.
+        bool IsComposed(NativeCompositionTrain row) =>
+            composition.Changed.Contains(row.TrainId) || composition.Created.Contains(row.TrainId);
+        // Exactly one earlier unit is required: a locomotive found under several definitions is
+        // reused, one with no entry is missing.
+        (ConsistPowerUnit Unit, SoftwareConsistDefinition Definition) HistoricalUnit(Guid locomotiveId) =>
+            units.TryGetValue(locomotiveId, out var candidates)
+                ? candidates.Length == 1 ? candidates[0] : throw Invalid("native_physical_composition_locomotive_reused")
+                : throw Invalid("native_physical_composition_locomotive_missing");
+        // The unit takes its position from its index in the composition order and its facing from
+        // the composition unit; every other field comes from the existing power unit.
+        ConsistPowerUnit ProjectUnit(NativeCompositionUnit unit, int index) =>
+            HistoricalUnit(unit.LocomotiveId).Unit with { Position = index, FacingForward = unit.FacingForward };
         ImmutableArray<SoftwareConsistDefinition>.Builder definitions = ImmutableArray.CreateBuilder<SoftwareConsistDefinition>();
         foreach (NativeCompositionTrain train in composition.Trains.Values.Where(IsComposed).OrderBy(row => row.ConsistId))
         {
@@ -208,7 +221,7 @@ internal sealed partial class NativePhysicalWorld
         Guid trainId, Guid blockId, bool forward, DateTimeOffset now, BlockOccupancyTick pass)
     {
         Guid? partner;
-        (ImmutableDictionary<Guid, BlockOccupancyState> blockStates, _, _) observed;
+        (ImmutableDictionary<Guid, BlockOccupancyState> blockStates, ImmutableDictionary<Guid, ImmutableArray<string>> claims, ImmutableDictionary<Guid, BridgeOccupancyObservation> bridges) observed;
         HashSet<Guid> left;
         lock (gate)
         {
@@ -364,11 +377,13 @@ internal sealed partial class NativePhysicalWorld
         ImmutableArray<NativeCompositionUnit> units = NativePhysicalOperatingEquipment.PackageUnits(input.Definition, definition,
             input.Definition.Roster.Inventory.ToDictionary(item => item.Id));
         Guid? lead = input.Definition.Roster.Consists.FirstOrDefault(row => row.TrainId == definition.TrainId)?.LeadLocomotiveId;
-        NativeCompositionTrain train = new(definition.TrainId, definition.ConsistId, definition.TrainName, definition.VirtualAddress, units);
         // A lead is kept only when it is a member of the train and not already the first unit;
         // otherwise it is null.
-        train.Lead = lead is Guid selected && !units.IsEmpty && selected != units[0].LocomotiveId &&
-            units.Any(unit => unit.LocomotiveId == selected) ? selected : null;
+        NativeCompositionTrain train = new(definition.TrainId, definition.ConsistId, definition.Name, definition.VirtualAddress, units)
+        {
+            Lead = lead is Guid selected && !units.IsEmpty && selected != units[0].LocomotiveId &&
+                units.Any(unit => unit.LocomotiveId == selected) ? selected : null
+        };
         return train;
     }
 

@@ -117,7 +117,7 @@ internal static class NativeProductRuleManifest
             && TurnoutSpeedHook(rule.TriggerType, rule.ActionType)))
         .Select(
           row => NativeTurnoutSpeedCapability.Minimum(
-            row.OverrideExpression)))
+            row.OverrideExpression, "")))
       .DefaultIfEmpty()
       .Max();
     // Version 7 and 6 map to more specific codes; any other requirement reports the general

@@ -183,7 +183,7 @@ internal sealed class NativeRestrictedSpeedRules
         // other rule id as an unavailable source.
         rows = catalog.DeclaredRules.Where(row => row.ActionType == "RequireRestrictedSpeed").ToFrozenDictionary(row => row.Id);
         evaluators = Triggers.ToFrozenDictionary(trigger => trigger, trigger => new NativeOperatingRuleEvaluator(
-            Hook(trigger), new(new("imported", catalog, null, null))), StringComparer.Ordinal);
+            Hook(trigger), [new("imported", catalog, null, null)]), StringComparer.Ordinal);
     }
     /// <summary>
     /// Rows with an unsupported trigger or a non-empty AppliesToJson are rejected, so a scoped rule
@@ -204,7 +204,7 @@ internal sealed class NativeRestrictedSpeedRules
     /// context through unchanged, and the parameters are compiled again in Evaluate.
     /// </summary>
     private static NativeOperatingRuleHook Hook(string trigger) =>
-        new("Require", trigger, new("RestrictedSpeed"), "restricted_speed_rule_", row =>
+        new("Require", trigger, ["RestrictedSpeed"], "restricted_speed_rule_", row =>
         {
             try
             {
@@ -307,12 +307,12 @@ internal sealed class NativeRestrictedSpeedRules
             facts.TriggerType,
             "RestrictedSpeed",
             at,
-            new(new(
+            [new(
                 facts.TargetId,
                 scope,
                 facts.Context,
-                new(new("imported", selected)),
-                null)));
+                [new("imported", selected)],
+                null)]);
         NativeOperatingRuleMatchDecision evaluated = evaluators[facts.TriggerType].EvaluateEffects(invocation, budget);
         // A false or null match is returned as it stands, with no requirements attached.
         if (evaluated.Matched != true)

@@ -161,10 +161,10 @@ internal sealed class NativeRouteOperatingRuleRequestBuilder
             date,
             division,
             subdivision,
-            panelCellId: cellIds.GetValueOrDefault(node),
-            graphNodeId: node,
-            geographicScopeComplete: complete,
-            geographicScopeResolved: geographic);
+            cellId: cellIds.GetValueOrDefault(node),
+            elementInstanceId: node,
+            divisionKnown: complete,
+            subdivisionKnown: geographic);
     }
 
     private NativeRuleExpressionContext Context(
@@ -215,7 +215,7 @@ internal sealed class NativeRouteOperatingRuleRequestBuilder
         };
         // Root names and most record keys compare case-insensitively, but the route record uses
         // the default comparer, so its "Id" key is case-sensitive.
-        return NativeRuleExpressionContext.Create(NativeRuleExpressionValue.Record(),
+        return NativeRuleExpressionContext.Create(NativeRuleExpressionValue.Record([]),
             operatingTimeUtc).WithRoots(new Dictionary<string, NativeRuleExpressionValue>(
             StringComparer.OrdinalIgnoreCase)
         {

@@ -565,7 +565,7 @@ internal sealed class NativeSafetyRules
                 hook.TriggerType,
                 action,
                 operatingTimeUtc,
-                new Trusted<NativeOperatingRuleTarget>(value)),
+                [value]),
             budget ?? new NativeRuleEvaluationBudget(1000000));
         evidence = decision.Evidence;
         // A null Matched means evaluation itself failed, for example on a bad expression or a
@@ -643,8 +643,8 @@ internal sealed class NativeSafetyRules
             null,
             cell,
             targetId,
-            DivisionKnown: divisionKnown,
-            LocationKnown: locationKnown);
+            divisionKnown: divisionKnown,
+            subdivisionKnown: locationKnown);
     }
 
     /// <summary>

@@ -95,7 +95,7 @@ internal static class NativeScheduleOperationRules
                     refusal = "schedule_operation_list_unknown";
                     break;
                 }
-                try { NativeAutomationTreeNode.ValidateGraph(catalog.Modules, list.Tree); }
+                try { NativeAutomationTreeNode.ValidateGraph(catalog.Modules, [list.Tree]); }
                 catch (InvalidDataException) { refusal = ModuleUnresolved; break; }
                 produced.Add(Rule(schedule, slot, member, list, list.Tree));
             }

@@ -15,25 +15,19 @@ internal sealed class NativeSignalSpeedRules
         "SignalAspectChanged",
         ["Step"],
         "signal_speed_rule_",
-        CompileParameters,
-        RequiresExplicitOperatingTargetBinding: false,
-        AllowsEmptyAppliesTo: false);
+        CompileParameters);
     internal static NativeOperatingRuleHook RejectionHook { get; } = new NativeOperatingRuleHook(
         "Reject",
         "SignalAspectChanged",
         ["Movement"],
         "signal_reject_rule_",
-        CompileRejectionParameters,
-        RequiresExplicitOperatingTargetBinding: true,
-        AllowsEmptyAppliesTo: false);
+        CompileRejectionParameters);
     internal static NativeOperatingRuleHook NumericHook { get; } = new NativeOperatingRuleHook(
         "Enforce",
         "SignalAspectChanged",
         ["SpeedLimit"],
         "signal_numeric_speed_rule_",
-        CompileNumericParameters,
-        RequiresExplicitOperatingTargetBinding: true,
-        AllowsEmptyAppliesTo: false);
+        CompileNumericParameters);
     internal NativeSignalSpeedSourceProvenance Provenance { get; }
     private readonly ImmutableArray<BoundFamily> evaluators;
     private readonly NativeRulebookCatalog? imported;
@@ -311,7 +305,7 @@ internal sealed class NativeSignalSpeedRules
             organizationId,
             layoutId,
             DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime),
-            ElementInstanceId: signalId);
+            elementInstanceId: signalId);
         // Any caller-supplied scope must match this instance's organization and layout, the UTC
         // date of the operating time, and the signal. A target other than the signal is refused,
         // so one instance cannot be used to evaluate a different element.

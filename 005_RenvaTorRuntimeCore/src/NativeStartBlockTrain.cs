@@ -108,7 +108,7 @@ internal static class NativeStartBlockTrain
             // An empty train list counts as empty only when the block reports occupancy and no
             // directional occupants; otherwise it may hide a train.
             if (trains.IsEmpty && facts.Blocks.TryGetValue(block, out var portion)
-                && (!portion.HasOccupancyState || portion.HasDirectionalOccupants))
+                && (!portion.Known || portion.Occupied))
             {
                 return new Resolution(null, OccupancyUnknown);
             }

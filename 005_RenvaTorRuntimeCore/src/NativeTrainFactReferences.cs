@@ -169,10 +169,10 @@ internal static class NativeTrainFactReferences
         LayoutRuntimeDefinition narrowed = definition with
         {
             AutomationRules = held.Count == 0 ? definition.AutomationRules : definition.AutomationRules.WithoutRules(held),
+            // Operation lists are replaced only when one was held, and the rebuilt array keeps the
+            // original order.
+            AuthoredSchedules = !changed ? definition.AuthoredSchedules : definition.AuthoredSchedules with { OperationLists = admitted.MoveToImmutable() },
         };
-        // Operation lists are replaced only when one was held, and the rebuilt array keeps the
-        // original order.
-        narrowed.AuthoredSchedules = !changed ? definition.AuthoredSchedules : definition.AuthoredSchedules with { OperationLists = admitted.MoveToImmutable() };
         return narrowed;
     }
 

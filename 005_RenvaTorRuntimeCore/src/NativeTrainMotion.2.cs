@@ -20,4 +20,4 @@ internal sealed record NativeTrainMotionAnchor(int ActualLeadStep, bool Forward,
     System.Collections.Immutable.ImmutableArray<NativeManualUnitCommand> Commands = default, string? ZoneKey = "", string? BaselineIdentity = null);
 
 internal sealed record NativeTrainMotionResolution(SpeedResolution Speed, double Factor,
-    string Kind, string Provenance, string Reason);
+    string Kind, string Provenance, string? Reason = null);

@@ -54,7 +54,7 @@ internal static class NativeTrainMovementFactsBuilder
                 sourceTenure, selectedRuleSourceDigest, reevaluationCause, currentBlockId: currentBlock);
             // Falls back to a block-level scope when no geography is given or it returns no scope.
             NativeRuleScope scope = geography?.ScopeFor(block, operatingDate) ??
-                new NativeRuleScope(organizationId, definition.LayoutId, operatingDate, BlockId: block);
+                new NativeRuleScope(organizationId, definition.LayoutId, operatingDate, elementInstanceId: block);
             output.Add((facts, scope));
         }
         if (currentBlock is not null) Add(currentBlock.Value, NativeTrainMovementBlockRelation.Current);

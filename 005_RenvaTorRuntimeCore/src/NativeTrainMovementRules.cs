@@ -87,7 +87,7 @@ internal sealed class NativeTrainMovementRules
             .ToFrozenDictionary(
                 static group => group.Key,
                 static group => group.Select(static row => new BindingWindow(row.EffectiveFrom, row.EffectiveTo)).ToImmutableArray());
-        evaluator = new NativeOperatingRuleEvaluator(Hook, new NativeOperatingRuleSource("imported", catalog.Catalog, null, null));
+        evaluator = new NativeOperatingRuleEvaluator(Hook, [new NativeOperatingRuleSource("imported", catalog.Catalog, null, null)]);
     }
 
     internal NativeTrainMovementDecision Evaluate(
@@ -204,7 +204,7 @@ internal sealed class NativeTrainMovementRules
         // When no scope is given, one is built from this organization, this layout, the UTC date
         // and the block. A supplied scope must match all of these; its element instance is checked
         // only when it is set.
-        used = scope ?? new NativeRuleScope(organizationId, layoutId, DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime), ElementInstanceId: id);
+        used = scope ?? new NativeRuleScope(organizationId, layoutId, DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime), elementInstanceId: id);
         if (used.OrganizationId != organizationId || used.LayoutId != layoutId ||
             used.OperatingDate != DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime) ||
             used.ElementInstanceId is { } scoped && scoped != id)

@@ -128,7 +128,7 @@ internal sealed class NativeTrainReversalRules
         var invocation = new NativeOperatingRuleInvocation(Hook.TriggerType,
             "reversal.permit"["reversal.".Length..], at,
             [ new NativeOperatingRuleTarget(facts.TrainId, new(
-                organizationId, layoutId, date, TrainId: facts.TrainId),
+                organizationId, layoutId, date, elementInstanceId: facts.TrainId),
                 facts.ToContext(at),
                 sources.Select(date)) ]);
         var outcomes = evaluator.EvaluateOutcomes(invocation, budget);
@@ -179,9 +179,7 @@ internal sealed class NativeTrainReversalRules
             {
                 return NativeOperatingRuleParameterCompilation.Refuse(error.Message);
             }
-        },
-        latchLifecycle: false,
-        admittedBeforeTerminalReadiness: true);
+        });
 
     private static NativeTrainReversalParameters Compile(NativeRule row)
     {

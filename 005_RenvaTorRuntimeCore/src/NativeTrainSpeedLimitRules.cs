@@ -680,7 +680,7 @@ internal sealed class NativeTrainSpeedLimitRules
                 organizationId,
                 layoutId,
                 DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime),
-                ElementInstanceId: id);
+                elementInstanceId: id);
             if (used.OrganizationId != organizationId ||
                 used.LayoutId != layoutId ||
                 used.OperatingDate != DateOnly.FromDateTime(operatingTimeUtc.UtcDateTime) ||

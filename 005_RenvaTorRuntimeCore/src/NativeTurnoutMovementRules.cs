@@ -13,13 +13,11 @@ namespace RenvaTor.Runtime.Core;
 internal sealed class NativeTurnoutMovementRules
 {
     internal static NativeOperatingRuleHook Hook { get; } = new(
-        SurfaceKind: "Reject",
-        TriggerType: "TurnoutPositionChanged",
-        ActionTypes: new[] { "Movement" },
-        VariantPrefix: "turnout_movement_rule_",
-        CompileParameters: CompileParameters,
-        Cancellable: true,
-        RequiresEntityParameter: false);
+        "Reject",
+        "TurnoutPositionChanged",
+        new[] { "Movement" },
+        "turnout_movement_rule_",
+        CompileParameters);
 
     private readonly NativeOperatingRuleEvaluator? evaluator;
     private readonly NativeRulebookCatalog? imported;
@@ -128,11 +126,11 @@ internal sealed class NativeTurnoutMovementRules
         if (selected.Length == 0 && imported.LayoutRules.IsEmpty)
         {
             return new NativeTurnoutMovementDecision(
-                Matched: false, AuthoredReason: null, Provenance, facts, operatingTimeUtc,
-                Evidence: ImmutableArray<NativeOperatingRuleEvidence>.Empty,
-                Actions: ImmutableArray<NativeTurnoutMovementAction>.Empty,
-                Invocation: null,
-                WorkUnits: budget.Used - baseline);
+                false, null!, Provenance, facts, operatingTimeUtc,
+                ImmutableArray<NativeOperatingRuleEvidence>.Empty,
+                ImmutableArray<NativeTurnoutMovementAction>.Empty,
+                null!,
+                budget.Used - baseline);
         }
 
         var selections = new[] { new NativeOperatingRuleSourceSelection("imported", selected) };
@@ -198,7 +196,7 @@ internal sealed class NativeTurnoutMovementRules
     {
         // Without a scope, one is built from this organisation and layout, the instant's UTC date
         // and the point's node. A supplied scope with no element id passes the element check.
-        var typed = scope ?? new NativeRuleScope(organizationId, layoutId, DateOnly.FromDateTime(instant.UtcDateTime), ElementInstanceId: id);
+        var typed = scope ?? new NativeRuleScope(organizationId, layoutId, DateOnly.FromDateTime(instant.UtcDateTime), elementInstanceId: id);
         used = typed;
         if (typed.OrganizationId != organizationId || typed.LayoutId != layoutId ||
             typed.OperatingDate != DateOnly.FromDateTime(instant.UtcDateTime) ||

@@ -83,7 +83,7 @@ internal sealed class NativeTurnoutSpeedRules
         }
         var operatingDate = DateOnly.FromDateTime(at.UtcDateTime);
         scope ??= new(organizationId, layoutId, operatingDate,
-            ElementInstanceId: facts.Point.NodeId);
+            elementInstanceId: facts.Point.NodeId);
         // The default scope is built from these same values and always passes. A caller's scope
         // must agree on organization, layout and UTC date, and may leave the element unset.
         if (scope.OrganizationId != organizationId
@@ -377,9 +377,7 @@ internal sealed class NativeTurnoutSpeedRules
                 return NativeOperatingRuleParameterCompilation.Refuse(
                     error.Message);
             }
-        },
-        PreserveExactParameters: true,
-        AllowEmptyParameters: false);
+        });
 
     internal static NativeTurnoutSpeedParameters CompileParameters(
         NativeRule row)

@@ -27,7 +27,7 @@ internal sealed class NativeTurnoutTraversalGeometry
         definitions = RuntimeTurnoutDefinitions.Build(layout);
         RuntimePanelCell[] turnoutCells = TurnoutControlProjection.SelectTurnoutPanels(layout).Panels
             .SelectMany(row => row.Cells)
-            .Where(row => row.Band == CellColumnBand.Turnout && row.GraphNodeId is not null)
+            .Where(row => row.Band == (int)NorraTia.Domain.Enums.RenvaTor.SwitchboardBand.Turnout && row.GraphNodeId is not null)
             .ToArray();
         cells = turnoutCells.ToLookup(row => row.GraphNodeId!.Value);
         cellNodes = turnoutCells.ToDictionary(row => row.CellId, row => row.GraphNodeId!.Value);

@@ -24,6 +24,9 @@ internal sealed record NativeWorldConsist(
     bool IsRestored,
     ImmutableArray<string> ControlProblems)
 {
+    /// <summary>The definition the consist's address is bound to.</summary>
+    internal SoftwareConsistDefinition Definition => Binding.Definition;
+
     /// <summary>A consist holds no speed of its own; the value lives on its registration.</summary>
     internal int RequestedSpeedStep => 0;
 

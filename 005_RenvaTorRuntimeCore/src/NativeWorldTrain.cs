@@ -12,6 +12,9 @@ internal sealed record NativeWorldTrain(
     Guid RegistrationId,
     DateTimeOffset LastUpdatedUtc)
 {
+    /// <summary>The blocks the placement occupies.</summary>
+    internal System.Collections.Immutable.ImmutableArray<Guid> OccupiedBlockIds => Placement.OccupiedBlockIds;
+
     /// <summary>A placement holds no speed of its own; the value lives on its registration.</summary>
     internal int RequestedSpeedStep => 0;
 

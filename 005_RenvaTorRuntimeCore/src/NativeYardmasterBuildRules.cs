@@ -54,9 +54,36 @@ internal sealed partial class NativeYardmasterBuildRules
             territory = true;
         }
         NativeOperatingRuleTarget target = new(trainId,
-            new(organization, layout, day, division, subdivision, rollingStockId: trainId,
-                objectKinds: ["Train"], hasTerritoryAssignment: territory, territoryCaptureValid: territory),
+            new(organization, layout, day, division, subdivision, elementInstanceId: trainId,
+                elementClasses: ["Train"], divisionKnown: territory, subdivisionKnown: territory),
             Facts(trainId, plan, power, inventory, operatingUtc), selections);
         return evaluator.Evaluate(new(NativeYardmasterBuildDefaults.Hook.TriggerType, "authorize", operatingUtc, [target]));
+    }
+
+    /// <summary>
+    /// The facts a build rule reads under the "train" root: the train, its planned cars with their
+    /// inventory type and length, and its power. A car missing from the inventory reads as an
+    /// empty type with no length.
+    /// </summary>
+    private static NativeRuleExpressionContext Facts(Guid trainId, SimulationYardmasterPlan plan,
+        ImmutableArray<SimulationConductorEquipment> power, IReadOnlyDictionary<Guid, RuntimeRollingStock> inventory,
+        DateTimeOffset operatingUtc)
+    {
+        ImmutableArray<Guid> cars = plan.CarIds.IsDefault ? [] : plan.CarIds;
+        ImmutableArray<SimulationConductorEquipment> units = power.IsDefault ? [] : power;
+        NativeRuleExpressionValue train = NativeRuleExpressionValue.Record(
+            ("id", NativeRuleExpressionValue.String(trainId.ToString("D"))),
+            ("carCount", NativeRuleExpressionValue.Number(cars.Length)),
+            ("lengthMm", NativeRuleExpressionValue.Number((decimal)plan.LengthMm)),
+            ("powerCount", NativeRuleExpressionValue.Number(units.Length)),
+            ("cars", NativeRuleExpressionValue.List(cars.Select(id => NativeRuleExpressionValue.Record(
+                ("id", NativeRuleExpressionValue.String(id.ToString("D"))),
+                ("type", NativeRuleExpressionValue.String(inventory.TryGetValue(id, out var stock) ? stock.RollingStockType ?? "" : "")),
+                ("lengthMm", NativeRuleExpressionValue.Number(inventory.TryGetValue(id, out var sized) ? (decimal)sized.LengthMm : 0m)))))),
+            ("power", NativeRuleExpressionValue.List(units.Select(unit => NativeRuleExpressionValue.Record(
+                ("id", NativeRuleExpressionValue.String(unit.RollingStockId.ToString("D"))),
+                ("type", NativeRuleExpressionValue.String(unit.RollingStockType ?? "")),
+                ("locomotive", NativeRuleExpressionValue.Boolean(unit.IsLocomotive)))))));
+        return NativeRuleExpressionContext.Create(NativeRuleExpressionValue.Record(("train", train)), operatingUtc);
     }
 }

@@ -144,14 +144,84 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
             written, reports, 0, 0, transportReleased)
         {
             InterrogatedAtUtc = interrogatedAtUtc, Interrogations = interrogations, InterrogationReports = interrogateReports,
+            Nce = live
+                ? new NceStationFacts(firmware,
+                    System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(aiuCabAddresses.ToArray()),
+                    polls, polledAtUtc, commandedPowerOn, powerRefused, usbInterface, stationRefusals, lastStationRefusal)
+                : null,
+            CommandedTrackPowerOn = live ? commandedPowerOn : null,
         };
-        snapshot.Nce = live
-            ? new NceStationFacts(firmware,
-                System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(aiuCabAddresses.ToArray()),
-                polls, polledAtUtc, commandedPowerOn, powerRefused, usbInterface, stationRefusals, lastStationRefusal)
-            : null;
-        snapshot.CommandedTrackPowerOn = live ? commandedPowerOn : null;
         return snapshot;
+    }
+
+    /// <summary>Opens the sensor input, asks the station for its version and runs until the connection ends.</summary>
+    public async Task<LocoNetConnectionSnapshot> RunAsync(CancellationToken cancellationToken = default)
+    {
+        if (Interlocked.Exchange(ref started, 1) != 0) throw new InvalidOperationException("NCE connection runtime is single-run.");
+        Task reading, maintenance;
+        lock (gate)
+        {
+            if (Terminal) return Snapshot();
+            try { input = feedback.OpenInput(ConnectionId); }
+            catch
+            {
+                Fault("sensor_input_tenure_invalid");
+                return Snapshot();
+            }
+            if (cancellationToken.IsCancellationRequested)
+            {
+                Close("connection_cancelled");
+                return Snapshot();
+            }
+            startedAt = Now();
+            phase = LocoNetConnectionPhase.Connecting;
+            // The version question is the only command while connecting; its three-byte answer
+            // moves the connection to Connected.
+            var version = new NcePending(NcePackets.Version(), 3, KindVersion);
+            if (!Write(version.Frame).Accepted)
+            {
+                Fault("transport_write_failed");
+                return Snapshot();
+            }
+            inFlight = version;
+            reading = ReadLoop();
+            maintenance = MaintenanceLoop();
+        }
+        using var registration = cancellationToken.Register(() => Close("connection_cancelled"), useSynchronizationContext: false);
+        try { await Task.WhenAll(reading, maintenance).ConfigureAwait(false); }
+        catch (Exception) { lock (gate) Fault("connection_runtime_failed"); }
+        return Snapshot();
+    }
+
+    // One receive at a time: the bytes join the receive buffer and every whole answer in it is
+    // matched to the command in flight under the gate.
+    private async Task ReadLoop()
+    {
+        var buffer = new byte[256];
+        while (!lifetime.IsCancellationRequested)
+        {
+            int count;
+            try { count = await transport.ReceiveAsync(buffer, lifetime.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
+            catch (Exception)
+            {
+                lock (gate) Fault("transport_read_failed");
+                return;
+            }
+            lock (gate)
+            {
+                if (Terminal) return;
+                if (count == 0) { Fault("transport_closed"); return; }
+                if (input is null || feedback.CreateTransportReceipt(input, checked(++readSequence)) is not { } receipt)
+                {
+                    Fault("sensor_input_tenure_lost");
+                    return;
+                }
+                if (receive.Count + count > MaximumReceiveBuffer) { Fault("nce_receive_overflow"); return; }
+                receive.AddRange(buffer.AsSpan(0, count).ToArray());
+                ProcessResponses(receipt);
+            }
+        }
     }
 
     // The maintenance loop owns the protocol clock: it paces station polls and

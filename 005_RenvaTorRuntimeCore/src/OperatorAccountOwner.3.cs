@@ -161,7 +161,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
                     && SameBinding(current, admission.Credential)
                 )
                     return new(true, Snapshot, null);
-                return await RefreshAsync(admission).ConfigureAwait(false);
+                return await RefreshAsync(admission, null).ConfigureAwait(false);
             default:
                 throw new AccountFailure("auth_credentials_unavailable");
         }

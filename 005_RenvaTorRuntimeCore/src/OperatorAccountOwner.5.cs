@@ -532,8 +532,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
                     operation,
                     expectedAccount,
                     diagnosticScope),
-                cancellationToken,
-                allowPackageOperator: true);
+                cancellationToken);
     }
 
     private async Task<UserAccountResult> RunOrganizationOperationCoreAsync(

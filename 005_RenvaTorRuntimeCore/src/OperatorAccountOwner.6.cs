@@ -34,7 +34,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(open);
-        return Admit(() => OpenPackageCoreAsync(open), cancellationToken, tracked: false);
+        return Admit(() => OpenPackageCoreAsync(open), cancellationToken);
     }
 
     private async Task<UserAccountResult> OpenPackageCoreAsync(Func<UserAccountSnapshot, Task<PackageOperatorAdmission>> open)
@@ -90,7 +90,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
                 return new UserAccountResult(false, Snapshot, createFailure);
             // Only a successful close moves the account back through restore.
             return await RestoreCoreAsync(null).ConfigureAwait(false);
-        }, cancellationToken, tracked: false);
+        }, cancellationToken);
     }
 
     private async Task<UserAccountResult> RunPackageOperationCoreAsync(
@@ -238,7 +238,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
     private async Task RenewAsync()
     {
         UserAccountResult result;
-        try { result = await Admit(RenewCoreAsync, CancellationToken.None, tracked: false).ConfigureAwait(false); }
+        try { result = await Admit(RenewCoreAsync, CancellationToken.None).ConfigureAwait(false); }
         catch (ObjectDisposedException) { return; }
         catch (Exception failed) { RuntimeTrace.Write($"account renewal failed: {failed.GetType().Name}: {RuntimeTrace.Bounded(failed.Message)}"); return; }
         // Only a busy account retries; it goes back on the backoff ladder.

@@ -6,7 +6,7 @@ namespace RenvaTor.Runtime.Core;
 internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposable
 {
     /// <summary>Revalidates the stored credential before contacting Cloud with the retained access grant.</summary>
-    public async Task<UserAccountResult> SwitchOrganizationAsync(Guid organizationId)
+    private async Task<UserAccountResult> AuthorizeOrganizationCoreAsync(Guid organizationId)
     {
         CloudAccessGrant? current;
         if (!TryGetCurrentGrant(out current)) return new UserAccountResult(false, Snapshot, "auth_required");
@@ -15,7 +15,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         StoredOperatorCredential previous = RequireCredential(stored);
         if (stored.Disposition != CredentialStoreDisposition.Active || !SameBinding(current, previous)) return Fail(UserAccountStatus.NonRetryable, "auth_credential_binding_mismatch", previous);
         Guid operation = Guid.NewGuid();
-        var pending = await CommitAsync(stored, operation, new CredentialStoreMutation(CredentialStoreMutationKind.OrganizationSwitchPending, null, previous.CredentialId, null, organizationId)).ConfigureAwait(false);
+        var pending = await CommitAsync(stored, operation, new CredentialStoreMutation(CredentialStoreMutationKind.BeginOrganizationSwitch, null, previous.CredentialId, null, organizationId)).ConfigureAwait(false);
         // The switch is recorded as pending before Cloud is contacted, so an interruption after
         // this point leaves a durable marker that the pending operation id can later complete or
         // cancel.
@@ -49,7 +49,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
             string cause = Cause(result.Disposition, result.Reason);
             // The pending switch is cancelled only once the refusal is definite, which restores
             // the previous organization.
-            await CommitAsync(pending, Guid.NewGuid(), new CredentialStoreMutation(CredentialStoreMutationKind.CancelOrganizationSwitch, operation, previous.CredentialId, null, null)).ConfigureAwait(false);
+            await CommitAsync(pending, Guid.NewGuid(), new CredentialStoreMutation(CredentialStoreMutationKind.RejectOrganizationSwitch, operation, previous.CredentialId, null, null)).ConfigureAwait(false);
             // A rejected credential ends the session, so the previous grant is not republished.
             if (reason == "auth_access_rejected") return Fail(UserAccountStatus.NonRetryable, reason, previous, cause);
             // Other definite refusals keep the current grant published but report the failure
@@ -59,7 +59,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         return OrganizationSwitchUncertain(previous, Cause(result.Disposition, result.Reason));
     }
 
-    public async Task<UserAccountResult> LoginAsync(string email, string password, string? deviceName)
+    private async Task<UserAccountResult> LoginCoreAsync(string email, string password, string? deviceName)
     {
         CredentialStoreSnapshot stored = await ReadAsync().ConfigureAwait(false);
         // An existing credential is validated up front, so a corrupt store fails before Cloud is
@@ -83,8 +83,8 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
             // With no stored credential the login saves an initial one; otherwise it replaces the
             // active credential by id.
             var mutation = stored.Credential is null
-                ? new CredentialStoreMutation(CredentialStoreMutationKind.SaveInitial, Credential: credential)
-                : new CredentialStoreMutation(CredentialStoreMutationKind.ReplaceActive, null, stored.Credential.CredentialId, credential, null);
+                ? new CredentialStoreMutation(CredentialStoreMutationKind.Replace, Credential: credential)
+                : new CredentialStoreMutation(CredentialStoreMutationKind.Replace, null, stored.Credential.CredentialId, credential, null);
             Guid operation = Guid.NewGuid();
             try { await CommitAsync(stored, operation, mutation).ConfigureAwait(false); }
             catch { return await CompensateLoginSaveFailureAsync(grant, stored.Credential).ConfigureAwait(false); }

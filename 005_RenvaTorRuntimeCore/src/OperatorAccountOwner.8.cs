@@ -15,7 +15,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
       // The credential is marked previous in the store before the cloud call, so a crash
       // mid-refresh leaves a durable record that a rotation under replacementId was in flight.
       var committed = await CommitAsync(stored, replacementId, new CredentialStoreMutation(
-            CredentialStoreMutationKind.MarkCredentialPreviousIfCurrent,
+            CredentialStoreMutationKind.BeginRefresh,
             null, credential.CredentialId, null, null)).ConfigureAwait(false);
 
       var outcome = await cloud.RefreshAsync(Binding(credential)).ConfigureAwait(false);
@@ -41,7 +41,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
          // The claim goes against the snapshot returned by the first commit, not the original, so
          // it builds on the recorded in-flight state and binds to replacementId.
          await CommitAsync(committed, repairOwnerId, new CredentialStoreMutation(
-               CredentialStoreMutationKind.ClaimManualContinuation,
+               CredentialStoreMutationKind.ClearRejected,
                replacementId, credential.CredentialId, null, null)).ConfigureAwait(false);
          // A detected refresh reuse means the whole session was revoked, which is reported
          // separately from a plain rejection; both need a fresh sign-in, so no credential is
@@ -55,7 +55,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
       {
          var continuationOwnerId = Guid.NewGuid();
          await CommitAsync(committed, continuationOwnerId, new CredentialStoreMutation(
-               CredentialStoreMutationKind.ClaimRenewalContinuation,
+               CredentialStoreMutationKind.AbandonRefresh,
                replacementId, credential.CredentialId, null, null)).ConfigureAwait(false);
          // The attempt counter saturates at MaximumRenewalAttempt instead of growing without
          // bound.
@@ -144,7 +144,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
       return new DemoRailroadAnswer(false, accountId, null, null, reason, null);
    }
 
-   public async Task<UserAccountResult> PublishPackageOperatorAsync(Func<Task<PackageOperatorAdmission?>>? resumePackage)
+   private async Task<UserAccountResult> RestoreCoreAsync(Func<Task<PackageOperatorAdmission>>? resumePackage)
    {
       // The package is only resumed when the account is not already signed in.
       var resumed = resumePackage is not null && Snapshot.Status != UserAccountStatus.SignedIn

@@ -5,12 +5,12 @@ namespace RenvaTor.Runtime.Core;
 
 internal sealed partial class OperatorAccountOwner
 {
-    public async Task<UserAccountResult> SignOutAsync(CancellationToken cancellationToken = default)
+    private async Task<UserAccountResult> SignOutCoreAsync()
     {
         CredentialStoreSnapshot snapshot = await ReadAsync().ConfigureAwait(false);
         // Empty or signed-out store: publish signed-out state without touching the store, so
         // repeat calls are harmless.
-        if (snapshot.Disposition is CredentialStoreDisposition.Empty or CredentialStoreDisposition.SignedOut)
+        if (snapshot.Disposition is CredentialStoreDisposition.Absent or CredentialStoreDisposition.SignedOut)
         {
             return Publish(new UserAccountSnapshot(UserAccountStatus.SignedOut, null, null, null, null, false));
         }
@@ -29,8 +29,8 @@ internal sealed partial class OperatorAccountOwner
                     snapshot,
                     Guid.NewGuid(),
                     new CredentialStoreMutation(
-                        CredentialStoreMutationKind.DisableCredential,
-                        CredentialId: signedOutCredential.CredentialId))
+                        CredentialStoreMutationKind.BeginLogout,
+                        ExpectedCredentialId: signedOutCredential.CredentialId))
                 .ConfigureAwait(false);
         }
 

@@ -75,7 +75,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         if (result.Disposition == CloudAuthDisposition.Observed
             && result.Value is { Accepted: true })
         {
-            return new InstallRegistrationResult(true, organizationId);
+            return new InstallRegistrationResult(true, organizationId, null);
         }
         // A refusal without a reason text does not enter this branch. It falls through to the
         // generic mapping below.
@@ -140,7 +140,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         // afterwards. The ToArray copy gives the result its own array that nothing else
         // references.
         return result.Disposition == CloudAuthDisposition.Observed && result.Value is { } layouts
-            ? new CloudLayoutsResult(true, organizationId, ImmutableCollectionsMarshal.AsImmutableArray(layouts.Layouts.AsSpan().ToArray()))
+            ? new CloudLayoutsResult(true, organizationId, ImmutableCollectionsMarshal.AsImmutableArray(layouts.Layouts.AsSpan().ToArray()), null)
             : new CloudLayoutsResult(
                 false,
                 organizationId,

@@ -118,7 +118,7 @@ internal sealed class OperatorCredentialRestoreOwner : IDisposable, IAsyncDispos
         // Activate is committed against the read receipt before the network call, so a concurrent
         // writer makes the commit fail and the refresh is never sent.
         var claimed = await CommitAsync(first.Receipt, admitted.OperationId, new CredentialStoreMutation(
-            CredentialStoreMutationKind.Activate, SourceCredentialId: active.CredentialId)).ConfigureAwait(false);
+            CredentialStoreMutationKind.BeginRefresh, ExpectedCredentialId: active.CredentialId)).ConfigureAwait(false);
         RequireRunning();
         var stored = new CloudStoredDeviceBinding(expectedOrigin, nodeId, active.DeviceSessionId,
             new CloudOperatorIdentity(active.UserId, active.OrganizationId, active.Email),
@@ -144,7 +144,7 @@ internal sealed class OperatorCredentialRestoreOwner : IDisposable, IAsyncDispos
             // the grant back so the caller can recover the already-rotated token.
             admitted.RecoveryGrant = grant;
             var rotated = await CommitAsync(claimed.Receipt!, Guid.NewGuid(), new CredentialStoreMutation(
-                CredentialStoreMutationKind.Rotate, admitted.OperationId, active.CredentialId,
+                CredentialStoreMutationKind.CompleteRefresh, admitted.OperationId, active.CredentialId,
                 replacement)).ConfigureAwait(false);
             // After rotation the store must be active with no refresh still recorded as pending;
             // anything else means the new token was not durably settled.
@@ -165,7 +165,7 @@ internal sealed class OperatorCredentialRestoreOwner : IDisposable, IAsyncDispos
         if (restored.Disposition == CloudAuthDisposition.Rejected && restored.Reason == "cloud_auth_credential_rejected")
         {
             await CommitAsync(claimed.Receipt!, Guid.NewGuid(), new CredentialStoreMutation(
-                CredentialStoreMutationKind.Forget, admitted.OperationId, active.CredentialId)).ConfigureAwait(false);
+                CredentialStoreMutationKind.ClearRejected, admitted.OperationId, active.CredentialId)).ConfigureAwait(false);
             admitted.Completed = true; admitted.Reason = "auth_refresh_rejected";
             return SignedOut(before);
         }
@@ -174,7 +174,7 @@ internal sealed class OperatorCredentialRestoreOwner : IDisposable, IAsyncDispos
             // When the cloud is unreachable the credential is marked for logout and the restore is
             // still refused.
             await CommitAsync(claimed.Receipt!, Guid.NewGuid(), new CredentialStoreMutation(
-                CredentialStoreMutationKind.MarkLogoutPending, admitted.OperationId,
+                CredentialStoreMutationKind.BeginLogout, admitted.OperationId,
                 active.CredentialId)).ConfigureAwait(false);
             throw Refuse("auth_cloud_unavailable");
         }

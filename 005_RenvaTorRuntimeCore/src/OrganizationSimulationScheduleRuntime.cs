@@ -237,6 +237,10 @@ run.BlockedBranches=blocked;
 run.State=state with{Reason=BranchesBlocked};
 return BranchesBlocked;
 }
+/// <summary>Once a branch is taken, the run's found-leg holds are narrowed to what the onward path
+/// still needs, as the physical owner forgets the found legs of the path it left.</summary>
+private void BranchDevelopment(AuthoredScheduleDefinition schedule,AuthoredScheduleGraphPath onward,Guid runId,Guid trainId,int legIndex)
+{if(runs.TryGetValue(runId,out var run))ShrinkFoundLegs(run);}
 private void ChooseTraversalBranch(Run run)
 {
 var state=run.State;

@@ -28,6 +28,12 @@ internal sealed record RouteRuntimeResult(
 
     internal bool Completed { get; init; }
 
+    /// <summary>An accepted or refused result with no reason and every list empty.</summary>
+    internal RouteRuntimeResult(bool accepted)
+        : this(accepted, null!, Array.Empty<RouteTransition>(), Array.Empty<ManualSwitchRequest>(), Array.Empty<RouteReleaseDispatch>())
+    {
+    }
+
     /// <summary>
     /// A refusal leaves every list empty, both claims null and Completed false.
     /// </summary>

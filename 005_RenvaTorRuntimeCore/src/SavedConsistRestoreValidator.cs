@@ -214,7 +214,7 @@ internal static class SavedConsistRestoreValidator
             // The address falls back to the first locomotive member with a positive DCC address,
             // then to -1.
             var address = consist.ConsistAddress > 0 ? consist.ConsistAddress
-                : consist.Members.FirstOrDefault(unit => unit.Role == RosterConsistMemberRole.Locomotive
+                : consist.Members.FirstOrDefault(unit => unit.Role == RuntimeConsistRole.Lead
                     && unit.DccAddress > 0)?.DccAddress ?? -1;
             if (!builder.TryAdd(consist.TrainId, new KnownRestoreTrain(
                 consist.TrainId, consist.Name, address)))

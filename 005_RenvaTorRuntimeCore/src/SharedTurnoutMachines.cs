@@ -77,5 +77,5 @@ internal sealed class SharedTurnoutMachines
     internal bool AnySame(IEnumerable<TurnoutIdentity> points, TurnoutIdentity point) => points.Any(candidate => Same(candidate, point));
 
     private static TurnoutFeedbackAddress? CommandAddress(RuntimeTurnoutDefinition definition) =>
-        definition.ControlType is TurnoutRuntimeControlType.ElectrohydraulicTwoWire ? PoweredTurnoutRuntime.Resolve(definition).Address : null;
+        definition.ControlType is TurnoutControlType.Powered ? PoweredTurnoutRuntime.Resolve(definition).Address : null;
 }

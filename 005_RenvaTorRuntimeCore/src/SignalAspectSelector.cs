@@ -30,4 +30,25 @@ internal sealed record NativeSignalDirectionPreview(
     IReadOnlyDictionary<Guid, SignalEvaluationState> States,
     SignalHoldSnapshot Holds,
     SignalFeedbackSnapshot Inputs,
-    BlockOccupancySnapshot Blocks);
+    BlockOccupancySnapshot Blocks)
+{
+    /// <summary>
+    /// The tick this preview would publish: its rows over the evidence, holds, inputs and blocks it
+    /// was computed from, with the changes from the previous states in key order.
+    /// </summary>
+    internal SignalEvaluationTick Tick => new(
+        Evidence.Scope.LayoutId, Evidence.RuntimeEpoch, TickSequence, Evidence.Scope, Inputs.InputEpochs, States,
+        States.Where(row => !PreviousStates.TryGetValue(row.Key, out var before) || before != row.Value)
+            .OrderBy(row => row.Key)
+            .Select(row => new SignalEvaluationChange(PreviousStates.GetValueOrDefault(row.Key)!, row.Value))
+            .ToArray())
+    {
+        ManualTurnouts = Evidence.ManualTurnouts,
+        Interlocking = Evidence.Interlocking,
+        PoweredTurnouts = Evidence.PoweredTurnouts,
+        OwnedHolds = Holds,
+        NativeDirections = Evidence.NativeDirections,
+        Feedback = Inputs,
+        Occupancy = Blocks,
+    };
+}

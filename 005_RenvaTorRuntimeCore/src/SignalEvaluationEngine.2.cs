@@ -209,58 +209,46 @@ internal sealed partial class SignalEvaluationEngine
 
             SignalEvaluationTick Calculate()
             {
-                evidence.HoldInfluence?.ThrowIfStale();
+                // Holds, sensor inputs and occupancy are captured once, so every row of this tick
+                // reads the same hold state, readings and blocks.
                 SignalHoldSnapshot ownedHolds = Holds.Snapshot();
-                SignalFeedbackSnapshot inputSnapshot =
-                    ownedHolds.MergeFeedback(feedback.Snapshot(), layout);
-                IReadOnlyDictionary<SensorAddress, SensorReading> contacts = SignalFeedbackScope.Read(
-                    inputSnapshot,
-                    layout.ContactAddresses().Values.SelectMany(a => a));
-                IReadOnlyDictionary<Guid, BlockOccupancyState> blocks = occupancy.Resolve(inputSnapshot);
-                FreightTrackProtection freight = FreightTrackProtection.Empty;
-                TrackWorkTrackProtection trackWork = TrackWorkTrackProtection.Empty;
-                SignalConsequenceInputs consequences = evidence.Consequences ?? SignalConsequenceInputs.Empty;
-                ICollection<Guid> droppedManualAspects = SignalInterlockingConsequences.Apply(
-                    consequences, layout.TrackWork, layout.SignalVerificationAssignments, contacts, ref blocks);
+                SignalFeedbackSnapshot inputSnapshot = CaptureNativeInputs(evidence);
+                BlockOccupancySnapshot occupancyProof = occupancy.CaptureForSignals(tick, inputSnapshot);
+                SignalAspectInputSnapshot consumedAspects = CaptureAspectInputs();
+                List<Guid> droppedManualAspects = [];
                 // Rows are built from the earlier tick's signals when one exists, otherwise from
                 // the states created at construction.
+                IReadOnlyDictionary<Guid, SignalEvaluationState> previous = historical?.Signals ?? states;
                 Dictionary<Guid, SignalEvaluationState> snapshot = CalculateRows(
-                    context, evidence, ownedHolds, inputSnapshot, contacts, blocks,
-                    freight, trackWork, historical?.Signals ?? states, aspectInputs,
+                    context, evidence, ownedHolds, inputSnapshot, occupancyProof.Contacts,
+                    occupancyProof.Blocks, occupancyProof.FreightProtection,
+                    occupancyProof.TrackWorkProtection, previous, consumedAspects,
                     droppedManualAspects);
-                MasterSignals masters = historical?.MasterSignals ?? new MasterSignals(
-                    this.layout.SignalMasterPairs.Select(pair =>
-                        new MasterSignalRow(pair.MasterSignalNodeId, false, []))
-                            .ToDictionary(row => row.NodeId));
-                IReadOnlyDictionary<Guid, SignalRoutePhase> routePhases = historical?.RoutePhases ?? lastRoutePhases;
-                SignalEvaluationTick value = new(tick, snapshot)
+                // Manual aspects a held route took over are removed with this tick's publication.
+                DropManualAspects(droppedManualAspects, consumedAspects);
+                FrozenDictionary<Guid, SignalEvaluationState> signals = snapshot.ToFrozenDictionary();
+                // Changes are listed in key order, each with the state it replaced.
+                SignalEvaluationChange[] changes = signals
+                    .Where(row => !previous.TryGetValue(row.Key, out var before) || !Same(before, row.Value))
+                    .OrderBy(row => row.Key)
+                    .Select(row => new SignalEvaluationChange(previous.GetValueOrDefault(row.Key)!, row.Value))
+                    .ToArray();
+                SignalEvaluationTick value = new(
+                    layout.LayoutId, RuntimeEpoch, tick, scope, inputSnapshot.InputEpochs, signals, changes)
                 {
-                    NativeDirections = evidence.NativeDirections,
+                    ManualTurnouts = evidence.ManualTurnouts,
                     Interlocking = evidence.Interlocking,
-                    RoutePhases = routePhases,
-                    MasterSignals = masters
+                    PoweredTurnouts = evidence.PoweredTurnouts,
+                    OwnedHolds = ownedHolds,
+                    NativeDirections = evidence.NativeDirections,
+                    Feedback = inputSnapshot,
+                    Occupancy = occupancyProof,
                 };
-                // These steps run in order on the same tick value: self verification and sensor
-                // routing must see the computed rows before mast automation, master signals and
-                // turnout commands are derived from them.
-                value.SelfInterlocking = SelfVerification(value);
-                UpdateSensorRouting(value, evidence, inputSnapshot, contacts, blocks, consequences);
-                value.MastAutomation = UpdateMastAutomation(value);
-                DriveSelfVerification(value, evidence);
-                value.MasterSignals = masters = DriveMasterSignals(value);
-                // Interlocking and route phases are written again after the drive steps, so the
-                // returned tick keeps the evidence snapshot and route phases even if an earlier
-                // step replaced them.
-                value.Interlocking = evidence.Interlocking;
-                // The phases used here are remembered so the next tick without history starts from
-                // them.
-                value.RoutePhases = lastRoutePhases = routePhases;
-                value.RoutingQueues = SnapshotRoutingQueues();
-                value.TurnoutCommands = TurnoutCommandProjection.Resolve(
-                    value,
-                    masters,
-                    turnoutControls,
-                    ControlAuthorityProjection.From(layout));
+                // The states and the tick are published together, so a repeated tick returns this
+                // result and the next tick starts from these rows.
+                states = signals;
+                lastTick = value;
+                lastRoutePhases = evidence.Routes.ToFrozenDictionary(row => row.Key, row => row.Value.Phase);
                 return value;
             }
 
@@ -396,69 +384,34 @@ internal sealed partial class SignalEvaluationEngine
         IReadOnlyDictionary<SensorAddress, SensorReading> contacts,
         IReadOnlyDictionary<Guid, SignalEvaluationState> previous)
     {
-        // Each leaf returns an indeterminate value when its device or block state is unknown, so a
-        // rule can tell unknown from false.
+        // Each leaf returns null when its device or block state is unknown, so a rule can tell
+        // unknown from false. Ids that are not Guids name nothing and read as unknown too.
         return new RuleConditionContext
         {
-            IsSensorActive = id => SensorRead(guid => evidence.RouteSensors.Contains(guid),
-                () => guid => contacts.TryGetValue(sensors[guid].First()).Banks.Any()
-                    ? RuleLeafLogic.SensorIsActive(ToRuleBanks(contacts.TryGetValue(sensors[guid].First()).Banks),
-                        sensors[guid].First())
-                    : RuleLeafLogic.SensorIndeterminate, id),
-            IsBlockOccupied = id => CellRead(guid =>
-                    evidence.PanelCells.TryGetValue(cells[guid].DeviceKey, out var cell)
-                        ? RuleLeafLogic.OccupancyIsOccupied(
-                            cell.BlockOccupiedLevel, cell.AssignedBlockId, cell.BlockOccupied,
-                            cells[guid].Value is "shunting" or "любой")
-                        : RuleLeafLogic.OccupancyIndeterminate,
-                guid => blocks.TryGetValue(guid) is { OccupiedKnown: true } b
-                    ? BlockConditionRead.Manual(Observed(b.Occupied), false, false)
-                    : BlockConditionRead.Indeterminate,
-                id),
-            IsTurnoutReverse = id => TrackWorkRule.Read(
-                id,
-                evidence.TrackWork,
-                layout.TrackWork,
-                TrackWorkRuleFacts.Empty with { Freight = evidence.Freight },
-                turnoutReverse => SwitchRead(turnoutReverse,
-                    () => nodes.TryGetValue(id) is { MovableKind: "Turnout", CurrentState: { } state } && state == turnoutReverse,
-                    id),
-                layout.TrackWorkGroupMembers),
-            SignalAspectCode = id => SignalRead(guid => previous.GetValueOrDefault(guid) is { } state &&
-            RuleLeafLogic.SignalAspectCodeForLeaf(
-                guid,
-                state.SignalNodeId,
-                evidence.RoutePhases.TryGetValue(guid, out var route) && route == SignalRoutePhase.Open,
-                () => state.Indication.Colours.Select(c => c.Value).ToList(),
-                relation => PublicIndication(state, relation == state.SelectedRelation).Colours
-                    .Select(c => c.Value).ToList()), id),
-            IsRouteLocked = id => ResourceRead(guid =>
-                    evidence.Interlocking?.LockedConditionRoutes.Contains(guid) == true
-                        ? RuleLeafLogic.Bank(RuleResourceSignalBank.RouteLocked, guid)
-                        : RuleLeafLogic.ResourceIndeterminate,
-                id),
-            IsScheduleRunning = id => evidence.Runners.Any(runner =>
-                runner.MovementMode == RunnerMovementMode.Scheduled && runner.ActiveLegRunning &&
-                cells.Values.Select(c => (Key: Keys.Spatial.WithArgument(
-                    Keys.Spatial.MaterializedDevice, "Overlay", c.CellId.ToString("D"), "jobId"),
-                    Value: c.InitialOverlayProperties.GetValueOrDefault("jobId")))
-                    .Any(item => item.Value == id && evidence.Overlay.Value.Properties.TryGetValue(item.Key, out var owner)
-                        && owner == runner.RunnerId.ToString("D"))) ? true : evidence.Runners.Any(runner =>
-                        runner.MovementMode == RunnerMovementMode.Scheduled && runner.ActiveLegRunning) ? false : null,
-            IsFlagmanOn = id => evidence.FlagmanOnIndications.Contains(id),
-            IsCounterOn = id => CellRead(guid =>
-                RuleLeafLogic.OverlayQualityAffectsValue(overlayProblem: true, fullPresenceIsFalse: false),
-                guid => evidence.PanelCells.TryGetValue(cells[guid].DeviceKey, out var cell)
-                    ? RuleLeafLogic.CounterIsOn(cell.CounterResult)
-                    : RuleLeafLogic.CounterValueIndeterminate, id),
-            CounterValue = id => CellRead(guid =>
-                RuleLeafLogic.OverlayQualityAffectsValue(overlayProblem: true, fullPresenceIsFalse: false),
-                guid => evidence.PanelCells.TryGetValue(cells[guid].DeviceKey, out var cell)
-                    ? RuleLeafLogic.CounterValue(cell.CounterResult)
-                    : RuleLeafLogic.CounterValueIndeterminate, id),
-            MethodOfOperationCode = id => SwitchRead(guid => layout.MethodsOfOperation
-                .First(definition => definition.Id == guid).Code,
-                () => { throw new InvalidDataException("Method refusals remain unresolved."); }, id)
+            IsSensorActive = id =>
+            {
+                if (!Guid.TryParse(id, out var guid) || !sensors.TryGetValue(guid, out var addresses)
+                    || addresses.IsDefaultOrEmpty)
+                    return null;
+                var readings = addresses.Select(address => contacts.GetValueOrDefault(address)).ToArray();
+                // Any known active contact is active; otherwise every contact must be known.
+                if (readings.Any(reading => reading is { Known: true, Active: true })) return true;
+                return readings.All(reading => reading is { Known: true }) ? false : null;
+            },
+            IsBlockOccupied = id => Guid.TryParse(id, out var guid)
+                && blocks.TryGetValue(guid, out var block) && block.Known ? block.Occupied : null,
+            IsTurnoutReverse = id => Guid.TryParse(id, out var guid)
+                && evidence.Devices.TryGetValue(guid, out var device) && device.Position is { } position
+                    ? string.Equals(position, "Reverse", StringComparison.OrdinalIgnoreCase)
+                        ? true
+                        : string.Equals(position, "Normal", StringComparison.OrdinalIgnoreCase) ? false : null
+                    : null,
+            SignalAspectCode = id => Guid.TryParse(id, out var guid)
+                && previous.TryGetValue(guid, out var state) ? state.Indication.Result.AspectCode : null,
+            IsRouteLocked = id => Guid.TryParse(id, out var guid)
+                && evidence.Routes.TryGetValue(guid, out var route)
+                    ? RouteClaimPolicy.LocksBlocks(route.Phase)
+                    : null,
         };
     }
 }

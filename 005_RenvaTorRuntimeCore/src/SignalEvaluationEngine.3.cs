@@ -24,6 +24,148 @@ internal sealed partial class SignalEvaluationEngine
         };
 
     /// <summary>
+    /// The signal at stop under its bound system, carrying every reason it stops for; the first
+    /// reason is the calculation's own. No relation is selected.
+    /// </summary>
+    private SignalEvaluationState Stop(SignalTopologyBinding binding, IReadOnlyList<string> reasons, bool held)
+    {
+        var systemCode = binding.SystemSelection.ResolvedCode ?? binding.SystemSelection.RequestedCode ?? "";
+        var result = SignalCalculationResult.Stop(reasons.Count > 0 ? reasons[0] : "signal_stop");
+        var indication = SignalIndicationResolver.Map(
+            binding.SignalNodeId, systemCode, result, new SignalCalculationContext(IsSignalHeld: held), binding.IsAbsolute);
+        return new SignalEvaluationState(indication, null!, reasons.ToArray());
+    }
+
+    /// <summary>
+    /// The signal's calculated state. Relations are read in their bound order: the first whose
+    /// points and crossings are all observed set its way is the route the signal reads. Its blocks
+    /// must be known and clear, unprotected by freight or track work, in service and unreserved
+    /// beyond this movement; then the aspect follows from the system's progression over the aspect
+    /// the next signal showed. Otherwise the signal stops with every reason found.
+    /// </summary>
+    private SignalEvaluationState Evaluate(
+        SignalTopologyBinding binding,
+        SignalPhaseEvidence evidence,
+        IReadOnlyDictionary<Guid, BlockOccupancyState> blocks,
+        SignalFeedbackSnapshot inputs,
+        IReadOnlyDictionary<SensorAddress, SensorReading> contacts,
+        IReadOnlyDictionary<Guid, SignalEvaluationState> previous,
+        IReadOnlySet<Guid> held,
+        FreightTrackProtection freight,
+        TrackWorkTrackProtection trackWork)
+    {
+        bool isHeld = held.Contains(binding.SignalNodeId);
+        string systemCode = binding.SystemSelection.ResolvedCode ?? binding.SystemSelection.RequestedCode ?? "";
+        // A signal that enters interlocking routes shows more than stop only while one of them is
+        // held from its entrance.
+        bool routeEntrance = binding.MastId is { } mast && routes.Values.Any(plan => plan.EntranceMastId == mast);
+        bool routeActive = EntranceRouteActive(binding, evidence, routes);
+        if (routeEntrance && !routeActive)
+            return Stop(binding, ["signal_route_not_set"], isHeld);
+        List<string> failures = [];
+        foreach (SignalRelation relation in binding.Relations)
+        {
+            if (relation.Criteria.Any(criterion => criterion.Kind == "Conflict"
+                    || criterion.Kind is "Turnout" or "Crossing" && !KnownAlignment(criterion, evidence, inputs)))
+                continue;
+            List<string> relationFailures = [];
+            HashSet<Guid> blockIds = [];
+            foreach (SignalCriterion criterion in relation.Criteria.Where(row => row.Kind == "Block"))
+            {
+                if (!Guid.TryParse(criterion.TargetId, out var block)) continue;
+                blockIds.Add(block);
+                if (!blocks.TryGetValue(block, out var state) || !state.Known)
+                    relationFailures.Add("signal_block_unknown:" + criterion.TargetId);
+                else if (state.Occupied)
+                    relationFailures.Add("signal_block_occupied:" + criterion.TargetId);
+                if (freight.ProtectedBlockIds.Contains(block))
+                    relationFailures.Add("signal_freight_block_protected:" + criterion.TargetId);
+                if (trackWork.ProtectedBlockIds.Contains(block))
+                    relationFailures.Add("signal_track_work_block_protected:" + criterion.TargetId);
+            }
+            foreach (string node in relation.ViaGraphNodeIds)
+                if (Guid.TryParse(node, out var turnoutNode) && freight.FouledTurnoutNodeIds.Contains(turnoutNode))
+                    relationFailures.Add("signal_freight_turnout_fouled:" + node);
+            // Live route claims over the protected blocks: those entering at this mast are this
+            // signal's own movement, any other holds the section against it.
+            var touching = evidence.Interlocking?.Claims
+                .Where(claim => RouteClaimPolicy.LocksBlocks(claim.Value.Phase)
+                    && routes.TryGetValue(claim.Key, out var plan) && plan.Blocks.Overlaps(blockIds))
+                .Select(claim => routes[claim.Key])
+                .ToArray() ?? [];
+            AddAutomaticFailures(relationFailures, binding, relation, blockIds.ToFrozenSet(), touching.Length,
+                touching.Count(plan => plan.EntranceMastId == binding.MastId), evidence);
+            if (relationFailures.Count > 0)
+            {
+                failures.AddRange(relationFailures);
+                continue;
+            }
+            Guid? next = Guid.TryParse(relation.DestMastId, out var destination)
+                && mastNodes.TryGetValue(destination, out var nextNode) ? nextNode : null;
+            string? nextAspect = next is { } ahead && previous.TryGetValue(ahead, out var aheadState)
+                ? aheadState.Indication.Result.AspectCode : null;
+            bool diverging = relation.Criteria.Any(criterion => criterion.Kind == "Turnout"
+                && string.Equals(criterion.RequiredState, "Reverse", StringComparison.OrdinalIgnoreCase));
+            var context = new SignalCalculationContext(
+                isHeld, false, routeActive, binding.IsDistant, nextAspect, diverging, Math.Max(1, binding.HeadCount), null);
+            var observed = signalPolicy.Calculate(layout.SignalingSystems.Find(systemCode), context, systemCode);
+            var indication = SignalIndicationResolver.Map(
+                binding.SignalNodeId, systemCode, observed.Result, context, binding.IsAbsolute);
+            return new SignalEvaluationState(indication, relation, observed.Result.IsStop ? [observed.Result.Reason] : [])
+            {
+                PolicyEvidence = [observed.Evidence],
+                RouteControlled = routeActive,
+            };
+        }
+        return Stop(
+            binding,
+            failures.Count == 0 ? ["signal_no_route_set"] : failures.Distinct(StringComparer.Ordinal).ToArray(),
+            isHeld) with { RouteControlled = routeActive };
+    }
+
+    /// <summary>
+    /// True when the device a turnout or crossing criterion names is observed set its way; a
+    /// feedback position counts only while its input epoch is current.
+    /// </summary>
+    private static bool KnownAlignment(
+        SignalCriterion criterion, SignalPhaseEvidence evidence, SignalFeedbackSnapshot inputs)
+    {
+        if (criterion.RequiredState is null || !Guid.TryParse(criterion.TargetId, out var cell)
+            || !evidence.Devices.TryGetValue(cell, out var device))
+            return false;
+        if (device.Source == SignalPositionSource.Feedback
+            && (device.Input is null || !inputs.InputEpochs.TryGetValue(device.Input, out var epoch)
+                || epoch != device.InputEpoch))
+            return false;
+        return criterion.Kind == "Crossing"
+            ? string.Equals(device.InternalRoute, criterion.InternalRoute, StringComparison.OrdinalIgnoreCase)
+            : string.Equals(device.Position, criterion.RequiredState, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// True only when the device a turnout or crossing criterion names is observed set another
+    /// way. An unobserved device, or a feedback position whose input epoch is no longer current,
+    /// is not known to differ.
+    /// </summary>
+    private static bool KnownDifferentAlignment(
+        SignalCriterion criterion, SignalPhaseEvidence evidence, SignalFeedbackSnapshot inputs)
+    {
+        if (criterion.Kind is not ("Turnout" or "Crossing") || criterion.RequiredState is null
+            || !Guid.TryParse(criterion.TargetId, out var cell)
+            || !evidence.Devices.TryGetValue(cell, out var device))
+            return false;
+        if (device.Source == SignalPositionSource.Feedback
+            && (device.Input is null || !inputs.InputEpochs.TryGetValue(device.Input, out var epoch)
+                || epoch != device.InputEpoch))
+            return false;
+        return criterion.Kind == "Crossing"
+            ? device.InternalRoute is { } route
+              && !string.Equals(route, criterion.InternalRoute, StringComparison.OrdinalIgnoreCase)
+            : device.Position is { } position
+              && !string.Equals(position, criterion.RequiredState, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
     /// Sequences are compared in order, so the same holds in a different order count as a change.
     /// </summary>
     private static bool Same(SignalEvaluationState left, SignalEvaluationState right)
@@ -179,7 +321,7 @@ internal sealed partial class SignalEvaluationEngine
         // Import keys that occur on more than one signal cell are dropped, so a duplicated key
         // never binds a rule to either cell.
         var sources = cells.Values
-            .Where(static cell => cell.TemplateKey == RuntimeSwitchboardPrototypeCatalog.SignalTemplateKey)
+            .Where(static cell => cell.ElementTypeCode == NorraTia.Domain.Enums.RenvaTor.WellKnownElementTypes.TrackSignal)
             .Select(ImportedSource)
             .Where(static item => item is not null)
             .Select(static item => item!.Value)

@@ -135,38 +135,11 @@ internal sealed partial class SignalEvaluationEngine
                 || evidence.PoweredTurnouts is not null)
                 throw NativeDirectionChanged();
             RequireNativeContext(evidence.NativeDirections, evidence.Interlocking);
-            // Claims, holds, inputs and occupancy are captured while the interlocking snapshot is
+            // Holds, inputs, occupancy and rows are captured while the interlocking snapshot is
             // held current, so the preview rests on one consistent set of evidence.
             return evidence.Interlocking.Source.UseCurrentSnapshot(
                 evidence.Interlocking,
-                () =>
-                {
-                    var pendingClaims = evidence.Claims ?? BuildClaims(evidence);
-                    // Holds are taken from the steady state of the previous tick, one before the
-                    // evidence tick.
-                    var previousHolds = Holds.CaptureSteady(evidence.TickSequence - 1);
-                    var inputs = CaptureInputEvidence(evidence);
-                    var blocks = occupancy.CaptureForSignals(evidence.TickSequence, inputs);
-                    var authority = HoldAuthorityIntent.Capture(
-                        RuntimeEpoch, evidence.TickSequence, evidence.Interlocking,
-                        pendingClaims, inputs.Inputs, evidence.ManualTurnouts,
-                        blocks, evidence.TerminalFencedMasts);
-                    var calculated = CalculateTransition(evidence.SourceRevision, new(
-                        evidence.TickSequence, evidence.EffectiveScale,
-                        evidence.PoliciesStable, evidence.PowerGeneration, evidence.PoweredTurnouts,
-                        evidence.OutputPowerAdequate, evidence.FairScheduling,
-                        evidence.ClockHealthy, evidence.Tempo, evidence.Presentation,
-                        evidence.Previous, inputs, blocks,
-                        evidence.Devices, evidence.Movables,
-                        evidence.Interlocking, evidence.CallOn, evidence.Locking, evidence.ManualTurnouts,
-                        pendingClaims, evidence.AspectRevision,
-                        previousHolds.RuleBatches, previousHolds.GeneratedSignalExpirations,
-                        previousHolds.Plans, evidence.RoutePolicies, evidence.Bulbs,
-                        authority.Authorities, evidence.SignalHolds, evidence.TerminalFencedMasts));
-                    return new NativeSignalDirectionPreview(
-                        this, evidence, states, lastTick, authority, inputs, blocks,
-                        previousHolds, calculated.Next, evidence.TickSequence);
-                });
+                () => PreviewNativeSignalDirection(evidence, context));
         }
     }
 

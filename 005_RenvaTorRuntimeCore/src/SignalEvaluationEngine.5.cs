@@ -102,7 +102,7 @@ internal sealed partial class SignalEvaluationEngine
             tick.Feedback,
             tick.Occupancy)
         {
-            AspectRevision = tick.SequenceNumber
+            AspectRevision = tick.TickSequence
         };
 
         // Runs only after the observations match. A tick without owned holds is refused rather

@@ -20,4 +20,8 @@ internal sealed record SignalEvaluationTick(
     internal PoweredTurnoutSnapshot? PoweredTurnouts { get; init; }
     internal SignalHoldSnapshot? OwnedHolds { get; init; }
     internal NativeSignalDirectionContext? NativeDirections { get; init; }
+    /// <summary>The sensor readings and input epochs the signals were computed from.</summary>
+    internal SignalFeedbackSnapshot? Feedback { get; init; }
+    /// <summary>The block occupancy the signals were computed from.</summary>
+    internal BlockOccupancySnapshot? Occupancy { get; init; }
 }

@@ -151,6 +151,30 @@ internal static class TrainCouplingDecider
     }
 
     /// <summary>
+    /// The name of the part that leaves under a new id: the typed name when one is given (over
+    /// 128 characters is refused), otherwise the name of the part's lead locomotive, or of its
+    /// first vehicle when it has none.
+    /// </summary>
+    internal static string NewTrainName(
+        SplitPart part,
+        SplitPart other,
+        string? typedName,
+        IReadOnlyDictionary<Guid, RuntimeRollingStock> inventory)
+    {
+        ArgumentNullException.ThrowIfNull(inventory);
+        Check(part);
+        Check(other);
+        if (Typed(typedName) is { } typed)
+        {
+            return typed.Length <= MaximumNameLength
+                ? typed
+                : throw new InvalidDataException(TypedNameTooLong);
+        }
+        return NameFor(part.LeadLocomotiveId ?? part.Vehicles[0], inventory)
+            ?? throw new InvalidDataException(SplitVehicleUnknown);
+    }
+
+    /// <summary>
     /// A blank or whitespace-only typed name counts as a default name.
     /// </summary>
     internal static TrainNameOrigin NewTrainOrigin(string? typedName)

@@ -489,7 +489,7 @@ internal static class TrainMovementDiagnostician
             Mix(hash, Fnv($"{notice.ConnectionId}|{notice.SlotNumber}|{notice.Kind}|{notice.Text}")));
         revision = rosterNotices.Aggregate(revision, static (hash, notice) =>
             Mix(hash, Fnv($"{notice.RollingStockId}|{notice.Kind}|{notice.Text}")));
-        return new LayoutMovementHealth(layoutId, source, revision, at, diagnoses, ordered.Length, blocked)
+        return new LayoutMovementHealth(layoutId, source, revision, at, diagnoses, ordered.Length, blocked, null!)
         {
             Slots = notices,
             Roster = rosterNotices

@@ -59,4 +59,11 @@ internal sealed class TrainPlacementRefusedException : InvalidOperationException
     /// constants.
     /// </summary>
     internal TrainPlacementRefusal Refusal { get; }
+
+    /// <summary>The message is the refusal's reason code.</summary>
+    internal TrainPlacementRefusedException(TrainPlacementRefusal refusal)
+        : base((refusal ?? throw new ArgumentNullException(nameof(refusal))).Reason)
+    {
+        Refusal = refusal;
+    }
 }

@@ -34,4 +34,8 @@ public sealed record PhysicalDispatchSignal(
     public bool Virtual { get; init; }
     public Guid? MastId { get; init; }
     public ImmutableArray<Guid> CellIds { get; init; } = [];
+    /// <summary>What powers the signal head (a command-station output or a hosted node); null when not reported.</summary>
+    public string? PowerSource { get; init; }
+    /// <summary>The workstation whose lockout must be held before this signal may be changed; null when none.</summary>
+    public Guid? RequiredLockoutWorkstationId { get; init; }
 }

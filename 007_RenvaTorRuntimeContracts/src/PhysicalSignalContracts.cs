@@ -67,4 +67,12 @@ public sealed record PhysicalDispatchTurnout(
     bool Confirmed,
     string PositionSource,
     bool CanSet,
-    string Reason);
+    string Reason)
+{
+    /// <summary>What powers the point motor (a command-station output or a hosted node); null when not reported.</summary>
+    public string? PowerSource { get; init; }
+    /// <summary>The workstation whose lockout must be held before this point may be set; null when none.</summary>
+    public Guid? RequiredLockoutWorkstationId { get; init; }
+    /// <summary>The point is held at a signal-hold restore position.</summary>
+    public bool SignalHoldRestorePoint { get; init; }
+}

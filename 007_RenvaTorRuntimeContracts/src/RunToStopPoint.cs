@@ -34,6 +34,20 @@ public sealed partial record RunToStopPoint(Guid ReferenceMarkerId, string Train
     public const string RecoveryUnconfirmed =
         "simulation_schedule_run_to_stop_point_recovery_unconfirmed";
 
+    /// <summary>
+    /// Null when the point is well formed: a reference marker, a known train point, and a boundary
+    /// number and count exactly when the point is Boundary.
+    /// </summary>
+    [JsonIgnore]
+    public string? Refusal =>
+        ReferenceMarkerId == Guid.Empty
+        || TrainPoint is not (Head or Middle or Tail or Boundary)
+        || (TrainPoint == Boundary) != (BoundaryNumber is not null)
+        || (TrainPoint == Boundary) != (BoundaryCount is not null)
+        || BoundaryNumber is < 1
+        || BoundaryCount is not (null or VehiclesFromLead or CarsFromLead)
+            ? Invalid : null;
+
     /// <summary>One-based boundary number when <see cref="TrainPoint" /> is Boundary.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? BoundaryNumber { get; init; }

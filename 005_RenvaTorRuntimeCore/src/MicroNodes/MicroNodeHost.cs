@@ -996,6 +996,201 @@ internal sealed partial class MicroNodeHost : IAsyncDisposable
         return sent;
     }
 
+    /// <summary>
+    /// Starts the broker, the JSON WebSocket listener, the enrollment intake and the serial
+    /// listeners for one session authority. False, with everything it opened closed again, when
+    /// the broker or the WebSocket listener cannot start.
+    /// </summary>
+    private async Task<bool> StartForAuthorityAsync(Desired run)
+    {
+        HashSet<string> Nodes(MicroNodeProtocol protocol) => run.World.Declarations
+            .Where(row => row.Enabled && row.Protocol == protocol)
+            .Select(row => row.NodeId).ToHashSet(MicroNodeText.IgnoreCaseComparer);
+        EmbeddedMqttBroker broker = new(options.Clock);
+        MicroNodeMqttNamespace topics = new(run.SessionId, run.LeaseGeneration, options.LocalNodeId,
+            Nodes(MicroNodeProtocol.Mqtt),
+            (nodeId, fingerprint) => options.Trust.IsTrusted(nodeId, fingerprint,
+                run.World.OrganizationId, run.World.LayoutId, Now),
+            (nodeId, fingerprint) => MicroNodeText.EqualsIgnoreCase(nodeId, options.LocalNodeId) &&
+                string.Equals(fingerprint, options.Identity.Fingerprint, StringComparison.OrdinalIgnoreCase));
+        topics.Apply(broker);
+        MicroNodeWebSocketListener webSocket = new(options.Clock, HandleInboundFrame,
+            HandleJsonNodeConnected, HandleJsonNodeClosed);
+        Authority authority = new()
+        {
+            World = run.World,
+            SessionId = run.SessionId,
+            LeaseGeneration = run.LeaseGeneration,
+            Token = run.Token,
+            PairingPin = run.Pin,
+            Broker = broker,
+            Namespace = topics,
+            WebSocket = webSocket,
+        };
+        broker.MessageHandler = message => HandleMqttMessage(authority, message);
+        bool started;
+        try
+        {
+            started = broker.Start(options.BindAddress, options.MqttPort, options.Identity.Certificate) &&
+                broker.AddLocalSubscription(topics.SensorsFilter) &&
+                broker.AddLocalSubscription(topics.LwtFilter) &&
+                webSocket.Start(options.BindAddress, options.WebSocketPort, run.SessionId, run.Pin,
+                    Nodes(MicroNodeProtocol.JsonWebSocket));
+        }
+        catch (Exception exception) when (exception is System.Net.Sockets.SocketException or IOException
+            or InvalidOperationException or CryptographicException)
+        {
+            RuntimeTrace.Write($"micro-node listeners failed to start: {exception.GetType().Name}");
+            started = false;
+        }
+        if (!started)
+        {
+            await webSocket.DisposeAsync().ConfigureAwait(false);
+            broker.Stop();
+            await broker.DisposeAsync().ConfigureAwait(false);
+            lock (gate)
+            {
+                state = "waiting";
+                reason = "micro_node_listener_start_failed";
+            }
+            return false;
+        }
+        lock (gate)
+        {
+            active = authority;
+            state = "hosting";
+            reason = null;
+            serialFaults.Clear();
+        }
+        if (options.OpenEnrollment is { } openEnrollment)
+        {
+            try
+            {
+                IMicroNodeEnrollmentEndpoint enrollment = await openEnrollment(this).ConfigureAwait(false);
+                lock (gate) authority.Enrollment = enrollment;
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                // Without the intake, MQTT nodes cannot enroll; enrolled ones still connect.
+                RuntimeTrace.Write($"micro-node enrollment intake failed to start: {exception.GetType().Name}");
+            }
+        }
+        await OpenSerialListenersAsync(authority).ConfigureAwait(false);
+        if (!PublishAllRetainedConfig(authority))
+        {
+            RuntimeTrace.Write("micro-node configuration publish failed for session " + authority.SessionText);
+        }
+        RegisterDiscovery(authority);
+        RuntimeTrace.Write($"micro-node hosting for session {authority.SessionText} on MQTT {broker.Port}, WebSocket {webSocket.Port}");
+        return true;
+    }
+
+    /// <summary>
+    /// Ends the active authority: inputs close against its world, then advertisements, the
+    /// enrollment intake, serial listeners, the WebSocket listener and the broker stop. Feedback
+    /// transports read from the stopped broker end with it.
+    /// </summary>
+    private async Task StopForAuthorityBoundaryAsync()
+    {
+        Authority? stopping;
+        List<NodeInput> closed;
+        MicroNodeSerialListener[] serial;
+        IAsyncDisposable[] advertisements;
+        MicroNodeBrokerFeedbackTransport[] feedback;
+        lock (gate)
+        {
+            stopping = active;
+            if (stopping is null) return;
+            active = null;
+            closed = TakeAllInputsLocked();
+            serial = [.. stopping.Serial.Values];
+            stopping.Serial.Clear();
+            advertisements = [.. stopping.Advertisements];
+            stopping.Advertisements.Clear();
+            feedback = [.. brokerFeedback];
+            brokerFeedback.Clear();
+            serialFaults.Clear();
+            mqttTextSequences.Clear();
+            pendingEnrollments.Clear();
+        }
+        foreach (NodeInput input in closed) CloseInput(stopping.World, input);
+        foreach (IAsyncDisposable advertisement in advertisements)
+        {
+            try { await advertisement.DisposeAsync().ConfigureAwait(false); }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                RuntimeTrace.Write($"micro-node advertisement release failed: {exception.GetType().Name}");
+            }
+        }
+        if (stopping.Enrollment is { } enrollment)
+        {
+            try { await enrollment.DisposeAsync().ConfigureAwait(false); }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                RuntimeTrace.Write($"micro-node enrollment intake release failed: {exception.GetType().Name}");
+            }
+        }
+        foreach (MicroNodeSerialListener listener in serial) await listener.DisposeAsync().ConfigureAwait(false);
+        await stopping.WebSocket.DisposeAsync().ConfigureAwait(false);
+        stopping.Broker.Stop();
+        await stopping.Broker.DisposeAsync().ConfigureAwait(false);
+        foreach (MicroNodeBrokerFeedbackTransport transport in feedback) transport.BrokerStopped();
+        RuntimeTrace.Write("micro-node hosting stopped for session " + stopping.SessionText);
+    }
+
+    /// <summary>
+    /// Opens one declared serial node's port and adopts its listener while the authority is still
+    /// active. A failure is recorded for status and retried by the sweep.
+    /// </summary>
+    private async Task<bool> OpenSerialAsync(Authority authority, MicroNodeDeclaration declaration)
+    {
+        if (options.OpenSerial is not { } open || string.IsNullOrWhiteSpace(declaration.SerialPort) ||
+            declaration.SerialBaudRate <= 0)
+        {
+            lock (gate) serialFaults[declaration.NodeId] = "micro_node_serial_unavailable";
+            return false;
+        }
+        IHardwareTransport transport;
+        try
+        {
+            transport = await open(new HardwareTransportEndpoint(
+                MicroNodeIdentity.ProtocolToString(declaration.Protocol), "Serial",
+                declaration.SerialPort, declaration.SerialBaudRate, string.Empty, 0),
+                lifetime.Token).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            lock (gate)
+            {
+                serialFaults[declaration.NodeId] = exception is HardwareTransportOpenException failed
+                    ? failed.Reason
+                    : "micro_node_serial_open_failed";
+            }
+            return false;
+        }
+        MicroNodeSerialListener listener = new(declaration.NodeId, authority.SessionId, transport,
+            options.Clock, HandleInboundFrame, HandleSerialEnded);
+        bool adopted;
+        lock (gate)
+        {
+            adopted = ReferenceEquals(active, authority) && !authority.Serial.ContainsKey(declaration.NodeId);
+            if (adopted)
+            {
+                authority.Serial[declaration.NodeId] = listener;
+                serialFaults.Remove(declaration.NodeId);
+            }
+        }
+        if (!adopted)
+        {
+            await listener.DisposeAsync().ConfigureAwait(false);
+            return false;
+        }
+        listener.Start();
+        RuntimeTrace.Write("binary serial micro-node " + declaration.NodeId + " opened on " +
+            RuntimeTrace.Bounded(declaration.SerialPort));
+        return true;
+    }
+
     private async Task OpenSerialListenersAsync(Authority authority)
     {
         foreach (MicroNodeDeclaration declaration in authority.World.Declarations.Where(

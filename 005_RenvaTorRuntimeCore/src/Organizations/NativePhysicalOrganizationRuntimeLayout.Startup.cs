@@ -5,6 +5,9 @@ using RenvaTor.Runtime.Contracts;
 namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner {
+    private TrainStartingPositionRow Row(TrainStartingPosition row, string? liveName, string status, string? reason = null) =>
+        TrainStartingPositionResolver.Describe(input.Definition, row, liveName, status, reason);
+
     private bool ApplyConfirmedImportedPlacements() {
         var catalog = input.Definition.StartingPositions;
         if(!catalog.Present) {
@@ -88,9 +91,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     refusals[index] = decision.Reason;
                     continue;
                 }
-                var facingValue = row.FacingEnd == TrainStartingPositionEnd.Consist
-                    ? TrainFacingOrientation.Same
-                    : TrainFacingOrientation.Reverse;
+                var facingValue = row.FacingEnd == 2
+                    ? TrainFacingOrientation.TowardBlockEnd
+                    : TrainFacingOrientation.TowardBlockStart;
                 try {
                     world.PlaceImportedTrain(row, facingValue, now);
                 } catch(InvalidDataException error) {
@@ -134,68 +137,6 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         return changedAny;
     }
 
-    internal Task<PhysicalIndustryResult> IndustryAsync(
-        PhysicalIndustryRequest request,
-        string? path,
-        Guid actor,
-        CancellationToken cancellation = default,
-        Func<string?>? authorization = null) =>
-        OrganizationOperatorUpgrade.CommandUnderEntryStorageAsync(async () => {
-            using var lifecycle = await ExclusiveAsync().ConfigureAwait(false);
-            var refusal = RejectPortableStorage(path, request);
-            if(refusal is not null) {
-                return (IndustryFrame(false, null, refusal), false);
-            }
-            cancellation.ThrowIfCancellationRequested();
-            PhysicalIndustrySnapshot? successful = null;
-            PhysicalIndustryRequest observed = request;
-            await IndustrySerializer.RunAsync(async () => {
-                cancellation.ThrowIfCancellationRequested();
-                await WaitPhysicalWorldObservationAsync(cancellation).ConfigureAwait(false);
-                try {
-                    cancellation.ThrowIfCancellationRequested();
-                    lock(gate) {
-                        // Once released or ending, the request is answered with a snapshot
-                        // carrying that refusal instead of throwing.
-                        if(released || controlEnding) {
-                            successful = IndustrySnapshot(request, released
-                                ? "native_physical_startup_released"
-                                : "native_physical_control_ending");
-                            return;
-                        }
-                        if(!controlActive) {
-                            successful = IndustrySnapshot(request);
-                            return;
-                        }
-                        // A contract creation that mutation checks would refuse gets a plain
-                        // snapshot, which recomputes the same refusal in IndustrySnapshot.
-                        if(request.Action == PhysicalIndustryActions.CreateContract
-                                && IndustryMutationRefusal() is not null) {
-                            successful = IndustrySnapshot(request);
-                            return;
-                        }
-                        // The request is stamped with the current control generation. A layout
-                        // hold increments that generation, so work observed before a hold can be
-                        // recognised as stale.
-                        observed = request with {
-                            IfManualMovementGeneration = controlGeneration
-                        };
-                    }
-                    // A payload that fails to decode is refused inside the snapshot, and the outer
-                    // call still reports success.
-                    successful = DecodeIndustry(request.Payload, out var file) is { } payloadRefusal
-                        ? IndustrySnapshot(observed, payloadRefusal)
-                        : HandleIndustry(observed, file!, actor, authorization);
-                } catch(InvalidDataException error) {
-                    successful = IndustrySnapshot(observed, error.Message);
-                }
-            }).ConfigureAwait(false);
-            cancellation.ThrowIfCancellationRequested();
-            // If the serialized body ran without setting a snapshot, a fresh snapshot of the
-            // observed request is returned.
-            return (IndustryFrame(true, successful ?? IndustrySnapshot(observed), null), false);
-        });
-
     private PhysicalIndustryResult IndustryFrame(
         bool success,
         PhysicalIndustrySnapshot? snapshot,
@@ -235,8 +176,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             Scope.OrganizationId,
             state,
             cuts,
-            Accepted: refusal is null,
-            Refusal: refusal);
+            CanChange: refusal is null,
+            ChangeReason: refusal);
     }
 
     /// <summary>
@@ -265,37 +206,6 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         }
         return hardware.CaptureManualControlRefusal(lease);
     }
-
-    internal Task<PhysicalInspectionResult> InspectionAsync(
-        PhysicalInspectionRequest request,
-        string? path,
-        Guid actor,
-        CancellationToken cancellation = default,
-        Func<string?>? authorization = null) =>
-        OrganizationOperatorUpgrade.CommandUnderEntryStorageAsync(async () => {
-            using var lifecycle = await ExclusiveAsync().ConfigureAwait(false);
-            if(RejectPortableStorage(path, request) is { } refusal) {
-                return (InspectionFrame(false, null, refusal), false);
-            }
-            cancellation.ThrowIfCancellationRequested();
-            PhysicalInspectionSnapshot? successful = null;
-            await IndustrySerializer.RunAsync(async () => {
-                cancellation.ThrowIfCancellationRequested();
-                await WaitPhysicalWorldObservationAsync(cancellation).ConfigureAwait(false);
-                try {
-                    cancellation.ThrowIfCancellationRequested();
-                    lock(gate) {
-                        successful = InspectionSnapshot(request, actor);
-                    }
-                } catch(InvalidDataException error) {
-                    lock(gate) {
-                        successful = InspectionSnapshot(request, actor, error.Message);
-                    }
-                }
-            }).ConfigureAwait(false);
-            cancellation.ThrowIfCancellationRequested();
-            return (InspectionFrame(true, successful, null), false);
-        });
 
     private PhysicalInspectionResult InspectionFrame(
         bool success,
@@ -358,7 +268,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         if(!state.KnownTrains.ContainsKey(trainId)
                 && !state.Consists.Values.Any(row => row.Binding.Definition.TrainId == trainId)) {
             return new NativeInspectionTrainContext(
-                trainId, [], Stopped: true, PlacedInLayout: false,
+                trainId, [], Stopped: true, Placed: false,
                 "simulation_train_unknown");
         }
         var equipment = NativePhysicalOperatingEquipment.Capture(input.Definition, state, trainId);
@@ -504,21 +414,6 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private TrainLapObservation? LapObservationLocked(Guid trainId) => LapsLocked().Observation(
         trainId,
         block => input.Definition.Nodes.FirstOrDefault(row => row.Id == block)?.Name);
-
-    internal Task<PhysicalControlResult> CountLapsAsync(
-        PhysicalControlRequest request, string? path,
-        CancellationToken cancellation = default) =>
-        OrganizationOperatorUpgrade.CommandUnderEntryStorageAsync(async () => {
-            using var lifecycle = await ExclusiveAsync().ConfigureAwait(false);
-            var decoded = LifecycleNetworkResults.Decode(request.Payload);
-            var outcome = RejectPortableStorage(path, request) is { } storage
-                ? LifecycleNetworkResults.Control(LapUnavailable, storage)
-                : decoded.Error is not null
-                    ? LifecycleNetworkResults.Control(LapUnavailable, decoded.Error)
-                    : await CountLapsAsync(
-                        request, decoded.Value?.CountLaps, cancellation).ConfigureAwait(false);
-            return (outcome, false);
-        });
 
     /// <summary>
     /// Live position data is preferred. When it is unavailable, the last recorded entry is used,

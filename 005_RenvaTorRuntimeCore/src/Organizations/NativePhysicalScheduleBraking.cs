@@ -513,6 +513,299 @@ internal sealed class NativePhysicalScheduleBraking
         return (stop, brake, withdrawn);
     }
 
+    /// <summary>One pass of the brake law: latches the destination entry, integrates the travel
+    /// since the reference, settles marker acts, and returns the step the loop should command
+    /// (cruise, a marker ramp's step, or the braking step), plus arrival or failure.</summary>
+    internal NativePhysicalScheduleBrakeProgress Evaluate(NativePhysicalScheduleBrakeInput input)
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        RequireInput(input);
+        var position = input.Position;
+        var forward = input.CompletedForward;
+        var applied = speeds.ResolveSpeed(locomotiveId, input.CompletedAppliedStep, forward, "");
+        double mmPerSecond = applied.IsResolved && double.IsFinite(applied.MillimetresPerSecond)
+            ? Math.Max(0.0, applied.MillimetresPerSecond) : 0.0;
+        var measuredSpeed = speeds.ResolveSpeed(locomotiveId, position.EstimatedSpeedStep, forward, "");
+        double measuredMmPerSecond = measuredSpeed.IsResolved && double.IsFinite(measuredSpeed.MillimetresPerSecond)
+            ? Math.Max(0.0, measuredSpeed.MillimetresPerSecond) : mmPerSecond;
+        // The step the law may run at when it does not brake: cruise under the safety ceiling.
+        int cruise = Math.Max(0, Math.Min(input.CruiseSpeedStep, input.SafetyCeilingStep ?? input.CruiseSpeedStep));
+        if (cruise < 2) cruise = 0;
+        var elapsed = lastObservedAt is { } last && input.Now > last ? input.Now - last : TimeSpan.Zero;
+        NativePhysicalScheduleAnchor? suggestion = null;
+
+        // A failed or arrived law is final for the run; later passes only repeat it.
+        if (failure != null || arrived)
+        {
+            Observe(input);
+            return Result(input, 0, stopDistance, authoredBrake, false, arrived, null, failure);
+        }
+
+        // Travel since the reference: the estimate's own odometer while it stays on one anchor,
+        // otherwise the time since the last observation at the applied step's speed.
+        if (entry != null)
+        {
+            // A held dark entry reports its own distance past the entry each pass.
+            if (entry.InputEpoch == darkEpoch && input.DarkEntryMm is { } darkPast)
+                distance = darkPast;
+            else if (previousPosition is { } prev && prev.AnchorId == position.AnchorId &&
+                position.DistanceSinceAnchorMm >= prev.DistanceSinceAnchorMm)
+                distance += position.DistanceSinceAnchorMm - prev.DistanceSinceAnchorMm;
+            else if (lastObservedAt != null)
+                distance += mmPerSecond * elapsed.TotalSeconds;
+        }
+        else if (input.Detector is { } detector && detector.BlockId == leg.DestinationBlockId &&
+                 (input.AttributedTrainId is not { } owner || owner == trainId))
+        {
+            // The detector fired at ObservedAtUtc after its latency; the train ran on since.
+            entry = detector;
+            var latencyMm = mmPerSecond * detector.DetectionLatency.TotalSeconds;
+            distance = latencyMm + mmPerSecond * Math.Max(0.0, (input.Now - detector.ObservedAtUtc).TotalSeconds);
+            suggestion = leg.StopTarget is { } target
+                ? new NativePhysicalScheduleAnchor(target.EdgeId, target.ReferenceOffsetMm, target.AlongEdge,
+                    detector.ObservedAtUtc, latencyMm, true)
+                : new NativePhysicalScheduleAnchor(position.EdgeId, position.OffsetMm, position.ForwardAlongEdge,
+                    detector.ObservedAtUtc, latencyMm, false);
+            BoundMarkersAtEntry();
+            RuntimeTrace.Write($"schedule_brake_entry train={trainId:D} block={leg.DestinationBlockId:D} tick={detector.TickSequence} distance={distance:0.#}");
+        }
+        else if (input.DarkDestination && input.DarkHeld && input.DarkEntryMm is { } darkEntry)
+        {
+            // A dark destination has no detector: the held entry is its proof, and the distance
+            // past the entry is the estimate's.
+            entry = new NativePhysicalScheduleDetectorTransition(leg.DestinationBlockId, darkEpoch,
+                Math.Max(1L, input.DarkTick), input.Now, TimeSpan.Zero);
+            distance = darkEntry;
+            BoundMarkersAtEntry();
+            RuntimeTrace.Write($"schedule_brake_dark_entry train={trainId:D} block={leg.DestinationBlockId:D} distance={distance:0.#}");
+        }
+
+        double? stop = stopDistance;
+        double? arm = authoredBrake;
+        int? rampStep = null;
+        bool settledDemand = false;
+        bool provisionalDemand = false;
+        SpeedBrakingEstimate estimate = default;
+        double? armAt = null;
+        if (entry != null)
+        {
+            // Plain marker activations settle at once, anchored where the profile stood when
+            // their detector fired.
+            foreach (var (outcome, observedAtUtc) in activations)
+            {
+                var from = Math.Max(0.0, distance - measuredMmPerSecond *
+                    Math.Max(0.0, (input.Now - observedAtUtc).TotalSeconds));
+                if (outcome.StopAt is { } stopAt)
+                    stopDistance = Math.Min(stopDistance ?? double.PositiveInfinity, from + stopAt.AtMm);
+                if (outcome.BrakeToStand is { } toStand)
+                {
+                    authoredBrake = Math.Min(authoredBrake ?? double.PositiveInfinity, from + toStand.FromMm);
+                    if (NoteReason(toStand.Note) is { } noted && MarkerReason == null)
+                        MarkerReason = noted;
+                }
+                if (outcome.Ramp is { } rampAct)
+                    pendingRamps.Add((from + rampAct.StartMm, rampAct));
+                if (!outcome.Refusals.IsEmpty && MarkerReason == null)
+                    MarkerReason = "organization_stop_geometry_marker_practice_refused";
+            }
+            activations.Clear();
+            var (conditionedStop, conditionedBrake, withdrawn) = ConditionedActivations(input, measuredMmPerSecond);
+
+            // Ramps: queued ones start at their point; a holding conditioned one may start its
+            // ramp before completion, and its withdrawal cancels that ramp.
+            foreach (var pending in pendingRamps.ToArray())
+            {
+                if (distance < pending.From - 1e-6 || (ramp != null && !ramp.Done)) continue;
+                pendingRamps.Remove(pending);
+                ramp = new BrakeRamp(pending.From, pending.Act);
+                rampOrigin = null;
+            }
+            foreach (var row in conditioned)
+            {
+                if (!row.Holds || row.RampStarted || row.Outcome.Ramp is not { } act || row.From is not { } rowFrom ||
+                    distance < rowFrom + act.StartMm - 1e-6 || (ramp != null && !ramp.Done)) continue;
+                ramp = new BrakeRamp(rowFrom + act.StartMm, act);
+                row.RampStarted = true;
+                rampOrigin = row;
+            }
+            if (rampOrigin is { } origin)
+            {
+                if (!origin.Holds)
+                {
+                    origin.RampStarted = false;
+                    ramp = null;
+                }
+                if (!origin.Holds || origin.Final) rampOrigin = null;
+            }
+            if (ramp is { Done: false } running)
+            {
+                if (speeds.GetScaleRatioForLoco(locomotiveId) < 1.0)
+                {
+                    running.Done = true;
+                    if (MarkerReason == null) MarkerReason = "organization_stop_geometry_marker_ramp_target_unknown";
+                }
+                else if (RampCommandStep(running, input, measuredMmPerSecond, forward) is { } commanded)
+                    rampStep = commanded;
+                else
+                    braking = true; // the ramp's target cannot be held as running: brake to stand
+            }
+
+            // The governing stop and brake arm: settled bounds, then the provisional ones of
+            // holding conditioned markers; the entry fallback bounds an unmeasured block.
+            stop = Min(Min(stopDistance, entryFallbackStop), conditionedStop);
+            arm = Min(authoredBrake, conditionedBrake);
+            estimate = speeds.ResolveStoppingDistance(locomotiveId, input.CompletedAppliedStep, forward, "", input.Motion);
+            if (stop is { } stopMm && estimate.IsResolved)
+                armAt = arm ?? stopMm - Reach(mmPerSecond, estimate.DistanceMillimetres);
+            else
+                armAt = arm;
+            if (!braking && stop != null && arm == null && !estimate.IsResolved)
+            {
+                failure = estimate.Reason ?? "speed_stopping_distance_invalid";
+                RuntimeTrace.Write($"schedule_brake_failed train={trainId:D} reason={failure}");
+                Observe(input);
+                return Result(input, 0, stop, armAt, false, false, suggestion, failure);
+            }
+            settledDemand = Demands(Min(stopDistance, entryFallbackStop), authoredBrake, estimate, mmPerSecond);
+            provisionalDemand = Demands(stop, arm, estimate, mmPerSecond);
+            if (!braking)
+            {
+                if (settledDemand || provisionalDemand)
+                {
+                    braking = true;
+                    conditionedBraking = !settledDemand;
+                    brakingForEntryFallback = stopDistance == null && entryFallbackStop != null;
+                    // The first braking pass may drop one deceleration tick at once.
+                    brakeRampCarryTicks = TimeSpan.FromMilliseconds(100).Ticks;
+                    RuntimeTrace.Write($"schedule_brake_latched train={trainId:D} distance={distance:0.#} " +
+                        $"stop={(stop is { } s ? s.ToString("0.#") : "-")} arm={(armAt is { } a ? a.ToString("0.#") : "-")}" +
+                        (conditionedBraking ? " conditioned" : "") + (brakingForEntryFallback ? " entry_fallback" : ""));
+                }
+            }
+            else if (conditionedBraking)
+            {
+                if (settledDemand)
+                    conditionedBraking = false;
+                else if (withdrawn && !provisionalDemand)
+                {
+                    // The conditioned bound that began the braking was withdrawn: cruise resumes.
+                    braking = false;
+                    conditionedBraking = false;
+                    brakeRampCarryTicks = 0L;
+                }
+            }
+        }
+
+        int desired = cruise;
+        if (rampStep is { } rampCommand)
+            desired = Math.Min(desired, rampCommand);
+        if (braking)
+            desired = BrakeStep(input, Math.Min(desired, Math.Max(input.CompletedAppliedStep, 0)), stop, arm, forward, elapsed);
+        var remaining = stop is { } governing && entry != null ? governing - distance : (double?)null;
+
+        // The stand is settled once the zero went out after the entry, was accepted and applied,
+        // and the estimate stands still.
+        bool settled = braking && entry != null && desired == 0 && input.CompletedAppliedStep == 0 &&
+                       input.AcceptedZeroAtUtc is { } zeroAt && zeroAt >= entry.ObservedAtUtc &&
+                       position.EstimatedSpeedStep <= 1;
+        if (settled)
+        {
+            arrived = true;
+            RuntimeTrace.Write($"schedule_brake_arrived train={trainId:D} distance={distance:0.#} " +
+                $"remaining={(remaining is { } r ? r.ToString("0.#") : "-")}");
+        }
+        Observe(input);
+        if (TraceForTests)
+        {
+            recentForTests.Enqueue($"d={distance:0.#} stop={(stop is { } ts ? ts.ToString("0.#") : "-")} " +
+                $"arm={(armAt is { } ta ? ta.ToString("0.#") : "-")} step={desired} braking={braking} " +
+                $"ramp={(rampStep?.ToString() ?? "-")} fallback={brakingForEntryFallback} arrived={arrived}");
+            while (recentForTests.Count > 16) recentForTests.Dequeue();
+        }
+        return Result(input, desired, stop, armAt, braking || rampStep != null, settled, suggestion, null,
+            estimate.IsMeasured);
+    }
+
+    private NativePhysicalScheduleBrakeProgress Result(NativePhysicalScheduleBrakeInput input, int desired,
+        double? stop, double? armAt, bool brakingNow, bool settled, NativePhysicalScheduleAnchor? suggestion,
+        string? reason, bool measured = false)
+    {
+        return new NativePhysicalScheduleBrakeProgress(desired, entry != null, brakingNow || braking, settled,
+            settled && entry != null && reason == null,
+            entry != null ? distance : null,
+            entry != null && stop is { } s ? s - distance : null,
+            armAt, measured, entry, suggestion, reason);
+    }
+
+    /// <summary>Keeps this observation for the next pass's travel and deceleration.</summary>
+    private void Observe(NativePhysicalScheduleBrakeInput input)
+    {
+        previousPosition = input.Position;
+        lastObservedAt = input.Now;
+    }
+
+    private static double? Min(double? a, double? b)
+    {
+        return a is { } x ? (b is { } y ? Math.Min(x, y) : x) : b;
+    }
+
+    /// <summary>How far the train runs from the decision to a stand: the stopping distance plus
+    /// the command lead, and one clock period before the stop is sampled.</summary>
+    private static double Reach(double mmPerSecond, double stoppingMm)
+    {
+        if (!double.IsFinite(mmPerSecond) || mmPerSecond < 0.0 || !double.IsFinite(stoppingMm) || stoppingMm < 0.0)
+            return double.PositiveInfinity;
+        return NativePhysicalManualSafety.ReachBeyondStopMm(mmPerSecond,
+            stoppingMm + mmPerSecond * NativePhysicalPositionEstimator.CommandLeadSeconds);
+    }
+
+    /// <summary>Whether the stop or arm given require braking at the current distance.</summary>
+    private bool Demands(double? stop, double? arm, SpeedBrakingEstimate estimate, double mmPerSecond)
+    {
+        if (arm is { } armMm && distance >= armMm) return true;
+        // Without any stop geometry the entry itself is the stop.
+        if (stop is not { } stopMm) return arm == null && entry != null;
+        if (distance >= stopMm) return true;
+        return arm == null && estimate.IsResolved && stopMm - distance <= Reach(mmPerSecond, estimate.DistanceMillimetres);
+    }
+
+    /// <summary>The braking step: the highest step at or below <paramref name="ceiling"/> that can
+    /// still stand within the remaining distance (step 2 past an authored arm), reached from the
+    /// applied step no faster than the locomotive's deceleration per 100 ms, the unspent time
+    /// carried to the next pass.</summary>
+    private int BrakeStep(NativePhysicalScheduleBrakeInput input, int ceiling, double? stop, double? arm,
+        bool forward, TimeSpan elapsed)
+    {
+        int target = 0;
+        if (entry != null && stop is { } stopMm && stopMm - distance > 0.0)
+        {
+            var remaining = stopMm - distance;
+            int top = arm is { } armMm && distance >= armMm ? Math.Min(ceiling, 2) : ceiling;
+            for (int step = top; step >= 2; step--)
+            {
+                var speed = speeds.ResolveSpeed(locomotiveId, step, forward, "");
+                var stopping = speeds.ResolveStoppingDistance(locomotiveId, step, forward, "", input.Motion);
+                if (!speed.IsResolved || !stopping.IsResolved) continue;
+                if (Reach(speed.MillimetresPerSecond, stopping.DistanceMillimetres) <= remaining)
+                {
+                    target = step;
+                    break;
+                }
+            }
+        }
+        int current = input.CompletedAppliedStep;
+        if (current <= target) return target;
+        long period = TimeSpan.FromMilliseconds(100).Ticks;
+        long total = brakeRampCarryTicks + Math.Max(0L, elapsed.Ticks);
+        long ticks = total / period;
+        brakeRampCarryTicks = total % period;
+        // Past the stop point the zero goes out at once.
+        if (stop is { } passed && distance >= passed) return 0;
+        for (long tick = 0; tick < ticks && current > target; tick++)
+            current = speeds.AdvanceSpeedStep(locomotiveId, current, target);
+        return current;
+    }
+
     /// <summary>Rejects input that does not belong to this train and leg or whose clocks,
     /// steps or distances are out of range.</summary>
     private void RequireInput(NativePhysicalScheduleBrakeInput input)

@@ -176,7 +176,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 train.Reason = OperatorStopped;
             }
             InvalidateDynamicCalibration(train, "dynamic_calibration_stop");
-            InvalidateUnfinishedBraking(train, "braking_capture_stop", invalidate: true);
+            InvalidateUnfinishedBraking(train, "braking_capture_stop", includeAwaitingRest: true);
         }
     }
 
@@ -211,7 +211,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private void InvalidateDynamicCalibration(PhysicalTrainControl train, string reason)
     {
         InvalidatePendingCalibration(train, reason);
-        InvalidateUnfinishedBraking(train, reason, invalidate: true);
+        InvalidateUnfinishedBraking(train, reason, includeAwaitingRest: true);
         train.CompletedCommand = null;
         train.SensorCommand = null;
     }
@@ -289,7 +289,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             if (reopenPowerOffPreparation)
             {
                 HardwareWriteResult opened = hardware.TryBeginManualControl(lease,
-                    powerOff: true);
+                    allowPowerOffPreparation: true);
                 if (!opened.Accepted)
                     RuntimeTrace.Write("physical controlled stop could not reopen " +
                         "power-off preparation: " + opened.Reason);
@@ -503,7 +503,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 
         SpeedController speeds = NativeEffectiveSpeedProfiles.Create(
             input.Definition, AdmitMeasuredBraking);
-        controlCalibrationZones = NativeDynamicCalibrationZones.Discover(input.Definition, track: null);
+        controlCalibrationZones = NativeDynamicCalibrationZones.Discover(input.Definition, settings: null);
         controlCalibration = NativeDynamicCalibrationLearner.Restore(
             world.ReadDynamicCalibration(), Scope.RuntimeId, controlCalibrationZones);
         NativePhysicalPositionEstimator estimator = new(input.Definition, speeds);
@@ -638,7 +638,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             throw new ArgumentException(
                 "Only a ceiling read takes its pass's world.", nameof(passWorld));
         }
-        NativePhysicalMotionContext? ceilingMotion = null;
+        NativeTrainMotionContext? ceilingMotion = null;
         // Live inspection and hostler protection are applied only when this call captures the
         // world itself. A caller-supplied pass world is used as it was captured.
         if (passWorld is null)
@@ -724,5 +724,71 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             EvaluateSafety,
             read,
             attemptGeneration ?? train.Generation);
+
+        // The manual safety decision for one step in the evaluated direction, read against the
+        // world this evaluation captured. A candidate step projects civil limits as a candidate;
+        // a retained command as retained; anything else as the request.
+        NativePhysicalManualSafetyDecision EvaluateSafety(int step, bool candidate)
+        {
+            var trainId = train.Definition.TrainId;
+            var placement = state.Trains.GetValueOrDefault(trainId)?.Placement;
+            var hostler = ActiveHostler(trainId);
+            var protection = controlProtection!.ForTrain(
+                train.Definition, CurrentCarIds(trainId, state), hostler?.State.HostlerJobId);
+            // A hostler's plan only lowers the protection speed limit.
+            var cap = protection.Item2;
+            if (hostler is not null)
+                cap = Math.Min(cap ?? hostler.State.Plan.MaximumSpeedMph, hostler.State.Plan.MaximumSpeedMph);
+            var partner = CouplingPartnerFor(trainId);
+            return controlSafety!.Evaluate(new NativePhysicalManualSafetyInput(
+                trainId,
+                train.Position.LocomotiveId,
+                step,
+                forward,
+                train.Applied,
+                train.Forward,
+                train.Position,
+                hostler is not null ? RuntimeOperatingMode.Hostler
+                    : partner is not null ? RuntimeOperatingMode.FreightTransfer
+                    : RuntimeOperatingMode.Model,
+                placement?.OccupiedBlockIds ?? [],
+                new(Scope.LayoutId, Scope.RuntimeId, state.LastCompletedTick, state.Blocks)
+                {
+                    TrackWorkProtection = state.TrackWorkProtection,
+                    FreightProtection = state.FreightProtection
+                },
+                PhysicalProtectionOwners(state, trainId),
+                ControlPointPositions(),
+                controlSignalLimits,
+                PhysicalRouteBlocks(trainId),
+                protection.Item1,
+                controlHold ?? state.StartupHoldReasons.FirstOrDefault() ?? protection.Item3,
+                cap)
+            {
+                Freight = new(StandingBeside(state, trainId),
+                    NativePhysicalOperatingEquipment.MeasuredLengthMm(input.Definition, state, trainId)),
+                CouplingPartner = partner,
+                TerminalEnvelopeEdgeIds = HostlerEnvelope(trainId),
+                Motion = ceilingMotion ?? train.MotionContext,
+                Consist = train.Definition,
+                TrainType = trainType,
+                TopSpeed = topSpeed,
+                RunningOrder = runningOrder,
+                OwnDarkBlockIds = OwnDarkBlocks(trainId),
+                UnmeasuredSearchMm = UnmeasuredSearchForSafetyLocked(train),
+                OperatingTimeUtc = PhysicalOperatingTime(OwnerNow()),
+                CurrentBlockId = placement?.CurrentBlockId,
+                CivilBudget = civilBudget,
+                CivilScope = RestrictedScope,
+                CivilPhase = candidate ? NativeCivilProjectionPhase.Candidate
+                    : read == NativePhysicalMovementRead.RetainedCommand ? NativeCivilProjectionPhase.Retained
+                    : NativeCivilProjectionPhase.Requested,
+                ExplicitDirection = explicitDirection,
+                CommandLeadSeconds = commandLeadSeconds,
+                GoverningSignalSpeed = train.GoverningSignalAuthority?.Decision,
+                GoverningSignalAuthority = train.GoverningSignalAuthority,
+                TurnoutSignalAuthorities = [.. train.TurnoutSignalAuthorities],
+            });
+        }
     }
 }

@@ -505,7 +505,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         {
             ApplyControlStops(result, train);
             // A service stop that reported safety stops is raised to emergency.
-            var serviceEscalated = service && !result.SafetyStops.IsDefaultOrEmpty;
+            var serviceEscalated = service && !result.Stops.IsDefaultOrEmpty;
             if (serviceEscalated)
                 train.SafetyStopKind = NativeSafetyStopKind.Emergency;
             // A completed stop ends its automatic run. A refused stop, or one whose

@@ -83,13 +83,13 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             .Select(row => new DetectorEntry(row.After.BlockId, row.After.InputEpoch,
                 FixedStepClock.Period * (world.DetectorEntryAgeTicks(row.After) + 1)
                 + (now > row.After.LastStateChange ? now - row.After.LastStateChange : TimeSpan.Zero),
-                OwnReportTimePreferred: false))
+                Fresh: false))
             .ToList();
         // Fresh reports are appended even when the same block already came from a change row.
         // Their latency counts ticks only, so SeenTicks 0 gives exactly one period.
         entries.AddRange(world.CaptureFreshOccupiedReports(tick).Select(report =>
             new DetectorEntry(report.BlockId, report.InputEpoch,
-                FixedStepClock.Period * (report.SeenTicks + 1), OwnReportTimePreferred: true)));
+                FixedStepClock.Period * (report.SeenTicks + 1), Fresh: true)));
         return entries;
     }
 

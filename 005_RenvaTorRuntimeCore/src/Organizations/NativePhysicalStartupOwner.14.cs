@@ -114,7 +114,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 
     private readonly Dictionary<Guid, DarkPassage> darkPassages = [];
 
-    private readonly Dictionary<Guid, (Guid Target, SignalHoldOwnerLease Owner, SignalHoldToken Token)>
+    private readonly Dictionary<Guid, (Guid Operator, SignalHoldOwnerLease Lease, SignalHoldToken Token)>
         dispatchHolds = [];
 
     private ImmutableArray<PhysicalManualSwitchRequest> dispatchRequests = [];

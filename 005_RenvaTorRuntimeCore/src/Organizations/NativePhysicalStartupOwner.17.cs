@@ -80,8 +80,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     intent.Evidence,world.Capture().SavedRevision+1);
                 // The confirmation runs against the same snapshot the claim checks used, so it
                 // cannot act on a route state the checks did not see.
-                result=dispatchRoutes.UseCurrentSnapshot(snapshot,()=>world.ManualTurnouts.ConfirmReported(point,position,actor,
-                    recorded.Evidence.Select(row=>row.Id),recorded.Evidence.Max(row=>row.ObservedAt)));
+                result=dispatchRoutes.UseCurrentSnapshot(snapshot,()=>world.ManualTurnouts.Attest(Scope.RuntimeId,point,position,
+                    new ManualSwitchActor(actor.ToString("D"),"Physical operator",true),intent.RequestId));
                 // A second sync picks up request states changed by the confirmation.
                 SyncDispatchRequests();
             }
@@ -156,7 +156,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             string? authorityFailure=PhysicalAutomationRouteAuthorityReason(route);
             // A route that fails its authority check is restricted and skipped rather than
             // stopping the rest.
-            if(authorityFailure is not null){RestrictPhysicalRoute(route,claim.TenureId!.Value,authorityFailure);continue;}
+            if(authorityFailure is not null){RestrictPhysicalRoute(route,claim.TenureId!.Value,authorityFailure,null);continue;}
             // Dispatcher claims go through the dispatcher path; automation claims are left to
             // automation and never activated here.
             if(snapshot.DispatcherClaims.TryGetValue(route,out DispatcherRouteClaim? dispatcher))
@@ -306,8 +306,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 if(physicalNpcHolds.Count>=128)throw Invalid("native_physical_dispatcher_history_capacity");
                 SignalHoldOwnerLease owner=controlSignals.Holds.OpenOwner(new(binding.PrincipalId,
                     binding.AssignmentId,binding.AssignmentGeneration,binding.TerritoryId,
-                    binding.DelegationGeneration,binding.Permissions.Where(row=>row.Item1 is "hold-signal"
-                    or"release-signal").Select(row=>Guid.Parse(row.Item2)).Distinct()));
+                    binding.DelegationGeneration,binding.Permissions.Where(row=>row.Permission is "hold-signal"
+                    or"release-signal").Select(row=>Guid.Parse(row.ResourceId)).Distinct()));
                 group=new(new(binding.PrincipalId,binding.AssignmentId,binding.AssignmentGeneration,
                     binding.TerritoryId,binding.DelegationGeneration,binding.TerritorySourceSha256,null,
                     ImmutableArray<Guid>.Empty),owner,new());

@@ -97,6 +97,46 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             if (fact is not null) facts.TrainTravel[train.Placement.TrainId] = fact;
         }
     }
+    /// <summary>
+    /// Where a controlled train stands in its current block, when its live estimate places it
+    /// there with a known entry edge. This run's placement evidence for the block makes the source
+    /// a placement; otherwise the position was restored from the saved world.
+    /// </summary>
+    private PhysicalControlKnownPosition? KnownPositionLocked(
+        Guid trainId,
+        NativePhysicalWorldSnapshot state,
+        PhysicalTrainControl? control,
+        ImmutableDictionary<Guid, PhysicalFacingEvidence> facingEvidence)
+    {
+        if (state.Trains.GetValueOrDefault(trainId)?.Placement.CurrentBlockId is not { } current || current == Guid.Empty)
+            return null;
+        if (control?.Position is not { Reason: null, BlockId: { } block, BlockEntryEdgeId: { } entry } position
+            || block != current || !controlBlocks.Blocks.TryGetValue(current, out var span))
+            return null;
+        var increasing = position.ForwardAlongEdge;
+        var source = facingEvidence.TryGetValue(trainId, out var evidence) && evidence.BlockId == current && evidence.ThisRun
+            ? PhysicalControlKnownPositionProtocol.Placement
+            : PhysicalControlKnownPositionProtocol.SavedPosition;
+        // Facing away from the entry edge, the faced end is the block's other end.
+        var entryEnd = span.Ends.FirstOrDefault(end => end.EdgeId == entry);
+        var otherEnd = span.Ends.FirstOrDefault(end => end.EdgeId != entry);
+        var faced = increasing ? otherEnd : entryEnd;
+        var behind = increasing ? entryEnd : otherEnd;
+        var fromFaced = increasing ? span.LengthMm - position.OffsetMm : position.OffsetMm;
+        return new PhysicalControlKnownPosition(
+            current, entry, position.OffsetMm, increasing, source, Math.Max(0, fromFaced), false)
+        {
+            FacedEndName = KnownEndName(faced?.NeighbourName),
+            BehindEndName = KnownEndName(behind?.NeighbourName),
+        };
+    }
+
+    // End names are reported trimmed and without control characters; anything else is omitted.
+    private static string? KnownEndName(string? value)
+    {
+        var name = value?.Trim();
+        return string.IsNullOrEmpty(name) || name.Length > 240 || name.Any(char.IsControl) ? null : name;
+    }
     private NativeAutomationBlockFacts.TrainTravel? PhysicalTrainTravel(Guid id, NativePhysicalWorldSnapshot state, ImmutableDictionary<Guid, PhysicalFacingEvidence> facingEvidence)
     {
         // A train without a current block, or with the empty block id, gets no travel fact.

@@ -74,7 +74,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // The spacing delay comes only between commands, never before the first, and it is
             // cancelled when the run stops.
             if(sent)await Task.Delay(controlPoints?.SpacingBefore(point)??RouteTurnoutSpacing.Default,run.Stop.Token).ConfigureAwait(false);sent=true;
-            var schedule=ScheduleStartup();var result=await SetPhysicalPointAsync(new(schedule,1,point.ToString(),null,position.ToString()),run.Stop.Token,null,null,null,run.Id).ConfigureAwait(false);
+            var schedule=ScheduleStartup();var result=await SetPhysicalPointAsync(new(schedule,1,point.ToString(),null,position.ToString()),run.Stop.Token,null,null,null,run.Id,null).ConfigureAwait(false);
             lock(gate)if(result!=null)return DirectPathWaitReason(result);else thrown.Add(point);
         }
         // A leg counts as aligned only once every point reports its wanted position; the thrown
@@ -192,7 +192,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 if(cut is null)
                     return new(false,FreightSnapshot(request),
                         "simulation_freight_cut_unknown");
-                var carRefusal=world.PassengerPickupRefusal(request.TrainId,cut.TrainId);
+                var carRefusal=world.PassengerPickupRefusal(request.TrainId,cut.TrainId,null);
                 if(carRefusal is not null)return new(false,FreightSnapshot(request,carRefusal),carRefusal);
                 var industryRefusal=world.IndustryPickupRefusal(
                     CouplingAccessibleCars(request.TrainId,cut.TrainId,request.Position,simulation));

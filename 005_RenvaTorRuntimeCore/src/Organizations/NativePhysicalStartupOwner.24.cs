@@ -29,7 +29,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         EnsureMotionModel(train, state);
         // Motion is bound without persisting, so evaluating a candidate position never changes
         // stored motion.
-        var motion = BindTrainMotion(train, state, candidate, persist: false);
+        var motion = BindTrainMotion(train, state, candidate, evaluatedForward: false);
 
         var composition = PhysicalComposition(train.Definition, state);
         // The safety input is evaluated for the coupling mode at the candidate position, with the

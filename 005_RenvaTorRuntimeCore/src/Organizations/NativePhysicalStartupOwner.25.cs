@@ -134,7 +134,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var reason = this.input.NpcCrew?.Reason ?? (this.input.NpcCrew?.Catalog != null && this.input.NpcCrew.Provenance != null && this.input.NpcCrew.Scope.StateSha256 != null && this.input.NpcCrew.Provenance.CompletedSessionId is null && this.input.NpcCrew.Scope.OrganizationId == this.Scope.OrganizationId && this.input.NpcCrew.Scope.MountId == this.Scope.MountId && this.input.NpcCrew.Scope.LayoutId == this.Scope.LayoutId && this.input.NpcCrew.Scope.DefinitionRevision == this.Scope.DefinitionRevision ? null : "organization_npc_crew_source_unavailable");
         return reason == null ? null : reason;
     }
-    private ImmutableArray<PhysicalGroundStaffing> CaptureGroundStaffing() => this.physicalConductors.CaptureState().Where(row => row.GroundWork != null).Select(row => new PhysicalGroundStaffing(row.ConductorJobId, row.EngineerJobId, row.TrainId, row.GroundWork!.GroundJobId, row.AssignmentGeneration, row.GroundWork.Orders)).ToImmutableArray();
+    private ImmutableArray<PhysicalGroundStaffing> CaptureGroundStaffing() => this.physicalConductors.CaptureState().Where(row => row.GroundWork != null).Select(this.GroundStaffing).ToImmutableArray();
     private bool GroundCoordinatorCurrent(OrganizationConductorJobState conductor, PhysicalGroundCoordinator assignment)
     {
         var currentOperating = this.operatingStatus == "active" && this.controlActive && !this.controlEnding && !this.released;
@@ -142,10 +142,10 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // control still hold, and its lease still matches runtime, session, persona, generation,
         // control generation, source hash, orders hash and conductor generation, and the conductor
         // keeps the same operator.
-        if (!currentOperating || this.GroundCrewSourceReason() != null || this.controlAuthorization?.Invoke() != null || !this.groundCoordinatorLeases.TryGetValue(assignment.GroundJobId, out var lease) || lease.RuntimeId != this.Scope.RuntimeId || lease.SessionId != this.operatingSessionId || lease.PersonaId != assignment.PersonaId || lease.Generation != assignment.Generation || lease.ControlGeneration != this.controlGeneration || lease.SourceSha256 != this.input.NpcCrew.Scope.StateSha256 || lease.OrdersSha256 != conductor.GroundWork?.SourceOrdersSha256 || lease.ConductorGeneration != conductor.AssignmentGeneration || this.physicalConductors.Capture().All(row => row.ConductorJobId != conductor.ConductorJobId || row.AssignedOperatorId != conductor.AssignedOperatorId)) return false;
+        if (!currentOperating || this.GroundCrewSourceReason() != null || this.controlAuthorization?.Invoke() != null || !this.groundCoordinatorLeases.TryGetValue(assignment.GroundJobId, out var lease) || lease.RuntimeId != this.Scope.RuntimeId || lease.SessionId != this.operatingSessionId || lease.PersonaId != assignment.PersonaId || lease.Generation != assignment.Generation || lease.ControlGeneration != this.controlGeneration || lease.SourceSha256 != this.input.NpcCrew.Scope.StateSha256 || lease.OrdersSha256 != conductor.GroundWork?.SourceOrdersSha256 || lease.ConductorGeneration != conductor.AssignmentGeneration || this.physicalConductors.Capture().All(row => row.ConductorJobId != conductor.ConductorJobId || row.AssignedOperatorId != conductor.LastAssignedOperatorId)) return false;
         // The player's conductor duty must also still be active with the same role, train,
         // generation and catalog hash.
-        return this.physicalDutyLedger.Any(row => row.JobId == conductor.ConductorJobId && row.PrincipalId == conductor.AssignedOperatorId && row.State == "active" && row.PrincipalKind == NativeCrewDutyPrincipalKind.Player && row.Role == conductor.GroundWork!.Role && row.TrainId == conductor.TrainId && row.Generation == conductor.AssignmentGeneration && row.CatalogSourceSha256 == this.Scope.MutableStateSha256);
+        return this.physicalDutyLedger.Any(row => row.JobId == conductor.ConductorJobId && row.PrincipalId == conductor.LastAssignedOperatorId && row.Status == "active" && row.PrincipalKind == nameof(NativeCrewDutyPrincipalKind.Human) && row.Role == conductor.GroundWork!.Role && row.TrainId == conductor.TrainId && row.AssignmentGeneration == conductor.AssignmentGeneration && row.SessionId == this.operatingSessionId);
     }
     private string? PhysicalGroundCoordinatorCommand(SimulationOperationsCommand command, Guid actor)
     {
@@ -176,7 +176,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // within the 256-event cap.
             if ((old?.Generation ?? 0L) >= long.MaxValue - 1L || (old?.Events.Length ?? 0) >= 254) return "simulation_operations_capacity";
             if (this.PhysicalConductorContext(conductor.EngineerJobId) is not { } context) return "simulation_conductor_source_changed";
-            var role = this.PhysicalGroundRules.Refusal(new NativeGroundWorkFacts(work.GroundJobId, conductor.TrainId, work.Role, command.Action, null, this.controls.TryGetValue(conductor.TrainId, out var claim) && this.PhysicalTrainStopped(claim), context.EngineerAssigned, true, conductor.HoldText != null, conductor.BriefingReviewed, context.CurrentBlockId, persona.Id, "Npc"), this.PhysicalOperatingTime(this.OwnerNow()));
+            var role = this.PhysicalGroundRules.Refusal(new NativeGroundWorkFacts(work.GroundJobId, conductor.TrainId, work.Role, command.Action, null, this.controls.TryGetValue(conductor.TrainId, out var claim) && PhysicalTrainStopped(claim), context.EngineerAssigned, true, conductor.HoldText != null, conductor.BriefingReviewed, context.CurrentBlockId, persona.Id, "Npc"), this.PhysicalOperatingTime(this.OwnerNow()));
             if (role != null) return role;
             // Example: replacing generation 3 gives 4, and the old event history carries over.
             var generation = (old?.Generation ?? 0L) + 1L;

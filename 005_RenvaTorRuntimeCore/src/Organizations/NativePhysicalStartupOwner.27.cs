@@ -330,7 +330,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 var actor = live && work.Actor is { } owner && owner != Guid.Empty
                     ? (Guid?)owner : null;
                 return new SimulationHostlerJobObservation(job.HostlerJobId, job.TrainId,
-                    job.Plan, job.Stage, job.Equipment, condition.PhysicalReady, condition.TransferDry,
+                    job.Plan, job.Stage, job.Equipment, condition.AtService, condition.AtReady,
                     OrganizationOperatingSessionStateReader.HostlerServices(job), actor,
                     job.AssignmentGeneration, live && actor is null && job.Stage != "handed-off",
                     job.Events, HostlerActions(work, observer, live, condition),

@@ -479,7 +479,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             OrganizationOperatingSessionStateReader.ValidateHostlerJobs(jobs,
                 PhysicalQueueCadence, PhysicalQueueCadence,
                 conductorJobs, activeEngineerTrains,
-                relationshipsCurrent: true);
+                requireArray: true);
         }
         catch (InvalidDataException) { return false; }
         NativePhysicalOperatingState nextState = PhysicalOperationsState() with

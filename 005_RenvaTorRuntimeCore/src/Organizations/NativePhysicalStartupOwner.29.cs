@@ -122,7 +122,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             NativeLocoFunctionResolution.TraceOnAll(resolved, action);
             if (resolved.NoChange is { } noChange) return new("no-change", noChange);
             var (requested, requestRefusal) = NativeLocoFunctionResolution.Requested(
-                action.LocoFunctionMode, on: null);
+                action.LocoFunctionMode, current: null);
             // Toggle is refused on all vehicles because there is no single current state to flip.
             // Requested is given no state here.
             if (requestRefusal is not null || action.LocoFunctionMode == "Toggle")

@@ -229,16 +229,11 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // this request is refused.
                 if (!TryBrakingOriginalContext(train, out var contextRefusal))
                 {
-                    // An app-owned creep completion may still be in flight; the
-                    // run is then left pending and the operator retries.
-                    var activeCreep = brakingCaptureControl is not null &&
-                        brakingCaptureControl.Pending is not null &&
-                        brakingCaptureControl.Pending.Id == brakingCaptureControl.Pending.CorrelationId &&
-                        string.Equals(
-                            brakingCaptureControl.Pending.BrakingCreepTransition,
-                            NativeBrakingCapture.AppOwnedCreepTransition,
-                            StringComparison.Ordinal);
-                    if (!activeCreep)
+                    // A tokened service drive may still be in flight; the run is then left
+                    // pending and the operator retries.
+                    var activeService = brakingCaptureControl is not null &&
+                        brakingCapture.HasPendingExpected;
+                    if (!activeService)
                     {
                         InvalidateUnfinishedBraking(
                             train,
@@ -247,11 +242,12 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     }
                     throw Invalid(contextRefusal ?? "braking_capture_control_changed");
                 }
-                // Exactly one recorded step, equal to the first candidate's step, means no other
+                // Exactly one recorded step, equal to the running command's step, means no other
                 // speed command reached the train since the run started.
-                if (brakingCapture.Status != NativeBrakingCapture.PendingService ||
+                if (brakingCapture.Status != NativeBrakingCapture.RunningBoundStatus ||
                     brakingCaptureSteps.Count != 1 ||
-                    !brakingCaptureSteps.Contains(brakingCapture.Candidates[0].SpeedStep))
+                    brakingCapture.RunningReceipts[0].Command.SpeedStep is not { } runningStep ||
+                    !brakingCaptureSteps.Contains(runningStep))
                 {
                     throw Invalid("braking_capture_command_unavailable");
                 }
@@ -274,19 +270,25 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // The run is captured before the await; after it, the slot may hold another run, which
             // is checked by reference below.
             var capture = brakingCapture!;
-            NativeManualControlResult result;
+            lock (gate)
+            {
+                // The operator's mark is the service request the stop is attributed to.
+                capture.MarkServiceRequest(serviceToken, OwnerNow());
+            }
+            PhysicalControlResult result;
             try
             {
                 // Speed step 0 is the service stop; AdmitExpectedBrakingServiceDrive admits a
-                // tokened drive only with step 0.
+                // tokened drive only with step 0 in the run's direction.
                 var request = new PhysicalControlRequest(
+                    StartupScope(),
                     train.Definition.TrainId,
-                    null,
                     0,
                     null,
-                    null,
-                    actor);
-                result = await RequestDrive(request, stopOnly: false, serviceToken)
+                    capture.TrainForward);
+                result = await CommandControlAsync(
+                        request, "/api/v1/organization-files/physical-control/drive", actor, cancellation,
+                        null, null, false, null, false, null, null, null, null, false, serviceToken, false)
                     .ConfigureAwait(false);
             }
             catch (TimeoutException)
@@ -325,29 +327,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 _ = TryPurgePhysicalActivityAfterBrakingDeadline(train, purgeGeneration);
                 throw;
             }
-            // Anything but one accepted, certain unit result invalidates the run; a definite
-            // reason takes priority over the uncertainty reason.
-            if (result.Reason is not null || !result.Accepted ||
-                result.EffectUncertain || result.Units.Length != 1)
-            {
-                lock (gate)
-                {
-                    capture.RetireExpected();
-                    TryInvalidateBrakingPending(
-                        capture,
-                        result.Reason is { } definite
-                            ? definite
-                            : result.EffectUncertain
-                                ? "braking_capture_safety_uncertain"
-                                : "braking_capture_command_unavailable");
-                }
-                throw Invalid(result.Reason is not null
-                    ? result.Reason
-                    : result.EffectUncertain
-                        ? "braking_capture_safety_uncertain"
-                        : "braking_capture_command_unavailable");
-            }
-            // The mutation remains held until the runtime observation is captured.
+            // The mutation remains held until the outcome of the service stop is read.
             lock (gate)
             {
                 // The owner may have been released while the drive was awaited, so the run is
@@ -361,43 +341,46 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 {
                     throw Invalid("braking_capture_command_unavailable");
                 }
-                var snapshot = capture.Snapshot();
-                // The app-owned creep is demanded only while the level
-                // testimony of the service command is still incomplete.
-                var demandCreep = snapshot.ServiceCommand.HasValue &&
-                    !snapshot.LevelTestimonyComplete;
-                var observed = CaptureRuntimeBrakingObservation(
-                    train,
-                    result.Units[0],
-                    demandAppOwnedCreep: demandCreep);
-                if (observed is null)
+                // The completion of the tokened drive (CompleteExpectedBrakingServiceDrive) moves
+                // the run to awaiting rest; any other outcome ends the run, a definite refusal
+                // taking priority over the run's own reason.
+                if (capture.Status != NativeBrakingCapture.AwaitingRestStatus)
                 {
-                    var creepPending = demandCreep &&
-                        train.Pending is not null &&
-                        string.Equals(
-                            train.Pending.BrakingCreepTransition,
-                            NativeBrakingCapture.AppOwnedCreepTransition,
-                            StringComparison.Ordinal);
-                    // With no observation, the first safety stop reason is preferred; otherwise a
-                    // pending app-owned creep that was demanded gives the more specific creep
-                    // reason.
-                    InvalidateUnfinishedBraking(train, result.Stops.IsDefaultOrEmpty
-                        ? creepPending
-                            ? "braking_capture_ordered_creep_unavailable"
-                            : "braking_capture_command_unavailable"
-                        : result.Stops[0].Reason, includeAwaitingRest: true);
-                    throw Invalid(result.Stops.IsDefaultOrEmpty
-                        ? "braking_capture_command_unavailable"
-                        : result.Stops[0].Reason);
+                    var failure = !result.Success && result.ErrorMessage is { } definite
+                        ? definite
+                        : capture.Snapshot().Reason ?? "braking_capture_command_unavailable";
+                    capture.RetireExpected();
+                    TryInvalidateBrakingPending(capture, failure);
+                    throw Invalid(failure);
                 }
-                // The service token is passed with the observation, tying it to this dispatch.
-                capture.RecordRuntimeObservation(observed, serviceToken);
                 return capture.Snapshot();
             }
         }
         finally
         {
             _ = mutation.Release();
+        }
+    }
+
+    /// <summary>
+    /// After a service drive whose outcome is unknown, the train's motion is no longer known: while
+    /// the control is the same and no command after the drive's own has advanced its generation,
+    /// the train is marked motion-uncertain and its unfinished braking run ends.
+    /// </summary>
+    private bool TryPurgePhysicalActivityAfterBrakingDeadline(PhysicalTrainControl train, long generation)
+    {
+        lock (gate)
+        {
+            if (released ||
+                !controls.TryGetValue(train.Definition.TrainId, out var current) ||
+                !ReferenceEquals(current, train) ||
+                train.Generation > generation + 1)
+            {
+                return false;
+            }
+            train.MotionUncertain = true;
+            InvalidateUnfinishedBraking(train, "braking_capture_command_unavailable", includeAwaitingRest: true);
+            return true;
         }
     }
 
@@ -458,7 +441,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             var safetyDecision = safetyRules.RequireCapture(
                 BrakingCaptureRuleFactsLocked(
                     distanceFromReferenceMm,
-                    currentBlockId: SafetyLocationLocked(train)),
+                    currentBlockId: SafetyLocationLocked(train, null)),
                 OwnerNow(),
                 train.Definition.TrainId);
             if (!safetyDecision.Allowed)

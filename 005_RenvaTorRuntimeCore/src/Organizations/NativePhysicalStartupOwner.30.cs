@@ -77,8 +77,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // A missing offset always carries a refusal from MarkerAlignmentOffsetLocked, so
                 // the null-forgiving read holds.
                 if (offset is not double alignmentOffset) { braking.NotRun(offsetRefusal!); scheduleDirty = true; continue; }
-                var residual = NativePhysicalPositionEstimator.MarkerResidual(marker.DistanceMm, leading);
-                var alignedResidual = NativePhysicalPositionEstimator.MarkerResidual(marker.DistanceMm + alignmentOffset, leading);
+                var residual = NativePhysicalPositionEstimator.MarkerResidual(marker.DistanceMm, leading, NativePhysicalPositionEstimator.FeedbackSourceFactor);
+                var alignedResidual = NativePhysicalPositionEstimator.MarkerResidual(marker.DistanceMm + alignmentOffset, leading, NativePhysicalPositionEstimator.FeedbackSourceFactor);
                 var facts = MarkerPracticeFactsLocked(run, marker, residual, alignmentOffset, alignedResidual);
                 var outcome = markerPracticeRules.Decide(facts, now);
                 // With no practice stop, the stop falls back to the residual to the real marker,
@@ -281,7 +281,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     row => new PhysicalScheduleMarkerNote(row.Type, row.ReferenceId, "organization_stop_geometry_marker_latch_not_own_sensor")));
             }
         }
-        else if (run.Braking is { MarkerStop: not null, AnyMarkerActivated: false, StoppedAtSearchBound: false } && run.Arrival is not null)
+        else if (run.Braking is { MarkerStop: not null, AnyMarkerActivated: false, SearchMm: null } && run.Arrival is not null)
         {
             // This note is only added when braking had markers, none activated, the search bound
             // was not the stop, and the run has arrived.

@@ -28,7 +28,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // With no formation there is nothing to match, so the matching identity is left empty and
         // still contributes a stable key segment.
         var matchingIdentity = formation is null ? "" : NativeTrainMotionContext.BuildMatchingIdentity(
-            calibration.Profiles, formation.Hash, expectedReversed: null, expectedLengthMm: null, baselineIdentity);
+            calibration.Profiles, formation.Hash, baselineIdentity: baselineIdentity);
         var identity = string.Concat(
             train.Definition.TrainId.ToString("N"), "|",
             formation?.Hash, "|",

@@ -16,21 +16,21 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 			// Each held block maps to its hold generation, so a consumer can tell a renewed hold
 			// from an old one.
 			var heldBlocks = worldSnapshot.Blocks
-				.Where(pair => pair.Value.Held)
-				.ToImmutableDictionary(pair => pair.Key, pair => pair.Value.HoldGeneration);
+				.Where(pair => pair.Value.HeldUntilUtc > now)
+				.ToImmutableDictionary(pair => pair.Key, pair => pair.Value.HeldUntilUtc!.Value);
 			// A duplicate node id keeps the first trimmed display name, which stops ToDictionary
 			// from throwing on repeated ids.
 			var nodeNames = input.Definition.Nodes
 				.GroupBy(node => node.Id)
-				.ToDictionary(group => group.Key, group => group.First().DisplayName.Trim());
+				.ToDictionary(group => group.Key, group => group.First().Name.Trim());
 			// Duplicate signal ids keep the first aspect.
-			var signalAspects = snapshot.Signals.GroupBy(signal => signal.SignalId).ToDictionary(group => group.Key, group => group.First().Aspect);
-			var signalRuleWorkLimits = TrainMovementRuleWorkLimitFact.From(world.CaptureRuleWorkLimits(), snapshot.Signals.Select(signal => ((Guid?)signal.ControllerLayoutId, signal.SignalId)));
+			var signalAspects = snapshot.Signals.GroupBy(signal => signal.SignalNodeId).ToDictionary(group => group.Key, group => group.First().Aspect);
+			var signalRuleWorkLimits = TrainMovementRuleWorkLimitFact.From(world.CaptureRuleWorkLimits(), snapshot.Signals.Select(signal => (signal.MastId, signal.SignalNodeId)));
 			// A default array is treated as empty so the Select below does not throw.
 			var connectionByDevice = connections.IsDefault ? ImmutableArray<HardwareRuntimeConnection>.Empty : connections;
 			var movementConnections = ImmutableArray.ToImmutableArray(connectionByDevice.Select(item =>
-				new TrainMovementConnectionFact(item.Id, item.TransportKind, item.RuntimeState, item.HealthReason, item.OperatingLevel, fastCapable: item.Protocol is HardwareTransportProtocol.LocoNetTcp or HardwareTransportProtocol.LocoNetSerialUsb or HardwareTransportProtocol.MerigPacketOverTcp)));
-			var worldConsists = worldSnapshot.Consists.Values.Select(track => track.Definition).GroupBy(track => track.Id).ToDictionary(group => group.Key, group => group.First().Name);
+				new TrainMovementConnectionFact(item.ConnectionId, item.DisplayName, item.Phase, item.Reason, item.TrackPowerOn, item.CanSwitchTrackPower) { Idle = item.TrackPowerIdle == true }));
+			var worldConsists = worldSnapshot.Consists.Values.Select(track => track.Binding.Definition).GroupBy(track => track.TrainId).ToDictionary(group => group.Key, group => group.First().Name);
 			var hardwareRefusal = controlActive ? hardware.CaptureManualControlRefusal(lease) : null;
 			// A manual-output refusal is dropped when the control hold comes from another device,
 			// since that stop is already reported as a hold and would otherwise be reported twice.
@@ -43,7 +43,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 			// Each consist id is taken once, even when several tracks share it, and trains are
 			// listed by name ignoring case, then by id, so repeated captures come out in a stable
 			// order.
-			foreach (var consist in worldSnapshot.Consists.Values.Select(track => track.Definition).GroupBy(track => track.Id).Select(group => group.First()).OrderBy(track => track.Name, StringComparer.OrdinalIgnoreCase).ThenBy(track => track.Id)) {
+			foreach (var consist in worldSnapshot.Consists.Values.Select(track => track.Binding.Definition).GroupBy(track => track.ConsistId).Select(group => group.First()).OrderBy(track => track.Name, StringComparer.OrdinalIgnoreCase).ThenBy(track => track.ConsistId)) {
 				var trainId = consist.TrainId;
 				var token = control.Trains.FirstOrDefault(item => item.TrainId == trainId);
 				controls.TryGetValue(trainId, out var runtimeControl);
@@ -63,13 +63,13 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 				// Only local power units are checked, in position order, and the first one whose
 				// link carries a refusal supplies the link cause.
 				var link = consist.PowerUnits
-					.Where(unit => unit.Party == ConsistPowerParty.Local)
+					.Where(unit => !unit.WithoutConnection)
 					.OrderBy(unit => unit.Position)
-					.Select(unit => consistLinks.GetValueOrDefault(unit.ConnectionId))
-					.FirstOrDefault(item => item?.Refusal != null);
+					.Select(unit => consistLinks.FirstOrDefault(item => item.ConnectionId == unit.ConnectionId && item.MemberAddress == unit.RealDccAddress))
+					.FirstOrDefault(item => item?.Broken == true);
 				if (link != null) decoderHold = LocoNetConsistCauses.For(link);
 				var contested = cabContested.Values
-					.Where(item => item.AuthorityReady && consist.PowerUnits.Any(unit => unit.ConnectionId == item.ConnectionId && unit.Address == item.Address && unit.IsLong == item.Long))
+					.Where(item => consist.PowerUnits.Any(unit => unit.ConnectionId == item.ConnectionId && unit.RealDccAddress == item.RealDccAddress))
 					.OrderBy(item => item.CabId).ThenBy(item => item.ConnectionId)
 					.FirstOrDefault();
 				// A contested cab address is reported only when no consist-link cause is present,
@@ -95,14 +95,14 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 				else if (runtimeControl?.MotionUncertain == true) safetyHold = "native_physical_stop_confirmation_required";
 				var conductorHold = PhysicalConductorHold(trainId);
 				if (conductorHold != null) stopHold = conductorHold;
-				var job = physicalJobs.Values.FirstOrDefault(item => item.TrainId == trainId && item.Work.Mode is PhysicalEngineerWorkMode.FirstOut or PhysicalEngineerWorkMode.SwitchThenFirstOut);
+				var job = physicalJobs.Values.FirstOrDefault(item => item.TrainId == trainId);
 				var crewHold = (string)null;
 				// The crew and arrival holds from the job apply only in an active operating
 				// session. Without an actor, the most recent effective engineer duty for the
 				// layout decides the hold. A duty scoped to another train does not count.
 				if (operatingStatus == "active" && operatingProfile == "OperatingSession" && job != null) {
 					if (job.Actor == null) {
-						var selection = physicalDutyLedger.LastOrDefault(item => item.Effective && item.TargetLayoutId == job.LayoutId && (item.TargetTrainId == null || item.TargetTrainId == job.TrainId) && string.Equals(item.Skill?.Text, "locomotive_engineer", StringComparison.OrdinalIgnoreCase));
+						var selection = physicalDutyLedger.LastOrDefault(item => item.SessionId == operatingSessionId && PhysicalDutyAssignmentLive(item) && (item.TrainId == null || item.TrainId == job.TrainId) && item.Role == "Engineer");
 						crewHold = selection == null ? "simulation_operations_assignment_required" : DutyToken(selection.Expiry?.Reason);
 					}
 					if (job.State.Stage == "arrived" && stopHold == null) stopHold = "simulation_operations_arrival_acknowledgement_required";
@@ -111,7 +111,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 				crewHold ??= DutyHoldFromLedgerLocked(trainId);
 				if (freightWorkHold && stopHold == null) stopHold = "native_physical_freight_work_in_progress";
 				string scheduleName = null, descriptionName = null;
-				var starts = scheduleRuns.Values.Any(item => item.OccupiedTrains.Contains(trainId));
+				var starts = scheduleRuns.Values.Any(item => item.Train.Definition.TrainId == trainId);
 				// A recorded start refusal applies only when no step above 1 is requested and no
 				// schedule run occupies the train. It never replaces a conductor, arrival or
 				// freight stop hold that is already set.
@@ -133,7 +133,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 				}
 				Guid? conditionBlock = null;
 				if (routeCause == null) {
-					var run = scheduleRuns.Values.FirstOrDefault(item => item.Waiters.ContainsKey(trainId));
+					var run = scheduleRuns.Values.FirstOrDefault(item => item.Train.Definition.TrainId == trainId && item.Status == "waiting-route");
 					if (run != null) {
 						routeCause = run.Reason;
 						conditionBlock = run.ConditionBlock;
@@ -147,7 +147,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 				// placement present. In every other case the probe is null and LookAheadAvailable
 				// is false.
 				TrainMovementProbe probe = drivability == null ? controlActive && !controlEnding && runtimeControl != null && placement != null ? ProbeMovementLocked(runtimeControl, worldSnapshot) : null : new(drivability) { Immediate = true };
-				builder.Add(new("physical", Scope.LayoutId, trainId, consist.TrainName, now) {
+				builder.Add(new("physical", Scope.LayoutId, trainId, consist.Name, now) {
 					Placed = placement != null,
 					HeadBlockId = placement?.CurrentBlockId,
 					RequestedStep = token?.RequestedSpeedStep ?? 0,
@@ -175,14 +175,13 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 					Probe = probe,
 					HeldBlocks = heldBlocks,
 					DetectorClearOccupiedBlocks = ImmutableHashSet.ToImmutableHashSet(worldSnapshot.Blocks
-						.Where(pair => pair.Value.Occupancy is BlockOccupancyState.Occupied or BlockOccupancyState.Unknown)
+						.Where(pair => pair.Value.Occupied || !pair.Value.Known)
 						.Select(pair => pair.Key)),
 					LimitMph = limit.Item1,
 					LimitVehicle = limit.Item2,
 					ActiveRules = ImmutableArray.ToImmutableArray((snapshot.RuleNotifications?.Occurrences ?? control.RuleNotifications?.Occurrences ?? ImmutableArray<RuleNotificationOccurrence>.Empty)
-						.Where(item => item.LayoutId == Guid.Empty || item.LayoutId == Scope.LayoutId)
-						.OrderByDescending(item => item.UpdatedAt)
-						.Select(item => new TrainMovementRuleFact(item.Rule, item.Mode, item.LayoutId, item.LayoutName, item.TrainId, item.TrainName))),
+						.OrderByDescending(item => item.LastObservedAtUtc)
+						.Select(item => new TrainMovementRuleFact(item.RuleNumber, item.Name))),
 					NodeNames = nodeNames,
 					TrainNames = worldConsists,
 					SignalAspects = signalAspects,
@@ -192,7 +191,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 					TrainDescriptionName = descriptionName,
 					BranchBlockIds = blockedBranches,
 					ConditionBlockId = conditionBlock,
-					Coupling = world.CouplingPartner(trainId) is var coupling && coupling.HasValue ? new(coupling.Value.Item1, coupling.Value.Item2, placement?.CurrentBlockId) : null
+					Coupling = world.CouplingPartner(trainId) is var coupling && coupling.HasValue ? new(coupling.Value.TrainId, coupling.Value.Front, placement?.CurrentBlockId) : null
 				});
 			}
 			return builder.ToImmutable();

@@ -276,12 +276,11 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 			var destinationOccupant = BlockTrains.Holds(state.PhysicalOccupants.GetValueOrDefault(destination.BlockId), leg.Plan.ConsistId)
 				? leg.Plan.TrainId : (Guid?)null;
 
-			var targetPosition = ComposedDestination(destination.BlockId);
 			RefreshTrainMotion(leg.Train, state);
 			// The zero receipt is passed only once its time is not in the future, so that a
 			// receipt stamped later than this tick is not used early.
 			var progress = leg.Braking.Evaluate(
-				new NativePhysicalScheduleBrakeInput(now, leg.Train.Position, targetPosition.OffsetMm, leg.Train.Applied, leg.Train.Forward, destination, destinationOccupant, leg.Detector)
+				new NativePhysicalScheduleBrakeInput(now, leg.Train.Position, leg.Cruise, leg.Train.Applied, leg.Train.Forward, destination, destinationOccupant, leg.Detector)
 				{
 					AcceptedZeroDispatchId = leg.ZeroAt is { } acceptedZeroAt && acceptedZeroAt <= now ? leg.ZeroReceipt : null,
 					AcceptedZeroAtUtc = leg.ZeroAt is { } accepted && accepted <= now ? leg.ZeroAt : null,

@@ -135,7 +135,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         }
         // Runs outside the gate lock because stopping control is awaited.
         var close = await StopControlAsync(new PhysicalControlRequest(request.Startup,
-            ForceEnd: true, Return: false), "/api/v1/organization-files/physical-control/end", actor)
+            null, null, null, true, false), "/api/v1/organization-files/physical-control/end", actor)
             .ConfigureAwait(false);
         return close.Success ? new PhysicalOperationsResult(true, OperationsSnapshot(actor), null) : OperationsRefused(close.ErrorMessage, actor);
     }
@@ -175,7 +175,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 selected.Definition, selected.Position, definition.Placement.CurrentBlockId);
             if (!prepared.Success) return prepared.Reason;
             var job = new PhysicalEngineerJob(new NativePhysicalEngineerState(command.JobId, prepared.Plan!,
-                command.Text, "ready", 0, 0, null, false, 0, [], [], selected.Position)
+                command.Text, "ready", 0, 0, null, false, 0, [], [], selected.Position, null, null)
             { DefinitionRevision = Scope.DefinitionRevision });
             PhysicalJobEvent(job, "ready", actor, command.Text);
             physicalJobs.Add(command.JobId, job);
@@ -396,14 +396,12 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
            !job.State.Events.Any(row => row.Kind is "departed" or "arrived" or "arrival-acknowledged" or "continued");
 
     private static bool RequiresPassengerAllocationSchema(ImmutableArray<OrganizationConductorJobState> conductors)
-        => conductors.Any(row => row.Passenger?.PassengerStates.IsDefault == false &&
-            row.Passenger.PassengerMoves.IsDefault == false &&
-            (!row.Passenger.PassengerStates.IsEmpty || !row.Passenger.PassengerMoves.IsEmpty));
+        => conductors.Any(row => row.Passenger is { } passenger &&
+            ((!passenger.Groups.IsDefault && passenger.Groups.Any(group => !group.Allocations.IsDefaultOrEmpty)) ||
+            !passenger.ParkedCuts.IsDefaultOrEmpty || !passenger.UnsecuredCoachIds.IsDefaultOrEmpty));
 
     private static bool RequiresStationPassengerSchema(ImmutableArray<OrganizationConductorJobState> conductors)
-        => conductors.Any(row => row.Passenger?.StationQueues.IsDefault == false &&
-            row.Passenger.StationProduction.IsDefault == false &&
-            (!row.Passenger.StationQueues.IsEmpty || !row.Passenger.StationProduction.IsEmpty));
+        => conductors.Any(row => row.Passenger is { Stations.IsDefaultOrEmpty: false });
 
     private static bool RequiresTicketSchema(ImmutableArray<OrganizationConductorJobState> conductors)
         => conductors.Any(row => row.Events.Any(entry => entry.Kind == "passenger-ticket-validated") ||

@@ -222,7 +222,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 ? dispatchRoutes.ExtendPathHold(Scope.RuntimeId, holdId, train, [block], [], dark,
                     occupiedByTrain, couplingBehavior)
                 : dispatchRoutes.AcquirePathHold(Scope.RuntimeId, holdId, train, [block], [],
-                    dark, occupiedByTrain, authoredRequest: false, couplingBehavior));
+                    dark, occupiedByTrain, false, couplingBehavior));
         // A newly acquired or extended hold marks the schedule for another pass.
         if (coupling is null) scheduleDirty = true;
         return coupling;
@@ -363,23 +363,23 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             var exclusive = EnsurePhoneHostedLocked(binding, virtualAddress);
             if (exclusive is not null)
                 return NativePhoneCommandResult.Operate(false, exclusive, virtualAddress,
-                    function: function, functionOn: on);
+                    function: function, requestedOn: on);
             var lookup = EnsurePhoneAssignmentLocked(binding, out var assignment);
             if (lookup is not null)
                 return NativePhoneCommandResult.Operate(false, lookup, virtualAddress,
-                    function: function, functionOn: on);
+                    function: function, requestedOn: on);
             var admission = AdmitCabOwnedLocked(assignment, train, null);
             if (admission != PhysicalCabAdmission.Admitted)
                 return NativePhoneCommandResult.Operate(false,
                     PhoneAdmissionReason(admission), virtualAddress,
-                    function: function, functionOn: on);
+                    function: function, requestedOn: on);
             work = BeginPhoneCabWorkLocked(binding, assignment, train, path, speedStep, forward,
                 function, on, capture);
             // A null work means a command is already pending for this train.
             if (work is null)
                 return NativePhoneCommandResult.Operate(false,
                     "native_manual_train_command_pending", virtualAddress,
-                    function: function, functionOn: on);
+                    function: function, requestedOn: on);
         }
         try
         {

@@ -128,12 +128,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 },
                 live,
                 live.Desired,
-                IgnoreStop: false,
-                DecrementSpeed: false,
-                Motion: null,
-                Doctor: false,
-                SafetyReason: null,
-                RemoveAfterSuccess: false);
+                stop: false);
             return EnqueuePhoneCabWorkLocked(binding, live, work, capture);
         }
         live.Desired ??= new CabDesiredIntent();
@@ -194,12 +189,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 },
                 live,
                 intent,
-                IgnoreStop: false,
-                DecrementSpeed: false,
-                motion,
-                Doctor: false,
-                SafetyReason: null,
-                RemoveAfterSuccess: false);
+                stop: false,
+                motion: motion);
             return EnqueuePhoneCabWorkLocked(binding, live, speed, capture);
         }
         // With no moving speed the work is sent with RemoveAfterSuccess set, and a null desired
@@ -216,12 +207,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             },
             live,
             intent,
-            IgnoreStop: false,
-            DecrementSpeed: false,
-            Motion: null,
-            Doctor: false,
-            SafetyReason: null,
-            RemoveAfterSuccess: true);
+            stop: false);
         return EnqueuePhoneCabWorkLocked(binding, live, idle, capture);
     }
 
@@ -252,7 +238,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         {
             return;
         }
-        RetireLiveAssignmentLocked(binding.Grant.TrainId, discardIntent: false);
+        RetireLiveAssignmentLocked(binding.Grant.TrainId, requestStop: false);
     }
 
     private void RevertCancelledPhoneDriveLocked(CabWork work)
@@ -654,7 +640,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 capture.RoutingTarget,
                 number,
                 on,
-                outputsMatch: !superseded,
+                latestRequest: !superseded,
                 out var aggregate);
             // A function also needs its aggregate dispatch to be authoritative and complete.
             confirmed = confirmed && aggregate?.IsAuthoritativeComplete == true;
@@ -839,7 +825,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             if (cabAssignments.TryGetValue(grant.TrainId, out var live)
                 && live.PhoneDeviceId == grant.DeviceId)
             {
-                ClearCabDesiredLocked(grant.TrainId, keepRoster: false);
+                ClearCabDesiredLocked(grant.TrainId, retireAssociation: false);
             }
             // A stop already under way is not started twice; the caller is told to retry.
             if (train.Stopping)

@@ -50,8 +50,25 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             var sources = hardware.ListThrottleInputSources().ToDictionary(row => row.ConnectionId);
             var worldState = world.Capture();
             var assignments = world.CaptureCabIntentions()
-                .Select(row => new PhysicalCabAssignment(row.TrainId, row.TrainName, row.SourceConnectionId,
-                    sources.TryGetValue(row.SourceConnectionId, out var source) ? source.DisplayName : row.SourceConnectionId.ToString("N"), row.CabId))
+                .Select(row =>
+                {
+                    // The live association and the train's control decide the state and authority;
+                    // the registered binding supplies the name and registration when no control exists.
+                    var live = cabAssignments.GetValueOrDefault(row.TrainId);
+                    var train = controls.GetValueOrDefault(row.TrainId);
+                    var binding = worldState.Consists.Values
+                        .FirstOrDefault(entry => entry.Binding.Definition.TrainId == row.TrainId)?.Binding;
+                    var definition = train?.Definition ?? binding?.Definition;
+                    var authority = CabAuthorityLocked(row, live, train, sources, request);
+                    return new PhysicalCabAssignment(row.TrainId, CabTrainName(row.TrainId, train, worldState),
+                        row.VirtualAddress, row.SourceConnectionId,
+                        sources.TryGetValue(row.SourceConnectionId, out var source) ? source.DisplayName : row.SourceConnectionName,
+                        row.CabId, live is null ? "awaiting-confirmation" : "active", authority.Accepted, authority.Reason,
+                        live?.CommandStatus ?? "none", live?.CommandReason, live?.RegistrationId ?? binding?.RegistrationId ?? Guid.Empty)
+                    {
+                        LeadDccAddress = definition is null ? null : CurrentLeadDccAddress(definition),
+                    };
+                })
                 .OrderBy(row => row.TrainName, StringComparer.Ordinal).ThenBy(row => row.TrainId).ToImmutableArray();
             var observations = cabObservations.Values
                 .OrderBy(row => row.ConnectionName, StringComparer.Ordinal).ThenBy(row => row.CabId, StringComparer.Ordinal).ThenBy(row => row.VirtualAddress).Select(row => row.ToContract()).ToImmutableArray();
@@ -107,11 +124,16 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // The live association may have been retired during the network transition; the identity input read also
                 // requires trusted ownership evidence before atomic rebind.
                 Guid? liveConnection;
-                lock (gate) liveConnection = cabAssignments.GetValueOrDefault(trainId)?.ConnectionId;
+                CabInputCursor? liveCursor;
+                lock (gate)
+                {
+                    liveConnection = cabAssignments.GetValueOrDefault(trainId)?.ConnectionId;
+                    liveCursor = cabAssignments.GetValueOrDefault(trainId)?.Cursor;
+                }
                 // Reading the cab input happens outside the gate so the hardware call never runs
                 // under the lock; the result is only trusted after the gate is retaken and the
                 // live assignment is re-checked against it.
-                var freshProgram = liveConnection is { } connection ? hardware.ReadCabInput(connection) : null;
+                var freshProgram = liveConnection is { } connection && liveCursor is { } cursor ? hardware.ReadCabInput(connection, cursor) : null;
                 lock (gate)
                 {
                     if (cabAssignments.TryGetValue(trainId, out var live))

@@ -321,14 +321,69 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         };
     }
 
+    /// <summary>
+    /// Captures one open encounter of a claimed train as the admission a movement must pass: the
+    /// encounter's signal (or trigger target) and edges, whether it was already passed, the clear
+    /// distance to it on this capture's path, the still-active decision, the reported evidence, the
+    /// encounter's proof and any hold it records. The decision is evaluated again at admission time
+    /// on the same facts and scope, so a changed rule source refuses the move.
+    /// </summary>
+    private NativePhysicalRestrictedAdmission CaptureRestrictedEncounter(
+        PhysicalTrainControl train,
+        bool forward,
+        NativePhysicalWorldSnapshot worldState,
+        PhysicalRestrictedEncounter current,
+        ImmutableArray<NativePhysicalRestrictedVisit> visits,
+        DateTimeOffset at)
+    {
+        var state = current.State;
+        var scope = new RestrictedEvaluationScope
+        {
+            rules = RestrictedRules,
+            sourceState = state,
+            scope = RestrictedScope(state.SignalId, at),
+            current = current,
+            owner = this,
+        };
+        var passed = state.Stage == "passed";
+        // The encounter's own target as this capture meets it again; only a measured visit moves
+        // the recorded distance.
+        var visit = visits.FirstOrDefault(row => row.NodeId == state.SignalId &&
+            (state.IncomingEdgeId == Guid.Empty || row.IncomingEdgeId == state.IncomingEdgeId));
+        if (!passed && visit is { DistanceKnown: true }) current.Distance = visit.DistanceMm;
+        // The first signal past the encounter's own that this path meets directed at the train.
+        scope.nextSignal = visits.Where(scope.IsOtherSignal).Select(scope.SignalFor)
+            .FirstOrDefault(signal => signal is not null);
+        var evidence = new NativeRestrictedMovementEvidence(
+            StopCompleted: current.StopReported,
+            RemainingVisibleDistanceMm: current.RemainingVisible,
+            AvailableStoppingDistanceMm: passed ? null : current.Distance,
+            NextSignalKnown: scope.nextSignal is not null,
+            DesignatedTargetKnown: state.DesignatedRunId is not null ? true : null);
+        current.CapturedEvidence = evidence;
+        return new NativePhysicalRestrictedAdmission(
+            state.EncounterId,
+            state.SignalId,
+            state.IncomingEdgeId,
+            state.OutgoingEdgeId,
+            passed,
+            passed ? 0 : current.Distance,
+            ActiveRestrictedDecision(current.Decision, state),
+            evidence,
+            current.Proof,
+            current.Reason)
+        {
+            Reevaluate = scope.Evaluate,
+            OperatingClock = () => PhysicalOperatingTime(OwnerNow()),
+        };
+    }
+
     internal PhysicalControlSnapshot ProjectRestrictedObserver(
         PhysicalControlSnapshot snapshot, Guid? actor)
     {
         lock (gate)
             return snapshot with {
-                Trains = snapshot.Trains.Select(train => train with {
-                    IsRestrictedOperationObserved = RestrictedObserver(train.Train, actor ?? Guid.Empty)
-                }).ToImmutableArray()
+                Trains = snapshot.Trains.Select(new ControlRedactionScope { actor = actor, owner = this }.Redact).ToImmutableArray()
             };
     }
 

@@ -286,7 +286,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         ["block"] = NativeRuleExpressionValue.Record(variables),
                     }), at));
             CaptureRestrictedTrigger(train, fact, RestrictedScope(blockId, at), at,
-                malformedContext: blockFeatureFailure);
+                factRefusal: blockFeatureFailure);
         }
         // Turnout clearance is checked before new turnout triggers, so encounters created below
         // are not retired in the same pass.
@@ -335,8 +335,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // forward when the visit's node is the edge's source.
                 if (restrictedEncounters.Values.FirstOrDefault(row => row.State.TrainId == train.Definition.TrainId &&
                     row.State.TurnoutPath.IsEmpty && row.State.TriggerType == "TurnoutPositionChanged" &&
-                    row.State.Stage != "retired" && row.State.SignalId == identity.NodeId &&
-                    row.State.TurnoutCellId == identity) is { } created &&
+                    row.State.Stage != "retired" && row.State.SignalId == identity.NodeId) is { } created &&
                     created.State.TurnoutPath.IsEmpty)
                     created.State = created.State with
                     {
@@ -347,9 +346,14 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                                         TurnoutIdentity.TryParse(required.TurnoutCellId, out var pathIdentity) &&
                                         pathIdentity.Equals(identity)))
                             .Select(visit => new NativeSignalTurnoutTraversal(
+                                identity.ToString(),
                                 visit.IncomingEdgeId,
                                 input.Definition.Edges.First(edgeValue =>
-                                    edgeValue.Id == visit.IncomingEdgeId).SourceNodeId == visit.NodeId)))
+                                    edgeValue.Id == visit.IncomingEdgeId).SourceNodeId == visit.NodeId,
+                                input.Definition.Edges.First(edgeValue =>
+                                    edgeValue.Id == visit.IncomingEdgeId).RequiredTurnoutStates.First(pathRequired =>
+                                        TurnoutIdentity.TryParse(pathRequired.TurnoutCellId, out var pathIdentity) &&
+                                        pathIdentity.Equals(identity)).RequiredState)))
                     };
             }
     }

@@ -104,7 +104,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     var relogon = dispatcher.Refusal(Scope.RuntimeId, Scope.LayoutId, "route", routeId.ToString("D"));
                     if (relogon is not null)
                     {
-                        RestrictPhysicalRoute(routeId, tenure, relogon);
+                        RestrictPhysicalRoute(routeId, tenure, relogon, null);
                         return relogon;
                     }
                     // The command is built from the current dispatch revision, and the rules see
@@ -116,7 +116,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                         dispatcher, command, world.Capture(), ControlSnapshot(), manual, snapshot, controlSignals!.Holds.Snapshot(), PhysicalOperatingTime(OwnerNow()));
                     if (dispatcherRefusal is not null)
                     {
-                        RestrictPhysicalRoute(routeId, tenure, dispatcherRefusal);
+                        RestrictPhysicalRoute(routeId, tenure, dispatcherRefusal, null);
                         return dispatcherRefusal;
                     }
                 }
@@ -344,96 +344,77 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         Func<string?> authorization,
         CancellationToken cancellation)
     {
-        // Shape checks come before any lock or store access. A leased triage allows only number 1;
-        // a claimed one allows 1 or 2. An Expected list longer than the per-recipient maximum is
-        // refused outright.
-        if (request is null
-            || NativeOwnerCommandPermitRequirement.Validate(request.PermitId) is not null
-            || string.IsNullOrWhiteSpace(request.Username)
-            || string.IsNullOrWhiteSpace(request.Password)
-            || request.Kind is not ("leased" or "claimed")
-            || (request.Kind == "leased" ? request.Number != 1 : request.Number is not (1 or 2))
-            || request.Expected.Count > RuleNotificationState.MaximumOccurrencesPerRecipient)
+        // Shape and scope checks come before any write: a request for another mount, organization,
+        // layout or session, or from a changed account, is refused without touching the state.
+        if (request is null)
         {
-            return RuleNotificationTriageResult.Refused;
+            return new RuleNotificationTriageResult(false, null, null, "rule_notification_scope_changed");
         }
-        bool written;
-        // The monitor is NOT held across the await. The guard decision rides outside
-        // the lock and the write rebinds identity and facts under it again when the
-        // task completes, exactly like the keypad sibling.
+        var scope = new NotificationTriageScope { owner = this, actor = actor, request = request };
+        long changedRevision;
         lock (gate)
         {
-            // Only this flag is read under the gate; the gate is released before the await.
-            if (Notifications.PersistenceInvalid)
+            if (request.MountId != Scope.MountId || request.OrganizationId != Scope.OrganizationId
+                || request.LayoutId != Scope.LayoutId || request.SessionId != SessionId
+                || authorization() is not null)
             {
-                return RuleNotificationTriageResult.Unavailable;
+                return new RuleNotificationTriageResult(false, null, null, "rule_notification_scope_changed");
             }
+            var failure = Notifications.Triage(request, actor, PhysicalOperatingTime(OwnerNow()));
+            if (failure is not null)
+            {
+                return new RuleNotificationTriageResult(false, scope.Capture(), null, failure);
+            }
+            changedRevision = Notifications.Revision;
         }
+        // The monitor is NOT held across the await: the save runs outside the gate, and the
+        // outcome is read under it again when the write completes.
+        string? saveFailure = null;
         try
         {
-            // The save runs inside the authority gate's callback, so the write happens only when
-            // the gate admits the given authorization. When it does not, written comes back false.
-            written = await NativeOperatorAuthorityGate.AtomicallyWhileAbsentAsync(
-                    authorization,
-                    async operationCancellation =>
-                    {
-                        await SaveRuleNotificationsAsync(operationCancellation).ConfigureAwait(false);
-                        return true;
-                    },
-                    "rule_notification_triage",
-                    cancellation)
-                .ConfigureAwait(false);
-        }
-        catch (DataCustodyUnavailableException)
-        {
-            // The chokepoint refuses when custody is already unavailable.
-            return RuleNotificationTriageResult.Unavailable;
+            await SaveRuleNotificationsAsync(cancellation).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
-            // Cancellation is rethrown so that the catch-all below does not report it as
-            // Unavailable.
+            // Cancellation is rethrown so that the catch-all below does not report it as a save
+            // failure.
             throw;
         }
         catch (Exception)
         {
-            // Any other failure during the authorized save is reported as Unavailable rather than
-            // propagated to the caller.
-            return RuleNotificationTriageResult.Unavailable;
+            saveFailure = "rule_notification_save_failed";
         }
         lock (gate)
         {
-            // In-memory triage is committed only after the durable write has completed, so
-            // persisted and live state cannot disagree on a success.
-            if (written)
+            var snapshot = scope.Capture();
+            // Authorization is checked again after the save because the account may have changed
+            // while the gate was released.
+            if (saveFailure is not null || authorization() is not null)
             {
-                var occurrences = Notifications.CommitTriage(Scope.LayoutId, actor, request.Expected, request.Kind, request.Number, PhysicalOperatingTime(OwnerNow()));
-                return new RuleNotificationTriageResult(true, "triaged", true, occurrences);
+                return new RuleNotificationTriageResult(false, snapshot, null, saveFailure ?? "auth_account_changed");
             }
-            // Missing grant, wrong/full password, or another principal already written:
-            // indistinguishable here, as the doctrine wants. Nothing changed under the
-            // lock (no command so far), so the caller projects the post-write directory.
-            return RuleNotificationTriageResult.Refusal("invalid_credentials");
+            var latest = snapshot.Triage.LastOrDefault(scope.IsRequestedTriage);
+            // Success needs the saved revision to have caught up with the revision this triage
+            // produced and a matching triage row to be present.
+            return latest is null || snapshot.SavedRevision < changedRevision
+                ? new RuleNotificationTriageResult(false, snapshot, null, "rule_notification_occurrence_changed")
+                : new RuleNotificationTriageResult(true, snapshot, new RuleNotificationTriageReceipt(Scope.MountId,
+                    Scope.OrganizationId, Scope.LayoutId, SessionId, request.OccurrenceId,
+                    request.ExpectedRevision, request.Action, actor, changedRevision, snapshot.SavedRevision,
+                    latest.AtUtc), null);
         }
     }
 
     private async Task SaveRuleNotificationsAsync(CancellationToken cancellation)
     {
-        // The layout is read first so the retained notification state is built from the current
-        // operational data, then stamped with this runtime and layout.
-        var layout = await runtimeLayoutRead.ReadAsync(cancellation).ConfigureAwait(false);
-        var envelope = OperatorAuthorityStore.StampOwnerLineage(
-            Notifications.RetainedState(layout.OperationalDataJson), Scope.RuntimeId, Scope.LayoutId);
-        var authority = await authorityStoreRead.ReadAsync(cancellation).ConfigureAwait(false);
-        // The authority record is re-read and only its notifications are replaced, so the save
-        // keeps the authority fields as currently stored.
-        await runtimeLayoutRead.SaveAuthorityAndRuleNotificationsAsync(authority with
+        cancellation.ThrowIfCancellationRequested();
+        // Only a notification state with unsaved changes is written; the checkpoint is taken and
+        // acknowledged by the world save itself.
+        lock (gate)
         {
-            RuleNotifications = envelope,
-        }, cancellation).ConfigureAwait(false);
-        // The in-memory persist marker moves only after the save returns; a throwing save leaves
-        // it unchanged.
-        Notifications.CommitPersist(envelope);
+            if (ruleNotifications is not { Dirty: true }) return;
+        }
+        await SaveObservedWorldAsync(notificationOnly: true).ConfigureAwait(false);
     }
 
     internal ImmutableArray<NativePhoneRuleNotice> CaptureHostedRuleNotices(
@@ -446,7 +427,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // Any gate refusal, client refusal, unknown address or mismatched token gives an empty
             // list rather than an error.
             if (HostedOwnerGateRefusal() is not null
-                || HostedClientRefusal(source, client, requireBinding: true) is not null
+                || HostedClientRefusal(source, client, requireLiveProofs: true) is not null
                 || !hostedAddresses.TryGetValue(token.VirtualAddress, out var row)
                 || row.Token != token)
             {

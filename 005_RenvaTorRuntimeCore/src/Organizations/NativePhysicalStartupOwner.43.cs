@@ -378,9 +378,9 @@ namespace RenvaTor.Runtime.Core.Organizations
                             row.Train.Applied,
                             row.Train.Position))
                         .Where(row => !state.Trains.TryGetValue(row.Plan.TrainId, out NativeWorldTrain train)
-                            || ArrivalForLocked(block, state, reservations) == train.Placement.ResidentId)
+                            || ArrivalForLocked(block, state, reservations) == train.Placement.TrainId)
                         .Where(row => !state.Trains.TryGetValue(row.Plan.TrainId, out NativeWorldTrain train)
-                            || !train.Placement.EntirelyInBlock(block))]
+                            || !(train.Placement.OccupiedBlockIds is [var only] && only == block))]
                     : [.. scheduleRuns.Values.Where(row => row.Plan.TrainId == own)];
                 if (moving.Length != 1)
                     continue;
@@ -388,10 +388,9 @@ namespace RenvaTor.Runtime.Core.Organizations
                 PhysicalTrainControl train = run.Train;
                 // A hit in a block where another braking train is estimated or last detected is
                 // left uncredited, since it may be that train's.
-                if (own is null && controls.Values.Any(other => other.TrainId != train.TrainId
-                    && other.Braking && (ControlPositionLocked(other, tick, out NativePhysicalPositionEstimate p)
-                    ? p.BlockId == block
-                    : other.LastDetectorKind == "detector" && other.LastDetectorBlockId == block))) continue;
+                if (own is null && controls.Values.Any(other => other.Definition.TrainId != train.Definition.TrainId
+                    && scheduleRuns.Values.Any(row => ReferenceEquals(row.Train, other) && row.Braking is not null)
+                    && other.Position?.BlockId == block)) continue;
                 if (!world.ObserveControlDetector(run.Plan.TrainId, block, run.Leg.Forward, now, tick))
                     continue;
                 // The key includes runtime epoch and tick, so a repeated entry in one tick feeds

@@ -23,7 +23,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var due = connections.Select(id => (Id: id, Epoch: hardware.CurrentSignalOutputEpoch(lease, id))).Where(row => row.Epoch is Guid value && (!connectDangerEpochs.TryGetValue(row.Id, out var held) || held != value)).ToArray();
         if (due.Length == 0) return;
         connectDanger ??= NativeSignalOutputPublisher.ForConnectDanger(input.Definition, hardware, lease);
-        var held = await connectDanger.HoldAsync(ConnectDangerHold, targetConnectionIds: due.Select(row => row.Id).ToHashSet()).ConfigureAwait(false);
+        var held = await connectDanger.HoldAsync(ConnectDangerHold, connections: due.Select(row => row.Id).ToHashSet()).ConfigureAwait(false);
         // Head counts per mast decide whether a head's name needs qualifying, which is only when
         // its mast has more than one head.
         var headsPerMast = held.Heads.GroupBy(row => row.MastId).ToDictionary(group => group.Key, group => group.Count());
@@ -187,7 +187,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     candidates.Add((train, block));
             }
         }
-        var supplied = new ScheduleStartFacts();
+        var supplied = new ScheduleStartFacts(null, null, null, null, null, 0, null);
         foreach (var candidate in NativeScheduleStartRules.Order(candidates, supplied, physicalStartRandom, _ => null))
         {
             var (train, block) = candidate;

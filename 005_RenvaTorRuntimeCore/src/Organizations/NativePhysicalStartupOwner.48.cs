@@ -55,65 +55,73 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         scheduleDirty = true;
     }
 
+    /// <summary>
+    /// Advances the successions of finished runs. A pending succession chooses its link (or ends
+    /// with the refusal) and waits out the link's delay; a waiting one whose due time has come is
+    /// checked again and started as a new run of the successor schedule, with the kept train or the
+    /// train its start blocks hold. A start that fails ends the chain with its reason.
+    /// </summary>
     private async Task TryAdvancePhysicalSuccessionsAsync()
     {
-        // Candidates are collected under the lock, then planned outside it, because PreparePlan
-        // may read rule-script files from disk; the revision is captured so the second locked
-        // phase can detect interleaved changes.
-        var due = new List<(PhysicalAutomaticRun Run, AuthoredScheduleDefinition Schedule,
-            NativePhysicalWorldSnapshot State, AuthoredScheduleSuccessor Link, Guid TrainId, long Revision)>();
+        var due = new List<(PhysicalAutomaticRun Run, AuthoredScheduleSuccessor Link, Guid TrainId)>();
         lock (gate)
         {
-            if (Volatile.Read(ref scheduleState) == 0) return;
+            if (!controlActive || controlEnding || controlHold is not null) return;
             var now = OwnerNow();
-            foreach (var run in scheduleRuns.Values)
+            var state = world.Capture();
+            foreach (var run in scheduleRuns.Values.ToArray())
             {
-                if (run.Successor is not { Status: "waiting", LinkId: { } link, ScheduleId: { } scheduleId } || run.SuccessorDueAt is not { } due0 || due0 > now) continue;
-                var schedule = input.Definition.AuthoredSchedules.Schedules.FirstOrDefault(row => row.Id == scheduleId);
-                if (schedule?.Successors.FirstOrDefault(row => row.Id == link) is not { } selected) { EndPhysicalChain(run, null, PhysicalSuccessorUnknown); continue; }
-                // A successor link is re-checked at its due time; when it is now refused, the plan
-                // is still tried with the finishing run's own train, and the planner decides
-                // whether that is admissible.
-                var selectedTrain = PhysicalSuccessorRefusal(run, selected, world.Capture(), out var selectedTrainId) is null
-                    ? selectedTrainId : null;
-                due.Add((run, schedule, world.Capture(), selected, selectedTrain ?? run.Plan.TrainId, scheduleRevision));
+                if (run.Successor is { Status: "pending" })
+                {
+                    var schedule = input.Definition.AuthoredSchedules.Schedules.FirstOrDefault(row => row.Id == run.Plan.ScheduleId);
+                    if (schedule is null) { EndPhysicalChain(run, null, PhysicalSuccessorUnknown); continue; }
+                    var link = ChoosePhysicalSuccessor(run, schedule, state, out _, out var refusal);
+                    if (link is null) { EndPhysicalChain(run, null, refusal ?? PhysicalSuccessorUnknown); continue; }
+                    run.Successor = new ScheduleSuccessorObservation("waiting", link.Id, link.ScheduleId, null,
+                        checked(link.DelaySeconds * 1000), null);
+                    run.SuccessorDueAt = now.AddSeconds(link.DelaySeconds);
+                    scheduleRevision++;
+                    scheduleDirty = true;
+                    continue;
+                }
+                if (run.Successor is not { Status: "waiting", LinkId: { } linkId, ScheduleId: { } scheduleId }
+                    || run.SuccessorDueAt is not { } dueAt || dueAt > now) continue;
+                var selected = input.Definition.AuthoredSchedules.Schedules.FirstOrDefault(row => row.Id == run.Plan.ScheduleId)
+                    ?.Successors.FirstOrDefault(row => row.Id == linkId && row.ScheduleId == scheduleId);
+                if (selected is null) { EndPhysicalChain(run, null, PhysicalSuccessorUnknown); continue; }
+                // The link is checked again at its due time, since the layout may have changed
+                // during the delay.
+                if (PhysicalSuccessorRefusal(run, selected, state, out var trainId) is { } stale)
+                {
+                    EndPhysicalChain(run, selected, stale);
+                    continue;
+                }
+                due.Add((run, selected, trainId!.Value));
             }
         }
-        foreach (var item in due)
+        foreach (var (run, link, trainId) in due)
         {
-            var (prepared, diagnostic) = NativePhysicalSchedulePlanner.PreparePlan(
-                input.Definition, item.Schedule, item.State, item.TrainId, item.Revision,
-                table.Maneuvers,
-                run => PhysicalStopSpeedAdmissionRefusal(run, repository, File.ReadAllBytes,
-                Path.Combine(Scope.DataPath, "state", "rule-scripts"), StopSpeedAdmission.Clock),
-                item.Link.RunFraction, cancellation: default);
+            PhysicalScheduleRequest request;
             lock (gate)
             {
-                // Re-checks under the lock because planning ran unlocked: a revision bump, a
-                // cancelled or ended chain, or a changed link since the snapshot ends the chain as
-                // stale instead of starting a run from outdated state.
-                if (scheduleState == 0 || prepared is null || item.Revision != scheduleRevision || item.Run.Successor?.Status != "waiting" || item.Run.Successor.LinkId != item.Link.Id) { EndPhysicalChain(item.Run, item.Link, prepared is null ? diagnostic?.Message ?? PhysicalSuccessorUnknown : PhysicalSuccessorStale); continue; }
-                // If another active run already carries this successor schedule, nothing starts
-                // and the waiting observation is left as it is for a later pass.
-                if (SuccessorActive(item.Schedule.Id)) continue;
-                if (prepared.Flank is FlankProtectionPath protected_) PatrolFlankProtectionEnvelope = protected_.Envelope;
-                // KeepTrain hands over both the actor and the native lease of the finishing run;
-                // otherwise the run belongs to the owner user, and a missing owner throws instead
-                // of starting an unowned run.
-                var successorRun = new PhysicalAutomaticRun(item.Schedule, item.Link.KeepTrain
-                    ? item.Run.Actor : (ownerUserId ?? throw new InvalidOperationException("native_physical_schedule_owner")),
-                    prepared, item.Run.Epoch, cancellation, item.Link.KeepTrain ? item.Run.NativeLease : null);
-                scheduleRuns[successorRun.Plan.RunId] = successorRun;
-                item.Run.Successor = item.Run.Successor with { Status = "started", StartedRunId = successorRun.Plan.RunId };
+                if (run.Successor is not { Status: "waiting" } || run.Successor.LinkId != link.Id) continue;
+                request = new(ScheduleStartup(), scheduleRevision, link.ScheduleId, trainId, null, run.Cruise);
+            }
+            var (result, _) = await StartScheduleOrQueueAsync(request, run.Actor, null, observationStop.Token,
+                run.AutomationInvocation, true, new PhysicalScheduleRequestSeed(request.Startup, request.ExpectedRevision))
+                .ConfigureAwait(false);
+            lock (gate)
+            {
+                if (run.Successor is not { Status: "waiting" } || run.Successor.LinkId != link.Id) continue;
+                if (!result.Success)
+                {
+                    EndPhysicalChain(run, link, result.ErrorMessage ?? PhysicalSuccessorUnknown);
+                    continue;
+                }
+                run.Successor = run.Successor with { Status = "started", RunId = scheduleReceipt?.RunId, RemainingDelayMs = 0 };
+                run.SuccessorDueAt = null;
                 scheduleRevision++;
                 scheduleDirty = true;
-                // Cancellation is swallowed here because the run task is not observed elsewhere;
-                // other exceptions stay on the task.
-                successorRun.Task = ScheduleTrainGateway.IsNativeConfigured(input.Definition, item.Schedule.Train)
-                    ? Task.Run(async () =>
-                    { try { await AdmittedAutomaticScheduleRunAsync(successorRun); } catch (OperationCanceledException) { } })
-                    : Task.Run(async () =>
-                    { try { await AutomaticScheduleRunAsync(successorRun); } catch (OperationCanceledException) { } });
             }
         }
     }
@@ -319,116 +327,6 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         return (true, StartMacroFunction(request));
     }
 
-    internal async Task<PhysicalTrackWorkResult> TrackWorkAsync(PhysicalTrackWorkRequest request, string path,
-        Guid actor, CancellationToken cancellation = default,
-        Func<string?>? authorization = null)
-    {
-        // Only these control paths are handled; any other path gets an unavailable frame carrying
-        // the current snapshot.
-        if (path != "/api/v1/control/authored-position-path"
-            && path != "/api/v1/control/authored-position-protect"
-            && path != "/api/v1/control/authored-section-boundary"
-            && path != "/api/v1/control/authored-manual-path-choice"
-            && path != "/api/v1/control/turnout-lock"
-            && path != "/api/v1/control/turnout"
-            && path != "/api/v1/control/reset-point") return TrackWorkFrame(false,
-            TrackWorkSnapshot(request, actor), "physical_track_work_unavailable");
-        if (request.PointLockTurnoutId is { } pointLockTurnoutId)
-        {
-            if (!Guid.TryParse(request.ManualTurnoutId, out var pointLockReferenceId))
-                return TrackWorkFrame(false, TrackWorkSnapshot(request, actor), "manual_route_saved_track_work_invalid");
-            var pointResult = PostJson(path, new InterlockingRouteCreateRequest(
-                request.ManualCorridor.LocoId, request.ManualCorridor.Direction,
-                request.ManualSignalId, pointLockTurnoutId, pointLockReferenceId, null), actor,
-                new TurnoutIdentity(Scope.LayoutId, pointLockTurnoutId, pointLockReferenceId),
-                TurnoutPosition.Straight);
-            return TrackWorkFrame(pointResult.Success, TrackWorkSnapshot(request, actor), null);
-        }
-        if (request.TurnoutId is { } turnoutId)
-        {
-            var referenceId = request.ReferenceTurnoutId ?? turnoutId;
-            if (request.Position is not PhysicalState { State: PhysicalTurnoutPositionState.State.Straight or PhysicalTurnoutPositionState.State.Thrown } state)
-                return TrackWorkFrame(false, TrackWorkSnapshot(request, actor), "manual_route_saved_track_work_invalid");
-            var position = state.State == PhysicalTurnoutPositionState.State.Straight ? TurnoutPosition.Straight : TurnoutPosition.Turnout;
-            var pointResult = PostJson(path, new ManualTurnoutCommand(turnoutId, position), actor,
-                new TurnoutIdentity(Scope.LayoutId, turnoutId, referenceId), position);
-            return TrackWorkFrame(pointResult.Success, TrackWorkSnapshot(request, actor), null);
-        }
-        if (request.ResetPointId is { } resetPointId)
-        {
-            if (string.IsNullOrEmpty(request.ResetPointConfirmation))
-                return TrackWorkFrame(false, TrackWorkSnapshot(request, actor), "reset_physical_point_confirmation_required");
-            var refusal = DeviceResetPhysicalPoint(resetPointId, request.ResetPointConfirmation, actor,
-                request.ResetPointLeverSetup is not { } setup ? null :
-                new DeviceResetPhysicalPointLeverSetup(setup.Min, setup.Max, setup.Position));
-            if (refusal is null)
-            {
-                RecordUntrustedResetPoint(new TurnoutIdentity(Scope.LayoutId, resetPointId, resetPointId));
-                return TrackWorkFrame(true, TrackWorkSnapshot(request, actor), null);
-            }
-            // Only the uncertain-hardware refusal proceeds to the hardware confirmation path;
-            // every other refusal is returned as is.
-            if (refusal != "reset_physical_point_hardware_state_uncertain" || turnouts is null)
-                return TrackWorkFrame(false, TrackWorkSnapshot(request, actor), refusal);
-            var outcome = await turnouts.ResetPointAfterHardwareConfirmationAsync(resetPointId,
-                request.ResetPointConfirmation, cancellation).ConfigureAwait(false);
-            // Error ordinals up to 1124 are reported to custody adoption as their distance below
-            // 1124; ordinals above it map to an uncertain outcome.
-            if (outcome.Error.Ordinal is { } ordinal and <= 1124) ObserveCustodyAdoptionOutcome(1124 - ordinal);
-            if (outcome.Response is not { } resetResponse)
-                return TrackWorkFrame(false, TrackWorkSnapshot(request, actor), outcome.Error.Ordinal is > 1124 ? AccountOutcomeUncertain : "reset_physical_point_unavailable");
-            lock (gate)
-            {
-                // After the await, state is re-checked under the lock: a different lease holder,
-                // ending safety operations, lost authorization or release makes the outcome
-                // uncertain and no protection is applied.
-                if (actor != lease.Hardware.UserId || controlSafetyOperations != 0 || controlAuthorization?.Invoke() is not null || releaseTask is not null || released)
-                    return TrackWorkFrame(false, TrackWorkSnapshot(request, actor), AccountOutcomeUncertain);
-                var reset = new PhysicalResetPointProtection(new TurnoutIdentity(Scope.LayoutId,
-                    resetPointId, resetPointId), resetPointId, resetResponse.LeverId, resetResponse.LeverVersion);
-                RecordUntrustedResetPoint(reset.Identity);
-                ApplyLiveTrackWorkProtection();
-            }
-            return TrackWorkFrame(true, TrackWorkSnapshot(request, actor), null);
-        }
-        Error? error = null;
-        if (request.SectionBoundaryId is { } boundaryId)
-        {
-            var result = PostJson(path, new AuthoredSectionBoundaryRequest(boundaryId, Scope.DefinitionRevision,
-                request.RequestId), actor);
-            if (result.Success && RecordSectionBoundaryTrackWork(new AuthoredSectionBoundaryRequest(boundaryId, Scope.DefinitionRevision, request.RequestId)) is not null)
-                ApplyLiveTrackWorkProtection();
-            return TrackWorkFrame(result.Success, TrackWorkSnapshot(request, actor), null);
-        }
-        if (request.ManualPathChoiceId is { } choiceId)
-        {
-            var choice = input.Definition.ManualPathChoices.FirstOrDefault(row => row.Id == choiceId)
-                ?? throw new RuntimeContractException("unsupported_control_arguments");
-            var result = PostJson(path, new AuthoredManualPathChoiceCommand(choiceId, choice.Revision,
-                request.RequestId), actor);
-            return TrackWorkFrame(result.Success, TrackWorkSnapshot(request, actor), null);
-        }
-        if (request.PositionBlockId is not { } positionBlockId) return TrackWorkFrame(false,
-            TrackWorkSnapshot(request, actor), "manual_route_saved_track_work_invalid");
-        AuthoredClearPointPosition clearPointPosition = default;
-        if (request.ClearPointPosition is { } requestedClearPointPosition)
-        {
-            if (requestedClearPointPosition is not
-                PhysicalState { State: PhysicalTurnoutPositionState.State.Straight or PhysicalTurnoutPositionState.State.Thrown }
-                clearPoint) return TrackWorkFrame(false, TrackWorkSnapshot(request, actor),
-                    "manual_route_saved_track_work_invalid");
-            clearPointPosition = clearPoint.State == PhysicalTurnoutPositionState.State.Thrown
-                ? AuthoredClearPointPosition.Thrown : AuthoredClearPointPosition.Straight;
-        }
-        var positionRequest = new AuthoredPositionRequest(positionBlockId,
-            request.ManualCorridor.LocoId, request.ManualCorridor.Direction,
-            request.PositionedDistance.GetValueOrDefault(), null, null,
-            request.ClearPointTurnoutId, clearPointPosition, request.RequestId);
-        var report = PostJsonWithError(path, positionRequest, actor, out error);
-        return TrackWorkFrame(error is null, TrackWorkSnapshot(request, actor),
-            error is null ? null : report ?? "account_outcome_uncertain");
-    }
-
     private PhysicalTrackWorkResult TrackWorkFrame(bool success, PhysicalTrackWorkSnapshot snapshot, string? error)
     {
         // Snapshots whose JSON exceeds 4 MiB are not sent; the frame drops the snapshot and turns
@@ -533,7 +431,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var occupied = world.Capture().Trains.GetValueOrDefault(train.Definition.TrainId)?.Placement.OccupiedBlockIds
             ?? ImmutableArray<Guid>.Empty;
         var scope = occupied.Concat(safety.Path.IsDefault ? [] : safety.Path
-            .Where(row => row.Kind == NativePhysicalManualPathSegmentKind.Block).Select(row => row.Id))
+            .Where(row => row.EndNodeId is { } node && input.Definition.Blocks.Any(block => block.BlockId == node)).Select(row => row.EndNodeId!.Value))
             .ToImmutableHashSet();
         // The protection set is captured at admission; the returned check compares by reference,
         // so any republished set refuses as changed.
@@ -543,7 +441,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             if (world.PublishedTrackWorkProtection.ProtectedBlockIds != admittedProtection)
                 return "simulation_track_work_protection_changed";
             if (scope.Any(world.PublishedTrackWorkEditBlockIds.Contains)) return "simulation_track_work_edit_blocks_path";
-            if (world.TrackWorkProtectedTurnouts().Overlaps(safety.Turnouts)) return "simulation_track_work_protection_changed";
+            if (world.TrackWorkProtectedTurnouts().Overlaps(safety.TurnoutAdmission?.Scopes.Select(row => row.Facts.Point) ?? [])) return "simulation_track_work_protection_changed";
             return null;
         };
     }

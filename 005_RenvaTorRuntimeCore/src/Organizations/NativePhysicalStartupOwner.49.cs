@@ -56,7 +56,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             CatalogRevision: decision.Provenance.CatalogRevision,
             CatalogDigest: decision.Provenance.SelectedCatalogDigest,
             Point:        facts?.Point.ToString() ?? "",
-            Action:       facts?.Requested.ToString() ?? "",
+            RequestedPosition: facts?.Requested.ToString() ?? "",
             Locked:       facts?.Locked,
             LockOwnerKnown: facts?.LockOwnerKnown ?? false,
             LockedByRoute: facts?.LockedByRoute,
@@ -241,31 +241,17 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             NativePhysicalTurnoutTraversal row,
             NativeTurnoutSpeedPhase role)
         {
-            var conflict = world.Blocks.ReadFacts(
-                at,
-                null,
-                row.Point.NodeId,
-                180_000);
             var result = new NativePhysicalTurnoutSpeedScope(
-                new(
-                    OrganizationId:     input.OrganizationId,
-                    LayoutId:           input.Definition.LayoutId,
-                    OperatingDate:      DateOnly.FromDateTime(at.UtcDateTime),
-                    RuleDate:           DateOnly.FromDateTime(at.UtcDateTime),
-                    CatalogRevision:    0,
-                    CommittedRevision:  0,
-                    SelectedCatalogDigest: "",
-                    RuleScope:          TurnoutRuleScope(row.Point, at),
-                    Point:              row.Point,
-                    Traversal:          row,
-                    Role:               role,
-                    ProjectedSpeedMph:  projectedMph,
-                    SideClear:          (body.Length == 0 || rearClear) &&
-                        string.Equals(
-                            conflict.DispatcherReason,
-                            "clear",
-                            StringComparison.Ordinal),
-                    ProjectionPhase:    phase));
+                turnoutSpeedPath!.Geometry(new NativeTurnoutSpeedFacts(
+                    row.TrainId,
+                    row.Point,
+                    row.IncomingEdgeId,
+                    row.OutgoingEdgeId,
+                    TurnoutDefinitions.GetValueOrDefault(row.Point)?.ControlType,
+                    role,
+                    projectedMph,
+                    phase), points),
+                TurnoutRuleScope(row.Point, at));
             scopes.Add(result);
             return result;
         }
@@ -350,7 +336,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             TurnoutSpeedRules,
             scopeRows,
             speedProof.Proof!,
-            scopeRows.IsEmpty ? null : OwnerNow,
+            null,
             error);
     }
 

@@ -79,7 +79,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             EnqueueCabWork(new CabWork(trainId, key + ":stop",
                 "/api/v1/organization-files/physical-control/stop-train",
                 live.JobRequest(StartupScope()) with { TrainId = trainId },
-                live, speedStop, RenewStop: true, ExplicitOperatorStop: true, null, Reevaluation: false, null, DirectionOnly: false));
+                live, speedStop, stop: true, explicitOperatorStop: true, null, reevaluation: false, null, explicitDirection: false));
             return;
         }
         // Contest is checked only after the stop branch, so a stop is still queued while the train
@@ -158,7 +158,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             EnqueueCabWork(new CabWork(trainId, key + ":direction",
                 "/api/v1/organization-files/physical-control/drive",
                 live.JobRequest(StartupScope()) with { TrainId = trainId, SpeedStep = 0, Forward = stopOnlyDirection },
-                live, desired, false, false, null, false, null, DirectionOnly: true));
+                live, desired, false, false, null, false, null, explicitDirection: true));
         }
         // Functions 0 through 28 are scanned; a function is sent when it was previously unknown or
         // its on state flipped, so the first report of each function is always sent.
@@ -255,7 +255,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             row.Value.CommandReason = reason;
             // Source retirement counts as an explicit operator stop, unlike tenure replacement
             // below.
-            RetireLiveAssignmentLocked(row.Key, explicitOperatorStop: true);
+            RetireLiveAssignmentLocked(row.Key, requestStop: true);
         }
         // The revision bump changes later reevaluation work keys ("reeval:" plus revision).
         cabRevision++;
@@ -304,7 +304,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 && reported.Sequence > cursor.LastSequence)
             {
                 row.Value.CommandReason = "loconet_input_changed";
-                RetireLiveAssignmentLocked(row.Key, explicitOperatorStop: false);
+                RetireLiveAssignmentLocked(row.Key, requestStop: false);
             }
         }
     }
@@ -370,12 +370,12 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             live.JobRequest(StartupScope()) with { TrainId = live.Train.Definition.TrainId },
             live,
             speedStop,
-            RenewStop: true,
-            ExplicitOperatorStop: explicitOperatorStop,
+            stop: true,
+            explicitOperatorStop: explicitOperatorStop,
             null,
-            Reevaluation: false,
+            reevaluation: false,
             null,
-            DirectionOnly: false));
+            explicitDirection: false));
     }
 
     /// <summary>
@@ -463,7 +463,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var work = new CabWork(train.Definition.TrainId, "reeval:" + cabRevision,
             "/api/v1/organization-files/physical-control/drive",
             live.JobRequest(StartupScope()) with { TrainId = train.Definition.TrainId, SpeedStep = desired.SpeedStep, Forward = forward },
-            live, desired, false, false, motion, Reevaluation: true, null, DirectionOnly: false);
+            live, desired, false, false, motion, reevaluation: true, null, explicitDirection: false);
         AttachPhoneOrigin(work, live);
         EnqueueCabWork(work);
         return true;

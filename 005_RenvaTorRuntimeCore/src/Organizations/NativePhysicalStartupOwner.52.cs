@@ -101,6 +101,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         internal string SourceTenure;
         internal System.Collections.Generic.List<NativePhysicalSignalAuthority> TurnoutSignalAuthorities { get; } = new();
         internal Guid? RetainedCurrentBlockId;
+        internal HashSet<TurnoutIdentity> TurnoutSpeedPoints = [];
         internal ImmutableArray<Guid>? RetainedOccupiedBlockIds;
         internal long RetainedFormationGeneration;
         internal decimal? RetainedLengthMm;

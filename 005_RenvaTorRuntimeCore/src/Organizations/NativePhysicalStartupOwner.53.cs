@@ -3,10 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net.Sockets;
 using RenvaTor.Runtime.Contracts;
-using DccDecoderAddress = RenvaTor.Decoders.DccDecoderAddress;
-using DccPacketKind = RenvaTor.Decoders.DccPacketKind;
-using DccPacketObservation = RenvaTor.Decoders.DccPacketObservation;
-using HostedDccLocoNetSession = RenvaTor.LocoNet.HostedDccLocoNetSession;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 

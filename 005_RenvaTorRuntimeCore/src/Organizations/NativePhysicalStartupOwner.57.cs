@@ -124,6 +124,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         internal bool StartReserved, AheadTried;
         internal long? AheadBusySince;
         internal Task? Work;
+        internal Task? ActionTask;
         internal CancellationTokenSource Stop = new();
         internal NativePhysicalScheduleBraking? Braking;
         internal NativePhysicalScheduleDetectorTransition? Detector;

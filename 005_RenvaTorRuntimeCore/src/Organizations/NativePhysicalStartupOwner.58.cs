@@ -119,6 +119,10 @@ internal sealed partial class NativePhysicalStartupOwner
                 blocks);
         }
 
+        public static Func<NativePhysicalStartupOwner.ClearanceSegment, bool> aiiw;
+
+        internal bool ajdx(NativePhysicalStartupOwner.ClearanceSegment segment) => segment.RouteId is null;
+
         internal Guid? ajdw(NativePhysicalStartupOwner.ClearanceSegment segment) => segment.RouteId;
 
         internal IEnumerable<Guid> ajdy(NativePhysicalStartupOwner.ClearanceSegment segment) =>
@@ -568,7 +572,7 @@ internal sealed partial class NativePhysicalStartupOwner
                     : "native_physical_schedule_saved_history",
                 Successor = successor is not null
                     and { Status: "pending" or "waiting" }
-                    ? successor.Value with
+                    ? successor with
                     {
                         Status = "ended",
                         RemainingDelayMs = 0,

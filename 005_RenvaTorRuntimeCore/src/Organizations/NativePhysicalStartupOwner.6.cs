@@ -123,7 +123,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 if (action != null)
                 {
                     if (!TryResolveCabFunctionActionLocked(
-                            work, action, out request,
+                            work, action.Value, out request,
                             out var emit, out var refusal))
                     {
                         work.Assignment.CommandStatus = "refused";
@@ -160,7 +160,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 request, work.Path,
                 work.Assignment.Actor, cancellation,
                 null, work.Protect,
-                completeIntent: true,
+                cabOrigin: true,
                 completedDispatch: dispatch,
                 explicitDirection: work.ExplicitDirection,
                 // The seat's own delegated channel, when it has one: its engineer
@@ -168,13 +168,13 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 // read the phone's design too, and carry the phone itself as
                 // the wire's authority. Remote drive and its F seats still
                 // authenticate the actor's control.
-                delegation: work.Origin,
+                origin: work.Origin,
                 capture: work.Capture,
-                layoutSource: work.LayoutSource,
-                layoutSourceProof: work.LayoutSourceProof,
-                reevaluation: work.Reevaluation,
-                transportReady: true,
-                transportRestored: false).ConfigureAwait(false);
+                runtimeSource: work.LayoutSource,
+                runtimeSourceProof: work.LayoutSourceProof,
+                retainedCommand: work.Reevaluation,
+                brakingCaptureToken: null,
+                board: false).ConfigureAwait(false);
             completed = r;
             // Recorded under the gate, and only against the cab the posting
             // read — an assignment that released or re-placed mid-dispatch has
@@ -387,7 +387,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         // differently, and a blocked decoder is named in the record instead of
         // falling back to no capabilities at all.
         var decoder = LeadDecoderFunctions(def);
-        if (action.Kind == CabInputFunctionActionKind.Toggle)
+        if (action.Kind == CabInputFunctionActionKind.Key)
         {
             // Only a toggle needs the decoder's capabilities, so only a toggle is refused for a
             // blocked decoder. A direct set passes through.
@@ -398,7 +398,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             }
         }
         var on = action.Operand;
-        if (action.Kind == CabInputFunctionActionKind.Toggle)
+        if (action.Kind == CabInputFunctionActionKind.Key)
         {
             // A momentary function follows the press or release operand directly.
             if (FunctionIsMomentary(decoder, action.Number))

@@ -1,10 +1,11 @@
+using System.Collections.Immutable;
 using RenvaTor.Runtime.Contracts;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
-    internal async Task AlignDirectPathAsync(PhysicalAutomaticRun run)
+    private async Task AlignDirectPathAsync(PhysicalAutomaticRun run)
     {
         using var scope = NativePhysicalPassScope.Live(
             "a Run to sets its points as a dispatcher's commands do");
@@ -40,8 +41,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     dispatchRoutes.AcquirePathHold(
                         Scope.RuntimeId, run.Id, run.Plan.ConsistId.ToString("D"),
                         path.Blocks, path.Turnouts, darkTerritory, trainBlocks,
-                        allowHeldOccupancy: true,
-                        couplingRouteOccupantRoles: couplingRoles);
+                        dispatched: true,
+                        beside: couplingRoles);
                 // On refusal the run stays waiting with the reason recorded, and no points are
                 // thrown.
                 if (refusal != null)
@@ -56,7 +57,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // Shared machines are checked outside the gate; any turnout sharing an address with
         // another target refuses the whole route before a single command is sent.
         var machines = SharedMachines();
-        if (path.Turnouts.Any(row => machines.AnySame(row.Identity, row.Position)))
+        if (path.Turnouts.Any(row => machines.AnySame(path.Turnouts.Where(other => !other.Identity.Equals(row.Identity)).Select(other => other.Identity), row.Identity)))
         {
             lock (gate)
             {
@@ -96,7 +97,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     ScheduleStartup(), 1,
                     turnout.ToString(), null, position.ToString(), null),
                 run.Stop.Token,
-                automationRunId: run.Id).ConfigureAwait(false);
+                null, null, null, run.Id, null).ConfigureAwait(false);
             lock (gate)
             {
                 // A null observation means the command was accepted; any other value becomes the
@@ -270,6 +271,74 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             finally { worldObservation.Release(); }
         }
         finally { mutation.Release(); }
+    }
+
+    /// <summary>
+    /// Sets a train's cab association to what the request observed: with an observation the cab
+    /// seen at the train's virtual address is associated, without one the train's association is
+    /// released. The new set of cab intentions is saved with the world before the live link is
+    /// made or dropped; the caller holds the mutation semaphore.
+    /// </summary>
+    private async Task<(bool Success, PhysicalCabAssignmentSnapshot? Assignments, string? Failure)> SetCabAssignmentObservedLocked(
+        PhysicalCabAssignmentRequest request, Guid actor, CancellationToken cancellation,
+        Func<string?>? authorization, CabInputBatch? latest)
+    {
+        Func<string?> admit = authorization ?? (() => null);
+        ImmutableArray<NativePhysicalCabIntention> proposed;
+        NativePhysicalCabIntention? next = null;
+        Guid expectedRegistration = Guid.Empty;
+        Guid trainId;
+        RequireAvailable();
+        RequireSource();
+        lock (gate)
+        {
+            trainId = request.TrainId!.Value;
+            if (request.ExpectedAssignmentRevision != cabAssignmentRevision)
+                return (false, CabSnapshot(request), "physical_cab_assignment_changed");
+            var intentions = world.CaptureCabIntentions();
+            if (request.ObservationId is null)
+            {
+                // A release needs the same live control claim an association needs.
+                if (!controlActive || controlEnding) return (false, CabSnapshot(request), "native_physical_control_inactive");
+                if (admit() is { } releaseRefusal) return (false, CabSnapshot(request), releaseRefusal);
+                if (!controls.TryGetValue(trainId, out var held) || held.Actor != actor)
+                    return (false, CabSnapshot(request), "native_physical_control_claim_required");
+                proposed = [.. intentions.Where(row => row.TrainId != trainId)];
+            }
+            else
+            {
+                if (!ValidateAssociationLocked(request, actor, admit, out var observed, out var train, out var refusal))
+                {
+                    CabReceipt("associate", actor, trainId, "refused", refusal);
+                    return (false, CabSnapshot(request), refusal);
+                }
+                expectedRegistration = world.Capture().Trains[train!.Definition.TrainId].RegistrationId;
+                next = new NativePhysicalCabIntention(Scope.OrganizationId, Scope.LayoutId, train.Definition.TrainId,
+                    observed!.VirtualAddress, observed.ConnectionId, observed.CabId, observed.ConnectionName, OwnerNow());
+                proposed = [.. intentions.Where(row => row.TrainId != trainId), next];
+            }
+        }
+        cancellation.ThrowIfCancellationRequested();
+        await worldObservation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            await SaveObservedWorldAsync(proposedCabIntentions: proposed).ConfigureAwait(false);
+        }
+        finally
+        {
+            worldObservation.Release();
+        }
+        lock (gate)
+        {
+            if (next is null)
+            {
+                ClearCabDesiredLocked(trainId, retireAssociation: true);
+                CabReceipt("release", actor, trainId, "accepted", null);
+                return (true, CabSnapshot(request), null);
+            }
+            var result = ActivateAfterDurableLocked(request, next, actor, admit, expectedRegistration, latest);
+            return (result.Success, result.Assignments, result.ErrorMessage);
+        }
     }
 
     internal async Task<PhysicalCabAssignmentResult> AssignCabAsync(

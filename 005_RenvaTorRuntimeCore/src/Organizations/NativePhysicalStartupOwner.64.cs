@@ -16,9 +16,9 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
     public async Task<PhysicalIndustryResult> ChangeIndustryAsync(
         PhysicalIndustryRequest request,
         string path,
-        CancellationToken cancellation,
         Guid actor,
-        Func<string?>? authorization)
+        Func<string?>? authorization,
+        CancellationToken cancellation)
     {
         if (!PhysicalIndustryProtocol.ValidRequest(request, path))
             return new(false, null, "physical_industry_request_invalid");

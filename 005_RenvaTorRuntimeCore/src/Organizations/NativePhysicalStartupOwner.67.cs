@@ -66,7 +66,7 @@ internal sealed partial class NativePhysicalStartupOwner
                 if (partner is not (_, true, _, _, var proofEnd))
                     return ("automation_step_proof_stopped", null);
                 observedLeadCoupling = proofEnd == NativeCompositionEnd.Lead;
-                trainAtStarting.CouplingProofCloseInMm = placement.CloseInMm;
+                trainAtStarting.CouplingProofCloseInMm = (double)placement.CloseInMm;
             }
             observedStep = current;
         }
@@ -156,7 +156,7 @@ internal sealed partial class NativePhysicalStartupOwner
                     observedStep,
                     new RenvaTor.Runtime.Contracts.PhysicalFreightPosition(
                         test.EdgeId, test.OffsetMm, test.ForwardAlongEdge),
-                    placement.StretchMm,
+                    (double)placement.StretchMm,
                     leadBefore,
                     headPosition,
                     PointPositions()))
@@ -177,14 +177,14 @@ internal sealed partial class NativePhysicalStartupOwner
             return ("automation_step_proof_stopped", trainId);
         var completed = await UntilProofAsync(trainId, deadline, control =>
         {
-            if (control.FailedReason is { } failure)
+            if (control.Status == "refused" && control.Reason is { } failure)
             {
                 RuntimeTrace.Write($"automation step {stepId:D} stopped while pulling away reason={failure}");
                 // A failure reported while pulling away stops the wait without counting as
                 // completion.
                 return false;
             }
-            return travel.Observe(control);
+            return travel.Observe(control.Position) >= (double)placement.StretchMm;
         }).ConfigureAwait(false);
         if (completed is null)
         {
@@ -193,7 +193,7 @@ internal sealed partial class NativePhysicalStartupOwner
         }
         // Stopping early, even before the deadline, means the stretch never reached a distance
         // that could settle the outcome.
-        if (travel.Travelled < placement.StretchMm)
+        if (travel.Travelled < (double)placement.StretchMm)
         {
             RuntimeTrace.Write($"automation step {stepId:D} stretch test stopped after {travel.Travelled:0} mm of its stretch");
             return ("automation_step_proof_stopped", trainId);

@@ -5,6 +5,108 @@ using RenvaTor.Runtime.Contracts;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
+    /// <summary>
+    /// Reserves the routes of the legs after the current one, up to the schedule's look-ahead
+    /// window. One attempt is made per leg: AheadTried is set first, and a refused route ends the
+    /// attempt while the routes already taken stay with the run, which moves either way.
+    /// </summary>
+    private async Task ReservePhysicalAheadAsync(PhysicalAutomaticRun run)
+    {
+        using var _ = NativePhysicalPassScope.Live("a look-ahead reservation holds its way as a dispatcher's request does");
+        Guid[] routes;
+        lock (gate)
+        {
+            run.AheadTried = true;
+            if (run.Status != "waiting-route" || run.Stop.IsCancellationRequested || controlHold != null || dispatchRoutes == null)
+            {
+                return;
+            }
+            var window = ScheduleSource(run)?.LookAheadWindow ?? AuthoredScheduleDefinition.SmartLookAheadLegs;
+            routes = run.Plan.Legs.Skip(run.Index + 1).Take(window)
+                .Select(leg => leg.RouteId).OfType<Guid>().Distinct().ToArray();
+        }
+        foreach (var routeId in routes)
+        {
+            lock (gate)
+            {
+                if (run.Status != "waiting-route" || run.Stop.IsCancellationRequested)
+                {
+                    return;
+                }
+                if (run.HoldsRoute(routeId))
+                {
+                    continue;
+                }
+                // Recorded before the await, so a later release also covers a reservation still
+                // in progress when a refusal came back.
+                run.AheadRoutes.Add(routeId);
+            }
+            if (await ReserveAheadRouteAsync(run, routeId).ConfigureAwait(false) != null)
+            {
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Finishes a leg the train has completed: the leg's route is released, and the run then dwells
+    /// before its next leg, or completes after its last one. A release still pending leaves the run
+    /// completing, and the tick queues the finish again.
+    /// </summary>
+    private async Task FinishScheduleLegAsync(PhysicalAutomaticRun run)
+    {
+        lock (gate)
+        {
+            if (run.Status != "completing" || run.Stop.IsCancellationRequested)
+            {
+                return;
+            }
+        }
+        await ReleaseScheduleRouteAsync(run).ConfigureAwait(false);
+        lock (gate)
+        {
+            if (run.Status != "completing" || run.Stop.IsCancellationRequested || run.OwnedRoute is not null)
+            {
+                return;
+            }
+            if (run.Index + 1 >= run.Plan.Legs.Length)
+            {
+                run.Status = "completed";
+                run.Reason = null;
+                NotePhysicalFinish(run);
+            }
+            else
+            {
+                run.Status = "dwell";
+                run.DelayMs = run.Leg.WaitingTimeMs;
+            }
+            scheduleRevision++;
+            scheduleDirty = true;
+        }
+    }
+
+    /// <summary>
+    /// The start reservation is refused before anything is reserved when a block it would take is
+    /// already closed to this consist: held by another train or another consist's claim or hold,
+    /// protected for freight or track work, or unknown outside dark territory. The blocks are the
+    /// destinations of the reserved legs and, for a complete path, the blocks of its found legs.
+    /// </summary>
+    private string? StartReservationBlocked(NativePhysicalSchedulePlan plan, AuthoredScheduleDefinition source,
+        NativePhysicalWorldSnapshot state, ImmutableArray<RunToPath> foundLegs, Guid runId)
+    {
+        if (!controls.TryGetValue(plan.TrainId, out var train)) return null;
+        var closed = SpontaneousPhysicalClosedBlocks(train.Definition, state);
+        // Blocks this run already holds for its start are its own, whatever the closure says.
+        if (dispatchRoutes?.CapturePathHolds().GetValueOrDefault(ScheduleReservationHold.BlockHoldId(runId)) is { } own)
+            closed.ExceptWith(own.Blocks);
+        var blocks = StartReservationLegs(plan, source).Select(leg => leg.DestinationBlockId);
+        if (source.ReserveCompletePath && !foundLegs.IsDefaultOrEmpty)
+            blocks = blocks.Concat(foundLegs.SelectMany(leg => leg.Blocks));
+        return blocks.Any(closed.Contains)
+            ? source.ReserveCompletePath ? PhysicalCompletePathUnavailable : PhysicalDestinationUnavailable
+            : null;
+    }
+
     private async Task ReservePhysicalStartAsync(PhysicalAutomaticRun run)
     {
         using var _ = NativePhysicalPassScope.Live("a start reservation holds its way as a dispatcher's request does");
@@ -105,8 +207,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 }
                 var hold = dispatchRoutes.AcquirePathHold(
                     Scope.RuntimeId, ScheduleReservationHold.BlockHoldId(run.Id), run.Plan.ConsistId.ToString("D"),
-                    blockedDestinations, [], reserved, occupied, couplingConsist: false,
-                    couplingContracts: contracts);
+                    blockedDestinations, [], reserved, occupied, false,
+                    contracts);
                 if (hold != null)
                 {
                     // A hold that carries a physical block condition gives a specific wait reason.

@@ -34,8 +34,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             {
                 // The grant must have been issued against this exact source instance; a reload in
                 // between produces a new object and refuses the move even if the content matches.
-                if (!ReferenceEquals(source, hostedGrant.LayoutSource)) return "native_physical_source_changed";
-                admission = hostedGrant.LayoutSource;
+                if (!ReferenceEquals(source, hostedGrant.Admission)) return "native_physical_source_changed";
+                admission = hostedGrant.Admission;
             }
             // Snapshot the turnout movement rules once, under the same gate as the source capture.
             DateTimeOffset at = PhysicalOperatingTime(OwnerNow());
@@ -45,7 +45,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // Both a rejection and an unresolved decision refuse the move; only an explicit false
             // proceeds.
             if (turnoutDecision.Rejected is not false) return turnoutDecision.Reason ?? NativeTurnoutMovementRules.Hook.Reason(turnoutDecision.Rejected is true ? "rejected" : "unresolved");
-            if (PhysicalPointRefusal(point, dispatchAcknowledges: false, pathHoldId) is { } won) return won;
+            if (PhysicalPointRefusal(point, allowManual: false, pathHoldId) is { } won) return won;
             TurnoutIdentity closedPoint = point;
             TurnoutPosition closedRequested = requested;
             // An explicit sibling target from the caller wins; otherwise the last recorded
@@ -58,15 +58,19 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             // leg cannot be reversed while the other is already reversed.
             if (ThreeWayTurnout.BothReversed(closedPoint, closedRequested, recordedSibling))
                 return "turnout_three_way_both_points_reverse";
-            start = new DirectTurnoutStart(
-                commandId, controlGeneration, world.CaptureEpisodeClock(),
-                new NativeDirectTurnoutAdmission(admission, admission.Proof, dispatchRoutes, point, requested, turnoutFacts, commandId, SessionId, Scope.RuntimeId,
-                    fault => turnoutMovementRules.RecordExecuted(commandId, fault),
+            long ownerGeneration = controlGeneration;
+            Func<DateTimeOffset>? operatingClock = world.CaptureEpisodeClock();
+            NativeDirectTurnoutAdmission direct = new(admission, admission.Proof, dispatchRoutes, point, requested, turnoutFacts, commandId, SessionId, Scope.RuntimeId,
+                    write => WriteDirectTurnoutWhilePolicyCurrent(point, commandId, ownerGeneration, operatingClock, write),
                     hostedGrant)
                 {
                     AutomationInvocation = automationInvocation,
                     PathHoldId = pathHoldId, SiblingTarget = siblingTarget,
-                });
+                };
+            PoweredTurnoutRuntime points = controlPoints!;
+            start = new DirectTurnoutStart(
+                commandId, ownerGeneration, operatingClock, direct,
+                token => points.SetTurnoutAsync(Scope.RuntimeId, point, requested, token, direct));
             // Marks this point as in flight; the finally block clears it even when the driver
             // throws or is cancelled.
             dispatchDirectPoint = point;
@@ -107,7 +111,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             if (!ThreeWayTurnout.IsThreeWay(turnout, definitions.ContainsKey))
             {
                 // A reverse command is refused for a turnout that is not three-way.
-                if (intent is TurnoutPosition.Reverse or TurnoutPosition.ThrownReverse)
+                if (intent is TurnoutPosition.Left or TurnoutPosition.Right)
                     return "turnout_not_three_way";
                 legs = new[] { (turnout, intent) };
             }
@@ -124,7 +128,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 {
                     if (hostedGrant is not null && !hostedGrant.AllowedPoints.Contains(leg.point))
                         return "hosted_turnout_grant_stale";
-                    if (PhysicalPointRefusal(leg.point, dispatchAcknowledges: false, null) is { } won)
+                    if (PhysicalPointRefusal(leg.point, allowManual: false, null) is { } won)
                         return won;
                 }
                 // With a single decoder on point 1, both legs are set through one write on that
@@ -132,7 +136,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // sees the final pair.
                 if (definitions.GetValueOrDefault(new TurnoutIdentity(turnout.NodeId, 1))?.Control?.SingleDecoder is not null
                     && ThreeWayTurnout.Points(intent) is { } throws)
-                    decoder = (new TurnoutIdentity(turnout.NodeId, 1), throws.Closed, throws.Thrown);
+                    decoder = (new TurnoutIdentity(turnout.NodeId, 1), throws.Point1, throws.Point2);
             }
         }
         if (decoder is { } element)

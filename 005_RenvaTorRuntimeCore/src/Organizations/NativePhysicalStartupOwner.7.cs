@@ -170,7 +170,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     ? "clearance_no_way"
                     : world.CouplingRouteRefusal(Guid.Empty, blocks) ?? dispatchRoutes!.AcquirePathHold(
                         Scope.RuntimeId, route, clearance.Holder, blocks, path.Turnouts,
-                        [], [origin], false);
+                        new HashSet<Guid>(), new HashSet<Guid> { origin }, false);
                 if (failure is null) added.Add(new(null, route, [.. blocks]));
             }
             if (failure is null)
@@ -334,8 +334,17 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private ImmutableArray<DispatcherClearanceObservation> ClearanceRows()
     {
         PruneClearances();
-        return [.. clearances.Values.OrderBy(row => row.Id).Select(row => new DispatcherClearanceObservation(row.Id.ToString("D"), row.Origin.ToString("D"), row.Destination.ToString("D"),
-            row.Segments.Select(segment => segment.HoldId?.ToString("D") ?? segment.RouteId?.ToString("D")).Where(value => value is not null).Cast<string>().ToImmutableArray()))];
+        // Route segments name their routes; path holds contribute their held blocks. The kind says
+        // which of the two the clearance holds.
+        return [.. clearances.Values.OrderBy(row => row.Id).Select(row =>
+        {
+            var routes = row.Segments.Where(segment => segment.RouteId is not null)
+                .Select(segment => segment.RouteId!.Value).ToImmutableArray();
+            var held = row.Segments.Where(segment => segment.RouteId is null)
+                .SelectMany(segment => segment.Blocks).Distinct().ToImmutableArray();
+            var kind = routes.IsEmpty ? "path" : held.IsEmpty ? "routes" : "mixed";
+            return new DispatcherClearanceObservation(row.Id, row.Origin, row.Destination, kind, routes, held);
+        })];
     }
 
     internal async Task<NativePhysicalStartupSnapshot> CommandClockAsync(SimulationClockCommand command, CancellationToken cancellation)

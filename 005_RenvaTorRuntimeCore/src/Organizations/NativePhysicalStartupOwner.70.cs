@@ -196,7 +196,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             failure = Message(holdFailure);
             // The signal hold, route drain and point drain are all started before any of them is
             // awaited, so they run alongside the train stop.
-            var controlStop = hardware.StopAllManualTrainsAsync(lease, diagnostic: true);
+            var controlStop = hardware.StopAllManualTrainsAsync(lease, explicitHumanStop: true);
             var signalHold = hold.Output is { } output
                 ? output.HoldAsync(PhoneStopped) : null;
             var routeDrain = hold.Routes is { } routes

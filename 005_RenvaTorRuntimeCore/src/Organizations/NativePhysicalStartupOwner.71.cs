@@ -26,8 +26,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             string? gateRefusal = HostedOwnerGateRefusal();
             if (gateRefusal != null) return HostedCabAcquireResult.Refuse(gateRefusal);
             if (!hostedAdmissionOpen) return HostedCabAcquireResult.Refuse("hosted_cab_admission_closed");
-            if (HostedSourceRefusal(source, mutable: true) is { } sourceRefusal) return HostedCabAcquireResult.Refuse(sourceRefusal);
-            if (HostedClientRefusal(source, client, mutable: true) is { } clientRefusal) return HostedCabAcquireResult.Refuse(clientRefusal);
+            if (HostedSourceRefusal(source, requireLiveProofs: true) is { } sourceRefusal) return HostedCabAcquireResult.Refuse(sourceRefusal);
+            if (HostedClientRefusal(source, client, requireLiveProofs: true) is { } clientRefusal) return HostedCabAcquireResult.Refuse(clientRefusal);
             if (string.IsNullOrEmpty(dialKey)) return HostedCabAcquireResult.Refuse("hosted_cab_dial_invalid");
             if (HostedRegisteredBindingLocked(virtualAddress, out _) is { } refusal) return HostedCabAcquireResult.Refuse(refusal);
             // The same client on the same source re-acquiring its own address is not a conflict
@@ -58,7 +58,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             catch (Exception) { release = HostedCabReleaseResult.Refuse("hosted_cab_release_unconfirmed"); }
             // The refusal carries the displaced holder so the caller can report who still holds
             // the address.
-            if (!release.Accepted) return HostedCabAcquireResult.Refuse(release.Reason ?? "hosted_cab_release_unconfirmed", holder: holder);
+            if (!release.Accepted) return HostedCabAcquireResult.Refuse(release.Reason ?? "hosted_cab_release_unconfirmed", true, holder);
         }
         // The acquire runs again from the start after the await, because state may have changed
         // while the gate was not held.
@@ -106,7 +106,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             lock (gate) restoreOutput = controlHold == PowerOffHold ? controlHold : null;
             if (restoreOutput != null)
             {
-                var output = hardware.TryBeginManualControl(lease, cancellation, authorization, power: true, yieldingTrainId: request.TrainId!.Value);
+                var output = hardware.TryBeginManualControl(lease, cancellation, authorization, allowPowerOffPreparation: true, trainId: request.TrainId!.Value);
                 if (!output.Accepted) return CabRefused(output.Reason ?? "native_manual_output_held");
             }
             (bool Applied, string Reason) takeover = default;

@@ -53,8 +53,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 }
                 // The member must match address, top slot and counterpart train in the consist
                 // bound to this connection; any mismatch is refused before touching hardware.
-                SoftwareConsistDefinition? definition = world.Capture().Consists.Values.Select((NativeWorldConsist row) => row.Binding.Definition).FirstOrDefault((SoftwareConsistDefinition definition) => definition != null && definition.Consist.ConnectionId == request.ConnectionId);
-                if (definition == null || !definition.PowerUnits.Any((ConsistPowerUnit unit) => unit.Address == request.MemberAddress && unit.Slot == request.TopSlot && unit.CounterpartTrainId == request.TrainId))
+                SoftwareConsistDefinition? definition = world.Capture().Consists.Values.Select((NativeWorldConsist row) => row.Binding.Definition).FirstOrDefault((SoftwareConsistDefinition definition) => definition != null && definition.OutputConnectionId == request.ConnectionId);
+                if (definition == null || definition.TrainId != request.TrainId || !definition.PowerUnits.Any((ConsistPowerUnit unit) => unit.RealDccAddress == request.MemberAddress) || !hardware.CaptureConsistLinks().Any(link => link.ConnectionId == request.ConnectionId && link.MemberAddress == request.MemberAddress && link.TopSlot == request.TopSlot))
                 {
                     return "loconet_consist_member_not_this_train";
                 }
@@ -66,7 +66,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             {
                 // While power-off hold is active, manual control is opened for the unlink and the
                 // hold is restored in the finally, even if the unlink throws.
-                HardwareWriteResult hardwareWriteResult = hardware.TryBeginManualControl(lease, cancellation, authorization, suppressHostDeviceRestore: true, request.TrainId);
+                HardwareWriteResult hardwareWriteResult = hardware.TryBeginManualControl(lease, cancellation, authorization, allowPowerOffPreparation: true, trainId: request.TrainId);
                 if (!hardwareWriteResult.Accepted)
                 {
                     return hardwareWriteResult.Reason ?? "native_manual_output_held";

@@ -533,132 +533,39 @@ internal sealed partial class NativePhysicalStartupOwner :
             var manualOutputHeld = hardware.OutputHeld;
             var nodes = input.Definition.Nodes.ToDictionary(
                 node => node.Id,
-                node => node.DisplayCode);
-            // Only enabled edges appear. Their endpoints are resolved through the node map, so
-            // every enabled edge must reference known nodes.
+                node => Name(node.Name));
+            // Only measured edges appear. Their endpoints are resolved through the node map, so
+            // every measured edge must reference known nodes.
             var sections = ImmutableArray.ToImmutableArray(
                 input.Definition.Edges.Where(
-                    edge => edge.State == "enabled")
+                    edge => edge.IsMeasured)
                 .Select(edge => new PhysicalControlTrackSection(
                     edge.Id,
-                    edge.Name,
                     nodes[edge.SourceNodeId],
                     nodes[edge.TargetNodeId],
-                    edge.LengthMm,
-                    NativePhysicalGeometry.TrackKind(edge.Kind))));
+                    edge.LengthMm)));
             var blocks = ImmutableArray.ToImmutableArray(
                 controlBlocks.Blocks.Values.OrderBy(
-                        block => block.SourceNodeId)
-                    .ThenBy(block => block.EdgeId)
+                        block => block.Name)
+                    .ThenBy(block => block.BlockId)
                     .Select(block => new PhysicalControlBlock(
                         block.BlockId,
-                        block.SourceNodeId,
-                        block.EdgeId,
-                        block.LengthMm)));
-            var evidence = world.FacingEvidence();
+                        Name(block.Name),
+                        block.LengthMm,
+                        [
+                            .. block.Ends.Select(end => new PhysicalControlBlockEnd(
+                                end.EdgeId,
+                                Name(end.NeighbourName))),
+                        ],
+                        block.Measured)));
             var symbols = world.TrainSymbols();
+            var facingEvidence = world.FacingEvidence();
             var trains = ImmutableArray.ToImmutableArray(
                 state.Consists.Values.Select(
-                        worldConsist => worldConsist.Definition)
+                        worldConsist => worldConsist.Binding.Definition)
                     .OrderBy(definition => definition.Name)
                     .ThenBy(definition => definition.TrainId)
-                    .Select(definition =>
-                    {
-                        var consist = definition;
-                        // When there is no estimator, a placeholder is used: the lead roster unit,
-                        // labelled "not-linked", with zero speed.
-                        var position =
-                            controlEstimator?.CaptureSymbol(
-                                definition.TrainId,
-                                symbols) ??
-                            new NativePhysicalPositionEstimate(
-                                definition.TrainId, consist.RosterIds[0],
-                                null, 0, 0, false,
-                                "not-linked", OwnerNow(), 0);
-                        var placed =
-                            state.OperatingLocations.TryGetValue(
-                                definition.TrainId,
-                                out var location) &&
-                            location.Anchor is not null;
-                        // A placed train takes its facing from its inspection anchor. Otherwise,
-                        // the estimated direction is used.
-                        var forward = placed
-                            ? placed &&
-                                location.Anchor!.InspectionForward
-                            : position.EstimatedForward;
-                        return new PhysicalControlTrain(
-                            Scope.CatalogRevision,
-                            input.EffectiveRevision,
-                            definition.TrainId,
-                            consist.Name,
-                            consist.RosterIds[0],
-                            consist.FacingLocomotiveId,
-                            consist.RosterIds,
-                            BrakingNoteLocked(consist, state),
-                            FunctionDecoderCarsLocked(
-                                definition.TrainId,
-                                state),
-                            position.EstimatedForward,
-                            placed
-                                ? controlEstimator?.SourceLabel(
-                                    definition.TrainId) ??
-                                    "Reserved"
-                                : "Unplaced",
-                            position.EdgeId,
-                            position.OffsetMm,
-                            position.EstimatedSpeedStep,
-                            Math.Abs(position.EstimatedSpeed) >
-                                controlSpeeds!.Minimum,
-                            controls.TryGetValue(
-                                definition.TrainId, out var claim)
-                                ? claim.Token
-                                : null,
-                            placed
-                                ? "trusted"
-                                : evidence.CannotJudge
-                                    ? "unknown"
-                                    : evidence.Forward &&
-                                        evidence.Reverse
-                                        ? "conflict"
-                                        : evidence.Forward
-                                            ? "forward"
-                                            : evidence.Reverse
-                                                ? "reverse"
-                                                : "unknown",
-                            EvidenceTextLocked(definition.TrainId, NativeFacingQuality.Usable, evidence),
-                            EvidenceTextLocked(definition.TrainId, NativeFacingQuality.Current, evidence),
-                            placed &&
-                                !location!.Anchor!.InspectionForward
-                                    ? "reverse"
-                                    : evidence.InspectionForward,
-                            !placed &&
-                                evidence.InspectionForwardConfidence ==
-                                    "confirmed",
-                            forward
-                                ? definition.RosterIds
-                                : definition.RosterIds.Reverse().ToImmutableArray(),
-                            state.ContestOwners
-                                .TryGetValue(definition.TrainId, out var contestOwner)
-                                ? contestOwner
-                                : null,
-                            cabContested.Where(
-                                    row => row.Key.TrainId ==
-                                        definition.TrainId)
-                                .OrderBy(row => row.Key.ConnectionId)
-                                .ThenBy(row => row.Key.Address)
-                                .Select(row => row.Value)
-                                .ToImmutableArray(),
-                            state.DistributedControlLeaseIds
-                                .TryGetValue(
-                                    definition.TrainId,
-                                    out var leaseId)
-                                ? state.DistributedControlLeases
-                                    .Single(
-                                        row =>
-                                            row.LeaseId ==
-                                            leaseId)
-                                : null);
-                    }));
+                    .Select(definition => ControlTrainLocked(definition, state, symbols, facingEvidence)));
             var snapshot = new PhysicalControlSnapshot(
                 Scope.MountId,
                 Scope.OrganizationId,
@@ -712,6 +619,83 @@ internal sealed partial class NativePhysicalStartupOwner :
             }
             return snapshot;
         }
+    }
+
+    /// <summary>
+    /// One registered train as the control board shows it. A train nobody controls carries no
+    /// controller, no position and the resting command state.
+    /// </summary>
+    private PhysicalControlTrain ControlTrainLocked(
+        SoftwareConsistDefinition definition,
+        NativePhysicalWorldSnapshot state,
+        ImmutableDictionary<Guid, string> symbols,
+        ImmutableDictionary<Guid, PhysicalFacingEvidence> facing)
+    {
+        controls.TryGetValue(definition.TrainId, out var train);
+        var placement = state.Trains.GetValueOrDefault(definition.TrainId)?.Placement;
+        var (observed, ageMs, stale) = ObservedForBoardLocked(train);
+        PhysicalControlPosition? position = null;
+        if (train?.Position is { Reason: null } estimate)
+        {
+            // Any travel since the anchor makes the position an estimate, as the freight read says.
+            var source = estimate.DistanceSinceAnchorMm > 0 || estimate.UnresolvedTravelMm > 0
+                ? "dead-reckoning-estimate"
+                : train.AnchorSource;
+            if (estimate.BlockId is { } block && estimate.BlockEntryEdgeId is { } entry)
+            {
+                position = new PhysicalControlPosition(
+                    Guid.Empty, estimate.OffsetMm, estimate.ForwardAlongEdge, source, estimate.EstimatedAtUtc)
+                {
+                    BlockId = block,
+                    BlockEntryEdgeId = entry,
+                    AwaitingBlockEntry = estimate.AwaitingBlockEntry,
+                };
+            }
+            else if (estimate.EdgeId != Guid.Empty)
+            {
+                position = new PhysicalControlPosition(
+                    estimate.EdgeId, estimate.OffsetMm, estimate.ForwardAlongEdge, source, estimate.EstimatedAtUtc);
+            }
+        }
+        var restricted = observed?.Restricted ?? (train is null
+            ? ImmutableArray<PhysicalRestrictedSnapshot>.Empty
+            : RestrictedSnapshots(train));
+        var notice = train?.SafetyNotice;
+        return new PhysicalControlTrain(
+            definition.TrainId,
+            Name(definition.Name),
+            train?.Actor,
+            train?.Requested ?? 0,
+            train?.Applied ?? 0,
+            train?.Forward ?? true,
+            train?.Status ?? "none",
+            train?.Reason,
+            position!)
+        {
+            CivilSpeed = observed?.CivilSpeed,
+            TurnoutSpeed = observed?.TurnoutSpeed,
+            RestrictedEncounters = restricted,
+            Restricted = restricted.IsDefaultOrEmpty ? null : restricted[0],
+            CurrentBlockId = placement?.CurrentBlockId,
+            DynamicCalibration = controlCalibration?.Observation(definition.TrainId),
+            SafetyNotice = notice is null ? null : new PhysicalControlSafetyNotice(
+                notice.Text, notice.Cause, notice.Severity, notice.Throttle, notice.Dispatcher,
+                notice.LostPosition, notice.StopKind, notice.AtUtc, notice.Sequence),
+            Symbol = symbols.GetValueOrDefault(definition.TrainId),
+            Lap = LapObservationLocked(definition.TrainId),
+            BrakingNote = BrakingNoteLocked(definition, state),
+            FunctionDecoderCars = FunctionDecoderCarsLocked(definition.TrainId, state),
+            KnownPosition = KnownPositionLocked(definition.TrainId, state, train, facing),
+            Tag = placement?.CurrentBlockId is { } tagBlock && tagBlock != Guid.Empty
+                && PhysicalTrainTravel(definition.TrainId, state, facing) is { } travel
+                && travel.TowardByBlock.TryGetValue(tagBlock, out var toward)
+                    ? TrainTagProjector.Project(input.Definition, tagBlock, toward)
+                    : null,
+            ObservedTick = observed?.Tick,
+            ObservedAgeMs = observed is null ? null : ageMs,
+            ObservedStale = stale,
+            FunctionMacros = ThrottleMacroFunctionsLocked(definition),
+        };
     }
 
     private string? BrakingNoteLocked(

@@ -17,7 +17,7 @@ internal sealed partial class NativePhysicalStartupOwner
         // without breaking this loop. retainWaiting: false drops waiting state as well.
         foreach (var trainId in cabAssignments.Keys.ToArray())
         {
-            RetireLiveAssignmentLocked(trainId, retainWaiting: false);
+            RetireLiveAssignmentLocked(trainId, requestStop: false);
         }
     }
 
@@ -168,7 +168,7 @@ internal sealed partial class NativePhysicalStartupOwner
 
         // The generation line alone: no line release, no held release. Connections come from
         // the definition's power units, falling back to its output connection.
-        StopTrainLocked(train, "decoder_contested", lineRelease: false, heldRelease: false);
+        StopTrainLocked(train, "decoder_contested", stopping: false, retireCabAssociation: false);
         train.MotionUncertain = true;
         // Only units that have a connection and a positive real address are stopped. A unit whose
         // connection is Guid.Empty uses the definition's output connection, and duplicates
@@ -199,7 +199,7 @@ internal sealed partial class NativePhysicalStartupOwner
         try
         {
             await ControlDispatchHeldForTestsAsync(CancellationToken.None).ConfigureAwait(false);
-            units = await hardware.EndStopTrainAsync(lease, train.Definition, train.Forward, connections, verifyLocoNetBytes: false).ConfigureAwait(false);
+            units = await hardware.EndStopTrainAsync(lease, train.Definition, train.Forward, connections, explicitHumanStop: false).ConfigureAwait(false);
         }
         catch (Exception fault)
         {
@@ -473,6 +473,116 @@ internal sealed partial class NativePhysicalStartupOwner
         catch (OperationCanceledException) when (cabStop.IsCancellationRequested)
         {
         }
+    }
+
+    /// <summary>
+    /// One cab input pass: every throttle input source is read from its cursor outside the gate,
+    /// and the batch is applied under the gate. Dialed virtual addresses become observations and,
+    /// for an associated cab, actuation; reports on a registered consist's real decoder address
+    /// from a foreign cab become contest evidence.
+    /// </summary>
+    private void ConsumeCabInput()
+    {
+        var sources = hardware.ListThrottleInputSources();
+        lock (gate)
+        {
+            if (released) return;
+            // A source that is no longer listed lost its input tenure with everything read under it.
+            foreach (var connectionId in cabCursors.Keys.Where(id => sources.All(row => row.ConnectionId != id)).ToArray())
+            {
+                RetireCabSourceLocked(connectionId, CabInputBatch.Unavailable);
+            }
+        }
+        foreach (var source in sources)
+        {
+            CabInputCursor? cursor;
+            lock (gate)
+            {
+                if (released) return;
+                if (!source.Connected)
+                {
+                    if (cabCursors.ContainsKey(source.ConnectionId))
+                        RetireCabSourceLocked(source.ConnectionId, CabInputBatch.Unavailable);
+                    continue;
+                }
+                cursor = cabCursors.GetValueOrDefault(source.ConnectionId);
+            }
+            // A null cursor asks from no position; the hardware call never runs under the gate.
+            var batch = hardware.ReadCabInput(source.ConnectionId, cursor!);
+            lock (gate)
+            {
+                if (released) return;
+                // The cursor may have been dropped or replaced while the gate was not held.
+                if (!Equals(cabCursors.GetValueOrDefault(source.ConnectionId), cursor)) continue;
+                if (!batch.Success)
+                {
+                    // A changed tenure, an invalid cursor or a history gap means events were missed:
+                    // everything read under the old cursor is retired and the next pass starts fresh.
+                    if (batch.Reason is CabInputBatch.Changed or CabInputBatch.CursorInvalid or CabInputBatch.HistoryGap)
+                        RetireCabSourceLocked(source.ConnectionId, batch.Reason);
+                    continue;
+                }
+                if (cursor is not null
+                    && (cursor.ConnectionEpoch != batch.ConnectionEpoch || cursor.InputEpoch != batch.InputEpoch))
+                {
+                    RetireCabSourceLocked(source.ConnectionId, CabInputBatch.Changed);
+                }
+                ApplyCabInputBatchLocked(source, batch);
+                cabCursors[source.ConnectionId] = batch.Cursor;
+            }
+        }
+    }
+
+    private void ApplyCabInputBatchLocked(HardwareThrottleInputSource source, CabInputBatch batch)
+    {
+        var now = OwnerNow();
+        var consists = world.Capture().Consists.Values
+            .Where(row => row.ControlProblems.IsEmpty && row.Binding.Definition.TrainId != Guid.Empty)
+            .Select(row => row.Binding.Definition)
+            .ToArray();
+        foreach (var reported in batch.Events.OrderBy(row => row.Sequence))
+        {
+            if (!CabEventIsCurrent(batch, reported)) continue;
+            RetireStaleCabClientLocked(reported);
+            // A cab dialing a registered virtual address is observed and, when associated, drives.
+            var dialed = reported.Attribution == CabInputAttribution.Attributed && reported.CabId is not null
+                ? consists.FirstOrDefault(row => ConsistAddressRegistry.IsLease(row.VirtualAddress)
+                    && row.VirtualAddress == reported.Address)
+                : null;
+            if (dialed is not null)
+            {
+                RecordCabObservationLocked(source, batch, reported, reported.Address, dialed.TrainId, now);
+                ConsiderCabActuationLocked(dialed.TrainId, source, batch, reported);
+                continue;
+            }
+            // A report on a real decoder address of a registered consist, on that unit's
+            // connection, is the same decoder the train drives.
+            var owners = consists
+                .Where(row => row.PowerUnits.Any(unit => !unit.WithoutConnection
+                    && unit.RealDccAddress == reported.Address
+                    && (unit.ConnectionId == Guid.Empty ? row.OutputConnectionId : unit.ConnectionId) == source.ConnectionId))
+                .Select(row => row.TrainId)
+                .Distinct()
+                .ToList();
+            if (owners.Count > 0)
+            {
+                NoteForeignDecoderReportLocked(owners, reported);
+                // Only a cab's own report or motion the owner did not write is foreign; the owner's
+                // own writes come back unattributed and without foreign motion.
+                if (reported.Attribution == CabInputAttribution.Attributed || reported.ForeignMotion)
+                {
+                    foreach (var trainId in owners)
+                        MarkContestedLocked(reported, trainId);
+                }
+                continue;
+            }
+            if (reported.Attribution == CabInputAttribution.Attributed && reported.CabId is not null
+                && reported.Address is >= 1 and <= 9_983)
+            {
+                RecordCabObservationLocked(source, batch, reported, reported.Address, null, now);
+            }
+        }
+        PruneReleasedCabContestsLocked(batch);
     }
 
     private void NoteForeignDecoderReportLocked(List<Guid> trains, CabInputEvent reported)

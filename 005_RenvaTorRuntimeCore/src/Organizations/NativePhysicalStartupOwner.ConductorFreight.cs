@@ -61,7 +61,7 @@ internal sealed partial class NativePhysicalStartupOwner
                     ? allowance.CouplingAllowanceEnd
                     : null
                 : null,
-            OwnEnd = raw.Value.LocalEnd,
+            OwnEnd = raw.Value.ProofEnd,
             ProofCloseInMm = manual &&
                 controls.TryGetValue(trainId, out var proof) &&
                 proof.ActorOrigin == CouplingProofOrigin ? (double?)proof.CouplingProofCloseInMm : null,
@@ -158,7 +158,7 @@ internal sealed partial class NativePhysicalStartupOwner
             removed.AnchorProof.Retire();
         }
         RevokeFreightCoupling(trainId);
-        RetireLiveAssignmentLocked(trainId, withdraw: false);
+        RetireLiveAssignmentLocked(trainId, requestStop: false);
         controlGeneration++;
         InvalidatePhoneBindingsLocked();
         revision++;
@@ -495,7 +495,7 @@ internal sealed partial class NativePhysicalStartupOwner
         if (world.PassengerPickupRefusal(
                 job.State.Plan.TrainId,
                 order.CutId,
-                supervisionId: request.ConductorJobId) is { } passengerRefusal)
+                conductorJobId: request.ConductorJobId) is { } passengerRefusal)
         {
             return ConductorFreightRefused(request, passengerRefusal);
         }

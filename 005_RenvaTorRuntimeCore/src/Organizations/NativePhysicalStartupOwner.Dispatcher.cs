@@ -356,7 +356,8 @@ internal sealed partial class NativePhysicalStartupOwner
         // Facts computed for an older position estimate are not trusted: the point counts as
         // foulable from behind. When the geometry is missing, every point counts.
         if (!ReferenceEquals(train.FouledFor, position) && position.BlockId is null &&
-            (TurnoutFoulingGeometry()?.FoulableBehind(position.EdgeId, position.OffsetMm, position.ForwardAlongEdge).Contains(point.NodeId) ?? true)) return true;
+            (TurnoutFoulingGeometry()?.FoulableBehind(position.EdgeId, position.OffsetMm, position.ForwardAlongEdge,
+                NativePhysicalOperatingEquipment.MeasuredLengthMm(input.Definition, world.Capture(), train.Definition.TrainId)).Contains(point.NodeId) ?? true)) return true;
         if (controlEstimator?.Graph.PassedWhileAhead(position).Any(row => row.NodeId == point.NodeId) ?? false) return true;
         return position.BlockId is { } block && Array.IndexOf(TurnoutNeighbourBlocks(point), block) >= 0;
     }

@@ -216,7 +216,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 }
             }
             finally { worldObservation.Release(); }
-            await SaveWorldAsync().ConfigureAwait(false);
+            await SaveWorldAsync(operatorId, cancellation).ConfigureAwait(false);
             return Snapshot();
         }
         finally { mutation.Release(); }

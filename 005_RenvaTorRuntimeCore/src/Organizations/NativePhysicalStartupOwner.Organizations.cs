@@ -14,7 +14,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             var ownerRefused = HostedOwnerGateRefusal();
             if (ownerRefused is not null) return HostedCabClientOpenResult.Refuse(ownerRefused);
             if (!hostedAdmissionOpen) return HostedCabClientOpenResult.Refuse("hosted_cab_admission_closed");
-            var sourceRefused = HostedSourceRefusal(source, requireCurrent: true);
+            var sourceRefused = HostedSourceRefusal(source, requireLiveProofs: true);
             if (sourceRefused is not null) return HostedCabClientOpenResult.Refuse(sourceRefused);
             if (string.IsNullOrEmpty(hu)) return HostedCabClientOpenResult.Refuse("hosted_cab_hu_required");
 
@@ -54,10 +54,10 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 return HostedCabAcquireResult.Refuse(ownerRefused, false, null);
             if (!hostedAdmissionOpen)
                 return HostedCabAcquireResult.Refuse("hosted_cab_admission_closed", false, null);
-            var sourceRefused = HostedSourceRefusal(source, requireCurrent: true);
+            var sourceRefused = HostedSourceRefusal(source, requireLiveProofs: true);
             if (sourceRefused is not null)
                 return HostedCabAcquireResult.Refuse(sourceRefused, false, null);
-            var clientRefused = HostedClientRefusal(source, client, requireCurrent: true);
+            var clientRefused = HostedClientRefusal(source, client, requireLiveProofs: true);
             if (clientRefused is not null)
                 return HostedCabAcquireResult.Refuse(clientRefused, false, null);
             if (string.IsNullOrEmpty(dialKey))
@@ -143,15 +143,9 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         int virtualAddress,
         string dialKey)
     {
-        // The configured registration is released first, superseding its hosted obligations; the
-        // acquire then runs under the lock as a separate step.
-        var release = await ReleaseRegistrationAsync(
-            configuredOwnerToken,
-            rosterChangeMutation: false,
-            supersedeHostedObligations: true).ConfigureAwait(false);
-        if (!release.Accepted)
-            return HostedCabAcquireResult.Refuse(release.Reason ?? "hosted_cab_release_refused", false, null);
-        return AcquireHostedCab(source, client, virtualAddress, dialKey);
+        // A takeover releases the current holder's obligation first (AcquireHostedCabAsync,
+        // NativePhysicalStartupOwner.71.cs) and then acquires under the lock as a separate step.
+        return await AcquireHostedCabAsync(source, client, virtualAddress, dialKey).ConfigureAwait(false);
     }
 
     public async Task<HostedCabReleaseResult> ReleaseHostedCabDialAsync(
@@ -169,10 +163,10 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 return HostedCabReleaseResult.Refuse(ownerRefused);
             if (string.IsNullOrEmpty(dialKey))
                 return HostedCabReleaseResult.Refuse("hosted_cab_dial_invalid");
-            var sourceRefused = HostedSourceRefusal(source, requireCurrent: true);
+            var sourceRefused = HostedSourceRefusal(source, requireLiveProofs: true);
             if (sourceRefused is not null)
                 return HostedCabReleaseResult.Refuse(sourceRefused);
-            var clientRefused = HostedClientRefusal(source, client, requireCurrent: true);
+            var clientRefused = HostedClientRefusal(source, client, requireLiveProofs: true);
             if (clientRefused is not null)
                 return HostedCabReleaseResult.Refuse(clientRefused);
             (immediateHosted, startedHostedObligation) =
@@ -197,10 +191,10 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             var ownerRefused = HostedOwnerGateRefusal();
             if (ownerRefused is not null)
                 return HostedCabReleaseResult.Refuse(ownerRefused);
-            var sourceRefused = HostedSourceRefusal(source, requireCurrent: true);
+            var sourceRefused = HostedSourceRefusal(source, requireLiveProofs: true);
             if (sourceRefused is not null)
                 return HostedCabReleaseResult.Refuse(sourceRefused);
-            var clientRefused = HostedClientRefusal(source, client, requireCurrent: true);
+            var clientRefused = HostedClientRefusal(source, client, requireLiveProofs: true);
             if (clientRefused is not null)
                 return HostedCabReleaseResult.Refuse(clientRefused);
             (immediateHosted, startedHostedObligation) =
@@ -262,7 +256,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 return HostedCabReleaseResult.Refuse("hosted_cab_obligation_unknown");
             // A forced retry restarts refused obligations; a pending one is joined rather than
             // started twice.
-            task = JoinOrStartObligationLocked(obligation, forceRefusedRetry: true);
+            task = JoinOrStartObligationLocked(obligation, retry: true);
         }
 
         return await task.ConfigureAwait(false);
@@ -309,6 +303,12 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         }
     }
 
+    /// <summary>
+    /// The hardware owner detaching this owner closes hosted admission and retires its sources the
+    /// same way a release does.
+    /// </summary>
+    internal Task DrainHostedAdmissionFromHardwareAsync() => RetireHostedAdmissionAsync();
+
     private async Task<ImmutableArray<HostedReleaseFailure>> RetireHostedAdmissionAsync()
     {
         HostedCabSourceHandle[] sources;
@@ -342,7 +342,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         {
             // Turnout drains retained by earlier client or source retirements are joined here so
             // shutdown does not return while hardware writes are still outstanding.
-            drain = JoinRetainedHostedTurnoutDrainsLocked();
+            drain = JoinRetainedHostedTurnoutDrainsLocked(null);
         }
         await AwaitHostedTurnoutDrainAsync(drain).ConfigureAwait(false);
 
@@ -374,7 +374,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 failed = HostedCabReleaseResult.Refuse(
                     stop.Reason ?? "native_physical_stop_unconfirmed",
                     stop: stop,
-                    outcome: stop.EffectUncertain ? "uncertain" : "refused");
+                    status: stop.EffectUncertain ? "uncertain" : "refused");
             }
         }
         if (pending.Length > 0) await Task.WhenAll(pending).ConfigureAwait(false);
@@ -445,8 +445,8 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                 if (hostedRow.Dials.Count > 0)
                 {
                     return (new HostedCabReleaseResult(
-                        true,
-                        outcome: "dial-released"), null);
+                        true, null, null,
+                        "dial-released", null, null), null);
                 }
             }
             else
@@ -477,7 +477,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         var immediateHardwareDrain = client.PanelGrants.Close();
         // The source is checked without requiring it to be current, so a retired source can still
         // have its leftover obligations and stops joined.
-        var sourceRefused = HostedSourceRefusal(source, requireCurrent: false);
+        var sourceRefused = HostedSourceRefusal(source, requireLiveProofs: false);
         if (sourceRefused is not null)
         {
             tasks.AddRange(JoinRetainedClientObligationsLocked(source, client));

@@ -195,7 +195,7 @@ internal sealed partial class NativePhysicalStartupOwner
         {
             if (owned.OffUnconfirmed) continue;
             var rows = owned.Points.Select(point => (Actual: point.Item2,
-                Observed: powered?.Observations.GetValueOrDefault(point.Item1),
+                Observed: powered?.Positions.GetValueOrDefault(point.Item1),
                 Version: point.Item3)).ToArray();
             // A readback settles only once every point reports a confirmed observation newer than
             // the version recorded when it was commanded. Otherwise it waits for a later tick.
@@ -250,7 +250,7 @@ internal sealed partial class NativePhysicalStartupOwner
         {
             if (owned.OffUnconfirmed) continue;
             var rows = owned.Points.Select(point => (Actual: point.Item2,
-                Observed: powered?.Observations.GetValueOrDefault(point.Item1),
+                Observed: powered?.Positions.GetValueOrDefault(point.Item1),
                 Version: point.Item3)).ToArray();
             if (!rows.Any(row => row.Observed is not { Confirmed: true } || row.Observed.ObservationVersion <= row.Version))
             {

@@ -84,10 +84,10 @@ internal sealed partial class NativePhysicalStartupOwner
         var conductorJobs = physicalConductors.CaptureState();
         var hostlerJobs = ImmutableArray.ToImmutableArray(
             physicalHostlers.Values.Select(row => row.State)
-                .OrderBy(row => row.JobId));
+                .OrderBy(row => row.HostlerJobId));
         var yardmasterJobs = ImmutableArray.ToImmutableArray(
             physicalYardmasters.Values.Select(row => row.State)
-                .OrderBy(row => row.JobId));
+                .OrderBy(row => row.YardmasterJobId));
         // The schema version starts from the newest conductor feature present, checked from
         // highest to lowest. It can only rise after that, because each later step takes Math.Max.
         // For example, conductors needing the ticket schema give 7, and then any crew duty raises
@@ -97,9 +97,9 @@ internal sealed partial class NativePhysicalStartupOwner
             RequiresTicketSchema(conductorJobs) ? 7 :
             RequiresStationPassengerSchema(conductorJobs) ? 6 :
             RequiresPassengerAllocationSchema(conductorJobs) ? 5 :
-            conductorJobs.Any(row => row.PhoneStation is not null) ? 4 :
-            conductorJobs.Any(row => row.Entrainment is not null) ? 3 :
-            conductorJobs.Any(row => row.PassengerSuspension is not null) ? 2 : 1;
+            conductorJobs.Any(row => row.Freight is not null) ? 4 :
+            conductorJobs.Any(row => row.Passenger is not null) ? 3 :
+            conductorJobs.Any(row => row.GroundWork is not null) ? 2 : 1;
         if (!hostlerJobs.IsDefaultOrEmpty)
         {
             version = Math.Max(
@@ -116,8 +116,7 @@ internal sealed partial class NativePhysicalStartupOwner
         // change made between the two reads can affect the version but is not reflected in the
         // saved rows.
         if (physicalConductors.CaptureState().Any(
-                row => row.PurchaseMitigation is not null ||
-                       row.LostPursuit is not null || row.Relink is not null) ||
+                row => row.GroundWork is not null) ||
             groundCoordinators.Count > 0)
         {
             version = Math.Max(
@@ -152,11 +151,11 @@ internal sealed partial class NativePhysicalStartupOwner
             CompletedTick = ProjectedCompletedTick(),
             CrewDuty = crewDuty,
             GroundCoordinators = ImmutableArray.ToImmutableArray(
-                groundCoordinators.Values.OrderBy(row => row.CoordinatorId)
+                groundCoordinators.Values.OrderBy(row => row.GroundJobId)
                     .Select(row => row with
                     {
-                        PendingVisitPaths = row.PendingVisitPaths
-                            .OrderBy(path => path.VisitId).ToImmutableArray(),
+                        Events = row.Events.IsDefault ? row.Events
+                            : row.Events.OrderBy(entry => entry.Sequence).ToImmutableArray(),
                     })),
         };
         // The hostler and yardmaster arrays are attached only when the version reaches their
@@ -518,7 +517,7 @@ internal sealed partial class NativePhysicalStartupOwner
             }
             foreach (var equipment in rows)
             {
-                ids.Add(equipment.EquipmentId);
+                ids.Add(equipment.RollingStockId);
             }
         }
         Include(actual);

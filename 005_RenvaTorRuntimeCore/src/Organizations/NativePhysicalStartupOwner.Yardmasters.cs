@@ -50,7 +50,7 @@ sealed partial class NativePhysicalStartupOwner
             ? ([], [])
             : NativeAutomationBlockFacts.FacingWords(
                 input.Definition, train.Placement.CurrentBlockId, travel);
-        var headingEnd = NativeUncouple.HeadingEnd(words.Primary, words.Relative);
+        var headingEnd = NativeUncouple.HeadingEnd(words.Forward, words.Backward);
         if (headingEnd is null)
         {
             return Uncouple("uncouple_train_heading_unknown");
@@ -203,7 +203,7 @@ sealed partial class NativePhysicalStartupOwner
                 control.Actor,
                 OwnerNow(),
                 PointPositions(),
-                PhysicalRouteBlocks(trainId: trainId));
+                PhysicalRouteBlocks(requestingTrainId: trainId));
         }
         catch (InvalidDataException error)
         {
@@ -367,8 +367,8 @@ sealed partial class NativePhysicalStartupOwner
             var condition = CaptureYardmasterCondition(
                 work, state.ReadyInspectionId);
             var selected = YardmasterTargetMatches(
-                state, condition.Equipment,
-                condition.TargetBusyRemainingMs);
+                state, condition.Power,
+                condition.Length);
             var atOrigin = YardmasterAtOrigin(job);
             var refusal = YardmasterPreparationRefusal(
                 work, job, state.ReadyInspectionId, requireStopped: false);
@@ -390,12 +390,12 @@ sealed partial class NativePhysicalStartupOwner
                 state.Stage,
                 state.Plan,
                 YardmasterTarget(state),
-                condition.Equipment,
-                condition.TargetBusyRemainingMs,
-                condition.ConsistRevision,
+                condition.Power,
+                condition.Length,
+                condition.Formation,
                 selected,
                 atOrigin,
-                condition.LastInspectionId,
+                condition.Latest,
                 state.ReadyInspectionId,
                 currentReady,
                 (currentReady || !ConductorAtOrigin(job))
@@ -818,14 +818,14 @@ sealed partial class NativePhysicalStartupOwner
         // With requireStopped the train must be stopped and the report from the current observer;
         // observation and departure checks pass false to skip this.
         if (requireStopped
-            && (!condition.Stopped || !condition.CurrentObserver))
+            && (!condition.Stopped || !condition.Position))
         {
             return "train_must_be_stopped";
         }
         if (!YardmasterTargetMatches(
                 work.State,
-                condition.Equipment,
-                condition.TargetBusyRemainingMs))
+                condition.Power,
+                condition.Length))
         {
             return "simulation_yardmaster_target_mismatch";
         }
@@ -851,7 +851,7 @@ sealed partial class NativePhysicalStartupOwner
         // Conductor departure reasons come before authority failures, which come before any
         // independent yardmaster hold.
         refusal = physicalConductors.DepartureReason(job.State.JobId);
-        return refusal ?? condition.AuthorityFailure
+        return refusal ?? condition.Reason
             ?? IndependentYardmasterHold(work);
     }
 }

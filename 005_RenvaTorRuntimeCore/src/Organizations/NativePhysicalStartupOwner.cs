@@ -198,7 +198,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private long observationPasses;
     private long observationPassesBegun;
     private int requestedPasses;
-    private long slowObservationPassTicks;
+    private static long slowObservationPassTicks;
     private long cabInputPasses;
     private long throughCompositions;
     private long markerRepeats;

@@ -15,13 +15,13 @@ internal sealed partial class OrganizationOperatingSessionRuntime
             var baggage = state.Passenger!.Baggage;
             // Baggage that has any invalid capacity entry is rejected before the parked cuts are
             // checked.
-            if (baggage is not null && baggage.Capacity.Any(InvalidBaggageCapacity))
+            if (baggage is not null && baggage.Capacity.Any(unit => unit.MaximumPieces <= 0 || !ServiceIds(state).Contains(unit.RollingStockId)))
                 throw new InvalidDataException("simulation_baggage_equipment_required");
             // Each parked cut in the projection must still exist as an engineless cut left by this
             // train, with the same cars in the same order and the same footprint spans.
             foreach (var parked in PassengerProjection(state).ParkedCuts)
             {
-                var captured = trains.CaptureEngineless().FirstOrDefault(v => v.ParkedCutId == parked.ParkedCutId);
+                var captured = trains.CaptureEngineless().FirstOrDefault(v => v.TrainId == parked.CutId);
                 if (captured is not null && captured.LeftBy == state.TrainId
                     && captured.CarIds.SequenceEqual(parked.CarIds)
                     && PassengerSpans(captured.Footprint).SequenceEqual(parked.Footprint)) continue;
@@ -279,41 +279,34 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         var service = ServiceState(state)!;
         var body = PassengerSpans(trains.CapturePassengerBody(state.TrainId));
         var attachedStop = AttachedPassengerStop(job, state);
+        var attachedCars = trains.CaptureEquipment(state.TrainId);
+        // Locations are reserved for this conductor job only while its stage is not terminal.
+        Guid? reserved = ConductorTerminal(state.Stage) ? null : state.ConductorJobId;
         return [.. ServiceIds(state).Select(unitId =>
         {
-            var cut = service.ParkedCuts.FirstOrDefault(v => v.CarIds.Contains(unitId));
-            if (cut is not null)
-            {
-                var index = cut.CarIds.IndexOf(unitId);
-                var native = cuts.FirstOrDefault(v => v.ParkedCutId == cut.ParkedCutId);
-                // The spans are summed in the scaled units of SpanPercentage and divided by
-                // 1,000,000 only at the end, to limit rounding. For example, spans of 250,000,000
-                // and 500,000,000 give a start of 250 and an end of 750 for the second car.
-                var percentages = cut.Footprint.Select(v => SpanPercentage(v)).ToArray();
-                var start = percentages.Take(index).Sum();
-                const long scale = 1_000_000;
-                return new SimulationServiceEquipmentLocation(unitId, cut.ParkedCutId, null, null, "parked",
-                    LengthPercentage((int)(start / scale)), LengthPercentage((int)((start + percentages[index]) / scale)), false,
-                    native?.TrackIds.FirstOrDefault(), native?.ConnectionId,
-                    native?.Records.ElementAtOrDefault(index)?.ConnectionOccurrenceId);
-            }
-            var index2 = body.IndexOf(unitId);
-            // A car that is in neither a parked cut nor the train body is reported as unsecured,
-            // with a zero-length span.
-            if (index2 < 0) return new SimulationServiceEquipmentLocation(unitId, null, null, null, "unsecured",
-                LengthPercentage(0), LengthPercentage(0), false, null, null, null);
-            var span = body[index2];
-            var beginning = LengthPercentage(span.Beginning);
-            var end = LengthPercentage(span.End);
-            // A car counts as standing at a station only when its span has zero length and the
-            // train has an attached stop. Any other body position is reported as attached.
-            return attachedStop is not null && beginning == end
-                ? new SimulationServiceEquipmentLocation(unitId, null, attachedStop.StationStopId,
-                    attachedStop.PlatformTrackId, "at_station", beginning, end, false, attachedStop.TrackId,
-                    attachedStop.TrackConnectionId, attachedStop.ConnectionOccurrenceId)
-                : new SimulationServiceEquipmentLocation(unitId, null, null, null, "attached",
-                    beginning, end, false, null, null, null);
-        })];
+            var secured = !service.UnsecuredUnitIds.Contains(unitId);
+            var baggageOpen = state.Passenger?.Baggage?.Handling.Any(window => window.RollingStockId == unitId && window.Open) == true;
+            var cargoOpen = state.StationCargo?.Handling.Any(window => window.RollingStockId == unitId && window.Open) == true;
+            var loaded = OrganizationOperatingSessionStateReader.ServiceLoadedPieces(state, unitId);
+            var maximum = OrganizationOperatingSessionStateReader.ServicePieceCapacity(state, unitId);
+            // A unit in the conductor's train stands with the train at its attached stop.
+            if (attachedCars.FirstOrDefault(car => car.RollingStockId == unitId) is { } attached)
+                return new SimulationServiceEquipmentLocation(attached, state.TrainId, null, attachedStop, body, reserved,
+                    secured, baggageOpen, cargoOpen, loaded, maximum);
+            // A parked unit stands in its engineless cut; the saved cut's leg counts only while the
+            // live cut is still the one this train left, with the same cars and footprint.
+            var cut = service.ParkedCuts.FirstOrDefault(row => row.CarIds.Contains(unitId));
+            var native = cut is not null
+                ? cuts.FirstOrDefault(row => row.TrainId == cut.CutId)
+                : cuts.FirstOrDefault(row => row.CarIds.Contains(unitId));
+            if (native is null || trains.CaptureEquipment(native.TrainId).FirstOrDefault(car => car.RollingStockId == unitId) is not { } parked)
+                return null;
+            var footprint = PassengerSpans(native.Footprint);
+            var current = cut is not null && native.LeftBy == state.TrainId && native.CarIds.SequenceEqual(cut.CarIds)
+                && footprint.SequenceEqual(cut.Footprint);
+            return new SimulationServiceEquipmentLocation(parked, null, native.TrainId, current ? cut!.LegIndex : null,
+                cut?.Footprint ?? footprint, reserved, secured, baggageOpen, cargoOpen, loaded, maximum);
+        }).Where(location => location is not null).Select(location => location!)];
     }
 
     private SimulationServiceEquipmentWork? CaptureServiceEquipment(OrganizationConductorJobState state)

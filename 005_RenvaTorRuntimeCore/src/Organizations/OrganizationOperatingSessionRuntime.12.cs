@@ -173,7 +173,9 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         {
             // Every service unit must still exist among the live trains, or the saved state cannot
             // be restored.
-            if (ServiceIds(work.State).Any(id => !trains.ContainsTrain(id)))
+            if (ServiceIds(work.State).Any(id =>
+                    !trains.CaptureEquipment(work.State.TrainId).Any(car => car.RollingStockId == id) &&
+                    !trains.CaptureEngineless().Any(cut => cut.CarIds.Contains(id))))
                 throw new InvalidDataException(
                     "simulation_service_equipment_required");
             // Station cargo is checked against its source: the engineer job and itinerary must
@@ -182,7 +184,6 @@ internal sealed partial class OrganizationOperatingSessionRuntime
             if (work.State.StationCargo is { } cargo &&
                 (!jobs.TryGetValue(work.State.EngineerJobId, out var job) ||
                  Itinerary(job.State.ScheduleId, out var _, out var legs) is not null ||
-                 cargo.Items.Any(item => item.Egress.Enabled) ||
                  (!ConductorTerminal(work.State.Stage) &&
                   !work.State.Equipment.SequenceEqual(
                       trains.CaptureEquipment(work.State.TrainId)))))

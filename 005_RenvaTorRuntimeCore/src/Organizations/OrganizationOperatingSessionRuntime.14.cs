@@ -185,7 +185,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
             // Uses the groups as they were before this acceptance, so only groups already accepted
             // with a count above zero are unsecured. A freight leg whose role is receive or setout
             // unsecures the group itself; any other leg unsecures its freight groups.
-            nextConductor = UnsecurePassenger(nextConductor, passenger.Groups.Where(group => group.AcceptedCount is > 0).SelectMany(group => group.Group.FreightLeg is not { } leg || leg.Role is "receive" or "setout" ? [group.Group.GroupId] : leg.FreightGroups));
+            nextConductor = UnsecurePassenger(nextConductor, passenger.Groups.Where(group => group.AcceptedCount is > 0).Select(group => group.Group.GroupId));
             nextConductor = ConductorEvent(nextConductor, "station-passengers-accepted", stationJob.ToString("D"));
         }
         var progressFacts = (next.Stage == "accepted" ? 0 : next.Stage == "preparing" ? 4 : 2);

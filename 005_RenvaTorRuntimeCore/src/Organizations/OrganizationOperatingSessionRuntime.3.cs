@@ -8,7 +8,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime {
     private ImmutableArray<SimulationConductorJobObservation>
         CaptureConductors() =>
         [.. conductorJobs.Values.OrderBy(row =>
-            row.State.EngineerJobId).Select(ConductorReadModel)];
+            row.State.EngineerJobId).Select(CaptureConductor)];
 
     /// <summary>
     /// Returns null when departure may proceed, otherwise a refusal code. Checks run in order, so a

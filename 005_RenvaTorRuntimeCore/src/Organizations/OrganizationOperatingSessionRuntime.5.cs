@@ -307,7 +307,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         }
 
         ObserveDuty();
-        OrganizationSimulationDispatchView view = dispatch.Capture();
+        SimulationDispatchSnapshot view = dispatch.Capture();
         foreach (Job job in jobs.Values.Where(static row => row.Assigned))
         {
             if (ActiveConductorFreight(job) is not null)
@@ -440,7 +440,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
                 if (progress.DepartedLegs.Contains(index) &&
                     !job.State.Events.Any(row => row.Kind == "departed" && row.LegIndex == index))
                 {
-                    Event(job, "departed", legIndex: index);
+                    Event(job, "departed", leg: index);
                 }
 
                 // A leg counts as passed only when the head has moved beyond it and the plan marks
@@ -449,7 +449,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
                     job.Plan?.At(index).Leg.StopAtDestination == false &&
                     !job.State.Events.Any(row => row.Kind == "passed" && row.LegIndex == index))
                 {
-                    Event(job, "passed", legIndex: index);
+                    Event(job, "passed", leg: index);
                 }
             }
 

@@ -145,6 +145,36 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         return result;
     }
 
+    /// <summary>
+    /// Issues the staffed dispatcher's lease: the persona is the principal over the whole layout,
+    /// bound to the captured rulebook and territory sources of this runtime. Without an issuer or a
+    /// usable rulebook the dispatcher is staffed but holds no control, and the reason says why.
+    /// </summary>
+    private void BindDispatcherControl(OrganizationDispatcherAssignmentState assignment)
+    {
+        dispatcherLease = null;
+        dispatcherRouteClaims.Clear();
+        if (dispatcherIssuer is not { } issuer || dispatcherRules?.Catalog is not { } catalog)
+        {
+            dispatcherControlReason = dispatcherRules?.Reason ?? "dispatcher_rulebook_required";
+            return;
+        }
+        var actor = new ManualSwitchActor(assignment.PersonaId.ToString("D"), assignment.Name, true);
+        dispatcherLease = new DispatcherAssignmentLease(issuer, assignment.AssignmentId, assignment.PersonaId,
+            assignment.Generation, assignment.Era, actor)
+        {
+            Binding = new DispatcherAssignmentBinding(issuer.OrganizationId, assignment.PersonaId,
+                assignment.AssignmentId, assignment.Generation, definition.LayoutId, assignment.Generation,
+                definition.OperatingTerritories?.SourceSha256!, catalog.SourceSha256, [])
+            {
+                Scope = issuer.Scope,
+                MountId = issuer.MountId,
+                DefinitionRevision = issuer.DefinitionRevision,
+                RulesRevision = dispatcherRules.Scope.CatalogRevision,
+            },
+        };
+    }
+
     private string? TakeOverDispatcherControl()
     {
         if (dispatcherLease is not { } lease) return null;
@@ -368,6 +398,62 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         if (job is { } assignedJob && assignedJob != Guid.Empty)
             trains.RequestEngineerGracefulStop(assignedJob, train);
         else trains.Stop(train);
+    }
+
+    /// <summary>
+    /// The engineer's claim of a job: the operator's tenure on the job's train for the next
+    /// assignment generation, prepared without changing the ledger.
+    /// </summary>
+    private string? PrepareClaim(Job job, out ClaimCandidate? candidate)
+    {
+        candidate = null;
+        if (job.State.AssignmentGeneration >= long.MaxValue - 1) return "simulation_operations_capacity";
+        var refusal = PrepareRoleClaim(operatorId, NativeCrewDutyPrincipalKind.Human, "Engineer", job.State.JobId,
+            job.State.TrainId, job.State.AssignmentGeneration + 1, dutyEra, out var role);
+        if (refusal is not null) return refusal;
+        candidate = new ClaimCandidate(role.Tenure.TenureId, role.Tenure.AssignedUtc, role.Tenure.OperatingUtc, role.Tenure);
+        return null;
+    }
+
+    /// <summary>
+    /// Prepares a role tenure without changing the ledger: both clocks must be readable and the
+    /// crew duty rules must authorize the assignment for the principal's current crew status. An
+    /// active tenure of the same role on the same target is superseded when the claim commits.
+    /// </summary>
+    private string? PrepareRoleClaim(Guid principalId, NativeCrewDutyPrincipalKind kind, string role,
+        Guid targetId, Guid? trainId, long generation, string era, out RoleClaimCandidate candidate)
+    {
+        candidate = null!;
+        if (!TryDutyUtc(out var at, out bool dutyUnavailable) || dutyUnavailable ||
+            !TryOperatingUtc(out var operatingAt, out bool operatingUnavailable) || operatingUnavailable)
+            return NativeCrewDutyDefaults.Hook.Reason("context_invalid");
+        var status = CrewStatus(principalId);
+        NativeCrewDutyRulesResult decision;
+        try
+        {
+            // The rules know human and NPC principals; a dispatcher persona is staffed as an NPC.
+            decision = dutyRules.EvaluateAssignment(status, operatingAt, principalId,
+                kind == NativeCrewDutyPrincipalKind.Human ? kind : NativeCrewDutyPrincipalKind.Npc, role, null, targetId);
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException or IOException)
+        {
+            return NativeCrewDutyDefaults.Hook.Reason("context_invalid");
+        }
+        // True authorizes, false denies, and null could not decide.
+        if (decision.Matched != true)
+            return decision.Reason ?? NativeCrewDutyDefaults.Hook.Reason(decision.Matched is null ? "capture_required" : "denied");
+        var superseded = dutyLedger.FindLast(row => row.Role == role && row.TargetId == targetId && row.Status == "Active");
+        var tenure = new OrganizationCrewDutyTenureState(Guid.NewGuid(), principalId, scope.SessionId, targetId, trainId,
+            generation, at, operatingAt, null, null, "Active", Slot(decision, status, operatingAt), null, null,
+            dutyRules.ActiveTenureReserveBytes)
+        {
+            PrincipalKind = kind.ToString(),
+            Role = role,
+            TargetId = targetId,
+            Era = era,
+        };
+        candidate = new RoleClaimCandidate(tenure, superseded?.TenureId, superseded is null ? default : at);
+        return null;
     }
 
     private void CommitClaim(Job job, ClaimCandidate candidate)

@@ -223,7 +223,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
     private OrganizationOperatingSessionState SessionState(long nextRevision,
         IEnumerable<OrganizationEngineerJobState> nextJobs,
         ImmutableArray<OrganizationCrewDutyTenureState>? duty = null) => new(
-        OrganizationControlPersistence.SchemaVersion, definition.LayoutId, nextRevision, [.. nextJobs])
+        OrganizationOperatingSessionState.CurrentSchemaVersion, definition.LayoutId, nextRevision, [.. nextJobs])
     { Dispatcher = dispatcherAssignment, DispatcherRequests = dispatcherRequests, ConductorJobs = ConductorState(),
       YardmasterJobs = YardmasterState(), HostlerJobs = HostlerState(),
       CrewDuty = duty ?? [.. dutyLedger] };

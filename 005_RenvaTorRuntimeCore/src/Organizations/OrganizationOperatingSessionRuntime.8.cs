@@ -207,7 +207,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
                     // train.
                     var move = trains.CaptureFreightState().Moves.FirstOrDefault(
                         candidate => candidate.Sequence
-                            == command.GroundExecution!.CompletedSequence);
+                            == progress.CompletedMoveSequence);
                     if (move is null || move.TrainId != conductor.State.TrainId
                         || !move.CarIds.SequenceEqual(order.CarIds)
                         || !conductor.State.Equipment.SequenceEqual(

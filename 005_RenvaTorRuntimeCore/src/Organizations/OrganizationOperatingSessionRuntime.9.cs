@@ -27,7 +27,10 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         {
             return actions.ToImmutable();
         }
-        var condition = trains.CaptureHostlerCondition(work.State);
+        // The engine reads: stopped, wholly at the service span, wholly at the ready span, and any
+        // movement refusal.
+        var (stopped, atService, atReady, refusal) = trains.CaptureHostlerCondition(work.State);
+        var condition = (Owned: stopped, Fault: refusal, Attached: atService, Ready: atReady);
         if (!condition.Owned)
         {
             return actions.ToImmutable();

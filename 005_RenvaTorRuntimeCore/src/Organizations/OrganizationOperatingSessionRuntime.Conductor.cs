@@ -109,8 +109,8 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 			var saved = work.State with
 			{
 				Freight = new OrganizationConductorFreightState(command.FreightPlan!.Orders
-					.Select(order => new SimulationConductorFreightProgress(order))
-					.ToImmutableArray()),
+					.Select(order => new SimulationConductorFreightProgress(order, null))
+					.ToImmutableArray(), null, null, false),
 				Passenger = work.State.Passenger is null
 					? null : work.State.Passenger with
 					{
@@ -119,7 +119,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 				BriefingReviewed = false,
 				Stage = "checking"
 			};
-			return CommitConductorFreight(work, ConductorEvent(saved, "orders-saved"));
+			return CommitConductorFreight(work, ConductorEvent(saved, "orders-saved", null));
 		}
 		else if (command.Action is "begin-conductor-switching")
 		{
@@ -148,7 +148,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 						.Select(car => car.RollingStockId).ToImmutableArray()
 				}
 			};
-			var begun = ConductorEvent(next, "switching-begun");
+			var begun = ConductorEvent(next, "switching-begun", null);
 			if (!ConductorFreightFits(work, begun)) return "simulation_operations_capacity";
 			// The provisional anchor is used only for the capacity check. Once the engine accepts,
 			// the anchor the engine reports replaces it.
@@ -193,7 +193,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 			var returning = ConductorEvent(work.State with
 			{
 				Freight = work.State.Freight with { Returning = true }
-			}, "return-started");
+			}, "return-started", null);
 			if (!ConductorFreightFits(work, returning))
 				return "simulation_operations_capacity";
 			if (trains.BeginConductorReturn(job.State.JobId, job.State.TrainId) is
@@ -217,7 +217,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 						SecuredForSwitchingLegIndex = null
 					}
 			};
-			var completed = ConductorEvent(next, "switching-finished");
+			var completed = ConductorEvent(next, "switching-finished", null);
 			if (!ConductorFreightFits(work, completed))
 				return "simulation_operations_capacity";
 			// State is committed only after the engine has accepted the finish, so a refused
@@ -265,7 +265,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 				ConsistSha256 = OrganizationOperatingSessionStateReader.ConductorDigest(equipment),
 				ConsistConfirmed = false,
 				Stage = "checking"
-			}, "order-executed");
+			}, "order-executed", null);
 			if (groundUpdate is not null)
 				accepted = groundUpdate(accepted, receipt);
 			// Ground work has its own budget of 256 events, counting the ones already recorded and
@@ -375,7 +375,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 		if (ConductorFor(job) is { } original && ServiceStops(original.State with
 		{
 			Freight = new OrganizationConductorFreightState(plan.Orders.Select(order =>
-				new SimulationConductorFreightProgress(order)).ToImmutableArray())
+				new SimulationConductorFreightProgress(order, null)).ToImmutableArray(), null, null, false)
 		}).Length > 16)
 			return "simulation_passenger_stopping_leg_required";
 		return null;

@@ -149,6 +149,17 @@ internal sealed partial class OrganizationOperatingSessionRuntime
             Events = work.State.Events.Add(ConductorEvent(work.State, "passengers-allocated", group.Group.GroupId.ToString("D")).Events[^1] with { Allocations = allocations })
         });
     }
+    /// <summary>
+    /// A group may take a new coach allocation while the job is live: a waiting group whose
+    /// boarding stop is not yet cleared, or an onboard group that has no allocation yet.
+    /// </summary>
+    private static bool CanAllocatePassenger(OrganizationConductorJobState state, Job job,
+        SimulationPassengerProgress group) =>
+        job is not null && !ConductorTerminal(state.Stage) && state.HoldText is null &&
+        state.Passenger is { } passenger && PassengerCount(group) > 0 &&
+        (group.Status == "waiting"
+            ? !passenger.ClearedStops.Contains(group.Group.BoardLegIndex)
+            : group.Status == "onboard" && group.Allocations.IsDefaultOrEmpty);
     private string? SecureParkedPassenger(SimulationOperationsCommand command, ConductorWork work)
         => SecureServiceCut(work, command.PassengerCutId!.Value, "parked-coaches-secured");
     private string? CommitPassengerChange(ConductorWork work, OrganizationConductorJobState next)

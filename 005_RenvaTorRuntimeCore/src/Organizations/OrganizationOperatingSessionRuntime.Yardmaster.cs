@@ -73,7 +73,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
             var state = work.State;
             var job = jobs[state.EngineerJobId];
             var condition = trains.CaptureYardmasterCondition(state.TrainId, state.ReadyInspectionId);
-            var targetMatches = YardmasterTargetMatches(state, condition.Power, condition.Longitude);
+            var targetMatches = YardmasterTargetMatches(state, condition.Equipment, condition.LengthMm);
             var atOrigin = YardmasterAtOrigin(job);
             var readinessRefusal = YardmasterPreparationRefusal(state, job, state.ReadyInspectionId, false);
             // Readiness is recomputed from the stored inspection on every capture, so a train that
@@ -89,12 +89,12 @@ internal sealed partial class OrganizationOperatingSessionRuntime
                 state.Stage,
                 state.Plan,
                 YardmasterTarget(state),
-                condition.Power,
-                condition.Longitude,
+                condition.Equipment,
+                condition.LengthMm,
                 condition.Item3,
                 targetMatches,
                 atOrigin,
-                condition.ReportId,
+                condition.InspectionId,
                 state.ReadyInspectionId,
                 ready,
                 handoff,
@@ -120,12 +120,12 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         if (paused || !YardmasterUnstarted(job)) return actions.ToImmutable();
         var condition = trains.CaptureYardmasterCondition(work.State.TrainId, work.State.ReadyInspectionId);
         // A moving train allows no claim, planning or readiness.
-        if (!condition.Stopped) return actions.ToImmutable();
+        if (!condition.HasFootprint) return actions.ToImmutable();
         if (!work.Assigned) actions.Add("claim-yardmaster");
         else
         {
             actions.Add("plan-yardmaster");
-            if (YardmasterPreparationRefusal(work.State, job, condition.ReportId) is null)
+            if (YardmasterPreparationRefusal(work.State, job, condition.InspectionId) is null)
                 actions.Add("ready-yardmaster");
         }
         // A handoff needs a ready stage with a stored inspection that is still valid, and no

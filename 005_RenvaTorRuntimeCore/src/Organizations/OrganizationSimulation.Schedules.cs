@@ -244,6 +244,28 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         internal Guid? ConditionBlock { get; set; }
     }
 
+    /// <summary>The run a pause works on.</summary>
+    private struct PauseRunScope
+    {
+        public Run run;
+    }
+
+    /// <summary>What a pause saw when it began: the generation, the prior state and the routes kept.</summary>
+    private struct PauseStateScope
+    {
+        public long generation;
+        public OrganizationSimulationScheduleRunState prior;
+        public ImmutableHashSet<Guid> keep;
+    }
+
+    /// <summary>The run a departure works on, the generation it began under and the state it left.</summary>
+    private struct DepartureScope
+    {
+        public Run run;
+        public long generation;
+        public OrganizationSimulationScheduleRunState state;
+    }
+
     private bool PauseInterrupted(ref OrganizationSimulationScheduleRuntime.PauseRunScope scope, ref OrganizationSimulationScheduleRuntime.PauseStateScope frame) => retired || paused || frame.generation != scope.run.PendingGeneration;
 
     private void PauseAndPreserve(string cleanup, ref OrganizationSimulationScheduleRuntime.PauseRunScope scope, ref OrganizationSimulationScheduleRuntime.PauseStateScope frame)

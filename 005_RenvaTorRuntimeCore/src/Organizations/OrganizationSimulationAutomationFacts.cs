@@ -10,7 +10,7 @@ internal sealed class OrganizationSimulationAutomationFacts
     /// <summary>
     /// Turnout keys are matched by ordinal, case-sensitive comparison.
     /// </summary>
-    internal Dictionary<string, (bool Known, bool Normal)> Turnouts { get; } = new(StringComparer.Ordinal);
+    internal Dictionary<string, (bool Known, bool Reverse)> Turnouts { get; } = new(StringComparer.Ordinal);
     internal Dictionary<Guid, string> Signals { get; } = new();
     internal Dictionary<Guid, string> SignalAspectNames { get; } = new();
     internal Dictionary<Guid, (string Indication, bool Lit)> SignalIndications { get; } = new();
@@ -20,7 +20,7 @@ internal sealed class OrganizationSimulationAutomationFacts
     internal Dictionary<Guid, OrganizationSimulationAutomationRouteFact> Routes { get; } = new();
     internal Dictionary<Guid, bool> TurnoutSets { get; } = new();
     internal Dictionary<Guid, bool> Schedules { get; } = new();
-    internal Dictionary<Guid, (int Count, bool Present)> Counters { get; } = new();
+    internal Dictionary<Guid, (int Value, bool On)> Counters { get; } = new();
     internal Dictionary<Guid, bool> Flagmen { get; } = new();
 
     internal Dictionary<Guid, bool?> VirtualContacts { get; } = new();

@@ -156,7 +156,7 @@ internal sealed class OrganizationSimulationAutomationRuntime {
             restored.FastClockTime,restored.FastClockRatio,false)};
         var lineage=new AutomationLineage(
             scope.SessionId,1,Guid.NewGuid(),AutomationLineage.Policy.Fresh,
-            fresh.Clock.Time,authored.InitialClockRatio);
+            fresh.Clock.Time,authored.InitialClockRatio,null,null);
         // A restored next-episode cut supplies its own continuous clock and
         // marker. Applying the clock's ordinary save does not retire it.
         episodeBoundary=new(organizationId,scope.LayoutId,resetPlan,accumulatorOwner,
@@ -441,8 +441,8 @@ internal sealed class OrganizationSimulationAutomationRuntime {
                                 row.Property,row.TargetId,row.Known,row.ObservedValue){
                                 SourceSha256=row.SourceSha256,
                                 ValueTruncated=row.ValueTruncated})),
-                        FactCount=trace.FactObservationCount};
-                decision.TreeNodes=trace.TreeNodes.IsDefaultOrEmpty
+                        FactCount=trace.FactObservationCount,
+                TreeNodes=trace.TreeNodes.IsDefaultOrEmpty
                     ?ImmutableArray<SimulationRuleTreeNodeObservation>.Empty
                     :ImmutableCollectionsMarshal.AsImmutableArray(
                         trace.TreeNodes.Select(row=>
@@ -450,9 +450,9 @@ internal sealed class OrganizationSimulationAutomationRuntime {
                                 row.Path,row.Kind,row.Status,row.Reason,
                                 row.ModuleId,row.ScopeId,row.ActionType,
                                 row.TargetId,row.CorrelationId){
-                                TargetResourceId=row.TargetResourceId}).ToArray());
-                decision.TreeNodeCount=trace.TreeNodeCount;
-                decision.TreeOutcome=trace.TreeOutcome;
+                                TargetResourceId=row.TargetResourceId}).ToArray()),
+                TreeNodeCount=trace.TreeNodeCount,
+                TreeOutcome=trace.TreeOutcome};
                 return decision;
             }).ToImmutableArray();
             var tables=definition.AutomationTables;
@@ -1448,7 +1448,7 @@ internal sealed class OrganizationSimulationAutomationRuntime {
             // An exact disabled source must not starve an enabled
             // lower-priority source.
             var rule=FlagmanTrigger.Select(
-                definition.AutomationRules,flagman.Id,disabledIds).Resolution;
+                definition.AutomationRules,flagman.Id,disabledIds).Rule;
             // A flagman with no enabled trigger rule gets a null level.
             if(rule is null){result[flagman.Id]=null;continue;}
             // The expression context is built at most once per pass, and only if some selected
@@ -1485,9 +1485,9 @@ internal sealed class OrganizationSimulationAutomationRuntime {
             train=>train.TrainId,train=>RequireTrains().CaptureCurrentBlock(train.TrainId));
         var result=NativeAutomationExpressionContext.TryCreate(
             facts,snapshot,trainBlocks,operating,definition.AutomationTables);
-        if(result.Context is null) return (null,result.Unknown);
+        if(result.Context is null) return (null,result.BlockReason);
         return (result.Context.WithAccumulators(accumulators)
-            .WithLiveAccumulators(accumulatorOwner),result.Unknown);
+            .WithLiveAccumulators(accumulatorOwner),result.BlockReason);
     }
 
     private static bool SameFlagman(AutomationStateRuntime.FlagmanState left,
@@ -1739,7 +1739,7 @@ internal sealed class OrganizationSimulationAutomationRuntime {
             // A marker whose point cannot be placed is traced and left out of the list, so it
             // never fires in the simulation.
             if(arc is {} point) builder.Add(new(
-                marker,point.EdgeId,point.AlongEdge,point.OffsetMm,
+                marker,point.EdgeId,point.AlongEdge,point.DistanceMm,
                 reached.Contains(marker.MarkerId),contact.Contains(marker.MarkerId)));
             else RuntimeTrace.Write($"marker_reached_not_fired railroad=simulation "+
                 $"marker={marker.MarkerId:D} block=\"{RuntimeTrace.Bounded(marker.BlockName)}\": "+
@@ -1817,7 +1817,7 @@ internal sealed class OrganizationSimulationAutomationRuntime {
                     System.Guid.NewGuid(),marker.Marker.MarkerId,train);
                 program.Enqueue(new(
                     epoch,scope,tick,NativeAutomationRuleDependencyKind.MarkerReached,
-                    occurrence.TargetId,"reached",MarkerReached:occurrence));
+                    occurrence.TargetId,"reached",markerReached:occurrence));
             }
         }
         // Keys for a marker and train pair that was not seen this pass are dropped. A train that
@@ -1888,7 +1888,7 @@ internal sealed class OrganizationSimulationAutomationRuntime {
             facts.ScheduleRuns,facts.TrainPositions))
             program.Enqueue(new(
                 epoch,scope,tick,NativeAutomationRuleDependencyKind.Schedule,
-                occurrence.TargetId,occurrence.Slot,ScheduleOperation:occurrence));
+                occurrence.TargetId,occurrence.Slot,scheduleOperation:occurrence));
     }
 
     // Translate this runtime's published DTO into the rule parser's value. Its

@@ -48,7 +48,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                         trainId, required.Blocks, out var excludedKinds)
                         ?? routes.AcquirePathHold(
                             epoch, runId, holder, required.Blocks, required.Points,
-                            darkTerritory, ownFootprint, requireBlockDirections: true,
+                            darkTerritory, ownFootprint, dispatched: true,
                             excludedKinds);
                     if (refusal != null) return refusal; dirty = true;
                 }
@@ -81,7 +81,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                     if (IsAuthoredManual(point)) return "simulation_manual_report_required";
                     dirty = true; PublishMovement();
                     var set = trains.SetDispatchTurnout(
-                        point, position, manual, epoch, virtualOperator, prove: trainId);
+                        point, position, manual, epoch, virtualOperator, approaching: trainId);
                     if (set != null) return set;
                 }
                 routes.Sweep(epoch);
@@ -451,7 +451,8 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                 epoch,
                 routeId,
                 owner.TrainId.ToString("D"),
-                owner.ScheduleId);
+                owner.ScheduleId,
+                []);
             return !result.Accepted
                 ? result.Reason
                 : routes.Snapshot().Claims[routeId].Phase == SignalRoutePhase.Idle

@@ -306,11 +306,11 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         ArgumentNullException.ThrowIfNull(operatingTime);
         if (capture.OrganizationId == Guid.Empty || capture.Definition.LayoutId != definition.LayoutId)
             throw new InvalidDataException("signal_speed_rule_scope_changed");
-        // Cells are grouped by id across all panels. SingleOrDefault throws if one id maps to more
-        // than one distinct AtcCellId, which makes configuration fail before the gate is taken.
+        // Cells are grouped by the signal node they are placed on across all panels. The cell is
+        // kept only when exactly one cell shows the signal.
         var cellIds = capture.Definition.PanelDocument.TopologyPanels.SelectMany(panel => panel.Cells)
-            .Where(cell => cell.Id != Guid.Empty).GroupBy(cell => cell.Id)
-            .ToFrozenDictionary(group => group.Key, group => group.Select(cell => cell.AtcCellId).Distinct().SingleOrDefault());
+            .Where(cell => cell.CellId != Guid.Empty && cell.GraphNodeId is not null).GroupBy(cell => cell.GraphNodeId!.Value)
+            .ToFrozenDictionary(group => group.Key, group => group.Select(cell => cell.CellId).Distinct().Take(2).ToArray() is [var only] ? (Guid?)only : null);
         lock (gate)
         {
             // The operating-time source can be bound only once. A second call throws without
@@ -361,7 +361,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         if (governingSpeed.Matched is null) return new OrganizationSimulationDispatchRestriction(true, 0, governingSpeed.Reason ?? "simulation_signal_speed_unresolved", governingSpeed, true, false);
         // This assumes the caller passed a non-null restriction whenever rules are configured. A
         // null value throws here.
-        return restriction!.Value with { GoverningSpeed = governingSpeed };
+        return restriction! with { GoverningSpeed = governingSpeed };
     }
 
     private NativeRuleScope SignalSpeedScope(Guid signalId, DateTimeOffset operatingTimeUtc)

@@ -572,4 +572,13 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             turntables = null;
         }
     }
+
+    /// <summary>
+    /// A second point names a real turnout only beside its authored first point; a first point
+    /// stands for itself.
+    /// </summary>
+    private static bool CanonicalAuthoredTurnout(TurnoutIdentity identity,
+        IReadOnlyDictionary<TurnoutIdentity, RuntimeTurnoutDefinition> authored) =>
+        authored.ContainsKey(identity)
+        && (identity.Points == 1 || authored.ContainsKey(new TurnoutIdentity(identity.NodeId, 1)));
 }

@@ -503,7 +503,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             return RefusedAutomation("automation_tree_action_binding_invalid");
         }
         // A train that is not in the current capture is refused before any call is built.
-        var trainsSnapshot = trains.Capture(restoreMode: false);
+        var trainsSnapshot = trains.Capture();
         if (trainsSnapshot.Trains.All(row => row.TrainId != trainId))
         {
             return RefusedAutomation("simulation_train_unknown");

@@ -79,7 +79,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             // A route that is not Clear may only be reused by the schedule run that already owns
             // it. A null runId never qualifies.
             if (routeId is { } guid &&
-                routes.Snapshot().Claims[guid].Phase != RouteRuntimePhase.Clear &&
+                routes.Snapshot().Claims[guid].Phase != SignalRoutePhase.Idle &&
                 (runId is not { } owner ||
                 !scheduleRoutes.TryGetValue(guid, out var route) ||
                 route.RunId != owner))
@@ -176,9 +176,9 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                     requested,
                     path.Turnouts,
                     new HashSet<Guid>(),
-                    reservedBlocks: reservedBlocks,
-                    reservationSucceeds: false,
-                    requiredCells: couplingCells);
+                    ownBlocks: reservedBlocks,
+                    dispatched: false,
+                    beside: couplingCells);
             if (failure is null)
             {
                 created.Add(new(null, holdId, requested.ToImmutableArray()));
@@ -206,7 +206,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                             manual,
                             epoch,
                             virtualOperator,
-                            requiredTrainId: owner);
+                            approaching: owner);
                         if (failure is not null) break;
                     }
             }
@@ -284,6 +284,35 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         dirty = true;
     }
 
+    /// <summary>
+    /// A path-hold segment is released once a block of it was vacated on this tick and every block
+    /// of it except the clearance's destination reads known clear; a clearance left with no
+    /// segments is removed.
+    /// </summary>
+    private void ReleasePassedClearances(BlockOccupancyTick tick)
+    {
+        if (clearances.Count == 0) return;
+        PruneClearances();
+        var vacated = tick.Changes.Where(change => change.Before.Occupied && change.After.Known && !change.After.Occupied)
+            .Select(change => change.After.BlockId).ToHashSet();
+        if (vacated.Count == 0) return;
+        var blocks = occupancy.Snapshot().ToDictionary(state => state.BlockId);
+        List<ClearanceSegment> passed = [];
+        foreach (var clearance in clearances.Values.ToArray())
+        {
+            var done = clearance.Segments.Where(segment => segment.HoldId is not null
+                    && segment.Blocks.Any(vacated.Contains)
+                    && segment.Blocks.Where(block => block != clearance.Destination)
+                        .All(block => blocks.TryGetValue(block, out var state) && state.Known && !state.Occupied))
+                .ToArray();
+            if (done.Length == 0) continue;
+            foreach (var segment in done) clearance.Segments.Remove(segment);
+            passed.AddRange(done);
+            if (clearance.Segments.Count == 0) clearances.Remove(clearance.Id);
+        }
+        if (passed.Count != 0) UndoClearanceSegments(passed);
+    }
+
     private void PruneClearances()
     {
         if (clearances.Count == 0)
@@ -311,16 +340,18 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
     private ImmutableArray<DispatcherClearanceObservation> ClearanceRows()
     {
         PruneClearances();
-        return [.. clearances.Values.OrderBy(clearance => clearance.Id).Select(
-            clearance => new DispatcherClearanceObservation(
-                clearance.Id, clearance.Origin, clearance.TrainId,
-                clearance.Destination,
-                [.. clearance.Segments.Select(segment =>
-                    new DispatcherClearanceSegment(
-                        segment.RouteId, segment.HoldId, segment.Blocks))],
-                [.. clearance.Segments.SelectMany(segment => segment.Blocks)
-                    .Distinct()])),
-        ];
+        // Route segments name their routes; path holds contribute their held blocks. The kind says
+        // which of the two the clearance holds.
+        return [.. clearances.Values.OrderBy(clearance => clearance.Id).Select(clearance =>
+        {
+            var routeIds = clearance.Segments.Where(segment => segment.RouteId is not null)
+                .Select(segment => segment.RouteId!.Value).ToImmutableArray();
+            var held = clearance.Segments.Where(segment => segment.RouteId is null)
+                .SelectMany(segment => segment.Blocks).Distinct().ToImmutableArray();
+            var kind = routeIds.IsEmpty ? "path" : held.IsEmpty ? "routes" : "mixed";
+            return new DispatcherClearanceObservation(
+                clearance.Id, clearance.Origin, clearance.Destination, kind, routeIds, held);
+        })];
     }
 
     internal string? Command(
@@ -438,12 +469,12 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         if (authority is not null)
             return authority;
         var actor = dispatcher?.Actor ?? virtualOperator;
-        if (trains.Capture(includeCoupling: false).Trains.SingleOrDefault(
+        if (trains.Capture().Trains.SingleOrDefault(
                 row => row.TrainId == trainId) is null)
             return "simulation_train_unknown";
         var claim = routes.Snapshot().Claims[routeId];
         // A claimed route is handed to ContinueOwnedRoute instead of being requested again.
-        if (claim.Phase != RouteRuntimePhase.Clear)
+        if (claim.Phase != SignalRoutePhase.Idle)
             return ContinueOwnedRoute(
                 routeId, trainId, origin, budget, plan, dispatcher, claim);
         if (ManualDirectionCapacity(plan) is { } occupied)

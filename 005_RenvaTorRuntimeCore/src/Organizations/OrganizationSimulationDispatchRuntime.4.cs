@@ -40,7 +40,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             if (routes.AutomationOwned(routeId)) return "automation_route_takeover_required";
             if (scheduleRoutes.ContainsKey(routeId)) return "simulation_schedule_route_owned";
         }
-        SignalHoldActor actor = dispatcher?.Actor ?? virtualOperator;
+        ManualSwitchActor actor = dispatcher?.Actor ?? virtualOperator;
         // An operating-rule refusal restricts the route under the current tenure before it is
         // returned, so the refusal is recorded as well as reported.
         if (RouteOperatingRuleRefusal(routeId, trainId, origin, budget, out NativeRouteOperatingRuleDecision? operating) is { } restriction)
@@ -159,7 +159,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             // Validation runs before the takeover so an invalid state is refused without changing
             // the route runtime.
             ValidateDispatchState(ProposedDispatchState(
-                automationRouteSuspensions: next));
+                takeovers: next));
         }
         catch (InvalidDataException exception)
         {
@@ -191,7 +191,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         try
         {
             ValidateDispatchState(ProposedDispatchState(
-                automationRouteSuspensions: next));
+                takeovers: next));
         }
         catch (InvalidDataException exception)
         {
@@ -230,7 +230,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
     {
         if (!ThreeWayTurnout.IsThreeWay(target, authoredTurnouts.ContainsKey))
         {
-            if (position is TurnoutPosition.ThreeWayNormal or TurnoutPosition.ThreeWayReverse)
+            if (position is TurnoutPosition.Left or TurnoutPosition.Right)
                 return "turnout_not_three_way";
             return SetPoint(target, position);
         }
@@ -284,7 +284,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             try
             {
                 ValidateDispatchState(ProposedDispatchState(
-                    operatorHolds: [.. operatorHolds.Keys.Append(signal).Order()]));
+                    operatorHeld: [.. operatorHolds.Keys.Append(signal).Order()]));
             }
             catch (InvalidDataException exception)
             {

@@ -13,7 +13,7 @@ sealed partial class OrganizationSimulationDispatchRuntime {
     private readonly object gate = new();
     private readonly SensorFeedbackStore feedback = new();
     private readonly Dictionary<Guid, SignalHoldToken> operatorHolds = [];
-    private readonly Dictionary<(string, Guid), SignalHoldToken> automationHolds = [];
+    private readonly Dictionary<(string HoldKey, Guid SignalId), SignalHoldToken> automationHolds = [];
     private readonly Dictionary<Guid, ImmutableArray<Guid>> signalDepartures = [];
     private readonly HashSet<Guid> unresolvedSignals = [];
     private readonly Dictionary<Guid, SignalRoutePlan[]> signalPlans = [];
@@ -37,7 +37,7 @@ sealed partial class OrganizationSimulationDispatchRuntime {
     private readonly Dictionary<Guid, ScheduleDirectionalPermission> directionalPermissions = [];
     private readonly Dictionary<Guid, ImmutableArray<string>> aspectChoiceNames = [];
     private FrozenDictionary<Guid, Guid?> signalSpeedCellIds = FrozenDictionary<Guid, Guid?>.Empty;
-    private readonly Dictionary<Guid, (Guid Destination, DateTimeOffset Deadline)> turntableMoves = [];
+    private readonly Dictionary<Guid, (Guid Turntable, DateTimeOffset StartedAt)> turntableMoves = [];
     private ImmutableArray<SavedMovableDeviceState> restoredTurntables = [];
     private readonly HashSet<Guid> unresolvedTurntables = [];
     private readonly Dictionary<Guid, Guid> turntableCells = [];
@@ -69,13 +69,13 @@ sealed partial class OrganizationSimulationDispatchRuntime {
         // entry falls back to manual control owned by the dispatcher.
         authoredTurnouts = captured.Keys.ToDictionary(id => id,
             id => authored.GetValueOrDefault(id) ?? new RuntimeTurnoutDefinition(id,
-                TurnoutControlType.Manual, TurnoutOwnership.Dispatcher));
+                TurnoutControlType.Manual, TurnoutOwnership.Dispatcher, null, null, null, []));
         source = definition;
         this.definition = OrganizationSimulationDispatchProjection.Create(definition, captured);
         logicalBlockIds.UnionWith(this.definition.Blocks.Where(row => row.Logical is not null)
             .Select(row => row.BlockId));
         names = definition.Nodes.ToDictionary(node => node.Id, node => Label(node.Name));
-        bindings = SignalTopologyBindings.Build(this.definition, custom: null,
+        bindings = SignalTopologyBindings.Build(this.definition, null,
             CancellationToken.None).Signals.ToDictionary(row => row.SignalNodeId);
         // Signaling codes and names must be non-blank, no longer than 512 characters and free of
         // control characters. Requested and resolved system codes on bindings may also be empty.
@@ -119,7 +119,7 @@ sealed partial class OrganizationSimulationDispatchRuntime {
         occupancy.SetTrackWorkProtection(trains.CaptureTrackWorkProtection());
         manual = new ManualTurnoutRuntime(this.definition, epoch, this.time);
         virtualOperator = new ManualSwitchActor(operatorId.ToString("D"),
-            "Virtual dispatcher", authenticated: true);
+            "Virtual dispatcher", MayDirect: true);
         // Known turnout positions from the train engine are attested by the virtual operator.
         // Unknown positions are left unattested, and a rejected attestation aborts construction.
         foreach (var (id, position) in captured.Where(row => row.Value != TurnoutPosition.Unknown)) {
@@ -155,7 +155,7 @@ sealed partial class OrganizationSimulationDispatchRuntime {
         RestoreAutomationRouteSuspensions(historicalState);
         // The movement hold is set before the schedule scope is bound and movement is first
         // published, so trains start from a held state.
-        routes.SetMovementHold(epoch, cells: null);
+        routes.SetMovementHold(epoch, null);
         trains.BindScheduleExecutionScope(scope);
         PublishMovement();
     }
@@ -210,12 +210,12 @@ sealed partial class OrganizationSimulationDispatchRuntime {
                 // manual and route sweeps see the new occupancy, and clearances are released last.
                 case SimulationPhase.BlockOccupancy:
                     RefreshOccupancy(context.UtcNow);
-                    occupancy.Tick(context);
+                    var occupancyTick = occupancy.Tick(context);
                     RefreshLogicalOccupancy(context);
                     manual.Advance(epoch);
                     routes.Sweep(epoch);
                     SyncManualRequests();
-                    ReleasePassedClearances();
+                    ReleasePassedClearances(occupancyTick);
                     break;
                 case SimulationPhase.SignalCalculation:
                     CalculateDispatcherSignals(context);
@@ -273,7 +273,7 @@ sealed partial class OrganizationSimulationDispatchRuntime {
             var unbound = !value.Occupied
                 && (placement.TryGetValue(block, out var old)
                     && !old.OccupyingTrainIds.IsEmpty);
-            if (unbound || occupancy.IsHeldByTimer(block)) occupancy.ObserveUnboundOccupancy(block, value.Occupied, now);
+            if (unbound || occupancy.CaptureOccupancyHolds().ContainsKey(block)) occupancy.ObserveUnboundOccupancy(block, value.Occupied, now);
             else occupancy.SetUnboundOccupancy(block, value.Occupied, now, out _);
         }
         // A block whose claim is gone keeps its consist list while a timer still holds it, so a
@@ -281,7 +281,7 @@ sealed partial class OrganizationSimulationDispatchRuntime {
         foreach (var (block, _) in projected) {
             if (next.TryGetValue(block, out var trains)) occupancy.SetBlockConsists(block,
                 [.. trains.Select(train => train.ToString("D"))]);
-            else if (!occupancy.IsHeldByTimer(block)) occupancy.ClearConsistBlock(block);
+            else if (!occupancy.CaptureOccupancyHolds().ContainsKey(block)) occupancy.ClearConsistBlock(block);
         }
         // Placement is replaced only after both passes, because the unbound check compares against
         // the previous placement.

@@ -111,7 +111,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                             Guid.TryParse(command.ResourceId, out var signal) && command.TrainId is null &&
                             command.Position is null && claim is null:
                             SetDispatcherHold(assignment, signal, command.Action == "hold-signal");
-                            return new DispatcherCommandResult(true);
+                            return new DispatcherCommandResult(true, null);
                         default:
                             return Refuse("simulation_dispatch_command_invalid");
                     }
@@ -273,7 +273,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             };
         }
         private ImmutableDictionary<Guid, BlockOccupancyState> JudgedBlocks() =>
-            occupancy.CaptureStationarySnapshot().Blocks;
+            occupancy.CaptureStationarySnapshot().States;
 
         internal NativeAutomationRuleActionOutcome SetAutomationLocoFunction(
             NativeAutomationRuleAction action, SimulationTickContext context)
@@ -324,7 +324,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                     if (resolution.NoChange is { } steady)
                         return new NativeAutomationRuleActionOutcome("no-change", steady);
                     var (set, fail) = NativeLocoFunctionResolution.Requested(
-                        action.LocoFunctionMode);
+                        action.LocoFunctionMode, null);
                     // Toggle has no single target value across all locomotives, so it is refused,
                     // even when the requested mode parses.
                     if (fail is not null || action.LocoFunctionMode == "Toggle")
@@ -495,7 +495,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         // The serialized proposed state, plus 1536 bytes per Pending or TimedOut request, plus any
         // reserved extra must stay within 262,144 bytes. For example, 10 open requests reserve
         // 15,360 bytes.
-        return (JsonSerializer.SerializeToUtf8Bytes(ProposedDispatchState(manualHistory: candidate),
+        return (JsonSerializer.SerializeToUtf8Bytes(ProposedDispatchState(manual: candidate),
         AccountProtocol.Json).Length + (pending * 1536L) + extraBytes <= 262_144L)
             ? null : "simulation_manual_history_capacity";
     }

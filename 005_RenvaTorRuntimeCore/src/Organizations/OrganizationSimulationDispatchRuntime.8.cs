@@ -100,37 +100,48 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                 && claims[row.Key].Phase != SignalRoutePhase.Released)
             .Select(row => row.Key).ToHashSet();
         var restricted = routeSnapshot.OperatingRuleRestrictedRoutes;
-        var routeItems = ImmutableArray.ToImmutableArray(plans.Values.OrderBy(row => row.Id).Select(row => new SimulationRouteObservation(
-            row.Id,
-            row.Name,
-            restricted.Contains(row.Id) ? RouteControlState.Restricted : claims[row.Id].Phase.ToControlState(),
-            row.LimitingSpeed,
-            row.EntranceId,
-            row.ExitId,
-            row.SignalMastIds,
-            row.Entrances,
-            row.Exits,
-            row.TurnoutSelections,
-            row.SubRouteCallOn,
-            row.BlockIds,
-            row.HasWrongDirectionBlocks,
-            row.AutomaticBlockIds,
-            row.CrossingMoves.Select(move => new SimulationRouteCrossingMove(
-                move.TurnoutId,
-                ParseRouteCrossingPoint(move.EntryCrossoverPointId),
-                ParseRouteCrossingPoint(move.ExitCrossoverPointId),
-                new Dictionary<SimulationRouteCrossingZoneName, string>
-                {
-                    { SimulationRouteCrossingZoneName.TurnoutLeg, move.TurnoutLegBlockId.ToString("D") },
-                    { SimulationRouteCrossingZoneName.OppositeTrack, move.OppositeTrackBlockId.ToString("D") },
-                    { SimulationRouteCrossingZoneName.CurrentRoadwayExit, move.CurrentRoadwayExitBlockId.ToString("D") }
-                }))
-                .ToImmutableArray())));
+        // Each route reports its claim phase by name and the train holding it; an operating-rule
+        // restriction is reported as the route's reason.
+        var routeItems = ImmutableArray.ToImmutableArray(plans.Values.OrderBy(row => row.Id).Select(row =>
+        {
+            var claim = claims[row.Id];
+            var automation = routeSnapshot.AutomationClaims.GetValueOrDefault(row.Id);
+            var ends = routeSignals.GetValueOrDefault(row.Id);
+            return new SimulationRouteObservation(
+                row.Id,
+                routeNames.GetValueOrDefault(row.Id) ?? "Route",
+                claim.Phase.ToString(),
+                Guid.TryParse(claim.TrainId, out var holder) ? holder : null,
+                restricted.Contains(row.Id)
+                    ? routeSnapshot.OperatingRuleRestrictionReasons.GetValueOrDefault(row.Id) ?? "route_operating_rule_restricted"
+                    : row.RefusalReason)
+            {
+                EntranceSignalId = ends.first,
+                ExitSignalId = ends.second,
+                AutomationRuleId = automation is null ? null : automation.RuleId,
+                AutomationClaimKey = automation?.ClaimKey,
+                AutomationReleasePending = automation is not null && claim.Phase == SignalRoutePhase.ReleasePending,
+                AutomationSuspended = automationRouteSuspensions.ContainsKey(row.Id)
+            };
+        }));
         // Turnouts are ordered by the ordinal string form of the key so snapshot comparison is
         // stable across runs.
         var turnoutRows = ImmutableArray.ToImmutableArray(manual.Snapshot().Positions
             .OrderBy(row => row.Key.ToString(), StringComparer.Ordinal)
-            .Select(row => new SimulationTurnoutObservation(row.Key.TrackJunctionId, row.Value)));
+            .Select(row =>
+            {
+                var authored = authoredTurnouts.GetValueOrDefault(row.Key);
+                return new SimulationTurnoutObservation(
+                    row.Key.ToString(),
+                    names.GetValueOrDefault(row.Key.NodeId) ?? row.Key.ToString(),
+                    row.Value.Position.ToString(),
+                    !IsAuthoredManual(row.Key))
+                {
+                    ControlType = authored?.ControlType.ToString(),
+                    Ownership = authored?.Ownership.ToString(),
+                    Confirmed = row.Value.Confirmed
+                };
+            }));
         var signalStates = signals.Snapshot();
         var directions = CurrentDirectionContext(routeSnapshot);
         var signalItems = ImmutableArray.ToImmutableArray(signalIds.Select(id =>
@@ -150,12 +161,19 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             // route control or directional source protects the signal. The null-forgiving use of
             // state is reached only after gateHeld has ruled out a null state.
             var stop = gateHeld || state!.Indication.Result.IsStop || !protectedByClaim;
-            return SimulationSignalObservation.FromState(state!) with
+            var result = state?.Indication.Result;
+            return new SimulationSignalObservation(
+                id,
+                names.GetValueOrDefault(id) ?? "Signal",
+                state?.Indication.SystemCode ?? "",
+                stop ? nameof(SignalCoarseAspect.Stop) : state!.Indication.CoarseAspect.ToString(),
+                gateHeld,
+                operatorHolds.ContainsKey(id),
+                state?.HoldReasons.FirstOrDefault())
             {
-                ProtectedByActiveRoute = stop,
-                ProtectedByManualHold = operatorHolds.ContainsKey(id),
-                OccupancyStateName = SimulationSignalOccupancyState.NotCaptured,
-                OccupancyReasonCode = "signal_occupancy_not_modeled"
+                AspectCode = stop ? null : result?.AspectCode,
+                AspectName = stop ? null : result?.AspectName,
+                MaximumSpeedMph = stop ? 0 : result?.MaxSpeedMph
             };
         }));
         var readiness = retired ? "simulation_dispatch_retired" : null;

@@ -49,7 +49,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                     // attempted. Duplicate block ids are removed before the route layer sees the
                     // list.
                     string? refusal = couplingRefusal
-                        ?? this.routes.AcquirePathHold(this.epoch, holdId, trainId.ToString("D"), [.. blocks.Distinct()], [], platform, footprint, originFramed: false, couplingLanes);
+                        ?? this.routes.AcquirePathHold(this.epoch, holdId, trainId.ToString("D"), [.. blocks.Distinct()], [], platform, footprint, dispatched: false, couplingLanes);
                     if (refusal is null)
                     {
                         // The dirty flag is set only on a successful acquire. A refusal still
@@ -113,7 +113,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                 // is left to the route layer here, unlike in HoldScheduleBlocks.
                 string? refusal = couplingRefusal ?? (this.routes.CapturePathHolds().ContainsKey(holdId)
                     ? this.routes.ExtendPathHold(this.epoch, holdId, trainId.ToString("D"), [.. blocks.Distinct()], [], platform, footprint, couplingLanes)
-                    : this.routes.AcquirePathHold(this.epoch, holdId, trainId.ToString("D"), [.. blocks.Distinct()], [], platform, footprint, originFramed: false, couplingLanes));
+                    : this.routes.AcquirePathHold(this.epoch, holdId, trainId.ToString("D"), [.. blocks.Distinct()], [], platform, footprint, dispatched: false, couplingLanes));
                 if (refusal is null)
                 {
                     this.dirty = true;
@@ -423,7 +423,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                     blockContext["IsOccupied"] = NativeRuleExpressionValue.Boolean(block.Occupied);
                     if (!block.Occupied)
                     {
-                        blockContext["Trains"] = NativeRuleExpressionValue.List();
+                        blockContext["Trains"] = NativeRuleExpressionValue.List([]);
                     }
                     else if (occupied.OccupyingTrains.TryGetValue(node, out ImmutableArray<string> occupants))
                     {

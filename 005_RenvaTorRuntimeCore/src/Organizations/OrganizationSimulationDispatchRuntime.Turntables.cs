@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 
 namespace RenvaTor.Runtime.Core.Organizations;
@@ -30,14 +31,12 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
 			// This return happens before any copy is made, so when nothing is authored the caller
 			// gets the very same instance back.
 			if (rows.IsEmpty) return state; // Nothing authored: a byte-identical payload.
-			var result = state with { };
 			var list = new List<SavedMovableDeviceState>();
 			list.AddRange(merged);
 			foreach (var row in rows) list.Add(row);
 			// The array wraps the fresh copy without copying it again. Nothing else keeps a
 			// reference to it.
-			result.MovableDevices = ImmutableCollectionsMarshal.AsImmutableArray(list.ToArray());
-			return result;
+			return state with { MovableDevices = ImmutableCollectionsMarshal.AsImmutableArray(list.ToArray()) };
 		}
 	}
 
@@ -165,6 +164,20 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
 				row.Position is null ? null : row.PositionAt(now),
 				row.Target,
 				row.MovingAt(now))).ToArray().ToImmutableArray();
+	}
+
+	/// <summary>
+	/// The turntable facts rules read, one per authored turntable in node-id order: whether a
+	/// position is known, whether the bridge stands at rest on a track, and that track.
+	/// </summary>
+	internal ImmutableArray<(Guid TurntableId, bool HasPosition, bool WithinTolerance, int? SlotIndex)> CaptureTurntableFacts(DateTimeOffset now)
+	{
+		lock (gate)
+			return [.. Turntables().Values.OrderBy(row => row.NodeId).Select(row =>
+			{
+				var atRest = row.Position is not null && !row.MovingAt(now);
+				return (row.NodeId, row.Position is not null, atRest, atRest ? row.Position : null);
+			})];
 	}
 
 	void AdvanceTurntables(DateTimeOffset now)

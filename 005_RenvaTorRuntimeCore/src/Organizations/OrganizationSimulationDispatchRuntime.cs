@@ -27,20 +27,20 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
     private readonly ImmutableArray<Guid> signalIds;
     private ImmutableDictionary<Guid, RestoredBlockPlacement> placement;
     private SimulationDispatchSnapshot published;
-    private BlockSharingFacts blockSharing = BlockSharingFacts.SingleOccupancy();
+    private BlockSharingFacts blockSharing = BlockSharingFacts.None;
     private DispatcherAssignmentIssuer? dispatcherAssignments;
     private Func<double>? manualRatio;
-    private NativeRouteOperatingRules routeOperatingRules = NativeRouteOperatingRules.Unsupported;
+    private NativeRouteOperatingRules? routeOperatingRules;
     private Func<DateTimeOffset>? routeOperatingTime;
-    private NativeRulebookCatalog dispatcherRuleCatalog = NativeRulebookCatalog.Empty;
-    private NativeDispatcherRuleRequestBuilder dispatcherRuleBuilder = NativeDispatcherRuleRequestBuilder.TrustedSteelLayout();
-    private NativeDispatcherRuleEvaluator dispatcherRuleEvaluator = NativeDispatcherRuleEvaluator.Empty();
+    private NativeRulebookCatalog? dispatcherRuleCatalog;
+    private NativeDispatcherRuleRequestBuilder? dispatcherRuleBuilder;
+    private NativeDispatcherRuleEvaluator? dispatcherRuleEvaluator;
     private Func<DateTimeOffset>? dispatcherOperatingTime;
     private string? dispatcherRulesReason;
     private DispatcherClearanceResolver? clearanceResolver;
     private RuleConditionContext? observedConditions;
     private RuleAutomationSnapshot ruleAutomation = default!;
-    private NativeSignalSpeedRules signalSpeedRules = NativeSignalSpeedRules.Unsupported;
+    private NativeSignalSpeedRules? signalSpeedRules;
     private Func<DateTimeOffset>? signalSpeedOperatingTime;
     private Guid signalSpeedOrganizationId = Guid.Empty;
     internal const string TurntableUnknown = "turntable_unknown";
@@ -267,7 +267,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             // set directly after checking its sibling point.
             if (!ThreeWayTurnout.IsThreeWay(target, authoredTurnouts.ContainsKey))
             {
-                if (position is TurnoutPosition.LeftThroughRight or TurnoutPosition.RightThroughLeft)
+                if (position is TurnoutPosition.Left or TurnoutPosition.Right)
                     return RefusedAutomation("turnout_not_three_way");
                 var siblingKey = ThreeWayTurnout.Sibling(target);
                 // Refused when setting this point would leave it and its authored sibling both

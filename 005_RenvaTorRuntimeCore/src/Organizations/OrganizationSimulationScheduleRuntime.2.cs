@@ -157,7 +157,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     {
         // The snapshot lists runs in RunId order so that repeated captures compare equal.
         lock (gate) return new SimulationScheduleSnapshot(revision, definition.AuthoredSchedules.IsPresent,
-            CatalogWithQueue(), runs.Values.OrderBy(row => row.State.RunId).Select(rix).ToImmutableArray(),
+            CatalogWithQueue(), runs.Values.OrderBy(row => row.State.RunId).Select(ObserveRun).ToImmutableArray(),
             retired ? "simulation_schedule_retired" : definition.AuthoredSchedules.UnsupportedReason);
     }
 

@@ -159,7 +159,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     private static OrganizationSimulationScheduleRunState WithInitialCycle(OrganizationSimulationScheduleRunState state, AuthoredScheduleDefinition schedule) =>
         schedule.Type == "shuttle"
             ? state with { Shuttle = new(PlannedTrips: schedule.RepeatCount + 1, CompletedTrips: 0, CurrentTrip: 1,
-                RemainingRestarts: schedule.RepeatCount, Reversed: false) }
+                RemainingRestarts: schedule.RepeatCount, Reversed: false, FirstRetainedOccurrence: 0, RestartCooldownTicks: 0) }
             : schedule.Type == "cycle"
             ? state with { Cycle = new(PlannedLaps: schedule.RepeatCount + 1, CompletedLaps: 0, CurrentLap: 1,
                 RemainingRestarts: schedule.RepeatCount, FirstRetainedOccurrence: 0, RestartCooldownTicks: 0) }
@@ -497,7 +497,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     {
         var permit = trains.CaptureScheduleTraversalPermission(run.State.RunId, run.State.TrainId);
         // -1 means no permission captured, so every planned index is gated.
-        return permit.HasValue ? permit.Value.PermittedInteriorHoldIndex : -1;
+        return permit.HasValue ? permit.Value.PermittedThroughLegIndex : -1;
     }
 
     private Func<AuthoredScheduleLeg, bool> WithEntryConditions(AuthoredScheduleDefinition schedule,

@@ -411,10 +411,12 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                 if (composed is not null)
                 {
                     ImmutableArray<RunToPath> tailFound = composed.FoundLegs;
-                    AuthoredScheduleDefinition resumedSchedule = schedule with { };
                     // Found legs are padded with nulls for the legs already run, so indices still
                     // line up with schedule leg indices.
-                    resumedSchedule.FoundLegs = [.. new RunToPath?[resumeLeg].Concat(tailFound)];
+                    AuthoredScheduleDefinition resumedSchedule = schedule with
+                    {
+                        FoundLegs = [.. new RunToPath?[resumeLeg].Concat(tailFound)!]
+                    };
                     schedule = resumedSchedule;
                     directPaths[state.RunId] = schedule;
                 }
@@ -500,6 +502,62 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     }
 
     /// <summary>
+    /// Continues an interrupted traversal run. The plan is preflighted again from the saved
+    /// movement and retained history; a run saved as moving or waiting for its route departs again
+    /// at once, any other stage carries on from its next tick. A failed departure is released like
+    /// any other resumed departure.
+    /// </summary>
+    private string? ResumeTraversal(Run run, AuthoredScheduleDefinition schedule)
+    {
+        var state = run.State;
+        long firstRetained = state.Cycle?.FirstRetainedOccurrence ?? state.Shuttle?.FirstRetainedOccurrence
+            ?? state.Traversal?.FirstRetainedLegIndex ?? 0;
+        var preflight = PreflightRun(state.TrainId, schedule, state.Traversal?.Movement, firstRetained);
+        if (!preflight.Success)
+        {
+            return preflight.Reason;
+        }
+        run.Plan = preflight.Plan;
+        run.PlanOffset = 0;
+        if (state.Stage is "moving" or "waiting-route")
+        {
+            string? resumed;
+            try
+            {
+                resumed = DepartTraversal(run);
+            }
+            catch (Exception exception) when (exception is InvalidOperationException or IOException or ArgumentException or OverflowException)
+            {
+                resumed = "simulation_schedule_departure_failed";
+            }
+            if (resumed is not null)
+            {
+                string? releaseFailure = ReleaseFailedDeparture(run);
+                run.Plan = null;
+                if (releaseFailure is null)
+                {
+                    run.State = state;
+                }
+                else
+                {
+                    run.ResumeRequired = false;
+                    run.State = state with
+                    {
+                        Stage = "cancelling",
+                        RemainingDelayMs = 0,
+                        Reason = releaseFailure,
+                    };
+                    revision++;
+                }
+                return resumed;
+            }
+        }
+        run.ResumeRequired = false;
+        run.State = run.State with { Reason = null };
+        return null;
+    }
+
+    /// <summary>
     /// Expected failure types become a departure refusal reason instead of escaping into the tick
     /// loop; other exceptions still propagate.
     /// </summary>
@@ -530,16 +588,26 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     }
 
     /// <summary>
-    /// Builds runtime legs from firstLeg onward. The occurrence defaults to the absolute schedule
-    /// index, so starting at leg 2 gives the first built leg occurrence 2.
+    /// Builds runtime legs from firstLeg onward. A leg stops at its destination when it is the last
+    /// leg or its destination member waits or delays the next start; a found path and the direct
+    /// stop point keep their absolute schedule leg index.
     /// </summary>
     private NativeSimulationScheduleLeg[] Legs(AuthoredScheduleDefinition schedule, int firstLeg)
     {
         var members = schedule.Members.ToDictionary(member => member.MemberId);
-        return [.. schedule.Legs.Skip(firstLeg).Select((leg, index) => new NativeSimulationScheduleLeg(
-            leg.FromMemberId, leg.ToMemberId, members[leg.ToMemberId].BlockId, members[leg.ToMemberId].Direction,
-            members[leg.ToMemberId].MinimumWaitingTimeMs, leg.TimeMs, leg.DistanceMillimeters, leg.RouteId,
-            leg.DeclaredOccurrence ?? firstLeg + index))];
+        var count = schedule.Legs.Length;
+        return [.. schedule.Legs.Select((leg, index) => (Leg: leg, Index: index)).Skip(firstLeg).Select(row =>
+            new NativeSimulationScheduleLeg(
+                row.Leg.RouteId,
+                members[row.Leg.FromMemberId].BlockId,
+                members[row.Leg.ToMemberId].BlockId,
+                row.Index == count - 1 || members[row.Leg.ToMemberId].WaitingTimeMs > 0
+                    || members[row.Leg.ToMemberId].AdditionalStartDelayMs > 0)
+            {
+                DirectPath = !schedule.FoundLegs.IsDefault && row.Index < schedule.FoundLegs.Length
+                    ? schedule.FoundLegs[row.Index] : null,
+                StopPoint = row.Index == count - 1 ? schedule.DirectStopPoint : null
+            })];
     }
 
     /// <summary>
@@ -766,7 +834,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         string? released = final
             ? dispatch.ReleaseScheduleRoutes(state.RunId, state.ScheduleId, state.TrainId)
             : dispatch.ReleaseScheduleRoutesExcept(state.RunId, state.ScheduleId, state.TrainId, LaterRoutes(schedule, state.LegIndex),
-                releaseHeldBlocks: true, releaseAll: !schedule.FoundLegs.IsDefaultOrEmpty);
+                keepBlocks: false, keepPath: schedule.FoundLegs.IsDefaultOrEmpty);
         if (released is not null)
         {
             run.State = state with { Reason = released };

@@ -8,7 +8,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime {
     private void DrainDeparture(Run run) {
         var state = run.State;
         if (state.RemainingDelayMs > 0) {
-            run.State = state with { RemainingDelayMs = Math.Max(0, state.RemainingDelayMs - NativeSimulationTrainMovement.TickMs) };
+            run.State = state with { RemainingDelayMs = Math.Max(0, state.RemainingDelayMs - (int)FixedStepClock.Period.TotalMilliseconds) };
             return;
         }
         // Once the delay has run out the run goes back to waiting for a route. The leg index holds
@@ -337,7 +337,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime {
         }
         var reversals = destination.Reversals + 1;
         // Once MaxReversals is reached, the next search allows no reversal at all.
-        var allowance = reversals == RunToPathFinder.MaxReversals
+        var allowance = reversals == RunToPathFinder.MaximumReversals
             ? RunToReversalAllowance.None : gate with { AtStart = false };
         var found = trains.CaptureStartRetryPlacement(state.TrainId) is { } reversed
             ? FindDirect(reversed, destination.DestinationBlockId, allowance)
@@ -415,7 +415,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime {
                 var suffix = schedule with { Legs = schedule.Legs.Take(index + 1).ToImmutableArray(),
                         FoundLegs = paths.Take(index + 1).ToArray().ToImmutableArray() };
                 var preflight = trains.PreflightSchedulePath(
-                    trainId, Legs(suffix, 0), resetStopTimer: false);
+                    trainId, Legs(suffix, 0), false);
                 if (!preflight.Success) { refusal = preflight.Reason; return null; }
                 var claimedLeg = preflight.Plan!.Legs[^1].Spans[^1];
                 edge = claimedLeg.EdgeId; forward = claimedLeg.ToMm > claimedLeg.FromMm;

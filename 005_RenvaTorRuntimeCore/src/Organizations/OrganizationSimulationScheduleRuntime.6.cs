@@ -1,3 +1,5 @@
+using RenvaTor.Runtime.Contracts;
+
 namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class OrganizationSimulationScheduleRuntime
@@ -49,7 +51,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         dispatch.ShrinkRunToPath(
             run.State.RunId,
             [.. blocks],
-            [.. path.Turnouts.Select(row => row.Turnout).Where(point => keepPoints.Contains(point.NodeId))]);
+            [.. path.Turnouts.Select(row => row.Identity).Where(point => keepPoints.Contains(point.NodeId))]);
     }
 
     private string? ResumeDirect(Run run)
@@ -214,6 +216,20 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         return null;
     }
 
+    /// <summary>
+    /// Keeps a shuttle run waiting at its turnback with the refusal shown, and lets the next
+    /// attempt wait out the restart cooldown; a persisted hold also advances the revision.
+    /// </summary>
+    private void Hold(Run run, string reason, bool persist = true)
+    {
+        run.State = run.State with
+        {
+            Reason = reason,
+            Shuttle = run.State.Shuttle is { } shuttle ? shuttle with { RestartCooldownTicks = 10 } : null
+        };
+        if (persist) revision++;
+    }
+
     private void AdvanceShuttleDeparture(Run run, SimulationTickContext context)
     {
         var shuttle = run.State.Shuttle;
@@ -232,6 +248,10 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         // movement history and the traversal that reached this boundary stay.
         var prior = run.State;
         var generation = run.PendingGeneration;
+        // An interruption is outstanding once the session paused or retired, or the run's
+        // generation moved on since this pass began.
+        bool InterruptRecoveryOutstanding(Run target, OrganizationSimulationScheduleRunState before) =>
+            retired || paused || generation != target.PendingGeneration;
         var routeRetention = run.PendingRouteCleanupRetention ?? dispatch.CaptureScheduleRouteIds(
             prior.RunId,
             prior.ScheduleId,
@@ -268,7 +288,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                 HoldRefusal(candidate.Reason!);
                 return;
             }
-            var entryRefusal = TraversalEntryRefusal(run, ScheduleOf(prior), candidate.Candidate!.After.HeadOccurrence);
+            var entryRefusal = TraversalEntryRefusal(run, ScheduleOf(prior), candidate.Candidate!.After.HeadOccurrence, TraversalPermitted(run));
             if (entryRefusal is not null)
             {
                 HoldRefusal(entryRefusal);
@@ -298,12 +318,13 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                 // hit: frontier one is its held entry, and a clear second bound
                 // may only come from a proven later arrival.
                 var prepareArrival = arrival;
+                var heldRoutes = dispatch.CaptureScheduleRouteIds(prior.RunId, prior.ScheduleId, prior.TrainId);
                 var lastOccurrence = Math.Min(run.Plan!.OccurrenceCount - 1, arrival + ScheduleOf(prior).LookAheadWindow);
                 for (var candidateOccurrence = arrival; candidateOccurrence <= lastOccurrence; candidateOccurrence++)
                 {
                     if (candidateOccurrence > arrival
-                        && TraversalEntryRefusal(run, ScheduleOf(prior), candidateOccurrence) is not null) break;
-                    if (run.Plan.At(candidateOccurrence).ProtectionRouteIds.Any(id => !run.RouteReferences.ContainsKey(id))) break;
+                        && TraversalEntryRefusal(run, ScheduleOf(prior), candidateOccurrence, TraversalPermitted(run)) is not null) break;
+                    if (run.Plan.At(candidateOccurrence).ProtectionRouteIds.Any(id => !heldRoutes.Contains(id))) break;
                     prepareArrival = candidateOccurrence;
                     if (run.Plan.At(candidateOccurrence).Leg.StopAtDestination) break;
                 }

@@ -279,6 +279,25 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         return slice;
     }
 
+    /// <summary>
+    /// The ways a train may start a schedule: each graph path from its block for a path graph, or
+    /// each forward window that starts in its block (every forward window when it is not placed).
+    /// </summary>
+    private IEnumerable<StartCandidate> Candidates(AuthoredScheduleDefinition schedule, Guid trainId, Guid? block)
+    {
+        if (schedule.PathGraph)
+        {
+            foreach (var path in AuthoredSchedulePathGraph.Paths(schedule, block, WithEntryConditions(schedule, static _ => true)))
+                yield return new StartCandidate(new AuthoredSchedulePathWindow(0, path.Legs.Length - 1), GraphSlice(schedule, path), path);
+            yield break;
+        }
+        var windows = block is { } start
+            ? AuthoredSchedulePathWindow.From(schedule, start)
+            : AuthoredSchedulePathWindow.Forward(schedule);
+        foreach (var window in windows)
+            yield return new StartCandidate(window, Slice(schedule, window), null!);
+    }
+
     private AuthoredScheduleDefinition GraphSlice(AuthoredScheduleDefinition schedule, AuthoredScheduleGraphPath path)
     {
         var key = SliceKey(schedule.Id, path.StartMemberId, path.LinkIndexes);

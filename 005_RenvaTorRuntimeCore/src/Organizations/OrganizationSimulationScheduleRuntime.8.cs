@@ -586,33 +586,8 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         });
     }
 
-    private NativeSimulationScheduleLeg[] TraversalLegs(AuthoredScheduleDefinition schedule)
-    {
-        var members = schedule.Members.ToDictionary(row => row.MemberId);
-        return Legs(schedule)
-            .Select((leg, index) =>
-            {
-                var reserveFactorSeconds = members[leg.ToMemberId].ReserveFactorSeconds;
-                // The reserve distance is the leg length times the absolute reserve factor, scaled
-                // down by TrackLengthScale and rounded up. The sign of the factor is put back on
-                // the result.
-                var reserveDistance = Math.Ceiling(leg.LengthMeters
-                    * (double)(reserveFactorSeconds < 0 ? -reserveFactorSeconds : reserveFactorSeconds)
-                    / NativeSimulationMovementBackend.TrackLengthScale);
-                return new NativeSimulationScheduleLeg(
-                    index,
-                    leg.FromBlockId,
-                    leg.ToBlockId,
-                    // Authored metres become the movement source's fixed-point lengths. The reserve pads the exact
-                    // occupancy distance, while the source still owns the train's physical profile beyond it.
-                    leg.LengthMeters * NativeSimulationMovementBackend.TrackLengthScale,
-                    0,
-                    reserveFactorSeconds >= 0 ? reserveDistance : -reserveDistance,
-                    0,
-                    leg.RouteId);
-            })
-            .ToArray();
-    }
+    /// <summary>The whole schedule's legs, from the first, for a traversal plan.</summary>
+    private NativeSimulationScheduleLeg[] TraversalLegs(AuthoredScheduleDefinition schedule) => Legs(schedule, 0);
 
     private OrganizationSimulationScheduleRunState ObserveTraversalState(Run run)
     {

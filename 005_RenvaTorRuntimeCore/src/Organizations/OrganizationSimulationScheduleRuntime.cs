@@ -81,6 +81,95 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     internal const string SuccessorTrainDescriptionMismatch="simulation_schedule_successor_train_description_mismatch";
 
     /// <summary>
+    /// The widest values a saved field can take, used to measure a history at its worst case: a
+    /// 120-character reason of characters that escape to six bytes each, a path of the most links at
+    /// the largest index, a successor at its widest, the longest retry wait. Direct-path runs carry
+    /// an all-zero source digest, which no authored catalogue can produce.
+    /// </summary>
+    static OrganizationSimulationScheduleRuntime()
+    {
+        ReservedReason = new string('\u0001', 120);
+        ReservedPath = ImmutableArray.CreateRange(Enumerable.Repeat(int.MaxValue, MaximumQueuedStarts));
+        var widest = new Guid("ffffffff-ffff-ffff-ffff-ffffffffffff");
+        ReservedSuccessor = new OrganizationSimulationScheduleSuccessorState("waiting", widest, widest, widest,
+            int.MaxValue, ReservedReason);
+        DirectPathSource = new string('0', 64);
+        MaximumRetryTicks = RetryTicks(NativeScheduleStartRules.MaximumRetryDelayMs);
+    }
+
+    /// <summary>
+    /// Builds the schedule runtime over the authored catalogue. A saved history is validated
+    /// before anything is taken from it; its unfinished runs come back waiting for an explicit
+    /// resume, and its queued starts and gate retries are kept.
+    /// </summary>
+    internal OrganizationSimulationScheduleRuntime(
+        LayoutRuntimeDefinition definition,
+        OrganizationSimulationTrainEngine trains,
+        OrganizationSimulationDispatchRuntime dispatch,
+        SimulationExecutionScope scope,
+        OrganizationSimulationScheduleState? history)
+    {
+        ArgumentNullException.ThrowIfNull(definition);
+        ArgumentNullException.ThrowIfNull(trains);
+        ArgumentNullException.ThrowIfNull(dispatch);
+        ArgumentNullException.ThrowIfNull(scope);
+        if (!scope.IsValid || scope.LayoutId != definition.LayoutId)
+            throw new InvalidDataException("simulation_schedule_scope_invalid");
+        this.definition = definition;
+        this.trains = trains;
+        this.dispatch = dispatch;
+        this.scope = scope;
+        schedules = new Dictionary<Guid, AuthoredScheduleDefinition>();
+        foreach (var schedule in definition.AuthoredSchedules.Schedules)
+            if (!schedules.TryAdd(schedule.Id, schedule))
+                throw new InvalidDataException("simulation_schedule_definition_invalid");
+        catalog = [.. definition.AuthoredSchedules.Schedules.OrderBy(row => row.Id).Select(row =>
+            new SimulationScheduleObservation(row.Id, row.Name, row.Legs.IsDefault ? 0 : row.Legs.Length,
+                DefinitionReason(row))
+            {
+                Pattern = new SimulationSchedulePatternObservation(row.Type, row.RepeatCount)
+            })];
+        if (history is null) return;
+        ValidateHistory(history, definition.LayoutId);
+        RequireHistoryCapacity(history);
+        foreach (var state in history.Runs)
+            runs.Add(state.RunId, new Run(state) { ResumeRequired = !Terminal(state.Stage) });
+        if (!history.Queued.IsDefault) queued.AddRange(history.Queued);
+        if (!history.Retrying.IsDefault) gateRetries.AddRange(history.Retrying);
+    }
+
+    /// <summary>
+    /// Before occupancy is judged on a tick, every moving run that protects a direct path or found
+    /// legs brings its held window up to where its train stands, so blocks it left are freed and
+    /// the look-ahead is held in the same tick. Runs at most once per tick.
+    /// </summary>
+    internal void PrepareProtection(SimulationTickContext context)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        lock (gate)
+        {
+            if (retired || paused || context.ExecutionScope != scope || context.TickSequence is not { } sequence
+                || sequence <= protectionTick) return;
+            protectionTick = sequence;
+            protectionGeneration = context.SchedulingGeneration;
+            foreach (var run in runs.Values.Where(row => !row.ResumeRequired && row.State.Stage == "moving")
+                         .OrderBy(row => row.State.RunId).ToArray())
+            {
+                if (!TryScheduleOf(run.State, out var schedule)) continue;
+                if (schedule.DirectPath is { } direct)
+                {
+                    ShrinkDirect(run, direct);
+                    ExtendDirect(run, direct);
+                }
+                else if (!schedule.FoundLegs.IsDefaultOrEmpty)
+                {
+                    ShrinkFoundLegs(run);
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Accepts a history only when its worst-case copy still fits MaximumStateBytes. No successor
     /// reservation is made, because chains is not passed here.
     /// </summary>

@@ -385,6 +385,32 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         catch (Exception error) { RuntimeTrace.Write("simulation first-advance observer failed: " + error.GetType().Name); }
     }
 
+    /// <summary>
+    /// One simulated train's movement inputs, read from one session snapshot: placement, requested
+    /// and applied steps, the engine's hold while speed is asked for, the session's hold while it
+    /// is not running, the drive refusal, and the governing civil and turnout limit.
+    /// </summary>
+    private TrainMovementInputs MovementInputsLocked(SimulationSessionSnapshot snapshot,
+        SimulationTrainObservation train, Guid? viewer, DateTimeOffset at)
+    {
+        var limit = TrainMovementInputs.Limit(train.CivilSpeed, train.TurnoutSpeed?.MaximumSpeedMph);
+        var headBlock = engine.CaptureCurrentBlock(train.TrainId);
+        return new("simulation", snapshot.LayoutId, train.TrainId, train.Name, at)
+        {
+            Placed = train.EdgeId is not null,
+            HeadBlockId = headBlock == Guid.Empty ? null : headBlock,
+            RequestedStep = train.RequestedStep,
+            AppliedStep = train.EffectiveStep,
+            Moving = train.EffectiveStep > 1,
+            HoldReason = train.RequestedStep > 1 ? train.HoldReason : null,
+            SessionHold = snapshot.Status == "running" ? null : snapshot.Reason ?? "simulation_session_" + snapshot.Status,
+            ViewerId = viewer,
+            StopHold = train.DriveRefusal,
+            LimitMph = limit.Mph,
+            LimitVehicle = limit.Vehicle
+        };
+    }
+
     internal (string? Failure, TrainMovementInputs? Inputs) MovementInputs(
         Guid layoutId, Guid trainId, Guid? viewer)
     {

@@ -118,7 +118,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         {
             foreach (var row in rows ?? [])
             {
-                _ = ids.Add(row.Id);
+                _ = ids.Add(row.RollingStockId);
             }
         }
 
@@ -389,7 +389,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 {
                     HeadFromFacedEndMm = Math.Round(head.FromFacedEndMm, 1),
                     HeadBehindFoulPoint = head.BehindFoulPoint,
-                    OverhangMm = facts is { } occupied ? head.OverhangMm(occupied.WheelBasisMm) is { } overhang && overhang > 0
+                    OverhangMm = facts is { } occupied ? head.OverhangMm(occupied.LengthMm) is { } overhang && overhang > 0
                         ? Math.Round(overhang, 1) : null : null
                 };
                 candidates.Remove(index);

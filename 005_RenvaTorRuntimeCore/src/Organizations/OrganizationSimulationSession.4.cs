@@ -37,7 +37,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 if (refusal is not null) throw new TrainPlacementRefusedException(refusal);
                 // The facing check runs only when the block's board can be read. Otherwise
                 // PlaceOnBlock below reports the failure itself.
-                if (engine.PlacementBoard(blockNodeId).Reason is null)
+                if (engine.PlacementBoard(blockNodeId).Refusal is null)
                 {
                     var facingRefusal = BlockEndDirections.FacingRefusal(
                         input.Definition,
@@ -80,7 +80,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         {
             var scope = PlacementScope(layoutId);
             if (scope is not null) return (scope, null);
-            var reason = engine.PlacementBoard(blockNodeId).Reason;
+            var reason = engine.PlacementBoard(blockNodeId).Refusal;
             if (reason is not null) return (reason, null);
             // Removal is never performed. An occupying train gets the unsupported reason, and any
             // other train gets "train_not_in_block".

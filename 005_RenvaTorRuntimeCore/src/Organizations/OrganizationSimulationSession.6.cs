@@ -9,7 +9,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
 {
     public async Task<string?> DispatchAsync(
         SimulationDispatchCommand command,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var span = RuntimeBoundaryTrace.Measure(
             diagnostic,
@@ -126,7 +126,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     }
 
     public async Task<(string? Error, TrainCompositionSnapshot? Snapshot)>
-        CompositionAsync(SimulationCompositionCommand command, CancellationToken cancellationToken)
+        CompositionAsync(SimulationCompositionCommand command, CancellationToken cancellationToken = default)
     {
         if (!await lifecycle.WaitAsync(0, CancellationToken.None).ConfigureAwait(false))
         {
@@ -350,72 +350,6 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
             lock (gate)
             {
                 return (persistence, engine.CaptureIndustry(sessionId, savedIndustryRevision));
-            }
-        }
-        finally
-        {
-            lifecycle.Release();
-        }
-    }
-
-    public async Task<(string? Error, SimulationFreightSnapshot? Snapshot)> FreightAsync(
-        SimulationOperationsCommand command,
-        CancellationToken cancellationToken)
-    {
-        if (!await lifecycle.WaitAsync(0, CancellationToken.None).ConfigureAwait(false))
-        {
-            return ("simulation_busy", null);
-        }
-        try
-        {
-            Guid actor;
-            lock (gate)
-            {
-                if (disposed || command.SessionId != sessionId)
-                {
-                    return ("simulation_session_changed", null);
-                }
-                // Here a null scopeCurrent counts as current. The other commands invoke it
-                // directly.
-                if (!(scopeCurrent?.Invoke() ?? true))
-                {
-                    Hold("simulation_scope_changed");
-                }
-                // Reads of freight skip the status check, so they still answer after the session
-                // has ended.
-                if (command.Action != "read")
-                {
-                    if (status is not ("running" or "paused"))
-                    {
-                        return (reason ?? "simulation_session_ended", null);
-                    }
-                    if (operations is null)
-                    {
-                        return ("simulation_operations_profile_required", null);
-                    }
-                    var error = operations.ChangeFreight(command);
-                    if (error is not null)
-                    {
-                        return (error, operations.CaptureFreight());
-                    }
-                    actor = command.Service?.ActorUserId ?? operatorId;
-                    revision = checked(revision + 1);
-                }
-                else
-                {
-                    // A read with no operations profile returns a null snapshot and no error.
-                    return (null, operations?.CaptureFreight());
-                }
-            }
-            var persistence = await SaveCoreAsync(false, false).ConfigureAwait(false);
-            // On a save failure no snapshot is returned, unlike the industry path.
-            if (persistence is not null)
-            {
-                return (persistence, null);
-            }
-            lock (gate)
-            {
-                return (null, operations?.CaptureFreight());
             }
         }
         finally

@@ -46,7 +46,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                     // is "resume", so resume is refused outside running too.
                     if (status != "running" && command.Action is "start" or "resume") return "simulation_session_paused";
                     Guid? dispatchTrainId = command.TrainId
-                        ?? schedules.Capture().Runs.FirstOrDefault(run => run.Id == command.RunId)?.TrainId;
+                        ?? schedules.Capture().Runs.FirstOrDefault(run => run.RunId == command.RunId)?.TrainId;
                     if (command.Action is "start" or "resume" && dispatchTrainId is { } scheduledTrain)
                         if (operations?.OwnsTrain(scheduledTrain) == true) return "simulation_operations_train_owned";
                     SimulationManualSwitchState before = dispatch.Capture().ManualSwitches;
@@ -98,7 +98,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 // without saving.
                 if (result is not null && operations.Capture().Revision == freightRevision) return (result, null);
                 if (result is null && command.Action is "execute-conductor-order" or "execute-ground-order")
-                    loadedTrain = operations.Capture().Jobs.Single(job => job.Id == command.JobId).TrainId;
+                    loadedTrain = operations.Capture().Jobs.Single(job => job.JobId == command.JobId).TrainId;
                 if (result is null) revision++;
             }
             // The save runs outside the gate; freight is captured again under the gate afterwards.

@@ -53,7 +53,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     private long savedFreightRevision;
     private long savedIndustryRevision;
     private long savedInspectionRevision;
-    private TrainLapCounter laps = TrainLapCounter.Empty;
+    private TrainLapCounter laps = null!;
     private Dictionary<Guid, string> lapBlockNames = [];
     private long savedMechanicRevision;
     private Action? firstAdvance;
@@ -69,6 +69,8 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     private long savedTrackWorkRevision;
     private long savedUsageRevision;
     private long savedUsageSequence;
+    /// <summary>The session revision the last accepted save covered.</summary>
+    private long savedSessionRevision = -1;
     /// <summary>
     /// Automation faults become a session hold instead of an exception when the runtime has
     /// recorded a fault reason or the queue or effect limit overflowed; any other
@@ -77,33 +79,6 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     private void ExecuteAutomation(SimulationPhase phase,SimulationTickContext context)
     { try{if(phase==SimulationPhase.AutomationObjects) automation.ExecuteObjects(context);else automation.ExecuteRules(context);}catch(InvalidOperationException faulted) when(automation.FaultReason is not null||faulted.Message is "automation_rule_queue_overflow"or"automation_rule_effect_overflow"){Hold(automation.FaultReason??faulted.Message);}}
 
-    internal async Task<(string Reason,TrainCompositionSnapshot? Composition)> CompositionAsync(SimulationCompositionCommand command)
-    {
-        try
-        {
-            // Commands take the lifecycle semaphore before the gate, so an in-flight save or close
-            // runs to completion first; cancellation raised while maintenance is stopping is
-            // reported as "simulation_busy" instead of escaping.
-            using(await lifecycle.AcquireAsync())
-            using(RuntimeBoundaryTrace.Measure(diagnostic,diagnosticOwner,RuntimeBoundaryKind.SessionGate,7))
-            lock(gate)
-            {
-                if(disposed||command.SessionId!=sessionId) return("simulation_session_changed",null);
-                if(!scopeCurrent()) Hold("simulation_scope_changed");
-                if(status!="running"&&status!="paused") return(reason??"simulation_session_ended",null);
-                var engine=this.engine;if(engine?.CompositionForAp is null) return("simulation_train_composition_unavailable",null);
-                var attach=command.Operation is "attach"or"detach";if(attach&&(dispatch is null||schedules is null)) return("simulation_train_composition_unavailable",null);
-                // The train's schedule state is copied before the engine changes its formation, so
-                // a failure in the schedule handoff can put the old formation back.
-                var previous=attach?schedules.CaptureTrain(command.TrainId)with{}:null;
-                // Only attach or detach failures with a captured prior state are caught; the
-                // engine change stays applied, the schedule formation is restored and
-                // "simulation_schedule_handoff_failed" is returned. A suggested stop target is
-                // taken only from a matched schedule with at least two stops.
-                try{var result=attach?engine.AttachVehiclesFromFront(command.TrainId,command.Count):engine.DetachVehiclesFromFront(command.TrainId,command.Count);if(!result.Accepted)return(result.Reason,null);if(attach){var train=schedules!.CaptureTrain(command.TrainId);schedules.MoveTrainToFormation(command.TrainId,result.Snapshot);var original=train.ScheduleId is null?null:ScheduleDefinitionStore.TryMatch(input.Schedules,train.ScheduleId.Value,sessionId)?.Schedule;if(original is not null&&original.Stops.Count>=2)schedules.AcceptInitialSchedule(command.TrainId,ScheduleDefinitionStore.SuggestMatchingStopTarget(original,result.Snapshot.Vehicles.Select(static vehicle=>vehicle.Name).ToArray()));}revision=checked(revision+1);return(null,engine.CompositionForAp);}catch when(attach&&previous is not null){schedules!.MoveTrainToFormation(command.TrainId,previous.Formation with{});return("simulation_schedule_handoff_failed",null);}
-            }
-        }catch(OperationCanceledException)when(stopMaintenance.IsCancellationRequested){return("simulation_busy",null);}
-    }
     private static string Label(string value)=>value.Length>240?value[..240]:value;
     private static string EdgeLabel(string value)=>value.Length>48?value[..48]:value;
     private DateTimeOffset Now()=>DateTimeOffset.FromUnixTimeMilliseconds(time.GetUtcNow().ToUnixTimeMilliseconds());
@@ -131,7 +106,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 // Order matters: dispatch restores signals, locks and turntables before schedules
                 // are built on it, and operations exist only for the "OperatingSession" profile.
                 // The scheduler and maintenance loop start last, once every runtime is bound.
-                dispatch.ConfigureManualClock(()=>clock.SessionComposition.Runtime.NowUtc().TimeOfDay.TotalSeconds);dispatch.RestoreSignalAspects(historicalState?.SignalAspects??[]);dispatch.RestoreBlockEndLocks(carriedBlockEndLocks);dispatch.RestoreTurntables(historicalState?.MovableDevices??[]);schedules=new(input.Definition,engine,dispatch,scope,historicalSchedules);schedules.ConfigureSchedulePolicyRules(input,()=>clock.SessionComposition.Runtime.NowUtc());schedules.ConfigureTrainReversalRules(input);dispatch.ConfigureRouteOperatingRules(input,()=>clock.SessionComposition.Runtime.NowUtc());dispatch.ConfigureSignalSpeedRules(input,()=>clock.SessionComposition.Runtime.NowUtc());if(profile=="OperatingSession"){dispatch.ConfigureDispatcherRules(input.Rulebooks,()=>clock.SessionComposition.Runtime.NowUtc());operations=new(input.Definition,engine,dispatch,schedules,scope,operatorId,historicalOperations,input.NpcCrew,input,time,()=>clock.SessionComposition.Runtime.NowUtc());operations.ConfigureDispatcherControl(dispatch.CreateDispatcherAssignments(input.OrganizationId,input.MountId,input.DefinitionRevision),input.Rulebooks,clockId);schedules.ConfigureTrainOwnership(operations.OwnsTrain);}automation.Bind(engine,dispatch,schedules,operations);status=pauseForEpisodeSave?"paused":"running";running=scheduler.RunAsync();maintenance=MaintainAsync();
+                dispatch.ConfigureManualClock(()=>clock.Capture(false).Time.TimeOfDay.TotalSeconds);dispatch.RestoreSignalAspects(historicalState?.SignalAspects??[]);dispatch.RestoreBlockEndLocks(carriedBlockEndLocks);dispatch.RestoreTurntables(historicalState?.MovableDevices??[]);schedules=new(input.Definition,engine,dispatch,scope,historicalSchedules);schedules.ConfigureSchedulePolicyRules(input,()=>clock.Capture(false).Time);schedules.ConfigureTrainReversalRules(input);dispatch.ConfigureRouteOperatingRules(input,()=>clock.Capture(false).Time);dispatch.ConfigureSignalSpeedRules(input,()=>clock.Capture(false).Time);if(profile=="OperatingSession"){dispatch.ConfigureDispatcherRules(input.Rulebooks,()=>clock.Capture(false).Time);operations=new(input.Definition,engine,dispatch,schedules,scope,operatorId,historicalOperations,input.NpcCrew,input,time,()=>clock.Capture(false).Time);operations.ConfigureDispatcherControl(dispatch.CreateDispatcherAssignments(input.OrganizationId,input.MountId,input.DefinitionRevision),input.Rulebooks,clockId);schedules.ConfigureTrainOwnership(operations.OwnsTrain);}automation.Bind(engine,dispatch,schedules,operations);status=pauseForEpisodeSave?"paused":"running";running=scheduler.RunAsync();maintenance=MaintainAsync();
             }
             catch
             {
@@ -166,7 +141,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     private SimulationOccupancySnapshot? CaptureOccupancyWithSensors(SimulationOccupancySnapshot? occupancy)
     {
         if(occupancy is null)return null;
-        var sensors=occupancy.Sensors,exits=automation?.CaptureBlockExits()??ImmutableArray<BlockExitObservation>.Empty;
+        var sensors=occupancy.Sensors;var exits=automation?.CaptureBlockExits()??ImmutableArray<BlockExitObservation>.Empty;
         // Sensor and block-exit lists over 4096 entries are replaced with empty lists, which keeps
         // snapshots bounded; a dropped list and a truly empty one look the same.
         return occupancy with{Sensors=sensors.Length<=4096?sensors:[],
@@ -224,42 +199,24 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         // checked increment throws rather than wrapping the revision.
         engine.ReleaseInspectionAssignments();engine.ReleaseMechanicAssignments();engine.ReleaseTrackWorkAssignments();automation?.WithdrawExecution();operations?.Retire();schedules?.Retire();dispatch?.Retire();clock?.Retire();engine.Stop();status="faulted";reason=fault;revision=checked(revision+1);
     }
-    internal async Task<string> DispatchAsync(SimulationDispatchCommand command)
-    {
-        try
-        {
-            using(await lifecycle.AcquireAsync())
-            using(RuntimeBoundaryTrace.Measure(diagnostic,diagnosticOwner,RuntimeBoundaryKind.SessionGate,4))
-            lock(gate)
-            {
-                if(disposed||command.SessionId!=sessionId) return "simulation_session_changed";
-                if(!scopeCurrent()) Hold("simulation_scope_changed");
-                if(status!="running"&&status!="paused") return reason??"simulation_session_ended";
-                // A lease of -1 marks a command given while paused; the lease generation is passed
-                // only while running.
-                long lease=status=="running"?leaseGeneration:-1;
-                var result=dispatch.Command(command,lease);
-                if(!result.Accepted) return result.Reason;
-                revision=checked(revision+1);
-                return result.Snapshot.IsRunning?"running":"paused";
-            }
-        }
-        catch(OperationCanceledException)when(stopMaintenance.IsCancellationRequested){return "simulation_busy";}
-    }
     internal void RequestStop()=>scheduler.RequestStop();
     internal async Task<string> CloseAsync()
     {
         {
             try
             {
-                using(await lifecycle.AcquireAsync())
-                using(RuntimeBoundaryTrace.Measure(diagnostic,diagnosticOwner,RuntimeBoundaryKind.SessionGate,6))
+                await lifecycle.WaitAsync().ConfigureAwait(false);
+                try
                 {
-                    var fault=await EndCoreAsync();
-                    // A pending cloud save counts as a failed close even when the session ended
-                    // cleanly.
-                    return fault is null&&!files.HasPendingCloudSave?"ok":"simulation_scope_changed";
+                    using(RuntimeBoundaryTrace.Measure(diagnostic,diagnosticOwner,RuntimeBoundaryKind.SessionGate,6))
+                    {
+                        var fault=await EndCoreAsync();
+                        // A pending cloud save counts as a failed close even when the session ended
+                        // cleanly.
+                        return fault is null&&(await files.ReadPendingSavesAsync(input.MountId).ConfigureAwait(false)).IsEmpty?"ok":"simulation_scope_changed";
+                    }
                 }
+                finally{lifecycle.Release();}
             }
             catch(OperationCanceledException)when(stopMaintenance.IsCancellationRequested){return"simulation_busy";}
         }
@@ -306,6 +263,131 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         lock(gate){dispatch?.Retire();authority.Deactivate(sessionId,leaseGeneration);status="ended";reason="simulation_cloud_save_pending";revision++;}
         return null;
     }
+    /// <summary>
+    /// Saves the session as one checkpoint over the last saved state: the engine's operational
+    /// state with the clock, automation, signal aspects, block-end locks and turntables applied,
+    /// and every runtime's operational data. The runtimes' saved marks move only after the store
+    /// accepted the checkpoint. A notification-only save still writes the whole checkpoint, so the
+    /// notifications land with the state they were raised in. Returns the failure reason, or null.
+    /// </summary>
+    private async Task<string?> SaveCoreAsync(bool final, bool notificationOnly = false)
+    {
+        OrganizationStateCheckpoint checkpoint;
+        long expected, lockRevision = -1, sessionRevision;
+        NativeAccumulatorSaveCapture? accumulatorSave;
+        NativeRuleNotificationCheckpoint notificationCheckpoint;
+        NativeSimulationFormationState formation;
+        NativeSimulationFreightState freight;
+        NativeSimulationIndustryState industry;
+        NativeSimulationInspectionState inspection;
+        NativeSimulationMechanicState mechanic;
+        NativeSimulationTrackWorkState trackWork;
+        NativeSimulationUsageState usage;
+        OrganizationOperatingSessionState? operatingState;
+        lock (gate)
+        {
+            if (status == "starting") return null;
+            // Nothing changed since the last save: only a final save writes again.
+            if (!final && !notificationOnly && revision == savedSessionRevision && !Notifications.Dirty) return null;
+            sessionRevision = revision;
+            try
+            {
+                var now = Now();
+                var capture = engine.CaptureState(now);
+                var state = capture.OperationalState;
+                if (clock is not null) state = clock.ApplyTo(state);
+                if (automation is not null) state = automation.ApplyTo(state);
+                if (dispatch is not null)
+                {
+                    state = dispatch.ApplySignalAspects(state, final);
+                    state = dispatch.ApplyBlockEndLocks(state, out lockRevision);
+                    state = dispatch.ApplyTurntables(state, now);
+                }
+                var data = (JsonObject)operationalData.DeepClone();
+                data["nativeSimulationMovement"] = JsonSerializer.SerializeToNode(capture.Movement, AccountProtocol.Json);
+                if (dispatch is not null)
+                    data["nativeSimulationDispatch"] = JsonSerializer.SerializeToNode(dispatch.CaptureState(), AccountProtocol.Json);
+                if (schedules is not null)
+                    data["nativeSimulationSchedules"] = JsonSerializer.SerializeToNode(schedules.CaptureState(), AccountProtocol.Json);
+                operatingState = operations?.CaptureState();
+                if (operatingState is not null)
+                {
+                    OrganizationOperatingSessionRuntime.RequireCapacity(operatingState);
+                    data["nativeOperatingSession"] = JsonSerializer.SerializeToNode(operatingState, AccountProtocol.Json);
+                }
+                formation = engine.CaptureFormationState();
+                freight = engine.CaptureFreightState();
+                industry = engine.CaptureIndustryState();
+                inspection = engine.CaptureInspectionState();
+                mechanic = engine.CaptureMechanicState();
+                trackWork = engine.CaptureTrackWorkState();
+                usage = engine.CaptureUsageState();
+                data["nativeFormation"] = JsonSerializer.SerializeToNode(formation, AccountProtocol.Json);
+                data["nativeFreight"] = JsonSerializer.SerializeToNode(freight, AccountProtocol.Json);
+                data["nativeIndustry"] = JsonSerializer.SerializeToNode(industry, AccountProtocol.Json);
+                data["nativeInspection"] = JsonSerializer.SerializeToNode(inspection, AccountProtocol.Json);
+                data["nativeMechanic"] = JsonSerializer.SerializeToNode(mechanic, AccountProtocol.Json);
+                data["nativeTrackWork"] = JsonSerializer.SerializeToNode(trackWork, AccountProtocol.Json);
+                data["nativeUsage"] = JsonSerializer.SerializeToNode(usage, AccountProtocol.Json);
+                data[NativeCompositionState.SimulationKey] = JsonSerializer.SerializeToNode(engine.CaptureCompositionState(), AccountProtocol.Json);
+                WriteLaps(data, laps.Capture());
+                automation?.WriteOperational(data);
+                notificationCheckpoint = Notifications.Checkpoint();
+                data[NativeRuleNotificationState.Key] = JsonNode.Parse(NativeRuleNotificationState.Encode(notificationCheckpoint));
+                accumulatorSave = automation?.CaptureAccumulatorSave();
+                var record = new SavedLayoutStateRecord(Guid.NewGuid(), input.Definition.LayoutId, Label(input.Definition.Name),
+                    SavedOperationalStateCodec.Serialize(state),
+                    state.FastClockTime.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
+                    true, SavedLayoutStateRecord.CurrentSchemaVersion, now);
+                checkpoint = new OrganizationStateCheckpoint(input.OrganizationId, input.Definition.LayoutId,
+                    input.DefinitionRevision, savedRevision + 1, record, data.ToJsonString(AccountProtocol.Json));
+                expected = savedRevision;
+            }
+            catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException
+                or JsonException or ArgumentException or OverflowException)
+            {
+                Notifications.SaveFailed();
+                return "simulation_state_save_failed";
+            }
+        }
+        long saved;
+        try
+        {
+            saved = await files.SaveStateAsync(input.MountId, checkpoint, expected, null, CancellationToken.None,
+                accumulatorSave?.Commit).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or IOException
+            or Microsoft.Data.Sqlite.SqliteException)
+        {
+            lock (gate) Notifications.SaveFailed();
+            return exception is InvalidDataException or InvalidOperationException
+                && exception.Message.StartsWith("organization_", StringComparison.Ordinal)
+                ? exception.Message : "simulation_state_save_failed";
+        }
+        lock (gate)
+        {
+            savedRevision = saved;
+            savedFormationRevision = formation.Revision;
+            savedFreightRevision = freight.Revision;
+            savedIndustryRevision = industry.Revision;
+            savedInspectionRevision = inspection.Revision;
+            savedMechanicRevision = mechanic.Revision;
+            savedTrackWorkRevision = trackWork.Revision;
+            savedUsageRevision = usage.Revision;
+            savedUsageSequence = usage.UsageSequence;
+            if (operatingState is not null) savedOperationsRevision = operatingState.Revision;
+            if (lockRevision >= 0) dispatch?.AcknowledgeBlockEndLockSave(lockRevision);
+            if (accumulatorSave is not null) automation?.AcknowledgeAccumulatorSave(accumulatorSave);
+            Notifications.Saved(notificationCheckpoint);
+            // The saved revision is part of every snapshot, so observers see the save. Changes made
+            // while the store wrote stay unsaved until the next save.
+            var unchangedSinceCapture = revision == sessionRevision;
+            revision = checked(revision + 1);
+            savedSessionRevision = unchangedSinceCapture ? revision : Math.Max(savedSessionRevision, sessionRevision);
+        }
+        return null;
+    }
+
     private async Task MaintainAsync()
     {
         using var timer=new PeriodicTimer(TimeSpan.FromSeconds(1),time);

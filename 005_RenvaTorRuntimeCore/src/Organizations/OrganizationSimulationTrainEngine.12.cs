@@ -409,7 +409,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         // when exactly one maps to the block.
         var cells = cellNodes.Where(row => row.Value == block).Select(row => row.Key).Take(2).ToArray();
         return new(movementOrganizationId, definition.LayoutId, DateOnly.FromDateTime(at.UtcDateTime),
-            division, subdivision, panelCellId: cells.Length == 1 ? cells[0] : null, graphNodeId: block,
-            geographicScopeComplete: refused, geographicScopeResolved: refused);
+            division, subdivision, cellId: cells.Length == 1 ? cells[0] : null, elementInstanceId: block,
+            divisionKnown: refused, subdivisionKnown: refused);
     }
 }

@@ -4,6 +4,49 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class OrganizationSimulationTrainEngine
 {
+    /// <summary>
+    /// Records what a crew member reports seeing ahead at restricted speed. A scenario report sets
+    /// the visible distance for the train's current formation and direction; an encounter report
+    /// sets it on the encounter it names, at that encounter's generation. A revoke clears either.
+    /// The report must be made from a span the train occupies.
+    /// </summary>
+    internal NativeSimulationTrainResult ReportRestrictedVisibility(Guid trainId, Guid reporter,
+        RenvaTor.Runtime.Contracts.SimulationRestrictedReport? report)
+    {
+        lock (gate)
+        {
+            if (!trains.TryGetValue(trainId, out var train)) return Result("simulation_train_unknown");
+            if (report is null || reporter == Guid.Empty
+                || report.VisibleDistanceMm is { } reported
+                    && (!double.IsFinite(reported) || reported <= 0 || reported > 100_000_000d)
+                || !report.Revoke && report.VisibleDistanceMm is null
+                || !report.Scenario && report.EncounterId == Guid.Empty)
+                return Result("simulation_request_invalid");
+            if (train.Footprint.Count == 0) return Result("simulation_placement_required");
+            if (report.Forward is { } forward && forward != train.Forward
+                || !train.Footprint.Any(span => span.EdgeId == report.EdgeId
+                    && report.OffsetMm >= Math.Min(span.FromMm, span.ToMm) - Epsilon
+                    && report.OffsetMm <= Math.Max(span.FromMm, span.ToMm) + Epsilon))
+                return Result("restricted_evidence_changed");
+            var distance = report.Revoke ? null : report.VisibleDistanceMm;
+            var observer = report.Revoke ? (Guid?)null : reporter;
+            if (report.Scenario)
+            {
+                train.ScenarioVisibilityMm = distance;
+                train.ScenarioObserver = observer;
+                train.ScenarioFormation = formationState.Revision;
+                train.ScenarioForward = train.Forward;
+                return Result();
+            }
+            var encounter = train.RestrictedEncounters.FirstOrDefault(row => row.Saved.EncounterId == report.EncounterId);
+            if (encounter is null || encounter.Saved.Generation != report.Generation)
+                return Result("restricted_evidence_changed");
+            encounter.VisibleDistanceMm = distance;
+            encounter.Reporter = observer;
+            return Result();
+        }
+    }
+
     private RestrictedTick BeginRestrictedTick(Train train, DateTimeOffset at,
         NativeRuleEvaluationBudget budget)
     {

@@ -459,7 +459,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         ImmutableArray<SignalRouteDirectionalView>.Builder views =
             ImmutableArray.CreateBuilder<SignalRouteDirectionalView>();
         Dictionary<Guid, SignalRoutePlan> routes = definition.SignalInterlockingRoutes
-            .Select(row => new SignalRoutePlan(row.Data, edges))
+            .Select(SignalPlan)
             .ToDictionary(row => row.Id);
         // One search budget is shared by all routes in a call, so many routes together can still
         // hit the path limit.
@@ -492,7 +492,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
                     && route.Blocks.Contains(current)
                     && path.Count > 0
                     && SignalMastFacingResolver.ExplicitlyOpposes(
-                        exit.FacingPort, path[^1].EdgeId))
+                        exit.FacingPort, edges[path[^1].EdgeId].TargetNodeId == current
+                            ? edges[path[^1].EdgeId].TargetPortName : edges[path[^1].EdgeId].SourcePortName))
                 {
                     solutions.Add(path.ToImmutableArray());
                     // A second solution is enough to call the route ambiguous, so the search stops
@@ -508,9 +509,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
                     // Edges already visited, listed in the route's requirements, or leading to a
                     // node that is neither a block nor a route element are skipped, and the first
                     // such skip is kept as the reason.
-                    if (visited.Contains(next) || !route.Trusted
-                        || route.RequirementIds.Contains(edge.Id)
-                        || (!blocks.Contains(next) && !route.Elements.Contains(next)))
+                    if (visited.Contains(next)
+                        || (!blocks.Contains(next) && !route.Turnouts.Keys.Any(point => point.NodeId == next)))
                     {
                         unresolved ??= "simulation_schedule_protection_unresolved";
                         continue;
@@ -537,7 +537,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                     ?? "simulation_schedule_reverse_path_unresolved");
             ImmutableArray<NativeSimulationTrackSpan> corridor = solutions[0];
             // Reversible views refuse corridors with hosted spans.
-            if (reversible && corridor.Any(TrainResolvedCatalog.HostedSpan))
+            if (reversible && corridor.Any(HostedSpan))
                 throw Invalid("simulation_direction_not_allowed");
             // The reverse corridor is the same track in the opposite order, with each span's ends
             // swapped.
@@ -558,10 +558,9 @@ internal sealed partial class OrganizationSimulationTrainEngine
             // A reversible route needs a block in the reverse path and a reverse gate at a route
             // block whose mast is closed against both the entrance and exit masts.
             if (reversible && (firstBlock < 0
-                || !reverseGates.Any(row => row.Direction != null
-                    && Closed(row.Mast, route.EntranceMastId)
-                    && Closed(row.Mast, route.ExitMastId)
-                    && route.Blocks.Contains(row.BlockId))))
+                || !reverseGates.Any(row => row.MastId != route.EntranceMastId
+                    && row.MastId != route.ExitMastId
+                    && route.Blocks.Contains(row.NodeId))))
                 throw Invalid("simulation_schedule_reverse_gate_unresolved");
             // The hash covers the route data, forward corridor, forward gates and layout, and both
             // directional views share it.
@@ -569,7 +568,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 JsonSerializer.SerializeToUtf8Bytes(new
                 {
                     Route = definition.SignalInterlockingRoutes.Single(
-                        row => row.Id == routeId).Data,
+                        row => Guid.TryParse(row.Id, out var id) && id == routeId).Data,
                     ForwardCorridor = corridor,
                     ForwardGates = forwardGates,
                     definition.SignalMasts,
@@ -593,6 +592,11 @@ internal sealed partial class OrganizationSimulationTrainEngine
         }
         return views.ToImmutable();
     }
+    /// <summary>A span on track that a turntable carries: an edge ending at a turntable node.</summary>
+    private bool HostedSpan(NativeSimulationTrackSpan span) =>
+        edges.TryGetValue(span.EdgeId, out var edge)
+        && (nodes.GetValueOrDefault(edge.SourceNodeId)?.Kind == RuntimeGraphNodeKind.Turntable
+            || nodes.GetValueOrDefault(edge.TargetNodeId)?.Kind == RuntimeGraphNodeKind.Turntable);
     private SignalMastDefinition ResolveRouteMast(Guid token)
     {
         SignalMastDefinition? exact = definition.SignalMasts.SingleOrDefault(

@@ -322,7 +322,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 (definitionConsist?.Members ?? [])
                     .Select(member => (member.RollingStockId, member.Position))
                     .Concat(consist.PowerUnits.Select(unit => (unit.LocoId, unit.Position)))
-                    .GroupBy(row => row.RollingStockId)
+                    .GroupBy(row => row.Item1)
                     .ToDictionary(group => group.Key, group => group.Last().Position),
                 definitionConsist);
         }
@@ -347,6 +347,43 @@ internal sealed partial class OrganizationSimulationTrainEngine
         if (trains.Count == 0 && excluded.Count != 0)
         {
             throw Invalid(excluded[0].Reason);
+        }
+
+        // A consist is left out when a member is missing from the roster, or when it names the
+        // same power unit twice.
+        string? CatalogMemberReason(Guid lead, Guid[] members, PowerUnit[] units) =>
+            members.Any(member => !inventory.ContainsKey(member))
+                ? "simulation_consist_roster_unresolved"
+                : units.Select(unit => unit.Id).Distinct().Count() != units.Length
+                    ? "simulation_power_unit_invalid"
+                    : null;
+
+        // Adds one train to the catalog and marks its members assigned. The catalog holds at most
+        // MaximumTrains trains and MaximumCatalogMembers members, and every train needs a name and
+        // its own id.
+        void Register(Guid trainId, string name, Guid locomotiveId, int address, IEnumerable<Guid> members,
+            IEnumerable<PowerUnit> units, double? lengthMm = null, IReadOnlyDictionary<Guid, int>? positions = null,
+            RuntimePackageConsist? package = null)
+        {
+            Guid[] vehicles = [.. members.Where(inventory.ContainsKey)];
+            memberCount += vehicles.Length;
+            if (string.IsNullOrWhiteSpace(name) || trains.Count >= MaximumTrains || memberCount > MaximumCatalogMembers)
+            {
+                throw Invalid("simulation_train_catalog_invalid");
+            }
+            if (trains.ContainsKey(trainId))
+            {
+                throw Invalid("simulation_train_identity_duplicate");
+            }
+            var length = lengthMm ?? UnitsLength(vehicles, inventory) ?? 0;
+            trains[trainId] = new Train(trainId, name, locomotiveId, address, length <= 1e6 ? length : 0)
+            {
+                Package = package,
+                PowerUnits = [.. units],
+                Equipment = [.. vehicles.Select(vehicle => Equipment(inventory[vehicle],
+                    positions is not null && positions.TryGetValue(vehicle, out var position) ? position : null))]
+            };
+            assigned.UnionWith(vehicles);
         }
     }
 }

@@ -37,7 +37,7 @@ sealed partial class OrganizationSimulationTrainEngine
                 if (!occupied.Contains(current)) throw Invalid("simulation_restore_block_mismatch");
                 train.CurrentBlockId = current;
                 train.LegacyBlocks = occupied.ToImmutable();
-                train.LegacyFacing = BlockEndFacing.Restore(definition, current, row.Facing, row.FacingConvention);
+                train.LegacyFacing = BlockEndFacing.Restore(definition, current, row.Facing, row.FacingConvention ?? SavedFacingConvention.GraphOrientation);
                 train.CivilObservedBlocks = train.LegacyBlocks.ToHashSet();
                 train.RequestedForward = train.Forward = row.ForwardCommanded;
                 train.ConnectionId = row.ConnectionId;
@@ -167,9 +167,9 @@ sealed partial class OrganizationSimulationTrainEngine
                 }
                 if (span is not null) movements.Add(new(train.Id, train.LengthMm, train.CurrentBlockId, train.Forward, [.. train.Footprint], train.GoverningSpeed, [.. train.TurnoutSpeedRestrictions], CaptureRestrictedHistory(train), [.. train.CivilOccupancyEvents.Values.OrderBy(row=>row.BlockId)]));
             }
-            var next = baseline with { CapturedAtUtc = now, Trains = rows.ToImmutable() };
-            next.Blocks = [.. blockStates.OrderBy(pair => pair.Key).Select(pair => pair.Value)];
-            next.Turnouts = [.. turnouts.OrderBy(pair=>pair.Key.ToString(),StringComparer.Ordinal).Select(pair=>new SavedTurnoutState(pair.Key.ToString(),pair.Value,false))]; next.SharedBlocks=[.. holders.OrderBy(pair=>pair.Key).Select(pair=>new SavedSharedBlockState(pair.Key.ToString("D"),pair.Value.Holder.ToString("D"),pair.Value.Borrower.ToString("D")))];
+            var next = baseline with { CapturedAtUtc = now, Trains = rows.ToImmutable(),
+                Blocks = [.. blockStates.OrderBy(pair => pair.Key).Select(pair => pair.Value)],
+                Turnouts = [.. turnouts.OrderBy(pair=>pair.Key.ToString(),StringComparer.Ordinal).Select(pair=>new SavedTurnoutState(pair.Key.ToString(),pair.Value,false))], SharedBlocks=[.. holders.OrderBy(pair=>pair.Key).Select(pair=>new SavedSharedBlockState(pair.Key.ToString("D"),pair.Value.Holder.ToString("D"),pair.Value.Other.ToString("D")))] };
             SavedOperationalStateCodec.Validate(next);
             // The checkpoint is always written as schema 4, the highest version Restore accepts.
             return new(next, new NativeSimulationMovementCheckpoint(4, definition.LayoutId, movements.ToImmutable()));
@@ -187,7 +187,7 @@ sealed partial class OrganizationSimulationTrainEngine
         try { makeup = Makeup(train); }
         catch (InvalidDataException) { refusal = "simulation_schedule_run_to_stop_point_length_unknown"; return null; }
         var units = definition.Roster.Inventory.ToDictionary(row => row.Id);
-        var footprint = makeup.Sequence.Select(row => new NativeTrainContactSpot.Unit(row.VehicleId)).ToArray();
+        var footprint = makeup.Sequence.Select(row => new NativeTrainContactSpot.Unit(row.VehicleId, row.Unit?.FacingForward, 0)).ToArray();
         string? reason = null;
         // A "Boundary" point first splits the engines at the given boundary and measures from that
         // split. Any other point is measured from the leading end.
@@ -211,7 +211,7 @@ sealed partial class OrganizationSimulationTrainEngine
         turnouts[id] = position;
         // Every commit counts as a throw observation, even if the position is unchanged. Whether
         // that counts as a throw is up to the switch-throw tracker.
-        switchThrows.Observe(id, position, throwing: true);
+        switchThrows.Observe(id, position, true);
     }
 
     void BaselineSwitchThrows()

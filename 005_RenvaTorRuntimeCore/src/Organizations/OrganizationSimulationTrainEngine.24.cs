@@ -290,67 +290,50 @@ private ImmutableArray<NativeTurnoutSpeedFacts> TurnoutSpeedScopes(
     var found = new Dictionary<(TurnoutIdentity Point, Guid Incoming, Guid Outgoing),
         NativeTurnoutSpeedFacts>();
     string? invalid = null;
+    var geometry = turnoutSpeedGeometry;
+    var authored = turnoutSpeedDefinitions;
+    // The points a move from one edge to the next crosses at their shared node: the points the two
+    // edges' required states name there, else the node's single point. A node with several
+    // turnouts and no state naming one is ambiguous.
+    IEnumerable<TurnoutIdentity> Crossed(Guid node, RuntimeGraphEdge incoming, RuntimeGraphEdge outgoing)
+    {
+        TurnoutIdentity[] points = [.. incoming.RequiredTurnoutStates.Concat(outgoing.RequiredTurnoutStates)
+            .Select(row => TurnoutIdentity.TryParse(row.TurnoutCellId, out var id) ? id : default)
+            .Select(id => authored.Values.FirstOrDefault(row => row.Id == id
+                || (row.CellId == id.NodeId && row.Id.Points == id.Points))?.Id ?? id)
+            .Where(id => id.NodeId == node && authored.ContainsKey(id)).Distinct()];
+        if (points.Length != 0) return points;
+        if (authored.Keys.Count(id => id.NodeId == node) > 1)
+        {
+            invalid ??= "turnout_speed_rule_traversal_required";
+            return [];
+        }
+        return authored.ContainsKey(new TurnoutIdentity(node, 1))
+            || nodes.GetValueOrDefault(node)?.Kind == RuntimeGraphNodeKind.Junction
+                ? [new TurnoutIdentity(node, 1)] : [];
+    }
     void Add(IEnumerable<NativeSimulationTrackSpan> spans, NativeTurnoutSpeedPhase phase)
     {
+        NativeSimulationTrackSpan? previous = null;
         foreach (var span in spans)
         {
-            var edge = edges[span.EdgeId];
-            var forward = span.ToMm > span.FromMm;
-            var neutral = edge.Kind == TrackEdgeKind.TurnoutNeutral;
-            // Plain turnout edges with no branch index count as branch 1; a null branch on any
-            // other edge kind is dropped, and non-neutral edges need branch 1 later.
-            var branch = forward
-                ? edge.TrailingBranchIndex ?? (edge.Kind == TrackEdgeKind.Turnout ? 1 : null)
-                : edge.LeadingBranchIndex ?? (edge.Kind == TrackEdgeKind.Turnout ? 1 : null);
-            if (!neutral && edge.Kind != TrackEdgeKind.Turnout)
+            if (previous is not null && previous.EdgeId != span.EdgeId)
             {
-                continue;
-            }
-            var node = forward ? edge.TargetNodeId : edge.SourceNodeId;
-            var usable = forward
-                ? SwitchUsabilityEvaluator.IsTrailingUsable
-                : SwitchUsabilityEvaluator.IsLeadingUsable;
-            foreach (var identity in CaptureDispatchTurnouts(node))
-            {
-                // Only point events count; a non-neutral span also needs branch 1 and a usable
-                // switch in its travel direction, and a point already met on the same edge pair is
-                // not added twice.
-                if (identity.Family != NativeTurnoutEventFamily.Point
-                    || (!neutral && (branch != 1 || !usable(identity.TurnoutRaw)))
-                    || found.ContainsKey((identity, edge.Id, span.EdgeId)))
+                var incoming = edges[previous.EdgeId];
+                var outgoing = edges[span.EdgeId];
+                var node = previous.ToMm > previous.FromMm ? incoming.TargetNodeId : incoming.SourceNodeId;
+                foreach (var point in Crossed(node, incoming, outgoing))
                 {
-                    continue;
+                    // A point already met on the same edge pair is not added twice; the retained
+                    // body is added first, so it wins over the approach.
+                    if (found.ContainsKey((point, incoming.Id, outgoing.Id))) continue;
+                    found[(point, incoming.Id, outgoing.Id)] = geometry.Capture(
+                        new NativeTurnoutSpeedFacts(train.Id, point, incoming.Id, outgoing.Id,
+                            authored.GetValueOrDefault(point)?.ControlType, phase),
+                        id => turnouts.TryGetValue(id, out var position) ? position : null);
                 }
-                var turnout = definition.Turnouts.FirstOrDefault(turnout =>
-                    turnout.TurnoutId == identity.TurnoutId);
-                if (turnout is null)
-                {
-                    // A missing turnout definition does not stop the scan; the first such refusal
-                    // is kept and later rows still fill in.
-                    invalid ??= "turnout_speed_geometry_source_required";
-                    continue;
-                }
-                // Aligned when the raw state reads 2 exactly when this span runs toward the
-                // turnout's normal node, so both normal-to-normal and reverse-to-reverse count as
-                // aligned.
-                var aligned = (identity.TurnoutRaw == 2) == (node == turnout.NormalNodeId);
-                found[(identity, edge.Id, span.EdgeId)] = new(
-                    identity,
-                    phase,
-                    neutral,
-                    neutral ? 0 : branch!.Value - 1,
-                    aligned,
-                    turnout.FrogNumber ?? 0,
-                    turnout.FrogNumber.HasValue,
-                    forward,
-                    identity.TurnoutRaw == 2,
-                    turnout.OperatingClass,
-                    turnout.OperatingClass.HasValue,
-                    null,
-                    NativeTurnoutSpeedProjectionPhase.Retained,
-                    edge.Id,
-                    span.EdgeId);
             }
+            previous = span;
         }
     }
     Add(train.Footprint, NativeTurnoutSpeedPhase.Retained);

@@ -8,6 +8,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
 {
     private sealed partial class WorkOrderMatch
     {
+        public SimulationUsageCommand command;
+
         /// <summary>
         /// An event matches only when both work order ids are absent or both are present and equal;
         /// one present and one absent never matches.

@@ -16,7 +16,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         var state = saved ?? NativeCompositionState.Empty(definition.LayoutId);
         NativeCompositionState.Validate(state, definition.LayoutId);
         compositionStarting = trains.Values.Select(StartingTrain).ToArray();
-        compositionPowered = trains.Values.SelectMany(train => train.PowerUnits).ToHashSet();
+        compositionPowered = trains.Values.SelectMany(train => train.PowerUnits.Select(unit => unit.Id)).ToHashSet();
         foreach (var train in trains.Values.OrderBy(candidate => candidate.Id))
         {
             if (state.Trains.Any(bus => bus.TrainId == train.Id))
@@ -81,7 +81,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             trains.Remove(retired);
         }
 
-        foreach (var composed in folded.Trains.Values.Where(bus => bus.CurrentBlockId is not null))
+        foreach (var composed in folded.Trains.Values.Where(bus => folded.Changed.Contains(bus.TrainId) || folded.Created.Contains(bus.TrainId)))
         {
             var previous = trains.GetValueOrDefault(composed.TrainId);
             // Car order comes from the recorded formation first. Failing that, it uses the
@@ -91,14 +91,14 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 ?? (previous is null
                     ? ImmutableArray<Guid>.Empty
                     : previous.Equipment
-                        .Where(item => item.Class == SimulationConductorEquipmentClass.Car
-                            && item.OccupiesTrack)
-                        .Select(item => item.Id)
+                        .Where(item => !item.IsLocomotive)
+                        .Select(item => item.RollingStockId)
                         .ToImmutableArray());
             var replacement = ComposedTrain(
                 composed,
                 previous?.Address > 0 ? previous.Address : null,
                 order,
+                null,
                 inventory: inventory);
             trains[composed.TrainId] = replacement;
         }

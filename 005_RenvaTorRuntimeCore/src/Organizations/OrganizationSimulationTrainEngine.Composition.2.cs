@@ -83,7 +83,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             return blocked;
         }
 
-        if (eligibility.Status != CoupleEligibilityStatus.ReadyToPropose)
+        if (eligibility.Status != CoupleEligibilityStatus.Compatible)
         {
             return StatusReason(eligibility.Status);
         }
@@ -155,7 +155,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         var eligibility = Evaluate(
             primary, secondary, pair.PrimaryEnd, pair.SecondaryEnd, atMeet: true, pair.WayBlockIds, out var faces);
         verdict = NativeCoupleVerdict.Read(eligibility, faces);
-        if (eligibility.Status != CoupleEligibilityStatus.ReadyToPropose)
+        if (eligibility.Status != CoupleEligibilityStatus.Compatible)
         {
             return StatusReason(eligibility.Status);
         }
@@ -361,7 +361,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             return NorraTia.Domain.RenvaTor.Coupling.CoupleEligibilityResult.Blocked(
                 between
                     ? CoupleEligibilityStatus.BlockedByReservation
-                    : CoupleEligibilityStatus.UnsupportedMovement);
+                    : CoupleEligibilityStatus.NotOnLine);
         }
 
         return Evaluate(primary, secondary, way.PrimaryEnd, way.SecondaryEnd, atMeet: true, way.Blocks, out faces);
@@ -407,16 +407,16 @@ internal sealed partial class OrganizationSimulationTrainEngine
             FaceCar(Makeup(secondary), secondaryEnd, inventory),
         };
         return NorraTia.Domain.RenvaTor.Coupling.CoupleEligibilityRules.Evaluate(new CouplingFacts(
-            TrainsResolvable: true,
-            PairInCompatibleModes: true,
-            SeparationZero: atMeet,
-            TrainsMeet: atMeet,
-            PathReservedByAnotherTrain: blocking,
-            OtherConflictingMovementReadMode: conflicting,
-            BothStationary: false,
-            SharedReservationAlreadyHeld: false,
-            TrailingFace: CouplingFace.ForCar(faces[0].FaceCar(writingCab: true)),
-            LeadingFace: CouplingFace.ForCar(faces[1].FaceCar(writingCab: true)),
+            PrimaryFound: true,
+            SecondaryFound: true,
+            PrimaryAtMeet: atMeet,
+            SecondaryAtMeet: atMeet,
+            MeetHeldByThirdTrain: blocking,
+            MeetAuthorityHeldByThirdTrain: conflicting,
+            SameFacing: false,
+            SecondaryIsSeparatedSet: false,
+            PrimaryFace: CouplingFace.ForCar(faces[0].FaceCar(consistEnd: true)),
+            SecondaryFace: CouplingFace.ForCar(faces[1].FaceCar(consistEnd: true)),
             false));
     }
 
@@ -498,7 +498,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                         ? NativeCompositionEnd.Lead : NativeCompositionEnd.Rear;
                     // The way holds only blocks crossed between the trains, not those either train
                     // already occupies.
-                    var ways = ImmutableArray.ToImmutableArray(Occupied(body)
+                    var ways = ImmutableArray.ToImmutableArray(Occupied(body, Guid.Empty)
                         .Except(Occupied(primary)).Except(Occupied(secondary)).Order());
                     return new(primaryEnd, secondaryEnd, ways);
                 }
@@ -606,8 +606,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
         // Only locomotives with a known length get a centre offset; cars and unknown locomotives
         // pass null.
         centres.AddRange(makeup.Sequence.Select(vehicle =>
-            vehicle.IsLocomotive
-            && inventory.TryGetValue(vehicle.ItemId, out var locomotive)
+            vehicle.Unit is not null
+            && inventory.TryGetValue(vehicle.VehicleId, out var locomotive)
             && locomotive.LengthMm is { } length
                 ? (double?)length / 2
                 : null));

@@ -344,7 +344,7 @@ sealed partial class OrganizationSimulationTrainEngine
             if (allowed.Any(block =>
             {
                 var record = placement.GetValueOrDefault(block);
-                return record is null || !record.OccupancyKnown || !record.OccupyingTrainIds.Alone(trainId);
+                return record is null || !record.OccupancyKnown || !BlockTrains.Alone(record.OccupyingTrainIds, trainId);
             }))
             {
                 return null;
@@ -418,6 +418,190 @@ sealed partial class OrganizationSimulationTrainEngine
         if (current.Schedule is null && !TraversalMatches(current, plan, state!)) { return false; }
         train = current; return true;
     }
+    /// <summary>
+    /// Plans a schedule's legs without moving the train, reserving nothing and publishing
+    /// nothing. Legs run on from where the train's head stands (or from a restored traversal
+    /// start): a leg on a signal route follows the route's blocks through its entrance, a found leg
+    /// follows its found edges, and any other leg runs to the next block. Each destination's stop
+    /// geometry is placed where the leg stops. A traversal plan also carries its movement state and
+    /// the train's footprint; a cycle plan repeats its legs after additionalRestarts; a reroute may
+    /// plan for a train its own objective owns and that is already moving.
+    /// </summary>
+    private NativeSimulationSchedulePathResult PreflightSchedulePathCore(
+        Guid trainId,
+        IReadOnlyList<NativeSimulationScheduleLeg> legs,
+        bool allowPartialFirstLeg,
+        bool traversal,
+        NativeSimulationScheduleTraversalState? restored = null,
+        long firstRetained = 0,
+        int? additionalRestarts = null,
+        ScheduleObjective? reroute = null,
+        long fromLeg = 0)
+    {
+        ArgumentNullException.ThrowIfNull(legs);
+        lock (gate) try
+        {
+            if (!trains.TryGetValue(trainId, out var train)) return SchedulePathResult("simulation_train_unknown");
+            if (train.Footprint.Count == 0) return SchedulePathResult("simulation_placement_required");
+            if (legs.Count is < 1 or > 64 || additionalRestarts is < 1 || firstRetained < 0)
+                return SchedulePathResult("simulation_schedule_path_limit");
+            if (reroute is null)
+            {
+                if (train.Schedule is not null) return SchedulePathResult("simulation_schedule_train_owned");
+                if (!allowPartialFirstLeg && (train.RequestedStep > 1 || train.EffectiveStep > 1))
+                    return SchedulePathResult("train_must_be_stopped");
+            }
+            else if (!ReferenceEquals(train.Schedule, reroute) || fromLeg < 0)
+            {
+                return SchedulePathResult("simulation_schedule_objective_changed");
+            }
+            if (committingDispatchPoint) throw Invalid("simulation_dispatch_changing");
+            if (dispatchMovement?.HoldReason is { } dispatchHold) throw Invalid(dispatchHold);
+            var head = train.Footprint[^1];
+            var edgeId = restored?.StartEdgeId ?? head.EdgeId;
+            var offset = restored?.StartOffsetMm ?? head.ToMm;
+            var along = restored?.StartAlongEdge ?? head.ToMm > head.FromMm;
+            var forward = restored?.Forward ?? train.Forward;
+            var startBlock = restored?.StartBlockId ?? train.CurrentBlockId;
+            if (!edges.ContainsKey(edgeId) || legs[0].OriginBlockId != startBlock)
+                return SchedulePathResult("simulation_schedule_path_changed");
+            int budget = MaximumScheduleSearch;
+            var paths = ImmutableArray.CreateBuilder<NativeSimulationScheduleLegPath>(legs.Count);
+            for (var index = 0; index < legs.Count; index++)
+            {
+                var leg = legs[index];
+                if (index > 0 && legs[index - 1].DestinationBlockId != leg.OriginBlockId)
+                    throw Invalid("simulation_schedule_leg_invalid");
+                ImmutableArray<NativeSimulationTrackSpan>? spans;
+                string? reason;
+                if (leg.DirectPath is { } direct)
+                {
+                    spans = DirectLegSpans(direct, edgeId, offset, along, out reason);
+                }
+                else
+                {
+                    SignalRoutePlan? route = null;
+                    Guid? entranceNode = null;
+                    IReadOnlySet<Guid>? departures = null;
+                    List<Guid> ordered = [leg.OriginBlockId];
+                    if (leg.RouteId is { } routeId)
+                    {
+                        route = ReadScheduleRoute(routeId) ?? throw Invalid("simulation_schedule_route_unresolved");
+                        var entrance = ResolveRouteMast(route.EntranceMastId);
+                        entranceNode = entrance.NodeId;
+                        departures = ScheduleEntranceDepartures(entrance);
+                        if (entrance.NodeId != leg.OriginBlockId) ordered.Add(entrance.NodeId);
+                        ordered.AddRange(route.OrderedBlocks.Where(block => !ordered.Contains(block)));
+                    }
+                    if (ordered[^1] != leg.DestinationBlockId) ordered.Add(leg.DestinationBlockId);
+                    spans = ResolveScheduleLeg(edgeId, offset, along, [.. ordered], route, entranceNode, departures,
+                        ref budget, out reason);
+                }
+                if (spans is not { IsDefaultOrEmpty: false } legSpans)
+                    return SchedulePathResult(reason ?? "simulation_schedule_path_unresolved");
+                var destination = legSpans[^1];
+                var destinationAlong = destination.ToMm > destination.FromMm;
+                var geometry = definition.BlockStopGeometry is { } catalog
+                    ? OrganizationBlockStopGeometry.Resolve(catalog, leg.DestinationBlockId, destination.EdgeId, destinationAlong)
+                    : null;
+                if (geometry?.Reason is { } stopReason) throw Invalid(stopReason);
+                if (geometry is null && leg.StopAtDestination && BlockMarkerSources.HasMarkers(definition, leg.DestinationBlockId))
+                    throw Invalid("simulation_schedule_stop_geometry_unresolved");
+                var target = leg.StopAtDestination ? geometry?.Target : null;
+                if (leg.StopPoint is { } point)
+                {
+                    target = PlaceStopPoint(train, target, point, leg, legSpans, out var pointRefusal);
+                    if (pointRefusal is not null) return SchedulePathResult(pointRefusal);
+                }
+                if (target is not null && !MarkerOnPath(target, leg, legSpans))
+                    throw Invalid("simulation_schedule_stop_geometry_unresolved");
+                paths.Add(new NativeSimulationScheduleLegPath(schedulePlanOwner, train.Id, train.ScheduleGeneration,
+                    leg, leg.OriginBlockId, legSpans, forward) { StopTarget = target });
+                // The next leg starts where this one stops: at its stop target, or at the end of
+                // its last span.
+                edgeId = destination.EdgeId;
+                offset = target?.StopOffsetMm ?? destination.ToMm;
+                along = destinationAlong;
+            }
+            var legPaths = paths.MoveToImmutable();
+            var stopped = legPaths.Any(row => row.StopTarget is not null);
+            var plan = new NativeSimulationSchedulePathPlan(legPaths)
+            {
+                GeometrySha256 = stopped ? definition.BlockStopGeometry?.GeometrySha256 : null,
+                IsRecovery = restored is not null,
+                FirstRetainedOccurrence = firstRetained,
+                FirstRetainedLegIndex = (int)(firstRetained % legs.Count)
+            };
+            if (additionalRestarts is { } restarts)
+            {
+                // A cycle must close on itself: its last leg ends where its first began, so the
+                // first leg of every later lap starts from the last leg's stop.
+                if (legs[^1].DestinationBlockId != legs[0].OriginBlockId)
+                    throw Invalid("simulation_schedule_cycle_unclosed");
+                var last = legPaths[^1];
+                var lastSpan = last.Spans[^1];
+                var wrapSpans = ResolveScheduleLeg(lastSpan.EdgeId, last.StopTarget?.StopOffsetMm ?? lastSpan.ToMm,
+                    lastSpan.ToMm > lastSpan.FromMm,
+                    [legs[0].OriginBlockId, legs[0].DestinationBlockId],
+                    legs[0].RouteId is { } wrapRoute ? ReadScheduleRoute(wrapRoute) : null, null, null, ref budget,
+                    out var wrapReason);
+                if (wrapSpans is not { IsDefaultOrEmpty: false } wrapLeg)
+                    return SchedulePathResult(wrapReason ?? "simulation_schedule_path_unresolved");
+                var wrap = new NativeSimulationScheduleLegPath(schedulePlanOwner, train.Id, train.ScheduleGeneration,
+                    legs[0], legs[0].OriginBlockId, wrapLeg, forward) { StopTarget = legPaths[0].StopTarget };
+                plan = plan with
+                {
+                    Cycle = new NativeSimulationScheduleCyclePlan(wrap, restarts + 1L,
+                        legPaths.Skip(1).Append(wrap).Sum(row => row.DistanceMm), CycleGeometry(legPaths, wrap))
+                };
+            }
+            if (traversal)
+            {
+                var state = restored ?? new NativeSimulationScheduleTraversalState(head.EdgeId, head.ToMm,
+                    head.ToMm > head.FromMm, train.CurrentBlockId, train.Forward, 0, 0, head.ToMm);
+                plan = plan with { TraversalState = state, InitialFootprint = [.. train.Footprint] };
+                if (reroute is null && restored is null && !TraversalMatches(train, plan, state))
+                    throw Invalid("simulation_schedule_path_changed");
+                traversalPlans.Add(plan, new object());
+            }
+            return new(true, null, plan);
+        }
+        catch (InvalidDataException exception) { return SchedulePathResult(exception.Message); }
+    }
+
+    /// <summary>
+    /// The spans of a found leg: its edges walked in order from the given position, each taken
+    /// whole after the first. The walk must join edge to edge at shared nodes.
+    /// </summary>
+    private ImmutableArray<NativeSimulationTrackSpan>? DirectLegSpans(RunToPath path, Guid edgeId, double offset,
+        bool along, out string? reason)
+    {
+        reason = null;
+        var index = path.Edges.IndexOf(edgeId);
+        if (index < 0 || path.Edges.Length - index > MaximumDirectPathEdges)
+        {
+            reason = "simulation_schedule_path_changed";
+            return null;
+        }
+        var first = edges[edgeId];
+        var spans = ImmutableArray.CreateBuilder<NativeSimulationTrackSpan>();
+        spans.Add(new NativeSimulationTrackSpan(edgeId, offset, along ? first.LengthMm : 0d));
+        var node = along ? first.TargetNodeId : first.SourceNodeId;
+        foreach (var next in path.Edges.Skip(index + 1))
+        {
+            if (!edges.TryGetValue(next, out var edge) || edge.SourceNodeId != node && edge.TargetNodeId != node
+                || edge.SourceNodeId != node && !edge.IsBidirectional)
+            {
+                reason = "simulation_schedule_path_unresolved";
+                return null;
+            }
+            var source = edge.SourceNodeId == node;
+            spans.Add(new NativeSimulationTrackSpan(edge.Id, source ? 0d : edge.LengthMm, source ? edge.LengthMm : 0d));
+            node = source ? edge.TargetNodeId : edge.SourceNodeId;
+        }
+        return spans.ToImmutable();
+    }
+
     private SignalRoutePlan? ReadScheduleRoute(Guid routeId)
     {
         // Route ids that do not parse are skipped. SingleOrDefault throws if two authored routes

@@ -210,6 +210,44 @@ internal sealed partial class OrganizationSimulationTrainEngine
         foreach (var segment in route) { RuntimeGraphEdge edge = edges[segment.Span.EdgeId]; Put(Facts(edge.Id, NativeCivilSpeedElementKind.Track, edge.Id == currentEdge ? NativeCivilSpeedScopeRelation.Travel : NativeCivilSpeedScopeRelation.Next, TraversalOf(edge.Id), designations.EdgeFraClass(edge.Id))); Context(edge.SourceNodeId, NativeCivilSpeedScopeRelation.Approach); Context(edge.TargetNodeId, NativeCivilSpeedScopeRelation.Approach); }
         // Ordering by element id and then kind gives a stable scope order for evaluation.
         return [..found.Values.OrderBy(row => row.ElementId).ThenBy(row => row.ElementKind)];
+        // Junctions between consecutive spans record the move through them; the train's own
+        // footprint also fouls them.
+        void Traverse(IReadOnlyList<NativeSimulationTrackSpan> spans, bool footprint)
+        {
+            for (var index = 1; index < spans.Count; index++)
+            {
+                var before = spans[index - 1];
+                var after = spans[index];
+                if (before.EdgeId == after.EdgeId || designations.Junction(before.EdgeId, before.FromMm, before.ToMm, after.EdgeId) is not { } junction) continue;
+                if (!traversals.TryGetValue(junction, out var moves)) traversals[junction] = moves = [];
+                moves.Add((before.EdgeId, after.EdgeId));
+                if (footprint) fouled.Add(junction);
+            }
+        }
+        // An edge takes its track speed; a node takes the most restrictive move recorded through
+        // it, or its own limit when no move was recorded.
+        decimal? TraversalOf(Guid elementId)
+        {
+            if (edges.ContainsKey(elementId)) return designations.EdgeSpeedLimit(elementId).Mph;
+            if (!traversals.TryGetValue(elementId, out var moves) || moves.Count == 0) return designations.NodeSpeedLimitMph(elementId);
+            decimal? limit = null;
+            foreach (var move in moves) limit = NativeCivilSpeedDecision.Minimum(limit, designations.TraversalSpeedLimitMph(elementId, move.From, move.To));
+            return limit;
+        }
+        NativeCivilSpeedAdmissionFacts Facts(Guid elementId, NativeCivilSpeedElementKind kind, NativeCivilSpeedScopeRelation relation, decimal? limit, int? fraClass)
+        {
+            if (fraClass is { } basis) civilTrainTypeTrace.UnknownOnFraScope(train.Id, elementId, kind, basis, trainType);
+            return new(train.Id, elementId, kind, relation, limit, null, null, NativeCivilProjectionPhase.Requested, fraClass,
+                trainType.Type, designations.TrackSpeedUnavailable(elementId, kind), topSpeed.Mph, topSpeed.Vehicle);
+        }
+        // The first relation recorded for an element is kept: occupied and travelled elements
+        // are recorded before the ones ahead.
+        void Put(NativeCivilSpeedAdmissionFacts facts) => found.TryAdd((facts.ElementKind, facts.ElementId), facts);
+        void Context(Guid nodeId, NativeCivilSpeedScopeRelation relation)
+        {
+            if (!nodes.ContainsKey(nodeId)) return;
+            Put(Facts(nodeId, NativeCivilSpeedElementKind.Block, relation, TraversalOf(nodeId), designations.FraClass(nodeId)));
+        }
     }
     private NativeCivilSpeedDecision EvaluateCivilAdmission(Train train, ImmutableArray<NativeCivilSpeedAdmissionFacts> scopes, int step, bool forward, NativeCivilProjectionPhase phase, DateTimeOffset at, NativeRuleEvaluationBudget budget)
     {
