@@ -47,7 +47,7 @@ using CommunityToolkit.Mvvm.ComponentModel; using CommunityToolkit.Mvvm.Input; u
      /// Unknown action codes fall back to a generic title, so newly added actions still show in the
      /// history.
      /// </summary>
-     static string BaggageActionTitle(string action) => action switch
+     internal static string BaggageActionTitle(string action) => action switch
      {
          "create-baggage-work" => "Baggage capacity declared",
          "claim-baggage-work" => "Baggage Handler assignment accepted",
@@ -67,7 +67,7 @@ using CommunityToolkit.Mvvm.ComponentModel; using CommunityToolkit.Mvvm.Input; u
      /// Order matters: a reason containing several keywords gets the first matching explanation, so
      /// "check" takes priority over "capacity", "ticket" and the rest.
      /// </summary>
-     static string ExplainBaggage(string reason) => reason switch
+     internal static string ExplainBaggage(string reason) => reason switch
      {
          null => "",
          "simulation_payload_invalid" => "The saved baggage receipt could not be verified. Refresh trip work before choosing again.",

@@ -32,31 +32,23 @@ public sealed class NativeDriveControl : IDriveControl
         if (simulation is not null)
         {
             ImmutableArray<SimulationBlockObservation> blocks = simulation.Occupancy?.Blocks ?? [];
-            // Simulation trains carry no owner, so Locked is inferred. A train is locked when its
-            // circuit reports a lock, or when it is past its first step and the block holding it
-            // is not "free". A train in no block compares null with "free" and counts as locked
-            // once past step 1.
+            // Simulation trains carry no owner, so every placed train counts as controlled. A train
+            // stands in the block whose occupancy lists it, and is placed once it is on an edge.
             ImmutableArray<DriveTrain> trains = simulation.Trains
                 .Select(row => new DriveTrain(
                     TrainId: row.TrainId,
-                    TrainNumber: row.TrainNumber,
                     Name: row.Name,
-                    Description: row.Description,
-                    BlockId: row.BlockId,
-                    BlockName: SimulationWorkspaceProfile.TrainsById(blocks, row.TrainId),
-                    Locked: row.Circuit?.LockderyPresent == true
-                        || row.CurrentStepNumber.GetValueOrDefault() > 1 && !string.Equals(
-                            blocks.FirstOrDefault(block => block.TrainIds.Contains(row.TrainId))?.Status,
-                            "free", StringComparison.Ordinal),
-                    Active: Active(row.Circuit?.Phase),
-                    MovementState: row.Circuit?.Phase,
-                    FacingIncreasing: row.FacingIncreasing,
-                    FunctionDisplays: row.FunctionDisplays,
-                    SpeedStep: row.SpeedStep,
-                    BrakeLevel: row.BrakeLevel,
-                    SpeedMph: row.SpeedMph,
-                    ThrottleStep: row.ThrottleStep,
-                    CruiseMph: row.CruiseMph))
+                    BlockId: blocks.FirstOrDefault(block => block.TrainIds.Contains(row.TrainId))?.BlockId,
+                    Placed: row.EdgeId is not null,
+                    RequestedStep: row.RequestedStep,
+                    AppliedStep: row.EffectiveStep,
+                    Forward: row.Forward,
+                    SpeedMmPerSecond: row.SpeedMmPerSecond,
+                    Controlled: true,
+                    HoldReason: row.HoldReason ?? row.DriveRefusal ?? "")
+                {
+                    Lap = row.Lap
+                })
                 .ToImmutableArray();
             // The simulation board has no measured blocks and no catalog reason, and the flag is
             // false, unlike the live board.
@@ -66,27 +58,27 @@ public sealed class NativeDriveControl : IDriveControl
         PhysicalDispatchSnapshot? board = arm.Physical;
         if (board is not null)
         {
-            // The current user id is read here because a live train counts as locked only when
-            // someone else controls it. A train nobody controls stays unlocked.
+            // The current user id is read here because a live train counts as controlled only when
+            // this user controls it. A train nobody controls, or someone else does, is not.
             Guid? me = accountClient!.Current.Snapshot.UserId;
             ImmutableArray<DriveTrain> trains = board.Control.Trains
                 .Select(row => new DriveTrain(
                     TrainId: row.TrainId,
-                    TrainNumber: row.TrainNumber,
                     Name: row.Name,
-                    Description: row.Description,
-                    BlockId: row.BlockId,
-                    BlockName: row.BlockName,
-                    Locked: row.ControlledBy is not null && row.ControlledBy != me,
-                    Active: row.Active,
-                    MovementState: row.MovementState,
-                    FacingIncreasing: row.FacingIncreasing,
-                    FunctionDisplays: row.FunctionDisplays,
-                    SpeedStep: row.SpeedStep,
-                    BrakeLevel: row.BrakeLevel,
-                    SpeedMph: row.SpeedMph,
-                    ThrottleStep: row.ThrottleStep,
-                    CruiseMph: row.CruiseMph))
+                    BlockId: row.CurrentBlockId ?? row.Position?.BlockId,
+                    Placed: row.CurrentBlockId is not null || row.Position is not null,
+                    RequestedStep: row.RequestedSpeedStep,
+                    AppliedStep: row.AppliedSpeedStep,
+                    Forward: row.Forward,
+                    // The live board measures no speed; moving is read from the applied step.
+                    SpeedMmPerSecond: 0d,
+                    Controlled: row.ControllerUserId is { } owner && owner == me,
+                    HoldReason: row.LastDispatchReason ?? "")
+                {
+                    KnownPosition = row.KnownPosition,
+                    Lap = row.Lap,
+                    MacroFunctions = row.FunctionMacros ?? ImmutableArray<PhysicalControlFunctionMacro>.Empty
+                })
                 .ToImmutableArray();
             return new DriveBoard(
                 CtcDriveKind.Physical,
@@ -119,7 +111,7 @@ public sealed class NativeDriveControl : IDriveControl
         if (simulation is not null)
         {
             return await SimulationAsync(new SimulationSessionCommand(
-                simulation.SessionId, "throttle", trainId, SpeedStep: speedStep, FacingIncreasing: forward), cancellationToken).ConfigureAwait(false);
+                simulation.SessionId, "throttle", trainId, Forward: forward, SpeedStep: speedStep), cancellationToken).ConfigureAwait(false);
         }
 
         PhysicalDispatchSnapshot? board = arm.Physical;
@@ -159,7 +151,7 @@ public sealed class NativeDriveControl : IDriveControl
         if (board is not null && control is not null)
         {
             return await ControlAsync(() => control.SetPhysicalTrainFunctionAsync(
-                new PhysicalControlRequest(Scope(board), trainId, Function: function, On: on),
+                new PhysicalControlRequest(Scope(board), trainId, Function: function, FunctionOn: on),
                 cancellationToken)).ConfigureAwait(false);
         }
 
@@ -192,7 +184,7 @@ public sealed class NativeDriveControl : IDriveControl
         if (board is not null && control is not null)
         {
             return await ControlAsync(() => control.SetPhysicalTrainFunctionAsync(
-                new PhysicalControlRequest(Scope(board), trainId, On: on) { FunctionRole = role },
+                new PhysicalControlRequest(Scope(board), trainId, FunctionOn: on) { FunctionRole = role },
                 cancellationToken)).ConfigureAwait(false);
         }
 
@@ -359,7 +351,7 @@ public sealed class NativeDriveControl : IDriveControl
                     simulationSession.SessionId,
                     simulation.Revision,
                     action,
-                    SignalNodeId: signalNodeId.ToString("D")),
+                    signalNodeId.ToString("D")),
                 cancellationToken).ConfigureAwait(false);
             // The drain runs only after a reply has come back. If the send throws, nothing is
             // drained here, unlike the live path below.
@@ -420,8 +412,8 @@ public sealed class NativeDriveControl : IDriveControl
                     simulationSession.SessionId,
                     simulation.Revision,
                     "signal-aspect",
-                    SignalNodeId: signalNodeId.ToString("D"),
-                    Aspect: aspect),
+                    signalNodeId.ToString("D"),
+                    Position: aspect),
                 cancellationToken).ConfigureAwait(false);
             await sessionClient.DrainSimulationAsync(false).ConfigureAwait(false);
             return result.Success
@@ -443,7 +435,7 @@ public sealed class NativeDriveControl : IDriveControl
                         Scope(board),
                         board.Revision,
                         signalNodeId.ToString("D"),
-                        Aspect: aspect),
+                        Position: aspect),
                     cancellationToken).ConfigureAwait(false);
             }
             finally

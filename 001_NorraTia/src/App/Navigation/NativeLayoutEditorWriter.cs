@@ -32,6 +32,15 @@ public sealed class NativeLayoutEditorWriter : ILayoutEditorWriter
             ?? throw new InvalidOperationException("This backend does not carry the layout editor.");
     }
 
+    /// <summary>The band of a cell on the open editor, by its id; null for a cell it does not hold.</summary>
+    public Func<Guid, NorraTia.Domain.Enums.RenvaTor.SwitchboardBand?>? BandOfCell { get; set; }
+
+    /// <summary>The layout the editor has open; Guid.Empty when none is.</summary>
+    public Func<Guid>? OpenLayoutId { get; set; }
+
+    /// <summary>Raised when a write was refused because a session holds the layout's lock.</summary>
+    public event EventHandler? SessionLockRefused;
+
     public async Task<Guid> CreateCellAsync(CreateCellRequest request, CancellationToken cancellationToken = default)
     {
         var result = await backend.CreateCellAsync(new CloudEditorCreateCellRequest(
@@ -126,27 +135,42 @@ public sealed class NativeLayoutEditorWriter : ILayoutEditorWriter
         => result.Success ? new SignalGroupOpResult(true) : new SignalGroupOpResult(false, Refusal(result));
 
     /// <summary>The receipt of a write that must succeed; a refusal is thrown.</summary>
-    private static CloudEditorWriteReceipt Written(CloudEditorWriteResult result, string operation)
-        => result.Success && result.Receipt is { } receipt
-            ? receipt
-            : throw new NativeCatalogRefusedException(
-                operation, result.ErrorMessage ?? "catalog_unavailable", NullIfEmpty(result.OperatorMessage));
+    private CloudEditorWriteReceipt Written(CloudEditorWriteResult result, string operation)
+    {
+        if (result.Success && result.Receipt is { } receipt)
+        {
+            return receipt;
+        }
+        NoteLockRefusal(result);
+        throw new NativeCatalogRefusedException(
+            operation, result.ErrorMessage ?? "catalog_unavailable", NullIfEmpty(result.OperatorMessage));
+    }
 
     /// <summary>
     /// True when the write was stored. A refusal with an operator sentence is thrown so the editor
     /// shows it; one without comes back as false.
     /// </summary>
-    private static bool Accepted(CloudEditorWriteResult result, string operation)
+    private bool Accepted(CloudEditorWriteResult result, string operation)
     {
         if (result.Success)
         {
             return true;
         }
+        NoteLockRefusal(result);
         if (NullIfEmpty(result.OperatorMessage) is { } sentence)
         {
             throw new NativeCatalogRefusedException(operation, result.ErrorMessage ?? "catalog_unavailable", sentence);
         }
         return false;
+    }
+
+    /// <summary>Tells the editor when a session's lock refused the write, so it re-reads the lock.</summary>
+    private void NoteLockRefusal(CloudEditorWriteResult result)
+    {
+        if (result.ErrorMessage == "layout_session_active")
+        {
+            SessionLockRefused?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     private static string? Refusal(CloudEditorWriteResult result)

@@ -71,7 +71,7 @@ public sealed class LayoutEditorSurface : IDesktopSurfaceLease, IAsyncDisposable
     /// Before a model loads, the title falls back on the starting mode so the workspace has a name
     /// immediately.
     /// </summary>
-    public DesktopSurfaceView Current => new(model?.ModeLabel ?? (startingMode == EditorMode.PanelEditor ? "CTC Panel Editor" : "Layout Editor"));
+    public DesktopSurfaceView Current => new(model?.ModeLabel ?? (startingMode == EditorMode.PanelEditor ? "CTC Panel Editor" : "Layout Editor"), false);
 
     /// <summary>Raised when the open layout's mode changes, so the workspace can retitle itself.</summary>
     public event EventHandler? Changed;

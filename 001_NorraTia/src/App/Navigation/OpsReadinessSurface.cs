@@ -33,7 +33,7 @@ public sealed class OpsReadinessSurface(
 
     public Guid LeaseId { get; } = Guid.NewGuid();
 
-    public DesktopSurfaceView Current => new("Ops Readiness", RequiresEngine: false);
+    public DesktopSurfaceView Current => new("Ops Readiness", false);
 
 #pragma warning disable CS0067 // fixed identity
     public event EventHandler? Changed { add { } remove { } }

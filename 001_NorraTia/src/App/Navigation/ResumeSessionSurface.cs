@@ -12,7 +12,7 @@ public sealed class ResumeSessionSurface : IDesktopSurfaceLease
 {
     public Guid LeaseId { get; } = Guid.NewGuid();
 
-    public DesktopSurfaceView Current => new("Resume Session");
+    public DesktopSurfaceView Current => new("Resume Session", false);
 
     public event EventHandler? Changed { add { } remove { } }
 

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using NorraTia.App.Services;
 
 namespace NorraTia.App.ViewModels;
@@ -30,6 +31,22 @@ public sealed partial class CrtSettingsViewModel : ObservableObject
     }
 
     public bool IsAvailable => _provider is not null;
+
+    /// <summary>What the tuning panel says when the sliders can't take effect: without a provider they
+    /// show the neutral defaults only.</summary>
+    public string? CrtNotice => IsAvailable
+        ? null
+        : "CRT tuning isn't available in this copy of RenvaTor; the sliders show the defaults.";
+
+    public bool HasCrtNotice => CrtNotice is not null;
+
+    /// <summary>Puts every slider back to the defaults and applies them at once.</summary>
+    [RelayCommand]
+    private void ResetCrt()
+    {
+        Load(CrtSettings.Default);
+        Apply();
+    }
 
     private void Load(CrtSettings settings)
     {

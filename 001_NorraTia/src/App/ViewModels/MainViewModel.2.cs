@@ -446,7 +446,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         // apply-before-confirm (ADR-0264 §3): refresh first, then persist.
         SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
-        return HandlePlacementsAsync(result);
+        return CommitPlacementsAsync(result);
     }
 
     /// <summary>
@@ -475,13 +475,13 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         // The scene changes first and persistence follows (apply-before-confirm). A failed write
         // leaves the cells removed on screen and is reported in the status.
         Editor.RemoveCellsById(ids);
-        var failed = await SafePersist(w => w.DeleteCellsAsync(panelId, ids));
+        var failed = await SafePersist(w => DeleteSequential(w, panelId, ids));
 
         _history.Record(new EditorOperation(
             $"delete {cells.Count} cell(s)",
             RevertScene: () => Editor.ApplyCells(cells),
             ApplyScene: () => Editor.RemoveCellsById(ids),
-            ApplyPersist: w => w.DeleteCellsAsync(panelId, ids),
+            ApplyPersist: w => DeleteSequential(w, panelId, ids),
             RevertPersist: async w =>
             {
                 // Only successfully re-created cells have their structural keys reseeded. A failed
@@ -490,7 +490,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 foreach (var request in recreates)
                 {
                     var created = await w.CreateCellAsync(request);
-                    if (created.Success)
+                    if (created != Guid.Empty)
                     {
                         afterKeys.Add(EditorModelFactory.Key(request.RackBandValue, request.Row, request.Col));
                     }
@@ -503,6 +503,42 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         // The writer's own refusal sentence is preferred over the generic reconnect advice when
         // one was recorded.
         Status = failed ? (_lastWriteRefusal ?? $"Deleted {cells.Count} cell(s); some couldn't be saved — reconnect, then Save.") : $"Deleted {cells.Count} cell(s).";
+    }
+
+    /// <summary>
+    /// Brings the cells the store now holds at these places into the active panel's scene: a
+    /// re-created cell the store gave another id replaces the one shown there.
+    /// </summary>
+    private async Task ReseedStructuralKeysAsync(IReadOnlyCollection<StructuralCellKey> keys)
+    {
+        var layoutId = CurrentLayoutId;
+        if (keys.Count == 0 || _editorCatalog is null || layoutId == Guid.Empty)
+        {
+            return;
+        }
+
+        EditorDocumentModel? document;
+        try
+        {
+            document = await _editorCatalog.GetDocumentAsync(layoutId);
+        }
+        catch
+        {
+            return;
+        }
+
+        var panel = document?.Panels.FirstOrDefault(p => p.PanelId is { } id && id == _activePanelId);
+        if (panel is null)
+        {
+            return;
+        }
+
+        bool Keyed(EditorCell c) => keys.Contains(EditorModelFactory.Key((int)c.Band, c.Row, c.Col));
+        var stored = TrackEditorScene.FromModel(panel.ToScene()).AllCells().Where(Keyed).ToList();
+        var storedIds = stored.Select(c => c.CellId).ToHashSet();
+        Editor.RemoveCellsById(Editor.AllCells().Where(c => Keyed(c) && !storedIds.Contains(c.CellId)).Select(c => c.CellId).ToList());
+        Editor.ApplyCells(stored);
+        SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
     }
 
     // --- Clipboard (UI affordance — editor mutates a scene, not durable published state) ---

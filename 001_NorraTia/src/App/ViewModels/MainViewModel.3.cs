@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         // The cast to Guid? makes "no guideline cell" come back as null rather than Guid.Empty, so
         // an empty selection is told apart from a real cell id.
         Guid? head = cells
-            .Where(static c => c.Band == SwitchboardBand.Guideline)
+            .Where(static c => c.Band == SwitchboardBand.Signal)
             .Select(static c => (Guid?)c.CellId)
             .FirstOrDefault();
         if (head is null)
@@ -87,7 +87,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         // Distinct keeps a signal selected through more than one cell from being reassigned twice,
         // which would inflate the changed and skipped counts.
-        var targets = cells.Where(static c => c.Band == SwitchboardBand.Guideline)
+        var targets = cells.Where(static c => c.Band == SwitchboardBand.Signal)
                            .Select(static c => c.CellId).Distinct().ToList();
         if (targets.Count == 0)
         {

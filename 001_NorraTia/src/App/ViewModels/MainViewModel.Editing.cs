@@ -29,7 +29,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         bool TrackAt(int col, int row) =>
             Editor.AllCells().Any(c =>
-                c.Band is SwitchboardBand.Track or SwitchboardBand.Switch or SwitchboardBand.Crossing or SwitchboardBand.Buffer
+                c.Band is SwitchboardBand.TrackGeometry or SwitchboardBand.Turnout or SwitchboardBand.Crossing
                 && c.Col == col && c.Row == row);
 
         foreach (EditorPlacement p in result.Placements)
@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 // This marks the track under the block locally, matching the
                 // FlagUnderlyingAsBlockSegment sent to the controller.
                 Editor.ApplyCells(Editor.AllCells()
-                    .Where(c => c.Band is SwitchboardBand.Track or SwitchboardBand.Switch or SwitchboardBand.Crossing or SwitchboardBand.Buffer)
+                    .Where(c => c.Band is SwitchboardBand.TrackGeometry or SwitchboardBand.Turnout or SwitchboardBand.Crossing)
                     .Where(c => c.Col >= planCol && c.Col < planCol + planWidth
                         && c.Row >= planRow && c.Row < planRow + planHeight)
                     .Select(c => c with { IsBlockSegment = true })

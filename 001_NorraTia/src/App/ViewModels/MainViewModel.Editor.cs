@@ -38,14 +38,14 @@ public sealed partial class MainViewModel
             var fit = BlockGeometryRules.ClampSpanToTrack(cell.Col, 1, width,
                 column => cells.Any(c => c.Col == column && c.Row == cell.Row),
                 column => cells.Any(c => c.Col == column && c.Row != cell.Row));
-            span = fit.Span;
+            span = fit.LongAxisSpan;
         }
         else
         {
             var fit = BlockGeometryRules.ClampSpanToTrack(cell.Row, 1, height,
                 row => cells.Any(c => c.Col == cell.Col && c.Row == row),
                 row => cells.Any(c => c.Col != cell.Col && c.Row == row));
-            span = fit.Span;
+            span = fit.LongAxisSpan;
         }
 
         var requested = horizontal ? width : height;
@@ -72,8 +72,7 @@ public sealed partial class MainViewModel
         // Every switch overlapping the block's footprint before or after the
         // resize, re-fitted to the resized block.
         var switches = cells
-            .Where(c => c.Band is SwitchboardBand.rightEquals or SwitchboardBand.leftEquals
-                     or SwitchboardBand.t or SwitchboardBand.wye)
+            .Where(c => c.Band is SwitchboardBand.Turnout)
             .Where(c =>
             {
                 // Two footprints in the same column overlap when their row ranges intersect;

@@ -325,8 +325,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     // The palette leads with the band the active editor places.
     private void ApplyModePreferences() =>
         Palette.PreferBand(Mode == EditorMode.PanelEditor
-            ? SwitchboardBand.CvInputAndRelay
-            : SwitchboardBand.GeneralRailroad);
+            ? SwitchboardBand.Control
+            : SwitchboardBand.TrackGeometry);
 
     // The selected panel's standing. A panel without an identity is read-only.
     public string PanelReviewSummary

@@ -177,6 +177,9 @@ public sealed partial class SettingsViewModel : ViewModelBase, IActivatableViewM
     public Task Ready { get; }
 
     public CrtSettingsViewModel Crt { get; }
+
+    /// <summary>The build this copy of RenvaTor runs, for the page's footer.</summary>
+    public string VersionText { get; } = "RenvaTor " + NorraTia.RenvaTor.Contracts.PairingContract.GetBuildIdentity();
     public PhoneThrottleSettingsViewModel PhoneThrottles { get; }
     public FirstRunDiagnosticsViewModel FirstRun { get; }
     public bool IsTerminalMode => SelectedStyle == InterfaceStyle.Terminal;

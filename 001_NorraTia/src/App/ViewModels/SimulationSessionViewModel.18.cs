@@ -116,7 +116,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// Maps a recorded action key to a display title. Any unknown key falls back to a generic
     /// title.
     /// </summary>
-    private static string CargoActionTitle(string action) => action switch
+    internal static string CargoActionTitle(string action) => action switch
     {
         "create-station-cargo-work" => "Mail and express carrying instructions saved",
         "claim-station-cargo-work" => "Handler assignment accepted",

@@ -154,7 +154,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// Blank road name, number or name parts are skipped so no double spaces appear; the type
     /// suffix is added only when it is non-empty.
     /// </summary>
-    private static string EquipmentTitle(SimulationConductorEquipment row) => string.Join(" ",
+    internal static string EquipmentTitle(SimulationConductorEquipment row) => string.Join(" ",
         new[] { row.RoadName, row.RoadNumber, row.Name }.Where(text => !string.IsNullOrWhiteSpace(text))) + (row.RollingStockType.Length > 0 ? " · " + row.RollingStockType : "");
     /// <summary>
     /// A detached cut id is looked up as a train id; when no train matches, the first 8 hex digits

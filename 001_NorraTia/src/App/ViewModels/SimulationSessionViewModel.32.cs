@@ -429,7 +429,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         }
     }
 
-    private static string HostlerActionTitle(string action) => action switch
+    internal static string HostlerActionTitle(string action) => action switch
     {
         "create-hostler" => "Hostler service plan",
         "claim-hostler" => "Hostler assignment",

@@ -107,7 +107,7 @@ public sealed partial class SimulationSessionViewModel
     {
         mechanicText = ""; mechanicConfirmed = false;
     }
-    private static string MechanicActionTitle(string action) => action == "create" ? "Mechanical work" : action == "claim" ? "Mechanic assignment" : action == "release" ? "Mechanic assignment release" : action == "protect" ? "Worker protection" : action == "release-protection" ? "Owner protection removal" : action == "diagnose" ? "Diagnosis" : action == "record-repair" ? "Observed repair" : action == "test" ? "Observed test" : action == "release-to-service" ? "Explicit release to service" : "Mechanical work";
+    internal static string MechanicActionTitle(string action) => action == "create" ? "Mechanical work" : action == "claim" ? "Mechanic assignment" : action == "release" ? "Mechanic assignment release" : action == "protect" ? "Worker protection" : action == "release-protection" ? "Owner protection removal" : action == "diagnose" ? "Diagnosis" : action == "record-repair" ? "Observed repair" : action == "test" ? "Observed test" : action == "release-to-service" ? "Explicit release to service" : "Mechanical work";
     private void NotifyMechanic()
     {
         // Re-entry guard: raising property changes can make bindings write back into setters that

@@ -240,7 +240,7 @@ public sealed partial class SimulationSessionViewModel
     /// Arm order decides the result. Broad substring arms run before exact codes, so a code
     /// containing "assignment" or "source" reaches those arms and never its own exact text.
     /// </summary>
-    private static string ExplainInspection(string reason) => reason switch
+    internal static string ExplainInspection(string reason) => reason switch
     {
         null => "",
         "simulation_payload_invalid" => "The saved inspection response could not be verified. Refresh inspection work before choosing again.",
@@ -265,7 +265,7 @@ public sealed partial class SimulationSessionViewModel
     /// "protection" and "test" gets the protection text; other codes with the mechanic prefix fall
     /// to a generic refresh message.
     /// </summary>
-    private static string ExplainMechanic(string? reason) => reason switch
+    internal static string ExplainMechanic(string? reason) => reason switch
     {
         null => "",
         "simulation_payload_invalid" => "The saved mechanical response could not be verified. Refresh work before choosing again.",
@@ -553,7 +553,7 @@ public sealed partial class SimulationSessionViewModel
             : ExplainPassenger(reason)
     };
 
-    private static string ExplainTrackWork(string reason, string? status = null)
+    internal static string ExplainTrackWork(string reason, string? status = null)
     {
         // Arm order matters: the first matching pattern wins. "revision" is tested before
         // "assignment"/"generation", and "protect" excludes "unprotected" so an
@@ -756,7 +756,7 @@ public sealed partial class SimulationSessionViewModel
     /// Keys are tested in order with ordinal substring checks, so a reason containing both
     /// "capacity" and "reference" gets the capacity text. A null reason gives an empty string.
     /// </summary>
-    private static string ExplainStationCargo(string reason) => reason switch
+    internal static string ExplainStationCargo(string reason) => reason switch
     {
         null => "",
         "simulation_payload_invalid" => "The saved mail and express receipt could not be verified. Refresh trip work before choosing again.",

@@ -328,7 +328,7 @@ namespace NorraTia.App.ViewModels
             finally { notifyingYardmaster = false; }
         }
 
-        private static string YardmasterActionTitle(string action) => action switch
+        internal static string YardmasterActionTitle(string action) => action switch
         {
             "create-yardmaster" => "Preparation target",
             "plan-yardmaster" => "Revised preparation target",

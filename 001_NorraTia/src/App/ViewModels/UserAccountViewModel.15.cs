@@ -20,8 +20,8 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
     private async Task RunPhysicalMechanicAsync(string action, System.Threading.Tasks.TaskCompletionSource<global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult> completion)
     {
         System.Threading.Tasks.Task<global::RenvaTor.Runtime.Contracts.PhysicalMechanicResult>? request = null;
-        string? intent = null;
-        string? previous = null;
+        global::RenvaTor.Runtime.Contracts.PhysicalMechanicRequest? intent = null;
+        global::RenvaTor.Runtime.Contracts.PhysicalMechanicSnapshot? previous = null;
         Guid? host = null;
         // Only "read" uses the read endpoint; every other action string is sent as a command.
         var path = action == "read"
@@ -145,7 +145,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, System.IAsyncD
         // A newer read bumps the generation; stale or stopping answers are dropped so they cannot
         // overwrite current facing choices.
         if (generation != physicalEndsGeneration || IsStopping) return;
-        global::RenvaTor.Presentation.Placement.BlockEndChoices presented = global::RenvaTor.Presentation.Placement.BlockEndLabels.Choices(end.Item1);
+        global::RenvaTor.Presentation.Placement.BlockEndChoices presented = global::RenvaTor.Presentation.Placement.BlockEndLabels.Choices(end.Item1, Guid.Empty, Guid.Empty);
         // Without an ends answer, choices are cleared and a refusal is shown, so no direction is
         // guessed.
         physicalFacingChoices = end.Item1 is null ? null : presented;

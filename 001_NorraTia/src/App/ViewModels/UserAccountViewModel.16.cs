@@ -332,6 +332,25 @@ public partial class UserAccountViewModel : ViewModelBase
     [ObservableProperty]
     private IAsyncRelayCommand? reconcilePhysicalTicketBookCommand;
 
+    private string[] physicalTicketBookHistory = [];
+
+    /// <summary>
+    /// Issue, collection and validation lines of the ticket book; replaced as a whole array.
+    /// </summary>
+    public string[] PhysicalTicketBookHistory
+    {
+        get => physicalTicketBookHistory;
+        private set => SetProperty(ref physicalTicketBookHistory, value);
+    }
+
+    private string physicalTicketBookMessage = string.Empty;
+
+    public string PhysicalTicketBookMessage
+    {
+        get => physicalTicketBookMessage;
+        private set => SetProperty(ref physicalTicketBookMessage, value);
+    }
+
     [ObservableProperty]
     private IAsyncRelayCommand? acceptPhysicalStationPassengerCommand;
 

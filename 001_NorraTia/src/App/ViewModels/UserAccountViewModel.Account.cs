@@ -94,6 +94,7 @@ public sealed partial class UserAccountViewModel
         SelectFileLayoutCommand = new AsyncRelayCommand<OrganizationFileLayout?>(
             row => BeginFilesAsync(FileAction.Layout, row?.LayoutId, files.CatalogRevision, CancellationToken.None),
             row => CanRefreshFiles && ShowMountedFiles && row is not null);
+        OpenFileCommand = new AsyncRelayCommand(() => OpenFileAsync(), () => CanOpenFile);
     }
 
     /// <summary>
@@ -189,13 +190,13 @@ public sealed partial class UserAccountViewModel
     }
 
     /// <summary>Shows a page. An explicit choice holds until another is made or the account changes.</summary>
-    public void ShowPage(AccountPage page, bool explicitChoice = true)
+    public void ShowPage(AccountPage page, bool closeBeforeLoad = true)
     {
         if (IsStopping)
         {
             return;
         }
-        pageChoice = explicitChoice || pageChoice is null ? page : pageChoice;
+        pageChoice = closeBeforeLoad || pageChoice is null ? page : pageChoice;
         NotifyState();
     }
 

@@ -151,3 +151,30 @@ public sealed partial class UserAccountViewModel
         public PhysicalIndustryResult result = null!;
     }
 }
+
+/// <summary>The industry confirmations and the backend the industry snapshot came from.</summary>
+public sealed partial class UserAccountViewModel
+{
+    private Guid? physicalIndustryHost;
+    private bool physicalIndustryInitialConfirmed;
+    private bool physicalIndustryCompleteConfirmed;
+    private bool physicalIndustryCycleConfirmed;
+
+    public bool PhysicalIndustryInitialConfirmed
+    {
+        get => physicalIndustryInitialConfirmed;
+        set => SetProperty(ref physicalIndustryInitialConfirmed, value);
+    }
+
+    public bool PhysicalIndustryCompleteConfirmed
+    {
+        get => physicalIndustryCompleteConfirmed;
+        set => SetProperty(ref physicalIndustryCompleteConfirmed, value);
+    }
+
+    public bool PhysicalIndustryCycleConfirmed
+    {
+        get => physicalIndustryCycleConfirmed;
+        set => SetProperty(ref physicalIndustryCycleConfirmed, value);
+    }
+}

@@ -78,6 +78,11 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         InitializeHardwareCommands();
         InitializeFreightCommands();
         InitializeIndustryCommands();
+        InitializeOperationsCommands();
+        InitializeWorkCommands();
+        InitializeDispatchCommands();
+        InitializeFormationCommands();
+        InitializeHostedTurnoutCommands();
         InitializeAcquisitionCommands();
         InitializePackageDoorCommands();
         InitializeReturnPackageCommands();

@@ -6,7 +6,7 @@ public partial class BlockEndLockListView : UserControl
 {
   public BlockEndLockListView()
   {
-    // Loads the XAML, whose compiled bindings expect a SessionViewModel DataContext.
+    // Loads the XAML, whose compiled bindings expect a BlockEndLockBoardViewModel DataContext.
     InitializeComponent();
   }
 }

@@ -12,7 +12,7 @@ namespace NorraTia.App.Views
     public partial class BlockEndLockPromptView : UserControl
     {
         /// <summary>
-        /// Compiled bindings expect a SafetyBlockViewModel as DataContext, which the control never
+        /// Compiled bindings expect a BlockEndLockBoardViewModel as DataContext, which the control never
         /// sets itself.
         /// </summary>
         public BlockEndLockPromptView()

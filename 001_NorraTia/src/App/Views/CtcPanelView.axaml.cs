@@ -11,8 +11,6 @@ namespace NorraTia.App.Views;
 
 public partial class CtcPanelView : UserControl
 {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Each call returns a new tree, since a control can have only one parent.
     /// </summary>

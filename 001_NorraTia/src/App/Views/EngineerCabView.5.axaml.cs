@@ -17,11 +17,6 @@ public partial class EngineerCabView : UserControl
     /// </summary>
     private static readonly FuncDataTemplate<object> ThrowOrderTemplate = new((_, _) => BuildThrowOrderCard());
 
-    public EngineerCabView()
-    {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildThrowOrderCard()
     {
         var card = new Border { Margin = new Thickness(0, 0, 0, 6) };

@@ -6,11 +6,4 @@ namespace NorraTia.App.Views;
 
 public partial class EngineerCabView : UserControl
 {
-    /// <summary>
-    /// Code-behind for the cab view; InitializeComponent loads its markup.
-    /// </summary>
-    public EngineerCabView()
-    {
-        InitializeComponent();
-    }
 }

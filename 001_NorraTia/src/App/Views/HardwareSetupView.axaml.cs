@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using NorraTia.App.ViewModels;
-using NorraTia.Domain.Hardware;
 
 namespace NorraTia.App.Views;
 

@@ -49,11 +49,19 @@ public partial class PhysicalBaggageView : UserControl
     internal Expander PhysicalBaggageHistory;
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
     internal TextBlock PhysicalBaggageMessage;
-
-    public PhysicalBaggageView()
-    {
-        InitializeComponent();
-    }
+    internal Button AddPhysicalBaggageCapacity;
+    internal Button RemovePhysicalBaggageCapacity;
+    internal Button CreatePhysicalBaggageWork;
+    internal Button IssuePhysicalBaggageCheck;
+    internal Button ReleasePhysicalBaggageWork;
+    internal Button ClaimPhysicalBaggageWork;
+    internal Button ReceivePhysicalBaggage;
+    internal Button TagPhysicalBaggage;
+    internal Button BeginPhysicalBaggageHandling;
+    internal Button LoadPhysicalBaggage;
+    internal Button UnloadPhysicalBaggage;
+    internal Button SecurePhysicalBaggage;
+    internal Button DeliverPhysicalBaggage;
 
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
     [ExcludeFromCodeCoverage]
@@ -61,7 +69,7 @@ public partial class PhysicalBaggageView : UserControl
     {
         if (loadXaml)
         {
-            AvaloniaXamlLoader.Load(this);
+            PopulateLayout(this);
         }
 
         var nameScope = this.FindNameScope();

@@ -8,11 +8,6 @@ namespace NorraTia.App.Views;
 
 public partial class PhysicalConductorFreightView : UserControl
 {
-    public PhysicalConductorFreightView()
-    {
-        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-
     internal static Control CreateHintRow(string? path = null)
     {
         var text = new TextBlock();

@@ -15,8 +15,6 @@ namespace NorraTia.App.Views;
 /// <summary>The driver/conductor surface for passenger and freight stop work.</summary>
 public partial class PhysicalPassengerView : UserControl
 {
-    public PhysicalPassengerView() => Build();
-
     void Build()
     {
         // The whole view hides itself unless the inherited DataContext reports a passenger

@@ -79,6 +79,20 @@ public partial class PhysicalPassengerView : UserControl
     internal ItemsControl PhysicalPassengerParkedCoachLines;
     [GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
     internal TextBlock PhysicalPassengerMessage;
+    internal Button SecurePhysicalPassengerPlatform;
+    internal Button AddPhysicalPassengerCapacity;
+    internal Button RemovePhysicalPassengerCapacity;
+    internal Button AddPhysicalPassengerGroup;
+    internal Button RemovePhysicalPassengerGroup;
+    internal Button ReloadPhysicalPassengerPlan;
+    internal Button SavePhysicalPassengerPlan;
+    internal Button AddPhysicalPassengerAllocation;
+    internal Button RemovePhysicalPassengerAllocation;
+    internal Button SavePhysicalPassengerAllocation;
+    internal Button SecurePhysicalPassengerParkedCoaches;
+    internal Button AlightPhysicalPassengerGroup;
+    internal Button BoardPhysicalPassengerGroup;
+    internal Button ClearPhysicalPassengerPlatform;
 
     public PhysicalPassengerView()
     {
@@ -91,7 +105,7 @@ public partial class PhysicalPassengerView : UserControl
     {
         if (loadXaml)
         {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            Build();
         }
 
         INameScope? nameScope = Avalonia.Controls.NameScopeExtensions.FindNameScope((Avalonia.LogicalTree.ILogical)this);

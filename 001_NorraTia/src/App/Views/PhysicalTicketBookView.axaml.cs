@@ -5,7 +5,7 @@ namespace NorraTia.App.Views;
 public partial class PhysicalTicketBookView : UserControl
 {
     /// <summary>
-    /// Sets no DataContext; compiled bindings expect an inherited MainWindowViewModel.
+    /// Sets no DataContext; compiled bindings expect an inherited UserAccountViewModel.
     /// </summary>
     public PhysicalTicketBookView()
     {

@@ -20,11 +20,6 @@ public partial class RolePanelView : UserControl
       return panel;
    });
 
-   public RolePanelView()
-   {
-      InitializeComponent();
-   }
-
    /// <summary>
    /// IsEffectivelyEnabled also counts a disabled ancestor, so a button inside a disabled container
    /// never counts as active.

@@ -11,12 +11,4 @@ namespace NorraTia.App.Views;
 /// </summary>
 public partial class RolePanelView : UserControl
 {
-    /// <summary>
-    /// The key binding and list visibility rules live in the XAML; this view holds no behaviour.
-    /// </summary>
-    public RolePanelView()
-    {
-        // Must run first so the XAML-declared bindings exist before the DataContext is set.
-        InitializeComponent();
-    }
 }

@@ -19,11 +19,6 @@ namespace NorraTia.App.Views;
 /// </summary>
 public partial class RolePanelView : UserControl
 {
-    public RolePanelView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// One labelled status line: caption on the left, estimate badge on the right, value in the rest.
     /// </summary>
@@ -131,4 +126,34 @@ public partial class RolePanelView : UserControl
     /// of flowing to a new line.
     /// </summary>
     private static Panel BuildChipItemsPanel() => new StackPanel { Orientation = Orientation.Horizontal };
+
+    /// <summary>One missing-status chip; the item is the status text itself.</summary>
+    private static Control BuildMissingChip()
+    {
+        var chip = new Border { Classes = { "approx" } };
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding());
+        chip.Child = text;
+        return chip;
+    }
+
+    /// <summary>One grid row: its cells in fixed-width columns, then the estimate badge.</summary>
+    private static Control BuildGridRow()
+    {
+        var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+        var approxBadge = new Border();
+        DockPanel.SetDock(approxBadge, Dock.Right);
+        approxBadge.Classes.Add("approx");
+        approxBadge.Bind(Visual.IsVisibleProperty, new Binding("IsApprox"));
+        approxBadge.Child = new TextBlock { Text = "≈ est." };
+        row.Children.Add(approxBadge);
+        var cells = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(BuildChipItemsPanel),
+            ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildCellText()),
+        };
+        cells.Bind(ItemsControl.ItemsSourceProperty, new Binding("Cells"));
+        row.Children.Add(cells);
+        return row;
+    }
 }

@@ -17,8 +17,6 @@ using NorraTia.App.ViewModels;
 /// </summary>
 public partial class RolePanelView : UserControl
 {
-    public RolePanelView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Each header binds to its own DataContext, so the items are the label strings themselves. The
     /// 140 width has to match BuildCellText so headers line up over the cell columns.

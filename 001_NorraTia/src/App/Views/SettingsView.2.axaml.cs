@@ -28,6 +28,27 @@ public partial class SettingsView : UserControl
         return grid;
     }
 
+    /// <summary>
+    /// One milestone row of the first-run list, in the same five columns as a settings row: the
+    /// milestone, when it was reached, the time and clicks since sign-in, and whether it was sent.
+    /// </summary>
+    private static Control BuildFirstRunLine()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("2*,2*,*,*,2*"),
+            Margin = new Thickness(0, 2, 0, 2)
+        };
+
+        grid.Children.Add(CreateCell(0, "Title", "RspCream"));
+        grid.Children.Add(CreateCell(1, "When", "RspCreamDim"));
+        grid.Children.Add(CreateCell(2, "Elapsed", "RspCreamDim"));
+        grid.Children.Add(CreateCell(3, "Clicks", "RspCreamDim"));
+        grid.Children.Add(CreateCell(4, "Sent", "RspCreamDim"));
+
+        return grid;
+    }
+
     private static TextBlock CreateCell(int column, string path, string foregroundKey)
     {
         var textBlock = new TextBlock { FontSize = 12 };

@@ -20,118 +20,13 @@ namespace NorraTia.App.Views;
 
 public partial class SettingsView : UserControl
 {
-    private SettingsViewModel? _vm;
-
     /// <summary>
-    /// A new view model is created on every attach, so state from an earlier visit is not reused.
-    /// It becomes the DataContext before the Wire steps run, so they find it in place.
+    /// The screen is built in code (no .axaml stands for it). The model comes from SettingsSurface, which sets
+    /// the DataContext; the other version's attach and autosave handlers stand in SettingsView.Autosave.axaml.cs.
     /// </summary>
-    private void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    public SettingsView()
     {
-        _vm = new SettingsViewModel();
-        DataContext = _vm;
-        WireAppPreferences();
-        WireHardwareSetup();
-        WireManualOverride();
-        WireMapLookAndFeel();
-        WireStorage();
-        WireCrew();
-        WireEra();
-        WireNetwork();
-        WireClock();
-        WireLanguage();
-        WireFirstRun();
-    }
-
-    private void OnAutosave(object? sender, RoutedEventArgs e) => Autosave();
-
-    /// <summary>
-    /// Copies every CRT and virtual-signal value from the view model into Config before saving, so
-    /// a save never writes stale values. DirtyStateChanged runs after the copy so the view model
-    /// sees the already-updated config. Both saves are null-conditional, so a missing store or
-    /// preference set is skipped rather than throwing.
-    /// </summary>
-    private void Autosave()
-    {
-        // Before the view is attached there is no view model, so there is nothing to persist.
-        if (_vm is null) return;
-        Config.CrtEnabled = _vm.CrtEnabled;
-        Config.CrtScanlinesEnabled = _vm.CrtScanlinesEnabled;
-        Config.CrtFlickerEnabled = _vm.CrtFlickerEnabled;
-        Config.CrtUppercaseEnabled = _vm.CrtUppercaseEnabled;
-        Config.CrtIntensity = _vm.CrtIntensity;
-        Config.CrtScanlineSpacing = _vm.CrtScanlineSpacing;
-        Config.CrtFlickerAmount = _vm.CrtFlickerAmount;
-        Config.CrtVignetteAmount = _vm.CrtVignetteAmount;
-        Config.ShowVirtualSignals = _vm.ShowVirtualSignals;
-        _vm.DirtyStateChanged();
-        _config?.Save();
-        Prefs?.Save();
-    }
-
-    /// <summary>
-    /// The phosphor is reapplied only when switching into Terminal style. Other styles leave the
-    /// current palette alone, and it requires both the phosphor service and the preferences to
-    /// exist.
-    /// </summary>
-    private void OnUiModeChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (_vm?.SelectedUiMode == "Terminal" && Phosphor is not null && Prefs is not null)
-        {
-            Phosphor.Apply(Prefs.TerminalPhosphor);
-        }
-    }
-
-    private void OnPreviewCurrent(object? sender, RoutedEventArgs e)
-    {
-        if (Phosphor is null) return;
-        // Preview falls back from the selection to the stored phosphor and then to
-        // "phosphor_green", so it always has a key to apply.
-        var key = _vm?.SelectedPhosphorKey ?? Prefs?.TerminalPhosphor ?? "phosphor_green";
-        Phosphor.Apply(key);
-    }
-
-    /// <summary>
-    /// Restores the CRT defaults on the view model, then saves right away so the reset persists
-    /// without a separate save. The effects are switched off but keep tuned values, so turning them
-    /// back on gives the default look.
-    /// </summary>
-    private void OnResetCrt(object? sender, RoutedEventArgs e)
-    {
-        if (_vm is null) return;
-        _vm.CrtEnabled = false;
-        _vm.CrtScanlinesEnabled = true;
-        _vm.CrtFlickerEnabled = true;
-        _vm.CrtUppercaseEnabled = false;
-        // Each default lies inside its slider's range: intensity 0–1, spacing 1–8 px, flicker
-        // 0–0.2, vignette 0–1.
-        _vm.CrtIntensity = 0.62;
-        _vm.CrtScanlineSpacing = 2.2;
-        _vm.CrtFlickerAmount = 0.045;
-        _vm.CrtVignetteAmount = 0.28;
-        Autosave();
-    }
-
-    // Save display preferences — the one unmistakable save action.
-    // The individual controls still autosave as they change; this is
-    // the explicit confirmation the operator expects when finished.
-    private void OnSaveDisplayPreferences(object? sender, RoutedEventArgs e)
-    {
-        Autosave();
-        SaveAudioAccessibilityLanguage();
-        var btn = sender as Button;
-        if (btn is null) return;
-        // Keep the original content so the label can be restored afterwards; the button is assumed
-        // to be the sender.
-        var prev = btn.Content;
-        btn.Content = "Saved";
-        // A one-shot timer: the 1400 ms due time shows "Saved" briefly, and the Infinite period
-        // stops it from firing again. The callback runs on a thread-pool thread, so the content is
-        // restored through the UI dispatcher.
-        var t = new System.Threading.Timer(_ => Dispatcher.UIThread.Post(() =>
-        {
-            btn.Content = prev;
-        }), null, 1400, System.Threading.Timeout.Infinite);
+        InitializeComponent();
     }
 
     /// <summary>
@@ -276,7 +171,7 @@ public partial class SettingsView : UserControl
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(SectionTitle("Display & Era"));
 
-        var uiModes = Combo("UiModes", "SelectedUiMode");
+        var uiModes = Combo("InterfaceStyles", "SelectedStyle");
         // Enter in the style and phosphor lists runs the save command, just as the default button
         // does.
         uiModes.KeyBindings.Add(EnterRuns("SaveCommand"));
@@ -287,13 +182,13 @@ public partial class SettingsView : UserControl
         // mode.
         terminal.Bind(InputElement.IsEnabledProperty, Bound("IsTerminalMode"));
         terminal.Children.Add(Label("Terminal phosphor (Terminal style only)"));
-        var phosphors = Combo("PhosphorKeys", "SelectedPhosphorKey");
+        var phosphors = Combo("PhosphorColors", "SelectedPhosphor");
         phosphors.KeyBindings.Add(EnterRuns("SaveCommand"));
         terminal.Children.Add(phosphors);
-        var crt = Check("CRT effects (scanlines, flicker)", "CrtEnabled");
+        var crt = Check("CRT effects (scanlines, flicker)", "CrtEffects");
         crt.Margin = new Thickness(0, 8, 0, 0);
         terminal.Children.Add(crt);
-        terminal.Children.Add(Check("Uppercase terminal text", "CrtUppercaseEnabled"));
+        terminal.Children.Add(Check("Uppercase terminal text", "UppercaseMode"));
         body.Children.Add(terminal);
 
         body.Children.Add(BuildCrtTuning());
@@ -311,7 +206,7 @@ public partial class SettingsView : UserControl
         // save is running, through the negated "!IsSaving" path.
         var save = PrimaryButton("Save display preferences");
         save.HorizontalAlignment = HorizontalAlignment.Right;
-        save.Bind(InputElement.IsEnabledProperty, Bound("!IsSaving"));
+        save.Bind(InputElement.IsEnabledProperty, Bound("!IsBusy"));
         save.Bind(Button.CommandProperty, Bound("SaveCommand"));
         save.IsDefault = true;
         body.Children.Add(save);
@@ -327,23 +222,23 @@ public partial class SettingsView : UserControl
         // The panel's DataContext is switched to CrtTuning, so every path inside resolves against
         // that object, not the settings view model. ShowCrtTuning on the Border is read in the
         // outer context.
-        body.Bind(StyledElement.DataContextProperty, Bound("CrtTuning"));
+        body.Bind(StyledElement.DataContextProperty, Bound("Crt"));
 
         var heading = new TextBlock { Text = "CRT tuning", FontWeight = FontWeight.SemiBold };
         heading.Bind(TextBlock.ForegroundProperty, Dyn("RspCream"));
         body.Children.Add(heading);
 
-        body.Children.Add(Field("Scanline intensity", RangeSlider(0, 1, "CrtIntensity")));
-        body.Children.Add(Field("Scanline spacing (px)", RangeSlider(1, 8, "CrtScanlineSpacing")));
-        body.Children.Add(Check("Phosphor flicker", "CrtFlickerEnabled"));
+        body.Children.Add(Field("Scanline intensity", RangeSlider(0, 1, "ScanlineIntensity")));
+        body.Children.Add(Field("Scanline spacing (px)", RangeSlider(1, 8, "ScanlineSpacing")));
+        body.Children.Add(Check("Phosphor flicker", "FlickerEnabled"));
 
         // The flicker amount can be edited only while flicker is on. Its value is kept, not
         // cleared, when flicker is off.
-        var flicker = Field("Flicker intensity", RangeSlider(0, 0.2, "CrtFlickerAmount"));
-        flicker.Bind(InputElement.IsEnabledProperty, Bound("CrtFlickerEnabled"));
+        var flicker = Field("Flicker intensity", RangeSlider(0, 0.2, "FlickerIntensity"));
+        flicker.Bind(InputElement.IsEnabledProperty, Bound("FlickerEnabled"));
         body.Children.Add(flicker);
 
-        body.Children.Add(Field("Vignette intensity", RangeSlider(0, 1, "CrtVignetteAmount")));
+        body.Children.Add(Field("Vignette intensity", RangeSlider(0, 1, "VignetteIntensity")));
 
         var notice = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
         notice.Bind(Visual.IsVisibleProperty, Bound("HasCrtNotice"));
@@ -363,7 +258,7 @@ public partial class SettingsView : UserControl
             Margin = new Thickness(0, 4, 0, 0),
             Child = body,
         };
-        panel.Bind(Visual.IsVisibleProperty, Bound("ShowCrtTuning"));
+        panel.Bind(Visual.IsVisibleProperty, Bound("IsCrtTuningVisible"));
         panel.Bind(Border.BackgroundProperty, Dyn("RspGlass"));
         panel.Bind(Border.BorderBrushProperty, Dyn("RspGlassBorder"));
         return panel;
@@ -417,8 +312,8 @@ public partial class SettingsView : UserControl
         body.Children.Add(privacy);
 
         var warning = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        warning.Bind(TextBlock.TextProperty, Bound("Warning"));
-        warning.Bind(Visual.IsVisibleProperty, Bound("HasWarning"));
+        warning.Bind(TextBlock.TextProperty, Bound("Note"));
+        warning.Bind(Visual.IsVisibleProperty, Bound("HasNote"));
         warning.Bind(TextBlock.ForegroundProperty, Dyn("RspAccent"));
         body.Children.Add(warning);
 
@@ -474,14 +369,14 @@ public partial class SettingsView : UserControl
         options.Children.Add(save);
 
         var saved = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        saved.Bind(TextBlock.TextProperty, Bound("SavedMessage"));
-        saved.Bind(Visual.IsVisibleProperty, Bound("HasSavedMessage"));
+        saved.Bind(TextBlock.TextProperty, Bound("PendingText"));
+        saved.Bind(Visual.IsVisibleProperty, Bound("HasPendingText"));
         saved.Bind(TextBlock.ForegroundProperty, Dyn("RspAccent"));
         options.Children.Add(saved);
 
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        error.Bind(TextBlock.TextProperty, Bound("ErrorMessage"));
-        error.Bind(Visual.IsVisibleProperty, Bound("HasError"));
+        error.Bind(TextBlock.TextProperty, Bound("FailureText"));
+        error.Bind(Visual.IsVisibleProperty, Bound("HasFailureText"));
         error.Bind(TextBlock.ForegroundProperty, Dyn("RspError"));
         options.Children.Add(error);
 
@@ -494,7 +389,7 @@ public partial class SettingsView : UserControl
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(SectionTitle("Language & Startup"));
         body.Children.Add(Field("Language", Combo("Languages", "SelectedLanguage")));
-        body.Children.Add(Field("On startup", Combo("StartupOptions", "SelectedStartupOption")));
+        body.Children.Add(Field("On startup", Combo("StartupActions", "SelectedStartup")));
 
         var note = new TextBlock
         {
@@ -513,7 +408,7 @@ public partial class SettingsView : UserControl
         body.Children.Add(SectionTitle("Date & Time"));
 
         var headline = Named(names, "ClockReadinessHeadline", new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13 });
-        headline.Bind(TextBlock.TextProperty, Bound("ClockReadinessHeadline"));
+        headline.Bind(TextBlock.TextProperty, Bound("ClockReadinessMessage"));
         headline.Bind(TextBlock.ForegroundProperty, Dyn("RspCream"));
         body.Children.Add(headline);
 
@@ -527,7 +422,7 @@ public partial class SettingsView : UserControl
             Padding = new Thickness(14, 12),
             Child = new StackPanel { Spacing = 2, Children = { Label("This computer says it is"), shownText } },
         });
-        shown.Bind(Visual.IsVisibleProperty, Bound("IsShownClockVisible"));
+        shown.Bind(Visual.IsVisibleProperty, Bound("ShowsClockValue"));
         shown.Bind(Border.BackgroundProperty, Dyn("RspGlass"));
         shown.Bind(Border.BorderBrushProperty, Dyn("RspGlassBorder"));
         body.Children.Add(shown);
@@ -535,33 +430,33 @@ public partial class SettingsView : UserControl
         var confirm = new StackPanel { Spacing = 8 };
         // The note link, note box and confirm button all appear together only when the clock can
         // be confirmed. Enter inside this group runs the confirm command.
-        confirm.Bind(Visual.IsVisibleProperty, Bound("CanConfirmClock"));
-        confirm.KeyBindings.Add(EnterRuns("ConfirmClockCommand"));
+        confirm.Bind(Visual.IsVisibleProperty, Bound("OffersClockConfirmation"));
+        confirm.KeyBindings.Add(EnterRuns("SubmitClockAttestationCommand"));
 
         var addNote = Named(names, "AddClockNoteLink", LinkButton("Add a note"));
         // The link hides itself once the note is open, so it can't be opened twice.
-        addNote.Bind(Visual.IsVisibleProperty, Bound("!IsClockNoteOpen"));
+        addNote.Bind(Visual.IsVisibleProperty, Bound("!IsClockNoteVisible"));
         addNote.HorizontalAlignment = HorizontalAlignment.Left;
-        addNote.Bind(Button.CommandProperty, Bound("AddClockNoteCommand"));
+        addNote.Bind(Button.CommandProperty, Bound("ShowClockNoteCommand"));
         confirm.Children.Add(addNote);
 
         var noteBox = new TextBox { PlaceholderText = "Anything worth recording alongside this" };
-        noteBox.Bind(TextBox.TextProperty, Bound("ClockNote", BindingMode.TwoWay));
+        noteBox.Bind(TextBox.TextProperty, Bound("ClockConfirmationNote", BindingMode.TwoWay));
         var note = Field("Note (optional)", noteBox);
-        note.Bind(Visual.IsVisibleProperty, Bound("IsClockNoteOpen"));
+        note.Bind(Visual.IsVisibleProperty, Bound("IsClockNoteVisible"));
         confirm.Children.Add(note);
 
         var confirmButton = Named(names, "ConfirmClockButton", PrimaryButton("The clock is correct"));
         confirmButton.HorizontalAlignment = HorizontalAlignment.Right;
-        confirmButton.Bind(InputElement.IsEnabledProperty, Bound("IsConfirmClockEnabled"));
-        confirmButton.Bind(Button.CommandProperty, Bound("ConfirmClockCommand"));
+        confirmButton.Bind(InputElement.IsEnabledProperty, Bound("CanSubmitClockAttestation"));
+        confirmButton.Bind(Button.CommandProperty, Bound("SubmitClockAttestationCommand"));
         confirm.Children.Add(confirmButton);
         body.Children.Add(confirm);
 
         var nagText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, FontWeight = FontWeight.SemiBold };
         // Reads through ClockAttestation while visibility uses a top-level flag, so the nag can be
         // hidden even when text exists.
-        nagText.Bind(TextBlock.TextProperty, Bound("ClockAttestation.NagText"));
+        nagText.Bind(TextBlock.TextProperty, Bound("ClockAttestationNotice.Message"));
         nagText.Bind(TextBlock.ForegroundProperty, Dyn("RspAccent"));
         var nag = Named(names, "ClockAttestationNagNotice", new Border
         {
@@ -570,7 +465,7 @@ public partial class SettingsView : UserControl
             Padding = new Thickness(12, 10),
             Child = nagText,
         });
-        nag.Bind(Visual.IsVisibleProperty, Bound("IsClockNagVisible"));
+        nag.Bind(Visual.IsVisibleProperty, Bound("HasClockAttestationNotice"));
         nag.Bind(Border.BackgroundProperty, Dyn("RspGlass"));
         nag.Bind(Border.BorderBrushProperty, Dyn("RspAccent"));
         body.Children.Add(nag);
@@ -586,11 +481,11 @@ public partial class SettingsView : UserControl
         var technical = new StackPanel { Spacing = 4 };
         var detailsToggle = LinkButton("Technical details");
         detailsToggle.HorizontalAlignment = HorizontalAlignment.Left;
-        detailsToggle.Bind(Button.CommandProperty, Bound("ToggleClockTechnicalDetailsCommand"));
+        detailsToggle.Bind(Button.CommandProperty, Bound("ToggleClockTechnicalDetailCommand"));
         technical.Children.Add(detailsToggle);
 
         var details = new StackPanel { Spacing = 6 };
-        details.Bind(Visual.IsVisibleProperty, Bound("IsClockTechnicalDetailsOpen"));
+        details.Bind(Visual.IsVisibleProperty, Bound("IsClockTechnicalDetailVisible"));
         var detailText = Named(names, "ClockTechnicalDetailText", new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
@@ -604,8 +499,8 @@ public partial class SettingsView : UserControl
         var checkAgain = LinkButton("Check again now");
         checkAgain.HorizontalAlignment = HorizontalAlignment.Left;
         // Disabled during a check, so checks can't overlap from repeated clicks.
-        checkAgain.Bind(InputElement.IsEnabledProperty, Bound("!IsCheckingClock"));
-        checkAgain.Bind(Button.CommandProperty, Bound("CheckClockAgainCommand"));
+        checkAgain.Bind(InputElement.IsEnabledProperty, Bound("!IsClockBusy"));
+        checkAgain.Bind(Button.CommandProperty, Bound("RefreshClockStatusCommand"));
         details.Children.Add(checkAgain);
         technical.Children.Add(details);
         body.Children.Add(technical);
@@ -613,7 +508,7 @@ public partial class SettingsView : UserControl
         // The section's name is registered so it can be found by name; the whole section hides
         // when clock readiness does not apply.
         var section = Named(names, "ClockReadinessSection", Section(body));
-        section.Bind(Visual.IsVisibleProperty, Bound("IsClockReadinessVisible"));
+        section.Bind(Visual.IsVisibleProperty, Bound("IsClockSectionVisible"));
         return section;
     }
 

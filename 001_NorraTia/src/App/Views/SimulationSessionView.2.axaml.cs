@@ -9,11 +9,6 @@ namespace NorraTia.App.Views;
 
 public sealed partial class SimulationSessionView : UserControl
 {
-    public SimulationSessionView()
-    {
-        InitializeComponent();
-    }
-
     private static class ItemTemplates
     {
         /// <summary>

@@ -14,6 +14,8 @@ namespace NorraTia.App.Views;
 /// </summary>
 public sealed partial class SimulationSessionView : UserControl
 {
+    private SimulationSessionViewModel? model;
+
     public SimulationSessionView()
     {
         InitializeComponent();
@@ -241,7 +243,7 @@ public sealed partial class SimulationSessionView : UserControl
     /// Drags the train observed in the block under the gesture's origin.
     /// </summary>
     private async void OnDiagramDragStarted(object sender,
-        (RenvaTor.Runtime.Contracts.SimulationDiagramCell Cell,
+        (global::RenvaTor.Runtime.Contracts.SimulationDiagramCell Cell,
         PointerPressedEventArgs Press) drag)
     {
         // A drag starts only when the model reports a train in the pressed block; empty blocks and

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using NorraTia.App.TrackEditor.Model;
 
 namespace NorraTia.Application.RenvaTor;
 
@@ -105,5 +106,25 @@ public static class BlockGeometryRules
         return isVertical
             ? (col, start, 1, span)
             : (start, row, span, 1);
+    }
+
+    /// <summary>The cells a cell covers on its panel: its column and row and its span, at least one cell each way.</summary>
+    public static (int Column, int Row, int Width, int Height) Footprint(EditorCell cell) =>
+        (cell.Col, cell.Row, Math.Max(1, cell.SpanWidth), Math.Max(1, cell.SpanHeight));
+
+    /// <summary>
+    /// A switch re-fitted to a block that was resized: the block is among the switch's covered
+    /// blocks exactly when their footprints overlap, the switch's other blocks are kept, and the
+    /// switch drives one slave per covered block.
+    /// </summary>
+    public static (IReadOnlyList<Guid> CoveredBlockIds, int SlaveCount) RefitSwitch(EditorCell switchCell, EditorCell block)
+    {
+        var (sc, sr, sw, sh) = Footprint(switchCell);
+        var (bc, br, bw, bh) = Footprint(block);
+        var overlaps = Math.Max(sc, bc) < Math.Min(sc + sw, bc + bw)
+            && Math.Max(sr, br) < Math.Min(sr + sh, br + bh);
+        var covered = (switchCell.CoveredBlockIds ?? []).Where(id => id != block.CellId).ToList();
+        if (overlaps) covered.Add(block.CellId);
+        return (covered, covered.Count);
     }
 }

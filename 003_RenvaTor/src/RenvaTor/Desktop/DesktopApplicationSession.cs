@@ -814,7 +814,7 @@ public sealed class DesktopApplicationSession
                     }
                 }
                 if (driveRunner is { } stoppedDrive
-                    && stoppedDrive.State is DriveRunState.Testing or DriveRunState.Running)
+                    && stoppedDrive.State is DriveRunState.Starting or DriveRunState.Running)
                 {
                     // A running drive is stopped before the window goes away.
                     try
@@ -1193,13 +1193,13 @@ public sealed class DesktopApplicationSession
         }
         switch (next)
         {
-            case CtcDriveNextStep.ChecklistMove:
+            case CtcDriveNextStep.OpenHardwareSetup:
                 current.Navigation.NavigateAsync(new MainMenuActionRequest(MainMenuAction.OpenHardwareSetup));
                 break;
-            case CtcDriveNextStep.ProfileMove:
+            case CtcDriveNextStep.OpenRunPage:
                 current.OpenPhysicalSession();
                 break;
-            case CtcDriveNextStep.ClockMove:
+            case CtcDriveNextStep.OpenSimulation:
                 // This reuses the token route so the account surface is closed first, as on any
                 // movement link.
                 NavigateForTrainMovement("open_simulation");

@@ -28,6 +28,9 @@ public sealed record CreateCellRequest(
     public Guid? GraphNodeId { get; init; }
     public string? ConfigJson { get; init; }
 
+    /// <summary>For a block: the track cells under it are flagged as block segments as it is created.</summary>
+    public bool FlagUnderlyingAsBlockSegment { get; init; }
+
     /// <summary>The band as the stored rack value, as structural cell keys use it.</summary>
     public int RackBandValue => (int)Band;
 }

@@ -97,4 +97,10 @@ public readonly record struct EditorCell(
 
     /// <summary>True for a signal synthesized at runtime rather than placed by the user.</summary>
     public bool IsVirtualSignal { get; init; }
+
+    /// <summary>For a switch: how many block cells it drives as slaves.</summary>
+    public int SlaveCount { get; init; }
+
+    /// <summary>For a switch: the blocks whose footprint it lies in.</summary>
+    public IReadOnlyList<Guid>? CoveredBlockIds { get; init; }
 }

@@ -22,4 +22,10 @@ public sealed record UpdateCellRequest(Guid CellId)
     public bool? IsBlockSegment { get; init; }
     public short? Elevation { get; init; }
     public short? ZIndex { get; init; }
+
+    /// <summary>For a switch: its new slave count; null leaves it.</summary>
+    public int? SlaveCount { get; init; }
+
+    /// <summary>For a switch: the blocks it now lies in; null leaves them.</summary>
+    public IReadOnlyList<Guid>? CoveredBlockIds { get; init; }
 }
