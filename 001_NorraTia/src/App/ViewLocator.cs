@@ -16,6 +16,10 @@ public class ViewLocator : IDataTemplate
         if (param is null)
             return null;
 
+        // The account page's view model has no UserAccountView: its view is LoginView.
+        if (param is UserAccountViewModel)
+            return new Views.LoginView();
+
         // Every "ViewModel" in the full name is replaced, namespace included, e.g.
         // NorraTia.App.ViewModels.MainViewModel becomes NorraTia.App.Views.MainView.
         var name = param.GetType().FullName!.Replace("ViewModel", "View", StringComparison.Ordinal);

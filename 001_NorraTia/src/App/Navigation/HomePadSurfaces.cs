@@ -37,7 +37,7 @@ public sealed class RolePanelSurface : IDesktopSurfaceLease
     /// <summary>
     /// The title never changes, so Changed has no subscribers to keep.
     /// </summary>
-    public DesktopSurfaceView Current => new(_displayName, OwnsOpenDialog: false);
+    public DesktopSurfaceView Current => new(_displayName, CanEndSession: false);
 
     public event EventHandler? Changed { add { } remove { } }
 
@@ -225,7 +225,7 @@ public sealed class OpsSessionPanelSurface : IDesktopSurfaceLease
     public DesktopSurfaceView Current =>
         _console is null
             ? new DesktopSurfaceView("Multiplayer Session", _model?.IsInSession ?? false)
-            : new DesktopSurfaceView(_console.Title, OwnsOpenDialog: true);
+            : new DesktopSurfaceView(_console.Title, CanEndSession: true);
     public event EventHandler? Changed;
 
     public Control CreateView()
@@ -320,9 +320,9 @@ public sealed class OpsSessionPanelSurface : IDesktopSurfaceLease
         _console = new NorraTia.App.ViewModels.OpsOperateConsoleViewModel(
             args.Realtime, args.Authority, _editorCatalog, _layoutContext, _localState,
             movableDevices: _movableDevices,
-            drivesEngine:
+            requireServerAccess:
                 args.Realtime.AuthorityCompositionPolicy ==
-                    Services.OpsAuthorityCompositionPolicy.ControlLocalControlDispatch,
+                    Services.OpsAuthorityCompositionPolicy.ServerProjected,
             trainPlacement: _trainPlacement,
             display: _display);
         _console.LeaveRequested += OnConsoleLeft;
@@ -532,7 +532,7 @@ public sealed class EngineerCabSurface : IDesktopSurfaceLease
     }
 
     public Guid LeaseId { get; }
-    public DesktopSurfaceView Current => new("Engineer Cab", OwnsOpenDialog: false);
+    public DesktopSurfaceView Current => new("Engineer Cab", CanEndSession: false);
     public event EventHandler? Changed { add { } remove { } }
 
     public Control CreateView()

@@ -98,6 +98,24 @@ public sealed partial class UserAccountViewModel
     }
 
     /// <summary>
+    /// Signs the account out through the account client (the root's Sign out entry); the view then shows
+    /// the client's new observation.
+    /// </summary>
+    public async Task SignOutAsync(CancellationToken cancellationToken)
+    {
+        if (IsStopping) return;
+        using CancellationTokenSource cancelled = CancellationTokenSource.CreateLinkedTokenSource(stop.Token, cancellationToken);
+        try
+        {
+            await client.SignOutAsync(cancelled.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        if (!IsStopping) ApplyCurrent();
+    }
+
+    /// <summary>
     /// Runs one files request. Its answer is adopted only while the same backend, user and files
     /// identity still stand; otherwise it is reported as an account change and nothing is shown.
     /// </summary>

@@ -338,6 +338,9 @@ public sealed partial class UserAccountViewModel
         HasPhysicalControl && controlTrain?.CurrentBlockId is { } block
         && (physicalControl!.MeasuredBlocks.IsDefault || !physicalControl.MeasuredBlocks.Any(row => row.BlockId == block));
 
+    /// <summary>Raised when the control measurements are to be shown; the account view opens the setup page's measurements section.</summary>
+    public event Action? ControlMeasurementsOpened;
+
     public string PhysicalControlMeasurementHelp =>
         "The block your train stands in has no measured length yet. Measure it in Layout Editor (block length and its connections), then refresh this step.";
 

@@ -84,8 +84,6 @@ public partial class LoginView : UserControl
         if (selected is not null)
             selected.BringIntoView();
     }
-    /// <summary>
-    /// Names are matched ordinally, so they must equal the expander names in markup exactly.
-    /// </summary>
-    private static readonly string[] SetupSections = { "GetStartedDisclosure", "TrackMeasurementsDisclosure" };
+    // SetupSections (the section names, matched ordinally against the expander names in
+    // markup) stands in LoginView.2.axaml.cs.
 }

@@ -1,11 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using RenvaTor.Presentation.Core.Models;
 using NorraTia.App.ViewModels;
 
 namespace NorraTia.App.Views

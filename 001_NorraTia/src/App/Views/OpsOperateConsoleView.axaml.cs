@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using NorraTia.App.TrackEditor;
 using NorraTia.App.ViewModels;
 using NorraTia.Application.RenvaTor.CellRendering;
-using NorraTia.Application.RenvaTor.Diagram;
 using NorraTia.Domain.Enums.RenvaTor;
 
 namespace NorraTia.App.Views;

@@ -118,7 +118,7 @@ public partial class OpsOperateConsoleView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(moduleName, 0);
-        BindView(moduleName, TextBlock.TextProperty, "ActiveModuleName");
+        BindView(moduleName, TextBlock.TextProperty, "Title");
         BindResource(moduleName, TextBlock.ForegroundProperty, "RspCream");
         headerGrid.Children.Add(moduleName);
 
@@ -134,8 +134,8 @@ public partial class OpsOperateConsoleView : UserControl
         };
         Grid.SetColumn(panelPicker, 1);
         nameScope.Register("PanelPicker", panelPicker);
-        BindView(panelPicker, ItemsControl.ItemsSourceProperty, "VisibleMenus");
-        BindView(panelPicker, SelectingItemsControl.SelectedItemProperty, "ActiveMenu");
+        BindView(panelPicker, ItemsControl.ItemsSourceProperty, "AvailablePanels");
+        BindView(panelPicker, SelectingItemsControl.SelectedItemProperty, "SelectedPanel");
         headerGrid.Children.Add(panelPicker);
 
         var scopeBadge = new Border
@@ -181,7 +181,7 @@ public partial class OpsOperateConsoleView : UserControl
         var leaveButton = new Button { Content = "Leave" };
         Grid.SetColumn(leaveButton, 4);
         leaveButton.Classes.Add("ghost");
-        BindView(leaveButton, Button.CommandProperty, "LeaveHubCommand");
+        BindView(leaveButton, Button.CommandProperty, "LeaveCommand");
         headerGrid.Children.Add(leaveButton);
 
         // Module not available notice
@@ -206,7 +206,7 @@ public partial class OpsOperateConsoleView : UserControl
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12
         };
-        BindView(moduleHeading, TextBlock.TextProperty, "ModuleUnavailableHeading");
+        BindView(moduleHeading, TextBlock.TextProperty, "UnavailableReason");
         BindResource(moduleHeading, TextBlock.ForegroundProperty, "RspFix");
         moduleNoticeStack.Children.Add(moduleHeading);
 
@@ -249,8 +249,8 @@ public partial class OpsOperateConsoleView : UserControl
             Padding = new Thickness(0)
         };
         menuScroller.Content = menuList;
-        BindView(menuList, ItemsControl.ItemsSourceProperty, "VisibleMenus");
-        BindView(menuList, SelectingItemsControl.SelectedItemProperty, "ActiveMenu");
+        BindView(menuList, ItemsControl.ItemsSourceProperty, "AvailablePanels");
+        BindView(menuList, SelectingItemsControl.SelectedItemProperty, "SelectedPanel");
         menuList.Styles.Add(new Style(x => x.OfType<ListBoxItem>().Descendant().OfType<TextBlock>())
         {
             Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("RspCreamMuted")) }
@@ -279,7 +279,7 @@ public partial class OpsOperateConsoleView : UserControl
         };
         nameScope.Register("LeaveErrorNotice", leaveErrorNotice);
         DockPanel.SetDock(leaveErrorNotice, Dock.Top);
-        BindView(leaveErrorNotice, Visual.IsVisibleProperty, "LeaveErrorNoticeVisible");
+        BindView(leaveErrorNotice, Visual.IsVisibleProperty, "HasLeaveError");
         BindResource(leaveErrorNotice, Border.BackgroundProperty, "RspError");
         root.Children.Add(leaveErrorNotice);
 
@@ -317,7 +317,7 @@ public partial class OpsOperateConsoleView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        BindView(leaveErrorText, TextBlock.TextProperty, "LeaveErrorDetails");
+        BindView(leaveErrorText, TextBlock.TextProperty, "LeaveError");
         BindResource(leaveErrorText, TextBlock.ForegroundProperty, "RspCream");
         leaveErrorStack.Children.Add(leaveErrorText);
 
@@ -375,10 +375,10 @@ public partial class OpsOperateConsoleView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(stripDetails, 1);
-        BindView(stripDetails, TextBlock.TextProperty, "LeaveErrorDetails");
+        BindView(stripDetails, TextBlock.TextProperty, "LeaveError");
         // The strip trims long text with an ellipsis, so the same text is bound to the tooltip to
         // keep the full reason readable.
-        BindView(stripDetails, ToolTip.TipProperty, "LeaveErrorDetails");
+        BindView(stripDetails, ToolTip.TipProperty, "LeaveError");
         BindResource(stripDetails, TextBlock.ForegroundProperty, "RspCream");
         leaveErrorStrip.Children.Add(stripDetails);
 
@@ -476,7 +476,7 @@ public partial class OpsOperateConsoleView : UserControl
         panelRail.Classes.Add("panelrail");
         // Two-way intent: toggling the rail writes IsPanelVisible. The side panel's visibility and
         // the glyphs read the same value.
-        BindView(panelRail, ToggleButton.IsCheckedProperty, "IsPanelVisible");
+        BindView(panelRail, ToggleButton.IsCheckedProperty, "SidePanelVisible");
         ToolTip.SetTip(panelRail, "Show or hide the operate panel");
         railBorder.Child = panelRail;
 
@@ -485,14 +485,14 @@ public partial class OpsOperateConsoleView : UserControl
 
         var collapseGlyph = new TextBlock { FontSize = 11, Text = "›" };
         BindResource(collapseGlyph, TextBlock.ForegroundProperty, "RspCreamMuted");
-        BindView(collapseGlyph, Visual.IsVisibleProperty, "IsPanelVisible");
+        BindView(collapseGlyph, Visual.IsVisibleProperty, "SidePanelVisible");
         railGlyphs.Children.Add(collapseGlyph);
 
         var expandGlyph = new TextBlock { FontSize = 11, Text = "‹" };
         BindResource(expandGlyph, TextBlock.ForegroundProperty, "RspCreamMuted");
         // The leading "!" negates the bound boolean, so exactly one glyph shows at a time: "›"
         // when the panel is open, "‹" when it is closed.
-        BindView(expandGlyph, Visual.IsVisibleProperty, "!IsPanelVisible");
+        BindView(expandGlyph, Visual.IsVisibleProperty, "!SidePanelVisible");
         railGlyphs.Children.Add(expandGlyph);
 
         // Side panel
@@ -508,7 +508,7 @@ public partial class OpsOperateConsoleView : UserControl
         nameScope.Register("OperateSidePanel", sidePanel);
         DockPanel.SetDock(sidePanel, Dock.Right);
         BindResource(sidePanel, Border.BackgroundProperty, "RspPanel");
-        BindView(sidePanel, Visual.IsVisibleProperty, "IsPanelVisible");
+        BindView(sidePanel, Visual.IsVisibleProperty, "SidePanelVisible");
         BindResource(sidePanel, Border.BorderBrushProperty, "RspGlassBorder");
         root.Children.Add(sidePanel);
 
@@ -574,15 +574,15 @@ public partial class OpsOperateConsoleView : UserControl
         BindResource(turnoutsTitle, TextBlock.ForegroundProperty, "RspAccent");
         // The title and its list share the HasTurnouts condition, so neither shows without the
         // other. Turntables follow the same rule.
-        BindView(turnoutsTitle, Visual.IsVisibleProperty, "HasTurnouts");
+        BindView(turnoutsTitle, Visual.IsVisibleProperty, "HasFallbackTurnouts");
         sideStack.Children.Add(turnoutsTitle);
 
         var turnouts = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<OpsTurnoutRow>((_, _) => (Control)XamlClosure_28.Build_7(serviceProvider))
         };
-        BindView(turnouts, ItemsControl.ItemsSourceProperty, "Turnouts");
-        BindView(turnouts, Visual.IsVisibleProperty, "HasTurnouts");
+        BindView(turnouts, ItemsControl.ItemsSourceProperty, "FallbackTurnouts");
+        BindView(turnouts, Visual.IsVisibleProperty, "HasFallbackTurnouts");
         sideStack.Children.Add(turnouts);
 
         var turntablesTitle = new TextBlock
@@ -593,15 +593,15 @@ public partial class OpsOperateConsoleView : UserControl
             Margin = new Thickness(0, 14, 0, 8)
         };
         BindResource(turntablesTitle, TextBlock.ForegroundProperty, "RspAccent");
-        BindView(turntablesTitle, Visual.IsVisibleProperty, "HasTurntables");
+        BindView(turntablesTitle, Visual.IsVisibleProperty, "HasMovableDevices");
         sideStack.Children.Add(turntablesTitle);
 
         var turntables = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<OpsMovableDeviceRow>((_, _) => (Control)XamlClosure_28.Build_8(serviceProvider))
         };
-        BindView(turntables, ItemsControl.ItemsSourceProperty, "Turntables");
-        BindView(turntables, Visual.IsVisibleProperty, "HasTurntables");
+        BindView(turntables, ItemsControl.ItemsSourceProperty, "MovableDevices");
+        BindView(turntables, Visual.IsVisibleProperty, "HasMovableDevices");
         sideStack.Children.Add(turntables);
 
         // The activity title has no visibility binding, so it shows even when RecentActivity is
@@ -620,7 +620,7 @@ public partial class OpsOperateConsoleView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<OpsSessionActivity>((_, _) => (Control)XamlClosure_28.Build_10(serviceProvider))
         };
-        BindView(activity, ItemsControl.ItemsSourceProperty, "RecentActivity");
+        BindView(activity, ItemsControl.ItemsSourceProperty, "Activity");
         sideStack.Children.Add(activity);
 
         // Track diagram
@@ -641,8 +641,7 @@ public partial class OpsOperateConsoleView : UserControl
         // silently.
         zoomBar.Bind(DiagramZoomBar.TargetProperty, new Binding
         {
-            ElementName = "OperateScene",
-            NameScope = new WeakReference<INameScope?>(nameScope)
+            ElementName = "OperateScene"
         });
         sceneDock.Children.Add(zoomBar);
 
@@ -656,7 +655,7 @@ public partial class OpsOperateConsoleView : UserControl
 
         var placementPicker = new TrainPlacementPickerView { Name = "OperatePlacementPicker" };
         nameScope.Register("OperatePlacementPicker", placementPicker);
-        BindView(placementPicker, StyledElement.DataContextProperty, "PlacementPicker");
+        BindView(placementPicker, StyledElement.DataContextProperty, "TrainPlacement");
         // The placement picker shares the diagram grid's single cell, so it draws over the track
         // scene rather than beside it.
         sceneHost.Children.Add(placementPicker);

@@ -174,7 +174,7 @@ public partial class SettingsView : UserControl
         var uiModes = Combo("InterfaceStyles", "SelectedStyle");
         // Enter in the style and phosphor lists runs the save command, just as the default button
         // does.
-        uiModes.KeyBindings.Add(EnterRuns("SaveCommand"));
+        uiModes.KeyBindings.Add(EnterRuns(uiModes, "SaveCommand"));
         body.Children.Add(Field("Interface style", uiModes));
 
         var terminal = new StackPanel();
@@ -183,7 +183,7 @@ public partial class SettingsView : UserControl
         terminal.Bind(InputElement.IsEnabledProperty, Bound("IsTerminalMode"));
         terminal.Children.Add(Label("Terminal phosphor (Terminal style only)"));
         var phosphors = Combo("PhosphorColors", "SelectedPhosphor");
-        phosphors.KeyBindings.Add(EnterRuns("SaveCommand"));
+        phosphors.KeyBindings.Add(EnterRuns(phosphors, "SaveCommand"));
         terminal.Children.Add(phosphors);
         var crt = Check("CRT effects (scanlines, flicker)", "CrtEffects");
         crt.Margin = new Thickness(0, 8, 0, 0);
@@ -431,7 +431,7 @@ public partial class SettingsView : UserControl
         // The note link, note box and confirm button all appear together only when the clock can
         // be confirmed. Enter inside this group runs the confirm command.
         confirm.Bind(Visual.IsVisibleProperty, Bound("OffersClockConfirmation"));
-        confirm.KeyBindings.Add(EnterRuns("SubmitClockAttestationCommand"));
+        confirm.KeyBindings.Add(EnterRuns(confirm, "SubmitClockAttestationCommand"));
 
         var addNote = Named(names, "AddClockNoteLink", LinkButton("Add a note"));
         // The link hides itself once the note is open, so it can't be opened twice.
@@ -616,12 +616,13 @@ public partial class SettingsView : UserControl
 
     /// <summary>
     /// Binds the command rather than setting it, so it resolves from the DataContext of whichever
-    /// panel holds the binding.
+    /// panel holds the binding. A KeyBinding has no DataContext of its own, so the binding reads that
+    /// panel's DataContext through it.
     /// </summary>
-    private static KeyBinding EnterRuns(string commandPath)
+    private static KeyBinding EnterRuns(Control holder, string commandPath)
     {
         var binding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        binding.Bind(KeyBinding.CommandProperty, Bound(commandPath));
+        binding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + commandPath) { Source = holder });
         return binding;
     }
 }
