@@ -29,6 +29,21 @@ internal sealed partial class UserAccountClient
         bda = verifyConnection;
         this.timeout = timeout;
         this.interval = interval;
+        // Every worker slot starts as a finished task: the requests chain onto them and the drains return them.
+        acquisitionWorker = cloudCatalogWorker = notificationWorker = driverUsageWorker =
+            hardwareConnectionsWorker = hardwareDetectionWorker = hardwareLayoutFeedbackWorker =
+            hardwareLearnWorker = hardwareRuntimeWorker = industrySpotsWorker = installMilestonesWorker =
+            interlockingRoutesWorker = locomotiveSpeedProfilesWorker = measurementsWorker =
+            nodeCapabilityWorker = paperworkWorker = phonePairingWorker = physicalCabWorker =
+            physicalCabObserveWorker = physicalControlWorker = physicalControlSafetyWorker =
+            physicalDispatchWorker = physicalDispatchRefreshWorker = physicalFormationWorker =
+            physicalFreightWorker = physicalHostedTurnoutWorker = physicalHostedTurnoutObserveWorker =
+            physicalIndustryWorker = physicalInspectionWorker = physicalConductorFreightWorker =
+            physicalMechanicWorker = physicalOperationsWorker = physicalOperationsObserveWorker =
+            physicalScheduleWorker = physicalScheduleObserveWorker = physicalStartupWorker =
+            physicalStepWorker = physicalTrackWorkWorker = recoveryWorker = returnPackageWorker =
+            sensorCalibrationWorker = stopGeometryWorker = trainMovementWorker = trainPlacementWorker =
+            trainPlacementReadWorker = Task.CompletedTask;
     }
 
     public UserAccountObservation Current
