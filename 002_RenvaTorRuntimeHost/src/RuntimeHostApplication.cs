@@ -147,3 +147,14 @@ internal static class RuntimeHostApplication
         return Results.Json(new { error = refusal.Reason }, statusCode: refusal.StatusCode).ExecuteAsync(context);
     }
 }
+
+/// <summary>
+/// A lambda <c>context => HandlerAsync(context, …)</c> returning Task&lt;IResult&gt; otherwise binds to the
+/// RequestDelegate overload, which drops the result and answers 200 with no body; these, found first
+/// in this namespace, map it as a route handler so the result is written.
+/// </summary>
+internal static class RuntimeRouteResultMapping
+{
+    internal static RouteHandlerBuilder MapGet(this Microsoft.AspNetCore.Routing.IEndpointRouteBuilder app, string pattern, Func<HttpContext, Task<IResult>> handler) => EndpointRouteBuilderExtensions.MapGet(app, pattern, (Delegate)handler);
+    internal static RouteHandlerBuilder MapPost(this Microsoft.AspNetCore.Routing.IEndpointRouteBuilder app, string pattern, Func<HttpContext, Task<IResult>> handler) => EndpointRouteBuilderExtensions.MapPost(app, pattern, (Delegate)handler);
+}

@@ -63,9 +63,78 @@ public sealed partial class UserAccountViewModel
 
     public IAsyncRelayCommand RefreshHardwareConnectionsCommand { get; private set; } = null!;
 
+    /// <summary>The layout-feedback panel: the detector observations of the open layout's hardware runtime.</summary>
+    public HardwareLayoutInspectionViewModel HardwareLayoutInspection { get; private set; } = null!;
+
+    /// <summary>Reads the first page of the layout feedback with the typed filter.</summary>
+    public IAsyncRelayCommand ApplyHardwareLayoutFilterCommand { get; private set; } = null!;
+
     private void InitializeHardwareCommands()
     {
         RefreshHardwareConnectionsCommand = new AsyncRelayCommand(ReadHardwareConnectionsAsync, () => CanReadHardwareConnections);
+        HardwareLayoutInspection = new HardwareLayoutInspectionViewModel(ReadHardwareLayoutFeedbackAsync);
+        ApplyHardwareLayoutFilterCommand = new AsyncRelayCommand(() => ReadHardwareLayoutFeedbackAsync(0));
+    }
+
+    /// <summary>
+    /// Reads one page of the layout feedback of the runtime last read for the open layout. The
+    /// answer is adopted only while the same account, files and layout stand.
+    /// </summary>
+    private async Task ReadHardwareLayoutFeedbackAsync(int offset)
+    {
+        HardwareLayoutInspectionViewModel inspection = HardwareLayoutInspection;
+        if (IsStopping || inspection.IsReceiving || !CanContactBackend || client is not IHardwareLayoutFeedbackClient feedback
+            || files.MountId is not { } mount || files.SelectedLayoutId is not { } layout
+            || files.Layouts.FirstOrDefault(row => row.LayoutId == layout) is not { } row)
+        {
+            return;
+        }
+        if (hardwareRuntime is not { } runtime || runtime.MountId != mount || runtime.LayoutId != layout)
+        {
+            inspection.Apply(null, "Read the hardware status of this layout first.", HardwareRuntimeVisibleChoices);
+            return;
+        }
+        UserAccountObservation requested = observation;
+        long requestedVersion = filesIdentityVersion;
+        string filter = inspection.AppliedFilter;
+        inspection.BeginReceiving();
+        HardwareLayoutFeedbackResult? result;
+        try
+        {
+            result = await feedback.ReadHardwareLayoutFeedbackAsync(
+                new ReadHardwareLayoutFeedbackRequest(mount, layout, files.CatalogRevision, row.DefinitionRevision,
+                    runtime.RuntimeId, offset, filter.Length == 0 ? null : filter),
+                stop.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            result = null;
+        }
+        catch (Exception)
+        {
+            result = new HardwareLayoutFeedbackResult(false, null!, "account_outcome_uncertain");
+        }
+        if (IsStopping)
+        {
+            return;
+        }
+        if (result is null)
+        {
+            inspection.Apply(null, HardwareRuntimeReason("hardware_command_cancelled"), HardwareRuntimeVisibleChoices);
+        }
+        else if (requestedVersion != filesIdentityVersion || !SameSignedInFilesUser(requested, observation)
+            || files.MountId != mount || files.SelectedLayoutId != layout)
+        {
+            inspection.Clear();
+        }
+        else if (result.Success && result.Feedback is { } page)
+        {
+            inspection.Apply(page, null, HardwareRuntimeVisibleChoices);
+        }
+        else
+        {
+            inspection.Apply(null, HardwareRuntimeReason(result.ErrorMessage ?? "account_outcome_uncertain"), HardwareRuntimeVisibleChoices);
+        }
     }
 
     /// <summary>The open layout as a hardware runtime request, naming the runtime last read for it.</summary>
@@ -162,5 +231,6 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        HardwareLayoutInspection?.SetAvailable(!HardwareRuntimeVisibleChoices.IsEmpty);
     }
 }

@@ -132,6 +132,8 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             physicalOperationsObserved = false;
             hardwareConnections = null;
             hardwareRuntime = null;
+            // The shown feedback page belongs to the former runtime too.
+            HardwareLayoutInspection?.Clear();
         }
         observation = current;
     }

@@ -181,7 +181,7 @@ internal sealed partial class UserAccountHttpTransport
             read.MemoryMb is null or >= 0 && Finite(read.NetworkLatencyMs) &&
             read.Probes.Select(row => row.Name).Distinct().Count() == read.Probes.Length &&
             read.Probes.All(row => NodeCapabilityProtocol.Outcome(row.Outcome) &&
-                NodeCapabilityProtocol.IsReason(row.Reason) && row.Value is >= 0 and <= 1_000_000 &&
+                (row.Reason is null || NodeCapabilityProtocol.IsReason(row.Reason)) && row.Value is null or (>= 0 and <= 1_000_000) &&
                 row.Unit is null or { Length: >= 1 and <= 32 }) &&
             read.Workloads.Select(row => row.Workload).SequenceEqual(NodeCapabilityProtocol.Workloads) &&
             read.Workloads.All(row => (row.Reason is null || NodeCapabilityProtocol.IsReason(row.Reason))) &&

@@ -218,8 +218,11 @@ internal sealed partial class UserAccountHttpTransport
 
     internal Task<MicroNodeStatusResult> SendMicroNodeStatusReadAsync(CancellationToken cancellationToken) =>
         SendNodeCapabilityAsync(HttpMethod.Get, "/api/v1/micro-nodes/status", null,
-            root => root.ValueKind == JsonValueKind.Object, root => Bind<MicroNodeStatusResult>(root)!,
-            UserAccountClient.MicroNodeStatusFailure, (read, ok) => ok || !SuccessOf(read), read => read,
+            // The route answers the bare host snapshot, or {reason} when it refuses.
+            root => root.ValueKind == JsonValueKind.Object, root => root.TryGetProperty("state", out _)
+                ? new MicroNodeStatusResult(true, Bind<RenvaTor.Runtime.Contracts.MicroNodes.MicroNodeHostSnapshot>(root), null)
+                : new MicroNodeStatusResult(false, null, root.TryGetProperty("reason", out var reason) ? reason.GetString() : null),
+            UserAccountClient.MicroNodeStatusFailure, (read, ok) => ok == read.Success, read => read,
             cancellationToken);
 
     internal Task<PhysicalDispatchResult> SendPhysicalDispatchAsync(string path, object intent,
