@@ -7,7 +7,6 @@ public enum UserAccountStatus
     SigningOut,
     SignedIn,
     Signed,
-    Authenticated,
     Authorized,
     Active,
     AccountActive,
@@ -41,4 +40,6 @@ public enum UserAccountStatus
     CloudUnavailable,
     Unreachable,
     Unavailable,
+    // The account owner publishes a granted sign-in under this name; the host routes and the head read it as SignedIn.
+    Authenticated = SignedIn,
 }

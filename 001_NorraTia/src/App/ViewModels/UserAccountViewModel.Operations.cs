@@ -410,7 +410,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyStopGeometryState() => NotifyMeasurementsState();
 
-    private void NotifySpeedProfilesState() => NotifyPhysicalControlState();
+    private void NotifySpeedProfilesState() { NotifyPhysicalControlState(); AnnounceSpeedProfiles(); }
 
     private void NotifySensorCalibrationState() => NotifyPhysicalControlState();
 }

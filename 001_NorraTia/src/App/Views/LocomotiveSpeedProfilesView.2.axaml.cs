@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using NorraTia.App.ViewModels;
 
@@ -32,17 +33,6 @@ public partial class LocomotiveSpeedProfilesView : UserControl
 
     private static readonly IDataTemplate MeasurementRowTemplate =
         new FuncDataTemplate<object>((_, _) => CreateMeasurementRow());
-
-    public LocomotiveSpeedProfilesView()
-    {
-        AvaloniaXamlLoader.Load(this);
-        // A DataContext set by the loaded XAML is kept; a new UserAccountViewModel is only a
-        // fallback.
-        if (DataContext is null)
-        {
-            DataContext = new UserAccountViewModel();
-        }
-    }
 
     private static TextBlock CreateCreamText(string path)
     {

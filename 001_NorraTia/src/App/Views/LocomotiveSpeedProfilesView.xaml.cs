@@ -8,11 +8,6 @@ namespace NorraTia.App.Views;
 
 public partial class LocomotiveSpeedProfilesView : UserControl
 {
-    public LocomotiveSpeedProfilesView()
-    {
-        this.InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one measurement row: command step, measured distance (mm) and elapsed time (s).
     /// </summary>
@@ -41,7 +36,7 @@ public partial class LocomotiveSpeedProfilesView : UserControl
         Grid.SetColumn(input, column);
         // Binds to the row's own data context, so each row needs a DataContext exposing this path;
         // a missing property leaves the box empty without an exception.
-        input.Bind(TextBox.TextProperty, new Binding(valuePath, BindingMode.TwoWay));
+        input.Bind(TextBox.TextProperty, new Binding(valuePath) { Mode = BindingMode.TwoWay });
         // The placeholder is the only visible label, so the automation name carries the full
         // description for screen readers.
         input.PlaceholderText = placeholder;
