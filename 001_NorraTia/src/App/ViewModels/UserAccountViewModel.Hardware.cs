@@ -219,6 +219,7 @@ public sealed partial class UserAccountViewModel
             OnPropertyChanged(property);
         }
         RefreshHardwareConnectionsCommand?.NotifyCanExecuteChanged();
+        NotifyHardwareConnectionsSurface();
     }
 
     private void NotifyHardwareRuntimeState()
@@ -232,5 +233,6 @@ public sealed partial class UserAccountViewModel
             OnPropertyChanged(property);
         }
         HardwareLayoutInspection?.SetAvailable(!HardwareRuntimeVisibleChoices.IsEmpty);
+        NotifyHardwareConnectionsSurface();
     }
 }

@@ -79,6 +79,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         InitializeFreightCommands();
         InitializeIndustryCommands();
         InitializeOperationsCommands();
+        InitializeStartupViewCommands();
         InitializeWorkCommands();
         InitializeDispatchCommands();
         InitializeFormationCommands();

@@ -152,6 +152,11 @@ public sealed partial class UserAccountViewModel
             "/api/v1/organization-files/physical-startup/read" => CanRefreshPhysicalStartup,
             "/api/v1/organization-files/physical-startup/prepare" => CanPreparePhysicalStartup,
             "/api/v1/organization-files/physical-startup/release" => CanReleasePhysicalStartup,
+            "/api/v1/organization-files/physical-startup/clock" => clockAction == "set" ? CanApplyRailroadClock : CanEditRailroadClock,
+            "/api/v1/organization-files/physical-startup/accept-state" => CanAcceptRestoredState,
+            "/api/v1/organization-files/physical-startup/reset-devices"
+                or "/api/v1/organization-files/physical-startup/stop-reset"
+                or "/api/v1/organization-files/physical-startup/refresh-episode" => CanChangePhysicalRoster,
             "/api/v1/organization-files/physical-startup/place-train" =>
                 diagramPlacement is null ? CanPlacePhysicalTrain : CanChangePhysicalRoster,
             _ => false,
@@ -187,6 +192,14 @@ public sealed partial class UserAccountViewModel
                 ForwardCommanded = physicalForwardCommanded,
             };
         }
+        if (clockAction is not null)
+        {
+            if (PhysicalClockCommand(clockAction, intent.ExpectedSessionId) is not { } clockCommand)
+            {
+                return state.result;
+            }
+            intent = intent with { ClockCommand = clockCommand };
+        }
         state.intent = intent;
         state.host = observation.RuntimeInstanceId;
         state.organization = physicalStartup?.OrganizationId ?? hardwareRuntime?.OrganizationId ?? files.OrganizationId;
@@ -199,6 +212,11 @@ public sealed partial class UserAccountViewModel
             "/api/v1/organization-files/physical-startup/prepare" => startupClient.PreparePhysicalStartupAsync(intent, stop.Token),
             "/api/v1/organization-files/physical-startup/release" => startupClient.ReleasePhysicalStartupAsync(intent, stop.Token),
             "/api/v1/organization-files/physical-startup/place-train" => startupClient.PlacePhysicalTrainAsync(intent, stop.Token),
+            "/api/v1/organization-files/physical-startup/clock" => startupClient.SendPhysicalClockAsync(intent, stop.Token),
+            "/api/v1/organization-files/physical-startup/accept-state" => startupClient.AcceptPhysicalStartupStateAsync(intent, stop.Token),
+            "/api/v1/organization-files/physical-startup/reset-devices" => startupClient.ResetPhysicalDevicesAsync(intent, stop.Token),
+            "/api/v1/organization-files/physical-startup/stop-reset" => startupClient.StopPhysicalDeviceResetAsync(intent, stop.Token),
+            "/api/v1/organization-files/physical-startup/refresh-episode" => startupClient.RefreshPhysicalEpisodeAsync(intent, stop.Token),
             _ => startupClient.ReadPhysicalStartupAsync(intent, stop.Token),
         };
         try
@@ -279,6 +297,7 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        NotifyStartupViewCommands();
     }
 
     /// <summary>The state one startup request carries from its send to ApplyResult (.7).</summary>

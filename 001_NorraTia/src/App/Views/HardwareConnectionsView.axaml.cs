@@ -10,7 +10,7 @@ public sealed partial class HardwareConnectionsView : UserControl
 {
     public HardwareConnectionsView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
     }
 
     private async void ExportDriverUsage(object? sender, Avalonia.Interactivity.RoutedEventArgs args)
