@@ -217,6 +217,7 @@ public sealed partial class UserAccountViewModel
         {
             PhysicalDispatchProtocol.TurnoutPath or PhysicalDispatchProtocol.AttestTurnoutPath => PhysicalPoint?.TurnoutId,
             PhysicalDispatchProtocol.HoldSignalPath or PhysicalDispatchProtocol.ReleaseSignalPath => PhysicalSignal?.Name,
+            PhysicalDispatchProtocol.RoutePath or PhysicalDispatchProtocol.ReleaseRoutePath => SelectedPhysicalDispatchRoute?.RouteId.ToString(),
             _ => null,
         };
         PhysicalManualSwitchReportIntent? manualReport = null;
@@ -231,7 +232,7 @@ public sealed partial class UserAccountViewModel
             position = pending.Position;
             manualReport = new PhysicalManualSwitchReportIntent(PhysicalManualEvidence.Trim(), pending.RequestId);
         }
-        var intent = new PhysicalDispatchRequest(scope, physicalDispatch?.Revision ?? 0, resource, null, position, manualReport);
+        var intent = new PhysicalDispatchRequest(scope, path == PhysicalDispatchProtocol.ReadPath ? 0 : physicalDispatch?.Revision ?? 0, resource, null, position, manualReport);
         if (!PhysicalDispatchProtocol.ValidRequest(intent, path))
         {
             PhysicalDispatchMessage = DispatchReason("physical_dispatch_request_invalid");

@@ -389,6 +389,7 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        NotifyPhysicalDispatchViewState();
         SetPhysicalPointNormalCommand?.NotifyCanExecuteChanged();
         SetPhysicalPointReverseCommand?.NotifyCanExecuteChanged();
         ReleasePhysicalSignalCommand?.NotifyCanExecuteChanged();
@@ -403,6 +404,7 @@ public sealed partial class UserAccountViewModel
     private void NotifyPhysicalScheduleState()
     {
         OnPropertyChanged(nameof(PhysicalJobTrains));
+        NotifyScheduleViewState();
         NotifyPhysicalOperationsState();
     }
 

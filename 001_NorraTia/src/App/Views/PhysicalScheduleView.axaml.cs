@@ -7,7 +7,7 @@ namespace NorraTia.App.Views;
 public partial class PhysicalScheduleView : UserControl
 {
     /// <summary>
-    /// No DataContext is set here; compiled bindings expect MainWindowViewModel.
+    /// No DataContext is set here; compiled bindings expect UserAccountViewModel.
     /// </summary>
     public PhysicalScheduleView()
     {

@@ -1,0 +1,138 @@
+using System.Collections.Immutable;
+using System.Linq;
+using CommunityToolkit.Mvvm.Input;
+using RenvaTor.Presentation.Accounts;
+using RenvaTor.Runtime.Contracts;
+
+namespace NorraTia.App.ViewModels;
+
+/// <summary>
+/// What the dispatch board (PhysicalDispatchView) reads beyond the point and signal members:
+/// the routes, manual switch requests and status the dispatch snapshot carries.
+/// </summary>
+public sealed partial class UserAccountViewModel
+{
+    public bool IsPhysicalDispatchVisible => HasPhysicalControl;
+
+    public string PhysicalDispatchStatus => physicalDispatch is { } board
+        ? $"Dispatch revision {board.Revision}" + (string.IsNullOrWhiteSpace(board.Reason) ? "" : $": {DispatchReason(board.Reason)}")
+        : "Dispatch has not been read for this control";
+
+    /// <summary>The board carries no safety notices of its own; the list stays empty.</summary>
+    public ImmutableArray<string> PhysicalDispatchSafetyNotices => [];
+
+    public bool HasPhysicalDispatchSafetyNotices => !PhysicalDispatchSafetyNotices.IsEmpty;
+
+    /// <summary>Shows the rule-notification panel; nothing feeds it on this board yet, so it stays empty.</summary>
+    public RuleNotificationPanelViewModel RuleNotifications { get; } = new();
+
+    private ImmutableArray<PhysicalManualSwitchRequest> PhysicalManualRequestRows =>
+        physicalDispatch is { ManualRequests.IsDefault: false } board ? board.ManualRequests : [];
+
+    public bool HasPhysicalManualTimeout => physicalDispatch is not null && PhysicalManualRequestRows.Any(kfa);
+
+    public string PhysicalManualTimeoutText => physicalDispatch is null ? "" : string.Join("\n",
+        PhysicalManualRequestRows.Where(kfa).Select(static row => $"Switch {row.TurnoutId} to {row.Position} timed out at {row.Deadline:HH:mm}"));
+
+    public IAsyncRelayCommand RefreshPhysicalDispatchCommand => field ??= kfm(PhysicalDispatchProtocol.ReadPath,
+        () => !IsStopping && !physicalDispatchBusy && HasPhysicalControl && CanContactBackend && client is IPhysicalDispatchClient);
+
+    public IAsyncRelayCommand BeginPhysicalDispatchCommand => field ??= kfm(PhysicalDispatchProtocol.BeginPath, () => MayDispatchPhysical);
+
+    public string PhysicalDispatchBeginLabel => "Begin dispatch";
+
+    public bool IsPhysicalDispatchDetailsExpanded { get => field; set => SetProperty(ref field, value); }
+
+    public ImmutableArray<PhysicalDispatchRoute> PhysicalDispatchRoutes =>
+        physicalDispatch is { Routes.IsDefault: false } board ? board.Routes : [];
+
+    public PhysicalDispatchRoute? SelectedPhysicalDispatchRoute
+    {
+        get => field;
+        set
+        {
+            if (SetProperty(ref field, value))
+            {
+                OnPropertyChanged(nameof(PhysicalRouteStatus));
+                ReleasePhysicalRouteCommand.NotifyCanExecuteChanged();
+                RequestPhysicalRouteCommand.NotifyCanExecuteChanged();
+            }
+        }
+    }
+
+    public ImmutableArray<PhysicalRouteTrainOption> PhysicalRouteTrainOptions =>
+        [PhysicalRouteTrainOption.Unassigned, .. (physicalControl is { Trains.IsDefault: false } control ? control.Trains : [])
+            .Select(static train => new PhysicalRouteTrainOption(train.Name, train))];
+
+    public PhysicalRouteTrainOption? SelectedPhysicalRouteTrain
+    {
+        get => field;
+        set
+        {
+            if (SetProperty(ref field, value))
+            {
+                RequestPhysicalRouteCommand.NotifyCanExecuteChanged();
+            }
+        }
+    }
+
+    public string PhysicalRouteStatus => SelectedPhysicalDispatchRoute is { } route
+        ? $"{route.Name}: {route.Phase}" + (string.IsNullOrWhiteSpace(route.Reason) ? "" : $" ({DispatchReason(route.Reason)})")
+        : "No route chosen";
+
+    public IAsyncRelayCommand ReleasePhysicalRouteCommand => field ??= kfm(PhysicalDispatchProtocol.ReleaseRoutePath,
+        () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRelease: true });
+
+    /// <summary>The dispatch runner names no train, so a route is requested only with no train assigned.</summary>
+    public IAsyncRelayCommand RequestPhysicalRouteCommand => field ??= kfm(PhysicalDispatchProtocol.RoutePath,
+        () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRequest: true } && SelectedPhysicalRouteTrain is null or { IsUnassigned: true });
+
+    public ImmutableArray<PhysicalDispatchTurnout?> PhysicalManualTurnouts =>
+        [.. PhysicalPoints.Where(static point => string.Equals(point?.ControlType, "manual", StringComparison.OrdinalIgnoreCase))];
+
+    public bool HasPhysicalManualTurnouts => !PhysicalManualTurnouts.IsEmpty;
+
+    public ImmutableArray<PhysicalManualSwitchRequest> PhysicalManualSwitchRequests => PhysicalManualRequestRows;
+
+    public PhysicalManualSwitchRequest? SelectedPhysicalManualSwitchRequest
+    {
+        get => field;
+        set
+        {
+            if (SetProperty(ref field, value))
+            {
+                OnPropertyChanged(nameof(PhysicalManualSwitchStatus));
+                ClearPhysicalManualSwitchRequestCommand.NotifyCanExecuteChanged();
+            }
+        }
+    }
+
+    public string PhysicalManualSwitchStatus => SelectedPhysicalManualSwitchRequest is { } request
+        ? $"Switch {request.TurnoutId} to {request.Position}: {request.State}, due {request.Deadline:HH:mm}"
+        : "No directed switch work chosen";
+
+    public IRelayCommand ClearPhysicalManualSwitchRequestCommand => field ??= new RelayCommand(
+        () => SelectedPhysicalManualSwitchRequest = null, () => SelectedPhysicalManualSwitchRequest is not null);
+
+    public ImmutableArray<string> PhysicalPointPositions => ["Normal", "Reverse"];
+
+    public string? SelectedPhysicalPointPosition { get => field; set => SetProperty(ref field, value); }
+
+    private void NotifyPhysicalDispatchViewState()
+    {
+        foreach (string property in new[]
+                 {
+                     nameof(IsPhysicalDispatchVisible), nameof(PhysicalDispatchStatus), nameof(HasPhysicalManualTimeout),
+                     nameof(PhysicalManualTimeoutText), nameof(PhysicalDispatchRoutes), nameof(PhysicalRouteTrainOptions),
+                     nameof(PhysicalRouteStatus), nameof(PhysicalManualTurnouts), nameof(HasPhysicalManualTurnouts),
+                     nameof(PhysicalManualSwitchRequests),
+                 })
+        {
+            OnPropertyChanged(property);
+        }
+        RefreshPhysicalDispatchCommand.NotifyCanExecuteChanged();
+        BeginPhysicalDispatchCommand.NotifyCanExecuteChanged();
+        ReleasePhysicalRouteCommand.NotifyCanExecuteChanged();
+        RequestPhysicalRouteCommand.NotifyCanExecuteChanged();
+    }
+}
