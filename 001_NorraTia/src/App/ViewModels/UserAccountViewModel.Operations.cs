@@ -410,7 +410,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyIndustrySpotsState() => NotifyPhysicalIndustryState();
 
-    private void NotifyStopGeometryState() => NotifyMeasurementsState();
+    private void NotifyStopGeometryState() { NotifyMeasurementsState(); stopGeometry?.NotifyScope(); }
 
     private void NotifySpeedProfilesState() { NotifyPhysicalControlState(); AnnounceSpeedProfiles(); }
 
