@@ -160,6 +160,9 @@ public sealed partial class IndustrySpotsViewModel : ViewModelBase
         NotifyCommands();
     }
 
+    /// <summary>The open layout changed: whether the section shows reads the scope again.</summary>
+    internal void NotifyScopeChanged() => OnPropertyChanged(nameof(IsIndustrySpotsVisible));
+
     private void SetBusy(bool value)
     {
         busy = value;

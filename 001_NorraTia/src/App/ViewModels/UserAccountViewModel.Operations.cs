@@ -376,6 +376,7 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        AnnounceTrackMeasurements();
     }
 
     private void NotifyPhysicalDispatchState()
@@ -408,7 +409,7 @@ public sealed partial class UserAccountViewModel
         NotifyPhysicalOperationsState();
     }
 
-    private void NotifyIndustrySpotsState() => NotifyPhysicalIndustryState();
+    private void NotifyIndustrySpotsState() { NotifyPhysicalIndustryState(); industrySpots?.NotifyScopeChanged(); }
 
     private void NotifyStopGeometryState() => NotifyMeasurementsState();
 
