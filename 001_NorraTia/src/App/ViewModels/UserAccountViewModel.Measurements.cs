@@ -81,6 +81,15 @@ public sealed partial class UserAccountViewModel
     public bool CanReadTrackMeasurements =>
         !IsStopping && HasOpenLayout && CanContactBackend && client is ITrackMeasurementsClient && !trackMeasurementsBusy;
 
+    /// <summary>Shows the setup page with its track measurements section open, for the control train's unmeasured block.</summary>
+    public IRelayCommand OpenControlMeasurementsCommand => openControlMeasurementsCommand ??= new RelayCommand(() =>
+    {
+        ShowPage(AccountPage.Setup, true);
+        ControlMeasurementsOpened?.Invoke();
+    });
+
+    private IRelayCommand? openControlMeasurementsCommand;
+
     public IAsyncRelayCommand ReadTrackMeasurementsCommand => readTrackMeasurementsCommand ??=
         new AsyncRelayCommand(() => RunTrackMeasurementsAsync(0, TrackMeasurementsFilter.Trim(), false), () => CanReadTrackMeasurements);
 

@@ -342,7 +342,7 @@ public sealed partial class UserAccountViewModel
     public event Action? ControlMeasurementsOpened;
 
     public string PhysicalControlMeasurementHelp =>
-        "The block your train stands in has no measured length yet. Measure it in Layout Editor (block length and its connections), then refresh this step.";
+        "The block your train stands in has no measured length yet. Enter its length under Track measurements, then refresh this step.";
 
     /// <summary>Why the backend holds train output, empty when it does not.</summary>
     public string PhysicalControlHold =>
