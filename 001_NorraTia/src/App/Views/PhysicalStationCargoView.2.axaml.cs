@@ -48,6 +48,4 @@ public partial class PhysicalStationCargoView : UserControl
         {
             [!TextBlock.TextProperty] = new Binding("Title")
         });
-
-    public PhysicalStationCargoView() => InitializeComponent();
 }
