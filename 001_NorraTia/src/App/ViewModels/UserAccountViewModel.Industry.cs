@@ -33,10 +33,10 @@ public sealed partial class UserAccountViewModel
 
     public string PhysicalIndustryMessage => physicalIndustryMessage ?? "";
 
-    /// <summary>The cars of the chosen cut, which a start works on.</summary>
+    /// <summary>The cars of the chosen cut, or the one car chosen among them, which a start works on.</summary>
     public ImmutableArray<Guid> PhysicalIndustrySelectedCarIds =>
         physicalIndustryCut is { Cars.IsDefault: false } cut
-            ? cut.Cars.Select(car => car.RollingStockId).ToImmutableArray()
+            ? cut.Cars.Where(car => physicalIndustryCar?.Id is not { } only || car.RollingStockId == only).Select(car => car.RollingStockId).ToImmutableArray()
             : ImmutableArray<Guid>.Empty;
 
     public bool CanReadPhysicalIndustry =>
@@ -61,6 +61,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyPhysicalIndustryState()
     {
+        NotifyPhysicalIndustryViewState();
         foreach (string property in new[]
                  {
                      nameof(PhysicalIndustryMessage), nameof(CanReadPhysicalIndustry), nameof(PhysicalIndustrySelectedCarIds),
@@ -163,18 +164,36 @@ public sealed partial class UserAccountViewModel
     public bool PhysicalIndustryInitialConfirmed
     {
         get => physicalIndustryInitialConfirmed;
-        set => SetProperty(ref physicalIndustryInitialConfirmed, value);
+        set
+        {
+            if (SetProperty(ref physicalIndustryInitialConfirmed, value))
+            {
+                NotifyPhysicalIndustryState();
+            }
+        }
     }
 
     public bool PhysicalIndustryCompleteConfirmed
     {
         get => physicalIndustryCompleteConfirmed;
-        set => SetProperty(ref physicalIndustryCompleteConfirmed, value);
+        set
+        {
+            if (SetProperty(ref physicalIndustryCompleteConfirmed, value))
+            {
+                NotifyPhysicalIndustryState();
+            }
+        }
     }
 
     public bool PhysicalIndustryCycleConfirmed
     {
         get => physicalIndustryCycleConfirmed;
-        set => SetProperty(ref physicalIndustryCycleConfirmed, value);
+        set
+        {
+            if (SetProperty(ref physicalIndustryCycleConfirmed, value))
+            {
+                NotifyPhysicalIndustryState();
+            }
+        }
     }
 }

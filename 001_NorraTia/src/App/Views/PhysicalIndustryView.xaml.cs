@@ -6,7 +6,7 @@ public partial class PhysicalIndustryView : UserControl
 {
     public PhysicalIndustryView()
     {
-        // Loads the markup, whose compiled bindings expect a MainWindowViewModel data context.
+        // Loads the markup, whose compiled bindings expect a UserAccountViewModel data context.
         InitializeComponent(true);
     }
 }
