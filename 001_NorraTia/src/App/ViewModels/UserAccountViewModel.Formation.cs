@@ -74,19 +74,7 @@ public sealed partial class UserAccountViewModel
         }
         if (result.Success && result.Formation is { } formation)
         {
-            physicalFormation = formation;
-            physicalFormationHost = host;
-            ShowPhysicalFormation = true;
-            PhysicalFormationStock = formation.Stock.IsDefault
-                ? []
-                : formation.Stock.Select(row => (SimulationFormationStock?)row).ToImmutableArray();
-            PhysicalFormationSavedLength = formation.LengthMm is { } length
-                ? length.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " mm"
-                : "No saved length";
-            PhysicalFormationPower = formation.Members.IsDefault
-                ? ""
-                : string.Join(", ", formation.Members.Where(row => row.IsLocomotive).Select(SimulationSessionViewModel.EquipmentTitle));
-            PhysicalFormationStatus = formation.CanEdit ? "" : ControlReason(formation.Reason);
+            ShowPhysicalFormationPage(formation, host);
         }
         else
         {
@@ -94,6 +82,24 @@ public sealed partial class UserAccountViewModel
         }
         UpdatePhysicalFormationBounds();
         NotifyPhysicalFormationCommands();
+    }
+
+    /// <summary>Shows one car page of a makeup the backend answered for the chosen train.</summary>
+    private void ShowPhysicalFormationPage(PhysicalFormationSnapshot formation, Guid? host)
+    {
+        physicalFormation = formation;
+        physicalFormationHost = host;
+        ShowPhysicalFormation = true;
+        PhysicalFormationStock = formation.Stock.IsDefault
+            ? []
+            : formation.Stock.Select(row => (SimulationFormationStock?)row).ToImmutableArray();
+        PhysicalFormationSavedLength = formation.LengthMm is { } length
+            ? length.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " mm"
+            : "No saved length";
+        PhysicalFormationPower = formation.Members.IsDefault
+            ? ""
+            : string.Join(", ", formation.Members.Where(row => row.IsLocomotive).Select(SimulationSessionViewModel.EquipmentTitle));
+        PhysicalFormationStatus = formation.CanEdit ? "" : ControlReason(formation.Reason);
     }
 
     /// <summary>Drops the shown car page; nothing is saved or changed on the backend.</summary>
@@ -126,6 +132,7 @@ public sealed partial class UserAccountViewModel
         PreviousPhysicalFormationPageCommand?.NotifyCanExecuteChanged();
         NextPhysicalFormationPageCommand?.NotifyCanExecuteChanged();
         DiscardPhysicalFormationCommand?.NotifyCanExecuteChanged();
+        NotifyPhysicalFormationEditor();
     }
 
     // ---- Hosted-phone turnout grants ----

@@ -116,6 +116,7 @@ public sealed partial class UserAccountViewModel
 
             field = value;
             OnPropertyChanged();
+            NotifyPhysicalFormationCommands();
         }
     }
 
@@ -151,7 +152,17 @@ public sealed partial class UserAccountViewModel
 
     public ImmutableArray<SimulationFormationStock?> PhysicalFormationStock { get => field; private set => SetProperty(ref field, value); } = [];
 
-    public SimulationFormationStock? SelectedPhysicalFormationStock { get => field; set => SetProperty(ref field, value); }
+    public SimulationFormationStock? SelectedPhysicalFormationStock
+    {
+        get => field;
+        set
+        {
+            if (SetProperty(ref field, value))
+            {
+                NotifyPhysicalFormationCommands();
+            }
+        }
+    }
 
     /// <summary>
     /// Shown as "page / total"; the default "1 / 1" stands for a single page before any stock has

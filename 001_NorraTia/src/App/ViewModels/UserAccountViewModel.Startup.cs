@@ -46,6 +46,7 @@ public sealed partial class UserAccountViewModel
                 return;
             }
             OnPropertyChanged(nameof(CanPlacePhysicalTrain));
+            OnPhysicalRosterTrainChosen(value);
         }
     }
 
@@ -59,6 +60,7 @@ public sealed partial class UserAccountViewModel
                 return;
             }
             OnPropertyChanged(nameof(CanPlacePhysicalTrain));
+            OnPhysicalRosterBlockChosen();
         }
     }
 
@@ -122,10 +124,11 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        NotifyPhysicalRosterForm();
     }
 
     /// <summary>
-    /// Sends one physical startup request (read, prepare, place a train, release) for the open
+    /// Sends one physical startup request (read, prepare, adopt a locomotive, place a train, release) for the open
     /// layout and applies its answer through <see cref="aec.ApplyResult"/>. A path this view may
     /// not send now is refused without a request.
     /// </summary>
@@ -157,6 +160,7 @@ public sealed partial class UserAccountViewModel
             "/api/v1/organization-files/physical-startup/reset-devices"
                 or "/api/v1/organization-files/physical-startup/stop-reset"
                 or "/api/v1/organization-files/physical-startup/refresh-episode" => CanChangePhysicalRoster,
+            "/api/v1/organization-files/physical-startup/adopt-locomotive" => CanAdoptPhysicalLocomotive,
             "/api/v1/organization-files/physical-startup/place-train" =>
                 diagramPlacement is null ? CanPlacePhysicalTrain : CanChangePhysicalRoster,
             _ => false,
@@ -179,6 +183,11 @@ public sealed partial class UserAccountViewModel
                 FacingEdgeId = placement.facingEdgeId,
                 ForwardCommanded = PhysicalTrains.FirstOrDefault(row => row?.TrainId == placement.trainId)?.ForwardCommanded ?? true,
             };
+        }
+        else if (path == "/api/v1/organization-files/physical-startup/adopt-locomotive"
+                 && physicalLocomotive is { } locomotive && physicalLocomotiveOutput is { } output)
+        {
+            intent = intent with { RollingStockId = locomotive.Id, OutputConnectionId = output.Id };
         }
         else if (path == "/api/v1/organization-files/physical-startup/place-train" && physicalTrain is { } train && physicalBlock is { } block)
         {
@@ -211,6 +220,7 @@ public sealed partial class UserAccountViewModel
         {
             "/api/v1/organization-files/physical-startup/prepare" => startupClient.PreparePhysicalStartupAsync(intent, stop.Token),
             "/api/v1/organization-files/physical-startup/release" => startupClient.ReleasePhysicalStartupAsync(intent, stop.Token),
+            "/api/v1/organization-files/physical-startup/adopt-locomotive" => startupClient.AdoptPhysicalLocomotiveAsync(intent, stop.Token),
             "/api/v1/organization-files/physical-startup/place-train" => startupClient.PlacePhysicalTrainAsync(intent, stop.Token),
             "/api/v1/organization-files/physical-startup/clock" => startupClient.SendPhysicalClockAsync(intent, stop.Token),
             "/api/v1/organization-files/physical-startup/accept-state" => startupClient.AcceptPhysicalStartupStateAsync(intent, stop.Token),

@@ -156,6 +156,7 @@ public sealed partial class UserAccountViewModel
                 RailroadClockRateInput = (decimal)clock.Ratio;
             }
         }, () => IsRailroadClockVisible);
+        InitializeRosterFormationCommands();
     }
 
     /// <summary>
@@ -190,5 +191,6 @@ public sealed partial class UserAccountViewModel
         {
             command?.NotifyCanExecuteChanged();
         }
+        NotifyPhysicalRosterForm();
     }
 }

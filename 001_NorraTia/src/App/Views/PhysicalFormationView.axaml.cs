@@ -1,19 +1,12 @@
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace NorraTia.App.Views;
 
-public class PhysicalFormationView : UserControl
+/// <summary>
+/// InitializeComponent (load the markup, or pass false to leave the control empty) is the one the
+/// XAML name generator writes for PhysicalFormationView.axaml.
+/// </summary>
+public partial class PhysicalFormationView : UserControl
 {
     public PhysicalFormationView() => InitializeComponent();
-
-    /// <summary>
-    /// Passing false skips loading the markup and leaves the control empty.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-    }
 }
