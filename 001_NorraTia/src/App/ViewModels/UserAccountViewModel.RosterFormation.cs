@@ -23,6 +23,7 @@ public sealed partial class UserAccountViewModel
 
     private PhysicalStartupLocomotive? physicalLocomotive;
     private PhysicalStartupConnection? physicalLocomotiveOutput;
+    private Guid? physicalRosterTrainId;
 
     public IAsyncRelayCommand AdoptPhysicalLocomotiveCommand { get; private set; } = null!;
     public IAsyncRelayCommand PlacePhysicalTrainCommand { get; private set; } = null!;
@@ -149,11 +150,18 @@ public sealed partial class UserAccountViewModel
         }
     }
 
-    /// <summary>A newly chosen train brings its stored commanded direction into the form.</summary>
+    /// <summary>
+    /// Another train brings its stored commanded direction into the form; a fresh row of the same
+    /// train leaves the operator's choice as it is.
+    /// </summary>
     private void OnPhysicalRosterTrainChosen(PhysicalStartupTrain? train)
     {
-        physicalForwardCommanded = train?.ForwardCommanded ?? true;
-        OnPropertyChanged(nameof(PhysicalForwardCommanded));
+        if (train?.TrainId != physicalRosterTrainId)
+        {
+            physicalRosterTrainId = train?.TrainId;
+            physicalForwardCommanded = train?.ForwardCommanded ?? true;
+            OnPropertyChanged(nameof(PhysicalForwardCommanded));
+        }
         OnPropertyChanged(nameof(PhysicalTrainReportedPlacement));
         PlacePhysicalTrainCommand?.NotifyCanExecuteChanged();
     }
