@@ -35,10 +35,22 @@ public sealed partial class UserAccountViewModel
     public bool IsDiscoveredHardwareExpanded
     {
         get => isDiscoveredHardwareExpanded;
-        set => SetProperty(ref isDiscoveredHardwareExpanded, value);
+        set
+        {
+            SetProperty(ref isDiscoveredHardwareExpanded, value);
+            // Opening the section (or asking for it while open) reads the layout's review again.
+            if (value)
+            {
+                ReadDiscoveredHardwareOnOpen();
+            }
+        }
     }
 
-    private void NotifyDiscoveredHardwareState() => OnPropertyChanged(nameof(IsDiscoveredHardwareExpanded));
+    private void NotifyDiscoveredHardwareState()
+    {
+        OnPropertyChanged(nameof(IsDiscoveredHardwareExpanded));
+        AnnounceDiscoveredHardware();
+    }
 
     // ---- Hardware runtime and startup reads of the run guide ----
 
