@@ -4,8 +4,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using NorraTia.App.ViewModels;
+using NorraTia.App.Views;
 using RenvaTor.Desktop;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Host;
@@ -84,6 +87,34 @@ public sealed class DesktopApplicationSessionTests
             Assert.Same(root.Menu, first.DataContext);
             Assert.Contains(first, window.GetVisualDescendants());
             Assert.True(first.IsEffectivelyVisible);
+
+            // The account page hosts the setup and run screens, each handed the view model its compiled
+            // bindings are written for (a wrong data context leaves a screen silently empty).
+            root.OpenAccount(AccountPage.Setup);
+            var account = root.Account;
+            Assert.NotNull(account);
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            var page = Assert.Single(window.GetVisualDescendants().OfType<LoginView>());
+            Assert.Same(account, page.DataContext);
+            Assert.Same(account.StopGeometry, Hosted<BlockStopGeometryView>(page).DataContext);
+            Assert.Same(account.IndustrySpots, Hosted<IndustrySpotsView>(page).DataContext);
+            Assert.Same(account, Hosted<TrackMeasurementsView>(page).DataContext);
+            Assert.Same(account, Hosted<DiscoveredHardwareView>(page).DataContext);
+
+            // The run page, with its preparation section open (the roster and formation stand in a template there).
+            account.ShowPage(AccountPage.Run);
+            account.IsPhysicalStartupExpanded = true;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            foreach (var view in new Control[]
+                     {
+                         Hosted<PhysicalRosterView>(page), Hosted<PhysicalFormationView>(page),
+                         Hosted<PhysicalIndustryView>(page), Hosted<PhysicalStationCargoView>(page),
+                     })
+            {
+                Assert.Same(account, view.DataContext);
+            }
         }
         finally
         {
@@ -92,4 +123,7 @@ public sealed class DesktopApplicationSessionTests
             try { Directory.Delete(DesktopHeadlessApplication.Home, recursive: true); } catch (IOException) { }
         }
     }
+
+    private static T Hosted<T>(Control page) where T : Control =>
+        Assert.Single(page.GetLogicalDescendants().OfType<T>());
 }
