@@ -18,12 +18,14 @@ public sealed partial class UserAccountViewModel
         ? $"Dispatch revision {board.Revision}" + (string.IsNullOrWhiteSpace(board.Reason) ? "" : $": {DispatchReason(board.Reason)}")
         : "Dispatch has not been read for this control";
 
-    /// <summary>The board carries no safety notices of its own; the list stays empty.</summary>
-    public ImmutableArray<string> PhysicalDispatchSafetyNotices => [];
+    /// <summary>The safety notices the board's control snapshot carries for its trains.</summary>
+    public ImmutableArray<string> PhysicalDispatchSafetyNotices => physicalDispatch is { Control.Trains.IsDefault: false } board
+        ? [.. board.Control.Trains.Where(static train => train.SafetyNotice is not null).Select(static train => train.SafetyNotice!.Text)]
+        : [];
 
     public bool HasPhysicalDispatchSafetyNotices => !PhysicalDispatchSafetyNotices.IsEmpty;
 
-    /// <summary>Shows the rule-notification panel; nothing feeds it on this board yet, so it stays empty.</summary>
+    /// <summary>The rule notifications of the board's session, triaged through the physical route.</summary>
     public RuleNotificationPanelViewModel RuleNotifications { get; } = new();
 
     private ImmutableArray<PhysicalManualSwitchRequest> PhysicalManualRequestRows =>
@@ -130,6 +132,12 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        OnPropertyChanged(nameof(PhysicalDispatchSafetyNotices));
+        OnPropertyChanged(nameof(HasPhysicalDispatchSafetyNotices));
+        RuleNotifications.Update(physicalDispatch?.RuleNotifications, observation.RuntimeInstanceId, observation.Snapshot.UserId,
+            physicalDispatch?.Control.SessionId, dispatchObserved && !IsStopping, !IsStopping && !physicalDispatchBusy,
+            client is IRuleNotificationClient notifications
+                ? request => notifications.TriagePhysicalRuleNotificationAsync(request, stop.Token) : null);
         RefreshPhysicalDispatchCommand.NotifyCanExecuteChanged();
         BeginPhysicalDispatchCommand.NotifyCanExecuteChanged();
         ReleasePhysicalRouteCommand.NotifyCanExecuteChanged();
