@@ -244,6 +244,7 @@ public sealed partial class UserAccountViewModel
         StartPhysicalPickupCommand?.NotifyCanExecuteChanged();
         StartPhysicalFormalCommand?.NotifyCanExecuteChanged();
         GuidedStartSessionCommand?.NotifyCanExecuteChanged();
+        NotifyOperationsView();
     }
 
     // ---- Cabs (throttle status) ----
