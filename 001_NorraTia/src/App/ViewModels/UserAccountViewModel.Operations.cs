@@ -35,10 +35,22 @@ public sealed partial class UserAccountViewModel
     public bool IsDiscoveredHardwareExpanded
     {
         get => isDiscoveredHardwareExpanded;
-        set => SetProperty(ref isDiscoveredHardwareExpanded, value);
+        set
+        {
+            SetProperty(ref isDiscoveredHardwareExpanded, value);
+            // Opening the section (or asking for it while open) reads the layout's review again.
+            if (value)
+            {
+                ReadDiscoveredHardwareOnOpen();
+            }
+        }
     }
 
-    private void NotifyDiscoveredHardwareState() => OnPropertyChanged(nameof(IsDiscoveredHardwareExpanded));
+    private void NotifyDiscoveredHardwareState()
+    {
+        OnPropertyChanged(nameof(IsDiscoveredHardwareExpanded));
+        AnnounceDiscoveredHardware();
+    }
 
     // ---- Hardware runtime and startup reads of the run guide ----
 
@@ -343,7 +355,7 @@ public sealed partial class UserAccountViewModel
     public event Action? ControlMeasurementsOpened;
 
     public string PhysicalControlMeasurementHelp =>
-        "The block your train stands in has no measured length yet. Measure it in Layout Editor (block length and its connections), then refresh this step.";
+        "The block your train stands in has no measured length yet. Enter its length under Track measurements, then refresh this step.";
 
     /// <summary>Why the backend holds train output, empty when it does not.</summary>
     public string PhysicalControlHold =>
@@ -377,6 +389,7 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        AnnounceTrackMeasurements();
     }
 
     private void NotifyPhysicalDispatchState()
@@ -409,9 +422,9 @@ public sealed partial class UserAccountViewModel
         NotifyPhysicalOperationsState();
     }
 
-    private void NotifyIndustrySpotsState() => NotifyPhysicalIndustryState();
+    private void NotifyIndustrySpotsState() { NotifyPhysicalIndustryState(); industrySpots?.NotifyScopeChanged(); }
 
-    private void NotifyStopGeometryState() => NotifyMeasurementsState();
+    private void NotifyStopGeometryState() { NotifyMeasurementsState(); stopGeometry?.NotifyScope(); }
 
     private void NotifySpeedProfilesState() { NotifyPhysicalControlState(); AnnounceSpeedProfiles(); }
 
