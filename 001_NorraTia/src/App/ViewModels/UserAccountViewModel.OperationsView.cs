@@ -199,7 +199,7 @@ public sealed partial class UserAccountViewModel
         get => physicalJobSchedule is { } chosen ? PhysicalJobSchedules.FirstOrDefault(row => row.ScheduleId == chosen.ScheduleId) : null;
         set
         {
-            if (SetProperty(ref physicalJobSchedule, value))
+            if (value is not null && SetProperty(ref physicalJobSchedule, value))
             {
                 CreatePhysicalEngineerJobCommand.NotifyCanExecuteChanged();
             }
@@ -211,7 +211,7 @@ public sealed partial class UserAccountViewModel
         get => physicalJobTrain is { } chosen ? PhysicalJobTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId) : null;
         set
         {
-            if (SetProperty(ref physicalJobTrain, value))
+            if (value is not null && SetProperty(ref physicalJobTrain, value))
             {
                 CreatePhysicalEngineerJobCommand.NotifyCanExecuteChanged();
             }
@@ -252,7 +252,8 @@ public sealed partial class UserAccountViewModel
         get => SelectedPhysicalEngineerJob is { } job ? PhysicalEngineerChoices.FirstOrDefault(row => row.JobId == job.JobId) : null;
         set
         {
-            if (value?.JobId == physicalEngineerId)
+            // A list refresh that drops the shown row sets null; the chosen job stays.
+            if (value is null || value.JobId == physicalEngineerId)
             {
                 return;
             }
@@ -399,7 +400,7 @@ public sealed partial class UserAccountViewModel
         get => SelectedPhysicalHostlerJob is { } job ? PhysicalHostlerChoices.FirstOrDefault(row => row.JobId == job.HostlerJobId) : null;
         set
         {
-            if (value?.JobId == physicalHostlerId)
+            if (value is null || value.JobId == physicalHostlerId)
             {
                 return;
             }
@@ -440,7 +441,7 @@ public sealed partial class UserAccountViewModel
         get => PhysicalHostlerTrain is { } chosen ? PhysicalHostlerTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId) : null;
         set
         {
-            if (PhysicalHostlerTrain?.TrainId != value?.TrainId)
+            if (value is not null && PhysicalHostlerTrain?.TrainId != value.TrainId)
             {
                 PhysicalHostlerTrain = value;
                 OnPropertyChanged();
