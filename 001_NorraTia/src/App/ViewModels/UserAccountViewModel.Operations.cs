@@ -256,6 +256,7 @@ public sealed partial class UserAccountViewModel
         StartPhysicalPickupCommand?.NotifyCanExecuteChanged();
         StartPhysicalFormalCommand?.NotifyCanExecuteChanged();
         GuidedStartSessionCommand?.NotifyCanExecuteChanged();
+        NotifyOperationsView();
     }
 
     // ---- Cabs (throttle status) ----
