@@ -110,6 +110,7 @@ public sealed class DesktopApplicationSessionTests
             foreach (var view in new Control[]
                      {
                          Hosted<PhysicalRosterView>(page), Hosted<PhysicalFormationView>(page),
+                         Hosted<PhysicalOperationsView>(page), Hosted<PhysicalConductorFreightView>(page),
                          Hosted<PhysicalIndustryView>(page), Hosted<PhysicalStationCargoView>(page),
                      })
             {
