@@ -503,5 +503,5 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     // The health-rule bell (issue 334). Always present — the operator reads
     // the conditions affecting today's run regardless of session state, and
     // every entry navigates current navigation rather than storing identity.
-    public RuleNotificationPanelViewModel RuleMessages { get; }
+    public RuleNotificationPanelViewModel RuleMessages { get; } = new();
 }

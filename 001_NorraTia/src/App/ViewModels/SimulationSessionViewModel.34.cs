@@ -22,7 +22,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 ? request => notifications.TriageSimulationRuleNotificationAsync(request, lifetime.Token) : null);
     }
 
-    public StepConfirmationPanelViewModel StepConfirmations { get; }
+    public StepConfirmationPanelViewModel StepConfirmations { get; } = new();
 
     private void NotifyStepConfirmations()
     {
