@@ -27,8 +27,8 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 			default: return ExplainOperations(reason);
 		}
 	}
-	public ObservableCollection<SimulationConductorStop> StationPassengerStops { get; }
-	public ObservableCollection<SimulationInspectionChoice> StationPassengerGroups { get; }
+	public ObservableCollection<SimulationConductorStop> StationPassengerStops { get; } = new();
+	public ObservableCollection<SimulationInspectionChoice> StationPassengerGroups { get; } = new();
 	public string[] StationPassengerRoles { get; }
 	public SimulationConductorStop StationPassengerStop
 	{

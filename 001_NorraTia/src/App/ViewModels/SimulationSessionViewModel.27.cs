@@ -103,9 +103,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         _ => Explain(reason)
     };
 
-    public ObservableCollection<SimulationConductorOrderChoice> ConductorOrderDrafts { get; }
-    public ObservableCollection<SimulationConductorStop> ConductorOrderStops { get; }
-    public ObservableCollection<SimulationConductorPickupChoice> ConductorPickupChoices { get; }
+    public ObservableCollection<SimulationConductorOrderChoice> ConductorOrderDrafts { get; } = new();
+    public ObservableCollection<SimulationConductorStop> ConductorOrderStops { get; } = new();
+    public ObservableCollection<SimulationConductorPickupChoice> ConductorPickupChoices { get; } = new();
     public string[] ConductorOrderActions { get; } = ["Set out", "Pick up"];
     public SimulationConductorOrderChoice? SelectedConductorOrder { get => selectedConductorOrder; set { if (SetProperty(ref selectedConductorOrder, value)) NotifyConductorFreight(); } }
     public SimulationConductorStop? ConductorOrderStop { get => conductorOrderStop; set { if (SetProperty(ref conductorOrderStop, value)) NotifyConductorFreight(); } }

@@ -79,7 +79,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     }
 
     /// <summary>Where each train stands now, an empty list until the diagram has been read.</summary>
-    public ObservableCollection<SimulationStartingPositionLine> StartingPositionLines { get; }
+    public ObservableCollection<SimulationStartingPositionLine> StartingPositionLines { get; } = new();
 
     /// <summary>The starting-position order. Disposal waits for it like any command.</summary>
     public AsyncRelayCommand PlaceStartingPositionsCommand { get; private set; } = default!;

@@ -12,7 +12,7 @@ namespace NorraTia.App.ViewModels;
 
 public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
 {
-    public YardmasterBuildEditor YardmasterBuild { get; }
+    public YardmasterBuildEditor YardmasterBuild { get; } = new();
     public ObservableCollection<SimulationFormationChoice> YardmasterCars { get; } = [];
     public SimulationFormationChoice? YardmasterCar
     {

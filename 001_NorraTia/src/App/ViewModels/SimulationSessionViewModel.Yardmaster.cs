@@ -388,7 +388,7 @@ namespace NorraTia.App.ViewModels
 
         public System.Collections.ObjectModel.ObservableCollection<SimulationDiagramPanel> DiagramPanels { get; } = [];
         public System.Collections.ObjectModel.ObservableCollection<SimulationTurnoutObservation> DiagramTurnouts { get; } = [];
-        public SimulationDiagramScene DiagramScene { get; private set; } = new(null);
+        public SimulationDiagramScene? DiagramScene { get; private set; }
 
         public SimulationDiagramPanel DiagramPanel
         {
