@@ -259,7 +259,7 @@ public sealed partial class SimulationSessionViewModel :
     /// <summary>Provides dispatcher request choices.</summary>
     public ObservableCollection<SimulationDispatcherRequestChoice> DispatcherRequests {
         get;
-    }
+    } = new();
     /// <summary>Gets or sets the selected dispatcher request.</summary>
     public SimulationDispatcherRequestChoice SelectedDispatcherRequest {
         get => selectedDispatcherRequest;

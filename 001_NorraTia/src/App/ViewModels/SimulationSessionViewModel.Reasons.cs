@@ -625,6 +625,7 @@ public sealed partial class SimulationSessionViewModel
     /// </summary>
     private static string ExplainConductor(string reason) => reason switch
     {
+        null => "",
         "simulation_conductor_review_required" => "Acknowledge the briefing and declared consist for your current assignment before declaring ready.",
         "simulation_conductor_readiness_required" or "simulation_conductor_assignment_required" =>
             "Take Conductor work and declare ready before the Engineer departs.",

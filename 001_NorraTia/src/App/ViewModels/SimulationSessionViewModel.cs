@@ -33,12 +33,12 @@ public sealed partial class SimulationSessionViewModel
     /// Changing only one of them outside notificationGate can leave a request that no running pass
     /// will pick up.
     /// </summary>
-    private Task? notification;
+    private Task? notification = Task.CompletedTask;
     private bool notificationRequested;
     private bool notificationRunning;
-    private Task? polling;
-    private Task? read;
-    private Task? queuedStop;
+    private Task? polling = Task.CompletedTask;
+    private Task? read = Task.CompletedTask;
+    private Task? queuedStop = Task.CompletedTask;
     /// <summary>
     /// This keeps the disposal task so that repeated DisposeAsync calls can share one run.
     /// </summary>
@@ -137,9 +137,9 @@ public sealed partial class SimulationSessionViewModel
     /// </summary>
     public const double TryItRequestedSpeed = 30d;
 
-    private Task? tryItWork;
+    private Task? tryItWork = Task.CompletedTask;
     private SimulationFirstTrainReport? tryItReport;
-    private string? tryItMessage;
+    private string? tryItMessage = "";
 
     private decimal? simulatedVisibleDistance;
 
@@ -158,7 +158,7 @@ public sealed partial class SimulationSessionViewModel
     private SimulationManualSwitchRequestChoice? manualSwitchRequest;
     private SimulationManualSwitchActorChoice? manualSwitchActor;
     private string? manualSwitchPosition;
-    private string? manualSwitchEvidence;
+    private string? manualSwitchEvidence = "";
     private string? manualSwitchMessage;
 
     /// <summary>
@@ -189,7 +189,7 @@ public sealed partial class SimulationSessionViewModel
     /// </summary>
     private readonly Dictionary<Guid, string> engineerNoteDrafts = new();
     private readonly Func<string, CancellationToken, Task<string>>? savePdfPicker;
-    private Task? paperworkWork;
+    private Task? paperworkWork = Task.CompletedTask;
     private bool paperworkBusy;
     private Guid? paperworkNoticeJobId;
     private string? crewPaperworkMessage;
@@ -223,7 +223,7 @@ public sealed partial class SimulationSessionViewModel
     private SimulationConductorStop? stationPassengerStop;
     private SimulationInspectionChoice? stationPassengerGroup;
     private string? stationPassengerRole;
-    private string? stationPassengerNotes;
+    private string? stationPassengerNotes = "";
     private string? stationPassengerMessage;
     private decimal? stationPassengerCount;
 
@@ -234,9 +234,9 @@ public sealed partial class SimulationSessionViewModel
     private decimal? passengerTicketFare;
     private decimal? passengerTicketYear;
     private decimal? passengerTicketReportedTotal;
-    private string? passengerTicketCurrency;
-    private string? passengerTicketBasis;
-    private string? passengerTicketReconciliationNote;
+    private string? passengerTicketCurrency = "";
+    private string? passengerTicketBasis = "";
+    private string? passengerTicketReconciliationNote = "";
     private string? passengerTicketMessage;
 
     /// <summary>
@@ -256,7 +256,7 @@ public sealed partial class SimulationSessionViewModel
     private SimulationConductorStop? passengerAlightStop;
     private decimal? passengerSeats;
     private decimal? passengerCount;
-    private string? passengerName;
+    private string? passengerName = "";
     private string? passengerMessage;
 
     private (Guid, Guid)? baggageScope;
@@ -268,10 +268,10 @@ public sealed partial class SimulationSessionViewModel
     private SimulationInspectionChoice? baggageUnit;
     private decimal? baggageMaximumPieces;
     private decimal? baggagePieces;
-    private string? baggageCheckNumber;
-    private string? baggageDescription;
-    private string? baggageEvidence;
-    private string? baggagePresentedCheckNumber;
+    private string? baggageCheckNumber = "";
+    private string? baggageDescription = "";
+    private string? baggageEvidence = "";
+    private string? baggagePresentedCheckNumber = "";
     private string? baggageMessage;
     private bool notifyingBaggage;
 
@@ -292,20 +292,20 @@ public sealed partial class SimulationSessionViewModel
     private decimal? cargoMaximumPieces;
     private decimal? cargoPieces;
     private decimal? cargoHandledPieces;
-    private string? cargoReference;
-    private string? cargoSender;
-    private string? cargoRecipient;
-    private string? cargoDescription;
-    private string? cargoEvidence;
-    private string? cargoPresentedReference;
-    private string? cargoPresentedRecipient;
+    private string? cargoReference = "";
+    private string? cargoSender = "";
+    private string? cargoRecipient = "";
+    private string? cargoDescription = "";
+    private string? cargoEvidence = "";
+    private string? cargoPresentedReference = "";
+    private string? cargoPresentedRecipient = "";
     private string? cargoMessage;
 
     private (Guid, Guid)? groundScope;
     private bool notifyingGround;
     private bool groundConfirmed;
     private string? groundRole;
-    private string? groundEvidence;
+    private string? groundEvidence = "";
     private string? groundMessage;
     private decimal? groundCutLength;
     private SimulationInspectionChoice? groundOrder;
@@ -336,7 +336,7 @@ public sealed partial class SimulationSessionViewModel
     /// </summary>
     private long formationEpoch;
     private long formationDraftRevision;
-    private string? formationSearch;
+    private string? formationSearch = "";
     private string? formationMessage;
     private decimal? formationMeasuredLength;
     private bool formationLengthConfirmed;
@@ -348,7 +348,7 @@ public sealed partial class SimulationSessionViewModel
     private string? inspectionFocus;
     private string? inspectionOutcome;
     private string? inspectionSeverity;
-    private string? inspectionReport;
+    private string? inspectionReport = "";
     private string? inspectionMessage;
     private bool inspectionConfirmed;
     private bool notifyingInspection;
@@ -362,7 +362,7 @@ public sealed partial class SimulationSessionViewModel
     private Guid? industryCutScope;
     private Guid? industryTrainScope;
     private string? industryOperation;
-    private string? industryCommodity;
+    private string? industryCommodity = "";
     private string? industryMessage;
     private decimal? industryFrom;
     private decimal? industryTo;
@@ -378,8 +378,8 @@ public sealed partial class SimulationSessionViewModel
     private Guid? trackWorkScope;
     private bool notifyingTrackWork;
     private bool trackWorkConfirmed;
-    private string? trackWorkRequestText;
-    private string? trackWorkReportText;
+    private string? trackWorkRequestText = "";
+    private string? trackWorkReportText = "";
     private string? trackWorkMessage;
 
     private SimulationFreightSnapshot? freight;
@@ -401,7 +401,7 @@ public sealed partial class SimulationSessionViewModel
     private bool conductorOrderConfirmed;
     private bool notifyingConductorFreight;
     private string? conductorOrderAction;
-    private string? conductorOrderInstructions;
+    private string? conductorOrderInstructions = "";
     private string? conductorFreightMessage;
     private decimal? conductorOrderTailCount;
     private decimal? conductorOrderOffset;
@@ -422,7 +422,7 @@ public sealed partial class SimulationSessionViewModel
     private bool mechanicConfirmed;
     private string? mechanicKind;
     private string? mechanicSystem;
-    private string? mechanicText;
+    private string? mechanicText = "";
     private string? mechanicOutcome;
     private string? mechanicServiceability;
     private decimal? mechanicMaximumSpeed;
@@ -435,7 +435,7 @@ public sealed partial class SimulationSessionViewModel
     private decimal? usageHoursInterval;
     private bool usageDirty;
     private bool usageConfirmed;
-    private string? usageText;
+    private string? usageText = "";
     private string? usageSystem;
     private string? usageMessage;
 
@@ -457,9 +457,9 @@ public sealed partial class SimulationSessionViewModel
     private decimal? hostlerReadyFrom;
     private decimal? hostlerReadyTo;
     private decimal? hostlerMaximumSpeed;
-    private string? hostlerBriefing;
+    private string? hostlerBriefing = "";
     private string? hostlerService;
-    private string? hostlerEvidence;
+    private string? hostlerEvidence = "";
     private string? hostlerMessage;
 
     private (Guid, Guid, Guid)? yardmasterScope;
