@@ -1,14 +1,14 @@
+using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 
 namespace RenvaTor.Runtime.Core;
 
 /// <summary>
-/// The platform key store for credential root keys: on Windows each scope's 32-byte key is kept
-/// under the user's local application data, protected with current-user DPAPI (the scope is the
-/// entropy, so a key file copied to another scope or user does not open). No other platform offers
-/// a current-user key store this runtime can reach without a prompt, so there every request answers
-/// Unavailable and callers fall back as they do for any unavailable key.
+/// The platform key store for credential root keys: each scope's 32-byte key is kept under the
+/// user's local application data. On Windows it is protected with current-user DPAPI (the scope is
+/// the entropy, so a key file copied to another scope or user does not open). Elsewhere, as the
+/// install identity is there, it is a plain file only its owner may read (directory 0700, file 0600).
 /// </summary>
 internal sealed class NativeCredentialRootKeyStore : ICredentialRootKeyStore
 {
@@ -27,8 +27,6 @@ internal sealed class NativeCredentialRootKeyStore : ICredentialRootKeyStore
     public async Task<CredentialRootKeyResult> ReadAsync(string keyScope, CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(keyScope);
-        if (!OperatingSystem.IsWindows())
-            return new(CredentialRootKeyStatus.Unavailable, failureReason: "credential_root_key_store_unsupported");
         await Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try { return ReadCore(keyScope); }
         finally { Gate.Release(); }
@@ -40,8 +38,6 @@ internal sealed class NativeCredentialRootKeyStore : ICredentialRootKeyStore
         ArgumentException.ThrowIfNullOrWhiteSpace(keyScope);
         if (proposedKey.Length != KeyLength)
             throw new ArgumentException("A 256-bit key is required.", nameof(proposedKey));
-        if (!OperatingSystem.IsWindows())
-            return new(CredentialRootKeyStatus.Unavailable, failureReason: "credential_root_key_store_unsupported");
         await Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -52,12 +48,17 @@ internal sealed class NativeCredentialRootKeyStore : ICredentialRootKeyStore
             var plain = proposedKey.ToArray();
             try
             {
-                var entropy = Entropy(keyScope);
-                var protectedKey = PlatformReceiptProtection.Transform(plain, true, entropy, "RenvaTorDesktop credential root key");
-                Directory.CreateDirectory(directory);
                 var path = PathFor(keyScope);
                 try
                 {
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        WriteOwnerOnly(path, plain);
+                        return new(CredentialRootKeyStatus.Available, plain);
+                    }
+                    var entropy = Entropy(keyScope);
+                    var protectedKey = PlatformReceiptProtection.Transform(plain, true, entropy, "RenvaTorDesktop credential root key");
+                    Directory.CreateDirectory(directory);
                     // CreateNew refuses to replace a key another process wrote in between; that key
                     // is then read and returned instead.
                     using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -101,7 +102,9 @@ internal sealed class NativeCredentialRootKeyStore : ICredentialRootKeyStore
         byte[]? plain = null;
         try
         {
-            plain = PlatformReceiptProtection.Transform(protectedKey, false, Entropy(keyScope), "RenvaTorDesktop credential root key");
+            plain = OperatingSystem.IsWindows()
+                ? PlatformReceiptProtection.Transform(protectedKey, false, Entropy(keyScope), "RenvaTorDesktop credential root key")
+                : protectedKey;
             return plain.Length == KeyLength
                 ? new(CredentialRootKeyStatus.Available, plain)
                 : new(CredentialRootKeyStatus.Unavailable, failureReason: "credential_root_key_invalid");
@@ -114,6 +117,32 @@ internal sealed class NativeCredentialRootKeyStore : ICredentialRootKeyStore
         {
             if (plain is not null) CryptographicOperations.ZeroMemory(plain);
         }
+    }
+
+    /// <summary>
+    /// Off Windows: the key is written whole to a private temporary file in the owner-only directory
+    /// and then linked into place without replacing, so no reader sees a part-written key and a key
+    /// another process wrote in between wins (the move then fails and that key is read instead).
+    /// </summary>
+    [UnsupportedOSPlatform("windows")]
+    private void WriteOwnerOnly(string path, byte[] key)
+    {
+        Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            using (var stream = new FileStream(temporary, new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            }))
+            {
+                stream.Write(key);
+                stream.Flush(flushToDisk: true);
+            }
+            File.Move(temporary, path, overwrite: false);
+        }
+        finally { File.Delete(temporary); }
     }
 
     private string PathFor(string keyScope)
