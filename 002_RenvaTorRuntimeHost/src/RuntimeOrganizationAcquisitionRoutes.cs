@@ -17,9 +17,9 @@ internal static partial class RuntimeOrganizationAcquisitionRoutes {
 			(owner, _) => {
 				var snapshot = owner.Snapshot;
 				return Task.FromResult(new UserAccountResult(
-					snapshot.Status == UserAccountStatus.Available,
+					snapshot.Status == UserAccountStatus.SignedIn,
 					snapshot,
-					snapshot.Status == UserAccountStatus.Available ? null : "auth_required"));
+					snapshot.Status == UserAccountStatus.SignedIn ? null : "auth_required"));
 			}));
 		app.MapPost("/api/v1/organization-acquisition/open-organization",
 			context => PostAsync(context, state, OpenOrganizationPath));

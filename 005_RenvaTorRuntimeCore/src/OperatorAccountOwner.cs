@@ -215,7 +215,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
             // The snapshot is taken inside the gate, so the status and currentGrant checked below
             // cannot change between the two reads.
             UserAccountSnapshot account = SnapshotLocked();
-            if (stopping || account.Status != UserAccountStatus.Signed || currentGrant is null)
+            if (stopping || account.Status != UserAccountStatus.SignedIn || currentGrant is null)
             {
                 grant = null;
                 // On failure the caller still gets the authorized organization, if any, for its
@@ -239,7 +239,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         // when its contents match the old one, so any in-flight answer issued before renewal is
         // rejected. All three conditions are read under the same lock, so they describe one
         // consistent moment.
-        lock (gate) { return !stopping && ReferenceEquals(currentGrant, grant) && SnapshotLocked().Status == UserAccountStatus.Signed; }
+        lock (gate) { return !stopping && ReferenceEquals(currentGrant, grant) && SnapshotLocked().Status == UserAccountStatus.SignedIn; }
     }
 
     /// <summary>
