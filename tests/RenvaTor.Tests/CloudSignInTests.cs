@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using NorraTia.App.ViewModels;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Host;
@@ -6,14 +8,14 @@ using Xunit;
 
 namespace RenvaTor.Tests;
 
-// The backend signs in to the cloud sign-in stand-in (stubs/CloudSignIn) on 127.0.0.1 over https, through the
-// head's RuntimeConnection: a wrong password is refused, the stand-in's one account signs in. The backend trusts
+// The account page signs in to the cloud sign-in stand-in (stubs/CloudSignIn) on 127.0.0.1 over https, through the
+// head's RuntimeConnection and the backend: a wrong password is refused, the stand-in's one account signs in. The backend trusts
 // the stand-in's certificate through SSL_CERT_DIR and keeps its credential root keys under XDG_DATA_HOME, both
 // pointed into this test's temporary folder for the backend process it starts.
 public sealed class CloudSignInTests
 {
-    [Fact]
-    public async Task TheBackendSignsInToTheStandInWithItsOneAccount()
+    [AvaloniaFact]
+    public async Task TheAccountPageSignsInToTheStandInWithItsOneAccount()
     {
         var token = TestContext.Current.CancellationToken;
         var home = Path.Combine(Path.GetTempPath(), "renvator-cloud-" + Guid.NewGuid().ToString("N"));
@@ -38,14 +40,22 @@ public sealed class CloudSignInTests
             while (!connection.Account.Current.IsConnected && DateTime.UtcNow < deadline)
                 await Task.Delay(50, token);
 
-            var refused = await connection.Account.LoginAsync("operator@example.test", "wrong", "desk", token);
-            Assert.False(refused.Success);
-            Assert.Equal("auth_login_rejected", refused.ErrorMessage);
+            // The account page's sign-in, as the head's session builds the page over its connection.
+            var page = new UserAccountViewModel(connection.Account, "RenvaTorDesktop");
+            Assert.True(page.IsSignInPage);
+            page.SignInEmail = "operator@example.test";
+            page.SignInPassword = "wrong";
+            await page.SignInCommand.ExecuteAsync(null);
+            Assert.Equal("The sign-in was not accepted. Check your email and password.", page.SignInMessage);
+            Assert.Equal("auth_login_rejected", connection.Account.Current.Snapshot.Reason);
 
-            var login = await connection.Account.LoginAsync("operator@example.test", "correct horse", "desk", token);
-            Assert.True(login.Success, login.ErrorMessage);
-            Assert.Equal(UserAccountStatus.SignedIn, login.Account.Status);
-            Assert.Equal("operator@example.test", login.Account.Email);
+            page.SignInPassword = "correct horse";
+            await page.SignInCommand.ExecuteAsync(null);
+            Assert.False(page.HasSignInMessage, page.SignInMessage);
+            Assert.Equal(UserAccountStatus.SignedIn, connection.Account.Current.Snapshot.Status);
+            Assert.Equal("operator@example.test", connection.Account.Current.Snapshot.Email);
+            Assert.False(page.IsSignInPage);
+            await page.DisposeAsync();
         }
         finally
         {
