@@ -10,8 +10,7 @@ namespace RenvaTor.Tests;
 
 // The account page signs in to the cloud sign-in stand-in (stubs/CloudSignIn) on 127.0.0.1 over https, through the
 // head's RuntimeConnection and the backend: a wrong password is refused, the stand-in's one account signs in. The backend trusts
-// the stand-in's certificate through SSL_CERT_DIR and keeps its credential root keys under XDG_DATA_HOME, both
-// pointed into this test's temporary folder for the backend process it starts.
+// the stand-in's certificate through SSL_CERT_DIR (see TestEnvironment).
 public sealed class CloudSignInTests
 {
     [AvaloniaFact]
@@ -19,14 +18,13 @@ public sealed class CloudSignInTests
     {
         var token = TestContext.Current.CancellationToken;
         var home = Path.Combine(Path.GetTempPath(), "renvator-cloud-" + Guid.NewGuid().ToString("N"));
-        var trust = Path.Combine(home, "trust");
-        // The backend's data root and the folders above it up to this test's own are private to the owner.
+                // The backend's data root and the folders above it up to this test's own are private to the owner.
         var root = Path.Combine(home, "backend");
         RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
         using var standIn = Process.Start(new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "CloudSignIn.dll"),
-                "--user=operator@example.test", "--password=correct horse", "--trust-dir=" + trust },
+                "--user=operator@example.test", "--password=correct horse", "--trust-dir=" + TestEnvironment.TrustDirectory },
             RedirectStandardOutput = true,
         })!;
         try
@@ -35,7 +33,7 @@ public sealed class CloudSignInTests
             Assert.StartsWith("listening https://127.0.0.1:", line);
             var origin = line!["listening ".Length..] + "/";
 
-            await using var connection = await StartAsync(home, root, origin, trust, token);
+            await using var connection = await StartAsync(root, origin, token);
             var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
             while (!connection.Account.Current.IsConnected && DateTime.UtcNow < deadline)
                 await Task.Delay(50, token);
@@ -64,32 +62,39 @@ public sealed class CloudSignInTests
         }
     }
 
-    /// <summary>
-    /// The head's connection to a backend on <paramref name="root"/> signing in at <paramref name="origin"/>, started with SSL_CERT_DIR naming
-    /// <paramref name="trust"/> before the system's folder and XDG_DATA_HOME (where .NET puts local application
-    /// data on Linux) under <paramref name="home"/>; the backend takes both from this process as it starts.
-    /// </summary>
-    private static async Task<RuntimeConnection> StartAsync(string home, string root, string origin, string trust,
-        CancellationToken token)
+    /// <summary>The head's connection to a backend on <paramref name="root"/> signing in at <paramref name="origin"/>.</summary>
+    private static async Task<RuntimeConnection> StartAsync(string root, string origin, CancellationToken token)
     {
         var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
         var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
             startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(origin)));
-        var certificates = Environment.GetEnvironmentVariable("SSL_CERT_DIR");
-        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("SSL_CERT_DIR", trust + Path.PathSeparator + (certificates ?? "/etc/ssl/certs"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         try { await connection.StartAsync(token); }
         catch
         {
             await connection.DisposeAsync();
             throw;
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("SSL_CERT_DIR", certificates);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        }
         return connection;
+    }
+}
+
+/// <summary>
+/// What every backend the tests start inherits, set once before any test runs: SSL_CERT_DIR names
+/// <see cref="TrustDirectory"/> (where the cloud sign-in stand-in writes its certificate) before the
+/// system's folder, and XDG_DATA_HOME (where .NET puts local application data on Linux, and so the
+/// backend's credential root keys) lies in this run's temporary folder rather than the user's home.
+/// </summary>
+internal static class TestEnvironment
+{
+    internal static string Home { get; } = Path.Combine(Path.GetTempPath(), "renvator-tests-" + Guid.NewGuid().ToString("N"));
+
+    internal static string TrustDirectory => Path.Combine(Home, "trust");
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Set()
+    {
+        Environment.SetEnvironmentVariable("SSL_CERT_DIR", TrustDirectory + Path.PathSeparator
+            + (Environment.GetEnvironmentVariable("SSL_CERT_DIR") ?? "/etc/ssl/certs"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
     }
 }

@@ -15,6 +15,8 @@ using RenvaTor.Runtime.Host;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(RenvaTor.Tests.DesktopHeadlessApplication))]
+// One application (and so one session with one backend on DesktopHeadlessApplication.DataRoot) for all headless tests.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace RenvaTor.Tests;
 
