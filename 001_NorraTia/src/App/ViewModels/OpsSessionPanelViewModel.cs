@@ -83,7 +83,7 @@ public sealed partial class OpsSessionPanelViewModel : ViewModelBase, IDisposabl
     {
         if (!_disposed && !IsBusy)
         {
-            _ = RefreshAsync();
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = RefreshAsync());
         }
     }
 
@@ -160,7 +160,8 @@ public sealed partial class OpsSessionPanelViewModel : ViewModelBase, IDisposabl
             return;
         }
         var report = await _readiness.GetAsync(id, _lifetime.Token);
-        ReadinessNote = !report.SupportsOperations
+        ReadinessNote = report is null ? null
+            : !report.SupportsOperations
             ? report.LayoutName + " is not set up for operations yet."
             : !report.EssentialsMet
                 ? report.LayoutName + " is missing essentials for operations; see Ops Readiness."

@@ -639,10 +639,8 @@ public partial class OpsOperateConsoleView : UserControl
         // reference. "OperateScene" is registered further down, so the lookup depends on the scope
         // being completed at the end of this method. Renaming either side breaks the zoom bar
         // silently.
-        zoomBar.Bind(DiagramZoomBar.TargetProperty, new Binding
-        {
-            ElementName = "OperateScene"
-        });
+        zoomBar.Bind(DiagramZoomBar.TargetProperty, new CompiledBinding(
+            new CompiledBindingPathBuilder().ElementName(nameScope, "OperateScene").Build()));
         sceneDock.Children.Add(zoomBar);
 
         var scene = new TrackEditorControl
