@@ -47,10 +47,35 @@ public sealed partial class UserAccountViewModel
         physicalFormationBusy = true;
         PhysicalFormationStatus = "Reading the train's cars...";
         NotifyPhysicalFormationCommands();
+        if (await ExchangePhysicalFormationAsync(() => formationClient.ReadPhysicalFormationAsync(intent, stop.Token),
+                intent, PhysicalFormationProtocol.ReadPath, previous, host) is not { } result)
+        {
+            return;
+        }
+        if (result.Success && result.Formation is { } formation)
+        {
+            ShowPhysicalFormationPage(formation, host);
+        }
+        else
+        {
+            PhysicalFormationStatus = ControlReason(result.ErrorMessage);
+        }
+        UpdatePhysicalFormationBounds();
+        NotifyPhysicalFormationCommands();
+    }
+
+    /// <summary>
+    /// Awaits one formation request of the chosen train and ends its busy state; null when the view
+    /// stopped meanwhile. The answer counts only from the same backend, for the same control scope
+    /// and train, and matching the request; otherwise it reads as account_payload_invalid.
+    /// </summary>
+    private async Task<PhysicalFormationResult?> ExchangePhysicalFormationAsync(Func<Task<PhysicalFormationResult>> send,
+        PhysicalFormationRequest intent, string path, PhysicalFormationSnapshot? previous, Guid? host)
+    {
         PhysicalFormationResult result;
         try
         {
-            result = await formationClient.ReadPhysicalFormationAsync(intent, stop.Token);
+            result = await send();
         }
         catch (OperationCanceledException)
         {
@@ -63,25 +88,16 @@ public sealed partial class UserAccountViewModel
         physicalFormationBusy = false;
         if (IsStopping)
         {
-            return;
+            return null;
         }
         ApplyCurrent();
         if (host != observation.RuntimeInstanceId || ControlScope() is not { } current || !PhysicalFormationValidation.SameScope(current, intent.Startup)
             || PhysicalFormationTrain?.TrainId != intent.TrainId
-            || !PhysicalFormationValidation.Matches(result, intent, PhysicalFormationProtocol.ReadPath, previous))
+            || !PhysicalFormationValidation.Matches(result, intent, path, previous))
         {
             result = new PhysicalFormationResult(false, null, "account_payload_invalid");
         }
-        if (result.Success && result.Formation is { } formation)
-        {
-            ShowPhysicalFormationPage(formation, host);
-        }
-        else
-        {
-            PhysicalFormationStatus = ControlReason(result.ErrorMessage);
-        }
-        UpdatePhysicalFormationBounds();
-        NotifyPhysicalFormationCommands();
+        return result;
     }
 
     /// <summary>Shows one car page of a makeup the backend answered for the chosen train.</summary>

@@ -162,12 +162,29 @@ public sealed partial class UserAccountViewModel
         Guid? actor = observation.Snapshot.UserId;
         physicalOperationsBusy = true;
         NotifyPhysicalOperationsState();
+        if (await ExchangePhysicalOperationsAsync(() => starting
+                ? operationsClient.SendPhysicalOperationsAsync(path, intent, stop.Token)
+                : operationsClient.ReadPhysicalOperationsAsync(intent, stop.Token), intent, path, host, actor, previous) is not { } result)
+        {
+            return;
+        }
+        guidedMessage = result.Success ? guidedMessage : ControlReason(result.ErrorMessage);
+        NotifyState();
+        NotifyPhysicalOperationsState();
+    }
+
+    /// <summary>
+    /// Awaits one operations request and ends its busy state; null when the view stopped meanwhile.
+    /// The reply is adopted only when it comes from the same backend and matches the request, the
+    /// actor and the snapshot it was built from; otherwise it reads as account_payload_invalid.
+    /// </summary>
+    private async Task<PhysicalOperationsResult?> ExchangePhysicalOperationsAsync(Func<Task<PhysicalOperationsResult>> send,
+        PhysicalOperationsRequest intent, string path, Guid? host, Guid? actor, PhysicalOperationsSnapshot? previous)
+    {
         PhysicalOperationsResult result;
         try
         {
-            result = starting
-                ? await operationsClient.SendPhysicalOperationsAsync(path, intent, stop.Token)
-                : await operationsClient.ReadPhysicalOperationsAsync(intent, stop.Token);
+            result = await send();
         }
         catch (OperationCanceledException)
         {
@@ -180,7 +197,7 @@ public sealed partial class UserAccountViewModel
         physicalOperationsBusy = false;
         if (IsStopping)
         {
-            return;
+            return null;
         }
         ApplyCurrent();
         if (host != observation.RuntimeInstanceId || !PhysicalOperationsValidation.Matches(result, intent, path, actor, previous))
@@ -192,9 +209,7 @@ public sealed partial class UserAccountViewModel
             ApplyPhysicalOperations(operations, host);
             physicalOperationsObserved = true;
         }
-        guidedMessage = result.Success ? guidedMessage : ControlReason(result.ErrorMessage);
-        NotifyState();
-        NotifyPhysicalOperationsState();
+        return result;
     }
 
     /// <summary>Adopts an operations snapshot of the same session unless it is older than the one held.</summary>

@@ -87,33 +87,10 @@ public sealed partial class UserAccountViewModel
         physicalOperationsBusy = true;
         report(null);
         NotifyPhysicalOperationsState();
-        PhysicalOperationsResult result;
-        try
-        {
-            result = await operationsClient.SendPhysicalOperationsAsync(path, intent, stop.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            result = new PhysicalOperationsResult(false, null, IsStopping ? "account_view_closed" : "account_request_interrupted");
-        }
-        catch (Exception)
-        {
-            result = new PhysicalOperationsResult(false, null, "account_outcome_uncertain");
-        }
-        physicalOperationsBusy = false;
-        if (IsStopping)
+        if (await ExchangePhysicalOperationsAsync(() => operationsClient.SendPhysicalOperationsAsync(path, intent, stop.Token),
+                intent, path, host, actor, previous) is not { } result)
         {
             return;
-        }
-        ApplyCurrent();
-        if (host != observation.RuntimeInstanceId || !PhysicalOperationsValidation.Matches(result, intent, path, actor, previous))
-        {
-            result = new PhysicalOperationsResult(false, null, "account_payload_invalid");
-        }
-        if (result.Operations is { } operations)
-        {
-            ApplyPhysicalOperations(operations, host);
-            physicalOperationsObserved = true;
         }
         if (result.Success)
         {

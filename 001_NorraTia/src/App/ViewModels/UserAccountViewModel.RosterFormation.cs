@@ -361,30 +361,10 @@ public sealed partial class UserAccountViewModel
         physicalFormationBusy = true;
         PhysicalFormationMessage = "Saving the car order and measured length...";
         NotifyPhysicalFormationCommands();
-        PhysicalFormationResult result;
-        try
-        {
-            result = await formationClient.SavePhysicalFormationAsync(intent, stop.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            result = new PhysicalFormationResult(false, null, IsStopping ? "account_view_closed" : "account_request_interrupted");
-        }
-        catch (Exception)
-        {
-            result = new PhysicalFormationResult(false, null, "account_outcome_uncertain");
-        }
-        physicalFormationBusy = false;
-        if (IsStopping)
+        if (await ExchangePhysicalFormationAsync(() => formationClient.SavePhysicalFormationAsync(intent, stop.Token),
+                intent, PhysicalFormationProtocol.SavePath, shown, host) is not { } result)
         {
             return;
-        }
-        ApplyCurrent();
-        if (host != observation.RuntimeInstanceId || ControlScope() is not { } current || !PhysicalFormationValidation.SameScope(current, intent.Startup)
-            || PhysicalFormationTrain?.TrainId != intent.TrainId
-            || !PhysicalFormationValidation.Matches(result, intent, PhysicalFormationProtocol.SavePath, shown))
-        {
-            result = new PhysicalFormationResult(false, null, "account_payload_invalid");
         }
         if (result.Success && result.Formation is { } formation)
         {
