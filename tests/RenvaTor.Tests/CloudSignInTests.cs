@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using NorraTia.App.ViewModels;
 using RenvaTor.Presentation.Hosting;
@@ -8,7 +7,7 @@ using Xunit;
 
 namespace RenvaTor.Tests;
 
-// The account page signs in to the cloud sign-in stand-in (stubs/CloudSignIn) on 127.0.0.1 over https, through the
+// The account page signs in to the cloud stand-in (stubs/Cloud) on 127.0.0.1 over https, through the
 // head's RuntimeConnection and the backend: a wrong password is refused, the stand-in's one account signs in. The backend trusts
 // the stand-in's certificate through SSL_CERT_DIR (see TestEnvironment).
 public sealed class CloudSignInTests
@@ -18,69 +17,40 @@ public sealed class CloudSignInTests
     {
         var token = TestContext.Current.CancellationToken;
         var home = Path.Combine(Path.GetTempPath(), "renvator-cloud-" + Guid.NewGuid().ToString("N"));
-                // The backend's data root and the folders above it up to this test's own are private to the owner.
+        // The backend's data root and the folders above it up to this test's own are private to the owner.
         var root = Path.Combine(home, "backend");
-        RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
-        using var standIn = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "CloudSignIn.dll"),
-                "--user=operator@example.test", "--password=correct horse", "--trust-dir=" + TestEnvironment.TrustDirectory },
-            RedirectStandardOutput = true,
-        })!;
+        await using var standIn = await CloudStandIn.StartAsync(token);
         try
         {
-            var line = await standIn.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
-            Assert.StartsWith("listening https://127.0.0.1:", line);
-            var origin = line!["listening ".Length..] + "/";
-
-            await using var connection = await StartAsync(root, origin, token);
-            var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
-            while (!connection.Account.Current.IsConnected && DateTime.UtcNow < deadline)
-                await Task.Delay(50, token);
+            await using var connection = await standIn.StartBackendAsync(root, token);
 
             // The account page's sign-in, as the head's session builds the page over its connection.
             var page = new UserAccountViewModel(connection.Account, "RenvaTorDesktop");
             Assert.True(page.IsSignInPage);
-            page.SignInEmail = "operator@example.test";
+            page.SignInEmail = CloudStandIn.User;
             page.SignInPassword = "wrong";
             await page.SignInCommand.ExecuteAsync(null);
             Assert.Equal("The sign-in was not accepted. Check your email and password.", page.SignInMessage);
             Assert.Equal("auth_login_rejected", connection.Account.Current.Snapshot.Reason);
 
-            page.SignInPassword = "correct horse";
+            page.SignInPassword = CloudStandIn.Password;
             await page.SignInCommand.ExecuteAsync(null);
             Assert.False(page.HasSignInMessage, page.SignInMessage);
             Assert.Equal(UserAccountStatus.SignedIn, connection.Account.Current.Snapshot.Status);
-            Assert.Equal("operator@example.test", connection.Account.Current.Snapshot.Email);
+            Assert.Equal(CloudStandIn.User, connection.Account.Current.Snapshot.Email);
             Assert.False(page.IsSignInPage);
             await page.DisposeAsync();
         }
         finally
         {
-            standIn.Kill();
             try { Directory.Delete(home, recursive: true); } catch (IOException) { }
         }
-    }
-
-    /// <summary>The head's connection to a backend on <paramref name="root"/> signing in at <paramref name="origin"/>.</summary>
-    private static async Task<RuntimeConnection> StartAsync(string root, string origin, CancellationToken token)
-    {
-        var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
-        var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
-            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(origin)));
-        try { await connection.StartAsync(token); }
-        catch
-        {
-            await connection.DisposeAsync();
-            throw;
-        }
-        return connection;
     }
 }
 
 /// <summary>
 /// What every backend the tests start inherits, set once before any test runs: SSL_CERT_DIR names
-/// <see cref="TrustDirectory"/> (where the cloud sign-in stand-in writes its certificate) before the
+/// <see cref="TrustDirectory"/> (where the cloud stand-in writes its certificate) before the
 /// system's folder, and XDG_DATA_HOME (where .NET puts local application data on Linux, and so the
 /// backend's credential root keys) lies in this run's temporary folder rather than the user's home.
 /// </summary>

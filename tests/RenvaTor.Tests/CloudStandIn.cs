@@ -1,0 +1,83 @@
+using System.Diagnostics;
+using RenvaTor.Presentation.Hosting;
+using RenvaTor.Runtime.Contracts;
+using RenvaTor.Runtime.Host;
+using Xunit;
+
+namespace RenvaTor.Tests;
+
+/// <summary>
+/// The cloud stand-in (stubs/Cloud) on 127.0.0.1 over https, started from the test's output folder for one
+/// account; <see cref="StartBackendAsync"/> starts a backend at it and joins it by the head's RuntimeConnection.
+/// </summary>
+internal sealed class CloudStandIn : IAsyncDisposable
+{
+    internal const string User = "operator@example.test";
+    internal const string Password = "correct horse";
+
+    private readonly Process process;
+
+    private CloudStandIn(Process process, string origin)
+    {
+        this.process = process;
+        Origin = origin;
+    }
+
+    /// <summary>The stand-in's origin, https://127.0.0.1:PORT/.</summary>
+    internal string Origin { get; }
+
+    /// <summary>The stand-in, with <paramref name="arguments"/> after its account and trust folder.</summary>
+    internal static async Task<CloudStandIn> StartAsync(CancellationToken token, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Cloud.dll"),
+                "--user=" + User, "--password=" + Password, "--trust-dir=" + TestEnvironment.TrustDirectory },
+            RedirectStandardOutput = true,
+        };
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        var process = Process.Start(start)!;
+        try
+        {
+            var line = await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
+            Assert.StartsWith("listening https://127.0.0.1:", line);
+            return new CloudStandIn(process, line!["listening ".Length..] + "/");
+        }
+        catch
+        {
+            process.Kill();
+            process.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>The head's connection to a backend on <paramref name="root"/> (created owner-only) at this stand-in,
+    /// once its account is connected to the backend.</summary>
+    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token)
+    {
+        RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
+        var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
+        var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
+            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin)));
+        try
+        {
+            await connection.StartAsync(token);
+            var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
+            while (!connection.Account.Current.IsConnected && DateTime.UtcNow < deadline)
+                await Task.Delay(50, token);
+        }
+        catch
+        {
+            await connection.DisposeAsync();
+            throw;
+        }
+        return connection;
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        process.Kill();
+        process.Dispose();
+        return ValueTask.CompletedTask;
+    }
+}
