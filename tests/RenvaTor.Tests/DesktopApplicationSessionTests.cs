@@ -90,6 +90,15 @@ public sealed class DesktopApplicationSessionTests
             Assert.Contains(first, window.GetVisualDescendants());
             Assert.True(first.IsEffectivelyVisible);
 
+            // The menu lists its destinations by label, in action order, and a button asks for its own item.
+            var items = first.GetVisualDescendants().OfType<Button>().Where(button => button.DataContext is MainMenuItem).ToArray();
+            Assert.Equal(root.Menu.Destinations.Select(item => item.Label), items.Select(button => button.Content));
+            Assert.Equal("Drive", items[0].Content);
+            var accountItem = items.Single(button => Equals(button.Content, "Account"));
+            accountItem.Command!.Execute(accountItem.CommandParameter);
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(root.IsAccountOpen);
+
             // The account page hosts the setup and run screens, each handed the view model its compiled
             // bindings are written for (a wrong data context leaves a screen silently empty).
             root.OpenAccount(AccountPage.Setup);

@@ -6,4 +6,8 @@ public sealed record MainMenuItem(
     string Label,
     bool IsVisible = true,
     bool IsEnabled = true,
-    string? RolePanelKey = null);
+    string? RolePanelKey = null)
+{
+    /// <summary>The request this destination asks the menu for.</summary>
+    public MainMenuActionRequest Request => new(Action, RolePanelKey);
+}

@@ -123,6 +123,7 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IDisposable
             _revision++;
         }
         OnPropertyChanged(nameof(Actions));
+        OnPropertyChanged(nameof(Destinations));
         RequestActionCommand.NotifyCanExecuteChanged();
         GatingChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -144,6 +145,7 @@ public sealed partial class MainMenuViewModel : ViewModelBase, IDisposable
         if (IsRestoringAccountFiles == restoring) return;
         IsRestoringAccountFiles = restoring;
         OnPropertyChanged(nameof(IsRestoringAccountFiles));
+        OnPropertyChanged(nameof(Destinations));
         RequestActionCommand.NotifyCanExecuteChanged();
         GatingChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -11,6 +11,14 @@ namespace NorraTia.App.Views;
 public partial class DriveView : UserControl
 {
     /// <summary>
+    /// Layout and bindings live in the XAML; the drive view model comes from DataContext.
+    /// </summary>
+    public DriveView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
     /// Templates are static and shared, but each applied item gets a fresh control; bindings
     /// resolve against that item's DataContext, so items must expose Label.
     /// </summary>

@@ -568,6 +568,26 @@ public sealed class DesktopApplicationSession
                         trainPlacement: new NativeTrainPlacementControl(
                             Connection.Account, nativeScope!, movementNavigator),
                         display: display))),
+                // The engineer's and the yardmaster's own screens stand beside the role panels, under
+                // their crew role's key.
+                new(
+                    new MainMenuActionRequest(MainMenuAction.OpenRolePanel, "engineer"),
+                    "native-engineer-cab",
+                    _ => Task.FromResult<IDesktopSurfaceLease>(new EngineerCabSurface(
+                        new NativeHardwareTelemetryService(
+                            Connection.Account, nativeScope!, new NativeHardwareConnectionRuntime(Connection.Account), throttles),
+                        throttles,
+                        movement: new NativeTrainMovementControl(
+                            Connection.Account, nativeScope!, movementNavigator)))),
+                new(
+                    new MainMenuActionRequest(MainMenuAction.OpenRolePanel, "yardmaster"),
+                    "native-yardmaster",
+                    _ => Task.FromResult<IDesktopSurfaceLease>(new YardmasterSurface(
+                        new NativeYardmasterCatalog(Connection.Simulation),
+                        new NativeCtcPanelCatalog(Connection.Simulation, Connection.Account),
+                        new NativeLayoutEditorCatalog(Connection.Account),
+                        nativeScope!,
+                        display))),
             };
             // Every role the backend serves gets its own panel route.
             registrations.AddRange(RolePanels(roleCatalogs, nativeScope));

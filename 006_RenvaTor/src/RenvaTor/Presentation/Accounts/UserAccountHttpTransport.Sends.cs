@@ -205,7 +205,7 @@ internal sealed partial class UserAccountHttpTransport
             (read, ok) => ok == read.Success && ValidNodeCapability(read), read => read, cancellationToken);
 
     internal Task<NodeCapabilityReceipt> SendNodeCalibrationRunAsync(CancellationToken cancellationToken) =>
-        SendNodeCapabilityAsync(HttpMethod.Post, "/api/v1/node/capability/run", null,
+        SendNodeCapabilityAsync(HttpMethod.Post, "/api/v1/node/capability/run", new { },
             root => root.ValueKind == JsonValueKind.Object, root => Bind<NodeCapabilityReceipt>(root)!,
             UserAccountClient.NodeReceiptFailure, (read, ok) => ok || !SuccessOf(read), read => read,
             cancellationToken);
