@@ -510,7 +510,9 @@ internal static class RuntimePhysicalDispatchRoutes
             "/api/v1/organization-files/physical-dispatch/block-end-lock",
             "/api/v1/organization-files/physical-dispatch/block-end-unlock",
             "/api/v1/organization-files/physical-dispatch/dark-block-clear",
-            "/api/v1/organization-files/physical-dispatch/flagman-reset"
+            "/api/v1/organization-files/physical-dispatch/flagman-reset",
+            "/api/v1/organization-files/physical-dispatch/clearance",
+            "/api/v1/organization-files/physical-dispatch/release-clearance"
         ];
         foreach (string path in paths)
         {

@@ -73,7 +73,12 @@ internal static class RuntimeTrackMeasurementsRoutes
 				// would silently keep only one of the values and the checks below would then judge
 				// a different object than the client sent.
 				if (!SidecarJwtSigner.IsUniqueObject(document.RootElement)) return Refuse(400, "track_measurements_request_invalid");
-				var request = document.RootElement.Deserialize<ReadTrackMeasurementsRequest>(Json);
+				// Each body is parsed as the request it is; a save's own mount, layout and revisions
+				// are then checked as a read's would be.
+				var edit = save ? document.RootElement.Deserialize<SaveTrackMeasurementsRequest>(Json) : null;
+				var request = !save ? document.RootElement.Deserialize<ReadTrackMeasurementsRequest>(Json)
+					: edit is null ? null : new ReadTrackMeasurementsRequest(edit.MountId, edit.LayoutId,
+						edit.ExpectedCatalogRevision, edit.ExpectedDefinitionRevision, edit.Offset, edit.Filter);
 				// Deserialization alone does not enforce which fields must be present, so
 				// ValidObject checks the raw element for the exact required set, allowing only
 				// "offset" and "filter" as optional extras.
@@ -96,7 +101,6 @@ internal static class RuntimeTrackMeasurementsRoutes
 				}
 				else
 				{
-					var edit = document.RootElement.Deserialize<SaveTrackMeasurementsRequest>(Json);
 					if (edit is null || edit.Edits.Any(static row => row is null || row.BlockId == Guid.Empty ||
 							row.LengthMm <= 0.0 || row.LengthMm > 1_000_000.0) ||
 						edit.Edits.Select(static row => row!.BlockId).Distinct().Count() != edit.Edits.Length)

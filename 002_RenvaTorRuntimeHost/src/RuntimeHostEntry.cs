@@ -132,6 +132,11 @@ public static class RuntimeHostEntry
             await app.StartAsync(ended.Token).ConfigureAwait(false);
             var address = new Uri(app.Services.GetRequiredService<IServer>().Features
                 .Get<IServerAddressesFeature>()!.Addresses.Single());
+            // The parts that run for the backend's whole life: the node benchmark (after its
+            // settle pause), the mesh and the micro-node host, which hosts once a layout attaches.
+            state.StartNodeCalibration();
+            state.StartMesh();
+            state.StartMicroNodes();
             if (configuration.PhoneThrottles is { } throttles)
                 phone = await RuntimePhoneListener.StartAsync(state, throttles.Host, throttles.Port, StorageFailure)
                     .ConfigureAwait(false);

@@ -928,7 +928,12 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         lock (accountGate)
         {
             adopted = !stopping && physicalStartup is null;
-            if (adopted) physicalStartup = startup;
+            if (adopted)
+            {
+                physicalStartup = startup;
+                // The phone pairing lives with the startup whose grants it hands out.
+                phonePairing = new NativePhonePairingOwner(startup, Signer, Version, phonePairingClock);
+            }
         }
         if (!adopted)
         {
@@ -939,17 +944,22 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     }
 
     /// <summary>
-    /// Stops the running physical startup, if any: the field is cleared first so no new command
-    /// reaches it, then it is disposed. Null on success; a disposal failure is the reason.
+    /// Stops the running physical startup, if any: the field and its phone pairing are cleared
+    /// first so no new command reaches it, then both are disposed. Null on success; a disposal
+    /// failure is the reason.
     /// </summary>
     private async Task<string?> ReleasePhysicalStartupCoreAsync()
     {
         NativePhysicalStartupOwner? startup;
+        NativePhonePairingOwner? pairing;
         lock (accountGate)
         {
             startup = physicalStartup;
             physicalStartup = null;
+            pairing = phonePairing;
+            phonePairing = null;
         }
+        pairing?.Dispose();
         if (startup is null) return null;
         try
         {

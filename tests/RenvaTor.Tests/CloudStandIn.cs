@@ -52,13 +52,13 @@ internal sealed class CloudStandIn : IAsyncDisposable
     }
 
     /// <summary>The head's connection to a backend on <paramref name="root"/> (created owner-only) at this stand-in,
-    /// once its account is connected to the backend.</summary>
-    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token)
+    /// with its phone listener where <paramref name="phone"/> says, once its account is connected to the backend.</summary>
+    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null)
     {
         RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
         var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
         var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
-            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin)));
+            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin, phone)));
         try
         {
             await connection.StartAsync(token);
