@@ -47,8 +47,8 @@ internal static class LayoutRuntimeDefinitionReader
         var automationObjectBytes = automationObjects?.ToArray();
         var fastClockBytes = fastClock?.ToArray();
         var automation = AutomationDefinitionReader.Read(
-            automationObjectBytes is null ? null : new ReadOnlyMemory<byte>(automationObjectBytes),
-            fastClockBytes is null ? null : new ReadOnlyMemory<byte>(fastClockBytes));
+            automationObjectBytes is null ? (ReadOnlyMemory<byte>?)null : new ReadOnlyMemory<byte>(automationObjectBytes),
+            fastClockBytes is null ? (ReadOnlyMemory<byte>?)null : new ReadOnlyMemory<byte>(fastClockBytes));
         var automationSource = AutomationSourceDocuments.Capture(automationObjectBytes, fastClockBytes);
         var automationRuleBytes = automationRules?.ToArray();
         var automationRuleCatalog = automationRuleBytes is null

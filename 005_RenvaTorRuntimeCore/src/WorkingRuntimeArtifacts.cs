@@ -120,7 +120,7 @@ internal sealed class WorkingRuntimeArtifacts : IDisposable
     {
         // The memory wraps the stored array without copying, so it is zeroed once this instance is
         // disposed.
-        return files.TryGetValue(leaf, out byte[]? bytes) ? new ReadOnlyMemory<byte>(bytes) : null;
+        return files.TryGetValue(leaf, out byte[]? bytes) ? new ReadOnlyMemory<byte>(bytes) : (ReadOnlyMemory<byte>?)null;
     }
     internal LayoutRuntimeDefinition Read(Guid layoutId)
     {

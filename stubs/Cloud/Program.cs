@@ -7,7 +7,8 @@
 // 127.0.0.1 and localhost), whose public part it writes to --trust-dir=DIR/cloud.pem; the backend accepts it
 // only when DIR is among its trusted certificate folders (SSL_CERT_DIR=DIR:/etc/ssl/certs; .NET reads every
 // certificate file in those folders, so no hash-named link is needed).
-// Usage: Cloud --user=EMAIL --password=SECRET --trust-dir=DIR [--port=N] [area options]   (prints "listening URL")
+// Usage: Cloud --user=EMAIL --password=SECRET --trust-dir=DIR [--port=N] [area options]   (prints "listening URL",
+// then "account EMAIL organization ID": the organization the account signs in to)
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -56,5 +57,6 @@ if (options.Unused() is { } unknown)
 }
 await app.StartAsync();
 Console.WriteLine("listening " + app.Urls.First());
+Console.WriteLine($"account {account.Email} organization {account.OrganizationId:D}");
 await app.WaitForShutdownAsync();
 return 0;

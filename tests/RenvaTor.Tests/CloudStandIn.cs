@@ -26,6 +26,9 @@ internal sealed class CloudStandIn : IAsyncDisposable
     /// <summary>The stand-in's origin, https://127.0.0.1:PORT/.</summary>
     internal string Origin { get; }
 
+    /// <summary>The organization its account signs in to.</summary>
+    internal Guid OrganizationId { get; private init; }
+
     /// <summary>The stand-in, with <paramref name="arguments"/> after its account and trust folder.</summary>
     internal static async Task<CloudStandIn> StartAsync(CancellationToken token, params string[] arguments)
     {
@@ -41,7 +44,12 @@ internal sealed class CloudStandIn : IAsyncDisposable
         {
             var line = await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
             Assert.StartsWith("listening https://127.0.0.1:", line);
-            return new CloudStandIn(process, line!["listening ".Length..] + "/");
+            var account = await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
+            Assert.StartsWith($"account {User} organization ", account);
+            return new CloudStandIn(process, line!["listening ".Length..] + "/")
+            {
+                OrganizationId = Guid.Parse(account![$"account {User} organization ".Length..]),
+            };
         }
         catch
         {

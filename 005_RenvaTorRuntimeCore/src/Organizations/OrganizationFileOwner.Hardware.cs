@@ -203,7 +203,7 @@ internal sealed partial class OrganizationFileOwner
             return [];
         }
         design.Artifacts.TryGetValue("roster/consists.json", out ImmutableArray<byte> consists);
-        ReadOnlyMemory<byte>? consistDocument = consists.IsDefault ? null : consists.AsMemory();
+        ReadOnlyMemory<byte>? consistDocument = consists.IsDefault ? (ReadOnlyMemory<byte>?)null : consists.AsMemory();
         return RuntimeRosterReader.Read(inventory.AsMemory(), consistDocument).Inventory
             .OrderBy(row => row.RoadName, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.RoadNumber, StringComparer.OrdinalIgnoreCase).ThenBy(row => row.Id)
             .Take(8192)

@@ -25,9 +25,9 @@ FROM accumulator_states
 
     readonly RuntimeBoundaryTrace diagnostic;
     readonly long diagnosticOwner;
-    readonly object lifetime;
-    readonly SemaphoreSlim writes;
-    readonly TaskCompletionSource drained;
+    readonly object lifetime = new();
+    readonly SemaphoreSlim writes = new(1, 1);
+    readonly TaskCompletionSource drained = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly FileStream ownership;
     readonly SqliteConnection design;
     readonly SqliteConnection state;

@@ -102,7 +102,7 @@ internal static class OrganizationHardwareLearnTargets
     private static ReadOnlyMemory<byte>? Artifact(OrganizationLayoutDesign design, string path) =>
         design.Artifacts.TryGetValue(path, out ImmutableArray<byte> value) && !value.IsDefaultOrEmpty
             ? value.AsMemory()
-            : null;
+            : (ReadOnlyMemory<byte>?)null;
 
     private static JsonElement[] RowsOf(ReadOnlyMemory<byte>? bytes, params string[] names)
     {

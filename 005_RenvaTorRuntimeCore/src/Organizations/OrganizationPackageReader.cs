@@ -135,6 +135,30 @@ internal static class OrganizationPackageReader
         // provenance, so all three agree on the time.
         DateTimeOffset verificationUtc = provider.GetUtcNow().ToUniversalTime();
         using RspkgPayload payload = RspkgEnvelopeReader.Decrypt(package, trustedIssuer);
+        return Materialize(payload, Hash(package), Hash(trustedIssuer.ExportSubjectPublicKeyInfo()),
+            trustedScratchRoot, localInstall, localInstallId, provider, verificationUtc,
+            expectedOrganizationId, expectedLayoutId, nativeMetadata);
+    }
+
+    /// <summary>
+    /// The import's work on a payload that <see cref="RspkgEnvelopeReader.Decrypt"/> has verified:
+    /// archive validation, the runtime artifacts, the staged state database, the licence evaluated
+    /// at <paramref name="verificationUtc"/> and the provenance naming the package's and the
+    /// issuer key's digests.
+    /// </summary>
+    internal static OrganizationPackageImportCapture Materialize(
+        RspkgPayload payload,
+        string transportSha256,
+        string issuerPublicKeySha256,
+        string trustedScratchRoot,
+        LocalInstallIdentityStore localInstall,
+        Guid localInstallId,
+        TimeProvider provider,
+        DateTimeOffset verificationUtc,
+        Guid expectedOrganizationId,
+        Guid? expectedLayoutId,
+        Func<Guid, (long NativeDefinitionRevision, string LayoutName)> nativeMetadata)
+    {
         if (payload.OrganizationId != expectedOrganizationId ||
             payload.Identity is null ||
             payload.Identity?.LayoutId != (expectedLayoutId ?? payload.Identity?.LayoutId))
@@ -196,10 +220,10 @@ internal static class OrganizationPackageReader
             return file;
         }
         ReadOnlyMemory<byte>? Optional(string path) =>
-            validated.Files.TryGetValue(path, out ReadOnlyMemory<byte> file) ? file : null;
+            validated.Files.TryGetValue(path, out ReadOnlyMemory<byte> file) ? file : (ReadOnlyMemory<byte>?)null;
         ReadOnlyMemory<byte>? soundsSource = validated.Files.TryGetValue("layout/sounds.json", out var soundsFile)
             ? soundsFile
-            : null;
+            : (ReadOnlyMemory<byte>?)null;
         ImmutableArray<string> soundPaths = RuntimeLayoutSoundsReader.AudioPaths(soundsSource);
         foreach (var file in validated.Files)
         {
@@ -233,14 +257,14 @@ internal static class OrganizationPackageReader
                 artifactHashes.Add(file.Key, Hash(file.Value.Span));
             }
         }
-        // A marker with present set to false is stored when the source file is absent, so the
+        // A marker with sourcePresent set to false is stored when the source file is absent, so the
         // snapshot records the absence explicitly rather than by omission.
         if (!validated.Files.ContainsKey("layout/automation-schedules.json"))
         {
             Add(ScheduleMaterializationArtifactPath, JsonSerializer.SerializeToUtf8Bytes(new
             {
                 schemaVersion = 1,
-                present = false
+                sourcePresent = false
             }));
         }
         if (!validated.Files.ContainsKey("roster/decoders.json"))
@@ -248,7 +272,7 @@ internal static class OrganizationPackageReader
             Add(DecoderMaterializationArtifactPath, JsonSerializer.SerializeToUtf8Bytes(new
             {
                 schemaVersion = 1,
-                present = false
+                sourcePresent = false
             }));
         }
         if (!validated.Files.ContainsKey("roster/calibrations.rscal"))
@@ -256,7 +280,7 @@ internal static class OrganizationPackageReader
             Add(CalibrationMaterializationArtifactPath, JsonSerializer.SerializeToUtf8Bytes(new
             {
                 schemaVersion = 1,
-                present = false
+                sourcePresent = false
             }));
         }
         ReadOnlyMemory<byte> layoutBytes = File("layout/layout.json");
@@ -382,9 +406,9 @@ internal static class OrganizationPackageReader
             payload.Identity,
             payload.FormatVersion,
             actualSchemaVersion,
-            Hash(package),
+            transportSha256,
             payload.EncryptedSha256,
-            Hash(trustedIssuer.ExportSubjectPublicKeyInfo()),
+            issuerPublicKeySha256,
             localInstallId,
             verificationUtc,
             payload.License,

@@ -16,10 +16,10 @@ internal static class OrganizationPackageRoster
         var roster = RuntimeRosterReader.Read(
             design.Artifacts.TryGetValue(InventoryPath, out var inventory) && !inventory.IsDefault
                 ? inventory.AsMemory()
-                : null,
+                : (ReadOnlyMemory<byte>?)null,
             design.Artifacts.TryGetValue(ConsistsPath, out var consists) && !consists.IsDefault
                 ? consists.AsMemory()
-                : null);
+                : (ReadOnlyMemory<byte>?)null);
         // One consist over 256 members rejects the whole package instead of being cut down.
         if (roster.Consists.Any(row => row.Members.Length > 256))
         {
