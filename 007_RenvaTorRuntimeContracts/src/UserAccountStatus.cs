@@ -7,25 +7,15 @@ public enum UserAccountStatus
     SigningOut,
     SignedIn,
     Signed,
-    Authorized,
-    Active,
-    AccountActive,
     Available,
-    Connected,
-    Ready,
     Mounted,
-    PackageOperator,
     PackageSignedIn,
-    CrewSession,
     LongCached,
     Restoring,
-    Refreshing,
     Uncertain,
     Indeterminate,
-    Unclaimed,
     NotPaired,
     PendingAccountAddress,
-    PendingRemoval,
     SignInRequired,
     ReauthenticationRequired,
     ActionRequired,
@@ -40,6 +30,21 @@ public enum UserAccountStatus
     CloudUnavailable,
     Unreachable,
     Unavailable,
+    // Names readers wait for, joined to the value published in the same meaning.
     // The account owner publishes a granted sign-in under this name; the host routes and the head read it as SignedIn.
     Authenticated = SignedIn,
+    Authorized = SignedIn,
+    Active = SignedIn,
+    AccountActive = SignedIn,
+    Connected = SignedIn,
+    Ready = SignedIn,
+    CrewSession = SignedIn,
+    // A package opened without an account.
+    PackageOperator = PackageSignedIn,
+    // The renewal that waits for the cloud to take a refresh again.
+    Refreshing = ActionRequired,
+    // A backend that has settled on no operator.
+    Unclaimed = SignedOut,
+    // A sign-out whose credential removal is under way.
+    PendingRemoval = SigningOut,
 }

@@ -188,12 +188,12 @@ internal sealed partial class UserAccountClient :
                 PublishLocked(owner, UserAccountHttpTransport.Failure(result.ErrorMessage ?? "account_outcome_uncertain"), busy);
                 return FileRefusal(result.ErrorMessage ?? "account_outcome_uncertain");
             }
-            // A successful open must leave an active account authorized for the returned
+            // A successful open must leave a package operator authorized for the returned
             // organization, with a mount and at least one layout. A successful close must leave
             // the account no longer a package operator.
             if (result.Success &&
                 ((pending.Path == "/api/v1/organization-files/open-package" &&
-                  (account.Status != UserAccountStatus.Active ||
+                  (!UserAccountOperating.IsPackageOperator(account) ||
                    result.Files.OrganizationId != account.AuthorizedOrganizationId ||
                    result.Files.MountId is null || result.Files.Layouts.IsEmpty)) ||
                  (pending.Path == "/api/v1/organization-files/close-package" &&

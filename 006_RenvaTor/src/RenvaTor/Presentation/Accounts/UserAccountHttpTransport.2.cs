@@ -265,7 +265,7 @@ internal sealed partial class UserAccountHttpTransport
             var bearer = attempt.Token;
             if (bearer is null || !attempt.IsFor(bde.BaseAddress))
                 return UserAccountClient.InstallMilestonesUnavailable;
-            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/organization-files/install-milestones");
+            using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/install/milestones");
             request.Headers.Authorization = new("Bearer", bearer);
             request.Headers.CacheControl = new() { NoStore = true };
             using var response = await bde.SendAsync(request,
