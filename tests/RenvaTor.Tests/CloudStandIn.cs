@@ -15,6 +15,8 @@ internal sealed class CloudStandIn : IAsyncDisposable
     internal const string User = "operator@example.test";
     internal const string Password = "correct horse";
 
+    private static readonly SemaphoreSlim OneAtATime = new(1, 1);
+
     private readonly Process process;
 
     private CloudStandIn(Process process, string origin)
@@ -29,6 +31,8 @@ internal sealed class CloudStandIn : IAsyncDisposable
     /// <summary>The stand-in, with <paramref name="arguments"/> after its account and trust folder.</summary>
     internal static async Task<CloudStandIn> StartAsync(CancellationToken token, params string[] arguments)
     {
+        // Each start rewrites cloud.pem in the one trust folder, so one stand-in runs at a time, until disposed.
+        await OneAtATime.WaitAsync(token);
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Cloud.dll"),
@@ -36,17 +40,19 @@ internal sealed class CloudStandIn : IAsyncDisposable
             RedirectStandardOutput = true,
         };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        var process = Process.Start(start)!;
+        Process? process = null;
         try
         {
+            process = Process.Start(start)!;
             var line = await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
             Assert.StartsWith("listening https://127.0.0.1:", line);
             return new CloudStandIn(process, line!["listening ".Length..] + "/");
         }
         catch
         {
-            process.Kill();
-            process.Dispose();
+            process?.Kill();
+            process?.Dispose();
+            OneAtATime.Release();
             throw;
         }
     }
@@ -78,6 +84,7 @@ internal sealed class CloudStandIn : IAsyncDisposable
     {
         process.Kill();
         process.Dispose();
+        OneAtATime.Release();
         return ValueTask.CompletedTask;
     }
 }
