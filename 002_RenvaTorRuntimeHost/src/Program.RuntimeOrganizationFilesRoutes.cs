@@ -322,6 +322,7 @@ internal static class RuntimeOrganizationFilesRoutes
                 return finalSessionRefusal;
             }
             var result = await operation(owner, use.Token).ConfigureAwait(false);
+            await state.ObserveAccountAsync(result).ConfigureAwait(false);
             state.Requests.RequireCurrent(use);
             var routeSessionRefusal = RuntimeEngineStateRoutes.Authenticate(
                 context,

@@ -106,6 +106,7 @@ internal static class RuntimeAccountRoutes
             state.Requests.RequireCurrent(use);
             var owner = await state.GetAccountAsync(use.Token).ConfigureAwait(false);
             var result = await action(owner, body, use.Token).ConfigureAwait(false);
+            await state.ObserveAccountAsync(result).ConfigureAwait(false);
             state.Requests.RequireCurrent(use);
             return RuntimeEngineStateRoutes.Authenticate(context, state)
                 ?? Results.Json(result, AccountProtocol.Json);

@@ -74,7 +74,7 @@ public sealed class BackendJobsTests(BackendJobsTests.Backend backend) : IClassF
         }
     }
 
-    private static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
+    internal static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
     {
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
         T value;

@@ -1,15 +1,55 @@
 using RenvaTor.Presentation.Accounts;
+using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using Xunit;
+using static RenvaTor.Tests.BackendJobsTests;
 
 namespace RenvaTor.Tests;
 
 // Signed in at the cloud stand-in (stubs/Cloud) through the head's account client: what the backend serves the
-// signed-in account, through the head's own clients.
+// signed-in account, and what it publishes of the account, through the head's own clients.
 public sealed class SignedInJobsTests
 {
     [Fact]
-    public async Task SignedInTheCatalogRolesMilestonesAndImportPassTheAccount()
+    public Task SignedInTheCatalogRolesMilestonesAndImportPassTheAccount() => SignedInAsync(async (connection, login, token) =>
+    {
+        var client = (UserAccountClient)connection.Account;
+        // The catalog and role panel reads reach the stand-in, which serves no catalog yet (404).
+        Assert.Equal("catalog_unsupported", (await client.ListRollingStockAsync(token)).ErrorMessage);
+        Assert.Equal("catalog_unsupported",
+            (await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token)).ErrorMessage);
+        // The sign-in was observed for its organization: the first sign-in is a milestone.
+        var milestones = await client.ReadInstallMilestonesAsync(token);
+        Assert.True(milestones.Success, milestones.ErrorMessage);
+        Assert.Equal(login.Account.AuthorizedOrganizationId, milestones.OrganizationId);
+        Assert.Contains(milestones.Milestones, row => row.Milestone == "first_sign_in");
+        // The import passes the account and stops at the package's issuer check, which this build has no key for.
+        var import = await client.ImportOrganizationFileAsync(login.Account.AuthorizedOrganizationId!.Value,
+            Path.Combine(Path.GetTempPath(), "layout.rspkg"), 0, token);
+        Assert.Equal("organization_import_unavailable", import.ErrorMessage);
+    });
+
+    [Fact]
+    public Task SignInAndSignOutMoveTheWorkspaceAndTheEngineScope() => SignedInAsync(async (connection, login, token) =>
+    {
+        var signedIn = await Until(() => connection.Workspace.Current.Snapshot,
+            snapshot => snapshot?.State.Authentication == WorkspaceAuthenticationState.SignedIn);
+        Assert.Equal(WorkspacePhase.Ready, signedIn!.Phase);
+        Assert.Equal(login.Account.UserId, signedIn.State.UserId);
+        var engine = await Until(() => connection.Projection.Current, view => view.EngineScope?.Authenticated == true);
+        Assert.Equal(login.Account.AuthorizedOrganizationId?.ToString("D"), engine.EngineScope!.OrganizationId);
+        Assert.True(engine.CloudReachability?.MeasuredReachable);
+
+        await connection.Account.SignOutAsync(token);
+        var signedOut = await Until(() => connection.Workspace.Current.Snapshot!,
+            snapshot => snapshot.State.Authentication == WorkspaceAuthenticationState.SignedOut);
+        Assert.True(signedOut.AuthenticationRevision > signedIn.AuthenticationRevision);
+        Assert.Null(signedOut.State.UserId);
+        await Until(() => connection.Projection.Current, view => view.EngineScope?.Authenticated == false);
+    });
+
+    /// <summary>A backend at a new stand-in, its account signed in (after the head's restore found none).</summary>
+    private static async Task SignedInAsync(Func<RuntimeConnection, UserAccountResult, CancellationToken, Task> job)
     {
         var token = TestContext.Current.CancellationToken;
         var home = Path.Combine(Path.GetTempPath(), "renvator-signed-" + Guid.NewGuid().ToString("N"));
@@ -17,23 +57,12 @@ public sealed class SignedInJobsTests
         try
         {
             await using var connection = await standIn.StartBackendAsync(Path.Combine(home, "backend"), token);
+            // The head's restore on connecting found no stored sign-in: the workspace reads signed out.
+            await Until(() => connection.Workspace.Current.Snapshot,
+                snapshot => snapshot is { Phase: WorkspacePhase.Ready, State.Authentication: WorkspaceAuthenticationState.SignedOut });
             var login = await connection.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "desk", token);
             Assert.True(login.Success, login.ErrorMessage);
-            var client = (UserAccountClient)connection.Account;
-
-            // The catalog and role panel reads reach the stand-in, which serves no catalog yet (404).
-            Assert.Equal("catalog_unsupported", (await client.ListRollingStockAsync(token)).ErrorMessage);
-            Assert.Equal("catalog_unsupported",
-                (await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token)).ErrorMessage);
-            // The sign-in was observed for its organization: the first sign-in is a milestone.
-            var milestones = await client.ReadInstallMilestonesAsync(token);
-            Assert.True(milestones.Success, milestones.ErrorMessage);
-            Assert.Equal(login.Account.AuthorizedOrganizationId, milestones.OrganizationId);
-            Assert.Contains(milestones.Milestones, row => row.Milestone == "first_sign_in");
-            // The import passes the account and stops at the package's issuer check, which this build has no key for.
-            var import = await client.ImportOrganizationFileAsync(login.Account.AuthorizedOrganizationId!.Value,
-                Path.Combine(home, "layout.rspkg"), 0, token);
-            Assert.Equal("organization_import_unavailable", import.ErrorMessage);
+            await job(connection, login, token);
         }
         finally
         {
