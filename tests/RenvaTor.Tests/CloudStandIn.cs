@@ -28,6 +28,9 @@ internal sealed class CloudStandIn : IAsyncDisposable
     /// <summary>The stand-in's origin, https://127.0.0.1:PORT/.</summary>
     internal string Origin { get; }
 
+    /// <summary>The organization its account signs in to.</summary>
+    internal Guid OrganizationId { get; private init; }
+
     /// <summary>The stand-in, with <paramref name="arguments"/> after its account and trust folder.</summary>
     internal static async Task<CloudStandIn> StartAsync(CancellationToken token, params string[] arguments)
     {
@@ -46,7 +49,12 @@ internal sealed class CloudStandIn : IAsyncDisposable
             process = Process.Start(start)!;
             var line = await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
             Assert.StartsWith("listening https://127.0.0.1:", line);
-            return new CloudStandIn(process, line!["listening ".Length..] + "/");
+            var account = await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token);
+            Assert.StartsWith($"account {User} organization ", account);
+            return new CloudStandIn(process, line!["listening ".Length..] + "/")
+            {
+                OrganizationId = Guid.Parse(account![$"account {User} organization ".Length..]),
+            };
         }
         catch
         {
@@ -58,13 +66,13 @@ internal sealed class CloudStandIn : IAsyncDisposable
     }
 
     /// <summary>The head's connection to a backend on <paramref name="root"/> (created owner-only) at this stand-in,
-    /// once its account is connected to the backend.</summary>
-    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token)
+    /// with its phone listener where <paramref name="phone"/> says, once its account is connected to the backend.</summary>
+    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null)
     {
         RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
         var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
         var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
-            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin)));
+            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin, phone)));
         try
         {
             await connection.StartAsync(token);
