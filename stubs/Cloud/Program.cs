@@ -48,6 +48,10 @@ var app = builder.Build();
 
 // The areas, each in its own file.
 SignIn.Map(app, account);
+Organizations.Map(app, account, options);
+Installs.Map(app, account, options);
+Layouts.Map(app, account, options);
+Packages.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {

@@ -1,6 +1,6 @@
-// STAND-IN (see Program.cs): device sign-in (POST /api/auth/device/login), session restore (/refresh) and
-// sign-out (/revoke) for the one account, in the shapes 005's CloudDeviceAuthTransport.SignIn.cs and
-// CloudAuthProtocol.Grant read.
+// STAND-IN (see Program.cs): device sign-in (POST /api/auth/device/login), session restore (/refresh),
+// sign-out (/revoke) and the switch to an organization (/organization) for the one account, in the shapes 005's
+// CloudDeviceAuthTransport.SignIn.cs, .10.cs and CloudAuthProtocol.Grant read.
 using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
@@ -51,6 +51,19 @@ internal static class SignIn
                 return Wire.Refuse(401, "invalid_token");
             sessions.TryRemove(sessionId, out _);
             return Results.Json(new { sessionId = sessionId.ToString("D") });
+        });
+
+        // The account belongs to its one organization: a switch to it keeps the live session, any other is refused.
+        app.MapPost("/api/auth/device/organization", async (HttpContext context) =>
+        {
+            var body = await Wire.ReadAsync(context);
+            if (body is not { } b || !Guid.TryParse(Wire.Text(b, "targetOrganizationId"), out var target))
+                return Wire.Refuse(400, "invalid_request");
+            if (!Guid.TryParse(account.Caller(context)?.GetProperty("rsp_session_id").GetString(), out var sessionId)
+                || !sessions.TryGetValue(sessionId, out var session)
+                || !Wire.Same(session.Proof, context.Request.Headers["X-Rsp-Device-Session-Proof"].ToString()))
+                return Wire.Refuse(401, "device_session_invalid");
+            return target == account.OrganizationId ? Grant(account, session) : Wire.Refuse(403, "organization_not_permitted");
         });
     }
 
