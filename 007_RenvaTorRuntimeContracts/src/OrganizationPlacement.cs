@@ -106,7 +106,12 @@ public sealed record OrganizationAcquisitionSnapshot(
     public bool IsRunning => Stage is OrganizationAcquisitionStage.Authorizing
         or OrganizationAcquisitionStage.VerifyingCachedCopy
         or OrganizationAcquisitionStage.CheckingForUpdates
+        or OrganizationAcquisitionStage.Requesting
+        or OrganizationAcquisitionStage.Queued
+        or OrganizationAcquisitionStage.Preparing
         or OrganizationAcquisitionStage.Downloading
+        or OrganizationAcquisitionStage.Verifying
+        or OrganizationAcquisitionStage.Opening
         or OrganizationAcquisitionStage.Installing
         or OrganizationAcquisitionStage.Registering
         or OrganizationAcquisitionStage.Retrying;

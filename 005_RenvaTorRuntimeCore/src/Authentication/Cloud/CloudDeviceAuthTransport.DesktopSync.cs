@@ -189,7 +189,7 @@ internal sealed partial class CloudDeviceAuthTransport
                                 || jobId == Guid.Empty)
                                 throw CloudAuthProtocol.Invalid();
                             return new CloudAuthResult<CloudPackageExportOutcome>(
-                                CloudAuthDisposition.Granted,
+                                CloudAuthDisposition.Observed,
                                 new CloudPackageExportOutcome(jobId, retryAfter, null, null));
                         }
 
