@@ -25,7 +25,8 @@ public sealed class CloudLayoutsTests
             await using var connection = await standIn.StartBackendAsync(Path.Combine(home, "backend"), token);
             var account = connection.Account;
             var acquisitions = (IOrganizationAcquisitionClient)account;
-            Assert.True((await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token)).Success);
+            var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
+            Assert.True(login.Success, login.ErrorMessage);
             var organization = account.Current.Snapshot.AuthorizedOrganizationId!.Value;
 
             var refreshed = await acquisitions.RefreshCloudLayoutsAsync(organization, token);
