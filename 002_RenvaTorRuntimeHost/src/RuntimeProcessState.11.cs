@@ -578,6 +578,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                         return "simulation_scope_changed";
                     capture = await AdmitEpisodeAsync(owner, admitted, capture, request.EpisodeEraCode, cancellationToken)
                         .ConfigureAwait(false);
+                    // The train sync store learns the layout before the session records its trains there.
+                    await PrimeDesktopTrainSyncAsync(capture.Definition, request.OrganizationId, cancellationToken)
+                        .ConfigureAwait(false);
                     next = OrganizationSimulationSession.Start(
                         capture,
                         files,

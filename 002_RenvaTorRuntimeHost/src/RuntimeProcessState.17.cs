@@ -917,6 +917,8 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             return PhysicalStartupRefused("physical_startup_changed");
         capture = await AdmitEpisodeAsync(owner, current, capture, request.EpisodeEraCode, cancellation)
             .ConfigureAwait(false);
+        // The train sync store learns the layout before the startup records its trains there.
+        await PrimeDesktopTrainSyncAsync(capture.Definition, organization, cancellation).ConfigureAwait(false);
         var startup = await NativePhysicalStartupOwner.StartAsync(
             null, capture, hardware, files, authority, actor,
             request.TrackPowerOffConfirmed ? NativePhysicalPowerAdmission.OperatorConfirmedOff
@@ -999,6 +1001,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                     [.. reset.Failures.Take(20).Select(row => new PhysicalStartupDeviceFailure(row.Name, row.Reason))]),
             native.Reason)
         {
+            Roster = [.. world.AvailableLocomotives.Select(row => new PhysicalStartupLocomotive(row.RollingStockId,
+                row.Name, row.RoadName, row.RoadNumber, row.DccAddress, row.Available, row.Reason))],
+            Connections = [.. world.OutputConnections.Select(row => new PhysicalStartupConnection(row.ConnectionId, row.Name))],
             Blocks = [.. definition.Blocks.Select(projection.ToBlock)],
             Trains = [.. world.Consists.Values.Select(projection.ToTrain)],
             EndReport = native.EndReport,

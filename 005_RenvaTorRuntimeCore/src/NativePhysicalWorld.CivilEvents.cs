@@ -88,7 +88,7 @@ internal sealed partial class NativePhysicalWorld
                     digest.All(Uri.IsHexDigit)) &&
                 !observations.Any(item =>
                     item.Refusal() is not null ||
-                    item.Phase != NativeCivilOccupancyPhase.Entered ||
+                    item.Phase != NativeCivilOccupancyPhase.Event ||
                     item.TrainId != row.Facts.TrainId ||
                     item.BlockId != row.Facts.BlockId ||
                     item.SpeedProvenance ==

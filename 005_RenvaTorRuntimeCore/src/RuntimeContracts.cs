@@ -8,7 +8,7 @@ namespace RenvaTor.Runtime.Core;
 
 /// <summary>One authored turnout instance, immutable after installation.</summary>
 /// <param name="Id">Stable product-wide turnout identity. The turnout node UUID.</param>
-/// <param name="ControlType">Control when the turnout has bindings or a non-manual authored control; otherwise manual.</param>
+/// <param name="ControlType">Powered when the turnout has bindings or a non-manual authored control; otherwise manual.</param>
 /// <param name="Ownership">Authored ownership; dispatcher when no control is authored.</param>
 /// <param name="CellId">Authored editor cell for image identity; null when the turnout has no cell.</param>
 /// <param name="ConfigurationSha256">Runtime-install projection hash for the visual identity; null when the turnout has no cell.</param>
@@ -81,12 +81,12 @@ internal static class RuntimeTurnoutDefinitions
                 .OrderBy(item => item.ordinal)
                 .Select(item => item.binding)
                 .ToArray();
-            // Control only when the authored control is not Manual and there are bindings, or a
+            // Powered only when the authored control is not Manual and there are bindings, or a
             // control is authored on a non-physical railroad. With no control but two bindings,
-            // the result is Control with Dispatcher ownership.
+            // the result is Powered with Dispatcher ownership.
             TurnoutControlType control_type = control?.ControlType != TurnoutControlType.Manual &&
                 (controlBindings.Length != 0 || (control is not null && !layout.PhysicalRailroad))
-                    ? TurnoutControlType.Control
+                    ? TurnoutControlType.Powered
                     : TurnoutControlType.Manual;
             return new RuntimeTurnoutDefinition(id, control_type,
                 control?.Ownership ?? TurnoutOwnership.Dispatcher, cell?.CellId,

@@ -50,8 +50,8 @@ public static class PhysicalControlProtocol
         path == ReportRestrictedPath;
 
     /// <summary>
-    /// A control request rides on a startup scope with a session and suits its path: read and
-    /// stop-all act on no train; every other path names a train; drive needs a speed step
+    /// A control request rides on a startup scope with a session and suits its path: read,
+    /// stop-all and end may act on no train; every other path names a train; drive needs a speed step
     /// (0..MaximumSpeedStep), function a function number (0..MaximumFunction), report-restricted
     /// the report. Ids that are given are never empty and an offset is finite and not negative.
     /// </summary>
@@ -66,7 +66,7 @@ public static class PhysicalControlProtocol
             request.SpeedStep is < 0 or > MaximumSpeedStep || request.Function is < 0 or > MaximumFunction ||
             request.EngineerAssignmentGeneration < 0 || request.HostlerAssignmentGeneration < 0)
             return false;
-        if (path == ReadPath || path == StopAllPath) return true;
+        if (path == ReadPath || path == StopAllPath || path == EndPath) return true;
         if (!IsPositive(path) && !IsSafety(path) && !TrainLapProtocol.IsPhysicalPath(path) ||
             request.TrainId is null)
             return false;

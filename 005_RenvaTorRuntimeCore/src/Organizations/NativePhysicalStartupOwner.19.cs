@@ -335,7 +335,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                         confirmed,
                         source,
                         refusal is null,
-                        refusal ?? "");
+                        refusal);
                 })
                 .ToImmutableArray();
         }

@@ -178,13 +178,12 @@ internal sealed partial class UserAccountClient :
                     return Task.FromResult(ControlFailure("physical_control_train_unplaced"));
                 if (path == "/api/v1/organization-files/physical-control/claim-train")
                 {
-                    // With an explicit block, the claim targets a track section; without one, the
-                    // train's current block must be a measured block. Claiming a train someone
-                    // else controls is refused.
+                    // With an explicit block, the claim anchors in a measured block; without one, it
+                    // anchors on a listed track section. Claiming a train someone else controls is
+                    // refused.
                     var blockFound = intent.BlockId is { } blockId
-                        ? previous.TrackSections.Any(value => value.EdgeId == blockId)
-                        : train.CurrentBlockId is { } currentBlock
-                            && previous.MeasuredBlocks.Any(value => value.BlockId == currentBlock);
+                        ? previous.MeasuredBlocks.Any(value => value.BlockId == blockId)
+                        : previous.TrackSections.Any(value => value.EdgeId == intent.EdgeId);
                     if (!blockFound || (train.ControllerUserId is { } occupant && occupant != actor))
                         return Task.FromResult(ControlFailure("physical_control_request_invalid"));
                 }

@@ -895,8 +895,12 @@ internal sealed partial class UserAccountHttpTransport
                             "restricted",
                             "restrictedEncounters",
                             "civilSpeed",
+                            "turnoutSpeed",
                             "knownPosition",
-                            "lap"
+                            "lap",
+                            "observedTick",
+                            "observedAgeMs",
+                            "observedStale"
                         ],
                         nameof(
                             PhysicalControlSnapshotShape)) &&
