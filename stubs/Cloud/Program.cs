@@ -13,6 +13,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -44,10 +45,15 @@ var account = new CloudAccount(user.Trim(), password);
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
+builder.Services.AddSignalR();
 var app = builder.Build();
 
 // The areas, each in its own file.
 SignIn.Map(app, account);
+Melraren.Map(app, account, options);
+Backshop.Map(app, account, options);
+Mesh.Map(app, account, options);
+OpsHub.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {
