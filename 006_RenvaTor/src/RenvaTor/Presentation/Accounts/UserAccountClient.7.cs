@@ -385,12 +385,10 @@ internal sealed partial class UserAccountClient
         var body = new Dictionary<string, object?>(StringComparer.Ordinal) { ["op"] = op };
         if (args is not null)
         {
-            // The caller's arguments are copied entry by entry, so later changes to their
-            // dictionary do not alter this body. Values are shared, not copied. A null args omits
-            // the key.
-            var copy = new Dictionary<string, object?>(StringComparer.Ordinal);
-            foreach (var entry in args) copy[entry.Key] = entry.Value;
-            body["args"] = copy;
+            // The mirror takes the Hub method's arguments in order (the caller's dictionary holds
+            // them in parameter order), copied now, so later changes to that dictionary do not
+            // alter this body. Values are shared, not copied. A null args omits the key.
+            body["arguments"] = args.Values.ToArray();
         }
         return PostAsync(body, cancellationToken);
     }
