@@ -55,6 +55,10 @@ Melraren.Map(app, account, options);
 Backshop.Map(app, account, options);
 Mesh.Map(app, account, options);
 OpsHub.Map(app, account, options);
+Organizations.Map(app, account, options);
+Installs.Map(app, account, options);
+Layouts.Map(app, account, options);
+Packages.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {
