@@ -4,7 +4,7 @@
 // Each area's endpoints stand in a file of their own (SignIn.cs, ...); Stand.cs holds the account, the command
 // line and the wire helpers they share. Only the ONE account named on the command line signs in.
 // It serves https on 127.0.0.1 with a self-signed certificate it makes at start (subject alternative names
-// 127.0.0.1 and localhost), whose public part it writes to --trust-dir=DIR/cloud.pem; the backend accepts it
+// 127.0.0.1 and localhost), whose public part it writes to --trust-dir=DIR/cloud-PORT.pem; the backend accepts it
 // only when DIR is among its trusted certificate folders (SSL_CERT_DIR=DIR:/etc/ssl/certs; .NET reads every
 // certificate file in those folders, so no hash-named link is needed).
 // Usage: Cloud --user=EMAIL --password=SECRET --trust-dir=DIR [--port=N] [area options]   (prints "listening URL",
@@ -26,9 +26,10 @@ if (options is null || options.One("user") is not { } user || options.One("passw
 }
 var port = options.One("port") is { } givenPort ? int.Parse(givenPort) : 0;
 
-// The certificate: made fresh at every start, its public part written where the backend is told to trust it.
+// The certificate: made fresh at every start under a name of its own (a trust folder may hold several), its public
+// part written where the backend is told to trust it.
 using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-var request = new CertificateRequest("CN=RenvaTor cloud stand-in", key, HashAlgorithmName.SHA256);
+var request = new CertificateRequest($"CN=RenvaTor cloud stand-in {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256);
 var names = new SubjectAlternativeNameBuilder();
 names.AddIpAddress(IPAddress.Loopback);
 names.AddDnsName("localhost");
@@ -38,8 +39,6 @@ request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.Di
 request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
 using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(7));
 var certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pkcs12), null);
-Directory.CreateDirectory(trustDir);
-File.WriteAllText(Path.Combine(trustDir, "cloud.pem"), certificate.ExportCertificatePem());
 
 var account = new CloudAccount(user.Trim(), password);
 var builder = WebApplication.CreateSlimBuilder();
@@ -60,6 +59,9 @@ if (options.Unused() is { } unknown)
     return 1;
 }
 await app.StartAsync();
+// Written once listening, under its port's name, so stand-ins on other ports each keep their own certificate there.
+Directory.CreateDirectory(trustDir);
+File.WriteAllText(Path.Combine(trustDir, $"cloud-{new Uri(app.Urls.First()).Port}.pem"), certificate.ExportCertificatePem());
 Console.WriteLine("listening " + app.Urls.First());
 Console.WriteLine($"account {account.Email} organization {account.OrganizationId:D}");
 await app.WaitForShutdownAsync();

@@ -15,8 +15,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
     internal const string User = "operator@example.test";
     internal const string Password = "correct horse";
 
-    private static readonly SemaphoreSlim OneAtATime = new(1, 1);
-
     private readonly Process process;
 
     private CloudStandIn(Process process, string origin)
@@ -34,8 +32,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
     /// <summary>The stand-in, with <paramref name="arguments"/> after its account and trust folder.</summary>
     internal static async Task<CloudStandIn> StartAsync(CancellationToken token, params string[] arguments)
     {
-        // Each start rewrites cloud.pem in the one trust folder, so one stand-in runs at a time, until disposed.
-        await OneAtATime.WaitAsync(token);
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Cloud.dll"),
@@ -60,7 +56,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
         {
             process?.Kill();
             process?.Dispose();
-            OneAtATime.Release();
             throw;
         }
     }
@@ -92,7 +87,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
     {
         process.Kill();
         process.Dispose();
-        OneAtATime.Release();
         return ValueTask.CompletedTask;
     }
 }
