@@ -48,6 +48,11 @@ var app = builder.Build();
 
 // The areas, each in its own file.
 SignIn.Map(app, account);
+Crew.Map(app, account, options);
+Roster.Map(app, account, options);
+Roles.Map(app, account, options);
+Sessions.Map(app, account, options);
+Preferences.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {

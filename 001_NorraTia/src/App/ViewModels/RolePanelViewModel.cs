@@ -71,7 +71,13 @@ public sealed partial class RolePanelViewModel : ViewModelBase
         }
         try
         {
-            var definition = PanelDefinitionParser.Parse(await _catalog.GetPanelDefinitionJsonAsync());
+            // A role the cloud keeps no panel for (or a failed read) has no definition to parse.
+            if (await _catalog.GetPanelDefinitionJsonAsync() is not { } json)
+            {
+                LoadError = "This role's panel is not available yet.";
+                return;
+            }
+            var definition = PanelDefinitionParser.Parse(json);
             var briefs = new List<PanelBriefItem>();
             var initiatives = new List<PanelInitiative>();
             var events = new List<PanelCalendarEvent>();

@@ -70,7 +70,7 @@ internal sealed partial class CloudDeviceAuthTransport
         // Copied into locals so the response lambda checks the echo against these values.
         var itemId = request.ItemId;
         var tag = request.Tag;
-        return Admit(use => SendAsync(use, $"/api/rc/roles/{request.RoleKey}/decisions", JsonSerializer.Serialize(body), grant.AccessToken,
+        return Admit(use => SendAsync(use, $"/api/rc/roles/{request.RoleKey}/decisions", body, grant.AccessToken,
             () => new CloudAuthResult<CloudPanelDecisionReceipt>(CloudAuthDisposition.Unavailable, null, "cloud_auth_unavailable"),
             (status, bytes) => status switch
             {
