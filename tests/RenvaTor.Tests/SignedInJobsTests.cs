@@ -21,10 +21,13 @@ public sealed class SignedInJobsTests
             Assert.True(login.Success, login.ErrorMessage);
             var client = (UserAccountClient)connection.Account;
 
-            // The catalog and role panel reads reach the stand-in, which serves no catalog yet (404).
-            Assert.Equal("catalog_unsupported", (await client.ListRollingStockAsync(token)).ErrorMessage);
-            Assert.Equal("catalog_unsupported",
-                (await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token)).ErrorMessage);
+            // The catalog and role panel reads reach the stand-in, which holds nothing for them yet.
+            var roster = await client.ListRollingStockAsync(token);
+            Assert.True(roster.Success, roster.ErrorMessage);
+            Assert.Empty(roster.Roster!.RollingStock);
+            var calendar = await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token);
+            Assert.True(calendar.Success, calendar.ErrorMessage);
+            Assert.Empty(calendar.Panel!.Calendar);
             // The sign-in was observed for its organization: the first sign-in is a milestone.
             var milestones = await client.ReadInstallMilestonesAsync(token);
             Assert.True(milestones.Success, milestones.ErrorMessage);

@@ -218,16 +218,18 @@ public sealed partial class OpsSessionPanelViewModel : ViewModelBase, IDisposabl
                 Status = joined.Error ?? "Could not join the session.";
                 return;
             }
+            // In the session before it is taken on this station, so the session's kind is held when it is taken.
+            ActiveSession = session;
             if (_sessionContext is not null)
             {
                 var activation = await _sessionContext.ActivateAsync(session.Id, session.LayoutId, _lifetime.Token);
                 if (!activation.Success)
                 {
+                    ActiveSession = null;
                     Status = activation.Error ?? "Could not take this session on this station.";
                     return;
                 }
             }
-            ActiveSession = session;
             Status = "Joined " + session.Name + ".";
         }
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException)
