@@ -49,6 +49,10 @@ var app = builder.Build();
 
 // The areas, each in its own file.
 SignIn.Map(app, account);
+Organizations.Map(app, account, options);
+Installs.Map(app, account, options);
+Layouts.Map(app, account, options);
+Packages.Map(app, account, options);
 Crew.Map(app, account, options);
 Roster.Map(app, account, options);
 Roles.Map(app, account, options);

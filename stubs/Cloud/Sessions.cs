@@ -5,7 +5,7 @@
 // sessions (/api/rc/operating-sessions: start, which opens an operations session with the starter as its host,
 // resume, complete, end). A layout's session lock (/api/rc/layouts/{id}/session-lock) names the first running
 // session on it; switch throw counts are added up per layout and switch; the operations readiness report is made
-// from what the stand-in holds (crew roster, rolling stock, role panels).
+// from what the stand-in holds (crew roster, rolling stock, role panels) for a layout of Layouts.cs.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -24,11 +24,6 @@ internal static class Sessions
 
     internal static void Map(WebApplication app, CloudAccount account, CloudOptions options)
     {
-        // The organization's layouts as the command line names them (--layout=ID:NAME), for their names.
-        var layouts = options.All("layout").Select(value => value.Split(':', 2))
-            .Where(parts => parts.Length == 2 && Guid.TryParse(parts[0], out _)).ToDictionary(parts => Guid.Parse(parts[0]), parts => parts[1].Trim());
-        string? LayoutName(Guid id) => layouts.GetValueOrDefault(id);
-
         app.MapGet("/api/rc/sessions", (HttpContext context) =>
         {
             if (account.Caller(context) is null) return Wire.Refuse(401, "invalid_token");
@@ -230,7 +225,7 @@ internal static class Sessions
 
         app.MapGet("/api/rc/layouts/{layoutId:guid}/ops-readiness", (HttpContext context, Guid layoutId) =>
             account.Caller(context) is null ? Wire.Refuse(401, "invalid_token")
-            : LayoutName(layoutId) is { } name ? Readiness(layoutId, name)
+            : Layouts.Find(layoutId) is { } layout ? Readiness(layoutId, layout.Name)
             : Results.Json(new { reason = "layout_not_found", error = "No such layout in this organization." }, statusCode: 404));
 
         app.MapPost("/api/rc/layouts/{layoutId:guid}/switches/throw-counts", async (HttpContext context, Guid layoutId) =>
