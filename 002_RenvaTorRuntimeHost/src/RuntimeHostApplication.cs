@@ -67,6 +67,8 @@ internal static class RuntimeHostApplication
         RuntimeAuthenticationRoutes.Map(app, state);
         RuntimeAccountRoutes.Map(app, state);
         RuntimeEngineStateRoutes.Map(app, state);
+        // The same health probe the phone listener serves.
+        app.MapGet("/api/v1/health", (Func<HttpContext, Task<IResult>>)(context => RuntimePhoneTelemetryRoutes.HealthAsync(context, state)));
         RuntimeWorkspaceRoutes.Map(app, state);
         RuntimeHardwareConnectionsRoutes.Map(app, state);
         RuntimeHardwareRuntimeRoutes.Map(app, state);

@@ -118,7 +118,7 @@ internal static class RuntimePhoneTelemetryRoutes
         return ReadAsync(context, state, snapshot => snapshot.Throttles);
     }
 
-    private static async Task<IResult> HealthAsync(HttpContext context, RuntimeProcessState state)
+    internal static async Task<IResult> HealthAsync(HttpContext context, RuntimeProcessState state)
     {
         context.Response.Headers.CacheControl = "no-store";
         var use = state.Requests.RequireUse(context);

@@ -114,6 +114,10 @@ internal static class RuntimeRuleNotificationRoutes
         {
             return Refuse("rule_notification_storage_unavailable");
         }
+        catch (InvalidOperationException exception) when (exception.Message == "account_cloud_not_configured")
+        {
+            return Refuse(exception.Message);
+        }
     }
 
     /// <summary>

@@ -1,5 +1,9 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using NorraTia.App.Services;
+using NorraTia.App.Services.Pairing;
 using NorraTia.App.Services.EngineState;
+using RenvaTor.Presentation.Accounts;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Host;
@@ -51,6 +55,27 @@ public sealed class BackendJobsTests(BackendJobsTests.Backend backend) : IClassF
         Assert.False(start.Success);
         Assert.Equal("simulation_layout_selection_required", start.ErrorMessage);
         Assert.Null(start.Session);
+    }
+
+    [Fact]
+    public async Task TheLoopbackListenerAnswersTheHealthProbe()
+    {
+        using var http = new HttpClient { BaseAddress = backend.Endpoint.BaseAddress };
+        var health = await http.GetFromJsonAsync<JsonElement>("/api/v1/health", TestContext.Current.CancellationToken);
+        Assert.Equal("ok", health.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task WithoutACloudOriginARuleNotificationTriageIsRefusedInWords()
+    {
+        using var http = new HttpClient { BaseAddress = backend.Endpoint.BaseAddress };
+        using var tokens = new SidecarTokenProvider(http);
+        var triage = await new UserAccountHttpTransport(http, tokens).SendRuleNotificationTriageAsync(
+            "/api/v1/simulation-session/notifications/triage",
+            new RuleNotificationTriageRequest(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, Guid.NewGuid(), "acknowledge"),
+            TestContext.Current.CancellationToken);
+        Assert.False(triage.Success);
+        Assert.Equal("account_cloud_not_configured", triage.ErrorMessage);
     }
 
     [Fact]

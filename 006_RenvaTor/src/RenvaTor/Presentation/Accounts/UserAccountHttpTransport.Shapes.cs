@@ -70,7 +70,7 @@ internal sealed partial class UserAccountHttpTransport
     private static bool ValidSerializedDiagram(JsonElement value) => Binds<SimulationDiagramSnapshot>(value);
     private static bool ValidSerializedOccupancy(JsonElement value) => Binds<SimulationOccupancySnapshot>(value);
     private static bool ValidSerializedAutomation(JsonElement value) => Binds<SimulationAutomationSnapshot>(value);
-    private static bool RuleNotificationShape(JsonElement value) => Binds<RuleNotificationSnapshot>(value, false);
+    private static bool RuleNotificationShape(JsonElement value) => Binds<RuleNotificationSnapshot>(value);
     private static bool CivilSpeedShape(JsonElement value) => Binds<CivilSpeedObservation>(value);
     private static bool PhysicalScheduleArrivalShape(JsonElement value) => Binds<PhysicalScheduleArrival>(value);
     private static bool PhysicalRestrictedReportShape(JsonElement value) => Binds<PhysicalRestrictedReport>(value);
