@@ -96,6 +96,14 @@ public sealed class CloudCatalogJobsTests
         var state = await client.GetOpsSessionStateAsync(session.Id);
         Assert.Equal((7L, "Reverse"), (state.State!.LastSequenceNumber, Assert.Single(state.State.TurnoutPositions).Value));
 
+        // Taking the session on this station needs its layout open here: that join says so and stays out of the session.
+        await using var station = new NativeSessionContextCoordinator(run.Connection.Simulation);
+        using var here = new OpsSessionPanelViewModel(catalog, null, layout, station);
+        await here.Ready;
+        await here.JoinCommand.ExecuteAsync(null);
+        Assert.False(here.IsInSession);
+        Assert.StartsWith("No layout is open on this computer", here.Status);
+
         var ended = await catalog.EndAsync(session.Id);
         Assert.Equal((true, "ended_by_holder"), (ended.Success, ended.Reason));
         var rejoin = await catalog.JoinAsync(session.Id);
