@@ -52,6 +52,11 @@ Organizations.Map(app, account, options);
 Installs.Map(app, account, options);
 Layouts.Map(app, account, options);
 Packages.Map(app, account, options);
+Crew.Map(app, account, options);
+Roster.Map(app, account, options);
+Roles.Map(app, account, options);
+Sessions.Map(app, account, options);
+Preferences.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {
