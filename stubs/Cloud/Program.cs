@@ -48,6 +48,7 @@ var app = builder.Build();
 
 // The areas, each in its own file.
 SignIn.Map(app, account);
+Editor.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {
