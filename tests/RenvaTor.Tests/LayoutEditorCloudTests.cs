@@ -1,0 +1,98 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using NorraTia.App.Navigation;
+using NorraTia.App.Services;
+using NorraTia.App.ViewModels;
+using Xunit;
+
+namespace RenvaTor.Tests;
+
+// The layout editor (LayoutEditorSurface over MainViewModel, built as DesktopApplicationSession builds it) over a
+// backend signed in to the cloud stand-in, whose editor area keeps the panels and cells the editor writes.
+public sealed class LayoutEditorCloudTests
+{
+    [AvaloniaFact]
+    public async Task TheEditorPlacesPiecesUndoesOneSavesAndReopensThemThroughTheStandIn()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var home = Path.Combine(Path.GetTempPath(), "renvator-editor-" + Guid.NewGuid().ToString("N"));
+        var layoutId = Guid.NewGuid();
+        await using var standIn = await CloudStandIn.StartAsync(token,
+            "--element-types=" + Path.Combine(AppContext.BaseDirectory, "element-types.tsv"), $"--layout={layoutId:D}:Valley Line");
+        try
+        {
+            await using var connection = await standIn.StartBackendAsync(Path.Combine(home, "backend"), token);
+            var signedIn = await connection.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
+            Assert.True(signedIn.Success, signedIn.ErrorMessage);
+            using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+
+            async Task<(LayoutEditorSurface, MainViewModel, Window)> OpenAsync()
+            {
+                var surface = new LayoutEditorSurface(new NativeLayoutCatalog(connection.Account),
+                    new NativeLayoutEditorCatalog(connection.Account), new NativeElementPaletteCatalog(connection.Account),
+                    new NativeLayoutEditorWriter(connection.Account, null!, scope, null!), scope);
+                var window = new Window { Content = surface.CreateView() };
+                window.Show();
+                await surface.ActivateAsync(new DesktopSurfaceActivation(
+                    new MainMenuActionRequest(MainMenuAction.OpenLayoutEditor), new DesktopScope(1, Guid.NewGuid(), null, 1)), token);
+                var model = surface.Model!;
+                await model.Ready;
+                return (surface, model, window);
+            }
+
+            async Task OpenLayoutAsync(MainViewModel model)
+            {
+                model.SelectedLayout = Assert.Single(model.Layouts, layout => layout.Id == layoutId);
+                for (var i = 0; i < 200 && model.Status.StartsWith("Loading", StringComparison.Ordinal); i++)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    await Task.Delay(20, token);
+                }
+            }
+
+            var (first, editor, firstWindow) = await OpenAsync();
+            // Save before any layout is open is refused in words.
+            await editor.SaveAsync();
+            Assert.Equal("Open a layout before saving.", editor.Status);
+            await OpenLayoutAsync(editor);
+            Assert.Equal("'Valley Line' has no switchboard panel yet.", editor.Status);
+            await editor.CreatePanelAsync("Yard");
+
+            // A second editor open on the same (still empty) panel: its placement on a place the first fills is refused.
+            var (second, stale, secondWindow) = await OpenAsync();
+            await OpenLayoutAsync(stale);
+
+            var straight = Assert.Single(editor.Palette.Elements, element => element.Code == "straight");
+            var signal = Assert.Single(editor.Palette.Elements, element => element.Code == "signal-3-aspect");
+            await editor.PlaceArmedAtAsync(2, 3, straight);
+            await editor.PlaceArmedAtAsync(2, 4, straight);
+            await editor.PlaceArmedAtAsync(1, 4, signal);
+            Assert.Equal("Placed 1 cell(s). Save to derive the graph.", editor.Status);
+            await editor.UndoAsync();
+            Assert.Equal("Undo: draw 1 cell(s).", editor.Status);
+
+            await stale.PlaceArmedAtAsync(2, 3, Assert.Single(stale.Palette.Elements, element => element.Code == "curve"));
+            Assert.Equal("Column 3, row 2 of 'Yard' already holds an element of that kind.", stale.Status);
+
+            await editor.SaveAsync();
+            Assert.Equal("Saved. Graph: 2 node(s), 1 edge(s), 2 cell(s) patched.", editor.Status);
+            firstWindow.Close();
+            secondWindow.Close();
+            await first.DisposeAsync();
+            await second.DisposeAsync();
+
+            var (reopened, again, window) = await OpenAsync();
+            await OpenLayoutAsync(again);
+            Assert.Equal("Opened 'Valley Line', 2 cells.", again.Status);
+            Assert.Equal([(2, 3, "straight"), (2, 4, "straight")],
+                again.Editor.AllCells().Select(cell => (cell.Row, cell.Col, cell.Code)));
+            window.Close();
+            await reopened.DisposeAsync();
+        }
+        finally
+        {
+            try { Directory.Delete(home, recursive: true); } catch (IOException) { }
+        }
+    }
+}
