@@ -23,45 +23,40 @@ public sealed class LayoutEditorCloudTests
         try
         {
             await using var connection = await standIn.StartBackendAsync(Path.Combine(home, "backend"), token);
-            var signedIn = await connection.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
-            Assert.True(signedIn.Success, signedIn.ErrorMessage);
             using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+            var sessionContext = new NativeSessionContextCoordinator(connection.Simulation, profileChoice: new NativeSessionProfileChoice());
 
+            // The editor opens the first of the organization's layouts; the surface is built as the session builds it.
             async Task<(LayoutEditorSurface, MainViewModel, Window)> OpenAsync()
             {
                 var surface = new LayoutEditorSurface(new NativeLayoutCatalog(connection.Account),
                     new NativeLayoutEditorCatalog(connection.Account), new NativeElementPaletteCatalog(connection.Account),
-                    new NativeLayoutEditorWriter(connection.Account, null!, scope, null!), scope);
+                    new NativeLayoutEditorWriter(connection.Account, new NativeHardwareConnectionCatalog(connection.Account), scope, sessionContext),
+                    scope, sessionLock: new NativeLayoutSessionLock(connection.Account, new NativeOpsSessionCatalog(connection.Account), sessionContext));
                 var window = new Window { Content = surface.CreateView() };
                 window.Show();
                 await surface.ActivateAsync(new DesktopSurfaceActivation(
                     new MainMenuActionRequest(MainMenuAction.OpenLayoutEditor), new DesktopScope(1, Guid.NewGuid(), null, 1)), token);
                 var model = surface.Model!;
                 await model.Ready;
+                await surface.SessionLockReady!;
                 return (surface, model, window);
             }
 
-            async Task OpenLayoutAsync(MainViewModel model)
-            {
-                model.SelectedLayout = Assert.Single(model.Layouts, layout => layout.Id == layoutId);
-                for (var i = 0; i < 200 && model.Status.StartsWith("Loading", StringComparison.Ordinal); i++)
-                {
-                    Dispatcher.UIThread.RunJobs();
-                    await Task.Delay(20, token);
-                }
-            }
+            // Signed out, the editor lists no layout, and Save is refused in words.
+            var (signedOut, empty, emptyWindow) = await OpenAsync();
+            await empty.SaveAsync();
+            Assert.Equal("Open a layout before saving.", empty.Status);
+            emptyWindow.Close();
+            await signedOut.DisposeAsync();
 
+            var signedIn = await connection.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
+            Assert.True(signedIn.Success, signedIn.ErrorMessage);
             var (first, editor, firstWindow) = await OpenAsync();
-            // Save before any layout is open is refused in words.
-            await editor.SaveAsync();
-            Assert.Equal("Open a layout before saving.", editor.Status);
-            await OpenLayoutAsync(editor);
             Assert.Equal("'Valley Line' has no switchboard panel yet.", editor.Status);
             await editor.CreatePanelAsync("Yard");
-
             // A second editor open on the same (still empty) panel: its placement on a place the first fills is refused.
             var (second, stale, secondWindow) = await OpenAsync();
-            await OpenLayoutAsync(stale);
 
             var straight = Assert.Single(editor.Palette.Elements, element => element.Code == "straight");
             var signal = Assert.Single(editor.Palette.Elements, element => element.Code == "signal-3-aspect");
@@ -83,7 +78,6 @@ public sealed class LayoutEditorCloudTests
             await second.DisposeAsync();
 
             var (reopened, again, window) = await OpenAsync();
-            await OpenLayoutAsync(again);
             Assert.Equal("Opened 'Valley Line', 2 cells.", again.Status);
             Assert.Equal([(2, 3, "straight"), (2, 4, "straight")],
                 again.Editor.AllCells().Select(cell => (cell.Row, cell.Col, cell.Code)));

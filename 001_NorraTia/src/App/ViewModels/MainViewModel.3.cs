@@ -503,8 +503,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             : label + ".";
     }
 
+    // A cell read back from the catalog carries its code but no element type id; the palette's map gives it.
     private CreateCellRequest CreateRequestFor(EditorCell c) =>
-        new(_activePanelId, c.Col, c.Row, c.Band, c.ElementTypeId, c.Orientation)
+        new(_activePanelId, c.Col, c.Row, c.Band,
+            c.ElementTypeId != 0 ? c.ElementTypeId : _elementTypeIdsByCode.GetValueOrDefault(c.Code), c.Orientation)
         {
             CellId = c.CellId,
             Elevation = c.Elevation,

@@ -91,6 +91,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         if (newCells.Count == 0)
         {
+            // Nothing is placed, so the draw is taken back: the previews go and the cells they replaced return.
+            Editor.RemoveCellsById(result.Placements.Select(p => p.CellId).ToList());
+            Editor.ApplyCells(result.PriorCells);
+            SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
             // The track hint is shown only when every drop was a marker without track; any unknown
             // type gives the skip count.
             Status = noTrack > 0 && skipped == 0
