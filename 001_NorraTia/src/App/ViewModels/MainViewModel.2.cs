@@ -587,12 +587,12 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        // Each paste moves one step further diagonally. A cell copied at (3,4) pastes at (4,5),
+        // Each paste makes new cells (ids of their own), one step further diagonally. A cell copied at (3,4) pastes at (4,5),
         // then (5,6), then (6,7).
         _pasteCount++;
         var offset = _pasteCount;
         var cells = _clipboard
-            .Select(c => c with { Row = c.Row + offset, Col = c.Col + offset })
+            .Select(c => c with { CellId = Guid.NewGuid(), Row = c.Row + offset, Col = c.Col + offset })
             .Where(Editor.InBounds)
             .ToList();
         if (cells.Count == 0)
