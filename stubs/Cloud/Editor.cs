@@ -9,8 +9,8 @@
 //   the grid, of a known element type (a refusal is 400 {error} in words).
 // - GET /api/rc/layouts/{id}/switchboard: the layout's panels and cells as stored.
 // - POST /api/rc/layouts/{id}/derive-graph: a plain graph of what is stored: every cell of a track lane (track
-//   geometry, turnouts, crossings, structures) is a node (one without a node id gets one), two such cells of a panel
-//   that touch at a side or a corner are joined by an edge.
+//   geometry, turnouts, crossings, structures) is a node (one without a node of its own gets one), two such cells
+//   of a panel that touch at a side or a corner are joined by an edge.
 // - POST /api/rc/panels/{id}/signal-groups, /signal-groups/ungroup, /signals/aspect-family: signal heads on one mast
 //   (its anchor is the first head named), a mast taken apart, a signal given the element type signal-N-aspect.
 // - POST /api/rc/layouts/{id}/trains/sync: the layout's trains, each kept at its newest revision; a repeated operation
@@ -180,15 +180,18 @@ internal static class Editor
             lock (gate)
             {
                 int nodes = 0, edges = 0, patched = 0;
+                var taken = new HashSet<Guid>();
                 foreach (var panel in panels.Values.Where(panel => panel.LayoutId == layoutId))
                 {
                     var track = panel.Cells.Where(cell => TrackBands.Contains(cell.Band)).ToList();
-                    foreach (var cell in track.Where(cell => cell.GraphNodeId is null))
+                    // A cell without a node, or with one an earlier cell holds (a copy), gets a node of its own.
+                    foreach (var cell in track.Where(cell => cell.GraphNodeId is not { } node || !taken.Add(node)))
                     {
                         cell.GraphNodeId = Guid.NewGuid();
+                        taken.Add(cell.GraphNodeId.Value);
                         patched++;
                     }
-                    nodes += track.Select(cell => cell.GraphNodeId).Distinct().Count();
+                    nodes += track.Count;
                     edges += track.SelectMany(a => track.Where(c => (c.Row, c.Col).CompareTo((a.Row, a.Col)) > 0
                         && Math.Abs(c.Row - a.Row) <= 1 && Math.Abs(c.Col - a.Col) <= 1)).Count();
                 }
