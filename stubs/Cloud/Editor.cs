@@ -1,7 +1,7 @@
 // STAND-IN (see Program.cs): the layout and panel editor's catalog, in the shapes 005's CloudDeviceAuthTransport
 // pieces send and read (.3 editor writes and switchboard, .4 derive/signal groups/element types/episodes, .3 trains
 // sync, DesktopSync role panel definitions). It keeps in memory the panels and cells the editor writes and answers
-// the switchboard document from them.
+// the switchboard document from them. A layout is one of Layouts.cs's list; another is 404 (refused in words).
 // - GET /api/rc/element-types: the element types of the file given as --element-types=FILE (stubs/Cloud/
 //   element-types.tsv, written from the types the program names); without it the palette is empty.
 // - POST /api/rc/layouts/{id}/panels, PUT /api/rc/panels/{id}, POST /api/rc/panels/{id}/cells,
@@ -26,6 +26,8 @@ internal static class Editor
     // The track lanes of SwitchboardBand (TrackGeometry, Turnout, Crossing, TrackStructure) and its Signal lane.
     private static readonly HashSet<int> TrackBands = [0, 1, 2, 3];
     private const int SignalBand = 5;
+
+    private const string NoLayout = "This layout is not one of the organization's layouts.";
 
     // OperationalTrackClass (001), in order: the editor sends a track class by name, the document reads its number.
     private static readonly string[] TrackClasses =
@@ -57,6 +59,7 @@ internal static class Editor
         app.MapGet("/api/rc/layouts/{layoutId:guid}/switchboard", (HttpContext context, Guid layoutId) =>
         {
             if (account.Caller(context) is null) return Wire.Refuse(401, "invalid_token");
+            if (Layouts.Find(layoutId) is null) return Wire.Refuse(404, NoLayout);
             lock (gate)
                 return Results.Json(new
                 {
@@ -82,6 +85,7 @@ internal static class Editor
         app.MapPost("/api/rc/layouts/{layoutId:guid}/panels", async (HttpContext context, Guid layoutId) =>
         {
             if (account.Caller(context) is null) return Wire.Refuse(401, "invalid_token");
+            if (Layouts.Find(layoutId) is null) return Wire.Refuse(404, NoLayout);
             if (await Wire.ReadAsync(context) is not { } b || Wire.Text(b, "Name") is not { } name || Int(b, "GridWidth") is not { } width
                 || Int(b, "GridHeight") is not { } height || Int(b, "CellSize") is not { } cellSize || Int(b, "Index") is not { } index)
                 return Wire.Refuse(400, "The panel request is incomplete.");
@@ -177,6 +181,7 @@ internal static class Editor
         app.MapPost("/api/rc/layouts/{layoutId:guid}/derive-graph", (HttpContext context, Guid layoutId) =>
         {
             if (account.Caller(context) is null) return Wire.Refuse(401, "invalid_token");
+            if (Layouts.Find(layoutId) is null) return Wire.Refuse(404, NoLayout);
             lock (gate)
             {
                 int nodes = 0, edges = 0, patched = 0;
@@ -249,6 +254,7 @@ internal static class Editor
         app.MapPost("/api/rc/layouts/{layoutId:guid}/trains/sync", async (HttpContext context, Guid layoutId) =>
         {
             if (account.Caller(context) is null) return Wire.Refuse(401, "invalid_token");
+            if (Layouts.Find(layoutId) is null) return Results.Json(new { reason = "layout_not_found", error = NoLayout }, statusCode: 404);
             using var reader = new StreamReader(context.Request.Body);
             var payload = await reader.ReadToEndAsync();
             Guid operationId;
