@@ -1,6 +1,6 @@
 // STAND-IN (see Program.cs): the layout and panel editor's catalog, in the shapes 005's CloudDeviceAuthTransport
 // pieces send and read (.3 editor writes and switchboard, .4 derive/signal groups/element types/episodes, .3 trains
-// sync, DesktopSync role panel definitions). It keeps in memory the panels and cells the editor writes and answers
+// sync). It keeps in memory the panels and cells the editor writes and answers
 // the switchboard document from them. A layout is one of Layouts.cs's list; another is 404 (refused in words).
 // - GET /api/rc/element-types: the element types of the file given as --element-types=FILE (stubs/Cloud/
 //   element-types.tsv, written from the types the program names); without it the palette is empty.
@@ -16,7 +16,6 @@
 // - POST /api/rc/layouts/{id}/trains/sync: the layout's trains, each kept at its newest revision; a repeated operation
 //   answers its first receipt.
 // - GET /api/rc/episodes/context: the contexts of --episode-contexts=FILE (a JSON array), else none.
-// - GET /api/rc/panels/definitions/{role}: the definition of --panel-definition=ROLE:FILE, else 404 (none).
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -39,9 +38,6 @@ internal static class Editor
         var episodes = options.One("episode-contexts") is { } episodesFile ? File.ReadAllText(episodesFile) : "[]";
         using (var parsed = JsonDocument.Parse(episodes))
             if (parsed.RootElement.ValueKind != JsonValueKind.Array) throw new InvalidDataException("--episode-contexts names no JSON array");
-        var definitions = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var given in options.All("panel-definition"))
-            definitions[given[..given.IndexOf(':')]] = File.ReadAllText(given[(given.IndexOf(':') + 1)..]);
 
         var gate = new object();
         var panels = new Dictionary<Guid, Panel>();
@@ -314,11 +310,6 @@ internal static class Editor
         app.MapGet("/api/rc/episodes/context", (HttpContext context) => account.Caller(context) is null
             ? Wire.Refuse(401, "invalid_token")
             : Results.Content(episodes, "application/json"));
-
-        app.MapGet("/api/rc/panels/definitions/{role}", (HttpContext context, string role) =>
-            account.Caller(context) is null ? Wire.Refuse(401, "invalid_token")
-            : definitions.TryGetValue(role, out var definition) ? Results.Content(definition, "application/json")
-            : Wire.Refuse(404, "This role has no panel definition."));
     }
 
     /// <summary>Why a cell of <paramref name="band"/> cannot stand at (col, row) of the panel, or null; the cells of
