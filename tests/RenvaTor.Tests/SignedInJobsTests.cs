@@ -14,10 +14,13 @@ public sealed class SignedInJobsTests
     public Task SignedInTheCatalogRolesMilestonesAndImportPassTheAccount() => SignedInAsync(async (connection, login, token) =>
     {
         var client = (UserAccountClient)connection.Account;
-        // The catalog and role panel reads reach the stand-in, which serves no catalog yet (404).
-        Assert.Equal("catalog_unsupported", (await client.ListRollingStockAsync(token)).ErrorMessage);
-        Assert.Equal("catalog_unsupported",
-            (await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token)).ErrorMessage);
+        // The catalog and role panel reads reach the stand-in, which holds nothing for them yet.
+        var roster = await client.ListRollingStockAsync(token);
+        Assert.True(roster.Success, roster.ErrorMessage);
+        Assert.Empty(roster.Roster!.RollingStock);
+        var calendar = await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token);
+        Assert.True(calendar.Success, calendar.ErrorMessage);
+        Assert.Empty(calendar.Panel!.Calendar);
         // The sign-in was observed for its organization: the first sign-in is a milestone.
         var milestones = await client.ReadInstallMilestonesAsync(token);
         Assert.True(milestones.Success, milestones.ErrorMessage);
@@ -36,9 +39,9 @@ public sealed class SignedInJobsTests
             snapshot => snapshot?.State.Authentication == WorkspaceAuthenticationState.SignedIn);
         Assert.Equal(WorkspacePhase.Ready, signedIn!.Phase);
         Assert.Equal(login.Account.UserId, signedIn.State.UserId);
-        var engine = await Until(() => connection.Projection.Current, view => view.EngineScope?.Authenticated == true);
+        var engine = await Until(() => connection.Projection.Current,
+            view => view.EngineScope?.Authenticated == true && view.CloudReachability?.MeasuredReachable == true);
         Assert.Equal(login.Account.AuthorizedOrganizationId?.ToString("D"), engine.EngineScope!.OrganizationId);
-        Assert.True(engine.CloudReachability?.MeasuredReachable);
 
         await connection.Account.SignOutAsync(token);
         var signedOut = await Until(() => connection.Workspace.Current.Snapshot!,
