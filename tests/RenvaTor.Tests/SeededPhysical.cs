@@ -1,0 +1,76 @@
+using System.Collections.Immutable;
+using RenvaTor.Presentation.Accounts;
+using RenvaTor.Runtime.Contracts;
+using Xunit;
+
+namespace RenvaTor.Tests;
+
+/// <summary>
+/// The seeded layout run on its SIMULATOR connection through the head's account client: the connection connected with
+/// track power on, the physical startup prepared, both seeded locomotives adopted on the simulator and placed (the GP9
+/// on Main, the SW1500 on Siding).
+/// </summary>
+internal sealed class SeededPhysical : IAsyncDisposable
+{
+    internal static readonly Guid Simulator = Guid.Parse("5eed0000-0000-4000-8000-000000000501");
+    internal static readonly Guid Gp9 = Guid.Parse("5eed0000-0000-4000-8000-000000000901");
+    internal static readonly Guid Sw1500 = Guid.Parse("5eed0000-0000-4000-8000-000000000902");
+    internal static readonly Guid Main = Guid.Parse("5eed0000-0000-4000-8000-000000000201");
+    internal static readonly Guid Siding = Guid.Parse("5eed0000-0000-4000-8000-000000000203");
+    internal static readonly Guid WestTurnout = Guid.Parse("5eed0000-0000-4000-8000-000000000101");
+    internal static readonly Guid EastTurnout = Guid.Parse("5eed0000-0000-4000-8000-000000000102");
+    /// <summary>The track sections West turnout → Main and West turnout → Siding.</summary>
+    internal static readonly Guid WestToMain = Guid.Parse("5eed0000-0000-4000-8000-000000000401");
+    internal static readonly Guid WestToSiding = Guid.Parse("5eed0000-0000-4000-8000-000000000403");
+
+    private SeededPhysical(SeededLayout layout, PhysicalStartupRequest startup)
+    {
+        Layout = layout;
+        Startup = startup;
+    }
+
+    internal SeededLayout Layout { get; }
+
+    internal UserAccountClient Client => (UserAccountClient)Layout.Connection.Account;
+
+    /// <summary>The prepared startup's scope, with its session.</summary>
+    internal PhysicalStartupRequest Startup { get; }
+
+    internal static async Task<SeededPhysical> StartAsync(CancellationToken token)
+    {
+        var layout = await SeededLayout.StartAsync(token);
+        try
+        {
+            var client = (UserAccountClient)layout.Connection.Account;
+            var hardware = new HardwareRuntimeRequest(layout.MountId, layout.LayoutId, layout.Files.CatalogRevision,
+                layout.DefinitionRevision, Simulator);
+            var connected = await client.ConnectHardwareAsync(hardware, token);
+            Assert.True(connected.Success, connected.ErrorMessage);
+            var power = await client.SetHardwareTrackPowerAsync(hardware with { ExpectedRuntimeId = connected.Runtime!.RuntimeId }, true, token);
+            Assert.True(power.Success, power.ErrorMessage);
+            var scope = new PhysicalStartupRequest(layout.MountId, layout.LayoutId, layout.Files.CatalogRevision,
+                layout.DefinitionRevision, connected.Runtime.RuntimeId);
+            var prepared = await client.PreparePhysicalStartupAsync(scope with { TrackPowerOffConfirmed = true }, token);
+            Assert.True(prepared.Success, prepared.ErrorMessage);
+            scope = scope with { ExpectedSessionId = prepared.Startup.SessionId };
+            foreach (var (locomotive, block) in new[] { (Gp9, Main), (Sw1500, Siding) })
+            {
+                var adopted = await client.AdoptPhysicalLocomotiveAsync(scope with { RollingStockId = locomotive, OutputConnectionId = Simulator }, token);
+                Assert.True(adopted.Success, adopted.ErrorMessage);
+                var placed = await client.PlacePhysicalTrainAsync(scope with
+                {
+                    TrainId = locomotive, CurrentBlockId = block, OccupiedBlockIds = ImmutableArray.Create(block),
+                }, token);
+                Assert.True(placed.Success, placed.ErrorMessage);
+            }
+            return new SeededPhysical(layout, scope);
+        }
+        catch
+        {
+            await layout.DisposeAsync();
+            throw;
+        }
+    }
+
+    public ValueTask DisposeAsync() => Layout.DisposeAsync();
+}
