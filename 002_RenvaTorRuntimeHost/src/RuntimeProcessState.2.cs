@@ -272,10 +272,12 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 return "braking_capture_revision_conflict";
             }
             if (recording.Snapshot.Observation is not { } observation) return "braking_capture_not_completed";
+            var catalogRevision = request.ExpectedCatalogRevision;
             if (!entry.Saved)
             {
-                await files.SaveLocomotiveBrakingObservationAsync(request.MountId, observation,
-                    request.ExpectedCatalogRevision, request.ExpectedLibraryRevision, actor, token).ConfigureAwait(false);
+                catalogRevision = (await files.SaveLocomotiveBrakingObservationAsync(request.MountId, observation,
+                    request.ExpectedCatalogRevision, request.ExpectedLibraryRevision, actor, token).ConfigureAwait(false))
+                    .CatalogRevision;
                 lock (accountGate)
                 {
                     var index = brakingCaptures.FindIndex(row =>
@@ -284,6 +286,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 }
             }
             output.Capture = ProjectBrakingCapture(recording, entry.Retained, true);
+            output.Profiles = ProjectLocomotiveSpeedProfiles(await files.ReadLocomotiveSpeedInventoryAsync(
+                request.MountId, catalogRevision).ConfigureAwait(false), observation.OriginalBinding.LocomotiveId, 0, null,
+                !NativeFileSetupBlocked);
             return null;
         });
 

@@ -229,15 +229,27 @@ internal sealed class RuntimeRequestAdmissionOwner : IAsyncDisposable
             // Every request ends with its token cancelled, so holders of the use token see the
             // end. Delivery is awaited before the token source is disposed.
             RequestCancellation(work);
-            await CloseCancellationAsync(work).ConfigureAwait(false);
-            // Entries are removed only after cancellation has closed. Until then this request
-            // still counts toward uses.Count and holds Drained open.
-            lock (this.gate)
+            try
             {
-                this.contexts.Remove(context);
-                this.uses.Remove(work.Use);
-                ClearVerification(work);
-                CompleteDrain();
+                await CloseCancellationAsync(work).ConfigureAwait(false);
+            }
+            catch (Exception error)
+            {
+                // The first failure to close a request's cancellation faults Drained.
+                lock (this.gate) this.firstCleanupFailure ??= error;
+                throw;
+            }
+            finally
+            {
+                // Entries are removed only after cancellation has closed. Until then this request
+                // still counts toward uses.Count and holds Drained open.
+                lock (this.gate)
+                {
+                    this.contexts.Remove(context);
+                    this.uses.Remove(work.Use);
+                    ClearVerification(work);
+                    CompleteDrain();
+                }
             }
         }
     }

@@ -226,6 +226,21 @@ internal sealed class EcosDriverRuntime : IHardwareDriverRuntime
         // Cancelling the caller's token closes the connection cleanly, which cancels the lifetime
         // token both loops wait on.
         using var registration = cancellationToken.Register(() => Close("connection_cancelled"));
+        lock (gate)
+        {
+            // The sensor input opens and the identity question goes out first; Connected waits for
+            // the station's answer to it (Identify), inside ConnectTimeout of startedAt.
+            try { input = feedback.OpenInput(ConnectionId); }
+            catch
+            {
+                Fault("sensor_input_tenure_invalid");
+                return Snapshot();
+            }
+            startedAt = Now();
+            phase = LocoNetConnectionPhase.Connecting;
+            Ask(EcosPackets.SystemInfoCommand, EcosPackets.SystemInfo(), "connect", 1);
+            Pump();
+        }
         Task reader = ReadLoop();
         Task worker = MaintenanceLoop();
         await Task.WhenAll(reader, worker).ConfigureAwait(false);

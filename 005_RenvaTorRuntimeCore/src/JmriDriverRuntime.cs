@@ -253,6 +253,12 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
 
             lock (gate)
             {
+                try { input = feedback.OpenInput(ConnectionId); }
+                catch
+                {
+                    Fault("sensor_input_tenure_invalid");
+                    return Snapshot();
+                }
                 startedAt = Now();
                 lastClock = startedAt;
                 lastPingAt = startedAt;
@@ -298,6 +304,7 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
                         Fault("sensor_input_tenure_lost");
                         return;
                     }
+                    heardAnything = true;
                     Receive(buffer.AsSpan(0, source), receivedReceipt);
                 }
             }

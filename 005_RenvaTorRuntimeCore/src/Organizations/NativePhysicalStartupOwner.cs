@@ -323,7 +323,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         {
             RequireRestrictedCapacity();
             restrictedEncounters[state.EncounterId] = new PhysicalRestrictedEncounter(state,
-                RestrictedRules.Evaluate(RestrictedFactsFor(state, at), at, RestrictedScope(state.SignalId, at)));
+                RestrictedRules.Evaluate(RestrictedFactsFor(state, at), at, RestrictedScope(state.SignalId, at)))
+            { Recovery = state };
         }
         restrictedLoaded = true;
     }

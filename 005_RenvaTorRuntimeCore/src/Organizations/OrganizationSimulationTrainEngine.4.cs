@@ -97,6 +97,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 Advance(train, operatingUtc);
         }
         tickSequence = context.TickSequence!.Value;
+        lastTickUtc = context.UtcNow;
     }
 
     internal NativeSimulationTrainSnapshot Capture(bool includeOccupancy = false)
