@@ -112,7 +112,6 @@ public sealed record OrganizationAcquisitionSnapshot(
         or OrganizationAcquisitionStage.Downloading
         or OrganizationAcquisitionStage.Verifying
         or OrganizationAcquisitionStage.Opening
-        or OrganizationAcquisitionStage.Installing
         or OrganizationAcquisitionStage.Registering
         or OrganizationAcquisitionStage.Retrying;
 }

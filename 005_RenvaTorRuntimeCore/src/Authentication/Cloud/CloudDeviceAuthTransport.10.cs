@@ -49,7 +49,7 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
                     throw CloudAuthProtocol.Invalid();
                 }
                 return new CloudAuthResult<CloudAccessGrant>(
-                    CloudAuthDisposition.Granted,
+                    CloudAuthDisposition.Accepted,
                     grant);
             },
             uncertainRefusals: true,
