@@ -39,9 +39,10 @@ public sealed class SignedInJobsTests
             snapshot => snapshot?.State.Authentication == WorkspaceAuthenticationState.SignedIn);
         Assert.Equal(WorkspacePhase.Ready, signedIn!.Phase);
         Assert.Equal(login.Account.UserId, signedIn.State.UserId);
-        var engine = await Until(() => connection.Projection.Current, view => view.EngineScope?.Authenticated == true);
+        // The cloud's reachability is measured after the sign-in is published.
+        var engine = await Until(() => connection.Projection.Current,
+            view => view.EngineScope?.Authenticated == true && view.CloudReachability?.MeasuredReachable == true);
         Assert.Equal(login.Account.AuthorizedOrganizationId?.ToString("D"), engine.EngineScope!.OrganizationId);
-        Assert.True(engine.CloudReachability?.MeasuredReachable);
 
         await connection.Account.SignOutAsync(token);
         var signedOut = await Until(() => connection.Workspace.Current.Snapshot!,
