@@ -39,7 +39,6 @@ public sealed class SignedInJobsTests
             snapshot => snapshot?.State.Authentication == WorkspaceAuthenticationState.SignedIn);
         Assert.Equal(WorkspacePhase.Ready, signedIn!.Phase);
         Assert.Equal(login.Account.UserId, signedIn.State.UserId);
-        // The cloud's reachability is measured after the sign-in is published.
         var engine = await Until(() => connection.Projection.Current,
             view => view.EngineScope?.Authenticated == true && view.CloudReachability?.MeasuredReachable == true);
         Assert.Equal(login.Account.AuthorizedOrganizationId?.ToString("D"), engine.EngineScope!.OrganizationId);
