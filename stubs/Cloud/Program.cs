@@ -57,6 +57,7 @@ Roster.Map(app, account, options);
 Roles.Map(app, account, options);
 Sessions.Map(app, account, options);
 Preferences.Map(app, account, options);
+Editor.Map(app, account, options);
 
 if (options.Unused() is { } unknown)
 {
