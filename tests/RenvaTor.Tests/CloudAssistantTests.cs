@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
@@ -11,6 +13,33 @@ namespace RenvaTor.Tests;
 // clients over a backend signed in to it.
 public sealed class CloudAssistantTests
 {
+    [AvaloniaFact]
+    public async Task TheMelrarenScreenOnTheOpenLayoutStartsAnswersATurnAndSavesItsProposal()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        // The screen as DesktopApplicationSession opens it, over the backend's package as its briefcase.
+        using var briefcase = new NativeBriefcaseContext(seeded.Connection.Simulation);
+        using var scope = new DesktopNativeSelectionScope(seeded.Connection.Simulation);
+        await using var surface = new MelrarenSurface(new NativeMelrarenClient(seeded.Connection.Account), briefcase, scope);
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(
+            new MainMenuActionRequest(MainMenuAction.OpenMelraren), new DesktopScope(1, Guid.NewGuid(), null, 1)), token);
+        var model = surface.Model!;
+        Assert.Equal((seeded.LayoutId, true), (model.LayoutId, model.IsMelrarenEnabled));
+
+        model.PromptText = "Stop trains at the east signal while the siding is occupied";
+        await model.SubmitTurnCommand.ExecuteAsync(null);
+        Assert.Equal("Melraren proposed a change. Review it, then Confirm or Discard.", model.Status);
+        Assert.Contains("Stop trains at the east signal while the siding is occupied", model.ProposedJson);
+        Assert.Equal(2, model.Messages.Count);
+        await model.ConfirmProposalCommand.ExecuteAsync(null);
+        Assert.Equal("Rule saved to the layout. Download the updated layout before using it in a new session.", model.Status);
+        Assert.False(model.HasProposal);
+        window.Close();
+    }
+
     [Fact]
     public async Task MelrarenStartsATurnsProposalIsConfirmedOnceAndItsRulebookFollows()
     {

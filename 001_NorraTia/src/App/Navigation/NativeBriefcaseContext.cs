@@ -91,7 +91,9 @@ public sealed class NativeBriefcaseContext : IBriefcaseContext, IDisposable
                 30)
             {
                 EngineProjected = true,
-                Role = account.CloudOrigin is null ? BriefcaseRole.Offline : BriefcaseRole.Cloud
+                // The backend's package is this computer's copy of the layout: with a cloud origin, a
+                // connected cache of the cloud's layout (the role Melraren's gate reads).
+                Role = account.CloudOrigin is null ? BriefcaseRole.Offline : BriefcaseRole.ConnectedCache
             };
         }
     }
