@@ -4,6 +4,7 @@ internal enum NativeTrainMovementEvaluationPhase
 {
     LiveRequest,
     ObservedPhysical,
-    Reevaluation,
     RetainedCommandProjection,
+    /// <summary>A retained command's re-evaluation is the projection of that retained command.</summary>
+    Reevaluation = RetainedCommandProjection,
 }

@@ -226,7 +226,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                 state);
             // Rejected and Matched are nullable. An unresolved result (null) stops the train just
             // as a rejection does.
-            if (request.Rejected is not false || requestSpeed.Matched is not true)
+            if (request.Rejected is not false || requestSpeed.Matched is null)
             {
                 return new NativePhysicalControlEvaluation(
                     MovementStop(evaluateSafety(requested, false), request.Reason ?? requestSpeed.Reason),
@@ -385,7 +385,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                         var candidateSpeedDecision = NativeTrainSpeedLimitDecision.Intersect(
                             requestSpeed,
                             candidateSpeed);
-                        if (candidateSpeedDecision.Matched is not true || !candidatePlan.CanDispatch)
+                        if (candidateSpeedDecision.Matched is null || !candidatePlan.CanDispatch)
                         {
                             safety = MovementStop(
                                 safety,

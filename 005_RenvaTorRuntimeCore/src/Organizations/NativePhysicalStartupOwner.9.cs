@@ -692,9 +692,105 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         PhysicalControlRequest request, string path,
         Guid? requestingActor = null,
         string? scheduleStopReason = null,
-        bool explicitHumanStop = false) => StopCapturedTrainAsync(
-            request, path,
-            requestingActor, scheduleStopReason, explicitHumanStop, null);
+        bool explicitHumanStop = false) => path is PhysicalControlProtocol.StopAllPath or PhysicalControlProtocol.EndPath
+            ? StopAllControlAsync(request, path, requestingActor, explicitHumanStop)
+            : StopCapturedTrainAsync(
+                request, path,
+                requestingActor, scheduleStopReason, explicitHumanStop, null);
+
+    /// <summary>
+    /// Stops every claimed train under one layout hold. Stop-all holds output until a train is
+    /// claimed again. End closes the session: the trains' stop outcomes make the end report,
+    /// control is released, and the session's final state is saved (an end whose save failed is
+    /// repeated by asking again, which only saves).
+    /// </summary>
+    private async Task<PhysicalControlResult> StopAllControlAsync(
+        PhysicalControlRequest request, string path, Guid? requestingActor, bool explicitHumanStop)
+    {
+        var end = path == PhysicalControlProtocol.EndPath;
+        var hold = end ? "native_physical_control_ended" : OperatorStopped;
+        PhysicalTrainControl[] selected;
+        bool stopping;
+        lock (gate)
+        {
+            RequireAvailable();
+            RequireSource();
+            stopping = controlActive;
+            if (!stopping && !(end && UncommittedPhysicalFinal()))
+                return ControlRefused("native_physical_control_inactive");
+            selected = [.. controls.Values];
+            if (stopping)
+            {
+                controlSafetyOperations++;
+                EnterLayoutHoldLocked(hold, end ? LayoutHoldKind.End : LayoutHoldKind.Operator, selected, end ? "end" : "stop");
+                controlRevision++;
+                revision++;
+            }
+        }
+        var actor = requestingActor ?? controlOperator;
+        if (stopping)
+        {
+            NativeManualControlResult result;
+            NativeSignalOutputSnapshot? danger = null;
+            try
+            {
+                await CompleteLayoutHoldAsync(hold).ConfigureAwait(false);
+                result = await hardware.StopAllManualTrainsAsync(lease, explicitHumanStop).ConfigureAwait(false);
+                danger = await HoldDispatchAsync(hold, end).ConfigureAwait(false);
+            }
+            catch (Exception error) when (error is InvalidDataException or InvalidOperationException)
+            {
+                result = NativeManualControlResult.Refuse(error.Message);
+            }
+            lock (gate)
+            {
+                controlSafetyOperations--;
+                ApplyControlStops(result, null);
+                bool confirmed = result.Accepted && !result.EffectUncertain;
+                if (!end)
+                {
+                    foreach (var train in selected.Where(_ => confirmed)) train.Stopping = false;
+                    Receipt(request, PhysicalControlProtocol.Action(path), actor, null,
+                        confirmed ? "accepted" : result.EffectUncertain ? "uncertain" : "refused",
+                        confirmed ? null : result.Reason ?? "native_physical_stop_unconfirmed");
+                    revision++;
+                    return confirmed
+                        ? new PhysicalControlResult(true, ControlSnapshot(), null)
+                        : ControlRefused(result.Reason ?? "native_physical_stop_unconfirmed");
+                }
+                var outcome = ComposeEndOutcome(selected, result, ImmutableArray<NativeEndStopUnit>.Empty,
+                    new HashSet<Guid>(), new Dictionary<Guid, string>(), new HashSet<PhysicalTrainControl>(), danger);
+                foreach (var train in selected) ApplyEndOutcome(train, outcome);
+                endReport = outcome.Report;
+                controlActive = false;
+                revision++;
+            }
+        }
+        (OrganizationFinalSession Session, OrganizationCloudSaveRequest CloudSave) final;
+        lock (gate) final = CapturePhysicalFinalSession();
+        await worldObservation.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await SaveObservedWorldAsync(final.Session, cloudSave: final.CloudSave).ConfigureAwait(false);
+        }
+        catch (InvalidDataException error)
+        {
+            return ControlRefused(error.Message);
+        }
+        finally
+        {
+            worldObservation.Release();
+        }
+        lock (gate)
+        {
+            controlEnding = false;
+            ResetControlComposition();
+            Receipt(request, PhysicalControlProtocol.Action(path), actor, null, "accepted",
+                endReport is { NotReleased.IsEmpty: false } ? "end_completed_with_items_not_released" : null);
+            revision++;
+            return new PhysicalControlResult(true, ControlSnapshot(), null);
+        }
+    }
 
     /// <summary>
     /// Stops one claimed train. An expected control object must still be the one registered for
@@ -751,7 +847,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             bool confirmed = result.Accepted && !result.EffectUncertain;
             if (confirmed && version == train.Generation)
                 train.Stopping = false;
-            Receipt(request, "stop", requestingActor ?? train.Actor, confirmed ? train.Applied : null,
+            Receipt(request, PhysicalControlProtocol.Action(path), requestingActor ?? train.Actor, confirmed ? train.Applied : null,
                 confirmed ? "accepted" : result.EffectUncertain ? "uncertain" : "refused",
                 confirmed ? null : result.Reason ?? "native_physical_stop_unconfirmed");
             controlRevision++;

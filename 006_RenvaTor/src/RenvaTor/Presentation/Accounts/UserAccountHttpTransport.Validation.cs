@@ -770,7 +770,8 @@ internal sealed partial class UserAccountHttpTransport
                     "sessionSave",
                     "measuredBlocks",
                     "ruleNotifications",
-                    "stepConfirmations"
+                    "stepConfirmations",
+                    "endReport"
                 ],
                 nameof(PhysicalControlSnapshotShape)))
             return false;
