@@ -17,8 +17,8 @@ internal sealed record NativeCivilSpeedDecision(
     NativeCivilOccupancyFacts? OccupancyFacts = null)
 {
     /// <summary>
-    /// If either side is unresolved, the result is unresolved and uses the right reason. Provenance
-    /// and the facts always come from the left.
+    /// If either side is unresolved, the result is unresolved and uses that side's reason (the
+    /// right one's when both are). Provenance and the facts always come from the left.
     /// </summary>
     internal static NativeCivilSpeedDecision Intersect(
         NativeCivilSpeedDecision left,
@@ -30,7 +30,7 @@ internal sealed record NativeCivilSpeedDecision(
         MaximumSpeedMph = Minimum(left.MaximumSpeedMph, right.MaximumSpeedMph),
         Reason = left.Matched is not null && right.Matched is not null
             ? left.Reason ?? right.Reason
-            : right.Reason,
+            : right.Matched is null ? right.Reason : left.Reason,
         Evidence = left.Evidence.AddRange(right.Evidence),
         Actions = left.Actions.AddRange(right.Actions),
         Invocations = left.Invocations.AddRange(right.Invocations),

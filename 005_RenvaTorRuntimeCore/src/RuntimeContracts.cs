@@ -81,12 +81,12 @@ internal static class RuntimeTurnoutDefinitions
                 .OrderBy(item => item.ordinal)
                 .Select(item => item.binding)
                 .ToArray();
-            // Control only when the authored control is not Manual and there are bindings, or a
+            // Powered only when the authored control is not Manual and there are bindings, or a
             // control is authored on a non-physical railroad. With no control but two bindings,
-            // the result is Control with Dispatcher ownership.
+            // the result is Powered with Dispatcher ownership.
             TurnoutControlType control_type = control?.ControlType != TurnoutControlType.Manual &&
                 (controlBindings.Length != 0 || (control is not null && !layout.PhysicalRailroad))
-                    ? TurnoutControlType.Control
+                    ? TurnoutControlType.Powered
                     : TurnoutControlType.Manual;
             return new RuntimeTurnoutDefinition(id, control_type,
                 control?.Ownership ?? TurnoutOwnership.Dispatcher, cell?.CellId,

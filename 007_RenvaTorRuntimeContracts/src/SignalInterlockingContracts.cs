@@ -51,7 +51,8 @@ public static class SignalLogicProtocol
 
     public static bool ValidAttachment(SignalAttachmentObservation? value)
     {
-        if (value is null) return false;
+        // A signal whose cell abuts no node carries no attachment, as a missing logic kind is valid.
+        if (value is null) return true;
         if (value.Role is not ("Exit" or "Entry" or "Approach") ||
             value.Source is not ("Derived" or "Owner") ||
             value.BlockEnd is not (null or "End1" or "End2"))

@@ -73,6 +73,49 @@ internal sealed class SeededLayout : IAsyncDisposable
         }
     }
 
+    /// <summary>The scheduler fault the engine's real-time guard raises when a tick runs late.</summary>
+    internal const string Overrun = "simulation_scheduler_execution_overrun";
+
+    /// <summary>
+    /// Runs <paramref name="scenario"/> on a fresh simulation session of the seeded layout until one run meets no
+    /// scheduler overrun, and returns its result. The first run of each engine path after the backend starts
+    /// compiles that code; where that takes longer than the scheduler's catch-up allowance (10 steps of 10 ms) the
+    /// engine faults the session with <see cref="Overrun"/>, and the scenario stops at its next answer
+    /// (<see cref="Checked"/>). Each rerun meets less of it; any other answer is the scenario's to judge.
+    /// </summary>
+    internal async Task<T> SimulateAsync<T>(Func<SimulationSessionSnapshot, Task<T>> scenario, CancellationToken token)
+    {
+        var simulation = Connection.Simulation;
+        var request = new StartSimulationSessionRequest(OrganizationId, MountId, LayoutId, DefinitionRevision);
+        for (var attempt = 1; ; attempt++)
+        {
+            // A rerun starts where the faulted run saved its trains.
+            var start = await simulation.StartSimulationSessionAsync(request, token);
+            Assert.True(start.Success, start.ErrorMessage);
+            try
+            {
+                return await scenario(start.Session);
+            }
+            catch (OverrunException) when (attempt < 8)
+            {
+                await simulation.SendSimulationCommandAsync(new(start.Session.SessionId, "end"), token);
+            }
+        }
+    }
+
+    /// <summary>The answer, unless the session faulted with <see cref="Overrun"/> (see <see cref="SimulateAsync"/>). A
+    /// session that faults between a placement and its next tick answers occupancy the head cannot read
+    /// ("simulation_payload_invalid"); that counts as an overrun too, and a rerun shows whether it stays.</summary>
+    internal static async Task<SimulationSessionResult> Checked(Task<SimulationSessionResult> answer)
+    {
+        var result = await answer;
+        if (result.ErrorMessage is Overrun or "simulation_payload_invalid" || result.Session?.Reason == Overrun)
+            throw new OverrunException();
+        return result;
+    }
+
+    private sealed class OverrunException : Exception;
+
     public async ValueTask DisposeAsync()
     {
         await Connection.DisposeAsync();
@@ -80,3 +123,4 @@ internal sealed class SeededLayout : IAsyncDisposable
         try { Directory.Delete(home, recursive: true); } catch (IOException) { }
     }
 }
+

@@ -1,4 +1,7 @@
+using RenvaTor.Presentation.Accounts;
+using RenvaTor.Runtime.Contracts;
 using Xunit;
+using static RenvaTor.Tests.SeededLayout;
 
 namespace RenvaTor.Tests;
 
@@ -19,4 +22,81 @@ public sealed class SeededLayoutTests
         var layout = Assert.Single(files.Files.Layouts);
         Assert.Equal((seeded.LayoutId, "Seed Valley", 1L), (layout.LayoutId, layout.Name, layout.DefinitionRevision));
     }
+
+    [Fact]
+    public async Task ASimulationSessionRunsTwoTrainsOnTheSeededLayout()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var simulation = seeded.Connection.Simulation;
+        Guid main = Seed("401"), returnLoop = Seed("407"), gp9 = Seed("901"), switcher = Seed("902");
+
+        var ended = await seeded.SimulateAsync(async started =>
+        {
+            var session = started.SessionId;
+            Assert.Equal(("Seed Valley", "running"), (started.LayoutName, started.Status));
+            Assert.Equal(["GP9 1751", "SW1500 22"], started.Trains.Select(train => train.Name));
+
+            // The dispatcher lines the west turnout for the main (a rerun finds it so, with the trains restored
+            // where the run before saved them); then both locomotives go on the track.
+            var west = started.Dispatch!.Turnouts.Single(row => row.Name == "West turnout");
+            if (west.Position != "Normal")
+            {
+                var lined = await Checked(simulation.SendSimulationDispatchAsync(
+                    new(session, started.Dispatch.Revision, "turnout", west.TurnoutId, null, "Normal"), token));
+                Assert.True(lined.Success, lined.ErrorMessage);
+                Assert.Equal("Normal", lined.Session.Dispatch!.Turnouts.Single(row => row.Name == "West turnout").Position);
+            }
+            var placed = await Checked(simulation.SendSimulationCommandAsync(new(session, "place", gp9, main, 400, true, null, 180), token));
+            Assert.True(placed.Success, placed.ErrorMessage);
+            placed = await Checked(simulation.SendSimulationCommandAsync(new(session, "place", switcher, returnLoop, 400, true, null, 150), token));
+            Assert.True(placed.Success, placed.ErrorMessage);
+            Assert.Equal([main, returnLoop], placed.Session.Trains.Select(train => train.EdgeId!.Value));
+
+            // A train set down where the other stands, and a throttle beyond the 128 speed steps, are refused.
+            var onTheOther = await Checked(simulation.SendSimulationCommandAsync(new(session, "place", gp9, returnLoop, 300, true, null, 180), token));
+            Assert.Equal((false, "block_occupied_by_other_train"), (onTheOther.Success, onTheOther.ErrorMessage));
+            var tooFast = await simulation.SendSimulationCommandAsync(new(session, "throttle", gp9, null, null, true, 129, null), token);
+            Assert.Equal((false, "simulation_request_invalid"), (tooFast.Success, tooFast.ErrorMessage));
+
+            // The GP9 moves off along the main at speed step 20.
+            var throttled = await Checked(simulation.SendSimulationCommandAsync(new(session, "throttle", gp9, null, null, true, 20, null), token));
+            Assert.True(throttled.Success, throttled.ErrorMessage);
+            await Task.Delay(1500, token);
+            var moving = await Checked(simulation.GetSimulationSessionAsync(token));
+            var gp = moving.Session.Trains.Single(train => train.TrainId == gp9);
+            Assert.True(gp.EdgeId != main || gp.OffsetMm > 400, $"{gp}");
+
+            // The fast clock is set to dawn at four times speed and started.
+            var clock = moving.Session.Clock!;
+            var set = await Checked(simulation.SendSimulationClockAsync(
+                new(session, clock.Revision, "set", new DateTimeOffset(2024, 5, 1, 6, 0, 0, TimeSpan.Zero), 4f), token));
+            Assert.True(set.Success, set.ErrorMessage);
+            var running = await Checked(simulation.SendSimulationClockAsync(new(session, set.Session.Clock!.Revision, "start"), token));
+            Assert.True(running.Success, running.ErrorMessage);
+            Assert.True(running.Session.Clock!.Running);
+
+            // The switcher's formation is read and saved with its measured length.
+            var formation = await Checked(simulation.SendSimulationCommandAsync(
+                new(session, "read-formation", switcher) { Formation = new(0, []) }, token));
+            Assert.True(formation.Success, formation.ErrorMessage);
+            var saved = await Checked(simulation.SendSimulationCommandAsync(
+                new(session, "save-formation", switcher) { Formation = new(formation.Formation!.Revision, [], 150) }, token));
+            Assert.True(saved.Success, saved.ErrorMessage);
+            Assert.Equal(150, saved.Formation!.LengthMm);
+
+            var save = await Checked(simulation.SendSimulationCommandAsync(new(session, "save"), token));
+            Assert.True(save.Success, save.ErrorMessage);
+            Assert.True(save.Session.SavedStateRevision > 0);
+            return (await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token))).Session;
+        }, token);
+        Assert.Equal("ended", ended.Status);
+        // The saved state suits this layout's definition, so the next start restores it and no recovery is offered.
+        var recovery = await ((ISimulationRecoveryClient)seeded.Connection.Account).InspectSimulationRecoveryAsync(
+            new(seeded.OrganizationId, seeded.MountId, seeded.LayoutId, seeded.DefinitionRevision), token);
+        Assert.Equal((false, "simulation_recovery_unavailable"), (recovery.Success, recovery.ErrorMessage));
+    }
+
+    private static Guid Seed(string id) => Guid.Parse("5eed0000-0000-4000-8000-000000000" + id);
 }
+

@@ -20,12 +20,12 @@ static class OrganizationSimulationDispatchProjection
                 .GroupBy(id => id.NodeId)
                 .Select(group => new
                 {
-                    networkElementId = group.Key,
+                    nodeGuid = group.Key,
                     controlType = "manual",
                     ownership = original.GetValueOrDefault(new TurnoutIdentity(group.Key, 1))?.Ownership == TurnoutOwnership.Local
                         ? "local"
                         : "dispatcher",
-                    productType = group.Any(id => id.Points == 2) ? "turnout-three-way" : "turnout",
+                    elementType = group.Any(id => id.Points == 2) ? "turnout-three-way" : "turnout",
                     dccAddress = (int?)null,
                     dccAddress2 = (int?)null
                 })

@@ -389,10 +389,10 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
         }
 
     /// <summary>
-    /// Any turnout that is not authored, or whose ControlType is not 0, counts as manual.
+    /// Any turnout that is not authored, or whose ControlType is not Powered, counts as manual.
     /// </summary>
     private bool IsAuthoredManual(TurnoutIdentity id) =>
-        authoredTurnouts.GetValueOrDefault(id) is not { ControlType: 0 };
+        authoredTurnouts.GetValueOrDefault(id) is not { ControlType: TurnoutControlType.Powered };
 
     private SimulationManualSwitchState CaptureManualState() => manualHistory;
 

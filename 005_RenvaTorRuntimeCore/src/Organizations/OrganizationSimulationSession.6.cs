@@ -271,6 +271,11 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 {
                     await scheduler.DisposeAsync().ConfigureAwait(false);
                 }
+                // The scheduler's recorded fault, which its stop raises again, is the session's
+                // reported reason already, so it is swallowed here as the running loop's is.
+                catch (InvalidOperationException) when (scheduler.Snapshot.Fault is not null)
+                {
+                }
                 finally
                 {
                     // Any fault of the running loop is swallowed, so retirement and the disposed

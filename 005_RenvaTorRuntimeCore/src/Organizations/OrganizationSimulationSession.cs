@@ -200,7 +200,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         engine.ReleaseInspectionAssignments();engine.ReleaseMechanicAssignments();engine.ReleaseTrackWorkAssignments();automation?.WithdrawExecution();operations?.Retire();schedules?.Retire();dispatch?.Retire();clock?.Retire();engine.Stop();status="faulted";reason=fault;revision=checked(revision+1);
     }
     internal void RequestStop()=>scheduler.RequestStop();
-    internal async Task<string> CloseAsync()
+    internal async Task<string?> CloseAsync()
     {
         {
             try
@@ -213,7 +213,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                         var fault=await EndCoreAsync();
                         // A pending cloud save counts as a failed close even when the session ended
                         // cleanly.
-                        return fault is null&&(await files.ReadPendingSavesAsync(input.MountId).ConfigureAwait(false)).IsEmpty?"ok":"simulation_scope_changed";
+                        return fault is null&&(await files.ReadPendingSavesAsync(input.MountId).ConfigureAwait(false)).IsEmpty?null:"simulation_scope_changed";
                     }
                 }
                 finally{lifecycle.Release();}

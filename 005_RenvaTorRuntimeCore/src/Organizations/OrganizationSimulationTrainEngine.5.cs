@@ -363,12 +363,13 @@ internal sealed partial class OrganizationSimulationTrainEngine
         lock (gate)
         {
             if (!trains.TryGetValue(trainId, out Train train)) return null;
-            // A null search counts as empty, and an empty search lists the whole inventory.
+            // A null search counts as empty, and an empty search lists every car; locomotives never
+            // appear in the stock list.
             search = (search ?? "").Trim();
-            RuntimeRollingStock[] all = definition.Roster.Inventory.Where(stock => search.Length == 0
+            RuntimeRollingStock[] all = definition.Roster.Inventory.Where(stock => !stock.IsLocomotive && (search.Length == 0
                     || (stock.RoadName + " " + stock.RoadNumber).Contains(search, StringComparison.OrdinalIgnoreCase)
                     || stock.Name.Contains(search, StringComparison.OrdinalIgnoreCase)
-                    || stock.RollingStockType.Contains(search, StringComparison.OrdinalIgnoreCase))
+                    || stock.RollingStockType.Contains(search, StringComparison.OrdinalIgnoreCase)))
                 .OrderBy(stock => stock.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(stock => stock.RollingStockType, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(stock => stock.RoadName + " " + stock.RoadNumber, StringComparer.OrdinalIgnoreCase)

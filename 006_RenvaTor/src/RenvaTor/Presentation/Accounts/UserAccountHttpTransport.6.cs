@@ -37,7 +37,7 @@ internal sealed partial class UserAccountHttpTransport
             if (!CompleteKnownObject(sessionElement, ["sessionId", "organizationId", "mountId", "layoutId", "definitionRevision",
                 "layoutName", "status", "revision", "completedTick", "trains", "placementEdges", "savedStateRevision", "reason"],
                 ["dispatch", "clock", "schedules", "profile", "operations", "occupancy", "automation", "episode", "ruleNotifications",
-                    "startingPositions", "excludedTrains", "stepConfirmations"], "ReadSimulation"))
+                    "startingPositions", "firstTrain", "excludedTrains", "stepConfirmations"], "ReadSimulation"))
                 return SimulationFailure("simulation_payload_invalid");
             // Step confirmations are capped at 256 entries and excluded trains at 4096. Length is
             // checked before enumeration, so an oversized array is rejected without walking its
@@ -81,7 +81,8 @@ internal sealed partial class UserAccountHttpTransport
             foreach (var row in serializedTrains.EnumerateArray())
             {
                 if (!CompleteKnownObject(row, ["trainId", "name", "requestedStep", "effectiveStep", "forward", "edgeId", "offsetMm",
-                        "speedMmPerSecond", "holdReason", "lengthMm"], ["civilSpeed", "lap", "driveRefusal"], "ReadSimulation") ||
+                        "speedMmPerSecond", "holdReason", "lengthMm"], ["civilSpeed", "turnoutSpeed", "simulatedVisibleDistanceMm",
+                        "restrictedMovements", "symbol", "tag", "lap", "coupling", "driveRefusal"], "ReadSimulation") ||
                     (row.TryGetProperty("civilSpeed", out var serializedCivilSpeed) && !CivilSpeedShape(serializedCivilSpeed)) ||
                     (row.TryGetProperty("lap", out var serializedLap) && !LapShape(serializedLap)) ||
                     (row.TryGetProperty("turnoutSpeed", out var serializedTurnoutSpeed) && !TurnoutSpeedShape(serializedTurnoutSpeed)))
@@ -242,7 +243,8 @@ internal sealed partial class UserAccountHttpTransport
         // only rows with their listed required keys plus the listed optional ones.
         if (value.ValueKind == JsonValueKind.Null) return true;
         ValidationShape shape = new(value);
-        return CompleteKnownObject(value, ["revision", "routes", "turnouts", "signals", "reason"], ["manualSwitches"],
+        return CompleteKnownObject(value, ["revision", "routes", "turnouts", "signals", "reason"],
+                ["manualSwitches", "blockEndLocks", "clearances", "yardRoutes"],
                 "ValidSerializedDispatch") &&
             (!value.TryGetProperty("manualSwitches", out var manualSwitches) || manualSwitches.ValueKind == JsonValueKind.Null ||
                 ValidSerializedManualSwitches(manualSwitches)) &&
@@ -250,7 +252,8 @@ internal sealed partial class UserAccountHttpTransport
                 "automationRuleId", "automationClaimKey", "automationReleasePending", "automationSuspended"]) &&
             shape.All("turnouts", ["turnoutId", "name", "position", "canSet", "reason"], ["controlType", "ownership", "confirmed"]) &&
             shape.All("signals", ["signalNodeId", "name", "systemCode", "aspect", "isHeld", "operatorHeld", "reason"],
-                ["aspectCode", "aspectName", "maximumSpeedMph"]);
+                ["aspectCode", "aspectName", "maximumSpeedMph", "aspectControl", "aspectController", "aspectChoices",
+                    "signalLogic", "attachment", "virtual", "mastId", "cellIds"]);
     }
 
     /// <summary>

@@ -338,7 +338,7 @@ internal sealed partial class UserAccountHttpTransport
             !ScheduleInteger(value, "totalStock") ||
             !OperationsString(value, "search", false) ||
             !OperationsBoolean(value, "canEdit", false) ||
-            !OperationsString(value, "reason") ||
+            !OperationsString(value, "reason", true) ||
             !value.TryGetProperty("members", out var members) ||
             members.ValueKind != JsonValueKind.Array ||
             members.GetArrayLength() > 512 ||
