@@ -1,5 +1,9 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using NorraTia.App.Services;
+using NorraTia.App.Services.Pairing;
 using NorraTia.App.Services.EngineState;
+using RenvaTor.Presentation.Accounts;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Host;
@@ -54,6 +58,27 @@ public sealed class BackendJobsTests(BackendJobsTests.Backend backend) : IClassF
     }
 
     [Fact]
+    public async Task TheLoopbackListenerAnswersTheHealthProbe()
+    {
+        using var http = new HttpClient { BaseAddress = backend.Endpoint.BaseAddress };
+        var health = await http.GetFromJsonAsync<JsonElement>("/api/v1/health", TestContext.Current.CancellationToken);
+        Assert.Equal("ok", health.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task WithoutACloudOriginARuleNotificationTriageIsRefusedInWords()
+    {
+        using var http = new HttpClient { BaseAddress = backend.Endpoint.BaseAddress };
+        using var tokens = new SidecarTokenProvider(http);
+        var triage = await new UserAccountHttpTransport(http, tokens).SendRuleNotificationTriageAsync(
+            "/api/v1/simulation-session/notifications/triage",
+            new RuleNotificationTriageRequest(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, Guid.NewGuid(), "acknowledge"),
+            TestContext.Current.CancellationToken);
+        Assert.False(triage.Success);
+        Assert.Equal("account_cloud_not_configured", triage.ErrorMessage);
+    }
+
+    [Fact]
     public async Task StoppingTheConnectionWithdrawsTheAccountAndTheEngineState()
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-jobs-" + Guid.NewGuid().ToString("N"));
@@ -74,7 +99,7 @@ public sealed class BackendJobsTests(BackendJobsTests.Backend backend) : IClassF
         }
     }
 
-    private static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
+    internal static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
     {
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
         T value;

@@ -15,8 +15,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
     internal const string User = "operator@example.test";
     internal const string Password = "correct horse";
 
-    private static readonly SemaphoreSlim OneAtATime = new(1, 1);
-
     private readonly Process process;
 
     private CloudStandIn(Process process, string origin)
@@ -34,8 +32,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
     /// <summary>The stand-in, with <paramref name="arguments"/> after its account and trust folder.</summary>
     internal static async Task<CloudStandIn> StartAsync(CancellationToken token, params string[] arguments)
     {
-        // Each start rewrites cloud.pem in the one trust folder, so one stand-in runs at a time, until disposed.
-        await OneAtATime.WaitAsync(token);
         var start = new ProcessStartInfo("dotnet")
         {
             ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Cloud.dll"),
@@ -60,19 +56,18 @@ internal sealed class CloudStandIn : IAsyncDisposable
         {
             process?.Kill();
             process?.Dispose();
-            OneAtATime.Release();
             throw;
         }
     }
 
     /// <summary>The head's connection to a backend on <paramref name="root"/> (created owner-only) at this stand-in,
-    /// once its account is connected to the backend.</summary>
-    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token)
+    /// with its phone listener where <paramref name="phone"/> says, once its account is connected to the backend.</summary>
+    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null)
     {
         RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
         var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
         var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
-            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin)));
+            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin, phone)));
         try
         {
             await connection.StartAsync(token);
@@ -92,7 +87,6 @@ internal sealed class CloudStandIn : IAsyncDisposable
     {
         process.Kill();
         process.Dispose();
-        OneAtATime.Release();
         return ValueTask.CompletedTask;
     }
 }
