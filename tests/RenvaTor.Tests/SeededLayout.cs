@@ -96,7 +96,7 @@ internal sealed class SeededLayout : IAsyncDisposable
             {
                 return await scenario(start.Session);
             }
-            catch (OverrunException) when (attempt < 8)
+            catch (OverrunException) when (attempt < 12)
             {
                 await simulation.SendSimulationCommandAsync(new(start.Session.SessionId, "end"), token);
             }

@@ -22,7 +22,13 @@ public sealed class SeededLayoutTests
         var layout = Assert.Single(files.Files.Layouts);
         Assert.Equal((seeded.LayoutId, "Seed Valley", 1L), (layout.LayoutId, layout.Name, layout.DefinitionRevision));
     }
+}
 
+// The simulation session on the seeded layout. Its engine keeps a real-time pace (see SeededLayout.SimulateAsync),
+// so it runs apart from the tests that run side by side.
+[Collection(nameof(RealTimeCollection))]
+public sealed class SeededSimulationTests
+{
     [Fact]
     public async Task ASimulationSessionRunsTwoTrainsOnTheSeededLayout()
     {
@@ -100,3 +106,5 @@ public sealed class SeededLayoutTests
     private static Guid Seed(string id) => Guid.Parse("5eed0000-0000-4000-8000-000000000" + id);
 }
 
+[CollectionDefinition(nameof(RealTimeCollection), DisableParallelization = true)]
+public sealed class RealTimeCollection;
