@@ -8,7 +8,7 @@ namespace RenvaTor.Runtime.Core;
 
 /// <summary>One authored turnout instance, immutable after installation.</summary>
 /// <param name="Id">Stable product-wide turnout identity. The turnout node UUID.</param>
-/// <param name="ControlType">Control when the turnout has bindings or a non-manual authored control; otherwise manual.</param>
+/// <param name="ControlType">Powered when the turnout has bindings or a non-manual authored control; otherwise manual.</param>
 /// <param name="Ownership">Authored ownership; dispatcher when no control is authored.</param>
 /// <param name="CellId">Authored editor cell for image identity; null when the turnout has no cell.</param>
 /// <param name="ConfigurationSha256">Runtime-install projection hash for the visual identity; null when the turnout has no cell.</param>
