@@ -1,0 +1,157 @@
+using RenvaTor.Presentation.Accounts;
+using RenvaTor.Runtime.Contracts;
+using NorraTia.App.Navigation;
+using Xunit;
+
+namespace RenvaTor.Tests;
+
+// Each kind of command station through the program's own driver, against the command-station stand-in
+// (stubs/CommandStations), from the seeded layout: a hardware connection of that kind saved over the seed's
+// connection (the one the seed's turnouts are bound to), pointing at the stand-in, and connected through the head's
+// account client.
+public sealed class CommandStationsTests
+{
+    /// <summary>Each driver code and the stand-in's kind for it: a pseudo-terminal for the serial ones, any free port on
+    /// 127.0.0.1 for the others.</summary>
+    private static readonly (string Driver, string Kind)[] All =
+    [
+        ("LOCONET", "loconet"), ("XPRESSNET", "xpressnet"), ("NCE", "nce"), ("DCC_EX", "dcc-ex"), ("ESU", "ecos"),
+        ("MAERKLIN", "marklin"), ("Z21", "z21"),
+    ];
+
+    public static TheoryData<string, string> Kinds => new(All);
+
+    [Theory]
+    [MemberData(nameof(Kinds))]
+    public async Task TheConnectionReachesItsStationAndSwitchesTrackPower(string driver, string kind)
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var station = await ConnectedAsync(driver, kind, token);
+
+        var power = await station.Client.SetHardwareTrackPowerAsync(station.Hardware, true, token);
+        Assert.True(power.Success, power.ErrorMessage);
+        var row = await ReadUntilAsync(station, row => row.TrackPowerOn ?? row.TrackPowerCommandedOn == true, token);
+        Assert.Equal(("Connected", null), (row.Phase, row.Reason));
+    }
+
+    [Fact]
+    public async Task TheLocoNetInventoryAsksTheBusOfItsConnection()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var station = await ConnectedAsync("LOCONET", "loconet", token);
+        var power = await station.Client.SetHardwareTrackPowerAsync(station.Hardware, true, token);
+        Assert.True(power.Success, power.ErrorMessage);
+
+        var inventory = await station.Client.StartConnectionInventoryAsync(station.Hardware, token);
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(30);
+        while (inventory.Success && inventory.Running && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(250, token);
+            inventory = await station.Client.ObserveConnectionInventoryAsync(station.Hardware, token);
+        }
+        Assert.True(inventory.Success, inventory.ErrorMessage);
+        Assert.True(inventory.Inventory.TrackPowerOn);
+        Assert.StartsWith("Unknown device (code 0x7E), firmware 1.0, serial ", Assert.Single(inventory.Inventory.DeviceLines));
+        Assert.Equal(["The command station answered the configuration slot read: every option switch is closed (the default)."],
+            inventory.Inventory.OptionSwitches);
+    }
+
+    [Fact]
+    public async Task WithTheStandInStoppedEveryKindsConnectionFailsInWords()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var station = await CommandStationStandIn.StartAsync(token, [.. All.Select(row => Argument(row.Kind))]);
+        await station.DisposeAsync();
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var ids = All.Select((_, index) => new Guid($"5eed0000-0000-4000-8000-0000000005{index + 10}")).ToArray();
+        var (client, _) = await SaveAsync(seeded,
+            [.. All.Select((row, index) => Connection(ids[index], seeded.LayoutId, row.Driver, station.Links[row.Kind], index + 2))], token);
+
+        // As the hardware connections screen connects each one.
+        var screen = new NativeHardwareConnectionRuntime(client);
+        foreach (var id in ids)
+        {
+            var connected = await screen.ConnectAsync(seeded.LayoutId, id, token);
+            // Its transport could not be opened (a pseudo-terminal or port gone) or read (Z21's datagrams).
+            Assert.False(connected.Success);
+            Assert.Contains("transport_", connected.Reason);
+            Assert.Equal("The hardware request did not complete. Check the hardware connections and try again.", connected.Message);
+        }
+    }
+
+    private static string Argument(string kind) => kind is "loconet" or "xpressnet" or "nce" ? "--" + kind : "--" + kind + "=0";
+
+    /// <summary>The stand-in serving <paramref name="kind"/>, the seeded layout with its connection saved as a
+    /// <paramref name="driver"/> one at the stand-in, connected.</summary>
+    private static async Task<Station> ConnectedAsync(string driver, string kind, CancellationToken token)
+    {
+        var standIn = await CommandStationStandIn.StartAsync(token, Argument(kind), "--ecos-locomotive=1751:GP9 1751");
+        SeededLayout? seeded = null;
+        try
+        {
+            seeded = await SeededLayout.StartAsync(token);
+            var (client, hardware) = await SaveAsync(seeded,
+                [Connection(SeededPhysical.Simulator, seeded.LayoutId, driver, standIn.Links[kind], 1)], token);
+            var connected = await client.ConnectHardwareAsync(hardware, token);
+            Assert.True(connected.Success, connected.ErrorMessage);
+            return new Station(standIn, seeded, client, hardware with { ExpectedRuntimeId = connected.Runtime!.RuntimeId });
+        }
+        catch
+        {
+            if (seeded is not null) await seeded.DisposeAsync();
+            await standIn.DisposeAsync();
+            throw;
+        }
+    }
+
+    private static async Task<(UserAccountClient Client, HardwareRuntimeRequest Hardware)> SaveAsync(SeededLayout seeded,
+        HardwareConnectionSettings[] connections, CancellationToken token)
+    {
+        var client = (UserAccountClient)seeded.Connection.Account;
+        var (catalog, definition) = (seeded.Files.CatalogRevision, seeded.DefinitionRevision);
+        foreach (var connection in connections)
+        {
+            var saved = await client.SaveHardwareConnectionAsync(new SaveHardwareConnectionRequest(seeded.MountId,
+                seeded.LayoutId, catalog, definition, connection), token);
+            Assert.True(saved.Success, saved.ErrorMessage);
+            (catalog, definition) = (saved.Files.CatalogRevision, saved.Files.Layouts.Single().DefinitionRevision);
+        }
+        return (client, new HardwareRuntimeRequest(seeded.MountId, seeded.LayoutId, catalog, definition, Guid.Parse(connections[0].ConnectionId)));
+    }
+
+    /// <summary>A connection of <paramref name="driver"/> at the stand-in's <paramref name="link"/>: its pseudo-terminal
+    /// path, or 127.0.0.1:PORT (Märklin addresses DCC decoders, so the seed's four-digit address reaches it).</summary>
+    private static HardwareConnectionSettings Connection(Guid id, Guid layout, string driver, string link, int slot) => new()
+    {
+        ConnectionId = id.ToString(), LayoutId = layout.ToString(), DriverType = driver, DisplayName = driver + " stand-in",
+        ConnectionString = link,
+        DriverConfig = driver == "MAERKLIN"
+            ? $"{{\"kind\":\"Tcp\",\"host\":\"127.0.0.1\",\"port\":{link.Split(':')[1]},\"trackProtocol\":\"dcc\"}}" : "",
+        CanTrackPower = true, CanLocoControl = true, CanTurnoutControl = true, CanDetection = true, CanSignalControl = true,
+        IsPrimary = slot == 1, SlotNumber = slot,
+    };
+
+    private static async Task<HardwareRuntimeConnection> ReadUntilAsync(Station station, Func<HardwareRuntimeConnection, bool> done,
+        CancellationToken token)
+    {
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(10);
+        while (true)
+        {
+            var read = await station.Client.ReadHardwareRuntimeAsync(station.Hardware with { ConnectionId = null }, token);
+            Assert.True(read.Success, read.ErrorMessage);
+            var row = read.Runtime!.Connections.Single(row => row.ConnectionId == station.Hardware.ConnectionId);
+            if (done(row) || DateTime.UtcNow > deadline) return row;
+            await Task.Delay(100, token);
+        }
+    }
+
+    private sealed record Station(CommandStationStandIn StandIn, SeededLayout Seeded, UserAccountClient Client,
+        HardwareRuntimeRequest Hardware) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            await Seeded.DisposeAsync();
+            await StandIn.DisposeAsync();
+        }
+    }
+}
