@@ -36,7 +36,8 @@ public static class RuntimeHostEntry
     internal static async Task<int> RunAsync(string[] args, CancellationToken stop)
     {
         ArgumentNullException.ThrowIfNull(args);
-        string? dataRoot = null, port = null, cloudOrigin = null, phoneHost = null, phonePort = null;
+        string? dataRoot = null, port = null, cloudOrigin = null, phoneHost = null, phonePort = null,
+            meshPort = null, meshBind = null;
         var stopOnStdinClose = false;
         // Each argument is taken once; an unknown or repeated one ends the start with 1.
         foreach (var argument in args)
@@ -45,7 +46,9 @@ public static class RuntimeHostEntry
                 || Take(argument, "--port=", ref port)
                 || Take(argument, "--cloud-origin=", ref cloudOrigin)
                 || Take(argument, "--phone-host=", ref phoneHost)
-                || Take(argument, "--phone-port=", ref phonePort))
+                || Take(argument, "--phone-port=", ref phonePort)
+                || Take(argument, "--mesh-port=", ref meshPort)
+                || Take(argument, "--mesh-bind=", ref meshBind))
                 continue;
             if (argument == "--stop-on-stdin-close" && !stopOnStdinClose)
             {
@@ -62,6 +65,18 @@ public static class RuntimeHostEntry
         // The phone listener needs both its host and its port.
         if ((phoneHost is null) != (phonePort is null))
             return Fail("--phone-host and --phone-port are given together");
+        // The node mesh listens only where --mesh-port says (on every interface unless --mesh-bind
+        // names one address); without it the mesh stays inactive.
+        RuntimeMeshOptions? mesh = null;
+        if (meshPort is not null || meshBind is not null)
+        {
+            if (!int.TryParse(meshPort, NumberStyles.None, CultureInfo.InvariantCulture, out var number) || number > 65535)
+                return Fail("--mesh-port must be a number from 0 to 65535");
+            System.Net.IPAddress? bind = null;
+            if (meshBind is not null && !System.Net.IPAddress.TryParse(meshBind, out bind))
+                return Fail("--mesh-bind must be an IP address");
+            mesh = new RuntimeMeshOptions(number, bind, []);
+        }
         RuntimeStartupConfiguration configuration;
         try
         {
@@ -89,7 +104,7 @@ public static class RuntimeHostEntry
         Console.CancelKeyPress += cancelKey;
         try
         {
-            return await ServeAsync(Path.GetFullPath(dataRoot), listenPort, configuration, stopOnStdinClose, ended)
+            return await ServeAsync(Path.GetFullPath(dataRoot), listenPort, configuration, mesh, stopOnStdinClose, ended)
                 .ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ended.IsCancellationRequested)
@@ -112,10 +127,11 @@ public static class RuntimeHostEntry
         string dataRoot,
         int port,
         RuntimeStartupConfiguration configuration,
+        RuntimeMeshOptions? mesh,
         bool stopOnStdinClose,
         CancellationTokenSource ended)
     {
-        var state = await RuntimeProcessState.OpenAsync(dataRoot, configuration, ended.Token).ConfigureAwait(false);
+        var state = await RuntimeProcessState.OpenAsync(dataRoot, configuration, ended.Token, mesh: mesh).ConfigureAwait(false);
         var exitCode = 0;
         WebApplication? app = null;
         RuntimePhoneListener? phone = null;

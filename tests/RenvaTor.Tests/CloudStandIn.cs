@@ -61,12 +61,14 @@ internal sealed class CloudStandIn : IAsyncDisposable
     }
 
     /// <summary>The head's connection to a backend on <paramref name="root"/> (created owner-only) at this stand-in,
-    /// with its phone listener where <paramref name="phone"/> says, once its account is connected to the backend.</summary>
-    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null)
+    /// with its phone listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host,
+    /// once its account is connected to the backend.</summary>
+    internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null,
+        params string[] arguments)
     {
         RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
         var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
-        var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host"], root,
+        var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host", .. arguments], root,
             startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin, phone)));
         try
         {

@@ -12,11 +12,13 @@ namespace RenvaTor.Tests;
 internal sealed class SeededLayout : IAsyncDisposable
 {
     private readonly string home;
+    private readonly bool ownsStandIn;
 
-    private SeededLayout(string home, CloudStandIn standIn, RuntimeConnection connection, Guid layoutId,
+    private SeededLayout(string home, bool ownsStandIn, CloudStandIn standIn, RuntimeConnection connection, Guid layoutId,
         string layoutName, OrganizationFilesSnapshot files)
     {
         this.home = home;
+        this.ownsStandIn = ownsStandIn;
         StandIn = standIn;
         Connection = connection;
         LayoutId = layoutId;
@@ -44,17 +46,20 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// <summary>The data root the backend runs on.</summary>
     internal string DataRoot => Path.Combine(home, "backend");
 
-    internal static async Task<SeededLayout> StartAsync(CancellationToken token)
+    /// <summary>The seeded backend at <paramref name="shared"/> (a stand-in of its own when null), with its phone
+    /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host.</summary>
+    internal static async Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
+        PhoneThrottleOffer? phone = null, params string[] arguments)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
         var root = Path.Combine(home, "backend");
-        CloudStandIn? standIn = null;
+        CloudStandIn? standIn = shared;
         RuntimeConnection? connection = null;
         try
         {
-            standIn = await CloudStandIn.StartAsync(token);
+            standIn ??= await CloudStandIn.StartAsync(token);
             var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId);
-            connection = await standIn.StartBackendAsync(root, token);
+            connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
             Assert.True(login.Success, login.ErrorMessage);
@@ -62,12 +67,12 @@ internal sealed class SeededLayout : IAsyncDisposable
             Assert.True(organization.Success, organization.ErrorMessage);
             var layout = await account.SelectLayoutAsync(organization.Files.MountId!.Value, layoutId, token);
             Assert.True(layout.Success, layout.ErrorMessage);
-            return new SeededLayout(home, standIn, connection, layoutId, name, layout.Files);
+            return new SeededLayout(home, shared is null, standIn, connection, layoutId, name, layout.Files);
         }
         catch
         {
             if (connection is not null) await connection.DisposeAsync();
-            if (standIn is not null) await standIn.DisposeAsync();
+            if (standIn is not null && shared is null) await standIn.DisposeAsync();
             try { Directory.Delete(home, recursive: true); } catch (IOException) { }
             throw;
         }
@@ -76,7 +81,7 @@ internal sealed class SeededLayout : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Connection.DisposeAsync();
-        await StandIn.DisposeAsync();
+        if (ownsStandIn) await StandIn.DisposeAsync();
         try { Directory.Delete(home, recursive: true); } catch (IOException) { }
     }
 }
