@@ -26,10 +26,11 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             request.Filter != "Unmeasured" || !counts.TryGetValue(row.BlockId, out var count) || count != 1)
             .OrderBy(row => row.BlockId).ToArray();
 
-        // A block's summary carries its own binding count from the counts above.
+        // A block's summary carries its own binding count from the counts above; its source reason stays
+        // null when its originals are resolved, as the head reads it.
         BlockStopGeometryBlockSummary ProjectBlockStopSummary(OrganizationBlockStopGeometryBlock row) => new(
             row.BlockId, row.Name ?? "", row.SourceSha256 ?? "", row.HasSourceMarkers, row.SourceMarkerCount,
-            row.SourceConflict, row.SourceReason ?? "", counts.GetValueOrDefault(row.BlockId));
+            row.SourceConflict, row.SourceReason!, counts.GetValueOrDefault(row.BlockId));
 
         BlockStopGeometryDetail? detail = null;
         if (request.BlockId is { } selectedId)
@@ -48,7 +49,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             var directions = projection is null ? [] : HomeDirections(projection, ordering);
             detail = new BlockStopGeometryDetail(
                 ProjectBlockStopSummary(selected),
-                selected.Edges.Select(row => new BlockStopGeometryEdge(
+                OrganizationBlockStopGeometry.EdgesWithEnds(native, selected).Select(row => new BlockStopGeometryEdge(
                     row.EdgeId, row.SourceNodeId, row.SourceName, row.TargetNodeId,
                     row.TargetName, row.LengthMm, row.AlongEdge, row.IsBidirectional, row.Reason)
                     {

@@ -323,7 +323,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                     RunDetached(() => nodeIdentity?.Drained ?? Task.CompletedTask),
                     RunDetached(ReleaseOpsRealtimeAsync),
                     meshReleased,
-                    RunDetached(ReleaseAccountAndOrganizationFilesAsync))
+                    RunDetached(ReleaseResourcesAsync))
                     .ConfigureAwait(false);
             }
             finally

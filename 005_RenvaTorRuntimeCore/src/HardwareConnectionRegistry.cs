@@ -530,7 +530,7 @@ internal sealed partial class HardwareConnectionRegistry : IAsyncDisposable
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
-            SetState(entry, LocoNetConnectionPhase.Stopped.ToString(), "hardware_connection_cancelled");
+            SetState(entry, LocoNetConnectionPhase.Disconnected.ToString(), "hardware_connection_cancelled");
             throw;
         }
         catch (Exception error)
@@ -736,7 +736,7 @@ internal sealed partial class HardwareConnectionRegistry : IAsyncDisposable
                     entry.PendingTransport = null;
                 }
 
-                entry.State = released ? LocoNetConnectionPhase.Stopped.ToString() : LocoNetConnectionPhase.Faulted.ToString();
+                entry.State = released ? LocoNetConnectionPhase.Disconnected.ToString() : LocoNetConnectionPhase.Faulted.ToString();
                 entry.Reason = !released ? "hardware_connection_release_unconfirmed"
                     : entry.LastRuntime.FailedPulseOffs > 0 ? "hardware_pulse_off_failed" : null;
             }
@@ -757,7 +757,7 @@ internal sealed partial class HardwareConnectionRegistry : IAsyncDisposable
             lock (gate) entry.PendingTransport = null;
         }
 
-        SetState(entry, LocoNetConnectionPhase.Stopped.ToString(), entry.Reason);
+        SetState(entry, LocoNetConnectionPhase.Disconnected.ToString(), entry.Reason);
         return true;
     }
 

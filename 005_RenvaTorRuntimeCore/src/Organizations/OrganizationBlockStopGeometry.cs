@@ -17,7 +17,8 @@ internal static partial class OrganizationBlockStopGeometry
     internal const int MaximumReferencesPerBlock = 128;
     internal const int MaximumMarkers = 32;
     static readonly UTF8Encoding Utf8 = new(false, true);
-    static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    // The stored artifacts are camel case, as their readers check them by name.
+    static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     internal const string PlacementArtifactPath = "design/block-stop-placements.json";
     internal static readonly (int Points, double Millimetres) BlockLengthTolerance = (1000, LayoutRuntimeDefinition.LengthToleranceMillimetres);
     internal const string BlockChanged = "organization_stop_geometry_block_changed";

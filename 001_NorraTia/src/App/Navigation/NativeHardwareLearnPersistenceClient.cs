@@ -148,7 +148,7 @@ public sealed class NativeHardwareLearnPersistenceClient : IHardwareLearnPersist
         new(
             session.LearnSessionId,
             session.LayoutId,
-            Parse(session.Mode, HardwareLearnMode.Identify),
+            Parse(session.Mode, HardwareLearnMode.Passive),
             [.. session.KindFilters.Select(kind => Parse(kind, HardwareLearnCandidateKind.Sensor))],
             session.ConfidenceThreshold,
             session.DurationSeconds,

@@ -6,7 +6,7 @@ namespace NorraTia.App.Services;
 /// <summary>
 /// Connects the Studio Hardware Learn workspace to the local bounded hardware-learn session exposed by the
 /// in-process Studio command sender. Every route begins with START; observation never writes electrical or
-/// signaling state, and <see cref="HardwareLearnMode.Identify"/> is physical (selector) evidence only.
+/// signaling state, and <see cref="HardwareLearnMode.Passive"/> only listens.
 /// </summary>
 public interface IHardwareLearnerClient
 {

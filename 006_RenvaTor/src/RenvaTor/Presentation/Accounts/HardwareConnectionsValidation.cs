@@ -235,10 +235,10 @@ public static class HardwareConnectionsValidation
             : save.ClearConnectionId!.Value;
         var stored = catalog.Connections.SingleOrDefault(row =>
             Guid.Parse(row.ConnectionId) == targetId);
-        // A saved row must equal its canonical form; a clear must leave the row present in the
-        // cleared shape.
+        // A saved row must equal its canonical form (a row sent without a slot number takes the one
+        // the layout assigns it); a clear must leave the row present in the cleared shape.
         if (stored is null || (save.Connection is { } connection
-            ? CanonicalConnection(connection) != stored
+            ? CanonicalConnection(connection) with { SlotNumber = connection.SlotNumber ?? stored.SlotNumber } != stored
             : !Cleared(stored)))
         {
             return false;

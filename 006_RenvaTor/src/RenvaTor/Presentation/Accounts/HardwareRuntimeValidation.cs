@@ -124,7 +124,8 @@ public static partial class HardwareRuntimeValidation
                 ownsConnections && !row.TransportReleased && row.Phase == "Connected") &&
             row.SettlingSecondsRemaining >= 0 && row.SettledAfterSeconds >= 0 &&
             (row.SettlingSecondsRemaining == 0 && row.SettledAfterSeconds == 0 || row.StatusRequests > 0) &&
-            row.SettlingSecondsRemaining <= (int)Math.Ceiling(2.2) && row.SettledAfterSeconds <= 2.2 &&
+            // The settling runs against the backend's detector bound (five seconds at least, longer for a
+            // layout's detector debounce), so it is not capped here.
             (row.TrackPowerOn is null || ownsConnections && !row.TransportReleased && row.Phase == "Connected") &&
             (ownsConnections || row.TransportReleased && row.TrackPowerOn is null) &&
             (row.BindAddress is null || Label(row.BindAddress)) &&

@@ -38,8 +38,9 @@ internal sealed partial class UserAccountHttpTransport
             !IndustryArray(site, "spots", MaximumOrganizationRows, out var spots) ||
             !spots.EnumerateArray().All(IndustrySpotShape) ||
             !IndustryArray(site, "edges", MaximumEdges, out var edges)) return false;
+        // An edge also carries its optional end names (null when the backend names none).
         return edges.EnumerateArray().All(edge => CompleteKnownObject(
-            edge, ["edgeId", "name", "lengthMm", "bidirectional"], nameof(IndustrySiteShape)) &&
+            edge, ["edgeId", "name", "lengthMm", "bidirectional"], ["sourceName", "targetName"], nameof(IndustrySiteShape)) &&
             OperationsGuid(edge, "edgeId", false) && OperationsString(edge, "name", false) &&
             FormationNumber(edge, "lengthMm", false) && OperationsBoolean(edge, "bidirectional", false));
     }

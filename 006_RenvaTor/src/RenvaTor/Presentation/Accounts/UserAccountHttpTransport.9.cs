@@ -15,16 +15,16 @@ private static bool ExactStopObject<T>(JsonElement value)
 {
     // Field lists are computed once per type and cached. Only Nullable<T> value-type properties
     // count as optional. Reference-typed properties, including nullable strings, are always
-    // required.
+    // required. The names are the wire's (camel case), as the backend writes them.
     var (required, optional) = StopFields.GetOrAdd(
         typeof(T),
         static type => (type.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
             .Where(property => Nullable.GetUnderlyingType(property.PropertyType) is null)
-            .Select(property => property.Name)
+            .Select(property => StopGeometryJson.PropertyNamingPolicy!.ConvertName(property.Name))
             .ToArray(),
          type.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
             .Where(property => Nullable.GetUnderlyingType(property.PropertyType) is not null)
-            .Select(property => property.Name)
+            .Select(property => StopGeometryJson.PropertyNamingPolicy!.ConvertName(property.Name))
             .ToArray()));
     return CompleteKnownObject(value, required, optional, nameof(ExactStopObject));
 }
