@@ -12,11 +12,13 @@ namespace RenvaTor.Tests;
 internal sealed class SeededLayout : IAsyncDisposable
 {
     private readonly string home;
+    private readonly bool ownsStandIn;
 
-    private SeededLayout(string home, CloudStandIn standIn, RuntimeConnection connection, Guid layoutId,
+    private SeededLayout(string home, bool ownsStandIn, CloudStandIn standIn, RuntimeConnection connection, Guid layoutId,
         string layoutName, OrganizationFilesSnapshot files)
     {
         this.home = home;
+        this.ownsStandIn = ownsStandIn;
         StandIn = standIn;
         Connection = connection;
         LayoutId = layoutId;
@@ -44,17 +46,20 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// <summary>The data root the backend runs on.</summary>
     internal string DataRoot => Path.Combine(home, "backend");
 
-    internal static async Task<SeededLayout> StartAsync(CancellationToken token)
+    /// <summary>The seeded backend at <paramref name="shared"/> (a stand-in of its own when null), with its phone
+    /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host.</summary>
+    internal static async Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
+        PhoneThrottleOffer? phone = null, params string[] arguments)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
         var root = Path.Combine(home, "backend");
-        CloudStandIn? standIn = null;
+        CloudStandIn? standIn = shared;
         RuntimeConnection? connection = null;
         try
         {
-            standIn = await CloudStandIn.StartAsync(token);
+            standIn ??= await CloudStandIn.StartAsync(token);
             var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId);
-            connection = await standIn.StartBackendAsync(root, token);
+            connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
             Assert.True(login.Success, login.ErrorMessage);
@@ -62,21 +67,65 @@ internal sealed class SeededLayout : IAsyncDisposable
             Assert.True(organization.Success, organization.ErrorMessage);
             var layout = await account.SelectLayoutAsync(organization.Files.MountId!.Value, layoutId, token);
             Assert.True(layout.Success, layout.ErrorMessage);
-            return new SeededLayout(home, standIn, connection, layoutId, name, layout.Files);
+            return new SeededLayout(home, shared is null, standIn, connection, layoutId, name, layout.Files);
         }
         catch
         {
             if (connection is not null) await connection.DisposeAsync();
-            if (standIn is not null) await standIn.DisposeAsync();
+            if (standIn is not null && shared is null) await standIn.DisposeAsync();
             try { Directory.Delete(home, recursive: true); } catch (IOException) { }
             throw;
         }
     }
 
+    /// <summary>The scheduler fault the engine's real-time guard raises when a tick runs late.</summary>
+    internal const string Overrun = "simulation_scheduler_execution_overrun";
+
+    /// <summary>
+    /// Runs <paramref name="scenario"/> on a fresh simulation session of the seeded layout until one run meets no
+    /// scheduler overrun, and returns its result. The first run of each engine path after the backend starts
+    /// compiles that code; where that takes longer than the scheduler's catch-up allowance (10 steps of 10 ms) the
+    /// engine faults the session with <see cref="Overrun"/>, and the scenario stops at its next answer
+    /// (<see cref="Checked"/>). Each rerun meets less of it; any other answer is the scenario's to judge.
+    /// </summary>
+    internal async Task<T> SimulateAsync<T>(Func<SimulationSessionSnapshot, Task<T>> scenario, CancellationToken token)
+    {
+        var simulation = Connection.Simulation;
+        var request = new StartSimulationSessionRequest(OrganizationId, MountId, LayoutId, DefinitionRevision);
+        for (var attempt = 1; ; attempt++)
+        {
+            // A rerun starts where the faulted run saved its trains.
+            var start = await simulation.StartSimulationSessionAsync(request, token);
+            Assert.True(start.Success, start.ErrorMessage);
+            try
+            {
+                return await scenario(start.Session);
+            }
+            catch (OverrunException) when (attempt < 12)
+            {
+                await simulation.SendSimulationCommandAsync(new(start.Session.SessionId, "end"), token);
+            }
+        }
+    }
+
+    /// <summary>The answer, unless the session faulted with <see cref="Overrun"/> (see <see cref="SimulateAsync"/>). A
+    /// session that faults between a placement and its next tick answers occupancy the head cannot read
+    /// ("simulation_payload_invalid"); that counts as an overrun too, and a rerun shows whether it stays.</summary>
+    internal static async Task<SimulationSessionResult> Checked(Task<SimulationSessionResult> answer)
+    {
+        var result = await answer;
+        if (result.ErrorMessage is Overrun or "simulation_payload_invalid" || result.Session?.Reason == Overrun)
+            throw new OverrunException();
+        return result;
+    }
+
+    private sealed class OverrunException : Exception;
+
     public async ValueTask DisposeAsync()
     {
         await Connection.DisposeAsync();
-        await StandIn.DisposeAsync();
+        if (ownsStandIn) await StandIn.DisposeAsync();
         try { Directory.Delete(home, recursive: true); } catch (IOException) { }
     }
 }
+
