@@ -274,15 +274,18 @@ internal sealed partial class InterlockingRouteRuntime
     {
         /// <summary>
         /// Registers the alignment for the checked batch, the input epochs it was cleared against
-        /// and the admitted movement; a fresh dispatcher start records its claim. The route's claim
-        /// itself is unchanged until the alignment finishes.
+        /// and the admitted movement; a fresh dispatcher start records its claim. A fresh start
+        /// claims the route as Requesting for its train and origin until the alignment finishes.
         /// </summary>
         internal RouteRuntimeResult Apply()
         {
             var start = alignment.start;
             var runtime = start.runtime;
+            if (!start.completing)
+                runtime.Change(start.routeId, RouteClaimState.Live(SignalRoutePhase.Requesting, start.train, start.origin),
+                    alignment.changes);
             var created = new RouteAlignment(
-                runtime, start.routeId, Guid.NewGuid(), start.previous, alignment.batch,
+                runtime, start.routeId, Guid.NewGuid(), runtime.claims[start.routeId], alignment.batch,
                 inputs.OrderBy(p => p.Key.ConnectionId).ThenBy(p => p.Key.Protocol, StringComparer.Ordinal)
                     .ThenBy(p => p.Key.NodeId, StringComparer.Ordinal).ToArray(),
                 start.admittedMovement, start.completing, start.dispatcher, start.admission,

@@ -17,7 +17,7 @@ public sealed class PhysicalOperationsTests
         Assert.Equal("prepared", read.Startup.Phase);
         Assert.Equal(["Simulator"], read.Startup.Connections.Select(row => row.Name));
         Assert.All(read.Startup.Roster, row => Assert.Equal((false, "native_physical_locomotive_assigned"), (row.Available, row.Reason)));
-        Assert.Equal([("GP9 1751", SeededPhysical.Main), ("SW1500 22", SeededPhysical.Siding)],
+        Assert.Equal([("GP9 1751", SeededPhysical.Return), ("SW1500 22", SeededPhysical.Siding)],
             read.Startup.Trains.OrderBy(row => row.Name).Select(row => (row.Name, row.CurrentBlockId)));
         Assert.Equal(0, read.Startup.UnconfirmedManualTurnouts);
     }

@@ -8,7 +8,7 @@ namespace RenvaTor.Tests;
 /// <summary>
 /// The seeded layout run on its SIMULATOR connection through the head's account client: the connection connected with
 /// track power on, the physical startup prepared, both seeded locomotives adopted on the simulator and placed (the GP9
-/// on Main, the SW1500 on Siding).
+/// on Return, short of the West signal, the SW1500 on Siding).
 /// </summary>
 internal sealed class SeededPhysical : IAsyncDisposable
 {
@@ -16,12 +16,17 @@ internal sealed class SeededPhysical : IAsyncDisposable
     internal static readonly Guid Gp9 = Guid.Parse("5eed0000-0000-4000-8000-000000000901");
     internal static readonly Guid Sw1500 = Guid.Parse("5eed0000-0000-4000-8000-000000000902");
     internal static readonly Guid Main = Guid.Parse("5eed0000-0000-4000-8000-000000000201");
+    internal static readonly Guid Return = Guid.Parse("5eed0000-0000-4000-8000-000000000202");
     internal static readonly Guid Siding = Guid.Parse("5eed0000-0000-4000-8000-000000000203");
     internal static readonly Guid WestTurnout = Guid.Parse("5eed0000-0000-4000-8000-000000000101");
     internal static readonly Guid EastTurnout = Guid.Parse("5eed0000-0000-4000-8000-000000000102");
-    /// <summary>The track sections West turnout → Main and West turnout → Siding.</summary>
-    internal static readonly Guid WestToMain = Guid.Parse("5eed0000-0000-4000-8000-000000000401");
+    internal static readonly Guid WestSignal = Guid.Parse("5eed0000-0000-4000-8000-000000000301");
+    internal static readonly Guid EastSignal = Guid.Parse("5eed0000-0000-4000-8000-000000000302");
+    /// <summary>The track sections Return → West signal and West turnout → Siding.</summary>
+    internal static readonly Guid ReturnToWestSignal = Guid.Parse("5eed0000-0000-4000-8000-000000000407");
     internal static readonly Guid WestToSiding = Guid.Parse("5eed0000-0000-4000-8000-000000000403");
+    /// <summary>The interlocking route West to East by the main.</summary>
+    internal const string RouteByTheMain = "5eed0000-0000-4000-8000-000000000b01";
 
     private SeededPhysical(SeededLayout layout, PhysicalStartupRequest startup)
     {
@@ -53,7 +58,7 @@ internal sealed class SeededPhysical : IAsyncDisposable
             var prepared = await client.PreparePhysicalStartupAsync(scope with { TrackPowerOffConfirmed = true }, token);
             Assert.True(prepared.Success, prepared.ErrorMessage);
             scope = scope with { ExpectedSessionId = prepared.Startup.SessionId };
-            foreach (var (locomotive, block) in new[] { (Gp9, Main), (Sw1500, Siding) })
+            foreach (var (locomotive, block) in new[] { (Gp9, Return), (Sw1500, Siding) })
             {
                 var adopted = await client.AdoptPhysicalLocomotiveAsync(scope with { RollingStockId = locomotive, OutputConnectionId = Simulator }, token);
                 Assert.True(adopted.Success, adopted.ErrorMessage);

@@ -122,7 +122,8 @@ namespace RenvaTor.Runtime.Core.Organizations
                         dispatchState,
                         heads.FirstOrDefault(head => head.Reason != null)?.Reason
                             ?? (heads.Length == 0 ? "native_physical_signal_output_not_bound" : null),
-                        evaluation?.HoldReasons.FirstOrDefault());
+                        // A hold reason may carry its subject after a colon; the row carries the reason code.
+                        evaluation?.HoldReasons.FirstOrDefault()?.Split(':')[0]);
                     signal = signal with { OutputAppearance = heads.Length == 0
                         ? null
                         : string.Join(", ", heads.Select(head => $"{head.Ordinal}:{head.OutputAppearance}")) };

@@ -139,8 +139,8 @@ internal sealed partial class NativePhysicalStartupOwner
                     return "native_physical_manual_history_capacity";
                 existing = dispatchRoutes.Snapshot().Claims[id];
                 // Rules and admission are evaluated only for a fresh claim. A claim already past
-                // Pending continues its owned route outside the lock.
-                if (existing.Phase == SignalRoutePhase.ReleasePending)
+                // Idle continues its owned route outside the lock.
+                if (existing.Phase == SignalRoutePhase.Idle)
                 {
                     var ruleReason = PhysicalRouteRuleRefusal(id, subject, ruleOrigin, state, true, out var ruleDecision);
                     if (ruleReason is not null) return ruleReason;
@@ -158,7 +158,7 @@ internal sealed partial class NativePhysicalStartupOwner
                     }
                 }
             }
-            if (existing.Phase != SignalRoutePhase.ReleasePending)
+            if (existing.Phase != SignalRoutePhase.Idle)
                 return await ContinueOwnedPhysicalRouteAsync(id, subject, controlledConsist, subject.TrainId, ruleOrigin,
                     dispatcher, existing, cancellation, scheduleRun, automationInvocation).ConfigureAwait(false);
             var result = await dispatchRoutes.RequestAsync(Scope.RuntimeId, id, controlledConsist, originBlock,

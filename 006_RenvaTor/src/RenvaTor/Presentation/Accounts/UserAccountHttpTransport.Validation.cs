@@ -901,7 +901,8 @@ internal sealed partial class UserAccountHttpTransport
                             "lap",
                             "observedTick",
                             "observedAgeMs",
-                            "observedStale"
+                            "observedStale",
+                            "symbol"
                         ],
                         nameof(
                             PhysicalControlSnapshotShape)) &&
