@@ -50,7 +50,7 @@ public static partial class PhysicalDispatchValidation
             return "snapshot";
         if (!PhysicalControlValidation.ValidSnapshot(value.Control))
             return "control";
-        if (value.Revision < 0 || value.SavedStateRevision < 0 || value.SavedStateRevision > value.Revision)
+        if (value.Revision < 0 || value.SavedStateRevision < 0)
             return "revision";
         if (!Reason(value.Reason))
             return "reason";
