@@ -153,7 +153,7 @@ using System.Collections.Concurrent; using System.Collections.Immutable; using S
     /// <summary>
     /// A pending auth refresh counts as restoring only while the connection is busy.
     /// </summary>
-    private bool IsRestoringSignIn => !IsStopping && observation.IsConnected && (observation.Snapshot.Reason == "account_restoring" || observation.IsBusy && observation.Snapshot.Reason == "auth_refresh_pending");
+    private bool IsRestoringSignIn => !IsStopping && observation.IsConnected && (observation.Snapshot.Reason == "auth_not_restored" || observation.IsBusy && observation.Snapshot.Reason == "auth_refresh_pending");
     /// <summary>
     /// Landing stays pending only until files load or either the files or organizations read fails,
     /// so an error never leaves the Loading page stuck.

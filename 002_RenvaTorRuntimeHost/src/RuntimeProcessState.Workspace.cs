@@ -17,6 +17,8 @@ internal sealed partial class RuntimeProcessState
     internal async Task ObserveAccountAsync(UserAccountResult result)
     {
         var account = result.Account;
+        // An account whose restore has not finished is not signed out yet: the restore's result settles the workspace.
+        if (account.Status == UserAccountStatus.Restoring) return;
         var files = ObserveOrganizationFiles(account);
         var signedIn = account.Status == UserAccountStatus.SignedIn;
         var layout = files.Layouts.FirstOrDefault(row => row.LayoutId == files.SelectedLayoutId);

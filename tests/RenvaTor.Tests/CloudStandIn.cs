@@ -62,7 +62,7 @@ internal sealed class CloudStandIn : IAsyncDisposable
 
     /// <summary>The head's connection to a backend on <paramref name="root"/> (created owner-only) at this stand-in,
     /// with its phone listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host,
-    /// once its account is connected to the backend.</summary>
+    /// once its account is connected to the backend and restored.</summary>
     internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null,
         params string[] arguments)
     {
@@ -73,8 +73,10 @@ internal sealed class CloudStandIn : IAsyncDisposable
         try
         {
             await connection.StartAsync(token);
+            // Connected, and settled by the head's restore of the stored sign-in (the account's first revision).
             var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
-            while (!connection.Account.Current.IsConnected && DateTime.UtcNow < deadline)
+            while (connection.Account.Current is not { IsConnected: true, IsBusy: false, Snapshot.Revision: > 0 }
+                && DateTime.UtcNow < deadline)
                 await Task.Delay(50, token);
         }
         catch

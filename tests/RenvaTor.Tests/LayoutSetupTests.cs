@@ -260,11 +260,10 @@ public sealed class LayoutSetupTests
         var disconnected = await runtime.DisconnectHardwareAsync(request with { ExpectedRuntimeId = connected.Runtime!.RuntimeId }, token);
         Assert.True(disconnected.Success, disconnected.ErrorMessage);
 
-        // The usage of the running five minutes is written when the backend stops; the next start reports it.
+        // The usage of the running five minutes is written when the backend stops; the next start (its sign-in
+        // restored) reports it.
         await seeded.Connection.DisposeAsync();
         await using var again = await seeded.StandIn.StartBackendAsync(seeded.DataRoot, token);
-        var login = await again.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
-        Assert.True(login.Success, login.ErrorMessage);
         var status = await ((IDriverUsageClient)again.Account).ReadDriverUsageStatusAsync(token);
         Assert.True(status.Success, status.ErrorMessage);
         var simulator = Assert.Single(status.Drivers);

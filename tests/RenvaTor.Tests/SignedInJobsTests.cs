@@ -51,6 +51,35 @@ public sealed class SignedInJobsTests
         await Until(() => connection.Projection.Current, view => view.EngineScope?.Authenticated == false);
     });
 
+    [Fact]
+    public async Task ASignInIsRestoredWhenTheBackendStartsAgain()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var home = Path.Combine(Path.GetTempPath(), "renvator-restore-" + Guid.NewGuid().ToString("N"));
+        var root = Path.Combine(home, "backend");
+        await using var standIn = await CloudStandIn.StartAsync(token);
+        try
+        {
+            UserAccountResult login;
+            await using (var first = await standIn.StartBackendAsync(root, token))
+                login = await first.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "desk", token);
+            Assert.True(login.Success, login.ErrorMessage);
+
+            // The same data root again, and no new sign-in: the head's restore refreshes the stored device session.
+            await using var again = await standIn.StartBackendAsync(root, token);
+            var account = again.Account.Current.Snapshot;
+            Assert.Equal((UserAccountStatus.SignedIn, login.Account.UserId, login.Account.AuthorizedOrganizationId),
+                (account.Status, account.UserId, account.AuthorizedOrganizationId));
+            var workspace = await Until(() => again.Workspace.Current.Snapshot,
+                snapshot => snapshot?.State.Authentication == WorkspaceAuthenticationState.SignedIn);
+            Assert.Equal((WorkspacePhase.Ready, login.Account.UserId), (workspace!.Phase, workspace.State.UserId));
+        }
+        finally
+        {
+            try { Directory.Delete(home, recursive: true); } catch (IOException) { }
+        }
+    }
+
     /// <summary>A backend at a new stand-in, its account signed in (after the head's restore found none).</summary>
     private static async Task SignedInAsync(Func<RuntimeConnection, UserAccountResult, CancellationToken, Task> job)
     {

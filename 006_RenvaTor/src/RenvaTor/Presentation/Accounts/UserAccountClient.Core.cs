@@ -249,6 +249,9 @@ internal sealed partial class UserAccountClient
                 if (ReferenceEquals(session, owner) && !owner.Closing)
                     PublishLocked(owner, result, owner.Pending is not null);
             }
+            // A backend account that still waits for its restore (Restoring, auth_not_restored) restores the
+            // stored sign-in now, as this client's own account call; a call already running is left alone.
+            if (result.Account.Status == UserAccountStatus.Restoring) _ = RestoreAsync();
             try { await Task.Delay(interval, stop).ConfigureAwait(false); }
             catch (OperationCanceledException) { return; }
         }
