@@ -44,7 +44,9 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// <summary>The data root the backend runs on.</summary>
     internal string DataRoot => Path.Combine(home, "backend");
 
-    internal static async Task<SeededLayout> StartAsync(CancellationToken token)
+    /// <summary>The seeded backend, signed in; with <paramref name="open"/> false its organization and layout are left
+    /// for the caller to open (<see cref="Files"/> is then empty).</summary>
+    internal static async Task<SeededLayout> StartAsync(CancellationToken token, bool open = true)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
         var root = Path.Combine(home, "backend");
@@ -52,12 +54,14 @@ internal sealed class SeededLayout : IAsyncDisposable
         RuntimeConnection? connection = null;
         try
         {
-            standIn = await CloudStandIn.StartAsync(token);
+            // The stand-in lists the seeded layout among its organization's layouts.
+            standIn = await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}");
             var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId);
             connection = await standIn.StartBackendAsync(root, token);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
             Assert.True(login.Success, login.ErrorMessage);
+            if (!open) return new SeededLayout(home, standIn, connection, layoutId, name, OrganizationFilesSnapshot.Empty);
             var organization = await account.SelectOrganizationAsync(standIn.OrganizationId, token);
             Assert.True(organization.Success, organization.ErrorMessage);
             var layout = await account.SelectLayoutAsync(organization.Files.MountId!.Value, layoutId, token);

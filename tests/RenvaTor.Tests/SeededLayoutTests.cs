@@ -1,3 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using NorraTia.App.Navigation;
+using NorraTia.App.Services;
+using NorraTia.App.ViewModels;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 using Xunit;
@@ -10,17 +16,40 @@ namespace RenvaTor.Tests;
 public sealed class SeededLayoutTests
 {
     [Fact]
-    public async Task TheOrganizationFilesListTheSeededLayoutOpened()
+    public async Task TheLayoutLibraryOpensTheSeededLayoutFromTheCopyOnThisComputer()
     {
         var token = TestContext.Current.CancellationToken;
-        await using var seeded = await SeededLayout.StartAsync(token);
+        await using var seeded = await SeededLayout.StartAsync(token, open: false);
+        var account = seeded.Connection.Account;
 
-        var files = await seeded.Connection.Account.GetOrganizationFilesAsync(token);
+        // The library lists the organization's layout; opening it asks the cloud for its package, which the stand-in
+        // cannot sign, and opens the copy the seed left (select-organization, select-layout).
+        var library = new NativeLayoutCatalog(account);
+        var progress = new List<string>();
+        library.Progress += (_, text) => progress.Add(text);
+        Assert.Equal("Seed Valley", Assert.Single(await library.GetLayoutsAsync(token)).Name);
+        Assert.True(await library.CommitAsync(seeded.LayoutId, "Seed Valley", token));
+        Assert.Equal("Seed Valley is open from the copy on this computer.", progress[^1]);
+
+        var files = await account.GetOrganizationFilesAsync(token);
         Assert.True(files.Success, files.ErrorMessage);
-        Assert.Equal(seeded.OrganizationId, files.Files.OrganizationId);
-        Assert.Equal(seeded.LayoutId, files.Files.SelectedLayoutId);
+        Assert.Equal((seeded.OrganizationId, seeded.LayoutId), (files.Files.OrganizationId, files.Files.SelectedLayoutId));
         var layout = Assert.Single(files.Files.Layouts);
         Assert.Equal((seeded.LayoutId, "Seed Valley", 1L), (layout.LayoutId, layout.Name, layout.DefinitionRevision));
+
+        // A package file is refused in words, by import and by open-package: no key here verifies it.
+        var package = Path.Combine(seeded.DataRoot, "..", "layout.rspkg");
+        File.WriteAllBytes(package, [.. "RSPKG"u8, .. new byte[400]]);
+        var imported = await account.ImportOrganizationFileAsync(seeded.OrganizationId, Path.GetFullPath(package), files.Files.CatalogRevision, token);
+        Assert.Equal((false, "organization_import_unavailable"), (imported.Success, imported.ErrorMessage));
+        var openedPackage = await account.OpenPackageAsync(Path.GetFullPath(package), token);
+        Assert.Equal((false, "package_signed_in"), (openedPackage.Success, openedPackage.ErrorMessage));
+        // No package is open to close; the layout open is the organization's own.
+        var closed = await account.ClosePackageAsync(token);
+        Assert.Equal((false, "package_not_open"), (closed.Success, closed.ErrorMessage));
+        await account.SignOutAsync(token);
+        var signedOut = await account.OpenPackageAsync(Path.GetFullPath(package), token);
+        Assert.Equal((false, "organization_import_unavailable"), (signedOut.Success, signedOut.ErrorMessage));
     }
 }
 
@@ -101,6 +130,42 @@ public sealed class SeededSimulationTests
         var recovery = await ((ISimulationRecoveryClient)seeded.Connection.Account).InspectSimulationRecoveryAsync(
             new(seeded.OrganizationId, seeded.MountId, seeded.LayoutId, seeded.DefinitionRevision), token);
         Assert.Equal((false, "simulation_recovery_unavailable"), (recovery.Success, recovery.ErrorMessage));
+    }
+
+    [AvaloniaFact]
+    public async Task TheSimulationScreenFromTheMenuShowsTheSessionsTrains()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var simulation = seeded.Connection.Simulation;
+        var context = simulation.SimulationContext!;
+        Assert.Equal(("Seed Valley", seeded.LayoutId), (context.LayoutName, context.LayoutId));
+
+        // The surface the main menu's Simulation entry opens (DesktopApplicationSession's registration).
+        await using var surface = new SimulationSessionSurface(simulation,
+            trainPlacement: new NativeTrainPlacementControl(seeded.Connection.Account, new DesktopNativeSelectionScope(simulation), new TrainMovementNavigator()));
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
+            new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
+        var model = (SimulationSessionViewModel)((Control)window.Content).DataContext!;
+        await model.RefreshCommand.ExecuteAsync(null);
+        await Until(() => model.CanStart);
+        model.OperatingSession = false;
+        Assert.Equal("Start Arcade simulation", model.StartButtonText);
+        await model.StartCommand.ExecuteAsync(null);
+        await Until(() => model.HasTrains);
+
+        Assert.True(model.HasSession, model.StatusText);
+        Assert.Equal(["GP9 1751", "SW1500 22"], model.Trains.Select(train => train.Name));
+        Assert.Contains("Seed Valley", surface.Current.Title);
+        window.Close();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
+            Dispatcher.UIThread.RunJobs();
     }
 
     private static Guid Seed(string id) => Guid.Parse("5eed0000-0000-4000-8000-000000000" + id);

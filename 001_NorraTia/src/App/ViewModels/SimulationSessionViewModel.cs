@@ -180,7 +180,7 @@ public sealed partial class SimulationSessionViewModel
     private SimulationEngineerJobObservation? selectedEngineerJob;
     private SimulationEngineerJobChoice? selectedEngineerJobChoice;
     private Guid? trainSheetJobId;
-    private ImmutableArray<SimulationEngineerJobEvent> trainSheetEvents;
+    private ImmutableArray<SimulationEngineerJobEvent> trainSheetEvents = ImmutableArray<SimulationEngineerJobEvent>.Empty;
     private SimulationScheduleObservation? engineerItinerary;
     private SimulationTrainViewModel? engineerTrain;
     /// <summary>
