@@ -48,7 +48,12 @@ internal sealed class SeededLayout : IAsyncDisposable
 
     /// <summary>The seeded backend at <paramref name="shared"/> (a stand-in of its own when null), with its phone
     /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host.</summary>
-    internal static async Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
+    internal static Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
+        PhoneThrottleOffer? phone = null, params string[] arguments) => StartAsync(token, true, shared, phone, arguments);
+
+    /// <summary>As above, signed in; with <paramref name="open"/> false its organization and layout are left for the
+    /// caller to open (<see cref="Files"/> is then empty).</summary>
+    internal static async Task<SeededLayout> StartAsync(CancellationToken token, bool open, CloudStandIn? shared = null,
         PhoneThrottleOffer? phone = null, params string[] arguments)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
@@ -57,12 +62,14 @@ internal sealed class SeededLayout : IAsyncDisposable
         RuntimeConnection? connection = null;
         try
         {
-            standIn ??= await CloudStandIn.StartAsync(token);
+            // A stand-in of its own lists the seeded layout among its organization's layouts.
+            standIn ??= await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}");
             var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId);
             connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
             Assert.True(login.Success, login.ErrorMessage);
+            if (!open) return new SeededLayout(home, shared is null, standIn, connection, layoutId, name, OrganizationFilesSnapshot.Empty);
             var organization = await account.SelectOrganizationAsync(standIn.OrganizationId, token);
             Assert.True(organization.Success, organization.ErrorMessage);
             var layout = await account.SelectLayoutAsync(organization.Files.MountId!.Value, layoutId, token);
