@@ -19,20 +19,22 @@ internal static class RuntimeAccountRoutes
     {
         app.MapGet(AccountProtocol.SnapshotPath, (HttpContext context) => RunAsync(context, state,
             static (owner, _, _) => Task.FromResult(new UserAccountResult(true, owner.Snapshot, null)), false));
+        // Each account change first closes the hardware and the simulation; a restore resumes the package opened last,
+        // and a sign-in forgets it.
         app.MapPost(AccountProtocol.RestorePath, (HttpContext context) => RunAsync(context, state,
-            static (owner, _, token) => owner.RestoreAsync(token), false));
+            (owner, _, token) => owner.RestoreAsync(token, state.CloseSimulationForAccountChangeAsync, state.ResumePackageDoorAsync), false));
         app.MapPost(AccountProtocol.LoginPath, (HttpContext context) => RunAsync(context, state,
-            static (owner, body, token) =>
+            (owner, body, token) =>
             {
                 var login = body?.Deserialize<AccountLoginRequest>(AccountProtocol.Json);
                 return login is null || string.IsNullOrWhiteSpace(login.Email) || string.IsNullOrEmpty(login.Password)
                     ? Task.FromResult(new UserAccountResult(false, owner.Snapshot, "account_payload_invalid"))
                     : owner.LoginAsync(login.Email.Trim(), login.Password,
                         string.IsNullOrWhiteSpace(login.DeviceName) ? Environment.MachineName : login.DeviceName.Trim(),
-                        token);
+                        token, state.CloseSimulationForAccountChangeAsync, state.ForgetPackageDoorAfterSignInAsync);
             }, true));
         app.MapPost(AccountProtocol.SignOutPath, (HttpContext context) => RunAsync(context, state,
-            static (owner, _, token) => owner.SignOutAsync(token), false));
+            (owner, _, token) => owner.SignOutAsync(token, state.CloseSimulationForAccountChangeAsync), false));
         app.MapPost(AccountProtocol.AcknowledgePriorSessionPath, (HttpContext context) => RunAsync(context, state,
             static (owner, _, token) => owner.AcknowledgePriorSessionRevocationAsync(token), false));
         app.MapGet(AccountProtocol.OrganizationsPath, (HttpContext context) => OrganizationsAsync(context, state));

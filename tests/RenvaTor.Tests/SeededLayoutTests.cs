@@ -51,6 +51,24 @@ public sealed class SeededLayoutTests
         var signedOut = await account.OpenPackageAsync(Path.GetFullPath(package), token);
         Assert.Equal((false, "organization_import_unavailable"), (signedOut.Success, signedOut.ErrorMessage));
     }
+
+    [Fact]
+    public async Task SigningOutClosesTheLayoutsHardwareSoTheNextSignInOpensItAgain()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var client = (UserAccountClient)seeded.Connection.Account;
+        var connected = await client.ConnectHardwareAsync(new(seeded.MountId, seeded.LayoutId, seeded.Files.CatalogRevision,
+            seeded.DefinitionRevision, SeededPhysical.Simulator), token);
+        Assert.True(connected.Success, connected.ErrorMessage);
+
+        Assert.True((await client.SignOutAsync(token)).Success);
+        Assert.True((await client.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token)).Success);
+        var organization = await client.SelectOrganizationAsync(seeded.OrganizationId, token);
+        Assert.True(organization.Success, organization.ErrorMessage);
+        var layout = await client.SelectLayoutAsync(organization.Files.MountId!.Value, seeded.LayoutId, token);
+        Assert.True(layout.Success, layout.ErrorMessage);
+    }
 }
 
 // The simulation session on the seeded layout. Its engine keeps a real-time pace (see SeededLayout.SimulateAsync),
