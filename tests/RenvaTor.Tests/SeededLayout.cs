@@ -47,9 +47,10 @@ internal sealed class SeededLayout : IAsyncDisposable
     internal string DataRoot => Path.Combine(home, "backend");
 
     /// <summary>The seeded backend at <paramref name="shared"/> (a stand-in of its own when null), with its phone
-    /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host.</summary>
+    /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host; with
+    /// <paramref name="microNodes"/> the layout declares the seed's MQTT micro node.</summary>
     internal static async Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
-        PhoneThrottleOffer? phone = null, params string[] arguments)
+        PhoneThrottleOffer? phone = null, bool microNodes = false, params string[] arguments)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
         var root = Path.Combine(home, "backend");
@@ -58,7 +59,7 @@ internal sealed class SeededLayout : IAsyncDisposable
         try
         {
             standIn ??= await CloudStandIn.StartAsync(token);
-            var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId);
+            var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId, microNodes);
             connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);

@@ -9,12 +9,18 @@ namespace RenvaTor.Tests;
 
 // The node mesh between two backends on two data roots, each seeded with the layout (and so with its mesh pairing
 // secret), started with their mesh on 127.0.0.1, at one cloud stand-in that lists the layout (the pairing rotation).
+// The mesh browses and announces over DNS-SD, so the test runs where loopback is the sole interface.
 public sealed class SeededMeshTests
 {
     [Fact]
     public async Task TwoSeededBackendsJoinByTheSessionPinAndOneSequencesTheMesh()
     {
         var token = TestContext.Current.CancellationToken;
+        if (!LoopbackOnlyNetwork.Here)
+        {
+            await LoopbackOnlyNetwork.RunThereAsync($"{typeof(SeededMeshTests).FullName}.{nameof(TwoSeededBackendsJoinByTheSessionPinAndOneSequencesTheMesh)}", token);
+            return;
+        }
         await using var standIn = await CloudStandIn.StartAsync(token, "--layout=5eed1a70-0000-4000-8000-000000000001:Seed Valley");
         await using var a = await Node.StartAsync(standIn, token);
         await using var b = await Node.StartAsync(standIn, token);
@@ -85,7 +91,7 @@ public sealed class SeededMeshTests
                 probe.Start();
                 port = ((IPEndPoint)probe.LocalEndpoint).Port;
             }
-            var layout = await SeededLayout.StartAsync(token, standIn, null, "--mesh-port=" + port, "--mesh-bind=127.0.0.1");
+            var layout = await SeededLayout.StartAsync(token, standIn, null, false, "--mesh-port=" + port, "--mesh-bind=127.0.0.1");
             var http = new HttpClient { BaseAddress = layout.Connection.Process.Endpoint!.BaseAddress };
             using (var tokens = new SidecarTokenProvider(http))
                 http.DefaultRequestHeaders.Authorization = new("Bearer", await tokens.GetBearerTokenAsync(token));

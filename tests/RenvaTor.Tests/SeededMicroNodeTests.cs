@@ -10,18 +10,22 @@ using Xunit;
 
 namespace RenvaTor.Tests;
 
-// The seeded layout's MQTT micro node ("yard-node", layout/micro-nodes.json) while the physical startup runs: the
-// backend hosts it and opens its enrollment listener, where a node enrolls its certificate with the layout's pairing
-// PIN. It runs apart from the tests that run side by side: the host's MQTT and WebSocket listeners take fixed ports,
-// which any other physical startup on the seeded layout would take too.
-[Collection(nameof(FixedPortsCollection))]
+// The seeded layout with its MQTT micro node ("yard-node", seed-micro-nodes/layout/micro-nodes.json) while the
+// physical startup runs: the backend hosts it and opens its enrollment listener, where a node enrolls its certificate
+// with the layout's pairing PIN. The host listens on every interface and announces over DNS-SD, so the test runs where
+// loopback is the sole interface.
 public sealed class SeededMicroNodeTests
 {
     [Fact]
     public async Task ANodeEnrollsWithThePairingPinShowsEnrolledAndIsRevoked()
     {
         var token = TestContext.Current.CancellationToken;
-        await using var physical = await SeededPhysical.StartAsync(token);
+        if (!LoopbackOnlyNetwork.Here)
+        {
+            await LoopbackOnlyNetwork.RunThereAsync($"{typeof(SeededMicroNodeTests).FullName}.{nameof(ANodeEnrollsWithThePairingPinShowsEnrolledAndIsRevoked)}", token);
+            return;
+        }
+        await using var physical = await SeededPhysical.StartAsync(token, microNodes: true);
         var status = (IMicroNodeStatusClient)physical.Layout.Connection.Account;
         var hosting = await Read(status, snapshot => snapshot.State == "hosting" && snapshot.BootstrapPort > 0);
         Assert.Equal((physical.Startup.ExpectedSessionId, "yard-node", false),
@@ -133,5 +137,3 @@ public sealed class SeededMicroNodeTests
     }
 }
 
-[CollectionDefinition(nameof(FixedPortsCollection), DisableParallelization = true)]
-public sealed class FixedPortsCollection;

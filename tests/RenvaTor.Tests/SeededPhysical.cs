@@ -36,9 +36,12 @@ internal sealed class SeededPhysical : IAsyncDisposable
     /// <summary>The prepared startup's scope, with its session.</summary>
     internal PhysicalStartupRequest Startup { get; }
 
-    internal static async Task<SeededPhysical> StartAsync(CancellationToken token)
+    /// <summary>The seeded physical startup, with the backend's phone listener where <paramref name="phone"/> says, on the
+    /// layout with the seed's micro node when <paramref name="microNodes"/>.</summary>
+    internal static async Task<SeededPhysical> StartAsync(CancellationToken token, PhoneThrottleOffer? phone = null,
+        bool microNodes = false)
     {
-        var layout = await SeededLayout.StartAsync(token);
+        var layout = await SeededLayout.StartAsync(token, null, phone, microNodes);
         try
         {
             var client = (UserAccountClient)layout.Connection.Account;
