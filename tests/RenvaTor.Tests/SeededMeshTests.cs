@@ -21,7 +21,7 @@ public sealed class SeededMeshTests
             await LoopbackOnlyNetwork.RunThereAsync($"{typeof(SeededMeshTests).FullName}.{nameof(TwoSeededBackendsJoinByTheSessionPinAndOneSequencesTheMesh)}", token);
             return;
         }
-        await using var standIn = await CloudStandIn.StartAsync(token, "--layout=5eed1a70-0000-4000-8000-000000000001:Seed Valley");
+        await using var standIn = await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}");
         await using var a = await Node.StartAsync(standIn, token);
         await using var b = await Node.StartAsync(standIn, token);
 
@@ -91,7 +91,7 @@ public sealed class SeededMeshTests
                 probe.Start();
                 port = ((IPEndPoint)probe.LocalEndpoint).Port;
             }
-            var layout = await SeededLayout.StartAsync(token, standIn, null, false, "--mesh-port=" + port, "--mesh-bind=127.0.0.1");
+            var layout = await SeededLayout.StartAsync(token, standIn, null, "--mesh-port=" + port, "--mesh-bind=127.0.0.1");
             var http = new HttpClient { BaseAddress = layout.Connection.Process.Endpoint!.BaseAddress };
             using (var tokens = new SidecarTokenProvider(http))
                 http.DefaultRequestHeaders.Authorization = new("Bearer", await tokens.GetBearerTokenAsync(token));

@@ -41,7 +41,7 @@ internal sealed class SeededPhysical : IAsyncDisposable
     internal static async Task<SeededPhysical> StartAsync(CancellationToken token, PhoneThrottleOffer? phone = null,
         bool microNodes = false)
     {
-        var layout = await SeededLayout.StartAsync(token, null, phone, microNodes);
+        var layout = await SeededLayout.StartAsync(token, true, null, phone, microNodes);
         try
         {
             var client = (UserAccountClient)layout.Connection.Account;
