@@ -11,7 +11,7 @@
 // A serial kind prints the device path its connection names ("loconet /dev/pts/3"), with LINK also a symbolic
 // link of that name to it; a network kind listens on 127.0.0.1 at PORT (its usual port without one, any free port
 // for 0) and prints "dcc-ex 127.0.0.1:2560". Then "ready". The ECoS locomotive list is the --ecos-locomotive ones,
-// in order. --log writes each kept change on standard error. It runs until it is stopped.
+// in order. --log writes each kept change on standard error. It runs until it is stopped (Ctrl+C).
 using System.Net;
 using System.Net.Sockets;
 
@@ -37,6 +37,10 @@ foreach (var argument in args)
 
 var running = new List<Task>();
 var lines = new List<Pty>();
+// Ctrl+C (or a stop signal) ends it with its pseudo-terminals and their links gone.
+var stopped = new TaskCompletionSource();
+Console.CancelKeyPress += (_, stop) => { stop.Cancel = true; stopped.TrySetResult(); };
+AppDomain.CurrentDomain.ProcessExit += (_, _) => { lock (lines) foreach (var line in lines) line.Dispose(); };
 try
 {
     foreach (var (kind, value) in kinds)
@@ -75,13 +79,13 @@ try
         }
     }
     Console.WriteLine("ready");
-    await Task.WhenAny(running.Append(Task.Delay(Timeout.Infinite)));
+    await Task.WhenAny(running.Append(stopped.Task));
     foreach (var task in running.Where(task => task.IsFaulted)) Console.Error.WriteLine(task.Exception!.InnerException);
-    return 1;
+    return stopped.Task.IsCompleted ? 0 : 1;
 }
 finally
 {
-    foreach (var line in lines) line.Dispose();
+    lock (lines) foreach (var line in lines) line.Dispose();
 }
 
 static int Port(string? value, int usual) => value is null ? usual : int.Parse(value);

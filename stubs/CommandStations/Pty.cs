@@ -60,10 +60,13 @@ internal sealed class Pty : IDisposable
 
     public void Dispose()
     {
+        if (Interlocked.Exchange(ref disposed, 1) != 0) return;
         if (link is not null) File.Delete(link);
         master.Dispose();
         close(device);
     }
+
+    private int disposed;
 
     [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
     [DllImport("libc", SetLastError = true)] private static extern int grantpt(int fd);

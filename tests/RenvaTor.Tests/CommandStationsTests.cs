@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Net.NetworkInformation;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Navigation;
@@ -54,6 +56,56 @@ public sealed class CommandStationsTests
         Assert.StartsWith("Unknown device (code 0x7E), firmware 1.0, serial ", Assert.Single(inventory.Inventory.DeviceLines));
         Assert.Equal(["The command station answered the configuration slot read: every option switch is closed (the default)."],
             inventory.Inventory.OptionSwitches);
+    }
+
+    // The search probes this machine's serial ports and the network addresses it names, so it runs only where loopback
+    // is the sole interface (the test runs itself again in a new network namespace); its serial scan lists /dev/ttyUSB*
+    // names, so the stand-in links its pseudo-terminal under one (which needs root).
+    [Fact]
+    public async Task ALocoNetSearchReportsTheStandInsPortAndTheInventoryOfThatPortReadsItsBus()
+    {
+        var token = TestContext.Current.CancellationToken;
+        if (NetworkInterface.GetAllNetworkInterfaces().Any(row => row.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+        {
+            var start = new ProcessStartInfo("unshare", ["--net", "--map-root-user", "sh", "-c", "ip link set lo up && exec \"$0\" -method \"$1\"",
+                Path.Combine(AppContext.BaseDirectory, "RenvaTor.Tests"), $"{typeof(CommandStationsTests).FullName}.{nameof(ALocoNetSearchReportsTheStandInsPortAndTheInventoryOfThatPortReadsItsBus)}"])
+            { RedirectStandardOutput = true, RedirectStandardError = true };
+            using var inner = Process.Start(start)!;
+            var errors = inner.StandardError.ReadToEndAsync(token);
+            var output = await inner.StandardOutput.ReadToEndAsync(token) + await errors;
+            await inner.WaitForExitAsync(token);
+            if (output.Contains("Operation not permitted", StringComparison.Ordinal))
+                Assert.Skip("No network namespace can be made here (needs root or unprivileged user namespaces): " + output.Trim());
+            if (output.Contains("Skipped: 1", StringComparison.Ordinal)) Assert.Skip(output.Trim());
+            Assert.True(inner.ExitCode == 0 && output.Contains("Total: 1, Errors: 0, Failed: 0, Skipped: 0", StringComparison.Ordinal), output);
+            return;
+        }
+        var port = "/dev/ttyUSB-standin-" + Guid.NewGuid().ToString("N")[..8];
+        try { File.CreateSymbolicLink(port, "/dev/null"); File.Delete(port); }
+        catch (UnauthorizedAccessException) { Assert.Skip("A name the serial scan lists cannot be made under /dev here (needs root)."); }
+        await using var station = await CommandStationStandIn.StartAsync(token, "--loconet=" + port);
+        using var link = new LinkRemoval(port);
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var client = (UserAccountClient)seeded.Connection.Account;
+
+        var search = await client.SearchHardwareAsync("LOCONET", token);
+        for (var poll = 0; poll < 600 && search.Success && search.Detection.Scanning; poll++)
+        {
+            await Task.Delay(100, token);
+            search = await client.ObserveHardwareDetectionAsync(token);
+        }
+        Assert.True(search.Success, search.ErrorMessage);
+        Assert.Equal("LOCONET", Assert.Single(search.Detection.Devices, row => row.ConnectionPath == port).ProtocolId);
+
+        var inventory = await client.StartLocoNetInventoryAsync(port, token);
+        for (var poll = 0; poll < 120 && inventory.Success && inventory.Running; poll++)
+        {
+            await Task.Delay(250, token);
+            inventory = await client.ObserveLocoNetInventoryAsync(port, token);
+        }
+        Assert.True(inventory.Success, inventory.ErrorMessage);
+        Assert.Equal((port, false), (inventory.Inventory.Port, inventory.Inventory.TrackPowerOn));
+        Assert.StartsWith("Unknown device (code 0x7E), firmware 1.0, serial ", Assert.Single(inventory.Inventory.DeviceLines));
     }
 
     [Fact]
@@ -143,6 +195,12 @@ public sealed class CommandStationsTests
             if (done(row) || DateTime.UtcNow > deadline) return row;
             await Task.Delay(100, token);
         }
+    }
+
+    /// <summary>The stand-in's link, removed after it (a stopped stand-in leaves it).</summary>
+    private sealed class LinkRemoval(string path) : IDisposable
+    {
+        public void Dispose() => File.Delete(path);
     }
 
     private sealed record Station(CommandStationStandIn StandIn, SeededLayout Seeded, UserAccountClient Client,

@@ -21,9 +21,10 @@ public sealed class SerialPortHardwareDetectionSerial : IHardwareDetectionSerial
         public async Task<bool> WriteAsync(ReadOnlyMemory<byte> bytes, CancellationToken cancellationToken) { try { await port.BaseStream.WriteAsync(bytes, cancellationToken).ConfigureAwait(false); await port.BaseStream.FlushAsync(cancellationToken).ConfigureAwait(false); return true; } catch (Exception error) when (Transient(error)) { return false; } }
         /// <summary>
         /// Zero means no data before the read timeout, and the line reader retries on it; -1 means
-        /// the port failed and stops the read.
+        /// the port failed and stops the read. The read is the stream's timed one: its asynchronous read
+        /// ignores the read timeout and would wait on a silent port for good.
         /// </summary>
-        public async Task<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) { try { return await port.BaseStream.ReadAsync(buffer, cancellationToken).ConfigureAwait(false); } catch (TimeoutException) { return 0; } catch (Exception error) when (Transient(error)) { return -1; } }
+        public async Task<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) { try { return await Task.Run(() => port.BaseStream.Read(buffer.Span), cancellationToken).ConfigureAwait(false); } catch (TimeoutException) { return 0; } catch (Exception error) when (Transient(error)) { return -1; } }
         public async Task<string?> ReadLineAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
             var line = new StringBuilder();
