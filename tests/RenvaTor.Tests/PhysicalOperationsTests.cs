@@ -125,6 +125,83 @@ public sealed class PhysicalOperationsTests
         Assert.All(released.Dispatch!.Routes, row => Assert.Equal("Idle", row.Phase));
     }
 
+    [Fact]
+    public async Task TheCrewJobsReadTheStartupAndEachTakesACommand()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var client = physical.Client;
+        var startup = physical.Startup;
+        var session = startup.ExpectedSessionId!.Value;
+        var gp9 = SeededPhysical.Gp9;
+        // The GP9's formation is saved as the locomotive alone before it is claimed (a claimed train's formation is not edited).
+        var formation = await client.ReadPhysicalFormationAsync(new PhysicalFormationRequest(startup, gp9), token);
+        Assert.Equal((true, 180.0), (formation.Formation!.CanEdit, formation.Formation.LengthMm));
+        var formed = await client.SavePhysicalFormationAsync(new PhysicalFormationRequest(startup, gp9,
+            Change: new SimulationFormationRequest(formation.Formation.Revision, [], 180)), token);
+        Assert.True(formed.Success, formed.ErrorMessage);
+        Assert.Equal(formation.Formation.Revision + 1, formed.Formation!.SavedRevision);
+        var control = new PhysicalControlRequest(startup);
+        await client.ReadPhysicalControlAsync(control, token);
+        Assert.True((await client.ClaimPhysicalTrainAsync(control with
+        {
+            TrainId = gp9, EdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
+        }, token)).Success);
+
+        var operations = await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token);
+        Assert.Equal(("inactive", null), (operations.Operations!.Status, operations.Operations.Profile));
+        var started = await client.SendPhysicalOperationsAsync(PhysicalOperationsProtocol.StartPath,
+            new PhysicalOperationsRequest(startup, operations.Operations.Revision, "OperatingSession"), token);
+        Assert.Equal(("active", "OperatingSession"), (started.Operations!.Status, started.Operations.Profile));
+
+        var industry = await client.ReadPhysicalIndustryAsync(new PhysicalIndustryRequest(startup), token);
+        Assert.Equal("Feed mill", Assert.Single(industry.Industry!.Industry.Sites).Name);
+        var advanced = await client.ChangePhysicalIndustryAsync(new PhysicalIndustryRequest(startup,
+            new SimulationIndustryCommand(session, industry.Industry.Industry.Revision, "advance", Confirmed: true)), token);
+        Assert.Equal(1, Assert.Single(advanced.Industry!.Industry.Cycles).Sequence);
+
+        var trackWork = await client.ReadPhysicalTrackWorkAsync(new PhysicalTrackWorkRequest(startup), token);
+        var requested = await client.ChangePhysicalTrackWorkAsync(new PhysicalTrackWorkRequest(startup, new SimulationTrackWorkCommand(session,
+            trackWork.TrackWork!.TrackWork.Revision, "request", Guid.NewGuid(), BlockIds: [SeededPhysical.Main], Text: "ballast")), token);
+        var work = Assert.Single(requested.TrackWork!.TrackWork.Work);
+        Assert.Equal(("requested", "claim"), (work.Status, Assert.Single(work.AllowedActions)));
+
+        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, gp9), token);
+        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, gp9, new SimulationMechanicCommand(session,
+            mechanic.Mechanic!.Mechanic.Revision, "create", gp9, Guid.NewGuid(), LocomotiveId: gp9, WorkKind: "corrective",
+            SystemArea: "General", Text: "noisy fan", Confirmed: true)), token);
+        Assert.Equal(("held", "simulation_mechanic_held"), (Assert.Single(reported.Mechanic!.Mechanic.Conditions).Status,
+            reported.Mechanic.Mechanic.MovementRefusal));
+
+        // The seed's roster has no cars: the GP9 runs alone, so it has nothing to inspect, couple or confirm.
+        var inspection = await client.ReadPhysicalInspectionAsync(new PhysicalInspectionRequest(startup, gp9), token);
+        Assert.Equal((false, "simulation_inspection_cars_required"), (inspection.Inspection!.Inspection.CanCreate, inspection.Inspection.Inspection.CreateReason));
+        var freight = await client.ReadPhysicalFreightAsync(new PhysicalFreightRequest(startup, gp9), token);
+        Assert.Equal(("GP9 1751", "native_physical_freight_coupling_required"), (Assert.Single(freight.Freight!.Freight.Members).Name, freight.Freight.CouplingReason));
+        var step = await client.AnswerPhysicalStepAsync(new PhysicalCompositionRequest(startup, gp9, "decline-step",
+            new TrainCompositionRequest(0, 0, 0, true) { ConfirmationId = Guid.NewGuid() }), token);
+        Assert.Equal("automation_step_confirmation_unknown", step.ErrorMessage);
+
+        // No hosted cab has joined, so a grant names a client that is not there.
+        var hosted = await client.ReadPhysicalHostedTurnoutsAsync(new PhysicalHostedTurnoutRequest(startup, 0), token);
+        Assert.Empty(hosted.Panel!.Clients);
+        Assert.Equal("hosted_cab_client_stale", (await client.SendPhysicalHostedTurnoutsAsync(PhysicalHostedTurnoutProtocol.GrantPath,
+            new PhysicalHostedTurnoutRequest(startup, hosted.Panel.Revision, Guid.NewGuid(), [SeededPhysical.WestTurnout.ToString()]), token)).ErrorMessage);
+
+        // The layout authors no schedule, so a start names an unknown one; a run-to plans its own direct path.
+        var schedules = await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
+        Assert.Equal("native_physical_schedule_unknown", (await client.SendPhysicalScheduleAsync(PhysicalScheduleProtocol.StartPath,
+            new PhysicalScheduleRequest(startup, schedules.Schedules.Revision, Guid.NewGuid(), gp9, SpeedStep: 20), token)).ErrorMessage);
+        var runTo = await client.SendPhysicalScheduleAsync("/api/v1/organization-files/physical-schedules/run-to",
+            new PhysicalScheduleRequest(startup, client.CurrentPhysicalSchedule.Revision, null, gp9, SpeedStep: 20)
+            {
+                DestinationBlockId = SeededPhysical.Main,
+            }, token);
+        Assert.True(runTo.Success, runTo.ErrorMessage);
+        Assert.Equal(("accepted", gp9, ScheduleRunToProtocol.DirectPathScheduleId), (runTo.Schedules!.LastCommand!.Status,
+            runTo.Schedules.LastCommand.TrainId, runTo.Schedules.LastCommand.ScheduleId));
+    }
+
     private static PhysicalControlTrain Row(PhysicalControlSnapshot control, Guid train) =>
         control.Trains.Single(row => row.TrainId == train);
 

@@ -172,14 +172,15 @@ public static partial class PhysicalOperationsValidation
             && PhysicalYardmasterValidation.Retains(before, after, command) && PhysicalHostlerValidation.Retains(before, after);
 
     /// <summary>
-    /// A physical operations snapshot: its control state, known profile and status tokens,
+    /// A physical operations snapshot: its control state, known profile (none before a session) and status tokens,
     /// revisions where the saved one never passes the live one, a valid reason, and (while a
     /// session is on) engineer jobs with distinct ids whose staffing follows the assignment rules,
     /// and ground staffing that checks out.
     /// </summary>
     public static bool ValidSnapshot(PhysicalOperationsSnapshot? value) =>
         value is not null && value.Control is not null &&
-        value.Profile is { Length: > 0 and <= 64 } && value.Status is { Length: > 0 and <= 64 } &&
+        (value.Profile is { Length: > 0 and <= 64 } || value.Profile is null && value.OperatingSessionId is null) &&
+        value.Status is { Length: > 0 and <= 64 } &&
         value.OperatingSessionId != Guid.Empty &&
         value.Revision >= 0 && value.SavedRevision >= 0 && value.SavedRevision <= value.Revision &&
         value.CompletedTick >= 0 && Reason(value.Reason) &&

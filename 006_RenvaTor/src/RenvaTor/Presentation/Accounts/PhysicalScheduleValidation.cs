@@ -132,6 +132,13 @@ public static class PhysicalScheduleValidation
             return false;
         }
         var run = state.Runs.FirstOrDefault(row => row.RunId == runId);
+        // A run-to's direct path is listed once its route is aligned, so its run may not be listed yet.
+        if (run is null && path == "/api/v1/organization-files/physical-schedules/run-to" &&
+            scheduleId == ScheduleRunToProtocol.DirectPathScheduleId && trainId == request.TrainId &&
+            (request.SpeedStep is not { } wanted || speedStep == wanted))
+        {
+            return state.Control.Active;
+        }
         if (run is null || run.ScheduleId != scheduleId || run.TrainId != trainId ||
             run.RequestedSpeedStep != speedStep ||
             previous is not null && !previous.Runs.Where(old =>

@@ -265,7 +265,8 @@ internal sealed partial class UserAccountHttpTransport
                     "expectedDefinitionRevision", "expectedRuntimeId",
                     "expectedSessionId", "rollingStockId", "outputConnectionId",
                     "trainId", "currentBlockId", "occupiedBlockIds",
-                    "facingForward", "forwardCommanded"],
+                    "facingForward", "forwardCommanded", "clockCommand", "episodeEraCode",
+                    "facingEdgeId", "quickStart", "trackPowerOffConfirmed"],
                 nameof(PhysicalTrackWorkSnapshotShape)) &&
             OperationsGuid(scope, "mountId", false) &&
             OperationsGuid(scope, "layoutId", false) &&

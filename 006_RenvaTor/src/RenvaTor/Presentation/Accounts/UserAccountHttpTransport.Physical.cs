@@ -282,7 +282,8 @@ internal sealed partial class UserAccountHttpTransport
                 ["mountId", "layoutId", "expectedCatalogRevision", "expectedDefinitionRevision",
                     "expectedRuntimeId", "expectedSessionId", "rollingStockId",
                     "outputConnectionId", "trainId", "currentBlockId", "occupiedBlockIds",
-                    "facingForward", "forwardCommanded"],
+                    "facingForward", "forwardCommanded", "clockCommand", "episodeEraCode",
+                    "facingEdgeId", "quickStart", "trackPowerOffConfirmed"],
                 nameof(PhysicalIndustrySnapshotShape))
             || !OperationsGuid(scope, "mountId", false)
             || !OperationsGuid(scope, "layoutId", false)
