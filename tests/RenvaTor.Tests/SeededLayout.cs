@@ -95,10 +95,11 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// engine faults the session with <see cref="Overrun"/>, and the scenario stops at its next answer
     /// (<see cref="Checked"/>). Each rerun meets less of it; any other answer is the scenario's to judge.
     /// </summary>
-    internal async Task<T> SimulateAsync<T>(Func<SimulationSessionSnapshot, Task<T>> scenario, CancellationToken token)
+    internal async Task<T> SimulateAsync<T>(Func<SimulationSessionSnapshot, Task<T>> scenario, CancellationToken token,
+        string profile = "Arcade")
     {
         var simulation = Connection.Simulation;
-        var request = new StartSimulationSessionRequest(OrganizationId, MountId, LayoutId, DefinitionRevision);
+        var request = new StartSimulationSessionRequest(OrganizationId, MountId, LayoutId, DefinitionRevision) { Profile = profile };
         for (var attempt = 1; ; attempt++)
         {
             // A rerun starts where the faulted run saved its trains.
@@ -121,10 +122,13 @@ internal sealed class SeededLayout : IAsyncDisposable
     internal static async Task<SimulationSessionResult> Checked(Task<SimulationSessionResult> answer)
     {
         var result = await answer;
-        if (result.ErrorMessage is Overrun or "simulation_payload_invalid" || result.Session?.Reason == Overrun)
+        if (result.ErrorMessage is "simulation_payload_invalid" || Late(result.ErrorMessage) || Late(result.Session?.Reason))
             throw new OverrunException();
         return result;
     }
+
+    // The scheduler's faults of a late tick: the overrun within a step and the catch-up limit of a frame.
+    private static bool Late(string? reason) => reason is Overrun or "simulation_scheduler_catch_up_limit_exceeded";
 
     private sealed class OverrunException : Exception;
 

@@ -132,6 +132,38 @@ public sealed class SeededSimulationTests
         Assert.Equal((false, "simulation_recovery_unavailable"), (recovery.Success, recovery.ErrorMessage));
     }
 
+    [Fact]
+    public async Task InAnOperatingSessionTheDispatcherLinesTurnoutsAtTheRevisionItRead()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var simulation = seeded.Connection.Simulation;
+
+        var lined = await seeded.SimulateAsync(async started =>
+        {
+            // Each command names the dispatch revision it was decided on; the next names the one the last answered.
+            var session = started.SessionId;
+            var positions = new List<string>();
+            var revision = started.Dispatch!.Revision;
+            foreach (var name in new[] { "West turnout", "East turnout" })
+            {
+                var now = await Checked(simulation.GetSimulationSessionAsync(token));
+                Assert.Equal(revision, now.Session.Dispatch!.Revision);
+                var turnout = now.Session.Dispatch.Turnouts.Single(row => row.Name == name);
+                var position = turnout.Position == "Reverse" ? "Normal" : "Reverse";
+                var answer = await Checked(simulation.SendSimulationDispatchAsync(
+                    new(session, revision, "turnout", turnout.TurnoutId, null, position), token));
+                Assert.True(answer.Success, answer.ErrorMessage);
+                Assert.Equal(position, answer.Session.Dispatch!.Turnouts.Single(row => row.Name == name).Position);
+                revision = answer.Session.Dispatch.Revision;
+                positions.Add(position);
+            }
+            await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token));
+            return positions;
+        }, token, "OperatingSession");
+        Assert.Equal(2, lined.Count);
+    }
+
     [AvaloniaFact]
     public async Task TheSimulationScreenFromTheMenuShowsTheSessionsTrains()
     {

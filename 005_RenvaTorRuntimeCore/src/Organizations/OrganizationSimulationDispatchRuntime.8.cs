@@ -204,6 +204,10 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             YardRoutes = ImmutableCollectionsMarshal.AsImmutableArray(definition.YardRoutes.Select(row =>
                 new YardRouteObservation(row.Id, row.Name, row.OriginId, row.DestinationId)).ToArray())
         };
+        // The dispatcher revisions this snapshot was published at, which the reuse check above compares.
+        publishedNpcRouteVersion = routeSnapshot.Version;
+        publishedNpcHoldRevision = holdsSnapshot.Revision;
+        publishedNpcAssignmentRevision = routeSnapshot.DispatcherRevision;
         // While a dispatcher issuer is active and dispatch is not retired, the route layer decides
         // whether the fresh snapshot or its current one is returned.
         return routeSnapshot.DispatcherIssuer is not null && !retired

@@ -348,12 +348,13 @@ internal static class CrewPaperworkPdfRenderer
         rule.Format.Borders.Bottom.Color = Colors.Black;
         rule.Format.SpaceAfter = Unit.FromPoint(2);
 
+        // The two footer lines are one paragraph, the packet line under the note: the footer's
+        // paragraphs are laid out at one place, so as two paragraphs they printed over each other.
         var footer = section.Footers.Primary;
-        var note = footer.AddParagraph();
-        note.Format.Font.Size = Unit.FromPoint(7);
-        note.AddText(ctx.T("Observation as of capture. Grants no movement authority. Completing marks on paper does not complete runtime work."));
         var foot = footer.AddParagraph();
         foot.Format.Font.Size = Unit.FromPoint(7);
+        foot.AddText(ctx.T("Observation as of capture. Grants no movement authority. Completing marks on paper does not complete runtime work."));
+        foot.AddLineBreak();
         foot.AddText(ctx.T("Packet "));
         foot.AddText(ctx.Id(ctx.Document.DocumentId));
         foot.AddText(ctx.T("  Page "));
