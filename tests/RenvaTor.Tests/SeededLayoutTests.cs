@@ -92,11 +92,8 @@ public sealed class SeededSimulationTests
 
             // The dispatcher lines the west turnout for the main (a rerun finds it so, with the trains restored
             // where the run before saved them); then both locomotives go on the track.
-            var west = started.Dispatch!.Turnouts.Single(row => row.Name == "West turnout");
-            if (west.Position != "Normal")
+            if (await Line(simulation, session, "West turnout", position => position == "Normal" ? null : "Normal", token) is { } lined)
             {
-                var lined = await Checked(simulation.SendSimulationDispatchAsync(
-                    new(session, started.Dispatch.Revision, "turnout", west.TurnoutId, null, "Normal"), token));
                 Assert.True(lined.Success, lined.ErrorMessage);
                 Assert.Equal("Normal", lined.Session.Dispatch!.Turnouts.Single(row => row.Name == "West turnout").Position);
             }
@@ -159,27 +156,41 @@ public sealed class SeededSimulationTests
 
         var lined = await seeded.SimulateAsync(async started =>
         {
-            // Each command names the dispatch revision it was decided on; the next names the one the last answered.
             var session = started.SessionId;
             var positions = new List<string>();
-            var revision = started.Dispatch!.Revision;
             foreach (var name in new[] { "West turnout", "East turnout" })
             {
-                var now = await Checked(simulation.GetSimulationSessionAsync(token));
-                Assert.Equal(revision, now.Session.Dispatch!.Revision);
-                var turnout = now.Session.Dispatch.Turnouts.Single(row => row.Name == name);
-                var position = turnout.Position == "Reverse" ? "Normal" : "Reverse";
-                var answer = await Checked(simulation.SendSimulationDispatchAsync(
-                    new(session, revision, "turnout", turnout.TurnoutId, null, position), token));
+                var position = "";
+                var answer = (await Line(simulation, session, name, now => position = now == "Reverse" ? "Normal" : "Reverse", token))!;
                 Assert.True(answer.Success, answer.ErrorMessage);
                 Assert.Equal(position, answer.Session.Dispatch!.Turnouts.Single(row => row.Name == name).Position);
-                revision = answer.Session.Dispatch.Revision;
                 positions.Add(position);
             }
+            // Reading the settled board changes nothing.
+            var first = await Checked(simulation.GetSimulationSessionAsync(token));
+            var second = await Checked(simulation.GetSimulationSessionAsync(token));
+            Assert.Equal(first.Session.Dispatch!.Revision, second.Session.Dispatch!.Revision);
             await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token));
             return positions;
         }, token, "OperatingSession");
         Assert.Equal(2, lined.Count);
+    }
+
+    // A dispatcher names the dispatch revision it decided on. The board changes on its own after the start (its
+    // signals leave their initial state), which refuses a command decided before (simulation_dispatch_changed): the
+    // dispatcher reads the board again and decides again. Null when the turnout already lies as decided.
+    private static async Task<SimulationSessionResult?> Line(ISimulationSessionClient simulation, Guid session, string name,
+        Func<string, string?> decide, CancellationToken token)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            var board = (await Checked(simulation.GetSimulationSessionAsync(token))).Session.Dispatch!;
+            var turnout = board.Turnouts.Single(row => row.Name == name);
+            if (decide(turnout.Position) is not { } position) return null;
+            var answer = await Checked(simulation.SendSimulationDispatchAsync(
+                new(session, board.Revision, "turnout", turnout.TurnoutId, null, position), token));
+            if (answer.ErrorMessage != "simulation_dispatch_changed" || attempt == 5) return answer;
+        }
     }
 
     [AvaloniaFact]
