@@ -123,6 +123,27 @@ public sealed class PhysicalOperationsTests
         var released = await Send("release-route", dispatch with { ResourceId = SeededPhysical.RouteByTheMain });
         Assert.True(released.Success, released.ErrorMessage);
         Assert.All(released.Dispatch!.Routes, row => Assert.Equal("Idle", row.Phase));
+
+        // A clearance from the West signal to the East one takes the route by the main, and is released again.
+        var cleared = await Send("clearance", dispatch with { ResourceId = west, Position = SeededPhysical.EastSignal.ToString() });
+        var clearance = Assert.Single(cleared.Dispatch!.Clearances);
+        Assert.Equal(("routes", Guid.Parse(SeededPhysical.RouteByTheMain)), (clearance.Kind, Assert.Single(clearance.RouteIds)));
+        Assert.Empty((await Send("release-clearance", dispatch with { ResourceId = clearance.ClearanceId.ToString() })).Dispatch!.Clearances);
+        // The seed's turnouts are powered, its blocks detected, and it has no flagman or automation control.
+        Assert.Equal(["native_physical_manual_not_manual", "automation_control_unknown", "dark_block_clear_not_dark", "automation_flagman_unknown"], [
+            (await Send("attest-turnout", dispatch with
+            {
+                ResourceId = SeededPhysical.EastTurnout.ToString(), Position = "Normal",
+                ManualReport = new PhysicalManualSwitchReportIntent("seen on the layout", Guid.NewGuid()),
+            })).ErrorMessage!,
+            (await Send("control", dispatch with { ResourceId = main, Position = "On" })).ErrorMessage!,
+            (await Send("dark-block-clear", dispatch with { ResourceId = main })).ErrorMessage!,
+            (await Send("flagman-reset", dispatch with { ResourceId = main })).ErrorMessage!]);
+        // A restricted-speed report names an encounter the GP9 never met.
+        Assert.Equal("physical_restricted_report_changed", (await client.ReportPhysicalRestrictedAsync(control with
+        {
+            TrainId = SeededPhysical.Gp9, RestrictedReport = new PhysicalRestrictedReport(Guid.NewGuid(), 1, "clear"),
+        }, token)).ErrorMessage);
     }
 
     [Fact]
@@ -193,7 +214,7 @@ public sealed class PhysicalOperationsTests
         Assert.Equal("native_physical_schedule_unknown", (await client.SendPhysicalScheduleAsync(PhysicalScheduleProtocol.StartPath,
             new PhysicalScheduleRequest(startup, schedules.Schedules.Revision, Guid.NewGuid(), gp9, SpeedStep: 20), token)).ErrorMessage);
         var runTo = await client.SendPhysicalScheduleAsync("/api/v1/organization-files/physical-schedules/run-to",
-            new PhysicalScheduleRequest(startup, client.CurrentPhysicalSchedule.Revision, null, gp9, SpeedStep: 20)
+            new PhysicalScheduleRequest(startup, client.CurrentPhysicalSchedule!.Revision, null, gp9, SpeedStep: 20)
             {
                 DestinationBlockId = SeededPhysical.Main,
             }, token);
