@@ -20,6 +20,9 @@ public sealed class PhysicalOperationsTests
         Assert.Equal([("GP9 1751", SeededPhysical.Return), ("SW1500 22", SeededPhysical.Siding)],
             read.Startup.Trains.OrderBy(row => row.Name).Select(row => (row.Name, row.CurrentBlockId)));
         Assert.Equal(0, read.Startup.UnconfirmedManualTurnouts);
+        // Before control begins no turnout has been commanded: the board shows both with an unknown position.
+        var board = await physical.Client.ReadPhysicalDispatchAsync(new PhysicalDispatchRequest(physical.Startup), token);
+        Assert.Equal([("Unknown", "unknown"), ("Unknown", "unknown")], board.Dispatch!.Turnouts.Select(row => (row.Position, row.PositionSource)));
     }
 
     [Fact]

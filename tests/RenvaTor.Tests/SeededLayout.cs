@@ -64,7 +64,8 @@ internal sealed class SeededLayout : IAsyncDisposable
         try
         {
             // A stand-in of its own lists the seeded layout among its organization's layouts.
-            standIn ??= await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}");
+            standIn ??= await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}",
+                "--element-types=" + Path.Combine(AppContext.BaseDirectory, "element-types.tsv"));
             var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId, microNodes);
             connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;

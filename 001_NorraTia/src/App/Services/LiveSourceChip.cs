@@ -28,7 +28,7 @@ public static class LiveSourceChip
     public static string Label(CtcLiveStateKind source, bool notRunning, string notRunningText) =>
         source switch
         {
-            CtcLiveStateKind.PhysicalLive => PhysicalLive,
+            CtcLiveStateKind.PhysicalLive or CtcLiveStateKind.Physical => PhysicalLive,
             CtcLiveStateKind.PhysicalUnavailable => notRunning ? notRunningText : FeedUnavailable,
             _ => Simulated
         };
