@@ -2,18 +2,21 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
 using NorraTia.App.Views;
 using RenvaTor.Presentation.Accounts;
 using Xunit;
+using static RenvaTor.Tests.SeededLayout;
 
 namespace RenvaTor.Tests;
 
 // The screens of the main menu that opened empty or that nothing registered (Drive, Crew Management's throttle board,
 // the engineer cab, the yardmaster), built as DesktopApplicationSession registers them over the real backend's clients
-// with no layout of the backend's own, and the node measurement the capability screen asks for.
+// with no layout of the backend's own (the cab on the seeded layout's physical startup), and the node measurement the
+// capability screen asks for.
 public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassFixture<BackendJobsTests.Backend>
 {
     [AvaloniaFact]
@@ -64,9 +67,10 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
     }
 
     [AvaloniaFact]
-    public async Task TheEngineerCabReadsItsThrottlesThroughTheHardwareTelemetry()
+    public async Task TheEngineerCabReadsThePhysicalStartupsCabBoardThroughTheHardwareTelemetry()
     {
-        var connection = backend.Connection;
+        await using var physical = await SeededPhysical.StartAsync(TestContext.Current.CancellationToken);
+        var connection = physical.Layout.Connection;
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
         var throttles = new NativeThrottleService(connection.Account);
         var surface = new EngineerCabSurface(
@@ -77,7 +81,8 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
         Assert.Same(model, view.DataContext);
         await surface.Ready!;
 
-        // The telemetry answered: no attended physical session, so no cab drives a train yet.
+        // The running startup's cab board answered (an unreadable one shows the cab unreadable): no hardware cab drives
+        // a train, as the simulator has no cab input, and no operating session is joined.
         Assert.False(model.IsCabControlUnreadable);
         Assert.Empty(model.CabThrottles);
         Assert.Equal("Join an operating session to drive from this cab.", model.CabSubtitle);
@@ -114,7 +119,7 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
         Assert.True(receipt.Run > 0);
     }
 
-    private static async Task<(Window Window, Control View)> ShowAsync(IDesktopSurfaceLease surface, MainMenuActionRequest request)
+    internal static async Task<(Window Window, Control View)> ShowAsync(IDesktopSurfaceLease surface, MainMenuActionRequest request)
     {
         var view = surface.CreateView();
         var window = new Window { Content = view };
@@ -124,4 +129,80 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
         Dispatcher.UIThread.RunJobs();
         return (window, view);
     }
+}
+
+// The yardmaster on the seeded layout with its yard work, over a running operating session, built as
+// DesktopApplicationSession registers it. The session keeps a real-time pace, so it runs apart (see SeededLayoutTests).
+[Collection(nameof(RealTimeCollection))]
+public sealed class SeededYardmasterTests
+{
+    [AvaloniaFact]
+    public async Task TheYardmasterShowsTheSessionsYardJobAndOpensItsTrack()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
+        var simulation = seeded.Connection.Simulation;
+        Guid gp9 = Seed("901"), boxcar = Seed("911"), returnLoop = Seed("407"), toMain = Seed("c01");
+
+        await seeded.SimulateAsync(async started =>
+        {
+            // The GP9 stands on Return, where the schedule to Main starts; an engineer job runs it there and a yardmaster
+            // job makes its train up with the boxcar (a rerun finds what the run before saved).
+            var session = started.SessionId;
+            if (started.Trains.Single(train => train.TrainId == gp9).EdgeId is null)
+                Assert.True((await Checked(simulation.SendSimulationCommandAsync(
+                    new(session, "place", gp9, returnLoop, 300, true, null, 180), token))).Success);
+            var operations = (await Checked(simulation.GetSimulationSessionAsync(token))).Session.Operations!;
+            var job = operations.Jobs.SingleOrDefault()?.JobId ?? Guid.NewGuid();
+            if (operations.Jobs.IsDefaultOrEmpty)
+            {
+                var created = await Checked(simulation.SendSimulationOperationsAsync(
+                    new(session, operations.Revision, "create", job, toMain, gp9, "GP9 to Main"), token));
+                Assert.True(created.Success, created.ErrorMessage);
+                operations = created.Session.Operations!;
+            }
+            if (operations.YardmasterJobs.IsDefaultOrEmpty)
+            {
+                var yard = await Checked(simulation.SendSimulationOperationsAsync(
+                    new(session, operations.Revision, "create-yardmaster", job)
+                    {
+                        YardmasterJobId = Guid.NewGuid(), YardmasterPlan = new([boxcar], 300),
+                    }, token));
+                Assert.True(yard.Success, yard.ErrorMessage);
+            }
+
+            using var scope = new DesktopNativeSelectionScope(simulation);
+            await using var surface = new YardmasterSurface(new NativeYardmasterCatalog(simulation),
+                new NativeCtcPanelCatalog(simulation, seeded.Connection.Account), new NativeLayoutEditorCatalog(seeded.Connection.Account), scope);
+            var (window, view) = await HeadScreensTests.ShowAsync(surface, new(MainMenuAction.OpenRolePanel, "yardmaster"));
+            try
+            {
+                var model = Assert.IsType<YardmasterViewModel>(surface.Model);
+                await model.Ready;
+                await Checked(simulation.GetSimulationSessionAsync(token));
+                // The job's train is the yard's one track: no car on it yet, the boxcar still to classify onto it.
+                Assert.True(model.HasYard, model.LoadError);
+                Assert.Equal("Yardmaster  •  Seed Valley", model.Title);
+                Assert.Equal("1", model.Kpis.Single(kpi => kpi.Label == "To Classify").Value);
+                Assert.Equal("0/1", model.Kpis.Single(kpi => kpi.Label == "Cars").Value);
+                window.UpdateLayout();
+                var track = view.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "GP9 1751"));
+
+                // Its button opens the track's detail, read again from the session.
+                track.Command!.Execute(track.CommandParameter);
+                for (var deadline = DateTime.UtcNow.AddSeconds(10); model.TrackDetail is null && DateTime.UtcNow < deadline; await Task.Delay(50, token))
+                    Dispatcher.UIThread.RunJobs();
+                Assert.True(model.TrackDrawerOpen);
+                Assert.Equal(("GP9 1751", "preparing", 1, 0), (model.TrackDetail!.TrackName, model.TrackDetail.TrackType,
+                    model.TrackDetail.Capacity, model.TrackDetail.CurrentCars));
+            }
+            finally
+            {
+                window.Close();
+            }
+            return (await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token))).Session;
+        }, token, "OperatingSession");
+    }
+
+    private static Guid Seed(string id) => Guid.Parse("5eed0000-0000-4000-8000-000000000" + id);
 }

@@ -49,13 +49,13 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// <summary>The seeded backend at <paramref name="shared"/> (a stand-in of its own when null), with its phone
     /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host.</summary>
     internal static Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
-        PhoneThrottleOffer? phone = null, params string[] arguments) => StartAsync(token, true, shared, phone, false, arguments);
+        PhoneThrottleOffer? phone = null, params string[] arguments) => StartAsync(token, true, shared, phone, false, false, arguments);
 
     /// <summary>As above, signed in; with <paramref name="open"/> false its organization and layout are left for the
     /// caller to open (<see cref="Files"/> is then empty); with <paramref name="microNodes"/> the layout declares the
-    /// seed's MQTT micro node.</summary>
+    /// seed's MQTT micro node; with <paramref name="yard"/> it carries the seed's yard work (a boxcar, a schedule).</summary>
     internal static async Task<SeededLayout> StartAsync(CancellationToken token, bool open, CloudStandIn? shared = null,
-        PhoneThrottleOffer? phone = null, bool microNodes = false, params string[] arguments)
+        PhoneThrottleOffer? phone = null, bool microNodes = false, bool yard = false, params string[] arguments)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
         var root = Path.Combine(home, "backend");
@@ -65,7 +65,7 @@ internal sealed class SeededLayout : IAsyncDisposable
         {
             // A stand-in of its own lists the seeded layout among its organization's layouts.
             standIn ??= await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}");
-            var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId, microNodes);
+            var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId, microNodes, yard);
             connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
@@ -96,10 +96,11 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// engine faults the session with <see cref="Overrun"/>, and the scenario stops at its next answer
     /// (<see cref="Checked"/>). Each rerun meets less of it; any other answer is the scenario's to judge.
     /// </summary>
-    internal async Task<T> SimulateAsync<T>(Func<SimulationSessionSnapshot, Task<T>> scenario, CancellationToken token)
+    internal async Task<T> SimulateAsync<T>(Func<SimulationSessionSnapshot, Task<T>> scenario, CancellationToken token,
+        string profile = "Arcade")
     {
         var simulation = Connection.Simulation;
-        var request = new StartSimulationSessionRequest(OrganizationId, MountId, LayoutId, DefinitionRevision);
+        var request = new StartSimulationSessionRequest(OrganizationId, MountId, LayoutId, DefinitionRevision) { Profile = profile };
         for (var attempt = 1; ; attempt++)
         {
             // A rerun starts where the faulted run saved its trains.
