@@ -123,10 +123,13 @@ internal sealed class SeededLayout : IAsyncDisposable
     internal static async Task<SimulationSessionResult> Checked(Task<SimulationSessionResult> answer)
     {
         var result = await answer;
-        if (result.ErrorMessage is Overrun or "simulation_payload_invalid" || result.Session?.Reason == Overrun)
+        if (result.ErrorMessage is "simulation_payload_invalid" || Late(result.ErrorMessage) || Late(result.Session?.Reason))
             throw new OverrunException();
         return result;
     }
+
+    // The scheduler's faults of a late tick: the overrun within a step and the catch-up limit of a frame.
+    private static bool Late(string? reason) => reason is Overrun or "simulation_scheduler_catch_up_limit_exceeded";
 
     private sealed class OverrunException : Exception;
 
