@@ -168,7 +168,8 @@ internal static class Sessions
             if (await Wire.BodyAsync<StartBody>(context) is not { } body || body.LayoutId == Guid.Empty)
                 return Wire.Refuse(400, "A session runs on a layout: name one.");
             var name = string.IsNullOrWhiteSpace(body.LayoutName) ? "Operating session" : body.LayoutName.Trim();
-            var session = new Session(Guid.NewGuid(), Guid.NewGuid(), body.LayoutId, body.LayoutName, name, body.Era, null, DateTimeOffset.UtcNow);
+            // Its kind is an operating session (richness 1): the start names the crew role and era only such a session has.
+            var session = new Session(Guid.NewGuid(), Guid.NewGuid(), body.LayoutId, body.LayoutName, name, body.Era, 1, DateTimeOffset.UtcNow);
             lock (list)
             {
                 Join(session, caller);

@@ -223,6 +223,101 @@ public sealed class SeededSimulationTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task TheLobbyTakesAnOperatingSessionOnThisStationAndCrewManagementListsItsCrew()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var account = seeded.Connection.Account;
+        // The lobby as the main menu's entry builds it: the station's layout scope, session context and profile.
+        using var scope = new DesktopNativeSelectionScope(seeded.Connection.Simulation);
+        var profile = new NativeSessionProfileChoice();
+        await using var context = new NativeSessionContextCoordinator(seeded.Connection.Simulation, profileChoice: profile);
+        await using var lobby = new OpsSessionPanelSurface(new NativeOpsSessionCatalog(account), scope, context, sessionProfile: profile);
+        var window = new Window { Content = lobby.CreateView() };
+        window.Show();
+        await lobby.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenOpsSessions),
+            new DesktopScope(1, Guid.NewGuid(), seeded.LayoutId, 1)), token);
+        var model = lobby.Model!;
+        await model.Ready;
+        model.NewSessionName = "Seed ops";
+        await model.CreateCommand.ExecuteAsync(null);
+        await model.JoinCommand.ExecuteAsync(null);
+        // Joined, the station holds the session as an operating session of the simulation on the seeded layout.
+        Assert.Equal("Joined Seed ops.", model.Status);
+        Assert.Equal((model.ActiveSession!.Id, seeded.LayoutId, "OperatingSession"), (context.Current!.OpsSessionId, context.Current.LayoutId, profile.Profile));
+
+        // Crew Management, as its surface builds it, calls the crew of that session.
+        var crew = new CrewManagementViewModel(new NativeCrewCatalog(account), sessionContext: context,
+            throttleService: new NativeThrottleService(account, context), engineSession: new NativeEngineSessionClient(account));
+        await crew.Ready;
+        foreach (var (name, callsign) in new[] { ("Ann Engineer", "AE"), ("Bo Brakeman", "BB") })
+        {
+            crew.AddMemberCommand.Execute(null);
+            (crew.NewMemberName, crew.NewMemberCallsign) = (name, callsign);
+            await crew.SaveMemberCommand.ExecuteAsync(null);
+        }
+        Assert.Equal("2 crew member(s), 0 active assignment(s).", crew.Status);
+        Assert.Equal(["Ann Engineer", "Bo Brakeman"], crew.CallableMembers.Select(member => member.Name).Order());
+        // The train board is the attended physical session's, which does not run beside a simulation: read, it holds
+        // no train, so an engineer is refused for want of one.
+        Assert.True(crew.ShowNoTrainOptions);
+        crew.SelectMemberCommand.Execute(crew.CallableMembers.Single(member => member.Name == "Ann Engineer"));
+        await crew.AssignCommand.ExecuteAsync(null);
+        Assert.Equal("Select a current train from this operating session.", crew.Status);
+
+        // Leaving releases the session on this station.
+        await model.LeaveCommand.ExecuteAsync(null);
+        Assert.Null(context.Current);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ResumeSessionTakesAnOperatingSessionOnThisStationAndOpensItsDashboard()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var account = seeded.Connection.Account;
+        var sessions = new NativeSessionCatalog(account);
+        var started = await sessions.StartSessionAsync(seeded.LayoutId, seeded.LayoutName);
+        Assert.True((await sessions.StartSessionAsync(Guid.NewGuid(), "Elsewhere")).Success);
+        var layouts = new NativeLayoutCatalog(account);
+        var profile = new NativeSessionProfileChoice();
+        await using var context = new NativeSessionContextCoordinator(seeded.Connection.Simulation, profileChoice: profile);
+        // Resume Session as the menu's entry builds it: a resumed session opens the Simulation screen.
+        SimulationSessionSurface? dashboard = null;
+        await using var resume = new ResumeSessionSurface(sessions, layouts, context, layouts, async () =>
+        {
+            dashboard = new SimulationSessionSurface(seeded.Connection.Simulation);
+            new Window { Content = dashboard.CreateView() }.Show();
+            var scope = seeded.Connection.Simulation.SimulationContext!;
+            await dashboard.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
+                new DesktopScope(scope.Revision, scope.RuntimeInstanceId, scope.LayoutId, scope.Account.Revision)), token);
+            return DesktopNavigationResult.Accepted;
+        }, profile);
+        var window = new Window { Content = resume.CreateView() };
+        window.Show();
+        await resume.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenResumeSession),
+            new DesktopScope(1, Guid.NewGuid(), seeded.LayoutId, 1)), token);
+        await resume.Ready!;
+        var list = resume.Model!;
+
+        // A session whose layout this computer cannot open is not taken.
+        await list.ResumeCommand.ExecuteAsync(list.Sessions.Single(row => row.LayoutName == "Elsewhere"));
+        await resume.Resumed;
+        Assert.Equal("Elsewhere could not be opened, so this session cannot be resumed here.", list.Status);
+        Assert.Null(dashboard);
+
+        await list.ResumeCommand.ExecuteAsync(list.Sessions.Single(row => row.LayoutName == seeded.LayoutName));
+        await resume.Resumed;
+        Assert.Equal((started.OpsSessionId, "OperatingSession"), (context.Current?.OpsSessionId, profile.Profile));
+        var board = (SimulationSessionViewModel)((Control)dashboard!.CreateView()).DataContext!;
+        await Until(() => board.HasTrains);
+        Assert.Equal(["GP9 1751", "SW1500 22"], board.Trains.Select(train => train.Name));
+        Assert.Contains("Seed Valley", dashboard.Current.Title);
+        window.Close();
+    }
+
     private static async Task Until(Func<bool> done)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
