@@ -52,6 +52,26 @@ public sealed class SeededLayoutTests
         Assert.Equal((false, "organization_import_unavailable"), (signedOut.Success, signedOut.ErrorMessage));
     }
 
+    [AvaloniaFact]
+    public async Task TheAccountPageLandsOnTheOrganizationAndOpensTheSeededLayout()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, open: false);
+
+        // Signed in, the page reads the account's organizations and files and lands on the organization; Continue
+        // opens it (select-organization) and lists its layouts, and the layout on this computer opens (select-layout).
+        var page = new UserAccountViewModel(seeded.Connection.Account, "RenvaTorDesktop");
+        await SeededSimulationTests.Until(() => page.IsOrganizationPage && page.OrganizationContinueCommand.CanExecute(null));
+        Assert.Equal($"Organization: {CloudStandIn.User}'s organization", page.SelectedOrganizationText);
+        await page.OrganizationContinueCommand.ExecuteAsync(null);
+        await SeededSimulationTests.Until(() => page.FileLayouts.Length == 1 && !page.IsFilesBusy);
+        Assert.True(page.IsLayoutPage);
+        await page.SelectFileLayoutCommand.ExecuteAsync(page.FileLayouts[0]);
+        Assert.True(page.HasOpenLayout, page.FilesMessage);
+        Assert.Equal("Layout: Seed Valley", page.SelectedFileLayoutText);
+        await page.DisposeAsync();
+    }
+
     [Fact]
     public async Task SigningOutClosesTheLayoutsHardwareSoTheNextSignInOpensItAgain()
     {
@@ -223,7 +243,7 @@ public sealed class SeededSimulationTests
         window.Close();
     }
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
             Dispatcher.UIThread.RunJobs();

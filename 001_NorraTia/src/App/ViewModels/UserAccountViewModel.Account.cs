@@ -216,6 +216,7 @@ public sealed partial class UserAccountViewModel
         }
         pageChoice = closeBeforeLoad || pageChoice is null ? page : pageChoice;
         NotifyState();
+        BeginLandingRead();
     }
 
     /// <summary>

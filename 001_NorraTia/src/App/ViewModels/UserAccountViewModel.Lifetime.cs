@@ -113,6 +113,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             filesError = null;
             organizations = [];
             organizationsError = null;
+            landingRead = false;
             acquisition = OrganizationAcquisitionSnapshot.Empty;
             acquisitionLoaded = false;
             acquisitionError = null;
@@ -159,6 +160,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             }
             ApplyCurrent();
             NotifyState();
+            BeginLandingRead();
         });
     }
 

@@ -30,6 +30,7 @@ public sealed partial class UserAccountViewModel
             EvaluateFirstRun();
         }
         NotifyState();
+        BeginLandingRead();
     }
 
     public bool IsDiscoveredHardwareExpanded
