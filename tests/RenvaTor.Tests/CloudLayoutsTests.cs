@@ -67,6 +67,8 @@ public sealed class CloudLayoutsTests
             page.SignInEmail = CloudStandIn.User;
             page.SignInPassword = CloudStandIn.Password;
             await page.SignInCommand.ExecuteAsync(null);
+            // Signed in, the page reads the account's organizations and files and lands on the organization.
+            await SeededSimulationTests.Until(() => page.IsOrganizationPage);
             await page.RefreshCloudLayoutsCommand.ExecuteAsync(null);
             Assert.True(page.ShowDemoRailroadOffer);
 
