@@ -99,4 +99,38 @@ public sealed class PhysicalScreensTests
         Assert.Equal("Locked", board.Dispatch.Routes.Single(row => row.RouteId == Guid.Parse(SeededPhysical.RouteByTheMain)).Phase);
         window.Close();
     }
+    [AvaloniaFact]
+    public async Task TheRunPageShowsTheStartupTheDrivenGp9AndSetsARoute()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var control = new PhysicalControlRequest(physical.Startup);
+        await physical.Client.ReadPhysicalControlAsync(control, token);
+        var gp9 = control with { TrainId = SeededPhysical.Gp9 };
+        Assert.True((await physical.Client.ClaimPhysicalTrainAsync(gp9 with
+        {
+            EdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
+        }, token)).Success);
+        Assert.True((await physical.Client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token)).Success);
+
+        var page = new UserAccountViewModel(physical.Layout.Connection.Account, "RenvaTorDesktop");
+        await SeededSimulationTests.Until(() => page.HasOpenLayout);
+        page.OpenRunGuideCommand.Execute(null);
+        var window = new Window { Content = new NorraTia.App.Views.PhysicalStartupView { DataContext = page } };
+        window.Show();
+        await page.RefreshHardwareRuntimeCommand.ExecuteAsync(null);
+        await page.RefreshPhysicalStartupCommand.ExecuteAsync(null);
+        Assert.Equal("Phase: manual_control · 2 of 2 trains placed", page.PhysicalStartupStatus);
+        await page.RefreshPhysicalControlCommand.ExecuteAsync(null);
+        page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
+        Assert.Equal("You control it · speed step 20 forward", page.PhysicalControlTrainStatus);
+
+        await page.RefreshPhysicalDispatchCommand.ExecuteAsync(null);
+        await page.BeginPhysicalDispatchCommand.ExecuteAsync(null);
+        page.SelectedPhysicalDispatchRoute = page.PhysicalDispatchRoutes.Single(row => row.RouteId == Guid.Parse(SeededPhysical.RouteByTheMain));
+        await page.RequestPhysicalRouteCommand.ExecuteAsync(null);
+        Assert.Equal(["Locked", "Idle"], page.PhysicalDispatchRoutes.OrderBy(row => row.Name).Select(row => row.Phase));
+        window.Close();
+        await page.DisposeAsync();
+    }
 }
