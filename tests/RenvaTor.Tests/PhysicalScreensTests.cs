@@ -118,17 +118,24 @@ public sealed class PhysicalScreensTests
         page.OpenRunGuideCommand.Execute(null);
         var window = new Window { Content = new NorraTia.App.Views.PhysicalStartupView { DataContext = page } };
         window.Show();
-        await page.RefreshHardwareRuntimeCommand.ExecuteAsync(null);
-        await page.RefreshPhysicalStartupCommand.ExecuteAsync(null);
+        // Each command runs once the page allows it, and the page then shows its answer.
+        async Task Run(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command, Func<bool> shown)
+        {
+            await SeededSimulationTests.Until(() => command.CanExecute(null));
+            await command.ExecuteAsync(null);
+            await SeededSimulationTests.Until(shown);
+        }
+        await Run(page.RefreshHardwareRuntimeCommand, () => page.RefreshPhysicalStartupCommand.CanExecute(null));
+        await Run(page.RefreshPhysicalStartupCommand, () => page.HasPhysicalStartup);
         Assert.Equal("Phase: manual_control · 2 of 2 trains placed", page.PhysicalStartupStatus);
-        await page.RefreshPhysicalControlCommand.ExecuteAsync(null);
+        await Run(page.RefreshPhysicalControlCommand, () => page.HasPhysicalControl);
         page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
         Assert.Equal("You control it · speed step 20 forward", page.PhysicalControlTrainStatus);
 
-        await page.RefreshPhysicalDispatchCommand.ExecuteAsync(null);
-        await page.BeginPhysicalDispatchCommand.ExecuteAsync(null);
+        await Run(page.RefreshPhysicalDispatchCommand, () => !page.PhysicalDispatchRoutes.IsEmpty);
+        await Run(page.BeginPhysicalDispatchCommand, () => true);
         page.SelectedPhysicalDispatchRoute = page.PhysicalDispatchRoutes.Single(row => row.RouteId == Guid.Parse(SeededPhysical.RouteByTheMain));
-        await page.RequestPhysicalRouteCommand.ExecuteAsync(null);
+        await Run(page.RequestPhysicalRouteCommand, () => page.PhysicalDispatchRoutes.Any(row => row.Phase == "Locked"));
         Assert.Equal(["Locked", "Idle"], page.PhysicalDispatchRoutes.OrderBy(row => row.Name).Select(row => row.Phase));
         window.Close();
         await page.DisposeAsync();
