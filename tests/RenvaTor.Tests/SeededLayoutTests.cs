@@ -42,6 +42,8 @@ public sealed class SeededLayoutTests
         File.WriteAllBytes(package, [.. "RSPKG"u8, .. new byte[400]]);
         var imported = await account.ImportOrganizationFileAsync(seeded.OrganizationId, Path.GetFullPath(package), files.Files.CatalogRevision, token);
         Assert.Equal((false, "organization_import_unavailable"), (imported.Success, imported.ErrorMessage));
+        Assert.Equal("The file could not be verified or opened. Choose a valid file for this organization.",
+            UserAccountViewModel.DescribeFilesReason(imported.ErrorMessage));
         var openedPackage = await account.OpenPackageAsync(Path.GetFullPath(package), token);
         Assert.Equal((false, "package_signed_in"), (openedPackage.Success, openedPackage.ErrorMessage));
         // No package is open to close; the layout open is the organization's own.
@@ -194,6 +196,42 @@ public sealed class SeededSimulationTests
             return positions;
         }, token, "OperatingSession");
         Assert.Equal(2, lined.Count);
+    }
+
+    [Fact]
+    public async Task AnEngineerJobsCrewPaperworkIsWrittenAsAPdf()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var simulation = seeded.Connection.Simulation;
+        var pdf = Path.Combine(seeded.DataRoot, "..", "crew-packet.pdf");
+
+        var receipt = await seeded.SimulateAsync(async started =>
+        {
+            // The GP9 stands on the return loop, where the seed's schedule starts; an engineer job is prepared on it (a
+            // rerun finds the job the faulted run prepared, with the train where it saved it).
+            var session = started.SessionId;
+            var placed = await Checked(simulation.SendSimulationCommandAsync(new(session, "place", Seed("901"), Seed("407"), 400, true, null, 180), token));
+            var retained = placed.Session.Operations!.Jobs.FirstOrDefault(row => row.TrainId == Seed("901"));
+            var job = retained?.JobId ?? Guid.NewGuid();
+            if (retained is null)
+            {
+                Assert.True(placed.Success, placed.ErrorMessage);
+                var created = await Checked(simulation.SendSimulationOperationsAsync(new(session, placed.Session.Operations.Revision, "create",
+                    job, ScheduleId: Seed("601"), TrainId: Seed("901"), Text: "Take the GP9 from the return loop to the main."), token));
+                Assert.True(created.Success, created.ErrorMessage);
+            }
+
+            var export = await ((ICrewPaperworkClient)seeded.Connection.Account).ExportCrewPaperworkAsync(
+                new("virtual", seeded.OrganizationId, seeded.MountId, seeded.LayoutId, session, job, Path.GetFullPath(pdf), true), token);
+            Assert.True(export.Success, export.ErrorMessage);
+            // The packet was captured from the running session (a session faulted before it reads as ended).
+            Assert.Equal("running", (await Checked(simulation.GetSimulationSessionAsync(token))).Session.Status);
+            await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token));
+            return export.Receipt;
+        }, token, "OperatingSession");
+        Assert.Equal((Path.GetFullPath(pdf), 1), (receipt.OutputPath, receipt.PageCount));
+        Assert.Equal("%PDF"u8.ToArray(), File.ReadAllBytes(pdf)[..4]);
     }
 
     // A dispatcher names the dispatch revision it decided on. The board changes on its own after the start (its

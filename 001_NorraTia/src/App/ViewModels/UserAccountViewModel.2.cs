@@ -97,7 +97,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             "The file picker could not be opened. Try Open file again.",
         "organization_import_source_path_invalid" =>
             "Choose a local .rspkg file on this device.",
-        "organization_files_invalid" =>
+        "organization_files_invalid" or "organization_import_unavailable" =>
             "The file could not be verified or opened. Choose a valid file for this organization.",
         _ when BlockStopGeometryProtocol.LayoutWords(reason) is { } words => words,
         "organization_catalog_revision_conflict" =>
