@@ -202,13 +202,13 @@ public sealed class SeededSimulationTests
     public async Task AnEngineerJobsCrewPaperworkIsWrittenAsAPdf()
     {
         var token = TestContext.Current.CancellationToken;
-        await using var seeded = await SeededLayout.StartAsync(token);
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
         var simulation = seeded.Connection.Simulation;
         var pdf = Path.Combine(seeded.DataRoot, "..", "crew-packet.pdf");
 
         var receipt = await seeded.SimulateAsync(async started =>
         {
-            // The GP9 stands on the return loop, where the seed's schedule starts; an engineer job is prepared on it (a
+            // The GP9 stands on the return loop, where the yard seed's schedule starts; an engineer job is prepared on it (a
             // rerun finds the job the faulted run prepared, with the train where it saved it).
             var session = started.SessionId;
             var placed = await Checked(simulation.SendSimulationCommandAsync(new(session, "place", Seed("901"), Seed("407"), 400, true, null, 180), token));
@@ -218,7 +218,7 @@ public sealed class SeededSimulationTests
             {
                 Assert.True(placed.Success, placed.ErrorMessage);
                 var created = await Checked(simulation.SendSimulationOperationsAsync(new(session, placed.Session.Operations.Revision, "create",
-                    job, ScheduleId: Seed("601"), TrainId: Seed("901"), Text: "Take the GP9 from the return loop to the main."), token));
+                    job, ScheduleId: Seed("c01"), TrainId: Seed("901"), Text: "Take the GP9 from the return loop to the main."), token));
                 Assert.True(created.Success, created.ErrorMessage);
             }
 
