@@ -190,9 +190,11 @@ public sealed class PhysicalOperationsTests
         var work = Assert.Single(requested.TrackWork!.TrackWork.Work);
         Assert.Equal(("requested", "claim"), (work.Status, Assert.Single(work.AllowedActions)));
 
-        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, gp9), token);
-        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, gp9, new SimulationMechanicCommand(session,
-            mechanic.Mechanic!.Mechanic.Revision, "create", gp9, Guid.NewGuid(), LocomotiveId: gp9, WorkKind: "corrective",
+        // The SW1500's fan is reported, which holds it.
+        var sw1500 = SeededPhysical.Sw1500;
+        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, sw1500), token);
+        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, sw1500, new SimulationMechanicCommand(session,
+            mechanic.Mechanic!.Mechanic.Revision, "create", sw1500, Guid.NewGuid(), LocomotiveId: sw1500, WorkKind: "corrective",
             SystemArea: "General", Text: "noisy fan", Confirmed: true)), token);
         Assert.Equal(("held", "simulation_mechanic_held"), (Assert.Single(reported.Mechanic!.Mechanic.Conditions).Status,
             reported.Mechanic.Mechanic.MovementRefusal));
@@ -224,6 +226,16 @@ public sealed class PhysicalOperationsTests
         Assert.True(runTo.Success, runTo.ErrorMessage);
         Assert.Equal(("accepted", gp9, ScheduleRunToProtocol.DirectPathScheduleId), (runTo.Schedules!.LastCommand!.Status,
             runTo.Schedules.LastCommand.TrainId, runTo.Schedules.LastCommand.ScheduleId));
+        // Once the West turnout lies for its path the run is listed, and it drives the GP9 towards Main.
+        PhysicalScheduleRun? run = null;
+        var applied = 0;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); applied != 20 && DateTime.UtcNow < deadline; await Task.Delay(250, token))
+        {
+            var read = await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
+            Assert.True(read.Success, read.ErrorMessage);
+            (run, applied) = (read.Schedules.Runs.SingleOrDefault(), Row(read.Schedules.Control, gp9).AppliedSpeedStep);
+        }
+        Assert.Equal(("moving", SeededPhysical.Main, 20), (run?.Status, run?.TargetBlockId, applied));
     }
 
     private static PhysicalControlTrain Row(PhysicalControlSnapshot control, Guid train) =>

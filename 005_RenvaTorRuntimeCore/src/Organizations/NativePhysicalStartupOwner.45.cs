@@ -7,9 +7,9 @@ internal sealed partial class NativePhysicalStartupOwner:IWiThrottleHostedOwner
 {
  /// <summary>
  /// Runs the action on its own task and records it under the gate as ActionTask before awaiting it,
- /// so the task can be observed while it is still running. run.Work tracks the wrapper.
+ /// so the task can be observed while it is still running. run.Work tracks the wrapper until the action ends.
  /// </summary>
- void QueueScheduleWork(PhysicalAutomaticRun run,Func<Task> action)=>run.Work=Task.Run(async()=>{var task=Task.Run(action);lock(gate)run.ActionTask=task;await task.ConfigureAwait(false);}); async Task AcquireScheduleRouteAsync(PhysicalAutomaticRun run)
+ void QueueScheduleWork(PhysicalAutomaticRun run,Func<Task> action)=>run.Work=Task.Run(async()=>{var task=Task.Run(action);lock(gate)run.ActionTask=task;try{await task.ConfigureAwait(false);}finally{lock(gate)run.Work=null;}}); async Task AcquireScheduleRouteAsync(PhysicalAutomaticRun run)
  {var id=run.Leg.RouteId!.Value;lock(gate){if(run.Status!="waiting-route"||run.Stop.IsCancellationRequested||controlHold!=null)return;
    // Refuses the route if another live run not under a control hold either holds this same route
    // claim for its own consist, or runs a graph path whose blocks overlap this run's cruise blocks
@@ -41,7 +41,7 @@ internal sealed partial class NativePhysicalStartupOwner:IWiThrottleHostedOwner
   var seam=Volatile.Read(ref scheduleRouteSeam);
   return seam is null?acquire():seam(routeId,true,acquire);
  }
- NativePhysicalControlEvaluation ScheduleSafetyCeilingLocked(PhysicalAutomaticRun run,BlockOccupancyTick pass,NativePhysicalWorldSnapshot passWorld)=>EvaluateControl(run.Train!,run.Cruise,run.Leg.Forward,pass,false,NativePhysicalMovementRead.StartupUncertain,null,NativePhysicalPositionEstimator.CommandLeadSeconds,passWorld);
+ NativePhysicalControlEvaluation ScheduleSafetyCeilingLocked(PhysicalAutomaticRun run,BlockOccupancyTick pass,NativePhysicalWorldSnapshot passWorld)=>EvaluateControl(run.Train!,run.Cruise,run.Leg.Forward,pass,false,NativePhysicalMovementRead.Ceiling,null,NativePhysicalPositionEstimator.CommandLeadSeconds,passWorld);
  NativePhysicalWorldSnapshot CeilingPassWorldLocked(BlockOccupancyTick pass){ApplyLiveInspectionProtection();ApplyLiveHostlerProtection();return CaptureWorld(pass);}
  async Task DriveScheduleTrainAsync(PhysicalAutomaticRun run,int desired)
  {var receipt=await CommandControlAsync(new PhysicalControlRequest(ScheduleStartup(),run.Plan.TrainId,desired,null,run.Leg.Forward,false),"/api/v1/organization-files/physical-control/drive",run.Actor,run.Stop.Token,run.Id,run.AutomationInvocation is null?null:()=>run.Stop.IsCancellationRequested?"automation_rule_action_interrupted":run.AutomationInvocation.Refusal(),cabOrigin:false,completedDispatch:null,explicitDirection:false,origin:null,capture:null,runtimeSource:null,runtimeSourceProof:null,retainedCommand:false,brakingCaptureToken:null,board:false).ConfigureAwait(false);bool stale=false;

@@ -476,7 +476,7 @@ internal sealed partial class UserAccountHttpTransport
                runs.ValueKind == JsonValueKind.Array &&
                runs.GetArrayLength() <= AutomationMaximumDecisions &&
                runs.EnumerateArray().All(row =>
-                   ExactScheduleObject(
+                   CompleteKnownObject(
                        row,
                        new[]
                        {
@@ -494,7 +494,10 @@ internal sealed partial class UserAccountHttpTransport
                            "lastArrival",
                            "allowedActions",
                            "reason"
-                       }) &&
+                       },
+                       // Written only when set: a run-to's destination, a successor, marker notes.
+                       new[] { "runToDestinationBlockId", "successor", "markerNotes" },
+                       nameof(PhysicalScheduleShape)) &&
                    (row.GetProperty("lastArrival").ValueKind ==
                        JsonValueKind.Null ||
                        PhysicalScheduleArrivalShape(row.GetProperty("lastArrival")))) &&
