@@ -178,11 +178,10 @@ internal static class ManagedHardwarePowerAssessment
             };
             return new(id, matches, state, null);
         }
-        // LocoNet power readback counts only in the expanded-support modes; an
-        // observation counts only when it belongs to the current connection epoch.
+        // LocoNet power readback counts only once the station's slot support is known (as the
+        // runtime reports it); an observation counts only when it belongs to the current connection epoch.
         var observation = current.Configuration.DriverType != "LOCONET"
-            || runtime.ExpandedSupport is LocoNetExpandedSupport.ManagedAndDccProgrammingOnMain
-                or LocoNetExpandedSupport.ManagedAndDccNativeMainPower
+            || runtime.ExpandedSupport is LocoNetExpandedSupport.Expanded or LocoNetExpandedSupport.LegacyOnly
             ? runtime.TrackPower is { Sequence: > 0 } track && track.InputEpoch != Guid.Empty
                 && track.ConnectionEpoch == runtime.ConnectionEpoch ? track : null
             : null;

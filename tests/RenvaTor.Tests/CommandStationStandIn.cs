@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using Xunit;
 
@@ -6,7 +7,7 @@ namespace RenvaTor.Tests;
 /// <summary>
 /// The command-station stand-in (stubs/CommandStations), started from the test's output folder for the kinds its
 /// arguments name (e.g. "--dcc-ex=0"); <see cref="Links"/> holds each kind's link as it printed it (a pseudo-terminal
-/// path, or 127.0.0.1:PORT).
+/// path, or 127.0.0.1:PORT); <see cref="Kept"/> the changes it kept, as its "--log" writes them.
 /// </summary>
 internal sealed class CommandStationStandIn : IAsyncDisposable
 {
@@ -20,9 +21,11 @@ internal sealed class CommandStationStandIn : IAsyncDisposable
 
     internal IReadOnlyDictionary<string, string> Links { get; }
 
+    internal ConcurrentQueue<string> Kept { get; } = new();
+
     internal static async Task<CommandStationStandIn> StartAsync(CancellationToken token, params string[] arguments)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CommandStations.dll"));
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
         var process = Process.Start(start)!;
@@ -32,7 +35,10 @@ internal sealed class CommandStationStandIn : IAsyncDisposable
             while (await process.StandardOutput.ReadLineAsync(token).AsTask().WaitAsync(TimeSpan.FromSeconds(30), token) is { } line
                 && line != "ready")
                 links.Add(line[..line.IndexOf(' ')], line[(line.IndexOf(' ') + 1)..]);
-            return new CommandStationStandIn(process, links);
+            var standIn = new CommandStationStandIn(process, links);
+            process.ErrorDataReceived += (_, line) => { if (line.Data is { } kept) standIn.Kept.Enqueue(kept); };
+            process.BeginErrorReadLine();
+            return standIn;
         }
         catch
         {

@@ -25,15 +25,61 @@ public sealed class CommandStationsTests
 
     [Theory]
     [MemberData(nameof(Kinds))]
-    public async Task TheConnectionReachesItsStationAndSwitchesTrackPower(string driver, string kind)
+    public async Task ThePhysicalRoutesThrowATurnoutAndDriveALocomotiveThroughTheStation(string driver, string kind)
     {
         var token = TestContext.Current.CancellationToken;
-        await using var station = await ConnectedAsync(driver, kind, token);
+        await using var station = await CommandStationStandIn.StartAsync(token, Argument(kind), "--ecos-locomotive=1751:GP9 1751", "--log");
+        await using var physical = await SeededPhysical.StartAsync(token, station: Connection(SeededPhysical.Simulator, driver, station.Links[kind], 1));
+        var client = physical.Client;
 
-        var power = await station.Client.SetHardwareTrackPowerAsync(station.Hardware, true, token);
-        Assert.True(power.Success, power.ErrorMessage);
-        var row = await ReadUntilAsync(station, row => row.TrackPowerOn ?? row.TrackPowerCommandedOn == true, token);
-        Assert.Equal(("Connected", null), (row.Phase, row.Reason));
+        // The dispatcher throws the West turnout (accessory 101).
+        var dispatch = new PhysicalDispatchRequest(physical.Startup);
+        var begun = await SendAsync(client, "begin", dispatch, token);
+        Assert.True(begun.Success, begun.ErrorMessage);
+        var thrown = await SendAsync(client, "turnout", dispatch with { ResourceId = SeededPhysical.WestTurnout.ToString(), Position = "Reverse" }, token);
+        Assert.True(thrown.Success, thrown.ErrorMessage);
+
+        // The GP9 (decoder 1751) is claimed once the station's detectors have had their time to settle, and driven.
+        var control = new PhysicalControlRequest(physical.Startup);
+        Assert.True((await client.ReadPhysicalControlAsync(control, token)).Success);
+        var gp9 = control with { TrainId = SeededPhysical.Gp9 };
+        PhysicalControlResult claimed;
+        for (var poll = 0; (claimed = await client.ClaimPhysicalTrainAsync(gp9 with
+             {
+                 EdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
+             }, token)).ErrorMessage == "native_physical_manual_block_settling" && poll < 40; poll++)
+            await Task.Delay(250, token);
+        Assert.True(claimed.Success, claimed.ErrorMessage);
+        var driven = await client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token);
+        Assert.True(driven.Success, driven.ErrorMessage);
+
+        // Read back: the board's turnout and train, and what the station kept.
+        var read = await client.ReadPhysicalDispatchAsync(dispatch, token);
+        Assert.Equal("Reverse", read.Dispatch!.Turnouts.Single(row => row.Name == "West turnout").Position);
+        var train = (await client.ReadPhysicalControlAsync(control, token)).Control!.Trains.Single(row => row.TrainId == SeededPhysical.Gp9);
+        Assert.Equal((20, 20), (train.RequestedSpeedStep, train.AppliedSpeedStep));
+        for (var poll = 0; poll < 40 && !Kept(station, kind).Contains("turnout 101 thrown"); poll++) await Task.Delay(100, token);
+        Assert.Contains("turnout 101 thrown", Kept(station, kind));
+        Assert.Matches("locomotive 1751 speed ([2-9]|[1-9][0-9]+) forward", Kept(station, kind));
+    }
+
+    /// <summary>The changes <paramref name="station"/> kept for <paramref name="kind"/>, a line each.</summary>
+    private static string Kept(CommandStationStandIn station, string kind) =>
+        string.Join("\n", station.Kept.Where(line => line.StartsWith(kind + " ", StringComparison.Ordinal)));
+
+    // The board's revision moves with the station's reports, so a command sent on a stale read is sent again.
+    private static async Task<PhysicalDispatchResult> SendAsync(UserAccountClient client, string action, PhysicalDispatchRequest request,
+        CancellationToken token)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var read = await client.ReadPhysicalDispatchAsync(request with { ResourceId = null, Position = null }, token);
+            Assert.True(read.Success, read.ErrorMessage);
+            var sent = await client.SendPhysicalDispatchAsync("/api/v1/organization-files/physical-dispatch/" + action,
+                request with { ExpectedRevision = read.Dispatch!.Revision }, token);
+            if (attempt == 5 || sent.ErrorMessage is not ("physical_dispatch_revision_changed" or "direct_turnout_rule_owner_busy"))
+                return sent;
+        }
     }
 
     [Fact]
@@ -117,7 +163,7 @@ public sealed class CommandStationsTests
         await using var seeded = await SeededLayout.StartAsync(token);
         var ids = All.Select((_, index) => new Guid($"5eed0000-0000-4000-8000-0000000005{index + 10}")).ToArray();
         var (client, _) = await SaveAsync(seeded,
-            [.. All.Select((row, index) => Connection(ids[index], seeded.LayoutId, row.Driver, station.Links[row.Kind], index + 2))], token);
+            [.. All.Select((row, index) => Connection(ids[index], row.Driver, station.Links[row.Kind], index + 2))], token);
 
         // As the hardware connections screen connects each one.
         var screen = new NativeHardwareConnectionRuntime(client);
@@ -143,7 +189,7 @@ public sealed class CommandStationsTests
         {
             seeded = await SeededLayout.StartAsync(token);
             var (client, hardware) = await SaveAsync(seeded,
-                [Connection(SeededPhysical.Simulator, seeded.LayoutId, driver, standIn.Links[kind], 1)], token);
+                [Connection(SeededPhysical.Simulator, driver, standIn.Links[kind], 1)], token);
             var connected = await client.ConnectHardwareAsync(hardware, token);
             Assert.True(connected.Success, connected.ErrorMessage);
             return new Station(standIn, seeded, client, hardware with { ExpectedRuntimeId = connected.Runtime!.RuntimeId });
@@ -164,7 +210,7 @@ public sealed class CommandStationsTests
         foreach (var connection in connections)
         {
             var saved = await client.SaveHardwareConnectionAsync(new SaveHardwareConnectionRequest(seeded.MountId,
-                seeded.LayoutId, catalog, definition, connection), token);
+                seeded.LayoutId, catalog, definition, connection with { LayoutId = seeded.LayoutId.ToString() }), token);
             Assert.True(saved.Success, saved.ErrorMessage);
             (catalog, definition) = (saved.Files.CatalogRevision, saved.Files.Layouts.Single().DefinitionRevision);
         }
@@ -173,29 +219,15 @@ public sealed class CommandStationsTests
 
     /// <summary>A connection of <paramref name="driver"/> at the stand-in's <paramref name="link"/>: its pseudo-terminal
     /// path, or 127.0.0.1:PORT (Märklin addresses DCC decoders, so the seed's four-digit address reaches it).</summary>
-    private static HardwareConnectionSettings Connection(Guid id, Guid layout, string driver, string link, int slot) => new()
+    private static HardwareConnectionSettings Connection(Guid id, string driver, string link, int slot) => new()
     {
-        ConnectionId = id.ToString(), LayoutId = layout.ToString(), DriverType = driver, DisplayName = driver + " stand-in",
+        ConnectionId = id.ToString(), DriverType = driver, DisplayName = driver + " stand-in",
         ConnectionString = link,
         DriverConfig = driver == "MAERKLIN"
             ? $"{{\"kind\":\"Tcp\",\"host\":\"127.0.0.1\",\"port\":{link.Split(':')[1]},\"trackProtocol\":\"dcc\"}}" : "",
         CanTrackPower = true, CanLocoControl = true, CanTurnoutControl = true, CanDetection = true, CanSignalControl = true,
         IsPrimary = slot == 1, SlotNumber = slot,
     };
-
-    private static async Task<HardwareRuntimeConnection> ReadUntilAsync(Station station, Func<HardwareRuntimeConnection, bool> done,
-        CancellationToken token)
-    {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(10);
-        while (true)
-        {
-            var read = await station.Client.ReadHardwareRuntimeAsync(station.Hardware with { ConnectionId = null }, token);
-            Assert.True(read.Success, read.ErrorMessage);
-            var row = read.Runtime!.Connections.Single(row => row.ConnectionId == station.Hardware.ConnectionId);
-            if (done(row) || DateTime.UtcNow > deadline) return row;
-            await Task.Delay(100, token);
-        }
-    }
 
     /// <summary>The stand-in's link, removed after it (a stopped stand-in leaves it).</summary>
     private sealed class LinkRemoval(string path) : IDisposable

@@ -41,23 +41,34 @@ internal sealed class SeededPhysical : IAsyncDisposable
     /// <summary>The prepared startup's scope, with its session.</summary>
     internal PhysicalStartupRequest Startup { get; }
 
+    /// <summary>The connected hardware runtime's scope (the seed's connection, and the runtime).</summary>
+    internal HardwareRuntimeRequest Hardware { get; private init; } = null!;
+
     /// <summary>The seeded physical startup, with the backend's phone listener where <paramref name="phone"/> says, on the
-    /// layout with the seed's micro node when <paramref name="microNodes"/>.</summary>
+    /// layout with the seed's micro node when <paramref name="microNodes"/>; with <paramref name="station"/>, that
+    /// command station's connection saved over the simulator's (same id, so the seed's turnouts stay bound to it).</summary>
     internal static async Task<SeededPhysical> StartAsync(CancellationToken token, PhoneThrottleOffer? phone = null,
-        bool microNodes = false)
+        bool microNodes = false, HardwareConnectionSettings? station = null)
     {
         var layout = await SeededLayout.StartAsync(token, true, null, phone, microNodes);
         try
         {
             var client = (UserAccountClient)layout.Connection.Account;
-            var hardware = new HardwareRuntimeRequest(layout.MountId, layout.LayoutId, layout.Files.CatalogRevision,
-                layout.DefinitionRevision, Simulator);
+            var (catalog, definition) = (layout.Files.CatalogRevision, layout.DefinitionRevision);
+            if (station is not null)
+            {
+                var saved = await client.SaveHardwareConnectionAsync(new SaveHardwareConnectionRequest(layout.MountId, layout.LayoutId,
+                    catalog, definition, station with { ConnectionId = Simulator.ToString(), LayoutId = layout.LayoutId.ToString() }), token);
+                Assert.True(saved.Success, saved.ErrorMessage);
+                (catalog, definition) = (saved.Files.CatalogRevision, saved.Files.Layouts.Single().DefinitionRevision);
+            }
+            var hardware = new HardwareRuntimeRequest(layout.MountId, layout.LayoutId, catalog, definition, Simulator);
             var connected = await client.ConnectHardwareAsync(hardware, token);
             Assert.True(connected.Success, connected.ErrorMessage);
-            var power = await client.SetHardwareTrackPowerAsync(hardware with { ExpectedRuntimeId = connected.Runtime!.RuntimeId }, true, token);
-            Assert.True(power.Success, power.ErrorMessage);
-            var scope = new PhysicalStartupRequest(layout.MountId, layout.LayoutId, layout.Files.CatalogRevision,
-                layout.DefinitionRevision, connected.Runtime.RuntimeId);
+            hardware = hardware with { ExpectedRuntimeId = connected.Runtime!.RuntimeId };
+            // A command station reports its track power, and a startup is prepared with it off: it is switched on after.
+            if (station is null) Assert.True((await client.SetHardwareTrackPowerAsync(hardware, true, token)).Success);
+            var scope = new PhysicalStartupRequest(layout.MountId, layout.LayoutId, catalog, definition, connected.Runtime.RuntimeId);
             var prepared = await client.PreparePhysicalStartupAsync(scope with { TrackPowerOffConfirmed = true }, token);
             Assert.True(prepared.Success, prepared.ErrorMessage);
             scope = scope with { ExpectedSessionId = prepared.Startup.SessionId };
@@ -71,7 +82,12 @@ internal sealed class SeededPhysical : IAsyncDisposable
                 }, token);
                 Assert.True(placed.Success, placed.ErrorMessage);
             }
-            return new SeededPhysical(layout, scope);
+            if (station is not null)
+            {
+                var power = await client.SetHardwareTrackPowerAsync(hardware, true, token);
+                Assert.True(power.Success, power.ErrorMessage);
+            }
+            return new SeededPhysical(layout, scope) { Hardware = hardware };
         }
         catch
         {

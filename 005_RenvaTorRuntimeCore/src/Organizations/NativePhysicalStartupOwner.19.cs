@@ -309,7 +309,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                 {
                     string position = "Unknown";
                     bool confirmed = false;
-                    string source = "none";
+                    string source = "unknown";
                     string? positionReason = null;
                     if (powered is not null && powered.TryGetValue(row.Id, out PoweredTurnoutPosition? machine))
                     {
@@ -322,7 +322,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                     {
                         position = reported.Position.ToString();
                         confirmed = reported.Confirmed;
-                        source = reported.ReportedBy is null ? "saved" : "report";
+                        source = reported.ReportedBy is null ? "restored" : "operator-report";
                     }
                     string? refusal = !ready
                         ? "native_physical_control_inactive"
