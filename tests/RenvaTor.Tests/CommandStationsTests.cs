@@ -158,12 +158,16 @@ public sealed class CommandStationsTests
     public async Task WithTheStandInStoppedEveryKindsConnectionFailsInWords()
     {
         var token = TestContext.Current.CancellationToken;
-        var station = await CommandStationStandIn.StartAsync(token, [.. All.Select(row => Argument(row.Kind))]);
+        // The serial kinds are named by a link to their pseudo-terminal (under /dev/, as a serial device path must be),
+        // gone with its folder: a freed pseudo-terminal's number is soon another program's.
+        var links = Directory.CreateDirectory("/dev/shm/renvator-stations-" + Guid.NewGuid().ToString("N"));
+        var station = await CommandStationStandIn.StartAsync(token, [.. All.Select(row => Argument(row.Kind, links.FullName))]);
         await station.DisposeAsync();
+        links.Delete(true);
         await using var seeded = await SeededLayout.StartAsync(token);
         var ids = All.Select((_, index) => new Guid($"5eed0000-0000-4000-8000-0000000005{index + 10}")).ToArray();
-        var (client, _) = await SaveAsync(seeded,
-            [.. All.Select((row, index) => Connection(ids[index], row.Driver, station.Links[row.Kind], index + 2))], token);
+        var (client, _) = await SaveAsync(seeded, [.. All.Select((row, index) => Connection(ids[index], row.Driver,
+            station.Links[row.Kind].StartsWith('/') ? Path.Combine(links.FullName, row.Kind) : station.Links[row.Kind], index + 2))], token);
 
         // As the hardware connections screen connects each one.
         var screen = new NativeHardwareConnectionRuntime(client);
@@ -177,7 +181,9 @@ public sealed class CommandStationsTests
         }
     }
 
-    private static string Argument(string kind) => kind is "loconet" or "xpressnet" or "nce" ? "--" + kind : "--" + kind + "=0";
+    /// <summary>The stand-in's argument for <paramref name="kind"/>; a serial kind linked in <paramref name="links"/> where given.</summary>
+    private static string Argument(string kind, string? links = null) => kind is "loconet" or "xpressnet" or "nce"
+        ? "--" + kind + (links is null ? "" : "=" + Path.Combine(links, kind)) : "--" + kind + "=0";
 
     /// <summary>The stand-in serving <paramref name="kind"/>, the seeded layout with its connection saved as a
     /// <paramref name="driver"/> one at the stand-in, connected.</summary>
