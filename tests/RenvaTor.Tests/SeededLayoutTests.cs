@@ -278,6 +278,22 @@ public sealed class SeededSimulationTests
         Assert.True(model.HasSession, model.StatusText);
         Assert.Equal(["GP9 1751", "SW1500 22"], model.Trains.Select(train => train.Name));
         Assert.Contains("Seed Valley", surface.Current.Title);
+
+        // Load diagram draws the session's panel; choosing a turnout on it offers that turnout. A session the engine's
+        // real-time guard faulted (Overrun) has no diagram to read: End, and Start again.
+        for (var attempt = 1; ; attempt++)
+        {
+            await Until(() => model.LoadDiagramCommand.CanExecute(null));
+            await model.LoadDiagramCommand.ExecuteAsync(null);
+            if (model.HasDiagram) break;
+            Assert.True(attempt < 12 && model.Message.Contains("simulation_scheduler_"), model.DiagramMessage + " " + model.Message);
+            await model.EndCommand.ExecuteAsync(null);
+            await Until(() => model.CanStart);
+            await model.StartCommand.ExecuteAsync(null);
+        }
+        Assert.Equal(("Seed Valley", 33), (model.DiagramPanel.Name, model.DiagramScene!.Panel.Cells.Length));
+        model.SelectDiagramCell(model.DiagramScene.Panel.Cells.Single(cell => cell.Name == "West turnout"));
+        Assert.Equal(["West turnout"], model.DiagramTurnouts.Select(turnout => turnout.Name));
         window.Close();
     }
 
