@@ -68,7 +68,13 @@ public sealed class PhysicalOperationsTests
         Assert.True(all.Control!.OutputHeld);
         Assert.All(all.Control.Trains, train => Assert.True(train.AppliedSpeedStep <= 1));
 
+        // The end's final save waits for a save already in flight, which refuses it until that one is taken.
         var ended = await client.EndPhysicalControlAsync(control, token);
+        for (var attempt = 0; attempt < 20 && ended.ErrorMessage == "native_physical_checkpoint_pending"; attempt++)
+        {
+            await Task.Delay(250, token);
+            ended = await client.EndPhysicalControlAsync(control, token);
+        }
         Assert.True(ended.Success, ended.ErrorMessage);
         Assert.False(ended.Control!.Active);
         Assert.Equal((true, 0), (ended.Control.EndReport!.AllStopped, ended.Control.EndReport.NotReleased.Length));
