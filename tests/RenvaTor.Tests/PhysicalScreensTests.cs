@@ -121,9 +121,14 @@ public sealed class PhysicalScreensTests
         // Each command runs once the page allows it, and the page then shows its answer.
         async Task Run(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command, Func<bool> shown)
         {
-            await SeededSimulationTests.Until(() => command.CanExecute(null));
+            await Until(() => command.CanExecute(null));
             await command.ExecuteAsync(null);
-            await SeededSimulationTests.Until(shown);
+            await Until(shown);
+        }
+        static async Task Until(Func<bool> done)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
+                Dispatcher.UIThread.RunJobs();
         }
         await Run(page.RefreshHardwareRuntimeCommand, () => page.RefreshPhysicalStartupCommand.CanExecute(null));
         await Run(page.RefreshPhysicalStartupCommand, () => page.HasPhysicalStartup);
