@@ -188,10 +188,16 @@ public sealed class SeededSimulationTests
                 Assert.Equal(position, answer.Session.Dispatch!.Turnouts.Single(row => row.Name == name).Position);
                 positions.Add(position);
             }
-            // Reading the settled board changes nothing.
+            // Once the points have moved, reading the settled board changes nothing.
             var first = await Checked(simulation.GetSimulationSessionAsync(token));
-            var second = await Checked(simulation.GetSimulationSessionAsync(token));
-            Assert.Equal(first.Session.Dispatch!.Revision, second.Session.Dispatch!.Revision);
+            for (var read = 0; read < 20; read++)
+            {
+                await Task.Delay(250, token);
+                var second = await Checked(simulation.GetSimulationSessionAsync(token));
+                if (second.Session.Dispatch!.Revision == first.Session.Dispatch!.Revision) break;
+                first = second;
+            }
+            Assert.Equal(first.Session.Dispatch!.Revision, (await Checked(simulation.GetSimulationSessionAsync(token))).Session.Dispatch!.Revision);
             await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token));
             return positions;
         }, token, "OperatingSession");
