@@ -1269,8 +1269,8 @@ internal sealed class NativePhonePairingOwner : IDisposable
             RoleExpiresAt: identity.RoleExpires <= 0
                 ? ""
                 : DateTimeOffset.FromUnixTimeSeconds(identity.RoleExpires).ToString("O"),
-            ProtocolVersion: 4,
-            MinimumProtocolVersion: 5,
+            ProtocolVersion: 5,
+            MinimumProtocolVersion: 4,
             ServerBuild: build,
             DeviceId: Guid.Parse(identity.Subject),
             OpsSessionId: Guid.TryParse(identity.SessionId, out Guid session) ? session : null,

@@ -1017,7 +1017,8 @@ internal sealed partial class UserAccountHttpTransport
                      "engineerAssignmentGeneration",
                      "hostlerJobId",
                      "hostlerAssignmentGeneration",
-                     "restrictedReport"
+                     "restrictedReport",
+                     "deviceId"
                  ],
                  nameof(
                      PhysicalControlSnapshotShape)) ||
