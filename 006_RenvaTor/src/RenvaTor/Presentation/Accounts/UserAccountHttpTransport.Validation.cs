@@ -770,7 +770,8 @@ internal sealed partial class UserAccountHttpTransport
                     "sessionSave",
                     "measuredBlocks",
                     "ruleNotifications",
-                    "stepConfirmations"
+                    "stepConfirmations",
+                    "endReport"
                 ],
                 nameof(PhysicalControlSnapshotShape)))
             return false;
@@ -900,7 +901,8 @@ internal sealed partial class UserAccountHttpTransport
                             "lap",
                             "observedTick",
                             "observedAgeMs",
-                            "observedStale"
+                            "observedStale",
+                            "symbol"
                         ],
                         nameof(
                             PhysicalControlSnapshotShape)) &&
