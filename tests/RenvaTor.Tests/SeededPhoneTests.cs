@@ -33,7 +33,7 @@ public sealed class SeededPhoneTests
         Assert.True((await client.ReadPhysicalControlAsync(control, token)).Success);
         Assert.True((await client.ClaimPhysicalTrainAsync(control with
         {
-            TrainId = SeededPhysical.Gp9, EdgeId = SeededPhysical.WestToMain, OffsetMm = 300, FacingIncreasing = true,
+            TrainId = SeededPhysical.Gp9, EdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
         }, token)).Success);
         var issuer = new NativePairingIssuer(physical.Layout.Connection.Account);
         var gp9 = SeededPhysical.Gp9.ToString("D");
@@ -134,7 +134,6 @@ public sealed class SeededPhoneTests
         {
             using var answer = await http.PostAsJsonAsync(path, body, TestContext.Current.CancellationToken);
             var read = await answer.Content.ReadFromJsonAsync<JsonElement>();
-            Console.Error.WriteLine($"DEBUG {path} {(int)answer.StatusCode} {read}");
             return ((int)answer.StatusCode, read.TryGetProperty("accepted", out var accepted) && accepted.GetBoolean());
         }
 
