@@ -254,6 +254,9 @@ public sealed class LayoutSetupTests
         await using var seeded = await SeededLayout.StartAsync(token);
         var runtime = (IHardwareRuntimeClient)seeded.Connection.Account;
         var request = new HardwareRuntimeRequest(seeded.MountId, seeded.LayoutId, seeded.Files.CatalogRevision, seeded.DefinitionRevision, Simulator);
+        // Usage is counted in five-minute buckets on the clock: a run that crosses a boundary fills two.
+        var toBoundary = TimeSpan.FromMinutes(5) - TimeSpan.FromTicks(DateTime.UtcNow.Ticks % TimeSpan.FromMinutes(5).Ticks);
+        if (toBoundary < TimeSpan.FromSeconds(20)) await Task.Delay(toBoundary + TimeSpan.FromSeconds(1), token);
         var connected = await runtime.ConnectHardwareAsync(request, token);
         Assert.True(connected.Success, connected.ErrorMessage);
         await Task.Delay(TimeSpan.FromSeconds(4), token);
