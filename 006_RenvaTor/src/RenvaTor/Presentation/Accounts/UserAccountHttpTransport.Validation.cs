@@ -1019,7 +1019,8 @@ internal sealed partial class UserAccountHttpTransport
                      "engineerAssignmentGeneration",
                      "hostlerJobId",
                      "hostlerAssignmentGeneration",
-                     "restrictedReport"
+                     "restrictedReport",
+                     "deviceId"
                  ],
                  nameof(
                      PhysicalControlSnapshotShape)) ||
