@@ -16,16 +16,10 @@ namespace RenvaTor.Tests;
 public sealed class PhysicalScreensTests
 {
     [AvaloniaFact]
-    public async Task DriveJoinsTheRunningStartupAndDrivesTheClaimedGp9()
+    public async Task DriveJoinsTheRunningStartupTakesControlOfTheGp9AndDrivesIt()
     {
         var token = TestContext.Current.CancellationToken;
         await using var physical = await SeededPhysical.StartAsync(token);
-        var control = new PhysicalControlRequest(physical.Startup);
-        await physical.Client.ReadPhysicalControlAsync(control, token);
-        Assert.True((await physical.Client.ClaimPhysicalTrainAsync(control with
-        {
-            TrainId = SeededPhysical.Gp9, EdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
-        }, token)).Success);
         var connection = physical.Layout.Connection;
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
         var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
@@ -47,6 +41,15 @@ public sealed class PhysicalScreensTests
         Assert.True(model.IsRunning, model.RunMessage);
         Assert.Equal(["GP9 1751", "SW1500 22"], model.Engines.Select(row => row.Name));
         model.SelectedEngine = model.Engines.Single(row => row.TrainId == SeededPhysical.Gp9);
+        // The GP9 is placed but not yet controlled: Drive asks where it stands in Return (600 mm long) and takes control.
+        Assert.False(model.CanDriveEngine);
+        Assert.True(model.CanReportPosition, model.TakeControlText);
+        Assert.Equal("Distance in millimetres, 0 to 600", model.TakeControlDistanceHint);
+        model.TakeControlEnd = model.TakeControlEnds.Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
+        model.TakeControlDistance = "300";
+        model.TakeControlCommand.Execute(null);
+        await model.LastThrottleTask!;
+        Assert.Equal("GP9 1751 is yours to drive. No speed was sent.", model.ThrottleMessage);
         Assert.True(model.CanDriveEngine);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
@@ -54,7 +57,8 @@ public sealed class PhysicalScreensTests
         Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true });
         model.StopEngineCommand.Execute(null);
         await model.LastThrottleTask!;
-        Assert.Equal((0, "native_physical_manual_stopped"), (model.SelectedEngine.Train.RequestedStep, model.SelectedEngine.Train.HoldReason));
+        // The board read after the stop shows the GP9 stopped and still controlled.
+        Assert.True(model.SelectedEngine.Train is { RequestedStep: 0, AppliedStep: <= 1, Controlled: true }, model.ThrottleMessage);
         window.Close();
     }
     [AvaloniaFact]

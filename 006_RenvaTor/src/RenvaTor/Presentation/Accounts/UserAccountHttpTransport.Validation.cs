@@ -848,7 +848,8 @@ internal sealed partial class UserAccountHttpTransport
                                  "blockId",
                                  "name",
                                  "lengthMm",
-                                 "ends"
+                                 "ends",
+                                 "measured"
                              ]) &&
                          block.GetProperty(
                                    "ends")
@@ -902,7 +903,8 @@ internal sealed partial class UserAccountHttpTransport
                             "observedTick",
                             "observedAgeMs",
                             "observedStale",
-                            "symbol"
+                            "symbol",
+                            "tag"
                         ],
                         nameof(
                             PhysicalControlSnapshotShape)) &&
