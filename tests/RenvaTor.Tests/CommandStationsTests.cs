@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Net.NetworkInformation;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Navigation;
@@ -111,19 +109,9 @@ public sealed class CommandStationsTests
     public async Task ALocoNetSearchReportsTheStandInsPortAndTheInventoryOfThatPortReadsItsBus()
     {
         var token = TestContext.Current.CancellationToken;
-        if (NetworkInterface.GetAllNetworkInterfaces().Any(row => row.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+        if (!LoopbackOnlyNetwork.Here)
         {
-            var start = new ProcessStartInfo("unshare", ["--net", "--map-root-user", "sh", "-c", "ip link set lo up && exec \"$0\" -method \"$1\"",
-                Path.Combine(AppContext.BaseDirectory, "RenvaTor.Tests"), $"{typeof(CommandStationsTests).FullName}.{nameof(ALocoNetSearchReportsTheStandInsPortAndTheInventoryOfThatPortReadsItsBus)}"])
-            { RedirectStandardOutput = true, RedirectStandardError = true };
-            using var inner = Process.Start(start)!;
-            var errors = inner.StandardError.ReadToEndAsync(token);
-            var output = await inner.StandardOutput.ReadToEndAsync(token) + await errors;
-            await inner.WaitForExitAsync(token);
-            if (output.Contains("Operation not permitted", StringComparison.Ordinal))
-                Assert.Skip("No network namespace can be made here (needs root or unprivileged user namespaces): " + output.Trim());
-            if (output.Contains("Skipped: 1", StringComparison.Ordinal)) Assert.Skip(output.Trim());
-            Assert.True(inner.ExitCode == 0 && output.Contains("Total: 1, Errors: 0, Failed: 0, Skipped: 0", StringComparison.Ordinal), output);
+            await LoopbackOnlyNetwork.RunThereAsync($"{typeof(CommandStationsTests).FullName}.{nameof(ALocoNetSearchReportsTheStandInsPortAndTheInventoryOfThatPortReadsItsBus)}", token);
             return;
         }
         var port = "/dev/ttyUSB-standin-" + Guid.NewGuid().ToString("N")[..8];

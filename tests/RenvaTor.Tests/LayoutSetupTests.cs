@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Net.NetworkInformation;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
@@ -225,18 +223,9 @@ public sealed class LayoutSetupTests
     public async Task AHardwareSearchOnALoopbackOnlyNetworkFindsNothing()
     {
         var token = TestContext.Current.CancellationToken;
-        if (NetworkInterface.GetAllNetworkInterfaces().Any(row => row.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+        if (!LoopbackOnlyNetwork.Here)
         {
-            var start = new ProcessStartInfo("unshare", ["--net", "--map-root-user", "sh", "-c", "ip link set lo up && exec \"$0\" -method \"$1\"",
-                Path.Combine(AppContext.BaseDirectory, "RenvaTor.Tests"), $"{typeof(LayoutSetupTests).FullName}.{nameof(AHardwareSearchOnALoopbackOnlyNetworkFindsNothing)}"])
-            { RedirectStandardOutput = true, RedirectStandardError = true };
-            using var inner = Process.Start(start)!;
-            var errors = inner.StandardError.ReadToEndAsync(token);
-            var output = await inner.StandardOutput.ReadToEndAsync(token) + await errors;
-            await inner.WaitForExitAsync(token);
-            if (output.Contains("Operation not permitted", StringComparison.Ordinal))
-                Assert.Skip("No network namespace can be made here (needs root or unprivileged user namespaces): " + output.Trim());
-            Assert.True(inner.ExitCode == 0 && output.Contains("Total: 1, Errors: 0, Failed: 0, Skipped: 0", StringComparison.Ordinal), output);
+            await LoopbackOnlyNetwork.RunThereAsync($"{typeof(LayoutSetupTests).FullName}.{nameof(AHardwareSearchOnALoopbackOnlyNetworkFindsNothing)}", token);
             return;
         }
         await using var seeded = await SeededLayout.StartAsync(token);

@@ -27,6 +27,7 @@ internal static class LoopbackOnlyNetwork
         await inner.WaitForExitAsync(token);
         if (output.Contains("Operation not permitted", StringComparison.Ordinal))
             Assert.Skip("No network namespace can be made here (needs root or unprivileged user namespaces): " + output.Trim());
+        if (output.Contains("Skipped: 1", StringComparison.Ordinal)) Assert.Skip(output.Trim());
         Assert.True(inner.ExitCode == 0 && output.Contains("Total: 1, Errors: 0, Failed: 0, Skipped: 0", StringComparison.Ordinal), output);
     }
 }
