@@ -54,6 +54,29 @@ public sealed class LayoutSetupTests
     }
 
     [Fact]
+    public async Task FortySavesOfAHardwareConnectionInOneBackendRunAllLand()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var client = (IHardwareConnectionsClient)seeded.Connection.Account;
+        var read = new ReadHardwareConnectionsRequest(seeded.MountId, seeded.LayoutId, seeded.Files.CatalogRevision, seeded.DefinitionRevision);
+        var catalog = (await client.ReadHardwareConnectionsAsync(read, token)).Catalog!;
+        HardwareConnectionSettings? saved = null;
+        for (var save = 1; save <= 40; save++)
+        {
+            var editor = new HardwareConnectionEditorViewModel(catalog, () => { }, saved);
+            editor.Driver = editor.Drivers.Single(row => row.Code == "SIMULATOR");
+            (editor.Name, editor.Endpoint, editor.Enabled) = ($"Bench {save}", "bench", true);
+            var result = await client.SaveHardwareConnectionAsync(editor.Request(read)!, token);
+            Assert.True(result.Success, $"save {save}: {result.ErrorMessage}");
+            catalog = result.Catalog!;
+            saved = catalog.Connections.Single(row => row.DisplayName == $"Bench {save}");
+            read = read with { ExpectedCatalogRevision = catalog.CatalogRevision, ExpectedDefinitionRevision = catalog.DefinitionRevision };
+        }
+        Assert.Equal(["Simulator", "Bench 40"], catalog.Connections.Select(row => row.DisplayName));
+    }
+
+    [Fact]
     public async Task TwoBlockLengthsAreSavedAndReadBackWaitingForUpload()
     {
         var token = TestContext.Current.CancellationToken;

@@ -195,7 +195,7 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
             {
                 // Writes run one at a time through the semaphore. Counters are taken before
                 // waiting, so a queued write still holds its share of the budget and blocks
-                // disposal until it finishes or is cancelled.
+                // disposal until it finishes or is cancelled; both are given back below.
                 await writes.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try
                 {
@@ -206,7 +206,11 @@ internal sealed partial class OrganizationFileStore : IAsyncDisposable
                 }
                 finally { writes.Release(); }
             }
-            finally { CompleteOperation(); }
+            finally
+            {
+                lock (lifetime) { admittedWrites--; admittedBytes -= payloadBytes; }
+                CompleteOperation();
+            }
         }
     }
 
