@@ -1,3 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
@@ -237,6 +242,46 @@ public sealed class LayoutSetupTests
         var finished = await learn.CompleteHardwareLearnReviewAsync(new HardwareLearnCompleteRequest(seeded.MountId, seeded.LayoutId, session, false), token);
         Assert.True(finished.Success, finished.ErrorMessage);
         Assert.False((await learn.ReadHardwareLearnReviewAsync(scope, token)).Found);
+    }
+
+    // Listen & Learn from Hardware Setup as the head registers it: its Start and Stop buttons over the connected
+    // simulator, the evidence stored as the layout's review, and the account page's discovered hardware opened for it.
+    [AvaloniaFact]
+    public async Task HardwareSetupStartsAndStopsListeningAndOpensTheReview()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var (account, simulation) = (seeded.Connection.Account, seeded.Connection.Simulation);
+        Assert.True((await ((IHardwareRuntimeClient)account).ConnectHardwareAsync(new HardwareRuntimeRequest(
+            seeded.MountId, seeded.LayoutId, seeded.Files.CatalogRevision, seeded.DefinitionRevision, Simulator), token)).Success);
+        using var scope = new DesktopNativeSelectionScope(simulation);
+        var catalog = new NativeHardwareConnectionCatalog(account);
+        var reviewOpened = false;
+        await using var surface = new HardwareSetupSurface(catalog, scope, new NativePreflightCheckService(seeded.Connection.Reachability, account, scope, catalog),
+            null, new NativeHardwareLearnerClient(account), new NativeHardwareLearnPersistenceClient(account, scope),
+            openDiscoveredHardware: () => reviewOpened = true);
+        var (window, view) = await HeadScreensTests.ShowAsync(surface, new(MainMenuAction.OpenHardwareSetup));
+        await surface.Ready!;
+        Dispatcher.UIThread.RunJobs();
+        var model = Assert.IsType<HardwareSetupViewModel>(view.DataContext);
+        Button Press(string content)
+        {
+            var button = view.GetVisualDescendants().OfType<Button>().Single(button => content.Equals(button.Content));
+            Assert.True(button.IsEffectivelyEnabled, model.LearnStatus);
+            button.Command!.Execute(null);
+            return button;
+        }
+
+        await ((IAsyncRelayCommand)Press("Start listening").Command!).ExecutionTask!;
+        Assert.True(model.IsLearning, model.LearnStatus);
+        for (var poll = 0; poll < 80 && model.LearnCandidates.Count < 2; poll++) await Task.Delay(250, token);
+        Dispatcher.UIThread.RunJobs();
+        await ((IAsyncRelayCommand)Press("Stop").Command!).ExecutionTask!;
+        Assert.False(model.IsLearning);
+        Assert.True(reviewOpened, model.LearnStatus);
+        var review = await ((INativeHardwareLearnClient)account).ReadHardwareLearnReviewAsync(new(seeded.MountId, seeded.LayoutId), token);
+        Assert.True(review.Session!.Candidates.Length >= 2);
+        window.Close();
     }
 
     // The search probes this machine and the usual home-network command station addresses, so it runs only where
