@@ -1,8 +1,13 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
+using NorraTia.App.TrackEditor;
 using NorraTia.App.ViewModels;
 using Xunit;
 
@@ -61,7 +66,14 @@ public sealed class LayoutEditorCloudTests
             var straight = Assert.Single(editor.Palette.Elements, element => element.Code == "straight");
             var signal = Assert.Single(editor.Palette.Elements, element => element.Code == "signal-3-aspect");
             await editor.PlaceArmedAtAsync(2, 3, straight);
-            await editor.PlaceArmedAtAsync(2, 4, straight);
+            // Straight track armed in the palette, a click on the empty cell beside it places the next piece.
+            editor.Palette.SelectedElement = straight;
+            var canvas = firstWindow.GetVisualDescendants().OfType<TrackEditorControl>().Single();
+            var placed = canvas.CellScreenRect(editor.Editor.AllCells().Single().CellId)!.Value;
+            var beside = canvas.TranslatePoint(placed.Center + new Vector(placed.Width, 0), firstWindow)!.Value;
+            firstWindow.MouseDown(beside, MouseButton.Left);
+            firstWindow.MouseUp(beside, MouseButton.Left);
+            await SeededSimulationTests.Until(() => editor.Editor.CellCount == 2);
             await editor.PlaceArmedAtAsync(1, 4, signal);
             Assert.Equal("Placed 1 cell(s). Save to derive the graph.", editor.Status);
             await editor.UndoAsync();
