@@ -304,6 +304,49 @@ public sealed class SeededSimulationTests
     }
 
     [AvaloniaFact]
+    public async Task TheSimulationScreenPlacesATrainOnATrackChosenInItsTrackList()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token);
+        var simulation = seeded.Connection.Simulation;
+        var context = simulation.SimulationContext!;
+        await using var surface = new SimulationSessionSurface(simulation,
+            trainPlacement: new NativeTrainPlacementControl(seeded.Connection.Account, new DesktopNativeSelectionScope(simulation), new TrainMovementNavigator()));
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
+            new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
+        var view = (Control)window.Content;
+        var model = (SimulationSessionViewModel)view.DataContext!;
+        var (trains, tracks) = (view.FindControl<ComboBox>("SimulationTrainPicker")!, view.FindControl<ComboBox>("SimulationTrackPicker")!);
+        await model.RefreshCommand.ExecuteAsync(null);
+        await Until(() => model.CanStart);
+        model.OperatingSession = false;
+
+        // The GP9 is set down on the return loop chosen in the screen's track list, and the switcher, set down on its
+        // block, is refused (a session the engine's real-time guard faulted: End, and Start again).
+        for (var attempt = 1; ; attempt++)
+        {
+            await model.StartCommand.ExecuteAsync(null);
+            await Until(() => model.HasPlacementEdges);
+            tracks.SelectedItem = model.PlacementEdges.Single(edge => edge.EdgeId == Seed("407"));
+            foreach (var train in model.Trains.ToArray())
+            {
+                trains.SelectedItem = train;
+                await model.PlaceTrainCommand.ExecuteAsync(null);
+            }
+            if (model.StatusText == "Arcade simulation running") break;
+            Assert.True(attempt < 12, model.Message);
+            await model.RefreshCommand.ExecuteAsync(null);
+            await model.EndCommand.ExecuteAsync(null);
+            await Until(() => model.CanStart);
+        }
+        Assert.Equal([Seed("407"), null], model.Trains.Select(train => train.Observation.EdgeId));
+        Assert.Contains("(code: block_occupied_by_other_train)", model.Message);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task TheLobbyTakesAnOperatingSessionOnThisStationAndCrewManagementListsItsCrew()
     {
         var token = TestContext.Current.CancellationToken;

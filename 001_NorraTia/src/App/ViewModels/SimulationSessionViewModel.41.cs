@@ -88,7 +88,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         NotifyBaggage();
     }
 
-    private async Task BeginCommand(Func<Task<SimulationSessionResult>> send, Guid? expectedSessionId = null, bool fenceAbsentSession = false)
+    private async Task CommandCoreAsync(Func<Task<SimulationSessionResult>> send, Guid? expectedSessionId, bool fenceAbsentSession)
     {
         try
         {

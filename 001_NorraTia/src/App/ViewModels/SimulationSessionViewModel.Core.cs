@@ -174,6 +174,21 @@ public sealed partial class SimulationSessionViewModel :
         NotifyState();
     }
 
+    private Task BeginCommand(
+        Func<Task<SimulationSessionResult>> send,
+        Guid? expectedSessionId = null,
+        bool fenceAbsentSession = false)
+    {
+        busy = true;
+        // Bumping the epoch makes any read already in flight stale.
+        commandEpoch++;
+        message = "Waiting for the backend to acknowledge the action.";
+        NotifyState();
+        return command = CommandCoreAsync(
+            send,
+            expectedSessionId,
+            fenceAbsentSession);
+    }
 
     private void Apply(
         SimulationSessionResult result,
