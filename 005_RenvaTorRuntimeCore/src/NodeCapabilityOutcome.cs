@@ -4,11 +4,7 @@ public enum NodeCapabilityOutcome
 {
     AlreadyRecorded,
     DeviceNotRegistered,
-    Duplicate,
-    NotRegistered,
     Recorded,
-    Refused,
     Rejected,
-    Stored,
     Waiting,
 }

@@ -290,7 +290,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         }
         catch (CloudAuthException exception) when (exception.Reason == "cloud_auth_request_invalid")
         {
-            return new(NodeCapabilityOutcome.Refused, "node_capability_invalid");
+            return new(NodeCapabilityOutcome.Rejected, "node_capability_invalid");
         }
         catch (CloudAuthException exception)
         {
@@ -308,8 +308,8 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
             && answer.Value is { Success: true } receipt)
         {
             return new(receipt.Recorded
-                ? NodeCapabilityOutcome.Stored
-                : NodeCapabilityOutcome.Duplicate);
+                ? NodeCapabilityOutcome.Recorded
+                : NodeCapabilityOutcome.AlreadyRecorded);
         }
         if (answer.Value is { Success: false } refusal
             && refusal.Reason is { } reason)
@@ -318,11 +318,11 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
             //  reported as such; everything else keeps waiting.
             if (reason == "node_capability_invalid")
             {
-                return new(NodeCapabilityOutcome.Refused, reason);
+                return new(NodeCapabilityOutcome.Rejected, reason);
             }
             if (reason == "install_not_registered")
             {
-                return new(NodeCapabilityOutcome.NotRegistered, reason);
+                return new(NodeCapabilityOutcome.DeviceNotRegistered, reason);
             }
         }
         return new(NodeCapabilityOutcome.Waiting, answer.Reason switch

@@ -33,6 +33,18 @@ public sealed class SignedInJobsTests
     });
 
     [Fact]
+    public Task AMeasuredCapabilityReachesTheCloudAndIsReadBackRecorded() => SignedInAsync(async (connection, login, token) =>
+    {
+        // A benchmark run is reported to the cloud, which registers this install on its first refusal and stores it.
+        var client = (INodeCapabilityClient)connection.Account;
+        Assert.True((await client.RequestNodeCalibrationRunAsync(token)).Accepted);
+        NodeCapabilitySnapshot read;
+        for (var waited = 0; (read = await client.ReadNodeCapabilityAsync(token)).Report.State != "recorded" && waited < 300; waited++)
+            await Task.Delay(100, token);
+        Assert.Equal(("recorded", null), (read.Report.State, read.Report.Reason));
+    });
+
+    [Fact]
     public Task SignInAndSignOutMoveTheWorkspaceAndTheEngineScope() => SignedInAsync(async (connection, login, token) =>
     {
         var signedIn = await Until(() => connection.Workspace.Current.Snapshot,
