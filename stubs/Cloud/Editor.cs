@@ -14,7 +14,7 @@
 // - POST /api/rc/panels/{id}/signal-groups, /signal-groups/ungroup, /signals/aspect-family: signal heads on one mast
 //   (its anchor is the first head named), a mast taken apart, a signal given the element type signal-N-aspect.
 // - POST /api/rc/layouts/{id}/trains/sync: the layout's trains, each kept at its newest revision; a repeated operation
-//   answers its first receipt.
+//   answers its first receipt. GET /api/rc/layouts/{id}/trains reads them as last sent (name, members, placement).
 // - GET /api/rc/episodes/context: the contexts of --episode-contexts=FILE (a JSON array), else none.
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -41,7 +41,7 @@ internal static class Editor
 
         var gate = new object();
         var panels = new Dictionary<Guid, Panel>();
-        var trains = new Dictionary<(Guid Layout, Guid Train), (long Revision, Guid[] Members)>();
+        var trains = new Dictionary<(Guid Layout, Guid Train), (long Revision, Guid[] Members, JsonElement Sent)>();
         var operations = new Dictionary<Guid, (string Payload, Receipt Receipt)>();
 
         app.MapGet("/api/rc/element-types", (HttpContext context) => account.Caller(context) is null
@@ -254,7 +254,7 @@ internal static class Editor
             using var reader = new StreamReader(context.Request.Body);
             var payload = await reader.ReadToEndAsync();
             Guid operationId;
-            List<(Guid Train, long Revision, bool Removed, Guid[] Members)> changes;
+            List<(Guid Train, long Revision, bool Removed, Guid[] Members, JsonElement Sent)> changes;
             try
             {
                 using var batch = JsonDocument.Parse(payload);
@@ -264,7 +264,7 @@ internal static class Editor
                     change.GetProperty("removed").GetBoolean(),
                     change.TryGetProperty("members", out var members) && members.ValueKind == JsonValueKind.Array
                         ? members.EnumerateArray().Select(member => member.GetProperty("rollingStockId").GetGuid()).ToArray()
-                        : [])).ToList();
+                        : [], change.Clone())).ToList();
             }
             catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
             {
@@ -278,7 +278,7 @@ internal static class Editor
                         : Results.Json(new { reason = "operation_reused", error = "This operation id was sent before with other trains." }, statusCode: 400);
                 var outcomes = new List<object>();
                 var touched = new HashSet<Guid>();
-                foreach (var (train, revision, removed, members) in changes)
+                foreach (var (train, revision, removed, members, sent) in changes)
                 {
                     var known = trains.TryGetValue((layoutId, train), out var stored);
                     if (known && stored.Revision >= revision)
@@ -293,10 +293,10 @@ internal static class Editor
                         foreach (var (key, other) in trains.Where(row => row.Key.Layout == layoutId && row.Key.Train != train).ToList())
                             if (other.Members.Intersect(members).Any())
                             {
-                                trains[key] = (other.Revision, other.Members.Except(members).ToArray());
+                                trains[key] = (other.Revision, other.Members.Except(members).ToArray(), other.Sent);
                                 touched.Add(key.Train);
                             }
-                        trains[(layoutId, train)] = (revision, members);
+                        trains[(layoutId, train)] = (revision, members, sent);
                     }
                     outcomes.Add(new { trainId = train, revision, outcome = removed ? "removed" : known ? "updated" : "created" });
                 }
@@ -305,6 +305,12 @@ internal static class Editor
                 operations[operationId] = (payload, receipt with { replayed = true });
                 return Results.Json(receipt);
             }
+        });
+
+        app.MapGet("/api/rc/layouts/{layoutId:guid}/trains", (HttpContext context, Guid layoutId) =>
+        {
+            if (account.Caller(context) is null) return Wire.Refuse(401, "invalid_token");
+            lock (gate) return Results.Json(trains.Where(row => row.Key.Layout == layoutId).Select(row => row.Value.Sent).ToArray());
         });
 
         app.MapGet("/api/rc/episodes/context", (HttpContext context) => account.Caller(context) is null

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Host;
@@ -85,6 +87,17 @@ internal sealed class CloudStandIn : IAsyncDisposable
             throw;
         }
         return connection;
+    }
+
+    /// <summary>What the stand-in holds at <paramref name="path"/>, read under a device sign-in of its account.</summary>
+    internal async Task<JsonElement> ReadAsync(string path, CancellationToken token)
+    {
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+            { BaseAddress = new Uri(Origin) };
+        var login = await http.PostAsJsonAsync("api/auth/device/login", new { email = User, password = Password, deviceId = Guid.NewGuid() }, token);
+        var grant = await login.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>(token);
+        http.DefaultRequestHeaders.Authorization = new("Bearer", grant.GetProperty("accessToken").GetString());
+        return await http.GetFromJsonAsync<JsonElement>(path, token);
     }
 
     public ValueTask DisposeAsync()

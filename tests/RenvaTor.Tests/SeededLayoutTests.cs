@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -163,6 +164,20 @@ public sealed class SeededSimulationTests
             return (await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token))).Session;
         }, token);
         Assert.Equal("ended", ended.Status);
+        // Its trains reach the cloud's train sync as the session saved them: each under its name, its head where it stood.
+        var expected = ended.Trains.OrderBy(train => train.Name).Select(train => (train.Name, train.EdgeId, (double?)train.OffsetMm)).ToList();
+        async Task<List<(string, Guid?, double?)>> Synced() =>
+        [
+            .. (await seeded.StandIn.ReadAsync($"api/rc/layouts/{seeded.LayoutId:D}/trains", token)).EnumerateArray()
+                .Select(row => (row.GetProperty("name").GetString()!, row.GetProperty("placement")))
+                .Select(row => row.Item2.ValueKind == JsonValueKind.Object && row.Item2.GetProperty("footprint")[0] is var head
+                    ? (row.Item1, head.GetProperty("edgeId").GetGuid(), head.GetProperty("toMm").GetDouble())
+                    : (row.Item1, (Guid?)null, (double?)null)).OrderBy(row => row.Item1),
+        ];
+        List<(string, Guid?, double?)> synced;
+        for (var waited = 0; !(synced = await Synced()).SequenceEqual(expected) && waited < 900; waited++)
+            await Task.Delay(100, token);
+        Assert.Equal(expected, synced);
         // The saved state suits this layout's definition, so the next start restores it and no recovery is offered.
         var recovery = await ((ISimulationRecoveryClient)seeded.Connection.Account).InspectSimulationRecoveryAsync(
             new(seeded.OrganizationId, seeded.MountId, seeded.LayoutId, seeded.DefinitionRevision), token);

@@ -385,6 +385,8 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
             revision = checked(revision + 1);
             savedSessionRevision = unchangedSinceCapture ? revision : Math.Max(savedSessionRevision, sessionRevision);
         }
+        // Once the save has landed its trains are handed on to the train sync, as the physical owner does.
+        await saveDesktopTrains(engine.CaptureDesktopTrainSync(), CancellationToken.None).ConfigureAwait(false);
         return null;
     }
 

@@ -330,7 +330,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
     private TrainNameOrigin NameOriginOf(Train train)
     {
         // A session-only composed train keeps its own name origin; otherwise the package's, or the
-        // roster consist's, is used, falling back to the default.
+        // roster consist's, is used, falling back to System as the physical world does.
         var composed = compositionState.Trains.FirstOrDefault(row => row.TrainId == train.Id);
         var package = train.Package ?? definition.Roster.Consists.FirstOrDefault(row => row.TrainId == train.Id);
         if (composed?.SessionOnly == true)
@@ -338,7 +338,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
             return composed.NameOrigin;
         }
 
-        return package?.NameOrigin ?? default;
+        return package?.NameOrigin ?? TrainNameOrigin.System;
     }
 
     private NorraTia.Domain.RenvaTor.Coupling.CoupleEligibilityResult ArmVerdict(
