@@ -522,8 +522,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
 
     // Maps an executor outcome onto the projection. Every ready ending
     // reaches Ready; one that carries a warning keeps its reason and allows
-    // a retry. Anything else settles as Failed with a retry, like a
-    // cancelled download.
+    // a retry. A layout the organization no longer lists settles as Failed
+    // with no retry; anything else as Failed with a retry, like a cancelled
+    // download.
     internal static (OrganizationAcquisitionStage Stage, string? Code, string? Message, bool Retry, bool Updated)
         Settle(PackageAcquisitionOutcome outcome) => outcome.Ending switch
         {
@@ -535,7 +536,8 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 outcome.OperatorMessage,
                 true,
                 outcome.Admitted),
-            _ => (OrganizationAcquisitionStage.Failed, outcome.ReasonCode, outcome.OperatorMessage, true, false),
+            _ => (OrganizationAcquisitionStage.Failed, outcome.ReasonCode, outcome.OperatorMessage,
+                outcome.ReasonCode != "layout_not_found", false),
         };
 
     private ImmutableHashSet<Guid> LocalLayoutIds(Guid organizationId)

@@ -9,7 +9,7 @@ namespace RenvaTor.Tests;
 // After sign-in the organization's layouts come from the cloud stand-in (stubs/Cloud): the list its command line
 // names, through the head's account client over a backend at it, where a layout it does not list is refused; and the
 // account page's demo railroad, added by the stand-in, whose acquisition ends refused in the stand-in's words, as no
-// package can be signed here.
+// package can be signed here, and a layout it does not list, which the page says is no longer available.
 public sealed class CloudLayoutsTests
 {
     private static readonly Guid MainLine = Guid.Parse("3f6c2a51-8d0e-4b7a-9c1d-2e5f6a7b8c90");
@@ -55,7 +55,7 @@ public sealed class CloudLayoutsTests
     }
 
     [AvaloniaFact]
-    public async Task TheAccountPagesDemoRailroadIsAddedAndItsAcquisitionEndsRefusedInTheStandInsWords()
+    public async Task TheAccountPagesDemoRailroadEndsRefusedInTheStandInsWordsAndAnUnlistedLayoutIsNoLongerAvailable()
     {
         var token = TestContext.Current.CancellationToken;
         var home = Path.Combine(Path.GetTempPath(), "renvator-layouts-" + Guid.NewGuid().ToString("N"));
@@ -82,6 +82,13 @@ public sealed class CloudLayoutsTests
             Assert.Equal("This layout could not be downloaded.", page.AcquisitionStatusText);
             Assert.Equal("This cloud stand-in cannot produce a layout package: a package must be signed with the vendor's "
                 + "issuer key, which it does not hold.", page.AcquisitionMessage);
+
+            // A layout the organization does not list is refused at once, in the page's words, with nothing to retry.
+            await page.AcquireLayoutAsync(new CloudLayoutSummary(Guid.NewGuid(), "Gone", false), token);
+            for (var waited = 0; page.IsAcquiring && waited < 300; waited++)
+                await Task.Delay(100, token);
+            Assert.Equal(("That layout is no longer available in this organization.", false),
+                (page.AcquisitionMessage, page.CanRetryAcquisition));
             await page.DisposeAsync();
         }
         finally

@@ -175,13 +175,17 @@ internal sealed class OrganizationPackageAcquisition
                                 + "RenvaTor needs an updated server before it can download this layout.");
                         }
 
+                        // The authority words stand only for an authority refusal; another reason
+                        // (a layout the organization does not list) is told in its own words.
                         if (request.AccessRefused)
                         {
                             return Finish(facts,
                                 request.ReasonCode ?? "authority_required",
                                 request.OperatorMessage
-                                ?? "This account is not permitted to export this layout's package. Package export "
-                                + "requires an organization Owner or Administrator.");
+                                ?? (request.ReasonCode is null or "authority_required"
+                                    ? "This account is not permitted to export this layout's package. Package export "
+                                    + "requires an organization Owner or Administrator."
+                                    : null));
                         }
 
                         if (!request.Answered)
@@ -551,7 +555,7 @@ internal sealed class OrganizationPackageAcquisition
     /// When a verified copy is already on the device, a refusal still leaves it usable, so the
     /// ending is LocalStale rather than Refused.
     /// </summary>
-    private static PackageAcquisitionOutcome Finish(PackageDeliveryFacts facts, string reasonCode, string operatorMessage)
+    private static PackageAcquisitionOutcome Finish(PackageDeliveryFacts facts, string reasonCode, string? operatorMessage)
         => new(facts.HaveVerifiedLocalPackage
                 ? PackageAcquisitionEnding.LocalStale
                 : PackageAcquisitionEnding.Refused,
