@@ -168,11 +168,14 @@ internal static class DesktopTrainSyncCaptureBuilder
                     row => new DesktopTrainSyncSpan(
                         row.EdgeId, row.FromMm, row.ToMm))]);
 
+    // A name a person gave (on the roster, typed at a split) is the user's; one the program gave
+    // (a default, a composed train's initial or generated name) is the system's.
     internal static string Word(
         TrainNameOrigin origin) => origin switch
     {
-        TrainNameOrigin.User => "user",
-        TrainNameOrigin.System => "system",
+        TrainNameOrigin.User or TrainNameOrigin.Operator or TrainNameOrigin.Typed => "user",
+        TrainNameOrigin.System or TrainNameOrigin.Default or TrainNameOrigin.Initial
+            or TrainNameOrigin.LegacyGenerated => "system",
         _ => throw new InvalidDataException(
             "desktop_train_sync_invalid")
     };
