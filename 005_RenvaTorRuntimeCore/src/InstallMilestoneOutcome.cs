@@ -4,8 +4,6 @@ public enum InstallMilestoneOutcome
 {
     AccountChanged,
     AlreadyRecorded,
-    Duplicate,
-    NotRegistered,
     Recorded,
     Refused,
     Unregistered,

@@ -63,7 +63,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
         {
             return new(receipt.Recorded
                 ? InstallMilestoneOutcome.Recorded
-                : InstallMilestoneOutcome.Duplicate);
+                : InstallMilestoneOutcome.AlreadyRecorded);
         }
         if (answer.Value is { Success: false } refusal
             && refusal.Reason is { } reason)
@@ -78,7 +78,7 @@ internal sealed partial class OperatorAccountOwner : IDisposable, IAsyncDisposab
             //  The layout is not registered with the cloud yet.
             if (reason == "install_not_registered")
             {
-                return new(InstallMilestoneOutcome.NotRegistered, reason, refusal.OperatorMessage);
+                return new(InstallMilestoneOutcome.Unregistered, reason, refusal.OperatorMessage);
             }
         }
         // Every other answer keeps waiting. The mapped reason tells the caller why, but none of

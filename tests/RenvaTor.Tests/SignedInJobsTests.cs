@@ -21,11 +21,15 @@ public sealed class SignedInJobsTests
         var calendar = await client.GetRolePanelCalendarAsync(CloudDesktopOpsProtocol.RoleCeo, token);
         Assert.True(calendar.Success, calendar.ErrorMessage);
         Assert.Empty(calendar.Panel!.Calendar);
-        // The sign-in was observed for its organization: the first sign-in is a milestone.
-        var milestones = await client.ReadInstallMilestonesAsync(token);
+        // The sign-in was observed for its organization: the first sign-in is a milestone, recorded at the cloud once
+        // its first refusal (an install not registered yet) has registered this install.
+        InstallMilestonesResult milestones;
+        for (var waited = 0; (milestones = await client.ReadInstallMilestonesAsync(token)).Milestones
+                 .SingleOrDefault(row => row.Milestone == "first_sign_in")?.State != "recorded" && waited < 300; waited++)
+            await Task.Delay(100, token);
         Assert.True(milestones.Success, milestones.ErrorMessage);
         Assert.Equal(login.Account.AuthorizedOrganizationId, milestones.OrganizationId);
-        Assert.Contains(milestones.Milestones, row => row.Milestone == "first_sign_in");
+        Assert.Equal("recorded", milestones.Milestones.Single(row => row.Milestone == "first_sign_in").State);
         // The import passes the account and stops at the package's issuer check, which this build has no key for.
         var import = await client.ImportOrganizationFileAsync(login.Account.AuthorizedOrganizationId!.Value,
             Path.Combine(Path.GetTempPath(), "layout.rspkg"), 0, token);

@@ -351,6 +351,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
             }
         }
         long saved;
+        DesktopTrainSyncCapture trains;
         try
         {
             saved = await files.SaveStateAsync(input.MountId, checkpoint, expected, null, CancellationToken.None,
@@ -384,9 +385,10 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
             var unchangedSinceCapture = revision == sessionRevision;
             revision = checked(revision + 1);
             savedSessionRevision = unchangedSinceCapture ? revision : Math.Max(savedSessionRevision, sessionRevision);
+            trains = engine.CaptureDesktopTrainSync();
         }
         // Once the save has landed its trains are handed on to the train sync, as the physical owner does.
-        await saveDesktopTrains(engine.CaptureDesktopTrainSync(), CancellationToken.None).ConfigureAwait(false);
+        await saveDesktopTrains(trains, CancellationToken.None).ConfigureAwait(false);
         return null;
     }
 
