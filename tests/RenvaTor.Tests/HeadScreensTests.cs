@@ -15,8 +15,8 @@ namespace RenvaTor.Tests;
 
 // The screens of the main menu that opened empty or that nothing registered (Drive, Crew Management's throttle board,
 // the engineer cab, the yardmaster), built as DesktopApplicationSession registers them over the real backend's clients
-// with no layout of the backend's own (the cab on the seeded layout's physical startup), and the node measurement the
-// capability screen asks for.
+// with no layout of the backend's own (the cab on the seeded layout's physical startup), the fleet roster on the seeded
+// layout before and after it is opened, and the node measurement the capability screen asks for.
 public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassFixture<BackendJobsTests.Backend>
 {
     [AvaloniaFact]
@@ -107,6 +107,24 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
         Assert.False(model.HasYard);
         Assert.Contains("simulation_layout_selection_required", model.LoadError);
         Assert.Equal("Yardmaster  •  Unknown layout", model.Title);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheFleetRosterSaysNoLayoutIsOpenThenListsTheOpenedLayoutsLocomotives()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, false);
+        var account = seeded.Connection.Account;
+        await using var surface = new RosterSurface(new NativeLayoutRosterCatalog(account));
+        var (window, _) = await ShowAsync(surface, new(MainMenuAction.OpenRoster));
+        await surface.Ready!;
+        Assert.Equal(("No layout is open. Open a layout to see its rolling stock.", 0), (surface.Model!.Status, surface.Model.Items.Count));
+
+        var organization = await account.SelectOrganizationAsync(seeded.OrganizationId, token);
+        Assert.True((await account.SelectLayoutAsync(organization.Files.MountId!.Value, seeded.LayoutId, token)).Success);
+        await surface.Model.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(["GP9 1751", "SW1500 22"], surface.Model.Items.Select(item => item.Name).Order());
         window.Close();
     }
 

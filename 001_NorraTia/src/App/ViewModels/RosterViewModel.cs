@@ -60,7 +60,9 @@ public sealed partial class RosterViewModel : ViewModelBase
         foreach (var item in fleet)
             Items.Add(item);
         var truncation = _catalog.LastRollingStockTruncation;
-        Status = Items.Count == 0
+        Status = _catalog.LastLayoutScope == RosterLayoutScope.NoLayoutOpen
+            ? "No layout is open. Open a layout to see its rolling stock."
+            : Items.Count == 0
             ? "No rolling stock yet."
             : $"{Items.Count} item(s) on the roster." + (truncation is null ? string.Empty : " " + truncation.Description);
     }
