@@ -109,7 +109,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 : action == "note" ? EngineerNote.Trim() : null);
         operationsMessage = "Waiting for the job action to be acknowledged.";
         return BeginCommand(
-            () => client.SendSimulationOperationsAsync(intent, CancellationToken.None),
+            () => SendEngineerOperationsAsync(intent, action, creating),
             intent.SessionId);
     }
 
