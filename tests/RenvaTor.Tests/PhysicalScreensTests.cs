@@ -1,9 +1,12 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
+using NorraTia.App.Views;
 using NorraTia.Domain.Enums.RenvaTor;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
@@ -104,6 +107,82 @@ public sealed class PhysicalScreensTests
         window.Close();
     }
     [AvaloniaFact]
+    public async Task TheAccountPageOpensTheRunPageWhichReadsTheHardwareAndPreparesTheStartup()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var layout = await SeededLayout.StartAsync(token);
+        // The simulator connected, as Drive connects it.
+        var connected = await ((IHardwareRuntimeClient)layout.Connection.Account).ConnectHardwareAsync(new(layout.MountId,
+            layout.LayoutId, layout.Files.CatalogRevision, layout.DefinitionRevision, SeededPhysical.Simulator), token);
+        Assert.True(connected.Success, connected.ErrorMessage);
+        var (page, window) = await RunPageAsync(layout);
+        Assert.Equal("1 of 1 connections live.", page.HardwareRuntimeStatus);
+        // Its next step opens the preparation, which prepares the startup.
+        await Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.GuidedStep == 1);
+        await Press(window, page, button => button.Name == "PhysicalStartupPrepare", () => page.HasPhysicalStartup);
+        Assert.Equal("Phase: prepared · 0 of 0 trains placed · train movement held", page.PhysicalStartupStatus);
+        window.Close();
+        await page.DisposeAsync();
+    }
+    [AvaloniaFact]
+    public async Task DriveTakesControlOfTheGp9TheRunPageAdoptedAndPlaced()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var layout = await SeededLayout.StartAsync(token);
+        var connection = layout.Connection;
+        using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
+        var runner = new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope);
+        DriveSurface? shown = null;
+        async Task<DriveViewModel> DriveAsync()
+        {
+            var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
+            var surface = new DriveSurface(runner, new NativeDriveControl(connection.Simulation, connection.Account),
+                () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter), scope, resources: live);
+            shown = surface;
+            await HeadScreensTests.ShowAsync(surface, new(MainMenuAction.OpenDrive));
+            await surface.Model!.LastStartTask!;
+            return surface.Model;
+        }
+        // Drive connects the simulator and prepares the startup, which has no engines yet; leaving it for the account
+        // page closes it and stops its run (ending its control).
+        Assert.Empty((await DriveAsync()).Engines);
+        await shown!.DisposeAsync();
+        Assert.True((await runner.StopAsync(token)).Stopped);
+
+        // The run page, opened from the account page, reads the startup and adopts and places the GP9 on Return.
+        var (page, window) = await RunPageAsync(layout);
+        await Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.HasPhysicalStartup);
+        window.GetVisualDescendants().OfType<Expander>().Single(expander => expander.Name == "PhysicalStartupDetails").IsExpanded = true;
+        window.UpdateLayout();
+        ComboBox Choice(string name) => window.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == name);
+        Choice("PhysicalLocomotiveChoice").SelectedItem = page.PhysicalLocomotives.Single(row => row.Name == "GP9 1751");
+        Choice("PhysicalOutputChoice").SelectedItem = page.PhysicalOutputs.Single();
+        await Press(window, page, button => button.Name == "PhysicalLocomotiveAdopt", () => page.PhysicalTrains.Length == 1);
+        Choice("PhysicalTrainChoice").SelectedItem = page.PhysicalTrains.Single();
+        Choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
+        await Press(window, page, button => button.Name == "PhysicalTrainPlace", () => page.PhysicalStartupStatus.Contains("1 of 1 trains placed"));
+        Assert.Equal("Phase: prepared · 1 of 1 trains placed · train movement held", page.PhysicalStartupStatus);
+        window.Close();
+        await page.DisposeAsync();
+
+        // Drive, opened again from the menu, starts again (the ended control is not taken for a running one), lists the
+        // GP9, takes control of it where it stands and drives it.
+        var model = await DriveAsync();
+        Assert.True(model.IsRunning, model.RunMessage);
+        await SeededSimulationTests.Until(() => model.Engines.Count > 0);
+        model.SelectedEngine = Assert.Single(model.Engines);
+        Assert.Equal("GP9 1751", model.SelectedEngine.Name);
+        model.TakeControlEnd = model.TakeControlEnds.Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
+        model.TakeControlDistance = "300";
+        model.TakeControlCommand.Execute(null);
+        await model.LastThrottleTask!;
+        Assert.Equal("GP9 1751 is yours to drive. No speed was sent.", model.ThrottleMessage);
+        model.ThrottleSpeed = 20;
+        await model.LastThrottleTask!;
+        Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true }, model.ThrottleMessage);
+    }
+    [AvaloniaFact]
     public async Task TheRunPageShowsTheStartupTheDrivenGp9AndSetsARoute()
     {
         var token = TestContext.Current.CancellationToken;
@@ -148,5 +227,33 @@ public sealed class PhysicalScreensTests
         Assert.Equal(["Locked", "Idle"], page.PhysicalDispatchRoutes.OrderBy(row => row.Name).Select(row => row.Phase));
         window.Close();
         await page.DisposeAsync();
+    }
+
+    /// <summary>The account page landed on the open layout, its Run a train pressed, and on the run page the first step's
+    /// hardware connections opened and their status read.</summary>
+    private static async Task<(UserAccountViewModel Page, Window Window)> RunPageAsync(SeededLayout layout)
+    {
+        var page = new UserAccountViewModel(layout.Connection.Account, "RenvaTorDesktop");
+        var window = new Window { Content = new LoginView { DataContext = page } };
+        window.Show();
+        page.Land();
+        await SeededSimulationTests.Until(() => page.HasOpenLayout && page.IsSummaryPage);
+        await Press(window, page, button => Equals(button.Content, "Run a train"), () => page.IsRunPage);
+        var hardware = window.GetVisualDescendants().OfType<HardwareConnectionsView>().Single(view => view.IsEffectivelyVisible);
+        hardware.GetVisualDescendants().OfType<Expander>().First().IsExpanded = true;
+        await Press(hardware, page, button => button.Command == page.RefreshHardwareRuntimeCommand, () => !page.HardwareRuntimeChoices.IsEmpty);
+        return (page, window);
+    }
+
+    // Runs the command of the shown button that matches once the page lets it run, and waits until the page shows its answer.
+    private static async Task Press(Visual root, UserAccountViewModel page, Func<Button, bool> which, Func<bool> shown)
+    {
+        Dispatcher.UIThread.RunJobs();
+        TopLevel.GetTopLevel(root)!.UpdateLayout();
+        var button = root.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && which(button));
+        await SeededSimulationTests.Until(() => page.GuidedCanRefresh && button.Command!.CanExecute(button.CommandParameter));
+        button.Command!.Execute(button.CommandParameter);
+        await SeededSimulationTests.Until(shown);
+        TopLevel.GetTopLevel(root)!.UpdateLayout();
     }
 }

@@ -307,6 +307,11 @@ internal sealed partial class UserAccountClient :
                 return ControlFailure("physical_control_response_superseded");
             physicalControlObservationOwner = owner;
             physicalControlObserved = observed;
+            // The dispatch snapshot carries the control it was read with; a control of its session that is not older
+            // (an ended one, say) replaces it there too, as a dispatch reply replaces the control snapshot.
+            if (ReferenceEquals(physicalDispatchObservationOwner, owner) && physicalDispatchObserved is { } dispatch
+                && dispatch.Control.SessionId == observed.SessionId && observed.Revision >= dispatch.Control.Revision)
+                physicalDispatchObserved = dispatch with { Control = observed };
         }
         else if (result.Success)
         {
