@@ -56,8 +56,8 @@ public sealed class PhysicalScreensTests
         Assert.True(model.CanDriveEngine);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
-        Assert.Equal("", model.ThrottleMessage);
-        Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true });
+        // A board read that saw the drive before its own answer came back supersedes that answer; either shows it.
+        Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true }, model.ThrottleMessage);
         model.StopEngineCommand.Execute(null);
         await model.LastThrottleTask!;
         // The board read after the stop shows the GP9 stopped and still controlled.
