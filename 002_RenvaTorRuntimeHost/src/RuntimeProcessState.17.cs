@@ -821,7 +821,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 {
                     var projected = ProjectPhysicalStartup(startup.Snapshot());
                     if (await ReleasePhysicalStartupCoreAsync().ConfigureAwait(false) is { } failure) return failure;
-                    result = new(true, projected with { Phase = "released" }, null!);
+                    result = new(true, projected with { Phase = "released", OwnsRuntime = false }, null!);
                     return null;
                 }
                 NativePhysicalStartupSnapshot snapshot = command switch

@@ -109,17 +109,9 @@ public sealed class PhysicalScreensTests
     [AvaloniaFact]
     public async Task TheAccountPageOpensTheRunPageWhichReadsTheHardwareAndPreparesTheStartup()
     {
-        var token = TestContext.Current.CancellationToken;
-        await using var layout = await SeededLayout.StartAsync(token);
-        // The simulator connected, as Drive connects it.
-        var connected = await ((IHardwareRuntimeClient)layout.Connection.Account).ConnectHardwareAsync(new(layout.MountId,
-            layout.LayoutId, layout.Files.CatalogRevision, layout.DefinitionRevision, SeededPhysical.Simulator), token);
-        Assert.True(connected.Success, connected.ErrorMessage);
-        var (page, window) = await RunPageAsync(layout);
+        await using var layout = await SeededLayout.StartAsync(TestContext.Current.CancellationToken);
+        var (page, window) = await PreparedRunPageAsync(layout);
         Assert.Equal("1 of 1 connections live.", page.HardwareRuntimeStatus);
-        // Its next step opens the preparation, which prepares the startup.
-        await Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.GuidedStep == 1);
-        await Press(window, page, button => button.Name == "PhysicalStartupPrepare", () => page.HasPhysicalStartup);
         Assert.Equal("Phase: prepared · 0 of 0 trains placed · train movement held", page.PhysicalStartupStatus);
         window.Close();
         await page.DisposeAsync();
@@ -229,6 +221,71 @@ public sealed class PhysicalScreensTests
         await page.DisposeAsync();
     }
 
+    [AvaloniaFact]
+    public async Task TheRunPageConnectsTheSimulatorOnAFreshBackend()
+    {
+        await using var layout = await SeededLayout.StartAsync(TestContext.Current.CancellationToken);
+        // Nothing runs yet, and the status read says so; Connect acts on the saved connection chosen.
+        var (page, window) = await RunPageAsync(layout);
+        Assert.Equal("No hardware connection is running for this layout.", page.HardwareRuntimeStatus);
+        window.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == "HardwareConnectionChoice" && box.IsEffectivelyVisible)
+            .SelectedItem = page.HardwareConnectionChoices.Single();
+        await Press(window, page, button => button.Command == page.ConnectSelectedHardwareCommand, () => page.HardwareRuntimeStatus.EndsWith("live."));
+        Assert.Equal("1 of 1 connections live.", page.HardwareRuntimeStatus);
+        window.Close();
+        await page.DisposeAsync();
+    }
+    [AvaloniaFact]
+    public async Task TheRunPageEndsThePreparationAndDisconnectsTheSimulator()
+    {
+        await using var layout = await SeededLayout.StartAsync(TestContext.Current.CancellationToken);
+        var (page, window) = await PreparedRunPageAsync(layout);
+        await Press(window, page, button => button.Name == "PhysicalStartupEnd", () => !page.HasPhysicalStartup);
+        Assert.Equal("The real railroad is not prepared.", page.PhysicalStartupStatus);
+        window.Close();
+        await page.DisposeAsync();
+        // The run page opened again: its hardware step lets the simulator go.
+        (page, window) = await RunPageAsync(layout);
+        await Press(window, page, button => button.Command == page.DisconnectAllHardwareCommand, () => !page.HardwareRuntimeStatus.EndsWith("live."));
+        Assert.Equal("No hardware connection is running for this layout.", page.HardwareRuntimeStatus);
+        window.Close();
+        await page.DisposeAsync();
+    }
+    [AvaloniaFact]
+    public async Task TheRunPageReadsTheEndsOfTheBlockAndPlacesTheGp9FacingOne()
+    {
+        await using var layout = await SeededLayout.StartAsync(TestContext.Current.CancellationToken);
+        var (page, window) = await PreparedRunPageAsync(layout);
+        window.GetVisualDescendants().OfType<Expander>().Single(expander => expander.Name == "PhysicalStartupDetails").IsExpanded = true;
+        window.UpdateLayout();
+        ComboBox Choice(string name) => window.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == name);
+        Choice("PhysicalLocomotiveChoice").SelectedItem = page.PhysicalLocomotives.Single(row => row.Name == "GP9 1751");
+        Choice("PhysicalOutputChoice").SelectedItem = page.PhysicalOutputs.Single();
+        await Press(window, page, button => button.Name == "PhysicalLocomotiveAdopt", () => page.PhysicalTrains.Length == 1);
+        Choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
+        // The ends of Return are read: the front may face the West or the East signal.
+        await SeededSimulationTests.Until(() => page.PhysicalFacingEndOptions.Count == 2);
+        Assert.Equal(2, page.PhysicalFacingEndOptions.Count);
+        Choice("PhysicalFacingEnd").SelectedItem = page.PhysicalFacingEndOptions.Single(end => end.EdgeId == SeededPhysical.ReturnToWestSignal);
+        await Press(window, page, button => button.Name == "PhysicalTrainPlace", () => page.PhysicalStartupStatus.Contains("1 of 1 trains placed"));
+        Assert.False(page.PhysicalTrains.Single()!.FacingForward);
+        window.Close();
+        await page.DisposeAsync();
+    }
+
+    /// <summary>The run page over the simulator connected as Drive connects it, its status read, gone on to its
+    /// preparation, which prepares the startup.</summary>
+    private static async Task<(UserAccountViewModel Page, Window Window)> PreparedRunPageAsync(SeededLayout layout)
+    {
+        var connected = await ((IHardwareRuntimeClient)layout.Connection.Account).ConnectHardwareAsync(new(layout.MountId,
+            layout.LayoutId, layout.Files.CatalogRevision, layout.DefinitionRevision, SeededPhysical.Simulator), TestContext.Current.CancellationToken);
+        Assert.True(connected.Success, connected.ErrorMessage);
+        var (page, window) = await RunPageAsync(layout);
+        await Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.GuidedStep == 1);
+        await Press(window, page, button => button.Name == "PhysicalStartupPrepare", () => page.HasPhysicalStartup);
+        return (page, window);
+    }
+
     /// <summary>The account page landed on the open layout, its Run a train pressed, and on the run page the first step's
     /// hardware connections opened and their status read.</summary>
     private static async Task<(UserAccountViewModel Page, Window Window)> RunPageAsync(SeededLayout layout)
@@ -241,7 +298,7 @@ public sealed class PhysicalScreensTests
         await Press(window, page, button => Equals(button.Content, "Run a train"), () => page.IsRunPage);
         var hardware = window.GetVisualDescendants().OfType<HardwareConnectionsView>().Single(view => view.IsEffectivelyVisible);
         hardware.GetVisualDescendants().OfType<Expander>().First().IsExpanded = true;
-        await Press(hardware, page, button => button.Command == page.RefreshHardwareRuntimeCommand, () => !page.HardwareRuntimeChoices.IsEmpty);
+        await Press(hardware, page, button => button.Command == page.RefreshHardwareRuntimeCommand, () => page.CanReadHardwareRuntime);
         return (page, window);
     }
 

@@ -142,9 +142,11 @@ public sealed partial class UserAccountViewModel
     public IRelayCommand BeginNewHardwareConnectionCommand => beginNewHardwareConnectionCommand ??= new RelayCommand(BeginNewHardwareConnection,
         () => hardwareConnections is { EditingAvailable: true } && !IsDialogOpen && !IsHardwareBusy);
 
+    /// <summary>Connects the chosen saved slot (whether or not the runtime lists it yet), or disconnects it while live.</summary>
     public IAsyncRelayCommand ConnectSelectedHardwareCommand => connectSelectedHardwareCommand ??= new AsyncRelayCommand(
-        () => SelectedSlotRuntimeRow is { } row ? ToggleHardwareRuntimeAsync(row) : Task.CompletedTask,
-        () => CanRunHardwareRuntime && SelectedSlotRuntimeRow is not null);
+        () => selectedHardwareConnection is { IsOpen: false } slot && Guid.TryParse(slot.ConnectionId, out Guid id)
+            ? RunHardwareRuntimeAsync(SelectedSlotRuntimeRow is not { IsLive: true }, id) : Task.CompletedTask,
+        () => CanRunHardwareRuntime && selectedHardwareConnection is { IsOpen: false });
 
     public IAsyncRelayCommand ToggleHardwareRuntimeCommand => toggleHardwareRuntimeCommand ??= new AsyncRelayCommand(
         () => hardwareRuntimeChoice is { } row ? ToggleHardwareRuntimeAsync(row) : Task.CompletedTask,
@@ -429,15 +431,16 @@ public sealed partial class UserAccountViewModel
         {
             hardwareRuntimeMessage = null;
         }
-        else if (result.Success && result.Runtime is { } runtime && runtime.MountId == intent.MountId && runtime.LayoutId == intent.LayoutId)
+        // Disconnecting all releases the runtime, which is then answered with none.
+        else if (result.Success && (result.Runtime is not { } runtime || runtime.MountId == intent.MountId && runtime.LayoutId == intent.LayoutId))
         {
-            hardwareRuntime = runtime;
+            hardwareRuntime = result.Runtime;
             hardwareRuntimeScope = intent;
             hardwareRuntimeHostId = requested.RuntimeInstanceId;
-            hardwareRuntimeOrganization = runtime.OrganizationId;
+            hardwareRuntimeOrganization = result.Runtime?.OrganizationId;
             hardwareRuntimeObserved = true;
             hardwareRuntimeUncertain = false;
-            HardwareRuntimeChoices = LabelledRuntimeRows(runtime.Connections);
+            HardwareRuntimeChoices = LabelledRuntimeRows(result.Runtime?.Connections ?? default);
             hardwareRuntimeChoice = hardwareRuntimeChoice is { } chosen
                 ? HardwareRuntimeChoices.FirstOrDefault(row => row.ConnectionId == chosen.ConnectionId)
                 : null;

@@ -113,15 +113,16 @@ public sealed partial class UserAccountViewModel
         {
             hardwareRuntimeMessage = null;
         }
-        else if (result.Success && result.Runtime is { } runtime && runtime.MountId == intent.MountId && runtime.LayoutId == intent.LayoutId)
+        // A read with no runtime running for the layout is answered with none: nothing runs, which is known.
+        else if (result.Success && (result.Runtime is not { } runtime || runtime.MountId == intent.MountId && runtime.LayoutId == intent.LayoutId))
         {
-            hardwareRuntime = runtime;
+            hardwareRuntime = result.Runtime;
             hardwareRuntimeScope = intent;
             hardwareRuntimeHostId = requested.RuntimeInstanceId;
-            hardwareRuntimeOrganization = runtime.OrganizationId;
+            hardwareRuntimeOrganization = result.Runtime?.OrganizationId;
             hardwareRuntimeObserved = true;
             hardwareRuntimeUncertain = false;
-            HardwareRuntimeChoices = LabelledRuntimeRows(runtime.Connections);
+            HardwareRuntimeChoices = LabelledRuntimeRows(result.Runtime?.Connections ?? default);
         }
         else
         {

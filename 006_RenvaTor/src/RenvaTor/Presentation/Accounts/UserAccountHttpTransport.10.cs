@@ -86,10 +86,10 @@ internal sealed partial class UserAccountHttpTransport
             && !CompleteKnownObject(direction, ["pair", "referenceScreenDirection"], nameof(BlockEndShape))) return false;
         var ends = projection.GetProperty("ends");
         var drawings = projection.GetProperty("drawings");
-        // The top-level ends and each drawing's ends share one five-field row shape and the
+        // The top-level ends and each drawing's ends share the block end row's shape (BlockEndRow) and the
         // AutomationMaximumExcerpt cap. cellIds is capped at 256, and its items are not checked.
         return ends.ValueKind == System.Text.Json.JsonValueKind.Array
-            && ends.GetArrayLength() <= AutomationMaximumExcerpt && ends.EnumerateArray().All(end => CompleteKnownObject(end, ["edgeId", "side", "attachedNodeId", "attachedPointName", "screenDirection"], nameof(BlockEndShape)))
+            && ends.GetArrayLength() <= AutomationMaximumExcerpt && ends.EnumerateArray().All(end => CompleteKnownObject(end, ["edgeId", "neighbourNodeId", "neighbourName", "facingTowardBlockEnd", "direction", "directionReason", "refusal"], ["orderedEnd"], nameof(BlockEndShape)))
             && drawings.ValueKind == System.Text.Json.JsonValueKind.Array
             && drawings.GetArrayLength() <= AutomationMaximumTreeExcerpt && drawings.EnumerateArray().All(drawing =>
                 CompleteKnownObject(drawing, ["panelId", "cellIds", "ends"], nameof(BlockEndShape))
@@ -97,7 +97,7 @@ internal sealed partial class UserAccountHttpTransport
                 && cells.GetArrayLength() <= 256
                 && drawing.GetProperty("ends") is { ValueKind: System.Text.Json.JsonValueKind.Array } detailedEnds
                 && detailedEnds.GetArrayLength() <= AutomationMaximumExcerpt && detailedEnds.EnumerateArray()
-                    .All(end => CompleteKnownObject(end, ["edgeId", "side", "attachedNodeId", "attachedPointName", "screenDirection"], nameof(BlockEndShape))));
+                    .All(end => CompleteKnownObject(end, ["edgeId", "neighbourNodeId", "neighbourName", "facingTowardBlockEnd", "direction", "directionReason", "refusal"], ["orderedEnd"], nameof(BlockEndShape))));
     }
 
     private static bool TurnoutSpeedShape(System.Text.Json.JsonElement value)
