@@ -188,29 +188,20 @@ public sealed class PhysicalScreensTests
         }, token)).Success);
         Assert.True((await physical.Client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token)).Success);
 
-        var page = new UserAccountViewModel(physical.Layout.Connection.Account, "RenvaTorDesktop");
-        await SeededSimulationTests.Until(() => page.HasOpenLayout);
-        page.OpenRunGuideCommand.Execute(null);
-        var window = new Window { Content = new NorraTia.App.Views.PhysicalStartupView { DataContext = page } };
-        window.Show();
-        // Each command runs once the page allows it, and the page then shows its answer.
+        // The run page from the account page: Continue reads the startup the seed prepared and the control of the GP9.
+        var (page, window) = await RunPageAsync(physical.Layout);
+        await Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.HasPhysicalStartup && page.HasPhysicalControl);
+        Assert.Equal("Phase: manual_control · 2 of 2 trains placed", page.PhysicalStartupStatus);
+        // Each command runs once the page allows it and no refresh of the page is in flight, and the page then shows its answer.
         async Task Run(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command, Func<bool> shown)
         {
-            await Until(() => command.CanExecute(null));
+            await SeededSimulationTests.Until(() => page.GuidedCanRefresh && command.CanExecute(null) && !page.IsBusy);
             await command.ExecuteAsync(null);
-            await Until(shown);
+            await SeededSimulationTests.Until(shown);
         }
-        static async Task Until(Func<bool> done)
-        {
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
-                Dispatcher.UIThread.RunJobs();
-        }
-        await Run(page.RefreshHardwareRuntimeCommand, () => page.RefreshPhysicalStartupCommand.CanExecute(null));
-        await Run(page.RefreshPhysicalStartupCommand, () => page.HasPhysicalStartup);
-        Assert.Equal("Phase: manual_control · 2 of 2 trains placed", page.PhysicalStartupStatus);
-        await Run(page.RefreshPhysicalControlCommand, () => page.HasPhysicalControl);
         page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
-        Assert.Equal("You control it · speed step 20 forward", page.PhysicalControlTrainStatus);
+        // Its step is the GP9's now: driven at 20, it may have been slowed since where the dispatch holds it.
+        Assert.StartsWith("You control it · speed step ", page.PhysicalControlTrainStatus);
 
         await Run(page.RefreshPhysicalDispatchCommand, () => !page.PhysicalDispatchRoutes.IsEmpty);
         await Run(page.BeginPhysicalDispatchCommand, () => true);

@@ -118,13 +118,11 @@ internal sealed class SeededLayout : IAsyncDisposable
         }
     }
 
-    /// <summary>The answer, unless the session faulted with <see cref="Overrun"/> (see <see cref="SimulateAsync"/>). A
-    /// session that faults between a placement and its next tick answers occupancy the head cannot read
-    /// ("simulation_payload_invalid"); that counts as an overrun too, and a rerun shows whether it stays.</summary>
+    /// <summary>The answer, unless the session faulted with <see cref="Overrun"/> (see <see cref="SimulateAsync"/>).</summary>
     internal static async Task<SimulationSessionResult> Checked(Task<SimulationSessionResult> answer)
     {
         var result = await answer;
-        if (result.ErrorMessage is "simulation_payload_invalid" || Late(result.ErrorMessage) || Late(result.Session?.Reason))
+        if (Late(result.ErrorMessage) || Late(result.Session?.Reason))
             throw new OverrunException();
         return result;
     }

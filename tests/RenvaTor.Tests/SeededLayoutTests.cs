@@ -458,7 +458,7 @@ public sealed class SeededSimulationTests
 
     internal static async Task Until(Func<bool> done)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < deadline; await Task.Delay(50))
             Dispatcher.UIThread.RunJobs();
     }
 

@@ -249,9 +249,10 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             throw new InvalidOperationException("dispatcher_assignment_reconciliation_limit");
         }
         /// <summary>
-        /// Judged block states override simulated ones for the same block id. The sensor projection
-        /// still uses the raw simulated values. Occupancy is refreshed only while the runtime is
-        /// not retired.
+        /// Judged block states override simulated ones for the same block id, except that a block
+        /// holding a train stays occupied (a judgement not yet refreshed since a placement, or never
+        /// again once the runtime is retired, lags it). The sensor projection still uses the raw
+        /// simulated values. Occupancy is refreshed only while the runtime is not retired.
         /// </summary>
         internal SimulationOccupancySnapshot Judge(SimulationOccupancySnapshot simulated)
         {
@@ -268,7 +269,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             {
                 Blocks = [.. simulated.Blocks.Select(row =>
                     !judged.TryGetValue(row.BlockId, out var state) ? row
-                    : row with { OccupancyKnown = state.Known, Occupied = state.Occupied })],
+                    : row with { OccupancyKnown = state.Known, Occupied = state.Occupied || !row.TrainIds.IsEmpty })],
                 Sensors = FeedbackSensorProjection.Simulation(source, sensors)
             };
         }
