@@ -145,14 +145,9 @@ public sealed class PhysicalScreensTests
         // The run page, opened from the account page, reads the startup and adopts and places the GP9 on Return.
         var (page, window) = await RunPageAsync(layout);
         await Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.HasPhysicalStartup);
-        window.GetVisualDescendants().OfType<Expander>().Single(expander => expander.Name == "PhysicalStartupDetails").IsExpanded = true;
-        window.UpdateLayout();
-        ComboBox Choice(string name) => window.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == name);
-        Choice("PhysicalLocomotiveChoice").SelectedItem = page.PhysicalLocomotives.Single(row => row.Name == "GP9 1751");
-        Choice("PhysicalOutputChoice").SelectedItem = page.PhysicalOutputs.Single();
-        await Press(window, page, button => button.Name == "PhysicalLocomotiveAdopt", () => page.PhysicalTrains.Length == 1);
-        Choice("PhysicalTrainChoice").SelectedItem = page.PhysicalTrains.Single();
-        Choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
+        var choice = await AdoptGp9Async(window, page);
+        choice("PhysicalTrainChoice").SelectedItem = page.PhysicalTrains.Single();
+        choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
         await Press(window, page, button => button.Name == "PhysicalTrainPlace", () => page.PhysicalStartupStatus.Contains("1 of 1 trains placed"));
         Assert.Equal("Phase: prepared · 1 of 1 trains placed · train movement held", page.PhysicalStartupStatus);
         window.Close();
@@ -247,21 +242,29 @@ public sealed class PhysicalScreensTests
     {
         await using var layout = await SeededLayout.StartAsync(TestContext.Current.CancellationToken);
         var (page, window) = await PreparedRunPageAsync(layout);
+        var choice = await AdoptGp9Async(window, page);
+        choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
+        // The ends of Return are read: the front may face the West or the East signal.
+        await SeededSimulationTests.Until(() => page.PhysicalFacingEndOptions.Count == 2);
+        Assert.Equal(2, page.PhysicalFacingEndOptions.Count);
+        choice("PhysicalFacingEnd").SelectedItem = page.PhysicalFacingEndOptions.Single(end => end.EdgeId == SeededPhysical.ReturnToWestSignal);
+        await Press(window, page, button => button.Name == "PhysicalTrainPlace", () => page.PhysicalStartupStatus.Contains("1 of 1 trains placed"));
+        Assert.False(page.PhysicalTrains.Single()!.FacingForward);
+        window.Close();
+        await page.DisposeAsync();
+    }
+
+    /// <summary>On the run page's preparation, the startup's details opened and the GP9 adopted on the simulator's
+    /// output; answers the page's choice boxes by name.</summary>
+    private static async Task<Func<string, ComboBox>> AdoptGp9Async(Window window, UserAccountViewModel page)
+    {
         window.GetVisualDescendants().OfType<Expander>().Single(expander => expander.Name == "PhysicalStartupDetails").IsExpanded = true;
         window.UpdateLayout();
         ComboBox Choice(string name) => window.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == name);
         Choice("PhysicalLocomotiveChoice").SelectedItem = page.PhysicalLocomotives.Single(row => row.Name == "GP9 1751");
         Choice("PhysicalOutputChoice").SelectedItem = page.PhysicalOutputs.Single();
         await Press(window, page, button => button.Name == "PhysicalLocomotiveAdopt", () => page.PhysicalTrains.Length == 1);
-        Choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
-        // The ends of Return are read: the front may face the West or the East signal.
-        await SeededSimulationTests.Until(() => page.PhysicalFacingEndOptions.Count == 2);
-        Assert.Equal(2, page.PhysicalFacingEndOptions.Count);
-        Choice("PhysicalFacingEnd").SelectedItem = page.PhysicalFacingEndOptions.Single(end => end.EdgeId == SeededPhysical.ReturnToWestSignal);
-        await Press(window, page, button => button.Name == "PhysicalTrainPlace", () => page.PhysicalStartupStatus.Contains("1 of 1 trains placed"));
-        Assert.False(page.PhysicalTrains.Single()!.FacingForward);
-        window.Close();
-        await page.DisposeAsync();
+        return Choice;
     }
 
     /// <summary>The run page over the simulator connected as Drive connects it, its status read, gone on to its

@@ -281,13 +281,8 @@ public sealed class SeededSimulationTests
         var context = simulation.SimulationContext!;
         Assert.Equal(("Seed Valley", seeded.LayoutId), (context.LayoutName, context.LayoutId));
 
-        // The surface the main menu's Simulation entry opens (DesktopApplicationSession's registration).
-        await using var surface = new SimulationSessionSurface(simulation,
-            trainPlacement: new NativeTrainPlacementControl(seeded.Connection.Account, new DesktopNativeSelectionScope(simulation), new TrainMovementNavigator()));
-        var window = new Window { Content = surface.CreateView() };
-        window.Show();
-        await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
-            new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
+        var (surface, window) = await SimulationScreenAsync(seeded, token);
+        await using var shown = surface;
         var model = (SimulationSessionViewModel)((Control)window.Content).DataContext!;
         await model.RefreshCommand.ExecuteAsync(null);
         await Until(() => model.CanStart);
@@ -323,14 +318,8 @@ public sealed class SeededSimulationTests
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token);
-        var simulation = seeded.Connection.Simulation;
-        var context = simulation.SimulationContext!;
-        await using var surface = new SimulationSessionSurface(simulation,
-            trainPlacement: new NativeTrainPlacementControl(seeded.Connection.Account, new DesktopNativeSelectionScope(simulation), new TrainMovementNavigator()));
-        var window = new Window { Content = surface.CreateView() };
-        window.Show();
-        await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
-            new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
+        var (surface, window) = await SimulationScreenAsync(seeded, token);
+        await using var shown = surface;
         var view = (Control)window.Content;
         var model = (SimulationSessionViewModel)view.DataContext!;
         var (trains, tracks) = (view.FindControl<ComboBox>("SimulationTrainPicker")!, view.FindControl<ComboBox>("SimulationTrackPicker")!);
@@ -454,6 +443,21 @@ public sealed class SeededSimulationTests
         Assert.Equal(["GP9 1751", "SW1500 22"], board.Trains.Select(train => train.Name));
         Assert.Contains("Seed Valley", dashboard.Current.Title);
         window.Close();
+    }
+
+    /// <summary>The surface the main menu's Simulation entry opens (DesktopApplicationSession's registration), shown
+    /// in a window and activated on the seeded layout.</summary>
+    private static async Task<(SimulationSessionSurface Surface, Window Window)> SimulationScreenAsync(SeededLayout seeded, CancellationToken token)
+    {
+        var simulation = seeded.Connection.Simulation;
+        var context = simulation.SimulationContext!;
+        var surface = new SimulationSessionSurface(simulation,
+            trainPlacement: new NativeTrainPlacementControl(seeded.Connection.Account, new DesktopNativeSelectionScope(simulation), new TrainMovementNavigator()));
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
+            new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
+        return (surface, window);
     }
 
     internal static async Task Until(Func<bool> done)
