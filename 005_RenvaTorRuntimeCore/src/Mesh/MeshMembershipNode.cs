@@ -2139,6 +2139,11 @@ internal sealed class MeshMembershipNode
         var met = false;
         if (sequencer is { } running && claims.IsSequencer && claims.Node.NodeId != local.NodeId && !latched)
             met = MeetSequencer(running, claims, now);
+        // A member that promised a higher term to another node (its own candidacy, begun before
+        // this node's claims reached it) never follows this term: reacquire above its promise.
+        else if (sequencer is { } held && claims.Node.NodeId != local.NodeId && !latched
+            && claims.PromisedTerm > held.Term && claims.PromisedLeaderNodeId != local.NodeId)
+            StartReacquire(now);
 
         // A rival's term is followed only at or above this node's promise, so a stale sequencer
         // heartbeat cannot pull a node backward.
