@@ -15,8 +15,9 @@ namespace RenvaTor.Tests;
 
 // The screens of the main menu that opened empty or that nothing registered (Drive, Crew Management's throttle board,
 // the engineer cab, the yardmaster), built as DesktopApplicationSession registers them over the real backend's clients
-// with no layout of the backend's own (the cab on the seeded layout's physical startup), the fleet roster on the seeded
-// layout before and after it is opened, and the node measurement the capability screen asks for.
+// with no layout of the backend's own (the cab and the throttle board on the seeded layout's physical startup), the
+// fleet roster on the seeded layout before and after it is opened, and the node measurement the capability screen asks
+// for.
 public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassFixture<BackendJobsTests.Backend>
 {
     [AvaloniaFact]
@@ -87,6 +88,25 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
         Assert.Empty(model.CabThrottles);
         Assert.Equal("Join an operating session to drive from this cab.", model.CabSubtitle);
         await surface.DisposeAsync();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CrewManagementsThrottleBoardOnTheRunningStartupSuggestsAnAddressNoCabHolds()
+    {
+        await using var physical = await SeededPhysical.StartAsync(TestContext.Current.CancellationToken);
+        var account = physical.Layout.Connection.Account;
+        await using var surface = new CrewManagementSurface(new NativeCrewCatalog(account), throttleService: new NativeThrottleService(account));
+        var (window, view) = await ShowAsync(surface, new(MainMenuAction.OpenCrewManagement));
+        view.FindControl<TabControl>("CrewBoardTabs")!.SelectedItem = view.FindControl<TabItem>("CrewThrottlesTab");
+        Dispatcher.UIThread.RunJobs();
+        await surface.ThrottleBoard!.Ready;
+        var board = surface.ThrottleBoard.Model!;
+
+        // Nothing is assigned, so the board suggests one of its consists' addresses rather than saying none is free.
+        Assert.Empty(board.Assignments);
+        Assert.Contains(board.SuggestedVirtualAddress, board.Consists.Select(consist => consist.VirtualAddress));
+        Assert.StartsWith("0 assigned · no cab detected yet", board.StatusText);
         window.Close();
     }
 

@@ -51,7 +51,11 @@ public sealed class NativeThrottleService : IThrottleService
                 row.TrainId,
                 row.LeadDccAddress,
                 SourceConnectionId: row.SourceConnectionId)).ToArray(),
-            SuggestedVirtualAddress: -1,
+            // The first of the board's consist addresses that no assignment holds; -1 when every one is taken.
+            SuggestedVirtualAddress: cabs.Consists.Select(row => row.VirtualAddress)
+                .Except(cabs.Assignments.Select(row => row.VirtualAddress))
+                .DefaultIfEmpty(-1)
+                .First(),
             cabs.Observations.Where(row => row.MatchingTrainId is null).Select(row => row.VirtualAddress).Distinct().ToArray(),
             cabs.Consists.Select(row => new ConsistOptionView(row.TrainId.ToString("D"), row.TrainName, row.VirtualAddress)).ToArray(),
             cabs.Observations.Select(row => new ThrottleCabCandidateView(row.ObservationId, CabName(row.ConnectionName, row.CabId), row.VirtualAddress)).ToArray(),
