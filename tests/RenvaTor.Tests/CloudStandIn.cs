@@ -68,10 +68,7 @@ internal sealed class CloudStandIn : IAsyncDisposable
     internal async Task<RuntimeConnection> StartBackendAsync(string root, CancellationToken token, PhoneThrottleOffer? phone = null,
         params string[] arguments)
     {
-        RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
-        var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
-        var connection = new RuntimeConnection(new RuntimeProcessLaunch(program, ["--runtime-host", .. arguments], root,
-            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin, phone)));
+        var connection = new RuntimeConnection(Launch(root, phone, arguments));
         try
         {
             await connection.StartAsync(token);
@@ -87,6 +84,15 @@ internal sealed class CloudStandIn : IAsyncDisposable
             throw;
         }
         return connection;
+    }
+
+    /// <summary>The head's launch of its backend on <paramref name="root"/> (created owner-only) at this stand-in.</summary>
+    internal RuntimeProcessLaunch Launch(string root, PhoneThrottleOffer? phone = null, params string[] arguments)
+    {
+        RuntimeHostEntry.CreateOwnerOnlyDirectory(root);
+        var program = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
+        return new RuntimeProcessLaunch(program, ["--runtime-host", .. arguments], root,
+            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(Origin, phone));
     }
 
     /// <summary>What the stand-in holds at <paramref name="path"/>, read under a device sign-in of its account.</summary>

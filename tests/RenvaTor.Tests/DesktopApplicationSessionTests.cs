@@ -5,12 +5,17 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using NorraTia.App.Navigation;
+using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
 using NorraTia.App.Views;
+using NorraTia.Domain.Enums;
 using RenvaTor.Desktop;
 using RenvaTor.Presentation.Hosting;
+using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Host;
 using Xunit;
 
@@ -133,6 +138,40 @@ public sealed class DesktopApplicationSessionTests
             // The backend process is stopped with the connection; the headless session outlives the test.
             await session.Connection.DisposeAsync();
             try { Directory.Delete(DesktopHeadlessApplication.Home, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ASavedInterfaceStyleIsTheAppliedPaletteOnceTheHeadSignsInWithSettingsNeverOpened()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var home = Path.Combine(Path.GetTempPath(), "renvator-theme-" + Guid.NewGuid().ToString("N"));
+        var root = Path.Combine(home, "backend");
+        await using var standIn = await CloudStandIn.StartAsync(token);
+        DesktopApplicationSession? session = null;
+        try
+        {
+            // Victorian saved by the signed-in member; the head then starts again on the same root and restores the sign-in.
+            await using (var first = await standIn.StartBackendAsync(root, token))
+            {
+                Assert.True((await first.Account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "desk", token)).Success);
+                Assert.True(await new NativeUserPreferencesCatalog(first.Account).SaveInterfaceAsync(
+                    InterfacePreferences.Default with { InterfaceStyle = InterfaceStyle.Victorian }, token));
+            }
+            session = new DesktopApplicationSession(standIn.Launch(root), _ => { });
+            await session.StartAsync();
+            var victorian = ThemePalettes.Victorian["RspNavy"];
+            Color? Navy() => (session.Window.FindResource("RspNavy") as ISolidColorBrush)?.Color;
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); Navy() != victorian && DateTime.UtcNow < deadline; await Task.Delay(50, token))
+                Dispatcher.UIThread.RunJobs();
+            Assert.Equal(UserAccountStatus.SignedIn, session.Connection.Account.Current.Snapshot.Status);
+            Assert.Equal(victorian, Navy());
+        }
+        finally
+        {
+            // The backend is stopped with the connection, as the first test leaves its session.
+            if (session is not null) await session.Connection.DisposeAsync();
+            try { Directory.Delete(home, recursive: true); } catch (IOException) { }
         }
     }
 

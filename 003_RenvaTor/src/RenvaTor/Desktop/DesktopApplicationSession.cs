@@ -20,6 +20,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Presentation.FirstRun;
+using RenvaTor.Runtime.Contracts;
 using NorraTia.App.Desktop.Hosting;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
@@ -318,6 +319,15 @@ public sealed class DesktopApplicationSession
             // One user-settings catalog shared by every page that reads preferences.
             var preferences = new NativeUserPreferencesCatalog(Connection.Account);
             var display = new ViewerDisplayPreferences(preferences);
+            // The palette is pushed at once, and the member's saved interface preferences each time the
+            // account signs in (the edge from signed out only), so the theme holds before Settings is ever opened.
+            theme.Apply(theme.Current);
+            var signedIn = false;
+            Connection.Account.Changed += (_, _) => Dispatcher.UIThread.Post(async () =>
+            {
+                if (signedIn == (signedIn = Connection.Account.Current.Snapshot.OperatesLocally()) || !signedIn) return;
+                theme.Apply(await preferences.GetInterfaceAsync());
+            });
             var opsReadiness = new NativeOpsReadinessCatalog(Connection.Account);
             var fleetRoster = new NativeRosterCatalog(Connection.Account);
             var layoutRoster = new NativeLayoutRosterCatalog(Connection.Account);
