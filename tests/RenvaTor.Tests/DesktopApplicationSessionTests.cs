@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -11,8 +12,10 @@ using NorraTia.App.ViewModels;
 using NorraTia.App.Views;
 using RenvaTor.Desktop;
 using RenvaTor.Presentation.Hosting;
+using RenvaTor.Runtime.Contracts;
 using RenvaTor.Runtime.Host;
 using Xunit;
+using static RenvaTor.Tests.BackendJobsTests;
 
 [assembly: AvaloniaTestApplication(typeof(RenvaTor.Tests.DesktopHeadlessApplication))]
 // One application (and so one session with one backend on DesktopHeadlessApplication.DataRoot) for all headless tests.
@@ -133,6 +136,56 @@ public sealed class DesktopApplicationSessionTests
             // The backend process is stopped with the connection; the headless session outlives the test.
             await session.Connection.DisposeAsync();
             try { Directory.Delete(DesktopHeadlessApplication.Home, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AfterSignInAndSignOutTheWindowClosesAndTheBackendEnds()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var home = Path.Combine(Path.GetTempPath(), "renvator-signout-" + Guid.NewGuid().ToString("N"));
+        var dataRoot = Path.Combine(home, "backend");
+        await using var standIn = await CloudStandIn.StartAsync(token);
+        RuntimeHostEntry.CreateOwnerOnlyDirectory(dataRoot);
+        var program = Path.Combine(
+            AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "RenvaTorDesktop.exe" : "RenvaTorDesktop");
+        int? exitCode = null;
+        // A session of its own, its backend at the stand-in, as Program.Main starts one with --cloud-origin.
+        var session = new DesktopApplicationSession(new RuntimeProcessLaunch(program, ["--runtime-host"], dataRoot,
+            startupTimeout: TimeSpan.FromMinutes(2), startupConfiguration: new RuntimeStartupConfiguration(standIn.Origin)),
+            code => exitCode = code);
+        try
+        {
+            await session.StartAsync();
+            Assert.True(session.StartupFailure is null, $"the session did not start: {session.StartupFailure}");
+            var root = session.Window.OwnedRoot!;
+            var account = session.Connection.Account;
+            await Until(() => account.Current, current => current is { IsConnected: true, IsBusy: false, Snapshot.Revision: > 0 });
+
+            // Signed in through the head's account client with the menu showing: the root restores the account's
+            // files behind the menu. Then the menu's Sign out.
+            var restored = new TaskCompletionSource();
+            root.Menu.PropertyChanged += (_, changed) =>
+            {
+                if (changed.PropertyName == nameof(MainMenuViewModel.IsRestoringAccountFiles) && !root.Menu.IsRestoringAccountFiles)
+                    restored.TrySetResult();
+            };
+            Assert.True((await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "desk", token)).Success);
+            await restored.Task.WaitAsync(TimeSpan.FromSeconds(8), token);
+            root.Menu.RequestActionCommand.Execute(new MainMenuActionRequest(MainMenuAction.SignOut));
+            await Until(() => account.Current, current => current is { IsBusy: false, Snapshot.Status: UserAccountStatus.SignedOut });
+            var backend = Process.GetProcessById(session.Connection.Process.Endpoint!.ProcessId);
+
+            // The window's close ends the root, then the backend, then the head.
+            var quit = await session.RequestQuitAsync();
+            Assert.True(quit.Success, $"{quit.Refusal} {root.LastFailure}");
+            Assert.Equal(0, exitCode);
+            Assert.True(backend.HasExited);
+        }
+        finally
+        {
+            if (exitCode is null) await session.Connection.DisposeAsync();
+            try { Directory.Delete(home, recursive: true); } catch (IOException) { }
         }
     }
 

@@ -756,8 +756,10 @@ public sealed class OwnedRootViewModel : IAsyncDisposable, INotifyPropertyChange
         OrganizationFilesResult? result = null;
         try
         {
+            // Resumed on the owner thread: the finally below updates the menu, whose buttons refuse
+            // a change from another thread.
             result = await filesClient.GetOrganizationFilesAsync(stop.Token)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
         }
         catch (OperationCanceledException) when (stop.IsCancellationRequested)
         {
@@ -775,10 +777,9 @@ public sealed class OwnedRootViewModel : IAsyncDisposable, INotifyPropertyChange
             stop.Dispose();
             Menu.SetAccountFilesRestoring(false);
         }
-        // The client delivers this structured result on its own request
-        // continuation, never on this dispatcher's operation. Put only the
-        // already-settled result back on the owner thread; the authority gate
-        // remains the client, and the scope gate the authority.
+        // Posted, so the next evaluation runs once this restore has settled and
+        // is stored; the authority gate remains the client, and the scope gate
+        // the authority.
         Dispatcher.UIThread.Post(() =>
         {
             lock (_gate)
