@@ -254,6 +254,47 @@ public sealed class PhysicalScreensTests
         await page.DisposeAsync();
     }
 
+    [AvaloniaFact]
+    public async Task TheRunPageClaimsTheGp9DrivesItStopsItAndEndsControl()
+    {
+        await using var layout = await SeededLayout.StartAsync(TestContext.Current.CancellationToken);
+        var (page, window) = await PreparedRunPageAsync(layout);
+        var choice = await AdoptGp9Async(window, page);
+        choice("PhysicalBlockChoice").SelectedItem = page.PhysicalBlocks.Single(row => row.Name == "Return");
+        await Press(window, page, button => button.Name == "PhysicalTrainPlace", () => page.PhysicalStartupStatus.Contains("1 of 1 trains placed"));
+        // The train control section, read, claims the GP9 where it stands: 300 mm from Return's end at the West signal.
+        window.GetVisualDescendants().OfType<Expander>().Single(expander => expander.Name == "PhysicalControlDetails").IsExpanded = true;
+        await Press(window, page, button => button.Name == "PhysicalControlRefresh", () => page.HasPhysicalControl);
+        TextBox Field(string name) => window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Name == name);
+        choice("PhysicalControlTrain").SelectedItem = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
+        Assert.Equal("Not claimed · speed step 0 forward", page.PhysicalControlTrainStatus);
+        choice("PhysicalControlBlock").SelectedItem = choice("PhysicalControlBlock").Items.OfType<PhysicalControlBlock>().Single(row => row.Name == "Return");
+        window.UpdateLayout();
+        choice("PhysicalControlBlockEntry").SelectedItem = choice("PhysicalControlBlockEntry").Items.OfType<PhysicalControlBlockEnd>()
+            .Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
+        Field("PhysicalControlOffset").Text = "300";
+        await Press(window, page, button => button.Name == "PhysicalControlClaim", () => page.OwnsControlTrain);
+        Assert.Equal("Physical control assigned. No speed command was sent.", page.PhysicalControlMessage);
+        // Driven at step 20, then stopped; a step past 126 is no speed to send.
+        Button Shown(string name) => window.GetVisualDescendants().OfType<Button>().Single(button => button.Name == name);
+        Func<bool> Answered(string name) => () => Shown(name).Command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand { IsRunning: false };
+        Field("PhysicalControlSpeed").Text = "200";
+        Assert.False(Shown("PhysicalControlDrive").Command!.CanExecute(null));
+        Field("PhysicalControlSpeed").Text = "20";
+        await Press(window, page, button => button.Name == "PhysicalControlDrive", Answered("PhysicalControlDrive"));
+        Assert.Equal("Speed command completed.", page.PhysicalControlMessage);
+        // A board read that saw the drive before its own answer came back may show the step still rising.
+        Assert.Matches("^You control it · speed step ([2-9]|1[0-9]|20) forward$", page.PhysicalControlTrainStatus);
+        await Press(window, page, button => button.Name == "PhysicalControlStop", Answered("PhysicalControlStop"));
+        Assert.Equal("Stop command completed.", page.PhysicalControlMessage);
+        // Stopped, its applied step is 0 or the emergency step 1.
+        Assert.Matches("^You control it · speed step [01] forward · Stopped by its driver\\.$", page.PhysicalControlTrainStatus);
+        await Press(window, page, button => button.Name == "PhysicalControlEnd", Answered("PhysicalControlEnd"));
+        Assert.StartsWith("Physical manual control ended.", page.PhysicalControlMessage);
+        window.Close();
+        await page.DisposeAsync();
+    }
+
     /// <summary>On the run page's preparation, the startup's details opened and the GP9 adopted on the simulator's
     /// output; answers the page's choice boxes by name.</summary>
     private static async Task<Func<string, ComboBox>> AdoptGp9Async(Window window, UserAccountViewModel page)

@@ -40,15 +40,17 @@ public sealed partial class UserAccountViewModel
         get => controlTrain;
         set
         {
-            if (IsStopping || !SetProperty(ref controlTrain, value))
+            // The train box lets its choice go while its rows are read anew: that chooses no train.
+            if (IsStopping || value is null || !SetProperty(ref controlTrain, value))
             {
                 return;
             }
-            OnPropertyChanged(nameof(OwnsControlTrain));
-            OnPropertyChanged(nameof(CanAskWhyControlTrain));
-            WhyControlTrainCommand?.NotifyCanExecuteChanged();
+            NotifyPhysicalControlState();
         }
     }
+
+    public ImmutableArray<PhysicalControlBlock> ControlBlocks =>
+        HasPhysicalControl ? physicalControl!.MeasuredBlocks : ImmutableArray<PhysicalControlBlock>.Empty;
 
     public PhysicalControlBlock? ControlBlock
     {
@@ -60,7 +62,52 @@ public sealed partial class UserAccountViewModel
             {
                 controlBlockEntry = null;
             }
+            OnPropertyChanged(nameof(ControlBlockEnds));
+            OnPropertyChanged(nameof(ControlBlockEntry));
+            NotifyPhysicalControlState();
         }
+    }
+
+    public ImmutableArray<PhysicalControlBlockEnd> ControlBlockEnds => controlBlock?.Ends ?? ImmutableArray<PhysicalControlBlockEnd>.Empty;
+
+    /// <summary>The end of the block behind the train, its offset measured from there.</summary>
+    public PhysicalControlBlockEnd? ControlBlockEntry
+    {
+        get => controlBlockEntry;
+        set { if (SetProperty(ref controlBlockEntry, value)) NotifyPhysicalControlState(); }
+    }
+
+    public ImmutableArray<PhysicalControlTrackSection> ControlSections =>
+        HasPhysicalControl && !physicalControl!.TrackSections.IsDefault ? physicalControl.TrackSections : ImmutableArray<PhysicalControlTrackSection>.Empty;
+
+    public PhysicalControlTrackSection? ControlSection
+    {
+        get => controlSection;
+        set { if (SetProperty(ref controlSection, value)) NotifyPhysicalControlState(); }
+    }
+
+    public string ControlOffsetText
+    {
+        get => controlOffset;
+        set { if (SetProperty(ref controlOffset, value ?? "")) NotifyPhysicalControlState(); }
+    }
+
+    public bool ControlFacing
+    {
+        get => controlFacing;
+        set => SetProperty(ref controlFacing, value);
+    }
+
+    public bool ControlForward
+    {
+        get => controlForward;
+        set => SetProperty(ref controlForward, value);
+    }
+
+    public string ControlFunctionText
+    {
+        get => controlFunction;
+        set { if (SetProperty(ref controlFunction, value ?? "")) NotifyPhysicalControlState(); }
     }
 
     /// <summary>Where measured blocks stand, a train is claimed by block and entry end; else by track section.</summary>
@@ -133,11 +180,25 @@ public sealed partial class UserAccountViewModel
             + (string.IsNullOrEmpty(row.LastDispatchReason) ? "" : " · " + ControlReason(row.LastDispatchReason));
 
     public IAsyncRelayCommand RefreshPhysicalControlCommand { get; private set; } = null!;
+    public IAsyncRelayCommand ClaimPhysicalTrainCommand { get; private set; } = null!;
+    public IAsyncRelayCommand DrivePhysicalTrainCommand { get; private set; } = null!;
+    public IAsyncRelayCommand PhysicalFunctionOnCommand { get; private set; } = null!;
+    public IAsyncRelayCommand PhysicalFunctionOffCommand { get; private set; } = null!;
+    public IAsyncRelayCommand StopPhysicalTrainCommand { get; private set; } = null!;
+    public IAsyncRelayCommand StopAllPhysicalTrainsCommand { get; private set; } = null!;
+    public IAsyncRelayCommand EndPhysicalControlCommand { get; private set; } = null!;
 
     private void InitializeControlCommands()
     {
         RefreshPhysicalControlCommand = new AsyncRelayCommand(
             () => BeginPhysicalControlAsync("/api/v1/organization-files/physical-control/read"), () => CanReadPhysicalControl);
+        ClaimPhysicalTrainCommand = kgn("/api/v1/organization-files/physical-control/claim-train", () => CanClaimPhysicalTrain);
+        DrivePhysicalTrainCommand = kgn("/api/v1/organization-files/physical-control/drive", () => CanDrivePhysicalTrain);
+        PhysicalFunctionOnCommand = kgn("/api/v1/organization-files/physical-control/function", () => CanSetPhysicalFunction, true);
+        PhysicalFunctionOffCommand = kgn("/api/v1/organization-files/physical-control/function", () => CanSetPhysicalFunction);
+        StopPhysicalTrainCommand = kgn("/api/v1/organization-files/physical-control/stop-train", () => CanStopPhysicalTrain);
+        StopAllPhysicalTrainsCommand = kgn("/api/v1/organization-files/physical-control/stop-all", () => CanStopAllPhysicalTrains);
+        EndPhysicalControlCommand = kgn("/api/v1/organization-files/physical-control/end", () => CanEndPhysicalControl);
     }
 
     /// <summary>Sends one control command; the stops go out on the safety lane.</summary>
@@ -147,16 +208,19 @@ public sealed partial class UserAccountViewModel
             safety: path is "/api/v1/organization-files/physical-control/stop-train" or "/api/v1/organization-files/physical-control/stop-all",
             functionOn, restrictedIntent, reporter);
 
-    /// <summary>Takes the control train from the current control rows and announces the control panel.</summary>
+    /// <summary>Takes the control train from the current control rows and announces the control panel; the rows go
+    /// first, so that the train box finds the train among them.</summary>
     private void NotifyPhysicalControlState()
     {
+        OnPropertyChanged(nameof(ControlTrains));
         if (controlTrain is { } chosen)
         {
-            ControlTrain = ControlTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId);
+            controlTrain = ControlTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId);
         }
         foreach (string property in new[]
                  {
-                     nameof(HasPhysicalControl), nameof(ControlTrains), nameof(OwnsControlTrain), nameof(ControlUsesBlockPosition),
+                     nameof(HasPhysicalControl), nameof(ControlTrain), nameof(OwnsControlTrain), nameof(ControlUsesBlockPosition),
+                     nameof(ControlBlocks), nameof(ControlBlockEnds), nameof(ControlSections),
                      nameof(PhysicalControlStatus), nameof(PhysicalControlTrainStatus), nameof(PhysicalControlMessage),
                      nameof(CanReadPhysicalControl), nameof(CanClaimPhysicalTrain), nameof(CanDrivePhysicalTrain),
                      nameof(CanSetPhysicalFunction), nameof(CanStopPhysicalTrain), nameof(CanStopAllPhysicalTrains),
@@ -165,7 +229,14 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
-        RefreshPhysicalControlCommand?.NotifyCanExecuteChanged();
+        foreach (var command in new[]
+                 {
+                     RefreshPhysicalControlCommand, ClaimPhysicalTrainCommand, DrivePhysicalTrainCommand, PhysicalFunctionOnCommand,
+                     PhysicalFunctionOffCommand, StopPhysicalTrainCommand, StopAllPhysicalTrainsCommand, EndPhysicalControlCommand,
+                 })
+        {
+            command?.NotifyCanExecuteChanged();
+        }
         WhyControlTrainCommand?.NotifyCanExecuteChanged();
     }
 }

@@ -154,6 +154,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase
             "account_outcome_uncertain" =>
                 "The control request could not be confirmed. Check the train before trying again.",
             "account_action_unavailable" => "This control action is not available now.",
+            "native_physical_manual_stopped" => "Stopped by its driver.",
             _ => DispatchReason(reason)
         };
 

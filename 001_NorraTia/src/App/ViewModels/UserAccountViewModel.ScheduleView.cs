@@ -119,6 +119,7 @@ public sealed partial class UserAccountViewModel
             if (SetProperty(ref controlSpeed, value ?? ""))
             {
                 StartPhysicalScheduleCommand.NotifyCanExecuteChanged();
+                NotifyPhysicalControlState();
             }
         }
     }
