@@ -178,6 +178,25 @@ public sealed class DesktopApplicationSessionTests
     }
 
     [AvaloniaFact]
+    public void APlainListTakesThePalettesGroundAndItsSelectedRowAPaletteFillInTheModernStyle()
+    {
+        // A list with no class, on a window holding the Modern palette's keys as the theme provider pushes them.
+        var list = new ListBox { ItemsSource = new[] { "Engine 1", "Engine 2" }, SelectedIndex = 0 };
+        var window = new Window { Content = list, Width = 300, Height = 200 };
+        foreach (var (key, color) in ThemePalettes.Modern.ToResources()) window.Resources[key] = new SolidColorBrush(color);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var rows = list.GetVisualDescendants().OfType<ListBoxItem>()
+            .Select(item => item.GetVisualChildren().OfType<Avalonia.Controls.Presenters.ContentPresenter>().Single()).ToArray();
+        Color? ColorOf(IBrush? brush) => (brush as ISolidColorBrush)?.Color;
+
+        Assert.Equal((byte)0, ColorOf(list.Background)?.A);
+        Assert.Equal(ThemePalettes.Modern["Rsp.AccentSoft"], ColorOf(rows[0].Background));
+        Assert.All(rows, row => Assert.Equal(ThemePalettes.Modern["RspCream"], ColorOf(row.Foreground)));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AfterSignInAndSignOutTheWindowClosesAndTheBackendEnds()
     {
         var token = TestContext.Current.CancellationToken;

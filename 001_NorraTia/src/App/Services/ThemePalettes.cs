@@ -380,6 +380,14 @@ public static class ThemePalettes
             ["CheckBoxCheckBackgroundStrokeUncheckedPressed"] = btnBorderHover,
             ["CheckBoxCheckBackgroundStrokeUncheckedDisabled"] = btnBorderDisabled,
 
+            // List rows (ListBoxItem): pointer-over and pressed as buttons, selected as combo items.
+            ["SystemControlHighlightListLowBrush"] = btnBase,
+            ["SystemControlHighlightListMediumBrush"] = btnOver,
+            ["SystemControlHighlightListAccentLowBrush"] = accentSoft,
+            ["SystemControlHighlightListAccentMediumBrush"] = accentSoft,
+            ["SystemControlHighlightListAccentHighBrush"] = accentSoft,
+            ["SystemControlHighlightAltBaseHighBrush"] = textHigh,
+
             ["ExpanderHeaderBackground"] = btnBase,
             ["ExpanderHeaderBackgroundPointerOver"] = btnOver,
             ["ExpanderHeaderBackgroundPressed"] = btnPress,
