@@ -65,6 +65,53 @@ public sealed class PhysicalScreensTests
         window.Close();
     }
     [AvaloniaFact]
+    public async Task DriveStopsTheTrainsOnLeavingItASecondTime()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var connection = physical.Layout.Connection;
+        using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
+        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
+        var went = new List<DriveDestination>();
+        await using var surface = new DriveSurface(
+            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
+            new NativeDriveControl(connection.Simulation, connection.Account),
+            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
+            scope, destination => { went.Add(destination); return Task.CompletedTask; }, live);
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        async Task<DriveViewModel> DriveAsync()
+        {
+            await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
+                new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
+            Dispatcher.UIThread.RunJobs();
+            await surface.Model.LastStartTask!;
+            Assert.True(surface.Model.IsRunning, surface.Model.RunMessage);
+            return surface.Model;
+        }
+        // Drive with the GP9 taken, then Hardware Setup: the trains stop and Drive is left.
+        var model = await DriveAsync();
+        await SeededSimulationTests.Until(() => model.Engines.Count > 0);
+        model.SelectedEngine = model.Engines.Single(row => row.TrainId == SeededPhysical.Gp9);
+        model.TakeControlEnd = model.TakeControlEnds.Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
+        model.TakeControlDistance = "300";
+        model.TakeControlCommand.Execute(null);
+        await model.LastThrottleTask!;
+        Assert.True(model.CanDriveEngine, model.ThrottleMessage);
+        model.HardwareSetupCommand.Execute(null);
+        await model.LastActionTask!;
+        Assert.Equal([DriveDestination.HardwareSetup], went);
+
+        // Back to Drive, which starts again; Edit stops the trains again and goes to the editor.
+        model = await DriveAsync();
+        model.EditCommand.Execute(null);
+        await model.LastActionTask!;
+        Assert.False(model.RunRefused, model.RunMessage);
+        Assert.Equal([DriveDestination.HardwareSetup, DriveDestination.LayoutEditor], went);
+        window.Close();
+    }
+    [AvaloniaFact]
     public async Task TheCtcDispatcherShowsThePhysicalFeedAndClearsTheWayBetweenTheSignals()
     {
         var token = TestContext.Current.CancellationToken;

@@ -350,6 +350,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     RevokeAllHostedTurnoutGrantsLocked();
                     controlOperator = actor;
                     controlAuthorization = authorization;
+                    // The begin opens the physical session as a claim does, so a begin after an
+                    // end mints the new session's ids rather than saving the ended one's again.
+                    OpenPhysicalSession();
                     controlActive = true;
                     RecordStopsByAnotherDeviceLocked();
                     controlHold = null;
