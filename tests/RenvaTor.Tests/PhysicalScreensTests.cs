@@ -65,6 +65,36 @@ public sealed class PhysicalScreensTests
         window.Close();
     }
     [AvaloniaFact]
+    public async Task DrivesPowerOffAndOnShowTheStationsNewStateWithinSeconds()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var connection = physical.Layout.Connection;
+        using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
+        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
+        await using var surface = new DriveSurface(
+            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
+            new NativeDriveControl(connection.Simulation, connection.Account),
+            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
+            scope, resources: live);
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
+            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
+        Dispatcher.UIThread.RunJobs();
+        var model = surface.Model;
+        await model.LastStartTask!;
+        Assert.True(model.CanPowerOff, model.RunMessage);
+
+        // The station's power, switched off and on from Drive, shows within a few seconds, as the hardware runtime reads it.
+        await model.PowerOffCommand.ExecuteAsync(null);
+        await BackendJobsTests.Until(() => (model.CanPowerOn, model.CanPowerOff), power => power == (true, false));
+        await model.PowerOnCommand.ExecuteAsync(null);
+        await BackendJobsTests.Until(() => (model.CanPowerOn, model.CanPowerOff), power => power == (false, true));
+        window.Close();
+    }
+    [AvaloniaFact]
     public async Task TheCtcDispatcherShowsThePhysicalFeedAndClearsTheWayBetweenTheSignals()
     {
         var token = TestContext.Current.CancellationToken;

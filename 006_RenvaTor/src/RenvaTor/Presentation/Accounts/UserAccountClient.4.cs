@@ -273,17 +273,11 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                 var pending = new FileRequest(
                     "/api/v1/organization-files", null, request.MountId, request.LayoutId,
                     current.Snapshot, session.AccountOperation, null, request.ExpectedCatalogRevision, selection!);
-                // An observation does not report busy. It is answered from the cache when the
-                // cached snapshot belongs to this session and has the same scope.
+                // An observation does not report busy. It reads the runtime: the cached snapshot may
+                // be a command's answer from before the station reported (track power stayed stale).
                 if (!publishBusy)
                 {
                     TaskCompletionSource<HardwareRuntimeResult>? observationCompletion = null;
-                    if (ReferenceEquals(hardwareRuntimeObservationOwner, session) && hardwareRuntimeObservedScope is { } observed
-                        && SameHardwareRuntimeScope(observed, request) && hardwareRuntimeObserved is { })
-                    {
-                        TraceHardwareObservation(path, request, new HardwareRuntimeResult(true, hardwareRuntimeObserved, null));
-                        return Task.FromResult(new HardwareRuntimeResult(true, hardwareRuntimeObserved, null));
-                    }
                     // While a runtime worker is still running, the observation is chained after it
                     // instead of starting in parallel. The chained run does not set Pending, so it
                     // never makes other commands fail with "account_busy".
@@ -312,9 +306,10 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     }
                 }
                 completion = new TaskCompletionSource<HardwareRuntimeResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-                // An observation never clears a busy flag that is already set.
+                // An observation never clears a busy flag that is already set, and announces nothing:
+                // its Changed would have the board read again, and observe again, without end.
                 current = current with { IsBusy = publishBusy || current.IsBusy };
-                QueueNotificationLocked();
+                if (publishBusy) QueueNotificationLocked();
                 // Pending is set together with the worker. Runtime and industry-spot requests are
                 // refused with "account_busy" until the run clears it.
                 hardwareRuntimeWorker = session.Pending = Task.Run(() => RunHardwareRuntimeAsync(
