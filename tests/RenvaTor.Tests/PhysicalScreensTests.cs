@@ -65,6 +65,56 @@ public sealed class PhysicalScreensTests
         window.Close();
     }
     [AvaloniaFact]
+    public async Task DrivesWhyShowsTheStoppedGp9sReasonsFromTheBackendAndClosesAgain()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var connection = physical.Layout.Connection;
+        using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
+        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
+        await using var surface = new DriveSurface(
+            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
+            new NativeDriveControl(connection.Simulation, connection.Account),
+            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope,
+                trainPlacement: new NativeTrainPlacementControl(connection.Account, scope), driveStarter: starter),
+            scope, resources: live);
+        var view = surface.CreateView();
+        var window = new Window { Content = view, Width = 1280, Height = 900 };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
+            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
+        Dispatcher.UIThread.RunJobs();
+        var model = surface.Model;
+        await model.LastStartTask!;
+        Assert.True(model.IsRunning, model.RunMessage);
+
+        // The GP9 stands placed and stopped on Return; Why opens the drawer over Drive, which reads its reasons from the backend.
+        model.SelectedEngine = model.Engines.Single(row => row.TrainId == SeededPhysical.Gp9);
+        Assert.True(model.WhyCommand.CanExecute(null));
+        await model.WhyCommand.ExecuteAsync(null);
+        var drawer = model.Board.TrainPlacement.Diagnosis!;
+        await SeededSimulationTests.Until(() => drawer.Diagnosis is not null);
+        Assert.True(drawer.Diagnosis is not null, drawer.Error);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        var panel = Assert.Single(view.GetVisualDescendants().OfType<TrainMovementDiagnosisView>());
+        Assert.Same(drawer, panel.DataContext);
+        Assert.True(panel.IsEffectivelyVisible);
+        Assert.Equal(SeededPhysical.Gp9, drawer.Diagnosis!.TrainId);
+        T Shown<T>(string name) where T : Control => panel.GetVisualDescendants().OfType<T>().Single(control => control.Name == name);
+        Assert.Equal("Why isn't GP9 1751 moving?", Shown<TextBlock>("MovementTitle").Text);
+        Assert.Equal(drawer.Diagnosis.Summary, Shown<TextBlock>("MovementSummary").Text);
+        Assert.Equal("GP9 1751 is not assigned to a throttle.", drawer.Answer?.Check.Text);
+
+        // Its Close hides it again.
+        Shown<Button>("MovementClose").Command!.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(drawer.IsOpen);
+        Assert.False(panel.IsEffectivelyVisible);
+        window.Close();
+    }
+    [AvaloniaFact]
     public async Task TheCtcDispatcherShowsThePhysicalFeedAndClearsTheWayBetweenTheSignals()
     {
         var token = TestContext.Current.CancellationToken;

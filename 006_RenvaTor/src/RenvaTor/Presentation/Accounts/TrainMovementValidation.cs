@@ -64,18 +64,19 @@ public static partial class TrainMovementValidation
     }
 
     /// <summary>
-    /// One check row: a published code, a title, a closed verdict and cause token, its text, and a
-    /// next step that is either absent or a published token of its own kind.
+    /// One check row: a published code, a title, a closed verdict, a cause token where it has one
+    /// (the backend sends none for a passed check), its text, and a next step that is either absent
+    /// (null, or with no token) or a published token of its own kind.
     /// </summary>
     static bool ValidCheck(TrainMovementCheck row) =>
         row is not null && TrainMovementProtocol.CheckCodes.Contains(row.Code) && Name(row.Title) &&
-        TrainMovementProtocol.Verdicts.Contains(row.Verdict) && TrainMovementProtocol.IsToken(row.Cause) &&
-        Text(row.Text) && row.Next is not null &&
+        TrainMovementProtocol.Verdicts.Contains(row.Verdict) && (row.Cause is null || TrainMovementProtocol.IsToken(row.Cause)) &&
+        Text(row.Text) && (row.Next is null ||
         (row.Next.Token is null
             ? row.Next.Kind is null
             : TrainMovementProtocol.NextStepTokens.Contains(row.Next.Token) &&
                 row.Next.Kind == TrainMovementProtocol.StepKind(row.Next.Token)) &&
-        (row.Next.Text is null || Text(row.Next.Text));
+        (row.Next.Text is null || Text(row.Next.Text)));
 
     static bool Name(string value) => value is { Length: > 0 and <= 240 };
     static bool Text(string value) => value is { Length: > 0 and <= 480 };

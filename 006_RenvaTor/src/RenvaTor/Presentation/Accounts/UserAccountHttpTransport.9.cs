@@ -353,10 +353,12 @@ internal static BlockStopGeometryResult StopGeometryFailure(string reason) => ne
 							"ruleNumber", "ruleName", "virtualAddress", "connectionName",
 							"consistMemberAddress", "consistTopSlot", "consistTopAddress"],
 						nameof(DiagnosisShape)) &&
+					// A check with no step to offer carries a null next (the backend's diagnostician).
+					(check.GetProperty("next").ValueKind == JsonValueKind.Null ||
 					check.GetProperty("next").GetProperty("kind").ToString() is
 						not "" and not null &&
 					check.GetProperty("next").GetProperty("text").ToString() is
-						not "" and not null);
+						not "" and not null));
 		}
 
 		internal async Task<TrainPlacementResult> SendTrainPlacementAsync(
