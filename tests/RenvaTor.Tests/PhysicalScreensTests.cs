@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using NorraTia.App.Navigation;
@@ -62,6 +64,62 @@ public sealed class PhysicalScreensTests
         await model.LastThrottleTask!;
         // The board read after the stop shows the GP9 stopped and still controlled.
         Assert.True(model.SelectedEngine.Train is { RequestedStep: 0, AppliedStep: <= 1, Controlled: true }, model.ThrottleMessage);
+        window.Close();
+    }
+    [AvaloniaFact]
+    public async Task DriveRunsTheGp9ToTheBlockClickedOnItsBoardAndEscapeClearsThePrompt()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var connection = physical.Layout.Connection;
+        // Main's block on the board, as the layout editor writes it to the cloud (element type 25 is the stand-in's block marker).
+        var editor = (INativeLayoutEditorClient)connection.Account;
+        var panel = Guid.NewGuid();
+        Assert.True((await editor.CreatePanelAsync(new(physical.Layout.LayoutId, "Seed Valley", 0, 16, 6, 80, panel), token)).Success);
+        Assert.True((await editor.CreateCellAsync(new(panel, 4, 2, 4, 25, Name: "Main", IsBlockSegment: true,
+            GraphNodeId: SeededPhysical.Main), token)).Success);
+        using var scope = new DesktopNativeSelectionScope(connection.Simulation);
+        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
+        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
+        await using var surface = new DriveSurface(
+            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
+            new NativeDriveControl(connection.Simulation, connection.Account),
+            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
+            scope, resources: live);
+        var window = new Window { Content = surface.CreateView(), Width = 1280, Height = 900 };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
+            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
+        Dispatcher.UIThread.RunJobs();
+        var model = surface.Model;
+        await model.LastStartTask!;
+        model.SelectedEngine = model.Engines.Single(row => row.TrainId == SeededPhysical.Gp9);
+        model.TakeControlEnd = model.TakeControlEnds.Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
+        model.TakeControlDistance = "300";
+        model.TakeControlCommand.Execute(null);
+        await model.LastThrottleTask!;
+        await SeededSimulationTests.Until(() => model.Board.BlockName(SeededPhysical.Main) is not null);
+
+        // Run to… asks for a block; Escape, pressed in Drive, clears the prompt.
+        window.GetVisualDescendants().OfType<Button>().Single(button => button.Command == model.RunToCommand).Focus();
+        model.RunToCommand.Execute(null);
+        Assert.True(model.IsPickingDestination);
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Equal("", model.RunToPrompt);
+
+        // Asked again, a click on Main on the board sends the GP9 there, and it runs into Main.
+        model.RunToCommand.Execute(null);
+        window.UpdateLayout();
+        var canvas = window.GetVisualDescendants().OfType<NorraTia.App.TrackEditor.TrackEditorControl>().Single();
+        var main = model.Board.Scene.AllCells().Single(cell => model.Board.BlockAt(cell.CellId, cell.Band)?.NodeId == SeededPhysical.Main);
+        var at = canvas.TranslatePoint(canvas.CellScreenRect(main.CellId)!.Value.Center, window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Assert.NotNull(model.LastRunToTask);
+        await model.LastRunToTask;
+        Assert.Equal("GP9 1751 is running to Main.", model.ThrottleMessage);
+        await SeededSimulationTests.Until(() => model.SelectedEngine?.Train.BlockId == SeededPhysical.Main);
+        Assert.Equal(SeededPhysical.Main, model.SelectedEngine?.Train.BlockId);
         window.Close();
     }
     [AvaloniaFact]

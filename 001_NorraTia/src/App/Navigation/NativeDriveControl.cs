@@ -506,10 +506,13 @@ public sealed class NativeDriveControl : IDriveControl
 
                 result = await physicalSchedule.SendPhysicalScheduleAsync(
                     "/api/v1/organization-files/physical-schedules/run-to",
+                    // The backend runs the train at the step it is sent and refuses a run-to without one; Drive names no
+                    // speed, so it asks for the default a schedule starts at, as the simulation's run-to takes it.
                     new PhysicalScheduleRequest(
                         Scope(board),
                         read.Schedules.Revision,
-                        TrainId: trainId)
+                        TrainId: trainId,
+                        SpeedStep: global::RenvaTor.Runtime.Core.Organizations.ScheduleStartSpeed.Default)
                     {
                         DestinationBlockId = destinationBlockId
                     },

@@ -54,6 +54,7 @@ public sealed class NativeLayoutEditorCatalog : ILayoutEditorCatalog
                 cell.ElementTypeCode ?? string.Empty, (byte)cell.Orientation)
             {
                 GraphNodeId = cell.GraphNodeId,
+                Name = cell.Name,
             }).ToList(),
             panel.CompactSignalGlyphs,
             FlagmenEditModeOnly: panel.FlagmenEditModeOnly,

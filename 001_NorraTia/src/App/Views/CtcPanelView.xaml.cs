@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.VisualTree;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
 using NorraTia.Application.RenvaTor.CellRendering;
@@ -81,9 +82,13 @@ public partial class CtcPanelView : UserControl
     private void OnSceneRefreshRequested(object? sender, System.EventArgs e)
         => CtcScene.Refresh();
 
+    // On Drive's board a click answers Drive's Run to prompt first; anything else the panel handles as usual.
     private void OnCellInteraction(object? sender,
         NorraTia.Application.RenvaTor.CellRendering.CellInteractionRequest e)
-        => _vm?.HandleCellInteraction(e.CellId, e.Band);
+    {
+        if (this.FindAncestorOfType<DriveView>()?.DataContext is DriveViewModel drive && drive.HandleDestinationClick(e.CellId, e.Band)) return;
+        _vm?.HandleCellInteraction(e.CellId, e.Band);
+    }
 
     private void OnCellSecondaryInteraction(object? sender,
         NorraTia.Application.RenvaTor.CellRendering.CellInteractionRequest e)

@@ -3,8 +3,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using NorraTia.App.ViewModels;
 
 namespace NorraTia.App.Views;
 
@@ -16,6 +18,15 @@ public partial class DriveView : UserControl
     public DriveView()
     {
         InitializeComponent();
+    }
+
+    /// <summary>Escape clears the prompt that asks where the engine should run to.</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Key != Key.Escape || DataContext is not DriveViewModel { IsPickingDestination: true } drive) return;
+        drive.CancelRunToCommand.Execute(null);
+        e.Handled = true;
     }
 
     /// <summary>

@@ -16,4 +16,7 @@ public sealed record EditorCellModel(
 {
     /// <summary>The layout graph node the cell stands for, when it is tied to one.</summary>
     public Guid? GraphNodeId { get; init; }
+
+    /// <summary>The name the editor gave the cell (a block's, a signal's), which the board's words use.</summary>
+    public string? Name { get; init; }
 }

@@ -55,7 +55,7 @@ public sealed class TrackEditorScene
             FlagmenEditModeOnly = model.FlagmenEditModeOnly,
             TextLabelPlates = model.TextLabelPlates,
         };
-        scene.ApplyCells(model.Cells.Select(c => new EditorCell(c.CellId, c.Row, c.Col, c.Band, c.Code, c.Orientation) { GraphNodeId = c.GraphNodeId }));
+        scene.ApplyCells(model.Cells.Select(c => new EditorCell(c.CellId, c.Row, c.Col, c.Band, c.Code, c.Orientation) { GraphNodeId = c.GraphNodeId, Name = c.Name }));
         return scene;
     }
 

@@ -371,10 +371,11 @@ internal sealed partial class UserAccountHttpTransport
                     1310720L,
                     cancellationToken)
                 .ConfigureAwait(false);
+            // The control snapshot it carries sits one level below the control read's (depth 10), its train tags' cell ids at 11.
             using var document = JsonDocument.Parse(
                 await response.Content.ReadAsByteArrayAsync(cancellationToken)
                     .ConfigureAwait(false),
-                new JsonDocumentOptions { MaxDepth = 8 });
+                new JsonDocumentOptions { MaxDepth = 11 });
             cancellationToken.ThrowIfCancellationRequested();
             if (!PhysicalScheduleShape(document.RootElement))
             {
