@@ -7,7 +7,8 @@
 // - POST /api/rc/layouts/{id}/panels, PUT /api/rc/panels/{id}, POST /api/rc/panels/{id}/cells,
 //   PUT|DELETE /api/rc/panels/{id}/cells/{cellId}: a panel's grid and its cells; one cell of a band on a place, inside
 //   the grid, of a known element type (a refusal is 400 {error} in words).
-// - GET /api/rc/layouts/{id}/switchboard: the layout's panels and cells as stored.
+// - GET /api/rc/layouts/{id}/switchboard: the layout's panels and cells as stored; at start those of --panels=FILE (a
+//   layout package's config/panels.json), else none.
 // - POST /api/rc/layouts/{id}/derive-graph: a plain graph of what is stored: every cell of a track lane (track
 //   geometry, turnouts, crossings, structures) is a node (one without a node of its own gets one), two such cells
 //   of a panel that touch at a side or a corner are joined by an edge.
@@ -43,6 +44,24 @@ internal static class Editor
         var panels = new Dictionary<Guid, Panel>();
         var trains = new Dictionary<(Guid Layout, Guid Train), (long Revision, Guid[] Members, JsonElement Sent)>();
         var operations = new Dictionary<Guid, (string Payload, Receipt Receipt)>();
+        // --panels=FILE: the panels and cells the layouts start with, as a layout package's config/panels.json holds them.
+        if (options.One("panels") is { } panelsFile)
+            using (var given = JsonDocument.Parse(File.ReadAllText(panelsFile)))
+                foreach (var b in given.RootElement.EnumerateArray().Select(Pascal))
+                {
+                    var panel = panels[Id(b, "PanelId")!.Value] = new Panel(Id(b, "PanelId")!.Value, Id(b, "LayoutId")!.Value,
+                        Text(b, "Name")!, Int(b, "Index")!.Value) { GridWidth = Int(b, "GridWidth")!.Value, GridHeight = Int(b, "GridHeight")!.Value,
+                        CellSize = Int(b, "CellSize")!.Value };
+                    foreach (var c in b.GetProperty("Cells").EnumerateArray().Select(Pascal))
+                    {
+                        var type = types.FirstOrDefault(type => type.Code == Text(c, "ElementTypeCode"))
+                            ?? throw new InvalidDataException($"--panels names element type '{Text(c, "ElementTypeCode")}', which --element-types does not give");
+                        var cell = new Cell(Id(c, "CellId")!.Value) { Col = Int(c, "Col")!.Value, Row = Int(c, "Row")!.Value,
+                            Band = Int(c, "Band")!.Value, ElementTypeId = type.Id, ZIndex = type.DefaultZIndex };
+                        Apply(cell, c);
+                        panel.Cells.Add(cell);
+                    }
+                }
 
         app.MapGet("/api/rc/element-types", (HttpContext context) => account.Caller(context) is null
             ? Wire.Refuse(401, "invalid_token")
@@ -343,6 +362,10 @@ internal static class Editor
         cell.GraphNodeId = Id(b, "GraphNodeId") ?? cell.GraphNodeId;
         if (Text(b, "TrackClass") is { } trackClass) cell.TrackClass = trackClass.Length == 0 ? null : trackClass;
     }
+
+    /// <summary>An object of the package's camel-case file with the names the editor's writes use.</summary>
+    private static JsonElement Pascal(JsonElement b) => JsonSerializer.SerializeToElement(
+        b.EnumerateObject().ToDictionary(field => char.ToUpperInvariant(field.Name[0]) + field.Name[1..], field => field.Value));
 
     private static int? Int(JsonElement b, string name) =>
         b.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : null;

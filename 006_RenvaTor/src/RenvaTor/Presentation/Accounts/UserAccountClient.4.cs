@@ -310,9 +310,10 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                 // its Changed would have the board read again, and observe again, without end.
                 current = current with { IsBusy = publishBusy || current.IsBusy };
                 if (publishBusy) QueueNotificationLocked();
-                // Pending is set together with the worker. Runtime and industry-spot requests are
-                // refused with "account_busy" until the run clears it.
-                hardwareRuntimeWorker = session.Pending = Task.Run(() => RunHardwareRuntimeAsync(
+                // A command's Pending is set together with the worker. Runtime and industry-spot
+                // requests are refused with "account_busy" until the run clears it; an observation,
+                // like a chained one, sets none, so the board's reads never refuse a command.
+                hardwareRuntimeWorker = Task.Run(() => RunHardwareRuntimeAsync(
                     session,
                     path,
                     request,
@@ -321,6 +322,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     pending.AccountOperation,
                     publishBusy,
                     completion));
+                if (publishBusy) session.Pending = hardwareRuntimeWorker;
                 return completion.Task.WaitAsync(cancellationToken);
             }
         }
@@ -382,8 +384,8 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         bda?.Invoke();
         lock (gate)
         {
-            // Pending is cleared whatever the outcome, before the result is published.
-            owner.Pending = null;
+            // A command's Pending is cleared whatever the outcome, before the result is published.
+            if (publishBusy) owner.Pending = null;
             // An early answer has already been given, so a cleanup failure is not reported for it.
             // Only the busy flag is cleared.
             if (!early)
