@@ -27,20 +27,9 @@ public sealed class PhysicalScreensTests
         await using var physical = await SeededPhysical.StartAsync(token);
         var connection = physical.Layout.Connection;
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
-        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
-        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
-        await using var surface = new DriveSurface(
-            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
-            new NativeDriveControl(connection.Simulation, connection.Account),
-            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
-            scope, resources: live);
-        var window = new Window { Content = surface.CreateView() };
-        window.Show();
-        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
-            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
-        Dispatcher.UIThread.RunJobs();
+        var (surface, window) = await OpenDriveAsync(physical, scope, token);
+        await using var drive = surface;
         var model = surface.Model;
-        await model.LastStartTask!;
 
         // Drive works inside the physical session the run page started and lists its two engines.
         Assert.True(model.IsRunning, model.RunMessage);
@@ -73,27 +62,12 @@ public sealed class PhysicalScreensTests
         await using var physical = await SeededPhysical.StartAsync(token);
         var connection = physical.Layout.Connection;
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
-        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
-        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
         var went = new List<DriveDestination>();
-        await using var surface = new DriveSurface(
-            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
-            new NativeDriveControl(connection.Simulation, connection.Account),
-            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
-            scope, destination => { went.Add(destination); return Task.CompletedTask; }, live);
-        var window = new Window { Content = surface.CreateView() };
-        window.Show();
-        async Task<DriveViewModel> DriveAsync()
-        {
-            await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
-                new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
-            Dispatcher.UIThread.RunJobs();
-            await surface.Model.LastStartTask!;
-            Assert.True(surface.Model.IsRunning, surface.Model.RunMessage);
-            return surface.Model;
-        }
+        var (surface, window) = await OpenDriveAsync(physical, scope, token, destination => { went.Add(destination); return Task.CompletedTask; });
+        await using var drive = surface;
         // Drive with the GP9 taken, then Hardware Setup: the trains stop and Drive is left.
-        var model = await DriveAsync();
+        var model = surface.Model;
+        Assert.True(model.IsRunning, model.RunMessage);
         await SeededSimulationTests.Until(() => model.Engines.Count > 0);
         model.SelectedEngine = model.Engines.Single(row => row.TrainId == SeededPhysical.Gp9);
         model.TakeControlEnd = model.TakeControlEnds.Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
@@ -106,7 +80,9 @@ public sealed class PhysicalScreensTests
         Assert.Equal([DriveDestination.HardwareSetup], went);
 
         // Back to Drive, which starts again; Edit stops the trains again and goes to the editor.
-        model = await DriveAsync();
+        await ActivateAsync(surface, physical, token);
+        model = surface.Model;
+        Assert.True(model.IsRunning, model.RunMessage);
         model.EditCommand.Execute(null);
         await model.LastActionTask!;
         Assert.False(model.RunRefused, model.RunMessage);
@@ -120,20 +96,9 @@ public sealed class PhysicalScreensTests
         await using var physical = await SeededPhysical.StartAsync(token);
         var connection = physical.Layout.Connection;
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
-        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
-        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
-        await using var surface = new DriveSurface(
-            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
-            new NativeDriveControl(connection.Simulation, connection.Account),
-            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
-            scope, resources: live);
-        var window = new Window { Content = surface.CreateView() };
-        window.Show();
-        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
-            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
-        Dispatcher.UIThread.RunJobs();
+        var (surface, window) = await OpenDriveAsync(physical, scope, token);
+        await using var drive = surface;
         var model = surface.Model;
-        await model.LastStartTask!;
         Assert.True(model.CanPowerOff, model.RunMessage);
 
         // The station's power, switched off and on from Drive, shows within a few seconds, as the hardware runtime reads it.
@@ -150,22 +115,9 @@ public sealed class PhysicalScreensTests
         await using var physical = await SeededPhysical.StartAsync(token);
         var connection = physical.Layout.Connection;
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
-        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
-        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
-        await using var surface = new DriveSurface(
-            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
-            new NativeDriveControl(connection.Simulation, connection.Account),
-            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope,
-                trainPlacement: new NativeTrainPlacementControl(connection.Account, scope), driveStarter: starter),
-            scope, resources: live);
-        var view = surface.CreateView();
-        var window = new Window { Content = view, Width = 1280, Height = 900 };
-        window.Show();
-        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
-            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
-        Dispatcher.UIThread.RunJobs();
+        var (surface, window) = await OpenDriveAsync(physical, scope, token);
+        await using var drive = surface;
         var model = surface.Model;
-        await model.LastStartTask!;
         Assert.True(model.IsRunning, model.RunMessage);
 
         // The GP9 stands placed and stopped on Return; Why opens the drawer over Drive, which reads its reasons from the backend.
@@ -177,7 +129,7 @@ public sealed class PhysicalScreensTests
         Assert.True(drawer.Diagnosis is not null, drawer.Error);
         Dispatcher.UIThread.RunJobs();
         window.UpdateLayout();
-        var panel = Assert.Single(view.GetVisualDescendants().OfType<TrainMovementDiagnosisView>());
+        var panel = Assert.Single(window.GetVisualDescendants().OfType<TrainMovementDiagnosisView>());
         Assert.Same(drawer, panel.DataContext);
         Assert.True(panel.IsEffectivelyVisible);
         Assert.Equal(SeededPhysical.Gp9, drawer.Diagnosis!.TrainId);
@@ -206,20 +158,9 @@ public sealed class PhysicalScreensTests
         Assert.True((await editor.CreateCellAsync(new(panel, 4, 2, 4, 25, Name: "Main", IsBlockSegment: true,
             GraphNodeId: SeededPhysical.Main), token)).Success);
         using var scope = new DesktopNativeSelectionScope(connection.Simulation);
-        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
-        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
-        await using var surface = new DriveSurface(
-            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
-            new NativeDriveControl(connection.Simulation, connection.Account),
-            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope, driveStarter: starter),
-            scope, resources: live);
-        var window = new Window { Content = surface.CreateView(), Width = 1280, Height = 900 };
-        window.Show();
-        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
-            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
-        Dispatcher.UIThread.RunJobs();
+        var (surface, window) = await OpenDriveAsync(physical, scope, token);
+        await using var drive = surface;
         var model = surface.Model;
-        await model.LastStartTask!;
         model.SelectedEngine = model.Engines.Single(row => row.TrainId == SeededPhysical.Gp9);
         model.TakeControlEnd = model.TakeControlEnds.Single(end => end.ConnectionId == SeededPhysical.ReturnToWestSignal);
         model.TakeControlDistance = "300";
@@ -532,5 +473,34 @@ public sealed class PhysicalScreensTests
         button.Command!.Execute(button.CommandParameter);
         await SeededSimulationTests.Until(shown);
         TopLevel.GetTopLevel(root)!.UpdateLayout();
+    }
+
+    /// <summary>Drive on the seeded physical startup, built as DesktopApplicationSession builds it, shown in a window,
+    /// opened from the menu and started; its navigations go to <paramref name="navigate"/>.</summary>
+    private static async Task<(DriveSurface Surface, Window Window)> OpenDriveAsync(SeededPhysical physical,
+        DesktopNativeSelectionScope scope, CancellationToken token, Func<DriveDestination, Task>? navigate = null)
+    {
+        var connection = physical.Layout.Connection;
+        var starter = new NativeCtcDriveStarter(connection.Simulation, connection.Account, new NativeTrackPowerControl(connection.Account), true);
+        var live = new NativeCtcPanelCatalog(connection.Simulation, connection.Account);
+        var surface = new DriveSurface(
+            new NativeDriveRunner(connection.Simulation, connection.Account, starter, new NativeHardwareConnectionRuntime(connection.Account), style: scope),
+            new NativeDriveControl(connection.Simulation, connection.Account),
+            () => new CtcPanelViewModel(live, new NativeLayoutEditorCatalog(connection.Account), scope,
+                trainPlacement: new NativeTrainPlacementControl(connection.Account, scope), driveStarter: starter),
+            scope, navigate, live);
+        var window = new Window { Content = surface.CreateView(), Width = 1280, Height = 900 };
+        window.Show();
+        await ActivateAsync(surface, physical, token);
+        return (surface, window);
+    }
+
+    /// <summary>The menu's Drive on the seeded layout, and Drive's start awaited.</summary>
+    private static async Task ActivateAsync(DriveSurface surface, SeededPhysical physical, CancellationToken token)
+    {
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new(MainMenuAction.OpenDrive),
+            new DesktopScope(1, Guid.NewGuid(), physical.Layout.LayoutId, 1)), token);
+        Dispatcher.UIThread.RunJobs();
+        await surface.Model.LastStartTask!;
     }
 }
