@@ -221,8 +221,8 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     public ObservableCollection<SimulationInspectionChoice> InspectionWorks { get; } = [];
     public ObservableCollection<SimulationInspectionChoice> InspectionCars { get; } = [];
     public ObservableCollection<SimulationInspectionChoice> InspectionFindings { get; } = [];
-    public string[] InspectionFocusOptions { get; }
-    public string[] InspectionOutcomeOptions { get; }
+    public string[] InspectionFocusOptions { get; } = ["Full", "Brakes", "Wheels", "Couplers", "Body", "Load securement", "Hazmat placard", "Air hose"];
+    public string[] InspectionOutcomeOptions { get; } = ["Observed clear", "Defect found"];
     public string[] InspectionSeverityOptions => [.. SimulationInspectionProtocol.Severities];
     public SimulationInspectionChoice? InspectionWork
     { get => inspectionWork; set { if (!notifyingInspection && SetProperty(ref inspectionWork, value)) { ClearInspectionReport(); NotifyInspection(); } } }
