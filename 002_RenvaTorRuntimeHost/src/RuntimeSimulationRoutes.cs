@@ -185,7 +185,7 @@ internal static partial class RuntimeSimulationRoutes
             // A command body accepts the union of fields for all its actions. Which fields each
             // action may actually use is enforced later in Valid.
             if (!Fields(body, "sessionId", "action", "trainId", "edgeId", "offsetMm", "forward", "speedStep", "lengthMm",
-                    "engineerJobId", "engineerAssignmentGeneration", "formation", "freight", "symbol") ||
+                    "engineerJobId", "engineerAssignmentGeneration", "formation", "freight", "symbol", "restrictedReport") ||
                 !ValidFreightBody(body))
                 return Refuse(400, "simulation_request_invalid");
             var command = JsonSerializer.Deserialize<SimulationSessionCommand>(body, AccountProtocol.Json);

@@ -212,6 +212,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         "simulation_formation_member_limit" => "This train has reached its equipment limit. Remove a car before adding more.",
         "simulation_formation_train_unresolved" or "simulation_formation_source_changed" => "The train's source equipment could not be matched. Load saved makeup and review the current roster.",
         "simulation_formation_length_required" => "Enter and confirm the measured full train length, including its locomotives and all coupled cars.",
+        "native_train_vehicle_required" => "A train needs at least one locomotive or car. Add a car before saving its makeup.",
         "simulation_payload_invalid" => "The makeup response could not be verified. Load saved makeup before choosing another action.",
         "account_disconnected" or "simulation_outcome_uncertain" => "The makeup action's outcome is unknown. Load saved makeup to reconcile before trying again.",
         var other when other.StartsWith("simulation_formation_", StringComparison.Ordinal) =>

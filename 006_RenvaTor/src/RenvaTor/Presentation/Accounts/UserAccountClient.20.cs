@@ -263,15 +263,16 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     private static bool ValidSimulationCommand(SimulationSessionCommand command)
     {
         // Optional fields tie a command to one action: Symbol only with train-symbol, Formation
-        // and Freight only with their own actions, and engineer job fields only with a throttle
-        // that has a non-empty job id and a generation between 1 and long.MaxValue - 1.
+        // and Freight only with their own actions, and engineer job fields only with a throttle or
+        // a restricted report that has a non-empty job id and a generation between 1 and
+        // long.MaxValue - 1.
         if (command.SessionId == Guid.Empty ||
             command.Symbol is not null && command.Action != "train-symbol" ||
             command.Formation is not null && !SimulationFormationValidation.IsAction(command.Action) ||
             command.Freight is not null &&
                 !RenvaTor.Runtime.Contracts.SimulationFreightProtocol.IsAction(command.Action) ||
             (command.EngineerJobId.HasValue || command.EngineerAssignmentGeneration.HasValue) &&
-                (command.Action != "throttle" ||
+                (command.Action is not ("throttle" or "restricted-report") ||
                     command.EngineerJobId is not { } jobId || jobId == Guid.Empty ||
                     command.EngineerAssignmentGeneration is not (> 0 and < long.MaxValue)))
         {
@@ -298,6 +299,13 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
             "throttle" => command.TrainId is { } throttleTrainId && throttleTrainId != Guid.Empty &&
                 command.SpeedStep is >= 0 and <= 128 && command.Forward is not null &&
                 command.EdgeId is null && command.OffsetMm is null && command.LengthMm is null,
+            // A clear view reported or withdrawn where the stopped train stands; the report carries
+            // the place, the train no other.
+            "restricted-report" => command.TrainId is { } reportTrainId && reportTrainId != Guid.Empty &&
+                command.RestrictedReport is { EdgeId: var reportEdge, OffsetMm: var reportOffset } &&
+                reportEdge != Guid.Empty && double.IsFinite(reportOffset) && reportOffset >= 0 &&
+                command.EdgeId is null && command.OffsetMm is null && command.Forward is null &&
+                command.SpeedStep is null && command.LengthMm is null,
             "lap-stop" or "lap-start" or "lap-reset" =>
                 Runtime.Contracts.TrainLapProtocol.ValidSimulationCommand(command),
             "stop" => command.TrainId != Guid.Empty && command.EdgeId is null &&

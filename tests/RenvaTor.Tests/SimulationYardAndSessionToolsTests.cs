@@ -1,0 +1,168 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using CommunityToolkit.Mvvm.Input;
+using NorraTia.App.Navigation;
+using NorraTia.App.Services;
+using NorraTia.App.ViewModels;
+using RenvaTor.Presentation.Accounts;
+using Xunit;
+
+namespace RenvaTor.Tests;
+
+// The Simulation screen's yard and session tools, each done through the buttons and inputs of the screen
+// (SimulationSessionView) as the main menu's Simulation entry opens it on the seeded layout.
+[Collection(nameof(RealTimeCollection))]
+public sealed class SimulationYardAndSessionToolsTests
+{
+    [AvaloniaFact]
+    public async Task TheYardmastersTargetIsSavedWithACarsDestinationThenClaimedAndItsReadinessRefusedInWords()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
+        var (surface, window) = await OperatingSessionAsync(seeded, token);
+        await using var shown = surface;
+        var (view, model) = ((Control)window.Content!, (SimulationSessionViewModel)((Control)window.Content!).DataContext!);
+
+        // An engineer job on the yard's schedule for the GP9 on the return loop, as its expander prepares it.
+        model.EngineerTrain = model.ScheduleTrains.Single(train => train.Name == "GP9 1751");
+        model.EngineerItinerary = model.EngineerItineraries.Single();
+        model.EngineerBriefing = "Take the GP9 from the return loop to the main.";
+        await Press(view, "Engineer job preparation", "Create job");
+        await SeededSimulationTests.Until(() => model.HasYardmasterJob || model.YardmasterTrip.Contains("Return to Main"));
+
+        // The target: the boxcar, given the trip's stop as its destination, its blocks arranged, the measured length.
+        await Press(view, "Yardmaster", "Load car stock");
+        await SeededSimulationTests.Until(() => model.FormationStock.Count > 0);
+        model.YardmasterStock = model.FormationStock.Single(row => row.Title.StartsWith("Seed Valley 3101"));
+        await Press(view, "Yardmaster", "Add car");
+        model.YardmasterBuild.Enabled = true;
+        model.YardmasterBuild.SelectedCar = model.YardmasterBuild.Cars.Single();
+        model.YardmasterBuild.SelectedStop = model.YardmasterBuild.Stops.Last();
+        await Press(view, "Yardmaster", "Assign destination");
+        Assert.Equal(model.YardmasterBuild.Stops.Last().Title, model.YardmasterBuild.Cars.Single().DestinationTitle);
+        await Press(view, "Yardmaster", "Arrange blocks");
+        (model.YardmasterLength, model.YardmasterConfirmed) = (300, true);
+        await Press(view, "Yardmaster", "Save target and create Yardmaster work");
+        Assert.StartsWith("Preparation target saved locally.", model.YardmasterMessage);
+        Assert.Equal(["1. Seed Valley 1751 GP9 1751 · DieselLocomotive", "2. Seed Valley 3101 Boxcar 3101 · Boxcar"], model.YardmasterTargetLines);
+
+        await Press(view, "Yardmaster", "Claim yardmaster work");
+        Assert.Equal("Yardmaster: assigned to you.", model.YardmasterAssignment);
+        // The boxcar runs as a train of its own, so the GP9's actual train is not the target: readiness is not offered,
+        // and the screen says why.
+        Assert.False(model.ReadyYardmasterCommand.CanExecute(null));
+        Assert.Equal("The actual car order, fixed power or measured length does not match the saved target. Review the target and prepare the train.",
+            model.YardmasterReason);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AFormationIsEditedAndSavedWithItsNewLengthAndAnEmptyTrainIsRefusedInWords()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
+        var (surface, window) = await OperatingSessionAsync(seeded, token);
+        await using var shown = surface;
+        var (view, model) = ((Control)window.Content!, (SimulationSessionViewModel)((Control)window.Content!).DataContext!);
+        model.SelectedTrain = model.Trains.Single(train => train.Name == "Boxcar 3101");
+
+        await Press(view, "Formation", "Load saved makeup");
+        Assert.Equal((120m, 1), (model.FormationMeasuredLength, model.FormationCars.Count));
+        model.SelectedFormationCar = model.FormationCars.Single();
+        Assert.True(model.RemoveFormationCarCommand.CanExecute(null), model.FormationStatus + " " + model.FormationMessage + " " + model.Message);
+        await Press(view, "Formation", "Remove from train");
+        (model.FormationMeasuredLength, model.FormationLengthConfirmed) = (120, true);
+        await Press(view, "Formation", "Save makeup");
+        Assert.Equal("A train needs at least one locomotive or car. Add a car before saving its makeup.", model.FormationMessage);
+
+        model.SelectedFormationStock = model.FormationStock.Single();
+        await Press(view, "Formation", "Add to train");
+        (model.FormationMeasuredLength, model.FormationLengthConfirmed) = (125, true);
+        await Press(view, "Formation", "Save makeup");
+        Assert.Equal("Car order and measured train length saved locally.", model.FormationMessage);
+        await Press(view, "Formation", "Load saved makeup");
+        Assert.Equal((125m, 1), (model.FormationMeasuredLength, model.FormationCars.Count));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheClockIsSetAndFollowedAndTheTrainsVisibilityIsSetAndRevoked()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
+        var (surface, window) = await OperatingSessionAsync(seeded, token);
+        await using var shown = surface;
+        var (view, model) = ((Control)window.Content!, (SimulationSessionViewModel)((Control)window.Content!).DataContext!);
+
+        // A time not in the form asked for is refused in words, the right one set.
+        model.RequestedClockTime = "1955-13-40 25:00:00";
+        Assert.False(model.SetClockCommand.CanExecute(null));
+        Assert.Equal("Enter a railroad date and time as yyyy-MM-dd HH:mm:ss and a rate from 0 to 60.", model.ClockInputHint);
+        (model.RequestedClockTime, model.RequestedClockRatio) = ("1955-06-01 06:00:00", 2);
+        await Press(view, "Clock", "Set clock");
+        Assert.True((model.ClockTimeText, model.ClockRateText) == ("1955-06-01 06:00:00", "2× railroad time"),
+            $"{model.ClockTimeText} {model.ClockRateText}: {model.ClockMessage} {model.Message}");
+        await Press(view, "Clock", "Start clock");
+        model.RequestedClockTime = "1960-01-01 00:00:00";
+        await Press(view, "Clock", "Use observed clock");
+        Assert.Equal(model.ClockTimeText, model.RequestedClockTime);
+
+        // The GP9 stands on the return loop: its clear view is set, then withdrawn; none is refused.
+        model.SimulatedVisibleDistance = 0;
+        Assert.False(model.SetSimulatedVisibilityCommand.CanExecute(null));
+        model.SimulatedVisibleDistance = 500;
+        await Press(view, "Simulated visibility", "Set visibility");
+        Assert.True(model.SimulatedVisibilityText.StartsWith("Simulated clear view remaining: 500 mm."), model.Message);
+        await Press(view, "Simulated visibility", "Revoke visibility");
+        Assert.StartsWith("Simulated clear view is unknown.", model.SimulatedVisibilityText);
+        window.Close();
+    }
+
+    /// <summary>The Simulation screen as the main menu opens it, an operating session started (again, while the
+    /// engine's real-time guard faults it) and the GP9 placed facing forward on the return loop.</summary>
+    private static async Task<(SimulationSessionSurface Surface, Window Window)> OperatingSessionAsync(SeededLayout seeded, CancellationToken token)
+    {
+        var simulation = seeded.Connection.Simulation;
+        var context = simulation.SimulationContext!;
+        var surface = new SimulationSessionSurface(simulation,
+            trainPlacement: new NativeTrainPlacementControl(seeded.Connection.Account, new DesktopNativeSelectionScope(simulation), new TrainMovementNavigator()));
+        var window = new Window { Content = surface.CreateView() };
+        window.Show();
+        await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
+            new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
+        var model = (SimulationSessionViewModel)((Control)window.Content).DataContext!;
+        await model.RefreshCommand.ExecuteAsync(null);
+        await SeededSimulationTests.Until(() => model.CanStart);
+        model.OperatingSession = true;
+        for (var attempt = 1; ; attempt++)
+        {
+            await model.StartCommand.ExecuteAsync(null);
+            await SeededSimulationTests.Until(() => model.HasPlacementEdges);
+            model.SelectedTrain = model.Trains.Single(train => train.Name == "GP9 1751");
+            model.SelectedEdge = model.PlacementEdges.Single(edge => edge.Name == "Return to West signal");
+            model.PlacementForward = true;
+            await model.PlaceTrainCommand.ExecuteAsync(null);
+            await model.RefreshCommand.ExecuteAsync(null);
+            if (model.StatusText == "Operating session running" && model.SelectedTrain.Observation.EdgeId is not null) break;
+            Assert.True(attempt < 12, model.Message);
+            await model.EndCommand.ExecuteAsync(null);
+            await SeededSimulationTests.Until(() => model.CanStart);
+        }
+        return (surface, window);
+    }
+
+    /// <summary>Presses the button showing <paramref name="content"/> in the expander headed <paramref name="part"/>,
+    /// as a click does: only an enabled one, waiting for its work.</summary>
+    private static async Task Press(Control view, string part, string content)
+    {
+        var expander = view.GetLogicalDescendants().OfType<Expander>().Single(row => Equals(row.Header, part));
+        var button = expander.GetLogicalDescendants().OfType<Button>().First(row => Equals(row.Content, content));
+        await SeededSimulationTests.Until(() => button.Command?.CanExecute(null) == true);
+        var model = (SimulationSessionViewModel)view.DataContext!;
+        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message})");
+        if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(null);
+        else button.Command!.Execute(null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+    }
+}
