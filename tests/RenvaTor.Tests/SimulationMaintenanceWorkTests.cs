@@ -86,6 +86,7 @@ public sealed class SimulationMaintenanceWorkTests
         const string trackWork = "SimulationTrackWorkDisclosure";
 
         await Press(view, trackWork, model.ReadTrackWorkCommand);
+        Assert.True(model.HasTrackWorkBlocks, model.TrackWorkMessage + " / " + model.Message);
         Assert.Equal(["Main", "Return", "Siding", "Feed mill"], model.TrackWorkBlocks.Select(block => block.Name));
         model.TrackWorkBlocks.Single(block => block.Name == "Siding").IsSelected = true;
         model.TrackWorkRequestText = "Tamp the siding";
@@ -129,6 +130,9 @@ public sealed class SimulationMaintenanceWorkTests
         {
             await model.StartCommand.ExecuteAsync(null);
             await Until(() => model.HasTrains);
+            // The guard faults a session whose first ticks overran while .NET compiled the engine's code: a session
+            // still running after two seconds has passed them.
+            await Task.Delay(2000, token);
             await model.RefreshCommand.ExecuteAsync(null);
             if (model.Session?.Status == "running") break;
             Assert.True(attempt < 12, model.Message);
