@@ -45,7 +45,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         {
             var facts = new NativeCrewDutyFacts(tenureId, row.PrincipalId,
                 row.PrincipalKind == "Npc"
-                    ? NativeCrewDutyPrincipalKind.Npc : NativeCrewDutyPrincipalKind.Operator,
+                    ? NativeCrewDutyPrincipalKind.Npc : NativeCrewDutyPrincipalKind.Human,
                 row.Role, row.AssignedUtc, observed, dutyEra);
             evaluation = dutyRules.Evaluate(facts, operating);
         }
