@@ -447,7 +447,7 @@ public sealed class SeededSimulationTests
 
     /// <summary>The surface the main menu's Simulation entry opens (DesktopApplicationSession's registration), shown
     /// in a window and activated on the seeded layout.</summary>
-    private static async Task<(SimulationSessionSurface Surface, Window Window)> SimulationScreenAsync(SeededLayout seeded, CancellationToken token)
+    internal static async Task<(SimulationSessionSurface Surface, Window Window)> SimulationScreenAsync(SeededLayout seeded, CancellationToken token)
     {
         var simulation = seeded.Connection.Simulation;
         var context = simulation.SimulationContext!;
@@ -466,7 +466,7 @@ public sealed class SeededSimulationTests
             Dispatcher.UIThread.RunJobs();
     }
 
-    private static Guid Seed(string id) => Guid.Parse("5eed0000-0000-4000-8000-000000000" + id);
+    internal static Guid Seed(string id) => Guid.Parse("5eed0000-0000-4000-8000-000000000" + id);
 }
 
 [CollectionDefinition(nameof(RealTimeCollection), DisableParallelization = true)]
