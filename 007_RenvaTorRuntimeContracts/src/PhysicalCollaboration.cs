@@ -44,4 +44,4 @@ public sealed record PhysicalScheduleArrival(
     long DetectorTick,
     DateTimeOffset DetectedAtUtc,
     bool StopAcknowledged,
-    PhysicalControlPosition EstimatedMarker);
+    PhysicalControlPosition? EstimatedMarker);

@@ -477,7 +477,7 @@ public sealed class PhysicalScreensTests
 
     /// <summary>Drive on the seeded physical startup, built as DesktopApplicationSession builds it, shown in a window,
     /// opened from the menu and started; its navigations go to <paramref name="navigate"/>.</summary>
-    private static async Task<(DriveSurface Surface, Window Window)> OpenDriveAsync(SeededPhysical physical,
+    internal static async Task<(DriveSurface Surface, Window Window)> OpenDriveAsync(SeededPhysical physical,
         DesktopNativeSelectionScope scope, CancellationToken token, Func<DriveDestination, Task>? navigate = null)
     {
         var connection = physical.Layout.Connection;

@@ -371,7 +371,8 @@ namespace RenvaTor.Runtime.Core.Organizations
                 // With no reserved arrival, credit goes to the single moving or arriving run that
                 // is in motion, whose reservation matches the block and which is not already
                 // wholly inside it. Zero candidates or several candidates mean the hit stays
-                // unattributed.
+                // unattributed. A reserved arrival goes to that train's run still under way, not to
+                // its finished runs.
                 PhysicalAutomaticRun[] moving = own is null
                     ? [.. scheduleRuns.Values.Where(row => row.Status is "moving" or "arriving")
                         .Where(row => ScheduleDetectorCandidate(
@@ -381,7 +382,7 @@ namespace RenvaTor.Runtime.Core.Organizations
                             || ArrivalForLocked(block, state, reservations) == train.Placement.TrainId)
                         .Where(row => !state.Trains.TryGetValue(row.Plan.TrainId, out NativeWorldTrain train)
                             || !(train.Placement.OccupiedBlockIds is [var only] && only == block))]
-                    : [.. scheduleRuns.Values.Where(row => row.Plan.TrainId == own)];
+                    : [.. scheduleRuns.Values.Where(row => row.Plan.TrainId == own && !row.Terminal)];
                 if (moving.Length != 1)
                     continue;
                 PhysicalAutomaticRun run = moving[0];

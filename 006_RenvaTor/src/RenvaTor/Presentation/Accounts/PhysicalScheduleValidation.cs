@@ -74,15 +74,16 @@ public static class PhysicalScheduleValidation
             (command.RequestedSpeedStep is null || Speed(command.RequestedSpeedStep.Value))));
 
     /// <summary>
-    /// Arrival times must be UTC. When the track catalog is available, the marker must lie on a
-    /// known edge, within its length; an offset equal to the length is accepted.
+    /// Arrival times must be UTC. The backend sends no estimated marker when the train's block is
+    /// known; a marker sent must, when the track catalog is available, lie on a known edge, within
+    /// its length; an offset equal to the length is accepted.
     /// </summary>
     private static bool ValidArrival(PhysicalScheduleArrival value, PhysicalControlSnapshot control) =>
         value.BlockId != Guid.Empty && value.DetectorTick > 0 && value.DetectedAtUtc != default && value.DetectedAtUtc.Offset == TimeSpan.Zero &&
-        value.EstimatedMarker is { } marker && marker.EdgeId != Guid.Empty && double.IsFinite(marker.OffsetMm) && marker.OffsetMm >= 0 &&
+        (value.EstimatedMarker is not { } marker || marker.EdgeId != Guid.Empty && double.IsFinite(marker.OffsetMm) && marker.OffsetMm >= 0 &&
             marker.UpdatedAtUtc != default &&
             (marker.Source is "operator-report" or "dead-reckoning-estimate" or "detector-anchor" or "detector-measured-reference") &&
-            (control.CatalogReason is not null || control.TrackSections.Any(edge => edge.EdgeId == marker.EdgeId && marker.OffsetMm <= edge.LengthMm));
+            (control.CatalogReason is not null || control.TrackSections.Any(edge => edge.EdgeId == marker.EdgeId && marker.OffsetMm <= edge.LengthMm)));
 
     public static bool Matches(
         PhysicalScheduleResult? result,
