@@ -162,6 +162,10 @@ namespace NorraTia.App.TrackEditor.Rendering
                     break;
                 case SwitchboardBand.Detection:
                     DrawDetection(dc, in cell, ctx);
+                    if (ctx.IsOperateMode && BlockObjectRule.IsBlockObject(in cell))
+                    {
+                        DrawDispatcherBlockName(dc, in cell, ctx);
+                    }
                     break;
                 case SwitchboardBand.Control:
                     DrawControl(dc, cell.Code, ctx);
