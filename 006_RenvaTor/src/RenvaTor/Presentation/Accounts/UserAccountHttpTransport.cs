@@ -412,7 +412,7 @@ internal sealed partial class UserAccountHttpTransport
             !OperationsLong(value, "formationRevision") ||
             !FormationNumber(value, "lengthMm") ||
             !OperationsBoolean(value, "canSwitch", false) ||
-            !OperationsString(value, "reason") ||
+            !OperationsString(value, "reason", true) ||
             !value.TryGetProperty("members", out var members) ||
             members.ValueKind != JsonValueKind.Array ||
             members.GetArrayLength() > 512 ||
@@ -442,7 +442,7 @@ internal sealed partial class UserAccountHttpTransport
                 !FormationNumber(cut, "offsetMm") ||
                 !OperationsBoolean(cut, "alongEdge", false) ||
                 !OperationsBoolean(cut, "canPickup", false) ||
-                !OperationsString(cut, "reason") ||
+                !OperationsString(cut, "reason", true) ||
                 !FreightGuidArray(cut, "couplingCarIds", 512) ||
                 (cut.TryGetProperty("oppositeEnd", out var opposite) &&
                     !FreightEnd(opposite)) ||
