@@ -233,6 +233,9 @@ public sealed partial class UserAccountViewModel
                  {
                      RefreshPhysicalControlCommand, ClaimPhysicalTrainCommand, DrivePhysicalTrainCommand, PhysicalFunctionOnCommand,
                      PhysicalFunctionOffCommand, StopPhysicalTrainCommand, StopAllPhysicalTrainsCommand, EndPhysicalControlCommand,
+                     // The run page's reads of the train's work wait for the control as well.
+                     RefreshPhysicalFreightCommand, RefreshPhysicalInspectionCommand, RefreshPhysicalMechanicCommand,
+                     RefreshPhysicalTrackWorkCommand,
                  })
         {
             command?.NotifyCanExecuteChanged();
