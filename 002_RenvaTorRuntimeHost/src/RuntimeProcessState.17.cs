@@ -1007,6 +1007,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             Blocks = [.. definition.Blocks.Select(projection.ToBlock)],
             Trains = [.. world.Consists.Values.Select(projection.ToTrain)],
             EndReport = native.EndReport,
+            // The model clock the startup's world keeps (the board's clock set reads it back); a released
+            // startup's clock no longer advances.
+            Clock = world.Clock is { } clock && !native.OwnsRuntime ? clock with { Advancing = false } : world.Clock,
         };
     }
 }

@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using NorraTia.App.ViewModels;
 using NorraTia.App.Views;
+using RenvaTor.Runtime.Contracts;
 using Xunit;
 
 namespace RenvaTor.Tests;
@@ -39,6 +40,24 @@ public sealed class AccountPageCommandsTests
         Assert.Contains("The demo railroad was reset to how it started. Opening it now.", Shown(window));
         window.Close();
         await page.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task TheBoardsModelClockSetIsTakenAsTheStartupAnswersIt()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var physical = await SeededPhysical.StartAsync(token);
+        var client = physical.Client;
+        // The board sets the clock its dispatch observation shows, and the startup answers with the clock it set.
+        await client.ObservePhysicalDispatchAsync(new PhysicalDispatchRequest(physical.Startup), token);
+        var clock = client.CurrentPhysicalDispatch!.Clock!;
+        var time = new DateTimeOffset(clock.Time.UtcDateTime.Date, TimeSpan.Zero).Add(new TimeSpan(6, 30, 0));
+        var set = await client.SendPhysicalClockAsync(physical.Startup with
+        {
+            ClockCommand = new SimulationClockCommand(physical.Startup.ExpectedSessionId!.Value, clock.Revision, "set", time, 8f),
+        }, token);
+        Assert.True(set.Success, set.ErrorMessage);
+        Assert.Equal((time, 8f), (set.Startup!.Clock!.Time, set.Startup.Clock.Ratio));
     }
 
     // Runs the command of the shown button with this text once it may run, and waits until the page shows its answer.
