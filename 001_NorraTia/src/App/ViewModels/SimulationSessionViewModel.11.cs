@@ -29,7 +29,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 	}
 	public ObservableCollection<SimulationConductorStop> StationPassengerStops { get; } = new();
 	public ObservableCollection<SimulationInspectionChoice> StationPassengerGroups { get; } = new();
-	public string[] StationPassengerRoles { get; }
+	public string[] StationPassengerRoles { get; } = ["Station Agent", "Ticket Agent"];
 	public SimulationConductorStop StationPassengerStop
 	{
 		get => stationPassengerStop;
