@@ -433,15 +433,15 @@ internal static partial class OrganizationOperatingSessionStateReader
             throw Invalid();
         }
         var conductorTerminal=ConductorTerminal(row.Stage)||job.Stage is ("completed" or "cancelled");
-        // A terminal conductor or job needs every group finished and every stop cleared. A stop of
-        // -1 is rejected outright. A passengers-released event requires -1 among the cleared
+        // A terminal conductor or job needs every group finished and every stop cleared. A stop
+        // before the origin (-1, which PassengerStops always holds) is rejected outright. A passengers-released event requires -1 among the cleared
         // stops. An arrived job that has cleared its objective occurrence must have no remaining
         // delay.
         if (conductorTerminal &&
             (onboard != 0 ||
             statuses.Values.Any(item=>item is not ("not-traveling"or"alighted"))||
             cleared.Count != stops.Length) ||
-            stops.Any(item => item == -1) ||
+            stops.Any(item => item < -1) ||
             job.Events.Any(item => item.Kind == "passengers-released") &&
             !cleared.Contains(-1) ||
             job.Stage == "arrived" && cleared.Contains((int)job.Movement.ObjectiveOccurrence) &&
