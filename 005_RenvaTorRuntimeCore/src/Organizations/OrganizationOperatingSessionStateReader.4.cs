@@ -102,23 +102,24 @@ internal static partial class OrganizationOperatingSessionStateReader
             if (entry.Kind == "released")
                 claimed = false;
         }
-        // Mutable replay copies, keyed by group id. Duplicate group ids make ToDictionary throw.
+        // Mutable replay copies, keyed by group id, starting from the saved plan: every group waiting with its planned
+        // count, unaccepted and unallocated. Duplicate group ids make ToDictionary throw.
         var statuses = passenger.Groups.ToDictionary(
             item=>item.Group.GroupId,
-            item=>item.Status);
+            item=>"waiting");
         var members = passenger.Groups.ToDictionary(
             item=>item.Group.GroupId,
-            item=>PassengerCount(item));
+            item=>item.Group.Count);
         var acceptedCounts = passenger.Groups.ToDictionary(
             item=>item.Group.GroupId,
-            item=>item.AcceptedCount);
+            item=>(int?)null);
         var acceptedStations = new HashSet<Guid>();
         var cleared = new List<int>();
         var onboard = 0;
         var capacity = passenger.Capacity.Sum(item => item.Seats);
         var allocations = passenger.Groups.ToDictionary(
             item => item.Group.GroupId,
-            item => item.Allocations);
+            item => ImmutableArray<SimulationPassengerAllocation>.Empty);
         // Cut id maps to the cars still parked, the stop and move sequence where they were set
         // out, and whether they have been secured in the yard.
         var parked = new Dictionary<Guid,(ImmutableArray<Guid> Ids,int Stop,long MoveSequence,bool InYard)>();
@@ -412,8 +413,8 @@ internal static partial class OrganizationOperatingSessionStateReader
                 }
             }
         }
-        // The replayed results must match the stored state exactly. No group may still be onboard
-        // once the history has been replayed.
+        // The replayed results must match the stored state exactly: each group's status, accepted
+        // count and allocations.
         if (!passenger.UnsecuredCoachIds.ToHashSet().SetEquals(unsecuredIds)||
             passenger.Groups.Any(item=>item.AcceptedCount is {}count&&PassengerCount(item)!=count)||
             passenger.ParkedCuts.Length!=parked.Count||
@@ -428,7 +429,8 @@ internal static partial class OrganizationOperatingSessionStateReader
             (row.Freight?.Returning??false)!=releaseCoaches||
             orders.Count(item=>item.CompletedMoveSequence is not null)!=order||
             !passenger.ClearedStops.SequenceEqual(cleared)||
-            passenger.Groups.Any(item=>item.Status=="onboard"))
+            passenger.Groups.Any(item=>item.Status!=statuses[item.Group.GroupId]||item.AcceptedCount!=acceptedCounts[item.Group.GroupId]||
+                !item.Allocations.SequenceEqual(allocations[item.Group.GroupId])))
         {
             throw Invalid();
         }
