@@ -43,6 +43,24 @@ public sealed class SimulationPassengerAndFreightTests
         await trip.DoAsync(model.BoardPassengerGroupCommand, () => model.PassengerSummary.StartsWith("On board: 12 / 40 declared seats."));
     }
 
+    [AvaloniaFact]
+    public async Task AStationReportIsSentAndAcceptedBeforeTheGroupBoards()
+    {
+        await using var trip = await Trip.StartAsync(TestContext.Current.CancellationToken);
+        var model = trip.Model;
+        await trip.DoAsync(() => PlanPassengers(model, seats: 40, count: 12), model.SavePassengerPlanCommand,
+            () => model.PassengerManifestLines.Length == 1);
+        await trip.DoAsync(() => model.StationPassengerRole = "Station Agent", model.CreateStationPassengerCommand, () => model.HasStationPassengerWork);
+        await trip.DoAsync(model.ClaimStationPassengerCommand, () => model.StationPassengerAssignment == "Station Agent: assigned to you.");
+        // Every boarding group needs its attendance before the report can be sent.
+        Assert.False(model.SendStationPassengerReportCommand.CanExecute(null));
+        await trip.DoAsync(() => (model.StationPassengerCount, model.StationPassengerNotes) = (11, "One stayed home."),
+            model.SendStationPassengerReportCommand, () => model.StationPassengerReportLines.Any(line => line.Contains("reported present 11")));
+        await trip.ReadyAsync();
+        await trip.DoAsync(model.AcceptStationPassengerCommand, () => model.StationPassengerReportLines.Any(line => line.Contains("accepted 11")));
+        Assert.Contains("Ramblers · planned 12 · reported present 11 · accepted 11", model.StationPassengerReportLines[0]);
+    }
+
     private static void Allocate(SimulationSessionViewModel model, int count)
     {
         model.PassengerAllocationCoach = model.PassengerAllocationCoaches.Single(coach => coach.Title.Contains("Coach 501"));

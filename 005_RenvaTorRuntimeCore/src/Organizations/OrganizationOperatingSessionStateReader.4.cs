@@ -315,7 +315,10 @@ internal static partial class OrganizationOperatingSessionStateReader
                     !acceptedStations.Add(stationId)||
                     !station.Events.Any(item=>item.Kind=="accepted"))
                     throw Invalid();
-                var report=station.Events.Single(item=>item.Kind=="accepted").Report??
+                // The acceptance names the sequence of the report it took; that report event holds
+                // the groups (the acceptance itself carries none).
+                var acceptedSequence=station.Events.Single(item=>item.Kind=="accepted").AcceptedReportSequence;
+                var report=station.Events.SingleOrDefault(item=>item.Kind=="reported"&&item.Sequence==acceptedSequence)?.Report??
                     throw Invalid();
                 foreach (var group in report.Groups)
                 {
