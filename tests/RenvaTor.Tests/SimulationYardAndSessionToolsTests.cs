@@ -119,6 +119,78 @@ public sealed class SimulationYardAndSessionToolsTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task ADispatcherRequestIsMadeRepliedToAndClosed()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
+        var (surface, window) = await OperatingSessionAsync(seeded, token);
+        await using var shown = surface;
+        var (view, model) = ((Control)window.Content!, (SimulationSessionViewModel)((Control)window.Content!).DataContext!);
+        model.EngineerTrain = model.ScheduleTrains.Single(train => train.Name == "GP9 1751");
+        model.EngineerItinerary = model.EngineerItineraries.Single();
+        model.EngineerBriefing = "Take the GP9 from the return loop to the main.";
+        await Press(view, "Engineer job preparation", "Create job");
+
+        await SeededSimulationTests.Until(() => model.EngineerJobChoices.Count > 0);
+        Assert.True(model.EngineerJobChoices.Count > 0, model.OperationsMessage + " " + model.Message);
+
+        // A request needs the engineer job held by this operator: refused in words until it is claimed.
+        model.SelectedEngineerJobChoice = model.EngineerJobChoices.Single();
+        model.DispatcherRequestText = "Ready at the return loop; may I have the main?";
+        Assert.False(model.RequestDispatcherCommand.CanExecute(null));
+        Assert.Equal("Take the selected Engineer job before sending its request.", model.DispatcherRequestAvailability);
+        await Press(view, "Engineer job preparation", "Claim job");
+        await Press(view, "Dispatcher requests", "Send request");
+        model.DispatcherReplyText = "Main is yours once the west turnout is lined.";
+        await Press(view, "Dispatcher requests", "Reply");
+        await Press(view, "Dispatcher requests", "Close request");
+
+        Assert.Equal(["Request", "Human reply", "Closed"], model.DispatcherTranscript.Select(line => line.Split(" · ")[0]));
+        Assert.StartsWith("Closed · Return to Main · GP9 1751", model.SelectedDispatcherRequest!.Title);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ACarIsInspectedWithADefectThatIsCorrectedAndReinspected()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
+        var (surface, window) = await OperatingSessionAsync(seeded, token);
+        await using var shown = surface;
+        var (view, model) = ((Control)window.Content!, (SimulationSessionViewModel)((Control)window.Content!).DataContext!);
+
+        // The locomotive alone has no car to inspect, which the screen says.
+        await Press(view, "Inspection", "Read");
+        Assert.False(model.CreateInspectionCommand.CanExecute(null));
+        Assert.True(model.InspectionActionReason == "This train needs actual cars for a Car Inspector report. Locomotive service is separate work.",
+            model.InspectionActionReason + " " + model.InspectionMessage);
+
+        // The boxcar, a train of its own, set down on the mill spur.
+        model.SelectedTrain = model.Trains.Single(train => train.Name == "Boxcar 3101");
+        model.SelectedEdge = model.PlacementEdges.Single(edge => edge.Name == "Feed mill to Mill bumper");
+        await model.PlaceTrainCommand.ExecuteAsync(null);
+        Assert.True(model.SelectedTrain.Observation.EdgeId is not null, model.Message);
+        await Press(view, "Inspection", "Read");
+        await Press(view, "Inspection", "Create");
+        await Press(view, "Inspection", "Claim");
+        await Press(view, "Inspection", "Protect (blue flag)");
+        model.InspectionCar = model.InspectionCars.Single();
+        model.InspectionFocus = "Couplers";
+        await Press(view, "Inspection", "Begin car check");
+        (model.InspectionOutcome, model.InspectionSeverity) = ("Defect found", model.InspectionSeverityOptions[0]);
+        (model.InspectionReport, model.InspectionConfirmed) = ("Knuckle pin missing on the B end.", true);
+        await Press(view, "Inspection", "Record observation");
+        model.InspectionFinding = model.InspectionFindings.Single();
+        (model.InspectionReport, model.InspectionConfirmed) = ("Knuckle pin replaced.", true);
+        await Press(view, "Inspection", "Record correction");
+        (model.InspectionOutcome, model.InspectionReport, model.InspectionConfirmed) = ("Observed clear", "Coupler closes and locks.", true);
+        await Press(view, "Inspection", "Reinspect");
+        Assert.Equal("Your reinspection report is saved. Review the remaining findings and departure status.", model.InspectionMessage);
+        Assert.Contains("Reinspection clear", model.InspectionHistory.Last());
+        window.Close();
+    }
+
     /// <summary>The Simulation screen as the main menu opens it, an operating session started (again, while the
     /// engine's real-time guard faults it) and the GP9 placed facing forward on the return loop.</summary>
     private static async Task<(SimulationSessionSurface Surface, Window Window)> OperatingSessionAsync(SeededLayout seeded, CancellationToken token)
@@ -160,7 +232,7 @@ public sealed class SimulationYardAndSessionToolsTests
         var button = expander.GetLogicalDescendants().OfType<Button>().First(row => Equals(row.Content, content));
         await SeededSimulationTests.Until(() => button.Command?.CanExecute(null) == true);
         var model = (SimulationSessionViewModel)view.DataContext!;
-        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message})");
+        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message} {model.InspectionMessage} {model.InspectionActionReason} {model.InspectionAssignment} {model.InspectionSummary})");
         if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(null);
         else button.Command!.Execute(null);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();

@@ -154,7 +154,8 @@ sealed partial class OrganizationSimulationTrainEngine
                 if (train.CurrentBlockId == Guid.Empty) continue;
                 var blockIds = Occupied(train).Order().ToImmutableArray(); var span = train.Footprint.LastOrDefault();
                 var facing = span is null ? train.LegacyFacing : BlockEndFacing.FromHead(definition, train.CurrentBlockId, edges[span.EdgeId], span.ToMm > span.FromMm == train.Forward);
-                rows.Add(new(train.Id.ToString("D"), train.Name, train.Address, train.CurrentBlockId.ToString("D"), blockIds.Select(id => id.ToString("D")).ToImmutableArray(), facing, train.Forward, train.ConnectionId) { FacingConvention = BlockEndFacing.Convention(definition, train.CurrentBlockId) });
+                // A train of cars alone holds no address (0); the saved row writes that as -1.
+                rows.Add(new(train.Id.ToString("D"), train.Name, train.Address > 0 ? train.Address : -1, train.CurrentBlockId.ToString("D"), blockIds.Select(id => id.ToString("D")).ToImmutableArray(), facing, train.Forward, train.ConnectionId) { FacingConvention = BlockEndFacing.Convention(definition, train.CurrentBlockId) });
                 foreach (var block in blockIds)
                 {
                     // For a shared block, the holder recorded in the shared-block table is
