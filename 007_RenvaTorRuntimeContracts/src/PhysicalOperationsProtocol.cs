@@ -290,8 +290,18 @@ public static class PhysicalOperationsProtocol
             value.Text,
             value.NpcPersonaId,
             value.NpcEra,
+            value.DispatcherRequestId,
             ConductorJobId: value.ConductorJobId);
         if (value != text) return false;
+        // A human request to the dispatcher, its reply and its close name the request; the request
+        // and reply carry text, the close none.
+        if (value.Action is "request-dispatcher" or "reply-dispatcher" or "close-dispatcher-request")
+            return value.DispatcherRequestId is { } request && request != System.Guid.Empty &&
+                   value.ConductorJobId is null && value.ScheduleId is null && value.TrainId is null &&
+                   value.NpcPersonaId is null && value.NpcEra is null &&
+                   (value.Action == "close-dispatcher-request" ? value.Text is null : ValidText(value.Text));
+        // Only those three carry a request id.
+        if (value.DispatcherRequestId is not null) return false;
         // assign-dispatcher needs a non-empty persona and an era of 1 to 32 characters with no
         // control characters. Release and take-over must carry neither.
         if (IsDispatcherAction(value.Action))

@@ -232,7 +232,7 @@ public sealed class SimulationYardAndSessionToolsTests
         var button = expander.GetLogicalDescendants().OfType<Button>().First(row => Equals(row.Content, content));
         await SeededSimulationTests.Until(() => button.Command?.CanExecute(null) == true);
         var model = (SimulationSessionViewModel)view.DataContext!;
-        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message} {model.InspectionMessage} {model.InspectionActionReason} {model.InspectionAssignment} {model.InspectionSummary})");
+        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message} {model.InspectionMessage} {model.DispatcherDeskMessage} {model.DispatcherReplyAvailability})");
         if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(null);
         else button.Command!.Execute(null);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
