@@ -142,6 +142,7 @@ public sealed class SimulationYardAndSessionToolsTests
         Assert.Equal("Take the selected Engineer job before sending its request.", model.DispatcherRequestAvailability);
         await Press(view, "Engineer job preparation", "Claim job");
         await Press(view, "Dispatcher requests", "Send request");
+        Assert.True(model.HasSelectedDispatcherRequest, model.DispatcherDeskMessage);
         model.DispatcherReplyText = "Main is yours once the west turnout is lined.";
         await Press(view, "Dispatcher requests", "Reply");
         await Press(view, "Dispatcher requests", "Close request");
@@ -232,7 +233,7 @@ public sealed class SimulationYardAndSessionToolsTests
         var button = expander.GetLogicalDescendants().OfType<Button>().First(row => Equals(row.Content, content));
         await SeededSimulationTests.Until(() => button.Command?.CanExecute(null) == true);
         var model = (SimulationSessionViewModel)view.DataContext!;
-        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message} {model.InspectionMessage} {model.DispatcherDeskMessage} {model.DispatcherReplyAvailability})");
+        Assert.True(button.Command?.CanExecute(null) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message})");
         if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(null);
         else button.Command!.Execute(null);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();

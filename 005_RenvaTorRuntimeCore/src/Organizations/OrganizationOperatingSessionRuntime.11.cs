@@ -80,7 +80,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
         // The capacity check runs on a trial copy of the state with the next revision. Fields
         // change only after it passes, so a refused command leaves the requests and the revision
         // as they were.
-        if (Capacity(CaptureState() with { Revision = revision + 1, DispatcherRequests = updated })) return "simulation_operations_capacity";
+        if (!Capacity(CaptureState() with { Revision = revision + 1, DispatcherRequests = updated })) return "simulation_operations_capacity";
         dispatcherRequests = updated;
         revision++;
         return null;
