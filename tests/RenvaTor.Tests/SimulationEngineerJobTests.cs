@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using NorraTia.App.ViewModels;
+using RenvaTor.Runtime.Contracts;
 using Xunit;
 using static RenvaTor.Tests.SeededSimulationTests;
 
@@ -12,7 +13,7 @@ namespace RenvaTor.Tests;
 public sealed class SimulationEngineerJobTests
 {
     [AvaloniaFact]
-    public async Task AClaimedEngineerJobsTrainIsDrivenUnderTheJob()
+    public async Task AClaimedEngineerJobsTrainIsDrivenToItsStopAndArrives()
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
@@ -22,8 +23,8 @@ public sealed class SimulationEngineerJobTests
         await model.RefreshCommand.ExecuteAsync(null);
         await Until(() => model.CanStart);
         model.OperatingSession = true;
-        // A session the engine's real-time guard faults (its first runs of each path) is ended and started again; the
-        // rerun starts from what the faulted one saved: its train where it stood, its job prepared.
+        // A session the engine's real-time guard faults (its first runs of each path, and any run on a loaded machine) is
+        // ended and started again.
         for (var attempt = 1; ; attempt++)
         {
             Assert.True(attempt < 12, model.Message);
@@ -37,29 +38,38 @@ public sealed class SimulationEngineerJobTests
             await Until(() => model.HasPlacementEdges);
             var gp9 = model.Trains.Single(train => train.Name == "GP9 1751");
 
-            // The GP9 is set down on the return loop, where the schedule starts, facing on towards the main.
-            if (!model.EngineerJobs.Any(job => job.TrainId == gp9.TrainId))
+            // A job a faulted session left behind is cancelled (its crew went off duty with that session), and the GP9
+            // set down again under a new one.
+            if (Current() is { } left)
             {
-                model.SelectedTrain = gp9;
-                model.SelectedEdge = model.PlacementEdges.Single(edge => edge.EdgeId == Seed("407"));
-                (model.PlacementOffset, model.PlacementForward) = (400, true);
-                await model.PlaceTrainCommand.ExecuteAsync(null);
-                if (Faulted()) continue;
-                Assert.Equal(Seed("407"), gp9.Observation.EdgeId);
-
-                // The engineer job is prepared on it.
-                model.EngineerItinerary = model.EngineerItineraries.Single(row => row.ScheduleId == Seed("c01"));
-                model.EngineerTrain = model.ScheduleTrains.Single(train => train.TrainId == gp9.TrainId);
-                model.EngineerBriefing = "Take the GP9 from the return loop to the main.";
-                await model.CreateEngineerJobCommand.ExecuteAsync(null);
-                await Until(() => Faulted() || model.HasSelectedEngineerJob);
-                Assert.True(model.HasSelectedEngineerJob || Faulted(), model.OperationsMessage + " / " + model.Message);
+                model.SelectedEngineerJob = left;
+                await Until(() => Faulted() || model.CanCancelEngineerJob);
+                await model.CancelEngineerJobCommand.ExecuteAsync(null);
+                await Until(() => Faulted() || model.EngineerJobs.All(job => job.JobId != left.JobId || job.Stage == "cancelled"));
                 if (Faulted()) continue;
             }
 
-            // It is claimed, and its train driven under it: its throttle is taken, and it runs on towards the main, the
-            // job's distance to its stop falling, its crew on duty. (It stops at the west signal: the seed's masts face
-            // no way, so each holds Stop while the Return block it leaves is occupied; Arrive is not reached here.)
+            // The GP9 is set down on the return loop, where the schedule starts, facing on towards the main.
+            model.SelectedTrain = gp9;
+            model.SelectedEdge = model.PlacementEdges.Single(edge => edge.EdgeId == Seed("407"));
+            (model.PlacementOffset, model.PlacementForward) = (400, true);
+            await model.PlaceTrainCommand.ExecuteAsync(null);
+            if (Faulted()) continue;
+            Assert.Equal(Seed("407"), gp9.Observation.EdgeId);
+
+            // The engineer job is prepared on it.
+            model.EngineerItinerary = model.EngineerItineraries.Single(row => row.ScheduleId == Seed("c01"));
+            model.EngineerTrain = model.ScheduleTrains.Single(train => train.TrainId == gp9.TrainId);
+            model.EngineerBriefing = "Take the GP9 from the return loop to the main.";
+            await model.CreateEngineerJobCommand.ExecuteAsync(null);
+            await Until(() => Faulted() || Current() is not null);
+            Assert.True(Current() is not null || Faulted(), model.OperationsMessage + " / " + model.Message);
+            if (Faulted()) continue;
+            model.SelectedEngineerJob = Current();
+
+            // It is claimed, and its train driven under it: its throttle is taken, and it runs on towards the main, its
+            // crew on duty.
+            await Until(() => Faulted() || model.CanClaimEngineerJob || model.EngineerJobAssignment == "Assigned to you.");
             if (model.CanClaimEngineerJob) await model.ClaimEngineerJobCommand.ExecuteAsync(null);
             await Until(() => Faulted() || model.EngineerJobAssignment == "Assigned to you.");
             if (Faulted()) continue;
@@ -70,22 +80,27 @@ public sealed class SimulationEngineerJobTests
             if (model.SelectedRoute.Phase == "Idle") await model.RequestRouteCommand.ExecuteAsync(null);
             await Until(() => Faulted() || model.SelectedRoute?.Phase != "Idle");
             if (Faulted()) continue;
-            var from = gp9.Observation.OffsetMm;
             (gp9.RequestedForward, gp9.RequestedSpeed) = (true, 30);
             await Until(() => Faulted() || model.CanDrive);
             await model.ApplyThrottleCommand.ExecuteAsync(null);
-            await Until(() => Faulted() || gp9.Observation.OffsetMm > from + 50);
+            // It runs past the west signal, cleared by the route by the main, to the job's stop, where Arrive is offered.
+            for (var waited = 0; waited < 6 && !Faulted() && !model.CanArriveEngineerJob; waited++)
+                await Until(() => Faulted() || model.CanArriveEngineerJob);
             if (Faulted()) continue;
             break;
         }
         var gp = model.SelectedTrain!.Observation;
-        Assert.True(gp.OffsetMm > 450, $"{gp} {model.Message} {model.SelectedTrain.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} {model.EngineerJobProgress}");
-        Assert.True(model.SelectedEngineerJob!.RemainingDistanceMm < 1050, model.EngineerJobProgress);
+        Assert.True(model.CanArriveEngineerJob, $"{gp} {model.SelectedTrain.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} {model.EngineerJobProgress}");
+        Assert.True(gp.OffsetMm > 0 && gp.EdgeId != Seed("407"), gp.ToString());
         Assert.StartsWith("Return to Main: duty Active", model.EngineerDutySummary);
-        Assert.Equal("Engineer-controlled run in progress", model.EngineerJobStatus);
-        await model.StopTrainCommand.ExecuteAsync(null);
+        Assert.Equal("Itinerary stop reached", model.EngineerJobStatus);
+        // Arrive is taken, and the job offers its next step.
+        await model.ArriveEngineerJobCommand.ExecuteAsync(null);
+        await Until(() => model.CanContinueEngineerJob || model.CanCompleteEngineerJob);
+        Assert.True(model.CanContinueEngineerJob || model.CanCompleteEngineerJob, model.OperationsMessage);
         window.Close();
 
         bool Faulted() => model.StatusText != "Operating session running";
+        SimulationEngineerJobObservation? Current() => model.EngineerJobs.FirstOrDefault(job => job.Stage is not ("cancelled" or "completed"));
     }
 }
