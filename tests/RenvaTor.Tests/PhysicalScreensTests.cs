@@ -449,7 +449,7 @@ public sealed class PhysicalScreensTests
 
     /// <summary>The account page landed on the open layout, its Run a train pressed, and on the run page the first step's
     /// hardware connections opened and their status read.</summary>
-    private static async Task<(UserAccountViewModel Page, Window Window)> RunPageAsync(SeededLayout layout)
+    internal static async Task<(UserAccountViewModel Page, Window Window)> RunPageAsync(SeededLayout layout)
     {
         var page = new UserAccountViewModel(layout.Connection.Account, "RenvaTorDesktop");
         var window = new Window { Content = new LoginView { DataContext = page } };
@@ -464,7 +464,7 @@ public sealed class PhysicalScreensTests
     }
 
     // Runs the command of the shown button that matches once the page lets it run, and waits until the page shows its answer.
-    private static async Task Press(Visual root, UserAccountViewModel page, Func<Button, bool> which, Func<bool> shown)
+    internal static async Task Press(Visual root, UserAccountViewModel page, Func<Button, bool> which, Func<bool> shown)
     {
         Dispatcher.UIThread.RunJobs();
         TopLevel.GetTopLevel(root)!.UpdateLayout();

@@ -83,7 +83,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         string? authority = null;
         if (controls.TryGetValue(request.TrainId, out var control))
         {
-            position = new PhysicalFreightPosition(
+            // A train claimed by block and entry end stands on no edge: its freight has no edge
+            // position (null), not one on the empty edge.
+            position = control.Position.EdgeId == Guid.Empty ? null : new PhysicalFreightPosition(
                 control.Position.EdgeId,
                 control.Position.OffsetMm,
                 control.Position.ForwardAlongEdge);
