@@ -26,8 +26,15 @@ public sealed class AccountRunPageRefreshesTests
         await SeededSimulationTests.Until(() => page.RefreshPhysicalFreightCommand.CanExecute(null) && !page.IsBusy);
         foreach (var _ in new[] { 1, 2 })
         {
-            await page.RefreshPhysicalFreightCommand.ExecuteAsync(null);
-            var read = await (Task<PhysicalFreightResult>)page.RefreshPhysicalFreightCommand.ExecutionTask!;
+            // The page's own refreshes may hold the account client a moment (account_busy): then it is read again.
+            PhysicalFreightResult read;
+            do
+            {
+                await SeededSimulationTests.Until(() => page.RefreshPhysicalFreightCommand.CanExecute(null) && !page.IsBusy);
+                await page.RefreshPhysicalFreightCommand.ExecuteAsync(null);
+                read = await (Task<PhysicalFreightResult>)page.RefreshPhysicalFreightCommand.ExecutionTask!;
+            }
+            while (read.ErrorMessage == "account_busy");
             Assert.True(read.Success, page.PhysicalFreightMessage + " " + read.ErrorMessage);
             Assert.Equal((SeededPhysical.Gp9, ""), (read.Freight!.Freight.TrainId, page.PhysicalFreightMessage));
         }

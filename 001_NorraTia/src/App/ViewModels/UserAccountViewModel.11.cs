@@ -325,6 +325,9 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             }
 
             owner.ApplyCurrent();
+            // This request's own operation, set as it began, is not one already running.
+            var running = owner.physicalTrackWorkOperation;
+            owner.physicalTrackWorkOperation = null;
             // Any action string outside this list is refused.
             bool allowed = operation.action switch
             {
@@ -334,6 +337,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
                     => owner.MayPhysicalTrackWorkAction(operation.action),
                 _ => false
             };
+            owner.physicalTrackWorkOperation = running;
             if (!allowed ||
                 owner.client is not IPhysicalTrackWorkClient trackWorkClient ||
                 owner.ControlScope() is not { ExpectedSessionId: { } sessionId } scope)

@@ -337,6 +337,9 @@ public sealed partial class UserAccountViewModel
         }
         physicalMechanicReportedMoving = action == "create" && PhysicalMechanicMoving;
         ApplyCurrent();
+        // This request's own operation, set as it began, is not one already running.
+        var running = physicalMechanicOperation;
+        physicalMechanicOperation = null;
         bool allowed = action switch
         {
             "read" => MayReadPhysicalMechanic,
@@ -348,6 +351,7 @@ public sealed partial class UserAccountViewModel
                 && (PhysicalMechanicServiceability == "Serviceable" || PhysicalMechanicRestricted && PhysicalMechanicMaximumSpeed is > 0 and <= 125),
             _ => false,
         };
+        physicalMechanicOperation = running;
         if (!allowed || ControlScope() is not { } scope || controlTrain is null)
         {
             return;
