@@ -61,6 +61,38 @@ public sealed class SimulationPassengerAndFreightTests
         Assert.Contains("Ramblers · planned 12 · reported present 11 · accepted 11", model.StationPassengerReportLines[0]);
     }
 
+    [AvaloniaFact]
+    public async Task ATicketIsIssuedCollectedAndValidatedAndTheBookReconciled()
+    {
+        await using var trip = await Trip.StartAsync(TestContext.Current.CancellationToken);
+        var model = trip.Model;
+        await trip.DoAsync(() => PlanPassengers(model, seats: 40, count: 12), model.SavePassengerPlanCommand,
+            () => model.PassengerManifestLines.Length == 1);
+        await trip.DoAsync(() => model.StationPassengerRole = "Station Agent", model.CreateStationPassengerCommand, () => model.HasStationPassengerWork);
+        await trip.DoAsync(model.ClaimStationPassengerCommand, () => model.StationPassengerAssignment == "Station Agent: assigned to you.");
+        await trip.DoAsync(() => (model.StationPassengerCount, model.StationPassengerNotes) = (12, "All present."),
+            model.SendStationPassengerReportCommand, () => model.StationPassengerReportLines.Any(line => line.Contains("reported present 12")));
+        await trip.ReadyAsync();
+        await trip.DoAsync(model.AcceptStationPassengerCommand, () => model.StationPassengerReportLines.Any(line => line.Contains("accepted 12")));
+        await trip.DoAsync(() => (model.PassengerTicketFare, model.PassengerTicketCurrency, model.PassengerTicketYear, model.PassengerTicketBasis) = (2.5m, "USD", 1955, "Coach one-way"),
+            model.CreatePassengerTicketBookCommand, () => model.HasPassengerTicketBook);
+        await trip.DoAsync(model.ClaimPassengerTicketBookCommand, () => model.PassengerTicketAssignment == "Ticket Agent book: assigned to you.");
+        await trip.DoAsync(() => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(), model.IssuePassengerTicketCommand,
+            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket issued")));
+        await trip.DoAsync(() => model.PassengerTicketCollectionEvidence = "Cash at the window.", model.CollectPassengerTicketCommand,
+            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Scenario collection reported")));
+        // A reported total that differs from the sales (USD 30) is refused without a note that explains it.
+        model.PassengerTicketReportedTotal = 29m;
+        Assert.False(model.ReconcilePassengerTicketBookCommand.CanExecute(null));
+        Assert.StartsWith("Draft difference (reported minus sales): USD -1. Explain", model.PassengerTicketDraftDifference);
+        await trip.DoAsync(() => model.PassengerTicketReportedTotal = 30m, model.ReconcilePassengerTicketBookCommand,
+            () => model.PassengerTicketReconciliation.StartsWith("Reconciled scenario collection: USD 30"));
+        await trip.DoAsync(() => model.PassengerGroup = model.PassengerGroups.Single(), model.BoardPassengerGroupCommand,
+            () => model.PassengerSummary.StartsWith("On board: 12 / 40 declared seats."));
+        await trip.DoAsync(() => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(), model.ValidatePassengerTicketCommand,
+            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket validated onboard")));
+    }
+
     private static void Allocate(SimulationSessionViewModel model, int count)
     {
         model.PassengerAllocationCoach = model.PassengerAllocationCoaches.Single(coach => coach.Title.Contains("Coach 501"));

@@ -130,10 +130,10 @@ internal static partial class OrganizationOperatingSessionStateReader
         var secureLeadStop = default(int?);
         var releaseCoaches = false;
         var order = 0;
-        // The replay walks only events that affect passenger state, in history order. The stop
-        // being worked is always stops[cleared.Count].
+        // The replay walks only events that affect passenger state, in history order (a ticket validation is the ticket
+        // book's fact, checked with its book). The stop being worked is always stops[cleared.Count].
         foreach (var entry in row.Events.Where(item =>
-            item.Kind.StartsWith("passenger", StringComparison.Ordinal) ||
+            item.Kind.StartsWith("passenger", StringComparison.Ordinal) && item.Kind != "passenger-ticket-validated" ||
             item.Kind is "order-executed" or "return-started" or "platform-secured-for-switching" or
                 "platform-cleared" or "switching-begun" or "switching-finished" or
                 "station-passengers-accepted" or "parked-coaches-secured" or "service-cut-secured" or

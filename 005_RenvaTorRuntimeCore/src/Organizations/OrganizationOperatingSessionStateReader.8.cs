@@ -109,11 +109,9 @@ internal static partial class OrganizationOperatingSessionStateReader
                     case "released": Assert(); assigned = false; break;
                     default: throw Invalid();
                 }
-                // Each claimed-only step must be the next assignment generation, made by the
-                // claiming operator in the claiming session while the claim is held. Advancing the
-                // counter here makes the final generation equal the number of claims plus guarded
-                // steps.
-                void Assert() { if (entry.AssignmentGeneration != generation + 1 || entry.OperatorId != owner || entry.SessionId != claimSession || !assigned) throw Invalid(); generation = entry.AssignmentGeneration; }
+                // Each claimed-only step carries the claim's generation (only a claim advances it), made by the
+                // claiming operator in the claiming session while the claim is held.
+                void Assert() { if (entry.AssignmentGeneration != generation || entry.OperatorId != owner || entry.SessionId != claimSession || !assigned) throw Invalid(); }
             }
             // The replayed stage, owner, generation, reconciliation and tickets must equal what
             // the book stores, so stored fields cannot drift from their history.
