@@ -66,6 +66,26 @@ public sealed class SimulationPassengerAndFreightTests
     {
         await using var trip = await Trip.StartAsync(TestContext.Current.CancellationToken);
         var model = trip.Model;
+        await IssueTicketAsync(trip);
+        await trip.DoAsync(() => model.PassengerTicketCollectionEvidence = "Cash at the window.", model.CollectPassengerTicketCommand,
+            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Scenario collection reported")));
+        // A reported total that differs from the sales (USD 30) is refused without a note that explains it.
+        model.PassengerTicketReportedTotal = 29m;
+        Assert.False(model.ReconcilePassengerTicketBookCommand.CanExecute(null));
+        Assert.StartsWith("Draft difference (reported minus sales): USD -1. Explain", model.PassengerTicketDraftDifference);
+        await trip.DoAsync(() => model.PassengerTicketReportedTotal = 30m, model.ReconcilePassengerTicketBookCommand,
+            () => model.PassengerTicketReconciliation.StartsWith("Reconciled scenario collection: USD 30"));
+        await trip.DoAsync(() => model.PassengerGroup = model.PassengerGroups.Single(), model.BoardPassengerGroupCommand,
+            () => model.PassengerSummary.StartsWith("On board: 12 / 40 declared seats."));
+        await trip.DoAsync(() => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(), model.ValidatePassengerTicketCommand,
+            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket validated onboard")));
+    }
+
+    /// <summary>The group planned and reported present, the report accepted, a ticket book created and taken, and the
+    /// group's ticket issued.</summary>
+    private static async Task IssueTicketAsync(Trip trip)
+    {
+        var model = trip.Model;
         await trip.DoAsync(() => PlanPassengers(model, seats: 40, count: 12), model.SavePassengerPlanCommand,
             () => model.PassengerManifestLines.Length == 1);
         await trip.DoAsync(() => model.StationPassengerRole = "Station Agent", model.CreateStationPassengerCommand, () => model.HasStationPassengerWork);
@@ -79,18 +99,34 @@ public sealed class SimulationPassengerAndFreightTests
         await trip.DoAsync(model.ClaimPassengerTicketBookCommand, () => model.PassengerTicketAssignment == "Ticket Agent book: assigned to you.");
         await trip.DoAsync(() => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(), model.IssuePassengerTicketCommand,
             () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket issued")));
-        await trip.DoAsync(() => model.PassengerTicketCollectionEvidence = "Cash at the window.", model.CollectPassengerTicketCommand,
-            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Scenario collection reported")));
-        // A reported total that differs from the sales (USD 30) is refused without a note that explains it.
-        model.PassengerTicketReportedTotal = 29m;
-        Assert.False(model.ReconcilePassengerTicketBookCommand.CanExecute(null));
-        Assert.StartsWith("Draft difference (reported minus sales): USD -1. Explain", model.PassengerTicketDraftDifference);
-        await trip.DoAsync(() => model.PassengerTicketReportedTotal = 30m, model.ReconcilePassengerTicketBookCommand,
-            () => model.PassengerTicketReconciliation.StartsWith("Reconciled scenario collection: USD 30"));
-        await trip.DoAsync(() => model.PassengerGroup = model.PassengerGroups.Single(), model.BoardPassengerGroupCommand,
-            () => model.PassengerSummary.StartsWith("On board: 12 / 40 declared seats."));
-        await trip.DoAsync(() => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(), model.ValidatePassengerTicketCommand,
-            () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket validated onboard")));
+    }
+
+    [AvaloniaFact]
+    public async Task APieceOfBaggageIsCheckedTaggedAndLoadedAtTheOrigin()
+    {
+        await using var trip = await Trip.StartAsync(TestContext.Current.CancellationToken);
+        var model = trip.Model;
+        await IssueTicketAsync(trip);
+        await trip.DoAsync(() =>
+        {
+            model.BaggageCapacityUnit = model.BaggageCapacityUnits.Single(unit => unit.Title.Contains("Baggage 601"));
+            model.BaggageMaximumPieces = 20;
+            model.AddBaggageCapacityCommand.Execute(null);
+        }, model.CreateBaggageWorkCommand, () => model.HasBaggageWork);
+        await trip.DoAsync(model.ClaimBaggageWorkCommand, () => model.BaggageAssignment.StartsWith("Baggage Handler: assigned to you."));
+        await Until(() => model.BaggageTickets.Count == 1);
+        await trip.DoAsync(() => (model.BaggageTicket, model.BaggageCheckNumber, model.BaggagePieces, model.BaggageDescription)
+            = (model.BaggageTickets.Single(), "B-17", 2, "Two rucksacks"), model.IssueBaggageCheckCommand, () => model.BaggageChecks.Count == 1);
+        await trip.DoAsync(() => (model.BaggageCheck, model.BaggageEvidence) = (model.BaggageChecks.Single(), "Taken in at the window."),
+            model.ReceiveBaggageCommand, () => model.BaggageCheckDetail.EndsWith("Received at the origin station; tagging remains."));
+        // A presented check number that is not the issued one cannot tag the piece.
+        model.BaggagePresentedCheckNumber = "B-71";
+        Assert.False(model.TagBaggageCommand.CanExecute(null));
+        await trip.DoAsync(() => (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-17", "Tag tied on."), model.TagBaggageCommand,
+            () => model.BaggageCheckDetail.EndsWith("Tagged at the origin station; loading remains."));
+        await trip.DoAsync(() => (model.BaggageUnit, model.BaggageEvidence) = (model.BaggageUnits.Single(unit => unit.Title.Contains("Baggage 601")), "Door open."), model.BeginBaggageHandlingCommand,
+            () => model.BaggageUnitStatus.Contains("Handling is open."));
+        await trip.DoAsync(() => model.BaggageEvidence = "Stowed.", model.LoadBaggageCommand, () => model.BaggageCheckDetail.Contains("In ") && model.BaggageSummary.StartsWith("2 checked pieces; 2 loaded"));
     }
 
     private static void Allocate(SimulationSessionViewModel model, int count)
