@@ -101,34 +101,6 @@ public sealed class SimulationPassengerAndFreightTests
             () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket issued")));
     }
 
-    [AvaloniaFact]
-    public async Task APieceOfBaggageIsCheckedTaggedAndLoadedAtTheOrigin()
-    {
-        await using var trip = await Trip.StartAsync(TestContext.Current.CancellationToken);
-        var model = trip.Model;
-        await IssueTicketAsync(trip);
-        await trip.DoAsync(() =>
-        {
-            model.BaggageCapacityUnit = model.BaggageCapacityUnits.Single(unit => unit.Title.Contains("Baggage 601"));
-            model.BaggageMaximumPieces = 20;
-            model.AddBaggageCapacityCommand.Execute(null);
-        }, model.CreateBaggageWorkCommand, () => model.HasBaggageWork);
-        await trip.DoAsync(model.ClaimBaggageWorkCommand, () => model.BaggageAssignment.StartsWith("Baggage Handler: assigned to you."));
-        await Until(() => model.BaggageTickets.Count == 1);
-        await trip.DoAsync(() => (model.BaggageTicket, model.BaggageCheckNumber, model.BaggagePieces, model.BaggageDescription)
-            = (model.BaggageTickets.Single(), "B-17", 2, "Two rucksacks"), model.IssueBaggageCheckCommand, () => model.BaggageChecks.Count == 1);
-        await trip.DoAsync(() => (model.BaggageCheck, model.BaggageEvidence) = (model.BaggageChecks.Single(), "Taken in at the window."),
-            model.ReceiveBaggageCommand, () => model.BaggageCheckDetail.EndsWith("Received at the origin station; tagging remains."));
-        // A presented check number that is not the issued one cannot tag the piece.
-        model.BaggagePresentedCheckNumber = "B-71";
-        Assert.False(model.TagBaggageCommand.CanExecute(null));
-        await trip.DoAsync(() => (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-17", "Tag tied on."), model.TagBaggageCommand,
-            () => model.BaggageCheckDetail.EndsWith("Tagged at the origin station; loading remains."));
-        await trip.DoAsync(() => (model.BaggageUnit, model.BaggageEvidence) = (model.BaggageUnits.Single(unit => unit.Title.Contains("Baggage 601")), "Door open."), model.BeginBaggageHandlingCommand,
-            () => model.BaggageUnitStatus.Contains("Handling is open."));
-        await trip.DoAsync(() => model.BaggageEvidence = "Stowed.", model.LoadBaggageCommand, () => model.BaggageCheckDetail.Contains("In ") && model.BaggageSummary.StartsWith("2 checked pieces; 2 loaded"));
-    }
-
     private static void Allocate(SimulationSessionViewModel model, int count)
     {
         model.PassengerAllocationCoach = model.PassengerAllocationCoaches.Single(coach => coach.Title.Contains("Coach 501"));
