@@ -48,10 +48,12 @@ public sealed class PhysicalScreensTests
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
         // A board read that saw the drive before its own answer came back supersedes that answer; either shows it.
+        await SeededSimulationTests.Until(() => model.SelectedEngine.Train is { AppliedStep: > 1 });
         Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true }, model.ThrottleMessage);
         model.StopEngineCommand.Execute(null);
         await model.LastThrottleTask!;
         // The board read after the stop shows the GP9 stopped and still controlled.
+        await SeededSimulationTests.Until(() => model.SelectedEngine.Train is { RequestedStep: 0, AppliedStep: <= 1 });
         Assert.True(model.SelectedEngine.Train is { RequestedStep: 0, AppliedStep: <= 1, Controlled: true }, model.ThrottleMessage);
         window.Close();
     }
@@ -293,6 +295,7 @@ public sealed class PhysicalScreensTests
         Assert.Equal("GP9 1751 is yours to drive. No speed was sent.", model.ThrottleMessage);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
+        await SeededSimulationTests.Until(() => model.SelectedEngine.Train is { AppliedStep: > 1 });
         Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true }, model.ThrottleMessage);
     }
     [AvaloniaFact]
