@@ -1,7 +1,9 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
@@ -458,6 +460,51 @@ public sealed class SeededSimulationTests
         await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
             new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
         return (surface, window);
+    }
+
+    /// <summary>Starts a session on the Simulation screen's <paramref name="model"/> (an operating session where
+    /// <paramref name="operating"/>) and runs <paramref name="scenario"/> in it. Where the engine's real-time guard faults
+    /// the session before the scenario ends (<see cref="SeededLayout.SimulateAsync"/>: the first run of each engine path
+    /// compiles it), the session is ended and the scenario runs again on a new one, so it must take up what a faulted
+    /// run left behind.</summary>
+    internal static async Task InSessionAsync(SimulationSessionViewModel model, bool operating, Func<Task> scenario)
+    {
+        await model.RefreshCommand.ExecuteAsync(null);
+        await Until(() => model.CanStart);
+        model.OperatingSession = operating;
+        for (var attempt = 1; ; attempt++)
+        {
+            await model.StartCommand.ExecuteAsync(null);
+            await Until(() => model.HasPlacementEdges || Faulted());
+            try
+            {
+                if (!Faulted()) { await scenario(); return; }
+            }
+            catch (Exception) when (attempt < 12)
+            {
+                await model.RefreshCommand.ExecuteAsync(null);
+                if (!Faulted()) throw;
+            }
+            Assert.True(attempt < 12, model.Message);
+            await model.EndCommand.ExecuteAsync(null);
+            await Until(() => model.CanStart);
+        }
+
+        bool Faulted() => model.StatusText == "Simulation held after a fault";
+    }
+
+    /// <summary>Presses the button showing <paramref name="content"/> in the Simulation screen's expander headed
+    /// <paramref name="part"/>, as a click does: only an enabled one, waiting for its work.</summary>
+    internal static async Task Press(Control view, string part, string content)
+    {
+        var expander = view.GetLogicalDescendants().OfType<Expander>().Single(row => Equals(row.Header, part));
+        var button = expander.GetLogicalDescendants().OfType<Button>().First(row => Equals(row.Content, content));
+        await Until(() => button.Command?.CanExecute(button.CommandParameter) == true);
+        var model = (SimulationSessionViewModel)view.DataContext!;
+        Assert.True(button.Command?.CanExecute(button.CommandParameter) == true, $"{part}: {content} is not enabled ({model.StatusText}: {model.Message})");
+        if (button.Command is IAsyncRelayCommand command) await command.ExecuteAsync(button.CommandParameter);
+        else button.Command!.Execute(button.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
     }
 
     internal static async Task Until(Func<bool> done)
