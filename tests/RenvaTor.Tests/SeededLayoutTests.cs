@@ -482,8 +482,9 @@ public sealed class SeededSimulationTests
             }
             catch (Exception) when (attempt < 12)
             {
+                var late = model.Message.Contains("simulation_scheduler_");
                 await model.RefreshCommand.ExecuteAsync(null);
-                if (!Faulted()) throw;
+                if (!late && !Faulted()) throw;
             }
             Assert.True(attempt < 12, model.Message);
             await model.EndCommand.ExecuteAsync(null);

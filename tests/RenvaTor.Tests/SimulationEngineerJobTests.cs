@@ -20,22 +20,10 @@ public sealed class SimulationEngineerJobTests
         var (surface, window) = await SimulationScreenAsync(seeded, token);
         await using var shown = surface;
         var model = (SimulationSessionViewModel)((Control)window.Content).DataContext!;
-        await model.RefreshCommand.ExecuteAsync(null);
-        await Until(() => model.CanStart);
-        model.OperatingSession = true;
         // A session the engine's real-time guard faults (its first runs of each path, and any run on a loaded machine) is
-        // ended and started again.
-        for (var attempt = 1; ; attempt++)
+        // ended and the job done again on a new one.
+        await InSessionAsync(model, true, async () =>
         {
-            Assert.True(attempt < 12, model.Message);
-            if (attempt > 1)
-            {
-                await model.RefreshCommand.ExecuteAsync(null);
-                await model.EndCommand.ExecuteAsync(null);
-                await Until(() => model.CanStart);
-            }
-            await model.StartCommand.ExecuteAsync(null);
-            await Until(() => model.HasPlacementEdges);
             var gp9 = model.Trains.Single(train => train.Name == "GP9 1751");
 
             // A job a faulted session left behind is cancelled (its crew went off duty with that session), and the GP9
@@ -46,7 +34,7 @@ public sealed class SimulationEngineerJobTests
                 await Until(() => Faulted() || model.CanCancelEngineerJob);
                 await model.CancelEngineerJobCommand.ExecuteAsync(null);
                 await Until(() => Faulted() || model.EngineerJobs.All(job => job.JobId != left.JobId || job.Stage == "cancelled"));
-                if (Faulted()) continue;
+                Assert.False(Faulted(), model.Message);
             }
 
             // The GP9 is set down on the return loop, where the schedule starts, facing on towards the main.
@@ -54,7 +42,7 @@ public sealed class SimulationEngineerJobTests
             model.SelectedEdge = model.PlacementEdges.Single(edge => edge.EdgeId == Seed("407"));
             (model.PlacementOffset, model.PlacementForward) = (400, true);
             await model.PlaceTrainCommand.ExecuteAsync(null);
-            if (Faulted()) continue;
+            Assert.False(Faulted(), model.Message);
             Assert.Equal(Seed("407"), gp9.Observation.EdgeId);
 
             // The engineer job is prepared on it.
@@ -64,7 +52,7 @@ public sealed class SimulationEngineerJobTests
             await model.CreateEngineerJobCommand.ExecuteAsync(null);
             await Until(() => Faulted() || Current() is not null);
             Assert.True(Current() is not null || Faulted(), model.OperationsMessage + " / " + model.Message);
-            if (Faulted()) continue;
+            Assert.False(Faulted(), model.Message);
             model.SelectedEngineerJob = Current();
 
             // It is claimed, and its train driven under it: its throttle is taken, and it runs on towards the main, its
@@ -72,32 +60,31 @@ public sealed class SimulationEngineerJobTests
             await Until(() => Faulted() || model.CanClaimEngineerJob || model.EngineerJobAssignment == "Assigned to you.");
             if (model.CanClaimEngineerJob) await model.ClaimEngineerJobCommand.ExecuteAsync(null);
             await Until(() => Faulted() || model.EngineerJobAssignment == "Assigned to you.");
-            if (Faulted()) continue;
+            Assert.False(Faulted(), model.Message);
             // The dispatcher's route by the main, from the west signal ahead of it, gives the run its permission.
             model.SelectEngineerTrainCommand.Execute(null);
             Assert.Same(gp9, model.SelectedTrain);
             (model.SelectedRoute, model.RouteTrain) = (model.Routes.Single(route => route.RouteId == Seed("b01")), gp9);
             if (model.SelectedRoute.Phase == "Idle") await model.RequestRouteCommand.ExecuteAsync(null);
             await Until(() => Faulted() || model.SelectedRoute?.Phase != "Idle");
-            if (Faulted()) continue;
+            Assert.False(Faulted(), model.Message);
             (gp9.RequestedForward, gp9.RequestedSpeed) = (true, 30);
             await Until(() => Faulted() || model.CanDrive);
             await model.ApplyThrottleCommand.ExecuteAsync(null);
             // It runs past the west signal, cleared by the route by the main, to the job's stop, where Arrive is offered.
             for (var waited = 0; waited < 6 && !Faulted() && !model.CanArriveEngineerJob; waited++)
                 await Until(() => Faulted() || model.CanArriveEngineerJob);
-            if (Faulted()) continue;
-            break;
-        }
-        var gp = model.SelectedTrain!.Observation;
-        Assert.True(model.CanArriveEngineerJob, $"{gp} {model.SelectedTrain.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} {model.EngineerJobProgress}");
-        Assert.True(gp.OffsetMm > 0 && gp.EdgeId != Seed("407"), gp.ToString());
-        Assert.StartsWith("Return to Main: duty Active", model.EngineerDutySummary);
-        Assert.Equal("Itinerary stop reached", model.EngineerJobStatus);
-        // Arrive is taken, and the job offers its next step.
-        await model.ArriveEngineerJobCommand.ExecuteAsync(null);
-        await Until(() => model.CanContinueEngineerJob || model.CanCompleteEngineerJob);
-        Assert.True(model.CanContinueEngineerJob || model.CanCompleteEngineerJob, model.OperationsMessage);
+            Assert.False(Faulted(), model.Message);
+            var gp = model.SelectedTrain!.Observation;
+            Assert.True(model.CanArriveEngineerJob, $"{gp} {model.SelectedTrain.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} {model.EngineerJobProgress}");
+            Assert.True(gp.OffsetMm > 0 && gp.EdgeId != Seed("407"), gp.ToString());
+            Assert.StartsWith("Return to Main: duty Active", model.EngineerDutySummary);
+            Assert.Equal("Itinerary stop reached", model.EngineerJobStatus);
+            // Arrive is taken, and the job offers its next step.
+            await model.ArriveEngineerJobCommand.ExecuteAsync(null);
+            await Until(() => model.CanContinueEngineerJob || model.CanCompleteEngineerJob);
+            Assert.True(model.CanContinueEngineerJob || model.CanCompleteEngineerJob, model.OperationsMessage);
+        });
         window.Close();
 
         bool Faulted() => model.StatusText != "Operating session running";

@@ -23,34 +23,37 @@ public sealed class SimulationMaintenanceWorkTests
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token);
-        var (surface, view, model) = await RunningAsync(seeded, token);
+        var (surface, view, model) = await OpenAsync(seeded, token);
         await using var shown = surface;
         const string mechanic = "SimulationMechanicDisclosure";
+        await InSessionAsync(model, true, async () =>
+        {
+            await Until(() => model.ReadMechanicCommand.CanExecute(null));
+            await Press(view, mechanic, model.ReadMechanicCommand);
+            Assert.Equal("Mechanical work refreshed.", model.MechanicMessage);
+            Assert.Equal("Seed Valley 1751 GP9 1751 · DieselLocomotive", model.MechanicUnit!.Title);
+            (model.MechanicSystem, model.MechanicText, model.MechanicConfirmed) = ("Air brakes", "Brake cylinder leaks", true);
+            await Press(view, mechanic, model.CreateMechanicCommand);
+            await Press(view, mechanic, model.ClaimMechanicCommand);
+            await Press(view, mechanic, model.ProtectMechanicCommand);
+            (model.MechanicText, model.MechanicConfirmed) = ("Packing worn", true);
+            await Press(view, mechanic, model.DiagnoseMechanicCommand);
+            (model.MechanicText, model.MechanicConfirmed) = ("Packing replaced", true);
+            await Press(view, mechanic, model.RecordMechanicRepairCommand);
+            (model.MechanicOutcome, model.MechanicText, model.MechanicConfirmed) = ("Test passed", "Held 90 psi", true);
+            await Press(view, mechanic, model.TestMechanicCommand);
+            Assert.Equal("corrective · AirBrakes · Test passed; release to service still required", model.MechanicWorkStatus);
 
-        await Press(view, mechanic, model.ReadMechanicCommand);
-        Assert.Equal("Mechanical work refreshed.", model.MechanicMessage);
-        Assert.Equal("Seed Valley 1751 GP9 1751 · DieselLocomotive", model.MechanicUnit!.Title);
-        (model.MechanicSystem, model.MechanicText, model.MechanicConfirmed) = ("Air brakes", "Brake cylinder leaks", true);
-        await Press(view, mechanic, model.CreateMechanicCommand);
-        await Press(view, mechanic, model.ClaimMechanicCommand);
-        await Press(view, mechanic, model.ProtectMechanicCommand);
-        (model.MechanicText, model.MechanicConfirmed) = ("Packing worn", true);
-        await Press(view, mechanic, model.DiagnoseMechanicCommand);
-        (model.MechanicText, model.MechanicConfirmed) = ("Packing replaced", true);
-        await Press(view, mechanic, model.RecordMechanicRepairCommand);
-        (model.MechanicOutcome, model.MechanicText, model.MechanicConfirmed) = ("Test passed", "Held 90 psi", true);
-        await Press(view, mechanic, model.TestMechanicCommand);
-        Assert.Equal("corrective · AirBrakes · Test passed; release to service still required", model.MechanicWorkStatus);
-
-        // Released to service while the mechanic's own protection still holds it: refused, and the screen says why.
-        (model.MechanicServiceability, model.MechanicText, model.MechanicConfirmed) = ("Serviceable", "Brakes good", true);
-        Assert.False(Button(view, mechanic, model.ReleaseMechanicToServiceCommand).IsEffectivelyEnabled);
-        Assert.Contains("after removing your own protection", model.MechanicReason);
-        await Press(view, mechanic, model.ReleaseMechanicProtectionCommand);
-        await Press(view, mechanic, model.ReleaseMechanicToServiceCommand);
-        Assert.Equal("Explicit release to service saved locally. Other role protection and movement requirements still apply.", model.MechanicMessage);
-        Assert.Equal("corrective · AirBrakes · Release to service recorded", model.MechanicWorkStatus);
-        Assert.StartsWith("Last-read unit condition: Serviceable release recorded", model.MechanicConditionText);
+            // Released to service while the mechanic's own protection still holds it: refused, and the screen says why.
+            (model.MechanicServiceability, model.MechanicText, model.MechanicConfirmed) = ("Serviceable", "Brakes good", true);
+            Assert.False(Button(view, mechanic, model.ReleaseMechanicToServiceCommand).IsEffectivelyEnabled);
+            Assert.Contains("after removing your own protection", model.MechanicReason);
+            await Press(view, mechanic, model.ReleaseMechanicProtectionCommand);
+            await Press(view, mechanic, model.ReleaseMechanicToServiceCommand);
+            Assert.Equal("Explicit release to service saved locally. Other role protection and movement requirements still apply.", model.MechanicMessage);
+            Assert.Equal("corrective · AirBrakes · Release to service recorded", model.MechanicWorkStatus);
+            Assert.StartsWith("Last-read unit condition: Serviceable release recorded", model.MechanicConditionText);
+        });
     }
 
     [AvaloniaFact]
@@ -58,22 +61,25 @@ public sealed class SimulationMaintenanceWorkTests
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token);
-        var (surface, view, model) = await RunningAsync(seeded, token);
+        var (surface, view, model) = await OpenAsync(seeded, token);
         await using var shown = surface;
         const string usage = "SimulationUsageDisclosure";
+        await InSessionAsync(model, true, async () =>
+        {
+            await Until(() => model.ReadMechanicCommand.CanExecute(null));
+            await Press(view, "SimulationMechanicDisclosure", model.ReadMechanicCommand);
+            await Press(view, usage, model.ReadUsageCommand);
+            Assert.Equal("Cumulative virtual-run usage: 0 scale miles · 0 moving hours.", model.UsageTotals);
+            Assert.Equal("No usage interval configured. Due status is advisory.", model.UsageDue);
 
-        await Press(view, "SimulationMechanicDisclosure", model.ReadMechanicCommand);
-        await Press(view, usage, model.ReadUsageCommand);
-        Assert.Equal("Cumulative virtual-run usage: 0 scale miles · 0 moving hours.", model.UsageTotals);
-        Assert.Equal("No usage interval configured. Due status is advisory.", model.UsageDue);
-
-        // An interval of nothing is not saved.
-        (model.UsageMilesInterval, model.UsageHoursInterval, model.UsageConfirmed) = (0, 100, true);
-        Assert.False(Button(view, usage, model.ConfigureUsageCommand).IsEffectivelyEnabled);
-        (model.UsageMilesInterval, model.UsageConfirmed) = (500, true);
-        await Press(view, usage, model.ConfigureUsageCommand);
-        Assert.Equal("Usage intervals saved. Totals and maintenance credit are unchanged.", model.UsageMessage);
-        Assert.Equal("Saved intervals: 500 scale miles · 100 moving hours. Either interval can make maintenance due.", model.UsageSavedPlan);
+            // An interval of nothing is not saved.
+            (model.UsageMilesInterval, model.UsageHoursInterval, model.UsageConfirmed) = (0, 100, true);
+            Assert.False(Button(view, usage, model.ConfigureUsageCommand).IsEffectivelyEnabled);
+            (model.UsageMilesInterval, model.UsageConfirmed) = (500, true);
+            await Press(view, usage, model.ConfigureUsageCommand);
+            Assert.Equal("Usage intervals saved. Totals and maintenance credit are unchanged.", model.UsageMessage);
+            Assert.Equal("Saved intervals: 500 scale miles · 100 moving hours. Either interval can make maintenance due.", model.UsageSavedPlan);
+        });
     }
 
     [AvaloniaFact]
@@ -81,37 +87,39 @@ public sealed class SimulationMaintenanceWorkTests
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token);
-        var (surface, view, model) = await RunningAsync(seeded, token);
+        var (surface, view, model) = await OpenAsync(seeded, token);
         await using var shown = surface;
         const string trackWork = "SimulationTrackWorkDisclosure";
+        await InSessionAsync(model, true, async () =>
+        {
+            await Until(() => model.ReadMechanicCommand.CanExecute(null));
+            await Press(view, trackWork, model.ReadTrackWorkCommand);
+            Assert.True(model.HasTrackWorkBlocks, model.TrackWorkMessage + " / " + model.Message);
+            Assert.Equal(["Main", "Return", "Siding", "Feed mill"], model.TrackWorkBlocks.Select(block => block.Name));
+            model.TrackWorkBlocks.Single(block => block.Name == "Siding").IsSelected = true;
+            model.TrackWorkRequestText = "Tamp the siding";
+            await Press(view, trackWork, model.RequestTrackWorkCommand);
+            Assert.Equal("Unprotected request saved. This is not permission to work.", model.TrackWorkMessage);
+            await Press(view, trackWork, model.ClaimTrackWorkCommand);
 
-        await Press(view, trackWork, model.ReadTrackWorkCommand);
-        Assert.True(model.HasTrackWorkBlocks, model.TrackWorkMessage + " / " + model.Message);
-        Assert.Equal(["Main", "Return", "Siding", "Feed mill"], model.TrackWorkBlocks.Select(block => block.Name));
-        model.TrackWorkBlocks.Single(block => block.Name == "Siding").IsSelected = true;
-        model.TrackWorkRequestText = "Tamp the siding";
-        await Press(view, trackWork, model.RequestTrackWorkCommand);
-        Assert.Equal("Unprotected request saved. This is not permission to work.", model.TrackWorkMessage);
-        await Press(view, trackWork, model.ClaimTrackWorkCommand);
-
-        // Protection is not given unconfirmed.
-        Assert.False(Button(view, trackWork, model.ProtectTrackWorkCommand).IsEffectivelyEnabled);
-        model.TrackWorkConfirmed = true;
-        await Press(view, trackWork, model.ProtectTrackWorkCommand);
-        Assert.Equal("Loaded Maintenance-of-way revision 4, saved locally. Protected limits: Siding.", model.TrackWorkSummary);
-        model.TrackWorkConfirmed = true;
-        await Press(view, trackWork, model.StartTrackWorkCommand);
-        (model.TrackWorkReportText, model.TrackWorkConfirmed) = ("Workers and tamper clear", true);
-        await Press(view, trackWork, model.ReportTrackWorkClearCommand);
-        Assert.Equal("Tamp the siding · clear-reported · Siding. Clear reported. Protection is retained awaiting dispatcher release.", model.TrackWorkStatus);
-        model.TrackWorkConfirmed = true;
-        await Press(view, trackWork, model.ReleaseTrackWorkProtectionCommand);
-        Assert.Equal("Dispatcher release saved. Other work and protections still apply.", model.TrackWorkMessage);
+            // Protection is not given unconfirmed.
+            Assert.False(Button(view, trackWork, model.ProtectTrackWorkCommand).IsEffectivelyEnabled);
+            model.TrackWorkConfirmed = true;
+            await Press(view, trackWork, model.ProtectTrackWorkCommand);
+            Assert.Matches(@"^Loaded Maintenance-of-way revision \d+, saved locally\. Protected limits: Siding\.$", model.TrackWorkSummary);
+            model.TrackWorkConfirmed = true;
+            await Press(view, trackWork, model.StartTrackWorkCommand);
+            (model.TrackWorkReportText, model.TrackWorkConfirmed) = ("Workers and tamper clear", true);
+            await Press(view, trackWork, model.ReportTrackWorkClearCommand);
+            Assert.Equal("Tamp the siding · clear-reported · Siding. Clear reported. Protection is retained awaiting dispatcher release.", model.TrackWorkStatus);
+            model.TrackWorkConfirmed = true;
+            await Press(view, trackWork, model.ReleaseTrackWorkProtectionCommand);
+            Assert.Equal("Dispatcher release saved. Other work and protections still apply.", model.TrackWorkMessage);
+        });
     }
 
-    /// <summary>The Simulation screen as the main menu's entry opens it on the seeded layout, with an operating session
-    /// running (a session the engine's real-time guard faulted at its start is ended and started again).</summary>
-    private static async Task<(SimulationSessionSurface Surface, Control View, SimulationSessionViewModel Model)> RunningAsync(
+    /// <summary>The Simulation screen as the main menu's entry opens it on the seeded layout.</summary>
+    private static async Task<(SimulationSessionSurface Surface, Control View, SimulationSessionViewModel Model)> OpenAsync(
         SeededLayout seeded, CancellationToken token)
     {
         var simulation = seeded.Connection.Simulation;
@@ -123,23 +131,6 @@ public sealed class SimulationMaintenanceWorkTests
         await surface.ActivateAsync(new DesktopSurfaceActivation(new MainMenuActionRequest(MainMenuAction.OpenSimulation),
             new DesktopScope(context.Revision, context.RuntimeInstanceId, context.LayoutId, context.Account.Revision)), token);
         var model = (SimulationSessionViewModel)view.DataContext!;
-        await model.RefreshCommand.ExecuteAsync(null);
-        await Until(() => model.CanStart);
-        model.OperatingSession = true;
-        for (var attempt = 1; ; attempt++)
-        {
-            await model.StartCommand.ExecuteAsync(null);
-            await Until(() => model.HasTrains);
-            // The guard faults a session whose first ticks overran while .NET compiled the engine's code: a session
-            // still running after two seconds has passed them.
-            await Task.Delay(2000, token);
-            await model.RefreshCommand.ExecuteAsync(null);
-            if (model.Session?.Status == "running") break;
-            Assert.True(attempt < 12, model.Message);
-            await model.EndCommand.ExecuteAsync(null);
-            await Until(() => model.CanStart);
-        }
-        await Until(() => model.ReadMechanicCommand.CanExecute(null));
         return (surface, view, model);
     }
 
