@@ -610,8 +610,8 @@ internal sealed class FixedStepSimulationScheduler : IAsyncDisposable
                 PublishBacklog();
             }
 
-            // Motion and snapshot run once per frame, after all steps, and only if the scope did
-            // not change during the steps.
+            // Motion, the fast clock and snapshot run once per frame, after all steps, and only if the scope did
+            // not change during the steps; the fast clock advances by the steps this frame ran, in whole milliseconds.
             if (execute && CaptureScope() == scope)
             {
                 if (!Execute(
@@ -620,6 +620,12 @@ internal sealed class FixedStepSimulationScheduler : IAsyncDisposable
                         frameElapsed,
                         scope,
                         frameDelta)
+                    || !Execute(
+                        SimulationPhase.FastClock,
+                        null,
+                        frameElapsed,
+                        scope,
+                        FixedStepClock.Period * consumed)
                     || !Execute(
                         SimulationPhase.DesktopSnapshot,
                         null,
