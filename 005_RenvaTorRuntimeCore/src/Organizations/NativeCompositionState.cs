@@ -104,8 +104,9 @@ internal sealed partial record NativeCompositionState(
 
     /// <summary>
     /// Checks a state against its layout: a known schema no older than its fields need, a positive
-    /// revision, at most MaximumTrains trains with distinct ids, and each locomotive in at most one
-    /// train. Pairs must name two different live trains, and removals only trains that are gone.
+    /// revision, at most MaximumTrains trains with distinct ids (a session's own train named; a starting train's row
+    /// carries no name, its roster name stays), and each locomotive in at most one train. Pairs must name two
+    /// different live trains, and removals only trains that are gone.
     /// </summary>
     internal static void Validate(NativeCompositionState state, Guid layoutId)
     {
@@ -117,7 +118,7 @@ internal sealed partial record NativeCompositionState(
         if (state.SchemaVersion < SchemaFor(state.Trains)) throw Invalid();
         foreach (var train in state.Trains)
         {
-            if (train.TrainId == Guid.Empty || train.ConsistId == Guid.Empty || string.IsNullOrWhiteSpace(train.Name) ||
+            if (train.TrainId == Guid.Empty || train.ConsistId == Guid.Empty || (train.SessionOnly ? string.IsNullOrWhiteSpace(train.Name) : train.Name is null) ||
                 train.Name.Length > MaximumNameLength || train.VirtualAddress < 0 || !ValidUnits(train.Units) ||
                 !(train.Body.IsDefault || ValidBody(train.Body)) ||
                 train.Lead is { } lead && !train.Units.Any(unit => unit.LocomotiveId == lead)) throw Invalid();
