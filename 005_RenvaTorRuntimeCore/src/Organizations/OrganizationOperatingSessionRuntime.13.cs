@@ -295,8 +295,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 						== command.CargoRollingStockId!.Value);
 				var leg = location?.ServiceLegIndex;
 				if (leg is null
-					|| work.State.Passenger is null
-					|| !work.State.Passenger.ClearedStops.Contains(leg.Value))
+					|| work.State.Passenger?.ClearedStops.Contains(leg.Value) == true)
 				{
 					return "simulation_station_cargo_actual_stop_required";
 				}
@@ -396,8 +395,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 					var location = ServiceLocations(work.State)
 						.SingleOrDefault(location => location.Equipment.RollingStockId == unit);
 					if (location?.ServiceLegIndex != leg
-						|| work.State.Passenger is null
-						|| !work.State.Passenger.ClearedStops.Contains(leg))
+						|| work.State.Passenger?.ClearedStops.Contains(leg) == true)
 					{
 						return "simulation_station_cargo_actual_stop_required";
 					}

@@ -157,10 +157,10 @@ internal static partial class OrganizationOperatingSessionStateReader
             if (cleared.Count >= stops.Length)
                 throw Invalid();
             var stop = stops[cleared.Count];
-            // Non-negative stops are allowed only after the job has secured its yard-service
-            // objective.
+            // Non-negative stops are allowed only after the engineer acknowledged arrival at that
+            // stop, as the runtime offers passenger work there.
             if (stop >= 0 &&
-                !job.Events.Any(item => item.Kind == "objective-yard-service-secured"))
+                !job.Events.Any(item => item.Kind == "arrival-acknowledged" && item.LegIndex == stop))
             {
                 throw Invalid();
             }

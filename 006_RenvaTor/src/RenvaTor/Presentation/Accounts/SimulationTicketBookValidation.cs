@@ -11,7 +11,7 @@ public static partial class SimulationTicketBookValidation
     /// ids that differ from the job ids, each on a leg of the engineer job (or -1) with a valid
     /// tariff, its own groups among the work's groups, a consistent assignment, known actions,
     /// amounts that are money, a valid reconciliation when one is held, unique tickets of its
-    /// groups on legs of the engineer job, and events numbered 1, 2, 3 whose ticks from the given
+    /// groups on legs of the engineer job (boarding at -1, the origin, or later), and events numbered 1, 2, 3 whose ticks from the given
     /// session do not pass its completed tick.
     /// </summary>
     public static bool IsValid(
@@ -41,7 +41,7 @@ public static partial class SimulationTicketBookValidation
             !book.Tickets.IsDefault && book.Tickets.Length <= SimulationTicketBookProtocol.MaximumTickets &&
             book.Tickets.All(ticket => ticket is not null && ticket.TicketId != Guid.Empty &&
                 book.GroupIds.Contains(ticket.GroupId) && ticket.Count > 0 &&
-                ticket.BoardLegIndex >= 0 && ticket.AlightLegIndex > ticket.BoardLegIndex &&
+                ticket.BoardLegIndex >= -1 && ticket.AlightLegIndex > ticket.BoardLegIndex &&
                 ticket.AlightLegIndex < parent.LegCount && SimulationTicketBookProtocol.Money(ticket.TotalFare) &&
                 (ticket.CollectionEvidence is null || SimulationTicketBookProtocol.Text(ticket.CollectionEvidence))) &&
             book.Tickets.Select(ticket => ticket.TicketId).Distinct().Count() == book.Tickets.Length &&
