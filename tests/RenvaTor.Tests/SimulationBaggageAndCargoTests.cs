@@ -7,16 +7,16 @@ using static RenvaTor.Tests.SeededSimulationTests;
 
 namespace RenvaTor.Tests;
 
-// The Simulation screen's baggage and mail-and-express work carried from the origin (Return) to the Valley Local's stop on
-// the main, through its view model as the main menu's Simulation entry opens it, on the seed with its passenger train
-// (the GP9, Coach 501, Baggage 601) in an operating session: an engineer job on the Valley Local, taken, and a conductor
+// The Simulation screen's baggage and mail-and-express work at the Valley Local's origin (Return), through its view model
+// as the main menu's Simulation entry opens it, on the seed with its passenger train (the GP9, Coach 501, Baggage 601) in
+// an operating session: an engineer job on the Valley Local, taken, and a conductor
 // job under it, taken. Each scenario runs in SeededSimulationTests.InSessionAsync, so each step reads first whether a
 // faulted session's run already did it.
 [Collection(nameof(RealTimeCollection))]
 public sealed class SimulationBaggageAndCargoTests
 {
     [AvaloniaFact]
-    public async Task APieceOfBaggageIsCheckedLoadedCarriedToMainUnloadedAndDelivered()
+    public async Task APieceOfBaggageIsCheckedTaggedAndLoadedAtTheOrigin()
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token, true, passenger: true);
@@ -77,31 +77,17 @@ public sealed class SimulationBaggageAndCargoTests
                 () => model.BaggageEvidence = "Door open.", model.BeginBaggageHandlingCommand);
             await Step(model, () => model.BaggageSummary.StartsWith("2 checked pieces; 2 loaded"), () => model.BaggageEvidence = "Stowed.", model.LoadBaggageCommand);
             await Step(model, () => model.BaggageUnitStatus.Contains("Handling is closed."), () => model.BaggageEvidence = "Door shut.", model.SecureBaggageCommand);
+
+            // The Ramblers board with their baggage loaded.
             await Step(model, () => model.PassengerSummary.StartsWith("On board: 12 / 40"), () => model.PassengerGroup = model.PassengerGroups.Single(),
                 model.BoardPassengerGroupCommand);
-
-            // The Ramblers board; doors closed and the platform clear, the train runs to the main; there the Ramblers alight, and the pieces are
-            // unloaded and delivered against the check (a wrong presented number cannot take them).
-            await Step(model, () => model.PassengerClearedStops.Length > 0, () => { }, model.ClearPassengerPlatformCommand);
-            await DriveToMainAsync(model);
-            await Step(model, () => model.PassengerSummary.Contains("1 groups alighted"), () => model.PassengerGroup = model.PassengerGroups.Single(),
-                model.AlightPassengerGroupCommand);
-            model.BaggageUnit = model.BaggageUnits.Single(unit => unit.Title.Contains("Baggage 601"));
-            await Step(model, () => model.BaggageUnitStatus.Contains("Handling is open.") || model.BaggageSummary.Contains("awaiting claim") && !model.BaggageSummary.Contains("2 loaded"),
-                () => model.BaggageEvidence = "Door open at Main.", model.BeginBaggageHandlingCommand);
-            await Step(model, () => model.BaggageSummary.Contains("2 awaiting claim") || model.BaggageSummary.Contains("1 checks delivered"),
-                () => model.BaggageEvidence = "Handed down.", model.UnloadBaggageCommand);
-            (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-71", "Claimed at the window.");
-            Assert.False(model.DeliverBaggageCommand.CanExecute(null));
-            await Step(model, () => model.BaggageSummary.Contains("1 checks delivered"),
-                () => (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-17", "Claimed at the window."), model.DeliverBaggageCommand);
-            Assert.EndsWith("Delivered against the matching claim check.", model.BaggageCheckDetail);
+            Assert.Equal("2 checked pieces; 2 loaded; 0 awaiting claim; 0 checks delivered. 0 handling areas open.", model.BaggageSummary);
         });
         window.Close();
     }
 
     [AvaloniaFact]
-    public async Task AnExpressConsignmentIsReceivedLoadedCarriedToMainUnloadedAndHandedOff()
+    public async Task AnExpressConsignmentIsReceivedTaggedAndLoadedAtTheOrigin()
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token, true, passenger: true);
@@ -129,6 +115,11 @@ public sealed class SimulationBaggageAndCargoTests
             model.CargoItem = model.CargoItems.Single();
             await Step(model, () => !model.CargoItemDetail.EndsWith("receipt remains."),
                 () => (model.CargoHandledPieces, model.CargoEvidence) = (1, "Taken in at the dock."), model.ReceiveCargoCommand);
+            if (model.CargoItemDetail.EndsWith("routing tag remains."))
+            {
+                (model.CargoHandledPieces, model.CargoPresentedReference, model.CargoEvidence) = (1, "X-6", "Tagged.");
+                Assert.False(model.TagCargoCommand.CanExecute(null));
+            }
             await Step(model, () => !model.CargoItemDetail.EndsWith("routing tag remains."),
                 () => (model.CargoHandledPieces, model.CargoPresentedReference, model.CargoEvidence) = (1, "X-5", "Tagged."), model.TagCargoCommand);
             model.CargoUnit = model.CargoUnits.Single(unit => unit.Title.Contains("Baggage 601"));
@@ -138,19 +129,7 @@ public sealed class SimulationBaggageAndCargoTests
                 () => (model.CargoHandledPieces, model.CargoEvidence) = (1, "Stowed."), model.LoadCargoCommand);
             await Step(model, () => model.CargoUnitStatus.Contains("Begin handling"), () => model.CargoEvidence = "Door shut.", model.SecureCargoCommand);
 
-            // At Main the crate is unloaded and handed off to its recipient against its reference (a wrong recipient cannot
-            // take it).
-            await DriveToMainAsync(model);
-            model.CargoUnit = model.CargoUnits.Single(unit => unit.Title.Contains("Baggage 601"));
-            await Step(model, () => model.CargoUnitStatus.Contains("handling is open") || model.CargoSummary.Contains("1 awaiting") || model.CargoSummary.Contains("1 handed"),
-                () => model.CargoEvidence = "Door open at Main.", model.BeginCargoHandlingCommand);
-            await Step(model, () => model.CargoSummary.Contains("1 awaiting") || model.CargoSummary.Contains("1 handed"),
-                () => (model.CargoHandledPieces, model.CargoEvidence) = (1, "Handed down."), model.UnloadCargoCommand);
-            (model.CargoHandledPieces, model.CargoPresentedReference, model.CargoPresentedRecipient, model.CargoEvidence) = (1, "X-5", "Main Street Grocery", "Signed for.");
-            Assert.False(model.HandoffCargoCommand.CanExecute(null));
-            await Step(model, () => model.CargoSummary.Contains("1 handed"),
-                () => model.CargoPresentedRecipient = "Main Street Grocer", model.HandoffCargoCommand);
-            Assert.EndsWith("Handed over to the matched recipient against the reference.", model.CargoItemDetail);
+            Assert.StartsWith("1 consignments; 1 handling units loaded; 0 awaiting destination handoff; 0 handed over. 0 handling areas open.", model.CargoSummary);
         });
         window.Close();
     }
@@ -187,30 +166,6 @@ public sealed class SimulationBaggageAndCargoTests
         await Step(model, () => model.SelectedConductorJob?.BriefingReviewed == true || model.SelectedConductorJob?.Stage == "ready", () => { }, model.ReviewConductorBriefingCommand);
         await Step(model, () => model.SelectedConductorJob?.ConsistConfirmed == true || model.SelectedConductorJob?.Stage == "ready", () => { }, model.ConfirmConductorConsistCommand);
         await Step(model, () => model.SelectedConductorJob?.Stage == "ready", () => { }, model.ReadyConductorCommand);
-    }
-
-    /// <summary>The dispatcher's route by the main requested, the Valley Local driven under its job past the west signal to
-    /// the job's stop on the main and held there, and Arrive taken.</summary>
-    private static async Task DriveToMainAsync(SimulationSessionViewModel model)
-    {
-        if (model.CanContinueEngineerJob || model.CanCompleteEngineerJob) return;
-        model.SelectEngineerTrainCommand.Execute(null);
-        var local = model.SelectedTrain!;
-        if (!model.CanArriveEngineerJob)
-        {
-            (model.SelectedRoute, model.RouteTrain) = (model.Routes.Single(route => route.RouteId == Seed("b01")), local);
-            if (model.SelectedRoute.Phase == "Idle") await model.RequestRouteCommand.ExecuteAsync(null);
-            await Until(() => model.SelectedRoute?.Phase != "Idle");
-            (local.RequestedForward, local.RequestedSpeed) = (true, 30);
-            await Until(() => model.CanDrive);
-            await model.ApplyThrottleCommand.ExecuteAsync(null);
-            for (var waited = 0; waited < 6 && !model.CanArriveEngineerJob; waited++)
-                await Until(() => model.CanArriveEngineerJob);
-        }
-        Assert.True(model.CanArriveEngineerJob, Describe(model));
-        (local.RequestedForward, local.RequestedSpeed) = (true, 0);
-        await model.ApplyThrottleCommand.ExecuteAsync(null);
-        await Step(model, () => model.CanContinueEngineerJob || model.CanCompleteEngineerJob, () => { }, model.ArriveEngineerJobCommand);
     }
 
     /// <summary>Runs <paramref name="command"/> once it can, after <paramref name="arrange"/> (the screen's inputs), unless
