@@ -327,8 +327,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 definitionConsist);
         }
 
-        // Every inventory item never marked assigned becomes its own light-engine train, keyed by
-        // its own id.
+        // Every inventory item never marked assigned becomes its own train, keyed by its own id: a
+        // locomotive a light engine, a car a cut standing with no engine (no power unit).
         foreach (var equipment in inventory.Values.Where(item => !assigned.Contains(item.Id)))
         {
             Register(
@@ -337,8 +337,8 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 equipment.Id,
                 equipment.DccAddress,
                 [equipment.Id],
-                [new PowerUnit(equipment.Id, true)]);
-            trains[equipment.Id].LightEngine = true;
+                equipment.IsLocomotive ? [new PowerUnit(equipment.Id, true)] : []);
+            trains[equipment.Id].LightEngine = equipment.IsLocomotive;
         }
 
         ExcludedTrains = ImmutableCollectionsMarshal.AsImmutableArray(excluded.ToArray());
