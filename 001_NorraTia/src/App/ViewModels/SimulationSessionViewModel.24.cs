@@ -90,9 +90,10 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         if (scope.response?.Success == true && scope.response.Industry is { } accepted && scope.response.Session == session && observed)
         {
             industry = accepted;
-            if (action == "start") industryInitialConfirmed = false;
-            if (action == "advance") industryCycleConfirmed = false;
-            if (action == "complete") industryCompleteConfirmed = false;
+            // Through the properties, so the screen's ticks clear with them.
+            if (action == "start") IndustryInitialConfirmed = false;
+            if (action == "advance") IndustryCycleConfirmed = false;
+            if (action == "complete") IndustryCompleteConfirmed = false;
             industryMessage = reading ? "Industry service refreshed." : "Industry service saved.";
         }
         else industryMessage = scope.response is null ? "The industry outcome is unknown. Refresh industry service before choosing again." : ExplainIndustry(scope.response.ErrorMessage);
