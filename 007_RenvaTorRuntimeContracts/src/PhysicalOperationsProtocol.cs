@@ -127,6 +127,14 @@ public static class PhysicalOperationsProtocol
             return PhysicalGroundProtocol.ValidCoordinatorCommand(value);
         if (SimulationGroundProtocol.IsAction(value.Action))
             return SimulationGroundProtocol.ValidCommand(value);
+        // A conductor's switching work names its conductor job; only the save carries the order plan and only the execute
+        // the execution (they fell to the shared text check below, which refused both).
+        if (SimulationConductorFreightProtocol.IsAction(value.Action))
+            return value.ConductorJobId is { } freightJob && freightJob != System.Guid.Empty && freightJob != value.JobId &&
+                   value == new SimulationOperationsCommand(value.SessionId, value.ExpectedRevision, value.Action, value.JobId,
+                       ConductorJobId: freightJob) { FreightPlan = value.FreightPlan, FreightExecution = value.FreightExecution } &&
+                   (value.FreightPlan is not null) == (value.Action == SimulationConductorFreightProtocol.SaveOrders) &&
+                   (value.FreightExecution is not null) == (value.Action == SimulationConductorFreightProtocol.Execute);
         if (IsStationPassengerAction(value.Action))
         {
             // The copy keeps only the fields this action may carry. If the record equality check

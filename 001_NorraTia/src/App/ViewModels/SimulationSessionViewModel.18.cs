@@ -135,7 +135,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// <summary>
     /// Only these role values can enable ground work; CanEnableGroundWork checks membership.
     /// </summary>
-    public string[] GroundRoles { get; } = ["yard", "brakeman"];
+    public string[] GroundRoles { get; } = ["Switchman", "Brakeman"];
 
     public ObservableCollection<SimulationInspectionChoice> GroundOrders { get; } = [];
 

@@ -131,7 +131,8 @@ public sealed partial class SimulationSessionViewModel
         var intent = new SimulationOperationsCommand(session!.SessionId, session.Operations!.Revision, action,
             previous.EngineerJobId, ConductorJobId: previous.ConductorJobId)
         {
-            GroundJobId = work?.GroundJobId,
+            // Enabling names the new ground job (the runtime refused an enable without one).
+            GroundJobId = work?.GroundJobId ?? Guid.NewGuid(),
             GroundAssignmentGeneration = work?.AssignmentGeneration,
             GroundRole = action == "enable-ground-work" ? GroundRole : null,
             GroundOrderId = action is "enable-ground-work" or "claim-ground-work" or "release-ground-work" ? null : GroundOrder?.Id,
