@@ -286,12 +286,6 @@ public static class PhysicalOperationsProtocol
                     EngineerAssignmentGeneration = value.EngineerAssignmentGeneration };
             return value == normalized && SimulationYardmasterProtocol.ValidCommand(value);
         }
-        // The conductor's switching actions name the conductor job and may carry only its orders (save) or a move's
-        // execution (execute); the session checks which one each needs.
-        if (SimulationConductorFreightProtocol.IsAction(value.Action))
-            return value == new SimulationOperationsCommand(value.SessionId, value.ExpectedRevision, value.Action, value.JobId,
-                       ConductorJobId: value.ConductorJobId) { FreightPlan = value.FreightPlan, FreightExecution = value.FreightExecution } &&
-                   value.ConductorJobId is { } conductor && conductor != System.Guid.Empty && conductor != value.JobId;
         // Every action not handled above may carry only these shared text fields. Any
         // family-specific field fails the comparison below.
         SimulationOperationsCommand text = new(
