@@ -60,7 +60,7 @@ public sealed class SimulationYardAndSessionToolsTests
         await Press(view, "Formation", "Save makeup");
         Assert.Equal("A train needs at least one locomotive or car. Add a car before saving its makeup.", model.FormationMessage);
 
-        model.SelectedFormationStock = model.FormationStock.Single();
+        model.SelectedFormationStock = model.FormationStock.Single(row => row.Title.StartsWith("Seed Valley 3101"));
         await Press(view, "Formation", "Add to train");
         (model.FormationMeasuredLength, model.FormationLengthConfirmed) = (125, true);
         await Press(view, "Formation", "Save makeup");
