@@ -345,7 +345,6 @@ public sealed class SeededSimulationTests
             Assert.True(attempt < 12, model.Message);
             await model.RefreshCommand.ExecuteAsync(null);
             await model.EndCommand.ExecuteAsync(null);
-            await Until(() => model.CanStart);
         }
         Assert.Equal([Seed("407"), null], model.Trains.Select(train => train.Observation.EdgeId));
         Assert.Contains("(code: block_occupied_by_other_train)", model.Message);
@@ -470,10 +469,11 @@ public sealed class SeededSimulationTests
     internal static async Task InSessionAsync(SimulationSessionViewModel model, bool operating, Func<Task> scenario)
     {
         await model.RefreshCommand.ExecuteAsync(null);
-        await Until(() => model.CanStart);
-        model.OperatingSession = operating;
         for (var attempt = 1; ; attempt++)
         {
+            // An ended session clears the chosen profile, so each attempt chooses it again.
+            await Until(() => model.CanStart);
+            model.OperatingSession = operating;
             await model.StartCommand.ExecuteAsync(null);
             await Until(() => model.HasPlacementEdges || Faulted());
             try
@@ -488,7 +488,6 @@ public sealed class SeededSimulationTests
             }
             Assert.True(attempt < 12, model.Message);
             await model.EndCommand.ExecuteAsync(null);
-            await Until(() => model.CanStart);
         }
 
         bool Faulted() => model.StatusText == "Simulation held after a fault";
