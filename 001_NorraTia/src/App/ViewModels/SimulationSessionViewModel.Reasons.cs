@@ -284,7 +284,7 @@ public sealed partial class SimulationSessionViewModel
 
     /// <summary>
     /// The exact reason codes are matched first. Prefix fallbacks catch any other operations,
-    /// schedule and duty-rule codes, so each new exact case must go above its prefix arm or it will
+    /// schedule, conductor and duty-rule codes, so each new exact case must go above its prefix arm or it will
     /// never be reached.
     /// </summary>
     private static string ExplainOperations(string reason) => reason switch
@@ -319,6 +319,8 @@ public sealed partial class SimulationSessionViewModel
             => "The work request could not be accepted. Review the current job and its inputs, then refresh.",
         not null when reason.StartsWith("simulation_schedule_", StringComparison.Ordinal)
             => ExplainSchedule(reason),
+        not null when reason.StartsWith("simulation_conductor_", StringComparison.Ordinal)
+            => ExplainConductor(reason),
         "crew_duty_expired" => "Observed duty ended. Review the current assignment and remaining work before claiming again.",
         "crew_duty_rule_denied" => "Duty rules do not currently allow this assignment. Review the observed duty status in the train sheet.",
         "crew_duty_rule_context_invalid" => "Duty timing or facts could not be evaluated. Review duty details, then try again.",
