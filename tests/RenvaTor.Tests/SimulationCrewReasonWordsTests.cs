@@ -7,13 +7,14 @@ using static RenvaTor.Tests.SeededSimulationTests;
 
 namespace RenvaTor.Tests;
 
-// The engineer's job on the Simulation screen tells in words why its train waits on its conductor, through the view
-// model as the head joins it on the seeded layout with the yard's work.
+// The crew's parts on the Simulation screen tell in words why an engineer's train waits on its conductor, and why a
+// conductor's set-out away from its ordered place is refused, through the view model as the head joins it on the
+// seeded layout with the yard's work.
 [Collection(nameof(RealTimeCollection))]
 public sealed class SimulationCrewReasonWordsTests
 {
     [AvaloniaFact]
-    public async Task AnEngineerJobWaitingOnItsConductorSaysSoInWords()
+    public async Task AnEngineerJobWaitingOnItsConductorAndAMisplacedSetoutAreToldInWords()
     {
         var token = TestContext.Current.CancellationToken;
         await using var seeded = await SeededLayout.StartAsync(token, true, yard: true);
@@ -42,10 +43,43 @@ public sealed class SimulationCrewReasonWordsTests
             if (model.CanClaimEngineerJob) await Press(view, "Engineer job preparation", "Claim job");
             await Until(() => model.EngineerJobAssignment == "Assigned to you.");
             if (!model.HasConductorJob) await Press(view, "Conductor trip work", "Create conductor job");
+            await Until(() => model.CanClaimConductor || model.CanEditConductorOrders);
 
-            // The engineer's job reads why it cannot depart yet, as the conductor's part words it.
-            await Until(() => model.EngineerJobReason.Length > 0);
-            Assert.Equal("Take Conductor work and declare ready before the Engineer departs.", model.EngineerJobReason);
+            // While no conductor has taken the work (a new session drops its claim), the engineer's job reads why it
+            // cannot depart yet, as the conductor's part words it.
+            if (model.CanClaimConductor)
+            {
+                await Until(() => model.EngineerJobReason.Length > 0);
+                Assert.Equal("Take Conductor work and declare ready before the Engineer departs.", model.EngineerJobReason);
+                await Press(view, "Conductor trip work", "Claim");
+            }
+
+            // The conductor orders the boxcar set out 100 mm short of where it stands behind the switcher (its coupler
+            // face at 250 mm), begins the work before departure and confirms the move: it is refused in words.
+            await Press(view, "Switching orders", "Refresh cars");
+            if (model.SelectedConductorJob!.Freight is not { Orders.IsEmpty: false })
+            {
+                if (model.ConductorOrderDrafts.Count == 0)
+                {
+                    model.ConductorOrderStop = model.ConductorOrderStops.Single(stop => stop.LegIndex == -1);
+                    model.ConductorOrderAction = "Set out";
+                    model.ConductorOrderTailCount = 1;
+                    model.ConductorOrderEdge = model.PlacementEdges.Single(edge => edge.EdgeId == Seed("407"));
+                    model.ConductorOrderOffset = 150;
+                    model.ConductorOrderInstructions = "Leave the boxcar on the return loop.";
+                    await Press(view, "Switching orders", "Add order");
+                }
+                await Press(view, "Switching orders", "Save orders");
+            }
+            if (model.CanReviewConductorBriefing) await Press(view, "Conductor trip work", "Review briefing");
+            if (model.CanConfirmConductorConsist) await Press(view, "Conductor trip work", "Confirm consist");
+            if (model.CanReadyConductor) await Press(view, "Conductor trip work", "Ready");
+            if (model.CanBeginConductorSwitching) await Press(view, "Switching orders", "Begin work before departure");
+            await Press(view, "Engineer work", "Select this train");
+            (model.ConductorOrderCutLength, model.ConductorOrderConfirmed) = (120, true);
+            await Press(view, "Switching orders", "Confirm the move");
+            Assert.Equal("The move did not match the saved instruction. Check its car order and exact coupler-face track location before confirming again.",
+                model.ConductorFreightMessage);
         });
         window.Close();
 

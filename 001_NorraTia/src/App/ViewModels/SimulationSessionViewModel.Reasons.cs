@@ -646,7 +646,8 @@ public sealed partial class SimulationSessionViewModel
         "simulation_conductor_order_cars_changed" or "simulation_conductor_orders_invalid" =>
             "Refresh the actual cars and cuts, then check instruction order, eligible stops and tail-car identities before saving.",
         "simulation_conductor_switching_required" or "simulation_conductor_order_required" => "Refresh this stop's work and execute its next pending instruction.",
-        "simulation_conductor_order_receipt_changed" or "simulation_conductor_freight_receipt_changed" =>
+        "simulation_conductor_order_receipt_changed" or "simulation_conductor_freight_receipt_changed"
+            or "simulation_conductor_order_location_required" or "simulation_conductor_order_equipment_changed" =>
             "The move did not match the saved instruction. Check its car order and exact coupler-face track location before confirming again.",
         "simulation_conductor_return_required" or "simulation_conductor_return_path_required" => "Choose the Return action, then drive the trip train back to its work starting position before finishing.",
         "simulation_conductor_return_body_does_not_fit" => "The changed train no longer fits the return path. Review its measured length and work with Dispatch before continuing.",
