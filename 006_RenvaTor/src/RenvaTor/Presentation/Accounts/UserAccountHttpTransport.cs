@@ -347,7 +347,8 @@ internal sealed partial class UserAccountHttpTransport
             stock.GetArrayLength() > AutomationMaximumTreeExcerpt)
             return false;
         // Members are checked as a whole before the stock rows. Each stock row may leave out
-        // detachedCutId, but if it is present it must be a valid Guid.
+        // detachedCutId, but if it is present it must be a valid Guid; assignedTrainId is null for a
+        // car no train holds (one set out of its train's makeup).
         if (!members.EnumerateArray().All(ValidSerializedFormationEquipment))
             return false;
         foreach (var row in stock.EnumerateArray())
@@ -361,7 +362,7 @@ internal sealed partial class UserAccountHttpTransport
                     !OperationsGuid(row, "detachedCutId", false)) ||
                 !row.TryGetProperty("equipment", out var equipment) ||
                 !ValidSerializedFormationEquipment(equipment) ||
-                !OperationsGuid(row, "assignedTrainId") ||
+                !OperationsGuid(row, "assignedTrainId", true) ||
                 !FormationNumber(row, "knownLengthMm", true))
                 return false;
         }
