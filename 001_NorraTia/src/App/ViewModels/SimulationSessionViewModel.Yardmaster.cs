@@ -370,6 +370,8 @@ namespace NorraTia.App.ViewModels
             "simulation_yardmaster_consist_limit" =>
                 "The requested cars do not fit the saved consist limits. Check accepted car types and roads, and inventory model weight in grams including power. Unknown or missing weight cannot pass a weight cap.",
             not null when reason.StartsWith("simulation_inspection_", StringComparison.Ordinal) => ExplainInspection(reason),
+            // Readiness also waits on the linked Conductor's departure work (its briefing reviewed, consist confirmed).
+            not null when reason.StartsWith("simulation_conductor_", StringComparison.Ordinal) => ExplainConductor(reason),
             not null when reason.StartsWith("simulation_yardmaster_", StringComparison.Ordinal) =>
                 "Refresh the Yardmaster work and review its target, inspection evidence and current crew assignments.",
             null => "",
