@@ -127,7 +127,8 @@ public sealed partial class SimulationSessionViewModel
         var work = GroundWork;
         var evidence = action is "prepare-ground-order" or "clear-ground-order" or "cancel-ground-order";
         // The ground job and its assignment generation let the server turn away an action built
-        // on a stale assignment; the order, evidence and execution go only with the actions that use them.
+        // on a stale assignment; the order, evidence and execution go only with the actions that use them
+        // (the execution with protect, which checks the cars and length, and with execute).
         var intent = new SimulationOperationsCommand(session!.SessionId, session.Operations!.Revision, action,
             previous.EngineerJobId, ConductorJobId: previous.ConductorJobId)
         {
@@ -137,7 +138,7 @@ public sealed partial class SimulationSessionViewModel
             GroundRole = action == "enable-ground-work" ? GroundRole : null,
             GroundOrderId = action is "enable-ground-work" or "claim-ground-work" or "release-ground-work" ? null : GroundOrder?.Id,
             GroundEvidence = evidence ? GroundEvidence.Trim() : null,
-            GroundExecution = action == "execute-ground-order"
+            GroundExecution = action is "protect-ground-order" or "execute-ground-order"
                 ? new SimulationConductorFreightExecution(GroundOrder!.Id, freight!.Revision, freight.FormationRevision,
                     GroundOrderNeedsLength ? (double)GroundCutLength!.Value : null, GroundConfirmed)
                 : null

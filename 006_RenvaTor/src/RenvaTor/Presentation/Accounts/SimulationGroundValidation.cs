@@ -416,10 +416,9 @@ public static partial class SimulationGroundValidation
         SimulationConductorJobObservation before,
         SimulationConductorJobObservation after)
     {
-        // Retained comparisons apply only to unassigned work. Assignment, actions and reason are
+        // The assignment must stand as it was, held or not. Assignment, actions and reason are
         // blanked so that only the retained history is compared.
-        if (before.GroundWork?.AssignedOperatorId is not null ||
-            after.GroundWork?.AssignedOperatorId is not null) return false;
+        if (before.GroundWork?.AssignedOperatorId != after.GroundWork?.AssignedOperatorId) return false;
         var left = before.GroundWork is null ? null : before.GroundWork with {
             AssignedOperatorId = null, AssignmentRequired = false,
             AllowedActions = [], Reason = null
