@@ -49,14 +49,15 @@ internal sealed class SeededLayout : IAsyncDisposable
     /// <summary>The seeded backend at <paramref name="shared"/> (a stand-in of its own when null), with its phone
     /// listener where <paramref name="phone"/> says and <paramref name="arguments"/> after --runtime-host.</summary>
     internal static Task<SeededLayout> StartAsync(CancellationToken token, CloudStandIn? shared = null,
-        PhoneThrottleOffer? phone = null, params string[] arguments) => StartAsync(token, true, shared, phone, false, false, false, arguments);
+        PhoneThrottleOffer? phone = null, params string[] arguments) => StartAsync(token, true, shared, phone, false, false, false, false, arguments);
 
     /// <summary>As above, signed in; with <paramref name="open"/> false its organization and layout are left for the
     /// caller to open (<see cref="Files"/> is then empty); with <paramref name="microNodes"/> the layout declares the
     /// seed's MQTT micro node; with <paramref name="yard"/> it carries the seed's yard work (a boxcar, a schedule); with
-    /// <paramref name="passenger"/> the seed's passenger train (Valley Local: the GP9, a coach, a baggage car).</summary>
+    /// <paramref name="passenger"/> the seed's passenger train (Valley Local: the GP9, a coach, a baggage car); with
+    /// <paramref name="startingPositions"/> the seed's starting position (the GP9 in the Return block).</summary>
     internal static async Task<SeededLayout> StartAsync(CancellationToken token, bool open, CloudStandIn? shared = null,
-        PhoneThrottleOffer? phone = null, bool microNodes = false, bool yard = false, bool passenger = false, params string[] arguments)
+        PhoneThrottleOffer? phone = null, bool microNodes = false, bool yard = false, bool passenger = false, bool startingPositions = false, params string[] arguments)
     {
         var home = Path.Combine(Path.GetTempPath(), "renvator-seeded-" + Guid.NewGuid().ToString("N"));
         var root = Path.Combine(home, "backend");
@@ -67,7 +68,7 @@ internal sealed class SeededLayout : IAsyncDisposable
             // A stand-in of its own lists the seeded layout among its organization's layouts.
             standIn ??= await CloudStandIn.StartAsync(token, $"--layout={LayoutSeed.Layout.Id:D}:{LayoutSeed.Layout.Name}",
                 "--element-types=" + Path.Combine(AppContext.BaseDirectory, "element-types.tsv"));
-            var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId, microNodes, yard, passenger);
+            var (layoutId, name) = await LayoutSeed.RunAsync(root, new Uri(standIn.Origin), standIn.OrganizationId, microNodes, yard, passenger, startingPositions);
             connection = await standIn.StartBackendAsync(root, token, phone, arguments);
             var account = connection.Account;
             var login = await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "RenvaTorDesktop", token);
