@@ -36,10 +36,10 @@ public static partial class SimulationMechanicValidation
 
     /// <summary>
     /// A mechanic snapshot of one session and train: revisions saved no later than made, no default
-    /// lists, unique locomotives, work orders on those locomotives with unique ids, a consistent
-    /// assignment, known actions and events stamped no later than the snapshot's revision (and, for
-    /// this session, its completed tick when known); conditions and protections name its
-    /// locomotives. A train the session no longer holds may carry no creatable work.
+    /// lists, unique equipment, work orders with unique ids, a consistent assignment, known actions
+    /// and events stamped no later than the snapshot's revision (and, for this session, its
+    /// completed tick when known); conditions and protections name a locomotive. A train the
+    /// session no longer holds may carry no creatable work.
     /// </summary>
     public static bool IsValid(
         SimulationMechanicSnapshot value,
@@ -56,8 +56,9 @@ public static partial class SimulationMechanicValidation
         if (value.Equipment.Any(car => car is null || car.RollingStockId == Guid.Empty) ||
             locomotives.Count != value.Equipment.Length)
             return false;
+        // The ledger is the layout's: rows on engines outside this train come too, with no actions.
         return value.Work.All(work => work is not null && work.WorkOrderId != Guid.Empty &&
-                locomotives.Contains(work.LocomotiveId) && !string.IsNullOrEmpty(work.Status) &&
+                work.LocomotiveId != Guid.Empty && !string.IsNullOrEmpty(work.Status) &&
                 work.AssignedOperatorId != Guid.Empty && work.AssignmentGeneration >= 0 &&
                 (work.AssignedOperatorId is null || work.AssignmentGeneration > 0) &&
                 !work.AllowedActions.IsDefault && work.AllowedActions.All(action => Actions.Contains(action)) &&
@@ -68,9 +69,9 @@ public static partial class SimulationMechanicValidation
                     entry.AssignmentGeneration >= 0 && entry.AssignmentGeneration <= work.AssignmentGeneration &&
                     Actions.Contains(entry.Kind) && Text(entry.Text) && Speed(entry.MaximumSpeedMph))) &&
             value.Work.Select(work => work.WorkOrderId).Distinct().Count() == value.Work.Length &&
-            value.Conditions.All(row => row is not null && locomotives.Contains(row.LocomotiveId) &&
+            value.Conditions.All(row => row is not null && row.LocomotiveId != Guid.Empty &&
                 !string.IsNullOrEmpty(row.Status) && Speed(row.MaximumSpeedMph)) &&
-            value.Protections.All(row => row is not null && locomotives.Contains(row.LocomotiveId) &&
+            value.Protections.All(row => row is not null && row.LocomotiveId != Guid.Empty &&
                 row.OwnerOperatorId != Guid.Empty && value.Work.Any(work => work.WorkOrderId == row.WorkOrderId));
     }
 
