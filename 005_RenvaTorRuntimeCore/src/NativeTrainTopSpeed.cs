@@ -1,6 +1,7 @@
 namespace RenvaTor.Runtime.Core;
 
-// The slowest currently loaded inventory member by posted maximum, ties broken by name and ID. No loaded member yields the default value.
+// The slowest currently loaded inventory member by posted maximum, ties broken by name and ID. No loaded member with a posted
+// maximum (a car often posts none) yields the default value.
 internal readonly record struct NativeTrainTopSpeed(decimal? Mph, string? Vehicle)
 {
     internal static NativeTrainTopSpeed Of(
@@ -11,7 +12,7 @@ internal readonly record struct NativeTrainTopSpeed(decimal? Mph, string? Vehicl
         // considered.
         var members = memberIds.ToHashSet();
         var representative = inventory
-            .Where(item => members.Contains(item.Id))
+            .Where(item => members.Contains(item.Id) && item.MaxSpeedMph is not null)
             .OrderBy(item => item.MaxSpeedMph)
             .ThenBy(item => item.Name, StringComparer.Ordinal)
             .ThenBy(item => item.Id)
