@@ -33,22 +33,29 @@ public sealed class DriveRunToTests
         await model.LastThrottleTask!;
         await SeededSimulationTests.Until(() => model.Board.BlockName(SeededPhysical.Return) is not null);
 
-        // Run to… and a click on the block, as Drive's board takes it.
+        // Run to… and a click on the block, as Drive's board takes it; where the screen says to try again (the board
+        // still settling the last run), a user does, twice at most.
         async Task<string> RunToAsync(Guid block)
         {
-            model.RunToCommand.Execute(null);
-            var cell = model.Board.Scene.AllCells().Single(cell => model.Board.BlockAt(cell.CellId, cell.Band)?.NodeId == block);
-            Assert.True(model.HandleDestinationClick(cell.CellId, cell.Band));
-            await model.LastRunToTask!;
-            return model.ThrottleMessage;
+            for (var attempt = 1; ; attempt++)
+            {
+                model.RunToCommand.Execute(null);
+                var cell = model.Board.Scene.AllCells().Single(cell => model.Board.BlockAt(cell.CellId, cell.Band)?.NodeId == block);
+                Assert.True(model.HandleDestinationClick(cell.CellId, cell.Band));
+                await model.LastRunToTask!;
+                if (attempt == 3 || !model.ThrottleMessage.EndsWith("Check the board and try again.")) return model.ThrottleMessage;
+                await Task.Delay(2000);
+            }
         }
 
-        // To Main, and, once it stands there, back to Return: both run and arrive (the simulator's detectors take turns, one every 3 s).
+        // To Main, and, once it stands there (its run over: nothing asked of its throttle), back to Return: both run and
+        // arrive (the simulator's detectors take turns, one every 3 s).
         async Task StandsInAsync(Guid block)
         {
-            for (var deadline = DateTime.UtcNow.AddSeconds(60); model.SelectedEngine?.Train.BlockId != block && DateTime.UtcNow < deadline; await Task.Delay(50))
+            bool Stands() => model.SelectedEngine?.Train is { } train && train.BlockId == block && !train.IsMoving && train.RequestedStep <= 1;
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); !Stands() && DateTime.UtcNow < deadline; await Task.Delay(50))
                 Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            Assert.Equal(block, model.SelectedEngine?.Train.BlockId);
+            Assert.True(Stands(), model.SelectedEngine?.Train.ToString());
         }
         Assert.Equal("GP9 1751 is running to Main.", await RunToAsync(SeededPhysical.Main));
         await StandsInAsync(SeededPhysical.Main);
