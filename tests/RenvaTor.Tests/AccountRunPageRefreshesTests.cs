@@ -36,7 +36,7 @@ public sealed class AccountRunPageRefreshesTests
             }
             while (read.ErrorMessage == "account_busy");
             Assert.True(read.Success, page.PhysicalFreightMessage + " " + read.ErrorMessage);
-            Assert.Equal((SeededPhysical.Gp9, ""), (read.Freight!.Freight.TrainId, page.PhysicalFreightMessage));
+            Assert.Equal((SeededPhysical.Gp9, "Switching work refreshed from the train's actual position."), (read.Freight!.Freight.TrainId, page.PhysicalFreightMessage));
         }
         window.Close();
         await page.DisposeAsync();

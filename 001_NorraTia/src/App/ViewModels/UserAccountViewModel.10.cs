@@ -111,9 +111,8 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             // Only success with a snapshot is adopted. Any write clears the operator confirmation.
             // A successful set-out also drops the cut id, so the next set-out gets a fresh one.
             if (result.Freight is { } adopt && result.Success) { parent.owner.physicalFreight = adopt; parent.owner.physicalFreightHost = host; parent.owner.CapturePhysicalFreightControlFacts(); if (parent.path != "/api/v1/organization-files/physical-freight/read") { parent.owner.physicalFreightConfirmed = false; if (parent.path == "/api/v1/organization-files/physical-freight/setout") parent.owner.physicalFreightSetoutCutId = null; } }
-            // A successful read leaves an empty message. Failures map the server error code to
-            // text.
-            parent.owner.physicalFreightMessage = result.Success ? parent.path == "/api/v1/organization-files/physical-freight/setout" ? "Actual uncoupling saved." : parent.path == "/api/v1/organization-files/physical-freight/pickup" ? "Actual pickup saved." : parent.path == "/api/v1/organization-files/physical-freight/begin-coupling" ? "Approach is permitted. Reverse crawl only; this does not couple cars." : "" : PhysicalFreightReason(result.ErrorMessage); parent.owner.NotifyState(); }
+            // A successful read says so. Failures map the server error code to text.
+            parent.owner.physicalFreightMessage = result.Success ? parent.path == "/api/v1/organization-files/physical-freight/setout" ? "Actual uncoupling saved." : parent.path == "/api/v1/organization-files/physical-freight/pickup" ? "Actual pickup saved." : parent.path == "/api/v1/organization-files/physical-freight/begin-coupling" ? "Approach is permitted. Reverse crawl only; this does not couple cars." : "Switching work refreshed from the train's actual position." : PhysicalFreightReason(result.ErrorMessage); parent.owner.NotifyState(); }
     }
     private sealed class WorkCarScope {
         public Guid id;

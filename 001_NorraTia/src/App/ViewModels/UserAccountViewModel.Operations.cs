@@ -296,7 +296,8 @@ public sealed partial class UserAccountViewModel
         {
             return;
         }
-        var intent = new PhysicalCabAssignmentRequest(scope, controlTrain?.TrainId);
+        // The read names no train (the backend refuses one): it answers every cab, and the chosen train's is shown.
+        var intent = new PhysicalCabAssignmentRequest(scope);
         Guid? host = observation.RuntimeInstanceId;
         Guid? actor = observation.Snapshot.UserId;
         Guid? organization = files.OrganizationId;

@@ -287,7 +287,8 @@ public sealed partial class UserAccountViewModel
     public bool CanReadPhysicalMechanic =>
         !IsStopping && HasPhysicalControl && CanContactBackend && client is IPhysicalMechanicClient;
 
-    private bool MayReadPhysicalMechanic => CanReadPhysicalMechanic && !physicalMechanicBusy && physicalMechanicOperation is null;
+    // The work read is the chosen train's, so none is offered before a train is chosen.
+    private bool MayReadPhysicalMechanic => CanReadPhysicalMechanic && controlTrain is not null && !physicalMechanicBusy && physicalMechanicOperation is null;
 
     private bool MayCreatePhysicalMechanic =>
         MayReadPhysicalMechanic && PhysicalMechanicLedger is { CanCreate: true } && physicalMechanicUnit is not null
@@ -496,7 +497,7 @@ public sealed partial class UserAccountViewModel
     public bool CanReadPhysicalInspection =>
         !IsStopping && HasPhysicalControl && CanContactBackend && client is IPhysicalInspectionClient;
 
-    private bool MayReadPhysicalInspection => CanReadPhysicalInspection && !physicalInspectionBusy && physicalInspectionOperation is null;
+    private bool MayReadPhysicalInspection => CanReadPhysicalInspection && controlTrain is not null && !physicalInspectionBusy && physicalInspectionOperation is null;
 
     private static string ExplainPhysicalInspection(string? reason) =>
         PackageDoorProtocol.Words(reason) ?? (reason is null or "" ? "" : SimulationSessionViewModel.ExplainInspection(reason));

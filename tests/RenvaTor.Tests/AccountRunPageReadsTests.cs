@@ -1,0 +1,75 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using CommunityToolkit.Mvvm.Input;
+using NorraTia.App.ViewModels;
+using RenvaTor.Runtime.Contracts;
+using Xunit;
+
+namespace RenvaTor.Tests;
+
+// The run page's reads of the train's work and of the cabs, over the seeded layout's physical startup with the GP9 claimed.
+public sealed class AccountRunPageReadsTests
+{
+    [AvaloniaFact]
+    public async Task TheRunPageReadsTheCabsWithItsTrainChosen()
+    {
+        await using var physical = await ClaimedAsync();
+        var (page, window) = await ControlledRunPageAsync(physical);
+        page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
+        // The read asks for all the cabs of the startup, whichever train is chosen; the chosen train's is shown.
+        await Read(page, page.RefreshPhysicalCabsCommand, () => page.PhysicalCabAuthorityStatus, "No cab is associated with this train.");
+        Assert.NotNull(page.PhysicalCabs);
+        window.Close();
+        await page.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task TheRunPageReadsTheTrainWorkOfTheChosenTrainAndSaysSo()
+    {
+        await using var physical = await ClaimedAsync();
+        var (page, window) = await ControlledRunPageAsync(physical);
+        // With no train chosen there is no train whose work to read.
+        Assert.False(page.RefreshPhysicalInspectionCommand.CanExecute(null) || page.RefreshPhysicalMechanicCommand.CanExecute(null));
+        page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
+        await Read(page, page.RefreshPhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Inspection reports refreshed.");
+        await Read(page, page.RefreshPhysicalMechanicCommand, () => page.PhysicalMechanicMessage, "Mechanical work refreshed.");
+        await Read(page, page.RefreshPhysicalFreightCommand, () => page.PhysicalFreightMessage,
+            "Switching work refreshed from the train's actual position.");
+        window.Close();
+        await page.DisposeAsync();
+    }
+
+    private static async Task<SeededPhysical> ClaimedAsync()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var physical = await SeededPhysical.StartAsync(token);
+        var gp9 = new PhysicalControlRequest(physical.Startup) { TrainId = SeededPhysical.Gp9 };
+        await physical.Client.ReadPhysicalControlAsync(new PhysicalControlRequest(physical.Startup), token);
+        Assert.True((await physical.Client.ClaimPhysicalTrainAsync(gp9 with
+        {
+            BlockId = SeededPhysical.Return, BlockEntryEdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
+        }, token)).Success);
+        return physical;
+    }
+
+    private static async Task<(UserAccountViewModel Page, Window Window)> ControlledRunPageAsync(SeededPhysical physical)
+    {
+        var (page, window) = await PhysicalScreensTests.RunPageAsync(physical.Layout);
+        await PhysicalScreensTests.Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.HasPhysicalControl);
+        return (page, window);
+    }
+
+    // Runs a read once the page lets it until the page says what is expected: the page's own refreshes may hold the
+    // account client a moment, and are then read again.
+    private static async Task Read(UserAccountViewModel page, IAsyncRelayCommand command, Func<string> shown, string expected)
+    {
+        var attempt = 0;
+        do
+        {
+            await SeededSimulationTests.Until(() => command.CanExecute(null) && !page.IsBusy);
+            await command.ExecuteAsync(null);
+        }
+        while (shown() != expected && ++attempt < 5);
+        Assert.Equal(expected, shown());
+    }
+}
