@@ -89,7 +89,12 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     public string BaggageUnitStatus => CurrentBaggageUnit is { } row ?
         $"{EquipmentTitle(row.Equipment)}: {(row.ServiceLegIndex is int stop ? PassengerStopName(stop) : "No service stop confirmed")}. {(row.HandlingOpen ? "Handling is open. Explicitly secure this equipment before movement." : "Handling is closed. Begin handling before loading or unloading.")}"
         : "Choose the actual baggage unit before opening handling or loading.";
-    public string BaggageReason => ExplainBaggage(BaggageWork?.Reason);
+    /// <summary>
+    /// A presented check number that is not the chosen check's, while it waits to be tagged or
+    /// delivered, is said in the words of the backend's mismatch refusal, as Tag and Deliver hold.
+    /// </summary>
+    public string BaggageReason => ExplainBaggage(CurrentBaggageItem is { Stage: "received" or "unloaded" } item
+        && BaggagePresentedCheckNumber.Trim() is { Length: > 0 } presented && presented != item.Check.CheckNumber ? "simulation_baggage_claim_check_mismatch" : BaggageWork?.Reason);
     public string BaggageMessage => baggageMessage;
     /// <summary>
     /// A check snapshot on the event takes priority; otherwise the check number is looked up by id,

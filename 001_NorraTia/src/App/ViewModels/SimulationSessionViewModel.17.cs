@@ -75,7 +75,14 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     public string[] ServiceEquipmentLines => SelectedConductorJob?.ServiceEquipment?.Locations.Select(row => EquipmentTitle(row.Equipment) + " · " + (row.MaximumPieces is int maximum ? row.LoadedPieces + " / " + maximum + " shared handling units · " : "") + (row.CutId is not null ? "Parked cut" : row.TrainId == SelectedConductorJob.TrainId ? "Attached to trip train" : row.TrainId is not null ? "Observed train" : "Location unavailable") + (row.ServiceLegIndex is int leg ? " at " + PassengerStopName(leg) : " · no service location confirmed") + " · " + (row.CargoHandlingOpen || row.BaggageHandlingOpen ? "Handling open: movement protected" : "Handling closed") + " · containing body: " + PassengerFootprintTitle(row.Footprint)).ToArray() ?? [];
     public string CargoUnitStatus => CurrentCargoUnit is { } unit ? EquipmentTitle(unit.Equipment) + ": " + (unit.ServiceLegIndex is int stop ? PassengerStopName(stop) : "No actual service stop confirmed") + ". " + (unit.CargoHandlingOpen ? "Mail and express handling is open. Secure after work before movement." : "Begin handling before loading or unloading.") : "Select the actual carrying car before opening handling or loading.";
     public string ServiceCutStatus => CurrentServiceCut is { } cut ? PassengerStopName(cut.LegIndex) + ": " + (cut.SecuredForPickup ? "Conductor pickup clearance saved." : "Conductor pickup clearance required after all handling is closed.") + " Containing body: " + PassengerFootprintTitle(cut.Footprint) : "Use existing freight instructions for actual setout and pickup. Select a parked service cut to confirm it is secure for the Conductor's rejoin.";
-    public string CargoReason => ExplainStationCargo(CargoWork?.Reason);
+    /// <summary>
+    /// A presented reference (or, at the handoff, recipient) that is not the chosen consignment's is
+    /// said in the words of the backend's mismatch refusal, as Tag and Hand off hold.
+    /// </summary>
+    public string CargoReason => ExplainStationCargo(CurrentCargoItem is { Stage: "received" or "unloaded" } item
+        && (CargoPresentedReference.Trim() is { Length: > 0 } reference && reference != item.Consignment.Reference
+            || item.Stage == "unloaded" && CargoPresentedRecipient.Trim() is { Length: > 0 } recipient && recipient != item.Consignment.Recipient)
+        ? "simulation_station_cargo_recipient_reference_mismatch" : CargoWork?.Reason);
     public string CargoMessage => cargoMessage;
     /// <summary>
     /// First() assumes every event's consignment id is among the saved items and throws if one is
