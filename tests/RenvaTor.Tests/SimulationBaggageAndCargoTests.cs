@@ -57,7 +57,9 @@ public sealed class SimulationBaggageAndCargoTests
             model.AddPassengerGroupCommand.Execute(null);
         }, model.SavePassengerPlanCommand);
         await Step(model, () => model.HasStationPassengerWork, () => model.StationPassengerRole = "Station Agent", model.CreateStationPassengerCommand);
-        await Step(model, () => model.StationPassengerAssignment == "Station Agent: assigned to you.", () => { }, model.ClaimStationPassengerCommand);
+        // A faulted session's run may have left the station work accepted: its claim is then over.
+        await Step(model, () => model.StationPassengerAssignment == "Station Agent: assigned to you." || model.SelectedStationPassengerWork?.Stage == "accepted",
+            () => { }, model.ClaimStationPassengerCommand);
         await Step(model, () => model.StationPassengerReportLines.Any(line => line.Contains("reported present 12")),
             () => (model.StationPassengerCount, model.StationPassengerNotes) = (12, "All present."), model.SendStationPassengerReportCommand);
         await ReadyAsync(model);

@@ -15,6 +15,46 @@ namespace RenvaTor.Tests;
 public sealed class SimulationPassengerJourneyTests
 {
     [AvaloniaFact]
+    public async Task TheRamblersRideToMainAndAlightThereWithTheirBaggageDelivered()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var seeded = await SeededLayout.StartAsync(token, true, passenger: true);
+        var (surface, window) = await SimulationScreenAsync(seeded, token);
+        await using var shown = surface;
+        var model = (SimulationSessionViewModel)((Control)window.Content!).DataContext!;
+        await InSessionAsync(model, true, async () =>
+        {
+            await BaggageLoadedAsync(model);
+            await DriveToMainAsync(model);
+
+            // The Ramblers alight at Main; their two pieces come off Baggage 601 there, the door shut again, and are
+            // delivered against the claim check (a wrong number refused).
+            await Step(model, () => model.PassengerSummary.Contains("1 groups alighted"), () => model.PassengerGroup = model.PassengerGroups.Single(),
+                model.AlightPassengerGroupCommand);
+            model.BaggageUnit = model.BaggageUnits.Single(unit => unit.Title.Contains("Baggage 601"));
+            model.BaggageCheck = model.BaggageChecks.Single();
+            await Step(model, () => model.BaggageUnitStatus.Contains("Handling is open.") || !model.BaggageSummary.Contains("2 loaded"),
+                () => model.BaggageEvidence = "Door open at Main.", model.BeginBaggageHandlingCommand);
+            await Step(model, () => !model.BaggageSummary.Contains("2 loaded"), () => model.BaggageEvidence = "Set on the platform.", model.UnloadBaggageCommand);
+            await Step(model, () => model.BaggageUnitStatus.Contains("Handling is closed."), () => model.BaggageEvidence = "Door shut.", model.SecureBaggageCommand);
+            if (model.BaggageSummary.Contains("0 checks delivered"))
+            {
+                (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-71", "Claimed at the window.");
+                Assert.False(model.DeliverBaggageCommand.CanExecute(null));
+            }
+            await Step(model, () => model.BaggageSummary.Contains("1 checks delivered"),
+                () => (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-17", "Claimed at the window."), model.DeliverBaggageCommand);
+            Assert.Equal("2 checked pieces; 0 loaded; 0 awaiting claim; 1 checks delivered. 0 handling areas open.", model.BaggageSummary);
+
+            // The saved plan, reloaded, reads the group alighted.
+            if (model.ReloadPassengerPlanCommand.CanExecute(null)) model.ReloadPassengerPlanCommand.Execute(null);
+            Assert.EndsWith("alighted", model.PassengerManifestLines.Single());
+            Assert.StartsWith("On board: 0 / 40 declared seats. 0 groups waiting (0 passengers); 1 groups alighted", model.PassengerSummary);
+        });
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AnExpressCrateIsCarriedToMainUnloadedAndHandedOff()
     {
         var token = TestContext.Current.CancellationToken;
