@@ -122,8 +122,11 @@ namespace RenvaTor.Runtime.Core.Organizations
                         dispatchState,
                         heads.FirstOrDefault(head => head.Reason != null)?.Reason
                             ?? (heads.Length == 0 ? "native_physical_signal_output_not_bound" : null),
-                        // A hold reason may carry its subject after a colon; the row carries the reason code.
-                        evaluation?.HoldReasons.FirstOrDefault()?.Split(':')[0]);
+                        // A hold reason may carry its subject after a colon; the row carries the reason code, and a
+                        // stop the signal policy gave in words (e.g. "No progression rule matched") the plain stop code.
+                        evaluation?.HoldReasons.FirstOrDefault()?.Split(':')[0] is { } held
+                            ? held is { Length: > 0 and <= 160 } && held.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_') ? held : "signal_stop"
+                            : null);
                     signal = signal with { OutputAppearance = heads.Length == 0
                         ? null
                         : string.Join(", ", heads.Select(head => $"{head.Ordinal}:{head.OutputAppearance}")) };
