@@ -3,7 +3,8 @@ using Xunit;
 
 namespace RenvaTor.Tests;
 
-// Drive's board (the physical dispatch) is read all the while Run to… moves two engines in turn.
+// Drive's board (the physical dispatch) is read all the while Run to… moves two engines in turn; a Run to for an engine
+// whose run is held is refused in words.
 public sealed class DriveBoardSignalReasonTests
 {
     [Fact]
@@ -58,6 +59,15 @@ public sealed class DriveBoardSignalReasonTests
         // The GP9's way to Siding lies through Return, where the SW1500 stands: its run waits for a route, and is stopped.
         await RunToAsync(SeededPhysical.Gp9, SeededPhysical.Siding, false);
         Assert.True((await client.StopPhysicalTrainAsync(control with { TrainId = SeededPhysical.Gp9 }, token)).Success);
+        // Stopped, its run is held, not over: a new Run to is refused, and Drive says why in words.
+        await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
+        var busy = await client.SendPhysicalScheduleAsync("/api/v1/organization-files/physical-schedules/run-to",
+            new PhysicalScheduleRequest(startup, client.CurrentPhysicalSchedule!.Revision, null, SeededPhysical.Gp9, SpeedStep: 20)
+            {
+                DestinationBlockId = SeededPhysical.Return,
+            }, token);
+        Assert.Equal("native_physical_schedule_start_train_unavailable", busy.ErrorMessage);
+        Assert.StartsWith("The train is not free for a new run", NorraTia.App.Navigation.NativeDriveControl.RunToSentence(busy.ErrorMessage));
         // The SW1500 runs on round to Siding, the turnouts lined for it while the West signal's way by the siding is clear.
         await RunToAsync(SeededPhysical.Sw1500, SeededPhysical.Siding);
     }

@@ -615,6 +615,8 @@ public sealed class NativeDriveControl : IDriveControl
             => "RenvaTor found no track the train could run along from its block to that block. Choose a block the track joins to the train's block.",
         "simulation_schedule_run_to_already_there" or "native_physical_schedule_run_to_already_there"
             => "The train is already in that block.",
+        "native_physical_schedule_start_train_unavailable"
+            => "The train is not free for a new run: it is moving, on a throttle, busy with other work, or its last run is not over yet. Let it stand with its run over, then choose Run to again.",
         "simulation_schedule_run_to_train_not_placed" or "native_physical_schedule_run_to_train_not_placed"
             => "The train is not standing in a block, so it has nowhere to start from. Assign it to the block it stands in first.",
         "simulation_schedule_run_to_reverse_required" or "native_physical_schedule_run_to_reverse_required"
