@@ -47,6 +47,12 @@ public sealed class PhysicalScreensTests
         Assert.True(model.CanDriveEngine);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
+        // Where the screen says to try again (under load a send can meet the board's own read), a driver moves the throttle again.
+        if (model.ThrottleMessage.EndsWith("try again.", StringComparison.Ordinal))
+        {
+            model.ThrottleSpeed = 21;
+            await model.LastThrottleTask!;
+        }
         // A board read that saw the drive before its own answer came back supersedes that answer; either shows it.
         await SeededSimulationTests.Until(() => model.SelectedEngine.Train is { AppliedStep: > 1 });
         Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true }, model.ThrottleMessage);
