@@ -47,7 +47,7 @@ public sealed class PhysicalScreensTests
         Assert.True(model.CanDriveEngine);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
-        // Where the screen says to try again (under load a send can meet the board's own read), a driver moves the throttle again.
+        // Where the screen says to try again (once under the full run's load), a driver moves the throttle again.
         if (model.ThrottleMessage.EndsWith("try again.", StringComparison.Ordinal))
         {
             model.ThrottleSpeed = 21;
