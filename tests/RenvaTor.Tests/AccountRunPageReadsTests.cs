@@ -19,6 +19,9 @@ public sealed class AccountRunPageReadsTests
         // The read asks for all the cabs of the startup, whichever train is chosen; the chosen train's is shown.
         await Read(page, page.RefreshPhysicalCabsCommand, () => page.PhysicalCabAuthorityStatus, "No cab is associated with this train.");
         Assert.NotNull(page.PhysicalCabs);
+        // Step 5 names the chosen train's virtual address, its consist row's, before any cab is associated.
+        var consist = page.PhysicalCabs.Consists.Single(row => row.TrainId == SeededPhysical.Gp9);
+        Assert.Equal($"{consist.TrainName}: select virtual address {consist.VirtualAddress} on your throttle.", page.GuidedVirtualAddress);
         window.Close();
         await page.DisposeAsync();
     }
