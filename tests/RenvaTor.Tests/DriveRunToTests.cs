@@ -33,18 +33,18 @@ public sealed class DriveRunToTests
         await model.LastThrottleTask!;
         await SeededSimulationTests.Until(() => model.Board.BlockName(SeededPhysical.Return) is not null);
 
-        // Run to… and a click on the block, as Drive's board takes it; where the screen says to try again (the board
-        // still settling the last run), a user does, twice at most.
+        // Run to… and a click on the block, as Drive's board takes it; where Drive answers that the train is not free for a
+        // new run (its last run not over yet), a user lets it stand and chooses Run to again, for a minute at most.
+        var notFree = NativeDriveControl.RunToSentence("native_physical_schedule_start_train_unavailable");
         async Task<string> RunToAsync(Guid block)
         {
-            for (var attempt = 1; ; attempt++)
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(1000))
             {
                 model.RunToCommand.Execute(null);
                 var cell = model.Board.Scene.AllCells().Single(cell => model.Board.BlockAt(cell.CellId, cell.Band)?.NodeId == block);
                 Assert.True(model.HandleDestinationClick(cell.CellId, cell.Band));
                 await model.LastRunToTask!;
-                if (attempt == 3 || !model.ThrottleMessage.EndsWith("Check the board and try again.")) return model.ThrottleMessage;
-                await Task.Delay(2000);
+                if (model.ThrottleMessage != notFree || DateTime.UtcNow >= deadline) return model.ThrottleMessage;
             }
         }
 
