@@ -34,7 +34,8 @@ public sealed class DriveRunToTests
         await SeededSimulationTests.Until(() => model.Board.BlockName(SeededPhysical.Return) is not null);
 
         // Run to… and a click on the block, as Drive's board takes it; where Drive answers that the train is not free for a
-        // new run (its last run not over yet), a user lets it stand and chooses Run to again, for a minute at most.
+        // new run (its last run not over yet), or says to try again, a user lets it stand and chooses Run to again, for a
+        // minute at most.
         var notFree = NativeDriveControl.RunToSentence("native_physical_schedule_start_train_unavailable");
         async Task<string> RunToAsync(Guid block)
         {
@@ -44,7 +45,8 @@ public sealed class DriveRunToTests
                 var cell = model.Board.Scene.AllCells().Single(cell => model.Board.BlockAt(cell.CellId, cell.Band)?.NodeId == block);
                 Assert.True(model.HandleDestinationClick(cell.CellId, cell.Band));
                 await model.LastRunToTask!;
-                if (model.ThrottleMessage != notFree || DateTime.UtcNow >= deadline) return model.ThrottleMessage;
+                if (model.ThrottleMessage != notFree && !model.ThrottleMessage.EndsWith("Check the board and try again.") ||
+                    DateTime.UtcNow >= deadline) return model.ThrottleMessage;
             }
         }
 
