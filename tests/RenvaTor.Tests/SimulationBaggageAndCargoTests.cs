@@ -42,12 +42,14 @@ public sealed class SimulationBaggageAndCargoTests
     }
 
     /// <summary>The crew on duty; the Ramblers planned, reported, accepted and ticketed; two pieces of their baggage checked,
-    /// received, tagged and loaded into Baggage 601, its door secured; the group boarded.</summary>
-    internal static async Task BaggageLoadedAsync(SimulationSessionViewModel model)
+    /// received, tagged and loaded into Baggage 601, its door secured; the group boarded. With <paramref name="hikers"/>, a
+    /// second party, the Hikers (7, no ticket or baggage), planned, reported and accepted with them and boarded after them at
+    /// the same stop.</summary>
+    internal static async Task BaggageLoadedAsync(SimulationSessionViewModel model, bool hikers = false)
     {
         await CrewAsync(model);
         // The Ramblers planned, reported present and accepted, and their ticket issued.
-        await Step(model, () => model.PassengerManifestLines.Length == 1, () =>
+        await Step(model, () => model.PassengerManifestLines.Length == (hikers ? 2 : 1), () =>
         {
             model.PassengerUnit = model.PassengerUnits.Single(unit => unit.Title.Contains("Coach 501"));
             model.PassengerSeats = 40;
@@ -55,20 +57,32 @@ public sealed class SimulationBaggageAndCargoTests
             (model.PassengerName, model.PassengerCount) = ("Ramblers", 12);
             (model.PassengerBoardStop, model.PassengerAlightStop) = (model.PassengerStops.First(), model.PassengerStops.Last());
             model.AddPassengerGroupCommand.Execute(null);
+            if (!hikers) return;
+            (model.PassengerName, model.PassengerCount) = ("Hikers", 7);
+            (model.PassengerBoardStop, model.PassengerAlightStop) = (model.PassengerStops.First(), model.PassengerStops.Last());
+            model.AddPassengerGroupCommand.Execute(null);
         }, model.SavePassengerPlanCommand);
         await Step(model, () => model.HasStationPassengerWork, () => model.StationPassengerRole = "Station Agent", model.CreateStationPassengerCommand);
         // A faulted session's run may have left the station work accepted: its claim is then over.
         await Step(model, () => model.StationPassengerAssignment == "Station Agent: assigned to you." || model.SelectedStationPassengerWork?.Stage == "accepted",
             () => { }, model.ClaimStationPassengerCommand);
-        await Step(model, () => model.StationPassengerReportLines.Any(line => line.Contains("reported present 12")),
-            () => (model.StationPassengerCount, model.StationPassengerNotes) = (12, "All present."), model.SendStationPassengerReportCommand);
+        await Step(model, () => model.StationPassengerReportLines.Any(line => line.Contains("reported present 12")), () =>
+        {
+            if (hikers)
+            {
+                model.StationPassengerGroup = model.StationPassengerGroups.Single(group => group.Title.StartsWith("Hikers"));
+                (model.StationPassengerCount, model.StationPassengerNotes) = (7, "All present.");
+                model.StationPassengerGroup = model.StationPassengerGroups.Single(group => group.Title.StartsWith("Ramblers"));
+            }
+            (model.StationPassengerCount, model.StationPassengerNotes) = (12, "All present.");
+        }, model.SendStationPassengerReportCommand);
         await ReadyAsync(model);
         await Step(model, () => model.StationPassengerReportLines.Any(line => line.Contains("accepted 12")), () => { }, model.AcceptStationPassengerCommand);
         await Step(model, () => model.HasPassengerTicketBook, () => (model.PassengerTicketFare, model.PassengerTicketCurrency, model.PassengerTicketYear,
             model.PassengerTicketBasis) = (2.5m, "USD", 1955, "Coach one-way"), model.CreatePassengerTicketBookCommand);
         await Step(model, () => model.PassengerTicketAssignment == "Ticket Agent book: assigned to you.", () => { }, model.ClaimPassengerTicketBookCommand);
         await Step(model, () => model.PassengerTicketHistory.Any(line => line.StartsWith("Ticket issued")),
-            () => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(), model.IssuePassengerTicketCommand);
+            () => model.PassengerTicketGroup = model.PassengerTicketGroups.Single(group => group.Title.StartsWith("Ramblers")), model.IssuePassengerTicketCommand);
         // The issued ticket's acknowledgement reads as saved, not as a response that could not be verified.
         Assert.DoesNotContain("could not be verified", model.PassengerTicketMessage);
 
@@ -100,9 +114,10 @@ public sealed class SimulationBaggageAndCargoTests
         await Step(model, () => !model.BaggageCheckDetail.EndsWith("loading remains."), () => model.BaggageEvidence = "Stowed.", model.LoadBaggageCommand);
         await Step(model, () => model.BaggageUnitStatus.Contains("Handling is closed.") || Arrived(model), () => model.BaggageEvidence = "Door shut.", model.SecureBaggageCommand);
 
-        // The Ramblers board with their baggage loaded.
-        await Step(model, () => model.PassengerSummary.Contains(" 0 groups waiting"), () => model.PassengerGroup = model.PassengerGroups.Single(),
-            model.BoardPassengerGroupCommand);
+        // The Ramblers board with their baggage loaded, then the Hikers at the same stop.
+        foreach (var party in hikers ? new[] { "Ramblers", "Hikers" } : ["Ramblers"])
+            await Step(model, () => !model.PassengerManifestLines.Single(line => line.StartsWith(party)).EndsWith(" waiting"),
+                () => model.PassengerGroup = model.PassengerGroups.Single(group => group.Title.StartsWith(party)), model.BoardPassengerGroupCommand);
     }
 
     /// <summary>The crew on duty; an express crate from the origin to Main received, tagged, loaded into Baggage 601 and

@@ -24,13 +24,14 @@ public sealed class SimulationPassengerJourneyTests
         var model = (SimulationSessionViewModel)((Control)window.Content!).DataContext!;
         await InSessionAsync(model, true, async () =>
         {
-            await BaggageLoadedAsync(model);
+            await BaggageLoadedAsync(model, hikers: true);
             await DriveToMainAsync(model);
 
-            // The Ramblers alight at Main; their two pieces come off Baggage 601 there, the door shut again, and are
-            // delivered against the claim check (a wrong number refused).
-            await Step(model, () => model.PassengerSummary.Contains("1 groups alighted"), () => model.PassengerGroup = model.PassengerGroups.Single(),
-                model.AlightPassengerGroupCommand);
+            // The Ramblers and the Hikers, who boarded after them at Return, alight at Main; the Ramblers' two pieces come
+            // off Baggage 601 there, the door shut again, and are delivered against the claim check (a wrong number refused).
+            foreach (var party in new[] { "Ramblers", "Hikers" })
+                await Step(model, () => model.PassengerManifestLines.Single(line => line.StartsWith(party)).EndsWith(" alighted"),
+                    () => model.PassengerGroup = model.PassengerGroups.Single(group => group.Title.StartsWith(party)), model.AlightPassengerGroupCommand);
             model.BaggageUnit = model.BaggageUnits.Single(unit => unit.Title.Contains("Baggage 601"));
             model.BaggageCheck = model.BaggageChecks.Single();
             await Step(model, () => model.BaggageUnitStatus.Contains("Handling is open.") || !model.BaggageSummary.Contains("2 loaded"),
@@ -46,10 +47,11 @@ public sealed class SimulationPassengerJourneyTests
                 () => (model.BaggagePresentedCheckNumber, model.BaggageEvidence) = ("B-17", "Claimed at the window."), model.DeliverBaggageCommand);
             Assert.Equal("2 checked pieces; 0 loaded; 0 awaiting claim; 1 checks delivered. 0 handling areas open.", model.BaggageSummary);
 
-            // The saved plan, reloaded, reads the group alighted.
+            // The saved plan, reloaded, reads both groups alighted.
             if (model.ReloadPassengerPlanCommand.CanExecute(null)) model.ReloadPassengerPlanCommand.Execute(null);
-            Assert.EndsWith("alighted", model.PassengerManifestLines.Single());
-            Assert.StartsWith("On board: 0 / 40 declared seats. 0 groups waiting (0 passengers); 1 groups alighted", model.PassengerSummary);
+            Assert.Equal(2, model.PassengerManifestLines.Length);
+            Assert.All(model.PassengerManifestLines, line => Assert.EndsWith("alighted", line));
+            Assert.StartsWith("On board: 0 / 40 declared seats. 0 groups waiting (0 passengers); 2 groups alighted", model.PassengerSummary);
         });
         window.Close();
     }

@@ -383,11 +383,11 @@ internal static partial class OrganizationOperatingSessionStateReader
                 if (entry.Kind == "passengers-boarded")
                 {
                     // Boarding happens only at the group's board stop, while it is waiting, and
-                    // when no other group boarding at that stop is already onboard.
+                    // when no other onboard group is still due to alight at that stop.
                     if (freightCompleted || status != "waiting" || group.BoardLegIndex != stop ||
                         passenger.Groups.Any(item =>
                             item.Group.GroupId != id && item.Status == "onboard" &&
-                            item.Group.BoardLegIndex == stop))
+                            item.Group.AlightLegIndex == stop))
                     {
                         throw Invalid();
                     }
