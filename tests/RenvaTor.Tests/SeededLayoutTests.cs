@@ -253,8 +253,10 @@ public sealed class SeededSimulationTests
             await Checked(simulation.SendSimulationCommandAsync(new(session, "end"), token));
             return export.Receipt;
         }, token, "OperatingSession");
-        Assert.Equal((Path.GetFullPath(pdf), 1), (receipt.OutputPath, receipt.PageCount));
+        // The receipt counts the pages written (one with DejaVu Sans, two with Noto Sans's taller lines).
         Assert.Equal("%PDF"u8.ToArray(), File.ReadAllBytes(pdf)[..4]);
+        using var written = PdfSharpCore.Pdf.IO.PdfReader.Open(pdf, PdfSharpCore.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.Equal((Path.GetFullPath(pdf), written.PageCount), (receipt.OutputPath, receipt.PageCount));
     }
 
     // A dispatcher names the dispatch revision it decided on. The board changes on its own after the start (its
