@@ -635,14 +635,15 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
 
     /// <summary>
     /// Start and command are the positive operations paths; both carry their material in the
-    /// request, which the owner applies.
+    /// request: the start goes to the owner's start, the command to its command.
     /// </summary>
     internal Task<PhysicalOperationsResult> ChangePhysicalOperationsAsync(
         OperatorAccountOwner owner, PhysicalOperationsRequest request, string path, UserAccountSnapshot? expected,
         CancellationToken cancellation) =>
         RunPhysicalChangeAsync(owner, request.Startup, expected,
-            (startup, actor, changed) => startup.StartOperationsAsync(
-                request, actor, () => changed() ?? null!, cancellation),
+            (startup, actor, changed) => path == PhysicalOperationsProtocol.CommandPath
+                ? startup.CommandOperationsAsync(request, actor, () => changed() ?? null!, cancellation)
+                : startup.StartOperationsAsync(request, actor, () => changed() ?? null!, cancellation),
             static result => result.ErrorMessage,
             static reason => new PhysicalOperationsResult(false, null, reason), cancellation);
 
