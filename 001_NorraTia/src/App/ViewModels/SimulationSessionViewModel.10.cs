@@ -225,7 +225,7 @@ public sealed partial class SimulationSessionViewModel :
     /// <summary>
     /// Unrecognised reasons, including null, fall to the generic refresh prompt.
     /// </summary>
-    private static string ExplainStaffing(string reason) => reason switch {
+    internal static string ExplainStaffing(string reason) => reason switch {
         "simulation_dispatcher_service_required" =>
             "Radio and automatic dispatch are not available yet.",
         "simulation_dispatcher_assignment_required" =>

@@ -145,14 +145,16 @@ public sealed partial class UserAccountViewModel
             ? assignment.Name + " (" + assignment.Era + ") staffs the dispatcher desk."
             : "The dispatcher desk is not staffed.";
 
-    public string PhysicalDispatcherStatus => PhysicalDispatcherStaffing?.Reason is { Length: > 0 } reason ? ControlReason(reason) : "";
+    public string PhysicalDispatcherStatus => PhysicalDispatcherStaffing?.Reason is { Length: > 0 } reason ? SimulationSessionViewModel.ExplainStaffing(reason) : "";
 
+    // An assign gets a fresh assignment id, as the simulation's desk sends; the desk may be staffed while no
+    // current assignment stands.
     public IAsyncRelayCommand AssignPhysicalDispatcherCommand => field ??= new AsyncRelayCommand(
-        () => PhysicalDispatcherChoice is { } choice && PhysicalDispatcherStaffing is { } staffing
-            ? SendOperationsCommandAsync(OperationsCommand("assign-dispatcher", staffing.Assignment.AssignmentId,
+        () => PhysicalDispatcherChoice is { } choice && PhysicalDispatcherStaffing is not null
+            ? SendOperationsCommandAsync(OperationsCommand("assign-dispatcher", Guid.NewGuid(),
                 personaId: choice.Candidate.PersonaId, era: choice.Candidate.Era), choice.Candidate.Name + " now staffs the dispatcher desk.")
             : Task.CompletedTask,
-        () => MaySendOperationsCommand && PhysicalDispatcherStaffing is { Assignment.AssignmentRequired: true } && PhysicalDispatcherChoice is { Available: true });
+        () => MaySendOperationsCommand && PhysicalDispatcherStaffing is { Assignment: null or { AssignmentRequired: true } } && PhysicalDispatcherChoice is { Available: true });
 
     public IAsyncRelayCommand ReleasePhysicalDispatcherCommand => field ??= new AsyncRelayCommand(
         () => PhysicalDispatcherStaffing is { } staffing
