@@ -33,6 +33,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     PhysicalOperationsCommand(request, actor, out stopTrain);
                 CommitPhysicalDutyCommand(refusal is null);
                 if (refusal is not null) return OperationsRefused(refusal, actor);
+                RefreshPassengerReservations(true);
                 operatingRevision++;
                 operatingDirty = true;
             }
@@ -59,9 +60,12 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         if (SimulationGroundProtocol.IsAction(command.Action)) return PhysicalGroundCommand(request, actor);
         if (PhysicalOperationsProtocol.IsConductorAction(command.Action))
         {
-            var conducted = physicalConductors!.Command(command, actor);
+            var before = physicalConductors!.CaptureState();
+            var conducted = physicalConductors.Command(command, actor);
             stopTrain = conducted.StopTrainId;
-            return conducted.Success ? null : conducted.Reason;
+            if (!conducted.Success) return conducted.Reason;
+            RevokeUnsafeParkedCoupling(before, physicalConductors.CaptureState());
+            return null;
         }
         if (PhysicalOperationsProtocol.IsHostlerAction(command.Action)) return PhysicalHostlerCommand(command, actor, out stopTrain);
         if (PhysicalOperationsProtocol.IsYardmasterAction(command.Action)) return PhysicalYardmasterCommand(command, actor);
