@@ -159,7 +159,7 @@ public sealed class PhysicalOperationsTests
     public async Task TheCrewJobsReadTheStartupAndEachTakesACommand()
     {
         var token = TestContext.Current.CancellationToken;
-        await using var physical = await SeededPhysical.StartAsync(token);
+        await using var physical = await SeededPhysical.StartAsync(token, yard: true);
         var client = physical.Client;
         var startup = physical.Startup;
         var session = startup.ExpectedSessionId!.Value;
@@ -184,6 +184,22 @@ public sealed class PhysicalOperationsTests
             new PhysicalOperationsRequest(startup, operations.Operations.Revision, "OperatingSession"), token);
         Assert.Equal(("active", "OperatingSession"), (started.Operations!.Status, started.Operations.Profile));
 
+        // An engineer job on the yard's schedule "Return to Main" is created for the GP9 and claimed on the command path;
+        // a second job for the same train is refused.
+        var job = Guid.NewGuid();
+        var schedule = Guid.Parse("5eed0000-0000-4000-8000-000000000c01");
+        Task<PhysicalOperationsResult> Command(PhysicalOperationsSnapshot last, string action, Guid id, Guid? train = null, string? text = null) =>
+            client.SendPhysicalOperationsAsync(PhysicalOperationsProtocol.CommandPath, new PhysicalOperationsRequest(startup, last.Revision,
+                Command: new SimulationOperationsCommand(last.OperatingSessionId!.Value, last.Revision, action, id,
+                    train is null ? null : schedule, train, text)), token);
+        var created = await Command(started.Operations, "create", job, gp9, "Local to Main");
+        Assert.True(created.Success, created.ErrorMessage);
+        Assert.Equal("simulation_operations_train_owned", (await Command(created.Operations!, "create", Guid.NewGuid(), gp9, "Again")).ErrorMessage);
+        var claimed = await Command(created.Operations!, "claim", job);
+        Assert.True(claimed.Success, claimed.ErrorMessage);
+        var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
+        Assert.Equal(("Return to Main", "ready", 1L), (engineer.ScheduleName, engineer.Stage, engineer.AssignmentGeneration));
+
         var industry = await client.ReadPhysicalIndustryAsync(new PhysicalIndustryRequest(startup), token);
         Assert.Equal("Feed mill", Assert.Single(industry.Industry!.Industry.Sites).Name);
         var advanced = await client.ChangePhysicalIndustryAsync(new PhysicalIndustryRequest(startup,
@@ -196,11 +212,11 @@ public sealed class PhysicalOperationsTests
         var work = Assert.Single(requested.TrackWork!.TrackWork.Work);
         Assert.Equal(("requested", "claim"), (work.Status, Assert.Single(work.AllowedActions)));
 
-        // The SW1500's fan is reported, which holds it.
-        var sw1500 = SeededPhysical.Sw1500;
-        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, sw1500), token);
-        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, sw1500, new SimulationMechanicCommand(session,
-            mechanic.Mechanic!.Mechanic.Revision, "create", sw1500, Guid.NewGuid(), LocomotiveId: sw1500, WorkKind: "corrective",
+        // The SW1500's fan is reported, which holds the Yard Switcher.
+        var switcher = SeededPhysical.YardSwitcher;
+        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, switcher), token);
+        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, switcher, new SimulationMechanicCommand(session,
+            mechanic.Mechanic!.Mechanic.Revision, "create", switcher, Guid.NewGuid(), LocomotiveId: SeededPhysical.Sw1500, WorkKind: "corrective",
             SystemArea: "General", Text: "noisy fan", Confirmed: true)), token);
         Assert.Equal(("held", "simulation_mechanic_held"), (Assert.Single(reported.Mechanic!.Mechanic.Conditions).Status,
             reported.Mechanic.Mechanic.MovementRefusal));

@@ -15,6 +15,8 @@ internal sealed class SeededPhysical : IAsyncDisposable
     internal static readonly Guid Simulator = Guid.Parse("5eed0000-0000-4000-8000-000000000501");
     internal static readonly Guid Gp9 = Guid.Parse("5eed0000-0000-4000-8000-000000000901");
     internal static readonly Guid Sw1500 = Guid.Parse("5eed0000-0000-4000-8000-000000000902");
+    /// <summary>The yard's consist train of the SW1500 and a boxcar.</summary>
+    internal static readonly Guid YardSwitcher = Guid.Parse("5eed0000-0000-4000-8000-000000000942");
     internal static readonly Guid Main = Guid.Parse("5eed0000-0000-4000-8000-000000000201");
     internal static readonly Guid Return = Guid.Parse("5eed0000-0000-4000-8000-000000000202");
     internal static readonly Guid Siding = Guid.Parse("5eed0000-0000-4000-8000-000000000203");
@@ -46,11 +48,12 @@ internal sealed class SeededPhysical : IAsyncDisposable
 
     /// <summary>The seeded physical startup, with the backend's phone listener where <paramref name="phone"/> says, on the
     /// layout with the seed's micro node when <paramref name="microNodes"/>; with <paramref name="station"/>, that
-    /// command station's connection saved over the simulator's (same id, so the seed's turnouts stay bound to it).</summary>
+    /// command station's connection saved over the simulator's (same id, so the seed's turnouts stay bound to it); with
+    /// <paramref name="yard"/>, on the layout with the seed's yard work and its schedule.</summary>
     internal static async Task<SeededPhysical> StartAsync(CancellationToken token, PhoneThrottleOffer? phone = null,
-        bool microNodes = false, HardwareConnectionSettings? station = null)
+        bool microNodes = false, HardwareConnectionSettings? station = null, bool yard = false)
     {
-        var layout = await SeededLayout.StartAsync(token, true, null, phone, microNodes);
+        var layout = await SeededLayout.StartAsync(token, true, null, phone, microNodes, yard);
         try
         {
             var client = (UserAccountClient)layout.Connection.Account;
@@ -72,9 +75,10 @@ internal sealed class SeededPhysical : IAsyncDisposable
             var prepared = await client.PreparePhysicalStartupAsync(scope with { TrackPowerOffConfirmed = true }, token);
             Assert.True(prepared.Success, prepared.ErrorMessage);
             scope = scope with { ExpectedSessionId = prepared.Startup.SessionId };
-            foreach (var (locomotive, block) in new[] { (Gp9, Return), (Sw1500, Siding) })
+            // With the yard, the SW1500 stands in its consist, whose train is placed as the seed made it.
+            foreach (var (locomotive, block) in new[] { (Gp9, Return), (yard ? YardSwitcher : Sw1500, Siding) })
             {
-                var adopted = await client.AdoptPhysicalLocomotiveAsync(scope with { RollingStockId = locomotive, OutputConnectionId = Simulator }, token);
+                var adopted = locomotive == YardSwitcher ? prepared : await client.AdoptPhysicalLocomotiveAsync(scope with { RollingStockId = locomotive, OutputConnectionId = Simulator }, token);
                 Assert.True(adopted.Success, adopted.ErrorMessage);
                 var placed = await client.PlacePhysicalTrainAsync(scope with
                 {
