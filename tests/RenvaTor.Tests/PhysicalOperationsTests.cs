@@ -199,6 +199,9 @@ public sealed class PhysicalOperationsTests
         Assert.True(claimed.Success, claimed.ErrorMessage);
         var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
         Assert.Equal(("Return to Main", "ready", 1L), (engineer.ScheduleName, engineer.Stage, engineer.AssignmentGeneration));
+        // The job is cancelled: an open job holds the GP9, which the freight read and the run-to below need free.
+        var cancelled = await Command(claimed.Operations!, "cancel", job);
+        Assert.True(cancelled.Success, cancelled.ErrorMessage);
 
         var industry = await client.ReadPhysicalIndustryAsync(new PhysicalIndustryRequest(startup), token);
         Assert.Equal("Feed mill", Assert.Single(industry.Industry!.Industry.Sites).Name);
@@ -236,7 +239,7 @@ public sealed class PhysicalOperationsTests
         Assert.Equal("hosted_cab_client_stale", (await client.SendPhysicalHostedTurnoutsAsync(PhysicalHostedTurnoutProtocol.GrantPath,
             new PhysicalHostedTurnoutRequest(startup, hosted.Panel.Revision, Guid.NewGuid(), [SeededPhysical.WestTurnout.ToString()]), token)).ErrorMessage);
 
-        // The layout authors no schedule, so a start names an unknown one; a run-to plans its own direct path.
+        // A start names a schedule the layout does not author; a run-to plans its own direct path.
         var schedules = await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
         Assert.Equal("native_physical_schedule_unknown", (await client.SendPhysicalScheduleAsync(PhysicalScheduleProtocol.StartPath,
             new PhysicalScheduleRequest(startup, schedules.Schedules.Revision, Guid.NewGuid(), gp9, SpeedStep: 20), token)).ErrorMessage);
@@ -248,14 +251,14 @@ public sealed class PhysicalOperationsTests
         Assert.True(runTo.Success, runTo.ErrorMessage);
         Assert.Equal(("accepted", gp9, ScheduleRunToProtocol.DirectPathScheduleId), (runTo.Schedules!.LastCommand!.Status,
             runTo.Schedules.LastCommand.TrainId, runTo.Schedules.LastCommand.ScheduleId));
-        // Once the West turnout lies for its path the run is listed, and it drives the GP9 towards Main.
+        // Once the West turnout lies for its path the run is listed beside the cancelled job's, and it drives the GP9 towards Main.
         PhysicalScheduleRun? run = null;
         var applied = 0;
         for (var deadline = DateTime.UtcNow.AddSeconds(30); applied != 20 && DateTime.UtcNow < deadline; await Task.Delay(250, token))
         {
             var read = await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
             Assert.True(read.Success, read.ErrorMessage);
-            (run, applied) = (read.Schedules.Runs.SingleOrDefault(), Row(read.Schedules.Control, gp9).AppliedSpeedStep);
+            (run, applied) = (read.Schedules.Runs.SingleOrDefault(row => row.Status != "cancelled"), Row(read.Schedules.Control, gp9).AppliedSpeedStep);
         }
         Assert.Equal(("moving", SeededPhysical.Main, 20), (run?.Status, run?.TargetBlockId, applied));
     }
