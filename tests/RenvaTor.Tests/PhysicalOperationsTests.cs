@@ -159,7 +159,7 @@ public sealed class PhysicalOperationsTests
     public async Task TheCrewJobsReadTheStartupAndEachTakesACommand()
     {
         var token = TestContext.Current.CancellationToken;
-        await using var physical = await SeededPhysical.StartAsync(token);
+        await using var physical = await SeededPhysical.StartAsync(token, yard: true);
         var client = physical.Client;
         var startup = physical.Startup;
         var session = startup.ExpectedSessionId!.Value;
@@ -184,6 +184,25 @@ public sealed class PhysicalOperationsTests
             new PhysicalOperationsRequest(startup, operations.Operations.Revision, "OperatingSession"), token);
         Assert.Equal(("active", "OperatingSession"), (started.Operations!.Status, started.Operations.Profile));
 
+        // An engineer job on the yard's schedule "Return to Main" is created for the GP9 and claimed on the command path;
+        // a second job for the same train is refused.
+        var job = Guid.NewGuid();
+        var schedule = Guid.Parse("5eed0000-0000-4000-8000-000000000c01");
+        Task<PhysicalOperationsResult> Command(PhysicalOperationsSnapshot last, string action, Guid id, Guid? train = null, string? text = null) =>
+            client.SendPhysicalOperationsAsync(PhysicalOperationsProtocol.CommandPath, new PhysicalOperationsRequest(startup, last.Revision,
+                Command: new SimulationOperationsCommand(last.OperatingSessionId!.Value, last.Revision, action, id,
+                    train is null ? null : schedule, train, text)), token);
+        var created = await Command(started.Operations, "create", job, gp9, "Local to Main");
+        Assert.True(created.Success, created.ErrorMessage);
+        Assert.Equal("simulation_operations_train_owned", (await Command(created.Operations!, "create", Guid.NewGuid(), gp9, "Again")).ErrorMessage);
+        var claimed = await Command(created.Operations!, "claim", job);
+        Assert.True(claimed.Success, claimed.ErrorMessage);
+        var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
+        Assert.Equal(("Return to Main", "ready", 1L), (engineer.ScheduleName, engineer.Stage, engineer.AssignmentGeneration));
+        // The job is cancelled: an open job holds the GP9, which the freight read and the run-to below need free.
+        var cancelled = await Command(claimed.Operations!, "cancel", job);
+        Assert.True(cancelled.Success, cancelled.ErrorMessage);
+
         var industry = await client.ReadPhysicalIndustryAsync(new PhysicalIndustryRequest(startup), token);
         Assert.Equal("Feed mill", Assert.Single(industry.Industry!.Industry.Sites).Name);
         var advanced = await client.ChangePhysicalIndustryAsync(new PhysicalIndustryRequest(startup,
@@ -196,11 +215,11 @@ public sealed class PhysicalOperationsTests
         var work = Assert.Single(requested.TrackWork!.TrackWork.Work);
         Assert.Equal(("requested", "claim"), (work.Status, Assert.Single(work.AllowedActions)));
 
-        // The SW1500's fan is reported, which holds it.
-        var sw1500 = SeededPhysical.Sw1500;
-        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, sw1500), token);
-        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, sw1500, new SimulationMechanicCommand(session,
-            mechanic.Mechanic!.Mechanic.Revision, "create", sw1500, Guid.NewGuid(), LocomotiveId: sw1500, WorkKind: "corrective",
+        // The SW1500's fan is reported, which holds the Yard Switcher.
+        var switcher = SeededPhysical.YardSwitcher;
+        var mechanic = await client.ReadPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, switcher), token);
+        var reported = await client.CommandPhysicalMechanicAsync(new PhysicalMechanicRequest(startup, switcher, new SimulationMechanicCommand(session,
+            mechanic.Mechanic!.Mechanic.Revision, "create", switcher, Guid.NewGuid(), LocomotiveId: SeededPhysical.Sw1500, WorkKind: "corrective",
             SystemArea: "General", Text: "noisy fan", Confirmed: true)), token);
         Assert.Equal(("held", "simulation_mechanic_held"), (Assert.Single(reported.Mechanic!.Mechanic.Conditions).Status,
             reported.Mechanic.Mechanic.MovementRefusal));
@@ -220,7 +239,7 @@ public sealed class PhysicalOperationsTests
         Assert.Equal("hosted_cab_client_stale", (await client.SendPhysicalHostedTurnoutsAsync(PhysicalHostedTurnoutProtocol.GrantPath,
             new PhysicalHostedTurnoutRequest(startup, hosted.Panel.Revision, Guid.NewGuid(), [SeededPhysical.WestTurnout.ToString()]), token)).ErrorMessage);
 
-        // The layout authors no schedule, so a start names an unknown one; a run-to plans its own direct path.
+        // A start names a schedule the layout does not author; a run-to plans its own direct path.
         var schedules = await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
         Assert.Equal("native_physical_schedule_unknown", (await client.SendPhysicalScheduleAsync(PhysicalScheduleProtocol.StartPath,
             new PhysicalScheduleRequest(startup, schedules.Schedules.Revision, Guid.NewGuid(), gp9, SpeedStep: 20), token)).ErrorMessage);
@@ -232,14 +251,14 @@ public sealed class PhysicalOperationsTests
         Assert.True(runTo.Success, runTo.ErrorMessage);
         Assert.Equal(("accepted", gp9, ScheduleRunToProtocol.DirectPathScheduleId), (runTo.Schedules!.LastCommand!.Status,
             runTo.Schedules.LastCommand.TrainId, runTo.Schedules.LastCommand.ScheduleId));
-        // Once the West turnout lies for its path the run is listed, and it drives the GP9 towards Main.
+        // Once the West turnout lies for its path the run is listed beside the cancelled job's, and it drives the GP9 towards Main.
         PhysicalScheduleRun? run = null;
         var applied = 0;
         for (var deadline = DateTime.UtcNow.AddSeconds(30); applied != 20 && DateTime.UtcNow < deadline; await Task.Delay(250, token))
         {
             var read = await client.ReadPhysicalScheduleAsync(new PhysicalScheduleRequest(startup), token);
             Assert.True(read.Success, read.ErrorMessage);
-            (run, applied) = (read.Schedules.Runs.SingleOrDefault(), Row(read.Schedules.Control, gp9).AppliedSpeedStep);
+            (run, applied) = (read.Schedules.Runs.SingleOrDefault(row => row.Status != "cancelled"), Row(read.Schedules.Control, gp9).AppliedSpeedStep);
         }
         Assert.Equal(("moving", SeededPhysical.Main, 20), (run?.Status, run?.TargetBlockId, applied));
     }
