@@ -26,6 +26,13 @@ public sealed class RuntimeRosterReaderTests
         Assert.True(roster.HasInventoryArtifact);
         Assert.False(roster.HasConsistsArtifact);
         Assert.Equal(["roster_zero_guid_consist_references_discarded:1"], roster.Diagnostics);
+
+        // The seed's Valley Local: its locomotive member carries the GP9's decoder address, which the physical world's
+        // consist check compares with the roster's (read as 0, the train was placed but could not be claimed).
+        var seed = RuntimeRosterReader.Read(File.ReadAllBytes(Path.Combine(LayoutSeed.PassengerFolder, "roster", "inventory.json")),
+            File.ReadAllBytes(Path.Combine(LayoutSeed.PassengerFolder, "roster", "consists.json")));
+        var member = Assert.Single(Assert.Single(seed.Consists).Members, row => seed.Inventory.Single(item => item.Id == row.RollingStockId).IsLocomotive);
+        Assert.Equal((1751, 1751), (member.DccAddress, seed.Inventory.Single(item => item.Id == member.RollingStockId).DccAddress));
     }
 
     [Theory]
