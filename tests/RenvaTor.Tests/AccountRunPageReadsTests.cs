@@ -17,7 +17,9 @@ public sealed class AccountRunPageReadsTests
         var (page, window) = await ControlledRunPageAsync(physical);
         page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
         // The read asks for all the cabs of the startup, whichever train is chosen; the chosen train's is shown.
-        await Read(page, page.RefreshPhysicalCabsCommand, () => page.PhysicalCabAuthorityStatus, "No cab is associated with this train.");
+        // The same words stand before the cabs are read, so a read the page's own refreshes kept from the client is made again.
+        for (var attempt = 0; page.PhysicalCabs is null && attempt < 5; attempt++)
+            await Read(page, page.RefreshPhysicalCabsCommand, () => page.PhysicalCabAuthorityStatus, "No cab is associated with this train.");
         Assert.NotNull(page.PhysicalCabs);
         // Step 5 names the chosen train's virtual address, its consist row's, before any cab is associated.
         var consist = page.PhysicalCabs.Consists.Single(row => row.TrainId == SeededPhysical.Gp9);

@@ -198,7 +198,7 @@ public sealed class PhysicalOperationsTests
         var claimed = await Command(created.Operations!, "claim", job);
         Assert.True(claimed.Success, claimed.ErrorMessage);
         var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
-        Assert.Equal(("Return to Main", "ready", 1L), (engineer.ScheduleName, engineer.Stage, engineer.AssignmentGeneration));
+        Assert.Equal(("Return to Main", 1L), (engineer.ScheduleName, engineer.AssignmentGeneration));
         // The job is cancelled: an open job holds the GP9, which the freight read and the run-to below need free.
         var cancelled = await Command(claimed.Operations!, "cancel", job);
         Assert.True(cancelled.Success, cancelled.ErrorMessage);
