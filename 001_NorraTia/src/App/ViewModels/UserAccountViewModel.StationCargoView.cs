@@ -119,10 +119,12 @@ public sealed partial class UserAccountViewModel
 
     public ImmutableArray<string> PhysicalStationCargoKinds { get; } = ["Storage mail", "Express"];
 
+    private static readonly ImmutableArray<string> PhysicalMailUnitLabels = ["sack", "pouch"], PhysicalExpressUnitLabels = ["parcel", "crate"];
+
     public ImmutableArray<string> PhysicalStationCargoUnitLabels => physicalStationCargoKind switch
     {
-        "Storage mail" => ["sack", "pouch"],
-        "Express" => ["parcel", "crate"],
+        "Storage mail" => PhysicalMailUnitLabels,
+        "Express" => PhysicalExpressUnitLabels,
         _ => [],
     };
 
