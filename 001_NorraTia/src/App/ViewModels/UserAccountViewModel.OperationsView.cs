@@ -96,7 +96,9 @@ public sealed partial class UserAccountViewModel
         {
             succeeded?.Invoke();
         }
-        report(result.Success ? done : ControlReason(result.ErrorMessage));
+        // A job refusal (simulation_operations_…, simulation_conductor_…) is worded as the simulation's job panels word it.
+        report(result.Success ? done : result.ErrorMessage is { } reason && reason.StartsWith("simulation_", StringComparison.Ordinal)
+            ? SimulationSessionViewModel.Explain(reason) : ControlReason(result.ErrorMessage));
         NotifyState();
         NotifyPhysicalOperationsState();
     }
