@@ -368,7 +368,7 @@ internal sealed class NativePhysicalSchedulePlanner
     // A train placed in its start block is planned from the block end of the
     // edge it entered by; a train not placed in a block is planned from its
     // own edge position.
-    private static NativePhysicalPositionEstimate? PlanningHead(
+    internal static NativePhysicalPositionEstimate? PlanningHead(
         LayoutRuntimeDefinition definition, NativePhysicalPositionEstimate position,
         Guid startBlockId, out bool atRest, out bool atNode)
     {

@@ -205,11 +205,17 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     current.State.Plan.ConsistId != train.Definition.ConsistId)
                     return "simulation_operations_source_changed";
                 // The train must lie inside a span of the current leg. Its travel direction must
-                // be consistent with the plan's forward flag and the span's along-edge flag.
-                if (!current.State.Plan.Legs[current.State.LegIndex].Spans.Any(span => span.EdgeId == train.Position.EdgeId &&
-                    train.Position.OffsetMm >= Math.Min(span.FromMm, span.ToMm) &&
-                    train.Position.OffsetMm <= Math.Max(span.FromMm, span.ToMm) &&
-                    train.Position.ForwardAlongEdge == current.State.Plan.Forward == span.AlongEdge))
+                // be consistent with the plan's forward flag and the span's along-edge flag. A train
+                // placed in a block is judged where the planner planned it from: its block's node, where
+                // the leg's first span begins.
+                var head = NativePhysicalSchedulePlanner.PlanningHead(input.Definition, train.Position,
+                    current.State.Plan.StartBlockId, out _, out var atNode) ?? train.Position;
+                var spans = current.State.Plan.Legs[current.State.LegIndex].Spans;
+                if (!(atNode && head.ForwardAlongEdge == current.State.Plan.Forward == spans[0].AlongEdge) &&
+                    !spans.Any(span => span.EdgeId == head.EdgeId &&
+                    head.OffsetMm >= Math.Min(span.FromMm, span.ToMm) &&
+                    head.OffsetMm <= Math.Max(span.FromMm, span.ToMm) &&
+                    head.ForwardAlongEdge == current.State.Plan.Forward == span.AlongEdge))
                     return "native_physical_operations_itinerary_changed";
                 var schedule = input.Definition.AuthoredSchedules.Schedules.FirstOrDefault(row =>
                     row.Id == current.State.Plan.ScheduleId) ?? null;
