@@ -96,9 +96,7 @@ public sealed partial class UserAccountViewModel
         {
             succeeded?.Invoke();
         }
-        // A job refusal (simulation_operations_…, simulation_conductor_…) is worded as the simulation's job panels word it.
-        report(result.Success ? done : result.ErrorMessage is { } reason && reason.StartsWith("simulation_", StringComparison.Ordinal)
-            ? SimulationSessionViewModel.Explain(reason) : ControlReason(result.ErrorMessage));
+        report(result.Success ? done : ControlReason(result.ErrorMessage));
         NotifyState();
         NotifyPhysicalOperationsState();
     }
