@@ -232,7 +232,8 @@ public sealed partial class UserAccountViewModel
             position = pending.Position;
             manualReport = new PhysicalManualSwitchReportIntent(PhysicalManualEvidence.Trim(), pending.RequestId);
         }
-        var intent = new PhysicalDispatchRequest(scope, path == PhysicalDispatchProtocol.ReadPath ? 0 : physicalDispatch?.Revision ?? 0, resource, null, position, manualReport);
+        var intent = new PhysicalDispatchRequest(scope, path == PhysicalDispatchProtocol.ReadPath ? 0 : physicalDispatch?.Revision ?? 0, resource,
+            path == PhysicalDispatchProtocol.RoutePath ? SelectedPhysicalRouteTrain?.Train?.TrainId : null, position, manualReport);
         if (!PhysicalDispatchProtocol.ValidRequest(intent, path))
         {
             PhysicalDispatchMessage = DispatchReason("physical_dispatch_request_invalid");
