@@ -85,9 +85,9 @@ public sealed partial class UserAccountViewModel
     public IAsyncRelayCommand ReleasePhysicalRouteCommand => field ??= kfm(PhysicalDispatchProtocol.ReleaseRoutePath,
         () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRelease: true });
 
-    /// <summary>The dispatch runner names no train, so a route is requested only with no train assigned.</summary>
+    /// <summary>The route is requested for the actual train chosen with it, or for no train.</summary>
     public IAsyncRelayCommand RequestPhysicalRouteCommand => field ??= kfm(PhysicalDispatchProtocol.RoutePath,
-        () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRequest: true } && SelectedPhysicalRouteTrain is null or { IsUnassigned: true });
+        () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRequest: true });
 
     public ImmutableArray<PhysicalDispatchTurnout?> PhysicalManualTurnouts =>
         [.. PhysicalPoints.Where(static point => string.Equals(point?.ControlType, "manual", StringComparison.OrdinalIgnoreCase))];
@@ -122,6 +122,8 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyPhysicalDispatchViewState()
     {
+        // A new board brings new rows, and a picker whose list is replaced drops its choice: both are taken again by id.
+        (Guid? route, Guid? train) = (SelectedPhysicalDispatchRoute?.RouteId, SelectedPhysicalRouteTrain?.Train?.TrainId);
         foreach (string property in new[]
                  {
                      nameof(IsPhysicalDispatchVisible), nameof(PhysicalDispatchStatus), nameof(HasPhysicalManualTimeout),
@@ -132,6 +134,8 @@ public sealed partial class UserAccountViewModel
         {
             OnPropertyChanged(property);
         }
+        SelectedPhysicalDispatchRoute = PhysicalDispatchRoutes.FirstOrDefault(row => row.RouteId == route);
+        SelectedPhysicalRouteTrain = train is null ? SelectedPhysicalRouteTrain : PhysicalRouteTrainOptions.FirstOrDefault(row => row.Train?.TrainId == train);
         OnPropertyChanged(nameof(PhysicalDispatchSafetyNotices));
         OnPropertyChanged(nameof(HasPhysicalDispatchSafetyNotices));
         RuleNotifications.Update(physicalDispatch?.RuleNotifications, observation.RuntimeInstanceId, observation.Snapshot.UserId,
