@@ -336,8 +336,12 @@ public sealed class PhysicalScreensTests
         await Run(page.RefreshPhysicalDispatchCommand, () => !page.PhysicalDispatchRoutes.IsEmpty);
         await Run(page.BeginPhysicalDispatchCommand, () => true);
         page.SelectedPhysicalDispatchRoute = page.PhysicalDispatchRoutes.Single(row => row.RouteId == Guid.Parse(SeededPhysical.RouteByTheMain));
+        page.SelectedPhysicalRouteTrain = page.PhysicalRouteTrainOptions.Single(row => row.Train?.TrainId == SeededPhysical.Gp9);
         await Run(page.RequestPhysicalRouteCommand, () => page.PhysicalDispatchRoutes.Any(row => row.Phase == "Locked"));
         Assert.Equal(["Locked", "Idle"], page.PhysicalDispatchRoutes.OrderBy(row => row.Name).Select(row => row.Phase));
+        // The route is claimed for the GP9 chosen with it, and the new board leaves both choices standing.
+        Assert.Equal<Guid?>(SeededPhysical.Gp9, page.PhysicalDispatchRoutes.Single(row => row.Phase == "Locked").TrainId);
+        Assert.Equal(("Locked", (Guid?)SeededPhysical.Gp9), (page.SelectedPhysicalDispatchRoute?.Phase, page.SelectedPhysicalRouteTrain?.Train?.TrainId));
         window.Close();
         await page.DisposeAsync();
     }
