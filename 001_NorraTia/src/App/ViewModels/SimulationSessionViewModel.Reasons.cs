@@ -287,7 +287,7 @@ public sealed partial class SimulationSessionViewModel
     /// schedule, conductor and duty-rule codes, so each new exact case must go above its prefix arm or it will
     /// never be reached.
     /// </summary>
-    private static string ExplainOperations(string reason) => reason switch
+    internal static string ExplainOperations(string reason) => reason switch
     {
         "account_disconnected" or "simulation_outcome_uncertain" or "simulation_unavailable"
             => "The job action's outcome is unknown. Refresh the train sheet before choosing again.",
