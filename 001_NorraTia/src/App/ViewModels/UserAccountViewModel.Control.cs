@@ -213,10 +213,15 @@ public sealed partial class UserAccountViewModel
     private void NotifyPhysicalControlState()
     {
         OnPropertyChanged(nameof(ControlTrains));
+        // The job and hostler train boxes list the same rows: their choices are taken again the same way.
+        OnPropertyChanged(nameof(PhysicalJobTrains));
+        OnPropertyChanged(nameof(PhysicalHostlerTrains));
         if (controlTrain is { } chosen)
         {
             controlTrain = ControlTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId);
         }
+        physicalJobTrain = ControlTrains.FirstOrDefault(row => row.TrainId == physicalJobTrain?.TrainId);
+        PhysicalHostlerTrain = ControlTrains.FirstOrDefault(row => row.TrainId == PhysicalHostlerTrain?.TrainId);
         foreach (string property in new[]
                  {
                      nameof(HasPhysicalControl), nameof(ControlTrain), nameof(OwnsControlTrain), nameof(ControlUsesBlockPosition),
@@ -225,6 +230,7 @@ public sealed partial class UserAccountViewModel
                      nameof(CanReadPhysicalControl), nameof(CanClaimPhysicalTrain), nameof(CanDrivePhysicalTrain),
                      nameof(CanSetPhysicalFunction), nameof(CanStopPhysicalTrain), nameof(CanStopAllPhysicalTrains),
                      nameof(CanEndPhysicalControl), nameof(CanAskWhyControlTrain),
+                     nameof(PhysicalJobTrain), nameof(PhysicalHostlerPower),
                  })
         {
             OnPropertyChanged(property);

@@ -435,9 +435,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyPhysicalScheduleState()
     {
-        // The Train picker drops its choice when its list is replaced; the choice is taken again by id.
         OnPropertyChanged(nameof(PhysicalJobTrains));
-        OnPropertyChanged(nameof(PhysicalJobTrain));
         NotifyScheduleViewState();
         NotifyPhysicalOperationsState();
     }

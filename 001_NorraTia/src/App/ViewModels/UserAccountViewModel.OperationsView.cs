@@ -187,7 +187,7 @@ public sealed partial class UserAccountViewModel
 
     public PhysicalControlTrain? PhysicalJobTrain
     {
-        get => physicalJobTrain is { } chosen ? PhysicalJobTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId) : null;
+        get => physicalJobTrain;
         set
         {
             if (value is not null && SetProperty(ref physicalJobTrain, value))
@@ -417,7 +417,7 @@ public sealed partial class UserAccountViewModel
 
     public PhysicalControlTrain? PhysicalHostlerPower
     {
-        get => PhysicalHostlerTrain is { } chosen ? PhysicalHostlerTrains.FirstOrDefault(row => row.TrainId == chosen.TrainId) : null;
+        get => PhysicalHostlerTrain;
         set
         {
             if (value is not null && PhysicalHostlerTrain?.TrainId != value.TrainId)
