@@ -40,6 +40,28 @@ public sealed class AccountRunPageReadsTests
         await Read(page, page.RefreshPhysicalMechanicCommand, () => page.PhysicalMechanicMessage, "Mechanical work refreshed.");
         await Read(page, page.RefreshPhysicalFreightCommand, () => page.PhysicalFreightMessage,
             "Switching work refreshed from the train's actual position.");
+        // A work order on the GP9's locomotive, created through the Mechanic panel's command, holds it; read back.
+        page.PhysicalMechanicUnit = page.PhysicalMechanicUnits.First();
+        page.PhysicalMechanicSystem = "Air brakes";
+        Assert.False(page.CreatePhysicalMechanicCommand.CanExecute(null));
+        page.PhysicalMechanicText = "Brake cylinder leaks off";
+        await Read(page, page.CreatePhysicalMechanicCommand, () => page.PhysicalMechanicMessage, "Mechanical work created and saved. Take the work before protecting it.");
+        await Read(page, page.RefreshPhysicalMechanicCommand, () => page.PhysicalMechanicMessage, "Mechanical work refreshed.");
+        Assert.Equal("corrective · AirBrakes · reported", page.PhysicalMechanicWork?.Title);
+        Assert.StartsWith("Last-read unit condition: Held for mechanical work", page.PhysicalMechanicConditionText);
+        Assert.True(page.ClaimPhysicalMechanicCommand.CanExecute(null));
+        // A track work request on the siding, through the Track work panel's command; read back.
+        await Read(page, page.RefreshPhysicalTrackWorkCommand, () => page.PhysicalTrackWorkMessage, "Maintenance-of-way refreshed.");
+        page.PhysicalTrackWorkRequestText = "Replace ties";
+        page.PhysicalTrackWorkConfirmed = true;
+        Assert.False(page.RequestPhysicalTrackWorkCommand.CanExecute(null));
+        Assert.Equal("Choose one or more named blocks for a new unprotected request.", page.PhysicalTrackWorkLimits);
+        page.PhysicalTrackWorkChosenBlocks.Add(page.PhysicalTrackWorkBlocks.Single(row => row.BlockId == SeededPhysical.Siding));
+        await Read(page, page.RequestPhysicalTrackWorkCommand, () => page.PhysicalTrackWorkMessage, "Unprotected request saved. This is not permission to work.");
+        await Read(page, page.RefreshPhysicalTrackWorkCommand, () => page.PhysicalTrackWorkMessage, "Maintenance-of-way refreshed.");
+        var requested = page.PhysicalTrackWorkLedger!.Work.Single();
+        Assert.Equal(("Replace ties", "requested", SeededPhysical.Siding), (requested.Description, requested.Status, requested.BlockIds.Single()));
+        Assert.StartsWith("Replace ties · requested · ", page.PhysicalTrackWorkSelection?.Title);
         window.Close();
         await page.DisposeAsync();
     }

@@ -76,7 +76,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 ? "Track work"
                 : work.Description) + " · " + work.Status + " · " + NamedTrackWorkBlocks(work.BlockIds);
 
-    private static string TrackWorkActionTitle(string action)
+    internal static string TrackWorkActionTitle(string action)
         => action switch
         {
             "request" => "Unprotected request",
@@ -90,7 +90,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             _ => "Maintenance-of-way"
         };
 
-    private static string TrackWorkRoleTitle(string role)
+    internal static string TrackWorkRoleTitle(string role)
         => role switch
         {
             "Dispatcher" => "Dispatcher",

@@ -52,19 +52,19 @@ public sealed partial class UserAccountViewModel
     public bool PhysicalTrackWorkConfirmed
     {
         get => physicalTrackWorkConfirmed;
-        set => SetProperty(ref physicalTrackWorkConfirmed, value);
+        set { if (SetProperty(ref physicalTrackWorkConfirmed, value)) NotifyPhysicalTrackWorkState(); }
     }
 
     public string PhysicalTrackWorkRequestText
     {
         get => physicalTrackWorkRequestText;
-        set => SetProperty(ref physicalTrackWorkRequestText, value ?? "");
+        set { if (SetProperty(ref physicalTrackWorkRequestText, value ?? "")) NotifyPhysicalTrackWorkState(); }
     }
 
     public string PhysicalTrackWorkReportText
     {
         get => physicalTrackWorkReportText;
-        set => SetProperty(ref physicalTrackWorkReportText, value ?? "");
+        set { if (SetProperty(ref physicalTrackWorkReportText, value ?? "")) NotifyPhysicalTrackWorkState(); }
     }
 
     /// <summary>The maintenance-of-way ledger this view read for the running control session.</summary>
@@ -178,6 +178,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyPhysicalTrackWorkState()
     {
+        NotifyPhysicalTrackWorkViewState();
         foreach (string property in new[]
                  {
                      nameof(PhysicalTrackWorkMessage), nameof(PhysicalTrackWorkLedger), nameof(PhysicalTrackWorkBlocks),
@@ -218,28 +219,40 @@ public sealed partial class UserAccountViewModel
         set => SetProperty(ref physicalMechanicRefreshing, value);
     }
 
+    /// <summary>A bound list replaced under the held unit writes null back, which is not taken as a choice; another unit drops the work chosen for the earlier one.</summary>
     public SimulationInspectionChoice? PhysicalMechanicUnit
     {
-        get => physicalMechanicUnit;
-        set => SetProperty(ref physicalMechanicUnit, value);
+        get => physicalIndustryReshowing == nameof(PhysicalMechanicUnit) ? null : physicalMechanicUnit;
+        set
+        {
+            if (value is null && physicalIndustryReshowing is null && physicalMechanicUnit is not null)
+            {
+                ReshowPhysicalIndustryChoice(nameof(PhysicalMechanicUnit));
+            }
+            if (value is not null && SetProperty(ref physicalMechanicUnit, value))
+            {
+                physicalMechanicWork = null;
+                NotifyPhysicalMechanicState();
+            }
+        }
     }
 
     public string PhysicalMechanicText
     {
         get => physicalMechanicText;
-        set => SetProperty(ref physicalMechanicText, value ?? "");
+        set { if (SetProperty(ref physicalMechanicText, value ?? "")) NotifyPhysicalMechanicState(); }
     }
 
-    public string PhysicalMechanicKind { get => physicalMechanicKind; set => SetProperty(ref physicalMechanicKind, value ?? ""); }
+    public string PhysicalMechanicKind { get => physicalMechanicKind; set { if (SetProperty(ref physicalMechanicKind, value ?? "")) NotifyPhysicalMechanicState(); } }
 
     /// <summary>The system area label chosen for a new work order ("Prime mover", "Air brakes", ...).</summary>
-    public string PhysicalMechanicSystem { get => physicalMechanicSystem; set => SetProperty(ref physicalMechanicSystem, value ?? ""); }
+    public string PhysicalMechanicSystem { get => physicalMechanicSystem; set { if (SetProperty(ref physicalMechanicSystem, value ?? "")) NotifyPhysicalMechanicState(); } }
 
-    public string PhysicalMechanicOutcome { get => physicalMechanicOutcome; set => SetProperty(ref physicalMechanicOutcome, value ?? ""); }
+    public string PhysicalMechanicOutcome { get => physicalMechanicOutcome; set { if (SetProperty(ref physicalMechanicOutcome, value ?? "")) NotifyPhysicalMechanicState(); } }
 
-    public string PhysicalMechanicServiceability { get => physicalMechanicServiceability; set => SetProperty(ref physicalMechanicServiceability, value ?? ""); }
+    public string PhysicalMechanicServiceability { get => physicalMechanicServiceability; set { if (SetProperty(ref physicalMechanicServiceability, value ?? "")) NotifyPhysicalMechanicState(); } }
 
-    public decimal? PhysicalMechanicMaximumSpeed { get => physicalMechanicMaximumSpeed; set => SetProperty(ref physicalMechanicMaximumSpeed, value); }
+    public decimal? PhysicalMechanicMaximumSpeed { get => physicalMechanicMaximumSpeed; set { if (SetProperty(ref physicalMechanicMaximumSpeed, value)) NotifyPhysicalMechanicState(); } }
 
     /// <summary>A restricted release to service names a maximum speed.</summary>
     private bool PhysicalMechanicRestricted => physicalMechanicServiceability == "Restricted speed";
@@ -341,17 +354,7 @@ public sealed partial class UserAccountViewModel
         // This request's own operation, set as it began, is not one already running.
         var running = physicalMechanicOperation;
         physicalMechanicOperation = null;
-        bool allowed = action switch
-        {
-            "read" => MayReadPhysicalMechanic,
-            "create" => MayCreatePhysicalMechanic,
-            "claim" or "release" or "protect" or "release-protection" => MayPhysicalMechanicAction(action),
-            "diagnose" or "record-repair" => MayPhysicalMechanicAction(action) && PhysicalMechanicReportReady,
-            "test" => MayPhysicalMechanicAction(action) && PhysicalMechanicReportReady && PhysicalMechanicOutcomeValue is not null,
-            "release-to-service" => MayPhysicalMechanicAction(action) && PhysicalMechanicReportReady
-                && (PhysicalMechanicServiceability == "Serviceable" || PhysicalMechanicRestricted && PhysicalMechanicMaximumSpeed is > 0 and <= 125),
-            _ => false,
-        };
+        bool allowed = MayPhysicalMechanic(action);
         physicalMechanicOperation = running;
         if (!allowed || ControlScope() is not { } scope || controlTrain is null)
         {
@@ -375,6 +378,19 @@ public sealed partial class UserAccountViewModel
         host = observation.RuntimeInstanceId;
         physicalMechanicAction = action;
     }
+
+    /// <summary>Whether the action may be sent now: its gate and the report fields it carries.</summary>
+    private bool MayPhysicalMechanic(string action) => action switch
+    {
+        "read" => MayReadPhysicalMechanic,
+        "create" => MayCreatePhysicalMechanic,
+        "claim" or "release" or "protect" or "release-protection" => MayPhysicalMechanicAction(action),
+        "diagnose" or "record-repair" => MayPhysicalMechanicAction(action) && PhysicalMechanicReportReady,
+        "test" => MayPhysicalMechanicAction(action) && PhysicalMechanicReportReady && PhysicalMechanicOutcomeValue is not null,
+        "release-to-service" => MayPhysicalMechanicAction(action) && PhysicalMechanicReportReady
+            && (PhysicalMechanicServiceability == "Serviceable" || PhysicalMechanicRestricted && PhysicalMechanicMaximumSpeed is > 0 and <= 125),
+        _ => false,
+    };
 
     private Task<PhysicalMechanicResult>? BeginPhysicalMechanicRequest(string path, PhysicalMechanicRequest? intent, out PhysicalMechanicSnapshot? previous)
     {
@@ -463,6 +479,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyPhysicalMechanicState()
     {
+        NotifyPhysicalMechanicViewState();
         foreach (string property in new[]
                  {
                      nameof(PhysicalMechanicMessage), nameof(PhysicalMechanicLedger), nameof(CurrentPhysicalMechanicWork),
