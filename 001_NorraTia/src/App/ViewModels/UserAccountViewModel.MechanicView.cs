@@ -35,7 +35,7 @@ public sealed partial class UserAccountViewModel
 
     public ImmutableArray<string> PhysicalMechanicServiceabilities { get; } = ["", "Serviceable", "Restricted speed"];
 
-    // ---- Choices: declared before the selections they hold ----
+    // ---- Choices and the work chosen ----
 
     /// <summary>The locomotives of the chosen train, whose work orders are read.</summary>
     public ImmutableArray<SimulationInspectionChoice> PhysicalMechanicUnits => PhysicalMechanicLedger is { Equipment.IsDefault: false } ledger
@@ -43,11 +43,7 @@ public sealed partial class UserAccountViewModel
             .Select(static car => new SimulationInspectionChoice(car.RollingStockId, SimulationSessionViewModel.EquipmentTitle(car)))]
         : ImmutableArray<SimulationInspectionChoice>.Empty;
 
-    public ImmutableArray<SimulationInspectionChoice> PhysicalMechanicWorks => PhysicalMechanicLedger is { Work.IsDefault: false } ledger
-        ? [.. ledger.Work.Where(PhysicalMechanicChosen.IsSelectedUnitWork)
-            .Select(static work => new SimulationInspectionChoice(work.WorkOrderId, work.WorkKind + " · " + work.SystemArea + " · " + work.Status))]
-        : ImmutableArray<SimulationInspectionChoice>.Empty;
-
+    /// <summary>Announced before its choices, as the track work's selection is.</summary>
     public SimulationInspectionChoice? PhysicalMechanicWork
     {
         get => physicalIndustryReshowing == nameof(PhysicalMechanicWork) ? null : PhysicalMechanicWorks.FirstOrDefault(PhysicalMechanicChosen.IsSelectedWork);
@@ -65,6 +61,11 @@ public sealed partial class UserAccountViewModel
             NotifyPhysicalMechanicState();
         }
     }
+
+    public ImmutableArray<SimulationInspectionChoice> PhysicalMechanicWorks => PhysicalMechanicLedger is { Work.IsDefault: false } ledger
+        ? [.. ledger.Work.Where(PhysicalMechanicChosen.IsSelectedUnitWork)
+            .Select(static work => new SimulationInspectionChoice(work.WorkOrderId, work.WorkKind + " · " + work.SystemArea + " · " + work.Status))]
+        : ImmutableArray<SimulationInspectionChoice>.Empty;
 
     public string PhysicalMechanicConditionText => PhysicalMechanicLedger?.Conditions.FirstOrDefault(kko) is not { } condition
         ? "Select an actual locomotive to review its last-read condition."
@@ -141,8 +142,8 @@ public sealed partial class UserAccountViewModel
     {
         foreach (string property in new[]
                  {
-                     nameof(PhysicalMechanicReadSummary), nameof(PhysicalMechanicUnits), nameof(PhysicalMechanicWorks),
-                     nameof(PhysicalMechanicWork), nameof(PhysicalMechanicConditionText), nameof(PhysicalMechanicProtectionText),
+                     nameof(PhysicalMechanicReadSummary), nameof(PhysicalMechanicUnits), nameof(PhysicalMechanicWork),
+                     nameof(PhysicalMechanicWorks), nameof(PhysicalMechanicConditionText), nameof(PhysicalMechanicProtectionText),
                      nameof(PhysicalMechanicAssignment), nameof(PhysicalMechanicWorkStatus), nameof(PhysicalMechanicReason),
                      nameof(PhysicalMechanicHistoryLines),
                  })

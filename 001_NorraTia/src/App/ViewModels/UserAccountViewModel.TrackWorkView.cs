@@ -52,12 +52,12 @@ public sealed partial class UserAccountViewModel
             ? "Choose one or more named blocks for a new unprotected request."
             : "Requested limits: " + PhysicalTrackWorkBlockNames(physicalTrackWorkBlockIds);
 
-    // ---- Choices: declared before the selection they hold ----
+    // ---- The selection, declared before its choices ----
 
-    public ImmutableArray<SimulationTrackWorkChoice> PhysicalTrackWorkChoices => PhysicalTrackWorkLedger is { Work.IsDefault: false } ledger
-        ? [.. ledger.Work.Select(work => new SimulationTrackWorkChoice(work.WorkId, PhysicalTrackWorkTitle(work)))]
-        : ImmutableArray<SimulationTrackWorkChoice>.Empty;
-
+    /// <summary>
+    /// Announced before the choices: work the page selects (a new request) reaches the box while it still lists the
+    /// earlier choices, so the box clears and shows it again, rather than taking its earlier choice back from the new list.
+    /// </summary>
     public SimulationTrackWorkChoice? PhysicalTrackWorkSelection
     {
         get => physicalIndustryReshowing == nameof(PhysicalTrackWorkSelection)
@@ -77,6 +77,10 @@ public sealed partial class UserAccountViewModel
             NotifyPhysicalTrackWorkState();
         }
     }
+
+    public ImmutableArray<SimulationTrackWorkChoice> PhysicalTrackWorkChoices => PhysicalTrackWorkLedger is { Work.IsDefault: false } ledger
+        ? [.. ledger.Work.Select(work => new SimulationTrackWorkChoice(work.WorkId, PhysicalTrackWorkTitle(work)))]
+        : ImmutableArray<SimulationTrackWorkChoice>.Empty;
 
     public string PhysicalTrackWorkAssignment => CurrentPhysicalTrackWork is not { } work
         ? "Request unprotected work, then claim responsibility before dispatcher protection."
@@ -150,7 +154,7 @@ public sealed partial class UserAccountViewModel
         foreach (string property in new[]
                  {
                      nameof(PhysicalTrackWorkSummary), nameof(PhysicalTrackWorkRequestReason), nameof(PhysicalTrackWorkLimits),
-                     nameof(PhysicalTrackWorkChoices), nameof(PhysicalTrackWorkSelection), nameof(PhysicalTrackWorkAssignment),
+                     nameof(PhysicalTrackWorkSelection), nameof(PhysicalTrackWorkChoices), nameof(PhysicalTrackWorkAssignment),
                      nameof(PhysicalTrackWorkStatus), nameof(PhysicalTrackWorkConfirmationText), nameof(PhysicalTrackWorkHistoryLines),
                  })
         {
