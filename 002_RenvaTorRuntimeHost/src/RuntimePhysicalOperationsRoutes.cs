@@ -91,7 +91,7 @@ static class RuntimePhysicalOperationsRoutes
                     await state.GetAccountAsync(use.Token).ConfigureAwait(false), request, path,
                     capturedAccount, use.Token).ConfigureAwait(false)
                 : await state.ObserveOrEndPhysicalOperationsAsync(
-                    request, path, use.Token).ConfigureAwait(false);
+                    await state.GetAccountAsync(use.Token).ConfigureAwait(false), request, path, use.Token).ConfigureAwait(false);
             // Checked again after the operation, so a session that ended meanwhile never receives
             // the result.
             state.Requests.RequireCurrent(use);

@@ -647,13 +647,17 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             static result => result.ErrorMessage,
             static reason => new PhysicalOperationsResult(false, null, reason), cancellation);
 
-    /// <summary>Read answers the owner's snapshot; end closes the operating session without an actor.</summary>
+    /// <summary>
+    /// Read answers the owner's snapshot as the signed-in account's user sees it (its yardmaster
+    /// and hostler actions); end closes the operating session without an actor.
+    /// </summary>
     internal Task<PhysicalOperationsResult> ObserveOrEndPhysicalOperationsAsync(
-        PhysicalOperationsRequest request, string path, CancellationToken cancellation) =>
+        OperatorAccountOwner owner, PhysicalOperationsRequest request, string path, CancellationToken cancellation) =>
         RunPhysicalReadAsync(request.Startup,
             startup => path == "/api/v1/organization-files/physical-operations/end"
                 ? startup.EndOperationsAsync(request, null, cancellation)
-                : Task.FromResult(new PhysicalOperationsResult(true, startup.OperationsSnapshot(), null!)),
+                : Task.FromResult(new PhysicalOperationsResult(true, startup.OperationsSnapshot(
+                    UserAccountOperating.OperatesLocally(owner.Snapshot) ? owner.Snapshot.UserId : null), null!)),
             static reason => new PhysicalOperationsResult(false, null, reason));
 
     internal async Task<PhysicalScheduleResult> ChangePhysicalScheduleAsync(
