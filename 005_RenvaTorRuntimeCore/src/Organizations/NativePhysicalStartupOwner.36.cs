@@ -328,8 +328,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     /// What a conductor job reads about the engineer job it rides with: the train, whether it
     /// stands under control, whether the engineer job has ended or is assigned, whether the
     /// layout source it was planned on is still current, whether the final arrival was
-    /// acknowledged, and the train's equipment as the world holds it now. Null for a job this
-    /// owner does not hold.
+    /// acknowledged, the train's equipment as the world holds it now, its body and the cuts near
+    /// it (live while the train stands under control), and the engineer job's events. Null for a
+    /// job this owner does not hold.
     /// </summary>
     private NativePhysicalConductorContext? PhysicalConductorContext(Guid engineerJobId)
     {
@@ -339,10 +340,18 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         var world = this.world.Capture();
         var equipment = NativePhysicalOperatingEquipment.Capture(input.Definition, world, trainId);
         var placement = world.Trains.GetValueOrDefault(trainId)?.Placement;
+        var controlled = controls.TryGetValue(trainId, out var control);
+        // The train's body where it stands, and the cuts standing near it: a train held in a
+        // block (on no edge) has no footprint.
+        var body = this.world.CapturePassengerBodyContext(trainId,
+            controlled && control.Position.EdgeId != Guid.Empty
+                ? new PhysicalFreightPosition(control.Position.EdgeId, control.Position.OffsetMm, control.Position.ForwardAlongEdge)
+                : null,
+            PointPositions());
         return new NativePhysicalConductorContext(
             engineerJobId,
             trainId,
-            controls.TryGetValue(trainId, out var control) && PhysicalTrainStopped(control),
+            controlled && PhysicalTrainStopped(control),
             JobTerminal(state.Stage),
             files.CaptureRuntimeSourceTenure(input) is not null,
             state.ArrivalAcknowledged && state.LegIndex >= state.Plan.Legs.Length - 1,
@@ -357,6 +366,11 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             Plan = state.Plan,
             BlockName = BlockName,
             RemainingDelayMs = state.RemainingDelayMs,
+            TrainFootprint = body.TrainFootprint,
+            FreightCuts = body.Cuts,
+            FreightCutEquipment = body.CutEquipment,
+            PassengerLocationLive = controlled,
+            EngineerEvents = state.Events,
         };
     }
     private static bool PhysicalTrainStopped(PhysicalTrainControl train) => train.Pending == null && !train.Stopping &&
