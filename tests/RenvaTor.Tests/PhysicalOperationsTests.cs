@@ -164,11 +164,11 @@ public sealed class PhysicalOperationsTests
         var startup = physical.Startup;
         var session = startup.ExpectedSessionId!.Value;
         var gp9 = SeededPhysical.Gp9;
-        // The GP9's formation is saved as the locomotive alone before it is claimed (a claimed train's formation is not edited).
+        // The GP9's formation is saved as the locomotive with the yard's free boxcar behind it before it is claimed (a claimed train's formation is not edited).
         var formation = await client.ReadPhysicalFormationAsync(new PhysicalFormationRequest(startup, gp9), token);
         Assert.Equal((true, 180.0), (formation.Formation!.CanEdit, formation.Formation.LengthMm));
         var formed = await client.SavePhysicalFormationAsync(new PhysicalFormationRequest(startup, gp9,
-            Change: new SimulationFormationRequest(formation.Formation.Revision, [], 180)), token);
+            Change: new SimulationFormationRequest(formation.Formation.Revision, [SeededPhysical.Boxcar], 300)), token);
         Assert.True(formed.Success, formed.ErrorMessage);
         Assert.Equal(formation.Formation.Revision + 1, formed.Formation!.SavedRevision);
         var control = new PhysicalControlRequest(startup);
@@ -199,8 +199,35 @@ public sealed class PhysicalOperationsTests
         Assert.True(claimed.Success, claimed.ErrorMessage);
         var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
         Assert.Equal(("Return to Main", 1L), (engineer.ScheduleName, engineer.AssignmentGeneration));
+        // A yardmaster job is made for the trip and claimed: the read that follows offers its holder the actions the claim's answer did.
+        // The snapshot's revision moves with the trains' control, so a command sent on a stale one is sent again on a read.
+        async Task<PhysicalOperationsResult> Send(PhysicalOperationsSnapshot last, SimulationOperationsCommand command)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                var sent = await client.SendPhysicalOperationsAsync(PhysicalOperationsProtocol.CommandPath, new PhysicalOperationsRequest(startup, last.Revision,
+                    Command: command with { SessionId = last.OperatingSessionId!.Value, ExpectedRevision = last.Operations!.Revision }), token);
+                if (attempt == 5 || sent.ErrorMessage != "physical_operations_revision_changed") return sent;
+                last = (await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token)).Operations!;
+            }
+        }
+        var yard = Guid.NewGuid();
+        var yardCreated = await Send(claimed.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, SimulationYardmasterProtocol.Create, job)
+        {
+            YardmasterJobId = yard, YardmasterPlan = new SimulationYardmasterPlan([SeededPhysical.Boxcar], 300),
+        });
+        Assert.True(yardCreated.Success, yardCreated.ErrorMessage);
+        var yardClaimed = await Send(yardCreated.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, SimulationYardmasterProtocol.Claim, job)
+        {
+            YardmasterJobId = yard, YardmasterAssignmentGeneration = 0,
+        });
+        Assert.True(yardClaimed.Success, yardClaimed.ErrorMessage);
+        var offered = Assert.Single(yardClaimed.Operations!.Operations.YardmasterJobs).AllowedActions;
+        Assert.Contains(SimulationYardmasterProtocol.Release, offered);
+        var reread = await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token);
+        Assert.Equal(offered, Assert.Single(reread.Operations!.Operations!.YardmasterJobs).AllowedActions);
         // The job is cancelled: an open job holds the GP9, which the freight read and the run-to below need free.
-        var cancelled = await Command(claimed.Operations!, "cancel", job);
+        var cancelled = await Command(reread.Operations, "cancel", job);
         Assert.True(cancelled.Success, cancelled.ErrorMessage);
 
         var industry = await client.ReadPhysicalIndustryAsync(new PhysicalIndustryRequest(startup), token);
@@ -224,11 +251,11 @@ public sealed class PhysicalOperationsTests
         Assert.Equal(("held", "simulation_mechanic_held"), (Assert.Single(reported.Mechanic!.Mechanic.Conditions).Status,
             reported.Mechanic.Mechanic.MovementRefusal));
 
-        // The seed's roster has no cars: the GP9 runs alone, so it has nothing to inspect, couple or confirm.
+        // The GP9 runs with the boxcar: it has a car to inspect, and no cut stands to couple to.
         var inspection = await client.ReadPhysicalInspectionAsync(new PhysicalInspectionRequest(startup, gp9), token);
-        Assert.Equal((false, "simulation_inspection_cars_required"), (inspection.Inspection!.Inspection.CanCreate, inspection.Inspection.Inspection.CreateReason));
+        Assert.Equal((true, null), (inspection.Inspection!.Inspection.CanCreate, inspection.Inspection.Inspection.CreateReason));
         var freight = await client.ReadPhysicalFreightAsync(new PhysicalFreightRequest(startup, gp9), token);
-        Assert.Equal(("GP9 1751", "native_physical_freight_coupling_required"), (Assert.Single(freight.Freight!.Freight.Members).Name, freight.Freight.CouplingReason));
+        Assert.Equal(("GP9 1751, Boxcar 3101", "native_physical_freight_coupling_required"), (string.Join(", ", freight.Freight!.Freight.Members.Select(row => row.Name)), freight.Freight.CouplingReason));
         var step = await client.AnswerPhysicalStepAsync(new PhysicalCompositionRequest(startup, gp9, "decline-step",
             new TrainCompositionRequest(0, 0, 0, true) { ConfirmationId = Guid.NewGuid() }), token);
         Assert.Equal("automation_step_confirmation_unknown", step.ErrorMessage);
@@ -261,6 +288,37 @@ public sealed class PhysicalOperationsTests
             (run, applied) = (read.Schedules.Runs.SingleOrDefault(row => row.Status != "cancelled"), Row(read.Schedules.Control, gp9).AppliedSpeedStep);
         }
         Assert.Equal(("moving", SeededPhysical.Main, 20), (run?.Status, run?.TargetBlockId, applied));
+
+        // The run is cancelled and the GP9 comes to a stand still on Return → West signal, its trip's origin. A second job
+        // is made there, with a conductor job under it whose mail and express work names the boxcar: the boxcar stands at
+        // the origin's service stop.
+        var stopRun = await client.SendPhysicalScheduleAsync(PhysicalScheduleProtocol.CancelPath,
+            new PhysicalScheduleRequest(startup, client.CurrentPhysicalSchedule!.Revision, RunId: run!.RunId), token);
+        Assert.True(stopRun.Success, stopRun.ErrorMessage);
+        var second = Guid.NewGuid();
+        var again = await Command((await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token)).Operations!, "create", second, gp9, "Back at Return");
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); again.ErrorMessage == "native_physical_operations_anchor_required" && DateTime.UtcNow < deadline; )
+        {
+            await Task.Delay(250, token);
+            again = await Command((await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token)).Operations!, "create", second, gp9, "Back at Return");
+        }
+        Assert.True(again.Success, again.ErrorMessage);
+        var secondClaimed = await Command(again.Operations!, "claim", second);
+        Assert.True(secondClaimed.Success, secondClaimed.ErrorMessage);
+        var conductorJob = Guid.NewGuid();
+        var conductorCreated = await Send(secondClaimed.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, "create-conductor", second, ConductorJobId: conductorJob));
+        Assert.True(conductorCreated.Success, conductorCreated.ErrorMessage);
+        var conductorClaimed = await Send(conductorCreated.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, "claim-conductor", second, ConductorJobId: conductorJob));
+        Assert.True(conductorClaimed.Success, conductorClaimed.ErrorMessage);
+        var cargo = await Send(conductorClaimed.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, "create-station-cargo-work", second, ConductorJobId: conductorJob)
+        {
+            CargoJobId = Guid.NewGuid(),
+            CargoPlan = new SimulationStationCargoPlan([new SimulationStationCargoCapacity(SeededPhysical.Boxcar, 4)],
+                [new SimulationStationCargoConsignment(Guid.NewGuid(), "express", "parcel", "EX-1", "Mill", "Main", "Parcels", 1, -1, 0)]),
+        });
+        Assert.True(cargo.Success, cargo.ErrorMessage);
+        var stands = Assert.Single(Assert.Single(cargo.Operations!.Operations.ConductorJobs).ServiceEquipment!.Locations);
+        Assert.Equal((SeededPhysical.Boxcar, -1), (stands.Equipment.RollingStockId, stands.ServiceLegIndex));
     }
 
     private static PhysicalControlTrain Row(PhysicalControlSnapshot control, Guid train) =>

@@ -15,6 +15,8 @@ internal sealed class SeededPhysical : IAsyncDisposable
     internal static readonly Guid Simulator = Guid.Parse("5eed0000-0000-4000-8000-000000000501");
     internal static readonly Guid Gp9 = Guid.Parse("5eed0000-0000-4000-8000-000000000901");
     internal static readonly Guid Sw1500 = Guid.Parse("5eed0000-0000-4000-8000-000000000902");
+    /// <summary>The yard's boxcar that no consist holds.</summary>
+    internal static readonly Guid Boxcar = Guid.Parse("5eed0000-0000-4000-8000-000000000911");
     /// <summary>The yard's consist train of the SW1500 and a boxcar.</summary>
     internal static readonly Guid YardSwitcher = Guid.Parse("5eed0000-0000-4000-8000-000000000942");
     internal static readonly Guid Main = Guid.Parse("5eed0000-0000-4000-8000-000000000201");
