@@ -344,7 +344,7 @@ namespace NorraTia.App.ViewModels
         /// ExplainInspection, and other Yardmaster codes get a generic refresh hint. A null reason
         /// yields an empty message, and anything else falls back to ExplainOperations.
         /// </summary>
-        private static string ExplainYardmaster(string? reason) => reason switch
+        internal static string ExplainYardmaster(string? reason) => reason switch
         {
             "simulation_yardmaster_target_changed"
             or "simulation_yardmaster_target_mismatch" =>

@@ -101,6 +101,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase
             "account_disconnected" or "account_unavailable" =>
                 "The backend could not be reached. The dispatch board has not been confirmed.",
             // A job's refusal or reason is worded as the simulation's job panels word it.
+            not null when reason.StartsWith("simulation_yardmaster_", StringComparison.Ordinal) => SimulationSessionViewModel.ExplainYardmaster(reason),
             not null when reason.StartsWith("simulation_", StringComparison.Ordinal) => SimulationSessionViewModel.ExplainOperations(reason),
             _ => "The dispatch request did not complete. Check the board and try again."
         };
