@@ -416,6 +416,8 @@ internal sealed partial class NativePhysicalStartupOwner
                         "paperwork_job_unknown");
                 }
                 var engineer = PhysicalJobSnapshot(job);
+                // The packet's leg is counted as the Run page counts it: the current leg from 1.
+                engineer = engineer with { LegIndex = Math.Min(engineer.LegIndex + 1, engineer.LegCount) };
                 var conductor = physicalConductors.Capture()
                     .FirstOrDefault(row => row.EngineerJobId == engineer.JobId);
                 var yardmaster = CapturePhysicalYardmasters(Guid.Empty)
