@@ -145,9 +145,9 @@ internal sealed partial class NativePhysicalOperatingConductor
             var data = ServiceLocations(work.State, context)
                 .SingleOrDefault(row => row.Equipment.RollingStockId == rollingStockId);
             // Handling can only change at a leg the car is actually at and that the passenger
-            // service has cleared.
+            // service has not cleared yet.
             if (data?.ServiceLegIndex is not int leg
-                || work.State.Passenger?.ClearedStops.Contains(leg) != true)
+                || work.State.Passenger?.ClearedStops.Contains(leg) == true)
                 return Refused("simulation_station_cargo_actual_stop_required");
             var opening = command.Action == "begin-station-cargo-handling";
             // Opening an open car or securing a closed one is refused rather than treated as a
@@ -222,7 +222,7 @@ internal sealed partial class NativePhysicalOperatingConductor
                 var location = ServiceLocations(work.State, context).SingleOrDefault(row =>
                     row.Equipment.RollingStockId == rollingStockId);
                 if (location?.ServiceLegIndex != legIndex
-                    || work.State.Passenger?.ClearedStops.Contains(legIndex) != true)
+                    || work.State.Passenger?.ClearedStops.Contains(legIndex) == true)
                     return Refused("simulation_station_cargo_actual_stop_required");
                 if (!location.CargoHandlingOpen)
                     return Refused("simulation_station_cargo_begin_handling_required");
