@@ -121,9 +121,10 @@ internal sealed partial class NativePhysicalOperatingConductor
         var actualCut = context.FreightCuts.FirstOrDefault(cut => cut.CarIds.Contains(id));
         var equipment = physical ?? context.FreightCutEquipment.FirstOrDefault(car => car.RollingStockId == id);
         if (equipment is null) return null;
-        var secured = !service.UnsecuredUnitIds.Contains(id);
         var baggageOpen = state.Passenger?.Baggage?.Handling.Any(window => window.RollingStockId == id && window.Open) == true;
         var cargoOpen = state.StationCargo?.Handling.Any(window => window.RollingStockId == id && window.Open) == true;
+        // A unit with a handling area open is not secured, as the simulation's twin reports it.
+        var secured = !service.UnsecuredUnitIds.Contains(id) && !baggageOpen && !cargoOpen;
         var loaded = OrganizationOperatingSessionStateReader.ServiceLoadedPieces(state, id);
         var maximum = OrganizationOperatingSessionStateReader.ServicePieceCapacity(state, id);
         if (physical is not null)
