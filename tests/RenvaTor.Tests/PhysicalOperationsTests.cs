@@ -319,6 +319,21 @@ public sealed class PhysicalOperationsTests
         Assert.True(cargo.Success, cargo.ErrorMessage);
         var stands = Assert.Single(Assert.Single(cargo.Operations!.Operations.ConductorJobs).ServiceEquipment!.Locations);
         Assert.Equal((SeededPhysical.Boxcar, -1), (stands.Equipment.RollingStockId, stands.ServiceLegIndex));
+        // There the parcel is claimed, received, tagged, and loaded with the boxcar's door open, which is then shut.
+        var handled = cargo;
+        var (cargoJob, parcel) = (Assert.Single(handled.Operations!.Operations.ConductorJobs).StationCargo!.CargoJobId, Assert.Single(Assert.Single(handled.Operations.Operations.ConductorJobs).StationCargo!.Items).Consignment.ConsignmentId);
+        foreach (var (action, item, car) in new[] { ("claim-station-cargo-work", false, false), ("receive-station-cargo", true, false), ("tag-station-cargo", true, false),
+                     ("begin-station-cargo-handling", false, true), ("load-station-cargo", true, true), ("secure-station-cargo-equipment", false, true) })
+        {
+            handled = await Send(handled.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, action, second, ConductorJobId: conductorJob)
+            {
+                CargoJobId = cargoJob, CargoAssignmentGeneration = Assert.Single(handled.Operations!.Operations.ConductorJobs).StationCargo!.AssignmentGeneration,
+                CargoConsignmentId = item ? parcel : null, CargoHandledPieces = item ? 1 : null, CargoRollingStockId = car ? SeededPhysical.Boxcar : null,
+                CargoEvidence = action == "claim-station-cargo-work" ? null : "Seen at Return.", CargoPresentedReference = action == "tag-station-cargo" ? "EX-1" : null,
+            });
+            Assert.True(handled.Success, action + ": " + handled.ErrorMessage);
+        }
+        Assert.Equal("loaded", Assert.Single(Assert.Single(handled.Operations!.Operations.ConductorJobs).StationCargo!.Items).Stage);
     }
 
     private static PhysicalControlTrain Row(PhysicalControlSnapshot control, Guid train) =>
