@@ -38,6 +38,20 @@ public sealed class AccountRunPageRefreshesTests
             Assert.True(read.Success, page.PhysicalFreightMessage + " " + read.ErrorMessage);
             Assert.Equal((SeededPhysical.Gp9, "Switching work refreshed from the train's actual position."), (read.Freight!.Freight.TrainId, page.PhysicalFreightMessage));
         }
+
+        // The GP9 runs alone: the page's inspection read says in words that there is no car to inspect, and holds its Create.
+        await SeededSimulationTests.Until(() => page.RefreshPhysicalInspectionCommand.CanExecute(null) && !page.IsBusy);
+        await page.RefreshPhysicalInspectionCommand.ExecuteAsync(null);
+        Assert.Equal(("Inspection reports refreshed.", "This train needs actual cars for a Car Inspector report. Locomotive service is separate work.", false),
+            (page.PhysicalInspectionMessage, page.PhysicalInspectionReason, page.CreatePhysicalInspectionCommand.CanExecute(null)));
+        // A set-out of one car, measured and confirmed, is sent through the page's command and answered in words: the GP9 is
+        // held in its block, with no position on a track section to set cars out at, so the answer is refused.
+        (page.PhysicalFreightSetoutCount, page.PhysicalFreightSetoutLength, page.PhysicalFreightConfirmed) = ("1", "150", true);
+        await SeededSimulationTests.Until(() => page.SetoutPhysicalFreightCommand.CanExecute(null) && !page.IsBusy);
+        await page.SetoutPhysicalFreightCommand.ExecuteAsync(null);
+        var setout = await (Task<PhysicalFreightResult>)page.SetoutPhysicalFreightCommand.ExecutionTask!;
+        Assert.Equal((false, "account_payload_invalid", "The freight answer did not match this train. Refresh the freight before going on."),
+            (setout.Success, setout.ErrorMessage, page.PhysicalFreightMessage));
         window.Close();
         await page.DisposeAsync();
     }

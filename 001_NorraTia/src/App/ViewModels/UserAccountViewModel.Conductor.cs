@@ -20,17 +20,18 @@ public sealed partial class UserAccountViewModel
     private bool physicalFreightWholePickup = true;
     private ImmutableArray<Guid> physicalFreightPickupCarIds = ImmutableArray<Guid>.Empty;
 
+    /// <summary>The cuts are read anew with each freight answer, so the chosen cut is taken again by id; a cleared box keeps it.</summary>
     public SimulationFreightCut? PhysicalFreightCut
     {
-        get => physicalFreightCut;
-        set => SetProperty(ref physicalFreightCut, value);
+        get => physicalFreightCut is { } chosen ? PhysicalFreightCuts.FirstOrDefault(cut => cut.CutId == chosen.CutId) ?? chosen : null;
+        set { if (value is not null && SetProperty(ref physicalFreightCut, value)) NotifyPhysicalFreightState(); }
     }
 
     /// <summary>The whole cut is picked up; otherwise only the chosen cars are.</summary>
     public bool PhysicalFreightWholePickup
     {
         get => physicalFreightWholePickup;
-        set => SetProperty(ref physicalFreightWholePickup, value);
+        set { if (SetProperty(ref physicalFreightWholePickup, value)) NotifyPhysicalFreightState(); }
     }
 
     /// <summary>The chosen cars of the selected cut, in the cut's own order.</summary>

@@ -90,12 +90,14 @@ public sealed partial class UserAccountViewModel
             physicalFreightOperation = null;
         }
         request.Complete();
+        command.NotifyIfRunning();
         command.RefreshIfPending();
         return request.result;
     }
 
     private void NotifyPhysicalFreightState()
     {
+        NotifyPhysicalFreightViewState();
         foreach (string property in new[] { nameof(PhysicalFreightMessage), nameof(CanReadPhysicalFreight) })
         {
             OnPropertyChanged(property);

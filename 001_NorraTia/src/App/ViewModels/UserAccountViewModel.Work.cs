@@ -539,7 +539,9 @@ public sealed partial class UserAccountViewModel
             physicalInspectionOperation = null;
         }
         commit.Apply();
-        new InspectionActionScope { owner = this, action = action }.RefreshIfPending();
+        var scope = new InspectionActionScope { owner = this, action = action };
+        scope.NotifyInspectionState();
+        scope.RefreshIfPending();
         return commit.result;
     }
 
@@ -569,14 +571,23 @@ public sealed partial class UserAccountViewModel
     private string physicalInspectionReport = "";
     private bool physicalInspectionConfirmed;
 
-    public SimulationInspectionChoice? PhysicalInspectionWork { get => physicalInspectionWork; set => SetProperty(ref physicalInspectionWork, value); }
-    public SimulationInspectionChoice? PhysicalInspectionCar { get => physicalInspectionCar; set => SetProperty(ref physicalInspectionCar, value); }
-    public SimulationInspectionChoice? PhysicalInspectionFinding { get => physicalInspectionFinding; set => SetProperty(ref physicalInspectionFinding, value); }
-    public string PhysicalInspectionFocus { get => physicalInspectionFocus; set => SetProperty(ref physicalInspectionFocus, value ?? ""); }
-    public string PhysicalInspectionOutcome { get => physicalInspectionOutcome; set => SetProperty(ref physicalInspectionOutcome, value ?? ""); }
-    public string PhysicalInspectionSeverity { get => physicalInspectionSeverity; set => SetProperty(ref physicalInspectionSeverity, value ?? ""); }
-    public string PhysicalInspectionReport { get => physicalInspectionReport; set => SetProperty(ref physicalInspectionReport, value ?? ""); }
-    public bool PhysicalInspectionConfirmed { get => physicalInspectionConfirmed; set => SetProperty(ref physicalInspectionConfirmed, value); }
+    // The work and finding lists are built anew with each read, so the chosen row is taken again by id; a cleared box keeps it.
+    public SimulationInspectionChoice? PhysicalInspectionWork
+    {
+        get => PhysicalInspectionWorks.FirstOrDefault(PhysicalInspectionSelected.IsSelectedWork) ?? physicalInspectionWork;
+        set { if (value is not null && SetProperty(ref physicalInspectionWork, value)) NotifyPhysicalInspectionState(); }
+    }
+    public SimulationInspectionChoice? PhysicalInspectionCar { get => physicalInspectionCar; set { if (SetProperty(ref physicalInspectionCar, value)) NotifyPhysicalInspectionState(); } }
+    public SimulationInspectionChoice? PhysicalInspectionFinding
+    {
+        get => PhysicalInspectionFindings.FirstOrDefault(PhysicalInspectionSelected.IsSelectedFinding) ?? physicalInspectionFinding;
+        set { if (value is not null && SetProperty(ref physicalInspectionFinding, value)) NotifyPhysicalInspectionState(); }
+    }
+    public string PhysicalInspectionFocus { get => physicalInspectionFocus; set { if (SetProperty(ref physicalInspectionFocus, value ?? "")) NotifyPhysicalInspectionState(); } }
+    public string PhysicalInspectionOutcome { get => physicalInspectionOutcome; set { if (SetProperty(ref physicalInspectionOutcome, value ?? "")) NotifyPhysicalInspectionState(); } }
+    public string PhysicalInspectionSeverity { get => physicalInspectionSeverity; set { if (SetProperty(ref physicalInspectionSeverity, value ?? "")) NotifyPhysicalInspectionState(); } }
+    public string PhysicalInspectionReport { get => physicalInspectionReport; set { if (SetProperty(ref physicalInspectionReport, value ?? "")) NotifyPhysicalInspectionState(); } }
+    public bool PhysicalInspectionConfirmed { get => physicalInspectionConfirmed; set { if (SetProperty(ref physicalInspectionConfirmed, value)) NotifyPhysicalInspectionState(); } }
 
     /// <summary>The cars of the control train that can be inspected (locomotives are left out).</summary>
     public ImmutableArray<SimulationInspectionChoice> PhysicalInspectionCars =>
@@ -635,6 +646,7 @@ public sealed partial class UserAccountViewModel
 
     private void NotifyPhysicalInspectionState()
     {
+        NotifyPhysicalInspectionViewState();
         foreach (string property in new[]
                  {
                      nameof(PhysicalInspectionMessage), nameof(PhysicalInspectionLedger), nameof(CanReadPhysicalInspection),
