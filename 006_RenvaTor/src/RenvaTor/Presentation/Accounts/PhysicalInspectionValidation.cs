@@ -46,7 +46,7 @@ public static class PhysicalInspectionValidation
 
     /// <summary>
     /// A session save is accepted only when it belongs to a different session than the control's
-    /// current one. While control is active, no inspection work may have an assigned operator.
+    /// current one. While control is not active, no inspection work may have an assigned operator.
     /// </summary>
     public static bool ValidSnapshot(PhysicalInspectionSnapshot? value) =>
         value is { } snapshot && PhysicalControlValidation.ValidSnapshot(snapshot.Control)
@@ -57,7 +57,7 @@ public static class PhysicalInspectionValidation
                 snapshot.Control.Trains.Any(train => train.TrainId == inspection.TrainId))
             && inspection.SessionId == snapshot.Control.SessionId
             && (snapshot.Control.SessionSave is not { } save || save.SessionId != snapshot.Control.SessionId)
-            && (!snapshot.Control.Active || snapshot.Inspection.Work.All(
+            && (snapshot.Control.Active || snapshot.Inspection.Work.All(
                 work => !work.AssignedOperatorId.HasValue));
 
     /// <summary>
