@@ -338,7 +338,7 @@ public sealed partial class SimulationSessionViewModel
     /// substring is absent. Any other "simulation_passenger_" code gets the generic refresh text;
     /// everything else falls through to ExplainConductor.
     /// </summary>
-    private static string ExplainPassenger(string reason) => reason switch
+    internal static string ExplainPassenger(string reason) => reason switch
     {
         "simulation_payload_invalid" =>
             "The saved passenger service receipt could not be verified. Refresh trip work before choosing again.",
@@ -386,7 +386,7 @@ public sealed partial class SimulationSessionViewModel
         /// Arms are tried in order and match on substrings, so a reason containing both "onboard"
         /// and "collection" gets the onboard advice; reordering the arms changes the text shown.
         /// </summary>
-        private static string ExplainPassengerTickets(string? reason) => reason switch
+        internal static string ExplainPassengerTickets(string? reason) => reason switch
         {
             null => "",
             "simulation_payload_invalid" => "The saved ticket response could not be verified. Refresh trip work before choosing again.",
@@ -543,7 +543,7 @@ public sealed partial class SimulationSessionViewModel
     /// wins over "assignment", which wins over "stop" or "arrival", then "report", then the generic
     /// station prefix. Anything else falls through to the general passenger explanations.
     /// </summary>
-    private static string ExplainStationPassenger(string reason) => reason switch
+    internal static string ExplainStationPassenger(string reason) => reason switch
     {
         null => "",
         "simulation_payload_invalid" => "The saved station passenger receipt could not be verified. Refresh trip work before choosing again.",

@@ -14,21 +14,11 @@ public partial class UserAccountViewModel : ViewModelBase
     /// </summary>
     private static readonly string[] PhysicalStationPassengerRoleOptions =
     [
-        "GateChecker",
-        "PassportController",
-        "PassportHold",
-        "BorderGuardController",
-        "BorderGuardHold",
-        "CheckInController",
-        "PassengerHold",
-        "BaggageInspector",
-        "BaggageHold",
-        "WazController",
-        "WazHold",
-        "CraneStation",
+        "StationAgent",
+        "TicketAgent",
     ];
     [ObservableProperty]
-    private string physicalStationPassengerRole = "GateChecker";
+    private string physicalStationPassengerRole = "StationAgent";
 
     /// <summary>
     /// Exposes the shared static array itself, so every instance binds to the same role list and

@@ -22,13 +22,13 @@ public sealed partial class UserAccountViewModel
     private SimulationConductorStop? physicalStationPassengerStop;
     private readonly Dictionary<Guid, SimulationStationPassengerGroup> physicalStationPassengerDraft = new();
 
-    public SimulationConductorStop? PhysicalPassengerBoardStop { get => physicalPassengerBoardStop; set => SetProperty(ref physicalPassengerBoardStop, value); }
-    public SimulationConductorStop? PhysicalPassengerAlightStop { get => physicalPassengerAlightStop; set => SetProperty(ref physicalPassengerAlightStop, value); }
-    public SimulationInspectionChoice? PhysicalPassengerCapacityRow { get => physicalPassengerCapacityRow; set => SetProperty(ref physicalPassengerCapacityRow, value); }
-    public SimulationInspectionChoice? PhysicalPassengerDraftGroup { get => physicalPassengerDraftGroup; set => SetProperty(ref physicalPassengerDraftGroup, value); }
-    public SimulationInspectionChoice? PhysicalPassengerGroup { get => physicalPassengerGroup; set => SetProperty(ref physicalPassengerGroup, value); }
-    public SimulationInspectionChoice? PhysicalPassengerParkedCut { get => physicalPassengerParkedCut; set => SetProperty(ref physicalPassengerParkedCut, value); }
-    public SimulationInspectionChoice? PhysicalPassengerUnit { get => physicalPassengerUnit; set => SetProperty(ref physicalPassengerUnit, value); }
+    public SimulationConductorStop? NewPhysicalPassengerGroupBoardingStop { get => physicalPassengerBoardStop; set => SetProperty(ref physicalPassengerBoardStop, value); }
+    public SimulationConductorStop? NewPhysicalPassengerGroupAlightingStop { get => physicalPassengerAlightStop; set => SetProperty(ref physicalPassengerAlightStop, value); }
+    public SimulationInspectionChoice? SelectedPhysicalPassengerCapacityRow { get => physicalPassengerCapacityRow; set => SetProperty(ref physicalPassengerCapacityRow, value); }
+    public SimulationInspectionChoice? SelectedPhysicalPassengerDraftGroup { get => physicalPassengerDraftGroup; set => SetProperty(ref physicalPassengerDraftGroup, value); }
+    public SimulationInspectionChoice? SelectedPhysicalPassengerGroup { get => physicalPassengerGroup; set => SetProperty(ref physicalPassengerGroup, value); }
+    public SimulationInspectionChoice? SelectedPhysicalPassengerParkedCut { get => physicalPassengerParkedCut; set => SetProperty(ref physicalPassengerParkedCut, value); }
+    public SimulationInspectionChoice? SelectedPhysicalPassengerUnit { get => physicalPassengerUnit; set => SetProperty(ref physicalPassengerUnit, value); }
 
     /// <summary>The station stop whose passenger work is shown.</summary>
     public SimulationConductorStop? PhysicalStationPassengerStop { get => physicalStationPassengerStop; set => SetProperty(ref physicalStationPassengerStop, value); }

@@ -714,7 +714,7 @@ namespace NorraTia.App.Views
                             // Binds to the item's Label. The selected value bound on each ComboBox
                             // is the choice object itself, not this text, so two choices with
                             // equal labels still stay distinct.
-                            [!TextBlock.TextProperty] = new Binding("Label"),
+                            [!TextBlock.TextProperty] = new Binding("Title"),
                         },
                     },
                 },

@@ -623,14 +623,14 @@ public partial class PhysicalPassengerView : UserControl
     /// type. It shows only Label, which is why choice items need a Label property.
     /// </summary>
     static FuncDataTemplate<SimulationInspectionChoice> PhysicalChoice() => new((_, _) =>
-        new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") });
+        new TextBlock { [!TextBlock.TextProperty] = new Binding("Title") });
 
     /// <summary>
     /// Stop items are shown by Label only. The boarding and alighting pickers share this template
     /// and the same item list.
     /// </summary>
     static FuncDataTemplate<SimulationConductorStop> PhysicalStop() => new((_, _) =>
-        new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") });
+        new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") });
 
     /// <summary>
     /// Binding "." shows the item itself, so plain text lines come from the item's string value.
@@ -652,8 +652,7 @@ public partial class PhysicalPassengerView : UserControl
         {
             Children =
             {
-                new TextBlock { Classes = { "body" }, [!TextBlock.TextProperty] = new Binding("Label") },
-                new TextBlock { Classes = { "hint" }, [!TextBlock.TextProperty] = new Binding("Value") }
+                new TextBlock { Classes = { "body" }, [!TextBlock.TextProperty] = new Binding("Title") }
             }
         });
     }
