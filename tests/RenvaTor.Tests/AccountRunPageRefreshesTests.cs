@@ -24,6 +24,7 @@ public sealed class AccountRunPageRefreshesTests
         await PhysicalScreensTests.Press(window, page, button => button.Command == page.GuidedNextCommand, () => page.HasPhysicalControl);
         page.ControlTrain = page.ControlTrains.Single(row => row.TrainId == SeededPhysical.Gp9);
         await SeededSimulationTests.Until(() => page.RefreshPhysicalFreightCommand.CanExecute(null) && !page.IsBusy);
+        var revisions = new List<long>();
         foreach (var _ in new[] { 1, 2 })
         {
             // The page's own refreshes may hold the account client a moment (account_busy): then it is read again.
@@ -37,7 +38,10 @@ public sealed class AccountRunPageRefreshesTests
             while (read.ErrorMessage == "account_busy");
             Assert.True(read.Success, page.PhysicalFreightMessage + " " + read.ErrorMessage);
             Assert.Equal((SeededPhysical.Gp9, "Switching work refreshed from the train's actual position."), (read.Freight!.Freight.TrainId, page.PhysicalFreightMessage));
+            revisions.Add(read.Freight.ControlRevision);
         }
+        // The control revision a set-out must have seen stays while the train's control is unchanged (not with every pass).
+        Assert.Equal(revisions[0], revisions[1]);
 
         // The GP9 runs alone: the page's inspection read says in words that there is no car to inspect, and holds its Create.
         await SeededSimulationTests.Until(() => page.RefreshPhysicalInspectionCommand.CanExecute(null) && !page.IsBusy);

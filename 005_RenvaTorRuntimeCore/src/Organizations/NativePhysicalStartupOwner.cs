@@ -283,8 +283,22 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private PhysicalControlResult Refused(string error, bool board) =>
         new(false, board ? ControlSnapshot() : null, error);
 
-    // The control revision a freight, conductor or industry request must have seen.
-    private long FreightAdmissionRevision(Guid trainId) => controlRevision;
+    // The control revision a freight, conductor or industry request must have seen: it moves only when the
+    // train's control authority changes (FreightAdmission.SameAuthority), not with every observation pass.
+    private long FreightAdmissionRevision(Guid trainId)
+    {
+        lock (gate)
+        {
+            var train = controls.GetValueOrDefault(trainId);
+            var now = new FreightAdmission(controlRevision, controlGeneration, train?.Generation ?? -1, train?.Actor, controlActive,
+                controlEnding, controlHold, controlAuthorization, train?.Applied ?? 0, train?.Pending is not null,
+                train?.MotionUncertain == true, train is null || PhysicalTrainStopped(train), dispatchPending is not null,
+                physicalDispatcherPending is not null, dispatchDirectPoint is not null);
+            if (freightAdmissions.TryGetValue(trainId, out var last) && last.SameAuthority(now)) return last.Revision;
+            freightAdmissions[trainId] = now;
+            return now.Revision;
+        }
+    }
 
     private long IndustryAdmissionRevision() => controlRevision;
 
