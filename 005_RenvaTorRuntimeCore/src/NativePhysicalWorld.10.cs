@@ -88,7 +88,7 @@ internal sealed partial class NativePhysicalWorld
                 throw Invalid("native_physical_freight_position_mismatch");
             var inventory = input.Definition.Roster.Inventory.ToDictionary(static row => row.Id);
             var power = consists.Values.Single(row => row.Binding.TrainId == trainId).Binding.Definition.PowerUnits;
-            var enginelessTrains = captured.Engineless.Where(row => row.TrainId == trainId).ToImmutableArray();
+            var enginelessTrains = captured.Engineless.Where(row => row.TrainId != trainId).ToImmutableArray();
             NativeCompositionState proposedState;
             SoftwareConsistDefinition[] proposedDefinitions;
             ImmutableArray<Guid> returnedCars;
@@ -135,10 +135,10 @@ internal sealed partial class NativePhysicalWorld
             }
             else if (action == "pickup-cars")
             {
-                // Pickup names the cut by any car it contains, and the cut must have a recorded
-                // footprint.
+                // Pickup names the cut by its id (the train id the set-out gave it), and the cut must
+                // have a recorded footprint.
                 if (request.TailCarCount is not null ||
-                    enginelessTrains.FirstOrDefault(row => row.CarIds.Contains(cutId)) is not { Footprint.IsDefaultOrEmpty: false } cut)
+                    enginelessTrains.FirstOrDefault(row => row.TrainId == cutId) is not { Footprint.IsDefaultOrEmpty: false } cut)
                     throw Invalid("simulation_freight_cut_unknown");
                 // Cars already in the train cannot be picked up again.
                 if (cut.CarIds.Any(unitOrder.Contains))
@@ -167,7 +167,7 @@ internal sealed partial class NativePhysicalWorld
                 if (power.Length + returnedCars.Length > 512)
                     throw Invalid("simulation_formation_member_limit");
                 if (returnedCars.Any(proposed => (unitOrder.Contains(proposed) && pickup.PickedCarIds.Contains(proposed)) || enginelessTrains.Any(row =>
-                    row.TrainId != trainId && row.CarIds.Contains(proposed))))
+                    row.TrainId != cutId && row.CarIds.Contains(proposed))))
                     throw Invalid("simulation_formation_source_changed");
                 // Scale is taken from the lead locomotive, or from the first car when there is no
                 // power, and every unit must match within 1e-9. Indexing the inventory throws if
@@ -184,7 +184,7 @@ internal sealed partial class NativePhysicalWorld
                 proposedState = residual is null
                     ? NativeCompositionFold.Join(currentTrains, currentState, trainId, cutId, before.Locomotives, null, before.LeadControllingLocomotive)
                     : NativeCompositionFold.Standing(currentTrains, currentState, cutId, trainId, residual.Footprint);
-                var forms = formation.Trains.Where(row => row.TrainId != trainId)
+                var forms = formation.Trains.Where(row => row.TrainId != trainId && row.TrainId != cutId)
                     .Append(new(trainId, returnedCars, returnedLength));
                 if (residual is not null) forms = forms.Append(new(cutId, residual.CarIds, residual.LengthMm));
                 formation = formation with
@@ -212,9 +212,8 @@ internal sealed partial class NativePhysicalWorld
                 // it takes the front block of its footprint.
                 var residualCurrent = residual is null ? Guid.Empty
                     : residualBlocks.Contains(cut.CurrentBlockId) ? cut.CurrentBlockId : FrontBlock(residual.Footprint, residualBlocks);
-                // Any earlier engineless entry left by this train is replaced by the residual, if
-                // there is one.
-                enginelessTrains = [.. enginelessTrains.Where(row => row.TrainId != trainId)];
+                // The picked cut's entry is replaced by its residual, if there is one.
+                enginelessTrains = [.. enginelessTrains.Where(row => row.TrainId != cutId)];
                 if (residual is not null)
                     enginelessTrains = enginelessTrains.Add(cut with
                     {

@@ -188,7 +188,7 @@ internal sealed partial class NativePhysicalWorld
             this.scope.LayoutId).KnownRealDecoderAddresses);
         // Every binding except the splitting train's own is copied in, so the two halves compete
         // only with other trains for addresses.
-        foreach (var binding in this.registry.Snapshot().Where(binding => binding.RegistrationId != this.consists[trainId].Binding.RegistrationId))
+        foreach (var binding in this.registry.Snapshot().Where(binding => binding.RegistrationId != world.RegistrationId))
         {
             candidateRegistry.Register(binding.Definition);
         }
