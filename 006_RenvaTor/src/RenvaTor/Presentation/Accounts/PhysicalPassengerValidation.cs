@@ -285,11 +285,11 @@ public static class PhysicalPassengerValidation
         }
 
         if (command.Action == "save-conductor-passengers") {
-            // A save resets all progress: no stop yet (-1), every group waiting with no
-            // allocations or accepted count, nothing onboard or cleared, and groups identical in
-            // order to the plan.
+            // A save resets all progress: no stop yet (-1, or none known where the train's
+            // footprint is not), every group waiting with no allocations or accepted count,
+            // nothing onboard or cleared, and groups identical in order to the plan.
             return latest.Text is null
-                && passenger.CurrentStopLegIndex == -1
+                && passenger.CurrentStopLegIndex is null or -1
                 && (before is null
                     || child.ConsistConfirmed == before.ConsistConfirmed)
                 && !child.BriefingReviewed
