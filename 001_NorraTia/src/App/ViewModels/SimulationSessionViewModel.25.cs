@@ -166,19 +166,20 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 return "Select saved work to review its protection and history.";
             }
 
-            var status = work.Status switch
-            {
-                "requested" => "Unprotected request. This is not permission to work.",
-                "protected" => "Protected. These limits are closed to movement until released.",
-                "working" => "Working. Protection remains in force.",
-                "clear-reported" => "Clear reported. Protection is retained awaiting dispatcher release.",
-                "released" => "Released. This work's restriction is removed. Other protections still apply.",
-                "cancelled" => "Cancelled. The unprotected request was withdrawn.",
-                _ => "Saved track work.",
-            };
-            return WorkTitle(work) + ". " + status;
+            return WorkTitle(work) + ". " + TrackWorkStatusWords(work.Status);
         }
     }
+
+    internal static string TrackWorkStatusWords(string status) => status switch
+    {
+        "requested" => "Unprotected request. This is not permission to work.",
+        "protected" => "Protected. These limits are closed to movement until released.",
+        "working" => "Working. Protection remains in force.",
+        "clear-reported" => "Clear reported. Protection is retained awaiting dispatcher release.",
+        "released" => "Released. This work's restriction is removed. Other protections still apply.",
+        "cancelled" => "Cancelled. The unprotected request was withdrawn.",
+        _ => "Saved track work.",
+    };
 
     public string TrackWorkLimits
     {

@@ -92,16 +92,7 @@ public sealed partial class UserAccountViewModel
 
     public string PhysicalTrackWorkStatus => CurrentPhysicalTrackWork is not { } work
         ? "Select saved work to review its protection and history."
-        : PhysicalTrackWorkTitle(work) + ". " + work.Status switch
-        {
-            "requested" => "Unprotected request. This is not permission to work.",
-            "protected" => "Protected. These limits are closed to movement until released.",
-            "working" => "Working. Protection remains in force.",
-            "clear-reported" => "Clear reported. Protection is retained awaiting dispatcher release.",
-            "released" => "Released. This work's restriction is removed. Other protections still apply.",
-            "cancelled" => "Cancelled. The unprotected request was withdrawn.",
-            _ => "Saved track work.",
-        };
+        : PhysicalTrackWorkTitle(work) + ". " + SimulationSessionViewModel.TrackWorkStatusWords(work.Status);
 
     public string PhysicalTrackWorkConfirmationText => CurrentPhysicalTrackWork?.Status switch
     {
