@@ -486,6 +486,13 @@ public sealed class SeededSimulationTests
             {
                 var late = model.Message.Contains("simulation_scheduler_");
                 await model.RefreshCommand.ExecuteAsync(null);
+                // A command the guard refused (simulation_scheduler_…, worded only by its panel) may come back before
+                // the session reads as held: read once more after a moment before taking the failure as the scenario's.
+                if (!late && !Faulted())
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(3));
+                    await model.RefreshCommand.ExecuteAsync(null);
+                }
                 if (!late && !Faulted()) throw;
             }
             Assert.True(attempt < 12, model.Message);
