@@ -195,11 +195,9 @@ public sealed class PhysicalOperationsTests
         var created = await Command(started.Operations, "create", job, gp9, "Local to Main");
         Assert.True(created.Success, created.ErrorMessage);
         Assert.Equal("simulation_operations_train_owned", (await Command(created.Operations!, "create", Guid.NewGuid(), gp9, "Again")).ErrorMessage);
-        var claimed = await Command(created.Operations!, "claim", job);
-        Assert.True(claimed.Success, claimed.ErrorMessage);
-        var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
-        Assert.Equal(("Return to Main", 1L), (engineer.ScheduleName, engineer.AssignmentGeneration));
-        // A yardmaster job is made for the trip and claimed: the read that follows offers its holder the actions the claim's answer did.
+        // A yardmaster job is made for the trip and claimed before the engineer's claim (a claimed job departs about a second
+        // after its claim, and a yardmaster job is made only before departure): the read that follows offers its holder the actions
+        // the claim's answer did.
         // The snapshot's revision moves with the trains' control, so a command sent on a stale one is sent again on a read.
         async Task<PhysicalOperationsResult> Send(PhysicalOperationsSnapshot last, SimulationOperationsCommand command)
         {
@@ -212,7 +210,7 @@ public sealed class PhysicalOperationsTests
             }
         }
         var yard = Guid.NewGuid();
-        var yardCreated = await Send(claimed.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, SimulationYardmasterProtocol.Create, job)
+        var yardCreated = await Send(created.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, SimulationYardmasterProtocol.Create, job)
         {
             YardmasterJobId = yard, YardmasterPlan = new SimulationYardmasterPlan([SeededPhysical.Boxcar], 300),
         });
@@ -226,8 +224,12 @@ public sealed class PhysicalOperationsTests
         Assert.Contains(SimulationYardmasterProtocol.Release, offered);
         var reread = await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token);
         Assert.Equal(offered, Assert.Single(reread.Operations!.Operations!.YardmasterJobs).AllowedActions);
+        var claimed = await Send(reread.Operations, new SimulationOperationsCommand(Guid.Empty, 0, "claim", job));
+        Assert.True(claimed.Success, claimed.ErrorMessage);
+        var engineer = Assert.Single(claimed.Operations!.Operations.Jobs);
+        Assert.Equal(("Return to Main", 1L), (engineer.ScheduleName, engineer.AssignmentGeneration));
         // The job is cancelled: an open job holds the GP9, which the freight read and the run-to below need free.
-        var cancelled = await Command(reread.Operations, "cancel", job);
+        var cancelled = await Send(claimed.Operations!, new SimulationOperationsCommand(Guid.Empty, 0, "cancel", job));
         Assert.True(cancelled.Success, cancelled.ErrorMessage);
 
         var industry = await client.ReadPhysicalIndustryAsync(new PhysicalIndustryRequest(startup), token);
