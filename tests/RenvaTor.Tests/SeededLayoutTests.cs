@@ -480,7 +480,7 @@ public sealed class SeededSimulationTests
             await Until(() => model.HasPlacementEdges || Faulted());
             try
             {
-                if (!Faulted()) { await scenario(); return; }
+                if (!Faulted()) { await ChosenAgainAsync(); return; }
             }
             catch (Exception) when (attempt < 12)
             {
@@ -500,6 +500,17 @@ public sealed class SeededSimulationTests
         }
 
         bool Faulted() => model.StatusText == "Simulation held after a fault";
+
+        // A command answered simulation_busy ("… Choose it again.") is chosen again, as its words ask: the scenario takes up
+        // where it stopped, so it runs once more in the same session.
+        async Task ChosenAgainAsync()
+        {
+            for (var busy = 1; ; busy++)
+            {
+                try { await scenario(); return; }
+                catch (Exception) when (busy < 4 && model.Message.EndsWith("so this one was not applied. Choose it again.")) { await Task.Delay(1000); }
+            }
+        }
     }
 
     /// <summary>Presses the button showing <paramref name="content"/> in the Simulation screen's expander headed
