@@ -48,7 +48,7 @@ public sealed class CommandStationsTests
              }, token)).ErrorMessage == "native_physical_manual_block_settling" && poll < 40; poll++)
             await Task.Delay(250, token);
         Assert.True(claimed.Success, claimed.ErrorMessage);
-        var driven = await client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token);
+        var driven = await physical.DriveAsync(gp9 with { SpeedStep = 20 }, token);
         Assert.True(driven.Success, driven.ErrorMessage);
 
         // Read back: the board's turnout and train, and what the station kept.

@@ -41,7 +41,7 @@ public sealed class PhysicalOperationsTests
                  } })
             Assert.True((await client.ClaimPhysicalTrainAsync(claim, token)).Success);
 
-        var driven = await client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token);
+        var driven = await physical.DriveAsync(gp9 with { SpeedStep = 20 }, token);
         Assert.True(driven.Success, driven.ErrorMessage);
         Assert.Equal((20, 20), Row(driven.Control!, SeededPhysical.Gp9) is var row ? (row.RequestedSpeedStep, row.AppliedSpeedStep) : default);
         Assert.True((await client.SetPhysicalTrainFunctionAsync(gp9 with { Function = 0, FunctionOn = true }, token)).Success);
@@ -62,7 +62,7 @@ public sealed class PhysicalOperationsTests
 
         var stopped = await client.StopPhysicalTrainAsync(gp9, token);
         Assert.Equal(("stop-train", 1), (stopped.Control!.LastCommand.Action, Row(stopped.Control, SeededPhysical.Gp9).AppliedSpeedStep));
-        Assert.True((await client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token)).Success);
+        Assert.True((await physical.DriveAsync(gp9 with { SpeedStep = 20 }, token)).Success);
         var all = await client.StopAllPhysicalTrainsAsync(control, token);
         Assert.True(all.Success, all.ErrorMessage);
         Assert.True(all.Control!.OutputHeld);

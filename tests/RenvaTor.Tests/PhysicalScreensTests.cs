@@ -316,7 +316,7 @@ public sealed class PhysicalScreensTests
         {
             EdgeId = SeededPhysical.ReturnToWestSignal, OffsetMm = 300, FacingIncreasing = true,
         }, token)).Success);
-        Assert.True((await physical.Client.DrivePhysicalTrainAsync(gp9 with { SpeedStep = 20 }, token)).Success);
+        Assert.True((await physical.DriveAsync(gp9 with { SpeedStep = 20 }, token)).Success);
 
         // The run page from the account page: Continue reads the startup the seed prepared and the control of the GP9.
         var (page, window) = await RunPageAsync(physical.Layout);

@@ -102,5 +102,19 @@ internal sealed class SeededPhysical : IAsyncDisposable
         }
     }
 
+    /// <summary>The train of <paramref name="request"/> driven at its speed step. Right after a claim the simulator's
+    /// occupancy report can come in before the next observation pass takes it into the train's civil-speed facts; the
+    /// drive is then refused `civil_speed_event_changed`, and is sent again after a moment.</summary>
+    internal async Task<PhysicalControlResult> DriveAsync(PhysicalControlRequest request, CancellationToken token)
+    {
+        var driven = await Client.DrivePhysicalTrainAsync(request, token);
+        for (var attempt = 0; attempt < 20 && driven.ErrorMessage == "civil_speed_event_changed"; attempt++)
+        {
+            await Task.Delay(250, token);
+            driven = await Client.DrivePhysicalTrainAsync(request, token);
+        }
+        return driven;
+    }
+
     public ValueTask DisposeAsync() => Layout.DisposeAsync();
 }
