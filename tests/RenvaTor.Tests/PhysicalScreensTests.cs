@@ -47,8 +47,9 @@ public sealed class PhysicalScreensTests
         Assert.True(model.CanDriveEngine);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
-        // Where the screen says to try again (once under the full run's load), a driver moves the throttle again.
-        if (model.ThrottleMessage.EndsWith("try again.", StringComparison.Ordinal))
+        // Where the screen says to try again (once under the full run's load), or the drive came before the simulator's
+        // occupancy report was taken into the train's civil-speed facts, a driver moves the throttle again.
+        if (model.ThrottleMessage.EndsWith("try again.", StringComparison.Ordinal) || model.ThrottleMessage.Contains("(code: civil_speed_event_changed)"))
         {
             model.ThrottleSpeed = 21;
             await model.LastThrottleTask!;
@@ -301,6 +302,13 @@ public sealed class PhysicalScreensTests
         Assert.Equal("GP9 1751 is yours to drive. No speed was sent.", model.ThrottleMessage);
         model.ThrottleSpeed = 20;
         await model.LastThrottleTask!;
+        // Where the screen says to try again (once under the full run's load), or the drive came before the simulator's
+        // occupancy report was taken into the train's civil-speed facts, a driver moves the throttle again.
+        if (model.ThrottleMessage.EndsWith("try again.", StringComparison.Ordinal) || model.ThrottleMessage.Contains("(code: civil_speed_event_changed)"))
+        {
+            model.ThrottleSpeed = 21;
+            await model.LastThrottleTask!;
+        }
         await SeededSimulationTests.Until(() => model.SelectedEngine.Train is { AppliedStep: > 1 });
         Assert.True(model.SelectedEngine.Train is { AppliedStep: > 1, Controlled: true }, model.ThrottleMessage);
     }

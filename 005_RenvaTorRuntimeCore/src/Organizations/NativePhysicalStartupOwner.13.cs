@@ -301,11 +301,11 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
       couplingProofRules ??= new NativeCouplingProofRules(input);
 
    /// <summary>A refusal because the evidence a command was admitted on changed before it
-   /// committed (restricted-speed proof, civil-speed event observation, automation tick). Such a
+   /// committed (restricted-speed proof, civil-speed event observation or generation, automation tick). Such a
    /// command is sent again after the next observation pass instead of stopping the work.</summary>
    private static bool StaleProofRefusal(string? reason) =>
       reason is "restricted_evidence_changed"
-         or "civil_speed_event_observation_changed"
+         or "civil_speed_event_observation_changed" or "civil_speed_event_changed"
          or "physical_automation_tick_stale";
 
    /// <summary>Starts a proof worker for every requested shunting step not
