@@ -31,7 +31,7 @@ public sealed class AccountRunPageReadsTests
     [AvaloniaFact]
     public async Task TheRunPageReadsTheTrainWorkOfTheChosenTrainAndSaysSo()
     {
-        await using var physical = await ClaimedAsync();
+        await using var physical = await ClaimedAsync(boxcar: true);
         var (page, window) = await ControlledRunPageAsync(physical);
         // With no train chosen there is no train whose work to read.
         Assert.False(page.RefreshPhysicalInspectionCommand.CanExecute(null) || page.RefreshPhysicalMechanicCommand.CanExecute(null));
@@ -42,14 +42,20 @@ public sealed class AccountRunPageReadsTests
             "Switching work refreshed from the train's actual position.");
         // A work order on the GP9's locomotive, created through the Mechanic panel's command, holds it; read back.
         page.PhysicalMechanicUnit = page.PhysicalMechanicUnits.First();
-        page.PhysicalMechanicSystem = "Air brakes";
-        Assert.False(page.CreatePhysicalMechanicCommand.CanExecute(null));
         page.PhysicalMechanicText = "Brake cylinder leaks off";
+        // No work order is offered before a system is chosen.
+        Assert.False(page.CreatePhysicalMechanicCommand.CanExecute(null));
+        page.PhysicalMechanicSystem = "Air brakes";
         await Read(page, page.CreatePhysicalMechanicCommand, () => page.PhysicalMechanicMessage, "Mechanical work created and saved. Take the work before protecting it.");
         await Read(page, page.RefreshPhysicalMechanicCommand, () => page.PhysicalMechanicMessage, "Mechanical work refreshed.");
         Assert.Equal("corrective · AirBrakes · reported", page.PhysicalMechanicWork?.Title);
         Assert.StartsWith("Last-read unit condition: Held for mechanical work", page.PhysicalMechanicConditionText);
         Assert.True(page.ClaimPhysicalMechanicCommand.CanExecute(null));
+        // Stopped by its driver, the GP9 stands at step 1: its boxcar's inspection may be created.
+        await SeededSimulationTests.Until(() => page.StopPhysicalTrainCommand.CanExecute(null) && !page.IsBusy);
+        await page.StopPhysicalTrainCommand.ExecuteAsync(null);
+        await Read(page, page.RefreshPhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Inspection reports refreshed.");
+        Assert.Equal((1, true), (page.ControlTrain?.AppliedSpeedStep, page.CreatePhysicalInspectionCommand.CanExecute(null)));
         // A track work request on the siding, through the Track work panel's command; read back.
         await Read(page, page.RefreshPhysicalTrackWorkCommand, () => page.PhysicalTrackWorkMessage, "Maintenance-of-way refreshed.");
         page.PhysicalTrackWorkRequestText = "Replace ties";
@@ -66,10 +72,21 @@ public sealed class AccountRunPageReadsTests
         await page.DisposeAsync();
     }
 
-    private static async Task<SeededPhysical> ClaimedAsync()
+    // With the boxcar, the GP9 runs with the yard's free boxcar behind it (its formation saved before the claim).
+    private static async Task<SeededPhysical> ClaimedAsync(bool boxcar = false)
     {
         var token = TestContext.Current.CancellationToken;
-        var physical = await SeededPhysical.StartAsync(token);
+        var physical = await SeededPhysical.StartAsync(token, yard: boxcar);
+        if (boxcar)
+        {
+            var formation = new PhysicalFormationRequest(physical.Startup, SeededPhysical.Gp9);
+            var read = await physical.Client.ReadPhysicalFormationAsync(formation, token);
+            var formed = await physical.Client.SavePhysicalFormationAsync(formation with
+            {
+                Change = new SimulationFormationRequest(read.Formation!.Revision, [SeededPhysical.Boxcar], 300),
+            }, token);
+            Assert.True(formed.Success, formed.ErrorMessage);
+        }
         var gp9 = new PhysicalControlRequest(physical.Startup) { TrainId = SeededPhysical.Gp9 };
         await physical.Client.ReadPhysicalControlAsync(new PhysicalControlRequest(physical.Startup), token);
         Assert.True((await physical.Client.ClaimPhysicalTrainAsync(gp9 with

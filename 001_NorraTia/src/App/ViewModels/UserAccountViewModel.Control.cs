@@ -247,5 +247,7 @@ public sealed partial class UserAccountViewModel
             command?.NotifyCanExecuteChanged();
         }
         WhyControlTrainCommand?.NotifyCanExecuteChanged();
+        // The inspection's actions wait for the train to stand still.
+        NotifyPhysicalInspectionViewState();
     }
 }

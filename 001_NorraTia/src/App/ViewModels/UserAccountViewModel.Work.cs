@@ -292,8 +292,8 @@ public sealed partial class UserAccountViewModel
             ? ledger.Work.FirstOrDefault(work => work.WorkOrderId == selected.Id)
             : null;
 
-    /// <summary>The control train is moving, so a fault report applies a restrictive stop.</summary>
-    private bool PhysicalMechanicMoving => controlTrain is { AppliedSpeedStep: not 0 };
+    /// <summary>The control train is moving, so a fault report applies a restrictive stop. Step 1 is the stopped step.</summary>
+    private bool PhysicalMechanicMoving => controlTrain is { AppliedSpeedStep: > 1 };
 
     private bool PhysicalMechanicReportReady => !string.IsNullOrWhiteSpace(physicalMechanicText);
 
@@ -305,7 +305,8 @@ public sealed partial class UserAccountViewModel
 
     private bool MayCreatePhysicalMechanic =>
         MayReadPhysicalMechanic && PhysicalMechanicLedger is { CanCreate: true } && physicalMechanicUnit is not null
-        && PhysicalMechanicReportReady;
+        && PhysicalMechanicReportReady && SimulationMechanicProtocol.WorkKinds.Contains(physicalMechanicKind)
+        && SimulationMechanicProtocol.SystemAreas.Contains(PhysicalMechanicSystemValue);
 
     private bool MayPhysicalMechanicAction(string action) =>
         MayReadPhysicalMechanic && CurrentPhysicalMechanicWork is { AllowedActions.IsDefault: false } work && work.AllowedActions.Contains(action);
@@ -639,8 +640,8 @@ public sealed partial class UserAccountViewModel
             ? ledger.Findings.FirstOrDefault(finding => finding.FindingId == selected.Id)
             : null;
 
-    /// <summary>The control train stands still, as every hands-on inspection fact needs.</summary>
-    private bool PhysicalInspectionStopped => controlTrain is { AppliedSpeedStep: 0 };
+    /// <summary>The control train stands still (step 0, or step 1, the stopped step), as every hands-on inspection fact needs.</summary>
+    private bool PhysicalInspectionStopped => controlTrain is { AppliedSpeedStep: <= 1 };
 
     private bool MayCreatePhysicalInspection =>
         MayReadPhysicalInspection && PhysicalInspectionStopped && PhysicalInspectionLedger is { CanCreate: true };
