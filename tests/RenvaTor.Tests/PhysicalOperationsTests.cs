@@ -336,6 +336,13 @@ public sealed class PhysicalOperationsTests
             Assert.True(handled.Success, action + ": " + handled.ErrorMessage);
         }
         Assert.Equal("loaded", Assert.Single(Assert.Single(handled.Operations!.Operations.ConductorJobs).StationCargo!.Items).Stage);
+
+        // End operations with the second job and its conductor claimed: the session reads ended and saved, the job interrupted.
+        var ended = await client.SendPhysicalOperationsAsync(PhysicalOperationsProtocol.EndPath, new PhysicalOperationsRequest(startup,
+            (await client.ReadPhysicalOperationsAsync(new PhysicalOperationsRequest(startup), token)).Operations!.Revision), token);
+        Assert.True(ended.Success, ended.ErrorMessage);
+        Assert.Equal(("ended", ended.Operations!.Revision), (ended.Operations.Status, ended.Operations.SavedRevision));
+        Assert.Equal("interrupted", Assert.Single(ended.Operations.Operations!.Jobs, row => row.JobId == second).Events[^1].Kind);
     }
 
     private static PhysicalControlTrain Row(PhysicalControlSnapshot control, Guid train) =>

@@ -408,13 +408,26 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     private async Task SaveRuleNotificationsAsync(CancellationToken cancellation)
     {
         cancellation.ThrowIfCancellationRequested();
-        // Only a notification state with unsaved changes is written; the checkpoint is taken and
-        // acknowledged by the world save itself.
+        // Only a notification state with unsaved changes is written, and not while a physical final
+        // is uncommitted; the checkpoint is taken and acknowledged by the world save itself, inside
+        // worldObservation as the other saves, so it never meets a command's pending checkpoint.
         lock (gate)
         {
-            if (ruleNotifications is not { Dirty: true }) return;
+            if (ruleNotifications is not { Dirty: true } || UncommittedPhysicalFinal()) return;
         }
-        await SaveObservedWorldAsync(notificationOnly: true).ConfigureAwait(false);
+        await worldObservation.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            lock (gate)
+            {
+                if (ruleNotifications is not { Dirty: true } || UncommittedPhysicalFinal()) return;
+            }
+            await SaveObservedWorldAsync(notificationOnly: true).ConfigureAwait(false);
+        }
+        finally
+        {
+            worldObservation.Release();
+        }
     }
 
     internal ImmutableArray<NativePhoneRuleNotice> CaptureHostedRuleNotices(

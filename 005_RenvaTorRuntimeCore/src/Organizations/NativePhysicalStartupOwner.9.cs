@@ -762,6 +762,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     new HashSet<Guid>(), new Dictionary<Guid, string>(), new HashSet<PhysicalTrainControl>(), danger);
                 foreach (var train in selected) ApplyEndOutcome(train, outcome);
                 endReport = outcome.Report;
+                // An operating session ends with control: its jobs are interrupted and its crews released.
+                EndPhysicalOperations();
                 controlActive = false;
                 revision++;
             }
@@ -771,7 +773,21 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         await worldObservation.WaitAsync().ConfigureAwait(false);
         try
         {
+            // The ended operating session is saved with the session's final state.
+            long operations;
+            lock (gate)
+            {
+                operations = operatingRevision;
+                if (operatingSessionId is not null)
+                    world.RecordPhysicalOperations(PhysicalOperationsState(), LivePassengerConductorsForRecord(),
+                        ConsumedLegacyHostlerStates());
+            }
             await SaveObservedWorldAsync(final.Session, cloudSave: final.CloudSave).ConfigureAwait(false);
+            lock (gate)
+            {
+                savedOperatingRevision = Math.Max(savedOperatingRevision, operations);
+                operatingDirty = savedOperatingRevision < operatingRevision;
+            }
         }
         catch (InvalidDataException error)
         {
