@@ -67,7 +67,8 @@ public sealed class SimulationPassengerJourneyTests
         await InSessionAsync(model, true, async () =>
         {
             await ExpressLoadedAsync(model);
-            await DriveToMainAsync(model);
+            // The session ends while the Valley Local runs to Main; in the next one its crew takes its work up again.
+            await DriveToMainAsync(model, restarted: () => ExpressLoadedAsync(model));
 
             // At Main the crate comes off Baggage 601, the door shut again, and is handed to its recipient (a wrong
             // recipient refused).
@@ -92,8 +93,10 @@ public sealed class SimulationPassengerJourneyTests
     }
 
     /// <summary>The platform at the origin cleared, the route by the main requested for the Valley Local and its throttle
-    /// opened, until the engineer job's stop at Main is reached and Arrive taken, unless a faulted session's run did so.</summary>
-    private static async Task DriveToMainAsync(SimulationSessionViewModel model)
+    /// opened, until the engineer job's stop at Main is reached and Arrive taken, unless a faulted session's run did so. With
+    /// <paramref name="restarted"/>, the session is ended once the train runs on the main, and in a new one that work is taken
+    /// up before the drive goes on.</summary>
+    private static async Task DriveToMainAsync(SimulationSessionViewModel model, Func<Task>? restarted = null)
     {
         if (model.SelectedEngineerJob is { Stage: "arrived" }) return;
         await Step(model, () => model.PassengerClearedStops.Length > 0 || model.PassengerManifestLines.Length == 0, () => { }, model.ClearPassengerPlatformCommand);
@@ -107,6 +110,24 @@ public sealed class SimulationPassengerJourneyTests
         await Until(() => model.CanDrive);
         Assert.True(model.CanDrive, Describe(model));
         await model.ApplyThrottleCommand.ExecuteAsync(null);
+        if (restarted is not null)
+        {
+            bool Underway() => model.SelectedEngineerJob is { Stage: "driving" } && model.Trains.Single(train => train.Name == "Valley Local").Observation.EdgeId == Seed("401");
+            for (var waited = 0; waited < 6 && !Underway(); waited++) await Until(Underway);
+            Assert.True(Underway(), Describe(model));
+            for (var tries = 0; tries < 5 && !model.CanStart; tries++)
+            {
+                await Until(() => model.EndCommand.CanExecute(null));
+                await model.EndCommand.ExecuteAsync(null);
+                await Until(() => model.CanStart);
+            }
+            model.OperatingSession = true;
+            await model.StartCommand.ExecuteAsync(null);
+            await Until(() => model.HasPlacementEdges);
+            await restarted();
+            await DriveToMainAsync(model);
+            return;
+        }
         for (var waited = 0; waited < 6 && !model.CanArriveEngineerJob; waited++) await Until(() => model.CanArriveEngineerJob);
         Assert.True(model.CanArriveEngineerJob, $"{local.Observation} {local.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} | {Describe(model)}");
         await model.ArriveEngineerJobCommand.ExecuteAsync(null);

@@ -559,7 +559,7 @@ sealed partial class OrganizationSimulationTrainEngine
             {
                 var state = restored ?? new NativeSimulationScheduleTraversalState(head.EdgeId, head.ToMm,
                     head.ToMm > head.FromMm, train.CurrentBlockId, train.Forward, 0, 0, head.ToMm);
-                plan = plan with { TraversalState = state, InitialFootprint = [.. train.Footprint] };
+                plan = plan with { TraversalState = state, InitialFootprint = restored is null || reroute is not null ? [.. train.Footprint] : FootprintAtStart(train, plan, restored) };
                 if (reroute is null && restored is null && !TraversalMatches(train, plan, state))
                     throw Invalid("simulation_schedule_path_changed");
                 traversalPlans.Add(plan, new object());
@@ -567,6 +567,28 @@ sealed partial class OrganizationSimulationTrainEngine
             return new(true, null, plan);
         }
         catch (InvalidDataException exception) { return SchedulePathResult(exception.Message); }
+    }
+
+    /// <summary>
+    /// The footprint a restored traversal began with: the train's footprint less the distance its
+    /// head has run since the traversal's start, or only the start point where it has run its
+    /// whole length or more.
+    /// </summary>
+    private static ImmutableArray<NativeSimulationTrackSpan> FootprintAtStart(Train train,
+        NativeSimulationSchedulePathPlan plan, NativeSimulationScheduleTraversalState state)
+    {
+        var run = DistanceInOccurrence(plan, state);
+        for (long index = 0; index < state.HeadOccurrence; index++) run += plan.At(index).DistanceMm;
+        List<NativeSimulationTrackSpan> body = [.. train.Footprint];
+        while (run > Epsilon && body.Count > 0)
+        {
+            var span = body[^1];
+            var length = Math.Abs(span.ToMm - span.FromMm);
+            if (run >= length - Epsilon) body.RemoveAt(body.Count - 1);
+            else body[^1] = span with { ToMm = span.ToMm - Math.Sign(span.ToMm - span.FromMm) * run };
+            run -= length;
+        }
+        return body.Count > 0 ? [.. body] : [new NativeSimulationTrackSpan(state.StartEdgeId, state.StartOffsetMm, state.StartOffsetMm)];
     }
 
     /// <summary>
