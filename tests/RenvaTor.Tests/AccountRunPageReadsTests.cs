@@ -68,6 +68,14 @@ public sealed class AccountRunPageReadsTests
         var requested = page.PhysicalTrackWorkLedger!.Work.Single();
         Assert.Equal(("Replace ties", "requested", SeededPhysical.Siding), (requested.Description, requested.Status, requested.BlockIds.Single()));
         Assert.StartsWith("Replace ties · requested · ", page.PhysicalTrackWorkSelection?.Title);
+        // An operating session is started, the boxcar's inspection taken with its blue flag, and the session ended: the end is
+        // answered as saved, and the session line words the end of control as such, not as a request that did not complete.
+        await Read(page, page.StartPhysicalFormalCommand, () => page.PhysicalOperationsStatusText, "Operating session active · revision 2");
+        await Read(page, page.CreatePhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Inspection created and saved. Take the work before protecting it.");
+        await Read(page, page.ClaimPhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Inspection assignment saved. Existing blue flags keep their original owner.");
+        await Read(page, page.ProtectPhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Your blue flag is applied and saved. The protected equipment cannot move.");
+        await Read(page, page.EndPhysicalOperationsCommand, () => page.PhysicalOperationsMessage, "Operations ended and saved.");
+        Assert.Equal("Operating session ended · revision 3: Train control ended with the session.", page.PhysicalOperationsStatusText);
         window.Close();
         await page.DisposeAsync();
     }

@@ -158,6 +158,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase
                 "The control request could not be confirmed. Check the train before trying again.",
             "account_action_unavailable" => "This control action is not available now.",
             "native_physical_manual_stopped" => "Stopped by its driver.",
+            "native_physical_control_ended" => "Train control ended with the session.",
             _ => DispatchReason(reason)
         };
 
