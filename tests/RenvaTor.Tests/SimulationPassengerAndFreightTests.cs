@@ -223,7 +223,8 @@ public sealed class SimulationPassengerAndFreightTests
         private bool Mine => Model.ConductorAssignment == "Conductor: assigned to you.";
 
         /// <summary>Runs <paramref name="command"/> once it can, after <paramref name="arrange"/> (the screen's inputs),
-        /// until <paramref name="done"/> reads true, again on a session started afresh after a fault.</summary>
+        /// until <paramref name="done"/> reads true, again on a session started afresh after a fault, and again after a
+        /// moment when it was answered simulation_busy ("… Choose it again."), as those words ask.</summary>
         public async Task DoAsync(Action arrange, IAsyncRelayCommand command, Func<bool> done)
         {
             for (var attempt = 1; ; attempt++)
@@ -233,17 +234,30 @@ public sealed class SimulationPassengerAndFreightTests
                 await Until(() => command.CanExecute(null) || done() || Faulted);
                 if (done()) return;
                 Assert.True(command.CanExecute(null) || Faulted, Describe());
-                if (!Faulted) await command.ExecuteAsync(null);
-                await Until(() => done() || Faulted);
+                var sent = Messages();
+                if (!Faulted)
+                {
+                    // The command puts its waiting words on the screen before its first await: a line that changes from
+                    // them to the busy words is this command's answer.
+                    var running = command.ExecuteAsync(null);
+                    sent = Messages();
+                    await running;
+                }
+                bool Busy() => Messages().Where((line, index) => line != sent[index])
+                    .Any(line => line?.EndsWith("so this one was not applied. Choose it again.") == true);
+                await Until(() => done() || Faulted || Busy());
                 if (done()) return;
-                Assert.True(Faulted && attempt < 12, Describe());
+                Assert.True((Faulted || Busy()) && attempt < 12, Describe());
+                if (Busy()) await Task.Delay(1000);
             }
         }
 
         public Task DoAsync(IAsyncRelayCommand command, Func<bool> done) => DoAsync(() => { }, command, done);
 
-        private string Describe() => string.Join(" | ", Model.Message, Model.ConductorMessage, Model.ConductorStatus, Model.PassengerMessage,
-            Model.PassengerCoachesMessage, Model.StationPassengerMessage, Model.PassengerTicketMessage, Model.BaggageMessage, Model.CargoMessage);
+        private string[] Messages() => [Model.Message, Model.ConductorMessage, Model.ConductorStatus, Model.PassengerMessage,
+            Model.PassengerCoachesMessage, Model.StationPassengerMessage, Model.PassengerTicketMessage, Model.BaggageMessage, Model.CargoMessage];
+
+        private string Describe() => string.Join(" | ", Messages());
 
         /// <summary>The conductor reviews the briefing, confirms the consist and declares ready.</summary>
         public async Task ReadyAsync()
