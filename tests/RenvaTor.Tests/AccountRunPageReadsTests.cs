@@ -70,6 +70,9 @@ public sealed class AccountRunPageReadsTests
         Assert.StartsWith("Replace ties · requested · ", page.PhysicalTrackWorkSelection?.Title);
         // An operating session is started, the boxcar's inspection taken with its blue flag, and the session ended: the end is
         // answered as saved, and the session line words the end of control as such, not as a request that did not complete.
+        // The page's own refresh reads the operations, but the account client may have answered it busy beside the reads
+        // above; a start is sent against the operations read, so they are read first, as the screen's Refresh does.
+        await Read(page, page.RefreshPhysicalOperationsCommand, () => page.PhysicalOperationsStatusText, "Operations inactive · revision 1");
         await Read(page, page.StartPhysicalFormalCommand, () => page.PhysicalOperationsStatusText, "Operating session active · revision 2");
         await Read(page, page.CreatePhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Inspection created and saved. Take the work before protecting it.");
         await Read(page, page.ClaimPhysicalInspectionCommand, () => page.PhysicalInspectionMessage, "Inspection assignment saved. Existing blue flags keep their original owner.");

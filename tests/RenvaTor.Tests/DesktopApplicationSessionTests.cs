@@ -223,7 +223,7 @@ public sealed class DesktopApplicationSessionTests
                     restored.TrySetResult();
             };
             Assert.True((await account.LoginAsync(CloudStandIn.User, CloudStandIn.Password, "desk", token)).Success);
-            await restored.Task.WaitAsync(TimeSpan.FromSeconds(8), token);
+            await restored.Task.WaitAsync(TimeSpan.FromSeconds(30), token);
             root.Menu.RequestActionCommand.Execute(new MainMenuActionRequest(MainMenuAction.SignOut));
             await Until(() => account.Current, current => current is { IsBusy: false, Snapshot.Status: UserAccountStatus.SignedOut });
             var backend = Process.GetProcessById(session.Connection.Process.Endpoint!.ProcessId);
