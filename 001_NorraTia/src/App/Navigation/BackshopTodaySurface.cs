@@ -98,6 +98,7 @@ public sealed class BackshopTodaySurface : IDesktopSurfaceLease
 
         // A fresh model per load, so each activation while attached makes a new request and
         // replaces both the model and Ready.
+        model?.Deactivate();
         var fresh = new BackshopFieldViewModel(reader, null, null);
         model = fresh;
         if (view is not null)
