@@ -874,6 +874,13 @@ public sealed class NativeCtcPanelCatalog : ICtcPanelCatalog, IBlockEndLockCatal
                 }
             }
 
+            // A board for another layout is not this layout's board; an empty layout id accepts
+            // any, as for the simulation.
+            if (board is not null && layoutId != Guid.Empty && board.Control.LayoutId != layoutId)
+            {
+                board = null;
+            }
+
             // Only an active control session may serve commands; a board that was read but is
             // inactive yields the waiting refusal with its clock, so the panel can still show
             // time.
