@@ -133,7 +133,9 @@ public sealed class NativeDispatchPlanePublisher : IAsyncDisposable
                 {
                     if (held is null || held.OpsSessionId == Guid.Empty || held.LayoutId == Guid.Empty)
                     {
-                        reporting = null;
+                        // A session stopped by a final refusal keeps its context, so the same
+                        // session and layout returning do not resume reports.
+                        if (stoppedSession == Guid.Empty) reporting = null;
                         due = DateTimeOffset.MaxValue;
                     }
                     else
