@@ -117,7 +117,13 @@ public sealed class NativeDriveRunner : IDriveRunner
                 // text so it can fall back or refuse.
                 result = await starter.StartAsync(layout, connectFailure, cancellationToken).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException)
+            {
+                Publish(DriveRunState.NotRunning, CtcDriveKind.None, layout,
+                    "Your layout did not finish starting, so RenvaTor cannot say what is running. Choose Run to start it again.",
+                    true, CtcDriveNextStep.None, false);
+                throw;
+            }
             catch (Exception)
             {
                 result = CtcDriveStart.Refused("drive_start_uncertain",
@@ -147,7 +153,12 @@ public sealed class NativeDriveRunner : IDriveRunner
             {
                 var saved = station;
                 try { connected = await IsLiveAsync(layout, saved.ConnectionId, cancellationToken).ConfigureAwait(false); }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException)
+                {
+                    Publish(DriveRunState.NotRunning, result.Kind, layout, result.Message, true, result.NextStep, false,
+                        StationName: station.Word);
+                    throw;
+                }
                 catch (Exception) { connected = false; }
             }
             Publish(running ? DriveRunState.Running : DriveRunState.NotRunning, result.Kind, layout,
