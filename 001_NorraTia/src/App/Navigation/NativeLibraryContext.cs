@@ -85,7 +85,20 @@ public sealed class NativeHardwareConnectionCatalog : IHardwareConnectionCatalog
     {
         // Update and delete take the layout from the current file selection rather than a caller
         // argument, so ReadAsync cannot reject them for a layout mismatch.
-        var layout_id = await SelectedLayoutAsync(cancellationToken).ConfigureAwait(true);
+        Guid layout_id;
+        try
+        {
+            layout_id = await SelectedLayoutAsync(cancellationToken).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            return HardwareWriteResult.Fail(ex.Message);
+        }
+
         return await WriteAsync(layout_id, connectionId, edit, cancellationToken).ConfigureAwait(true);
     }
 
