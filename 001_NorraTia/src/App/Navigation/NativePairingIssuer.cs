@@ -117,7 +117,7 @@ public sealed class NativePairingIssuer : ISidecarPairingIssuer
         // An empty train id is accepted only for a role that is assigned to the board rather than
         // to one train.
         if (mint.TrainId == Guid.Empty &&
-            !NorraTia.Domain.Enums.RenvaTor.CrewRoleTraits.IsBoardAssigned(requestedRole))
+            !NorraTia.Domain.Enums.RenvaTor.CrewRoleTraits.IsBoardAssigned(mint.Role))
         {
             return await RejectAsync(
                 code,
