@@ -216,12 +216,14 @@ public sealed class NativeRolePanelCatalog : IRolePanelCatalog
             return new PanelDecisionOutcome(true, Confirmation(decision, receipt), receipt.RouteTo);
         }
 
-        // Unlike ReadAsync, a refusal with no ErrorMessage sets LastFailure to null, so a refused
-        // decision can leave no recorded failure reason behind.
-        LastFailure = result.ErrorMessage;
+        // Like ReadAsync, a refusal with no ErrorMessage still records the generic code, so a refused
+        // decision always leaves a failure reason behind.
+        LastFailure = result.ErrorMessage ?? "catalog_unavailable";
         // The operator's own words win, then the receipt's error; only when both are blank does
         // the diagnostic for the attempted gesture stand in.
-        string reason = result.OperatorMessage ?? result.Receipt?.Error ?? string.Empty;
+        string reason = !string.IsNullOrWhiteSpace(result.OperatorMessage)
+            ? result.OperatorMessage
+            : result.Receipt?.Error ?? string.Empty;
         return new PanelDecisionOutcome(
             false,
             string.IsNullOrWhiteSpace(reason) ? NativeCatalogFailure.Describe(Operation(verb), result.ErrorMessage) : reason);
