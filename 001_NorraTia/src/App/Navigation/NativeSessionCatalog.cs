@@ -144,8 +144,8 @@ public sealed class NativeSessionCatalog : ISessionCatalog
                 session.AuthorityFencePending);
         }
         // The operator message takes precedence over the session's own error, and whitespace-only
-        // text counts as absent, so the generic described failure is used instead.
-        var reason = result.OperatorMessage ?? result.Session?.Error;
+        // text counts as absent; when neither is present the generic described failure is used instead.
+        var reason = string.IsNullOrWhiteSpace(result.OperatorMessage) ? result.Session?.Error : result.OperatorMessage;
         return StartSessionResult.Fail(string.IsNullOrWhiteSpace(reason)
             ? NativeCatalogFailure.Describe(operation, result.ErrorMessage)
             : reason);
