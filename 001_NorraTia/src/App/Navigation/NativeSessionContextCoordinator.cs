@@ -358,7 +358,11 @@ public sealed class NativeSessionContextCoordinator : ISessionContextCoordinator
         // Events are raised after the gate is released, so a handler that calls back into the
         // coordinator does not deadlock on the gate.
         if (advanced) RaiseContextChanged();
-        if (surrendered) AuthorityLost?.Invoke(this, EventArgs.Empty);
+        if (surrendered)
+        {
+            try { AuthorityLost?.Invoke(this, EventArgs.Empty); }
+            catch { /* a consumer fault must not unwind the renewal loop */ }
+        }
     }
 
     /// <summary>
@@ -402,12 +406,12 @@ public sealed class NativeSessionContextCoordinator : ISessionContextCoordinator
     public async ValueTask DisposeAsync()
     {
         // Dispose waits on the gate so it cannot interleave with an activation, commit or renewal
-        // in progress.
+        // in progress. A second dispose returns before it, so the disposed semaphore is not
+        // touched again.
+        if (disposed) return;
         await gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            // A second dispose returns early, but the finally block still releases and disposes
-            // the semaphore again.
             if (disposed) return;
             disposed = true;
             // Deliberately do NOT release the simulation: the hold ends by lease expiry, or
