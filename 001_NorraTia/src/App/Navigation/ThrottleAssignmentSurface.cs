@@ -67,7 +67,7 @@ public sealed class ThrottleAssignmentSurface : IDesktopSurfaceLease
         old?.Dispose();
     }
 
-    public Task Ready => model?.LastRefresh!;
+    public Task Ready => model?.LastRefresh ?? Task.CompletedTask;
     public ThrottleAssignmentViewModel? Model => model;
     public Task<IDesktopDepartureReservation?> BeginDepartureAsync(DesktopDepartureRequest request, CancellationToken cancellationToken)
     { cancellationToken.ThrowIfCancellationRequested(); return Task.FromResult<IDesktopDepartureReservation?>(new Reservation(LeaseId)); }
