@@ -91,6 +91,8 @@ public sealed class MockHardwareDetectionClient : IHardwareDetectionClient
                 cancelled
                     ? HardwareDetectionCompletedEventArgs.Cancelled()
                     : HardwareDetectionCompletedEventArgs.Success(HardwareDetectionMode.Full));
+            Interlocked.CompareExchange(ref _runCts, null, cts);
+            cts.Dispose();
         }
     }
 
