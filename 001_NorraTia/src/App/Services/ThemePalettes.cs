@@ -183,7 +183,7 @@ public static class ThemePalettes
             ["RspCream"] = Opaque(s.TextBase),
             ["RspCreamMuted"] = WithAlpha(s.TextBase, 0xB3),
             ["RspCreamDim"] = WithAlpha(s.TextBase, 0x80),
-            ["RspOnAmber"] = Opaque(s.TextBase),
+            ["RspOnAmber"] = fgOnAccent,
             ["RspAccent"] = s.Accent,
             ["RspOk"] = s.Ok,
             ["RspGreen"] = s.Ok,
