@@ -143,7 +143,7 @@ public sealed class IrCellPainter
                 case CircleOutlinePrimitive c:
                     {
                         var pen = !style.Dashed
-                            ? StylePen(style, style.StrokeWidth)
+                            ? Pen(style.Hex, style.StrokeWidth)
                             : DashedPen(style.Hex, StrokeWidthFloor.Apply(style.StrokeWidth, _deviceScale), style.DashArray ?? "3,3");
                         dc.DrawEllipse(null, pen,
                             new Point(c.CenterX, c.CenterY), c.Radius, c.Radius);
@@ -195,8 +195,8 @@ public sealed class IrCellPainter
     /// <summary>
     /// Builds the stroke pen for a resolved <see cref="CellStyle"/> — dashed
     /// and round-capped alike. Round cap is a real <see cref="ImmutablePen"/>
-    /// (PenLineCap.Round). <see cref="StylePen"/> does not carry a cap, so
-    /// only translucent flat-capped strokes go through it.
+    /// (PenLineCap.Round). Opacity comes from the pushed group, so the pen
+    /// always uses the opaque hex.
     /// </summary>
     private IPen StrokePen(CellStyle style)
     {
@@ -205,12 +205,9 @@ public sealed class IrCellPainter
         {
             return DashedPen(style.Hex, width, style.DashArray ?? "3,3");
         }
-        // Translucent flat-capped strokes get the raw width because StylePen floors it itself.
-        // Round-capped translucent strokes use an opaque-hex pen and rely on the pushed opacity
+        // Translucent strokes use an opaque-hex pen and rely on the pushed opacity
         // group alone.
-        return style is { Opacity: < 1f, RoundCap: false }
-            ? StylePen(style, style.StrokeWidth)
-            : _palette.Pen(style.Hex, width,
+        return _palette.Pen(style.Hex, width,
                 cap: style.RoundCap ? PenLineCap.Round : PenLineCap.Flat);
     }
 
