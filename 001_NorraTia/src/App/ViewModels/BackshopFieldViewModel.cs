@@ -16,6 +16,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
     private long _loadGeneration;
     private PendingWorkLog? _pendingWorkLog;
     private BackshopFieldCounterRequest? _pendingCounter;
+    private int _sendsInFlight;
 
     [ObservableProperty]
     private BackshopFieldWorkItem? selectedWorkItem;
@@ -193,7 +194,8 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
         }
         finally
         {
-            if (IsCurrent(generation)) IsBusy = false;
+            // A send in progress owns IsBusy until it finishes.
+            if (IsCurrent(generation) && _sendsInFlight == 0) IsBusy = false;
         }
     }
     /// <summary>
@@ -266,6 +268,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
         // Kept in a local because success clears the field before the detail reload.
         PendingWorkLog pending = _pendingWorkLog;
         IsBusy = true;
+        _sendsInFlight++;
         ErrorMessage = null;
         try
         {
@@ -287,7 +290,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
             else ErrorMessage = PendingRetryMessage("work log", response.Error);
         }
         catch (Exception) { ErrorMessage = PendingRetryMessage("work log"); }
-        finally { IsBusy = false; }
+        finally { _sendsInFlight--; IsBusy = false; }
     }
 
     [RelayCommand]
@@ -308,6 +311,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
         // new call.
         if (!CanMutate || session is null) return;
         IsBusy = true;
+        _sendsInFlight++;
         ErrorMessage = null;
         try
         {
@@ -317,7 +321,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
             if (response.Success) await RefreshAsync();
         }
         catch (Exception) { ErrorMessage = "The session signup could not be saved."; }
-        finally { IsBusy = false; }
+        finally { _sendsInFlight--; IsBusy = false; }
     }
 
     [RelayCommand]
@@ -344,6 +348,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
         }
         BackshopFieldCounterRequest request = _pendingCounter;
         IsBusy = true;
+        _sendsInFlight++;
         ErrorMessage = null;
         try
         {
@@ -358,7 +363,7 @@ public sealed partial class BackshopFieldViewModel : ViewModelBase, IActivatable
             else ErrorMessage = PendingRetryMessage("counter entry", response.Error);
         }
         catch (Exception) { ErrorMessage = PendingRetryMessage("counter entry"); }
-        finally { IsBusy = false; }
+        finally { _sendsInFlight--; IsBusy = false; }
     }
 
     [RelayCommand]
