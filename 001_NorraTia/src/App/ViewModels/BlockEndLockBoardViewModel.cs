@@ -221,6 +221,13 @@ public sealed partial class BlockEndLockBoardViewModel : ObservableObject
         {
             refusal = await command(slot, IsRelease, typed);
         }
+        catch (OperationCanceledException)
+        {
+            IsBusy = false;
+            ConfirmCommand.NotifyCanExecuteChanged();
+            CancelCommand.NotifyCanExecuteChanged();
+            throw;
+        }
         catch (Exception ex) when (!(ex is OperationCanceledException))
         {
             Refusal = $"The {(IsRelease ? "release" : "lock")} did not complete ({ex.GetType().Name}). Check the board before trying again.";
