@@ -196,13 +196,14 @@ public sealed partial class BlockPropertiesField : ObservableObject
         switch (Kind)
         {
             case BlockPropertiesFieldKind.Number or BlockPropertiesFieldKind.Integer:
-                // An integer field is parsed as a double and only checked for a fraction, so "3.0"
-                // or "1e2" passes here and is stored as 3 or 100.
+                // An integer field is parsed as a double and only checked for a fraction and the int
+                // range, so "3.0" or "1e2" passes here and is stored as 3 or 100.
                 if (!double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
                     || !double.IsFinite(number)
                     || Minimum is { } low && number < low
                     || Maximum is { } high && number > high
-                    || Kind == BlockPropertiesFieldKind.Integer && number != Math.Floor(number))
+                    || Kind == BlockPropertiesFieldKind.Integer && number != Math.Floor(number)
+                    || Kind == BlockPropertiesFieldKind.Integer && (number < int.MinValue || number > int.MaxValue))
                 {
                     return false;
                 }
