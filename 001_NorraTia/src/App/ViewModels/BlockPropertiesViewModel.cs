@@ -183,6 +183,7 @@ public sealed partial class BlockPropertiesViewModel : ObservableObject
         // Cleared so that if LoadGeneral fails early, BuildLength sees no fields left from the
         // previous block.
         length = unit = foulA = foulB = null;
+        original = [];
         try
         {
             original = BlockPropertiesJson.Parse(cell.ConfigJson);
