@@ -330,6 +330,12 @@ public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
             {
                 await LoadTrainOptionsAsync(opsSessionId);
             }
+            else
+            {
+                TrainOptions.Clear();
+                SelectedTrain = null;
+                TrainBoardRead(SurfaceReadOutcome.Pending);
+            }
         }
         catch (Exception ex) when (ex is InvalidOperationException or NativeCatalogUnavailableException)
         {
@@ -341,6 +347,9 @@ public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
             CallableMembers.Clear();
             RefusedMembers.Clear();
             Assignments.Clear();
+            TrainOptions.Clear();
+            SelectedTrain = null;
+            TrainBoardRead(SurfaceReadOutcome.Pending);
             RosterReplaced();
             Status = CrewReadFailureReason;
             return;
@@ -827,8 +836,8 @@ public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
     // Phone-cab pairing.
     // ----------------------------------------------------------------------
 
-    /// <summary>True when a pairing code is being shown.</summary>
-    public bool HasPairingDisplay => IsPairingVisible && !string.IsNullOrEmpty(PairingCode);
+    /// <summary>True when the pairing card is shown: a code, or why there is none.</summary>
+    public bool HasPairingDisplay => IsPairingVisible;
 
     /// <summary>
     /// Mints a one-use pairing code for this assignment and shows it as a QR
@@ -1236,12 +1245,11 @@ public sealed partial class CrewManagementViewModel : ViewModelBase, IDisposable
         }
 
         // Rounded up, so a part second still counts as one. For example, 4.2 seconds left shows as
-        // 5s and 0.1 seconds shows as 1s. Zero or a past expiry clears the display.
+        // 5s and 0.1 seconds shows as 1s. Zero or a past expiry clears the code and says why.
         var remaining = (int)Math.Ceiling((_pairingExpiresAt - DateTimeOffset.UtcNow).TotalSeconds);
         if (remaining <= 0)
         {
-            ClearPairingDisplay();
-            PairingStatus = "The pairing code expired — show a new one.";
+            ShowPairingUnavailable("The pairing code expired — show a new one.");
             return;
         }
 
