@@ -186,13 +186,6 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
         {
             var label = ResolveNodeLabel(row.OriginId, "Block") + " to " + ResolveNodeLabel(row.DestinationId, "Block");
             var existing = Clearances.FirstOrDefault(item => item.ClearanceId == row.ClearanceId);
-            // A row is rebuilt only when its label changed; rebuilding identical rows would churn
-            // the bound list on every refresh.
-            if (existing is not null && existing.Label == label)
-            {
-                continue;
-            }
-
             // Kind "routes" with one id reads "1 route"; with three it reads "3 routes". Any kind
             // other than "path" or "routes" is shown as both.
             var kind = row.Kind switch
@@ -201,6 +194,12 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
                 "routes" => row.RouteIds.Length == 1 ? "1 route" : $"{row.RouteIds.Length} routes",
                 _ => "Routes and a held path",
             };
+            // A row is rebuilt only when its label or kind changed; rebuilding identical rows would churn
+            // the bound list on every refresh.
+            if (existing is not null && existing.Label == label && existing.Detail == kind)
+            {
+                continue;
+            }
             // The release callback captures this row's id and label, so a row whose label changes
             // must be replaced to avoid releasing under an old name.
             var replacement = new ClearanceRowViewModel(
