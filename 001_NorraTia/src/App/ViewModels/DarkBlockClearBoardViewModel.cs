@@ -172,6 +172,13 @@ public sealed partial class DarkBlockClearBoardViewModel : ObservableObject
             CancelCommand.NotifyCanExecuteChanged();
             return;
         }
+        catch (OperationCanceledException)
+        {
+            IsBusy = false;
+            ConfirmCommand.NotifyCanExecuteChanged();
+            CancelCommand.NotifyCanExecuteChanged();
+            throw;
+        }
         IsBusy = false;
 
         // A non-null token means the server refused; null means success.
