@@ -338,6 +338,7 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
             // stop" also holds when the runner throws.
             stop = new DriveStop(false, "drive_stop_uncertain", DriveCopy.StopRefused("drive_stop_uncertain"));
         }
+        if (disposed) return;
         // The stop's own message is shown again.
         runMessageDismissed = false;
         NotifyRunner();
@@ -1283,7 +1284,7 @@ public sealed partial class DriveViewModel : PollingViewModelBase, IDisposable
             result = DriveCommandResult.Refused("drive_signal_uncertain",
                 "RenvaTor cannot tell whether the signal took that. Click it again to see.");
         }
-        if (disposed) return;
+        if (disposed || signalNode != node) return;
         Board.RefreshNow();
         if (!result.Accepted)
         {
