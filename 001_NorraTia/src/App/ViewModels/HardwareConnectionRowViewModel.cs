@@ -85,7 +85,7 @@ public sealed partial class HardwareConnectionRowViewModel : ObservableObject
     /// Offer Connect only when the screen has nothing open and nothing is already being attempted -
     /// never at the same time as Disconnect, and never behind a transition in flight.
     /// </summary>
-    public bool ShowConnect => CanAct && !TransportHeld && !IsInFlight && !IsLive;
+    public bool ShowConnect => CanAct && !IsActing && !TransportHeld && !IsInFlight && !IsLive;
 
     /// <summary>
     /// Disconnect stays offered while a Connect is still in flight, so an attempt can be abandoned.
