@@ -243,10 +243,14 @@ public sealed partial class LayoutLibraryViewModel : ViewModelBase, IDisposable
 
     private void SelectInternal(LayoutLibraryItem item)
     {
-        // Re-picking the open layout leaves the context untouched and keeps the previous
-        // ScopeCommit.
+        // Re-picking the open layout keeps the previous ScopeCommit and only points the context
+        // back at it if a failed commit left the context on another layout.
         if (item.IsActive)
         {
+            if (_context is not null && _context.Current?.LayoutId != item.Id)
+            {
+                _context.Select(item.Id, item.Name, null);
+            }
             return;
         }
         // The context changes at once, but row markers move only once the commit reports true.
