@@ -700,8 +700,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         _history.Record(new EditorOperation(
             $"move {movedCells.Count} cell(s)",
-            RevertScene: () => ReselectCoords(oldCoords),
-            ApplyScene: () => ReselectCoords(newCoords),
+            RevertScene: () => { Editor.RemoveCellsById(ids); Editor.ApplyCells(oldCells); ReselectCoords(oldCoords); },
+            ApplyScene: () => { Editor.RemoveCellsById(ids); Editor.ApplyCells(movedCells); ReselectCoords(newCoords); },
             ApplyPersist: w => MoveSequential(w, panelId, movedCells, ids),
             RevertPersist: w => MoveSequential(w, panelId, oldCells, ids)));
 
@@ -764,10 +764,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         // Undo mirrors an edit: the scene reverts first, then the persistence. The layout is
         // marked dirty even when the write fails.
         op.RevertScene();
-        await SafePersist(op.RevertPersist);
+        var failed = await SafePersist(op.RevertPersist);
         SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
         IsDirty = true;
-        Status ="Undo: " + op.Label + ".";
+        Status = failed ? (_lastWriteRefusal ?? "Undo: " + op.Label + "; some changes couldn't be saved — reconnect, then Save.") : "Undo: " + op.Label + ".";
     }
 
     /// <summary>Redoes the last undone editor operation.</summary>
@@ -786,10 +786,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         // Redo applies the scene first, then persists, the same order as the original edit.
         op.ApplyScene();
-        await SafePersist(op.ApplyPersist);
+        var failed = await SafePersist(op.ApplyPersist);
         SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
         IsDirty = true;
-        Status ="Redo: " + op.Label + ".";
+        Status = failed ? (_lastWriteRefusal ?? "Redo: " + op.Label + "; some changes couldn't be saved — reconnect, then Save.") : "Redo: " + op.Label + ".";
     }
 
     /// <summary>
