@@ -694,23 +694,28 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         // Cells outside the new bounds are removed from the store one by one;
         // a delete that fails doesn't stop the rest.
+        var resizedPanelId = _activePanelId;
+        var failedDeletes = 0;
         foreach (var cell in dropped)
         {
             using (BeginAuthoring())
             {
                 try
                 {
-                    await _writer.DeleteCellAsync(_activePanelId, cell.CellId);
+                    await _writer.DeleteCellAsync(resizedPanelId, cell.CellId);
                 }
                 catch
                 {
+                    failedDeletes++;
                 }
             }
         }
 
         SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
         IsDirty = true;
-        Status = dropped.Count > 0
+        Status = failedDeletes > 0
+            ? $"Resized panel to {gridWidth}×{gridHeight}, but {failedDeletes} of {dropped.Count} out-of-bounds cell(s) couldn't be removed from the layout — reopen the layout."
+            : dropped.Count > 0
             ? $"Resized panel to {gridWidth}×{gridHeight} ({dropped.Count} out-of-bounds cell(s) removed)."
             : $"Resized panel to {gridWidth}×{gridHeight}.";
     }
