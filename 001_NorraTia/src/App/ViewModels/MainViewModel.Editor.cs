@@ -80,8 +80,8 @@ public sealed partial class MainViewModel
                 // switch at row 5 and a block covering rows 3 and 4 (row 3, height 2) do not
                 // touch.
                 bool Hits((int Column, int Row, int Width, int Height) f) => c.Col == f.Column
-                    ? Math.Max(c.Row, f.Row) < Math.Min(c.Row + c.SpanHeight, f.Row + f.Height)
-                    : Math.Max(c.Col, f.Column) < Math.Min(c.Col + c.SpanWidth, f.Column + f.Width);
+                    ? Math.Max(c.Row, f.Row) < Math.Min(c.Row + Math.Max(1, c.SpanHeight), f.Row + f.Height)
+                    : Math.Max(c.Col, f.Column) < Math.Min(c.Col + Math.Max(1, c.SpanWidth), f.Column + f.Width);
                 // Testing both the old and the new footprint catches switches the block has just
                 // left as well as those it has grown into, so a shrink re-fits them too.
                 return Hits(BlockGeometryRules.Footprint(cell))
