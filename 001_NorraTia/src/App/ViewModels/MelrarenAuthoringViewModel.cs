@@ -194,6 +194,8 @@ public sealed partial class MelrarenAuthoringViewModel : ViewModelBase, IDisposa
 					// The await resumes on the captured context because the statements after it
 					// set bound properties.
 					await resolution.ConfigureAwait(true);
+					// The layout identity that arrived during the wait becomes the requested one.
+					requestedLayoutId = LayoutId;
 				}
 
 				// Neither a layout nor a rulebook: nothing to author against.
