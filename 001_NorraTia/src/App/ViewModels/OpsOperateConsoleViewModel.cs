@@ -889,8 +889,10 @@ public sealed partial class OpsOperateConsoleViewModel : ViewModelBase, IDisposa
         }
 
         Status = $"Aligning {row.Name} → {selected.Label}…";
-        // The align call is fire-and-forget and its failures are not reported here.
-        _ = _realtime.AlignTurntableAsync(row.NodeId, selected.WireIndex);
+        // The align call is not awaited; a failure is reported through the status line.
+        _ = GuardActuationAsync(
+            () => _realtime.AlignTurntableAsync(row.NodeId, selected.WireIndex),
+            reason => Status = $"TURNTABLE NOT ALIGNED: the layout host did not actuate it. ({row.Name} → {selected.Label}, reason: {reason})");
     }
 
     [RelayCommand]
