@@ -79,7 +79,14 @@ public abstract partial class PollingViewModelBase(TimeSpan? pollInterval = null
             {
                 // ConfigureAwait(false) resumes off the UI thread, so the refresh is sent back to
                 // it because it updates bindings.
-                await Dispatcher.UIThread.InvokeAsync(() => RefreshNow());
+                try
+                {
+                    await Dispatcher.UIThread.InvokeAsync(() => RefreshNow());
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed tick is skipped; the next tick tries again.
+                }
             }
         }
         catch (OperationCanceledException)
