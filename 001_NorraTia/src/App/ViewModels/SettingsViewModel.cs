@@ -419,7 +419,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IActivatableViewM
     /// shown as unavailable.</summary>
     private async Task RefreshClockStatusCoreAsync()
     {
-        if (_clock is null)
+        if (_clock is null || IsClockBusy)
             return;
         IsClockBusy = true;
         try
