@@ -159,7 +159,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// </summary>
     public bool CanCreateConductor => CanControlOperations && SelectedEngineerJob is { } parent &&
         parent.Stage is not ("completed" or "cancelled") && EngineerJobs.Contains(parent) &&
-        SelectedConductorJob is null && session!.Operations.ConductorJobs.Length < 128 &&
+        SelectedConductorJob is null && (session!.Operations.ConductorJobs.IsDefault || session.Operations.ConductorJobs.Length < 128) &&
         Trains.Any(train => train.TrainId == parent.TrainId && train.Observation is { RequestedStep: 0, EffectiveStep: 0, SpeedMmPerSecond: 0 });
     /// <summary>
     /// Server-sent AllowedActions must list the action. Claim is allowed only while assignment is

@@ -132,6 +132,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             && row.Stage is not ("completed" or "cancelled")))
             yield return new SimulationManualSwitchActorChoice("Engineer", job.JobId, job.AssignmentGeneration,
                 $"Engineer · {job.ScheduleName} · {ManualTrainName(job.TrainId)}");
+        if (operations.ConductorJobs.IsDefault) yield break;
         foreach (var job in operations.ConductorJobs.Where(row => row.AssignedOperatorId == user && !row.AssignmentRequired
             && row.Stage is not ("completed" or "cancelled")))
             yield return new SimulationManualSwitchActorChoice("Conductor", job.ConductorJobId, job.AssignmentGeneration,
