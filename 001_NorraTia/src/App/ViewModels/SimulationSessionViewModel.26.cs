@@ -18,6 +18,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// </summary>
     private void SyncTrackWorkBlocks(SimulationTrackWorkBlock[] next)
     {
+        var previous = TrackWorkBlocks.ToArray();
         for (var index = 0; index < next.Length; index++)
         {
             var block = next[index];
@@ -37,9 +38,9 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             if (index < TrackWorkBlocks.Count)
             {
                 // A different block now occupies this slot. Its earlier selection is looked up
-                // anywhere in the current list before the slot is overwritten, so a block that
+                // anywhere in the list as it stood before reconciliation began, so a block that
                 // moved position keeps its checked state.
-                var selected = TrackWorkBlocks.FirstOrDefault(row => row.BlockId == block.BlockId)?.IsSelected ?? false;
+                var selected = previous.FirstOrDefault(row => row.BlockId == block.BlockId)?.IsSelected ?? false;
                 TrackWorkBlocks[index] = new SimulationTrackWorkBlockChoice(
                     block.BlockId,
                     block.Name,
