@@ -154,16 +154,22 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         if (disposed || commandEpoch != epoch) return;
         if (!result.Success)
         {
-            // "Not required" is not a failure to show: the message stays at the checking text and
-            // recovery stays null.
+            // "Not required" is not a failure to show: the requirement is cleared, the next step is
+            // explained and recovery stays null.
             if (result.ErrorMessage == "simulation_recovery_not_required")
+            {
+                recoveryRequired = false;
+                recoveryMessage = ExplainRecovery(result.ErrorMessage);
+                NotifyState();
                 return;
+            }
             recovery = null;
             recoveryMessage = result.ErrorMessage switch
             {
                 "simulation_recovery_predecessor_invalid" => "The previous saved state could not be verified. Starting fresh is unavailable until the file is repaired or replaced.",
                 _ => ExplainRecovery(result.ErrorMessage)
             };
+            NotifyState();
             return;
         }
         // The scope can change while the inspection is awaited; a result for another layout or
@@ -172,6 +178,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         {
             recovery = null;
             recoveryMessage = "The selected layout or account changed while checking the previous state. Reopen the current layout.";
+            NotifyState();
             return;
         }
         recovery = result.Recovery;
@@ -179,6 +186,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         // An empty message is used when a prior session existed, so the "nothing found" text only
         // appears when there was no session to recover from.
         recoveryMessage = recovery is null ? (previousSession is null ? "No previous virtual state was found." : "") : "";
+        NotifyState();
     }
     public Task StartFreshAsync()
     {
