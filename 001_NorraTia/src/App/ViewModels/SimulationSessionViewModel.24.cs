@@ -96,7 +96,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             if (action == "complete") IndustryCompleteConfirmed = false;
             industryMessage = reading ? "Industry service refreshed." : "Industry service saved.";
         }
-        else industryMessage = scope.response is null ? "The industry outcome is unknown. Refresh industry service before choosing again." : ExplainIndustry(scope.response.ErrorMessage);
+        else industryMessage = scope.response is null || scope.response.Success ? "The industry outcome is unknown. Refresh industry service before choosing again." : ExplainIndustry(scope.response.ErrorMessage);
         NotifyIndustry();
     }
 

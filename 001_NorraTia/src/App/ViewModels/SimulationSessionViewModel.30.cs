@@ -173,7 +173,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             }
         }
         else
-            usageMessage = response is null ? "The usage outcome is unknown. Refresh before choosing again." : ExplainUsage(response.ErrorMessage);
+            usageMessage = response is null || response.Success ? "The usage outcome is unknown. Refresh before choosing again." : ExplainUsage(response.ErrorMessage);
         NotifyUsage();
     }
 

@@ -84,7 +84,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             }
             baggageMessage = $"{BaggageActionTitle(action)} and saved.";
         }
-        else baggageMessage = response is null ? "The baggage outcome is unknown. Refresh trip work before choosing again." : ExplainBaggage(response.ErrorMessage);
+        else baggageMessage = response is null || response.Success ? "The baggage outcome is unknown. Refresh trip work before choosing again." : ExplainBaggage(response.ErrorMessage);
         NotifyBaggage();
     }
 
@@ -201,7 +201,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         {
             // Error codes route to the explainer matching their prefix; anything else is explained
             // as a conductor error.
-            conductorFreightMessage = response is null
+            conductorFreightMessage = response is null || response.Success
                 ? "The freight action's outcome is unknown. Refresh before choosing again."
                 : response.ErrorMessage?.StartsWith("simulation_passenger_", StringComparison.Ordinal) == true ? ExplainPassenger(response.ErrorMessage)
                 : response.ErrorMessage?.StartsWith("simulation_freight_", StringComparison.Ordinal) == true ? ExplainFreight(response.ErrorMessage)

@@ -106,7 +106,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         // and the trainee is told to reload before retrying.
         formationMessage = response is not null && response.Success && observed
             ? save ? "Car order and measured train length saved locally." : "Requested car stock page loaded. Review any assignments before adding a car."
-            : response is null ? "The makeup action's outcome is unknown. Load saved makeup to reconcile before trying again."
+            : response is null || response.Success ? "The makeup action's outcome is unknown. Load saved makeup to reconcile before trying again."
                 : ExplainFormation(response.ErrorMessage);
         NotifyFormation();
     }
@@ -204,7 +204,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 : action == "setout-cars" ? "Tail cars set out and saved locally. They stand where they were left, as a train with no engine."
                 : response.Freight?.Moves.LastOrDefault()?.Remainder is null ? "Cars picked up and saved locally. The saved train length includes the actual coupler spacing."
                 : "Selected cars picked up and saved locally. The cars that stay keep their saved place on the track."
-            : response is null ? "The switching outcome is unknown. Refresh switching to reconcile before choosing again."
+            : response is null || response.Success ? "The switching outcome is unknown. Refresh switching to reconcile before choosing again."
                 : ExplainFreight(response.ErrorMessage);
         NotifyFreight();
     }

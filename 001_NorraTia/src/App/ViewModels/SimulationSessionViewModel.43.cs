@@ -45,13 +45,12 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         if (disposed || !ScopeCurrent || session?.SessionId != intent.SessionId ||
             SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         // Success alone is not enough: the reply must carry the same session instance now held and
-        // the session must be observed, otherwise the outcome is reported as a failure message
-        // instead of a confirmation.
+        // the session must be observed, otherwise no confirmation is shown.
         if (response is null || !response.Success || response.Session != session || !observed)
         {
-            // A null response means no reply was received, so the outcome cannot be told and the
-            // user is asked to refresh before retrying.
-            passengerMessage = response is null ? "The passenger service outcome is unknown. Refresh trip work before choosing again." : ExplainPassenger(response.ErrorMessage);
+            // Without a reply, or with a success that could not be applied, the outcome cannot be
+            // told and the user is asked to refresh before retrying.
+            passengerMessage = response is null || response.Success ? "The passenger service outcome is unknown. Refresh trip work before choosing again." : ExplainPassenger(response.ErrorMessage);
         }
         else
         {
@@ -96,7 +95,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         if (response is null || !response.Success || response.Session != session || !observed)
         {
-            passengerCoachesMessage = response is null ? "The coach action outcome is unknown. Refresh trip work before choosing again."
+            passengerCoachesMessage = response is null || response.Success ? "The coach action outcome is unknown. Refresh trip work before choosing again."
                 : ExplainPassenger(response.ErrorMessage);
         }
         else
@@ -151,7 +150,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             SelectedConductorJob?.ConductorJobId != previous.ConductorJobId) return;
         if (response is null || !response.Success || response.Session != session || !observed)
         {
-            passengerTicketMessage = response is null
+            passengerTicketMessage = response is null || response.Success
                 ? "The ticket outcome is unknown. Refresh trip work before choosing again."
                 : ExplainPassengerTickets(response.ErrorMessage);
         }

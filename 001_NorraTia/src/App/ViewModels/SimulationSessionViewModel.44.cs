@@ -162,7 +162,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 _ => "The Conductor's acceptance is saved."
             };
         }
-        else stationPassengerMessage = response is null
+        else stationPassengerMessage = response is null || response.Success
             ? "The station passenger outcome is unknown. Refresh trip work before choosing again."
             : ExplainStationPassenger(response.ErrorMessage);
         NotifyStationPassenger();
@@ -230,7 +230,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
                 cargoPresentedReference = "";
             if (intent.CargoRecipient is not null && CargoPresentedRecipient.Trim() == intent.CargoRecipient) cargoPresentedRecipient = "";
         }
-        else cargoMessage = response is null ? "The outcome is unknown. Refresh trip work before choosing again." : ExplainStationCargo(response.ErrorMessage);
+        else cargoMessage = response is null || response.Success ? "The outcome is unknown. Refresh trip work before choosing again." : ExplainStationCargo(response.ErrorMessage);
         NotifyStationCargo();
     }
 }

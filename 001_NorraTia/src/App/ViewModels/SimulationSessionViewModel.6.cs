@@ -43,7 +43,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         {
             // A null response means the send never produced a result, so the outcome is unknown
             // and the operator is told to refresh instead of retrying blindly.
-            manualSwitchMessage = response is null
+            manualSwitchMessage = response is null || response.Success
                 ? "The report outcome is unknown. Refresh before reporting again."
                 : ExplainManualSwitch(response.ErrorMessage);
         }

@@ -160,7 +160,7 @@ public sealed partial class SimulationSessionViewModel
             }
             groundMessage = GroundActionTitle(action);
         }
-        else groundMessage = response is null ? "The ground outcome is unknown. Refresh trip work before choosing again." : ExplainGround(response.ErrorMessage);
+        else groundMessage = response is null || response.Success ? "The ground outcome is unknown. Refresh trip work before choosing again." : ExplainGround(response.ErrorMessage);
         NotifyGroundCrew();
     }
     private void NotifyGroundCrew()

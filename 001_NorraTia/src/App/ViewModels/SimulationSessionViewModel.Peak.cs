@@ -100,7 +100,7 @@ public sealed partial class SimulationSessionViewModel
             if (intent.Text is not null && intent.Text == MechanicText.Trim()) ClearMechanicReport();
             mechanicMessage = reading ? "Mechanical work refreshed." : MechanicActionTitle(action) + " saved locally. Other role protection and movement requirements still apply.";
         }
-        else mechanicMessage = response is null ? "The mechanical outcome is unknown. Refresh saved work before choosing again." : ExplainMechanic(response.ErrorMessage);
+        else mechanicMessage = response is null || response.Success ? "The mechanical outcome is unknown. Refresh saved work before choosing again." : ExplainMechanic(response.ErrorMessage);
         NotifyMechanic();
     }
     private void ClearMechanicReport()
