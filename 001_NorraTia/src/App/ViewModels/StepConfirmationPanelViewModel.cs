@@ -182,6 +182,7 @@ public sealed class StepConfirmationPanelViewModel : ObservableObject
         message = "";
         NotifyState();
         string? refused;
+        var askedSession = sessionId;
         try
         {
             refused = await send(choice!.Row, confirm);
@@ -191,8 +192,11 @@ public sealed class StepConfirmationPanelViewModel : ObservableObject
             // Cleared in finally so a sender that throws does not leave the buttons disabled for
             // good.
             busy = false;
+            NotifyState();
         }
 
+        // An answer from a build that has since been replaced has no word for the current one.
+        if (sessionId != askedSession) return;
         // A refusal the row already carries as its own note is not repeated in the message line.
         var resubscribed = Rows.Any(row => row.Row.Id == choice!.Row.Id &&
             row.Row.Note == refused);
