@@ -424,7 +424,7 @@ public sealed partial class ThrottleAssignmentViewModel : PollingViewModelBase, 
     }
 
     private string BoardStatus(ThrottleAssignmentBoardView board) =>
-        board.SuggestedVirtualAddress < 0 && Assignments.Count == 0
+        board.SuggestedVirtualAddress < 0 && Assignments.Count > 0
             ? "No virtual addresses are free; release an assignment before adding another cab."
         : CabCandidates.Count > 0
             ? $"{Assignments.Count} assigned · {CabCandidates.Count} detected cab(s) ready"
