@@ -22,6 +22,7 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
     private readonly ITrainPlacementControl placement;
     private readonly ILogger? logger;
     private long generation;
+    private long openRequest;
     private BlockEndChoices? choices;
     private MenuBoard? menuBoard;
     private TrainStartingPositionReport? startingReport;
@@ -184,6 +185,7 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
         // Opening shares the same generation counter as menu reads, so opening the picker
         // supersedes any menu read still in flight, and the reverse.
         var request = ++generation;
+        openRequest = request;
         LastTask = OpenCoreAsync(blockNodeId, blockLabel, panelId, cellId, trainId, request);
         return LastTask;
     }
@@ -401,9 +403,9 @@ public sealed partial class TrainPlacementPickerViewModel : ObservableObject
         }
         finally
         {
-            // Only the current request clears IsBusy. A superseded request must not clear the busy
-            // state that a newer request set.
-            if (request == generation)
+            // Only the latest open clears IsBusy. An open superseded by a newer open must not clear
+            // the busy state that the newer open set.
+            if (request == openRequest)
             {
                 IsBusy = false;
             }
