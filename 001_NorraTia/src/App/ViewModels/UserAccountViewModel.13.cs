@@ -52,10 +52,11 @@ namespace NorraTia.App.ViewModels
                         // The picker task is created on the UI thread but awaited here; the
                         // null-forgiving operator relies on PostTracked having run the lambda
                         // before it completes.
-                        path = await selection!.ConfigureAwait(false);
+                        string? chosen = await selection!.ConfigureAwait(false);
                         // A stop requested while the dialog was open turns even a chosen path into
                         // a cancellation refusal.
                         cancelled.Token.ThrowIfCancellationRequested();
+                        path = chosen;
                         result = path is null ? ExportRefused("organization_return_cancelled")
                             : result;
                     }
