@@ -305,11 +305,15 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             acquisitionBusy = false;
             UserAccountObservation current = ReadCurrent();
 
-            // Any sign the answer belongs to another session discards it: the request never
-            // started, the files identity version moved on, the signed-in user differs from the
-            // one recorded, or the answer's account snapshot is not the current one.
-            if (request is null ||
-                requestedAccount is null ||
+            // A request that never started keeps the panel and shows its own message. Any sign
+            // the answer belongs to another session discards it: the files identity version moved
+            // on, the signed-in user differs from the one recorded, or the answer's account
+            // snapshot is not the current one.
+            if (request is null)
+            {
+                acquisitionError = result.ErrorMessage;
+            }
+            else if (requestedAccount is null ||
                 requestedVersion != filesIdentityVersion ||
                 !SameSignedInFilesUser(requestedAccount, observation) ||
                 !SameSignedInFilesUser(requestedAccount, current) ||
