@@ -80,7 +80,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         /// back to "Retained switch" when no point matches.
         /// </summary>
         private string kfb(PhysicalManualSwitchReport row) =>
-            row.At.ToString("yyyy-MM-dd HH:mm:ss") + " UTC: " +
+            row.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC: " +
             (PhysicalPoints.FirstOrDefault(point => PhysicalDispatchValidation.SamePoint(point.TurnoutId, row.TurnoutId))?.Name ?? "Retained switch") + ", " + row.Position + ", " +
             (row.Accepted ? "accepted" : "refused") + (row.Directed ? " directed report. " : " independent report. ") +
             row.Evidence + " Saved revision " + row.SavedStateRevision + ". " + DispatchReason(row.Reason);
