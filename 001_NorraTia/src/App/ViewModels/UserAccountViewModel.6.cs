@@ -361,18 +361,22 @@ namespace NorraTia.App.ViewModels
                 return;
             ApplyCurrent();
             // If the diagram, train or block changed while the request was running, the reply is
-            // dropped and nothing is changed. physicalStartupBusy is left as it was.
+            // dropped and only the busy flag is cleared.
             if (diagramPlacement is { } completed
                 && (!Equals(completed.diagram, TrainPlacementDiagramScope)
                     || !PhysicalTrains.Any(row => row.TrainId == completed.trainId)
                     || !PhysicalBlocks.Any(row => row.Id == completed.blockId)))
+            {
+                physicalStartupBusy = false;
+                NotifyState();
                 return;
+            }
             // A stale or mismatched reply only clears the busy flag. Every other field keeps its
             // previous value.
             if (host != observation.RuntimeInstanceId
                 || host != ReadCurrent().RuntimeInstanceId
                 || !global::RenvaTor.Presentation.Accounts.HardwareRuntimeValidation.Matches(result, intent, path)
-                || result.Startup?.OrganizationId != organization)
+                || result.Startup is { } replied && replied.OrganizationId != organization)
             {
                 physicalStartupBusy = false;
                 NotifyState();
@@ -425,7 +429,7 @@ namespace NorraTia.App.ViewModels
                         FunctionSlot(ID2, null, 1, -3, "ADD"),
                         FunctionSlot(ID2, null, 2, -3, "ADD"),
                         FunctionSlot(ID2, null, 3, -3, "ADD"));
-                    break;
+                    goto default;
                 case "/api/v1/organization-files/physical-startup/release":
                     physicalEditor = null;
                     // Release ends the physical session, so the inventory, the identification,
@@ -639,13 +643,13 @@ namespace NorraTia.App.ViewModels
                         message = "Connected and stopped. Startup is ready.";
                     break;
             }
-            // Stop-reset, release and adopt-locomotive keep their busy flag and message as they
-            // are. Every other path clears busy and writes its own message.
+            // Stop-reset and release keep their message as it is after success. Every path clears
+            // busy, and every other reply writes its own message.
             var terminalPreservedRows = path is "/api/v1/organization-files/physical-startup/stop-reset"
                 or "/api/v1/organization-files/physical-startup/release"
                 or "/api/v1/organization-files/physical-startup/adopt-locomotive";
-            physicalStartupBusy = terminalPreservedRows && physicalStartupBusy;
-            if (!terminalPreservedRows)
+            physicalStartupBusy = false;
+            if (!terminalPreservedRows || !result.Success || path == "/api/v1/organization-files/physical-startup/adopt-locomotive")
             {
                 // A successful reply with no startup means the terminal answered but has no open
                 // layout. This is not reported for a plain read.
