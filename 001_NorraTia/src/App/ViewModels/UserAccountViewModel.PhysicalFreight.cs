@@ -115,7 +115,7 @@ public sealed partial class UserAccountViewModel
                 && (clear
                     ? carrier.TemporaryDrops?.Any(drop =>
                           drop.RollingStockId == id && drop.SegmentIndex == 0
-                          && Math.Abs(drop.StartPercent - junction) <= 0.0005 && drop.EndPercent >= 1 - 0.0005)
+                          && Math.Abs(drop.StartPercent - junction) <= 0.0005 && drop.EndPercent >= 1 - 0.0005) == true
                     : carrier.TemporaryDrops?.Any(drop =>
                           drop.RollingStockId == id && drop.SegmentIndex == 0
                           && Math.Abs(drop.EndPercent - junction) <= 0.0005) == true));
