@@ -131,6 +131,43 @@ public sealed class HeadScreensTests(BackendJobsTests.Backend backend) : IClassF
     }
 
     [AvaloniaFact]
+    public async Task TheYardmastersTrackDrawerShowsTheLastTrackOpenedWhenAnEarlierLoadEndsLater()
+    {
+        var layout = new CurrentLayoutContext();
+        layout.Select(Guid.NewGuid(), "Yard layout");
+        var catalog = new PendingTrackCatalog();
+        var model = new YardmasterViewModel(catalog, null, null, layout);
+        await model.Ready;
+        Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+        var opening = model.OpenTrackDetailAsync(first);
+        var reopening = model.OpenTrackDetailAsync(second);
+
+        // The first track's answer arrives while the second is still loading: the drawer waits for the second.
+        catalog.Answer(first);
+        await opening;
+        Assert.Null(model.TrackDetail);
+        Assert.True(model.TrackDetailLoading);
+        catalog.Answer(second);
+        await reopening;
+        Assert.Equal(second, model.TrackDetail!.TrackId);
+        Assert.False(model.TrackDetailLoading);
+    }
+
+    private sealed class PendingTrackCatalog : IYardmasterCatalog
+    {
+        private readonly Dictionary<Guid, TaskCompletionSource<YardTrackDetail>> pending = [];
+
+        public Task<YardSnapshot> GetYardAsync(Guid layoutId, Guid? yardLocationId = null, CancellationToken cancellationToken = default)
+            => Task.FromResult(YardSnapshot.NoYard());
+
+        public Task<YardTrackDetail> GetTrackDetailAsync(Guid layoutId, Guid trackId, CancellationToken cancellationToken = default)
+            => (pending[trackId] = new()).Task;
+
+        internal void Answer(Guid trackId)
+            => pending[trackId].SetResult(new(trackId, "Track", "yard", 1, 0, 1, 0m, null, [], []));
+    }
+
+    [AvaloniaFact]
     public async Task TheFleetRosterSaysNoLayoutIsOpenThenListsTheOpenedLayoutsLocomotives()
     {
         var token = TestContext.Current.CancellationToken;

@@ -36,6 +36,7 @@ public sealed partial class YardmasterViewModel
     private bool _mapRefreshPending;
     private string? _mapPresentationError;
     private Guid _yardLocationId;
+    private int _trackDetailRequest;
 
     public YardmasterViewModel()
         : this(null, null, null, null)
@@ -498,18 +499,29 @@ public sealed partial class YardmasterViewModel
         TrackDrawerOpen = true;
         TrackDetailLoading = true;
         TrackDetail = null;
+        var request = ++_trackDetailRequest;
 
         try
         {
-            TrackDetail = await _catalog.GetTrackDetailAsync(_layoutId, trackId);
+            var detail = await _catalog.GetTrackDetailAsync(_layoutId, trackId);
+            if (request == _trackDetailRequest)
+            {
+                TrackDetail = detail;
+            }
         }
         catch
         {
-            TrackDetail = null;
+            if (request == _trackDetailRequest)
+            {
+                TrackDetail = null;
+            }
         }
         finally
         {
-            TrackDetailLoading = false;
+            if (request == _trackDetailRequest)
+            {
+                TrackDetailLoading = false;
+            }
         }
     }
 
