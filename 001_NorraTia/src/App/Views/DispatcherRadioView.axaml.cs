@@ -18,8 +18,10 @@ namespace NorraTia.App.Views
         {
             InitializeComponent();
             DataContextChanged += (_, _) => Wire(DataContext as DispatcherRadioViewModel);
-            PushToTalkButton.PointerPressed  += OnPointerPressed;
-            PushToTalkButton.PointerReleased += OnPointerReleased;
+            PushToTalkButton.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed,
+                RoutingStrategies.Bubble, handledEventsToo: true);
+            PushToTalkButton.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased,
+                RoutingStrategies.Bubble, handledEventsToo: true);
             PushToTalkButton.PointerCaptureLost += OnPointerCaptureLost;
             // Tunnel routing runs this before the Button's own key handling, so Space and Enter
             // start a transmission instead of acting as a click.
