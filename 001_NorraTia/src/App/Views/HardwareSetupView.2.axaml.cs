@@ -147,12 +147,12 @@ public partial class HardwareSetupView : UserControl
         // never swing the bounds 7%, real drags always do.
         double resting = Math.Max(RestingHeight(args.NewSize.Height), wrapFloor);
         // A new cap is applied only when the bounds are positive and the resting height moved by
-        // at least 7% of the larger of the new resting height and the previous bounds height. For
-        // example, previous bounds 600 give a rest of 200 and new bounds 660 give 220; the change
-        // of 20 is below 660 × 0.07 = 46.2, so the cap stays.
+        // at least 7% of the larger of the new and the previous resting height. For example,
+        // previous bounds 600 give a rest of 200 and new bounds 630 give 210; the change of 10 is
+        // below 210 × 0.07 = 14.7, so the cap stays.
         if (args.NewSize.Height > 0
             && Math.Abs(resting - RestingHeight(args.PreviousSize.Height))
-                >= Math.Max(resting, args.PreviousSize.Height) * 0.07)
+                >= Math.Max(resting, RestingHeight(args.PreviousSize.Height)) * 0.07)
             FlowHost.MaximumHeight = Math.Max(
                 resting / (1 << HardwareSetupWorkspace.OpenSensorDrawerCount(
                     FlowHost.NotificationSizes)),
