@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using NorraTia.Core.Interfaces;
 using NorraTia.App.ViewModels;
 
@@ -38,7 +39,7 @@ namespace NorraTia.App.Views
                 // A faulted or canceled picker, or an empty selection from dismissing it, is
                 // ignored; only the first folder is passed on.
                 if (t.IsCompletedSuccessfully && t.Result.Count > 0)
-                    _vm?.SelectDirectory(t.Result[0].Path.LocalPath);
+                    Dispatcher.UIThread.Post(() => _vm?.SelectDirectory(t.Result[0].Path.LocalPath));
             });
         }
     }
