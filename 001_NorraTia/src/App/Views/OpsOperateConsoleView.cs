@@ -456,9 +456,9 @@ public partial class OpsOperateConsoleView : UserControl
         nameScope.Register("EmergencyStopAllButton", emergencyStopAll);
         emergencyStopAll.Classes.Add("estop");
         BindView(emergencyStopAll, Button.CommandProperty, "EmergencyStopAllCommand");
-        // The stop button is enabled only while HasHardwareForControl is true. It has no other
-        // enabling condition here.
-        BindView(emergencyStopAll, InputElement.IsEnabledProperty, "HasHardwareForControl");
+        // The stop button stays enabled whether or not HasHardwareForControl is true. It has no
+        // other enabling condition here.
+        emergencyStopAll.IsEnabled = true;
         footer.Child = emergencyStopAll;
 
         // Side panel rail
