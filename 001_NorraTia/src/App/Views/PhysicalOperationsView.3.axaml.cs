@@ -108,7 +108,7 @@ public sealed class StepPercent : IValueConverter
     /// </summary>
     public object? Convert(object? v, Type t, object? p, CultureInfo c) =>
         v is double d
-            ? $"Step {Math.Clamp(d / 25d, 0d, 4d) + 1d:0}/5"
+            ? $"Step {Math.Floor(Math.Clamp(d / 25d, 0d, 4d)) + 1d:0}/5"
             : "Step 0/5";
 
     public object? ConvertBack(object? v, Type t, object? p, CultureInfo c) => null;
