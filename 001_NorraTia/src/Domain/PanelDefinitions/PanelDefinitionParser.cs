@@ -120,6 +120,11 @@ public static class PanelDefinitionParser
         Dictionary<string, string>? byEra = null;
         if (titleElement.TryGetProperty("byEra", out JsonElement byEraElement))
         {
+            if (byEraElement.ValueKind is not JsonValueKind.Object)
+            {
+                throw new PanelDefinitionException($"Section '{sectionId}': 'byEra' must be an object.");
+            }
+
             byEra = [];
             foreach (JsonProperty era in byEraElement.EnumerateObject())
             {
@@ -128,6 +133,11 @@ public static class PanelDefinitionParser
                 if (!TryParseEnumName(era.Name, ignoreCase: false, out RailroadEra _))
                 {
                     throw new PanelDefinitionException($"Section '{sectionId}': '{era.Name}' is not a RailroadEra (ADR-0122 5-era model).");
+                }
+
+                if (era.Value.ValueKind is not JsonValueKind.String and not JsonValueKind.Null)
+                {
+                    throw new PanelDefinitionException($"Section '{sectionId}': era label '{era.Name}' must be a string.");
                 }
 
                 // A repeated era key overwrites the earlier label.
