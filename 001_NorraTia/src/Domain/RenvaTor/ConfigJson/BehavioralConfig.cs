@@ -41,16 +41,17 @@ public static class BehavioralConfig
     /// </summary>
     public static TurnoutConfig? ReadTurnout(string? configJson)
     {
-        // The markers are read before the empty check so the parse is shared by both paths; they
-        // come from their own readers, not from the turnout object.
-        var displayValue = TurnoutFrogNumber.Read(configJson);
-        var operatingClassValue = TurnoutOperatingClass.Read(configJson);
         if (string.IsNullOrWhiteSpace(configJson))
             return null;
 
-        // This parse sits outside the try, so a malformed or non-object blob throws here instead
-        // of reading as null, unlike the shared Read.
-        using var document = JsonDocument.Parse(configJson);
+        // A malformed or non-object blob reads as null here, as in the shared Read.
+        using var document = TryParseDocument(configJson);
+        if (document == null || document.RootElement.ValueKind != JsonValueKind.Object)
+            return null;
+        // The markers are read only once the blob parses as an object, since their readers throw on
+        // a malformed blob; they come from their own readers, not from the turnout object.
+        var displayValue = TurnoutFrogNumber.Read(configJson);
+        var operatingClassValue = TurnoutOperatingClass.Read(configJson);
         // SingleOrDefault throws when two keys differ only in case, such as "turnoutBehavior" and
         // "TurnoutBehavior".
         var property = document.RootElement.EnumerateObject()
@@ -263,6 +264,18 @@ public static class BehavioralConfig
 
     public static string? UpsertLamp(string? existing, LampConfig? value)
         => Upsert(existing, LampKey, value);
+
+    private static JsonDocument? TryParseDocument(string json)
+    {
+        try
+        {
+            return JsonDocument.Parse(json);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// Reads one Behavior's configuration from a (possibly null/empty) JSON blob,
