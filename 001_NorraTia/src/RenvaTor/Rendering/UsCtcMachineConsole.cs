@@ -199,7 +199,13 @@ public sealed partial class UsCtcMachineConsole
             // Hardware practice: NOTHING is sent. The lever is STAGED and the column
             // anticipates while these are captured — every later route in the column reads
             // the staged set. Then Code commits the lot as one.
-            state.Levers[lever.Number] = next;
+            // A tap while the column's commit is still in flight is not staged: that commit
+            // clears the staged levers when it finishes.
+            if (!state.Busy)
+            {
+                state.Levers[lever.Number] = next;
+            }
+
             return;
         }
 
