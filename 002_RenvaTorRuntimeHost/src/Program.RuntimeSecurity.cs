@@ -218,6 +218,7 @@ internal static class RuntimeTrainMovementRoutes
 			var done = RuntimeEngineStateRoutes.Authenticate(context, state);
 			return done ?? Results.Json(result, AccountProtocol.Json);
 		}
+		catch (RuntimeRequestAdmissionException exception) { return Refuse(exception.StatusCode, exception.Reason); }
 		catch (JsonException) { return Refuse(400, "train_movement_request_invalid"); }
 		catch (BadHttpRequestException exception) { return Refuse(exception.StatusCode, "train_movement_request_invalid"); }
 		catch (InvalidOperationException exception) when (exception.Message == "account_cloud_not_configured")
@@ -271,7 +272,11 @@ internal static class RuntimeTrainMovementRoutes
 		}
 		catch (JsonException) { return Refuse(400, "train_movement_request_invalid"); }
 		catch (BadHttpRequestException exception) { return Refuse(exception.StatusCode, "train_movement_request_invalid"); }
+		catch (InvalidOperationException exception) when (exception.Message == "account_cloud_not_configured")
+		{ return Refuse(503, "account_cloud_not_configured"); }
 		catch (ObjectDisposedException) { return Refuse(503, "account_stopping"); }
+		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+		{ return Refuse(503, "account_storage_unavailable"); }
 	}
 
 	private static IResult Refuse(int status, string reason)
@@ -340,6 +345,7 @@ internal static class RuntimeTrainPlacementRoutes
 			var done = RuntimeEngineStateRoutes.Authenticate(context, state);
 			return done ?? Results.Json(result, AccountProtocol.Json);
 		}
+		catch (RuntimeRequestAdmissionException exception) { return Refuse(exception.StatusCode, exception.Reason); }
 		catch (JsonException) { return Refuse(400, "train_placement_request_invalid"); }
 		catch (BadHttpRequestException exception) { return Refuse(exception.StatusCode, "train_placement_request_invalid"); }
 		catch (InvalidOperationException exception) when (exception.Message == "account_cloud_not_configured")
