@@ -152,30 +152,45 @@ internal static class RuntimeHardwareLearnRoutes
                 // Each store command except "active" must name a real learn session. Unbind also
                 // needs a non-empty candidate id.
                 if (request is null || request.LearnSessionId == Guid.Empty) return RefuseStore(400, "local_hardware_learn_request_invalid");
+                state.Requests.RequireCurrent(use);
+                IResult? afterRead = RuntimeEngineStateRoutes.Authenticate(context, state);
+                if (afterRead is not null) return afterRead;
                 result = await state.BeginHardwareLearnAsync(owner, request, requestAccount, use.Token).ConfigureAwait(false);
             }
             else if (path == "/api/v1/operate/package/hardware-learn/observations")
             {
                 HardwareLearnObservationsRequest? request = await ReadAsync<HardwareLearnObservationsRequest>(context, use.Token).ConfigureAwait(false);
                 if (request is null || request.LearnSessionId == Guid.Empty) return RefuseStore(400, "local_hardware_learn_request_invalid");
+                state.Requests.RequireCurrent(use);
+                IResult? afterRead = RuntimeEngineStateRoutes.Authenticate(context, state);
+                if (afterRead is not null) return afterRead;
                 result = await state.RecordHardwareLearnAsync(owner, request, requestAccount, use.Token).ConfigureAwait(false);
             }
             else if (path == "/api/v1/operate/package/hardware-learn/decisions")
             {
                 HardwareLearnDecisionsRequest? request = await ReadAsync<HardwareLearnDecisionsRequest>(context, use.Token).ConfigureAwait(false);
                 if (request is null || request.LearnSessionId == Guid.Empty) return RefuseStore(400, "local_hardware_learn_request_invalid");
+                state.Requests.RequireCurrent(use);
+                IResult? afterRead = RuntimeEngineStateRoutes.Authenticate(context, state);
+                if (afterRead is not null) return afterRead;
                 result = await state.DecideHardwareLearnAsync(owner, request, requestAccount, use.Token).ConfigureAwait(false);
             }
             else if (path == "/api/v1/operate/package/hardware-learn/unbind")
             {
                 HardwareLearnUnbindRequest? request = await ReadAsync<HardwareLearnUnbindRequest>(context, use.Token).ConfigureAwait(false);
                 if (request is null || request.LearnSessionId == Guid.Empty || request.CandidateId == Guid.Empty) return RefuseStore(400, "local_hardware_learn_request_invalid");
+                state.Requests.RequireCurrent(use);
+                IResult? afterRead = RuntimeEngineStateRoutes.Authenticate(context, state);
+                if (afterRead is not null) return afterRead;
                 result = await state.UnbindHardwareLearnAsync(owner, request, requestAccount, use.Token).ConfigureAwait(false);
             }
             else
             {
                 HardwareLearnCompleteRequest? request = await ReadAsync<HardwareLearnCompleteRequest>(context, use.Token).ConfigureAwait(false);
                 if (request is null || request.LearnSessionId == Guid.Empty) return RefuseStore(400, "local_hardware_learn_request_invalid");
+                state.Requests.RequireCurrent(use);
+                IResult? afterRead = RuntimeEngineStateRoutes.Authenticate(context, state);
+                if (afterRead is not null) return afterRead;
                 result = await state.CompleteHardwareLearnAsync(owner, request, requestAccount, use.Token).ConfigureAwait(false);
             }
             state.Requests.RequireCurrent(use);
