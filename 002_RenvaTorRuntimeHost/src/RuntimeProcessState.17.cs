@@ -57,6 +57,11 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 }
                 else
                 {
+                    if (AccountChanged() is { } accountError)
+                    {
+                        return accountError;
+                    }
+
                     result = await startup.CommandControlAsync(
                         request,
                         path,
@@ -355,13 +360,13 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         {
             if (!work.state.stopping && work.owner.Snapshot == admitted)
             {
-                // Snapshot is read afresh for each test, so a snapshot that changes between reads
-                // can pass tests taken from different states.
-                if (files.Snapshot.MountId == work.request.MountId
-                    && !files.Snapshot.IsChanging
-                    && !files.Snapshot.IsStopping)
+                // Snapshot is read once, so every test is taken from the same state.
+                var snapshot = files.Snapshot;
+                if (snapshot.MountId == work.request.MountId
+                    && !snapshot.IsChanging
+                    && !snapshot.IsStopping)
                 {
-                    return files.Snapshot.SelectedLayoutId == work.request.LayoutId;
+                    return snapshot.SelectedLayoutId == work.request.LayoutId;
                 }
             }
 
