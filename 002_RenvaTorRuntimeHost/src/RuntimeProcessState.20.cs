@@ -113,20 +113,29 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         // The store is published only after its known milestones load. If loading fails it is
         // disposed and the error rethrown, so no half-open store stays cached.
         var store = InstallMilestoneStore.Open(storeDirectory);
+        InstallMilestoneStore? raced;
         try
         {
             var known = await store.ReadKnownAsync(token).ConfigureAwait(false);
             lock (milestoneGate)
             {
-                foreach (var milestone in known) knownMilestones.Add(milestone);
-                milestoneStore = store;
+                // A store already published by a concurrent caller is kept and this one is
+                // disposed.
+                raced = milestoneStore;
+                if (raced is null)
+                {
+                    foreach (var milestone in known) knownMilestones.Add(milestone);
+                    milestoneStore = store;
+                    return store;
+                }
             }
-            return store;
         }
         catch (Exception)
         {
             await store.DisposeAsync().ConfigureAwait(false);
             throw;
         }
+        await store.DisposeAsync().ConfigureAwait(false);
+        return raced!;
     }
 }
