@@ -373,6 +373,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             });
         }
         // The caller may stop waiting, but the queued work still runs to completion.
+        using var stopped = milestoneStop.Token.Register(() => settled.TrySetCanceled());
         return await settled.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
     }
 
