@@ -351,7 +351,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     {
         // Nothing is reported before a first measurement exists or after shutdown has begun.
         if (nodeCalibration is not { Measured: true } || stopping) return;
-        // Only one report runs or waits at a time; capabilityQueued stays set until the report
+        // At most one report runs and one waits at a time; capabilityQueued stays set until the report
         // task begins, so a burst of Changed calls collapses into a single report that reads the
         // latest capability.
         lock (capabilityGate) if (!capabilityQueued && !capabilityStop.IsCancellationRequested)
@@ -362,9 +362,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // async-local state from whatever raised Changed does not ride along into the
                 // cloud call; SuppressFlow throws if flow is already suppressed, hence the check.
                 if (ExecutionContext.IsFlowSuppressed())
-                    capabilityWork = ReportNodeCapabilityAsync(token);
+                    QueueCapabilityReport(token);
                 else using (ExecutionContext.SuppressFlow())
-                        capabilityWork = ReportNodeCapabilityAsync(token);
+                        QueueCapabilityReport(token);
             }
     }
 
