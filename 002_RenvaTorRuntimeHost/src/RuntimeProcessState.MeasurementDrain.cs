@@ -399,8 +399,8 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 return null;
             }
             // The task has already completed successfully here, so this await returns at once.
-            OperatorAccountOwner owner = await task.ConfigureAwait(false);
-            UserAccountSnapshot? snapshot = owner.Snapshot;
+            OperatorAccountOwner? owner = await task.ConfigureAwait(false);
+            UserAccountSnapshot? snapshot = owner?.Snapshot;
             // A completed account that is not in the Signed_in status is treated the same as no
             // account.
             return snapshot?.Status == UserAccountStatus.SignedIn
