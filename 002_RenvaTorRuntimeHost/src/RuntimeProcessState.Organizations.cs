@@ -431,17 +431,23 @@ internal sealed partial class RuntimeProcessState
         var account = ReleaseAccountAsync();
 
         await ReleaseOrganizationAcquisitionAsync().ConfigureAwait(false);
-        await account.ConfigureAwait(false);
-        OrganizationFileOwner? owner;
-        lock (accountGate)
+        try
         {
-            owner = organizationFiles;
-            organizationFiles = null;
+            await account.ConfigureAwait(false);
         }
-
-        if (owner is not null)
+        finally
         {
-            await owner.DisposeAsync().ConfigureAwait(false);
+            OrganizationFileOwner? owner;
+            lock (accountGate)
+            {
+                owner = organizationFiles;
+                organizationFiles = null;
+            }
+
+            if (owner is not null)
+            {
+                await owner.DisposeAsync().ConfigureAwait(false);
+            }
         }
     }
 
