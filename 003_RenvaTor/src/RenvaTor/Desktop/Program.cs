@@ -276,9 +276,10 @@ public sealed class StartupStorageRefusalWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Content = new Border { Padding = new global::Avalonia.Thickness(24), Child = card };
         Bind(BackgroundProperty, this.GetResourceObservable("RspNavy"));
-        // Closing the window before the refusal is resolved counts as a quit, so the application
-        // is never left without a window or a decision.
-        Closing += (_, _) => { if (!resolved) RequestQuit(); };
+        // Closing the window before the refusal is resolved counts as a quit, or is refused while
+        // the move runs, so the application is never left without a window or a decision. The
+        // close that follows a successful move comes after MarkResolved and goes through.
+        Closing += (_, e) => { if (resolved) return; if (working) e.Cancel = true; else RequestQuit(); };
     }
 
     public Runtime.Core.WorkingStorageRefusal Refusal { get; }
