@@ -1,6 +1,7 @@
 namespace NorraTia.RenvaTor.Contracts;
 
 using System;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -21,13 +22,13 @@ public sealed class LenientInt64JsonConverter : JsonConverter<long>
             case JsonTokenType.String:
                 {
                     var s = reader.GetString();
-                    // Both string parses use the current culture's number format.
-                    if (long.TryParse(s, out var asLong))
+                    // Both string parses use the invariant culture's number format.
+                    if (long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var asLong))
                     {
                         return asLong;
                     }
 
-                    if (double.TryParse(s, out var asDouble))
+                    if (double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var asDouble))
                     {
                         return (long)asDouble;
                     }
