@@ -590,7 +590,7 @@ new
 {
 Col = request.Col,
 Row = request.Row,
-MovingCellIds = request.MovingCellIds.ToArray(),
+MovingCellIds = request.MovingCellIds.AsSpan().ToArray(),
 },
 ParseAcknowledged,
 cancellationToken);
