@@ -51,10 +51,10 @@ internal sealed partial class CloudDeviceAuthTransport : IDisposable, IAsyncDisp
         // The anonymous object's property names become the JSON field names sent to the server.
         var body = new { layoutId = request.LayoutId, sessionName = request.SessionName, era = request.Era, richness = request.Richness };
         return Admit(use => SendAsync(use, "/api/rc/sessions", body, grant.AccessToken,
-            () => new(CloudAuthDisposition.Unavailable, null, "cloud_auth_unavailable"),
+            () => new(CloudAuthDisposition.Uncertain, null, "cloud_catalog_write_uncertain"),
             (status, bytes) => status == HttpStatusCode.OK
                 ? ParseOpsSessionCreated(bytes)
-                : CatalogRefusal<CloudOpsSessionReceipt>(status, false), false), cancellationToken);
+                : CatalogRefusal<CloudOpsSessionReceipt>(status, true), true), cancellationToken);
     }
 
     internal Task<CloudAuthResult<CloudOpsSessionAction>> JoinOpsSessionAsync(CloudAccessGrant grant, Guid sessionId, CancellationToken cancellationToken = default)
