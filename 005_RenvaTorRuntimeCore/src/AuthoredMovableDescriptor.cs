@@ -274,7 +274,7 @@ internal sealed class AuthoredMovableDescriptor
         var keyed = new Dictionary<string, JsonArray>();
         if (global.ValueKind == JsonValueKind.Object)
         {
-            // All nine verbs are read and validated, but only the first six are written to the
+            // All nine verbs are read and validated, but only the first seven are written to the
             // output.
             foreach (var verb in GlobalVerbs) { keyed.Add(verb, Operations(Collection(global, verb, allowNull: true))); }
         }
@@ -300,8 +300,8 @@ internal sealed class AuthoredMovableDescriptor
         // emitted verb is present, even if empty.
         if (global.ValueKind != JsonValueKind.Object && per.Count == 0) { return null; }
         var operations = new JsonObject();
-        // Take(6) keeps stop through turnCcw; goCw and goCcw are left out.
-        foreach (string verb in GlobalVerbs.Take(6))
+        // Take(7) keeps stop through turnCcw; goCw and goCcw are left out.
+        foreach (string verb in GlobalVerbs.Take(7))
         {
             operations.Add(verb, keyed.GetValueOrDefault(verb) ?? new JsonArray());
         }
