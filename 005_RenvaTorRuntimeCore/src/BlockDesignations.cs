@@ -202,8 +202,9 @@ internal sealed class BlockDesignations
         ArgumentNullException.ThrowIfNull(entering);
         var own = Class(blockId);
         // An authored class, or a class left unknown because markers disagree, is returned as is.
-        // Only a block with no class answer at all borrows the entering edge's class.
-        return own.Value is not null ? own : entering.TrackClass is { } carried
+        // Only a block with no class answer at all (a default value, source None) borrows the
+        // entering edge's class.
+        return own.Answered && own.Source != BlockDesignationSource.None ? own : entering.TrackClass is { } carried
             ? new BlockClassValue(carried, BlockDesignationSource.ConnectorFallback)
             : own;
     }
@@ -251,10 +252,10 @@ internal sealed class BlockDesignations
     internal decimal? DirectedGrade(Guid blockId, Guid edgeId, Guid neighbourNodeId, bool leaving)
     {
         var grade = Grade(blockId);
-        if (!grade.Known)
+        if (!grade.Known || grade.SignedPctEnd1ToEnd2 is null)
             return null;
-        // Known implies a signed value is present here. A Known grade with a null value never
-        // reaches this line, because Known is checked first.
+        // A signed value is present here. A Known grade with a null value returns null above,
+        // because both are checked first.
         var signed = grade.SignedPctEnd1ToEnd2!.Value;
         if (signed == 0)
             return 0;
