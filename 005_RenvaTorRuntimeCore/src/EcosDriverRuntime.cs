@@ -380,6 +380,7 @@ internal sealed class EcosDriverRuntime : IHardwareDriverRuntime
                 rosterSettled = true;
                 Trace("the station did not finish listing its locomotives; addresses it has not named are refused");
                 ready.TrySetResult(Snapshot());
+                PumpHeld();
             }
         }
     }
