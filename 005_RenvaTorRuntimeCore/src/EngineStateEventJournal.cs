@@ -35,12 +35,12 @@ public sealed class EngineStateEventJournal
             // The increment is checked before anything changes, so an overflow throws and leaves
             // the queue and counter as they were.
             var next = checked(nextSequence + 1);
-            // Sequence numbers start at 0 and the journal's clock stamps each event, replacing
+            // Sequence numbers start at 1 and the journal's clock stamps each event, replacing
             // whatever Seq and At the caller passed.
-            var stored = transition with { Seq = nextSequence, At = clock.GetUtcNow() };
+            var stored = transition with { Seq = next, At = clock.GetUtcNow() };
             events.Enqueue(stored);
             // Once the journal holds more than capacity events, the oldest is dropped. With
-            // capacity 3 after 5 appends, it keeps Seq 2, 3 and 4.
+            // capacity 3 after 5 appends, it keeps Seq 3, 4 and 5.
             if (events.Count > capacity) events.Dequeue();
             nextSequence = next;
             return stored;
@@ -54,8 +54,8 @@ public sealed class EngineStateEventJournal
         lock (gate)
         {
             var oldest = events.TryPeek(out var first) ? first.Seq : nextSequence;
-            // In that example, oldest is 2, so a reader with since 0 is told to resync, while a
-            // reader with since 1 is not.
+            // In that example, oldest is 3, so a reader with since 1 is told to resync, while a
+            // reader with since 2 is not.
             var resyncRequired = oldest > 0 && since < oldest - 1;
             var returned = events
                 .Where(item => since == 0 || item.Seq > since)
