@@ -38,7 +38,7 @@ internal sealed class EngineStateProjectionOwner
     private readonly int maximumWaiters;
     private EngineStateSnapshot current;
     private TaskCompletionSource changed = NewSignal();
-    private long nextSequence;
+    private long nextSequence = 1;
     private int activePolls;
     private bool stopped;
 
@@ -316,7 +316,7 @@ internal sealed class EngineStateProjectionOwner
     {
         // checked throws on overflow before anything is enqueued. The field is updated only after
         // encoding and enqueue succeed, so a throw leaves the counter unchanged. Sequence numbers
-        // start at 0.
+        // start at 1.
         var nextSequence = checked(this.nextSequence + 1L);
         var envelope = Encode(
             writer =>
@@ -349,7 +349,7 @@ internal sealed class EngineStateProjectionOwner
         // reader that is up to date.
         var oldest = events.TryPeek(out var first) ? first.Sequence : nextSequence;
         // Worked example: with capacity 1024 after 1030 appends, the retained sequences are
-        // 6..1029. since 5 gives no gap, but since 3 gives a gap because 3 < 5.
+        // 7..1030. since 6 gives no gap, but since 4 gives a gap because 4 < 6.
         var gap = oldest > 0 && since < oldest - 1;
         // A since of 0 returns from the oldest retained entry. At most PageSize entries are
         // returned, and NextSince is the last one returned, so a caller pages by passing it back.
@@ -385,7 +385,7 @@ internal sealed class EngineStateProjectionOwner
     }
 
     /// <summary>
-    /// Sequences start at 0, so the last assigned is nextSequence − 1, and 0 when nothing was
+    /// Sequences start at 1, so the last assigned is nextSequence − 1, and 0 when nothing was
     /// appended.
     /// </summary>
     private long LastSequence() => nextSequence == 0 ? 0 : nextSequence - 1;

@@ -45,6 +45,19 @@ public sealed class BackendJobsTests(BackendJobsTests.Backend backend) : IClassF
     }
 
     [Fact]
+    public async Task AnEngineStatePollFromTheCapturedCursorDoesNotReturnTheCapturedEventAgain()
+    {
+        var owner = new RenvaTor.Runtime.Core.EngineStateProjectionOwner();
+        Assert.True(owner.Publish(new NorraTia.RenvaTor.Contracts.EngineStateEvent(0,
+            NorraTia.RenvaTor.Contracts.EngineStateProjectionContract.EngineScopeDelta, null,
+            Authenticated: false, DesktopAdmitted: false)));
+        var captured = owner.Capture();
+        var page = await owner.PollAsync(captured.NextSince, 0, TestContext.Current.CancellationToken);
+        Assert.Empty(page.GetProperty("events").EnumerateArray());
+        Assert.Equal(captured.NextSince, page.GetProperty("next_since").GetInt64());
+    }
+
+    [Fact]
     public async Task StartingASimulationWithNoLayoutOpenIsRefusedWithoutASession()
     {
         var simulation = backend.Connection.Simulation;
