@@ -37,6 +37,8 @@ internal static class HardwareConfigurationDatabase
 
             foreach (var row in local)
             {
+                // Rows that name another valid layout belong to that layout and are not part of this one.
+                if (Guid.TryParse(row.LayoutId, out var owner) && owner != layout) continue;
                 // In complete mode, and for rows with no id, local rows are appended. Otherwise a
                 // local row replaces the first seed entry whose id matches as an exact string, so
                 // ids that differ only in case give two entries.
