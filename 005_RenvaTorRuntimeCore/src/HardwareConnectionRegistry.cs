@@ -335,7 +335,9 @@ internal sealed partial class HardwareConnectionRegistry : IAsyncDisposable
             }
             catch (Exception error) when (error is IOException or
                 InvalidDataException or ObjectDisposedException or
-                CryptographicException)
+                CryptographicException or UnauthorizedAccessException or
+                SqliteException
+                or System.Text.Json.JsonException)
             {
                 return Result(error is InvalidDataException
                         ? error.Message
@@ -440,7 +442,9 @@ internal sealed partial class HardwareConnectionRegistry : IAsyncDisposable
         }
         catch (Exception error) when (error is IOException or
             InvalidDataException or ObjectDisposedException or
-            CryptographicException or OperationCanceledException)
+            CryptographicException or UnauthorizedAccessException or
+            SqliteException or System.Text.Json.JsonException or
+            OperationCanceledException)
         {
             // On interruption, output is held first so that no further commands are admitted.
             // Then, unless asked to retain, every connection is stopped. Cancellation is rethrown
