@@ -27,9 +27,9 @@ public static class LinuxSerialDeviceReader
             {
                 continue;
             }
-            // Only an exact "0" drops a ttyS node. An unreadable type (null) or any other value
-            // keeps it.
-            if (name.StartsWith("ttyS", StringComparison.Ordinal) && read("/sys/class/tty/" + name + "/type") == "0")
+            // Only a "0", once surrounding white space is trimmed, drops a ttyS node. An unreadable
+            // type (null) or any other value keeps it.
+            if (name.StartsWith("ttyS", StringComparison.Ordinal) && read("/sys/class/tty/" + name + "/type")?.Trim() == "0")
             {
                 continue;
             }
