@@ -107,6 +107,10 @@ public sealed class NativeHardwareDetector
                 long run;
                 lock (gate)
                 {
+                    if (inventorying)
+                    {
+                        return new HardwareDetectionResult(false, null, "loconet_inventory_busy");
+                    }
                     // The new generation becomes this run's token. Every later check compares
                     // against it, so only the newest Start or Cancel decides which worker may
                     // write.
@@ -818,7 +822,7 @@ public sealed class NativeHardwareDetector
                 return new HardwareDetectionDevice(
                     "Digitrax LocoNet", "LOCONET", port, 1.0, 5, "", 0, 0, 57_600, "");
             }
-            if (read <= 0 && (DateTimeOffset.UtcNow >= deadline || !await WaitAsync(run, timing.DrainSlice).ConfigureAwait(false)))
+            if (DateTimeOffset.UtcNow >= deadline || (read <= 0 && !await WaitAsync(run, timing.DrainSlice).ConfigureAwait(false)))
             {
                 break;
             }
