@@ -17,10 +17,7 @@ internal sealed class HardwareLearnObservationRelay
     /// </summary>
     internal void Detach(IHardwareLearnObservationSink value)
     {
-        if (ReferenceEquals(this.sink, value))
-        {
-            this.sink = null;
-        }
+        System.Threading.Interlocked.CompareExchange(ref this.sink, null, value);
     }
 
     internal void Observe(
