@@ -32,6 +32,7 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
     private string? endReason;
     private string? limitReason;
     private ImmutableArray<Guid> connectionFilter = ImmutableArray<Guid>.Empty;
+    private bool allConnectionsRequested;
     private ImmutableArray<HardwareLearnCandidateKind> kindFilter = ImmutableArray<HardwareLearnCandidateKind>.Empty;
     private int eventCount;
     private long activitySequence;
@@ -118,7 +119,7 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
                 // request also named none. Any real difference in mode, duration, connections or
                 // kinds is reported as a conflict rather than restarting.
                 var sameConnections = allConnections
-                    ? connectionFilter.Length == admitted.Count && requestedIds.Count == 0
+                    ? allConnectionsRequested
                     : connectionFilter.Length == requestedIds.Count && requestedIds.All(connectionFilter.Contains);
                 var sameKinds = kindFilter.Length == kinds.Count && kinds.All(kindFilter.Contains);
                 return mode == request.Mode && durationSeconds == request.DurationSeconds && sameConnections && sameKinds
@@ -202,6 +203,7 @@ internal sealed partial class NativeHardwareLearner : IHardwareLearnObservationS
             sessionId = request.LearnSessionId;
             mode = request.Mode;
             durationSeconds = request.DurationSeconds;
+            allConnectionsRequested = allConnections;
             startedTimestamp = clock.GetTimestamp();
             startedAtUtc = clock.GetUtcNow();
             expiresAtUtc = startedAtUtc.AddSeconds(request.DurationSeconds);
