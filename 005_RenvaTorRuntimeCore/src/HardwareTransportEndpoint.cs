@@ -260,7 +260,8 @@ internal sealed record HardwareTransportEndpoint(
             {
                 kind = value.StartsWith("tcp://", StringComparison.OrdinalIgnoreCase)
                        || (!value.StartsWith("serial://", StringComparison.OrdinalIgnoreCase)
-                           && value.Contains(':') && !value.StartsWith("COM", StringComparison.OrdinalIgnoreCase))
+                           && value.Contains(':') && !value.StartsWith("COM", StringComparison.OrdinalIgnoreCase)
+                           && !value.StartsWith("/dev/", StringComparison.Ordinal))
                     ? "Tcp"
                     : "Serial";
             }

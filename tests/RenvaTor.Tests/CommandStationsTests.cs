@@ -61,6 +61,17 @@ public sealed class CommandStationsTests
         Assert.Matches("locomotive 1751 speed ([2-9]|[1-9][0-9]+) forward", Kept(station, kind));
     }
 
+    // A DCC-EX connection saved with its serial device only, named by its bus location as /dev/serial/by-path names are
+    // (with colons), is a serial connection on that device.
+    [Fact]
+    public void ADccExConnectionOnASerialDeviceNamedByItsBusLocationIsASerialConnection()
+    {
+        const string device = "/dev/serial/by-path/pci-0000:00:14.0-usb-0:1:1.0-port0";
+        var endpoint = RenvaTor.Runtime.Core.HardwareTransportEndpoint.From(
+            new RenvaTor.Runtime.Core.HardwareConnectionConfiguration { DriverType = "DCC_EX", Port = device });
+        Assert.Equal(("Serial", device), (endpoint.Kind, endpoint.SerialDevice));
+    }
+
     /// <summary>The changes <paramref name="station"/> kept for <paramref name="kind"/>, a line each.</summary>
     private static string Kept(CommandStationStandIn station, string kind) =>
         string.Join("\n", station.Kept.Where(line => line.StartsWith(kind + " ", StringComparison.Ordinal)));
