@@ -521,9 +521,9 @@ internal sealed partial class InterlockingRouteRuntime
                         {
                             // ReferenceEquals means any replacement of the claim state since it
                             // was read refuses, even one with the same phase and train. The claim
-                            // must also still be Active and have a tenure.
+                            // must also still be in the phase it advances from and have a tenure.
                             if (!Current(epoch) || !claims.TryGetValue(routeId, out current) ||
-                                !ReferenceEquals(current, state) || current.Phase != SignalRoutePhase.Active ||
+                                !ReferenceEquals(current, state) || current.Phase != from ||
                                 current.TenureId is null || current.TrainId != state.TrainId)
                                 return RouteRuntimeResult.Refuse("route_claim_mismatch");
                             if (HoldReason is { } held)
@@ -546,10 +546,10 @@ internal sealed partial class InterlockingRouteRuntime
                                 return RouteRuntimeResult.Refuse(
                                     MovedByAnotherDeviceOf(routeId) ?? RoutePointsMoving);
                         }
-                        return new RouteRuntimeResult(
-                            true, null, Array.Empty<RouteTransition>(),
-                            Array.Empty<ManualSwitchRequest>(),
-                            Array.Empty<RouteReleaseDispatch>()) { Completed = true };
+                        lock (gate)
+                            return string.IsNullOrWhiteSpace(current.TrainId)
+                                ? Inspection(routeId, current, "route_hold", null)
+                                : Inspection(routeId, current, null, "route_hold_entered");
                     }));
             }
             /// <summary>The advancement itself, on the claim the caller read: it must be free of
