@@ -1404,11 +1404,11 @@ internal sealed class JmriDriverRuntime : IHardwareDriverRuntime
             write.Completion.TrySetResult(write.Write());
 
             // After a fault the remaining snapshot entries were not removed by Transition, since
-            // they had already left held. They stay unresolved until their callers' continuations
-            // are cancelled by nothing; stopping here keeps no write going through a dead socket.
+            // they had already left held. They are refused here instead, so no write goes through
+            // a dead socket.
             if (Terminal)
             {
-                return;
+                refusal = "connection_not_actuating";
             }
         }
     }
