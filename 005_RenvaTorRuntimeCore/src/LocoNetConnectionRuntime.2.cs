@@ -27,6 +27,7 @@ internal SimulatorDriverRuntime(Guid connectionId,IHardwareTransport transport,S
 
 	public async Task<LocoNetConnectionSnapshot> RunAsync(CancellationToken cancellationToken=default)
 	{
+		lock(gate){if(started==1)throw new InvalidOperationException("LocoNet connection has already been started.");}
 		using CancellationTokenRegistration registration=cancellationToken.Register(()=>Close("connection_cancelled"));
 		try
 		{
@@ -37,12 +38,18 @@ internal SimulatorDriverRuntime(Guid connectionId,IHardwareTransport transport,S
 				started=1;
 				Announce(startedAt,"ready");ready.TrySetResult(Snapshot());
 			}
-			if(!manualTicks)await Task.WhenAll(ReadLoop(),MaintenanceLoop()).ConfigureAwait(false);
+			if(!manualTicks)await Task.WhenAll(CancelOnFault(ReadLoop()),MaintenanceLoop()).ConfigureAwait(false);
 		}
 		catch(OperationCanceledException)when(cancellationToken.IsCancellationRequested){lock(gate)Finish(LocoNetConnectionPhase.Closed,"connection_cancelled");}
 		catch(Exception){lock(gate)Finish(LocoNetConnectionPhase.Faulted,"connection_runtime_failed");}
 		finally{lifetime.Cancel();}
 		return Snapshot();
+	}
+
+	private async Task CancelOnFault(Task loop)
+	{
+		try{await loop.ConfigureAwait(false);}
+		catch{lifetime.Cancel();throw;}
 	}
 
 	private async Task ReadLoop()
