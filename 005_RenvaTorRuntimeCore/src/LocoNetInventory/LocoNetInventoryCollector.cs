@@ -112,7 +112,7 @@ internal sealed class LocoNetInventoryCollector
             connectionId,
             connectionName,
             devices.Values
-                .OrderBy(device => device.Model ?? "~")
+                .OrderBy(device => device.Model ?? "~", StringComparer.Ordinal)
                 .ThenBy(device => device.DeviceCode)
                 .ThenBy(device => device.Serial)
                 .ToImmutableArray(),
