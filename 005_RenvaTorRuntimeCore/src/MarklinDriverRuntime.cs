@@ -696,7 +696,7 @@ internal sealed class MarklinDriverRuntime : IHardwareDriverRuntime
               if (index == streamIndex)
               {
                   streamPackets = packets;
-                  FinishStream(now);
+                  if (stream.Count >= packets) FinishStream(now);
               }
               return;
           }
