@@ -207,6 +207,8 @@ internal sealed class MeshMembershipService : IMeshAuthorityService
         catch (Exception exception)
         {
             RuntimeTrace.Write("mesh membership loop stopped: " + exception.GetType().Name);
+            // The loop is gone, so later commands must be answered at once instead of queued.
+            RequestStop();
         }
         finally
         {
