@@ -40,6 +40,7 @@ internal sealed class MeshTrustVerifier : IMeshPeerVerifier
             // verification and nothing is cached for it.
             if (eCDsa is null || eCDsa.KeySize != 256)
             {
+                eCDsa?.Dispose();
                 return false;
             }
             // If two threads load the same fingerprint at once, one key wins the cache and the
