@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Net;
 using System.Runtime.InteropServices;
 using RenvaTor.Runtime.Contracts.Mesh;
 using RenvaTor.Runtime.Core.Authentication.Cloud;
@@ -340,9 +341,12 @@ internal sealed class MeshWitnessClient : IAsyncDisposable
             {
                 MeshLocalNetwork? network = MeshLocalNetworks.ParseCidr(endpoint.SubnetPrefix);
                 // A lan endpoint is kept only if one of this node's networks has the same prefix
-                // length and an address inside the published prefix; a prefix that does not parse
-                // is not subnet-checked.
-                if (network is not null && !mine.Any(m => m.PrefixLength == network.PrefixLength && network.Contains(m.Address)))
+                // length and an address inside the published prefix, and its own address lies in
+                // that prefix; a prefix that does not parse is dropped.
+                if (network is null
+                    || !IPAddress.TryParse(endpoint.Address, out IPAddress? endpointAddress)
+                    || !network.Contains(endpointAddress)
+                    || !mine.Any(m => m.PrefixLength == network.PrefixLength && network.Contains(m.Address)))
                 {
                     outcomes.Add((endpoint, "wrong_subnet"));
                     continue;
@@ -585,7 +589,10 @@ internal sealed class MeshWitnessClient : IAsyncDisposable
         Task? stopping;
         lock (this.gate)
         {
-            this.stop.Cancel();
+            if (!this.released)
+            {
+                this.stop.Cancel();
+            }
             stopping = this.loop;
             // released makes the release on dispose happen once even if DisposeAsync runs twice.
             if (!this.released && this.holds && this.scope is { } scope && this.proof is not null)
