@@ -46,6 +46,15 @@ public sealed class SeededMicroNodeTests
         Assert.Equal("micro_node_certificate_not_enrolled", after.Reason);
     }
 
+    // The broker's publish and subscribe rules treat a loopback peer apart; a remote IPv6 peer whose address ends like an
+    // IPv4-mapped 127.x address is a remote peer.
+    [Fact]
+    public void ARemoteIpv6PeerOfTheBrokerIsNotLoopback()
+    {
+        Assert.True(EmbeddedMqttBroker.IsLoopbackAddress(System.Net.IPAddress.Parse("::ffff:127.0.0.1")));
+        Assert.False(EmbeddedMqttBroker.IsLoopbackAddress(System.Net.IPAddress.Parse("2001:db8::ffff:7f00:1")));
+    }
+
     private static async Task<MicroNodeHostSnapshot> Read(IMicroNodeStatusClient client, Func<MicroNodeHostSnapshot, bool> done)
     {
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(15);

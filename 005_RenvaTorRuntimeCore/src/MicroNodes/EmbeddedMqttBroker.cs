@@ -350,6 +350,8 @@ internal sealed class EmbeddedMqttBroker : IAsyncDisposable
         var isIpv6Loopback = bytes[15] == 1;
         for (var index = 0; index < 15 && isIpv6Loopback; index++) isIpv6Loopback = bytes[index] == 0;
         if (isIpv6Loopback) return true;
+        for (var index = 0; index < 10; index++)
+            if (bytes[index] != 0) return false;
         return bytes[10] == 0xFF && bytes[11] == 0xFF && bytes[12] == 127;
     }
 
@@ -759,7 +761,8 @@ internal sealed class EmbeddedMqttBroker : IAsyncDisposable
             var maxQos = body[cursor++];
             if (maxQos > 1 || !IsValidTopicFilter(filter) ||
                 SubscribeAuthorizationValidator?.Invoke(client.ClientId, client.Loopback, filter, maxQos) == false ||
-                client.Subscriptions.Count >= MaxSubscriptionsPerClient)
+                (client.Subscriptions.Count >= MaxSubscriptionsPerClient &&
+                 !client.Subscriptions.Exists(subscription => MicroNodeText.EqualsIgnoreCase(subscription.Filter, filter))))
             { returnCodes.Add(0x80); continue; }
             var existing = client.Subscriptions.FindIndex(subscription => MicroNodeText.EqualsIgnoreCase(subscription.Filter, filter));
             if (existing >= 0)
@@ -1356,7 +1359,7 @@ internal sealed class EmbeddedMqttBroker : IAsyncDisposable
                     EnterSection();
                     try
                     {
-                        if (client.Removed || client.CloseRequested && !client.FlushBeforeClose) return;
+                        if ((client.Removed || client.CloseRequested) && !client.FlushBeforeClose) return;
                         if (!client.Outbound.TryDequeue(out var queued)) break;
                         packet = queued;
                         // The counters go down only when a packet is dequeued, so the queue limits
