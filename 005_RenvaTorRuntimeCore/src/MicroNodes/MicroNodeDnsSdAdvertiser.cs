@@ -15,7 +15,7 @@ internal sealed class MicroNodeDnsSdAdvertiser : IMicroNodeAdvertiser
         // empty TXT set.
         if (port is < 1 or > 65535 || txt.Count == 0) return null;
         // Turns "_x._tcp" or "_x._tcp.local." into "_x._tcp.local", without the trailing dot.
-        string mdns = serviceType.EndsWith(".local", StringComparison.Ordinal) ? serviceType : serviceType.TrimEnd('.') + ".local";
+        string mdns = serviceType.TrimEnd('.').EndsWith(".local", StringComparison.Ordinal) ? serviceType.TrimEnd('.') : serviceType.TrimEnd('.') + ".local";
         // The host label depends on the service prefix; every type other than MQTT gets the
         // WebSocket host name.
         string host = mdns.StartsWith("_beltaria-rc-mqtt", StringComparison.Ordinal) ? "RenvaTor-MQTT" : "RenvaTor-MicroNode-WS";
