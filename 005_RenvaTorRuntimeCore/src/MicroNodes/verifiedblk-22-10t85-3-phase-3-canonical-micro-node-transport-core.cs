@@ -88,7 +88,7 @@ namespace RenvaTor.Runtime.Core.MicroNodes
             frame = new MicroNodeFrame
             {
                 Source = new MicroNodeIdentity(MicroNodeProtocol.Mqtt, topicNodeId, sessionId), Address = topicAddress,
-                Kind = MicroNodeFrameKind.SensorState, TimestampMs = (ulong)(receivedAt.ToUnixTimeSeconds() * 1000),
+                Kind = MicroNodeFrameKind.SensorState, TimestampMs = (ulong)receivedAt.ToUnixTimeMilliseconds(),
                 SequenceNumber = syntheticSequence, Payload = [(byte)declaredKind, (byte)(bytes[0] == 0x31 ? 1 : 0)],
                 ReceivedAtUtc = receivedAt.ToUniversalTime()
             };
