@@ -28,7 +28,7 @@ internal sealed class NativeAutomationEffectMutation
         if (operation == Reset)
         {
             if (literalValue is not null || valueExpression is not null
-                || valueExpressionText.Length != 0)
+                || !string.IsNullOrEmpty(valueExpressionText))
                 throw new ArgumentException("automation_tree_effect_invalid");
         }
         else if ((literalValue is null) == (valueExpression is null))
@@ -39,7 +39,7 @@ internal sealed class NativeAutomationEffectMutation
         Operation = operation;
         Target = target;
         LiteralValue = literalValue;
-        // A null expression text on a non-Reset mutation is stored as empty.
+        // A null expression text is stored as empty.
         ValueExpressionText = valueExpressionText ?? "";
         ValueExpression = valueExpression;
     }
