@@ -64,7 +64,7 @@ internal sealed class NativeDelegatedCommandContext
     internal string? Protect()
     {
         // Work and device failures share one reason, so callers can't tell them apart.
-        if (!WorkProof!.IsValid)
+        if (WorkProof is null || !WorkProof.IsValid)
         {
             return "native_physical_authority_changed";
         }
