@@ -175,6 +175,7 @@ internal sealed class NativeDynamicCalibrationLearner
             if (!double.IsFinite(ratio) || ratio < settings.AnomalyMinRatio || ratio > settings.AnomalyMaxRatio)
             {
                 diagnostic = "dynamic_calibration_anomaly";
+                pending[trainId] = start with { StartBlockId = blockId, StartTimestamp = timestamp, StartUtc = utc };
                 return false;
             }
         }
