@@ -18,7 +18,7 @@ internal static class NativeEffectiveSpeedProfiles
             // A locomotive without a selected variant must have a calibrated profile, or the
             // roster is treated as invalid.
             LocomotiveSpeedProfile profile; if (!variants.TryGetValue(rolling.Id, out var variant)) { if (!calibrated.TryGetProfile(rolling.Id, out var fallback)) throw new InvalidDataException("speed_roster_invalid"); profile = fallback; }
-            else profile = calibrationsUnavailable || decoderUnavailable || !variant.AppliesTo(rolling, decoderCatalog) ? new(rolling.Id, rolling.ScaleRatio, true) : NativeLocomotiveSpeedCurves.ToSpeedProfile(variant);
+            else profile = calibrationsUnavailable || decoderUnavailable || !variant.AppliesTo(rolling, decoderCatalog) ? (!calibrationsUnavailable && calibrated.TryGetProfile(rolling.Id, out var calibratedFallback) ? calibratedFallback : new(rolling.Id, rolling.ScaleRatio, true)) : NativeLocomotiveSpeedCurves.ToSpeedProfile(variant);
             profiles.Add(profile.WithSettings(SettingsFor(definition.NativeSpeedProfiles, rolling.Id)));
         }
         var measuredRows = new List<NativeMeasuredBrakingRow>();
