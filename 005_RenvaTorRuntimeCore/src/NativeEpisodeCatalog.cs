@@ -27,11 +27,12 @@ internal static class NativeEpisodeCatalog
         catch (Exception exception) when (exception is JsonException or OverflowException or ArgumentException) { throw new InvalidDataException("episode_context_invalid", exception); }
     }
     internal static ImmutableArray<EpisodeAuthorityContext> ReadPackage(ReadOnlyMemory<byte> bytes,Guid organization,Guid layout) {
-        if(bytes.Length>MaximumBytes) throw Invalid(); using var doc=JsonDocument.Parse(bytes,new JsonDocumentOptions{MaxDepth=24});var root=doc.RootElement;RequireUnique(root);
+        if(bytes.Length>MaximumBytes) throw Invalid(); try { using var doc=JsonDocument.Parse(bytes,new JsonDocumentOptions{MaxDepth=24});var root=doc.RootElement;RequireUnique(root);
         // The package header must carry schema version 1 and the expected organization and layout;
         // the contexts array is reparsed through ReadContexts so it gets the same size, uniqueness
         // and validation checks.
-        if(root.ValueKind!=JsonValueKind.Object||root.GetProperty("schemaVersion").GetInt32()!=1||root.GetProperty("organizationId").GetGuid()!=organization||root.GetProperty("layoutId").GetGuid()!=layout) throw Invalid(); return ReadContexts(Encoding.UTF8.GetBytes(root.GetProperty("contexts").GetRawText()));
+        if(root.ValueKind!=JsonValueKind.Object||root.GetProperty("schemaVersion").GetInt32()!=1||root.GetProperty("organizationId").GetGuid()!=organization||root.GetProperty("layoutId").GetGuid()!=layout) throw Invalid(); return ReadContexts(Encoding.UTF8.GetBytes(root.GetProperty("contexts").GetRawText())); }
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException) { throw new InvalidDataException("episode_context_invalid", exception); }
     }
     internal static void Validate(ImmutableArray<EpisodeAuthorityContext> contexts) {
         // At most one context per era, none null, and era codes distinct under ordinal comparison.
