@@ -189,7 +189,8 @@ sealed class NativeGuidedSensorCalibration
             // limit. The duplicate check below compares the nullable value exactly, so a
             // null-direction step never matches a recorded false-direction step.
             var direction = command.Command.Forward.GetValueOrDefault();
-            var directionCount = accepted.Count(row => row.Command.Command.Forward == direction);
+            var directionCount = accepted.Count(
+                row => row.Command.Command.Forward.GetValueOrDefault() == direction);
             // At most three accepted passes per direction and six in all. For example, three
             // forward passes block further forward arming while reverse steps are still allowed.
             if (directionCount >= 3 || accepted.Length >= 6)
