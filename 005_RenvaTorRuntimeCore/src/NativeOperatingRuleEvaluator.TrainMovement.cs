@@ -25,7 +25,7 @@ internal sealed record NativeTrainSpeedLimitDecision(
             Matched = first.Matched is not null && next.Matched is not null ? first.Matched.Value || next.Matched.Value : null,
             MaximumStep = Minimum(first.MaximumStep, next.MaximumStep),
             MaximumSpeedMph = Minimum(first.MaximumSpeedMph, next.MaximumSpeedMph),
-            Reason = first.Matched is not null && next.Matched is not null ? first.Reason ?? next.Reason : next.Reason,
+            Reason = first.Matched is null && next.Matched is not null ? first.Reason : first.Matched is not null && next.Matched is not null ? first.Reason ?? next.Reason : next.Reason,
             Evidence = first.Evidence.AddRange(next.Evidence),
             Actions = first.Actions.AddRange(next.Actions),
             Invocations = first.Invocations.AddRange(next.Invocations),
