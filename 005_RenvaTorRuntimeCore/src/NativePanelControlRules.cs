@@ -163,6 +163,7 @@ internal static class NativePanelControlRules
             // button may not release now, and an "off" button must.
             if (!Exactly(row, Columns.Concat(includesRuleRelease ? new[] { "releaseWithoutRuleRelease" } : Array.Empty<string>()).ToArray()) ||
                 Text(row, "operation", 16) is not { } name ||
+                !Enum.GetNames<PushButtonOperation>().Contains(name, StringComparer.OrdinalIgnoreCase) ||
                 !Enum.TryParse<PushButtonOperation>(name, true, out var operation) ||
                 !name.Equals(name.ToLowerInvariant(), StringComparison.Ordinal) ||
                 pushes.ContainsKey(operation) || Code(row) is not { } code ||
