@@ -380,7 +380,7 @@ public static class NativePhoneWebBundle
         return null;
     }
 
-    /// <summary>Parses `HASH [*]path` lines (leading dots and slashes stripped, last record wins).</summary>
+    /// <summary>Parses `HASH [*]path` lines (leading "./" and slashes stripped, last record wins).</summary>
     public static ImmutableDictionary<string, string> ReadChecksums(IEnumerable<string> lines)
     {
         ArgumentNullException.ThrowIfNull(lines);
@@ -402,7 +402,11 @@ public static class NativePhoneWebBundle
             string hash = line[..separator].Trim();
             // Leading "./" and "/" are removed so that "./app.js", "/app.js" and "app.js" share
             // one key.
-            string path = line[(separator + 1)..].Trim().TrimStart('*').Replace('\\', '/').TrimStart('.', '/');
+            string path = line[(separator + 1)..].Trim().TrimStart('*').Replace('\\', '/');
+            while (path.StartsWith("./", StringComparison.Ordinal) || path.StartsWith('/'))
+            {
+                path = path[(path[0] == '/' ? 1 : 2)..];
+            }
             // Only 64-character hashes, the hex length of SHA-256, are kept. Later lines for the
             // same path overwrite earlier ones.
             if (hash.Length == 64 && path.Length > 0)

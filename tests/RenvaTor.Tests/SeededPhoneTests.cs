@@ -89,6 +89,17 @@ public sealed class SeededPhoneTests
         Assert.Equal(401, (await phone.ReadAsync("throttle-assignments")).Status);
     }
 
+    // The phone page's bundle lists a file whose name starts with a dot; its checksum keeps the dot, as the
+    // bundle's verification looks it up.
+    [Fact]
+    public void ABundleChecksumForADotFileKeepsItsName()
+    {
+        var hash = new string('a', 64);
+        var sums = RenvaTor.Runtime.Core.NativePhoneWebBundle.ReadChecksums([$"{hash}  ./.well-known/assetlinks.json", $"{hash} *.app.js"]);
+        Assert.Equal(hash, sums[".well-known/assetlinks.json"]);
+        Assert.Equal(hash, sums[".app.js"]);
+    }
+
     private static PhysicalControlTrain Gp9Row(PhysicalControlResult read)
     {
         Assert.True(read.Success, read.ErrorMessage);
