@@ -1215,6 +1215,8 @@ internal sealed class NativePhysicalAutomationRuntime
             }
         }
 
+        currentActivations.Clear();
+        operatorResets.Clear();
         observedInputs = inputs.ToDictionary();
         completedTick = tick;
         AddObjectFacts(facts, after);
