@@ -72,7 +72,7 @@ internal sealed record NativePhysicalControlEvaluation(
                             ? candidateLimit.Reason
                             : RequestMovement is { Rejected: not false } requestMovement
                                 ? requestMovement.Reason
-                                : CandidateMovement is { Rejected: not false } candidateMovement
+                                : CandidatePlan is not null && CandidateMovement is { Rejected: not false } candidateMovement
                                     ? candidateMovement.Reason
                                     : CandidatePlan is { CanDispatch: false } plan ? plan.Reason : null);
     /// <summary>
