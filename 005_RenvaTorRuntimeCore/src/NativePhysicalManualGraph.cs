@@ -131,7 +131,7 @@ internal sealed class NativePhysicalManualGraph
 			if(pointGate.Item2 is {} entryReason){reason=entryReason;break;}
 			// A crossing is recorded even when no onward edge was found, with a null outgoing
 			// edge.
-			var next=Next(edgeId,node,points,out reason,out reasonNode);crossings.Add(new(node,edgeId,next?.Id,traveled));
+			var next=Next(edgeId,node,points,out reason,out reasonNode,hops==0?cleared:null);crossings.Add(new(node,edgeId,next?.Id,traveled));
 			if(next is null)break;
 			edgeId=next.Id;alongMovement=next.SourceNodeId==node;offset=alongMovement?0:next.LengthMm;
 		}
@@ -150,13 +150,13 @@ internal sealed class NativePhysicalManualGraph
 	internal bool WayOnClear(System.Guid edgeId,double offsetMm,bool alongMovement,double distanceMm,System.Collections.Generic.IReadOnlyDictionary<TurnoutIdentity,ManualTurnoutPosition> points)
 	{var path=Walk(edgeId,offsetMm,alongMovement,distanceMm,points);return path is not null&&path.Reason is null&&path.RemainingMm<=Epsilon;}
 
-	private RuntimeGraphEdge? Next(System.Guid incoming,System.Guid nodeId,System.Collections.Generic.IReadOnlyDictionary<TurnoutIdentity,ManualTurnoutPosition> points,out string? reason,out System.Guid? reasonNode)
+	private RuntimeGraphEdge? Next(System.Guid incoming,System.Guid nodeId,System.Collections.Generic.IReadOnlyDictionary<TurnoutIdentity,ManualTurnoutPosition> points,out string? reason,out System.Guid? reasonNode,System.Guid? cleared=null)
 	{
 		var node=Nodes[nodeId];reason=null;reasonNode=null;
 		// Movable or unresolved nodes cannot be passed without aligning them by hand first,
 		// whatever the points say.
 		if(node.Kind is RuntimeGraphNodeKind.SwitchMachine or RuntimeGraphNodeKind.Transfer or RuntimeGraphNodeKind.TurntableAngle or RuntimeGraphNodeKind.ManualOperationRequired or RuntimeGraphNodeKind.Unknown){reason="native_physical_manual_movable_alignment_required";return null;}
-		var entry=Edges[incoming];if(PointGate(entry,entry.SourceNodeId==nodeId?entry.TargetNodeId:entry.SourceNodeId,points).Item2 is {} entered){reason=entered;return null;}
+		var entry=Edges[incoming];if(PointGate(entry,entry.SourceNodeId==nodeId?entry.TargetNodeId:entry.SourceNodeId,points,cleared).Item2 is {} entered){reason=entered;return null;}
 		var admitted=new System.Collections.Generic.List<RuntimeGraphEdge>();string?lengthlessReason=null;System.Guid? lengthlessNode=null;
 		foreach(var candidate in adjacency[nodeId])
 		{
