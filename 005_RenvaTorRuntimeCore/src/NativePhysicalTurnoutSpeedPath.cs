@@ -87,8 +87,10 @@ internal sealed class NativePhysicalTurnoutSpeedPath
     /// </summary>
     internal bool Cleared(NativePhysicalTurnoutTraversal traversal, NativePhysicalPositionEstimate position, double? length, IReadOnlyDictionary<TurnoutIdentity, ManualTurnoutPosition> points)
     {
-        // A turnout still ahead of the train has not been passed, so it cannot be cleared.
-        if (graph.AheadOfTrain(position)) return false;
+        // While the estimate runs ahead, a turnout still ahead of the train, or one passed only
+        // by the estimate, has not been passed, so it cannot be cleared.
+        if (graph.AheadOfTrain(position) && (graph.PassedWhileAhead(position).Any(row => row.NodeId == traversal.Point.NodeId)
+            || Approach(traversal.TrainId, position, true, null, points).Any(row => row.Point == traversal.Point))) return false;
         Body(traversal.TrainId, position, length, points, out var known);
         if (!known) return false;
         // A known position inside a block already proves the body lies clear of every turnout.
