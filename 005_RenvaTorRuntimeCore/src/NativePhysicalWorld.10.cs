@@ -267,11 +267,15 @@ internal sealed partial class NativePhysicalWorld
                     else
                     {
                         // The whole cut is absorbed: its registration goes before the survivor
-                        // registers, and no trace of the cut id remains.
+                        // registers (and comes back if the survivor is refused), and no trace of
+                        // the cut id remains.
                         registry.Unregister(cutDefinition.ConsistId);
                         var registration = registry.Register(survivor);
                         if (!registration.Success)
+                        {
+                            registry.Register(cutDefinition);
                             throw Invalid(registration.Reason ?? "native_physical_composition_address_changed");
+                        }
                         consists = consists.Remove(cutDefinition.ConsistId).SetItem(survivor.ConsistId,
                             new NativeWorldConsist(registration.Binding, false, ImmutableArray<string>.Empty));
                         knownTrains = knownTrains.Remove(cutId);

@@ -772,13 +772,15 @@ namespace RenvaTor.Runtime.Core
                 else
                 {
                     // The target consist's registration is removed before the survivor is
-                    // registered. If registration then fails, the reported reason is thrown, and
-                    // if none is given a fixed code is used.
+                    // registered. If registration then fails, the target consist is registered
+                    // again and the reported reason is thrown, and if none is given a fixed code
+                    // is used.
                     cutScope.split.world.registry.Unregister(targetConsist.ConsistId);
                     ConsistAddressRegistrationResult consistAddressRegistrationResult = cutScope.split.world.registry.Register(survivor);
                     ConsistAddressRegistrationResult registration = consistAddressRegistrationResult;
                     if (!registration.Success)
                     {
+                        cutScope.split.world.registry.Register(targetConsist);
                         throw NativePhysicalWorld.Invalid((registration.Reason ?? "native_physical_composition_address_changed"));
                     }
                     // The survivor replaces the target consist in the consist map, with a fresh
