@@ -82,7 +82,7 @@ internal sealed partial class NativePhysicalWorld
             var bodies = ImmutableArray.Create(new NativeCouplingBody(primaryId, primaryBody));
             if (!secondaryBody.IsDefaultOrEmpty) bodies = bodies.Add(new NativeCouplingBody(secondaryId, secondaryBody));
             WritePairs(components, composition, composition.Pairs.Append(new NativeCouplingPair(
-                primaryId, secondaryId, true, way.Value.PrimaryEnd, way.Value.SecondaryEnd, way.Value.Way, [],
+                primaryId, secondaryId, true, way.Value.PrimaryEnd, way.Value.SecondaryEnd, wayBlocks, [],
                 now + TrainCompositionProtocol.ArmLifetime) { Bodies = bodies }));
             // Clears any earlier end reason so a new arm does not report a stale disarm.
             pairEndings.Remove(primaryId); pairEndings.Remove(secondaryId);
@@ -176,7 +176,8 @@ internal sealed partial class NativePhysicalWorld
             var reversedPrimary = !survivorIsPrimary && pair.PrimaryEnd == pair.SecondaryEnd;
             // The join is repeated here because it was computed at arm time and then discarded; it
             // can still throw if the makeups changed after arming.
-            var combined = primaryMakeup.Join(pair.PrimaryEnd, secondaryMakeup, pair.SecondaryEnd);
+            var combined = ComposeOrInvalid(
+                () => primaryMakeup.Join(pair.PrimaryEnd, secondaryMakeup, pair.SecondaryEnd));
             var absorbedMakeup = survivorIsPrimary ? secondaryMakeup : primaryMakeup;
             var orientedCombined = (reversedPrimary ? combined.Reversed() : combined).WithLead(
                 survivorMakeup.LeadControllingLocomotive ?? absorbedMakeup.LeadControllingLocomotive);
@@ -312,5 +313,11 @@ internal sealed partial class NativePhysicalWorld
             freightProtection = occupancy.SetFreightProtection(ProtectionFrom());
             return new TrainCompositionOutcome("join", survivorId) { AbsorbedTrainId = absorbedId };
         }
+    }
+
+    private T ComposeOrInvalid<T>(Func<T> join)
+    {
+        try { return join(); }
+        catch (InvalidDataException failure) { throw Invalid(failure.Message); }
     }
 }
