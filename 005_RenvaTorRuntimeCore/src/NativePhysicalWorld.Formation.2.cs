@@ -350,7 +350,7 @@ internal sealed partial class NativePhysicalWorld
                     var passengerRefusal =
                         PassengerEquipmentRefusal(cut.CarIds, trainId, conductorJobId, pickup: true) ??
                         InspectionProtectionRefusal(cut.CarIds) ??
-                        IndustryPickupRefusal(probedPickup.Take(1)) ??
+                        IndustryPickupRefusal(probedPickup) ??
                         UnknownBlockRefusal(before, footprint.TouchedBlockIds) ??
                         localRefusal;
                     return new SimulationFreightCut(
