@@ -196,7 +196,7 @@ internal static class NativeRosterMacroBodyAdmission
                     ? (module, null)
                     : (null, new Refusal(body.Name, InputsInvalid, "it does not take the vehicle as its one input"));
             }
-            catch (Exception error) when (error is InvalidDataException or JsonException)
+            catch (Exception error) when (error is InvalidDataException or JsonException or InvalidOperationException)
             {
                 result = (null, new Refusal(
                     body.Name,
