@@ -464,6 +464,13 @@ internal sealed partial class NativeRuleExpression
                         return false;
                     }
                 }
+                else if (leftLiteral.Kind == NativeRuleExpressionValueKind.Number)
+                {
+                    if (leftLiteral.NumberValue != right.Literal!.NumberValue)
+                    {
+                        return false;
+                    }
+                }
                 else if (leftLiteral.BooleanValue != right.Literal!.BooleanValue)
                 {
                     return false;
