@@ -241,6 +241,13 @@ sealed class NativeRuleNotificationState
     // Limits are 64 rows and 98,304 estimated bytes, the same limits Validate enforces. The oldest
     // non-live row is evicted first, and its triage goes with it so Validate's reference check
     // keeps holding.
+    var live = rows.Where(row => row.Status is not ("resolved" or "superseded" or "historical")).ToArray();
+    if (live.Length >= 64 || live.Sum(EstimatedBytes) + EstimatedBytes(incoming) > 98_304)
+    {
+      gap = true;
+      evaluationReason = "rule_notification_active_capacity";
+      return false;
+    }
     while (rows.Length >= 64 || rows.Sum(EstimatedBytes) + EstimatedBytes(incoming) > 98_304)
     {
       gap = true;
