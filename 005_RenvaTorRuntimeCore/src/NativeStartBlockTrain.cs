@@ -122,7 +122,7 @@ internal static class NativeStartBlockTrain
 
         if (plurality)
         {
-            return new Resolution(null, "block_trains_ambiguous");
+            return new Resolution(null, Ambiguous);
         }
 
         // The union is sorted, so the same trains always reach the choice in the same order.
