@@ -137,7 +137,7 @@ internal sealed record NativeTrainMotionContext(Guid TrainId, string FormationHa
 			{
 				continue;
 			}
-			if (speeds is not null && !VerifyAnchor(row, consist, speeds, evaluatedForward))
+			if (consist is not null && speeds is not null && !VerifyAnchor(row, consist, speeds, evaluatedForward))
 				continue;
 			builder.Add(new NativeTrainMotionAnchor(row.ActualLeadStep, row.Forward, row.FloorMmPerSec / row.BaselineMmPerSec, row.BaselineMmPerSec,
 				row.CommandHash, row.BaselineSource, row.Commands, row.ZoneKey, row.BaselineIdentity));
