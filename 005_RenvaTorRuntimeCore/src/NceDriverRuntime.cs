@@ -366,6 +366,8 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
     // is in flight the acknowledgement is owed (FIFO after it).
     private HardwareWriteResult WritePriority(byte[] frame, string kind = KindSafety)
     {
+        if (inFlight is not null && owedAcks.Count >= MaximumQueuedCommands)
+            return HardwareWriteResult.Refuse("hardware_command_queue_full");
         var result = Write(frame);
         if (!result.Accepted) return result;
         // With nothing in flight, the priority byte becomes the command in flight and takes the
@@ -823,7 +825,12 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
             var completion = new TaskCompletionSource<HardwareWriteResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             queue.Enqueue(new NcePending(frame, 1, KindLocomotive)
             {
-                Refusal = Refused,
+                Refusal = () =>
+                {
+                    var dispatchRefusal = Refused();
+                    if (dispatchRefusal is not null) Reverted();
+                    return dispatchRefusal;
+                },
                 Dispatch = bytes => WriteFenced(fence, address, bytes, Accepted, Reverted),
                 Completion = completion,
             });
@@ -857,7 +864,7 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
             {
                 if (function)
                 {
-                    locomotives[address] = locomotives.GetValueOrDefault(address);
+                    locomotives[address] = locomotives.GetValueOrDefault(address, (0, true));
                     return;
                 }
                 locomotives[address] = (value, flag);
