@@ -231,11 +231,13 @@ sealed class NodeCalibrationOwner : IAsyncDisposable
                 NodeCalibrationMeasurement measurement;
                 try {
                     measurement = NodeCalibrationBenchmark.Run(token, options, stop.Token);
-                } catch {
+                } catch (Exception exception) {
                     // Clears the running state so later requests queue a new run instead of
-                    // reporting one in progress; the thread then exits.
+                    // reporting one in progress; the thread exits only when stopping.
                     lock (gate) { running = false; runningSince = null; }
-                    throw;
+                    if (stop.IsCancellationRequested) throw;
+                    RuntimeTrace.Write($"node benchmark run {token} failed: {exception.GetType().Name}");
+                    continue;
                 }
                 lock (gate) {
                     running = false;
