@@ -168,11 +168,13 @@ internal sealed record NpcCrewCatalog(
         }
         // Runs after all assignment rows are seen. OnDuty must go exactly with a non-null active
         // assignment, and a throttle only with an assignment. Every active assignment a member
-        // points at must be a Human row that passed the back-link check.
+        // points at must be a Human row that passed the back-link check, and no two members may
+        // point at the same one.
         if (memberIdentities.Values.Any(member =>
                 (member.Status == "OnDuty") == (member.ActiveAssignmentId is null) ||
                 (member.ActiveAssignmentId is null && member.DeviceId is not null) ||
-                (member.ActiveAssignmentId is { } activeId && !linkedHumanPrincipals.Contains(activeId))))
+                (member.ActiveAssignmentId is { } activeId && !linkedHumanPrincipals.Contains(activeId))) ||
+            memberIdentities.Values.Count(member => member.ActiveAssignmentId is not null) != linkedHumanPrincipals.Count)
             throw NpcCrewJson.Invalid("npc_crew_human_backlink_dangling");
         return new NpcCrewCatalog(
             detached,
