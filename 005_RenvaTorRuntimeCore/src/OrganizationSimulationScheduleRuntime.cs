@@ -201,7 +201,7 @@ var occupancy=dispatch.Judge(trains.CaptureSimulatedDetectors()).Blocks.ToDictio
 return WithEntryConditions(schedule,leg=>{
 if(!members.TryGetValue(leg.ToMemberId,out var targetBlock))return false;
 if(occupancy.TryGetValue(targetBlock,out var observed))
-if(!observed.OccupancyKnown||(observed.Occupied&&(observed.TrainIds.Any(id=>id!=trainId)||observed.TrainIds.IsDefaultOrEmpty)))return false;
+if(!observed.OccupancyKnown||(observed.Occupied&&(observed.TrainIds.IsDefaultOrEmpty||observed.TrainIds.Any(id=>id!=trainId))))return false;
 return dispatch.ScheduleBranchRefusal(runId,trainId,leg.RouteId,targetBlock) is null;
 });
 }
