@@ -67,7 +67,8 @@ namespace RenvaTor.Runtime.Core.Organizations
                 }
 
                 if (!trains.TryGetValue(row.TrainId, out var train)
-                    || train.ConsistId != row.ConsistId)
+                    || train.ConsistId != row.ConsistId
+                    || state.Retired.Any(other => other.TrainId == row.TrainId))
                 {
                     throw new InvalidDataException("native_composition_train_missing");
                 }
@@ -95,7 +96,7 @@ namespace RenvaTor.Runtime.Core.Organizations
             }
 
             // Retired trains are removed before the rows are applied. A train that was both
-            // retired and listed as a row would therefore come back.
+            // retired and listed as a row has already been rejected above.
             foreach (var retired in state.Retired)
                 trains.Remove(retired.TrainId);
             foreach (var row in state.Trains)
