@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 namespace RenvaTor.Runtime.Core.Organizations;
 
@@ -36,7 +37,18 @@ internal sealed partial record NativeCompositionState(
         NumberHandling = JsonNumberHandling.Strict,
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
         MaxDepth = 8,
+        TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { SkipEmptyLists } },
     };
+
+    private static void SkipEmptyLists(JsonTypeInfo info)
+    {
+        if (info.Type != typeof(NativeCompositionState)) return;
+        foreach (var property in info.Properties)
+        {
+            if (property.PropertyType == typeof(ImmutableArray<NativeCouplingPair>)) property.ShouldSerialize = (_, value) => value is ImmutableArray<NativeCouplingPair> pairs && !pairs.IsDefaultOrEmpty;
+            else if (property.PropertyType == typeof(ImmutableArray<NativeDesktopTrainRemoval>)) property.ShouldSerialize = (_, value) => value is ImmutableArray<NativeDesktopTrainRemoval> removed && !removed.IsDefaultOrEmpty;
+        }
+    }
 
     /// <summary>
     /// Empty pair and removal lists are left out when writing, so older records without these
