@@ -253,8 +253,6 @@ internal sealed partial class NativePhysicalWorld
             var reason = outerRefusal ?? FormationEditReason()
                 ?? formationRefusal
                 ?? equipment.Reason ?? InspectionProtectionRefusal(equipment.Equipment.Select(car => car.RollingStockId))
-                ?? InspectionFormationRefusal(equipment.Equipment, equipment.Equipment.Where(car
-                    => !car.IsLocomotive).Select(car => car.RollingStockId))
                 ?? (reports.Reports.Length >= 256 ? "native_physical_formation_history_capacity" : null);
             return new(new(scope.MountId, scope.LayoutId, scope.CatalogRevision, scope.DefinitionRevision, scope.RuntimeId, sessionId),
                 scope.OrganizationId, trainId, formation.Revision, savedFormationRevision,

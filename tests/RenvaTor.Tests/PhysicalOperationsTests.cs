@@ -345,6 +345,27 @@ public sealed class PhysicalOperationsTests
         Assert.Equal("interrupted", Assert.Single(ended.Operations.Operations!.Jobs, row => row.JobId == second).Events[^1].Kind);
     }
 
+    [Fact]
+    public void ABadOrderCarMustBeLeftOutOfTheNewFormation()
+    {
+        // A boxcar inspected with a critical defect on a train of a locomotive and the boxcar; the blue flag is taken down.
+        var (train, session, inspector, job, finding) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var (loco, boxcar) = (new SimulationConductorEquipment(Guid.NewGuid(), "GP9 1751", "Seed Valley", "1751", "DieselLocomotive", true, 0),
+            new SimulationConductorEquipment(Guid.NewGuid(), "Boxcar 3101", "Seed Valley", "3101", "Boxcar", false, 1));
+        var owner = new RenvaTor.Runtime.Core.Organizations.NativeInspectionWorkOwner(Guid.NewGuid());
+        var context = new RenvaTor.Runtime.Core.Organizations.NativeInspectionTrainContext(train, [loco, boxcar], true, true);
+        foreach (var (action, generation) in new[] { ("create", (long?)null), ("claim", 0L), ("protect", 1L), ("focus", 1L), ("observe", 1L), ("release-protection", 1L) })
+            Assert.Null(owner.Change(new SimulationInspectionCommand(session, owner.State.Revision, action, train, job, generation,
+                action is "focus" or "observe" ? boxcar.RollingStockId : null, action is "focus" or "observe" ? "Couplers" : null,
+                action == "observe" ? "defect" : null, action == "observe" ? "Critical" : null, action == "observe" ? "Knuckle pin missing." : null,
+                action == "observe" ? finding : null, true), inspector, context, 1));
+        Assert.True(owner.BadOrder(boxcar.RollingStockId));
+
+        // Setting the boxcar out is allowed; keeping it in the train is refused.
+        Assert.Null(owner.FormationRefusal([loco, boxcar], []));
+        Assert.Equal("simulation_inspection_bad_order_setout_required", owner.FormationRefusal([loco, boxcar], [boxcar.RollingStockId]));
+    }
+
     private static PhysicalControlTrain Row(PhysicalControlSnapshot control, Guid train) =>
         control.Trains.Single(row => row.TrainId == train);
 

@@ -366,7 +366,7 @@ internal sealed class NativeInspectionWorkOwner
     internal string? MovementRefusal(NativeInspectionTrainContext train) =>
         train.UnresolvedReason
         ?? ProtectionRefusal(train.Equipment.IsDefault ? [] : train.Equipment.Select(car => car.RollingStockId))
-        ?? (train.Equipment.Any(car => BadOrder(car.RollingStockId))
+        ?? (!train.Equipment.IsDefault && train.Equipment.Any(car => BadOrder(car.RollingStockId))
             ? "simulation_inspection_bad_order" : null);
     internal string? DepartureRefusal(NativeInspectionTrainContext train)
     {
@@ -395,7 +395,7 @@ internal sealed class NativeInspectionWorkOwner
         }
         // A bad-order car already in the consist must be left out of the new formation. Adding
         // bad-order cars is not refused here.
-        return current.Any(car => !requested.Contains(car.RollingStockId) && BadOrder(car.RollingStockId))
+        return current.Any(car => requested.Contains(car.RollingStockId) && BadOrder(car.RollingStockId))
             ? "simulation_inspection_bad_order_setout_required" : null;
     }
     private string? CreateRefusal(NativeInspectionTrainContext train)
