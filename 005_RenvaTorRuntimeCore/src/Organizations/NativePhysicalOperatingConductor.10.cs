@@ -92,7 +92,7 @@ internal sealed partial class NativePhysicalOperatingConductor
   // The replayed state must equal the stored state exactly. Handling windows are compared in
   // vehicle-id order.
   if(owner!=cargo.LastAssignedOperatorId||generation!=cargo.AssignmentGeneration||!replay.SequenceEqual(cargo.Items)||!handling.Values.OrderBy(window=>window.RollingStockId).SequenceEqual(cargo.Handling))throw InvalidState();
-  if(cargo.Items.Any(item=>item.Stage!="planned")||cargo.Handling.Any(window=>window.Open))throw InvalidState();
+  if(CargoFinished(cargo))throw InvalidState();
  }
  private bool OccupiedWorkIdExceptCargo(Guid cargoJobId,OrganizationConductorJobState conductor)=>cargoJobId==conductor.ConductorJobId||cargoJobId==conductor.EngineerJobId||(lookup(cargoJobId)!=null&&cargoJobId!=conductor.EngineerJobId)||jobs.Where(entry=>entry.Key!=conductor.ConductorJobId).Any(entry=>OccupiesOperatingWork(entry.Value.State,cargoJobId));
  /// <summary>
