@@ -22,7 +22,7 @@ internal sealed partial class NativePhysicalOperatingConductor
             return Refused("simulation_passenger_allocation_count_required");
         // The location check applies only when a stop is attached or the cleared stops contain -1.
         // Without either, waiting groups may be allocated freely.
-        if (AttachedPassengerStop(work.State, engineer) != -1 || passenger.ClearedStops.Contains(-1))
+        if ((AttachedPassengerStop(work.State, engineer) ?? -1) != -1 || passenger.ClearedStops.Contains(-1))
         {
             // A waiting group must be allocated to units standing at its boarding leg. Groups
             // already aboard skip this check.
