@@ -368,14 +368,14 @@ internal sealed partial class NativePhysicalOperatingConductor
                     result => result.Group.GroupId == groupId).Group;
                 if (entry.Kind == "passengers-boarded")
                 {
-                    // The alighting check reads the saved Status, not the replayed one, so saved
-                    // onboard groups alighting here block boarding. Boarding must keep onboard
+                    // The alighting check reads the replayed status, so replayed onboard groups
+                    // alighting here block boarding. Boarding must keep onboard
                     // within the summed coach capacity.
                     if (pendingStation ||
                         statuses[groupId] != "waiting" ||
                         group.BoardLegIndex != stop ||
                         passenger.Groups.Any(result =>
-                            result.Status == "onboard" &&
+                            statuses[result.Group.GroupId] == "onboard" &&
                             result.Group.AlightLegIndex == stop) ||
                         (onboard + allocatedCounts[groupId] > capacityTotal))
                         throw InvalidState();

@@ -386,7 +386,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                     // when no other onboard group is still due to alight at that stop.
                     if (freightCompleted || status != "waiting" || group.BoardLegIndex != stop ||
                         passenger.Groups.Any(item =>
-                            item.Group.GroupId != id && item.Status == "onboard" &&
+                            item.Group.GroupId != id && statuses[item.Group.GroupId] == "onboard" &&
                             item.Group.AlightLegIndex == stop))
                     {
                         throw Invalid();
