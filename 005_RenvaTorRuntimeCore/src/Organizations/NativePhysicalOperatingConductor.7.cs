@@ -65,7 +65,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         "passengers-alighted" or "service-cut-secured" or "platform-secured-for-switching" or "passengers-allocated" or
         "parked-coaches-secured" or "station-passengers-accepted";
     private static bool SameAllocations(ImmutableArray<SimulationPassengerAllocation> actual, ImmutableArray<SimulationPassengerAllocation> expected) =>
-        (actual.IsDefaultOrEmpty && expected.IsDefaultOrEmpty) || (!actual.IsDefault && actual.SequenceEqual(expected));
+        (actual.IsDefaultOrEmpty && expected.IsDefaultOrEmpty) || (!actual.IsDefault && !expected.IsDefault && actual.SequenceEqual(expected));
     private static OrganizationConductorServiceEquipmentState? ServiceState(OrganizationConductorJobState state) =>
         OrganizationOperatingSessionStateReader.ServiceEquipment(state);
     private static OrganizationConductorJobState WithService(
