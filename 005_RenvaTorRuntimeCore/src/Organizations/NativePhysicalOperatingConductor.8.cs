@@ -29,7 +29,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         if (service.ParkedCuts.IsDefault ||
             service.UnsecuredUnitIds.IsDefault ||
             service.ParkedCuts.Length > 96 ||
-            service.ParkedCuts.Select(static cut => cut.CutId).Distinct().Count() !=
+            service.ParkedCuts.Select(static cut => cut?.CutId).Distinct().Count() !=
             service.ParkedCuts.Length ||
             service.UnsecuredUnitIds.Distinct().Count() != service.UnsecuredUnitIds.Length ||
             service.UnsecuredUnitIds.Any(id => !ids.Contains(id)) ||

@@ -19,7 +19,7 @@ internal static partial class OrganizationOperatingSessionStateReader {
 		// tolerance.
 		if (service.ParkedCuts.IsDefault || service.UnsecuredUnitIds.IsDefault ||
 			service.ParkedCuts.Length > 96 ||
-			service.ParkedCuts.Select(cut => cut.CutId).Distinct().Count() != service.ParkedCuts.Length ||
+			service.ParkedCuts.Select(cut => cut?.CutId).Distinct().Count() != service.ParkedCuts.Length ||
 			service.UnsecuredUnitIds.Distinct().Count() != service.UnsecuredUnitIds.Length ||
 			service.UnsecuredUnitIds.Any(id => !ids.Contains(id)) ||
 			service.ParkedCuts.Any(cut => cut is null || cut.CutId == Guid.Empty ||
