@@ -128,6 +128,8 @@ internal static class NativePhysicalOperatingEquipment
             if (packages.Length > 1 || packages.Any(row =>
                     row.TrainId != consist.TrainId || row.Id != consist.ConsistId))
                 return ImmutableArray<SimulationConductorEquipment>.Empty;
+            if (formation?.Trains.Count(row => row.TrainId == consist.TrainId) > 1)
+                return ImmutableArray<SimulationConductorEquipment>.Empty;
             var formed = formation?.Trains.SingleOrDefault(
                 row => row.TrainId == consist.TrainId);
             if (formed is not null)
@@ -483,7 +485,8 @@ internal static class NativePhysicalOperatingEquipment
         try
         {
             using var document = JsonDocument.Parse(world.OperationalDataJson);
-            if (document.RootElement.TryGetProperty(
+            if (document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty(
                     "nativeFormation",
                     out var raw))
                 return NativeSimulationFormationState.Read(raw.GetRawText(), definition.LayoutId).Revision;
