@@ -283,7 +283,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     continue;
                 }
 
-                var occupied = world.Trains[control.Definition.TrainId].Placement.OccupiedBlockIds;
+                var occupied = world.Trains.TryGetValue(control.Definition.TrainId, out var placed)
+                    ? placed.Placement.OccupiedBlockIds
+                    : ImmutableArray<Guid>.Empty;
                 // The first crossing into a real block that is unoccupied and not dark decides the
                 // outcome. If it names another block, this train drops out rather than falling
                 // back to its path.
