@@ -65,7 +65,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
          {
             // A released turnout output sends nothing and records nothing for this request.
             if (work.Released) continue;
-            refusal = await ThrowControlTurnoutAsync(point, work.Output.For(work.IsOn)).ConfigureAwait(false);
+            try { refusal = await ThrowControlTurnoutAsync(point, work.Output.For(work.IsOn)).ConfigureAwait(false); }
+            catch (OperationCanceledException) { refusal = "hardware_command_cancelled"; }
+            catch (InvalidOperationException ex) { refusal = ex.Message; }
          }
          else if (work.Output.MicroNode is { } microNode)
          {
