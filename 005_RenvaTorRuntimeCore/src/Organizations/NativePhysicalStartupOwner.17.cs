@@ -82,6 +82,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // cannot act on a route state the checks did not see.
                 result=dispatchRoutes.UseCurrentSnapshot(snapshot,()=>world.ManualTurnouts.Attest(Scope.RuntimeId,point,position,
                     new ManualSwitchActor(actor.ToString("D"),"Physical operator",true),intent.RequestId));
+                if(result.Accepted)dispatchReports=dispatchReports.Add(recorded);
                 // A second sync picks up request states changed by the confirmation.
                 SyncDispatchRequests();
             }
