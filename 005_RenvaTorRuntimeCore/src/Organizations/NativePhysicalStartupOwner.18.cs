@@ -59,7 +59,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             var result = dispatchRoutes.TakeOverDispatcher(Scope.RuntimeId, claim, new ManualSwitchActor(actor.ToString("D"), "Physical operator", true));
             // The first rejected claim ends the takeover. Claims already taken stay with the
             // operator, and holds are left untouched.
-            if (!result.Accepted) return result.Reason;
+            if (!result.Accepted) { physicalDispatcherLease = null; dispatchRevision++; return result.Reason; }
         }
         // Empty groups and groups this actor already owns are skipped.
         foreach (var group in physicalNpcHolds.Where(row => row.Tokens.Count > 0 && row.State.TakenOverByHumanId != actor))
