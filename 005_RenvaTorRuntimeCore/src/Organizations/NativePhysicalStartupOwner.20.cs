@@ -351,8 +351,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 
     /// <summary>
     /// Captures rules, clock and era now so the returned check judges later instants against this
-    /// snapshot; Rest or a missing row gives a fixed reason. Unlike observation, here Matched true
-    /// refuses admission and only that returns null.
+    /// snapshot; Rest or a missing row gives a fixed reason. As in observation, Matched false
+    /// admits and only that returns null.
     /// </summary>
     private Func<DateTimeOffset, string> CapturePhysicalDispatcherDutyAdmission()
     {
@@ -389,8 +389,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     row.TenureId, assignment.PersonaId,
                     NativeCrewDutyPrincipalKind.Npc, "Dispatcher",
                     row.AssignedUtc, instant, era), observationClock);
-                return evaluation.Matched == true ? null : evaluation.Reason
-                    ?? (evaluation.Matched == false
+                return evaluation.Matched == false ? null : evaluation.Reason
+                    ?? (evaluation.Matched == true
                         ? NativeCrewDutyDefaults.Hook.Reason("rule_matched")
                         : NativeCrewDutyDefaults.Hook.Reason("capture_required"));
             }
