@@ -289,7 +289,8 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 
             // This also removes duplicates within this list, since the items added here use the
             // same cause.
-            if (items.Any(row => row.Cause == "end_cab_release_unconfirmed" && row.TrainId == failure.TrainId && row.Address == failure.VirtualAddress))
+            if (items.Any(row => row.Cause == "end_cab_release_unconfirmed" && row.TrainId == failure.TrainId &&
+                row.Address == (failure.VirtualAddress is >= 1 and <= 10239 ? failure.VirtualAddress : null)))
             {
                 continue;
             }
