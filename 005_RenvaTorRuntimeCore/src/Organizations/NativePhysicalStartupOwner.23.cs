@@ -111,9 +111,9 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
     {
         if(dispatchRoutes is null||run.FoundLegs.IsDefaultOrEmpty||!dispatchRoutes.CapturePathHolds().TryGetValue(run.Id,out var held)
             ||state.Trains.GetValueOrDefault(run.Plan.TrainId)?.Placement is not{}placement)return;
-        // Holds for the current leg and every later leg are dropped, so only legs already behind
-        // the run index stay held and get shrunk below.
-        foreach(var leg in run.HeldFoundLegs.Where(leg=>leg>=run.Index).ToArray()){run.HeldFoundLegs.Remove(leg);run.AlignedFoundLegs.Remove(leg);run.FoundLegThrown.Remove(leg);}
+        // Holds for every leg after the current one are dropped, so only the current leg and legs
+        // behind the run index stay held and get shrunk below.
+        foreach(var leg in run.HeldFoundLegs.Where(leg=>leg>run.Index).ToArray()){run.HeldFoundLegs.Remove(leg);run.AlignedFoundLegs.Remove(leg);run.FoundLegThrown.Remove(leg);}
         var blocks=new List<Guid>();foreach(var leg in run.HeldFoundLegs.Order())foreach(var block in run.FoundLegs[leg].Blocks)if(!blocks.Contains(block))blocks.Add(block);
         var trailingEdge=blocks.IndexOf(placement.CurrentBlockId);
         // Blocks the train still occupies plus every held block from its current block onward are
