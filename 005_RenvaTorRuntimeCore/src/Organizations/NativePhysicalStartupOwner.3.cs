@@ -251,7 +251,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 {
                     throw Invalid("braking_capture_command_unavailable");
                 }
-                if (!BrakingCaptureConsumable(train, running: false, out var refusal))
+                if (!BrakingCaptureConsumable(train, running: true, out var refusal))
                 {
                     InvalidateUnfinishedBraking(
                         train,
