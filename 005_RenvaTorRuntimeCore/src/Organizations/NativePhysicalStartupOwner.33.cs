@@ -121,7 +121,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 					descriptionName = refusal.TrainDescriptionName;
 				}
 				var blockedBranches = ImmutableArray<Guid>.Empty;
-				var branchRun = scheduleRuns.Values.FirstOrDefault(item => item.BlockedBranches.Contains(trainId));
+				var branchRun = scheduleRuns.Values.FirstOrDefault(item => item.Train.Definition.TrainId == trainId && !item.BlockedBranches.IsDefaultOrEmpty);
 				// A blocked-branch run outranks a waiting run. The waiter reason and condition
 				// block are read only when no branch cause was found.
 				if (branchRun != null) {
