@@ -60,6 +60,8 @@ public sealed class SeededPhoneTests
         var board = (await phone.ReadAsync("throttle-assignments")).Body;
         var assignment = Assert.Single(board.GetProperty("assignments").EnumerateArray());
         Assert.Equal(gp9, assignment.GetProperty("train_id").GetString());
+        // The GP9's lone unit faces forward, so the phone's default direction is not backward.
+        Assert.False(assignment.GetProperty("backward_by_default").GetBoolean());
         var address = assignment.GetProperty("virtual_address").GetInt32();
         var lease = new { session_id = board.GetProperty("owner_session_id").GetString(), lease_generation = board.GetProperty("lease_generation").GetInt64() };
         Assert.True((await phone.SendAsync($"throttle/{address}", new { speed_step = 40, forward = true, lease.session_id, lease.lease_generation })).Accepted);

@@ -250,7 +250,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 RealDccAddress: realAddress,
                 ThrottleBusConnectionId: channelConnection,
                 OutputConnectionId: commandConnection,
-                BackwardByDefault: powerConnection?.FacingForward,
+                BackwardByDefault: !(powerConnection?.FacingForward),
                 SafetyNotice: PhoneSafetyNoticeLocked(grant.TrainId))
             {
                 RuleNotices = Notifications.Deliverable(grant.TrainId).Select(NativeRuleNotificationDelivery.Project).ToArray()
