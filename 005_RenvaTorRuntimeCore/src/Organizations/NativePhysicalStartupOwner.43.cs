@@ -488,8 +488,10 @@ namespace RenvaTor.Runtime.Core.Organizations
                 if (moved < 0) return null;
                 blocks = [.. blocks.Skip(moved + 1)];
             }
+            if (!state.Trains.TryGetValue(run.Plan.TrainId, out NativeWorldTrain train))
+                return null;
             Guid start = blocks.FirstOrDefault(id =>
-                !state.Trains[run.Plan.TrainId].Placement.OccupiedBlockIds
+                !train.Placement.OccupiedBlockIds
                     .Contains(id));
             // Guid.Empty from FirstOrDefault means every remaining block is already occupied by
             // the train.
