@@ -486,7 +486,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         {
             return completed <= 1;
         }
-        return evaluated.AllowedStep == completed && evaluated.AllowedForward == train.Forward;
+        return evaluated.AllowedStep == completed && evaluated.AllowedForward == live.CompletedOutputForward;
     }
 
     /// <summary>
