@@ -16,20 +16,20 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         // The action must name a point and a concrete position, and its target must be that
         // point's node; otherwise the binding is refused before any lock is taken.
         if(action.TurnoutId is not TurnoutIdentity point||action.TurnoutPosition is not TurnoutPosition position||position is not (TurnoutPosition.Normal or TurnoutPosition.Reverse or TurnoutPosition.Left or TurnoutPosition.Right)||action.TargetId!=point.NodeId)
-            return new("refused","automation_tree_action_binding_invalid");
+            {invocation.Proof.Retire();return new("refused","automation_tree_action_binding_invalid");}
         var turnouts=TurnoutDefinitions;
         IReadOnlyList<(TurnoutIdentity Point,TurnoutPosition Position)> commands;
         // A three-way turnout accepts only Normal, Left or Right, which expand into commands for
         // its legs; Reverse is ambiguous there, and any manual leg refuses the whole action.
         if(ThreeWayTurnout.IsThreeWay(point,turnouts.ContainsKey))
         {
-            if(position==TurnoutPosition.Reverse)return new("refused","turnout_three_way_leg_required");
+            if(position==TurnoutPosition.Reverse){invocation.Proof.Retire();return new("refused","turnout_three_way_leg_required");}
             commands=ThreeWayTurnout.Commands(point.NodeId,position);
-            if(commands.Any(row=>turnouts.TryGetValue(row.Point,out RuntimeTurnoutDefinition? leg)&&leg.ControlType==TurnoutControlType.Manual))return new("refused","turnout_three_way_manual_points_each");
+            if(commands.Any(row=>turnouts.TryGetValue(row.Point,out RuntimeTurnoutDefinition? leg)&&leg.ControlType==TurnoutControlType.Manual)){invocation.Proof.Retire();return new("refused","turnout_three_way_manual_points_each");}
         }
         else
         {
-            if(position is TurnoutPosition.Left or TurnoutPosition.Right)return new("refused","turnout_not_three_way");
+            if(position is TurnoutPosition.Left or TurnoutPosition.Right){invocation.Proof.Retire();return new("refused","turnout_not_three_way");}
             commands=[(point,position)];
         }
         // Both actions serialize on mutation, then take worldObservation and gate; the finally
