@@ -46,9 +46,16 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // startup identity matches can read.
                 if (path == "/api/v1/organization-files/physical-freight/read")
                 {
-                    return this.FreightFrame(
-                        true,
-                        this.FreightSnapshot(request), null);
+                    try
+                    {
+                        return this.FreightFrame(
+                            true,
+                            this.FreightSnapshot(request), null);
+                    }
+                    catch (InvalidDataException exception)
+                    {
+                        return new PhysicalFreightResult(false, null, exception.Message);
+                    }
                 }
 
                 if (actor == Guid.Empty)

@@ -174,7 +174,10 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
                     || startup.ExpectedDefinitionRevision != Scope.DefinitionRevision)
                     return new(false, null, "physical_startup_changed");
                 if (path == "/api/v1/organization-files/physical-inspection/read")
-                    return InspectionFrame(true, InspectionSnapshot(request, actor, null), null);
+                {
+                    try { return InspectionFrame(true, InspectionSnapshot(request, actor, null), null); }
+                    catch (InvalidDataException exception) { return new(false, null, exception.Message); }
+                }
                 if (actor == Guid.Empty) return new(false, null, "auth_required");
                 var denial = authorization?.Invoke();
                 if (denial is not null) return new(false, null, denial);

@@ -46,7 +46,10 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // Reads return the snapshot once the session matches, before any actor or
                 // authorization check.
                 if (path == "/api/v1/organization-files/physical-mechanic/read")
-                    return MechanicFrame(true, MechanicSnapshot(request, actor, null), null);
+                {
+                    try { return MechanicFrame(true, MechanicSnapshot(request, actor, null), null); }
+                    catch (InvalidDataException exception) { return new(false, null, exception.Message); }
+                }
                 if (actor == Guid.Empty) return new(false, null, "auth_required");
                 var denied = authorization?.Invoke();
                 if (denied is not null) return new(false, null, denied);
