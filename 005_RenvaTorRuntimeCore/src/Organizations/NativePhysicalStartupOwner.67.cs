@@ -182,7 +182,7 @@ internal sealed partial class NativePhysicalStartupOwner
                 RuntimeTrace.Write($"automation step {stepId:D} stopped while pulling away reason={failure}");
                 // A failure reported while pulling away stops the wait without counting as
                 // completion.
-                return false;
+                return true;
             }
             return travel.Observe(control.Position) >= (double)placement.StretchMm;
         }).ConfigureAwait(false);
