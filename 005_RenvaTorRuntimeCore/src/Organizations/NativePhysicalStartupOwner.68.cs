@@ -182,6 +182,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             }
         }
         var failed = false;
+        string? blockReason = null;
         lock (gate)
         {
             if (run.Status != "waiting-route" || run.Stop.IsCancellationRequested)
@@ -201,11 +202,10 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 var refusal = world.CouplingRouteRefusal(run.Plan.TrainId, blockedDestinations, out var contracts);
                 if (refusal != null)
                 {
-                    run.Reason = refusal;
-                    scheduleDirty = true;
-                    return;
+                    blockReason = refusal;
+                    failed = true;
                 }
-                var hold = dispatchRoutes.AcquirePathHold(
+                var hold = failed ? null : dispatchRoutes.AcquirePathHold(
                     Scope.RuntimeId, ScheduleReservationHold.BlockHoldId(run.Id), run.Plan.ConsistId.ToString("D"),
                     blockedDestinations, [], reserved, occupied, false,
                     contracts);
@@ -213,12 +213,11 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 {
                     // A hold that carries a physical block condition gives a specific wait reason.
                     // Any other hold falls back to the generic unavailable reason.
-                    run.Reason = BlockConditionProtocol.Physical(hold) != null ? WaitReason(run, hold) : unavailable;
-                    scheduleDirty = true;
-                    return;
+                    blockReason = BlockConditionProtocol.Physical(hold) != null ? WaitReason(run, hold) : unavailable;
+                    failed = true;
                 }
             }
-            foreach (var leg in legs.Where(leg => !leg.RouteId.HasValue))
+            foreach (var leg in legs.Where(leg => !failed && !leg.RouteId.HasValue))
             {
                 var held = HoldFoundLeg(run, leg.Index);
                 if (held == null)
@@ -250,7 +249,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         await ReleaseAheadReservationsAsync(run).ConfigureAwait(false);
         lock (gate)
         {
-            run.Reason = unavailable;
+            run.Reason = blockReason ?? unavailable;
             scheduleDirty = true;
         }
     }
