@@ -299,10 +299,13 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     claim.TrainId.Length == 0)
                     released = dispatchRoutes.ReleaseByOperator(Scope.RuntimeId, routeId);
             }
-            // Only the first drain result is kept; later segments are still released but their
+            // Every released route is drained; only the first drain result is kept and later
             // results are discarded.
-            if (released is not null && result is null)
-                result = await DrainPhysicalRouteAsync(released).ConfigureAwait(false);
+            if (released is not null)
+            {
+                var drained = await DrainPhysicalRouteAsync(released).ConfigureAwait(false);
+                result ??= drained;
+            }
         }
         return result;
     }
