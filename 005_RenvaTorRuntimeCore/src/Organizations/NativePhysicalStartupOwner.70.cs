@@ -271,6 +271,10 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         {
             lock (gate)
             {
+                foreach (var control in controlSnapshot)
+                {
+                    control.Stopping = false;
+                }
                 controlSafetyOperations--;
             }
         }
