@@ -465,7 +465,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                 // it uses the most specific available reason among movement, dispatch and safety.
                 var notice = stopPacket ? safety!.Reason ?? "native_physical_manual_safety_stop"
                     : evaluation?.MovementReason
-                        ?? (exactPlan ? dispatchPlan?.Reason : null)
+                        ?? dispatchPlan?.Reason
                         ?? (safety!.AllowedStep <= 1 ? safety.Reason : null)
                         ?? "native_physical_movement_authority_required";
                 lock (gate)
