@@ -628,7 +628,14 @@ internal static class OrganizationHardwareLearn
         && left.State == right.State && left.EndedAtUtc == right.EndedAtUtc
         && left.CandidatesObserved == right.CandidatesObserved
         && left.CandidatesAccepted == right.CandidatesAccepted
-        && left.Candidates.SequenceEqual(right.Candidates);
+        && left.Candidates.SequenceEqual(right.Candidates, EqualityComparer<HardwareLearnStoreCandidate>.Create(SameCandidate));
+
+    private static bool SameCandidate(HardwareLearnStoreCandidate? left, HardwareLearnStoreCandidate? right) =>
+        left is not null && right is not null
+        && Equals(left with { EvidenceSources = default }, right with { EvidenceSources = default })
+        && (left.EvidenceSources.IsDefault ? ImmutableArray<string>.Empty : left.EvidenceSources)
+            .SequenceEqual(right.EvidenceSources.IsDefault ? ImmutableArray<string>.Empty : right.EvidenceSources, StringComparer.Ordinal)
+        || left is null && right is null;
 
     private static ImmutableArray<string> NormalizeEvidence(ImmutableArray<string> values) => (values.IsDefault
             ? ImmutableArray<string>.Empty
