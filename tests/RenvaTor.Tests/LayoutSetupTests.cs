@@ -151,6 +151,16 @@ public sealed class LayoutSetupTests
         Assert.Equal(("Mill door", 100, 400, 2, "unload", "Grain"), (spot.Name, spot.FromMm, spot.ToMm, spot.CapacityCars, spot.Operation, spot.Commodity));
     }
 
+    // A layout whose design carries no roster files reads its industry spots with no car types, as an absent roster.
+    [Fact]
+    public void IndustrySpotsAreReadForALayoutWithoutRosterFiles()
+    {
+        var design = new RenvaTor.Runtime.Core.Organizations.OrganizationLayoutDesign(Guid.NewGuid(), LayoutSeed.Layout.Id, LayoutSeed.Layout.Name, 1,
+            [.. File.ReadAllBytes(Path.Combine(LayoutSeed.PackageFolder, "layout", "layout.json"))],
+            System.Collections.Immutable.ImmutableDictionary<string, System.Collections.Immutable.ImmutableArray<byte>>.Empty);
+        Assert.Empty(RenvaTor.Runtime.Core.Organizations.OrganizationIndustrySpots.Read(design).CarTypes);
+    }
+
     [Fact]
     public async Task ASpeedProfileIsRecordedForALocomotiveAndSelected()
     {

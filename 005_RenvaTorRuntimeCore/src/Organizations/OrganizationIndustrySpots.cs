@@ -248,7 +248,7 @@ internal static class OrganizationIndustrySpots
     }
 
     private static ReadOnlyMemory<byte>? Artifact(OrganizationLayoutDesign design, string path) =>
-        (ReadOnlyMemory<byte>)(design.Artifacts.TryGetValue(path, out var bytes) ? bytes.ToArray() : null);
+        design.Artifacts.TryGetValue(path, out var bytes) ? (ReadOnlyMemory<byte>?)bytes.ToArray() : null;
 
     private static StoredArtifact? ReadArtifact(OrganizationLayoutDesign design)
     {
