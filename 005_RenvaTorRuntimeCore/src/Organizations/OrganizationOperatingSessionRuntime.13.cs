@@ -173,6 +173,7 @@ internal sealed partial class OrganizationOperatingSessionRuntime
 			if (plan.Consignments.Any(item =>
 				item.DestinationLegIndex >= legs.Length
 				|| !legs[item.DestinationLegIndex].StopAtDestination
+				|| item.OriginLegIndex >= legs.Length
 				|| (item.OriginLegIndex >= 0 && !legs[item.OriginLegIndex].StopAtDestination)))
 			{
 				return "simulation_station_cargo_stopping_leg_required";
