@@ -431,7 +431,8 @@ internal sealed class OrganizationPackageAcquisition
                         // Only this step and OperateLocalStale can mount. Every other exit leaves
                         // the device copy untouched.
                         return await AdmitAsync(port, organizationId, layoutId, stagedPath, facts,
-                            PackageAcquisitionEnding.Mounted, null, null, cancellationToken).ConfigureAwait(false);
+                            stagedPath is null ? PackageAcquisitionEnding.AlreadyCurrent : PackageAcquisitionEnding.Mounted,
+                            null, null, cancellationToken).ConfigureAwait(false);
                     }
 
                     case PackageDeliveryStep.OperateLocalStale:
