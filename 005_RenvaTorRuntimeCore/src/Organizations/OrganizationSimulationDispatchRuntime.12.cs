@@ -509,12 +509,18 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             }
             // If a move is interrupted or refused partway, the hold is released; turnouts already
             // moved earlier in this loop are not moved back.
+            var moved = false;
             foreach (var setting in set.Turnouts)
             {
                 if (!executionCurrent() ||
                     context.CancellationToken.IsCancellationRequested)
                 {
                     routes.ReleasePathHold(set.Id);
+                    if (moved)
+                    {
+                        dirty = true;
+                        PublishMovement();
+                    }
                     return RefusedAutomation(
                         "automation_rule_action_interrupted");
                 }
@@ -527,11 +533,17 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                 if (refusal is not null)
                 {
                     routes.ReleasePathHold(set.Id);
+                    if (moved)
+                    {
+                        dirty = true;
+                        PublishMovement();
+                    }
                     return new(
                         "no-change",
                         refusal + ":" + setting.Point,
                         null);
                 }
+                moved = true;
             }
             dirty = true;
             PublishMovement();
