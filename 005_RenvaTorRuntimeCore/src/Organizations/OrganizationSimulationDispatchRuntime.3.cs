@@ -141,11 +141,15 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
             foreach (var routeId in plan.RouteIds)
             {
                 // Routes are requested one by one. On the first failure the loop stops, and the
-                // routes already in created are undone below.
+                // routes already in created, with one this request claimed before failing, are
+                // undone below.
+                var wasClear = routes.Snapshot().Claims.TryGetValue(routeId, out var before) &&
+                    before.Phase == SignalRoutePhase.Idle;
                 failure = RequestRoute(routeId, owner, "Human", new(1000000), null);
+                if (failure is null || wasClear)
+                    created.Add(new(routeId, null, plans[routeId].OrderedBlocks.ToArray()
+                        .ToImmutableArray()));
                 if (failure is not null) break;
-                created.Add(new(routeId, null, plans[routeId].OrderedBlocks.ToArray()
-                    .ToImmutableArray()));
             }
         }
         else
