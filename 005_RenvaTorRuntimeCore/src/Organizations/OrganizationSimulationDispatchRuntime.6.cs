@@ -92,7 +92,7 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                             foreach (var (turnoutId, _) in commands)
                             {
                                 if (IsAuthoredManual(turnoutId)) return Refuse("simulation_manual_report_required");
-                                var changed = assignment.Refusal(epoch, definition.LayoutId, "turnout", id.ToString());
+                                var changed = assignment.Refusal(epoch, definition.LayoutId, "turnout", turnoutId.ToString());
                                 if (changed is not null) return Refuse(changed);
                                 var routeError = PointReason(turnoutId);
                                 if (routeError is not null) return Refuse(routeError);
