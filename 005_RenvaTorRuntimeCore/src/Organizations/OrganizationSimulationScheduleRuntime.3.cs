@@ -118,6 +118,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         // A shuttle must be able to reverse at both ends and on every leg, since it runs its legs
         // back the other way.
         if (schedule.Type == "shuttle"
+            && schedule.Legs.All(leg => members.ContainsKey(leg.FromMemberId) && members.ContainsKey(leg.ToMemberId))
             && (!members[schedule.Legs[^1].ToMemberId].StartReverse
                 || !members[schedule.Legs[0].FromMemberId].DestinationReverse
                 || schedule.Legs.Any(leg => !members[leg.FromMemberId].UsageReverse || !members[leg.ToMemberId].UsageReverse)))
