@@ -163,7 +163,10 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         // Even one leg is a provisional plan that must fit the retained
         // rollback history before it may depart.
         if (!CanRetain(run))
+        {
+            ForgetPolicy(state.RunId);
             return "simulation_schedule_history_capacity";
+        }
         if (path.DirectPath is not null || !path.FoundLegs.IsDefaultOrEmpty)
         {
             // Direct routes are not schedule aliases: persistence recovery
