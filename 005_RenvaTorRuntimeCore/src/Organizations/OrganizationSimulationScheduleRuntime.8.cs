@@ -292,9 +292,9 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
                     run, schedule, out choice, out var chainReason);
                 if (chosen == null)
                 {
-                    // Only the first authored link is recorded on the ended chain. The reason is
-                    // the first refusal that ChooseSuccessor met.
-                    EndChain(run, schedule.Successors[0], chainReason!);
+                    // Only the first authored link, if any, is recorded on the ended chain. The
+                    // reason is the first refusal that ChooseSuccessor met.
+                    EndChain(run, schedule.Successors.IsDefaultOrEmpty ? null : schedule.Successors[0], chainReason!);
                     continue;
                 }
                 link = chosen;
