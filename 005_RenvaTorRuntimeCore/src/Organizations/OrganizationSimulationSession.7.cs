@@ -99,7 +99,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
                 if (result is not null && operations.Capture().Revision == freightRevision) return (result, null);
                 if (result is null && command.Action is "execute-conductor-order" or "execute-ground-order")
                     loadedTrain = operations.Capture().Jobs.Single(job => job.JobId == command.JobId).TrainId;
-                if (result is null) revision++;
+                revision++;
             }
             // The save runs outside the gate; freight is captured again under the gate afterwards.
             result = await SaveCoreAsync(false).ConfigureAwait(false) ?? result;
