@@ -230,7 +230,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
     /// </summary>
     private async Task<string?> EndCoreAsync()
     {
-        string? resetFailure;
+        string? resetFailure, stopFault=null;
         lock(gate)
         {
             // Calling this twice is harmless: an ended session returns at once, and a session that
@@ -251,7 +251,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
             if(status!="ending"){status="ending";revision++;}
         }
         try{await scheduler.StopAsync().ConfigureAwait(false);}
-        catch{lock(gate)reason="simulation_scheduler_stopped_with_fault";}
+        catch{stopFault="simulation_scheduler_stopped_with_fault";lock(gate)reason=stopFault;}
         if(resetFailure is not null)
         {
             lock(gate)reason=resetFailure;
@@ -261,7 +261,7 @@ internal sealed partial class OrganizationSimulationSession : ISimulationTickPro
         if(save!=null) return save;
         // Dispatch is retired last because the final save still reads it. The authority is
         // deactivated only here, so a failed save leaves the lease held.
-        lock(gate){dispatch?.Retire();authority.Deactivate(sessionId,leaseGeneration);status="ended";reason="simulation_cloud_save_pending";revision++;}
+        lock(gate){dispatch?.Retire();authority.Deactivate(sessionId,leaseGeneration);status="ended";reason=stopFault;revision++;}
         return null;
     }
     /// <summary>
