@@ -248,6 +248,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 return preflight;
             }
             var replacement = preflight.Plan!;
+            var priorOffset = objective.HeadOffsetMm;
 
             objective.Plan = replacement;
             // A reroute at the leg start moves the head to the first span of the replacement leg.
@@ -264,7 +265,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 objective.Plan = replaced;
                 if (atLegStart)
                 {
-                    objective.HeadOffsetMm = replaced.At(fromLeg).Spans[0].FromMm;
+                    objective.HeadOffsetMm = priorOffset;
                 }
                 return new(false, "simulation_schedule_path_changed", null);
             }
