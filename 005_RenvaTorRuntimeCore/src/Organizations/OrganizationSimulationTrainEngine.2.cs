@@ -9,15 +9,15 @@ internal sealed partial class OrganizationSimulationTrainEngine
     private NativeCompositionTrain StartingTrain(Train train)
     {
         // Builds the power units of a freshly started train; only locomotives become units, each
-        // with its position among all equipment, so cars still advance the position.
+        // with the number of cars ahead of it (NativeCompositionUnit.CarsAhead), so only cars
+        // advance the count.
         ImmutableArray<NativeCompositionUnit>.Builder powerUnits = ImmutableArray.CreateBuilder<NativeCompositionUnit>();
         var position = 0;
         foreach (SimulationConductorEquipment item in train.Equipment)
         {
             if (!item.IsLocomotive)
             {
-                // Cars count toward position so a unit's index matches its place in the full
-                // equipment order, e.g. loco, car, loco gives positions 0 and 2.
+                // Locomotives do not count, e.g. loco, car, loco gives 0 and 1 cars ahead.
                 position++;
                 continue;
             }
