@@ -318,9 +318,10 @@ internal sealed partial class OrganizationSimulationTrainEngine
             || profile.Operation != service.Operation || profile.Commodity != service.Commodity
             || profile.MinimumCycles != service.MinimumCycles || profile.MaximumCycles != service.MaximumCycles)
             return "simulation_industry_spot_changed";
-        // Type and capacity are counted over the non-locomotive cars of every engineless train,
-        // not just the requested cut.
-        var selected = trains.Values.Where(Engineless).SelectMany(train => train.Equipment).Where(car => !car.IsLocomotive).Select(car => car.RollingStockId).Distinct().ToArray();
+        // Type and capacity are counted over the non-locomotive cars of the requested cut and of
+        // every other engineless train standing on the spot.
+        var selected = trains.Values.Where(train => train.Id == service.CutId || train.Footprint.Any(span => span.EdgeId == service.EdgeId
+            && Math.Max(span.FromMm, span.ToMm) > service.FromMm + Epsilon && Math.Min(span.FromMm, span.ToMm) < service.ToMm - Epsilon)).Where(Engineless).SelectMany(train => train.Equipment).Where(car => !car.IsLocomotive).Select(car => car.RollingStockId).Distinct().ToArray();
         var inventory = definition.Roster.Inventory.ToDictionary(car => car.Id);
         // A car passes when its type, its model designation, or "type/model" matches an accepted
         // entry, ignoring case. A car absent from the roster always fails.
