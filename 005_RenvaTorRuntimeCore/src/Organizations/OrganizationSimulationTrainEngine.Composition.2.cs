@@ -463,15 +463,16 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 {
                     foreach (var span in other.Footprint.Where(span => span.EdgeId == edge.Id))
                     {
-                        // Spans lying wholly behind the current offset in the direction of travel
-                        // are skipped; the nearest face ahead wins.
-                        if (along && span.FromMm > offset + Epsilon
-                            || !along && span.ToMm < offset - Epsilon)
+                        // Spans whose near face lies behind the current offset in the direction
+                        // of travel are skipped; the nearest face ahead wins. A span may run either
+                        // way, so its near face is its lower end walking along, else its upper.
+                        var boundary = along ? Math.Min(span.FromMm, span.ToMm) : Math.Max(span.FromMm, span.ToMm);
+                        if (along && boundary < offset - Epsilon
+                            || !along && boundary > offset + Epsilon)
                         {
                             continue;
                         }
 
-                        var boundary = along ? span.FromMm : span.ToMm;
                         if (nearest is null
                             || (along ? boundary < nearest.Value.FarFace : boundary > nearest.Value.FarFace))
                         {
@@ -518,10 +519,10 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 offset = along ? 0 : edge.LengthMm;
             }
 
-            // A train found between the pair stops the search; the other end is not tried.
+            // A train found between the pair ends this walk; the other end is still tried.
             if (between)
             {
-                return null;
+                continue;
             }
         }
 
