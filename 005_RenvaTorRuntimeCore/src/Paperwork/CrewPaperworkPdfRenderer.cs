@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Fonts;
 using MigraDocCore.DocumentObjectModel;
@@ -1027,9 +1028,10 @@ internal static class CrewPaperworkPdfRenderer
         {
             return false;
         }
-        // "end" and "recover" match as substrings anywhere in the status. The other words must
-        // equal the whole trimmed status, ignoring case.
-        return trimmed.Contains("end", StringComparison.OrdinalIgnoreCase)
+        // "end" matches at the start of a word ("ended", "historical-ended", not "pending") and
+        // "recover" as a substring anywhere. The other words must equal the whole trimmed status,
+        // ignoring case.
+        return Regex.IsMatch(trimmed, @"\bend", RegexOptions.IgnoreCase)
             || trimmed.Contains("recover", StringComparison.OrdinalIgnoreCase)
             || trimmed.Equals("closed", StringComparison.OrdinalIgnoreCase)
             || trimmed.Equals("complete", StringComparison.OrdinalIgnoreCase)
