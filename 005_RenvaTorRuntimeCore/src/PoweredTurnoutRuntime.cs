@@ -437,7 +437,7 @@ internal sealed class PoweredTurnoutRuntime
             // this command resolves to now, so a packet built for other bytes is refused.
             var now = active && ReferenceEquals(command.Source, this) && command.Version == version &&
                 bindings.TryGetValue(command.Id, out var current) &&
-                WiringOf(current.Definition).Wire(command.Position) == position &&
+                (WiringOf(current.Definition).Wire(command.Position) ?? command.Position) == position &&
                 command.Address == current.Address &&
                 command.Address.Input.ConnectionId == connection &&
                 command.Address.NumericAddress == address;
