@@ -58,7 +58,9 @@ public sealed partial class RailwayPhysicalRuntime : IAsyncDisposable
         dispatcherRouteStateStream.MaximumRetainedObservations = PortablePlayableDispatcher.MaximumPublishedOutcomes + 1;
         dispatcherRouteAutomationStateStream.MaximumRetainedObservations = PortablePlayableDispatcher.MaximumPublishedOutcomes + 1;
         // Restore is awaited to completion before the dispatcher starts.
-        await RestorePhysicalAuthorityAsync(acquired, cancellation).ConfigureAwait(false);
+        var restoreError = await RestorePhysicalAuthorityAsync(acquired, cancellation).ConfigureAwait(false);
+        if (restoreError is not null)
+            throw new InvalidOperationException($"Physical authority restore did not complete: {restoreError}");
         await portableDispatcher.StartAsync(PhysicalDispatchConfiguration.RuntimeCoreIdentity, cancellation).ConfigureAwait(false);
     }
 
