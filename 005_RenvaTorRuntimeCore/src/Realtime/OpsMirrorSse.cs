@@ -84,7 +84,7 @@ internal static class OpsMirrorSse
     {
         // Newlines become spaces so the comment stays one line. A raw newline would end it and the
         // rest would be read as a field.
-        return ": " + text.Replace('\n', ' ') + "\n\n";
+        return ": " + text.Replace('\r', ' ').Replace('\n', ' ') + "\n\n";
     }
 
     internal static string EncodeRetry(int milliseconds)
