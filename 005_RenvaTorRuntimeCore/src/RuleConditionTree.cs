@@ -333,7 +333,7 @@ internal sealed class RuleConditionTree
                 : !string.IsNullOrWhiteSpace(target) && kind is
                 "SENSORACTIVE" or "SENSORINACTIVE" or "BLOCKOCCUPIED" or "BLOCKCLEAR" or
                 "TURNOUTREVERSE" or "TURNOUTNORMAL" or "SIGNALASPECT" or "METHODOFOPERATION"
-                or "ROUTELOCKED" or "SCHEDULERUNNING" or
+                or "ROUTELOCKED" or "TURNOUTSETISSET" or "SCHEDULERUNNING" or
                 "SCHEDULEIDLE" or "SCHEDULEACTIVEOUTWARD" or "FLAGMANON" or "FLAGMANOFF" or
                 "VIRTUALCONTACTON" or "VIRTUALCONTACTOFF" or "SWITCHON" or "SWITCHOFF" or
                 "PUSHBUTTONPRESSED" or "PUSHBUTTONRELEASED" or "COUNTERON" or "COUNTEROFF" or
