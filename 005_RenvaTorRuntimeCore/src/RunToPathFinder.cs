@@ -460,7 +460,7 @@ internal sealed class RunToPathFinder
         // Self-loops are dropped, and one-way edges are only left from their source.
         var junction = nodes[nodeId].Kind == RuntimeGraphNodeKind.Junction;
         // A junction admits only what its points connect, and where trailing points are respected a trailing-point-only junction is not taken facing.
-        foreach (var next in adjacency[nodeId].Where(next => next.Id != entering.Id && (next.IsBidirectional || next.SourceNodeId != nodeId) && (next.SourceNodeId != nodeId || next.TargetNodeId != nodeId) && (!junction || JunctionTraversal.Admits(nodeId, entering, next, Resolve, JunctionTraversal.AdmittedOnPath)) && (!junction || !respectTrailing || !designations.TrailingPointOnly(nodeId) || !JunctionTraversal.Facing(nodeId, entering, next, Resolve))))
+        foreach (var next in adjacency[nodeId].Where(next => next.Id != entering.Id && (next.IsBidirectional || next.SourceNodeId == nodeId) && (next.SourceNodeId != nodeId || next.TargetNodeId != nodeId) && (!junction || JunctionTraversal.Admits(nodeId, entering, next, Resolve, JunctionTraversal.AdmittedOnPath)) && (!junction || !respectTrailing || !designations.TrailingPointOnly(nodeId) || !JunctionTraversal.Facing(nodeId, entering, next, Resolve))))
         {
             yield return next;
         }
