@@ -32,12 +32,14 @@ internal static class RuntimeDeviceFingerprints
                     })
                     .ToImmutableArray()
             }
-        }, layout.PanelDocument.Panels.SelectMany(panel => panel.Cells));
+        }, layout.PanelDocument.Panels.SelectMany(panel => panel.Cells)
+            .Where(cell => cell.Band != 1 || cell.ElementTypeCode
+                .StartsWith("turnout", StringComparison.OrdinalIgnoreCase)));
 
         var hardware = layout.HardwareBindings.ToLookup(b => b.TargetId);
         var cells = layout.PanelDocument.TopologyPanels
             .SelectMany(p => p.Cells)
-            .Where(c => c.GraphNodeId.HasValue)
+            .Where(c => c.GraphNodeId.HasValue && cellFingerprints.ContainsKey(c.CellId))
             .ToLookup(c => c.GraphNodeId!.Value);
         // A self-loop edge is listed once under its node; any other edge is listed under both
         // endpoints, so either end changes when the edge data changes.
