@@ -270,13 +270,14 @@ internal sealed class SessionAuthority
                 return Reject("invalid_mounted_package_admission_identity");
             // A live local session accepts its current receipt or the one it rotated from,
             // provided the mounted identity also matches. With no live session, only the durable
-            // record can be accepted, and only its nonce is compared.
+            // record can be accepted, and its mounted identity must also match.
             if ((current.Active && !current.Projected && current.Receipt is { } existing
                     && (Matches(existing, receipt) || predecessor is not null && Matches(predecessor, receipt)))
                 && existing.PackageNonce == nonce.ToUpperInvariant()
                 && existing.EncryptedPayloadSha256 == payloadHash.ToLowerInvariant()
                 || !current.Active && AdmissionReceiptPolicy.MatchesDurableRecovery(durable, receipt)
-                    && durable!.Receipt.PackageNonce == nonce.ToUpperInvariant())
+                    && durable!.Receipt.PackageNonce == nonce.ToUpperInvariant()
+                    && durable.Receipt.EncryptedPayloadSha256 == payloadHash.ToLowerInvariant())
                 return Accept();
             return Reject("session_admission_receipt_mismatch");
         }
