@@ -475,7 +475,7 @@ internal sealed partial class SignalHoldRuntime
         ArgumentNullException.ThrowIfNull(token);
         lock (gate)
         {
-            RequireOwner(owner, true);
+            RequireOwner(owner, false);
             RequireToken(owner, token);
             // Releasing an already released token is a no-op that returns the current snapshot
             // without a revision.

@@ -32,7 +32,7 @@ internal sealed partial class SignalHoldRuntime
         ImmutableArray<SignalHoldToken> exactTokens)
     {
         RequireLifecycleGuard();
-        RequireOwner(owner, true);
+        RequireOwner(owner, false);
         var canonical = CanonicalReleaseTokens(owner, exactTokens);
         var intent = new LifecycleIntent(
             LifecycleKind.Release, owner, Tokens: canonical);
@@ -127,7 +127,7 @@ internal sealed partial class SignalHoldRuntime
     {
         lock (gate)
         {
-            RequireOwner(owner, true);
+            RequireOwner(owner, false);
             var canonical = CanonicalReleaseTokens(owner, exactTokens);
             var next = BuildRelease(canonical, false);
             // An exact list whose tokens are all released already leaves state unchanged and
@@ -350,7 +350,7 @@ internal sealed partial class SignalHoldRuntime
                 }
                 break;
             case LifecycleKind.Release:
-                RequireOwner(intent.Owner!, true);
+                RequireOwner(intent.Owner!, false);
                 RequireSnapshotReceipt(pending);
                 ValidateReleaseCandidate(intent, after, false);
                 break;
