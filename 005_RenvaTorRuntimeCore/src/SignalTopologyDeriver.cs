@@ -56,7 +56,7 @@ internal static class SignalTopologyDeriver {
                 HashSet<string> contention = new(StringComparer.Ordinal);
                 // Conflicts count in either direction between routes; each conflicting entrance
                 // signal is added once per relation and must show Stop.
-                foreach (var c in input.InterlockingRoutes.Where(r => r.EntranceSignalId == mast.Id)) foreach (var o in input.InterlockingRoutes.OrderBy(r => r.Id, StringComparer.Ordinal)) if (o.Id != c.Id && (c.ConflictingRouteIds.Contains(o.Id, StringComparer.OrdinalIgnoreCase) || o.ConflictingRouteIds.Contains(c.Id, StringComparer.OrdinalIgnoreCase)) && o.EntranceSignalId.Length > 0 && contention.Add(o.EntranceSignalId)) criteria.Add(new("MutualMast", o.EntranceSignalId, "Stop"));
+                foreach (var c in input.InterlockingRoutes.Where(r => r.EntranceSignalId == mast.Id)) foreach (var o in input.InterlockingRoutes.OrderBy(r => r.Id, StringComparer.Ordinal)) if (o.Id != c.Id && (c.ConflictingRouteIds.Contains(o.Id, StringComparer.OrdinalIgnoreCase) || o.ConflictingRouteIds.Contains(c.Id, StringComparer.OrdinalIgnoreCase)) && o.EntranceSignalId.Length > 0 && o.EntranceSignalId != mast.Id && contention.Add(o.EntranceSignalId)) criteria.Add(new("MutualMast", o.EntranceSignalId, "Stop"));
             }
             // A passed mast at the same block end as the source must show Proceed for the source
             // to clear.
