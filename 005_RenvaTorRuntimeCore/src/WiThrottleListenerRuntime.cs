@@ -1268,14 +1268,16 @@ internal sealed partial class WiThrottleListenerRuntime {
             lock (session.Gate) {
                 // The heartbeat is marked lost only if the client stayed silent and kept its
                 // binding through every release.
-                if (session.LastActivity == capturedActivity &&
-                    !session.IsClosing &&
+                if (!session.IsClosing &&
                     ReferenceEquals(session.BoundOwner, capturedOwner) &&
                     ReferenceEquals(session.BoundSource, capturedSource) &&
                     ReferenceEquals(session.Handle, capturedHandle)) {
                     // A newer binding supersedes this capture and remains untouched.
-                    session.HeartbeatEnabled = false;
-                    session.HeartbeatLost = true;
+                    if (session.LastActivity == capturedActivity) {
+                        session.HeartbeatEnabled = false;
+                        session.HeartbeatLost = true;
+                    }
+
                     stop = true;
                 }
             }
