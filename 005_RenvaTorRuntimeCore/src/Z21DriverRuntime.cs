@@ -43,7 +43,7 @@ internal sealed class Z21DriverRuntime : IHardwareDriverRuntime
     private int mainCurrent, trackVoltage;
     private bool transportReleased;
     private bool tracedPower, identified, firmwareAsked;
-    private bool emergencyStop;
+    private bool emergencyStop, shortActive;
     private TrackPowerObservation? trackPower;
     private bool probed;
 
@@ -255,13 +255,13 @@ internal sealed class Z21DriverRuntime : IHardwareDriverRuntime
                 if (!identified) { identified = true; ready.TrySetResult(Snapshot()); }
                 break;
             case Z21ReplyKind.TrackPower:
+                if (reply.Flag) shortActive = false;
                 ObservePower(reply.Flag, now);
                 ObserveAnswer(now);
                 break;
             case Z21ReplyKind.ShortCircuit:
-                shortCircuits = checked(shortCircuits + 1);
-                lastStationRefusal = "z21_short_circuit";
-                Trace("the station reported a short circuit");
+                if (!shortActive) { shortCircuits = checked(shortCircuits + 1); lastStationRefusal = "z21_short_circuit"; Trace("the station reported a short circuit"); }
+                shortActive = true;
                 ObservePower(false, now);
                 ObserveAnswer(now);
                 break;
@@ -389,9 +389,10 @@ internal sealed class Z21DriverRuntime : IHardwareDriverRuntime
 
     private void ObserveCentralState(byte state, long now)
     {
-        if ((state & 0x04) != 0) { shortCircuits = checked(shortCircuits + 1); lastStationRefusal = "z21_short_circuit"; Trace("the system state reports a short circuit"); }
+        if ((state & 0x04) != 0 && !shortActive) { shortCircuits = checked(shortCircuits + 1); lastStationRefusal = "z21_short_circuit"; Trace("the system state reports a short circuit"); }
+        shortActive = (state & 0x04) != 0;
         // Bit 0x01 is emergency stop and bit 0x02 means power is off, so power counts as on only
-        // when 0x02 is clear; bit 0x04 is a short circuit and adds to the count.
+        // when 0x02 is clear; bit 0x04 is a short circuit and adds to the count when newly set.
         emergencyStop = (state & 0x01) != 0;
         ObservePower((state & 0x02) == 0, now);
     }
