@@ -154,12 +154,16 @@ internal sealed class NativePhysicalAutomationActions
         // Restored rows are appended after any rows already held. Pending rows go into finished
         // history, not back into outstanding.
         foreach (var row in rows.TakeLast(MaximumPending))
+        {
+            if (completed.Count == MaximumPending)
+                completed.Dequeue();
             completed.Enqueue(new(
                 new(
                     row.CorrelationId,
                     row.RuleId,
                     new(row.ActionType, row.TargetId)),
                 new(row.Status, row.Reason, row.OwnerCorrelationId)));
+        }
     }
 
     /// <summary>
