@@ -67,6 +67,7 @@ internal sealed class SidecarEngineStateTransport : IEngineStateTransport {
                 var text = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                 return parse(text, cancellationToken);
             } catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException) {
+                cancellationToken.ThrowIfCancellationRequested();
                 return null;
             }
         }
