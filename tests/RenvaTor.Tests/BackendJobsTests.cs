@@ -112,6 +112,30 @@ public sealed class BackendJobsTests(BackendJobsTests.Backend backend) : IClassF
         }
     }
 
+    [Fact]
+    public async Task TheEngineBannerStillFollowsItsSourceAfterTheUiDispatcherThrewForEveryAttempt()
+    {
+        var source = new SettableReachability();
+        var calls = 0;
+        using var banner = new EngineStatusPresentation(source, (Func<Action, Task>)(publish =>
+        {
+            // The first attempt and its three automatic retries are refused by the dispatcher.
+            if (Interlocked.Increment(ref calls) <= 4) throw new InvalidOperationException("dispatcher_unavailable");
+            publish();
+            return Task.CompletedTask;
+        }));
+        await Until(() => Volatile.Read(ref calls), count => count >= 4);
+
+        source.Current = EngineReachabilityVerdict.ReadFailed;
+        await Until(() => { _ = banner.RefreshAsync(); return banner.Current; }, current => current == EngineReachabilityVerdict.ReadFailed);
+    }
+
+    private sealed class SettableReachability : IEngineReachability
+    {
+        public EngineReachabilityVerdict Current { get; set; } = EngineReachabilityVerdict.Starting;
+        public event EventHandler? Changed { add { } remove { } }
+    }
+
     internal static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
     {
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);

@@ -571,6 +571,12 @@ public sealed class EngineStatusPresentation : INotifyPropertyChanged, IDisposab
         catch (Exception error)
         {
             failure = error;
+            // A dispatch that threw or gave no receipt will not be answered, so it no longer
+            // counts toward the limit.
+            lock (_gate)
+            {
+                _unknownSubmissions.Remove(publication);
+            }
         }
 
         lock (_gate)
