@@ -79,7 +79,7 @@ public sealed partial class NetworkSidecarHttpClientFactory
         {
             // Scheme, IDN host and port must all match the browser target, so an https pairing on
             // a different port is refused.
-            if (!usesHttps || !SameAuthority(uri, _platformValidatedHttpsTarget))
+            if (!SameAuthority(uri, _platformValidatedHttpsTarget))
                 throw new InvalidOperationException(
                     "Browser sidecar traffic is restricted to the exact platform-validated HTTPS page origin.");
             handler = new HttpClientHandler();
