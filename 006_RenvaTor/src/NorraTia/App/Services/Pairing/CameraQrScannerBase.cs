@@ -176,7 +176,7 @@ public abstract class CameraQrScannerBase : ICameraQrScanner
     private static CameraScanStartResult CanceledStart(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return CameraScanStartResult.Started;
+        throw new OperationCanceledException(cancellationToken);
     }
 
     /// <summary>
