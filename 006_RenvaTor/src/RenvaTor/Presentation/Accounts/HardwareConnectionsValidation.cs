@@ -203,7 +203,7 @@ public static class HardwareConnectionsValidation
         SaveHardwareConnectionRequest? save = null,
         HardwareConnectionsSnapshot? previousCatalog = null)
     {
-        if (!ValidRequest(request) || !ValidSnapshot(result!) ||
+        if (!ValidRequest(request) || result is null || !ValidSnapshot(result) ||
             result!.Catalog is not { } catalog || catalog.MountId != request!.MountId ||
             catalog.LayoutId != request.LayoutId)
         {
