@@ -138,7 +138,7 @@ public static partial class HardwareRuntimeValidation
             (row.DiscoveryInstance is null || Label(row.DiscoveryInstance)) &&
             ValidEndpoints(row.ReachableEndpoints) && ValidEndpoints(row.AdvertisedEndpoints) &&
             (row.SignalsNotAtStop.IsDefault || row.SignalsNotAtStop.Length <= 256 &&
-                row.SignalsNotAtStop.All(name => name.Length is > 0 and <= 300 && Label(name))) &&
+                row.SignalsNotAtStop.All(name => name?.Length is > 0 and <= 300 && Label(name))) &&
             (row.TrackPowerStopByAnotherDevice is null && row.TrackPowerStopByAnotherDeviceId is null ||
                 row.TrackPowerStopByAnotherDevice is "power_off" or "idle" &&
                 row.TrackPowerStopByAnotherDeviceId is { } actor && actor != Guid.Empty);
