@@ -126,9 +126,10 @@ public static class LocomotiveSpeedProfilesValidation
         var lastRunning = row.RunningCommands.Max(item => item.AcknowledgedAtUtc);
         var firstService = row.ServiceStopCommands.Min(item => item.AcknowledgedAtUtc);
         var lastService = row.ServiceStopCommands.Max(item => item.AcknowledgedAtUtc);
-        // The required order is: start, then every running acknowledgement, then the trigger, then
-        // every stop acknowledgement, then both the rest observation and completion. Rest may
-        // coincide with completion but must not follow it.
+        // The required order is: start and every running acknowledgement before the trigger (the
+        // running command may be acknowledged before the start), then every stop acknowledgement,
+        // then both the rest observation and completion. Rest may coincide with completion but
+        // must not follow it.
         return row.StartedAtUtc <= row.Reference.TriggeredAtUtc &&
             lastRunning < row.Reference.TriggeredAtUtc &&
             row.Reference.TriggeredAtUtc < firstService &&
@@ -175,7 +176,7 @@ public static class LocomotiveSpeedProfilesValidation
         // A result that fails full snapshot validation never matches, so the checks below can rely
         // on every snapshot invariant, including a selected locomotive's variants being unique and
         // valid.
-        if (ValidSnapshot(result!) is not true || result!.Profiles is not { } profiles) return false;
+        if (result is null || ValidSnapshot(result) is not true || result.Profiles is not { } profiles) return false;
         if (profiles.MountId != request.MountId ||
             (request.LocomotiveId is { } requested &&
              profiles.SelectedLocomotive?.LocomotiveId != requested) ||
