@@ -18,8 +18,8 @@ public static class PhysicalCabAssignmentValidation
         value is null || PhysicalStartupValidation.ValidReason(value);
 
     /// <summary>
-    /// Default immutable arrays are refused before Length or Any would throw. Consists is not
-    /// checked for IsDefault here, so a default Consists throws instead of returning false. Each
+    /// Default immutable arrays are refused before Length or Any would throw. Consists needs no
+    /// IsDefault check: the contract replaces a default Consists with Empty. Each
     /// list holds at most 500 rows.
     /// </summary>
     public static bool ValidSnapshot(
