@@ -228,7 +228,10 @@ public static class PhysicalConductorFreightValidation
             previousWork.Orders.Length!=progress.Orders.Length ||
             !previousWork.Orders.Zip(progress.Orders).All(row=>
                 row.First.CompletedMoveSequence==
-                    row.Second.CompletedMoveSequence)))
+                    row.Second.CompletedMoveSequence ||
+                request.Action=="execute-conductor-order" &&
+                    row.First.CompletedMoveSequence is null &&
+                    row.First.Order.OrderId==request.Execution?.OrderId)))
         {
             return false;
         }
