@@ -260,9 +260,9 @@ public static class PhysicalPassengerValidation
                 return false;
             }
             if (before?.Passenger is not { } beforePassenger) {
-                // Unlike the other branches, this accepts whether or not a previous snapshot was
+                // Like the other branches, this accepts only when no previous snapshot was
                 // supplied.
-                return true;
+                return previous is null;
             }
             return passenger.SecuredForSwitchingLegIndex
                     == beforePassenger.SecuredForSwitchingLegIndex
