@@ -107,7 +107,7 @@ public static class SimulationConductorFreightValidation
         // Only the newest event is inspected; with a previous observation, the job must have
         // gained exactly one event and every earlier event must be unchanged, so the
         // acknowledgement cannot be matched against a stale or rewritten audit trail.
-        if (child.Events[^1] is not { SessionId: var eventSession } auditEvent || eventSession != command.SessionId ||
+        if (child.Events.IsDefaultOrEmpty || child.Events[^1] is not { SessionId: var eventSession } auditEvent || eventSession != command.SessionId ||
             auditEvent.OperatorId != signedOperator || auditEvent.Kind != expected ||
             auditEvent.Text is not null || auditEvent.AssignmentGeneration != child.AssignmentGeneration ||
             (previous is not null &&

@@ -66,6 +66,11 @@ public static partial class SimulationConductorValidation
             return false;
         }
 
+        if (job.Events.IsDefaultOrEmpty)
+        {
+            return false;
+        }
+
         // The appended event must carry this operator, session, text and the job's current
         // assignment generation.
         var entry = job.Events[^1];

@@ -36,7 +36,7 @@ public static partial class SimulationPassengerValidation
         };
         // The newest event must be of the action's kind and carry this session, this operator and
         // the current assignment generation.
-        if (job.Events[^1] is not { Kind: var kind, SessionId: var eventSessionId, OperatorId: var eventOperatorId, AssignmentGeneration: var eventGeneration } i ||
+        if (job.Events.IsDefaultOrEmpty || job.Events[^1] is not { Kind: var kind, SessionId: var eventSessionId, OperatorId: var eventOperatorId, AssignmentGeneration: var eventGeneration } i ||
             kind != expectedKind || eventSessionId != command.SessionId || eventOperatorId != operatorId || eventGeneration != job.AssignmentGeneration)
             return false;
         if (previous is not null && (!SimulationStationCargoValidation.SameWork(previous, job) ||
