@@ -245,11 +245,12 @@ public static class SimulationServiceEquipmentValidation
     private static bool PieceCommitmentsFit(SimulationConductorJobObservation child)
     {
         var available = new Dictionary<Guid, int>();
-        // Add throws on a duplicate baggage car id, so each car may appear only once in baggage
+        // A duplicate baggage car id is rejected, so each car may appear only once in baggage
         // capacity.
         foreach (var row in child.Passenger?.Baggage?.Capacity
             ?? ImmutableArray<SimulationBaggageCapacity>.Empty)
-            available.Add(row.RollingStockId, row.MaximumPieces);
+            if (!available.TryAdd(row.RollingStockId, row.MaximumPieces))
+                return false;
         foreach (var row in child.StationCargo?.Capacity
             ?? ImmutableArray<SimulationStationCargoCapacity>.Empty)
         {
