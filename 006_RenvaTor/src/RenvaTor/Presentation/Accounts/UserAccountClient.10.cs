@@ -294,7 +294,8 @@ internal sealed partial class UserAccountClient :
         if (PhysicalControlValidation.Matches(result, intent, path, actor, previous)
             && (result.Control is not { } control
                 || ((previous == null || control.OrganizationId == previous.OrganizationId)
-                    && (physicalStartupObserved == null || control.OrganizationId == physicalStartupObserved.OrganizationId))))
+                    && (!ReferenceEquals(physicalStartupObservationOwner, owner) || physicalStartupObserved == null
+                        || control.OrganizationId == physicalStartupObserved.OrganizationId))))
         { }
         else result = ControlFailure("account_payload_invalid");
         if (result.Control is { } observed)

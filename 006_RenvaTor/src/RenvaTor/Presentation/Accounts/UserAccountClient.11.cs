@@ -248,6 +248,7 @@ internal sealed partial class UserAccountClient :
                 "PhysicalDispatch", fault))
             result = DispatchFailure("account_payload_invalid");
         else if (result.Dispatch is { } candidate &&
+                 ReferenceEquals(physicalStartupObservationOwner, owner) &&
                  physicalStartupObserved is { } ownedStartup &&
                  candidate.Control.OrganizationId != ownedStartup.OrganizationId &&
                  UserAccountHttpTransport.RefusedCheck(
@@ -362,6 +363,7 @@ internal sealed partial class UserAccountClient :
                 "PhysicalDispatch", fault))
             result = DispatchFailure("account_payload_invalid");
         else if (result.Dispatch is { } candidate &&
+                 ReferenceEquals(physicalStartupObservationOwner, owner) &&
                  physicalStartupObserved is { } ownedStartup &&
                  candidate.Control.OrganizationId != ownedStartup.OrganizationId &&
                  UserAccountHttpTransport.RefusedCheck(

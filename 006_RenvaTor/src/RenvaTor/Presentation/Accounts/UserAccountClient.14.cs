@@ -240,7 +240,8 @@ internal sealed partial class UserAccountClient :
                 result, intent, path, actor, previous) ||
             (result.Industry is { } observed &&
              (observed.OrganizationId != organization ||
-              (physicalStartupObserved is { } startup &&
+              (physicalStartupObservationOwner == owner &&
+               physicalStartupObserved is { } startup &&
                observed.OrganizationId != startup.OrganizationId))))
             result = PhysicalIndustryFailure("account_payload_invalid");
         if (result.Industry is { } candidate)

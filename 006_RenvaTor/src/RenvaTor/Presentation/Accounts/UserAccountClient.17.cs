@@ -319,7 +319,8 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         if (!PhysicalTrackWorkValidation.Matches(result, intent, path, actor, previous)
             || result.TrackWork is { } received
                 && (received.OrganizationId != organization
-                    || physicalStartupObserved is { } startup && received.OrganizationId != startup.OrganizationId))
+                    || ReferenceEquals(physicalStartupObservationOwner, owner)
+                        && physicalStartupObserved is { } startup && received.OrganizationId != startup.OrganizationId))
         {
             result = PhysicalTrackWorkFailure("account_payload_invalid");
         }

@@ -24,6 +24,7 @@ internal sealed partial class UserAccountClient
         if (!PhysicalInspectionValidation.Matches(
                 result, intent, path, actor, previous) ||
             result.Inspection is { } accepted &&
+            ReferenceEquals(physicalStartupObservationOwner, owner) &&
             physicalStartupObserved is { } startup &&
             accepted.Control.OrganizationId != startup.OrganizationId)
             result = PhysicalInspectionFailure("account_payload_invalid");
@@ -370,6 +371,7 @@ internal sealed partial class UserAccountClient
         if (!PhysicalMechanicValidation.Matches(
                 result, intent, path, actor, previous) ||
             result.Mechanic is { } accepted &&
+            ReferenceEquals(physicalStartupObservationOwner, owner) &&
             physicalStartupObserved is { } startup &&
             accepted.Control.OrganizationId != startup.OrganizationId)
             result = PhysicalMechanicFailure("account_payload_invalid");

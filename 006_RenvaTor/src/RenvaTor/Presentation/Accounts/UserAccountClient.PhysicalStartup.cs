@@ -180,7 +180,7 @@ internal sealed partial class UserAccountClient
         // A response must match the request, path, actor and prior revision. A schedule snapshot
         // for a different organization than the observed startup is also rejected, which keeps
         // mixed-organization state out of the cache.
-        if (!PhysicalScheduleValidation.Matches(result, intent, path, actor, previous) || result.Schedules is { } startupSnapshot && physicalStartupObserved is { } observedStartup && startupSnapshot.Control.OrganizationId != observedStartup.OrganizationId) result = ScheduleFailure("account_payload_invalid");
+        if (!PhysicalScheduleValidation.Matches(result, intent, path, actor, previous) || result.Schedules is { } startupSnapshot && ReferenceEquals(physicalStartupObservationOwner, owner) && physicalStartupObserved is { } observedStartup && startupSnapshot.Control.OrganizationId != observedStartup.OrganizationId) result = ScheduleFailure("account_payload_invalid");
         if (result.Schedules is { } observed)
         {
             // For the same control session, a response with a lower revision than the cached one
