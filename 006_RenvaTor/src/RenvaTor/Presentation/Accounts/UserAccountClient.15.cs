@@ -461,6 +461,7 @@ internal sealed partial class UserAccountClient :
         if (!PhysicalOperationsValidation.Matches(
                 result, intent, path, actor, previous) ||
             result.Operations is { } observed &&
+            physicalStartupObservationOwner == owner &&
             physicalStartupObserved is { } startupObserved &&
             observed.Control.OrganizationId != startupObserved.OrganizationId)
             result = OperationsFailure("account_payload_invalid");
