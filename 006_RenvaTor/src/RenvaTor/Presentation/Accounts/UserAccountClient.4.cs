@@ -167,6 +167,14 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                 : exception is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "hardware_learner_unavailable");
+            bda?.Invoke();
+            lock (gate)
+            {
+                // On failure the caller is answered at once. The request is still wound down below.
+                if (!ReferenceEquals(session, owner) || owner.Closing)
+                    result = failure("account_disconnected");
+                completion.TrySetResult(result);
+            }
         }
         var clean = true;
         // Cancellation is requested, and the send task is then awaited even after a timeout,
@@ -194,7 +202,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         }
         // The caller is completed before the step is traced.
         completion.TrySetResult(result);
-        trace(path, result);
+        trace(path, completion.Task.Result);
     }
 
     public HardwareRuntimeSnapshot? CurrentHardwareRuntime
@@ -394,7 +402,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                 published = PublishHardwareRuntimeLocked(owner, path, intent, selection, organizationId, operation, result, busy: false, publishBusy);
                 completion.TrySetResult(published);
             }
-            else if (ReferenceEquals(session, owner) && !owner.Closing)
+            else if (publishBusy && ReferenceEquals(session, owner) && !owner.Closing)
             {
                 current = current with { IsBusy = false };
                 QueueNotificationLocked();
