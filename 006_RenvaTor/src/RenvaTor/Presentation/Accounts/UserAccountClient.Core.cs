@@ -400,8 +400,11 @@ internal sealed partial class UserAccountClient
                 TaskCreationOptions.RunContinuationsAsynchronously);
             current = current with { IsBusy = true };
             QueueNotificationLocked();
-            acquisitionWorker = owner.Pending = Task.Run(
+            var demoWorker = owner.Pending = Task.Run(
                 () => RunDemoRailroadOwnedAsync(owner, organizationId, reset, completion));
+            acquisitionWorker = acquisitionWorker is null || acquisitionWorker.IsCompleted
+                ? demoWorker
+                : Task.WhenAll(acquisitionWorker, demoWorker);
             return completion.Task.WaitAsync(cancellationToken);
         }
     }

@@ -180,13 +180,16 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
             acquisitionObservation = completion.Task;
             // An observation does not take Pending, so it can run next to an admitted request;
             // acquisitionWorker still records it for DrainAcquisitionAsync.
-            acquisitionWorker = Task.Run(() => RunAcquisitionAsync(
+            var observationWorker = Task.Run(() => RunAcquisitionAsync(
                 owner,
                 "/api/v1/organization-acquisition",
                 null,
                 null,
                 completion,
                 true));
+            acquisitionWorker = acquisitionWorker is null || acquisitionWorker.IsCompleted
+                ? observationWorker
+                : Task.WhenAll(acquisitionWorker, observationWorker);
         }
         return completion.Task.WaitAsync(cancellationToken);
     }
@@ -267,7 +270,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
             // pending request while the account shows idle.
             current = current with { IsBusy = true };
             QueueNotificationLocked();
-            acquisitionWorker = owner.Pending = Task.Run(
+            var requestWorker = Task.Run(
                 () => RunAcquisitionAsync(
                     owner,
                     path,
@@ -275,6 +278,10 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     layoutId,
                     completion,
                     false));
+            owner.Pending = requestWorker;
+            acquisitionWorker = acquisitionWorker is null || acquisitionWorker.IsCompleted
+                ? requestWorker
+                : Task.WhenAll(acquisitionWorker, requestWorker);
             // The caller's token abandons only its wait; the worker, its deadline and the busy
             // flag still run to completion.
             return completion.Task.WaitAsync(cancellationToken);
