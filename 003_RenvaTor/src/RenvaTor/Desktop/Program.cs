@@ -127,7 +127,7 @@ internal static class Program
                 string launching = root ?? RuntimeHostEntry.PrepareInstalledDataRoot(null);
                 // The backend root sits inside the home folder, so its parent is where settings
                 // and logs are read.
-                string home = Path.GetDirectoryName(launching)!;
+                string home = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(launching))!;
                 RuntimeStartupConfiguration resolved = installed
                     ? RuntimeHostEntry.ResolveInstalledStartupConfiguration(home)
                     : origin == null

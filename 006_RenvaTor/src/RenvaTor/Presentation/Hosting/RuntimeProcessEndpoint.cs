@@ -26,7 +26,7 @@ public sealed class RuntimeProcessLaunch
     /// <summary>
     /// The root check above guarantees DataRoot itself is never a volume root.
     /// </summary>
-    public string ApplicationRoot => Path.GetDirectoryName(DataRoot) ?? throw new InvalidOperationException("The backend root has no containing folder.");
+    public string ApplicationRoot => Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(DataRoot)) ?? throw new InvalidOperationException("The backend root has no containing folder.");
     public PhoneThrottleOffer? PhoneThrottles => StartupConfiguration.PhoneThrottles;
     /// <summary>
     /// Matching is ordinal and case-sensitive; both the bare flag and its "=" form are rejected.
