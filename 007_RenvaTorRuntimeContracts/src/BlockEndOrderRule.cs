@@ -165,8 +165,8 @@ public static class BlockEndOrderRule
     /// </summary>
     private static (int Col, int Row)? Cell(JsonElement stamp, string name) =>
         stamp.TryGetProperty(name, out var end) && end.ValueKind == JsonValueKind.Object &&
-        end.TryGetProperty("col", out var col) && col.TryGetInt32(out var x) &&
-        end.TryGetProperty("row", out var row) && row.TryGetInt32(out var y)
+        end.TryGetProperty("col", out var col) && col.ValueKind == JsonValueKind.Number && col.TryGetInt32(out var x) &&
+        end.TryGetProperty("row", out var row) && row.ValueKind == JsonValueKind.Number && row.TryGetInt32(out var y)
             ? (x, y) : null;
 
     private static OrderedBlockEnd Identify(
