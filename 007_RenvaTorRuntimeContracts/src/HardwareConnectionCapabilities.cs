@@ -212,7 +212,7 @@ public static class HardwareConnectionCapabilities
     public static Decisions None => new(Capability.None, Capability.None);
 
     /// <summary>Decisions exactly reproducing one saved enabled mask (repair / preview).</summary>
-    public static Decisions FromSavedRow(Capability enabled) => new(enabled, Capability.None);
+    public static Decisions FromSavedRow(Capability enabled) => new(enabled, All & ~enabled);
 
     /// <summary>Operator switched a capability on.</summary>
     public Decisions Enable(Capability capability) => new(Enabled | capability, Disabled & ~capability);

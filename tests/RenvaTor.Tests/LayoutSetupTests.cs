@@ -59,6 +59,24 @@ public sealed class LayoutSetupTests
     }
 
     [Fact]
+    public void ASavedConnectionKeepsTheCapabilityItHadOffWhenItsDriverIsChanged()
+    {
+        var saved = new HardwareConnectionSettings
+        {
+            ConnectionId = Guid.NewGuid().ToString("D"), DriverType = "SIMULATOR", Mode = "SIMULATOR", DisplayName = "Bench",
+            CanTrackPower = true, CanLocoControl = true, CanTurnoutControl = true, CanSignalControl = true, CanProgramming = true,
+        };
+        var editor = new HardwareConnectionEditorViewModel(HardwareConnectionsSnapshot.Empty with { Connections = [saved] }, () => { }, saved);
+        editor.Driver = editor.Drivers.Single(row => row.Code == "DCC_EX");
+        Assert.False(editor.Capabilities.Single(row => row.Flag == HardwareConnectionCapabilities.Capability.Detection).Enabled);
+
+        // A new connection still takes the chosen driver's defaults.
+        var fresh = new HardwareConnectionEditorViewModel(HardwareConnectionsSnapshot.Empty, () => { });
+        fresh.Driver = fresh.Drivers.Single(row => row.Code == "DCC_EX");
+        Assert.True(fresh.Capabilities.Single(row => row.Flag == HardwareConnectionCapabilities.Capability.Detection).Enabled);
+    }
+
+    [Fact]
     public async Task FortySavesOfAHardwareConnectionInOneBackendRunAllLand()
     {
         var token = TestContext.Current.CancellationToken;

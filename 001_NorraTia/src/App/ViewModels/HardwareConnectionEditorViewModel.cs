@@ -355,7 +355,10 @@ public sealed class HardwareConnectionEditorViewModel : ObservableObject
         primary = original.IsPrimary;
         autoConnect = original.AutoConnect;
         driver = Drivers.FirstOrDefault(row => row.Code == (HardwareConnectionCapabilities.Find(original.DriverType)?.DriverType ?? original.DriverType));
-        decisions = HardwareConnectionCapabilities.Decisions.FromSavedRow(HardwareConnectionCapabilities.Read(original));
+        // A row with no driver yet has no saved capabilities to keep: the chosen driver's defaults apply.
+        decisions = string.IsNullOrEmpty(original.DriverType)
+            ? HardwareConnectionCapabilities.Decisions.None
+            : HardwareConnectionCapabilities.Decisions.FromSavedRow(HardwareConnectionCapabilities.Read(original));
         (HardwareConnectionCapabilities.Capability Flag, string Label)[] capabilityRows =
         [
             (HardwareConnectionCapabilities.Capability.TrackPower, "Track power"),
