@@ -26,5 +26,7 @@ public sealed class PhoneThrottleOffer
 
 	public string Host { get; }
 	public int Port { get; }
-	public string Address => $"https://{Host}:{Port}";
+	public string Address => Host.Contains(':') && !Host.StartsWith('[')
+		? $"https://[{Host}]:{Port}"
+		: $"https://{Host}:{Port}";
 }
