@@ -1,5 +1,5 @@
 // A stand-in for the command stations the program drives, which cannot be had here. It is no command station and
-// drives no railway: written from what the program's own drivers (005_RenvaTorRuntimeCore: LocoNetConnectionRuntime,
+// drives no railway: written from what the program's own drivers (src/RenvaTor.Runtime/Core: LocoNetConnectionRuntime,
 // XpressNetDriverRuntime, NceDriverRuntime, DccExDriverRuntime, EcosDriverRuntime, MarklinDriverRuntime,
 // Z21DriverRuntime and their packet classes) send and read, each kind on its own link: LocoNet, XpressNet and NCE
 // over a pseudo-terminal it opens itself, DCC-EX, ECoS and Märklin over TCP and Z21 over UDP on 127.0.0.1. Each
