@@ -3,7 +3,7 @@ using  RenvaTor.Presentation.Hosting;
 using  RenvaTor.Runtime.Contracts;
 using System.Threading;
 
-namespace RenvaTor.Presentation.  Accounts;
+namespace RenvaTor.Presentation.Accounts;
 
 internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
     INativeCrewCatalogClient,
