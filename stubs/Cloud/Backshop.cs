@@ -1,6 +1,6 @@
 // STAND-IN (see Program.cs): the backshop field board (GET /api/backshop/field/today, /field/work-items/{id}) and
 // the mesh witness lease (POST /api/backshop/assistant/mesh/witness/acquire, /takeover, /release), in the shapes
-// 005's CloudDeviceAuthTransport.cs, .5 and .Mesh read and send.
+// 005's CloudDeviceAuthTransport.cs, .MeshRegistry and .Mesh read and send.
 // The board's work items are those the command line names, --work-item=TITLE (repeatable), open, in that order;
 // it holds no sessions or counters, and an item's history is empty. The witness lease is held per mesh (layout)
 // by one node at a time, for 60 seconds after each grant; every grant writes a new generation.

@@ -1,4 +1,4 @@
-// STAND-IN (see Program.cs): the organization's crew, in the shapes 005's CloudDeviceAuthTransport.2.cs and
+// STAND-IN (see Program.cs): the organization's crew, in the shapes 005's CloudDeviceAuthTransport.CrewDirectory.cs and
 // .Crew.cs read. The members the program creates (POST /api/rc/crew/members) and the assignments it makes, binds,
 // links and releases are kept in memory and listed back (/api/rc/crew/members, /principals for a session of
 // Sessions.cs, /assignments, /me/eligibility; the directory /api/crew/members and its status write). The roster

@@ -1,5 +1,5 @@
 // STAND-IN (see Program.cs): the layout and panel editor's catalog, in the shapes 005's CloudDeviceAuthTransport
-// pieces send and read (.3 editor writes and switchboard, .4 derive/signal groups/element types/episodes, .3 trains
+// pieces send and read (.LayoutUploads editor writes and switchboard, .EditorWrites derive/signal groups/element types/episodes, .LayoutUploads trains
 // sync). It keeps in memory the panels and cells the editor writes and answers
 // the switchboard document from them. A layout is one of Layouts.cs's list; another is 404 (refused in words).
 // - GET /api/rc/element-types: the element types of the file given as --element-types=FILE (stubs/Cloud/

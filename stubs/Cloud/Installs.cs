@@ -1,7 +1,7 @@
 // STAND-IN (see Program.cs): this organization's installs and what they report, in the shapes 005's
-// CloudDeviceAuthTransport pieces read: POST /api/rc/installs/register (.5.cs: an install's public key, answered
-// with the organization LCC node byte it is given), /api/rc/installs/milestones (.4.cs), /api/rc/installs/capability
-// (NodeCapability.cs) and /api/rc/telemetry/driver-usage (.3.cs). Milestones and capability name no install: they
+// CloudDeviceAuthTransport pieces read: POST /api/rc/installs/register (RegisterInstallAsync, .MeshRegistry.cs: an install's public key, answered
+// with the organization LCC node byte it is given), /api/rc/installs/milestones (RecordInstallMilestoneAsync, .EditorWrites.cs), /api/rc/installs/capability
+// (NodeCapability.cs) and /api/rc/telemetry/driver-usage (UploadDriverUsageAsync, .LayoutUploads.cs). Milestones and capability name no install: they
 // count for the install the caller's device session registered. Driver-usage batches name theirs; their events
 // are kept by id (the batch signature is not checked). What arrives is kept in memory.
 using System.Collections.Concurrent;

@@ -1,7 +1,7 @@
 // STAND-IN (see Program.cs): the organization's layouts. GET /api/rc/layouts lists them (those named by
 // --layout=ID:NAME, then those the demo route added), POST /api/rc/layouts/demo adds the layout the program calls
 // the demo railroad (or answers the one there is), POST /api/rc/layouts/{id}/mesh-pairing/rotate records a
-// rotation of that layout's pairing code; in the shapes 005's CloudDeviceAuthTransport.3.cs and .5.cs read.
+// rotation of that layout's pairing code; in the shapes 005's CloudDeviceAuthTransport.LayoutUploads.cs and .MeshRegistry.cs read.
 // The layouts hold no content: no package is made from them (Packages.cs refuses every export).
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;

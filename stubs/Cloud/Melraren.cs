@@ -1,6 +1,6 @@
 // STAND-IN (see Program.cs): the cloud's rules assistant, Melraren (POST /api/rc/melraren/start, /layout/start,
-// /turn, /proposals/{turnId}/confirm, GET /rulebook-for-layout), in the shapes 005's CloudDeviceAuthTransport .8,
-// .10 and .RowDefects read. The assistant itself is not rebuilt: the stand-in keeps each session and its turns,
+// /turn, /proposals/{turnId}/confirm, GET /rulebook-for-layout), in the shapes 005's CloudDeviceAuthTransport .SessionEnd,
+// .SendPath and .RowDefects read. The assistant itself is not rebuilt: the stand-in keeps each session and its turns,
 // answers a turn with a proposal made from that turn (one rule holding the turn's words and parameters, hashed so
 // it can be confirmed), and records a confirmed proposal as a rule in its layout's rulebook.
 // Options: --rulebook=LAYOUT_ID (repeatable): a layout that has a rulebook from the start.

@@ -1,5 +1,5 @@
 // STAND-IN (see Program.cs): the organization's mesh registry, POST /api/rc/mesh-sessions/report, in the shape
-// 005's CloudDeviceAuthTransport.5 (RecordMeshMembershipAsync) sends and reads. A report is kept under its
+// 005's CloudDeviceAuthTransport.MeshRegistry.cs (RecordMeshMembershipAsync) sends and reads. A report is kept under its
 // (meshSessionId, term): the same report again records nothing new, another primary for a kept key is a conflict.
 using System.Collections.Concurrent;
 using System.Text.Json;

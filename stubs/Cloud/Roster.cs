@@ -1,5 +1,5 @@
 // STAND-IN (see Program.cs): the organization's roster, in the shapes 005's CloudDeviceAuthTransport.Catalog.cs
-// (GET /api/rc/rollingstock) and .8.cs (GET /api/rc/consists) read. The program only reads it (rolling stock is
+// (GET /api/rc/rollingstock) and .SessionEnd.cs (GET /api/rc/consists) read. The program only reads it (rolling stock is
 // added on the web), so it holds what the command line names:
 //   --rolling-stock=ROAD:NUMBER:DCC:TYPE:SCALE   one piece of rolling stock (its name is "ROAD NUMBER")
 //   --consist=NAME:ADDRESS:DCC,DCC,...           an advanced consist at ADDRESS of the rolling stock with those

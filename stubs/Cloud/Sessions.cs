@@ -1,5 +1,5 @@
-// STAND-IN (see Program.cs): the organization's sessions, in the shapes 005's CloudDeviceAuthTransport.6.cs, .8.cs,
-// .OperatingSessions.cs and .3.cs read. One list in memory, empty at start, serves both names the program uses:
+// STAND-IN (see Program.cs): the organization's sessions, in the shapes 005's CloudDeviceAuthTransport.OpsSessions.cs, .SessionEnd.cs,
+// .OperatingSessions.cs and .LayoutUploads.cs read. One list in memory, empty at start, serves both names the program uses:
 // the multiplayer operations sessions (/api/rc/sessions: create, join, participants, start/pause/resume/complete,
 // end, the dispatch plane's board reports and the state read back from the last of them) and the operating
 // sessions (/api/rc/operating-sessions: start, which opens an operations session with the starter as its host,

@@ -1,6 +1,6 @@
 // STAND-IN (see Program.cs): device sign-in (POST /api/auth/device/login), session restore (/refresh),
 // sign-out (/revoke) and the switch to an organization (/organization) for the one account, in the shapes 005's
-// CloudDeviceAuthTransport.SignIn.cs, .10.cs and CloudAuthProtocol.Grant read.
+// CloudDeviceAuthTransport.SignIn.cs, .SendPath.cs and CloudAuthProtocol.Grant read.
 using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.AspNetCore.Builder;

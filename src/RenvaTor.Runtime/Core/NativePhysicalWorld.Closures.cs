@@ -9,7 +9,7 @@ namespace RenvaTor.Runtime.Core;
 internal sealed partial class NativePhysicalWorld
 {
     private sealed partial class azd {
-        // The meet closure's captured state (its other half stood in piece .20, which is out by rule).
+        // The meet closure's captured state (its other half stood in NativePhysicalWorld.UnusedClosures.cs, which is out by rule).
         public System.Guid primaryId;
         public System.Guid secondaryId;
         public System.Collections.Generic.HashSet<System.Guid> meetBlocks;
