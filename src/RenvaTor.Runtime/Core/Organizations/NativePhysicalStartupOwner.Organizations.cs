@@ -144,7 +144,7 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
         string dialKey)
     {
         // A takeover releases the current holder's obligation first (AcquireHostedCabAsync,
-        // NativePhysicalStartupOwner.71.cs) and then acquires under the lock as a separate step.
+        // NativePhysicalStartupOwner.CabTakeover.cs) and then acquires under the lock as a separate step.
         return await AcquireHostedCabAsync(source, client, virtualAddress, dialKey).ConfigureAwait(false);
     }
 

@@ -8,7 +8,7 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
-    // The owner's collaborators, passed to the constructor (NativePhysicalStartupOwner.14.cs).
+    // The owner's collaborators, passed to the constructor (NativePhysicalStartupOwner.Construction.cs).
     private readonly OrganizationRuntimeLayoutCapture input;
     private readonly NativeHardwareConnectionOwner hardware;
     private readonly OrganizationFileOwner files;

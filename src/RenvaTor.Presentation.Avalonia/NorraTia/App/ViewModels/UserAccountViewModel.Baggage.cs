@@ -6,7 +6,7 @@ namespace NorraTia.App.ViewModels;
 
 /// <summary>
 /// The baggage and station cargo (mail and express) forms of the account surface and the gates
-/// the operations of .8 (PhysicalBaggageOperation, PhysicalStationCargoOperation) check before
+/// the operations of .CargoOperations (PhysicalBaggageOperation, PhysicalStationCargoOperation) check before
 /// they send. The gates follow the simulation screen's: the server's allowed actions are needed,
 /// and each action adds its own input checks.
 /// </summary>

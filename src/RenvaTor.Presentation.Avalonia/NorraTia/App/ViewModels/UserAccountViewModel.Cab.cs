@@ -6,7 +6,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// The physical cab assignment state of the account surface: the cab answer this view last
 /// adopted and the account, files and startup scope it was adopted under. The cab request applies
-/// its answer through the display class alm (.10).
+/// its answer through the display class alm (.CommandScopes).
 /// </summary>
 public sealed partial class UserAccountViewModel
 {
@@ -100,7 +100,7 @@ public sealed partial class UserAccountViewModel
             _ => ControlReason(reason),
         };
 
-    /// <summary>The state one cab request carries from its send to ApplyResult (.10).</summary>
+    /// <summary>The state one cab request carries from its send to ApplyResult (.CommandScopes).</summary>
     private sealed partial class alm
     {
         public UserAccountViewModel mor = null!;

@@ -7,9 +7,9 @@ using RenvaTor.Runtime.Contracts;
 namespace NorraTia.App.ViewModels;
 
 /// <summary>
-/// The conductor's freight of the account surface (orders sent through agf of .7, the pickup and
-/// coupling gates the freight request of .10 checks), the crew paperwork export (.7), the job
-/// choices, the restricted-speed report (.15), the dispatch request the point commands send (.5),
+/// The conductor's freight of the account surface (orders sent through agf of .RequestScopes, the pickup and
+/// coupling gates the freight request of .CommandScopes checks), the crew paperwork export (.RequestScopes), the job
+/// choices, the restricted-speed report (.WorkRunners), the dispatch request the point commands send (.Announcements),
 /// and the clearing of the formation and cab scopes when the startup is lost.
 /// </summary>
 public sealed partial class UserAccountViewModel

@@ -9,7 +9,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// The physical control state of the account surface: the control the backend reported for the
 /// running startup, the train chosen to drive, the claim and drive form, and the gates that
-/// RunPhysicalControlAsync (.9) checks before it sends.
+/// RunPhysicalControlAsync (.ControlRunner) checks before it sends.
 /// </summary>
 public sealed partial class UserAccountViewModel
 {

@@ -7,7 +7,7 @@ namespace NorraTia.App.ViewModels;
 
 /// <summary>
 /// The physical freight state of the account surface: the freight answer adopted for the control
-/// train, the set-out and pickup form, and the request that runs the scope classes of .10
+/// train, the set-out and pickup form, and the request that runs the scope classes of .CommandScopes
 /// (FreightCommandScope, FreightRequestScope).
 /// </summary>
 public sealed partial class UserAccountViewModel

@@ -8,7 +8,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// What PhysicalFreightView reads of the control train's freight: the standing cuts of the freight
 /// answer the backend reported (physicalFreight), the set-out and pick-up form, and the set-out,
-/// pick-up and coupling requests sent through BeginPhysicalFreightAsync (FreightRequestScope, .10).
+/// pick-up and coupling requests sent through BeginPhysicalFreightAsync (FreightRequestScope, .CommandScopes).
 /// </summary>
 public sealed partial class UserAccountViewModel
 {

@@ -8,7 +8,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// The hardware state of the account surface: the saved connections of the open layout and the
 /// hardware runtime that drives them, as this view last read them, and the reads of both. The
-/// runtime answer is applied by LoadHardwareRuntimeAsync (.6).
+/// runtime answer is applied by LoadHardwareRuntimeAsync (.StartupLoads).
 /// </summary>
 public sealed partial class UserAccountViewModel
 {

@@ -8,7 +8,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// The physical industry state of the account surface: the industry answer adopted for the
 /// running session and the start form (site, cut, track span, operation, commodity, cycles).
-/// The request runs the scope classes of .10/.11 (IndustryCommandScope, amf,
+/// The request runs the scope classes of .CommandScopes/.OperationScopes (IndustryCommandScope, amf,
 /// PhysicalIndustryOperationScope).
 /// </summary>
 public sealed partial class UserAccountViewModel
@@ -92,8 +92,8 @@ public sealed partial class UserAccountViewModel
         };
 
     /// <summary>
-    /// Runs one industry action: amf checks and sends (.10), PhysicalIndustryOperationScope applies
-    /// the answer (.11), and a refresh asked for meanwhile runs after it.
+    /// Runs one industry action: amf checks and sends (.CommandScopes), PhysicalIndustryOperationScope applies
+    /// the answer (.OperationScopes), and a refresh asked for meanwhile runs after it.
     /// </summary>
     private async Task<PhysicalIndustryResult> BeginPhysicalIndustryAsync(string action)
     {
@@ -137,7 +137,7 @@ public sealed partial class UserAccountViewModel
         return apply.result;
     }
 
-    /// <summary>The state one industry request carries to ApplyIndustryResult (.11): the owner and action, and what was sent.</summary>
+    /// <summary>The state one industry request carries to ApplyIndustryResult (.OperationScopes): the owner and action, and what was sent.</summary>
     private sealed partial class PhysicalIndustryOperationScope
     {
         public (UserAccountViewModel mqb, string action) mqe;

@@ -8,7 +8,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// What PhysicalInspectionView reads of car inspection on the control train: the inspection work,
 /// cars and findings of the ledger the backend reported (physicalInspection), the choices of the
-/// form, and the actions sent through BeginPhysicalInspectionAsync (PhysicalInspectionCommit, .12).
+/// form, and the actions sent through BeginPhysicalInspectionAsync (PhysicalInspectionCommit, .WorkCommits).
 /// </summary>
 public sealed partial class UserAccountViewModel
 {

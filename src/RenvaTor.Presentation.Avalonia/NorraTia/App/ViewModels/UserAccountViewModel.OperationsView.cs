@@ -310,7 +310,7 @@ public sealed partial class UserAccountViewModel
     /// <summary>
     /// Saves the crew packet of the operator's engineer job as a PDF: the scope is captured, the
     /// file chosen, the scope checked again and the packet exported (PaperworkPreparation,
-    /// PaperworkPicker, PaperworkRequest and PaperworkCompletion of .7).
+    /// PaperworkPicker, PaperworkRequest and PaperworkCompletion of .RequestScopes).
     /// </summary>
     private async Task SavePhysicalCrewPaperworkAsync()
     {

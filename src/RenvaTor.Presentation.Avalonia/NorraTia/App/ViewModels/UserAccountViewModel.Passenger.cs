@@ -6,7 +6,7 @@ namespace NorraTia.App.ViewModels;
 
 /// <summary>
 /// The passenger, station, ticket, baggage, hostler and ground selections of the account surface,
-/// and the titles the row helpers of .4 build from them.
+/// and the titles the row helpers of .RowHelpers build from them.
 /// </summary>
 public sealed partial class UserAccountViewModel
 {

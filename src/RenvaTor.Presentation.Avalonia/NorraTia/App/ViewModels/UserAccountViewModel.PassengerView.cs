@@ -323,7 +323,7 @@ public sealed partial class UserAccountViewModel
         PhysicalTicketAction("reconcile-ticket-book") && PhysicalTicketBookReportedTotal is not null
         && SelectedPhysicalTicketBook!.GroupIds.All(id => SelectedPhysicalTicketBook.Tickets.Any(ticket => ticket.GroupId == id && ticket.CollectionEvidence is not null));
 
-    /// <summary>Fills the station and ticket book fields of .16 from the selected station's work.</summary>
+    /// <summary>Fills the station and ticket book fields of .StationTickets from the selected station's work.</summary>
     private void RefreshPhysicalStationPassengerView()
     {
         var work = SelectedPhysicalStationPassengerWork;
@@ -630,7 +630,7 @@ public sealed partial class UserAccountViewModel
     private IAsyncRelayCommand PhysicalBaggageCommand(string action, Func<bool> allowed) =>
         FollowPhysicalPassenger(new AsyncRelayCommand(() => RunPhysicalBaggageAsync(action), allowed));
 
-    /// <summary>The station and ticket book commands of .16, made on the first read of the passenger screen.</summary>
+    /// <summary>The station and ticket book commands of .StationTickets, made on the first read of the passenger screen.</summary>
     private void MakePhysicalStationPassengerCommands()
     {
         CreatePhysicalStationPassengerCommand = PhysicalPassengerCommand("create-station-passenger-work", () => CanCreatePhysicalStationPassenger);
@@ -648,7 +648,7 @@ public sealed partial class UserAccountViewModel
         ReconcilePhysicalTicketBookCommand = PhysicalPassengerCommand("reconcile-ticket-book", () => CanReconcilePhysicalTicketBook);
     }
 
-    /// <summary>Runs one baggage action through the operation of .8, as the mail and express actions run theirs.</summary>
+    /// <summary>Runs one baggage action through the operation of .CargoOperations, as the mail and express actions run theirs.</summary>
     private async Task RunPhysicalBaggageAsync(string action)
     {
         var operation = new PhysicalBaggageOperation { owner = this, action = action };

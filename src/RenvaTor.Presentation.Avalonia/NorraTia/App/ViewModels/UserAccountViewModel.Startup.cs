@@ -9,7 +9,7 @@ namespace NorraTia.App.ViewModels;
 /// The physical startup state of the account surface: the startup the backend reported for the
 /// open layout, the train, block and facing chosen for a placement, and the gates of the startup
 /// actions. The startup request itself (BeginPhysicalStartupAsync) applies its answer through
-/// the display class of .7.
+/// the display class of .RequestScopes.
 /// </summary>
 public sealed partial class UserAccountViewModel
 {
@@ -310,7 +310,7 @@ public sealed partial class UserAccountViewModel
         NotifyStartupViewCommands();
     }
 
-    /// <summary>The state one startup request carries from its send to ApplyResult (.7).</summary>
+    /// <summary>The state one startup request carries from its send to ApplyResult (.RequestScopes).</summary>
     private sealed partial class aec
     {
         public UserAccountViewModel mba = null!;

@@ -9,7 +9,7 @@ namespace NorraTia.App.ViewModels;
 /// What the mail and express screen (PhysicalStationCargoView) reads beyond the station cargo gates
 /// of .Baggage: the carrying-instruction draft (cars and consignments), the choice lists and texts
 /// built from the conductor job's station cargo and service equipment, and the commands that run
-/// the operation of .8 (PhysicalStationCargoOperation) through the operations client.
+/// the operation of .CargoOperations (PhysicalStationCargoOperation) through the operations client.
 /// </summary>
 public sealed partial class UserAccountViewModel
 {
@@ -329,7 +329,7 @@ public sealed partial class UserAccountViewModel
         FollowPhysicalStationCargo(new AsyncRelayCommand(() => RunPhysicalStationCargoAsync(action), allowed));
 
     /// <summary>
-    /// Runs one station cargo action: the operation of .8 checks and sends it (Begin), and checks
+    /// Runs one station cargo action: the operation of .CargoOperations checks and sends it (Begin), and checks
     /// and adopts the answer (Complete). An action Begin refuses sends nothing.
     /// </summary>
     private async Task RunPhysicalStationCargoAsync(string action)

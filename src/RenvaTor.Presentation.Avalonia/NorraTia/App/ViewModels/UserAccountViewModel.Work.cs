@@ -8,9 +8,9 @@ namespace NorraTia.App.ViewModels;
 
 /// <summary>
 /// The crew work of the account surface on the control train: maintenance-of-way (run by
-/// RunPhysicalTrackWorkAsync, .15, over the operation scope of .11), mechanical work (run by
-/// RunPhysicalMechanicAsync, .15), car inspection, and the names and titles the history lines of
-/// .5 use for passenger, baggage, station cargo, industry and hosted-phone rows.
+/// RunPhysicalTrackWorkAsync, .WorkRunners, over the operation scope of .OperationScopes), mechanical work (run by
+/// RunPhysicalMechanicAsync, .WorkRunners), car inspection, and the names and titles the history lines of
+/// .Announcements use for passenger, baggage, station cargo, industry and hosted-phone rows.
 /// </summary>
 public sealed partial class UserAccountViewModel
 {
@@ -523,7 +523,7 @@ public sealed partial class UserAccountViewModel
     public IAsyncRelayCommand RefreshPhysicalInspectionCommand { get; private set; } = null!;
 
     /// <summary>
-    /// Runs one inspection action through PhysicalInspectionCommit (.12): Prepare checks the gates
+    /// Runs one inspection action through PhysicalInspectionCommit (.WorkCommits): Prepare checks the gates
     /// and sends, Apply validates and adopts the reply; a refresh asked for meanwhile runs after.
     /// </summary>
     private async Task<PhysicalInspectionResult> BeginPhysicalInspectionAsync(string action)

@@ -8,7 +8,7 @@ using NorraTia.App.ViewModels;
 namespace NorraTia.App.Views;
 
 /// <summary>
-/// The item builders of the code-built panel (.2 BuildLayout): the saved-slot and runtime choices,
+/// The item builders of the code-built panel (.Layout BuildLayout): the saved-slot and runtime choices,
 /// the runtime rows, the account content and the connection editor.
 /// </summary>
 public sealed partial class HardwareConnectionsView

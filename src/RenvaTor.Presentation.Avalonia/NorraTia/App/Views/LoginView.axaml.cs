@@ -85,5 +85,5 @@ public partial class LoginView : UserControl
             selected.BringIntoView();
     }
     // SetupSections (the section names, matched ordinally against the expander names in
-    // markup) stands in LoginView.2.axaml.cs.
+    // markup) stands in LoginView.SectionNames.axaml.cs.
 }

@@ -8,7 +8,7 @@ using RenvaTor.Runtime.Contracts;
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
     // Industry change written against another version of PhysicalIndustryRequest/PhysicalIndustryProtocol;
-    // the current form of ChangeIndustryAsync stands in NativePhysicalStartupOwner.64.cs. Kept out of the build by rule.
+    // the current form of ChangeIndustryAsync stands in NativePhysicalStartupOwner.IndustryInspection.cs. Kept out of the build by rule.
     public async Task<PhysicalIndustryResult> ChangeIndustryAsync(
         PhysicalIndustryRequest request,
         string path,

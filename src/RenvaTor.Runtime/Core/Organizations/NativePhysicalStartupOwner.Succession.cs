@@ -11,7 +11,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 {
     // Succession written against another version of the schedule engine (PreparePlan, FlankProtectionPath,
     // the six-argument PhysicalAutomaticRun, ScheduleTrainGateway); the current form of
-    // TryAdvancePhysicalSuccessionsAsync stands in NativePhysicalStartupOwner.48.cs. Kept out of the build by rule.
+    // TryAdvancePhysicalSuccessionsAsync stands in NativePhysicalStartupOwner.ScheduleChains.cs. Kept out of the build by rule.
     private async Task TryAdvancePhysicalSuccessionsAsync()
     {
         // Candidates are collected under the lock, then planned outside it, because PreparePlan

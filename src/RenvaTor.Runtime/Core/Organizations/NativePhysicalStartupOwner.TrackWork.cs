@@ -11,7 +11,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
 {
     // Track work handled by posting to the control routes, written against another version of
     // PhysicalTrackWorkRequest (PostJson); nothing calls it, the current form is ChangeTrackWorkAsync
-    // in NativePhysicalStartupOwner.71.cs. Kept out of the build by rule.
+    // in NativePhysicalStartupOwner.CabTakeover.cs. Kept out of the build by rule.
     internal async Task<PhysicalTrackWorkResult> TrackWorkAsync(PhysicalTrackWorkRequest request, string path,
         Guid actor, CancellationToken cancellation = default,
         Func<string?>? authorization = null)
