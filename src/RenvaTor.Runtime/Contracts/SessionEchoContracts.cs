@@ -1,7 +1,7 @@
 namespace RenvaTor.Runtime.Contracts;
 
 /// <summary>
-/// Industry-spot catalogue (RenvaTor.Controller.Backend#9513). The simulation's local read model of the
+/// Industry-spot catalogue. The simulation's local read model of the
 /// levels museum's industry API, delivered down the level topic: layout shape, assigned Yard cars, the live record as
 /// defaults, and revisions the UI rebases/blocks against. One immutable value, swappable wholesale when the control
 /// plane republishes. Process-local - the catalogue is never authoritative on the wire or persisted; spots carry no
@@ -20,7 +20,7 @@ public sealed record IndustrySpotsSnapshot(
     bool EditingAvailable,
     string? EditingReason = null);
 /// <summary>
-/// Install-milestone outcome reporting wire contract (controller #9295), shared by crew and validator. The record
+/// Install-milestone outcome reporting wire contract, shared by crew and validator. The record
 /// itself — read path, milestone names, and the settle poll — lives with the crew's reporter; the clicks-wanted
 /// negotiation is consumed by the validator so both ends bind one definition.
 /// </summary>
@@ -112,7 +112,7 @@ public sealed record FirstRunClicksReceipt(bool Success, bool Settled, string? E
 
 /// <summary>One member milestone record. Milestone is a wire name, State a wire state (both plain strings so an
 /// unknown future value still parses fail-silent); LayoutId is set only on simulated-movement recorded states.
-/// Reason carries the screenshot-less-refusal reason slugs the RenvaTor.Controller.Backend#15109 deal adds
+/// Reason carries the screenshot-less-refusal reason slugs the backend adds
 /// (no_primary_layout, no_attribution_link, rejected, not_eligible) over the unchanged 200 state=refused; unknown
 /// slugs pass through verbatim (future new language flows through). Null and ignored when the state is not refused.</summary>
 public sealed record InstallMilestoneEntry(

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace RenvaTor.Runtime.Contracts;
 
 /// <summary>
-/// One organization the signed-in managing user belongs to, for the switcher (#971).
+/// One organization the signed-in managing user belongs to, for the switcher.
 /// </summary>
 /// <remarks>
 /// Each row shows the organization's name, the user's role there, and the plan that role pays for.

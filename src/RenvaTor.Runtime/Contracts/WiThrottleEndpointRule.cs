@@ -6,7 +6,7 @@ namespace RenvaTor.Runtime.Contracts;
 
 /// <summary>
 /// The single rule the Save gate and the worker runtime share for what onto-the-wire listening
-/// endpoint a <c>WITHROTTLE</c> connection has (#993).
+/// endpoint a <c>WITHROTTLE</c> connection has.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -33,7 +33,7 @@ internal sealed record BlockOccupancyDefinition(Guid BlockId, BlockNodeKind Kind
     internal ImmutableArray<Guid> IndicatorContacts =>
         Logical?.IndicatorContacts ?? ImmutableArray<Guid>.Empty;
 
-    /// <summary>The flagman composition ids used only by the #88 enabling indicator baseline.</summary>
+    /// <summary>The flagman composition ids used only by the enabling indicator baseline.</summary>
     internal ImmutableArray<Guid> CompositionFlagmanIds => Logical?.FlagmanIds ?? ImmutableArray<Guid>.Empty;
 
     /// <summary>Whether this definition carries a flagman composition (detectors or missing trigger).

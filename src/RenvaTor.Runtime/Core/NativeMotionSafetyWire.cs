@@ -4,7 +4,7 @@ namespace RenvaTor.Runtime.Core;
 
 /// <summary>
 /// The closed, versioned selector replacing ADR-0109's open reset grammar.
-/// Any prose form or engine below #65 is typed incompatibility, never a silent reset.
+/// Any prose form or an engine older than this selector is typed incompatibility, never a silent reset.
 /// </summary>
 internal sealed record NativeMarkerResetMode(
     string Name,

@@ -6,7 +6,7 @@ namespace RenvaTor.Runtime.Core;
 /// Which buses a train's consist powers, read in one place. A consist names the connection each power unit raises its
 /// feed on, or none — in which case the train's own output connection is its bus, which is how an operator at the throttle
 /// still energizes an unadorned one-unit layout. Three owners had each typed the fallback out: the energization model, the
-/// native consist mover, and the drive-busy notice. The unassigned precedent (#2069) is what put one copy's fallback to
+/// native consist mover, and the drive-busy notice. The unassigned precedent is what put one copy's fallback to
 /// someone else's bus; a second copy then failed to follow a moved bus at all, so the notice read the bus the operator left
 /// while the driver answered the bus the consist moved to.
 /// </summary>

@@ -60,7 +60,7 @@ internal static class NativeTrainContactSpot
             }
 
             // A vehicle that ships no contact at its leading end adds its whole length to the setback, and the next
-            // vehicle's contact is measured behind it (#12566). A vehicle whose length cannot be read leaves the
+            // vehicle's contact is measured behind it. A vehicle whose length cannot be read leaves the
             // train's contact unmeasurable.
             if (RuntimeTrainComposition.UnitLengthMm(unit.RollingStockId, unit.LengthMm, inventory) is not { } length)
             {
@@ -70,7 +70,7 @@ internal static class NativeTrainContactSpot
             setback += length;
         }
 
-        // An empty formation has no leading vehicle to measure, so it answers no spot rather than zero (#2016).
+        // An empty formation has no leading vehicle to measure, so it answers no spot rather than zero.
         return units.Count == 0 ? null : setback;
     }
 

@@ -9,7 +9,7 @@ namespace RenvaTor.Runtime.Core.HardwareDetection;
 /// detection can never block real setup from connecting later. Opened only after smart setup's main
 /// connection has failed, and closed as soon as detection finishes, so the server's own monitoring of that
 /// same port is only ever briefly handed over rather than shared outright. Implementations live in the
-/// startup composition (the JMRI idea, #3337).
+/// startup composition (the JMRI idea).
 /// </summary>
 public interface IHardwareDetectionSerialPort : IAsyncDisposable
 {

@@ -21,7 +21,7 @@ internal sealed class LocoNetInventoryRunner(
     private readonly LocoNetInventoryCollector collector = new();
 
     /// <summary>
-    /// Runs against the open port of a live LocoNet session (#84). Every request goes out through
+    /// Runs against the open port of a live LocoNet session. Every request goes out through
     /// the session's port.
     /// </summary>
     internal LocoNetInventoryRunner(

@@ -54,7 +54,7 @@ internal sealed record LocoNetIplDevice(int DeviceCode, int SlaveCode, int Firmw
     internal string? Model =>
         Models.GetValueOrDefault(DeviceCode) ?? Unconfirmed.GetValueOrDefault(DeviceCode);
 
-    // Carried with the model so the report can say so wherever it repeats it (#95)
+    // Carried with the model so the report can say so wherever it repeats it
     internal bool ModelUnconfirmed => !Models.ContainsKey(DeviceCode) && Unconfirmed.ContainsKey(DeviceCode);
 
     /// <summary>A plug-in that rides on this unit. Zero, or the unit's own code, means none.</summary>
@@ -73,7 +73,7 @@ internal sealed record LocoNetIplDevice(int DeviceCode, int SlaveCode, int Firmw
     {
         var describedModel = Model is { } model
             ? ModelUnconfirmed
-                // Named either way, so the operator can tell a verified model from one that was not (#95)
+                // Named either way, so the operator can tell a verified model from one that was not
                 ? $"{model} (device code {Hex(DeviceCode)}, model not confirmed by Digitrax)"
                 : model
             : $"Unknown device (code {Hex(DeviceCode)})";
@@ -156,7 +156,7 @@ internal sealed record LocoNetIplDevice(int DeviceCode, int SlaveCode, int Firmw
             [0x7C] = "DS78V",
         }.ToFrozenDictionary();
 
-    // Not claimed as Digitrax model numbers: #95.
+    // Not claimed as Digitrax model numbers.
     private static readonly System.Collections.Frozen.FrozenDictionary<int, string> Unconfirmed =
         new Dictionary<int, string> { [0xA8] = "BDL168" }.ToFrozenDictionary();
 

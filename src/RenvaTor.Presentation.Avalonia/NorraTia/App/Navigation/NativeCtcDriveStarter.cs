@@ -7,7 +7,7 @@ using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.Navigation;
 
-/// <summary>Starts the CTC board with the layout the operator has open, and reflects the track power outlet (#1397).</summary>
+/// <summary>Starts the CTC board with the layout the operator has open, and reflects the track power outlet.</summary>
 public sealed class NativeCtcDriveStarter :
     ICtcDriveStarter
 {
@@ -17,7 +17,7 @@ public sealed class NativeCtcDriveStarter :
     private bool driveWording;
 
     // How many times the physical dispatch's reported revision may move under a Run before the start is refused
-    // rather than tried again (#1404).
+    // rather than tried again.
     private const int MaximumRevisionRaces = 3;
 
     /// <summary>Create the starter. A runner built without native track power passes <see langword="null"/>, and the
@@ -106,7 +106,7 @@ public sealed class NativeCtcDriveStarter :
         }
 
         // One physical target, never one per driver. The live command-station bus is the named connection or
-        // nothing (#1404).
+        // nothing.
         if (hardware is { OwnsConnections: true }
             && hardware.Connections.Select(row => new HardwareRuntimeConnectionChoice(row))
                 .FirstOrDefault(row => row.IsLive && row.IsCommandStationBus)
@@ -121,7 +121,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>Read the saved connections the operator declared that name a driver and are enabled, for whichever
-    /// driver starts next (#1404).</summary>
+    /// driver starts next.</summary>
     private async Task<ImmutableArray<HardwareConnectionSettings>> SavedConnectionsAsync(
         HardwareRuntimeRequest scope, CancellationToken cancellationToken)
     {
@@ -152,7 +152,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>Read the physical startup for the live command-station bus, prepare it when no startup owns the
-    /// runtime, accept its operational state when it is held for that, then begin dispatch (#1404).</summary>
+    /// runtime, accept its operational state when it is held for that, then begin dispatch.</summary>
     private async Task<CtcDriveStart> StartPhysicalAsync(
         HardwareRuntimeRequest scope, HardwareRuntimeSnapshot hardware,
         HardwareRuntimeConnection station, CancellationToken cancellationToken)
@@ -240,7 +240,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>Begin against the exact session read above: the runtime's reported revision may move while slow
-    /// hardware delivers feedback, and only that case is repeated (#1404). Refusals are spelled out, so nothing
+    /// hardware delivers feedback, and only that case is repeated. Refusals are spelled out, so nothing
     /// forwards a raw error code unread.</summary>
     private async Task<CtcDriveStart> BeginAsync(IPhysicalDispatchClient dispatchClient,
         PhysicalStartupRequest scope, string driver, CancellationToken cancellationToken)
@@ -341,7 +341,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>The layout's live command-station bus and what it last reported, or
-    /// <see langword="null"/> when there is no such connection (#1397) or the account client holds no hardware
+    /// <see langword="null"/> when there is no such connection or the account client holds no hardware
     /// runtime for the layout.</summary>
     public async Task<CtcTrackPower> ReadTrackPowerAsync(Guid layoutId,
         CancellationToken cancellationToken = default)
@@ -354,7 +354,7 @@ public sealed class NativeCtcDriveStarter :
             return null;
         }
 
-        // Read what the runtime is doing now (#1403); the last ownership snapshot is the fallback when the read fails.
+        // Read what the runtime is doing now; the last ownership snapshot is the fallback when the read fails.
         HardwareRuntimeResult observed = await runtimes.ObserveHardwareRuntimeAsync(
                 new HardwareRuntimeRequest(
                     held.MountId, held.LayoutId,
@@ -369,7 +369,7 @@ public sealed class NativeCtcDriveStarter :
             ? live
             : held;
 
-        // The target is the operator's connection, by id, never the driver type inside its settings JSON (#1404).
+        // The target is the operator's connection, by id, never the driver type inside its settings JSON.
         HardwareRuntimeConnectionChoice station = runtime.Connections
             .Select(row => new HardwareRuntimeConnectionChoice(row))
             .FirstOrDefault(row => row.IsLive && row.IsCommandStationBus);
@@ -382,7 +382,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>Send the outlet's decision to the runtime that owns the bus. The operator's click is the authority;
-    /// nothing automatic has done this (#1397).</summary>
+    /// nothing automatic has done this.</summary>
     public async Task<CtcTrackPowerChange> SetTrackPowerAsync(Guid layoutId, bool on,
         CancellationToken cancellationToken = default)
     {
@@ -414,7 +414,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>The running clock and which slot is running it: the whole-model simulation first, or the layout
-    /// physical dispatch when that is what is running (#1599). <see langword="null"/> when neither is running for
+    /// physical dispatch when that is what is running. <see langword="null"/> when neither is running for
     /// <paramref name="layoutId"/>, or when no clock section is recorded.</summary>
     public async Task<CtcModelClock> ReadModelClockAsync(Guid layoutId, CancellationToken cancellationToken = default)
     {
@@ -438,7 +438,7 @@ public sealed class NativeCtcDriveStarter :
     }
 
     /// <summary>Send one clock command to whichever runtime owns the basis process, and read back what it declared.
-    /// The operator's click is the only authority: an open board submits nothing on its own (#1599).</summary>
+    /// The operator's click is the only authority: an open board submits nothing on its own.</summary>
     public async Task<CtcModelClockChange> CommandModelClockAsync(CtcModelClock basis, string action,
         DateTimeOffset? time, float? ratio, CancellationToken cancellationToken = default)
     {
@@ -483,7 +483,7 @@ public sealed class NativeCtcDriveStarter :
             await startupClient.DrainPhysicalStartupAsync().ConfigureAwait(true);
         }
 
-        // Once the command landed, read the physical snapshot back so what the runtime holds is republished (#1599).
+        // Once the command landed, read the physical snapshot back so what the runtime holds is republished.
         // The read's own result is not inspected here.
         if (sentPhysical.Success && account is IPhysicalDispatchClient dispatch)
         {

@@ -9,13 +9,13 @@ using NorraTia.App.Services;
 namespace NorraTia.App.Navigation;
 
 /// <summary>
-/// First-run timing read from the native product's OWN two sources (#254), no second pairing and
+/// First-run timing read from the native product's OWN two sources, no second pairing and
 /// no second session of this engine: the crew's milestones come back off the engine they are saved
 /// in, and each choice they made comes off the desktop's local click ledger.
 /// </summary>
 /// <remarks>
 /// A milestone the engine reports is passed to the projection AS REPORTED: never smoothed into
-/// something kinder (#254).
+/// something kinder.
 /// </remarks>
 public sealed class NativeFirstRunDiagnostics(
     IUserAccountClient account,
@@ -25,7 +25,7 @@ public sealed class NativeFirstRunDiagnostics(
     public async Task<FirstRunDiagnosticsRead> ReadAsync(CancellationToken cancellationToken = default)
     {
         // A client built before install milestones existed has no such read, and says
-        // so rather than presenting an empty or dishonest report (#254).
+        // so rather than presenting an empty or dishonest report.
         if (account is not IInstallMilestonesClient installMilestones)
         {
             return new FirstRunDiagnosticsRead(

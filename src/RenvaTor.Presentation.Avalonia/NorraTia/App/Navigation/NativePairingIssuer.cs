@@ -8,16 +8,16 @@ using NorraTia.App.Services;
 namespace NorraTia.App.Navigation;
 
 /// <summary>
-/// The desktop's #273 pairing code: one call to the engine, one code a phone
+/// The desktop's pairing code: one call to the engine, one code a phone
 /// trades for a session. The desktop already holds an engine session, so minting
-/// a code from the backend is a single request (#273).
+/// a code from the backend is a single request.
 /// </summary>
 public sealed class NativePairingIssuer : ISidecarPairingIssuer
 {
     /// <summary>
     /// The code label for a client that predates phone pairing. A client built before
-    /// #273 has no call for the engine to answer; #274 says to say that as plainly as
-    /// any other malfunction (#514).
+    /// phone pairing has no call for the engine to answer, and says so as plainly as
+    /// any other malfunction.
     /// </summary>
     public const string ClientUnavailable = "pairing_unavailable";
 
@@ -145,7 +145,7 @@ public sealed class NativePairingIssuer : ISidecarPairingIssuer
                 cancellationToken).ConfigureAwait(false);
         }
 
-        // #31: the engine may name the certificate in two spellings. Canonicalise them before
+        // The engine may name the certificate in two spellings. Canonicalise them before
         // they reach the model or a display. A certificate that is absent is not a
         // contradiction; only two fields that name different certificates are refused.
         var protocol = string.IsNullOrWhiteSpace(mint.Protocol)
@@ -203,7 +203,7 @@ public sealed class NativePairingIssuer : ISidecarPairingIssuer
         }
         else
         {
-            // An unknown protocol is a refusal naming the protocol (#514).
+            // An unknown protocol is a refusal naming the protocol.
             return await RejectAsync(
                 code,
                 PhonePairingRefusalText.Malformed.UnsupportedProtocol(protocol),

@@ -12,10 +12,10 @@ namespace NorraTia.App.Navigation;
 
 /// <summary>
 /// The Ops Readiness page. <c>RequiresEngine=false</c> (see <see cref="Current"/>): a check
-/// that says the engine is down is the page doing its job, not failing at it (#253).
+/// that says the engine is down is the page doing its job, not failing at it.
 /// </summary>
 /// <remarks>
-/// Automation evidence is displayed as PRODUCED (#253); this surface never validates,
+/// Automation evidence is displayed as PRODUCED; this surface never validates,
 /// relabels or upgrades one.
 /// </remarks>
 public sealed class OpsReadinessSurface(
@@ -108,7 +108,7 @@ public sealed class OpsReadinessSurface(
         }
     }
 
-    /// <summary>The load that activation began, for tests (#253).</summary>
+    /// <summary>The load that activation began, for tests.</summary>
     public Task Ready => model?.Ready!;
 
     public OpsReadinessViewModel? Model => model;

@@ -13,7 +13,7 @@ namespace NorraTia.App.Navigation;
 
 /// <summary>
 /// Settings. A product page, not an operation: nothing it does involves a workspace,
-/// so it keeps <c>RequiresEngine=false</c> and opens while the engine is down (#251).
+/// so it keeps <c>RequiresEngine=false</c> and opens while the engine is down.
 /// </summary>
 public sealed class SettingsSurface(
     IUserPreferencesCatalog preferences,
@@ -67,8 +67,8 @@ public sealed class SettingsSurface(
         // model is built once the view is on screen.
         pendingLoad = true;
 
-        // A surface already attached is re-evaluated when its turn comes round again
-        // (#252): opening Settings a second time picks up a preference the crew saved
+        // A surface already attached is re-evaluated when its turn comes round again:
+        // opening Settings a second time picks up a preference the crew saved
         // a moment ago, rather than showing what opening it found.
         if (attached)
         {
@@ -89,7 +89,7 @@ public sealed class SettingsSurface(
 
     private void OnDetached(object? sender, global::Avalonia.VisualTreeAttachmentEventArgs args)
     {
-        // Off-screen is not active, and a load still in flight (#252) must not
+        // Off-screen is not active, and a load still in flight must not
         // outlive the view that asked.
         attached = false;
         model?.Deactivate();
@@ -124,7 +124,7 @@ public sealed class SettingsSurface(
         fresh.Activate();
     }
 
-    /// <summary>The load that activation began, for tests (#252).</summary>
+    /// <summary>The load that activation began, for tests.</summary>
     public Task Ready => model?.Ready!;
 
     public SettingsViewModel? Model => model;
@@ -136,7 +136,7 @@ public sealed class SettingsSurface(
         cancellationToken.ThrowIfCancellationRequested();
 
         // A save still in flight owns the preferences file. Leaving now could race
-        // the write (#252): refuse, and say so in the crew's own terms.
+        // the write: refuse, and say so in the crew's own terms.
         var accepted = model is not { IsBusy: true };
         return Task.FromResult<IDesktopDepartureReservation>(
             new Reservation(LeaseId, accepted));

@@ -2,7 +2,7 @@
 namespace NorraTia.App.Services;
 
 /// <summary>
-/// Pure escalation policy for the app shell's clock-attestation notice (#202 C2d): turns a
+/// Pure escalation policy for the app shell's clock-attestation notice: turns a
 /// <see cref="LocalClockAttestationResult"/> into the passive indicator's state. Never owns a timer (ADR 0015 B1): the verdict
 /// snapshot is refreshed on the shell's existing policy refresh, and escalation here is a pure function of that snapshot.
 /// </summary>

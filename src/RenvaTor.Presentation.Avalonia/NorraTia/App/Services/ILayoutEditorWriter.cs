@@ -24,22 +24,22 @@ public interface ILayoutEditorWriter
     /// </summary>
     Task<GraphDeriveResult> DeriveGraphAsync(Guid layoutId, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Issue #1856 — group the supplied (panelId, cellId) signal cells into ONE signal mast.
+    /// Group the supplied (panelId, cellId) signal cells into ONE signal mast.
     /// </summary>
     Task<SignalGroupOpResult> GroupSignalCellsAsync(Guid panelId, IReadOnlyList<Guid> cellIds, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Issue #1856 — ungroup one multi-cell signal mast (by any of its head cell ids) into its
+    /// Ungroup one multi-cell signal mast (by any of its head cell ids) into its
     /// individual per-cell signals.
     /// </summary>
     Task<SignalGroupOpResult> UngroupSignalMastAsync(Guid panelId, Guid cellId, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Issue #1872 — reassign the colour-light family of one core (multi-cell) signal mast from its
+    /// Reassign the colour-light family of one core (multi-cell) signal mast from its
     /// current class (eg 4-aspect) to another (eg 3-aspect). Layout edit only — the writer applies it
     /// to the matching network <c>WorkingSignal</c> via the layout-derive bridge.
     /// </summary>
     Task<SignalGroupOpResult> ReassignSignalAspectFamilyAsync(Guid panelId, Guid cellId, int aspectCount, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Issue #1470 — text to show in a transient "saved" notice for the given layout, or null if
+    /// Text to show in a transient "saved" notice for the given layout, or null if
     /// there's nothing to flag. The implementation is free to override this to surface a one-shot
     /// message after the corresponding write; the default is a no-op so existing implementations
     /// stay valid.

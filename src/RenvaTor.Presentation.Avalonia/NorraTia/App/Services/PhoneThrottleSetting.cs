@@ -1,7 +1,7 @@
 namespace NorraTia.App.Services;
 
 /// <summary>
-/// The operator's "throttle this unit" reach-out setting (#242, ADR 0014 §4): off by default — the app makes NO outbound call
+/// The operator's "throttle this unit" reach-out setting (ADR 0014 §4): off by default — the app makes NO outbound call
 /// to a URL of its own. Persisted under <c>ui-preferences.json</c>'s <c>phoneThrottle</c> slice (the settings-settled transport,
 /// stamped at application time). Only the <c>host</c> field is a device's network address.
 /// </summary>

@@ -103,7 +103,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             // (unavoidable) clears must not strip the operator's authored desk —
             // the scene rebinds onto the same panel/layout — so notifying is
             // suppressed and the panels/scene are updated silently; the full
-            // NotifyDiagram fires once at the end (issues 321, 323).
+            // NotifyDiagram fires once at the end.
             var selected = diagramPanel?.PanelId;
             // Set before the rebind so the NotifyDiagram reached through panel and scene changes
             // returns early; the finally clears it even if the rebind throws.
@@ -175,7 +175,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         {
             // Rebinding in progress: the state is already consistent and the
             // ObservableCollection Replace() notifications are driving the UI.
-            // Re-entrancy here hits "out of sequence" (issue 321).
+            // Re-entrancy here hits "out of sequence".
             return;
         }
         notifyingDiagram = true;
@@ -500,7 +500,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         return refused;
     }
 
-    // The health-rule bell (issue 334). Always present — the operator reads
+    // The health-rule bell. Always present — the operator reads
     // the conditions affecting today's run regardless of session state, and
     // every entry navigates current navigation rather than storing identity.
     public RuleNotificationPanelViewModel RuleMessages { get; } = new();
