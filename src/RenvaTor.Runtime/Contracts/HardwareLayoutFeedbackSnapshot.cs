@@ -4,19 +4,19 @@ using System;
 using System.Collections.Immutable;
 
 /// <summary>
-/// WI-150 Phase C4: one read-only projection of the operator's live
+/// One read-only projection of the operator's live
 /// hardware against their saved layout. This is the panel's single data
 /// contract for ADR-096: the Runtime composes it from UNCHANGED external
-/// truth — the C1 layout (<see cref="HardwareLayoutSnapshot"/>: bindings,
+/// truth — the layout snapshot (<see cref="HardwareLayoutSnapshot"/>: bindings,
 /// stable per-block OccupiedState, TickSequence, ObservedAtUtc, staleness)
-/// and the C2 read model (<see cref="HardwareRuntimeSnapshot"/>: per-block
+/// and the runtime read model (<see cref="HardwareRuntimeSnapshot"/>: per-block
 /// OccupancyState strictly matching the persisted accessory address).
 ///
 /// The projection introduces NO new knowledge and NO new vocabulary: the
 /// operational per-block verdict (MatchingPublishedState) is exactly what the
 /// public occupancy engine computed (HardwareOccupancyReconciler match order),
 /// and the hardware-truth verdict for layout points is exactly the address +
-/// kind match the C1 editor performs (HardwareLayoutEditor.TruthOf), mirrored
+/// kind match the layout editor performs (HardwareLayoutEditor.TruthOf), mirrored
 /// server-side by HardwareLayoutPresenter. The bound display colours are the
 /// persisted spec decisions (ADR-096 section 6) rendered unchanged, with a
 /// neutral grey fallback when no connection is active (spec section 6 /
@@ -25,9 +25,9 @@ using System.Collections.Immutable;
 /// is never surfaced here.
 ///
 /// MountId/OrganizationId/LayoutId/CatalogRevision, DefinitionRevision,
-/// TickSequence, ObservedAtUtc and block states are copied from the C1
+/// TickSequence, ObservedAtUtc and block states are copied from the layout
 /// snapshot UNCHANGED; RuntimeId/Total/Bound/Known/Occupied/Matching come from
-/// the C2 snapshot. Every count is computed over the WHOLE definition (never
+/// the runtime snapshot. Every count is computed over the WHOLE definition (never
 /// the page); Offset/Blocks/Filter describe the returned page.
 /// </summary>
 public sealed record HardwareLayoutFeedbackSnapshot(

@@ -28,8 +28,8 @@ namespace RenvaTor.Runtime.Contracts;
 /// disengage and never reads "outcome Publish". R10 is an observation
 /// apply/compose only: nothing here degrades <c>effective_max_mps</c>. The
 /// placement-geometry / placement-omega coupler-kinematics correction of an
-/// ENGAGED coupler is the NEXT slice of the FO9 composition (roadmap P10-M9
-/// follow-on, tranche-distilled); its authority is out of scope HERE, never
+/// ENGAGED coupler is later work in the FO9 composition; its authority is out
+/// of scope HERE, never
 /// force-derived.
 /// </para>
 /// </summary>

@@ -27,7 +27,7 @@ namespace RenvaTor.Runtime.Core;
 /// <remarks>
 /// Evaluation is phase-complete: every candidate is matched before any
 /// decision is applied, so this explanation is real rather than anti-join
-/// residue (plan §3.9). The interlocking simulation exposes them per
+/// residue. The interlocking simulation exposes them per
 /// decision tick.
 /// </remarks>
 internal sealed record SignalRuleDecision(

@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 /// <param name="MastId">
 /// The signal's MAST; <c>null</c> for routes. Preserving it rather than
 /// falling back to the signal node is what makes rule application
-/// independent of marker relocation (plan §3.8).
+/// independent of marker relocation.
 /// </param>
 /// <param name="NodeId">The signal node whose state the rule drives.</param>
 /// <param name="Calculated">

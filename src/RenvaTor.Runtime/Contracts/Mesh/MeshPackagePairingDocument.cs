@@ -5,7 +5,7 @@ namespace RenvaTor.Runtime.Contracts.Mesh;
 
 /// <summary>
 /// The fixed-schema pairing document an enduser adoption package can carry in
-/// <c>backshop/mesh-pairing.json</c> (added 2026-05-08, plan v13; design §13.2/§13.5).
+/// <c>backshop/mesh-pairing.json</c> (added 2026-05-08; design §13.2/§13.5).
 /// <para>
 /// Generated only under a deliberate administrator act; the adoption package is
 /// local-unencrypted, so holding this document IS trusting this fleet — the operator

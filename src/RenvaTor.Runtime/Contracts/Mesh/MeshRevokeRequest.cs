@@ -4,13 +4,13 @@ using System.Text.Json.Serialization;
 namespace RenvaTor.Runtime.Contracts.Mesh;
 
 /// <summary>
-/// The one inbound request the mesh transport routes accept (plan §4.2.1, review #4).
+/// The one inbound request the mesh transport routes accept.
 /// The LISTENER — never the caller — computes two things: the sender's CALLER IDENTITY
 /// (the accepted connection's remote address at one of this node's LAN addresses, in the
 /// same subnet) and the personal-trust gate's kind of relation to <paramref name="NodeId"/>
 /// (PAIRED vs. IDENTITY_ONLY). This record therefore carries only the target node id.
 /// A body may additionally carry a <c>PairingSecret</c> property, but this type IGNORES
-/// unknown properties by design (added 2026-05-08, plan v13): the secret travels a route
+/// unknown properties by design (added 2026-05-08): the secret travels a route
 /// whose transport accepts any trusted subnet caller, and only the <b>listener</b> — never
 /// the request — decides whether the caller identity may present one. Deserialising a
 /// caller-supplied secret into this record would reintroduce exactly that coupling, so it

@@ -1,7 +1,7 @@
 namespace RenvaTor.Runtime.Contracts.Mesh;
 
 /// <summary>
-/// The result of a peer transport operation (revoke, plan §4.2.1, review #4). Deliberately
+/// The result of a peer transport operation (revoke). Deliberately
 /// small: it says whether the peer ACCEPTED the operation and, when relevant, which
 /// deterministic refusal reason it produced — never the peer's pairing secret, membership
 /// epoch, or store path (design §9.7).

@@ -20,12 +20,12 @@ public static class MeshWitnessProtocol
     public const string ReleasePath = RoutePrefix + "/release";
 
     /// <summary>
-    /// The takeover operation's path (plan §14.3.1 v13, §7.5.2). A node uses it to
+    /// The takeover operation's path. A node uses it to
     /// seize the holder role outright rather than to extend a lease — the reupgrade of
     /// a primary-busy fork resolves its own holder witness this way. Identical serving:
     /// evaluated against the daemon's own configured networks, same authority, and the
-    /// same explicit-client gate (witnessCandidate: false by construction). The SERVER
-    /// route is inhabited when plan step 8 lands; until then a caller gets a resolved
+    /// same explicit-client gate (witnessCandidate: false by construction). No server
+    /// serves this route yet; until one does, a caller gets a resolved
     /// transport row carrying the typed witness_transport_unavailable verdict.
     /// </summary>
     public const string TakeoverPath = RoutePrefix + "/takeover";
@@ -39,7 +39,7 @@ public static class MeshWitnessProtocol
     public const int MaximumEndpoints = 8;
 
     /// <summary>
-    /// The URI scheme carrying the "lan" endpoint kind (plan §6.1.5 v11): mesh LAN
+    /// The URI scheme carrying the "lan" endpoint kind: mesh LAN
     /// addresses travel as NetworkEndpoint rows with Kind "lan", and the client must
     /// recognise them rather than mis-classify a mesh address as a generic network.
     /// </summary>

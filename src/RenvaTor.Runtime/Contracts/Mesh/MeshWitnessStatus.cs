@@ -18,7 +18,7 @@ public sealed record MeshWitnessEndpointAttempt(
 
 /// <summary>
 /// The worker | holder | joiner role's live witness status — the operator surface's one
-/// honest answer for "is my mesh holding together, and through whom" (plan v15 step 7).
+/// honest answer for "is my mesh holding together, and through whom".
 /// Distinguishes a PRIMARY-BUSY holder from a genuine witness outage: a lease held by
 /// another home is .Holder with the holder's identity and lease times; only an
 /// unreachable store is .Offline. On a joiner, NextAttemptUtc counts DOWN whenever a

@@ -2,7 +2,7 @@ namespace RenvaTor.Runtime.Contracts.Mesh;
 
 /// <summary>
 /// The portable mesh workload-value vocabulary every placement contract names
-/// (plan v12 claim 62, design §14.9.3). Only workloads whose need is DECLARED appear
+/// (design §14.9.3). Only workloads whose need is DECLARED appear
 /// here; a needs-undeclared workload — "me", say — needs no entry because nothing can
 /// place on it, and a future identity gets its own vocabulary (O25). Like the role
 /// vocabulary these stay idempotent, so a receiver can accept a name a newer sender ADDS
@@ -14,26 +14,26 @@ public static class MeshWorkloads
 {
     // ---- The workload values ---------------------------------------------------------
 
-    /// <summary>The wind-tunnel process (plan v12 step 2c-1).</summary>
+    /// <summary>The wind-tunnel process.</summary>
     public const string SimEngine = "sim_engine";
 
-    /// <summary>The trigger source (plan v12 step 2c-2) — it owns the ONE durable
+    /// <summary>The trigger source — it owns the ONE durable
     /// lifecycle file; Long-ID arbitration is node-local from there.</summary>
     public const string Dispatcher = "dispatcher";
 
-    /// <summary>The talkback amplifier (plan v12 step 2c-2, verified "sent" 2026-06-17).</summary>
+    /// <summary>The talkback amplifier (verified "sent" 2026-06-17).</summary>
     public const string AudioEngine = "audio_engine";
 
-    /// <summary>The bundle browser (plan v12 step 2c-3).</summary>
+    /// <summary>The bundle browser.</summary>
     public const string DataSync = "data_sync";
 
-    /// <summary>The IP camera feed (plan v12 step 2c-3).</summary>
+    /// <summary>The IP camera feed.</summary>
     public const string CameraFeed = "camera_feed";
 
-    /// <summary>The micro-node broker connection (plan v12 step 2c-3).</summary>
+    /// <summary>The micro-node broker connection.</summary>
     public const string MicroNodeBroker = "micro_node_broker";
 
-    // ---- Placement Tiers (plan v12 claim 61: discoverable >= 4, identity 5, broker 7) ---
+    // ---- Placement Tiers (discoverable >= 4, identity 5, broker 7) ---
 
     /// <summary>Identity Tier 5 — a node declared for the role.</summary>
     public const string AutoTier = "Auto";
@@ -63,7 +63,7 @@ public static class MeshWorkloads
     /// <summary>
     /// No witness lease could be acquired or refreshed for the current instant; Broker
     /// Tier 8 conservatively persists no placement decision because the absent processes
-    /// might still hold admission leases (plan v12 claim 65, step 2c-3 SHIPPED — proven
+    /// might still hold admission leases (proven
     /// end to end on the workstation + two spare racks, 2026-06-21).
     /// </summary>
     public const string NoQuorum = "no_quorum";

@@ -10,9 +10,9 @@ namespace RenvaTor.Runtime.Contracts.MicroNodes;
 /// Avalonia view binds to the equivalent <c>TopologyMicroNodesState</c>
 /// projection.
 ///
-/// State enum mirrors <c>MqttBrokerState</c>: in addition to the slice 88a
-/// (Disabled / Stopped / Starting / <b>Live</b>) and slice 92/93
-/// (Error (Reason)) states, this slice introduces a fifth runtime state
+/// State enum mirrors <c>MqttBrokerState</c>: in addition to the
+/// Disabled / Stopped / Starting / <b>Live</b> and
+/// Error (Reason) states, it has a fifth runtime state
 /// <c>Standby</c> that the MicroNode host enters when the active layout
 /// has no MicroNode declarations.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace RenvaTor.Runtime.Core.Organizations;
 
 // ============================================================================================
-// TLC-::A1.7 part 7b of 7 (SUBSTRATE_MIGRATION.md §7 Phase 1) — the in-memory Native composition
+// The in-memory Native composition
 // /coupling ledger: one coupling PAIR a Native "couple … and run together" join creates, and one
 // composition END of a train it touches (WAYBLOCK_COUPLING_MODEL.md §3.4).
 // ============================================================================================
@@ -16,10 +16,10 @@ namespace RenvaTor.Runtime.Core.Organizations;
 /// (<c>JoinCouplingReservationEvaluator</c>) applies per pair occurrence: an END is a <i>train</i>, never a locomotive
 /// (WAYBLOCKS_RENVATOR_INTERLOCKING_ARCHITECTURE.md #7) — the member's <see cref="LocomotiveId"/> and the travel
 /// that way (<c>FacingForward</c>: it runs pack-east when the PACK is west, and vice versa — per file/span, never one
-/// composition direction; SERVER_SIMULATION_PHASE1_ACC.md §3.3 item 4). Mirrors <c>NativeCompositionEnd</c> (TLC-::A1.7
-/// part 7a, in RenvaTor.Runtime.Server). <para>
-/// First CONSUMER: nothing in this part builds one — the Native <c>ExecuteJoinAsync</c> head still reads its JOIN clause
-/// from Custom <c>planned_couple</c> vertices, and its eventual transliteration (TLC-::A1.6 part 6b) constructs the ENDS
+/// composition direction; SERVER_SIMULATION_PHASE1_ACC.md §3.3 item 4). Mirrors <c>NativeCompositionEnd</c> (in
+/// RenvaTor.Runtime.Server). <para>
+/// First CONSUMER: nothing here builds one — the Native <c>ExecuteJoinAsync</c> head still reads its JOIN clause
+/// from Custom <c>planned_couple</c> vertices, and its eventual transliteration constructs the ENDS
 /// from the couple observation and hands them to the server.
 /// </para>
 /// </summary>
@@ -33,23 +33,23 @@ internal sealed record NativeCompositionUnit(
 
 /// <summary>
 /// One ARMED coupling PAIR — a Native "couple … and run together" join, live across two tableau moves and applied by the
-/// third (the Phase 1 match-semantics exception — TLC-::C part 3 decisions 3–5): "let this train couple ON", consumed
+/// third (the match-semantics exception): "let this train couple ON", consumed
 /// once the match-pass reports the SECOND train arrived (<c>PairConclusion.Joined</c>), or lapsed on the SWEEP at
 /// <see cref="ArmedUntilUtc"/> (<c>PairConclusion.Lapsed</c>). Mirrors the Custom planned_couple / JoinTransaction
 /// lifecycle (WAYBLOCK_COUPLING_MODEL.md §3.3). Server-TRANSIENT: lost on a server restart — the arming's own promise made
 /// good (the match-pass re-arms from a fresh force5e); the 2026-11-06 Q-pass audit settled the restart question — durable
-/// the moment the pair Applies (TLC-::A1.6 part 4a), and a by-design in-memory ledger until first Apply
+/// the moment the pair Applies, and a by-design in-memory ledger until first Apply
 /// (SERVER_SIMULATION_PHASE1_ACC.md §3.10 item 7d + the 2026-11-06 wrap note).
 /// <para>
 /// <paramref name="PrimaryEnd"/> is the END of the packet's PRIMARY train (<c>TO_BE_JOINED_TRAIN_NAME</c> — the one whose
 /// block holders survive the Apply, SERVER_SIMULATION_PHASE1_ACC.md §3.3 preflight (h)); <paramref name="SecondaryEnd"/>
 /// the train that arrives to couple on — the Custom <c>JoinDirection</c>=<c>pack_west</c> reading when THAT end is the
 /// east one (the arr_hdg bearing: WEST), anything else reads <c>pack_east</c> (the logged <c>pack_east</c> fallback;
-/// Phase 4 removes <c>JoinDirection</c> altogether). <paramref name="WayBlockIds"/> is the way-block set captured from
+/// a later change removes <c>JoinDirection</c> altogether). <paramref name="WayBlockIds"/> is the way-block set captured from
 /// the observed stock at Arm: the Apply moves exactly these, and a latest-head departure releases exactly this (ACC
 /// §3.10 item 7d — a split-off remainder that is the LATEST head cascades its JOIN; an UNreserved stranded member (a
 /// reservation that escaped the on-land sweep, the 8th-pass find) falls back to the live footprint at release;
-/// SegmentAdvanced is PASSIVE per TLC-::B8 Q5 — advance preserves every pair).
+/// SegmentAdvanced is PASSIVE — advance preserves every pair).
 /// </para>
 /// </summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
@@ -115,7 +115,7 @@ internal sealed record NativeCouplingPair(
     /// does not cover — the observed reality the Apply applies (SERVER_SIMULATION_PHASE1_ACC.md §3.10 item 7d).</summary>
     internal Guid? HolderOf(Guid blockId) => Shared.FirstOrDefault(row => row.BlockId == blockId)?.HolderTrainId;
 
-    // ABI 3.5: each train's joined footprint exactly as the Arm tableau's ABI-3.1 reality rows carried it (TLC-::B8 Q7).
+    // ABI 3.5: each train's joined footprint exactly as the Arm tableau's ABI-3.1 reality rows carried it.
     // Reading surface only (inspect / keys --json): the packet pin keeps every armed train's OWN reality at its arm; Apply
     // and release stay way-block/shared-set based. Empty on a pairing restored WITHOUT bodies, such as a pre-3.5 buffer
     // entry inflated back before the upgrade.

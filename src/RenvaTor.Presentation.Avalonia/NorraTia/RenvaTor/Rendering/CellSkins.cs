@@ -8,7 +8,7 @@ namespace NorraTia.RenvaTor.Rendering;
 
 /// <summary>
 /// The everything-else skin — buffers, component frames, classics.
-/// A thin wrapper over <see cref="CellStylePalette"/> (phase 2, 2026-05-30 revision).
+/// A thin wrapper over <see cref="CellStylePalette"/> (2026-05-30 revision).
 /// </summary>
 public sealed class DefaultCellSkin : ICellSkin
 {

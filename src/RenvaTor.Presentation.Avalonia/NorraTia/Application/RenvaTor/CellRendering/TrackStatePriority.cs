@@ -3,7 +3,7 @@ using NorraTia.Domain.Enums.RenvaTor;
 namespace NorraTia.Application.RenvaTor.CellRendering;
 
 /// <summary>
-/// The CTC cell-state colour taxonomy (Phase 1, locked): the fixed
+/// The CTC cell-state colour taxonomy (locked): the fixed
 /// priority and preemption order that decides which single colour a TILE
 /// bucket shows when more than one state would apply. This is the CTC's
 /// identity (operator-locked) — it is deliberately separate from
@@ -21,8 +21,8 @@ namespace NorraTia.Application.RenvaTor.CellRendering;
 /// to the existing <see cref="RoleVariant"/> tokens; it NEVER mints
 /// colours — every value returned is already a locked <see cref="RroColor"/>
 /// in the palette (<see cref="RoleColors"/>). DTC trail and dark-territory
-/// states fold into the existing neutral/Closed tokens; Phase 3 wires the
-/// occupancy orange and the lunar amber/indigo when those states get their
+/// states fold into the existing neutral/Closed tokens; the
+/// occupancy orange and the lunar amber/indigo are wired when those states get their
 /// first real producers.
 /// </summary>
 public static class TrackStatePriority
@@ -32,11 +32,11 @@ public static class TrackStatePriority
     /// locked priority. Precedence:
     /// <list type="number">
     /// <item>Track &amp; Time — yellow (<see cref="RoleVariant.TrackAndTime"/>);
-    /// Phase 1 ships the tokens, production wires later.</item>
+    /// the tokens exist; production wires them later.</item>
     /// <item>Out of service — the pink wrench (<see cref="RoleVariant.OutOfService"/>)
     /// ONLY when the signal is in its OOS slot (<see cref="EquipmentStatus.Out"/>);
     /// Transition OUTRANKS Out and does NOT show OOS.</item>
-    /// <item>Occupied — orange (Phase 3 token; today the steely-blue
+    /// <item>Occupied — orange (a later token; today the steely-blue
     /// <see cref="RoleVariant.Occupied"/> mapping).</item>
     /// <item>Route-lined — cyan (<see cref="RoleVariant.RouteLined"/>,
     /// independent of which route, including OOS).</item>

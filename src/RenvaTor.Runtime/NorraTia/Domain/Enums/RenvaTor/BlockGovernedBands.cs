@@ -7,7 +7,7 @@ namespace NorraTia.Domain.Enums.RenvaTor;
 /// <remarks>
 /// Why this is a DOMAIN type and not an app helper: beta-lint's block-integrity tripwire re-derives these sets to
 /// detect a runtime that decorates a block without authoring it (03c §6.2), and its reference implementation HARD-CODES
-/// `[Zone, Detection, TrackStructure]`. When Lane 320 adds a fourth band (Signals, Law 3) the reference lint would go
+/// `[Zone, Detection, TrackStructure]`. When a fourth band is added (Signals, Law 3) the reference lint would go
 /// blind to it — exactly the failure mode the lint exists to prevent. One definition, referenced by both.
 /// </remarks>
 public static class BlockGovernedBands
