@@ -7,7 +7,7 @@ using RenvaTor.Runtime.Core.Organizations;
 
 namespace RenvaTor.Runtime.Core;
 
-/// <summary>Feature Z15.2/Z16.5/Z17.7/Z28.1 native physical automation owner.</summary>
+/// <summary>The native physical automation owner.</summary>
 internal sealed class NativePhysicalAutomationRuntime
 {
     /// <summary>Writes one durable block-end lock.</summary>
@@ -407,7 +407,7 @@ internal sealed class NativePhysicalAutomationRuntime
                 var prepared = owner.PrepareCommand(
                     current.Stamp,
                     new AutomationStateRuntime.ChangeControl(id, change));
-                // A control restricted by an element restriction (Y16) refuses the change.
+                // A control restricted by an element restriction refuses the change.
                 RuleConditionContext? conditions = lastControlConditions;
                 if (evaluatingFacts is not null)
                 {
@@ -719,14 +719,14 @@ internal sealed class NativePhysicalAutomationRuntime
             };
         }
 
-        // Y16.7: bind every automation clear to the persisted accumulator owner. Its ActionKeys
+        // Bind every automation clear to the persisted accumulator owner. Its ActionKeys
         // evaluate against this install and never prove another install's work.
         resetPlan = NativeAutomationResetBinding.Bind(
             definition.AutomationRules,
             accumulators,
             organizationId,
             scope.LayoutId);
-        // Z18/INT003: the episode boundary over this runtime's own accumulator owner.
+        // The episode boundary over this runtime's own accumulator owner.
         episodeBoundary = new NativeEpisodeBoundary(
             organizationId,
             scope.LayoutId,
@@ -778,7 +778,7 @@ internal sealed class NativePhysicalAutomationRuntime
         var provenanceMatches = provenance.SourceSha256 == rules.SourceSha256
             && provenance.TablesSourceSha256 == definition.AutomationTables.SourceSha256;
 
-        // S104 rules imported from a signal design own their own persistence and disable/release
+        // Rules imported from a signal design own their own persistence and disable/release
         // identity, separately from the layout's automation rules.
         importedSignalRules = ImportedSignalRules.Ids(definition, rules.Rules);
         // Latches of imported signal rules are excluded here because those rules persist their own
@@ -801,7 +801,7 @@ internal sealed class NativePhysicalAutomationRuntime
         Actions.RestoreHistory(operationalData["nativePhysicalAutomationActions"]);
     }
 
-    /// <summary>Feature S104: enabling a design's imported rule is not a disable/enable cycle.</summary>
+    /// <summary>Enabling a design's imported rule is not a disable/enable cycle.</summary>
     internal void RearmImportedSignalRules()
     {
         if (!retired)
@@ -827,7 +827,7 @@ internal sealed class NativePhysicalAutomationRuntime
                 request);
     }
 
-    /// <summary>Z24.1 explicit marker signal-head host boundary: the head at a marker proves the
+    /// <summary>Explicit marker signal-head host boundary: the head at a marker proves the
     /// named train stopped there through one bounded, idempotent unordered occurrence.</summary>
     internal string? StartMarkerReached(Guid markerId, Guid trainId)
     {
@@ -889,7 +889,7 @@ internal sealed class NativePhysicalAutomationRuntime
         blockEndLockChanged = false;
         var priorClock = owner.Capture().Clock;
         AdvanceEpisodeClock();
-        // Schedule runs reconcile against the operating age (Z18/G1):
+        // Schedule runs reconcile against the operating age:
         // the mechanism must never see the suspended session's headerless
         // clock while the episode session is running.
         var scheduleNow = now;
@@ -903,7 +903,7 @@ internal sealed class NativePhysicalAutomationRuntime
         var memory = program.CaptureMemory();
         AdmitControlChanges(tick);
         AdmitCounterChanges(tick);
-        // Y17.4: schedule progress is monitored as its own occurrence stream, flushed into the
+        // Schedule progress is monitored as its own occurrence stream, flushed into the
         // scheduled-occurrence catalog that reset-on-accept flagmen wait on.
         if (scheduleOperations.Listening)
         {
@@ -954,7 +954,7 @@ internal sealed class NativePhysicalAutomationRuntime
             expressionFault = "rule_expression_context_invalid";
         }
 
-        // R4.4: one pass-shared structure cache for the flagman actions below and the
+        // One pass-shared structure cache for the flagman actions below and the
         // behavior-tree program (ActionOutcomes stage reads the same instance).
         var passCaches = new NativeRuleEvaluationCaches();
 
@@ -1076,7 +1076,7 @@ internal sealed class NativePhysicalAutomationRuntime
         conditions = OrganizationSimulationAutomationRuntime.CreateContext(facts);
         try
         {
-            // Recreated because flagman indicator levels changed after state propagation (J84.44).
+            // Recreated because flagman indicator levels changed after state propagation.
             expressions = NativeAutomationExpressionContext.Create(facts, trains, now, definition.AutomationTables)
                 .WithAccumulators(accumulators)
                 .WithLiveAccumulators(accumulatorOwner);
@@ -1105,7 +1105,7 @@ internal sealed class NativePhysicalAutomationRuntime
                 continue;
             }
 
-            // Z15 supplies only the current deterministic train context; railway truth is read by
+            // Automation supplies only the current deterministic train context; railway truth is read by
             // the enqueued program.
             program.Enqueue(new NativeAutomationRuleEvent(
                 epoch,
@@ -1183,7 +1183,7 @@ internal sealed class NativePhysicalAutomationRuntime
                 var committed = after.Flagmen[flagman.Id];
                 if (committed.Disarmed)
                 {
-                    // Y12.2: a tripped non-retentive latch awaits conclusive clear evidence,
+                    // A tripped non-retentive latch awaits conclusive clear evidence,
                     // so neither the level nor its action eligibility is proven.
                     continue;
                 }
@@ -1243,8 +1243,8 @@ internal sealed class NativePhysicalAutomationRuntime
             _ => true,
         };
     }
-    /// <summary>S126.2: a turntable-move automation step refuses through the WS5 envelope until
-    /// WS3.2 (surfaces must not advertise capabilities before the host contract publishes them).
+    /// <summary>A turntable-move automation step refuses, because surfaces must not advertise
+    /// capabilities before the host contract publishes them.
     /// Covers the move action and any step validation would normalise to it.</summary>
     internal static NativeAutomationRuleActionOutcome? TurntableRefusal(string actionType)
     {
@@ -1333,7 +1333,7 @@ internal sealed class NativePhysicalAutomationRuntime
             {
                 if (action!.TrainFromStartBlock)
                 {
-                    // Y19.2/SBC002: a train-typed action in "train in the block marked as start"
+                    // A train-typed action in "train in the block marked as start"
                     // mode collapses to the resolver's one answer - a deterministic train, a
                     // deliberate no-change when there is none, or a typed refusal. Only a
                     // resolved copy is dispatched; the authored rule definition is never mutated.
@@ -1829,9 +1829,9 @@ internal sealed class NativePhysicalAutomationRuntime
     internal const int BlinkSteps = 10;
     private ImmutableArray<NativeAutomationRuleWorkLimit> lastFlagmenWorkLimited = [];
     private readonly List<NativeMomentaryFunction> abandonedMomentaries = [];
-    /// <summary>Z20.3: the committed clock of the latest episode/save owner, published lock-free.</summary>
+    /// <summary>The committed clock of the latest episode/save owner, published lock-free.</summary>
     private AutomationStateRuntime.ClockState episodeClock;
-    // Z20.5 / T42.2: GUI-visible lamp image. Flash lamps alternate over BlinkSteps pump ticks;
+    // GUI-visible lamp image. Flash lamps alternate over BlinkSteps pump ticks;
     // the queue remembers the last image sent per lamp.
     internal const string LampStateUnmapped = "control_lamp_state_unmapped";
     internal const string LampFollowsSignalHead = "control_lamp_follows_signal_head";
@@ -1841,7 +1841,7 @@ internal sealed class NativePhysicalAutomationRuntime
     private readonly Dictionary<Guid, string?> lampOutputOutcomes = [];
     private readonly Dictionary<Guid, bool> inputActive = [];
     private ImmutableDictionary<Guid, SensorAddress>? controlInputAddresses;
-    // WS4.3 (C3): control points the authored stable-IO bindings bind to a SIGNAL HEAD's
+    // Control points the authored stable-IO bindings bind to a SIGNAL HEAD's
     // AddressIndex (the one addressing model). A linked lamp FOLLOWS its head's resolved
     // aspect instead of driving the same address from a lamp state (which would contend
     // for the bit). Lazily bound.
@@ -1855,7 +1855,7 @@ internal sealed class NativePhysicalAutomationRuntime
         NativeAutomationRuleAction action,
         DateTimeOffset now);
 
-    /// <summary>S126.2: wires the WS2.1 shunting-step runner; ``forget`` releases a running
+    /// <summary>Wires the shunting-step runner; ``forget`` releases a running
     /// step whose self-reset was abandoned.</summary>
     internal void UseShuntingSteps(
         ShuntingStepOwner owner,
@@ -2006,8 +2006,8 @@ internal sealed class NativePhysicalAutomationRuntime
         }
     }
 
-    /// <summary>Returns the relative hardware device addresses (WS4.3 one-authority model):
-    /// the Z5 control point CONNECTION names a line in the cell's hardware configuration, and
+    /// <summary>Returns the relative hardware device addresses (one-authority model):
+    /// the control point CONNECTION names a line in the cell's hardware configuration, and
     /// the authored address there is the device's own. (Deliberately not the old
     /// connection-scaled `1000 + connection*1000 + address` global space.)</summary>
     internal ImmutableDictionary<Guid, SensorAddress> ControlInputAddresses
@@ -2048,7 +2048,7 @@ internal sealed class NativePhysicalAutomationRuntime
                 continue;
             }
 
-            // Device-relative addressing (WS4.3 admission): the authored address addresses the
+            // Device-relative addressing: the authored address addresses the
             // device within its configured line, never a global line-scaled space.
             result[control.Id] = new NumericSensorAddress(device, input.Address);
         }
@@ -2092,14 +2092,14 @@ internal sealed class NativePhysicalAutomationRuntime
         return changed;
     }
 
-    /// <summary>Z20.6 / FLG002: authored lamp state commands one serialized, solely-owned
+    /// <summary>Authored lamp state commands one serialized, solely-owned
     /// device write; a change-driven one is prepared in this same pump cycle.</summary>
     private NativeAutomationRuleActionOutcome MutateLamp(Guid id, string word)
     {
         var control = authored.Controls.First(item => item.Id == id);
         if (SignalFollowers.Item1.ContainsKey(id))
         {
-            // One authority per resolved address (WS4.3): a linked lamp is driven only by
+            // One authority per resolved address: a linked lamp is driven only by
             // its signal head.
             return new NativeAutomationRuleActionOutcome(
                 "refused", NativePhysicalAutomationRuntime.LampFollowsSignalHead);

@@ -43,8 +43,8 @@ public partial class HardwareSetupView : UserControl
     internal static readonly FuncDataTemplate<object> ConnectionRowTemplate =
         new((_, scope) => BuildConnectionRow(scope));
 
-    /// <summary>Resting strip height, halved per open Sensor drawer (P248:
-    /// the sensors must not overwhelm the screen), floored so no chip cut
+    /// <summary>Resting strip height, halved per open Sensor drawer
+    /// (the sensors must not overwhelm the screen), floored so no chip cut
     /// off. Clamped to at least 1 because notification sizes arrive as
     /// floats — a tiny bounds could otherwise land the height on exact
     /// zero, which the layout reads as "not yet known": the strip would
@@ -57,7 +57,7 @@ public partial class HardwareSetupView : UserControl
         // Resizes of the flow host re-derive its cap through the dead-zone path, not through
         // Layout.
         FlowHost.ComponentResized += OnFlowHostResized;
-        // Height caps fit the visible pane (P210): computed after layout,
+        // Height caps fit the visible pane: computed after layout,
         // when the viewport is known. Also the scene-adapt refit trigger.
         AttachedToVisualTree += (_, _) =>
         {
@@ -77,7 +77,7 @@ public partial class HardwareSetupView : UserControl
 
     /// <summary>
     /// Recomputes everything the viewport decides: the handle-chart
-    /// pane cap (P210) and the connection strip cap (P244 — a
+    /// pane cap and the connection strip cap (a
     /// 50-unit list must not consume the workspace). The wrapped
     /// strip's height is declared knowledge (manual layout needs it), so
     /// a window resize that wraps it differently is re-measured here.
@@ -97,7 +97,7 @@ public partial class HardwareSetupView : UserControl
         // ten columns. A narrower viewport wraps more columns tall,
         // so the strip's rest height must grow to match or it clips
         // its own content ("more print falls under", 2026-05-21) —
-        // the same declared-height class as P247's Refresh-All wrap.
+        // the same declared-height class as the Refresh-All wrap.
         double columns = Math.Max(1,
             Math.Min(FlowHost.NotificationsPerRow, Math.Max(1d, Bounds.Width)));
         // A count of zero gives zero rows, and the Max(0, rows - 1) below then leaves the floor at
@@ -107,7 +107,7 @@ public partial class HardwareSetupView : UserControl
         double wrapFloor = FlowHost.MinimumHeight
             + Math.Max(0, rows - 1) * FlowHost.VerticalSpacing;
         // Rest height is a third of the bounds, halved per open Sensor
-        // drawer — the sensors must not overwhelm the screen (P248).
+        // drawer — the sensors must not overwhelm the screen.
         double resting = Math.Max(RestingHeight(FlowHost.Bounds.Height), wrapFloor);
         // The cap is the resting height divided by two for each open Sensor drawer, but never
         // below the wrap floor. For example, resting 300 with two open drawers gives 300 / 4 = 75;
@@ -126,8 +126,8 @@ public partial class HardwareSetupView : UserControl
     {
         // Rows at the new wrap width; floor = the wrapped host's
         // declared height, so the strip is never shorter than its own
-        // rows (P247). Open drawers hold the floor too — a collapse
-        // while any is open would cut its controls off (P248).
+        // rows. Open drawers hold the floor too — a collapse
+        // while any is open would cut its controls off.
         double columns = Math.Max(1,
             Math.Min(FlowHost.NotificationsPerRow, Math.Max(1d, Bounds.Width)));
         // This is the same row and floor arithmetic as Layout, so both paths agree on the floor.
@@ -135,15 +135,15 @@ public partial class HardwareSetupView : UserControl
         double wrapFloor = FlowHost.MinimumHeight
             + Math.Max(0, rows - 1) * FlowHost.VerticalSpacing;
         // Collapse only once the bounds tell their buffer-fill apart
-        // from a real measurement (P247/P248 on top of the upward
+        // from a real measurement (on top of the upward
         // ratchet): a glitch pass with height 0 — bounds the
         // MinimumHeight up-clamp can hide — would otherwise land the
         // height on exact zero and collapse the strip, then thrash
         // between the floor and the cap forever.
-        // The resting height never drops below the floor (P247/P248:
-        // a 10-column strip under a narrow pane must keep its own
+        // The resting height never drops below the floor
+        // (a 10-column strip under a narrow pane must keep its own
         // rows). The 7% dead zone separates real window-edge changes
-        // from fill/re-measure fringe flicker (P249 follow-up): those
+        // from fill/re-measure fringe flicker: those
         // never swing the bounds 7%, real drags always do.
         double resting = Math.Max(RestingHeight(args.NewSize.Height), wrapFloor);
         // A new cap is applied only when the bounds are positive and the resting height moved by
@@ -167,7 +167,7 @@ public partial class HardwareSetupView : UserControl
     /// ready to connect", 2026-05-21). Connecting: indigo-tinted
     /// outline pill, panel hollow and sweeping. Opening / Failed: the
     /// panel fills in — a hollow panel reading "ready" while a real USB
-    /// open is still in flight is a dishonest display (P243 review).</summary>
+    /// open is still in flight is a dishonest display.</summary>
     private static void SetState(Border border, string state)
     {
         // "operational" is the service's success string — Boards drawer
@@ -188,8 +188,8 @@ public partial class HardwareSetupView : UserControl
     /// </summary>
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        // The conflict warning survived as a grey secondary line (P245
-        // refactor): it is reference state, not an alarm — the red alert
+        // The conflict warning survived as a grey secondary line:
+        // it is reference state, not an alarm — the red alert
         // banner belongs to faults, and the warning's own stated contract
         // is that setup proceeds (2026-05-21).
         // Once only, like the banner's resize hook: DataContext changes
