@@ -14,7 +14,7 @@ namespace RenvaTor.Runtime.Contracts;
 /// the day the track moves—which is exactly when somebody neatens up a layout, writes on the back of
 /// the panel, and the ends come back wrong without anyone having changed a thing.
 ///
-/// The order is the whole of it. Which way round X and Y are is developer knowledge (SST-072), but
+/// The order is the whole of it. Which way round X and Y are is developer knowledge, but
 /// *which* is X is the builder's and never anybody else's, so this is decided once and diagnosed:
 /// <c>BlockEndOrder</c>, reading <see cref="Order"/>'s answer.
 ///
@@ -23,7 +23,7 @@ namespace RenvaTor.Runtime.Contracts;
 /// independently for each of them.
 ///
 /// Pure, for reasons learned: a rule that reads the live program or the store reads whatever is
-/// there when it runs, not what was stored when the fact was believed (SST-076).
+/// there when it runs, not what was stored when the fact was believed.
 /// </summary>
 public static class BlockEndOrderRule
 {

@@ -4,8 +4,8 @@ using RenvaTor.Runtime.Core.Organizations;
 namespace RenvaTor.Runtime.Core;
 
 /// <summary>
-/// V50 single-owner dispatch aggregate.  Switch states remain owned by
-/// V8/OrganizationSimulationDispatchState; this object owns only the V7 orders and their
+/// Single-owner dispatch aggregate.  Switch states remain owned by
+/// OrganizationSimulationDispatchState; this object owns only the orders and their
 /// complete bounded result/attention/hold projection.
 /// </summary>
 internal sealed record NativePhysicalDispatchState(

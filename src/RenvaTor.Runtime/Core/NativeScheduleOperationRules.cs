@@ -6,7 +6,7 @@ using System.Text;
 
 namespace RenvaTor.Runtime.Core;
 
-/// <summary>PV0536 — true-time schedule-operation triggers.  The compiled catalogue is a pure,
+/// <summary>True-time schedule-operation triggers.  The compiled catalogue is a pure,
 /// identity-cached projection of the two public schedule header lanes that can carry timed
 /// lists.  Validation proves every non-empty reference resolves, every member list is present,
 /// and the generated rule/module identities fit the ordinary canonical catalogue.</summary>

@@ -4,7 +4,7 @@ namespace RenvaTor.Runtime.Contracts.Mesh;
 /// The portable mesh workload-value vocabulary every placement contract names
 /// (design §14.9.3). Only workloads whose need is DECLARED appear
 /// here; a needs-undeclared workload — "me", say — needs no entry because nothing can
-/// place on it, and a future identity gets its own vocabulary (O25). Like the role
+/// place on it, and a future identity gets its own vocabulary. Like the role
 /// vocabulary these stay idempotent, so a receiver can accept a name a newer sender ADDS
 /// without the wire version moving. Placement VERDICT strings follow the exact same
 /// contract — a receiver treats what it does not know as <b>absent</b>, never as a

@@ -20,11 +20,11 @@ namespace RenvaTor.Runtime.Core.Mesh;
 /// </para>
 ///
 /// <para>
-/// <b>Presence comes from heartbeats this node received itself</b> (section 6.4 conclusion 1;
-/// failure ledger O16). There is no operation here for told-by-a-peer presence, and no action
+/// <b>Presence comes from heartbeats this node received itself</b> (section 6.4 conclusion 1).
+/// There is no operation here for told-by-a-peer presence, and no action
 /// returns one from any other node. Were there one, a member this node could not reach would stay
 /// listed, placement would target it, and the trip would hang -- a wrong answer delivered at full
-/// confidence, which is O16's whole complaint about heartbeats that never arrive.
+/// confidence, which is exactly the trouble with heartbeats that never arrive.
 /// </para>
 ///
 /// <para>
@@ -41,8 +41,8 @@ namespace RenvaTor.Runtime.Core.Mesh;
 /// </para>
 ///
 /// <para>
-/// Every operation evaluates time once, under the lock, and hands the caller back only data. Failure
-/// ledger O10 (the governor and administration consumers read the same time driver) and O13.
+/// Every operation evaluates time once, under the lock, and hands the caller back only data
+/// (the governor and administration consumers read the same time driver).
 /// </para>
 /// </summary>
 internal sealed class MeshMemberTable
@@ -50,7 +50,7 @@ internal sealed class MeshMemberTable
     /// <summary>
     /// How many retired incarnations the table remembers per node so that a late datagram from one
     /// that has restarted cannot repopulate it. Bounded on purpose: it names incarnations this node
-    /// has actually seen die, not every incarnation there has ever been (section 6.3.2, O22).
+    /// has actually seen die, not every incarnation there has ever been (section 6.3.2).
     /// </summary>
     internal const int RetiredIncarnationsPerNode = 8;
 

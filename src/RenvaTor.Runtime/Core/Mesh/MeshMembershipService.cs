@@ -26,7 +26,7 @@ internal sealed record MeshAuthorityComposition(
     MeshAuthorityOptions Options);
 
 /// <summary>
-/// The bound authority service's agreement loop and single-node interface (RC-042 Build).
+/// The bound authority service's agreement loop and single-node interface.
 /// One task owns everything: every inbound frame, every outbound emission, and the store's
 /// writes happen here in order. Tasks calling the public operator methods hand a closure
 /// through a queue and await the result.
@@ -54,7 +54,7 @@ internal sealed class MeshMembershipService : IMeshAuthorityService
     /// <summary>Completed loop iterations; observable for tests that must await progress.</summary>
     internal long Passes { get => Interlocked.Read(ref passes); }
 
-    // Registry membership reporting (RC-043): the fire-and-forget send in flight (next report
+    // Registry membership reporting: the fire-and-forget send in flight (next report
     // waits), the shape reported last, that send's outcome, and when it went out (a
     // shape identical to the last needs no send until the refresh interval). Driven by the
     // loop only: no timer lives here, so a stopped loop stops sending reports.
@@ -130,7 +130,7 @@ internal sealed class MeshMembershipService : IMeshAuthorityService
     }
 
     /// <summary>
-    /// Operator restart of the mesh (RC-042 / RC-043 recovery), run on the loop. Returns an
+    /// Operator restart of the mesh, run on the loop. Returns an
     /// error code or <c>null</c>.
     /// </summary>
     public Task<string?> RestartAsync(string operatorName, CancellationToken cancellationToken = default)

@@ -5,7 +5,7 @@ using System.Text;
 namespace RenvaTor.Runtime.Core.Mesh;
 
 /// <summary>
-/// One node's row in a control server's record of the mesh (failure ledger O56 chunk 9b): what the
+/// One node's row in a control server's record of the mesh: what the
 /// console needs to draw it, and nothing it does not. The fields are not mesh semantics any more
 /// than <see cref="MeshPlaybackSignal"/> is -- the registry reports what its sidecar announced and
 /// lets the coordinator decide which row is authoritative.

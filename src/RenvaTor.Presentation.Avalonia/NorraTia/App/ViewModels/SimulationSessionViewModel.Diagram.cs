@@ -72,7 +72,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
             return;
         }
         // The presenter drives the "Show virtual signals" toggle from the same
-        // preferences the console uses (AUTH-08), so make sure they are loaded
+        // preferences the console uses, so make sure they are loaded
         // before the first stage binding reads it. No-op once loaded.
         EnsureDisplayLoaded();
         var request = new SimulationDiagramRequest(session!.SessionId);
@@ -194,7 +194,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
         }
         DiagramScene?.Update(session, ScopeCurrent && observed);
         // The toggle derives from the authoritative flag, so it holds its checked
-        // state across ordinary status refreshes instead of resetting (AUTH-08).
+        // state across ordinary status refreshes instead of resetting.
         ApplyBlockEndLocks();
         Replace(DiagramTurnouts, diagramCell is null
             ? []
@@ -359,7 +359,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
 
     public BlockEndLockBoardViewModel? BlockEndLockBoard { get; private set; }
 
-    /// <summary>AUTH-08 empty-signal decluttering: the operator's console
+    /// <summary>Empty-signal decluttering: the operator's console
     /// preference, which the stage paints at first load and after every
     /// reconciliation — there is no path that drops a rebound scene uncleared.</summary>
     public bool HideVirtualSignals => display?.HideVirtualSignals ?? false;
@@ -416,7 +416,7 @@ public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyn
     /// <summary>Derive one lock box per configured block end and hand it to the
     /// canvas: boxes appear exactly on the block's configured physical end,
     /// proven on a rotated presentation; the empty-signal toggle decides
-    /// whether boxes on empty boundaries stay (AUTH-08). Called on every
+    /// whether boxes on empty boundaries stay. Called on every
     /// authoritative reconciliation.</summary>
     private void ApplyBlockEndLocks()
     {

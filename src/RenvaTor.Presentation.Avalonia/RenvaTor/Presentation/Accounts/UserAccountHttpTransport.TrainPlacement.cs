@@ -113,7 +113,7 @@ internal sealed partial class UserAccountHttpTransport
             && value.GetProperty("sourceCitations").GetArrayLength() <= 256;
     }
 
-    // OPS-17c: schema-bound usage-log shapes. Reject extra/unknown fields, missing
+    // Schema-bound usage-log shapes. Reject extra/unknown fields, missing
     // known fields, null row containers, non-scalar revision/sequence/tick scalars, and
     // wrong nested value kinds. Explicit-null unknown fields are rejected too.
     private static bool ValidSerializedUsage(System.Text.Json.JsonElement value)
