@@ -42,7 +42,7 @@ public static class HardwareLearnProtocol
     /// </summary>
     public const string OriginLayout = "layout";
 
-    // C6c: cap of one unplaced-objects answer (no paging: the consumer is a
+    // Cap of one unplaced-objects answer (no paging: the consumer is a
     // one-shot capture-all confirmation presentation).
     public const int MaximumUnplacedObjects = 500;
 
@@ -172,7 +172,7 @@ public static class HardwareLearnProtocol
     public const string StoreCreateKindUnsupported = "local_hardware_learn_create_kind_unsupported";
     public const string StoreCreateNameRequired = "local_hardware_learn_create_name_required";
     public const string StoreCreateAddressTaken = "local_hardware_learn_create_address_taken";
-    // T5b: a turnout materialization at the reserved interrogation address
+    // A turnout materialization at the reserved interrogation address
     // is refused.
     public const string StoreTurnoutAddressReserved = "turnout_address_reserved_for_interrogation";
     public const string StoreUnbindNotBound = "local_hardware_learn_unbind_not_bound";

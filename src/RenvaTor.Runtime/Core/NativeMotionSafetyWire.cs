@@ -24,7 +24,7 @@ internal sealed record NativeMarkerResetMode(
     /// <summary>The reviewed edge that returns proceed to zero.</summary>
     public NativeMarkerInputOff OnInputOff { get; init; }
 
-    /// <summary>R02 availability refinement: didn't vs couldn't</summary>
+    /// <summary>Availability refinement: didn't vs couldn't</summary>
     public bool Applied =>
         ResetsOn != NativeMarkerResetTrigger.Unestablished &&
         OnInputOff != NativeMarkerInputOff.Unestablished;

@@ -9,7 +9,7 @@ namespace RenvaTor.Runtime.Core.Realtime;
 /// named unavailability itself, so a NuGet-synthesized client that resolves cleanly but never
 /// handshakes still RECORDS that reason rather than going silent. Reasons: non-SignalR
 /// fallback client, FULFILLMENT-LO2-ZERO-AUTHORITY-FIELD-BRINGUP-SLICE.md (live failure this contract
-/// guards against, FN-318 BUILD logs 25-28: without the non-zero reason binding the byte above, the same
+/// guards against: without the non-zero reason binding the byte above, the same
 /// failure mode recurred despite an earlier pinned Control-layout fallback that was the wrong shape).
 /// </summary>
 internal interface IOpsMirrorHub : IAsyncDisposable

@@ -73,7 +73,7 @@ internal static class OpsMirrorVocabulary
     internal const string ErrorNoPresentationHead = "no_presentation_head_subscribed";
     internal const string ErrorResultTimeout = "presentation_head_result_timeout";
 
-    /// <summary>The one inbound <c>body.op</c> this slice ever accepts (reasons: FN-240 "accepted body
+    /// <summary>The one inbound <c>body.op</c> this mirror ever accepts (reasons: FN-240 "accepted body
     /// action is an allowlisted command"); every other value is refused as invalid_request rather than
     /// guessed at.</summary>
     internal const string OpInvocationResult = "invocation_result";

@@ -1,8 +1,8 @@
 namespace NorraTia.Domain.RenvaTor;
 
 /// <summary>
-/// Semantic role of one occupied cell in the detection band. Q3 resolution
-/// round 5 — pure cell mechanics: contact or marker is the CELL ROLE,
+/// Semantic role of one occupied cell in the detection band. Pure cell
+/// mechanics: contact or marker is the CELL ROLE,
 /// never an element identity.
 /// </summary>
 public enum DetectionCellRole
