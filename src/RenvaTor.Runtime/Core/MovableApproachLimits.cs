@@ -17,5 +17,5 @@ internal sealed record MovableApproachLimits(
     /// removed), so a terminal change never fails for want of work.
     /// </summary>
     internal long TerminalWork =>
-        (long)MaximumRetainedUnits + 3L * MaximumActiveBlocks + MaximumOwners + 4L;
+        MaximumRetainedUnits + 3L * MaximumActiveBlocks + MaximumOwners + 4L;
 }

@@ -238,8 +238,7 @@ internal sealed class OpsRealtimeMirror : IAsyncDisposable
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stop.Token);
             try
             {
-                var result = await waiting.Task.WaitAsync(ResultTimeout, linked.Token).ConfigureAwait(false);
-                return result;
+                return await waiting.Task.WaitAsync(ResultTimeout, linked.Token).ConfigureAwait(false);
             }
             catch (TimeoutException)
             {
