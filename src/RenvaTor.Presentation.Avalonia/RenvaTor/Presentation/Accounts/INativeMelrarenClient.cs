@@ -3,7 +3,7 @@ namespace RenvaTor.Presentation.Accounts;
 using RenvaTor.Runtime.Contracts;
 
 /// <summary>
-/// PR 1B of ADR-0211 — native client for the Melraren Operation rule
+/// Native client for the Melraren Operation rule (ADR-0211)
 /// conversation. The presentation never carries a JWT; the host
 /// attaches the restored principal (`RestoreAsync`) and turns the
 /// allow-listed Cloud error codes (RFC 0003 §5.1, already enforced at

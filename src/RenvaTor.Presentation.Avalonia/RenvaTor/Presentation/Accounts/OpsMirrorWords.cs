@@ -1,7 +1,7 @@
 namespace RenvaTor.Presentation.Accounts;
 
-/// <summary>Exact lab-service native error classifications (retired as a single
-/// enum in PR C; literal-compare stays confined to the client).</summary>
+/// <summary>Exact lab-service native error classifications (no longer a single
+/// enum; literal-compare stays confined to the client).</summary>
 internal static class OpsMirrorWords
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace NorraTia.App.Desktop.Hosting;
 
 /// <summary>
-/// The explicit hub-channel ⇄ cloud-mirror mapping (`ALTEDOR_AVALONIA_OPS_PARITY_PLAN` §3.3).
+/// The explicit hub-channel ⇄ cloud-mirror mapping.
 ///
 /// The cloud `ops` mirror channel is the generic transport; the <i>vocabulary</i> carried on it
 /// is what this type encodes: the mirror envelope kinds, the Hub methods they map to, and the
