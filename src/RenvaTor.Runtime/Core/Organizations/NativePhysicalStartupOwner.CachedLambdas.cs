@@ -647,28 +647,28 @@ internal sealed partial class NativePhysicalStartupOwner
         );
     }
 
-    private sealed class cbd
+    private sealed class ConsistLinkScope
     {
         public ImmutableArray<LocoNetConsistLink> consistLinks;
-        public NativePhysicalStartupOwner ajwh;
-        public Func<ConsistPowerUnit, LocoNetConsistLink> ajwi;
+        public NativePhysicalStartupOwner owner;
+        public Func<ConsistPowerUnit, LocoNetConsistLink> linkSelector;
 
         /// <summary>
         /// Matches a link by both connection and member address, because the same DCC address can
         /// appear on different connections. Returns null when nothing matches.
         /// </summary>
-        internal LocoNetConsistLink ajwj(ConsistPowerUnit unit) =>
+        internal LocoNetConsistLink LinkFor(ConsistPowerUnit unit) =>
             consistLinks.FirstOrDefault(link =>
                 link.ConnectionId == unit.ConnectionId &&
                 link.MemberAddress == unit.RealDccAddress);
     }
 
-    private sealed partial class cbe
+    private sealed partial class TrainJobScope
     {
         public Guid trainId;
         public NativePhysicalStartupOwner.PhysicalEngineerJob job;
-        public cbd ajwk;
+        public ConsistLinkScope outer;
 
-        internal bool ajwl(PhysicalControlTrain train) => train.TrainId == trainId;
+        internal bool IsSameTrain(PhysicalControlTrain train) => train.TrainId == trainId;
     }
 }

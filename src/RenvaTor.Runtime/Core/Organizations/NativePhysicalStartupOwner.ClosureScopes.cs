@@ -6,7 +6,7 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
 {
-    private sealed partial class cbe
+    private sealed partial class TrainJobScope
     {
         internal bool IsContestedForTrain(
             PhysicalCabContestedUnit row
@@ -36,7 +36,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         )
         {
             Guid sessionId = row.SessionId;
-            Guid? nullable = this.ajwk.ajwh.operatingSessionId;
+            Guid? nullable = this.outer.owner.operatingSessionId;
             // With no operating session, no tenure counts as resting, whatever its role or status.
             if (!nullable.HasValue)
             {
