@@ -10,36 +10,36 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalStartupOwner
 {
-    private sealed partial class cay
+    private sealed partial class CachedLambdas
     {
-        public static readonly cay aigb = new cay();
+        public static readonly CachedLambdas Instance = new CachedLambdas();
 
-        internal bool ajbv(NativePhysicalStartupOwner.PhysicalAutomaticRun run) =>
+        internal bool IsLiveRun(NativePhysicalStartupOwner.PhysicalAutomaticRun run) =>
             !run.Terminal;
 
-        internal Guid ajbw(NativePhysicalStartupOwner.PhysicalAutomaticRun run) => run.Id;
+        internal Guid LiveRunId(NativePhysicalStartupOwner.PhysicalAutomaticRun run) => run.Id;
 
         /// <summary>
-        /// A run with no engineer job that is not a run-to run. ajbz is the same test for run-to
+        /// A run with no engineer job that is not a run-to run. IsJoblessRunTo is the same test for run-to
         /// runs.
         /// </summary>
-        internal bool ajbx(NativePhysicalStartupOwner.PhysicalAutomaticRun run)
+        internal bool IsJoblessRun(NativePhysicalStartupOwner.PhysicalAutomaticRun run)
         {
             Guid? engineerJobId = run.EngineerJobId;
             return engineerJobId is null && !run.IsRunTo;
         }
 
-        internal Guid ajby(NativePhysicalStartupOwner.PhysicalAutomaticRun run) => run.Id;
+        internal Guid JoblessRunId(NativePhysicalStartupOwner.PhysicalAutomaticRun run) => run.Id;
 
-        internal bool ajbz(NativePhysicalStartupOwner.PhysicalAutomaticRun run)
+        internal bool IsJoblessRunTo(NativePhysicalStartupOwner.PhysicalAutomaticRun run)
         {
             Guid? engineerJobId = run.EngineerJobId;
             return engineerJobId is null && run.IsRunTo;
         }
 
-        internal Guid ajca(NativePhysicalStartupOwner.PhysicalAutomaticRun run) => run.Id;
+        internal Guid JoblessRunToId(NativePhysicalStartupOwner.PhysicalAutomaticRun run) => run.Id;
 
-        internal (TurnoutIdentity Identity, TurnoutPosition Position) ajch(
+        internal (TurnoutIdentity Identity, TurnoutPosition Position) SetPointTurnout(
             RuntimeTurnoutSetPoint row
         ) => (row.Point, row.Position);
 
@@ -47,48 +47,48 @@ internal sealed partial class NativePhysicalStartupOwner
         /// Keeps consists whose virtual address is a lease address according to
         /// ConsistAddressRegistry.
         /// </summary>
-        internal bool ajda(NativeWorldConsist row) =>
+        internal bool HasLeaseAddress(NativeWorldConsist row) =>
             ConsistAddressRegistry.IsLease(row.Binding.Definition.VirtualAddress);
 
-        internal int ajdb(NativeWorldConsist row) => row.Binding.Definition.VirtualAddress;
+        internal int LeaseVirtualAddress(NativeWorldConsist row) => row.Binding.Definition.VirtualAddress;
 
-        internal ConsistAddressBinding ajdc(NativeWorldConsist row) => row.Binding;
+        internal ConsistAddressBinding LeaseBinding(NativeWorldConsist row) => row.Binding;
 
         /// <summary>
         /// A power unit counts only when it has a connection and a positive real DCC address; zero
         /// or a negative address excludes it.
         /// </summary>
-        internal bool ajdd(ConsistPowerUnit row) =>
+        internal bool IsAddressableUnit(ConsistPowerUnit row) =>
             !row.WithoutConnection && row.RealDccAddress > 0;
 
-        internal decimal ajdi(NativeCivilSpeedAction row) => row.MaximumSpeedMph;
+        internal decimal CivilMaximumSpeed(NativeCivilSpeedAction row) => row.MaximumSpeedMph;
 
         /// <summary>
         /// The rule number, name and citation are joined into one label and passed to CivilLabel
         /// with a limit of 4096.
         /// </summary>
-        internal string ajdj(NativeCivilSpeedAction row) =>
+        internal string CivilActionLabel(NativeCivilSpeedAction row) =>
             CivilLabel(row.RuleNumber + ": " + row.Name + "; " + row.Citation, 4096);
 
-        internal bool ajdk(string value) => value.Length > 0;
+        internal bool IsNotEmpty(string value) => value.Length > 0;
 
-        internal Guid ajdm(NativePhysicalStartupOwner.DispatcherClearance row) => row.Id;
+        internal Guid ClearanceId(NativePhysicalStartupOwner.DispatcherClearance row) => row.Id;
 
-        internal IEnumerable<Guid> ajdo(NativePhysicalStartupOwner.ClearanceSegment row) =>
+        internal IEnumerable<Guid> SegmentBlocks(NativePhysicalStartupOwner.ClearanceSegment row) =>
             row.Blocks;
 
-        internal string ajdp(
+        internal string TurnoutText(
             (TurnoutIdentity Identity, TurnoutPosition Position) row
         ) => row.Identity.ToString();
 
-        internal Guid ajdr(NativePhysicalStartupOwner.DispatcherClearance row) => row.Id;
+        internal Guid ClearanceOrderId(NativePhysicalStartupOwner.DispatcherClearance row) => row.Id;
 
-        internal IEnumerable<Guid> ajds(NativePhysicalStartupOwner.ClearanceSegment row) =>
+        internal IEnumerable<Guid> ClearanceSegmentBlocks(NativePhysicalStartupOwner.ClearanceSegment row) =>
             row.Blocks;
 
-        internal Guid ajdu(NativePhysicalStartupOwner.DispatcherClearance row) => row.Id;
+        internal Guid ObservedClearanceId(NativePhysicalStartupOwner.DispatcherClearance row) => row.Id;
 
-        internal DispatcherClearanceObservation ajdv(
+        internal DispatcherClearanceObservation ClearanceObservation(
             NativePhysicalStartupOwner.DispatcherClearance row
         )
         {
@@ -97,10 +97,10 @@ internal sealed partial class NativePhysicalStartupOwner
             ImmutableArray<Guid> routes = [
                 .. row.Segments.Select(segment => segment.RouteId).OfType<Guid>(),
             ];
-            // Only segments kept by ajdx add blocks, and Distinct drops a block shared by several
+            // Only segments kept by IsUnroutedSegment add blocks, and Distinct drops a block shared by several
             // segments, so each block id appears once.
             ImmutableArray<Guid> blocks = [
-                .. row.Segments.Where(aiiw ??= aigb.ajdx)
+                .. row.Segments.Where(UnroutedSegmentFilter ??= Instance.IsUnroutedSegment)
                     .SelectMany(segment => segment.Blocks)
                     .Distinct(),
             ];
@@ -119,28 +119,28 @@ internal sealed partial class NativePhysicalStartupOwner
                 blocks);
         }
 
-        public static Func<NativePhysicalStartupOwner.ClearanceSegment, bool> aiiw;
+        public static Func<NativePhysicalStartupOwner.ClearanceSegment, bool> UnroutedSegmentFilter;
 
-        internal bool ajdx(NativePhysicalStartupOwner.ClearanceSegment segment) => segment.RouteId is null;
+        internal bool IsUnroutedSegment(NativePhysicalStartupOwner.ClearanceSegment segment) => segment.RouteId is null;
 
-        internal Guid? ajdw(NativePhysicalStartupOwner.ClearanceSegment segment) => segment.RouteId;
+        internal Guid? SegmentRouteId(NativePhysicalStartupOwner.ClearanceSegment segment) => segment.RouteId;
 
-        internal IEnumerable<Guid> ajdy(NativePhysicalStartupOwner.ClearanceSegment segment) =>
+        internal IEnumerable<Guid> ObservedSegmentBlocks(NativePhysicalStartupOwner.ClearanceSegment segment) =>
             segment.Blocks;
 
-        internal SoftwareConsistDefinition ajef(NativeWorldConsist row) => row.Binding.Definition;
+        internal SoftwareConsistDefinition ConsistDefinition(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal Guid ajeg(RuntimeGraphNode row) => row.Id;
+        internal Guid NodeId(RuntimeGraphNode row) => row.Id;
 
-        internal string ajeh(RuntimeGraphNode row) => row.Name;
+        internal string NodeName(RuntimeGraphNode row) => row.Name;
 
-        internal bool ajei(RuntimeGraphEdge row) => row.IsMeasured;
+        internal bool IsMeasuredEdge(RuntimeGraphEdge row) => row.IsMeasured;
 
-        internal string ajej(NativePhysicalBlockSpan row) => row.Name;
+        internal string BlockSpanName(NativePhysicalBlockSpan row) => row.Name;
 
-        internal Guid ajek(NativePhysicalBlockSpan row) => row.BlockId;
+        internal Guid BlockSpanId(NativePhysicalBlockSpan row) => row.BlockId;
 
-        internal PhysicalControlBlock ajel(NativePhysicalBlockSpan row) =>
+        internal PhysicalControlBlock ControlBlock(NativePhysicalBlockSpan row) =>
             new(
                 row.BlockId,
                 Name(row.Name),
@@ -152,21 +152,21 @@ internal sealed partial class NativePhysicalStartupOwner
                 ],
                 row.Measured);
 
-        internal SoftwareConsistDefinition ajen(NativeWorldConsist row) => row.Binding.Definition;
+        internal SoftwareConsistDefinition ListedConsistDefinition(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal string ajeo(SoftwareConsistDefinition row) => row.Name;
+        internal string ListedConsistName(SoftwareConsistDefinition row) => row.Name;
 
-        internal Guid ajep(SoftwareConsistDefinition row) => row.TrainId;
+        internal Guid ListedConsistTrainId(SoftwareConsistDefinition row) => row.TrainId;
 
         /// <summary>
         /// The lead unit, position 0, and only when it is connected.
         /// </summary>
-        internal bool ajet(ConsistPowerUnit row) =>
+        internal bool IsConnectedLeadUnit(ConsistPowerUnit row) =>
             row.Position == 0 && !row.WithoutConnection;
 
-        internal bool ajeu(ConsistPowerUnit row) => !row.WithoutConnection;
+        internal bool IsConnectedUnit(ConsistPowerUnit row) => !row.WithoutConnection;
 
-        internal SoftwareConsistDefinition ajev(
+        internal SoftwareConsistDefinition TrainControlDefinition(
             NativePhysicalStartupOwner.PhysicalTrainControl row
         ) => row.Definition;
 
@@ -174,144 +174,144 @@ internal sealed partial class NativePhysicalStartupOwner
         /// Both the pending command and the speed-limit reduction task are returned, so the caller
         /// can wait on everything still running for this control.
         /// </summary>
-        internal IEnumerable<Task> ajew(NativePhysicalStartupOwner.PhysicalTrainControl row) => [
+        internal IEnumerable<Task> ControlTasks(NativePhysicalStartupOwner.PhysicalTrainControl row) => [
             row.Pending,
             row.SpeedLimitReductionTask,
         ];
 
-        internal Task ajex(NativePhysicalStartupOwner.PhysicalAutomaticRun row) => row.Work;
+        internal Task RunWork(NativePhysicalStartupOwner.PhysicalAutomaticRun row) => row.Work;
 
         /// <summary>
         /// A held control counts here only if the hold is not just for waiting behind its
         /// composition partner; that reason is left out on purpose.
         /// </summary>
-        internal bool ajft(NativePhysicalStartupOwner.PhysicalTrainControl control) =>
+        internal bool IsHeldNotForPartner(NativePhysicalStartupOwner.PhysicalTrainControl control) =>
             Held(control!) && control!.Reason != "native_composition_partner_ahead";
 
-        internal string ajfu(Guid block) => block.ToString("D");
+        internal string BlockText(Guid block) => block.ToString("D");
 
         /// <summary>
         /// Each route id gives two operate entries, one to set the route and one to release it.
         /// </summary>
-        internal IEnumerable<(string Type, string OperateKind)> ajhr(Guid id) => [
+        internal IEnumerable<(string Type, string OperateKind)> RouteOperateEntries(Guid id) => [
             ("route", id.ToString("D")),
             ("release-route", id.ToString("D")),
         ];
 
-        internal (string Type, string OperateKind) ajhs(TurnoutIdentity id) =>
+        internal (string Type, string OperateKind) TurnoutOperateEntry(TurnoutIdentity id) =>
             ("turnout", id.ToString());
 
         /// <summary>
         /// Each signal gives a hold entry and a release entry.
         /// </summary>
-        internal IEnumerable<(string Type, string OperateKind)> ajht(Guid signal) => [
+        internal IEnumerable<(string Type, string OperateKind)> SignalOperateEntries(Guid signal) => [
             ("hold-signal", signal.ToString("D")),
             ("release-signal", signal.ToString("D")),
         ];
 
         /// <summary>
-        /// A territory selection is usable only when it was not refused and has a method code. ajhv
+        /// A territory selection is usable only when it was not refused and has a method code. TerritoryMethodCode
         /// relies on this filter for its null-forgiving read.
         /// </summary>
-        internal bool ajhu(OperatingTerritorySelection row) =>
+        internal bool IsUsableTerritory(OperatingTerritorySelection row) =>
             row.RefusalReason is null && row.MethodOfOperationCode is not null;
 
-        internal string ajhv(OperatingTerritorySelection row) => row.MethodOfOperationCode!;
+        internal string TerritoryMethodCode(OperatingTerritorySelection row) => row.MethodOfOperationCode!;
 
-        internal string ajid(NativeWorldTrain row) => row.ConsistId.ToString("D");
+        internal string TrainConsistText(NativeWorldTrain row) => row.ConsistId.ToString("D");
 
-        internal Guid ajie(NativeWorldTrain row) => row.Placement.TrainId;
+        internal Guid PlacedTrainId(NativeWorldTrain row) => row.Placement.TrainId;
 
-        internal Guid ajif(SignalRoutePlan row) => row.Id;
+        internal Guid SignalRoutePlanId(SignalRoutePlan row) => row.Id;
 
-        internal bool ajig(NativeSignalHeadOutput head) => head.EffectUncertain;
+        internal bool IsEffectUncertain(NativeSignalHeadOutput head) => head.EffectUncertain;
 
         /// <summary>
         /// A head has no output target when either its connection or its base address is missing.
         /// </summary>
-        internal bool ajih(NativeSignalHeadOutput head) =>
+        internal bool HasNoOutputTarget(NativeSignalHeadOutput head) =>
             head.ConnectionId is null || head.HeadBaseAddress is null;
 
         /// <summary>
-        /// Accepted is a nullable bool. False means the output was refused, and null (ajij) means
+        /// Accepted is a nullable bool. False means the output was refused, and null (IsUnansweredOutput) means
         /// no answer yet; these two are kept apart.
         /// </summary>
-        internal bool ajii(NativeSignalHeadOutput head) => head.Accepted == false;
+        internal bool IsRefusedOutput(NativeSignalHeadOutput head) => head.Accepted == false;
 
-        internal bool ajij(NativeSignalHeadOutput head) => head.Accepted is null;
+        internal bool IsUnansweredOutput(NativeSignalHeadOutput head) => head.Accepted is null;
 
-        internal bool ajik(NativeSignalHeadOutput head) => head.Reason is not null;
+        internal bool HasOutputReason(NativeSignalHeadOutput head) => head.Reason is not null;
 
-        internal string ajil(NativeSignalHeadOutput head) =>
+        internal string HeadAppearanceText(NativeSignalHeadOutput head) =>
             $"{head.Ordinal}:{head.OutputAppearance}";
 
-        internal Guid ajim(BlockOccupancyState row) => row.BlockId;
+        internal Guid OccupancyBlockId(BlockOccupancyState row) => row.BlockId;
 
-        internal YardRouteObservation ajin(LayoutYardRouteDefinition row) =>
+        internal YardRouteObservation YardRoute(LayoutYardRouteDefinition row) =>
             new(row.Id, row.Name, row.OriginId, row.DestinationId);
 
-        internal DateTimeOffset ajiq(OrganizationCrewDutyTenureState row) => row.AssignedUtc;
+        internal DateTimeOffset TenureAssignedUtc(OrganizationCrewDutyTenureState row) => row.AssignedUtc;
 
-        internal Guid ajjq(RuntimeRollingStock row) => row.Id;
+        internal Guid RollingStockId(RuntimeRollingStock row) => row.Id;
 
-        internal string ajjs(NpcCrewPersona row) => row.Name;
+        internal string PersonaName(NpcCrewPersona row) => row.Name;
 
-        internal bool ajjt(SimulationGroundOrderProgress row) => row.Stage != "accepted";
+        internal bool IsNotAccepted(SimulationGroundOrderProgress row) => row.Stage != "accepted";
 
         /// <summary>
         /// Inspection work is shown with no allowed actions.
         /// </summary>
-        internal SimulationInspectionWork ajln(SimulationInspectionWork row) =>
+        internal SimulationInspectionWork InspectionWithoutActions(SimulationInspectionWork row) =>
             row with { AllowedActions = [] };
 
-        internal int ajmd(NativeLocoFunctionTarget decoder) => decoder.Number;
+        internal int FunctionNumber(NativeLocoFunctionTarget decoder) => decoder.Number;
 
-        internal int ajme(NativeLocoFunctionTarget decoder) => decoder.Position;
+        internal int DecoderPosition(NativeLocoFunctionTarget decoder) => decoder.Position;
 
         /// <summary>
         /// Mechanic work is shown with no assigned operator and no allowed actions.
         /// </summary>
-        internal SimulationMechanicWork ajmz(SimulationMechanicWork row) =>
+        internal SimulationMechanicWork MechanicWorkUnassigned(SimulationMechanicWork row) =>
             row with { AssignedOperatorId = null, AllowedActions = [] };
 
-        internal bool ajnd(NativeRestrictedMovementEvaluation row) => !row.Permitted;
+        internal bool IsNotPermitted(NativeRestrictedMovementEvaluation row) => !row.Permitted;
 
-        internal bool ajne(NativeRestrictedMovementEvaluation row) => !row.Permitted;
+        internal bool IsDeniedMovement(NativeRestrictedMovementEvaluation row) => !row.Permitted;
 
-        internal Guid ajni(KeyValuePair<Guid, BlockOccupancyState> pair) => pair.Key;
+        internal Guid HeldBlockId(KeyValuePair<Guid, BlockOccupancyState> pair) => pair.Key;
 
         /// <summary>
         /// Assumes HeldUntilUtc is set, because .Value throws on null. Callers must filter to held
         /// entries first.
         /// </summary>
-        internal DateTimeOffset ajnj(KeyValuePair<Guid, BlockOccupancyState> pair) =>
+        internal DateTimeOffset HeldUntil(KeyValuePair<Guid, BlockOccupancyState> pair) =>
             pair.Value.HeldUntilUtc!.Value;
 
-        internal Guid ajnk(RuntimeGraphNode node) => node.Id;
+        internal Guid GroupNodeId(RuntimeGraphNode node) => node.Id;
 
-        internal Guid ajnl(IGrouping<Guid, RuntimeGraphNode> group) => group.Key;
+        internal Guid NodeGroupId(IGrouping<Guid, RuntimeGraphNode> group) => group.Key;
 
         /// <summary>
         /// The group's name is taken from its first node; other nodes sharing the id may carry
         /// different names.
         /// </summary>
-        internal string ajnm(IGrouping<Guid, RuntimeGraphNode> group) => group.First().Name;
+        internal string NodeGroupName(IGrouping<Guid, RuntimeGraphNode> group) => group.First().Name;
 
-        internal Guid ajnn(PhysicalDispatchSignal signal) => signal.SignalNodeId;
+        internal Guid DispatchSignalNodeId(PhysicalDispatchSignal signal) => signal.SignalNodeId;
 
-        internal Guid ajno(IGrouping<Guid, PhysicalDispatchSignal> group) => group.Key;
+        internal Guid SignalGroupId(IGrouping<Guid, PhysicalDispatchSignal> group) => group.Key;
 
         /// <summary>
         /// Shows the aspect name when one is present and falls back to the raw aspect otherwise,
         /// both taken from the group's first signal.
         /// </summary>
-        internal string ajnp(IGrouping<Guid, PhysicalDispatchSignal> group) =>
+        internal string SignalGroupAspect(IGrouping<Guid, PhysicalDispatchSignal> group) =>
             group.First().AspectName ?? group.First().Aspect;
 
-        internal (Guid? MastId, Guid NodeId) ajnq(PhysicalDispatchSignal row) =>
+        internal (Guid? MastId, Guid NodeId) SignalMastAndNode(PhysicalDispatchSignal row) =>
             (row.MastId, row.SignalNodeId);
 
-        internal TrainMovementConnectionFact ajnr(HardwareRuntimeConnection row) => new(
+        internal TrainMovementConnectionFact ConnectionFact(HardwareRuntimeConnection row) => new(
             row.ConnectionId,
             row.DisplayName,
             row.Phase,
@@ -322,59 +322,59 @@ internal sealed partial class NativePhysicalStartupOwner
             Idle = row.TrackPowerIdle ?? false,
         };
 
-        internal SoftwareConsistDefinition ajns(NativeWorldConsist row) => row.Binding.Definition;
+        internal SoftwareConsistDefinition GroupedConsistDefinition(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal Guid ajnt(SoftwareConsistDefinition row) => row.TrainId;
+        internal Guid GroupingTrainId(SoftwareConsistDefinition row) => row.TrainId;
 
-        internal Guid ajnu(IGrouping<Guid, SoftwareConsistDefinition> group) => group.Key;
+        internal Guid ConsistGroupTrainId(IGrouping<Guid, SoftwareConsistDefinition> group) => group.Key;
 
-        internal string ajnv(IGrouping<Guid, SoftwareConsistDefinition> group) =>
+        internal string ConsistGroupName(IGrouping<Guid, SoftwareConsistDefinition> group) =>
             group.First().Name;
 
-        internal SoftwareConsistDefinition ajnw(NativeWorldConsist row) => row.Binding.Definition;
+        internal SoftwareConsistDefinition DistinctConsistDefinition(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal Guid ajnx(SoftwareConsistDefinition row) => row.TrainId;
+        internal Guid DistinctGroupingTrainId(SoftwareConsistDefinition row) => row.TrainId;
 
-        internal SoftwareConsistDefinition ajny(IGrouping<Guid, SoftwareConsistDefinition> group)
+        internal SoftwareConsistDefinition FirstOfConsistGroup(IGrouping<Guid, SoftwareConsistDefinition> group)
             => group.First();
 
-        internal string ajnz(SoftwareConsistDefinition row) => row.Name;
+        internal string DistinctConsistName(SoftwareConsistDefinition row) => row.Name;
 
-        internal Guid ajoa(SoftwareConsistDefinition row) => row.TrainId;
+        internal Guid DistinctConsistTrainId(SoftwareConsistDefinition row) => row.TrainId;
 
-        internal bool ajob(ConsistPowerUnit unit) => !unit.WithoutConnection;
+        internal bool IsConnectedMember(ConsistPowerUnit unit) => !unit.WithoutConnection;
 
-        internal int ajoc(ConsistPowerUnit unit) => unit.Position;
+        internal int MemberPosition(ConsistPowerUnit unit) => unit.Position;
 
-        internal bool ajod(LocoNetConsistLink link) => link is not null;
+        internal bool HasLink(LocoNetConsistLink link) => link is not null;
 
-        internal int ajoe(PhysicalCabContestedUnit row) => row.RealDccAddress;
+        internal int ContestedDccAddress(PhysicalCabContestedUnit row) => row.RealDccAddress;
 
-        internal Guid ajof(PhysicalCabContestedUnit row) => row.ConnectionId;
+        internal Guid ContestedConnectionId(PhysicalCabContestedUnit row) => row.ConnectionId;
 
         /// <summary>
         /// Control characters become spaces so the text stays on one line; the length is unchanged.
         /// </summary>
-        internal char ajog(char c) => char.IsControl(c) ? ' ' : c;
+        internal char ControlToSpace(char c) => char.IsControl(c) ? ' ' : c;
 
-        internal char ajoh(char c) => char.IsControl(c) ? ' ' : c;
+        internal char ControlCharToSpace(char c) => char.IsControl(c) ? ' ' : c;
 
-        internal bool ajoi(KeyValuePair<Guid, BlockOccupancyState> pair) =>
+        internal bool IsPlacementOnly(KeyValuePair<Guid, BlockOccupancyState> pair) =>
             pair.Value is { OccupiedByPlacementOnly: true };
 
-        internal Guid ajoj(KeyValuePair<Guid, BlockOccupancyState> pair) => pair.Key;
+        internal Guid PlacementOnlyBlockId(KeyValuePair<Guid, BlockOccupancyState> pair) => pair.Key;
 
-        internal DateTimeOffset ajok(RuleNotificationOccurrence occurrence) =>
+        internal DateTimeOffset OccurrenceLastObserved(RuleNotificationOccurrence occurrence) =>
             occurrence.LastObservedAtUtc;
 
-        internal TrainMovementRuleFact ajol(RuleNotificationOccurrence occurrence) =>
+        internal TrainMovementRuleFact RuleFact(RuleNotificationOccurrence occurrence) =>
             new(occurrence.RuleNumber, occurrence.Name);
 
         /// <summary>
         /// Counts jobs that have an actor and whose stage is not terminal; unassigned jobs are
         /// excluded.
         /// </summary>
-        internal bool ajot(NativePhysicalStartupOwner.PhysicalEngineerJob row)
+        internal bool IsActiveAssignedJob(NativePhysicalStartupOwner.PhysicalEngineerJob row)
         {
             Guid? actor = row.Actor;
             return actor is not null && !JobTerminal(row.State.Stage);
@@ -386,7 +386,7 @@ internal sealed partial class NativePhysicalStartupOwner
         /// unsecured coaches, or a freight passenger-stop footprint. Each array is checked with
         /// IsDefault first, because Length on a default ImmutableArray throws.
         /// </summary>
-        internal bool ajox(OrganizationConductorJobState row) =>
+        internal bool HasPassengerOrFreightWork(OrganizationConductorJobState row) =>
             row.Events.Any(
                     static entry =>
                         entry.Kind
@@ -407,7 +407,7 @@ internal sealed partial class NativePhysicalStartupOwner
                     && !freight.PassengerStopFootprint.IsDefault
                     && freight.PassengerStopFootprint.Length > 0;
 
-        internal bool ajoy(SimulationConductorEvent entry) => entry.Kind
+        internal bool IsAllocationOrSecuring(SimulationConductorEvent entry) => entry.Kind
             is "passengers-allocated" or "parked-coaches-secured";
 
         /// <summary>
@@ -415,7 +415,7 @@ internal sealed partial class NativePhysicalStartupOwner
         /// station entries exist. Stations is checked with IsDefault before Length for the same
         /// reason.
         /// </summary>
-        internal bool ajpa(OrganizationConductorJobState row) =>
+        internal bool HasStationPassengers(OrganizationConductorJobState row) =>
             row.Events.Any(
                     static entry => entry.Kind == "station-passengers-accepted"
                 )
@@ -428,48 +428,48 @@ internal sealed partial class NativePhysicalStartupOwner
                 || row.Passenger?.Stations.IsDefault == false
                 && row.Passenger.Stations.Length > 0;
 
-        internal bool ajpb(SimulationConductorEvent entry) => entry.Kind
+        internal bool IsStationPassengersAccepted(SimulationConductorEvent entry) => entry.Kind
             == "station-passengers-accepted";
 
-        internal OrganizationHostlerJobState ajpl(
+        internal OrganizationHostlerJobState HostlerState(
             NativePhysicalStartupOwner.PhysicalHostlerJob row
         ) => row.State;
 
-        internal Guid ajpm(OrganizationHostlerJobState row) => row.HostlerJobId;
+        internal Guid HostlerJobId(OrganizationHostlerJobState row) => row.HostlerJobId;
 
-        internal OrganizationYardmasterJobState ajpn(
+        internal OrganizationYardmasterJobState YardmasterState(
             NativePhysicalStartupOwner.PhysicalYardmasterJob row
         ) => row.State;
 
-        internal Guid ajpo(OrganizationYardmasterJobState row) => row.YardmasterJobId;
+        internal Guid YardmasterJobId(OrganizationYardmasterJobState row) => row.YardmasterJobId;
 
-        internal bool ajpq(OrganizationConductorJobState row) => row.Passenger is not null;
+        internal bool HasPassenger(OrganizationConductorJobState row) => row.Passenger is not null;
 
-        internal bool ajpr(OrganizationConductorJobState row) => row.Freight is not null;
+        internal bool HasFreight(OrganizationConductorJobState row) => row.Freight is not null;
 
-        internal bool ajps(OrganizationConductorJobState row) => row.GroundWork is not null;
+        internal bool HasGroundWork(OrganizationConductorJobState row) => row.GroundWork is not null;
 
-        internal NativePhysicalEngineerState ajpt(
+        internal NativePhysicalEngineerState EngineerState(
             NativePhysicalStartupOwner.PhysicalEngineerJob row
         ) => row.State;
 
-        internal Guid ajpu(PhysicalGroundCoordinator row) => row.GroundJobId;
+        internal Guid GroundJobId(PhysicalGroundCoordinator row) => row.GroundJobId;
 
         /// <summary>
         /// Marks the coordinator as needing an assignment again.
         /// </summary>
-        internal PhysicalGroundCoordinator ajpv(PhysicalGroundCoordinator row) =>
+        internal PhysicalGroundCoordinator RequireAssignment(PhysicalGroundCoordinator row) =>
             row with { AssignmentRequired = true };
 
-        internal Task ajqd(NativePhysicalStartupOwner.PhysicalTrainControl row) => row.Pending;
+        internal Task PendingCommand(NativePhysicalStartupOwner.PhysicalTrainControl row) => row.Pending;
 
-        internal SoftwareConsistDefinition ajqh(NativeWorldConsist row) => row.Binding.Definition;
+        internal SoftwareConsistDefinition ControlConsistDefinition(NativeWorldConsist row) => row.Binding.Definition;
 
-        internal string ajqi(SoftwareConsistDefinition row) => row.Name;
+        internal string ControlConsistName(SoftwareConsistDefinition row) => row.Name;
 
-        internal Guid ajqj(SoftwareConsistDefinition row) => row.TrainId;
+        internal Guid ControlConsistTrainId(SoftwareConsistDefinition row) => row.TrainId;
 
-        internal NativePhysicalStartupOwner.PhysicalTrainControl ajqk(
+        internal NativePhysicalStartupOwner.PhysicalTrainControl BindingControl(
             (
                 SoftwareConsistDefinition Binding,
                 bool Physical,
@@ -477,11 +477,11 @@ internal sealed partial class NativePhysicalStartupOwner
             ) row
         ) => row.Control!;
 
-        internal IEnumerable<Task> ajql(
+        internal IEnumerable<Task> PendingControlTasks(
             NativePhysicalStartupOwner.PhysicalTrainControl control
         ) => [control.Pending, control.SpeedLimitReductionTask];
 
-        internal NativePhysicalStartupOwner.PhysicalTrainControl ajqm(
+        internal NativePhysicalStartupOwner.PhysicalTrainControl DefinitionControl(
             (
                 SoftwareConsistDefinition Definition,
                 bool Physical,
@@ -489,63 +489,63 @@ internal sealed partial class NativePhysicalStartupOwner
             ) row
         ) => row.Control!;
 
-        internal Guid? ajqp(NativePhysicalScheduleLeg leg) => leg.RouteId;
+        internal Guid? LegRouteId(NativePhysicalScheduleLeg leg) => leg.RouteId;
 
-        internal bool ajqq(NativePhysicalScheduleLeg leg) => !leg.RouteId.HasValue;
+        internal bool IsUnroutedLeg(NativePhysicalScheduleLeg leg) => !leg.RouteId.HasValue;
 
-        internal Guid ajqr(NativePhysicalScheduleLeg leg) => leg.DestinationBlockId;
+        internal Guid LegDestination(NativePhysicalScheduleLeg leg) => leg.DestinationBlockId;
 
-        internal bool ajqs(BlockOccupancyDefinition row) => row.IsDarkTerritory;
+        internal bool IsDarkBlock(BlockOccupancyDefinition row) => row.IsDarkTerritory;
 
-        internal Guid ajqt(BlockOccupancyDefinition row) => row.BlockId;
+        internal Guid DarkBlockId(BlockOccupancyDefinition row) => row.BlockId;
 
-        internal bool ajra(NativeRestrictedRequirement row) =>
+        internal bool ReleasesAtRequestEnd(NativeRestrictedRequirement row) =>
             row.Parameters.ReleaseAt == "RequestEnd";
 
-        internal bool ajrb(
+        internal bool HasSignal(
             (
                 NativePhysicalRestrictedVisit Visit,
                 NativePhysicalManualSignal? Signal
             ) row
         ) => row.Signal is not null;
 
-        internal bool ajrc(NativePhysicalManualSignal? row) => row is not null;
+        internal bool IsSignal(NativePhysicalManualSignal? row) => row is not null;
 
-        internal bool ajrd(NativeRestrictedRequirement row) =>
+        internal bool ExpectsNextSignal(NativeRestrictedRequirement row) =>
             row.Parameters.ExpectedNextSignal is not null;
 
-        internal bool ajre(NativeRestrictedRequirement row) =>
+        internal bool PermitsOccupiedEntry(NativeRestrictedRequirement row) =>
             row.Parameters.PassagePermission == "OccupiedTargetEntry";
 
-        internal Guid ajry(NativePhysicalRestrictedState row) =>
+        internal Guid RestrictedTrainId(NativePhysicalRestrictedState row) =>
             row.TrainId;
 
-        internal bool ajse(NativeRestrictedRequirement requirement) =>
+        internal bool ReleasesAtBlockExit(NativeRestrictedRequirement requirement) =>
             requirement.Parameters.ReleaseAt == "BlockExit";
 
-        internal bool ajsh(NativeRestrictedRequirement row) =>
+        internal bool EndsAtRequestEnd(NativeRestrictedRequirement row) =>
             row.Parameters.ReleaseAt == "RequestEnd";
 
-        internal bool ajsi(NativeRestrictedRequirement row) =>
+        internal bool IsRequestEndRelease(NativeRestrictedRequirement row) =>
             row.Parameters.ReleaseAt == "RequestEnd";
 
         /// <summary>
         /// Assumes the route claim has a tenure id, because .Value throws otherwise.
         /// </summary>
-        internal Guid ajsp(KeyValuePair<Guid, RouteClaimState> row) => row.Value.TenureId!.Value;
+        internal Guid ClaimTenureId(KeyValuePair<Guid, RouteClaimState> row) => row.Value.TenureId!.Value;
 
-        internal bool ajsr(BlockOccupancyDefinition row) => row.IsDarkTerritory;
+        internal bool IsDarkTerritoryBlock(BlockOccupancyDefinition row) => row.IsDarkTerritory;
 
-        internal Guid ajss(BlockOccupancyDefinition row) => row.BlockId;
+        internal Guid DarkTerritoryBlockId(BlockOccupancyDefinition row) => row.BlockId;
 
-        internal string ajst((TurnoutIdentity Identity, TurnoutPosition) row) =>
+        internal string RouteTurnoutText((TurnoutIdentity Identity, TurnoutPosition) row) =>
             row.Identity.ToString();
 
         /// <summary>
         /// A run with no engineer job that is still live and not paused. Paused and terminal runs
         /// are left out.
         /// </summary>
-        internal bool ajti(
+        internal bool IsJoblessActiveRun(
             NativePhysicalStartupOwner.PhysicalAutomaticRun row
         )
         {
@@ -553,7 +553,7 @@ internal sealed partial class NativePhysicalStartupOwner
             return engineerJobId is null && !row.Terminal && row.Status != "paused";
         }
 
-        internal PhysicalScheduleRun ajtj(
+        internal PhysicalScheduleRun SavedHistoryRun(
             PhysicalScheduleRun row
         )
         {
@@ -582,36 +582,36 @@ internal sealed partial class NativePhysicalStartupOwner
             };
         }
 
-        internal Guid ajtk(RuntimeGraphNode row) => row.Id;
+        internal Guid ScheduleNodeId(RuntimeGraphNode row) => row.Id;
 
-        internal string ajtl(RuntimeGraphNode row) => row.Name;
+        internal string ScheduleNodeName(RuntimeGraphNode row) => row.Name;
 
-        internal bool ajto(NativePhysicalStartupOwner.PhysicalAutomaticRun row)
+        internal bool HasNoEngineerJob(NativePhysicalStartupOwner.PhysicalAutomaticRun row)
         {
             Guid? engineerJobId = row.EngineerJobId;
             return engineerJobId is null;
         }
 
-        internal int ajtp(PhysicalScheduleDefinition row) => row.LegCount;
+        internal int ScheduleLegCount(PhysicalScheduleDefinition row) => row.LegCount;
 
-        internal Guid ajum(NativePhysicalStartupOwner.PhysicalQueuedStart row) =>
+        internal Guid QueuedScheduleId(NativePhysicalStartupOwner.PhysicalQueuedStart row) =>
             row.ScheduleId;
 
-        internal Guid ajup(NativePhysicalStartupOwner.PhysicalAutomaticRun row) => row.Id;
+        internal Guid ScheduleRunId(NativePhysicalStartupOwner.PhysicalAutomaticRun row) => row.Id;
 
-        internal string ajuq() => "native_physical_schedule_control_required";
+        internal string ControlRequiredReason() => "native_physical_schedule_control_required";
 
         /// <summary>
         /// Assumes the segment has an end node, because .Value throws otherwise.
         /// </summary>
-        internal Guid ajuw(NativePhysicalManualPathSegment segment) =>
+        internal Guid SegmentEndNode(NativePhysicalManualPathSegment segment) =>
             segment.EndNodeId!.Value;
 
         /// <summary>
         /// The projected speed is cleared and the phase set back to Requested, so the projection is
         /// worked out again instead of reusing a stale value.
         /// </summary>
-        internal NativeTurnoutSpeedFacts ajve(
+        internal NativeTurnoutSpeedFacts RequestedTurnoutSpeedFacts(
             NativePhysicalTurnoutSpeedScope row
         ) => row.Facts with
         {
@@ -619,24 +619,24 @@ internal sealed partial class NativePhysicalStartupOwner
             ProjectionPhase = NativeTurnoutSpeedProjectionPhase.Requested,
         };
 
-        internal string ajvf(NativeTurnoutSpeedFacts row) => row.Point.ToString();
+        internal string TurnoutSpeedPointText(NativeTurnoutSpeedFacts row) => row.Point.ToString();
 
-        internal Guid ajvg(NativeTurnoutSpeedFacts row) => row.IncomingEdgeId;
+        internal Guid TurnoutSpeedIncomingEdge(NativeTurnoutSpeedFacts row) => row.IncomingEdgeId;
 
-        internal Guid ajvh(NativeTurnoutSpeedFacts row) => row.OutgoingEdgeId;
+        internal Guid TurnoutSpeedOutgoingEdge(NativeTurnoutSpeedFacts row) => row.OutgoingEdgeId;
 
-        internal NativeTurnoutSpeedPhase ajvi(NativeTurnoutSpeedFacts row) => row.Phase;
+        internal NativeTurnoutSpeedPhase TurnoutSpeedPhase(NativeTurnoutSpeedFacts row) => row.Phase;
 
-        internal Guid ajvz(OrganizationConductorJobState row) => row.ConductorJobId;
+        internal Guid ConductorJobId(OrganizationConductorJobState row) => row.ConductorJobId;
 
-        internal Guid ajwa(NativePhysicalStartupOwner.PhysicalEngineerJob row) =>
+        internal Guid EngineerJobId(NativePhysicalStartupOwner.PhysicalEngineerJob row) =>
             row.State.JobId;
 
         /// <summary>
         /// The parent record copies the job id, train, assignment generation and leg count,
         /// together with trip stops built from the plan's legs.
         /// </summary>
-        internal OrganizationYardmasterParent ajwb(
+        internal OrganizationYardmasterParent YardmasterParent(
             NativePhysicalStartupOwner.PhysicalEngineerJob row
         ) => new(
             row.State.JobId,
