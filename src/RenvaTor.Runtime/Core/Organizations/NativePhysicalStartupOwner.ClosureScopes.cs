@@ -12,10 +12,10 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
             PhysicalCabContestedUnit row
         )
         {
-            Guid? nullable = row.TrainId;
+            Guid? rowTrainId = row.TrainId;
             Guid trainId = this.trainId;
             // A row with no train id never matches, not even when this.trainId is Guid.Empty.
-            return nullable.HasValue && nullable.GetValueOrDefault() == trainId;
+            return rowTrainId.HasValue && rowTrainId.GetValueOrDefault() == trainId;
         }
 
         internal bool IsAssignedToTrain(
@@ -36,16 +36,16 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         )
         {
             Guid sessionId = row.SessionId;
-            Guid? nullable = this.outer.owner.operatingSessionId;
+            Guid? operatingSessionId = this.outer.owner.operatingSessionId;
             // With no operating session, no tenure counts as resting, whatever its role or status.
-            if (!nullable.HasValue)
+            if (!operatingSessionId.HasValue)
             {
                 return false;
             }
 
             // All four must hold: the same session, the current job as target, and the exact role
             // and status strings, which are compared case-sensitively.
-            return sessionId == nullable.GetValueOrDefault()
+            return sessionId == operatingSessionId.GetValueOrDefault()
                 && row.TargetId == this.job.State.JobId
                 && row.Role == "Engineer"
                 && row.Status == "Rest";
