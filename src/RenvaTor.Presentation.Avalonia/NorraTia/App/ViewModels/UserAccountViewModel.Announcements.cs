@@ -20,31 +20,31 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         /// Builds one baggage history line; a check with no number loaded falls back to its number
         /// among the current work items, or "retained" when it is not found there.
         /// </summary>
-        private string kbe(SimulationBaggageEvent entry) => PhysicalBaggageActionTitle(entry.Kind) + " · " +
+        private string BaggageEntryText(SimulationBaggageEvent entry) => PhysicalBaggageActionTitle(entry.Kind) + " · " +
             (entry.OperatorId == PhysicalBaggageActor ? "You" : "Another operator") + " · " +
             (entry.SessionId == physicalOperations?.OperatingSessionId ? "Current session" : "Earlier session") +
             (entry.Check is { } check ? " · check " + check.CheckNumber + ": " + check.Pieces + " pieces"
                 : entry.CheckId is { } checkId ? " · check " + (PhysicalBaggageWork.Items.FirstOrDefault(row => row.Check.CheckId == checkId)?.Check.CheckNumber ?? "retained") : "") +
             (entry.RollingStockId is { } car ? " · " + PhysicalBaggageEquipmentName(car) : "") +
             (entry.Evidence is null ? "" : " · " + entry.Evidence);
-        private SimulationInspectionChoice kch(SimulationConductorEquipment row) => new(row.RollingStockId, PhysicalPassengerEquipmentName(row.RollingStockId));
-        private SimulationInspectionChoice kci(SimulationBaggageCapacity row) =>
+        private SimulationInspectionChoice ConductorEquipmentChoice(SimulationConductorEquipment row) => new(row.RollingStockId, PhysicalPassengerEquipmentName(row.RollingStockId));
+        private SimulationInspectionChoice BaggageCapacityChoice(SimulationBaggageCapacity row) =>
             new(row.RollingStockId, PhysicalBaggageEquipmentName(row.RollingStockId) + " · " + row.MaximumPieces + " pieces");
-        private IEnumerable<SimulationInspectionChoice> kcj(SimulationTicketBookWork book) => book.Tickets.Select(ticket =>
+        private IEnumerable<SimulationInspectionChoice> TicketChoices(SimulationTicketBookWork book) => book.Tickets.Select(ticket =>
             new SimulationInspectionChoice(ticket.TicketId, PhysicalTicketGroupName(ticket.GroupId) + " · " + PhysicalPassengerStopName(ticket.BoardLegIndex) + " to " + PhysicalPassengerStopName(ticket.AlightLegIndex)));
-        private SimulationInspectionChoice kcl(SimulationBaggageItem row) => new(row.Check.CheckId, "Check " + row.Check.CheckNumber +
+        private SimulationInspectionChoice BaggageChoice(SimulationBaggageItem row) => new(row.Check.CheckId, "Check " + row.Check.CheckNumber +
             " · " + PhysicalTicketGroupName(row.Check.GroupId) + " · " + row.Check.Pieces + " pieces · " + row.Stage);
-        private SimulationInspectionChoice kcm(SimulationBaggageLocation row) => new(row.Equipment.RollingStockId, PhysicalPassengerEquipmentName(row.Equipment.RollingStockId));
-        private bool kcn(SimulationStationCargoProgress row) => row.Consignment.ConsignmentId == PhysicalStationCargoItem?.Id;
-        private bool kco(SimulationServiceEquipmentLocation row) => row.Equipment.RollingStockId == PhysicalStationCargoUnit?.Id;
-        private bool kcp(SimulationServiceParkedCut row) => row.CutId == PhysicalServiceCut?.Id;
-        private bool kcq(SimulationStationCargoCapacity row) => row.RollingStockId == PhysicalStationCargoCapacityUnit.Id;
-        private bool kcr(SimulationBaggageCapacity row) => row.RollingStockId == PhysicalStationCargoCapacityUnit.Id;
+        private SimulationInspectionChoice BaggageLocationChoice(SimulationBaggageLocation row) => new(row.Equipment.RollingStockId, PhysicalPassengerEquipmentName(row.Equipment.RollingStockId));
+        private bool IsSelectedCargoProgress(SimulationStationCargoProgress row) => row.Consignment.ConsignmentId == PhysicalStationCargoItem?.Id;
+        private bool IsSelectedServiceUnit(SimulationServiceEquipmentLocation row) => row.Equipment.RollingStockId == PhysicalStationCargoUnit?.Id;
+        private bool IsSelectedServiceCut(SimulationServiceParkedCut row) => row.CutId == PhysicalServiceCut?.Id;
+        private bool IsSelectedCargoUnit(SimulationStationCargoCapacity row) => row.RollingStockId == PhysicalStationCargoCapacityUnit.Id;
+        private bool IsSelectedBaggageUnit(SimulationBaggageCapacity row) => row.RollingStockId == PhysicalStationCargoCapacityUnit.Id;
         /// <summary>
         /// The shared-unit count appears only when the car has a maximum, e.g. "4 / 12 shared
         /// handling units · "; open cargo or baggage handling each mark movement as protected.
         /// </summary>
-        private string kcu(SimulationServiceEquipmentLocation row) => PhysicalPassengerEquipmentName(row.Equipment.RollingStockId) + " · " +
+        private string ServiceLocationTitle(SimulationServiceEquipmentLocation row) => PhysicalPassengerEquipmentName(row.Equipment.RollingStockId) + " · " +
             (row.MaximumPieces is { } cargoMaximum ? row.LoadedPieces + " / " + cargoMaximum + " shared handling units · " : "") +
             PhysicalStationCargoPlace(row) + (row.ServiceLegIndex is { } serviceLeg ? " at " + PhysicalPassengerStopName(serviceLeg) : " · no service location confirmed") +
             " · " + (row.CargoHandlingOpen || row.BaggageHandlingOpen ? "Handling open: movement protected" : "Handling closed");
@@ -52,7 +52,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         /// A consignment missing from the current work list reads as "retained consignment" instead
         /// of failing.
         /// </summary>
-        private string kcw(SimulationStationCargoEvent entry) => PhysicalStationCargoActionTitle(entry.Kind) + " · " +
+        private string CargoEntryText(SimulationStationCargoEvent entry) => PhysicalStationCargoActionTitle(entry.Kind) + " · " +
             (entry.OperatorId == PhysicalStationCargoActor ? "You" : "Another operator") + " · " +
             (entry.SessionId == physicalOperations?.OperatingSessionId ? "Current session" : "Earlier session") +
             (entry.ConsignmentId is { } consignmentId ? " · " + (PhysicalStationCargoWork.Items.FirstOrDefault(row => row.Consignment.ConsignmentId == consignmentId)?.Consignment.Reference ?? "retained consignment") : "") +
@@ -60,53 +60,53 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             (entry.RollingStockId is { } carId ? " · " + PhysicalStationCargoEquipmentName(carId) : "") +
             (entry.Evidence is null ? "" : " · " + entry.Evidence) +
             (entry.Recipient is null ? "" : " · recipient: " + entry.Recipient);
-        private SimulationInspectionChoice kee(SimulationConductorEquipment row) => new(row.RollingStockId, PhysicalPassengerEquipmentName(row.RollingStockId));
-        private SimulationInspectionChoice kef(SimulationStationCargoCapacity row) => new(row.RollingStockId, PhysicalStationCargoEquipmentName(row.RollingStockId) + " · " + row.MaximumPieces + " handling units");
-        private SimulationInspectionChoice keg(SimulationStationCargoConsignment row) => new(row.ConsignmentId, PhysicalStationCargoConsignmentTitle(row));
-        private SimulationInspectionChoice keh(SimulationStationCargoProgress row) => new(row.Consignment.ConsignmentId, PhysicalStationCargoConsignmentTitle(row.Consignment) + " · " + row.Stage);
-        private bool kei(SimulationServiceEquipmentLocation row) => PhysicalStationCargoWork?.Capacity.Any(capacity => capacity.RollingStockId == row.Equipment.RollingStockId) == true;
-        private SimulationInspectionChoice kej(SimulationServiceEquipmentLocation row) => new(row.Equipment.RollingStockId, PhysicalPassengerEquipmentName(row.Equipment.RollingStockId));
-        private SimulationInspectionChoice kek(SimulationServiceParkedCut cut) => new(cut.CutId, PhysicalPassengerStopName(cut.LegIndex) + " · " + string.Join(", ", cut.CarIds.Select(id => PhysicalStationCargoEquipmentName(id))) + (cut.SecuredForPickup ? " · secure for pickup" : " · pickup clearance required"));
+        private SimulationInspectionChoice CapacityUnitChoice(SimulationConductorEquipment row) => new(row.RollingStockId, PhysicalPassengerEquipmentName(row.RollingStockId));
+        private SimulationInspectionChoice CargoCapacityChoice(SimulationStationCargoCapacity row) => new(row.RollingStockId, PhysicalStationCargoEquipmentName(row.RollingStockId) + " · " + row.MaximumPieces + " handling units");
+        private SimulationInspectionChoice CargoConsignmentChoice(SimulationStationCargoConsignment row) => new(row.ConsignmentId, PhysicalStationCargoConsignmentTitle(row));
+        private SimulationInspectionChoice CargoProgressChoice(SimulationStationCargoProgress row) => new(row.Consignment.ConsignmentId, PhysicalStationCargoConsignmentTitle(row.Consignment) + " · " + row.Stage);
+        private bool IsLoadableServiceUnit(SimulationServiceEquipmentLocation row) => PhysicalStationCargoWork?.Capacity.Any(capacity => capacity.RollingStockId == row.Equipment.RollingStockId) == true;
+        private SimulationInspectionChoice ServiceUnitChoice(SimulationServiceEquipmentLocation row) => new(row.Equipment.RollingStockId, PhysicalPassengerEquipmentName(row.Equipment.RollingStockId));
+        private SimulationInspectionChoice CargoCutChoice(SimulationServiceParkedCut cut) => new(cut.CutId, PhysicalPassengerStopName(cut.LegIndex) + " · " + string.Join(", ", cut.CarIds.Select(id => PhysicalStationCargoEquipmentName(id))) + (cut.SecuredForPickup ? " · secure for pickup" : " · pickup clearance required"));
         /// <summary>
         /// Matches requests from the current dispatch session for the selected point that are still
         /// pending or ended without acceptance.
         /// </summary>
-        private bool kez(PhysicalManualSwitchRequest row) => row.SessionId == physicalDispatch.Control.SessionId &&
+        private bool IsManualRequestForPoint(PhysicalManualSwitchRequest row) => row.SessionId == physicalDispatch.Control.SessionId &&
             PhysicalDispatchValidation.SamePoint(row.TurnoutId, dispatchPoint?.TurnoutId) &&
             row.State is "Pending" or "TimedOut" or "Cancelled";
-        private bool kfa(PhysicalManualSwitchRequest row) => row.SessionId == physicalDispatch.Control.SessionId && row.State == "TimedOut";
+        private bool IsTimedOutManualRequest(PhysicalManualSwitchRequest row) => row.SessionId == physicalDispatch.Control.SessionId && row.State == "TimedOut";
         /// <summary>
         /// The timestamp is formatted with a fixed pattern and labelled UTC; the switch name falls
         /// back to "Retained switch" when no point matches.
         /// </summary>
-        private string kfb(PhysicalManualSwitchReport row) =>
+        private string ManualSwitchReportText(PhysicalManualSwitchReport row) =>
             row.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " UTC: " +
             (PhysicalPoints.FirstOrDefault(point => PhysicalDispatchValidation.SamePoint(point.TurnoutId, row.TurnoutId))?.Name ?? "Retained switch") + ", " + row.Position + ", " +
             (row.Accepted ? "accepted" : "refused") + (row.Directed ? " directed report. " : " independent report. ") +
             row.Evidence + " Saved revision " + row.SavedStateRevision + ". " + DispatchReason(row.Reason);
-        private IAsyncRelayCommand kfm(string path, Func<bool> allowed, string? position = null) => new AsyncRelayCommand(async () => await BeginPhysicalDispatchAsync(path, position), allowed);
-        private HostedPhoneChoice kfu(PhysicalHostedTurnoutClient row) => new(row, HostedPhoneLabel(row));
-        private IAsyncRelayCommand kgn(string path, Func<bool> allowed, bool functionOn = false) => new AsyncRelayCommand(async () => await BeginPhysicalControlAsync(path, functionOn), allowed);
-        private bool kha(PhysicalCabAssignment row) => row.TrainId == controlTrain?.TrainId;
-        private string kid(SimulationIndustryWork work) => PhysicalIndustryWorkTitle(work) + " · " + work.Service.Commodity + " · " + work.Service.CarIds.Length + " cars · " + work.RemainingCycles + " cycles remaining";
-        private bool kie(SimulationIndustryWork work) => work.Service.WorkId == physicalIndustryWork?.Id;
-        private SimulationIndustryChoice kiq(SimulationIndustryWork row) => new(row.Service.WorkId, PhysicalIndustryWorkTitle(row));
-        private bool kir(SimulationTrackWork work) => work.WorkId == physicalTrackWorkSelection?.Id;
+        private IAsyncRelayCommand PhysicalDispatchCommand(string path, Func<bool> allowed, string? position = null) => new AsyncRelayCommand(async () => await BeginPhysicalDispatchAsync(path, position), allowed);
+        private HostedPhoneChoice ToHostedPhoneChoice(PhysicalHostedTurnoutClient row) => new(row, HostedPhoneLabel(row));
+        private IAsyncRelayCommand PhysicalControlCommand(string path, Func<bool> allowed, bool functionOn = false) => new AsyncRelayCommand(async () => await BeginPhysicalControlAsync(path, functionOn), allowed);
+        private bool IsControlTrainAssignment(PhysicalCabAssignment row) => row.TrainId == controlTrain?.TrainId;
+        private string IndustryWorkText(SimulationIndustryWork work) => PhysicalIndustryWorkTitle(work) + " · " + work.Service.Commodity + " · " + work.Service.CarIds.Length + " cars · " + work.RemainingCycles + " cycles remaining";
+        private bool IsSelectedIndustryWork(SimulationIndustryWork work) => work.Service.WorkId == physicalIndustryWork?.Id;
+        private SimulationIndustryChoice IndustryWorkChoice(SimulationIndustryWork row) => new(row.Service.WorkId, PhysicalIndustryWorkTitle(row));
+        private bool IsSelectedTrackWork(SimulationTrackWork work) => work.WorkId == physicalTrackWorkSelection?.Id;
         /// <summary>
         /// Looks the name up in the visible blocks first and then in the ledger, ending at "Block"
         /// when neither has the id.
         /// </summary>
-        private string kjn(Guid id) => PhysicalTrackWorkBlocks.FirstOrDefault(row => row.BlockId == id)?.Name ?? PhysicalTrackWorkLedger?.Blocks.FirstOrDefault(row => row.BlockId == id)?.Name ?? "Block";
+        private string TrackWorkBlockName(Guid id) => PhysicalTrackWorkBlocks.FirstOrDefault(row => row.BlockId == id)?.Name ?? PhysicalTrackWorkLedger?.Blocks.FirstOrDefault(row => row.BlockId == id)?.Name ?? "Block";
         /// <summary>
         /// A selection matches only for the same inspection on the train under control.
         /// </summary>
-        private bool kjo(SimulationInspectionWork work) => work.InspectionId == physicalInspectionWork?.Id && work.TrainId == controlTrain?.TrainId;
-        private bool kjp(SimulationInspectionFinding finding) => finding.FindingId == physicalInspectionFinding?.Id;
+        private bool IsSelectedInspectionWork(SimulationInspectionWork work) => work.InspectionId == physicalInspectionWork?.Id && work.TrainId == controlTrain?.TrainId;
+        private bool IsSelectedInspectionFinding(SimulationInspectionFinding finding) => finding.FindingId == physicalInspectionFinding?.Id;
         /// <summary>
         /// Unknown event kinds read "Inspection event"; an observation is clear only when its
         /// outcome is exactly "clear".
         /// </summary>
-        private string kjq(SimulationInspectionEvent entry) => (entry.Kind switch
+        private string InspectionEntryText(SimulationInspectionEvent entry) => (entry.Kind switch
         {
             "create" => "Inspection created",
             "claim" => "Assignment claimed",
@@ -123,12 +123,12 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         /// <summary>
         /// Both the work order and the locomotive must match the selection.
         /// </summary>
-        private bool kkn(SimulationMechanicWork work) => work.WorkOrderId == physicalMechanicWork?.Id && work.LocomotiveId == physicalMechanicUnit?.Id;
-        private bool kko(SimulationMechanicCondition row) => row.LocomotiveId == PhysicalMechanicUnit?.Id;
+        private bool IsSelectedMechanicWork(SimulationMechanicWork work) => work.WorkOrderId == physicalMechanicWork?.Id && work.LocomotiveId == physicalMechanicUnit?.Id;
+        private bool IsSelectedMechanicCondition(SimulationMechanicCondition row) => row.LocomotiveId == PhysicalMechanicUnit?.Id;
         /// <summary>
         /// Speed uses the invariant culture with at most two decimals, e.g. 25.5 gives "25.5 mph".
         /// </summary>
-        private string kkr(SimulationMechanicEvent entry) => PhysicalMechanicActionTitle(entry.Kind) + " · " + (entry.OperatorId == observation.Snapshot.UserId ? "You" : "Another mechanic") +
+        private string MechanicEntryText(SimulationMechanicEvent entry) => PhysicalMechanicActionTitle(entry.Kind) + " · " + (entry.OperatorId == observation.Snapshot.UserId ? "You" : "Another mechanic") +
             (entry.Outcome is null ? "" : " · " + entry.Outcome) + (entry.Serviceability is null ? "" : " · " + entry.Serviceability) +
             (entry.MaximumSpeedMph is null ? "" : " · " + entry.MaximumSpeedMph.Value.ToString("0.##", CultureInfo.InvariantCulture) + " mph") + (entry.Text is null ? "" : ": " + entry.Text);
 

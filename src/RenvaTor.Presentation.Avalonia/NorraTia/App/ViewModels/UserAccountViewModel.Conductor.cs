@@ -225,7 +225,7 @@ public sealed partial class UserAccountViewModel
         if (path == PhysicalDispatchProtocol.AttestTurnoutPath)
         {
             // A switch report answers the pending (or timed-out) hand-throw request for the point.
-            if (physicalDispatch is not { ManualRequests.IsDefault: false } held || held.ManualRequests.FirstOrDefault(kez) is not { } pending)
+            if (physicalDispatch is not { ManualRequests.IsDefault: false } held || held.ManualRequests.FirstOrDefault(IsManualRequestForPoint) is not { } pending)
             {
                 PhysicalDispatchMessage = DispatchReason("physical_dispatch_request_invalid");
                 return;
@@ -287,13 +287,13 @@ public sealed partial class UserAccountViewModel
 
     private void InitializeDispatchCommands()
     {
-        SetPhysicalPointNormalCommand = kfm(PhysicalDispatchProtocol.TurnoutPath, () => MayDispatchPhysical && PhysicalPoint is { CanSet: true }, "Normal");
-        SetPhysicalPointReverseCommand = kfm(PhysicalDispatchProtocol.TurnoutPath, () => MayDispatchPhysical && PhysicalPoint is { CanSet: true }, "Reverse");
-        HoldPhysicalSignalCommand = kfm(PhysicalDispatchProtocol.HoldSignalPath, () => MayDispatchPhysical && PhysicalSignal is { CanHold: true });
-        ReleasePhysicalSignalCommand = kfm(PhysicalDispatchProtocol.ReleaseSignalPath, () => MayDispatchPhysical && PhysicalSignal is { CanRelease: true });
-        ReportPhysicalSwitchCommand = kfm(PhysicalDispatchProtocol.AttestTurnoutPath,
+        SetPhysicalPointNormalCommand = PhysicalDispatchCommand(PhysicalDispatchProtocol.TurnoutPath, () => MayDispatchPhysical && PhysicalPoint is { CanSet: true }, "Normal");
+        SetPhysicalPointReverseCommand = PhysicalDispatchCommand(PhysicalDispatchProtocol.TurnoutPath, () => MayDispatchPhysical && PhysicalPoint is { CanSet: true }, "Reverse");
+        HoldPhysicalSignalCommand = PhysicalDispatchCommand(PhysicalDispatchProtocol.HoldSignalPath, () => MayDispatchPhysical && PhysicalSignal is { CanHold: true });
+        ReleasePhysicalSignalCommand = PhysicalDispatchCommand(PhysicalDispatchProtocol.ReleaseSignalPath, () => MayDispatchPhysical && PhysicalSignal is { CanRelease: true });
+        ReportPhysicalSwitchCommand = PhysicalDispatchCommand(PhysicalDispatchProtocol.AttestTurnoutPath,
             () => MayDispatchPhysical && PhysicalPoint is not null && PhysicalDispatchProtocol.ValidEvidence(PhysicalManualEvidence?.Trim())
-                && physicalDispatch!.ManualRequests is { IsDefault: false } requests && requests.Any(kez));
+                && physicalDispatch!.ManualRequests is { IsDefault: false } requests && requests.Any(IsManualRequestForPoint));
     }
 
     // ---- Scopes cleared when the startup is lost ----

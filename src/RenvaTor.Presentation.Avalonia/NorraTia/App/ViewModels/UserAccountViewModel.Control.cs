@@ -192,13 +192,13 @@ public sealed partial class UserAccountViewModel
     {
         RefreshPhysicalControlCommand = new AsyncRelayCommand(
             () => BeginPhysicalControlAsync("/api/v1/organization-files/physical-control/read"), () => CanReadPhysicalControl);
-        ClaimPhysicalTrainCommand = kgn("/api/v1/organization-files/physical-control/claim-train", () => CanClaimPhysicalTrain);
-        DrivePhysicalTrainCommand = kgn("/api/v1/organization-files/physical-control/drive", () => CanDrivePhysicalTrain);
-        PhysicalFunctionOnCommand = kgn("/api/v1/organization-files/physical-control/function", () => CanSetPhysicalFunction, true);
-        PhysicalFunctionOffCommand = kgn("/api/v1/organization-files/physical-control/function", () => CanSetPhysicalFunction);
-        StopPhysicalTrainCommand = kgn("/api/v1/organization-files/physical-control/stop-train", () => CanStopPhysicalTrain);
-        StopAllPhysicalTrainsCommand = kgn("/api/v1/organization-files/physical-control/stop-all", () => CanStopAllPhysicalTrains);
-        EndPhysicalControlCommand = kgn("/api/v1/organization-files/physical-control/end", () => CanEndPhysicalControl);
+        ClaimPhysicalTrainCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/claim-train", () => CanClaimPhysicalTrain);
+        DrivePhysicalTrainCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/drive", () => CanDrivePhysicalTrain);
+        PhysicalFunctionOnCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/function", () => CanSetPhysicalFunction, true);
+        PhysicalFunctionOffCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/function", () => CanSetPhysicalFunction);
+        StopPhysicalTrainCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/stop-train", () => CanStopPhysicalTrain);
+        StopAllPhysicalTrainsCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/stop-all", () => CanStopAllPhysicalTrains);
+        EndPhysicalControlCommand = PhysicalControlCommand("/api/v1/organization-files/physical-control/end", () => CanEndPhysicalControl);
     }
 
     /// <summary>Sends one control command; the stops go out on the safety lane.</summary>

@@ -31,15 +31,15 @@ public sealed partial class UserAccountViewModel
     private ImmutableArray<PhysicalManualSwitchRequest> PhysicalManualRequestRows =>
         physicalDispatch is { ManualRequests.IsDefault: false } board ? board.ManualRequests : [];
 
-    public bool HasPhysicalManualTimeout => physicalDispatch is not null && PhysicalManualRequestRows.Any(kfa);
+    public bool HasPhysicalManualTimeout => physicalDispatch is not null && PhysicalManualRequestRows.Any(IsTimedOutManualRequest);
 
     public string PhysicalManualTimeoutText => physicalDispatch is null ? "" : string.Join("\n",
-        PhysicalManualRequestRows.Where(kfa).Select(static row => $"Switch {row.TurnoutId} to {row.Position} timed out at {row.Deadline:HH:mm}"));
+        PhysicalManualRequestRows.Where(IsTimedOutManualRequest).Select(static row => $"Switch {row.TurnoutId} to {row.Position} timed out at {row.Deadline:HH:mm}"));
 
-    public IAsyncRelayCommand RefreshPhysicalDispatchCommand => field ??= kfm(PhysicalDispatchProtocol.ReadPath,
+    public IAsyncRelayCommand RefreshPhysicalDispatchCommand => field ??= PhysicalDispatchCommand(PhysicalDispatchProtocol.ReadPath,
         () => !IsStopping && !physicalDispatchBusy && HasPhysicalControl && CanContactBackend && client is IPhysicalDispatchClient);
 
-    public IAsyncRelayCommand BeginPhysicalDispatchCommand => field ??= kfm(PhysicalDispatchProtocol.BeginPath, () => MayDispatchPhysical);
+    public IAsyncRelayCommand BeginPhysicalDispatchCommand => field ??= PhysicalDispatchCommand(PhysicalDispatchProtocol.BeginPath, () => MayDispatchPhysical);
 
     public string PhysicalDispatchBeginLabel => "Begin dispatch";
 
@@ -82,11 +82,11 @@ public sealed partial class UserAccountViewModel
         ? $"{route.Name}: {route.Phase}" + (string.IsNullOrWhiteSpace(route.Reason) ? "" : $" ({DispatchReason(route.Reason)})")
         : "No route chosen";
 
-    public IAsyncRelayCommand ReleasePhysicalRouteCommand => field ??= kfm(PhysicalDispatchProtocol.ReleaseRoutePath,
+    public IAsyncRelayCommand ReleasePhysicalRouteCommand => field ??= PhysicalDispatchCommand(PhysicalDispatchProtocol.ReleaseRoutePath,
         () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRelease: true });
 
     /// <summary>The route is requested for the actual train chosen with it, or for no train.</summary>
-    public IAsyncRelayCommand RequestPhysicalRouteCommand => field ??= kfm(PhysicalDispatchProtocol.RoutePath,
+    public IAsyncRelayCommand RequestPhysicalRouteCommand => field ??= PhysicalDispatchCommand(PhysicalDispatchProtocol.RoutePath,
         () => MayDispatchPhysical && SelectedPhysicalDispatchRoute is { CanRequest: true });
 
     public ImmutableArray<PhysicalDispatchTurnout?> PhysicalManualTurnouts =>

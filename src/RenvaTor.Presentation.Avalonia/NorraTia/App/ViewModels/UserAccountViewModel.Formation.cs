@@ -246,7 +246,7 @@ public sealed partial class UserAccountViewModel
     {
         ImmutableArray<PhysicalHostedTurnoutClient> clients = panel.Clients.IsDefault ? [] : panel.Clients;
         Guid? chosen = PhysicalHostedPhone?.Source.ClientId;
-        PhysicalHostedPhones = clients.Select(row => (HostedPhoneChoice?)kfu(row)).ToImmutableArray();
+        PhysicalHostedPhones = clients.Select(row => (HostedPhoneChoice?)ToHostedPhoneChoice(row)).ToImmutableArray();
         PhysicalHostedPhone = PhysicalHostedPhones.FirstOrDefault(row => row?.Source.ClientId == chosen) ?? PhysicalHostedPhones.FirstOrDefault();
         ShowPhysicalHostedTurnouts = !clients.IsEmpty;
         PhysicalHostedPhoneStatus = clients.IsEmpty

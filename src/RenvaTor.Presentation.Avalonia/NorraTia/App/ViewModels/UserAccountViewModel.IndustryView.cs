@@ -60,7 +60,7 @@ public sealed partial class UserAccountViewModel
 
     public ImmutableArray<string> PhysicalIndustryOperations => ["load", "unload"];
 
-    public ImmutableArray<SimulationIndustryChoice> PhysicalIndustryWorkChoices => [.. PhysicalIndustryWorkRows.Select(kiq)];
+    public ImmutableArray<SimulationIndustryChoice> PhysicalIndustryWorkChoices => [.. PhysicalIndustryWorkRows.Select(IndustryWorkChoice)];
 
     // ---- Selections ----
 
@@ -287,7 +287,7 @@ public sealed partial class UserAccountViewModel
         ? $"{industry.Industry.Cycles.Length} operating cycles recorded. Advance applies once to all pending industry work in this session."
         : "";
 
-    public ImmutableArray<string> PhysicalIndustryHistoryLines => [.. PhysicalIndustryWorkRows.Select(kid)];
+    public ImmutableArray<string> PhysicalIndustryHistoryLines => [.. PhysicalIndustryWorkRows.Select(IndustryWorkText)];
 
     // ---- Commands ----
 
@@ -315,7 +315,7 @@ public sealed partial class UserAccountViewModel
     private ImmutableArray<SimulationIndustryWork> PhysicalIndustryWorkRows =>
         physicalIndustry?.Industry.Work is { IsDefault: false } work ? work : ImmutableArray<SimulationIndustryWork>.Empty;
 
-    private SimulationIndustryWork? SelectedPhysicalIndustryWork => PhysicalIndustryWorkRows.FirstOrDefault(kie);
+    private SimulationIndustryWork? SelectedPhysicalIndustryWork => PhysicalIndustryWorkRows.FirstOrDefault(IsSelectedIndustryWork);
 
     /// <summary>A car already held by working or ready industry work cannot be served a second time.</summary>
     private bool PhysicalIndustryCarHeld(Guid id) => PhysicalIndustryWorkRows.Any(new WorkCarScope { id = id }.HoldsCar);

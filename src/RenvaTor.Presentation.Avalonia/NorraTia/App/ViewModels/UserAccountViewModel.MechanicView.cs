@@ -67,7 +67,7 @@ public sealed partial class UserAccountViewModel
             .Select(static work => new SimulationInspectionChoice(work.WorkOrderId, work.WorkKind + " · " + work.SystemArea + " · " + work.Status))]
         : ImmutableArray<SimulationInspectionChoice>.Empty;
 
-    public string PhysicalMechanicConditionText => PhysicalMechanicLedger?.Conditions.FirstOrDefault(kko) is not { } condition
+    public string PhysicalMechanicConditionText => PhysicalMechanicLedger?.Conditions.FirstOrDefault(IsSelectedMechanicCondition) is not { } condition
         ? "Select an actual locomotive to review its last-read condition."
         : "Last-read unit condition: " + condition.Status switch
           {
@@ -107,7 +107,7 @@ public sealed partial class UserAccountViewModel
     public string PhysicalMechanicReason => ExplainPhysicalMechanic(CurrentPhysicalMechanicWork?.Reason ?? PhysicalMechanicLedger?.CreateReason);
 
     public ImmutableArray<string> PhysicalMechanicHistoryLines => CurrentPhysicalMechanicWork is { Events.IsDefault: false } work
-        ? [.. work.Events.Select(kkr)]
+        ? [.. work.Events.Select(MechanicEntryText)]
         : ImmutableArray<string>.Empty;
 
     // ---- Commands ----

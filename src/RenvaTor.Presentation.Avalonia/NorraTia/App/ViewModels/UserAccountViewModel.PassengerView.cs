@@ -472,22 +472,22 @@ public sealed partial class UserAccountViewModel
     public string PhysicalBaggageObservationEvidence { get => PhysicalBaggageEvidence; set => PhysicalBaggageEvidence = value; }
     public decimal? PhysicalBaggagePieceCount { get => PhysicalBaggagePieces; set => PhysicalBaggagePieces = value; }
 
-    public ImmutableArray<SimulationInspectionChoice> PhysicalBaggageCapacityRows => physicalBaggageCapacityDraft.Select(kci).ToImmutableArray();
+    public ImmutableArray<SimulationInspectionChoice> PhysicalBaggageCapacityRows => physicalBaggageCapacityDraft.Select(BaggageCapacityChoice).ToImmutableArray();
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalBaggageTicketChoices =>
-        PhysicalPassengerWork is { TicketBooks.IsDefault: false } passengers ? passengers.TicketBooks.SelectMany(kcj).ToImmutableArray() : [];
+        PhysicalPassengerWork is { TicketBooks.IsDefault: false } passengers ? passengers.TicketBooks.SelectMany(TicketChoices).ToImmutableArray() : [];
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalBaggageCheckChoices =>
-        PhysicalBaggageWork is { Items.IsDefault: false } work ? work.Items.Select(kcl).ToImmutableArray() : [];
+        PhysicalBaggageWork is { Items.IsDefault: false } work ? work.Items.Select(BaggageChoice).ToImmutableArray() : [];
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalBaggageObservationChoices =>
-        PhysicalBaggageWork is { Locations.IsDefault: false } work ? work.Locations.Select(kcm).ToImmutableArray() : [];
+        PhysicalBaggageWork is { Locations.IsDefault: false } work ? work.Locations.Select(BaggageLocationChoice).ToImmutableArray() : [];
 
     public ImmutableArray<string> PhysicalBaggageLocationRows =>
         PhysicalBaggageWork is { Locations.IsDefault: false } work ? work.Locations.Select(PhysicalBaggageLocationSummary).ToImmutableArray() : [];
 
     public ImmutableArray<string> PhysicalBaggageActivity =>
-        PhysicalBaggageWork is { Events.IsDefault: false } work ? work.Events.Select(kbe).ToImmutableArray() : [];
+        PhysicalBaggageWork is { Events.IsDefault: false } work ? work.Events.Select(BaggageEntryText).ToImmutableArray() : [];
 
     public string PhysicalBaggageSummaryText => PhysicalBaggageWork is { Items.IsDefault: false } work
         ? work.Items.Length + " baggage checks; " + work.Items.Count(row => row.Stage == "loaded") + " loaded; "

@@ -135,14 +135,14 @@ public sealed partial class UserAccountViewModel
     /// <summary>The trip's cars (locomotives are left out) that may be given a handling-unit allowance.</summary>
     public ImmutableArray<SimulationInspectionChoice> PhysicalStationCargoCapacityUnits =>
         PhysicalConductor is { Equipment.IsDefault: false } conductor
-            ? conductor.Equipment.Where(row => !row.IsLocomotive).Select(kee).ToImmutableArray()
+            ? conductor.Equipment.Where(row => !row.IsLocomotive).Select(CapacityUnitChoice).ToImmutableArray()
             : [];
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalStationCargoCapacityRows =>
-        physicalStationCargoCapacityDraft.Select(kef).ToImmutableArray();
+        physicalStationCargoCapacityDraft.Select(CargoCapacityChoice).ToImmutableArray();
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalStationCargoDraftRows =>
-        physicalStationCargoConsignmentDraft.Select(keg).ToImmutableArray();
+        physicalStationCargoConsignmentDraft.Select(CargoConsignmentChoice).ToImmutableArray();
 
     /// <summary>The consignment the draft fields describe; a missing piece count or stop fails its check.</summary>
     private SimulationStationCargoConsignment PhysicalStationCargoDraftConsignment() => new(
@@ -167,8 +167,8 @@ public sealed partial class UserAccountViewModel
     public bool CanAddPhysicalStationCargoCapacity =>
         CanEditPhysicalStationCargoPlan && PhysicalStationCargoCapacityUnit is { } unit && PhysicalStationCargoCapacityUnits.Contains(unit)
         && PhysicalWholePieces(physicalStationCargoMaximumPieces)
-        && (physicalStationCargoCapacityDraft.Count < SimulationStationCargoProtocol.MaximumUnits || physicalStationCargoCapacityDraft.Any(kcq))
-        && (PhysicalBaggageWork is not { Capacity.IsDefault: false } baggage || baggage.Capacity.FirstOrDefault(kcr) is not { } stored
+        && (physicalStationCargoCapacityDraft.Count < SimulationStationCargoProtocol.MaximumUnits || physicalStationCargoCapacityDraft.Any(IsSelectedCargoUnit))
+        && (PhysicalBaggageWork is not { Capacity.IsDefault: false } baggage || baggage.Capacity.FirstOrDefault(IsSelectedBaggageUnit) is not { } stored
             || stored.MaximumPieces == (int)physicalStationCargoMaximumPieces!.Value);
 
     public bool CanRemovePhysicalStationCargoCapacity => CanEditPhysicalStationCargoPlan && physicalStationCargoCapacityRow is not null;
@@ -185,26 +185,26 @@ public sealed partial class UserAccountViewModel
     // ---- The saved work ----
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalStationCargoItems =>
-        PhysicalStationCargoWork is { Items.IsDefault: false } work ? work.Items.Select(keh).ToImmutableArray() : [];
+        PhysicalStationCargoWork is { Items.IsDefault: false } work ? work.Items.Select(CargoProgressChoice).ToImmutableArray() : [];
 
     /// <summary>The service cars that carry an allowance of the saved work.</summary>
     public ImmutableArray<SimulationInspectionChoice> PhysicalStationCargoUnits =>
         PhysicalConductor?.ServiceEquipment is { Locations.IsDefault: false } equipment
-            ? equipment.Locations.Where(kei).Select(kej).ToImmutableArray()
+            ? equipment.Locations.Where(IsLoadableServiceUnit).Select(ServiceUnitChoice).ToImmutableArray()
             : [];
 
     public ImmutableArray<SimulationInspectionChoice> PhysicalServiceCuts =>
         PhysicalConductor?.ServiceEquipment is { ParkedCuts.IsDefault: false } equipment
-            ? equipment.ParkedCuts.Select(kek).ToImmutableArray()
+            ? equipment.ParkedCuts.Select(CargoCutChoice).ToImmutableArray()
             : [];
 
     public ImmutableArray<string> PhysicalServiceEquipmentLines =>
         PhysicalConductor?.ServiceEquipment is { Locations.IsDefault: false } equipment
-            ? equipment.Locations.Select(kcu).ToImmutableArray()
+            ? equipment.Locations.Select(ServiceLocationTitle).ToImmutableArray()
             : [];
 
     public ImmutableArray<string> PhysicalStationCargoHistoryLines =>
-        PhysicalStationCargoWork is { Events.IsDefault: false } work ? work.Events.Select(kcw).ToImmutableArray() : [];
+        PhysicalStationCargoWork is { Events.IsDefault: false } work ? work.Events.Select(CargoEntryText).ToImmutableArray() : [];
 
     public string PhysicalStationCargoAssignment => PhysicalStationCargoWork is not { } work
         ? "Save the supplied carrying instructions before departure. No passenger manifest or ticket is required."
@@ -255,7 +255,7 @@ public sealed partial class UserAccountViewModel
 
     public IRelayCommand AddPhysicalStationCargoCapacityCommand => field ??= FollowPhysicalStationCargo(new RelayCommand(() =>
     {
-        physicalStationCargoCapacityDraft.RemoveAll(kcq);
+        physicalStationCargoCapacityDraft.RemoveAll(IsSelectedCargoUnit);
         physicalStationCargoCapacityDraft.Add(new(PhysicalStationCargoCapacityUnit!.Id, (int)physicalStationCargoMaximumPieces!.Value));
         physicalStationCargoMaximumPieces = null;
         OnPropertyChanged(nameof(PhysicalStationCargoMaximumPieces));

@@ -135,7 +135,7 @@ public sealed partial class UserAccountViewModel
     // ---- Helpers ----
 
     private string PhysicalTrackWorkBlockNames(ImmutableArray<Guid> ids) =>
-        ids.IsDefaultOrEmpty ? "none" : string.Join(", ", ids.Select(kjn));
+        ids.IsDefaultOrEmpty ? "none" : string.Join(", ", ids.Select(TrackWorkBlockName));
 
     private string PhysicalTrackWorkTitle(SimulationTrackWork work) =>
         (work.Description.Length == 0 ? "Track work" : work.Description) + " · " + work.Status + " · " + PhysicalTrackWorkBlockNames(work.BlockIds);
