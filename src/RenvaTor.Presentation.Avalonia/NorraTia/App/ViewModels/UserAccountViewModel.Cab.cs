@@ -6,7 +6,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// The physical cab assignment state of the account surface: the cab answer this view last
 /// adopted and the account, files and startup scope it was adopted under. The cab request applies
-/// its answer through the display class alm (.CommandScopes).
+/// its answer through the display class CabRequestScope (.CommandScopes).
 /// </summary>
 public sealed partial class UserAccountViewModel
 {
@@ -101,9 +101,9 @@ public sealed partial class UserAccountViewModel
         };
 
     /// <summary>The state one cab request carries from its send to ApplyResult (.CommandScopes).</summary>
-    private sealed partial class alm
+    private sealed partial class CabRequestScope
     {
-        public UserAccountViewModel mor = null!;
+        public UserAccountViewModel owner = null!;
         public string path = "";
         public bool polling;
         public PhysicalCabAssignmentRequest? intent;

@@ -8,7 +8,7 @@ using RenvaTor.Runtime.Contracts;
 
 namespace NorraTia.App.ViewModels;
 
-public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposable { private sealed partial class alm {
+public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposable { private sealed partial class CabRequestScope {
     /// <summary>
     /// The result is replaced instead of adopted when it no longer fits the request. That happens
     /// if the runtime, user, files identity, organization, mount, selected layout, catalog or
@@ -16,19 +16,19 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
     /// does not match the intent. A result with no intent is always rejected as
     /// account_payload_invalid.
     /// </summary>
-    internal void ApplyResult() { if (mor.IsStopping) { result = new PhysicalCabAssignmentResult(false, null, "account_view_closed"); return; } var before = new {
-        cabs = mor.physicalCabs,
-        message = mor.cabMessage,
-        unconfirmed = mor.cabObservationUnconfirmed,
-        host = mor.physicalCabHost,
-        user = mor.physicalCabUser,
-        filesVersion = mor.physicalCabFilesVersion
-    }; if (!polling) { mor.ApplyCurrent(); mor.cabBusy = false; } if (path != "/api/v1/organization-files/physical-cabs/read") mor.ClearCabTakeoverConfirmation(); var scope = intent is null ? null : mor.CabScope(); if (intent is null || host != mor.observation.RuntimeInstanceId || actor != mor.observation.Snapshot.UserId || mor.filesIdentityVersion != filesVersion || organization != mor.files.OrganizationId || mount != mor.files.MountId || layout != mor.files.SelectedLayoutId || mor.files.CatalogRevision != catalog || mor.files.Layouts.FirstOrDefault(row => row.LayoutId == layout)?.DefinitionRevision != definition || scope is null || scope.ExpectedRuntimeId != runtime || scope.ExpectedSessionId != session || !PhysicalCabAssignmentValidation.Matches(result, intent, path, actor, previous)) result = new(false, null, "account_payload_invalid"); if (result.Assignments is { } candidate && mor.physicalCabs is { } current && candidate.Revision < current.Revision) result = new PhysicalCabAssignmentResult(false, null, "physical_cab_response_superseded"); if (result.Success && result.Assignments is { } adopt && (mor.physicalCabs is null || adopt.Revision >= mor.physicalCabs.Revision) && mor.CabSnapshotMatchesCurrent(adopt, host, actor, organization, mount, layout, catalog, definition, runtime, session)) { mor.physicalCabs = adopt; mor.physicalCabHost = host; mor.physicalCabUser = actor; mor.physicalCabOrganization = organization; mor.physicalCabMount = adopt.MountId; mor.physicalCabLayout = adopt.LayoutId; mor.physicalCabSession = adopt.SessionId; mor.physicalCabCatalog = adopt.CatalogRevision; mor.physicalCabDefinition = adopt.DefinitionRevision; mor.physicalCabFilesVersion = filesVersion; mor.cabObservationUnconfirmed = false; } else if (path == "/api/v1/organization-files/physical-cabs/read" && !result.Success) mor.WithdrawDisplayedCabAuthority(result.ErrorMessage); if (path != "/api/v1/organization-files/physical-cabs/read") { var reason = result.Assignments?.LastCommand?.Reason; mor.cabMessage = result.Success ? path == "/api/v1/organization-files/physical-cabs/takeover" ? TakeoverVerdict(intent?.RealDccAddress, reason) : path == "/api/v1/organization-files/physical-cabs/associate" ? (mor.CurrentCabAssignment?.State == "active" ? "Cab associated. Later input from this cab becomes train intent." : "Saved cab intention requires confirmation before it can drive.") + ((reason == "decoder_takeover_exclusive" || reason == "decoder_takeover_shared_possible") ? " " + TakeoverVerdict(null, reason) : "") : "Cab association released." : CabReason(result.ErrorMessage); }
+    internal void ApplyResult() { if (owner.IsStopping) { result = new PhysicalCabAssignmentResult(false, null, "account_view_closed"); return; } var before = new {
+        cabs = owner.physicalCabs,
+        message = owner.cabMessage,
+        unconfirmed = owner.cabObservationUnconfirmed,
+        host = owner.physicalCabHost,
+        user = owner.physicalCabUser,
+        filesVersion = owner.physicalCabFilesVersion
+    }; if (!polling) { owner.ApplyCurrent(); owner.cabBusy = false; } if (path != "/api/v1/organization-files/physical-cabs/read") owner.ClearCabTakeoverConfirmation(); var scope = intent is null ? null : owner.CabScope(); if (intent is null || host != owner.observation.RuntimeInstanceId || actor != owner.observation.Snapshot.UserId || owner.filesIdentityVersion != filesVersion || organization != owner.files.OrganizationId || mount != owner.files.MountId || layout != owner.files.SelectedLayoutId || owner.files.CatalogRevision != catalog || owner.files.Layouts.FirstOrDefault(row => row.LayoutId == layout)?.DefinitionRevision != definition || scope is null || scope.ExpectedRuntimeId != runtime || scope.ExpectedSessionId != session || !PhysicalCabAssignmentValidation.Matches(result, intent, path, actor, previous)) result = new(false, null, "account_payload_invalid"); if (result.Assignments is { } candidate && owner.physicalCabs is { } current && candidate.Revision < current.Revision) result = new PhysicalCabAssignmentResult(false, null, "physical_cab_response_superseded"); if (result.Success && result.Assignments is { } adopt && (owner.physicalCabs is null || adopt.Revision >= owner.physicalCabs.Revision) && owner.CabSnapshotMatchesCurrent(adopt, host, actor, organization, mount, layout, catalog, definition, runtime, session)) { owner.physicalCabs = adopt; owner.physicalCabHost = host; owner.physicalCabUser = actor; owner.physicalCabOrganization = organization; owner.physicalCabMount = adopt.MountId; owner.physicalCabLayout = adopt.LayoutId; owner.physicalCabSession = adopt.SessionId; owner.physicalCabCatalog = adopt.CatalogRevision; owner.physicalCabDefinition = adopt.DefinitionRevision; owner.physicalCabFilesVersion = filesVersion; owner.cabObservationUnconfirmed = false; } else if (path == "/api/v1/organization-files/physical-cabs/read" && !result.Success) owner.WithdrawDisplayedCabAuthority(result.ErrorMessage); if (path != "/api/v1/organization-files/physical-cabs/read") { var reason = result.Assignments?.LastCommand?.Reason; owner.cabMessage = result.Success ? path == "/api/v1/organization-files/physical-cabs/takeover" ? TakeoverVerdict(intent?.RealDccAddress, reason) : path == "/api/v1/organization-files/physical-cabs/associate" ? (owner.CurrentCabAssignment?.State == "active" ? "Cab associated. Later input from this cab becomes train intent." : "Saved cab intention requires confirmation before it can drive.") + ((reason == "decoder_takeover_exclusive" || reason == "decoder_takeover_shared_possible") ? " " + TakeoverVerdict(null, reason) : "") : "Cab association released." : CabReason(result.ErrorMessage); }
         // Polling reads that change nothing visible return before NotifyState. Background
         // refreshes then raise no change notifications; every field a read can touch is compared
         // against the values captured before it.
-        if (polling && before.message == mor.cabMessage && before.unconfirmed == mor.cabObservationUnconfirmed && before.host == mor.physicalCabHost && before.user == mor.physicalCabUser && before.filesVersion == mor.physicalCabFilesVersion && SameAnswer(before.cabs, mor.physicalCabs)) return;
-        mor.NotifyState(); }
+        if (polling && before.message == owner.cabMessage && before.unconfirmed == owner.cabObservationUnconfirmed && before.host == owner.physicalCabHost && before.user == owner.physicalCabUser && before.filesVersion == owner.physicalCabFilesVersion && SameAnswer(before.cabs, owner.physicalCabs)) return;
+        owner.NotifyState(); }
     /// <summary>
     /// A layout row counts only when its id equals the layout captured for this request, not the
     /// layout selected now.
@@ -139,7 +139,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             owner.physicalIndustryRefreshPending = false;
             if (owner.CanReadPhysicalIndustry && owner.physicalIndustryExpanded) owner.RefreshPhysicalIndustryCommand?.Execute(null);
             else owner.NotifyPhysicalIndustryState(); } }
-    private sealed partial class amf {
+    private sealed partial class IndustryRequestScope {
         public bool reading;
         public PhysicalIndustryRequest intent;
         public PhysicalIndustrySnapshot previous;
@@ -151,7 +151,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         public PhysicalIndustryResult result;
         public string path;
         public IndustryCommandScope parent;
-        public amf() {
+        public IndustryRequestScope() {
         }
         internal void Begin() {
             if (parent.owner.IsStopping) return; parent.owner.ApplyCurrent();

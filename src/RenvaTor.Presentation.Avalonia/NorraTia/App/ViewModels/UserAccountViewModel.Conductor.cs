@@ -7,7 +7,7 @@ using RenvaTor.Runtime.Contracts;
 namespace NorraTia.App.ViewModels;
 
 /// <summary>
-/// The conductor's freight of the account surface (orders sent through agf of .RequestScopes, the pickup and
+/// The conductor's freight of the account surface (orders sent through ConductorFreightRequestScope of .RequestScopes, the pickup and
 /// coupling gates the freight request of .CommandScopes checks), the crew paperwork export (.RequestScopes), the job
 /// choices, the restricted-speed report (.WorkRunners), the dispatch request the point commands send (.Announcements),
 /// and the clearing of the formation and cab scopes when the startup is lost.

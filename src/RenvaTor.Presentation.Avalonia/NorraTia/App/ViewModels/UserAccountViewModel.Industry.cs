@@ -8,7 +8,7 @@ namespace NorraTia.App.ViewModels;
 /// <summary>
 /// The physical industry state of the account surface: the industry answer adopted for the
 /// running session and the start form (site, cut, track span, operation, commodity, cycles).
-/// The request runs the scope classes of .CommandScopes/.OperationScopes (IndustryCommandScope, amf,
+/// The request runs the scope classes of .CommandScopes/.OperationScopes (IndustryCommandScope, IndustryRequestScope,
 /// PhysicalIndustryOperationScope).
 /// </summary>
 public sealed partial class UserAccountViewModel
@@ -92,14 +92,14 @@ public sealed partial class UserAccountViewModel
         };
 
     /// <summary>
-    /// Runs one industry action: amf checks and sends (.CommandScopes), PhysicalIndustryOperationScope applies
+    /// Runs one industry action: IndustryRequestScope checks and sends (.CommandScopes), PhysicalIndustryOperationScope applies
     /// the answer (.OperationScopes), and a refresh asked for meanwhile runs after it.
     /// </summary>
     private async Task<PhysicalIndustryResult> BeginPhysicalIndustryAsync(string action)
     {
         bool reading = action == "read";
         var command = new IndustryCommandScope { owner = this, action = action };
-        var send = new amf
+        var send = new IndustryRequestScope
         {
             parent = command,
             reading = reading,
@@ -113,7 +113,7 @@ public sealed partial class UserAccountViewModel
         physicalIndustryOperation = send.request;
         var apply = new PhysicalIndustryOperationScope
         {
-            mqe = (this, action), reading = reading, path = send.path, intent = send.intent, previous = send.previous,
+            command = (this, action), reading = reading, path = send.path, intent = send.intent, previous = send.previous,
             host = send.host, actor = send.actor, organization = send.organization, initiatedStatus = send.initiatedStatus,
         };
         try
@@ -140,7 +140,7 @@ public sealed partial class UserAccountViewModel
     /// <summary>The state one industry request carries to ApplyIndustryResult (.OperationScopes): the owner and action, and what was sent.</summary>
     private sealed partial class PhysicalIndustryOperationScope
     {
-        public (UserAccountViewModel mqb, string action) mqe;
+        public (UserAccountViewModel owner, string action) command;
         public bool reading;
         public string path = "";
         public PhysicalIndustryRequest? intent;

@@ -17,7 +17,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         /// </summary>
         internal void ApplyIndustryResult()
         {
-            var owner = mqe.mqb;
+            var owner = command.owner;
             // If the view is stopping, nothing on the owner is touched. The result is only
             // replaced so that a caller still reading it sees a failure.
             if (owner.IsStopping)
@@ -108,7 +108,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
             // The wording follows the action the operation was started with. Any unknown action
             // falls to the cancel text.
             owner.physicalIndustryMessage = result.Success
-                ? mqe.action switch
+                ? command.action switch
                 {
                     "read" => "Industry service refreshed.",
                     "start" => "Industry work saved. Its incoming car condition is recorded.",

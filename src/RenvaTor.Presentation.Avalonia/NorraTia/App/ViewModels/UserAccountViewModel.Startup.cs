@@ -129,7 +129,7 @@ public sealed partial class UserAccountViewModel
 
     /// <summary>
     /// Sends one physical startup request (read, prepare, adopt a locomotive, place a train, release) for the open
-    /// layout and applies its answer through <see cref="aec.ApplyResult"/>. A path this view may
+    /// layout and applies its answer through <see cref="StartupRequestScope.ApplyResult"/>. A path this view may
     /// not send now is refused without a request.
     /// </summary>
     private async Task<PhysicalStartupResult> BeginPhysicalStartupAsync(
@@ -138,9 +138,9 @@ public sealed partial class UserAccountViewModel
         (object? diagram, Guid trainId, Guid blockId, bool facingForward, Guid facingEdgeId)? diagramPlacement,
         bool powerOffConfirmed)
     {
-        var state = new aec
+        var state = new StartupRequestScope
         {
-            mba = this,
+            owner = this,
             path = path,
             powerOffConfirmed = powerOffConfirmed,
             result = new PhysicalStartupResult(false, null!, IsStopping ? "account_view_closed" : "account_action_unavailable"),
@@ -311,9 +311,9 @@ public sealed partial class UserAccountViewModel
     }
 
     /// <summary>The state one startup request carries from its send to ApplyResult (.RequestScopes).</summary>
-    private sealed partial class aec
+    private sealed partial class StartupRequestScope
     {
-        public UserAccountViewModel mba = null!;
+        public UserAccountViewModel owner = null!;
         public string path = "";
         public PhysicalStartupRequest? intent;
         public Guid? host;
@@ -322,6 +322,6 @@ public sealed partial class UserAccountViewModel
         public bool powerOffConfirmed;
         public Task<PhysicalStartupResult>? request;
         public PhysicalStartupResult result = null!;
-        public Func<PhysicalStartupTrain?, bool>? mbb;
+        public Func<PhysicalStartupTrain?, bool>? adoptedTrainMatch;
     }
 }

@@ -528,10 +528,10 @@ public sealed partial class UserAccountViewModel
     /// </summary>
     private async Task<PhysicalInspectionResult> BeginPhysicalInspectionAsync(string action)
     {
-        var operation = new PhysicalInspectionActionScope { mrr = this, action = action };
+        var operation = new PhysicalInspectionActionScope { owner = this, action = action };
         var commit = new PhysicalInspectionCommit
         {
-            mru = operation,
+            operation = operation,
             path = action == "read" ? "/api/v1/organization-files/physical-inspection/read" : "/api/v1/organization-files/physical-inspection/command",
         };
         commit.Prepare();
@@ -566,13 +566,13 @@ public sealed partial class UserAccountViewModel
     /// <summary>The owner and action one inspection commit runs for.</summary>
     private sealed class PhysicalInspectionActionScope
     {
-        public UserAccountViewModel mrr = null!;
+        public UserAccountViewModel owner = null!;
         public string action = "";
     }
 
     private sealed partial class PhysicalInspectionCommit
     {
-        public PhysicalInspectionActionScope mru = null!;
+        public PhysicalInspectionActionScope operation = null!;
         public PhysicalInspectionRequest? intent;
         public PhysicalInspectionSnapshot? previous;
         public Guid? host;

@@ -21,7 +21,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         /// </summary>
         internal void Prepare()
         {
-            UserAccountViewModel owner = mru.mrr; string action = mru.action;
+            UserAccountViewModel owner = operation.owner; string action = operation.action;
             if (owner.IsStopping) return; owner.ApplyCurrent();
             if (action is not ("read" or "create" or "claim" or "release" or "protect" or "release-protection" or "focus" or "observe" or "record-resolution" or "reinspect" or "complete")) return;
             if (action == "read" && !owner.MayReadPhysicalInspection) return;
@@ -48,7 +48,7 @@ public sealed partial class UserAccountViewModel : ViewModelBase, IAsyncDisposab
         }
         internal void Apply()
         {
-            UserAccountViewModel owner = mru.mrr; string action = mru.action;
+            UserAccountViewModel owner = operation.owner; string action = operation.action;
             // Closing the view replaces any result with a closed error and skips applying it.
             // Otherwise busy is cleared before validation, so a rejected reply still unlocks the
             // controls.
