@@ -9,7 +9,7 @@ namespace NorraTia.App.ViewModels;
 
 public sealed partial class SimulationSessionViewModel : ObservableObject, IAsyncDisposable
 {
-    private sealed partial class avy
+    private sealed partial class OpenHostlerJobFilter
     {
         public Guid trainId;
         /// <summary>
