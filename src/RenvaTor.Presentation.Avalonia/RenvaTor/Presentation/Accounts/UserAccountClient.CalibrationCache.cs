@@ -18,7 +18,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     private Task<RuleNotificationTriageResult> AdmitRuleNotificationTriage(string path, RuleNotificationTriageRequest intent, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -66,7 +66,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
             // reported as an uncertain outcome, because the server may already have acted.
             result = NotificationFailure(owner.Stop.Token.IsCancellationRequested ? "account_disconnected"
                 : ex is TimeoutException or OperationCanceledException ? "account_outcome_uncertain" : "rule_notification_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             // On failure the caller is answered at once, before cleanup. The early flag prevents a
             // second delivery below.
             lock (gate) { completion.TrySetResult(DeliverNotificationTriage(owner, path, intent, actor, operation, Stable(selection), result)); early = true; }
@@ -85,7 +85,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -104,7 +104,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     }
 
     private static RuleNotificationTriageResult NotificationFailure(string reason) => new(false, null, null, reason);
-    public ImmutableArray<SensorCalibrationSnapshot> CurrentSensorCalibrations { get { bda?.Invoke(); lock (gate) return VisibleSensorCalibrationsLocked(); } }
+    public ImmutableArray<SensorCalibrationSnapshot> CurrentSensorCalibrations { get { verifyConnection?.Invoke(); lock (gate) return VisibleSensorCalibrationsLocked(); } }
 
     private ImmutableArray<SensorCalibrationSnapshot> VisibleSensorCalibrationsLocked()
     {

@@ -71,7 +71,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Snapshot the session once under the gate; every later check and the worker compare
@@ -220,7 +220,7 @@ internal sealed partial class UserAccountClient :
                 : error is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "physical_conductor_freight_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // On failure the caller is answered right away instead of after cleanup; early
@@ -244,7 +244,7 @@ internal sealed partial class UserAccountClient :
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;

@@ -26,7 +26,7 @@ internal sealed partial class UserAccountClient
     internal UserAccountClient(Action verifyConnection, TimeSpan timeout, TimeSpan interval)
     {
         ArgumentNullException.ThrowIfNull(verifyConnection);
-        bda = verifyConnection;
+        this.verifyConnection = verifyConnection;
         this.timeout = timeout;
         this.interval = interval;
         // Every worker slot starts as a finished task: the requests chain onto them and the drains return them.
@@ -242,7 +242,7 @@ internal sealed partial class UserAccountClient
             {
                 result = UserAccountHttpTransport.Failure("account_outcome_uncertain");
             }
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // A poll never touches the busy flag of an admitted call.
@@ -282,7 +282,7 @@ internal sealed partial class UserAccountClient
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -332,7 +332,7 @@ internal sealed partial class UserAccountClient
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -357,7 +357,7 @@ internal sealed partial class UserAccountClient
         CancellationToken cancellationToken = default) where T : class
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -382,7 +382,7 @@ internal sealed partial class UserAccountClient
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;

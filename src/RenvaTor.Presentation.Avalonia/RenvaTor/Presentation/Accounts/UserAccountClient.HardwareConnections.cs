@@ -99,7 +99,7 @@ internal sealed partial class UserAccountClient :
                     ? "account_outcome_uncertain"
                     : "organization_files_unavailable";
             result = UserAccountHttpTransport.FilesFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // The caller is answered now with busy still set, because the send may still be
@@ -127,7 +127,7 @@ internal sealed partial class UserAccountClient :
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         OrganizationFilesResult trace;
         lock (gate)
         {
@@ -430,7 +430,7 @@ internal sealed partial class UserAccountClient :
     {
         // Cancellation is checked before any shared state is read.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         var path = save is null
             ? "/api/v1/organization-files/hardware-connections/read"
             : "/api/v1/organization-files/hardware-connections/save";
@@ -478,7 +478,7 @@ internal sealed partial class UserAccountClient :
                     ? "account_outcome_uncertain"
                     : "organization_files_unavailable";
             result = UserAccountHttpTransport.HardwareConnectionsFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // Published with busy still set, because the send may still be running.
@@ -499,7 +499,7 @@ internal sealed partial class UserAccountClient :
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;

@@ -113,7 +113,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     {
         // An already-cancelled token throws instead of producing a reason code.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         T? refused = default;
         Session? owner;
         TaskCompletionSource<T>? completion;
@@ -167,7 +167,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                 : exception is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "hardware_learner_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // On failure the caller is answered at once. The request is still wound down below.
@@ -190,7 +190,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // The session may have been replaced or closed during the awaits, so the result is
@@ -260,7 +260,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         bool publishBusy)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         HardwareRuntimeResult? refused = null;
         TaskCompletionSource<HardwareRuntimeResult>? completion;
         lock (gate)
@@ -367,7 +367,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                 : exception is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "hardware_runtime_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // On failure the caller is answered at once with busy kept true. The transport is
@@ -389,7 +389,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // A command's Pending is cleared whatever the outcome, before the result is published.
@@ -513,7 +513,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;

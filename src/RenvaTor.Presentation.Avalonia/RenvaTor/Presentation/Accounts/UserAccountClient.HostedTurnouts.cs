@@ -73,7 +73,7 @@ internal sealed partial class UserAccountClient :
         bool observe = false)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -236,7 +236,7 @@ internal sealed partial class UserAccountClient :
                 owner.Stop.Token.IsCancellationRequested ? "account_disconnected"
                 : error is TimeoutException or OperationCanceledException ? "account_outcome_uncertain"
                 : "physical_hosted_turnout_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // On failure the caller is completed at once, inside the lock, instead of waiting
@@ -256,7 +256,7 @@ internal sealed partial class UserAccountClient :
         }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         // Cleanup runs before this block, so a deadline that failed to cancel or dispose turns
         // even an already-published success into account_cleanup_failed. The early path has
         // already completed the caller, so that caller never sees the replacement.

@@ -119,7 +119,7 @@ internal sealed partial class UserAccountClient
         // Cancellation and the session check come before any state change, so a refused request
         // leaves no trace.
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (session is not { Closing: false } owner)
@@ -294,7 +294,7 @@ internal sealed partial class UserAccountClient
                 : exception is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "physical_mechanic_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // On failure the caller is answered at once instead of after cleanup, and early
@@ -336,7 +336,7 @@ internal sealed partial class UserAccountClient
         {
             clean = false;
         }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Pending is cleared before publishing so the IsBusy value written by the publish step

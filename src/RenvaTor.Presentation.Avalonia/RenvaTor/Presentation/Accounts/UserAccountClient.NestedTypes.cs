@@ -121,7 +121,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     ? "account_outcome_uncertain"
                     : "train_placement_unavailable";
             result = PlacementFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(PublishTrainPlacementLocked(owner, intent,
@@ -146,7 +146,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Clears only the ordinary task. IsBusy below can stay true while a safety task is

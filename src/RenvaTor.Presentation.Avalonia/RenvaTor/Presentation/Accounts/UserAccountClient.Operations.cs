@@ -183,7 +183,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         // Cancellation is checked before the gate is taken. A call that is already cancelled
         // therefore throws rather than returning a failure result.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session? owner;
         TaskCompletionSource<T> completion;
         lock (gate)
@@ -267,7 +267,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         {
             clean = false;
         }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (!clean)
@@ -326,7 +326,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         string? sourcePath = null, long? expectedCatalogRevision = null)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             Session? owner = session;

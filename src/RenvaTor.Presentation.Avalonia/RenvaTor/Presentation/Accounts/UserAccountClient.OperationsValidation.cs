@@ -359,7 +359,7 @@ internal sealed partial class UserAccountClient
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         UserAccountOpsRealtimeTransport? transport;
         // The transport is read under the lock and used outside it, so awaiting it never holds
         // gate.
@@ -381,7 +381,7 @@ internal sealed partial class UserAccountClient
         if (string.IsNullOrEmpty(op))
             return Task.FromResult(new NativeOpsRealtimeOutcome(
                 "invalid_request", null, "unknown_op"));
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         var body = new Dictionary<string, object?>(StringComparer.Ordinal) { ["op"] = op };
         if (args is not null)
         {
@@ -403,7 +403,7 @@ internal sealed partial class UserAccountClient
         if (string.IsNullOrEmpty(invocationId))
             return Task.FromResult(new NativeOpsRealtimeOutcome(
                 "invalid_request", null, "missing_parameter:invocation_id"));
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         var body = new Dictionary<string, object?>(StringComparer.Ordinal)
         {
             ["op"] = "invocation_result",
@@ -435,7 +435,7 @@ internal sealed partial class UserAccountClient
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         DirectoryRequest pending;
         lock (gate)
@@ -517,7 +517,7 @@ internal sealed partial class UserAccountClient
                     : failure is TimeoutException or OperationCanceledException
                         ? "auth_organizations_unavailable"
                         : "account_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // Failures are published at once, so waiting callers do not sit through the
@@ -537,7 +537,7 @@ internal sealed partial class UserAccountClient
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         UserOrganizationsResult? filtered = null;
         lock (gate)
         {

@@ -146,7 +146,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         TaskCompletionSource<PackageRosterResult> completion;
         lock (gate)
@@ -232,7 +232,7 @@ internal sealed partial class UserAccountClient :
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
 
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         // The session may have been replaced or closed during cleanup, so it is checked again
         // before the result is published. A disconnect overrides everything else, and an unclean
         // cleanup overrides success.
@@ -276,7 +276,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         NativeSimulationContext? selection;
         UserAccountSnapshot account;
@@ -510,7 +510,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         NativeSimulationContext? selection;
         Guid? actor;
@@ -603,7 +603,7 @@ internal sealed partial class UserAccountClient :
             // transport that may hang. Once answered, a later cleanup failure no longer changes
             // what the caller sees.
             result = failure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(PublishPhonePairingLocked(
@@ -635,7 +635,7 @@ internal sealed partial class UserAccountClient :
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
 
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Pending is cleared only after the request has settled and the deadline is disposed,

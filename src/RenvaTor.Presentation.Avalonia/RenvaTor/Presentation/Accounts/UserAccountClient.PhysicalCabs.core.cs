@@ -37,7 +37,7 @@ namespace RenvaTor.Presentation.Accounts
         )
         {
             cancellationToken.ThrowIfCancellationRequested();
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 var owner = session;
@@ -259,7 +259,7 @@ namespace RenvaTor.Presentation.Accounts
                         ? "account_outcome_uncertain"
                         : "physical_cab_unavailable"
                 );
-                bda?.Invoke();
+                verifyConnection?.Invoke();
                 lock (gate)
                 {
                     // Published at once, so the caller sees the failure without waiting for the
@@ -291,7 +291,7 @@ namespace RenvaTor.Presentation.Accounts
             catch { clean = false; }
             // Lifecycle handlers acknowledge before opening reentrancy and
             // withdraw if queued or published before this block.
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // Only the owning attempt releases its claim.

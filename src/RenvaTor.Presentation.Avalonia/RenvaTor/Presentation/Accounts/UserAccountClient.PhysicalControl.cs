@@ -71,7 +71,7 @@ internal sealed partial class UserAccountClient :
 {
     private Task<RenvaTor.Runtime.Contracts.PhysicalControlResult> AdmitPhysicalControl(string path, PhysicalControlRequest intent, CancellationToken cancellationToken)
     {
-        cancellationToken.ThrowIfCancellationRequested(); bda?.Invoke();
+        cancellationToken.ThrowIfCancellationRequested(); verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -251,7 +251,7 @@ internal sealed partial class UserAccountClient :
                 ? "account_disconnected"
                 : (error is TimeoutException or OperationCanceledException ? "account_outcome_uncertain" : "physical_control_unavailable");
             result = ControlFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             // A transport failure publishes at once so the caller is not held while the request is
             // cancelled and drained; early stops a second publish after cleanup.
             lock (gate) { published = PublishPhysicalControlLocked(owner, path, intent, previous, selection, actor, operation, result); completion.TrySetResult(published); early = true; }
@@ -265,7 +265,7 @@ internal sealed partial class UserAccountClient :
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (PhysicalControlProtocol.IsSafety(path)) owner.SafetyPending = null;

@@ -52,7 +52,7 @@ internal sealed partial class UserAccountClient :
         // Cancellation before admission throws. From here on, every failure is returned as a
         // result.
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -145,7 +145,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -206,7 +206,7 @@ internal sealed partial class UserAccountClient :
                 : error is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "physical_dispatch_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
         }
         var clean = true;
         // The deadline is cancelled and the abandoned send is awaited, so no transport work
@@ -218,7 +218,7 @@ internal sealed partial class UserAccountClient :
         // A failure while cancelling or disposing replaces whatever result the request produced.
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // The refresh slot is cleared only if it still holds this refresh, so a newer one is
@@ -310,7 +310,7 @@ internal sealed partial class UserAccountClient :
                 : error is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "physical_dispatch_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(PublishPhysicalDispatchLocked(
@@ -326,7 +326,7 @@ internal sealed partial class UserAccountClient :
             try { await request.ConfigureAwait(false); } catch { }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -433,7 +433,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;

@@ -104,7 +104,7 @@ internal sealed partial class UserAccountClient :
                     : e is TimeoutException or OperationCanceledException ? "account_outcome_uncertain"
                     : "physical_formation_unavailable"
             );
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // The caller is answered at once on failure rather than after cleanup, which can
@@ -128,7 +128,7 @@ internal sealed partial class UserAccountClient :
         if (request is not null) try { await request.ConfigureAwait(false); } catch { }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -220,7 +220,7 @@ internal sealed partial class UserAccountClient :
         // Throws before the lock is taken, so a cancelled call never starts work and never changes
         // the busy state.
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (session is not { Closing: false } owner)
@@ -318,7 +318,7 @@ internal sealed partial class UserAccountClient :
                 owner.Stop.Token.IsCancellationRequested ? "account_disconnected"
                     : e is TimeoutException or OperationCanceledException ? "account_outcome_uncertain"
                     : "physical_freight_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
                 completion.TrySetResult(PublishPhysicalFreightLocked(
                     owner, path, intent, previous, selection, organization, operation, result));
@@ -329,7 +329,7 @@ internal sealed partial class UserAccountClient :
         if (request is not null) try { await request.ConfigureAwait(false); } catch { }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;

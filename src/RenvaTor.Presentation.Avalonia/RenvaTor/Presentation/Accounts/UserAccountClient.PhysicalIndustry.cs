@@ -37,7 +37,7 @@ internal sealed partial class UserAccountClient :
         // Cancellation is checked before the lock is taken, so an already-cancelled call has no
         // effect on state.
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -177,7 +177,7 @@ internal sealed partial class UserAccountClient :
                     ? "account_outcome_uncertain"
                     : "physical_industry_unavailable";
             result = PhysicalIndustryFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(PublishPhysicalIndustryLocked(
@@ -204,7 +204,7 @@ internal sealed partial class UserAccountClient :
         // never sees success after an unclean teardown.
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -311,7 +311,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -450,7 +450,7 @@ internal sealed partial class UserAccountClient :
                     ? "account_outcome_uncertain"
                     : "physical_inspection_unavailable";
             result = PhysicalInspectionFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(PublishPhysicalInspectionLocked(
@@ -468,7 +468,7 @@ internal sealed partial class UserAccountClient :
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;

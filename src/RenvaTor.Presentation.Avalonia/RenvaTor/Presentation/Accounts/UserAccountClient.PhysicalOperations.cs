@@ -75,7 +75,7 @@ internal sealed partial class UserAccountClient :
         bool observe = false)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -374,7 +374,7 @@ internal sealed partial class UserAccountClient :
                 : exception is TimeoutException or OperationCanceledException
                     ? "account_outcome_uncertain"
                     : "physical_operations_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(PublishPhysicalOperationsLocked(
@@ -401,7 +401,7 @@ internal sealed partial class UserAccountClient :
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (observe)

@@ -51,7 +51,7 @@ internal sealed partial class UserAccountClient
     {
         token.ThrowIfCancellationRequested();
         // The hook runs outside the lock, before any state is inspected.
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -144,7 +144,7 @@ internal sealed partial class UserAccountClient
             // Timeouts and other cancellations mean the server may or may not have applied the
             // request, so they are reported as uncertain rather than failed.
             var failure = owner.Stop.Token.IsCancellationRequested ? "account_disconnected" : exception is TimeoutException or OperationCanceledException ? "account_outcome_uncertain" : "physical_schedule_unavailable";
-            result = ScheduleFailure(failure); bda?.Invoke();
+            result = ScheduleFailure(failure); verifyConnection?.Invoke();
             // The caller is answered as soon as the failure is known. The transport task may still
             // be running, and the cleanup below waits for it without holding the caller.
             lock (gate) { completion.TrySetResult(PublishPhysicalScheduleLocked(owner, path, intent, previous, selection, actor, operation, result, observe)); early = true; }
@@ -158,7 +158,7 @@ internal sealed partial class UserAccountClient
         // instead of the server's answer.
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // The observation slot is cleared only if it still holds this completion. A newer read

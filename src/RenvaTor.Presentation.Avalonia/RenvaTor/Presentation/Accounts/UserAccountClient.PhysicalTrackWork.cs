@@ -69,7 +69,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (session is not { } owner || owner.Closing)
@@ -230,7 +230,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     ? "account_outcome_uncertain"
                     : "physical_track_work_unavailable";
             result = PhysicalTrackWorkFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // A failure is published at once so the caller is not held while the abandoned
@@ -264,7 +264,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Pending is cleared under the gate, and only after the transport task and the lease
@@ -384,7 +384,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (session is not { } owner || owner.Closing)
@@ -447,7 +447,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     ? "simulation_outcome_uncertain"
                     : "simulation_unavailable";
             result = UserAccountHttpTransport.RecoveryFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 completion.TrySetResult(FilterRecoveryLocked(owner, context, operation, result));
@@ -462,7 +462,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -547,7 +547,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
     {
         ArgumentNullException.ThrowIfNull(request);
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (session is not { } owner || owner.Closing)
@@ -606,7 +606,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         try { await lease.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
 
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (!clean)

@@ -10,7 +10,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         // The validation step returns a refusal without the mount, because an invalid intent may
         // carry none.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -126,7 +126,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
             result = UserAccountHttpTransport.SensorCalibrationFailure(owner.Stop.Token.IsCancellationRequested
                 ? "account_disconnected"
                 : exception is TimeoutException or OperationCanceledException ? "account_outcome_uncertain" : "organization_files_unavailable");
-            try { bda?.Invoke(); } catch { }
+            try { verifyConnection?.Invoke(); } catch { }
             lock (gate)
             {
                 // The caller's task is completed here, before the transport task and the deadline
@@ -147,7 +147,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
             try { await request.ConfigureAwait(false); } catch { }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        try { bda?.Invoke(); } catch { clean = false; }
+        try { verifyConnection?.Invoke(); } catch { clean = false; }
         lock (gate)
         {
             // Pending is cleared before anything can throw, so a failure while publishing never
@@ -324,7 +324,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     {
         get
         {
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate) return CurrentNativeSelectionLocked();
         }
     }

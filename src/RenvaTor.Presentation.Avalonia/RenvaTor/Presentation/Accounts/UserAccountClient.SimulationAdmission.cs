@@ -142,7 +142,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         // Cancellation is honoured before any state changes, so a cancelled caller never bumps
         // AccountOperation or takes the busy slot.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         SimulationRequest pending;
         lock (gate)

@@ -133,7 +133,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     error is TimeoutException or OperationCanceledException
                         ? "simulation_outcome_uncertain"
                         : "simulation_unavailable");
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             SimulationSessionResult? visible;
             string? line;
             lock (gate)
@@ -172,7 +172,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
 
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
 
         SimulationSessionResult? visibleResult = null;
         string? resultLine = null;
@@ -547,7 +547,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         // Cancellation is checked before any state changes, so a cancelled call leaves no busy
         // flag or pending work behind.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         FileRequest pending;
         TaskCompletionSource<BlockStopGeometryResult> completion;

@@ -52,7 +52,7 @@ internal sealed partial class UserAccountClient :
                 : exception is TimeoutException or OperationCanceledException ? "account_outcome_uncertain"
                 : "organization_files_unavailable";
             result = UserAccountHttpTransport.IndustrySpotsFailure(reason);
-            Action? window = bda; window?.Invoke();
+            Action? window = verifyConnection; window?.Invoke();
             // On failure the caller gets its result at once, but the account stays busy. Pending
             // and IsBusy are cleared only after cleanup below, so a new request is refused as
             // account_busy until the old transport task has ended.
@@ -66,7 +66,7 @@ internal sealed partial class UserAccountClient :
         if (request is not null) try { await request.ConfigureAwait(false); } catch { }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        Action? completedWindow = bda; completedWindow?.Invoke();
+        Action? completedWindow = verifyConnection; completedWindow?.Invoke();
         lock (gate)
         {
             // Pending is cleared on both paths so the session accepts requests again. It is
@@ -125,7 +125,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        Action? window = bda; window?.Invoke();
+        Action? window = verifyConnection; window?.Invoke();
         lock (gate)
         {
             Session? owner = session;
@@ -174,7 +174,7 @@ internal sealed partial class UserAccountClient :
         if (request is not null) try { await request.ConfigureAwait(false); } catch { }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        Action? window = bda; window?.Invoke();
+        Action? window = verifyConnection; window?.Invoke();
         lock (gate)
         {
             if (!clean) result = MilestonesFailure("account_cleanup_failed");
@@ -193,7 +193,7 @@ internal sealed partial class UserAccountClient :
         InterlockingRouteDefinitionRequest request, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        Action? window = bda; window?.Invoke();
+        Action? window = verifyConnection; window?.Invoke();
         lock (gate)
         {
             Session? owner = session;
@@ -237,7 +237,7 @@ internal sealed partial class UserAccountClient :
         if (request is not null) { try { await request.ConfigureAwait(false); } catch { } }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        Action? window = bda; window?.Invoke();
+        Action? window = verifyConnection; window?.Invoke();
         lock (gate)
         {
             if (!clean) result = RouteDefinitionsFailure("account_cleanup_failed");
@@ -272,7 +272,7 @@ internal sealed partial class UserAccountClient :
     {
         // A copy of the observation is taken under gate, so account and files form a consistent
         // pair.
-        get { Action? window = bda; window?.Invoke(); lock (gate) return (current with { },
+        get { Action? window = verifyConnection; window?.Invoke(); lock (gate) return (current with { },
             CurrentSpeedProfileFilesLocked()); }
     }
 
@@ -281,7 +281,7 @@ internal sealed partial class UserAccountClient :
         SelectLocomotiveSpeedProfileRequest? select, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        Action? window = bda; window?.Invoke();
+        Action? window = verifyConnection; window?.Invoke();
         lock (gate)
         {
             Session? owner = session;
@@ -358,7 +358,7 @@ internal sealed partial class UserAccountClient :
                 : exception is TimeoutException or OperationCanceledException ? "account_outcome_uncertain"
                 : "organization_files_unavailable";
             result = UserAccountHttpTransport.LocomotiveSpeedProfilesFailure(reason);
-            Action? window = bda; window?.Invoke();
+            Action? window = verifyConnection; window?.Invoke();
             lock (gate)
             {
                 // Published with busy still true, because Pending is cleared only after the
@@ -375,7 +375,7 @@ internal sealed partial class UserAccountClient :
         // only if the caller has not already been answered.
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        Action? window2 = bda; window2?.Invoke();
+        Action? window2 = verifyConnection; window2?.Invoke();
         lock (gate)
         {
             owner.Pending = null;

@@ -20,7 +20,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -206,7 +206,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     ? "account_outcome_uncertain"
                     : "physical_startup_unavailable";
             result = PhysicalStartupFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // The caller is answered now, but the transport task may still be running.
@@ -243,7 +243,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Pending is cleared before publishing, so the next admission is possible as soon as
@@ -418,7 +418,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -504,7 +504,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     ? "account_outcome_uncertain"
                     : "physical_composition_unavailable";
             result = PhysicalStepFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // The early answer is published while Pending is still set, so IsBusy stays true
@@ -529,7 +529,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;

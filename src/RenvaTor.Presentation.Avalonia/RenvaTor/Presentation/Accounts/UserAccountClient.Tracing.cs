@@ -91,7 +91,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     cancellationToken.ThrowIfCancellationRequested();
     // Safe observation before admission: only a live session with a locally
     // operating role may invoke detection commands. Do not publish busy.
-    bda?.Invoke();
+    verifyConnection?.Invoke();
     Session owner;
     TaskCompletionSource<T> completion;
     // Admission is decided under the gate, so the session check and the worker start see one
@@ -163,7 +163,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     } catch {
       clean = false;
     }
-    bda?.Invoke();
+    verifyConnection?.Invoke();
     // The session may have been replaced or started closing while cleanup ran. A result from the
     // old owner is then reported as account_disconnected, never as success.
     lock (gate) {
@@ -393,7 +393,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     CancellationToken cancellationToken = default)
   {
     cancellationToken.ThrowIfCancellationRequested();
-    bda?.Invoke();
+    verifyConnection?.Invoke();
     Session owner;
     Guid organizationId;
     TaskCompletionSource<HardwareLayoutFeedbackResult> completion;
@@ -448,7 +448,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
           exception is TimeoutException or OperationCanceledException ?
           "account_outcome_uncertain" :
           "hardware_layout_feedback_unavailable");
-      bda?.Invoke();
+      verifyConnection?.Invoke();
       // On a failed read the caller is answered at once, but IsBusy is published as true.
       // Owner.Pending stays set until cleanup finishes, so no second request is admitted while the
       // old send may still be running.
@@ -477,7 +477,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     } catch {
       clean = false;
     }
-    bda?.Invoke();
+    verifyConnection?.Invoke();
     lock (gate) {
       // Pending is cleared on both paths. On the early path the answer was already given, so only
       // the busy flag is reset here. It is reset only if this owner is still the live session, so

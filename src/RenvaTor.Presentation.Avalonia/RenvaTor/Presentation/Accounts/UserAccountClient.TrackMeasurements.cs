@@ -120,7 +120,7 @@ internal sealed partial class UserAccountClient :
         // Cancellation is honoured here only before admission. Once queued, the caller's token
         // ends the wait but not the request.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner; FileRequest pending; TaskCompletionSource<TrackMeasurementsResult> completion;
         lock (gate)
         {
@@ -190,7 +190,7 @@ internal sealed partial class UserAccountClient :
                     ? "account_outcome_uncertain"
                     : "organization_files_unavailable";
             result = UserAccountHttpTransport.MeasurementsFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // Catch cannot await the cleanup protocol. Fail the admitted
@@ -208,7 +208,7 @@ internal sealed partial class UserAccountClient :
             try { await request.ConfigureAwait(false); } catch { /* Transport boundary exceptions are sanitized. */ }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Pending is released only after the transport call and its cancellation have
@@ -286,7 +286,7 @@ internal sealed partial class UserAccountClient :
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session owner;
         TaskCompletionSource<T> completion;
         lock (gate)
@@ -334,7 +334,7 @@ internal sealed partial class UserAccountClient :
             try { await request.ConfigureAwait(false); } catch { /* Sanitized transport boundary. */ }
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); } catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Session replacement is checked last, so account_disconnected wins over

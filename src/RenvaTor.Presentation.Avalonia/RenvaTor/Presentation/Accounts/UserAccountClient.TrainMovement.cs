@@ -99,7 +99,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     ? "account_outcome_uncertain"
                     : "organization_files_unavailable";
             result = UserAccountHttpTransport.StopGeometryFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // A failure is published at once with busy set, so the caller is not held up by
@@ -120,7 +120,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // Pending is cleared on both paths, including after an early publish.
@@ -240,7 +240,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
     {
         // A token that is already cancelled throws instead of returning a failure result.
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -297,7 +297,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     ? "account_outcome_uncertain"
                     : "train_movement_unavailable";
             result = MovementFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
         }
         var clean = true;
         var cancellation = deadline.RequestAsync();
@@ -306,7 +306,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             owner.Pending = null;
@@ -335,7 +335,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -386,7 +386,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     ? "account_outcome_uncertain"
                     : "train_movement_unavailable";
             result = MovementFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
         }
         var clean = true;
         var cancellation = deadline.RequestAsync();
@@ -395,7 +395,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         try { await cancellation.ConfigureAwait(false); } catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // The slot is cleared only if no newer read has replaced it.
@@ -447,7 +447,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -479,7 +479,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -547,7 +547,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
                     ? "account_outcome_uncertain"
                     : "train_placement_unavailable";
             result = PlacementFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
         }
         var clean = true;
         var cancellation = deadline.RequestAsync();
@@ -562,7 +562,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient,
         {
             clean = false;
         }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             // The slot is cleared only if it still holds this read.

@@ -24,7 +24,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     Task<OrganizationAcquisitionResult>? acquisitionObservation;
     Task? cloudCatalogWorker;
 
-    private Action? bda;
+    private Action? verifyConnection;
     private readonly object gate = new();
     private readonly TimeSpan timeout;
     private readonly TimeSpan interval;
@@ -156,7 +156,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
     {
         cancellationToken.ThrowIfCancellationRequested();
         // The hook runs outside the gate, so it cannot run while the lock is held.
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         Session? owner;
         TaskCompletionSource<OrganizationAcquisitionResult> completion;
         lock (gate)
@@ -232,7 +232,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             var owner = session;
@@ -327,7 +327,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
                     ? "account_outcome_uncertain"
                     : "organization_acquisition_unavailable";
             result = UserAccountHttpTransport.AcquisitionFailure(reason);
-            bda?.Invoke();
+            verifyConnection?.Invoke();
             lock (gate)
             {
                 // On an early failure the caller is answered at once while cleanup continues; busy
@@ -358,7 +358,7 @@ internal sealed partial class UserAccountClient : INativeRosterCatalogClient, IN
         catch { clean = false; }
         try { await deadline.DisposeAsync().ConfigureAwait(false); }
         catch { clean = false; }
-        bda?.Invoke();
+        verifyConnection?.Invoke();
         lock (gate)
         {
             if (!observation)
