@@ -11,22 +11,22 @@ namespace RenvaTor.Presentation.Accounts;
 
 /// <summary>
 /// The transport's core: the backend client and the paired-token provider every call uses
-/// (<c>bde</c>, <c>bdf</c>), the account calls of <see cref="AccountProtocol"/>, the failure
+/// (<c>httpClient</c>, <c>tokenProvider</c>), the account calls of <see cref="AccountProtocol"/>, the failure
 /// builders the client shares, and the closed-object checks the payload readers run first.
 /// </summary>
 internal sealed partial class UserAccountHttpTransport
 {
     // The bounded backend client (base address of the running backend) and the token provider
     // paired with it; a bearer is sent only when it was issued for that same address.
-    private readonly HttpClient bde;
-    private readonly SidecarTokenProvider bdf;
+    private readonly HttpClient httpClient;
+    private readonly SidecarTokenProvider tokenProvider;
 
     internal UserAccountHttpTransport(HttpClient http, SidecarTokenProvider tokens)
     {
         ArgumentNullException.ThrowIfNull(http);
         ArgumentNullException.ThrowIfNull(tokens);
-        bde = http;
-        bdf = tokens;
+        httpClient = http;
+        tokenProvider = tokens;
     }
 
     /// <summary>
@@ -53,10 +53,10 @@ internal sealed partial class UserAccountHttpTransport
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+        var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         var bearer = attempt.Token;
-        if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+        if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             return Failure("account_unpaired");
         using var request = new HttpRequestMessage(
             path == AccountProtocol.SnapshotPath ? HttpMethod.Get : HttpMethod.Post, path);
@@ -66,11 +66,11 @@ internal sealed partial class UserAccountHttpTransport
             request.Content = new StringContent(
                 body is null ? "{}" : JsonSerializer.Serialize(body, body.GetType(), AccountProtocol.Json),
                 Encoding.UTF8, "application/json");
-        using var response = await bde.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+        using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
             cancellationToken).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            bdf.InvalidateRejectedToken(bearer);
+            tokenProvider.InvalidateRejectedToken(bearer);
             return Failure("account_unpaired");
         }
         if (response.Content.Headers.ContentLength is > UserAccountClient.MaximumResponseBytes ||
@@ -171,19 +171,19 @@ internal sealed partial class UserAccountHttpTransport
         CancellationToken cancellationToken) where T : class
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+        var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         var bearer = attempt.Token;
-        if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+        if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             return failure("account_unpaired");
         using var request = new HttpRequestMessage(method, path) { Content = content };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
-        using var response = await bde.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+        using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
             cancellationToken).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            bdf.InvalidateRejectedToken(bearer);
+            tokenProvider.InvalidateRejectedToken(bearer);
             return failure("account_unpaired");
         }
         if (response.Content.Headers.ContentLength > maximumBytes ||

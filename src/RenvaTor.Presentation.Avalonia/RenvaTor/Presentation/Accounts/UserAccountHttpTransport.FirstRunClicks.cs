@@ -30,14 +30,14 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             // The token fetch can finish after cancellation, so cancellation is checked again
             // before any request is built.
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
             // A token issued for another base address is treated exactly as no token, so it is
             // never sent to this client's host.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return new FirstRunClicksReceipt(false, false, "account_unpaired");
             }
@@ -53,7 +53,7 @@ internal sealed partial class UserAccountHttpTransport
                 AccountProtocol.Json));
             message.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-            using var response = await bde
+            using var response = await httpClient
                 .SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
 
@@ -61,7 +61,7 @@ internal sealed partial class UserAccountHttpTransport
             {
                 // Only the bearer that was sent is invalidated, so a token refreshed meanwhile is
                 // kept.
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new FirstRunClicksReceipt(false, false, "account_unpaired");
             }
 
@@ -134,13 +134,13 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             // Cancellation is checked again after the token fetch, as in the clicks report.
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
             // A token that is missing or not issued for this client's
             // address is treated exactly as no token.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return UserAccountClient.MilestonesFailure("account_unpaired");
             }
@@ -151,14 +151,14 @@ internal sealed partial class UserAccountHttpTransport
             message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
             message.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
 
-            using var response = await bde
+            using var response = await httpClient
                 .SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
 
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 // A 401 invalidates the bearer that was sent, so the next call fetches a new one.
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return UserAccountClient.MilestonesFailure("account_unpaired");
             }
 

@@ -62,13 +62,13 @@ internal sealed partial class UserAccountHttpTransport
             // Cancellation is checked before and after the token fetch. A call cancelled while the
             // token was being obtained therefore never sends a request.
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
             // The token must have been issued for this client's base address. A missing token, or
             // one for another server, is treated as unpaired and is never sent.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return IndustrySpotsFailure("account_unpaired");
             using var request = new HttpRequestMessage(
                 HttpMethod.Post, save is null
@@ -80,14 +80,14 @@ internal sealed partial class UserAccountHttpTransport
                 : JsonSerializer.SerializeToUtf8Bytes(save, AccountProtocol.Json);
             request.Content = new ByteArrayContent(payload);
             request.Content.Headers.ContentType = new("application/json");
-            using var response = await bde.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+            using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
                                                      cancellationToken).ConfigureAwait(false);
             // A 401 response invalidates exactly the token that was sent, so the next call fetches
             // a new one instead of reusing a rejected token. The caller then sees the account as
             // unpaired.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return IndustrySpotsFailure("account_unpaired");
             }
             // This check uses the declared length and media type before any body is read, so an
@@ -261,19 +261,19 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return UserAccountClient.InstallMilestonesUnavailable;
             using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/install/milestones");
             request.Headers.Authorization = new("Bearer", bearer);
             request.Headers.CacheControl = new() { NoStore = true };
-            using var response = await bde.SendAsync(request,
+            using var response = await httpClient.SendAsync(request,
                 HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return UserAccountClient.InstallMilestonesUnavailable;
             }
             if (response.Content.Headers.ContentLength is > UserAccountClient.MaximumResponseBytes ||
@@ -351,11 +351,11 @@ internal sealed partial class UserAccountHttpTransport
             if (!InterlockingRouteDefinitionProtocol.ValidRequest(intent))
                 return UserAccountClient.RouteDefinitionsFailure(
                     "interlocking_route_definitions_request_invalid");
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return UserAccountClient.RouteDefinitionsFailure("account_unpaired");
             var payload = JsonSerializer.SerializeToUtf8Bytes(intent, AccountProtocol.Json);
             // The serialized request size is checked before anything is sent, and a request over
@@ -369,11 +369,11 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.CacheControl = new() { NoStore = true };
             request.Content = new ByteArrayContent(payload);
             request.Content.Headers.ContentType = new("application/json");
-            using var response = await bde.SendAsync(request,
+            using var response = await httpClient.SendAsync(request,
                 HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return UserAccountClient.RouteDefinitionsFailure("account_unpaired");
             }
             if (response.Content.Headers.ContentLength is > 8 * 1024 * 1024 ||

@@ -38,14 +38,14 @@ internal sealed partial class UserAccountHttpTransport
             // Cancellation is checked before and after the token lookup so a cancelled call never
             // goes on to send a request.
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
             // A token issued for a different base address is treated the same as having no token,
             // so a credential is never sent to a service it was not paired with.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return failure("account_unpaired");
             }
@@ -61,7 +61,7 @@ internal sealed partial class UserAccountHttpTransport
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue(
                     "application/json");
             }
-            using var response = await bde
+            using var response = await httpClient
                 .SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
@@ -72,7 +72,7 @@ internal sealed partial class UserAccountHttpTransport
             // bodies are still parsed.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return failure("account_unpaired");
             }
             // ContentLength is null when the server streams without a declared length. A null
@@ -363,12 +363,12 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return DirectoryFailure("account_unpaired");
             }
@@ -379,7 +379,7 @@ internal sealed partial class UserAccountHttpTransport
                 "Bearer",
                 bearer);
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
-            using var response = await bde
+            using var response = await httpClient
                 .SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
@@ -390,7 +390,7 @@ internal sealed partial class UserAccountHttpTransport
             cancellationToken.ThrowIfCancellationRequested();
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return DirectoryFailure("account_unpaired");
             }
             // Checking both bounds prevents an attacker controlled local
@@ -589,12 +589,12 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return PackageRosterFailure("account_unpaired");
             }
@@ -605,7 +605,7 @@ internal sealed partial class UserAccountHttpTransport
                 "Bearer",
                 bearer);
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
-            using var response = await bde
+            using var response = await httpClient
                 .SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
@@ -613,7 +613,7 @@ internal sealed partial class UserAccountHttpTransport
                 .ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return PackageRosterFailure("account_unpaired");
             }
             // The roster may be as large as 16 MiB (16777216 bytes). Length and content type are

@@ -65,7 +65,7 @@ internal sealed partial class UserAccountHttpTransport
                 return PaperworkFailure("paperwork_request_invalid");
             }
 
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             // Cancellation is checked again after each await, so a cancel during token retrieval
             // stops the call before any request is sent.
@@ -73,7 +73,7 @@ internal sealed partial class UserAccountHttpTransport
             var bearer = attempt.Token;
             // A token issued for a different base address is treated as no token at all, so a
             // bearer is never sent to a host it was not obtained for.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return PaperworkFailure("account_unpaired");
             }
@@ -92,14 +92,14 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(request,
+            using var response = await httpClient.SendAsync(request,
                     HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
             // A 401 means the server no longer accepts this token. It is dropped so the next call
             // fetches a fresh one, and the caller sees the same unpaired state as having no token.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return PaperworkFailure("account_unpaired");
             }
 
@@ -376,11 +376,11 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return new PhonePairingMintOutcome(false, null, "account_unpaired");
             }
@@ -389,7 +389,7 @@ internal sealed partial class UserAccountHttpTransport
                 bearer, cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhonePairingMintOutcome(false, null, "account_unpaired");
             }
 
@@ -454,11 +454,11 @@ internal sealed partial class UserAccountHttpTransport
                 return new PhonePairingInvalidateOutcome(false, "phone_pairing_request_invalid");
             }
 
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return new PhonePairingInvalidateOutcome(false, "account_unpaired");
             }
@@ -468,7 +468,7 @@ internal sealed partial class UserAccountHttpTransport
                 .ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhonePairingInvalidateOutcome(false, "account_unpaired");
             }
 
@@ -526,7 +526,7 @@ internal sealed partial class UserAccountHttpTransport
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         // ResponseHeadersRead returns once headers arrive, which lets callers check the status,
         // length and type before reading the body. The caller owns and disposes the response.
-        return await bde.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+        return await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
             cancellationToken).ConfigureAwait(false);
     }
 

@@ -28,12 +28,12 @@ internal sealed partial class UserAccountHttpTransport
                     "physical_hosted_turnout_request_invalid");
             }
 
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
             // A token that exists but was issued for a different base address is never sent. That
             // case is reported as unpaired, the same as having no token.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return new PhysicalHostedTurnoutResult(false, null, "account_unpaired");
 
             var body = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
@@ -57,7 +57,7 @@ internal sealed partial class UserAccountHttpTransport
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             // ResponseHeadersRead returns before the body arrives, which lets the status, length
             // and media-type checks reject a reply before any of its body is buffered.
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
@@ -65,7 +65,7 @@ internal sealed partial class UserAccountHttpTransport
             {
                 // A 401 drops this exact token so the next call pairs again instead of sending it
                 // again. The body of a 401 is never read.
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalHostedTurnoutResult(false, null, "account_unpaired");
             }
 
@@ -191,10 +191,10 @@ internal sealed partial class UserAccountHttpTransport
                 return new PhysicalIndustryResult(false, null, "physical_industry_request_invalid");
             }
 
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return new PhysicalIndustryResult(false, null, "account_unpaired");
 
             var body = JsonSerializer.SerializeToUtf8Bytes(intent, AccountProtocol.Json);
@@ -207,13 +207,13 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalIndustryResult(false, null, "account_unpaired");
             }
             // Industry replies allow up to 4194304 bytes (4 MiB), four times the turnout cap. The
@@ -338,10 +338,10 @@ internal sealed partial class UserAccountHttpTransport
                     false, null, "physical_inspection_request_invalid");
             }
 
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return new PhysicalInspectionResult(false, null, "account_unpaired");
 
             var body = JsonSerializer.SerializeToUtf8Bytes(intent, AccountProtocol.Json);
@@ -356,13 +356,13 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalInspectionResult(false, null, "account_unpaired");
             }
 
@@ -439,10 +439,10 @@ internal sealed partial class UserAccountHttpTransport
                 return new PhysicalMechanicResult(false, null, "physical_mechanic_request_invalid");
             }
 
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return new PhysicalMechanicResult(false, null, "account_unpaired");
 
             var body = JsonSerializer.SerializeToUtf8Bytes(intent, AccountProtocol.Json);
@@ -458,13 +458,13 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalMechanicResult(false, null, "account_unpaired");
             }
 

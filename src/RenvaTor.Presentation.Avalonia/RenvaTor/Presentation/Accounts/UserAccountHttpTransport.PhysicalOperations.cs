@@ -23,7 +23,7 @@ internal sealed partial class UserAccountHttpTransport
                     null,
                     "physical_operations_request_invalid");
             }
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             // Checked again after the token await, so a cancellation that arrives during token
@@ -32,7 +32,7 @@ internal sealed partial class UserAccountHttpTransport
             var bearer = attempt.Token;
             // A token issued for another base address is treated as no pairing, so a bearer is
             // never sent to a host it was not issued for.
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return new PhysicalOperationsResult(
                     false,
@@ -66,7 +66,7 @@ internal sealed partial class UserAccountHttpTransport
                 new MediaTypeHeaderValue("application/json");
             // ResponseHeadersRead returns once headers arrive, so the status and content checks
             // below run before the body is read at all.
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken)
@@ -75,7 +75,7 @@ internal sealed partial class UserAccountHttpTransport
             // fetches a fresh one, and the caller sees the same code as when no pairing exists.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalOperationsResult(
                     false,
                     null,
@@ -313,12 +313,12 @@ internal sealed partial class UserAccountHttpTransport
                     null,
                     "physical_schedule_request_invalid");
             }
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return new PhysicalScheduleResult(
                     false,
@@ -346,14 +346,14 @@ internal sealed partial class UserAccountHttpTransport
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType =
                 new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken)
                 .ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalScheduleResult(
                     false,
                     null,
@@ -537,12 +537,12 @@ internal sealed partial class UserAccountHttpTransport
                     null,
                     "physical_startup_request_invalid");
             }
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
             {
                 return new PhysicalStartupResult(
                     false,
@@ -570,14 +570,14 @@ internal sealed partial class UserAccountHttpTransport
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType =
                 new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken)
                 .ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalStartupResult(
                     false,
                     null,

@@ -22,10 +22,10 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = attempt.Token;
-            if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+            if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
                 return failure("account_unpaired");
             using var request = new HttpRequestMessage(method, path);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
@@ -36,11 +36,11 @@ internal sealed partial class UserAccountHttpTransport
                     : JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), AccountProtocol.Json));
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             }
-            using var response = await bde.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+            using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return failure("account_unpaired");
             }
             if (response.Content.Headers.ContentLength > MaximumDocumentBytes ||

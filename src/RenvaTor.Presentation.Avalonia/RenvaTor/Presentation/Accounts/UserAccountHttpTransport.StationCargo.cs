@@ -347,7 +347,7 @@ sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var scopedToken = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var scopedToken = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             // Checked again after the token await so a cancellation during token retrieval stops
             // before any request is built.
@@ -355,7 +355,7 @@ sealed partial class UserAccountHttpTransport
             var bearer = scopedToken.Token;
             // A token issued for a different base address is never sent, so a token cannot leak to
             // another host; both cases are reported as an unpaired account.
-            if (bearer is null || !scopedToken.IsFor(bde.BaseAddress))
+            if (bearer is null || !scopedToken.IsFor(httpClient.BaseAddress))
                 return StopGeometryFailure("account_unpaired");
             // A null save means a read; the same flag picks the endpoint below, so body and path
             // always match.
@@ -372,14 +372,14 @@ sealed partial class UserAccountHttpTransport
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                     request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
             // A 401 drops this exact bearer from the token source so the next attempt fetches a
             // fresh one instead of reusing a rejected token.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return StopGeometryFailure("account_unpaired");
             }
             // A declared length over 4 MiB or any media type other than application/json is

@@ -20,13 +20,13 @@ internal sealed partial class UserAccountHttpTransport
             {
                 return new PhysicalCompositionResult(false, null, "physical_composition_request_invalid");
             }
-            var authorization = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var authorization = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = authorization.Token;
             // The token is only sent when it was issued for this client's base address; a token
             // for another host is treated as no pairing at all.
-            if (bearer is null || !authorization.IsFor(bde.BaseAddress))
+            if (bearer is null || !authorization.IsFor(httpClient.BaseAddress))
             {
                 return new PhysicalCompositionResult(false, null, "account_unpaired");
             }
@@ -46,7 +46,7 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.Authorization = new("Bearer", bearer);
             request.Headers.CacheControl = new() { NoStore = true };
             request.Content.Headers.ContentType = new("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
@@ -54,7 +54,7 @@ internal sealed partial class UserAccountHttpTransport
             // the account as unpaired rather than as a payload error.
             if (response.StatusCode is HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalCompositionResult(false, null, "account_unpaired");
             }
             // A declared Content-Length over the cap or a non-JSON media type is refused before
@@ -144,11 +144,11 @@ internal sealed partial class UserAccountHttpTransport
                 return new PhysicalTrackWorkResult(
                     false, null, "physical_track_work_request_invalid");
             }
-            var authorization = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var authorization = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = authorization.Token;
-            if (bearer is null || !authorization.IsFor(bde.BaseAddress))
+            if (bearer is null || !authorization.IsFor(httpClient.BaseAddress))
             {
                 return new PhysicalTrackWorkResult(false, null, "account_unpaired");
             }
@@ -165,13 +165,13 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.Authorization = new("Bearer", bearer);
             request.Headers.CacheControl = new() { NoStore = true };
             request.Content.Headers.ContentType = new("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
             if (response.StatusCode is HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new PhysicalTrackWorkResult(false, null, "account_unpaired");
             }
             // Track-work replies may carry a full serialized track work, so the cap here is
@@ -286,10 +286,10 @@ internal sealed partial class UserAccountHttpTransport
         JsonElement recovery = default;
         try
         {
-            var authorization = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var authorization = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = authorization.Token;
-            if (bearer is null || !authorization.IsFor(bde.BaseAddress))
+            if (bearer is null || !authorization.IsFor(httpClient.BaseAddress))
             {
                 return RecoveryFailure("account_unpaired");
             }
@@ -303,7 +303,7 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.Authorization = new("Bearer", bearer);
             request.Headers.CacheControl = new() { NoStore = true };
             request.Content.Headers.ContentType = new("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
@@ -312,7 +312,7 @@ internal sealed partial class UserAccountHttpTransport
             cancellationToken.ThrowIfCancellationRequested();
             if (response.StatusCode is HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return RecoveryFailure("account_unpaired");
             }
             if (response.Content.Headers.ContentLength is > 65536L ||
@@ -453,10 +453,10 @@ internal sealed partial class UserAccountHttpTransport
                     false, null, null, "rule_notification_request_invalid");
             }
             cancellationToken.ThrowIfCancellationRequested();
-            var authorization = await bdf.GetBearerTokenResultAsync(cancellationToken)
+            var authorization = await tokenProvider.GetBearerTokenResultAsync(cancellationToken)
                 .ConfigureAwait(false);
             var bearer = authorization.Token;
-            if (bearer is null || !authorization.IsFor(bde.BaseAddress))
+            if (bearer is null || !authorization.IsFor(httpClient.BaseAddress))
             {
                 return new RuleNotificationTriageResult(
                     false, null, null, "account_unpaired");
@@ -478,12 +478,12 @@ internal sealed partial class UserAccountHttpTransport
             request.Headers.Authorization = new("Bearer", bearer);
             request.Headers.CacheControl = new() { NoStore = true };
             request.Content.Headers.ContentType = new("application/json");
-            using var response = await bde.SendAsync(
+            using var response = await httpClient.SendAsync(
                 request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
             if (response.StatusCode is HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return new RuleNotificationTriageResult(
                     false, null, null, "account_unpaired");
             }

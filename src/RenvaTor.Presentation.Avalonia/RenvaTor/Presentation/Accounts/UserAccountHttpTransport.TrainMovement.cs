@@ -237,12 +237,12 @@ internal static BlockStopGeometryResult StopGeometryFailure(string reason) => ne
 				// Cancellation is checked before and after the token fetch so a cancelled call
 				// sends nothing.
 				cancellationToken.ThrowIfCancellationRequested();
-				var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+				var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
 				cancellationToken.ThrowIfCancellationRequested();
 				var bearer = attempt.Token;
 				// A token issued for a different base address is treated as no token, so
 				// credentials are never sent to a server they were not paired with.
-				if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+				if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
 					return new TrainMovementResult(false, null, null, "account_unpaired");
 				// Request bodies over 4096 bytes are refused locally and never sent.
 				if (bytes.Length > 4096)
@@ -255,13 +255,13 @@ internal static BlockStopGeometryResult StopGeometryFailure(string reason) => ne
 				request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 				// Reading headers first lets the length and type checks run before the body is
 				// buffered.
-				using var response = await bde.SendAsync(request,
+				using var response = await httpClient.SendAsync(request,
 					HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
 				if (response.StatusCode == HttpStatusCode.Unauthorized)
 				{
 					// After a 401 the token is discarded so the next attempt fetches a fresh one,
 					// and the caller sees the account as unpaired.
-					bdf.InvalidateRejectedToken(bearer);
+					tokenProvider.InvalidateRejectedToken(bearer);
 					return new TrainMovementResult(false, null, null, "account_unpaired");
 				}
 				// A declared length over 2 MiB, or a non-JSON media type, is rejected before any
@@ -371,10 +371,10 @@ internal static BlockStopGeometryResult StopGeometryFailure(string reason) => ne
 				// the cancellation check, but still before any token is fetched.
 				if (!TrainPlacementValidation.ValidRequest(intent, path))
 					return new TrainPlacementResult(false, null, "train_placement_request_invalid");
-				var attempt = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+				var attempt = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
 				cancellationToken.ThrowIfCancellationRequested();
 				var bearer = attempt.Token;
-				if (bearer is null || !attempt.IsFor(bde.BaseAddress))
+				if (bearer is null || !attempt.IsFor(httpClient.BaseAddress))
 					return new TrainPlacementResult(false, null, "account_unpaired");
 				var bytes = JsonSerializer.SerializeToUtf8Bytes(intent, AccountProtocol.Json);
 				if (bytes.Length > 4096)
@@ -384,11 +384,11 @@ internal static BlockStopGeometryResult StopGeometryFailure(string reason) => ne
 				request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
 				request.Content = new ByteArrayContent(bytes);
 				request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-				using var response = await bde.SendAsync(request,
+				using var response = await httpClient.SendAsync(request,
 					HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
 				if (response.StatusCode == HttpStatusCode.Unauthorized)
 				{
-					bdf.InvalidateRejectedToken(bearer);
+					tokenProvider.InvalidateRejectedToken(bearer);
 					return new TrainPlacementResult(false, null, "account_unpaired");
 				}
 				if (response.Content.Headers.ContentLength is > 256L * 1024 ||

@@ -36,7 +36,7 @@ internal sealed partial class UserAccountHttpTransport
                     false,
                     null,
                     "physical_cab_request_invalid");
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -48,7 +48,7 @@ internal sealed partial class UserAccountHttpTransport
             // only ever sent to the server it was obtained for.
             if (bearer is null ||
                 !attempt.IsFor(
-                    bde.BaseAddress))
+                    httpClient.BaseAddress))
                 return new(
                     false,
                     null,
@@ -89,7 +89,7 @@ internal sealed partial class UserAccountHttpTransport
             // Reading only headers first lets the size and media type checks below reject a reply
             // before its body is buffered.
             using var response =
-                await bde.SendAsync(
+                await httpClient.SendAsync(
                         request,
                         HttpCompletionOption
                             .ResponseHeadersRead,
@@ -100,7 +100,7 @@ internal sealed partial class UserAccountHttpTransport
             if (response.StatusCode ==
                 HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(
+                tokenProvider.InvalidateRejectedToken(
                     bearer);
                 return new(
                     false,
@@ -381,7 +381,7 @@ internal sealed partial class UserAccountHttpTransport
                     null,
                     null,
                     "physical_conductor_freight_request_invalid");
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -389,7 +389,7 @@ internal sealed partial class UserAccountHttpTransport
             var bearer = attempt.Token;
             if (bearer is null ||
                 !attempt.IsFor(
-                    bde.BaseAddress))
+                    httpClient.BaseAddress))
                 return new(
                     false,
                     null,
@@ -426,7 +426,7 @@ internal sealed partial class UserAccountHttpTransport
             request.Content.Headers.ContentType =
                 new("application/json");
             using var response =
-                await bde
+                await httpClient
                     .SendAsync(
                         request,
                         HttpCompletionOption
@@ -436,7 +436,7 @@ internal sealed partial class UserAccountHttpTransport
             if (response.StatusCode ==
                 HttpStatusCode.Unauthorized)
             {
-                bdf
+                tokenProvider
                     .InvalidateRejectedToken(
                         bearer);
                 return new(
@@ -584,7 +584,7 @@ internal sealed partial class UserAccountHttpTransport
                     false,
                     null,
                     "physical_control_request_invalid");
-            var attempt = await bdf
+            var attempt = await tokenProvider
                 .GetBearerTokenResultAsync(
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -592,7 +592,7 @@ internal sealed partial class UserAccountHttpTransport
             var bearer = attempt.Token;
             if (bearer is null ||
                 !attempt.IsFor(
-                    bde.BaseAddress))
+                    httpClient.BaseAddress))
                 return new(
                     false,
                     null,
@@ -626,7 +626,7 @@ internal sealed partial class UserAccountHttpTransport
             request.Content.Headers.ContentType =
                 new("application/json");
             using var response =
-                await bde.SendAsync(
+                await httpClient.SendAsync(
                         request,
                         HttpCompletionOption
                             .ResponseHeadersRead,
@@ -635,7 +635,7 @@ internal sealed partial class UserAccountHttpTransport
             if (response.StatusCode ==
                 HttpStatusCode.Unauthorized)
             {
-                bdf.InvalidateRejectedToken(
+                tokenProvider.InvalidateRejectedToken(
                     bearer);
                 return new(
                     false,

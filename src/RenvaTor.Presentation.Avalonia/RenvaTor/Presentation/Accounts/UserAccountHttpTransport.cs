@@ -199,23 +199,23 @@ internal sealed partial class UserAccountHttpTransport
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var resolution = await bdf.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
+            var resolution = await tokenProvider.GetBearerTokenResultAsync(cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             var bearer = resolution.Token;
             // The token must belong to this client's base address, so a token resolved for another
             // server is never sent.
-            if (bearer is null || !resolution.IsFor(bde.BaseAddress))
+            if (bearer is null || !resolution.IsFor(httpClient.BaseAddress))
                 return ClicksWantedFailure("account_unpaired");
             using var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/install/milestones/clicks-wanted");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
             request.Headers.CacheControl = new CacheControlHeaderValue { NoStore = true };
-            using var response = await bde.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+            using var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
                 .ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 // A 401 discards this exact token, so the next call resolves a new one instead of
                 // reusing a rejected token.
-                bdf.InvalidateRejectedToken(bearer);
+                tokenProvider.InvalidateRejectedToken(bearer);
                 return ClicksWantedFailure("account_unpaired");
             }
             // These statuses mean the server does not offer this endpoint, which is different from
