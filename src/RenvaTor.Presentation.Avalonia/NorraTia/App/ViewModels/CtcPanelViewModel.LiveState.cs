@@ -110,8 +110,8 @@ public sealed partial class CtcPanelViewModel : ViewModelBase, IDisposable
                 // A missing link or a flagman absent from the live map leaves Control null, not
                 // Off.
                 Scene.SetCell(cell, new CellDynamicState(
-                    Control: flagmanId is { } id && state.FlagmanStates.TryGetValue(id, out bool out1)
-                        ? out1 ? ControlState.On : ControlState.Off
+                    Control: flagmanId is { } id && state.FlagmanStates.TryGetValue(id, out bool flagmanOn)
+                        ? flagmanOn ? ControlState.On : ControlState.Off
                         : null));
             }
             else if (ContactCellState.IsContact(cell))
