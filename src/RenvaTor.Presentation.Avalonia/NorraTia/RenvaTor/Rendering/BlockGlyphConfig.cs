@@ -244,16 +244,16 @@ public static class BlockGlyphConfig
         string? type = Get(element, "type") is { ValueKind: JsonValueKind.String } typeValue
             ? typeValue.GetString()
             : null;
-        BlockMarkerGlyphKind kind2 = KindOf(type);
+        BlockMarkerGlyphKind glyphKind = KindOf(type);
 
         // An end anchor also decides travel; travelFromEnd is only consulted when no blockEnd
         // anchor was read.
         BlockEnd? travelEnd = anchor ?? BlockMarkerAnchor.ToBlockEnd(Int(element, "travelFromEnd"));
         return new BlockMarkerRenderInfo(
-            GovernedLabel(kind2),
+            GovernedLabel(glyphKind),
             (float)GovernedPosition(distance, anchor, lengthMm, index, count, frame),
             GovernedTravel(travelEnd, frame),
-            kind2 == BlockMarkerGlyphKind.Brake && ramp > 0 ? InchesOf(ramp) : null);
+            glyphKind == BlockMarkerGlyphKind.Brake && ramp > 0 ? InchesOf(ramp) : null);
     }
 
     /// <summary>
