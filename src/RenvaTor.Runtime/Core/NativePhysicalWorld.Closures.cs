@@ -8,7 +8,7 @@ namespace RenvaTor.Runtime.Core;
 
 internal sealed partial class NativePhysicalWorld
 {
-    private sealed partial class azd {
+    private sealed partial class MeetScope {
         // The meet closure's captured state (its other half stood in NativePhysicalWorld.UnusedClosures.cs, which is out by rule).
         public System.Guid primaryId;
         public System.Guid secondaryId;
@@ -18,31 +18,31 @@ internal sealed partial class NativePhysicalWorld
 /// <summary>
 /// Only a third train counts, and only if it occupies at least one meet block.
 /// </summary>
-internal bool acdi(System.Collections.Generic.KeyValuePair<System.Guid, NativeWorldTrain> other) { return other.Key != primaryId && other.Key != secondaryId && System.Linq.ImmutableArrayExtensions.Any(other.Value.Placement.OccupiedBlockIds, new System.Func<System.Guid, bool>(meetBlocks.Contains)); }
+internal bool IsThirdTrainInMeet(System.Collections.Generic.KeyValuePair<System.Guid, NativeWorldTrain> other) { return other.Key != primaryId && other.Key != secondaryId && System.Linq.ImmutableArrayExtensions.Any(other.Value.Placement.OccupiedBlockIds, new System.Func<System.Guid, bool>(meetBlocks.Contains)); }
 
 /// <summary>
 /// Only rows bound to a train other than the two meeting trains count.
 /// </summary>
-internal bool acdj(NativePhysicalManualRouteBlock row) { return meetBlocks.Contains(row.BlockId) && row.Subject.IsBound && row.Subject.TrainId != primaryId && row.Subject.TrainId != secondaryId; }
+internal bool IsForeignRouteInMeet(NativePhysicalManualRouteBlock row) { return meetBlocks.Contains(row.BlockId) && row.Subject.IsBound && row.Subject.TrainId != primaryId && row.Subject.TrainId != secondaryId; }
 
-internal RenvaTor.Runtime.Core.RuntimeRollingStockCoupling acdk(RenvaTor.Runtime.Core.Organizations.NativeCompositionMakeup makeup, RenvaTor.Runtime.Core.Organizations.NativeCompositionEnd end)
+internal RenvaTor.Runtime.Core.RuntimeRollingStockCoupling CouplingAt(RenvaTor.Runtime.Core.Organizations.NativeCompositionMakeup makeup, RenvaTor.Runtime.Core.Organizations.NativeCompositionEnd end)
             {
                 RuntimeRollingStock stock;
                 // Stock missing from the inventory reports Unknown coupling instead of failing.
                 return inventory.TryGetValue(makeup.At(end), out stock) ? stock.Coupling : RuntimeRollingStockCoupling.Unknown;
             } }
 
-    private sealed class aze {
+    private sealed class CouplingWayScope {
         public System.Guid primaryId;
         public System.Guid secondaryId;
         public NativePhysicalManualGraph graph;
 
-internal bool acdm(System.Collections.Generic.KeyValuePair<System.Guid, NativeWorldTrain> pair)
+internal bool IsThirdTrain(System.Collections.Generic.KeyValuePair<System.Guid, NativeWorldTrain> pair)
             {
                 return pair.Key != primaryId && pair.Key != secondaryId;
             }
 
-internal bool acdn(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan span)
+internal bool IsKept(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan span)
             {
                 // A span is kept when its length exceeds 1e-6 mm, or when its edge is unmeasured,
                 // since a zero length there carries no meaning.
@@ -50,42 +50,42 @@ internal bool acdn(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan
                     graph.Edges[span.EdgeId].IsMeasured == false;
             }
 
-        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan, bool> acdl;
+        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan, bool> keptFilter;
 
-public aze()
+public CouplingWayScope()
             {
             }
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct azg {
+    private struct SegmentBounds {
         public double low;
         public double high;
     }
 
-    private sealed class azf {
+    private sealed class CouplingWaySegmentScope {
         public NativePhysicalManualPathSegment segment;
-        public NativePhysicalWorld.aze acdo;
-        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan, bool> acdp;
+        public NativePhysicalWorld.CouplingWayScope way;
+        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan, bool> overlapFilter;
 
-internal System.Nullable<double> acdq(System.ValueTuple<System.Guid, double> point, ref NativePhysicalWorld.azg a)
+internal System.Nullable<double> Along(System.ValueTuple<System.Guid, double> point, ref NativePhysicalWorld.SegmentBounds bounds)
                     {
                         // The comparisons are negated so a NaN offset also yields null. A point
                         // counts only on the segment's edge and inside [low, high], both ends
                         // inclusive; the result is its distance from the segment's FromMm.
                         return point.Item1 != segment.EdgeId ||
-                            !(point.Item2 >= a.low) || !(point.Item2 <= a.high)
+                            !(point.Item2 >= bounds.low) || !(point.Item2 <= bounds.high)
                             ? default(double?) : Math.Abs(point.Item2 - segment.FromMm);
                     }
 
-internal bool acdr(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row)
+internal bool IsStandingOnSegment(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row)
             {
-                // The overlap predicate is created on first use and cached in acdp for later rows.
-                return row.TrainId != acdo.primaryId &&
-                    row.TrainId != acdo.secondaryId && row.Footprint.Any(acdp ??= acds);
+                // The overlap predicate is created on first use and cached in overlapFilter for later rows.
+                return row.TrainId != way.primaryId &&
+                    row.TrainId != way.secondaryId && row.Footprint.Any(overlapFilter ??= OverlapsSegment);
             }
 
-internal bool acds(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan span)
+internal bool OverlapsSegment(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan span)
                 {
                     // Overlap on the same edge must exceed 1e-6 mm, so spans that only touch do
                     // not count, and From/To order does not matter. Example: span 0–100 against
@@ -99,13 +99,13 @@ internal bool acds(RenvaTor.Runtime.Core.Organizations.NativeSimulationTrackSpan
                 }
     }
 
-    private sealed class azh {
-        public NativePhysicalWorld acdt;
+    private sealed class SeparationScope {
+        public NativePhysicalWorld world;
         public System.Guid trainId;
         public NativeWorldTrain own;
-        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain, bool> acdu;
+        public System.Func<RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain, bool> leftStandingFilter;
 
-internal bool acdv(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row)
+internal bool IsLeftStanding(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row)
             {
             // Only stock this train left behind that still shares a block with the train's current
             // placement counts.
@@ -114,29 +114,29 @@ internal bool acdv(RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain row
             }
     }
 
-    private sealed class azi {
+    private sealed class PartnerSeparationScope {
         public RenvaTor.Runtime.Core.Organizations.NativeCouplingPair pair;
         public NativeWorldTrain train;
         public NativeWorldTrain partner;
         public System.Guid partnerId;
-        public NativePhysicalWorld.azh acdw;
+        public NativePhysicalWorld.SeparationScope separation;
 
-internal System.Collections.Generic.IReadOnlySet<System.Guid> acdx()
+internal System.Collections.Generic.IReadOnlySet<System.Guid> PartnerSide()
             {
-                return acdw.acdt.PartnerSideOf(pair, train, partner, partnerId);
+                return separation.world.PartnerSideOf(pair, train, partner, partnerId);
             }
     }
 
-    private sealed class azj {
+    private sealed class StandingSeparationScope {
         public RenvaTor.Runtime.Core.Organizations.NativeEnginelessTrain standing;
         public RenvaTor.Runtime.Core.Organizations.NativeCouplingPair pair;
         public NativeWorldTrain partner;
-        public NativePhysicalWorld.azh acdy;
+        public NativePhysicalWorld.SeparationScope separation;
 
-internal System.Collections.Generic.IReadOnlySet<System.Guid> acdz()
+internal System.Collections.Generic.IReadOnlySet<System.Guid> StandingPartnerSide()
             {
                 // The standing stock's own train id serves as the partner id.
-                return acdy.acdt.PartnerSideOf(pair, acdy.own, partner, standing.TrainId);
+                return separation.world.PartnerSideOf(pair, separation.own, partner, standing.TrainId);
             }
     }
 }
