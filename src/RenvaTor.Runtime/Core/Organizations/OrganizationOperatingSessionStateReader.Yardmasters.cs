@@ -198,7 +198,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                 "declaredPosition");
     }
 
-    private static void RequireCurrentAssignment(ref dxj assignment, ref dxk @event)
+    private static void RequireCurrentAssignment(ref AssignmentScope assignment, ref TicketBookEventScope @event)
     {
         // An event counts as current only if it comes from the present owner, in the same claim
         // generation and the same session as the claim.
@@ -208,7 +208,7 @@ internal static partial class OrganizationOperatingSessionStateReader
             throw Invalid();
     }
 
-    private struct dxj
+    private struct AssignmentScope
     {
         public bool assigned;
 
@@ -219,7 +219,7 @@ internal static partial class OrganizationOperatingSessionStateReader
         public Guid? claimSession;
     }
 
-    private struct dxk
+    private struct TicketBookEventScope
     {
         public SimulationTicketBookEvent entry;
     }
