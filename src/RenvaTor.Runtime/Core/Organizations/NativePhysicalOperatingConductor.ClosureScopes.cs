@@ -8,7 +8,7 @@ namespace RenvaTor.Runtime.Core.Organizations;
 
 internal sealed partial class NativePhysicalOperatingConductor
 {
-    private sealed partial class cyo
+    private sealed partial class CachedLambdas
     {
         /// <summary>
         /// A default array has no Length to read, so it counts as zero cars.
@@ -406,7 +406,7 @@ internal sealed partial class NativePhysicalOperatingConductor
         internal bool IsAlightingAtStop(RenvaTor.Runtime.Contracts.SimulationPassengerProgress progress) => progress.Group.AlightLegIndex == stop && acceptance.audit.statuses[progress.Group.GroupId] == "onboard";
     }
 
-    private sealed partial class dak
+    private sealed partial class AllocatedGroupScope
     {
         public Guid allocatedGroup;
     }
