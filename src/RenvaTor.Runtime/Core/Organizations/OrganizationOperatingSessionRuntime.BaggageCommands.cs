@@ -45,10 +45,10 @@ internal sealed partial class OrganizationOperatingSessionRuntime
                 || conductorJobs.ContainsKey(id)
                 || hostlerJobs.ContainsKey(id)
                 || yardmasterJobs.ContainsKey(id)
-                || conductorJobs.Values.Any(row => row.State.Passenger is { } aud
-                    && (aud.Baggage?.BaggageJobId == id
-                        || aud.Stations.Any(s => s.StationJobId == id)
-                        || aud.TicketBooks.Any(b => b.TicketBookId == id))))
+                || conductorJobs.Values.Any(row => row.State.Passenger is { } jobPassenger
+                    && (jobPassenger.Baggage?.BaggageJobId == id
+                        || jobPassenger.Stations.Any(s => s.StationJobId == id)
+                        || jobPassenger.TicketBooks.Any(b => b.TicketBookId == id))))
             {
                 return "simulation_baggage_job_exists";
             }

@@ -1733,12 +1733,12 @@ internal sealed class OrganizationSimulationAutomationRuntime {
         foreach(var marker in bound.InSimulation){
             var reason="organization_stop_geometry_block_unknown";
             var geometry=definition.BlockStopGeometry;
-            var arc=geometry is null?null:OrganizationBlockStopGeometry.PlaceFromBlockEnd(
+            var placement=geometry is null?null:OrganizationBlockStopGeometry.PlaceFromBlockEnd(
                 geometry,marker.BlockId,marker.AnchorEnd!.Value,
                 marker.DistanceMm,out reason);
             // A marker whose point cannot be placed is traced and left out of the list, so it
             // never fires in the simulation.
-            if(arc is {} point) builder.Add(new(
+            if(placement is {} point) builder.Add(new(
                 marker,point.EdgeId,point.AlongEdge,point.DistanceMm,
                 reached.Contains(marker.MarkerId),contact.Contains(marker.MarkerId)));
             else RuntimeTrace.Write($"marker_reached_not_fired railroad=simulation "+
