@@ -180,11 +180,11 @@ internal sealed partial class NativePhysicalWorld
         inspection = new(scope.LayoutId);
         // A fresh session starts at saved revision 1 and reads nothing from operationalData.
         if (!restored) { savedInspectionRevision = 1; return; }
-        var restored0 = ReadInspectionState(operationalData);
+        var restoredState = ReadInspectionState(operationalData);
         var inventory = input.Definition.Roster.Inventory.ToDictionary(row => row.Id);
         var trainIds = knownTrains.Keys.Concat(consists.Values.Select(row => row.Binding.Definition.TrainId)).ToHashSet();
         // An empty work list restores as null.
-        inspection.Restore(restored0.Work.IsDefaultOrEmpty ? null : restored0, inventory, trainIds);
+        inspection.Restore(restoredState.Work.IsDefaultOrEmpty ? null : restoredState, inventory, trainIds);
         savedInspectionRevision = ReadSavedInspectionRevision(operationalData);
     }
 

@@ -788,14 +788,14 @@ internal sealed class NativePhysicalSchedulePlanner
                     if (forward == along) found++;
                     continue;
                 }
-                var entering2 = forward ? candidate.TargetNodeId : candidate.SourceNodeId;
-                if (route is null || entering2 == origin ||
-                    entering2 == entrance ||
-                    blocks.Contains(entering2)) continue;
+                var nextEntering = forward ? candidate.TargetNodeId : candidate.SourceNodeId;
+                if (route is null || nextEntering == origin ||
+                    nextEntering == entrance ||
+                    blocks.Contains(nextEntering)) continue;
                 // A terminal departure is the network boundary, never a route option.
-                if (nodes[entering2].Kind is RuntimeGraphNodeKind.Exit or RuntimeGraphNodeKind.Bumper) continue;
+                if (nodes[nextEntering].Kind is RuntimeGraphNodeKind.Exit or RuntimeGraphNodeKind.Bumper) continue;
                 visited.Add(candidate.Id);
-                Search(entering2, candidate, depth + 1);
+                Search(nextEntering, candidate, depth + 1);
                 visited.Remove(candidate.Id);
             }
         }

@@ -1118,13 +1118,13 @@ internal sealed class OrganizationSimulationAutomationRuntime {
             // before dispatch could prove placement.
             return pending is null?Refused(refusal):new("pending",refusal,pending.RunId);
         }
-        var created1=created.FirstOrDefault();
+        var firstCreated=created.FirstOrDefault();
         // No refusal and no new run, with no queued start: the result cannot be traced to a run.
-        if(created1 is null)return Refused("simulation_schedule_run_unknown");
+        if(firstCreated is null)return Refused("simulation_schedule_run_unknown");
         // Keep the action pending until the schedule owner has released the run.
-        return created1.Status=="starting"?
-            new("pending",null,created1.RunId):
-            new("committed",null,created1.RunId);
+        return firstCreated.Status=="starting"?
+            new("pending",null,firstCreated.RunId):
+            new("committed",null,firstCreated.RunId);
     }
 
     private NativeAutomationRuleActionOutcome TerminateSchedule(

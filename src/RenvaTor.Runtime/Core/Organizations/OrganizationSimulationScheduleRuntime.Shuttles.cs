@@ -148,9 +148,9 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
     private Guid? RunToDestination(OrganizationSimulationScheduleRunState state)
     {
         if (state.RunTo is { } direct) return direct.DestinationBlockId;
-        if (state.Window is not { PointToPoint: true } || !TryScheduleOf(state, out var direct2)) return null;
-        var destination = direct2.Legs[^1].ToMemberId;
-        return direct2.Members.FirstOrDefault(member => member.MemberId == destination)?.BlockId;
+        if (state.Window is not { PointToPoint: true } || !TryScheduleOf(state, out var schedule)) return null;
+        var destination = schedule.Legs[^1].ToMemberId;
+        return schedule.Members.FirstOrDefault(member => member.MemberId == destination)?.BlockId;
     }
 
     private static Guid? RunToStop(OrganizationSimulationScheduleRunState state) =>

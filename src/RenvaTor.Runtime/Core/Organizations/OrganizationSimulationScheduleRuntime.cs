@@ -207,11 +207,11 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         if(history.Runs.Length>128)return false;
         // Work on a copy so the inflated values never reach the caller's history; the original row
         // values are only read.
-        var history2=history with{};
+        var inflated=history with{};
         // Rows in gateRetries are inflated in the same way as StartRetry further down, including
         // SpeedStep=128. A default array stays default so the field is measured in the same shape
         // it is stored in.
-        history2=history2 with{Retrying=history.Retrying.IsDefault?default:[..history.Retrying.Select(row=>row with
+        inflated=inflated with{Retrying=history.Retrying.IsDefault?default:[..history.Retrying.Select(row=>row with
         {
             WindowMs=MaximumStartWindowMs,
             RemainingWindowMs=MaximumStartWindowMs,
@@ -222,7 +222,7 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         })]};
         // Every non-terminal run is copied with each variable field pushed to its widest value, so
         // a later state change cannot push the serialized size above what was checked here.
-        history2=history2 with{Runs=[.. history.Runs.Select(row=>
+        inflated=inflated with{Runs=[.. history.Runs.Select(row=>
         {
             // Terminal runs only keep growing through a successor that is still "pending" or
             // "waiting". That successor is swapped for ReservedSuccessor, and every other field is
@@ -336,6 +336,6 @@ internal sealed partial class OrganizationSimulationScheduleRuntime
         // The check passes only when the inflated copy serializes with AccountProtocol.Json to no
         // more than MaximumStateBytes, which is 131,072 bytes or 128 KiB. Persisted state must use
         // the same options for this bound to hold.
-        return JsonSerializer.SerializeToUtf8Bytes(history2,AccountProtocol.Json).Length<=MaximumStateBytes;
+        return JsonSerializer.SerializeToUtf8Bytes(inflated,AccountProtocol.Json).Length<=MaximumStateBytes;
     }
 }
