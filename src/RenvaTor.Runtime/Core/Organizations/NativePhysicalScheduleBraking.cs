@@ -351,10 +351,10 @@ internal sealed class NativePhysicalScheduleBraking
     /// <summary>Advances the credited ramp to this observation and returns the step to command,
     /// or null when the target step is below running. The elapsed interval is integrated at
     /// the speed just departed before this observation plans anything.</summary>
-    private int? RampCommandStep(BrakeRamp r, NativePhysicalScheduleBrakeInput input,
+    private int? RampCommandStep(BrakeRamp runningRamp, NativePhysicalScheduleBrakeInput input,
         double speedMmPerSecond, bool decoderForward)
     {
-        var act = r.Act;
+        var act = runningRamp.Act;
         double ratio = speeds.GetScaleRatioForLoco(locomotiveId);
         // Converts the act's target from km/h at scale to model mm/s: km/h times 1,000,000 over
         // 3600 gives mm/s, then divided by the scale ratio. For example, 36 km/h with a ratio of
@@ -363,66 +363,66 @@ internal sealed class NativePhysicalScheduleBraking
         // Integrates the interval just ended before anything is planned, using the speed held at
         // the previous observation. The first observation after start uses the current speed.
         // Distance going backwards adds nothing.
-        r.ProgressMm += NativePhysicalPositionEstimator.MarkerRampProgressMm(
-            Math.Max(0, distance - r.LastDistanceMm), r.LastSpeedMmPerSecond ?? speedMmPerSecond,
+        runningRamp.ProgressMm += NativePhysicalPositionEstimator.MarkerRampProgressMm(
+            Math.Max(0, distance - runningRamp.LastDistanceMm), runningRamp.LastSpeedMmPerSecond ?? speedMmPerSecond,
             speedMmPerSecond,
             act.CompensationMmPerKmh, ratio);
-        r.LastDistanceMm = distance;
-        r.LastSpeedMmPerSecond = speedMmPerSecond;
+        runningRamp.LastDistanceMm = distance;
+        runningRamp.LastSpeedMmPerSecond = speedMmPerSecond;
         int step = speeds.SpeedStepFor(locomotiveId, target, decoderForward, true);
         // A target below step 2 cannot be held as running, so the ramp finishes at once and the
         // caller gets null.
         if (step < 2)
         {
-            r.Done = true;
+            runningRamp.Done = true;
             return null;
         }
         // A planned step has fallen due. The command never drops below the target step, even if
         // the planned level maps lower.
-        if (r.NextAt is { } inDue && input.Now >= inDue)
+        if (runningRamp.NextAt is { } inDue && input.Now >= inDue)
         {
-            r.LevelMmPerSecond = r.NextMmPerSecond;
-            r.CommandStep = Math.Max(step, speeds.SpeedStepFor(locomotiveId,
-                r.NextMmPerSecond, decoderForward, false));
-            r.NextAt = null;
+            runningRamp.LevelMmPerSecond = runningRamp.NextMmPerSecond;
+            runningRamp.CommandStep = Math.Max(step, speeds.SpeedStepFor(locomotiveId,
+                runningRamp.NextMmPerSecond, decoderForward, false));
+            runningRamp.NextAt = null;
         }
-        if (!r.Done)
+        if (!runningRamp.Done)
         {
             var current = speeds.ResolveSpeed(locomotiveId, input.CompletedAppliedStep, decoderForward, "");
             // The first plan starts from the speed of the step actually applied, when it resolves
             // to a positive speed, and otherwise from the measured speed.
-            var level = r.LevelMmPerSecond ?? (
+            var level = runningRamp.LevelMmPerSecond ?? (
                 current.IsResolved && current.MillimetresPerSecond > 0 ? current.MillimetresPerSecond : speedMmPerSecond);
             var plan = NativePhysicalPositionEstimator.MarkerRampPlanFor(level, speedMmPerSecond,
-                    target, r.LengthMm - r.ProgressMm, act.CompensationMmPerKmh,
+                    target, runningRamp.LengthMm - runningRamp.ProgressMm, act.CompensationMmPerKmh,
                     act.Improve, ratio, act.Cadence);
             if (plan.Done)
             {
-                r.Done = true;
+                runningRamp.Done = true;
                 var final = speeds.ResolveSpeed(locomotiveId, step, decoderForward, "");
                 // Progress reached the ramp's end while the physical speed is still above the
                 // target step's speed.
-                if (r.LengthMm > 0.0 && plan.RemainingMm <= 0.0 &&
+                if (runningRamp.LengthMm > 0.0 && plan.RemainingMm <= 0.0 &&
                     final.IsResolved && speedMmPerSecond > final.MillimetresPerSecond * 1.000000001)
                     MarkerRampShort = true;
             }
-            else if (r.NextAt is null)
+            else if (runningRamp.NextAt is null)
             {
-                if (r.LevelMmPerSecond == null)
+                if (runningRamp.LevelMmPerSecond == null)
                 {
-                    r.LevelMmPerSecond = level;
+                    runningRamp.LevelMmPerSecond = level;
                     // On the first plan the command holds at the step already applied, or higher.
                     // This keeps the ramp from raising speed and keeps it from cutting straight to
                     // the target.
-                    r.CommandStep = Math.Max(step, input.CompletedAppliedStep);
+                    runningRamp.CommandStep = Math.Max(step, input.CompletedAppliedStep);
                 }
-                r.NextMmPerSecond = plan.NextSpeedMmPerSecond;
-                r.NextAt = input.Now + TimeSpan.FromSeconds(plan.NextInSeconds);
+                runningRamp.NextMmPerSecond = plan.NextSpeedMmPerSecond;
+                runningRamp.NextAt = input.Now + TimeSpan.FromSeconds(plan.NextInSeconds);
             }
         }
         // A finished ramp always commands exactly the target step.
-        if (r.Done) r.CommandStep = step;
-        return r.CommandStep;
+        if (runningRamp.Done) runningRamp.CommandStep = step;
+        return runningRamp.CommandStep;
     }
 
     /// <summary>Advances conditioned marker activations. One that completes while its
