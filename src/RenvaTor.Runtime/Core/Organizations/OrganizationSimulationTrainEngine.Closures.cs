@@ -65,20 +65,20 @@ internal sealed partial class OrganizationSimulationTrainEngine
         /// offset 100, span 120..300 gives distance 20; against, the span's larger end is used
         /// instead.
         /// </summary>
-        internal void ConsiderSpan(NativeSimulationTrackSpan span, Guid owner, ref NearestSpanState a)
+        internal void ConsiderSpan(NativeSimulationTrackSpan span, Guid owner, ref NearestSpanState state)
         {
-            var b = (along ? Math.Min(span.FromMm, span.ToMm) : Math.Max(span.FromMm, span.ToMm));
-            var num = (b - offset) * (along ? 1 : -1);
+            var nearEnd = (along ? Math.Min(span.FromMm, span.ToMm) : Math.Max(span.FromMm, span.ToMm));
+            var distance = (nearEnd - offset) * (along ? 1 : -1);
             // Spans whose near edge lies behind the offset by more than 1e-6 mm are ignored; the
             // tolerance keeps a span starting exactly at the offset.
-            if (!(num < -1e-06))
+            if (!(distance < -1e-06))
             {
-                var nearest = a.nearest;
+                var nearest = state.nearest;
                 // A candidate replaces the current one only when strictly closer, so on ties the
                 // first span considered wins.
-                if (!nearest.HasValue || !((nearest.GetValueOrDefault().Item1 - offset) * (along ? 1 : -1) <= num))
+                if (!nearest.HasValue || !((nearest.GetValueOrDefault().Item1 - offset) * (along ? 1 : -1) <= distance))
                 {
-                    a.nearest = (b, owner);
+                    state.nearest = (nearEnd, owner);
                 }
             }
         }
