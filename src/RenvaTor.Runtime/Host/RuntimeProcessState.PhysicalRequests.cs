@@ -11,9 +11,9 @@ namespace RenvaTor.Runtime.Host;
 
 internal sealed partial class RuntimeProcessState : IAsyncDisposable
 {
-    private sealed partial class lr
+    private sealed partial class PhysicalControlWork
     {
-        public RuntimeProcessState cml;
+        public RuntimeProcessState processState;
         public OperatorAccountOwner owner;
         public PhysicalControlRequest request;
         public Guid organization;
@@ -34,7 +34,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // The startup is looked up again for each request rather than held, so a startup
                 // that was replaced or stopped between admission and execution reports
                 // "physical_startup_changed".
-                var startup = cml.FindPhysicalControl(request);
+                var startup = processState.FindPhysicalControl(request);
                 if (startup is null)
                 {
                     return "physical_startup_changed";
@@ -468,9 +468,9 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         if (!UserAccountOperating.OperatesLocally(account) || account.AuthorizedOrganizationId is not { } organization ||
             account.UserId is not { } actor || actor == Guid.Empty) return new(false, null, "auth_required");
         if (expected is not null && account != expected) return new(false, null, "auth_account_changed");
-        var work = new lr
+        var work = new PhysicalControlWork
         {
-            cml = this, owner = owner, request = request, organization = organization, path = path,
+            processState = this, owner = owner, request = request, organization = organization, path = path,
             actor = actor, cancellation = cancellation,
         };
         var operation = await owner.RunOrganizationOperationAsync(
