@@ -39,43 +39,43 @@ internal sealed record MeshStaticEndpoint(string Host, int Port)
         {
             return null;
         }
-        string text2;
-        string text3;
+        string host;
+        string portText;
         // Bracketed form: "[::1]:7000" splits at "]:" into host "::1" and port "7000"; the host
         // must parse as IPv6.
         if (text.StartsWith('['))
         {
-            int num = text.IndexOf("]:", StringComparison.Ordinal);
+            int bracketEnd = text.IndexOf("]:", StringComparison.Ordinal);
             // Below 2 means the brackets are empty or "]:" is missing.
-            if (num < 2)
+            if (bracketEnd < 2)
             {
                 return null;
             }
-            text2 = text.Substring(1, num - 1);
-            text3 = text.Substring(num + 2);
-            if (!IPAddress.TryParse(text2, out var address) || address.AddressFamily != AddressFamily.InterNetworkV6)
+            host = text.Substring(1, bracketEnd - 1);
+            portText = text.Substring(bracketEnd + 2);
+            if (!IPAddress.TryParse(host, out var address) || address.AddressFamily != AddressFamily.InterNetworkV6)
             {
                 return null;
             }
         }
         else
         {
-            int num2 = text.LastIndexOf(':');
+            int colon = text.LastIndexOf(':');
             // Unbracketed text must have exactly one colon with a non-empty host, so a bare IPv6
             // address is rejected.
-            if (num2 < 1 || text.IndexOf(':') != num2)
+            if (colon < 1 || text.IndexOf(':') != colon)
             {
                 return null;
             }
-            text2 = text.Substring(0, num2);
-            text3 = text.Substring(num2 + 1);
+            host = text.Substring(0, colon);
+            portText = text.Substring(colon + 1);
         }
         // NumberStyles.None rejects signs, spaces and separators in the port.
-        if (!int.TryParse(text3, NumberStyles.None, CultureInfo.InvariantCulture, out var result))
+        if (!int.TryParse(portText, NumberStyles.None, CultureInfo.InvariantCulture, out var port))
         {
             return null;
         }
-        MeshStaticEndpoint meshStaticEndpoint = new MeshStaticEndpoint(text2, result);
+        MeshStaticEndpoint meshStaticEndpoint = new MeshStaticEndpoint(host, port);
         if (!meshStaticEndpoint.IsWellFormed)
         {
             return null;
