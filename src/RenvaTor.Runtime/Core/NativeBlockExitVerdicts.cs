@@ -378,7 +378,7 @@ internal static partial class NativeBlockExitVerdicts
                 .ToFrozenDictionary(
                     group => group.Key,
                     group => group.Select(row => row.Id).Distinct().Order().ToImmutableArray());
-            var out1 = new HashSet<Guid>();
+            var outOfService = new HashSet<Guid>();
             var ends = new Dictionary<Guid, (End End1, End End2)>();
             var mirrored = new Dictionary<Guid, ImmutableArray<Guid>>();
             var panels = BlockEndOrders.Panels(layout);
@@ -386,7 +386,7 @@ internal static partial class NativeBlockExitVerdicts
             {
                 var configs = BlockConfigs(layout, block);
                 // Out of service if any config says so, even when another config does not.
-                if (configs.Any(config => Flag(config, "rules", "isOutOfService"))) out1.Add(block);
+                if (configs.Any(config => Flag(config, "rules", "isOutOfService"))) outOfService.Add(block);
                 var order = BlockEndOrders.For(layout, block);
                 // A block whose ends cannot be ordered gets no Ends entry, and also no Mirrored
                 // entry; Observe answers block_ends_not_ordered for it.
@@ -406,7 +406,7 @@ internal static partial class NativeBlockExitVerdicts
                     EndOf(block, order.End2, thrown.Item2));
                 mirrored[block] = MirroredCells(layout, panels, block);
             }
-            OutOfService = out1.ToFrozenSet();
+            OutOfService = outOfService.ToFrozenSet();
             Ends = ends.ToFrozenDictionary();
             Mirrored = mirrored.ToFrozenDictionary();
         }

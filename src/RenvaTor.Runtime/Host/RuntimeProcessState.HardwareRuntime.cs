@@ -469,18 +469,18 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             return new HardwareTransportOwnershipStore(
                 Path.Combine(root, "RenvaTorDesktop.HardwareOwnership"));
         }
-        var root2 = Environment.GetFolderPath(
+        var localAppData = Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData,
             Environment.SpecialFolderOption.Create);
         // If the platform gives no absolute local app-data path, the call fails rather than
         // writing the ownership store relative to the working directory.
-        if (!Path.IsPathFullyQualified(root2))
+        if (!Path.IsPathFullyQualified(localAppData))
         {
             throw new IOException("hardware_configuration_unavailable");
         }
-        Directory.CreateDirectory(root2);
+        Directory.CreateDirectory(localAppData);
         return new HardwareTransportOwnershipStore(
-            Path.Combine(root2, "RenvaTorDesktop.HardwareOwnership"));
+            Path.Combine(localAppData, "RenvaTorDesktop.HardwareOwnership"));
     }
 
     /// <summary>

@@ -111,12 +111,12 @@ namespace RenvaTor.Runtime.Core.HardwareDetection
                 // The first label is the instance name: "Cab 1._withrottle._tcp.local" yields "Cab
                 // 1".
                 string name = instance.Labels.Count > 0 ? instance.Labels[0] : instance.ToString();
-                DnsSdService row2 = new DnsSdService(name, address.ToString(), service.Port, text.ToArray());
+                DnsSdService discovered = new DnsSdService(name, address.ToString(), service.Port, text.ToArray());
                 // Duplicates are judged by address and port only, so the first name seen at an
                 // endpoint is the one kept.
-                if (!services.Any(known => known.Address == row2.Address && known.Port == row2.Port))
+                if (!services.Any(known => known.Address == discovered.Address && known.Port == discovered.Port))
                 {
-                    services.Add(row2);
+                    services.Add(discovered);
                 }
             }
             return services;
