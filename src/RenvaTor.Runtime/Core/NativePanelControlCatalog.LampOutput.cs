@@ -109,14 +109,14 @@ internal static partial class NativePanelControlCatalog
             }
             ImmutableArray<AutomationDefinitions.LampWrite>.Builder one =
                 ImmutableArray.CreateBuilder<AutomationDefinitions.LampWrite>();
-            foreach (JsonElement row2 in writes.EnumerateArray())
+            foreach (JsonElement write in writes.EnumerateArray())
             {
                 // Any bad write rejects the whole output, not just its aspect. Thrown must be a
                 // JSON boolean; a string "true" does not count.
-                if (row2.ValueKind != JsonValueKind.Object
-                    || Integer(row2, "address") is not int numberAddress
+                if (write.ValueKind != JsonValueKind.Object
+                    || Integer(write, "address") is not int numberAddress
                     || numberAddress is < 1 or > MaximumAddress
-                    || !row2.TryGetProperty("thrown", out JsonElement thrown)
+                    || !write.TryGetProperty("thrown", out JsonElement thrown)
                     || thrown.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
                 {
                     return new(flash, null, LampOutputAddressInvalid);

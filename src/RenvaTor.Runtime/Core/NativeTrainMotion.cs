@@ -447,21 +447,21 @@ internal static class NativeTrainMotion
             m[n - 1] = 3 * delta[n - 2];
         }
 
-        int index2 = 0;
+        int segment = 0;
         // The search stops at n-2, so the step is placed in the last segment at most; the callers'
         // hold checks keep it strictly inside the sampled range.
-        while (index2 < n - 2 && step > xs[index2 + 1].Step)
+        while (segment < n - 2 && step > xs[segment + 1].Step)
         {
-            index2++;
+            segment++;
         }
 
-        double fraction = (step - xs[index2].Step) / h[index2];
+        double fraction = (step - xs[segment].Step) / h[segment];
         double fraction2 = fraction * fraction;
         double fraction3 = fraction2 * fraction;
         // This sum takes the Hermite basis at t = 0 as the left factor and at t = 1 as the right
         // one, so the curve passes through every sample.
-        return (2 * fraction3 - 3 * fraction2 + 1) * xs[index2].Factor + (fraction3 - 2 * fraction2 + fraction) * h[index2] * m[index2]
-            + (-2 * fraction3 + 3 * fraction2) * xs[index2 + 1].Factor + (fraction3 - fraction2) * h[index2] * m[index2 + 1];
+        return (2 * fraction3 - 3 * fraction2 + 1) * xs[segment].Factor + (fraction3 - 2 * fraction2 + fraction) * h[segment] * m[segment]
+            + (-2 * fraction3 + 3 * fraction2) * xs[segment + 1].Factor + (fraction3 - fraction2) * h[segment] * m[segment + 1];
     }
 
     /// <summary>

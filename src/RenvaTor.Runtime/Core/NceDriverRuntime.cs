@@ -979,8 +979,8 @@ internal sealed class NceDriverRuntime : IHardwareDriverRuntime
                 // A stale fence leaves the result as sensor_input_tenure_lost, set before this
                 // callback runs.
                 if (!SafetyCurrent(fence)) return;
-                var result2 = fence.Contended(null);
-                if (result2 is not null) { result = HardwareWriteResult.Refuse(result2); return; }
+                var contention = fence.Contended(null);
+                if (contention is not null) { result = HardwareWriteResult.Refuse(contention); return; }
 
                 foreach (var address in addresses)
                 {
