@@ -13,7 +13,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
 {
     private sealed partial class PhysicalControlWork
     {
-        public RuntimeProcessState processState;
+        public RuntimeProcessState state;
         public OperatorAccountOwner owner;
         public PhysicalControlRequest request;
         public Guid organization;
@@ -34,7 +34,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // The startup is looked up again for each request rather than held, so a startup
                 // that was replaced or stopped between admission and execution reports
                 // "physical_startup_changed".
-                var startup = processState.FindPhysicalControl(request);
+                var startup = state.FindPhysicalControl(request);
                 if (startup is null)
                 {
                     return "physical_startup_changed";
@@ -470,7 +470,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         if (expected is not null && account != expected) return new(false, null, "auth_account_changed");
         var work = new PhysicalControlWork
         {
-            processState = this, owner = owner, request = request, organization = organization, path = path,
+            state = this, owner = owner, request = request, organization = organization, path = path,
             actor = actor, cancellation = cancellation,
         };
         var operation = await owner.RunOrganizationOperationAsync(
