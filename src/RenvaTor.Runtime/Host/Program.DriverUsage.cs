@@ -214,7 +214,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
     /// The status view's recording word: off when this runtime does not report usage, failed
     /// when a recording reason is on record, recording otherwise.
     /// </summary>
-    private string public_line(string? recordingReason) =>
+    private string RecordingWord(string? recordingReason) =>
         !reportDriverUsage ? "recording_off"
         : recordingReason is null ? "recording"
         : "recording_failed";
@@ -296,13 +296,13 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         // With no organization the status still reports recording state and export availability,
         // but zero counts and no drivers.
         if (organizationId is not { } organization || organization == Guid.Empty)
-            return new DriverUsageStatus(true, public_line(recordingReason), recordingReason,
+            return new DriverUsageStatus(true, RecordingWord(recordingReason), recordingReason,
                 null, 0, 0, 0, null, null, exportAvailable, driverUsageAirgapReason, [], null);
         var store = await OpenDriverUsageStoreAsync(token).ConfigureAwait(false);
         // Reread because opening the store may itself have set a new recording reason.
         lock (driverUsageGate) recordingReason = driverUsageRecordingReason;
         if (store is null)
-            return new DriverUsageStatus(true, public_line(recordingReason), recordingReason,
+            return new DriverUsageStatus(true, RecordingWord(recordingReason), recordingReason,
                 organization, 0, 0, 0, null, null, exportAvailable, driverUsageAirgapReason,
                 [], null);
         var now = driverUsageClock.GetUtcNow();
@@ -310,7 +310,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         // from 1 March 00:00 UTC.
         var month = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero);
         var line = await store.ReadStatusAsync(organization, month, token).ConfigureAwait(false);
-        return new DriverUsageStatus(true, public_line(recordingReason), recordingReason, organization,
+        return new DriverUsageStatus(true, RecordingWord(recordingReason), recordingReason, organization,
             line.PendingConfigurationEvents, line.PendingUsageEvents, line.UploadedEvents,
             line.LastUploadAtUtc, line.LastUploadReason, exportAvailable, driverUsageAirgapReason,
             [.. line.Drivers.Select(driver => new DriverUsageDriverLine(driver.DriverId,
