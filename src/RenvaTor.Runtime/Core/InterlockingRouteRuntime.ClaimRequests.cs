@@ -71,7 +71,7 @@ internal sealed partial class InterlockingRouteRuntime
                 contextRead = true;
             }
             /// <summary>Only blocks this train stood in when the request was made count as its own standing.</summary>
-            (bool standing, bool otherOcupye) = Standing(block, trainId, ownBlocks, beside);
+            (bool standing, bool otherOccupied) = Standing(block, trainId, ownBlocks, beside);
             // A block the train is standing in counts as its own only when it also appears in
             // `stoodIn`. When `stoodIn` is null, every standing block counts.
             standing &= stoodIn is null || stoodIn.Contains(block);
@@ -84,7 +84,7 @@ internal sealed partial class InterlockingRouteRuntime
                         RouteClaimPolicy.ClaimsResources(row.Value.Phase) &&
                         row.Value.TrainId == trainId && definitions[row.Key].Blocks.Contains(block)),
                 OccupiedByRequestingTrain = standing,
-                OccupiedByOtherTrain = otherOcupye,
+                OccupiedByOtherTrain = otherOccupied,
                 DarkHeldByOtherTrain = darkHolds.TryGetValue(block, out var other) && other.TrainId != trainId,
                 HeldByOtherTrain = pathHolds.Values.Any(row => row.TrainId != trainId && row.Blocks.Contains(block)),
                 ClaimedByOtherRoute = claims.Any(row =>
