@@ -558,7 +558,7 @@ internal sealed class BlockDesignations
         }
         // With no covering block speed, the edge's own positive speed is the answer, attributed to
         // ConnectorFallback.
-        return own is { } value2 ? new BlockSpeedValue(value2, BlockDesignationSource.ConnectorFallback) : default;
+        return own is { } ownSpeed ? new BlockSpeedValue(ownSpeed, BlockDesignationSource.ConnectorFallback) : default;
     }
 
     private BlockGradeValue ResolveGrade(Guid blockId)

@@ -153,15 +153,15 @@ public sealed class NativeProductBookEditions {
         // and carry a 64-character lowercase hex digest. Any name, condition or parameters present
         // must be non-empty.
         if (edition.Published is {} published
-          && (published.Any(item => item is not {} item2
+          && (published.Any(item => item is not {} publishedRow
                 || !ids.Contains(item.Id)
-                || !Sha256Text(item2.Sha256)
-                || item2.Name is { } name
+                || !Sha256Text(publishedRow.Sha256)
+                || publishedRow.Name is { } name
                   && (string.IsNullOrWhiteSpace(name)
                     || name != name.Trim())
-                || item2.Condition is { } condition
+                || publishedRow.Condition is { } condition
                   && condition.Length == 0
-                || item2.Parameters is { } parameters
+                || publishedRow.Parameters is { } parameters
                   && parameters.Length == 0)
             || published.Select(item => item.Id).Distinct().Count() !=
               published.Length)) {

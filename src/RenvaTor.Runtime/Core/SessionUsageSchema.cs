@@ -44,7 +44,7 @@ internal static class SessionUsageSchema
                 c.CommandText = "SELECT sql FROM sqlite_master WHERE name=$name COLLATE NOCASE"; c.Parameters.AddWithValue("$name", o.Name);
                 // A null result means the object is absent. Present objects must match after
                 // whitespace normalization.
-                var sql = c.ExecuteScalar(); if (sql is null) continue; if (sql is not string found2 || Normalize(found2) != Normalize(o.Sql)) throw new InvalidDataException("Usage storage has an unsupported schema; state is preserved."); found++;
+                var sql = c.ExecuteScalar(); if (sql is null) continue; if (sql is not string storedSql || Normalize(storedSql) != Normalize(o.Sql)) throw new InvalidDataException("Usage storage has an unsupported schema; state is preserved."); found++;
             }
         // All objects or none are accepted. A partial set is refused rather than completed, and
         // the existing data is left as it is.

@@ -1512,9 +1512,9 @@ internal sealed class MeshMembershipNode
                 break;
 
             case var caseKind when caseKind == MeshOperateFinalizeAck.ClaimKind:
-                if (MeshClaims.TryOpen<MeshOperateFinalizeAck>(claim, from.NodeId, peers, out var finalizeAck2, out openReason))
+                if (MeshClaims.TryOpen<MeshOperateFinalizeAck>(claim, from.NodeId, peers, out var receivedFinalizeAck, out openReason))
                 {
-                    sequencer?.OnFinalizeAck(from.NodeId, finalizeAck2!);
+                    sequencer?.OnFinalizeAck(from.NodeId, receivedFinalizeAck!);
                     return;
                 }
                 break;
