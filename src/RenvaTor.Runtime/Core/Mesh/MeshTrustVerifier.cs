@@ -27,35 +27,35 @@ internal sealed class MeshTrustVerifier : IMeshPeerVerifier
         {
             return false;
         }
-        byte[] array = trust.PinnedCertificate(nodeId, fingerprint);
-        if (array is null)
+        byte[] pinnedCertificate = trust.PinnedCertificate(nodeId, fingerprint);
+        if (pinnedCertificate is null)
         {
             return false;
         }
-        if (!keys.TryGetValue(fingerprint, out ECDsa result))
+        if (!keys.TryGetValue(fingerprint, out ECDsa key))
         {
-            using X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(array);
-            ECDsa eCDsa = certificate.GetECDsaPublicKey();
+            using X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(pinnedCertificate);
+            ECDsa loadedKey = certificate.GetECDsaPublicKey();
             // Only 256-bit ECDSA public keys are accepted; any other certificate fails
             // verification and nothing is cached for it.
-            if (eCDsa is null || eCDsa.KeySize != 256)
+            if (loadedKey is null || loadedKey.KeySize != 256)
             {
-                eCDsa?.Dispose();
+                loadedKey?.Dispose();
                 return false;
             }
             // If two threads load the same fingerprint at once, one key wins the cache and the
             // losing copy is disposed.
-            result = keys.GetOrAdd(fingerprint, eCDsa);
-            if (!object.ReferenceEquals(result, eCDsa))
+            key = keys.GetOrAdd(fingerprint, loadedKey);
+            if (!object.ReferenceEquals(key, loadedKey))
             {
-                eCDsa.Dispose();
+                loadedKey.Dispose();
             }
         }
         // Cached keys are shared across threads, so each verification holds the key's lock.
-        lock (result)
+        lock (key)
         {
             // Signatures must be fixed-width r||s concatenation over SHA-256, not DER.
-            return result.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            return key.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
     }
 }
