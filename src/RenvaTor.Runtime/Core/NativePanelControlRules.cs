@@ -156,7 +156,7 @@ internal static class NativePanelControlRules
         {
             var includesRuleRelease = Field(row, "releaseWithoutRuleRelease") is not null;
             PushButtonRelease? ruleRelease = Field(row, "releaseWithoutRuleRelease") is { } held
-                ? Text(row, "releaseWithoutRuleRelease", 16) is { } word && ReleaseOf(word) is { } held_ ? held_ : throw Invalid()
+                ? Text(row, "releaseWithoutRuleRelease", 16) is { } word && ReleaseOf(word) is { } alternateRelease ? alternateRelease : throw Invalid()
                 : null;
             // A row may carry releaseWithoutRuleRelease only when its normal release is byRelease,
             // and then that alternate release must also disagree with "on" the same way: an "on"

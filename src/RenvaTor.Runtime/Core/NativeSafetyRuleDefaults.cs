@@ -495,8 +495,8 @@ internal static class NativeSafetyRuleDefaults
           "actionType", "priority", "isActive", "conditionExpressionText", "actionParams");
         var trigger = RequiredText(element, "triggerType");
         var action = RequiredText(element, "actionType");
-        var params_ = RequiredObject(element, "actionParams");
-        var json = params_.GetRawText();
+        var actionParams = RequiredObject(element, "actionParams");
+        var json = actionParams.GetRawText();
         // A trigger is supported only with its own action. A known trigger paired with another
         // action falls through to false and fails the whole load.
         var supported = trigger switch

@@ -72,12 +72,12 @@ internal static class NativeTrainMotion
         // The step actually commanded to the lead takes precedence over the requested one, because
         // the factor is sampled against the lead's actual step.
         int step = lead.Command.SpeedStep ?? plan.RequestedSpeedStep;
-        Func<int, SpeedResolution>? static_ = speeds is null
+        Func<int, SpeedResolution>? staticAtStep = speeds is null
             ? null
             : candidate => speeds.ResolveSpeed(plan.LeadLocomotiveId, candidate, plan.LeadDecoderForward, "");
         // The static resolver pins the lead's decoder direction and is looked up per step, so each
         // anchor's baseline can be checked against the static speed at its own step.
-        return Project(lead.Speed, step, plan.RequestedForward, motion, static_, plan);
+        return Project(lead.Speed, step, plan.RequestedForward, motion, staticAtStep, plan);
     }
 
     /// <summary>
