@@ -61,12 +61,12 @@ internal sealed partial class WiThrottleListenerRuntime {
             // Only the first close drains sockets and retires the proofs; a later close skips to
             // retrying the source retirement.
             var firstDrain = false;
-            IWiThrottleHostedOwner? dOwner;
-            HostedCabSourceHandle? dSource;
+            IWiThrottleHostedOwner? retiringOwner;
+            HostedCabSourceHandle? retiringSource;
             lock (gate) {
                 discoveryClosed = true;
-                dOwner = owner;
-                dSource = source;
+                retiringOwner = owner;
+                retiringSource = source;
                 drained = clients.ToArray();
                 if (!socketsDrained) {
                     socketsDrained = true;
@@ -101,9 +101,9 @@ internal sealed partial class WiThrottleListenerRuntime {
             }
 
             string? retirement = null;
-            if (dOwner is not null && dSource is not null) {
+            if (retiringOwner is not null && retiringSource is not null) {
                 try {
-                    var result = await dOwner.RetireHostedCabSourceAsync(dSource).ConfigureAwait(false);
+                    var result = await retiringOwner.RetireHostedCabSourceAsync(retiringSource).ConfigureAwait(false);
                     if (!result.Accepted) {
                         retirement = result.Reason ?? "hosted_cab_source_retirement_unconfirmed";
                     }
