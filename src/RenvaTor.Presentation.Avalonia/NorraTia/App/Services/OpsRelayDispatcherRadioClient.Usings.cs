@@ -1,3 +1,0 @@
-using RenvaTor.Runtime.Contracts;
-
-namespace NorraTia.App.Services;

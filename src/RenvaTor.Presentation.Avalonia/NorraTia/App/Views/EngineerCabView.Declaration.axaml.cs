@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace NorraTia.App.Views
-{
-    public partial class EngineerCabView : UserControl
-    {
-    }
-}
