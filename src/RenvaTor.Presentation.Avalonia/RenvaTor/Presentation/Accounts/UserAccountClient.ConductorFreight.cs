@@ -124,7 +124,8 @@ internal sealed partial class UserAccountClient :
                 conductor.AssignedOperatorId is not { } conductorOperator)
                 return Task.FromResult(PhysicalConductorFreightFailure("physical_operations_changed"));
             if (!UserAccountOperating.OperatesLocally(current.Snapshot) ||
-                current.Snapshot.UserId is not { } actor)
+                current.Snapshot.UserId is not { } actor ||
+                current.Snapshot.AuthorizedOrganizationId is not { } organization)
                 return Task.FromResult(PhysicalConductorFreightFailure("auth_required"));
             var selection = CurrentNativeSelectionLocked();
             if (selection is null || selection.MountId != intent.MountId ||
@@ -179,7 +180,7 @@ internal sealed partial class UserAccountClient :
             physicalConductorFreightWorker = owner.Pending = Task.Run(() =>
                 RunPhysicalConductorFreightAsync(
                     owner, request, previous, previousFreight, selection, actor,
-                    current.Snapshot.AuthorizedOrganizationId!.Value, operation, completion));
+                    organization, operation, completion));
             // Cancelling the token abandons only the caller's wait; the worker still runs to
             // completion and clears Pending.
             return completion.Task.WaitAsync(token);
