@@ -904,7 +904,10 @@ internal sealed partial class UserAccountHttpTransport
                             "observedAgeMs",
                             "observedStale",
                             "symbol",
-                            "tag"
+                            "tag",
+                            "brakingNote",
+                            "functionDecoderCars",
+                            "functionMacros"
                         ],
                         nameof(
                             PhysicalControlSnapshotShape)) &&
