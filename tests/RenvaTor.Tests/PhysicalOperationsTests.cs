@@ -23,6 +23,14 @@ public sealed class PhysicalOperationsTests
         // Before control begins no turnout has been commanded: the board shows both with an unknown position.
         var board = await physical.Client.ReadPhysicalDispatchAsync(new PhysicalDispatchRequest(physical.Startup), token);
         Assert.Equal([("Unknown", "unknown"), ("Unknown", "unknown")], board.Dispatch!.Turnouts.Select(row => (row.Position, row.PositionSource)));
+        // The GP9, turned on Return to face one end and then the other, reads back facing each as it was turned.
+        foreach (var towardEnd in new[] { true, false })
+        {
+            var turned = await physical.Client.TurnTrainPlacementAsync(new TrainPlacementRequest(physical.Layout.LayoutId, SeededPhysical.Return)
+                { TrainId = SeededPhysical.Gp9, FacingTowardBlockEnd = towardEnd }, token);
+            Assert.True(turned.Success, turned.ErrorMessage);
+            Assert.Equal(towardEnd, turned.Board!.Trains.Single(row => row.TrainId == SeededPhysical.Gp9).FacingTowardBlockEnd);
+        }
     }
 
     [Fact]

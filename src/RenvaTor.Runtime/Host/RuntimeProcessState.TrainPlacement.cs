@@ -285,8 +285,8 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
                 // PlaceTrainAsync, even when the turn placement's list lacks it.
                 if (!occupied.Contains(block)) occupied = occupied.Add(block);
                 await owner.PlaceTrainAsync(trainId, block, occupied,
-                    request.FacingTowardBlockEnd ? TrainFacingOrientation.TowardBlockStart
-                        : TrainFacingOrientation.TowardBlockEnd,
+                    request.FacingTowardBlockEnd ? TrainFacingOrientation.TowardBlockEnd
+                        : TrainFacingOrientation.TowardBlockStart,
                     path == "/api/v1/operate/train-placement/turn" ? placement!.ForwardCommanded : true, actor,
                     cancellation).ConfigureAwait(false);
             }
