@@ -68,16 +68,16 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
         if (organizationFiles is not null)
             try { await organizationFiles.DisposeAsync().ConfigureAwait(false); }
             catch (Exception exception) { failure ??= exception; }
-        // Store and file failures are rethrown ahead of close failures. ExceptionDispatchInfo
-        // keeps the original stack trace.
-        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
-        if (closeFailure is not null) ExceptionDispatchInfo.Capture(closeFailure).Throw();
-        // This step and the identity dispose below run only when nothing above was rethrown.
+        // This step and the identity dispose below run even when a step above failed.
         try { await ReleaseDriverUsageAsync().ConfigureAwait(false); }
         catch (Exception exception) { RuntimeTrace.Write($"driver usage release failed: {exception.GetType().Name}"); }
         LocalInstallIdentityStore? installIdentity;
         lock (accountGate) installIdentity = organizationInstallIdentity;
         installIdentity?.Dispose();
+        // Store and file failures are rethrown ahead of close failures. ExceptionDispatchInfo
+        // keeps the original stack trace.
+        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+        if (closeFailure is not null) ExceptionDispatchInfo.Capture(closeFailure).Throw();
     }
 
     internal Task<MeshTransportReceipt> RevokeMeshPeerAsync(Guid nodeId, CancellationToken cancellationToken) =>
