@@ -8,6 +8,8 @@ using Avalonia.VisualTree;
 using NorraTia.App.Navigation;
 using NorraTia.App.Services;
 using NorraTia.App.TrackEditor;
+using NorraTia.App.TrackEditor.Editing;
+using NorraTia.App.TrackEditor.Model;
 using NorraTia.App.ViewModels;
 using Xunit;
 
@@ -78,6 +80,15 @@ public sealed class LayoutEditorCloudTests
             Assert.Equal("Placed 1 cell(s). Save to derive the graph.", editor.Status);
             await editor.UndoAsync();
             Assert.Equal("Undo: draw 1 cell(s).", editor.Status);
+            // A block marker drawn over the two straight pieces flags them as its segments; its undo clears the flag again.
+            var blockMarker = Assert.Single(editor.Palette.Elements, element => element.Code == "block-marker");
+            await editor.CommitPlacementsAsync(new DrawResult(
+                [new EditorPlacement(3, 2, "block-marker", blockMarker.Band, 0, Guid.NewGuid(), null)], []));
+            Assert.Equal("Placed 1 cell(s). Save to derive the graph.", editor.Status);
+            Assert.Contains(editor.Editor.AllCells(), cell => cell.IsBlockSegment);
+            await editor.UndoAsync();
+            Assert.Equal([(2, 3, "straight", false), (2, 4, "straight", false)],
+                editor.Editor.AllCells().Select(cell => (cell.Row, cell.Col, cell.Code, cell.IsBlockSegment)));
 
             await stale.PlaceArmedAtAsync(2, 3, Assert.Single(stale.Palette.Elements, element => element.Code == "curve"));
             Assert.Equal("Column 3, row 2 of 'Yard' already holds an element of that kind.", stale.Status);

@@ -24,6 +24,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         var newCells = new List<EditorCell>();
         var creates = new List<CreateCellRequest>();
         var replacedIds = new List<Guid>();
+        // The track cells a block marker flagged, as they stood before, so undo can put them back.
+        var unflaggedTrack = new List<EditorCell>();
         int skipped = 0;
         int noTrack = 0;
 
@@ -73,12 +75,13 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 creates.Add(CreateRequestFor(cell) with { FlagUnderlyingAsBlockSegment = true });
                 // This marks the track under the block locally, matching the
                 // FlagUnderlyingAsBlockSegment sent to the controller.
-                Editor.ApplyCells(Editor.AllCells()
+                var underBlock = Editor.AllCells()
                     .Where(c => c.Band is SwitchboardBand.TrackGeometry or SwitchboardBand.Turnout or SwitchboardBand.Crossing)
                     .Where(c => c.Col >= planCol && c.Col < planCol + planWidth
                         && c.Row >= planRow && c.Row < planRow + planHeight)
-                    .Select(c => c with { IsBlockSegment = true })
-                    .ToList());
+                    .ToList();
+                unflaggedTrack.AddRange(underBlock);
+                Editor.ApplyCells(underBlock.Select(c => c with { IsBlockSegment = true }).ToList());
                 if (p.ReplacesCellId is { } replacedBlockId) replacedIds.Add(replacedBlockId);
             }
             else
@@ -108,10 +111,11 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         {
             if (RefuseUnplacedPlacement(boundToUnplaced, newCells) is { } refusal)
             {
-                // A refused device undoes the whole draw: new cells go and the cells they replaced
-                // come back.
+                // A refused device undoes the whole draw: new cells go, the cells they replaced
+                // come back and the track under a block loses its flag.
                 Editor.RemoveCellsById(newCells.Select(c => c.CellId).ToList());
                 Editor.ApplyCells(result.PriorCells);
+                Editor.ApplyCells(unflaggedTrack);
                 SceneRefreshRequested?.Invoke(this, EventArgs.Empty);
                 Status = refusal;
                 UnplacedTray!.PlacementRefused(refusal);
@@ -153,6 +157,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             $"draw {newCells.Count} cell(s)",
             () =>
             {
+                Editor.ApplyCells(unflaggedTrack.Select(c => c with { IsBlockSegment = true }).ToList());
                 Editor.ApplyCells(newCells);
                 // Redo and undo also move the device between placed and returned in the tray,
                 // keeping it in step with the cells.
@@ -162,6 +167,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             {
                 Editor.RemoveCellsById(newCells.Select(c => c.CellId).ToList());
                 Editor.ApplyCells(priors);
+                Editor.ApplyCells(unflaggedTrack);
                 if (boundToUnplaced is not null) UnplacedTray?.Returned(boundToUnplaced);
             },
             forward,
