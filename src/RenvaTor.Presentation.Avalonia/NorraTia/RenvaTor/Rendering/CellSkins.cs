@@ -68,7 +68,7 @@ public static class CellSkinOverrides
 {
     /// <summary>
     /// Whether a skin may have its color overlay swapped in: the skin opts in, the
-    /// variant is the turntable idle variant, and this role has an entry.
+    /// variant is the base variant or the turntable idle variant, and this role has an entry.
     /// Absent entries keep the skin's own base — the cache contract
     /// (<c>CellRenderCache.ColorOverrides</c>) guarantees the list only carries
     /// resolved colors, so one present entry is exactly one colorized cell.
@@ -82,11 +82,11 @@ public static class CellSkinOverrides
     {
         // On a false result, callers see an empty string rather than a leftover value.
         overrideHex = string.Empty;
-        // An override only applies for the turntable idle variant. Every other variant keeps the
-        // skin's own colour even when an entry exists.
+        // An override only applies for the base variant and the turntable idle variant. Every other
+        // variant keeps the skin's own colour even when an entry exists.
         return skin.AllowsUserColorOverrides
                && colorOverrides is not null
-               && variant == RoleVariant.TurntableIdle
+               && variant is RoleVariant.Default or RoleVariant.TurntableIdle
                && colorOverrides.TryGetValue(role, out overrideHex!);
     }
 
