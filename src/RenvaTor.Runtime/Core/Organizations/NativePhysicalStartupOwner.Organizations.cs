@@ -506,8 +506,9 @@ sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwner
             && ReferenceEquals(client.ClientProof, clientRow.Handle.ClientProof))
         {
             // Grants on the registered handle are closed as well, since they may be a different
-            // object from those on the handle passed in.
-            immediateHardwareDrain = clientRow.Handle.PanelGrants.Close();
+            // object from those on the handle passed in; the drain covers both.
+            immediateHardwareDrain = JoinHostedTurnoutDrains(
+                [immediateHardwareDrain, clientRow.Handle.PanelGrants.Close()]);
             // Retiring the proof makes the old handle fail the reference check on later calls.
             clientRow.Handle.ClientProof.Retire();
             // ToArray copies the rows first because the loop removes entries from hostedAddresses.
