@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using Microsoft.Data.Sqlite;
 using RenvaTor.Runtime.Core;
 using Xunit;
 
@@ -43,5 +44,34 @@ public sealed class RuntimeRosterReaderTests
     {
         var error = Assert.Throws<InvalidDataException>(() => RuntimeRosterReader.Read(Json(inventory), consists: null));
         Assert.Equal(reason, error.Message);
+    }
+
+    // A learned locomotive saved without a protocol (the column may be null) still gives its decoder address, and the
+    // roster loads.
+    [Fact]
+    public void A_learned_row_without_a_protocol_still_gives_its_decoder_address()
+    {
+        var (organization, layout, id) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        using var database = new SqliteConnection("Data Source=:memory:");
+        database.Open();
+        using var command = database.CreateCommand();
+        command.CommandText = """
+            CREATE TABLE local_hardware_learn_materializations(materialization_id, organization_id, layout_id, connection_id,
+                kind, protocol_id, protocol_address, canonical_address, target_entity_id, display_label, dcc_address,
+                transponder_address, detection_system, learned_from_session_id, learned_from_candidate_id, updated_at_utc);
+            INSERT INTO local_hardware_learn_materializations VALUES($row, $organization, $layout, $row, 'Locomotive', NULL,
+                '3', '3', $id, NULL, 3, NULL, NULL, $row, $row, '2026-01-02T03:04:05Z');
+            """;
+        command.Parameters.AddWithValue("$row", Guid.NewGuid().ToString("D"));
+        command.Parameters.AddWithValue("$organization", organization.ToString("D"));
+        command.Parameters.AddWithValue("$layout", layout.ToString("D"));
+        command.Parameters.AddWithValue("$id", id.ToString("D"));
+        command.ExecuteNonQuery();
+
+        var roster = HardwareLearnRosterReader.Apply(database, organization, layout, RuntimeRosterReader.Read(
+            Json($$"""{"items":[{"id":"{{id}}","name":"GP9","rollingStockType":"DieselLocomotive"}]}"""), consists: null));
+
+        Assert.Equal(3, Assert.Single(roster.Inventory).DccAddress);
+        Assert.Null(Assert.Single(roster.Materializations).ProtocolId);
     }
 }

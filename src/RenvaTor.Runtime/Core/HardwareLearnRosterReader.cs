@@ -127,7 +127,7 @@ internal static class HardwareLearnRosterReader
             if (!UeIsoTimestamp.TryParse(Text(reader, 15), out var updatedAt))
                 throw Invalid("local_hardware_learn_materialization_invalid");
             var row = new HardwareLearnMaterialization(id, Id(reader, 1), Id(reader, 2), Id(reader, 3), kind,
-                Text(reader, 5), Text(reader, 6), Text(reader, 7), Id(reader, 8),
+                reader.IsDBNull(5) ? null : Text(reader, 5), Text(reader, 6), Text(reader, 7), Id(reader, 8),
                 Text(reader, 9, true), Number(reader, 10), Number(reader, 11), Text(reader, 12, true),
                 Id(reader, 13), Id(reader, 14), updatedAt);
             // This is a running total over the string columns of every row read. The cap is 16
