@@ -72,6 +72,27 @@ public sealed class CommandStationsTests
         Assert.Equal(("Serial", device), (endpoint.Kind, endpoint.SerialDevice));
     }
 
+    // A connected DCC-EX station, which reports its track power, that has not reported it yet: the power is pending,
+    // not clean off, and a strict start asks for the operator's off confirmation.
+    [Fact]
+    public void AConnectedStationThatHasNotYetReportedItsTrackPowerIsNotCleanOff()
+    {
+        var (layout, id) = (Guid.NewGuid(), Guid.NewGuid());
+        var configuration = RenvaTor.Runtime.Core.HardwareConfigurationJson.Snapshot(layout,
+            [new RenvaTor.Runtime.Core.HardwareConnectionConfiguration
+            {
+                ConnectionId = id.ToString(), LayoutId = layout.ToString(), DriverType = "DCC_EX", ConnectionString = "127.0.0.1:2560",
+                CanTrackPower = true,
+            }], true);
+        var planned = RenvaTor.Runtime.Core.HardwareConnectionPlan.Build(configuration, layout).Connections.Single();
+        var runtime = new RenvaTor.Runtime.Core.LocoNetConnectionSnapshot(id, Guid.NewGuid(), RenvaTor.Runtime.Core.LocoNetConnectionPhase.Connected,
+            RenvaTor.Runtime.Core.LocoNetExpandedSupport.Unknown, "", 0, 0, 0, 0);
+        var power = RenvaTor.Runtime.Core.ManagedHardwarePowerAssessment.CaptureNative(layout, configuration,
+            [new RenvaTor.Runtime.Core.HardwareRegisteredConnection(id, planned.Configuration, "Connected", "", runtime)]);
+        Assert.Equal((RenvaTor.Runtime.Core.ManagedTrackPowerState.Pending, "native_physical_power_off_confirmation_required"),
+            (power.State, power.AdmissionRefusal(RenvaTor.Runtime.Core.NativePhysicalPowerAdmission.Strict)));
+    }
+
     /// <summary>The changes <paramref name="station"/> kept for <paramref name="kind"/>, a line each.</summary>
     private static string Kept(CommandStationStandIn station, string kind) =>
         string.Join("\n", station.Kept.Where(line => line.StartsWith(kind + " ", StringComparison.Ordinal)));

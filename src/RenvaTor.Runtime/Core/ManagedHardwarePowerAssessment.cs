@@ -261,7 +261,7 @@ internal sealed record ManagedHardwarePowerSnapshot(
             // issues the state is CleanOff.
             if (Issues.Count > 0) return ManagedTrackPowerState.Refused;
             if (AnyPowerOn) return ManagedTrackPowerState.On;
-            return AnyConnectedAwaitingPowerReport || NotConnectedConnectionIds.Count > 0
+            return AnyConnectedAwaitingPowerReport || Unreported || NotConnectedConnectionIds.Count > 0
                 ? ManagedTrackPowerState.Pending
                 : ManagedTrackPowerState.CleanOff;
         }
