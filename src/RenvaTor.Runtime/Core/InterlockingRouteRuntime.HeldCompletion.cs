@@ -531,6 +531,12 @@ internal sealed partial class InterlockingRouteRuntime
         }
 
         var nodeKinds = captured.Nodes.ToDictionary(node => node.Id, node => node.Kind);
+        var topology = new MovableTopology
+        {
+            captured = captured, cancellationToken = cancellationToken, nodeKinds = nodeKinds,
+            movableNodes = movableNodes, bridgeIds = bridgeIds, movableComponents = movableComponents,
+            components = components, mastNodes = mastNodes,
+        };
         var result = new Dictionary<Guid, SignalRoutePlan>();
         foreach (var original in parsed.Values)
         {
@@ -559,6 +565,12 @@ internal sealed partial class InterlockingRouteRuntime
                 // The movable restriction applies when the route itself runs over a movable
                 // device it does not declare: that device's alignment cannot protect it.
                 route = original with { RefusalReason = MovableProtectionUnavailable };
+            }
+            else if (topology.TouchesMovable(route) && topology.AdmissionReason(route) is { } admission)
+            {
+                // A route sharing a connected component with a movable node stands only when its
+                // signal witnesses avoid that node.
+                route = original with { RefusalReason = admission };
             }
             result.Add(original.Id, route);
         }
