@@ -234,7 +234,7 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
                     // narrower - is what clears the restriction.
                     if ((result.Completed && current.Phase == SignalRoutePhase.Active)
                         || (current.Phase == SignalRoutePhase.Locked
-                            && !dispatchRoutes.RoutePointsConfirmed(routeId)))
+                            && dispatchRoutes.RoutePointsConfirmed(routeId)))
                     {
                         ClearReconciledPhysicalRouteRestriction(routeId, tenure);
                     }
