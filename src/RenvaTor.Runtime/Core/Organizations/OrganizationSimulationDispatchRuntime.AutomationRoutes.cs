@@ -112,9 +112,6 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                 {
                     return RefusedAutomation(occupation);
                 }
-                // The forward signal route is registered before the turnout
-                // positions are checked and before the call is bound.
-                RegisterForwardSignalRoute(routeId);
                 foreach (var (id, position) in plan.Turnouts)
                 {
                     // A turnout out of position refuses only when PointReason also names a reason;
@@ -125,6 +122,9 @@ internal sealed partial class OrganizationSimulationDispatchRuntime
                         return RefusedAutomation(point);
                     }
                 }
+                // The forward signal route is registered after the turnout positions are checked
+                // and before the call is bound.
+                RegisterForwardSignalRoute(routeId);
 
                 // The movement is marked dirty and published before binding, so the registered
                 // forward route is published even if binding or the request then refuses.
