@@ -181,7 +181,7 @@ internal static partial class OrganizationOperatingSessionStateReader
             // several cars match.
             Session.Require(row.MovePlan.IsDefaultOrEmpty || row.Cars.IsDefaultOrEmpty || row.MovePlan.SequenceEqual(
                 row.MovePlan.Select(source => Session.Single(row.Cars,
-                    car => row.Locomotive is null ? car.RollingStockId == source.RollingStockId : car.RollingStockId != row.Locomotive.RollingStockId)).Distinct()));
+                    car => car.RollingStockId == source.RollingStockId && car.RollingStockId != row.Locomotive?.RollingStockId)).Distinct()));
             // The number of non-locomotive cars must equal the move plan length. An empty plan
             // counts as zero.
             Session.Require(row.Cars.IsDefaultOrEmpty || (row.Cars.Count(car => row.Locomotive is null || car.RollingStockId != row.Locomotive.RollingStockId) ==
