@@ -648,7 +648,8 @@ internal static partial class OrganizationOperatingSessionStateReader
                             alternative.Kind == "named-route" ? alternative.NamedRoute!.Value == chosen :
                             alternative.Kind == "clear-to" ? alternative.Clearance!.To == chosen : alternative.FlankProhibition!.Value == chosen;
                         Session.Require(final.Decision.Clearances.All(value => value.Kind != "named-route") ||
-                            details.Recommendation!.Clearances.Any(value => value.AreaId == clearance.AreaId && Named(value.Alternative, value.Alternative.NamedRoute!.Value)));
+                            details.Recommendation!.Clearances.Any(value => value.AreaId == clearance.AreaId && final.Decision.Clearances.Any(chosen =>
+                                chosen.Kind == "named-route" && Named(value.Alternative, chosen.NamedRoute!.Value))));
                     }
                     Session.Require(document.Operations.Events.Where(fact => Session.IsEvent(fact, "requested")).Select(fact => Session.PayloadId(fact.DetailsJson, "requestId"))
                         .SequenceEqual(organizations.Dispatcher.States.SkipLast(1).Where(decision => decision.Decision.Restrictive).Select(decision => (Guid?)decision.RequestId)));
