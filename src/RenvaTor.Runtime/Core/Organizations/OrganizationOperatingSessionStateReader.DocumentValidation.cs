@@ -679,7 +679,6 @@ internal static partial class OrganizationOperatingSessionStateReader
                 .Concat(document.Simulation.TowReservations.Values.Select(row => (Guid?)row.IncidentId))
                 .Concat(document.Simulation.OperatingOccurrenceTransfers.Select(row => (Guid?)row.RequestId))
                 .Concat(document.Simulation.OperatingOccurrenceTransfers.Select(row => (Guid?)row.CorrelationId))
-                .Concat(document.Simulation.RouteRequests.Select(row => row.RequestingMovementStateId))
                 .Concat(document.Simulation.ClearanceContexts.SelectMany(row => new[] { row.Value.DispatcherRequestId, row.Value.CorrelationId }))
                 .Concat(document.Simulation.EngineerRestrictionResponses.Select(row => (Guid?)row.RequestId))
                 .Concat(document.Simulation.EngineerRestrictionResponses.Select(row => (Guid?)row.CorrelationId))
