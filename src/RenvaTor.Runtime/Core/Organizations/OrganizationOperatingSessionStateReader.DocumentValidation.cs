@@ -181,7 +181,7 @@ internal static partial class OrganizationOperatingSessionStateReader
             // several cars match.
             Session.Require(row.MovePlan.IsDefaultOrEmpty || row.Cars.IsDefaultOrEmpty || row.MovePlan.SequenceEqual(
                 row.MovePlan.Select(source => Session.Single(row.Cars,
-                    car => row.Locomotive is null ? car.RollingStockId == source.RollingStockId : car.RollingStockId != row.Locomotive.RollingStockId)).Distinct()));
+                    car => car.RollingStockId == source.RollingStockId && car.RollingStockId != row.Locomotive?.RollingStockId)).Distinct()));
             // The number of non-locomotive cars must equal the move plan length. An empty plan
             // counts as zero.
             Session.Require(row.Cars.IsDefaultOrEmpty || (row.Cars.Count(car => row.Locomotive is null || car.RollingStockId != row.Locomotive.RollingStockId) ==
@@ -458,7 +458,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                     conductor,
                     conductor.Passenger?.GroundWork.GroundJobId == work.GroundJobId ||
                         conductor.GroundWork?.GroundJobId == work.GroundJobId ||
-                        conductor.StationCargo?.CargoJobId != work.GroundJobId,
+                        conductor.StationCargo?.CargoJobId == work.GroundJobId,
                     conductor.Passenger?.GroundWork.GroundJobId == work.GroundJobId
                         ? conductor.Passenger.GroundWork.ClaimSessionId
                         : conductor.GroundWork is { } worked && worked.GroundJobId == work.GroundJobId ? worked.ClaimSessionId : conductor.StationCargo?.ClaimSessionId,
@@ -648,7 +648,8 @@ internal static partial class OrganizationOperatingSessionStateReader
                             alternative.Kind == "named-route" ? alternative.NamedRoute!.Value == chosen :
                             alternative.Kind == "clear-to" ? alternative.Clearance!.To == chosen : alternative.FlankProhibition!.Value == chosen;
                         Session.Require(final.Decision.Clearances.All(value => value.Kind != "named-route") ||
-                            details.Recommendation!.Clearances.Any(value => value.AreaId == clearance.AreaId && Named(value.Alternative, value.Alternative.NamedRoute!.Value)));
+                            details.Recommendation!.Clearances.Any(value => value.AreaId == clearance.AreaId && final.Decision.Clearances.Any(chosen =>
+                                chosen.Kind == "named-route" && Named(value.Alternative, chosen.NamedRoute!.Value))));
                     }
                     Session.Require(document.Operations.Events.Where(fact => Session.IsEvent(fact, "requested")).Select(fact => Session.PayloadId(fact.DetailsJson, "requestId"))
                         .SequenceEqual(organizations.Dispatcher.States.SkipLast(1).Where(decision => decision.Decision.Restrictive).Select(decision => (Guid?)decision.RequestId)));
@@ -678,7 +679,6 @@ internal static partial class OrganizationOperatingSessionStateReader
                 .Concat(document.Simulation.TowReservations.Values.Select(row => (Guid?)row.IncidentId))
                 .Concat(document.Simulation.OperatingOccurrenceTransfers.Select(row => (Guid?)row.RequestId))
                 .Concat(document.Simulation.OperatingOccurrenceTransfers.Select(row => (Guid?)row.CorrelationId))
-                .Concat(document.Simulation.RouteRequests.Select(row => row.RequestingMovementStateId))
                 .Concat(document.Simulation.ClearanceContexts.SelectMany(row => new[] { row.Value.DispatcherRequestId, row.Value.CorrelationId }))
                 .Concat(document.Simulation.EngineerRestrictionResponses.Select(row => (Guid?)row.RequestId))
                 .Concat(document.Simulation.EngineerRestrictionResponses.Select(row => (Guid?)row.CorrelationId))
