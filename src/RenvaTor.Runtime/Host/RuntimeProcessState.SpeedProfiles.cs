@@ -137,7 +137,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable
             matches.Length,
             offset,
             filter,
-            [.. matches.Skip(offset).Take(MaximumMeasurementUploadsPerPass)
+            [.. matches.Skip(offset).Take(MaximumSpeedProfilesPerPage)
                 .Select(row => Choice(row, libraries, editable))],
             selectedSource is null ? null : Choice(selectedSource, libraries, editable),
             selected?.LibraryRevision ?? 0,

@@ -75,6 +75,7 @@ internal sealed partial class RuntimeProcessState : IAsyncDisposable {
     private volatile bool headCountsClicks;
     private const string BindingMismatch = "native_speed_profile_binding_mismatch";
     internal const int MaximumMeasurementUploadsPerPass = 64;
+    private const int MaximumSpeedProfilesPerPage = 64;
     private string? measurementDevice;
     private IMeshService? mesh;
     private MeshIdentityCustody? meshCustody;
