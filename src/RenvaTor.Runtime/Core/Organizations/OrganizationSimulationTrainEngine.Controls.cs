@@ -363,7 +363,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
                 return Result("simulation_train_unknown");
             }
             // Step 0 stops, step 1 is the emergency stop, and steps 2 and above ask for motion.
-            if (requestedStep is < 0 or > MaximumRetainedCycleOccurrences)
+            if (requestedStep is < 0 or > 128)
             {
                 return Result("simulation_speed_step_invalid");
             }

@@ -90,7 +90,7 @@ internal sealed partial class OrganizationSimulationTrainEngine
         lock (gate)
         {
             if (!Human(jobId, trainId, out var train, out var objective)) return Result("simulation_operations_assignment_changed");
-            if (step is < 0 or > MaximumRetainedCycleOccurrences) return Result("simulation_speed_step_invalid");
+            if (step is < 0 or > 128) return Result("simulation_speed_step_invalid");
             // Steps 0 and 1 are always allowed so a driver can stop even while a movement or
             // departure refusal stands; only steps above 1 are checked. A conductor return uses
             // the plain movement check, any other leg also needs inspection release.
