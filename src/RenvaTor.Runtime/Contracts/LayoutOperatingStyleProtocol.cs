@@ -42,7 +42,7 @@ public static class LayoutOperatingStyleProtocol
     /// place of the boolean. A field name specific to this project, per the contract
     /// doc's rule against proposing JMRI names.
     /// </summary>
-    public const string Field = "supportsOperations";
+    public const string Field = "operatingStyle";
 
     /// <summary>A layout running JMRI with nothing else in charge of it.</summary>
     public const string Home = "Home";
