@@ -261,10 +261,11 @@ internal sealed partial class NativePhysicalStartupOwner : IWiThrottleHostedOwne
         if (state.Trains.GetValueOrDefault(train.Definition.TrainId)?.Placement.CurrentBlockId is
             { } blockId)
         {
-            // Entering a block releases BlockExit requirements of every encounter tied to another
-            // block, whatever its train.
+            // Entering a block releases BlockExit requirements of this train's encounters tied to
+            // another block.
             foreach (var encounter in restrictedEncounters.Values
-                .Where(row => row.State.SignalId != blockId))
+                .Where(row => row.State.TrainId == train.Definition.TrainId &&
+                    row.State.SignalId != blockId))
                 ReleaseRestricted(encounter,
                     requirement => requirement.Parameters.ReleaseAt == "BlockExit");
             var definition = input.Definition.Nodes.FirstOrDefault(node => node.Id == blockId);
