@@ -4,6 +4,7 @@ using NorraTia.App.Services;
 using NorraTia.App.ViewModels;
 using NorraTia.Domain.Enums;
 using NorraTia.Domain.Enums.RenvaTor;
+using NorraTia.Domain.PanelDefinitions;
 using RenvaTor.Presentation.Accounts;
 using RenvaTor.Presentation.Hosting;
 using RenvaTor.Runtime.Contracts;
@@ -135,8 +136,11 @@ public sealed class CloudCatalogJobsTests
         File.WriteAllText(definition, """
             {"schemaVersion": 1, "role": "ceo", "accent": "#1d4e89", "sections": [
               {"id": "today", "kind": "Briefing", "title": {"default": "What needs you today"}, "binding": "ceo.briefing"},
-              {"id": "plans", "kind": "Initiatives", "title": {"default": "Initiatives"}, "binding": "ceo.initiatives"}]}
+              {"id": "plans", "kind": "Initiatives", "title": {"default": "Initiatives"}, "binding": "ceo.initiatives"},
+              {"id": "note", "kind": "Static", "title": {"default": "Note"}}]}
             """);
+        // A static section names no binding: the empty string, as its contract says.
+        Assert.Equal("", PanelDefinitionParser.Parse(File.ReadAllText(definition)).Sections[^1].Binding);
         await using var run = await SignedIn.StartAsync("--panel=ceo:" + definition, "--brief=ceo:fuel-1:Coal contract:Renew it for a year?",
             "--initiative=ceo:New engine house:Capital:40");
         File.Delete(definition);

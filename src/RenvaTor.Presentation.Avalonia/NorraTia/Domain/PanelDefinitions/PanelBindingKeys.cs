@@ -52,7 +52,7 @@ public static class PanelBindingKeys
         {
             // The parser lets Static and Context sections omit a binding; those have nothing to
             // check.
-            if (section.Binding is null)
+            if (section.Binding.Length == 0)
             {
                 continue;
             }

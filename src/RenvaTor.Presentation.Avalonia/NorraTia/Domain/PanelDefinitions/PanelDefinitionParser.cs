@@ -62,7 +62,7 @@ public static class PanelDefinitionParser
             }
 
             PanelLabel title = ParseLabel(sectionElement, id);
-            string? binding = null;
+            string binding = string.Empty;
             // An explicit JSON null is treated like an absent binding.
             if (sectionElement.TryGetProperty("binding", out JsonElement bindingElement)
                 && bindingElement.ValueKind is not JsonValueKind.Null)
@@ -74,7 +74,7 @@ public static class PanelDefinitionParser
 
                 // Kept verbatim and untrimmed. The "{role}.{suffix}" grammar is not checked here;
                 // that rule sits in PanelBindingKeys.Validate.
-                binding = bindingElement.GetString();
+                binding = bindingElement.GetString()!;
             }
 
             int? tileCount = null;
