@@ -421,8 +421,8 @@ internal static partial class OrganizationOperatingSessionStateReader
         if (!passenger.UnsecuredCoachIds.ToHashSet().SetEquals(unsecuredIds)||
             passenger.Groups.Any(item=>item.AcceptedCount is {}count&&PassengerCount(item)!=count)||
             passenger.ParkedCuts.Length!=parked.Count||
-            passenger.ParkedCuts.Any(item=>parked[item.CutId]!=
-                (item.CarIds,item.LegIndex,item.SetoutMoveSequence,item.SecuredForPickup))||
+            passenger.ParkedCuts.Any(item=>!parked.TryGetValue(item.CutId,out var cut)||!cut.Ids.SequenceEqual(item.CarIds)||
+                (cut.Stop,cut.MoveSequence,cut.InYard)!=(item.LegIndex,item.SetoutMoveSequence,item.SecuredForPickup))||
             !PassengerAllocationCapacity(passenger.Capacity,passenger.Groups))
         {
             throw Invalid();
