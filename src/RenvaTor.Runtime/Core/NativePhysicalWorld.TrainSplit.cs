@@ -119,7 +119,7 @@ internal sealed partial class NativePhysicalWorld
             var retainedTouched = geometry.Occupancy(split.Retained).TouchedBlockIds;
             tailBlocks = geometry.Occupancy(split.Detached).TouchedBlockIds.Where(occupied.Contains).ToImmutableArray();
             var tail = tailBlocks;
-            retainedBlocks = occupied.Where(block => !tail.Contains(block)).Order().ToImmutableArray();
+            retainedBlocks = occupied.Where(block => !tail.Contains(block) || retainedTouched.Contains(block)).Order().ToImmutableArray();
             // Each part must keep at least one occupied block, or one of the two trains would have
             // no placement.
             if (tailBlocks.IsEmpty || !retainedBlocks.Any(retainedTouched.Contains))
