@@ -72,8 +72,8 @@ sealed partial class OrganizationSimulationTrainEngine
             // Steps 0 and 1 count as stopped. Anything higher means the train is moving and cannot
             // take a schedule.
             if (train.RequestedStep > 1 || train.EffectiveStep > 1) { return "train_must_be_stopped"; }
-            // Valid schedule speeds run from 2 up to MaximumRetainedCycleOccurrences inclusive.
-            if (speedStep is < 2 or > MaximumRetainedCycleOccurrences) { return "simulation_speed_step_invalid"; }
+            // Valid schedule speeds run from 2 up to the top speed step, 128, inclusive.
+            if (speedStep is < 2 or > 128) { return "simulation_speed_step_invalid"; }
             // The window must reach at least the objective occurrence and must stay inside the
             // plan's occurrences.
             if (permittedThroughLegIndex < state.ObjectiveOccurrence || permittedThroughLegIndex >= plan.OccurrenceCount) { return "simulation_schedule_permission_required"; }
