@@ -459,6 +459,7 @@ internal static partial class OrganizationOperatingSessionStateReader
                     conductor.Passenger?.GroundWork.GroundJobId == work.GroundJobId ||
                         conductor.GroundWork?.GroundJobId == work.GroundJobId ||
                         conductor.StationCargo?.CargoJobId == work.GroundJobId,
+                    work.ConductorJobId,
                     conductor.Passenger?.GroundWork.GroundJobId == work.GroundJobId
                         ? conductor.Passenger.GroundWork.ClaimSessionId
                         : conductor.GroundWork is { } worked && worked.GroundJobId == work.GroundJobId ? worked.ClaimSessionId : conductor.StationCargo?.ClaimSessionId,
