@@ -76,7 +76,7 @@ public sealed class SimulationEngineerJobTests
                 await Until(() => Faulted() || model.CanArriveEngineerJob);
             Assert.False(Faulted(), model.Message);
             var gp = model.SelectedTrain!.Observation;
-            Assert.True(model.CanArriveEngineerJob, $"{gp} {model.SelectedTrain.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} {model.EngineerJobProgress}");
+            Assert.True(model.CanArriveEngineerJob, $"{gp} {model.SelectedTrain.HoldText} {model.EngineerDutySummary} {model.EngineerJobReason} {model.EngineerJobProgress} / {model.Message} / {model.OperationsMessage}");
             Assert.True(gp.OffsetMm > 0 && gp.EdgeId != Seed("407"), gp.ToString());
             Assert.StartsWith("Return to Main: duty Active", model.EngineerDutySummary);
             Assert.Equal("Itinerary stop reached", model.EngineerJobStatus);
